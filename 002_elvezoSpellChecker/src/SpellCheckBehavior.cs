@@ -1,0 +1,5 @@
+namespace elvezo.SpellChecker;
+/// <summary>
+/// Holds no members or behavior yet.
+/// </summary>
+public class SpellCheckBehavior{}

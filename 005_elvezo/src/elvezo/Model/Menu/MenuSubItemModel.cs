@@ -1,0 +1,8 @@
+using ReactiveUI;
+
+namespace elvezo.Model.Menu;
+
+public class MenuSubItemModel : MenuItemModel
+{
+    
+}

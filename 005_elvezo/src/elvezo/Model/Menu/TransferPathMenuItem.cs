@@ -1,0 +1,5 @@
+namespace elvezo.Model.Menu;
+
+public class TransferPathMenuItem : BHMenuItem
+{
+}

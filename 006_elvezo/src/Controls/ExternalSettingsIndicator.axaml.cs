@@ -1,0 +1,53 @@
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
+using elvezo.Models;
+using System.Timers;
+
+namespace elvezo.Controls
+{
+    public partial class ExternalSettingsIndicator : UserControl
+    {
+        private TextBlock _indicatorText;
+        private ToolTip _toolTip;
+
+        public ExternalSettingsIndicator()
+        {
+            InitializeComponent();
+            DataContext = this;
+            
+            // Simple poll to update visibility and tooltip if external state changes dynamically
+            var timer = new System.Timers.Timer(1000);
+            timer.Elapsed += (s, e) => { UpdateVisibility(); };
+            timer.Start();
+            
+            // Sets the initial state now instead of waiting one second for the first tick.
+            UpdateVisibility();
+        }
+
+        private void InitializeComponent()
+        {
+            AvaloniaXamlLoader.Load(this);
+            _indicatorText = this.FindControl<TextBlock>("IndicatorText");
+            _toolTip = this.FindControl<ToolTip>("CustomToolTip");
+        }
+
+        private void UpdateVisibility()
+        {
+            var isUsingExternal = ExternalSettingsManager.Instance.IsUsingExternalSettings;
+            var path = ExternalSettingsManager.Instance.ActiveLocationPath ?? "";
+            
+            // Elapsed fires on a thread-pool thread, so control properties are set only through
+            // the UI dispatcher.
+            Dispatcher.UIThread.InvokeAsync(() => 
+            {
+                this.IsVisible = isUsingExternal;
+                // While hidden, the tooltip keeps its last text.
+                if (isUsingExternal && _toolTip != null)
+                {
+                    _toolTip.Content = $"Using external settings from:\n{path}";
+                }
+            });
+        }
+    }
+}

@@ -1,0 +1,24 @@
+namespace elvezo.Models.Options
+{
+    /// <summary>
+    /// Settings for the editing apps; IdxSpotWithHandles is a list index that defaults to 4.
+    /// </summary>
+    public class TargetAppsOption
+    {
+        public int    IdxPrimaryDAW;
+        public int    IdxSecondaryDAW;
+        public bool   IsBringToForeground;
+        public bool   IsFollowSessionFolder;
+        public bool   IsSpotWithHandles;
+        public int    IdxSpotWithHandles = 4;
+        public bool   IsSpotMultipleFilesInLine;
+        public string PrimaryWaveEditorPath   = "";
+        public string SecondaryWaveEditorPath = "";
+        public bool   IsEnableDnDApp;
+        public string DnDApplicationPath = "";
+        /// <summary>
+        /// When true, the region name is taken from the description.
+        /// </summary>
+        public bool   IsUseDescriptionForRegionName = true;
+    }
+}

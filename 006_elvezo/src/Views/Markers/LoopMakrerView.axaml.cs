@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace elvezo.Views.Markers;
+
+public partial class LoopMarkerView : UserControl
+{
+}

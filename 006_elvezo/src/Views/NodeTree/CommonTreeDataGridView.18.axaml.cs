@@ -1,0 +1,41 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.BHDataGrid;
+using Avalonia.Controls.BHTreeDataGrid;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml.Templates;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Svg.Skia;
+using elvezo.ComponentsInit;
+using elvezo.Database.Repositories;
+using elvezo.Models.Common;
+using elvezo.Models.NodeTree;
+using elvezo.Models.ViewModels.NodeTree;
+using elvezo.Themes;
+using ReactiveUI;
+
+namespace elvezo.Views.NodeTree {
+    public partial class CommonTreeDataGridView : GlobalUserControl {
+        /// <summary>
+        /// Builds the grid columns and then the context menu once, after InitializeComponent, so
+        /// the controls loaded from XAML already exist when they are configured.
+        /// </summary>
+        public CommonTreeDataGridView() {
+            InitializeComponent();
+            CreateDataGridColumns();
+            CreateDataGridContextMenu();
+        }
+
+        private IDataTemplate CreatePathRootTemplate() {
+            // Ignores the item and scope, so every PathRoot row gets the same content no matter
+            // which root path it holds.
+            return new FuncDataTemplate<PathRoot>((item, scope) => CreatePathRootContent());
+        }
+    }
+}

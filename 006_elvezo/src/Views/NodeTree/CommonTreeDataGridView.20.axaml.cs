@@ -1,0 +1,33 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.Templates;
+using elvezo.Helper;
+using elvezo.Models.NodeTree;
+using elvezo.Models.Xfers;
+using Dock.Model.ReactiveUI.Controls;
+using System;
+
+#nullable enable
+
+namespace elvezo.Views.NodeTree;
+
+public partial class CommonTreeDataGridView : GlobalUserControl
+{
+    /// <summary>
+    /// Template applies only to XferRoot items.
+    /// </summary>
+    private DataTemplate CreateXferRootTemplate()
+    {
+        // Content builds a fresh control tree with its own NameScope on every call, so each
+        // XferRoot row gets separate controls and names never clash between rows.
+        return new DataTemplate
+        {
+            DataType = typeof(XferRoot),
+            Content = (Func<IServiceProvider?, object?>)(_ =>
+                new TemplateResult<Control>(CreateXferRootContent(), new NameScope()))
+        };
+    }
+}

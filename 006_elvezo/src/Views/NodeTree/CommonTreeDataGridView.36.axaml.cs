@@ -1,0 +1,36 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Markup.Xaml;
+using Avalonia.Markup.Xaml.Templates;
+using Avalonia.Media;
+using elvezo.Base;
+using elvezo.Database.Speedyfin.Queries;
+using elvezo.Init;
+using elvezo.Models.NodeTree;
+using elvezo.Tcp;
+using elvezo.TreeDataGrids;
+using System;
+using System.Collections.Generic;
+
+namespace elvezo.Views.NodeTree;
+
+public partial class CommonTreeDataGridView : GlobalUserControl
+{
+    public required List<BaseItem> Items { get; set; }
+
+    /// <summary>
+    /// Builds the DataTemplate applied to CloudPackItem entries; the Func runs each time a control
+    /// is needed, so every item gets freshly built content.
+    /// </summary>
+    private static DataTemplate CreateCloudPackItemTemplate()
+    {
+        var template = new DataTemplate
+        {
+            DataType = typeof(CloudPackItem),
+            Content = new Func<IServiceProvider, object>(_ =>
+                new TemplateResult<Control>(BuildCloudPackItemContent(), new NameScope()))
+        };
+        return template;
+    }
+}

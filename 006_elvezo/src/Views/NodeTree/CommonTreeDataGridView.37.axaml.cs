@@ -1,0 +1,5 @@
+namespace elvezo.Views.NodeTree;
+
+public partial class CommonTreeDataGridView : GlobalUserControl
+{
+}

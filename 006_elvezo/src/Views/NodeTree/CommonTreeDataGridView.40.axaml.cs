@@ -1,0 +1,34 @@
+using System.Reactive.Disposables;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Models.TreeDataGrid;
+using Avalonia.Logging;
+using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
+using DynamicData;
+using DynamicData.Binding;
+using elvezo.Helpers;
+using elvezo.Models.NodeTree;
+using elvezo.ViewModels;
+using elvezo.ViewModels.NodeTree;
+
+namespace elvezo.Views.NodeTree;
+
+public partial class CommonTreeDataGridView : GlobalUserControl
+{
+    /// <summary>
+    /// Loads the paired XAML, whose data templates pick each row's look by item type: header,
+    /// transfer or Wwise item.
+    /// </summary>
+    private void InitializeComponent()
+    {
+        AvaloniaXamlLoader.Load(this);
+    }
+    /// <summary>
+    /// Holds no resources, so there is nothing to release.
+    /// </summary>
+    public void Dispose()
+    {
+        
+    }
+}

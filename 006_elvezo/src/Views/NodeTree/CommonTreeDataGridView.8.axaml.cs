@@ -1,0 +1,55 @@
+using System;
+using Avalonia;
+using Avalonia.Interactivity;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml.Templates;
+using elvezo.Interface.Models;
+using elvezo.Interface.ModelsInternal.NodeTree.Abstract;
+using elvezo.Interface.Services;
+using elvezo.lib;
+using elvezo.Lib.ViewModels.Database.Tabs.Helper;
+using elvezo.Models.NodeTree;
+using elvezo.Utils;
+using elvezo.Interface.ViewModels.Database.Tabs.Helper;
+
+namespace elvezo.Views.NodeTree
+{
+    public partial class CommonTreeDataGridView : GlobalUserControl
+    {
+        #region Templates
+
+        /// <summary>
+        /// Builds the template that gives ImportRoot nodes their own layout in the tree grid;
+        /// DataType restricts it to ImportRoot items.
+        /// </summary>
+        private static DataTemplate CreateImportRootTemplate()
+        {
+            // Content is given as a factory delegate, so BuildImportRootContent runs each time the
+            // template builds a control rather than once.
+            return new DataTemplate
+            {
+                DataType = typeof(ImportRoot),
+                Content = (Func<IServiceProvider, object>)BuildImportRootContent
+            };
+        }
+
+        #endregion
+
+        #region Action
+
+        #endregion
+
+        #region Drop
+
+        #endregion
+
+        #region DnD
+
+
+        #endregion
+
+        #region ItemClick 
+        
+        #endregion
+    }
+}

@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia;
+using elvezo.ViewModels.Tools;
+using Logger;
+
+namespace elvezo.Views.Tools;
+
+public partial class QAPView:UserControl
+{
+}

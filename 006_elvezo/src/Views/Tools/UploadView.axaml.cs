@@ -1,0 +1,18 @@
+using Avalonia.Controls;
+using Avalonia.Threading;
+using elvezo.Model;
+using elvezo.ViewModels.Tools;
+
+namespace elvezo.Views.Tools;
+
+public partial class UploadView : GlobalUserControl
+{
+    public static UploadView? Instance;
+
+    public UploadView()
+    {
+        InitializeComponent();
+        // Each new view overwrites this, so Instance holds the latest one.
+        Instance = this;
+    }
+}

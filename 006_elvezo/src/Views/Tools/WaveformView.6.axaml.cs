@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace elvezo.Views.Tools
+{
+    public partial class WaveformView : UserControl
+    {
+    }
+}
