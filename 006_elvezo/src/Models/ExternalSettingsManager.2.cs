@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using elvezo.Helper;
+using elvezo.Model;
 using elvezo.Models;
 using FluentAvalonia.Interop;
 using FluentAvalonia.UI.Controls;

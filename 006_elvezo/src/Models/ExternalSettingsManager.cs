@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using elvezo.Helper;
+using elvezo.Model;
 using elvezo.Models;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;

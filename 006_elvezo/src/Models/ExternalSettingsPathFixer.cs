@@ -1,5 +1,6 @@
 using System.IO;
 using elvezo.Helper;
+using elvezo.Model;
 
 namespace elvezo.Models
 {

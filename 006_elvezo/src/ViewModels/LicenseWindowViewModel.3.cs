@@ -181,7 +181,7 @@ public partial class LicenseWindowViewModel : ReactiveObject
     private void OnJoinSlackWorkspace()
     {   
         // Free users are stopped here before any URL is opened.
-        if (MainWindowViewModel.Instance.Version == VersionControl.FREE_VERSION)
+        if (MainWindowViewModel.Instance.Version == VersionControl.Free)
         {
             Utils.ShowMessage(LogEventType.WARNING, "elvezo FREE Doesn't Have Support:",
                 "Sorry the SLACK Workspace is reserved for 'Premium' users only now.", null, null);

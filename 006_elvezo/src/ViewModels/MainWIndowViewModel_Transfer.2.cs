@@ -64,7 +64,7 @@ namespace elvezo.ViewModels
             }
 
             bool isSingle = isSingleSelected();
-            if (!isSingle && Instance.Version == VersionControl.FreeEdition)
+            if (!isSingle && Instance.Version == VersionControl.Free)
             {
                 Utils.ShowMessage(LogEventType.Warning, "Transfer of Multiple Files:", "Multi-File transfers are NOT possible with the FREE Edition. Select one file at a time OR upgrade to a Premium version to get this ability.");
                 return;

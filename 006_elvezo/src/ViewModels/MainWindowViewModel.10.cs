@@ -217,7 +217,7 @@ public partial class MainWindowViewModel : ReactiveObject
             double mrkEndFinally = o2.mrkEndTime;
             bool isDirectionFinally = o.IsDirection;
 
-            if (TabState == TabStateEnum.TAGLIST && o2.bRegionPresent && pos > 0)
+            if (TabState == TabStateEnum.TagList && o2.bRegionPresent && pos > 0)
             {
                 Helper.Utils.DeepLogWrite(
                     $"DrawPlayHead finally: TabState=TAGLIST pos={pos} posInSec={Un4seen.Bass.Bass.BASS_ChannelBytes2Seconds(stream, pos):F3} " +
@@ -266,7 +266,7 @@ public partial class MainWindowViewModel : ReactiveObject
                     }
                 }
             }
-            else if (TabState == TabStateEnum.TAGLIST && o2.bRegionPresent && o2.mrkEndTimeSec > 0 && !isDirectionFinally
+            else if (TabState == TabStateEnum.TagList && o2.bRegionPresent && o2.mrkEndTimeSec > 0 && !isDirectionFinally
                      && Un4seen.Bass.Bass.BASS_ChannelBytes2Seconds(stream, pos) >= o2.mrkEndTimeSec)
             {
                 // TAGLIST custom-range loop: check against the full mrkEndTimeSec rather than zoomEndBytes.
@@ -291,7 +291,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 o2.m_runningDrawPlayHead = true;
                 PlayNextRecord(); 
             }
-            else if (TabState == TabStateEnum.RESULTS || TabState == TabStateEnum.CUE)
+            else if (TabState == TabStateEnum.Results || TabState == TabStateEnum.CUE)
             {
                 // RESULTS only:
                 //  - loop/continue at item boundaries

@@ -130,7 +130,7 @@ namespace elvezo.ViewModels
 
                     }
                 }
-                else if (TabState == TabStateEnum.Taglist)
+                else if (TabState == TabStateEnum.TagList)
                 {
                     strFolder = ritem.sFullPath;
                     // Detect PSE from tag metadata
@@ -450,7 +450,7 @@ namespace elvezo.ViewModels
         public bool isSingleSelected()
         {
             if((TabState ==TabStateEnum.Results && ResultsViewModel.Instance.SelectedSounds.Count == 1)
-                || (TabState == TabStateEnum.Taglist && TaglistViewModel.Instance.SelectedSounds.Count == 1)
+                || (TabState == TabStateEnum.TagList && TaglistViewModel.Instance.SelectedSounds.Count == 1)
                 || (TabState == TabStateEnum.Preview ))
             {
                 return true;
@@ -463,7 +463,7 @@ namespace elvezo.ViewModels
         {
             // Preview never counts as having no selection.
             if((TabState == TabStateEnum.Results && ResultsViewModel.Instance.SelectedSounds.Count == 0)
-                || (TabState == TabStateEnum.Taglist && TaglistViewModel.Instance.SelectedSounds.Count == 0))
+                || (TabState == TabStateEnum.TagList && TaglistViewModel.Instance.SelectedSounds.Count == 0))
             {
                 return true;
             }
@@ -616,7 +616,7 @@ namespace elvezo.ViewModels
         {
             // Every pack type above NotCloudPack goes through WaveformCloud. The flag tells it
             // whether the full path is a URL.
-            if (ritem.is_cloudpack > CloudPackType.NotCloudPack )
+            if (ritem.is_cloudpack > CloudPackType.None )
             {
                 if (ritem.sFullPath.StartsWith("http"))
                 {

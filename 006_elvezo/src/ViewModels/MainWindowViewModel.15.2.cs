@@ -845,7 +845,7 @@ public partial class MainWindowViewModel : ReactiveObject
     public void IsFreeEditionMessage(string feature)
     {
         // Only the free edition shows the dialog; other editions return without pausing playback.
-        if (Instance.Version != Model.Enum.VersionControl.FREE_EDITION) return;
+        if (Instance.Version != Model.Enum.VersionControl.Free) return;
 
         soundPlayer.Pause();
         BeepPlayer.Play(elvezoOptions.Instance.PersonalizeOption.InfoAlert);

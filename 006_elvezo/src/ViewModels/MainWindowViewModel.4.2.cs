@@ -150,7 +150,7 @@ public partial class MainWindowViewModel : ReactiveObject
             PitchSliderViewModel.Instance.IsPitchSliderMode = null;
             // Outside the results tab the rate is read from the details view rather than from the
             // file record.
-            if (TabState != TabStateEnum.RESULTS)
+            if (TabState != TabStateEnum.Results)
             {
                 sampleRate = DetailsSampleRate();
             }
@@ -502,7 +502,7 @@ public partial class MainWindowViewModel : ReactiveObject
 
     private void OnSelectAllRecords()
     {
-        if (TabState == TabStateEnum.RESULTS)
+        if (TabState == TabStateEnum.Results)
             ResultsViewModel.Instance.SelectAllRecords();
     }
 
@@ -750,7 +750,7 @@ public partial class MainWindowViewModel : ReactiveObject
         {
             bFirstIndex = false;
 
-            TabState = TabStateEnum.RESULTS;
+            TabState = TabStateEnum.Results;
             isLocalCloud = false;
             var fileInfo = GetFileInfo();
             this.IsPreviewCloud = false;

@@ -49,11 +49,11 @@ public partial class MainWindowViewModel : ReactiveObject
                     Utils.ShowMessage(LogEventType.Warning, "Delete Selected Record(s)?", "Use (" + (elvezo.Helper.Utils.IsMacOS() ? "CMD" : "Ctrl") + "+DEL) to Delete Records...\r\nOR Use (" + (elvezo.Helper.Utils.IsMacOS() ? "CMD" : "Ctrl") +
                         "+Shift+DEL) to Delete Files on Disk also Permanently.");
                     break;
-                case TabStateEnum.taglist:
+                case TabStateEnum.TagList:
                     Utils.ShowMessage(LogEventType.Warning, "Delete Selected Record(s)?", "Use (" + (elvezo.Helper.Utils.IsMacOS() ? "CMD" : "Ctrl") + "+DEL) to Delete Taglist Records...\r\nOR Use (" + (elvezo.Helper.Utils.IsMacOS() ? "CMD" : "Ctrl") +
                         "+Shift+DEL) to Delete Files on Disk Permanently.");
                     break;
-                case TabStateEnum.results:
+                case TabStateEnum.Results:
                     Utils.ShowMessage(LogEventType.Warning, "Delete Selected Record(s)?", "Use (" + (elvezo.Helper.Utils.IsMacOS() ? "CMD" : "Ctrl") + "+Shift+DEL) to Delete Files Permanently.");
                     break;
             }
@@ -575,7 +575,7 @@ public partial class MainWindowViewModel : ReactiveObject
         {
             ResultsViewModel.Instance.DeleteFile();
         }
-        else if (TabState == TabStateEnum.taglist)
+        else if (TabState == TabStateEnum.TagList)
         {
             TaglistViewModel.Instance.OnDeleteSelectedFromDisk();
         }
@@ -587,7 +587,7 @@ public partial class MainWindowViewModel : ReactiveObject
         {
             ResultsViewModel.Instance.DeleteRecords();
         }
-        else if (TabState == TabStateEnum.taglist)
+        else if (TabState == TabStateEnum.TagList)
         {
             TaglistViewModel.Instance.OnRemoveSelectedFromList();
         }

@@ -51,7 +51,7 @@ namespace elvezo.ViewModels
                         Utils.ShowMessage(LogEventType.Warning, "Delete Selected Record(s)?",
                                     "Use (" + (elvezo.Helper.Utils.IsMacOS() ? "CMD" : "Ctrl") + "+DEL) to Delete Records..." + "\r\nOR Use (" + (elvezo.Helper.Utils.IsMacOS() ? "CMD" : "Ctrl") + "+Shift+DEL) to Delete Files on Disk also Permanently.");
                         break;
-                    case TabStateEnum.Taglist:
+                    case TabStateEnum.TagList:
                         Utils.ShowMessage(LogEventType.Warning, "Delete Selected Record(s)?",
                                     "Use (" + (elvezo.Helper.Utils.IsMacOS() ? "CMD" : "Ctrl") + "+DEL) to Delete Taglist Records..." + "\r\nOR Use (" + (elvezo.Helper.Utils.IsMacOS() ? "CMD" : "Ctrl") + "+Shift+DEL) to Delete Files on Disk Permanently.");
                         break;
@@ -752,13 +752,13 @@ namespace elvezo.ViewModels
         {
             // The generator is blocked only for the Free edition, which gets a message. Every
             // other edition opens it, with no Broadcast requirement.
-            if (Instance.Version == VersionControl.FreeEdition)
+            if (Instance.Version == VersionControl.Free)
                 Instance.IsFreeEditionMessage("'AI Sound Generator'");
             else
             {
                 elvezoFactory factory = _factory as elvezoFactory;
                 if (factory != null)
-                    factory.ShowHidePanelForDetails(DetailsPanelType.Genrator);
+                    factory.ShowHidePanelForDetails(DetailsPanelType.Generator);
             }
         }
 
@@ -809,7 +809,7 @@ namespace elvezo.ViewModels
             {
                 ResultsViewModel.Instance.DeleteFile(true);
             }
-            else if (TabState == TabStateEnum.Taglist)
+            else if (TabState == TabStateEnum.TagList)
             {
                 TaglistViewModel.Instance.OnDeleteSelectedFromDisk();
             }
@@ -824,7 +824,7 @@ namespace elvezo.ViewModels
             {
                 ResultsViewModel.Instance.DeleteRecords();
             }
-            else if (TabState == TabStateEnum.Taglist)
+            else if (TabState == TabStateEnum.TagList)
             {
                 TaglistViewModel.Instance.OnRemoveSelectedFromList();
             }            

@@ -294,7 +294,7 @@ namespace elvezo.ViewModels
             // Taglist tab.
             if (ritem == null || String.IsNullOrEmpty(appDataCloud) || string.IsNullOrEmpty(ritem.sFilenameOnly) || String.IsNullOrEmpty(ritem.sExtension) || String.IsNullOrEmpty(ritem.sFullPath))
             {
-                if (this.TabState == TabStateEnum.Taglist)
+                if (this.TabState == TabStateEnum.TagList)
                 {
                     Utils.SetWaveformLabel("Taglist File Missing");
                 }
@@ -734,7 +734,7 @@ namespace elvezo.ViewModels
                         ritem = CreateFromSoundViewModel(sirem!)!;    
                     }
                 }
-                else if (this.TabState == TabStateEnum.Taglist)
+                else if (this.TabState == TabStateEnum.TagList)
                 {
                     var sirtag = TaglistViewModel.Instance.SelectedSounds[0];
                     strArr = sirtag.TagModel.splitPaths;
@@ -958,7 +958,7 @@ namespace elvezo.ViewModels
 
                                 break;
                             }
-                        case TabStateEnum.Taglist:
+                        case TabStateEnum.TagList:
                             {
                                 if (TaglistViewModel.Instance.SelectedSounds != null)
                                 {

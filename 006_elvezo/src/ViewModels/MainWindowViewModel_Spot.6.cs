@@ -116,14 +116,14 @@ namespace elvezo.ViewModels
             if (title.ToLower().StartsWith("stand"))
             {
                 // Standard items also reach Lite users, but Lite items reach only Lite users.
-                if (Instance.Version == VersionControl.VERSION_STANDARD || Instance.Version == VersionControl.VERSION_LITE)
+                if (Instance.Version == VersionControl.Standard || Instance.Version == VersionControl.Lite)
                     isVisible = true;
                 else
                     isVisible = false;
             }
             else if (title.ToLower().StartsWith("lite"))
             {
-                if (Instance.Version == VersionControl.VERSION_LITE)
+                if (Instance.Version == VersionControl.Lite)
                     isVisible = true;
                 else
                     isVisible = false;

@@ -805,7 +805,7 @@ namespace elvezo.ViewModels
                     }
                 }
             }
-            else if (MainWindowViewModel.Instance.Version == VersionControl.StandardVersion)
+            else if (MainWindowViewModel.Instance.Version == VersionControl.Standard)
             {
                 if (elvezoOptions.Instance.FactoryOption.RightPanel.Count == 0)
                 {
@@ -1526,7 +1526,7 @@ namespace elvezo.ViewModels
             ProportionalDock? bottomDock = null;
             // Only FullVersion gets QAP beside the waveform; other versions show the waveform
             // alone in the bottom strip.
-            if (MainWindowViewModel.Instance.Version == VersionControl.FullVersion)
+            if (MainWindowViewModel.Instance.Version == VersionControl.Full)
             {
                 bottomDock = new ProportionalDock
                 {
@@ -1684,7 +1684,7 @@ namespace elvezo.ViewModels
                 )
             };
             ProportionalDock? bottomDock = null;
-            if (MainWindowViewModel.Instance.Version == VersionControl.FullVersion)
+            if (MainWindowViewModel.Instance.Version == VersionControl.Full)
             {
                 bottomDock = new ProportionalDock
                 {
@@ -1842,7 +1842,7 @@ namespace elvezo.ViewModels
                 )
             };
             ProportionalDock? bottomDock = null;
-            if (MainWindowViewModel.Instance.Version == VersionControl.FullVersion)
+            if (MainWindowViewModel.Instance.Version == VersionControl.Full)
             {
                 bottomDock = new ProportionalDock
                 {
@@ -2013,7 +2013,7 @@ namespace elvezo.ViewModels
                 )
             };
             ProportionalDock? bottomDock = null;
-            if (MainWindowViewModel.Instance.Version == VersionControl.FullVersion)
+            if (MainWindowViewModel.Instance.Version == VersionControl.Full)
             {
                 bottomDock = new ProportionalDock
                 {

@@ -628,7 +628,7 @@ namespace elvezo.Model
             {
                 case VersionControl.Lite:
                     return _InVisibleHeaderForLiteEdition.Contains(field);
-                case VersionControl.FreeEdition:
+                case VersionControl.Free:
                     return _InVisibleHeaderForFreeEdition.Contains(field);
             }
 
@@ -702,6 +702,34 @@ namespace elvezo.Model
             { "Dutch", "nl" },
             { "Turkish", "tr" },
             { "Korean", "kr" },
+        };
+
+        /// <summary>
+        /// Each language's name in that language, keyed by the English name LangDics gives for its
+        /// code.
+        /// </summary>
+        public static Dictionary<string, string> LangNativeNames = new Dictionary<string, string>
+        {
+            { "English", "English" },
+            { "French", "Français" },
+            { "Polish", "Polski" },
+            { "German", "Deutsch" },
+            { "Portuguese", "Português" },
+            { "Portuguese2", "Português (Brasil)" },
+            { "Chinese", "中文" },
+            { "Twi", "Twi" },
+            { "Spanish", "Español" },
+            { "Japanese", "日本語" },
+            { "Norwegian", "Norsk" },
+            { "Danish", "Dansk" },
+            { "Swedish", "Svenska" },
+            { "Finnish", "Suomi" },
+            { "Russian", "Русский" },
+            { "Ukrainian", "Українська" },
+            { "Italian", "Italiano" },
+            { "Dutch", "Nederlands" },
+            { "Turkish", "Türkçe" },
+            { "Korean", "한국어" },
         };
 
         public static string[] TextFileSeparators = { "Comma", "TAB", "Semi Colon" };

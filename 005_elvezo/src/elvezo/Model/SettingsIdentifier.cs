@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 
 
@@ -58,6 +59,46 @@ namespace elvezo.Model
         public static bool IsValidSettingsLocation(string path)
         {
             return ValidateSettingsIdentifier(path);
+        }
+
+        public static bool CreateIdentifierFile(string path)
+        {
+            return CreateSettingsIdentifier(path);
+        }
+
+        /// <summary>
+        /// Rewrites the marker with the current UTC time; returns false when the folder holds no
+        /// marker, so a folder is never marked by this call.
+        /// </summary>
+        public static bool UpdateLastModifiedTime(string path)
+        {
+            if (!ValidateSettingsIdentifier(path))
+            {
+                return false;
+            }
+
+            return CreateSettingsIdentifier(path);
+        }
+
+        /// <summary>
+        /// The time written in the marker; null when the marker is missing or unreadable.
+        /// </summary>
+        public static DateTime? GetLastModifiedTime(string path)
+        {
+            try
+            {
+                string filePath = Path.Combine(path, SETTINGS_IDENTIFIER_FILENAME);
+                if (!File.Exists(filePath))
+                {
+                    return null;
+                }
+
+                return DateTime.Parse(File.ReadAllText(filePath), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
     }
 }

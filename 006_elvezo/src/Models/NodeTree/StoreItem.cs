@@ -104,10 +104,10 @@ namespace elvezo.Models.NodeTree
             {
                 IsShowHide = true;
             }
-            var searchFilter = SearchBarViewModel.Instance.SearchBlocks.Where<SearchBlockViewModel>(x=>x.Field == Title&&x.Type== PeekItemType.CLOUD_PACK).FirstOrDefault();
+            var searchFilter = SearchBarViewModel.Instance.SearchBlocks.Where<SearchBlockViewModel>(x=>x.Field == Title&&x.Type== PeekItemType.CloudPack).FirstOrDefault();
             if (searchFilter != null)
                 return;
-            SearchBarViewModel.Instance.SearchBlocks.Add(new SearchBlockViewModel(Id, Title, "", "", PeekItemType.CLOUD_PACK));
+            SearchBarViewModel.Instance.SearchBlocks.Add(new SearchBlockViewModel(Id, Title, "", "", PeekItemType.CloudPack));
         }
 
         private bool _IsProcessing = false;

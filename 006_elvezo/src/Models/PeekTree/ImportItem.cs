@@ -500,21 +500,21 @@ namespace elvezo.Models.PeekTree
 
             if (paths.Count() == 0)
             {
-                if (MainWindowViewModel.Instance.Version > VersionControl.LiteEdition)
+                if (MainWindowViewModel.Instance.Version > VersionControl.Lite)
                     ToolTip = "Name: " + Title + "\r\nRoot Folder: Files Only (No Folders)" + $"\r\nDate Last Scanned: {dateScanned}";
                 else
                     ToolTip = "Name: " + Title + "\r\nRoot Folder: Files Only (No Folders)";
             }
             else if (paths.Count() == 1)
             {
-                if (MainWindowViewModel.Instance.Version > VersionControl.LiteEdition)
+                if (MainWindowViewModel.Instance.Version > VersionControl.Lite)
                     ToolTip = "Name: " + Title + "\r\nRoot Folder: " + paths[0] + $"\r\nDate Last Scanned: {dateScanned}";
                 else
                     ToolTip = "Name: " + Title + "\r\nRoot Folder: " + paths[0];
             }
             else
             {
-                if (MainWindowViewModel.Instance.Version > VersionControl.LiteEdition)
+                if (MainWindowViewModel.Instance.Version > VersionControl.Lite)
                     ToolTip = "Name: " + Title + " \r\nRoot Folder: (Multiple Folders)" + $"\r\nDate Last Scanned: {dateScanned}";
                 else
                     ToolTip = "Name: " + Title + " \r\nRoot Folder: (Multiple Folders)";
@@ -984,7 +984,7 @@ namespace elvezo.Models.PeekTree
         /// </summary>
         public void OnExplodeFolder()
         {
-            if(MainWindowViewModel.Instance.Version == VersionControl.FreeEdition)
+            if(MainWindowViewModel.Instance.Version == VersionControl.Free)
             {
                 MainWindowViewModel.Instance.IsFreeEditionMessage("'Explode and Browse Folders'");
                 return;

@@ -443,14 +443,14 @@ namespace elvezo.ViewModels.Documents
         {
             // While the button is held, leaving the grid does not reset the state, so a drag that
             // starts near the edge still completes.
-            if ((MouseStatusOnDataGrid & POINTER_STATUS.PRESSED) == POINTER_STATUS.PRESSED)
+            if ((MouseStatusOnDataGrid & POINTER_STATUS.Pressed) == POINTER_STATUS.Pressed)
                 return;
-            MouseStatusOnDataGrid = POINTER_STATUS.EXITED;
+            MouseStatusOnDataGrid = POINTER_STATUS.Exited;
             IsDragging = false;
         }
         private void OnDataGridResult_PointerMoved(PointerEventArgs e)
         {
-            if ((MouseStatusOnDataGrid & POINTER_STATUS.PRESSED) == POINTER_STATUS.PRESSED)
+            if ((MouseStatusOnDataGrid & POINTER_STATUS.Pressed) == POINTER_STATUS.Pressed)
             {
                 PointerPoint nowPoint = e.GetCurrentPoint((e.Source as Control));
                 Point mousePos = nowPoint.Position;
@@ -470,7 +470,7 @@ namespace elvezo.ViewModels.Documents
                             DoDND(e);
                             // The state is reset after the drag starts so further moves during the
                             // same press do not start a second drag.
-                            MouseStatusOnDataGrid = POINTER_STATUS.NONE;
+                            MouseStatusOnDataGrid = POINTER_STATUS.None;
                             return;
                         }
                     }
@@ -480,7 +480,7 @@ namespace elvezo.ViewModels.Documents
         }
         private void OnDataGridResult_PointerReleased(PointerReleasedEventArgs e)
         {
-            MouseStatusOnDataGrid = POINTER_STATUS.RELEASED;
+            MouseStatusOnDataGrid = POINTER_STATUS.Released;
             IsDragging = false;
         }
         static public BHDataGrid GetDataGridFromChild(object control)
@@ -574,7 +574,7 @@ namespace elvezo.ViewModels.Documents
 
         private void OnDataGridResult_PointerPressed(PointerPressedEventArgs e)
         {
-            MouseStatusOnDataGrid = POINTER_STATUS.NONE;
+            MouseStatusOnDataGrid = POINTER_STATUS.None;
             PointerPoint nowPoint = e.GetCurrentPoint((e.Source as Control));
 
             if (nowPoint.Properties.IsRightButtonPressed)
@@ -602,7 +602,7 @@ namespace elvezo.ViewModels.Documents
                 // point is saved only when rows are already selected.
                 if (headerControl11 == null)
                 {
-                    MouseStatusOnDataGrid = POINTER_STATUS.PRESSED;
+                    MouseStatusOnDataGrid = POINTER_STATUS.Pressed;
                     var dataGrid = GetDataGridFromChild(e.Source);
                     if (dataGrid != null)
                     {
@@ -761,7 +761,7 @@ namespace elvezo.ViewModels.Documents
 
         private void OnDataGridResult_CellPointerReleased(Avalonia.Controls.BHDataGridCellPointerReleasedEventArgs args)
         {
-            MouseStatusOnDataGrid = POINTER_STATUS.RELEASED;
+            MouseStatusOnDataGrid = POINTER_STATUS.Released;
         }
         private void OnDataGridResult_CellPointerPressed(Avalonia.Controls.BHDataGridCellPointerPressedEventArgs e)
         {
@@ -798,7 +798,7 @@ namespace elvezo.ViewModels.Documents
             {
                 if (nowPoint.Properties.IsLeftButtonPressed)
                 {
-                    MouseStatusOnDataGrid = POINTER_STATUS.PRESSED;
+                    MouseStatusOnDataGrid = POINTER_STATUS.Pressed;
                     if (SelectedSounds.Count > 0)
                     {
                         _leftDownPos = nowPoint.Position; 

@@ -53,7 +53,7 @@ namespace elvezo.ViewModels.Documents
             if (!elvezoOptions.Instance.ThesaurusOption.IsInternalDisable &&
                 elvezoOptions.Instance.SearchPanelOption.IsThesaurus)
             {
-                var thesaurusBlocks = SearchBarViewModel.Instance.SearchBlocks.Where(x => x.Type == PeekItemType.THESAURUS).ToList();
+                var thesaurusBlocks = SearchBarViewModel.Instance.SearchBlocks.Where(x => x.Type == PeekItemType.Thesaurus).ToList();
                 foreach (var thesaurusBlock in thesaurusBlocks)
                 {
                     if (!thesaurusBlock.IsDisabled)
@@ -142,20 +142,20 @@ namespace elvezo.ViewModels.Documents
             }
 
             #region Imports
-            var importBlocks = SearchBarViewModel.Instance.SearchBlocks.Where(x => x.Type == PeekItemType.IMPORTS).ToList();
+            var importBlocks = SearchBarViewModel.Instance.SearchBlocks.Where(x => x.Type == PeekItemType.Imports).ToList();
             if (importBlocks.Count > 0)
             {
                 foreach (var importBlock in importBlocks)
                 {
                     if (!importBlock.IsDisabled)
                     {
-                        extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("import", new SearchModel(importBlock.Id, PeekItemType.IMPORTS)));
+                        extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("import", new SearchModel(importBlock.Id, PeekItemType.Imports)));
                     }
                 }
             }
             #endregion
             #region CloudPacks
-            var cloudPackBlocks = SearchBarViewModel.Instance.SearchBlocks.Where(x => x.Type == PeekItemType.CLOUDPACK).ToList();
+            var cloudPackBlocks = SearchBarViewModel.Instance.SearchBlocks.Where(x => x.Type == PeekItemType.CloudPack).ToList();
             if (cloudPackBlocks.Count > 0)
             {
                 foreach (var cloudPacksBlock in cloudPackBlocks)
@@ -164,19 +164,19 @@ namespace elvezo.ViewModels.Documents
                     {
                         // Cloud-pack blocks use the "cloudpack" field but are built with the
                         // IMPORTS type, unlike the dimmed cloud-pack entries, which use CLOUDPACK.
-                        extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("cloudpack", new SearchModel(cloudPacksBlock.Id, PeekItemType.IMPORTS)));
+                        extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("cloudpack", new SearchModel(cloudPacksBlock.Id, PeekItemType.Imports)));
                     }
                 }
             }
             #endregion
 
             #region Favorite Groups
-            var groupBlocks = SearchBarViewModel.Instance.SearchBlocks.Where(x => x.Type == PeekItemType.GROUPS).ToList();
+            var groupBlocks = SearchBarViewModel.Instance.SearchBlocks.Where(x => x.Type == PeekItemType.Groups).ToList();
             foreach (var groupBlock in groupBlocks)
             {
                 if (!groupBlock.IsDisabled)
                 {
-                    extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("group", new SearchModel(groupBlock.Id, PeekItemType.GROUPS)));
+                    extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("group", new SearchModel(groupBlock.Id, PeekItemType.Groups)));
                 }
             }
             #endregion
@@ -201,7 +201,7 @@ namespace elvezo.ViewModels.Documents
             #endregion
 
             #region Tags
-            var tagBlocks = SearchBarViewModel.Instance.SearchBlocks.Where(x => x.Type == PeekItemType.TAG).ToList();
+            var tagBlocks = SearchBarViewModel.Instance.SearchBlocks.Where(x => x.Type == PeekItemType.Tag).ToList();
             foreach (var tagBlock in tagBlocks)
             {
                 if (!tagBlock.IsDisabled)
@@ -271,15 +271,15 @@ namespace elvezo.ViewModels.Documents
             // becomes "-12". Highlighted items are added with the plain id.
             foreach (var item in dimmedGroupItems)
             {
-                extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("group", new SearchModel(string.Format("-{0}", item.Id), PeekItemType.GROUPS)));
+                extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("group", new SearchModel(string.Format("-{0}", item.Id), PeekItemType.Groups)));
             }
             foreach (var item in dimmedImportItems)
             {
-                extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("import", new SearchModel(string.Format("-{0}", item.Id), PeekItemType.IMPORTS)));
+                extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("import", new SearchModel(string.Format("-{0}", item.Id), PeekItemType.Imports)));
             }
             foreach (var item in dimmedCloudPackItems)
             {
-                extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("cloudpack", new SearchModel(string.Format("-{0}", item.Id), PeekItemType.CLOUDPACK)));
+                extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("cloudpack", new SearchModel(string.Format("-{0}", item.Id), PeekItemType.CloudPack)));
             }
 
             // When the exclude option is set, the back items of the cloud-pack tree are also
@@ -289,17 +289,17 @@ namespace elvezo.ViewModels.Documents
                 var backItems = NodeTreeViewModel.Instance.CloudPacks.BackItems;
                 foreach (var item in backItems)
                 {
-                    extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("cloudpack", new SearchModel(string.Format("-{0}", item.Id), PeekItemType.CLOUDPACK)));
+                    extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("cloudpack", new SearchModel(string.Format("-{0}", item.Id), PeekItemType.CloudPack)));
                 }
             }
             
             foreach (var item in highlightedGroupItems)
             {
-                extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("group", new SearchModel(string.Format("{0}", item.Id), PeekItemType.GROUPS)));
+                extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("group", new SearchModel(string.Format("{0}", item.Id), PeekItemType.Groups)));
             }
             foreach (var item in highlightedImportItems)
             {
-                extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("import", new SearchModel(string.Format("{0}", item.Id), PeekItemType.IMPORTS)));
+                extraFieldValuePairs.Add(new KeyValuePair<string, SearchModel>("import", new SearchModel(string.Format("{0}", item.Id), PeekItemType.Imports)));
             }
             #endregion
 

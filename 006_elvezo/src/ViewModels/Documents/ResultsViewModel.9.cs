@@ -146,7 +146,7 @@ public partial class ResultsViewModel : Document
         // IsEmptyDatabase, but emptying the table never sets it back to true here.
         SoundTable.CollectionChanged += (s, e) =>
         {
-            MouseStatusOnDataGrid = elvezo.Model.Enum.POINTER_STATUS.POINTER_NORMAL;
+            MouseStatusOnDataGrid = elvezo.Model.Enum.POINTER_STATUS.NORMAL;
 
             if (SoundTable.Count > 0)
             {

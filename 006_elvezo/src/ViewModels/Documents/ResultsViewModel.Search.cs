@@ -221,7 +221,7 @@ namespace elvezo.ViewModels.Documents
             }
 
             // Category Search
-            var catergorySearch = SearchBarViewModel.Instance.SearchBlocks.Where(x => x.Type == PeekItemType.Catergory).ToList();
+            var catergorySearch = SearchBarViewModel.Instance.SearchBlocks.Where(x => x.Type == PeekItemType.Category).ToList();
             foreach (var item in catergorySearch)
             {
                 if (item.IsDisabled)
@@ -232,12 +232,12 @@ namespace elvezo.ViewModels.Documents
                 // word narrows the search to category plus subcategory.
                 if (item.Field.Length > 0 && item.Word.Length == 0)
                 {
-                    fieldInfoSearches.Add(new KeyValuePair<string, SearchModel>("category", new SearchModel(item.Field, PeekItemType.Catergory)));
+                    fieldInfoSearches.Add(new KeyValuePair<string, SearchModel>("category", new SearchModel(item.Field, PeekItemType.Category)));
                 }
                 else if (item.Field.Length > 0 && item.Word.Length > 0)
                 {
-                    fieldInfoSearches.Add(new KeyValuePair<string, SearchModel>("category", new SearchModel(item.Field, PeekItemType.Catergory)));
-                    fieldInfoSearches.Add(new KeyValuePair<string, SearchModel>("subcategory", new SearchModel(item.Word, PeekItemType.Catergory)));
+                    fieldInfoSearches.Add(new KeyValuePair<string, SearchModel>("category", new SearchModel(item.Field, PeekItemType.Category)));
+                    fieldInfoSearches.Add(new KeyValuePair<string, SearchModel>("subcategory", new SearchModel(item.Word, PeekItemType.Category)));
                 }
             }
 

@@ -852,7 +852,7 @@ namespace elvezo.ViewModels.Documents
         // from results
         public void AddTag() {
 
-            if (MainWindowViewModel.Instance.TabState == TabStateEnum.Taglist) { 
+            if (MainWindowViewModel.Instance.TabState == TabStateEnum.TagList) { 
                 Utils.SetMark("Not Allowed on Taglist.", true);
                 return;
             }
@@ -1121,7 +1121,7 @@ namespace elvezo.ViewModels.Documents
         /// item.
         /// </summary>
         public void AddTagForCollection() {
-            if (MainWindowViewModel.Instance.TabState == TabStateEnum.Taglist) { 
+            if (MainWindowViewModel.Instance.TabState == TabStateEnum.TagList) { 
                 Utils.SetMark("Not Allowed on Taglist.", true);
                 return;
             }
@@ -1840,7 +1840,7 @@ namespace elvezo.ViewModels.Documents
                 // IsNewRecord tells RecallTaglistFile that a fresh record is pending. It is
                 // cleared again when no recall happens.
                 IsNewRecord = true;
-                MainWindowViewModel.Instance.TabState = TabStateEnum.Taglist;
+                MainWindowViewModel.Instance.TabState = TabStateEnum.TagList;
                 if (SelectedSounds.Count == 1)
                 {
                     // The reverse state is restored only when exactly one entry is selected.

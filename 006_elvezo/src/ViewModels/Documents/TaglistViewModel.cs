@@ -228,7 +228,7 @@ namespace elvezo.ViewModels.Documents
             {
                 if (e.Cell != null && e.Column != null)
                 {
-                    MouseStatusOnDataGrid = POINTER_STATUS.LEFT_DOWN;
+                    MouseStatusOnDataGrid = POINTER_STATUS.LeftDown;
 
                     var tvm = e.Row?.DataContext as TagViewModel;
                     if (tvm != null)
@@ -421,7 +421,7 @@ namespace elvezo.ViewModels.Documents
                 var header = ResultsViewModel.GetDataGridColumnHeaderFromChild(args.Source);
                 if (header == null)
                 {
-                    MouseStatusOnDataGrid = POINTER_STATUS.LEFT_DOWN;
+                    MouseStatusOnDataGrid = POINTER_STATUS.LeftDown;
                     Avalonia.Controls.BHDataGrid dataGrid = ResultsViewModel.GetDataGridFromChild(args.Source);
                     if (dataGrid != null)
                     {
@@ -442,7 +442,7 @@ namespace elvezo.ViewModels.Documents
         /// </summary>
         private void OnTagList_PointerMoved(PointerEventArgs args)
         {
-            if ((MouseStatusOnDataGrid & POINTER_STATUS.LEFT_DOWN) == POINTER_STATUS.LEFT_DOWN)
+            if ((MouseStatusOnDataGrid & POINTER_STATUS.LeftDown) == POINTER_STATUS.LeftDown)
             {
                 PointerPoint pt = args.GetCurrentPoint(args.Source as Control);
 
@@ -477,7 +477,7 @@ namespace elvezo.ViewModels.Documents
         /// </summary>
         private void OnTagList_PointerExited(PointerEventArgs args)
         {
-            if ((MouseStatusOnDataGrid & POINTER_STATUS.LEFT_DOWN) == POINTER_STATUS.LEFT_DOWN)
+            if ((MouseStatusOnDataGrid & POINTER_STATUS.LeftDown) == POINTER_STATUS.LeftDown)
             {
                 return;
             }
@@ -981,7 +981,7 @@ namespace elvezo.ViewModels.Documents
         /// </summary>
         public void AddTag()
         {
-            if (MainWindowViewModel.Instance.TabState == TabStateEnum.Taglist)
+            if (MainWindowViewModel.Instance.TabState == TabStateEnum.TagList)
             {
                 Utils.SetMark("Not Allowed on Taglist.");
                 return;
@@ -1474,7 +1474,7 @@ namespace elvezo.ViewModels.Documents
             // More than one selected tree row adds each convertible row. Otherwise only the single
             // SelectedItem is used. Rows that are not collection, history or transfer items are
             // skipped.
-            if (MainWindowViewModel.Instance.TabState == TabStateEnum.Taglist)
+            if (MainWindowViewModel.Instance.TabState == TabStateEnum.TagList)
             {
                 Utils.SetMark("Not Allowed on Taglist.");
                 return;
@@ -2219,7 +2219,7 @@ namespace elvezo.ViewModels.Documents
                 // RecallTaglistFile acts only while this flag is set and clears it in every path.
                 // So one selection allows exactly one recall.
                 IsNewRecord = true;
-                MainWindowViewModel.Instance.TabState = TabStateEnum.Taglist;
+                MainWindowViewModel.Instance.TabState = TabStateEnum.TagList;
 
                 if (SelectedSounds.Count == 1)
                 {

@@ -552,7 +552,7 @@ public class CommonTreeDataGridViewModel : Tool
             // The search receives field/value pairs. The folder and file entries are joined with
             // "::", so ["A", "B"] is sent as "A::B". IsFromCollection is true only while this
             // search is awaited.
-            await elvezo.ViewModels.Documents.ResultsViewModel.Instance.DoSearchWithExtraField(PeekItemType.COLLECTION, new[] { "collection", string.Join("::", folderAndFiles) });
+            await elvezo.ViewModels.Documents.ResultsViewModel.Instance.DoSearchWithExtraField(PeekItemType.Collection, new[] { "collection", string.Join("::", folderAndFiles) });
 
             elvezo.ViewModels.Documents.ResultsViewModel.Instance.IsFromCollection = false;
             if (elvezo.Models.elvezoOptions.Instance.TargetAppsOption.IsFollowSessionFolder)
@@ -577,7 +577,7 @@ public class CommonTreeDataGridViewModel : Tool
         if (folderAndFiles.Count > 0)
         {
         elvezo.ViewModels.Documents.ResultsViewModel.Instance.IsFromCollection = true;
-            await elvezo.ViewModels.Documents.ResultsViewModel.Instance.DoSearchWithExtraField(PeekItemType.COLLECTION, new[] { "collection", string.Join("::", folderAndFiles) });
+            await elvezo.ViewModels.Documents.ResultsViewModel.Instance.DoSearchWithExtraField(PeekItemType.Collection, new[] { "collection", string.Join("::", folderAndFiles) });
         elvezo.ViewModels.Documents.ResultsViewModel.Instance.IsFromCollection = false;
         if (elvezo.Models.elvezoOptions.Instance.TargetAppsOption.IsFollowSessionFolder)
         {
@@ -621,7 +621,7 @@ public class CommonTreeDataGridViewModel : Tool
     private async void OnClickCloudPackItem(CloudPackItem cloudPackItem)
     {
         var totalTimer = Stopwatch.StartNew();
-        await elvezo.ViewModels.Documents.ResultsViewModel.Instance.DoSearchWithExtraField(PeekItemType.CLOUDPACK, new[] { "cloudpack", cloudPackItem.Id });
+        await elvezo.ViewModels.Documents.ResultsViewModel.Instance.DoSearchWithExtraField(PeekItemType.CloudPack, new[] { "cloudpack", cloudPackItem.Id });
         totalTimer.Stop();
     }
     
@@ -704,12 +704,12 @@ public class CommonTreeDataGridViewModel : Tool
     {
         elvezo.ViewModels.Tools.SearchBarViewModel.Instance.SetSearchFields(favoriteItem.Field.Split(new[] { " " }, StringSplitOptions.RemoveEmptyEntries), favoriteItem.SearchBlocks);
         elvezo.ViewModels.Tools.SearchBarViewModel.Instance.SearchWord = favoriteItem.Value;
-        await ResultsViewModel.Instance.DoSearchWithExtraField(PeekItemType.FAVORITE, Array.Empty<string>());
+        await ResultsViewModel.Instance.DoSearchWithExtraField(PeekItemType.Favorite, Array.Empty<string>());
     }
     
     private async void OnClickGroupItem(GroupItem groupItem)
     {
-        await ResultsViewModel.Instance.DoSearchWithExtraField(PeekItemType.GROUP, new[] { "group", groupItem.Id });
+        await ResultsViewModel.Instance.DoSearchWithExtraField(PeekItemType.Group, new[] { "group", groupItem.Id });
     }
 
     private async void OnClickImportItem(ImportItem importItem)
@@ -722,7 +722,7 @@ public class CommonTreeDataGridViewModel : Tool
             // slow or unmounted drives.
             importItem.ExistsRootFolder(true);
         });
-        await ResultsViewModel.Instance.DoSearchWithExtraField(PeekItemType.IMPORT, new[] { "import", importItem.Id });
+        await ResultsViewModel.Instance.DoSearchWithExtraField(PeekItemType.Import, new[] { "import", importItem.Id });
         // Runs only after the search has finished.
         importItem.UpdateExistsSubFolders();
     }
@@ -1230,7 +1230,7 @@ public class CommonTreeDataGridViewModel : Tool
             if (SelectedItem == item && Utils.IsCtrlOrCMDKeyDown())
             {
                 // Any item in NodeTree can be put into the SearchBlock...
-                if (MainWindowViewModel.Instance.Version == VersionControl.ULTRA)
+                if (MainWindowViewModel.Instance.Version == VersionControl.Ultra)
                 {
                     // Only the ULTRA version adds to the search block here. The setter's Ctrl path
                     // adds without that check.

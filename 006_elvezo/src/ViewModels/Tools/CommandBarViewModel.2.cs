@@ -426,12 +426,12 @@ public class CommandBarViewModel : Tool
                     ResultsViewModel.Instance?.OpenContainingFolder();
                     break;
                 }
-            case TabStateEnum.Taglist:
+            case TabStateEnum.TagList:
                 {
                     TaglistViewModel.Instance?.OpenContainingFolder();
                     break;
                 }
-            case TabStateEnum.Nodetree:
+            case TabStateEnum.NodeTree:
                 {
                     // Only these four node types can open a folder; any other selection does
                     // nothing.

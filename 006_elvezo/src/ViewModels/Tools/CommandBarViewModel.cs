@@ -297,7 +297,7 @@ namespace elvezo.ViewModels.Tools
                 case TabStateEnum.Results:
                     ResultsViewModel.Instance?.OpenContainingFolder();
                     break;
-                case TabStateEnum.Taglist:
+                case TabStateEnum.TagList:
                     TaglistViewModel.Instance?.OpenContainingFolder();
                     break;
                 case TabStateEnum.Collection:

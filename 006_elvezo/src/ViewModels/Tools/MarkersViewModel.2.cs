@@ -69,7 +69,7 @@ namespace elvezo.ViewModels.Tools
                     {
                         SoundViewModel item = MainWindowViewModel.Instance.GetFileInfo();
                         if (item != null &&
-                            item.is_cloudpack != CloudPackType.NONE
+                            item.is_cloudpack != CloudPackType.None
                             )
                         {
                             WaveformViewModel.Instance.bShowEditBtns = false;

@@ -252,7 +252,7 @@ namespace elvezo.ViewModels.Tools
         /// </summary>
         public void UpdateSyncPoint(long syncpoint, SoundViewModel? ritem, bool bShowMsg)
         {
-            if (MainWindowViewModel.Instance.TabState != Model.Enum.TabStateEnum.RESULTS_LIST && MainWindowViewModel.Instance.TabState != Model.Enum.TabStateEnum.TAG_EDIT)
+            if (MainWindowViewModel.Instance.TabState != Model.Enum.TabStateEnum.ResultsList && MainWindowViewModel.Instance.TabState != Model.Enum.TabStateEnum.TAG_EDIT)
             {
                 Utils.SetMark("Results List Or TagList Only", true, false);
                 return;
@@ -345,7 +345,7 @@ namespace elvezo.ViewModels.Tools
                             dContents.Clear();
                         }
 
-                        if (MainWindowViewModel.Instance.TabState == Model.Enum.TabStateEnum.RESULTS_LIST)
+                        if (MainWindowViewModel.Instance.TabState == Model.Enum.TabStateEnum.ResultsList)
                         {
                             SoundViewModel sViewModel = ResultsViewModel.Instance.SelectedSounds[0];
                             sViewModel.sync_point = syncpoint;

@@ -35,7 +35,7 @@ public partial class GeneratorView : GlobalUserControl
             // The tab only switches when a main window view model exists; otherwise the files are
             // still added.
             if (MainWindowViewModel.Instance != null)
-                MainWindowViewModel.Instance.TabState = elvezo.Model.Enum.TabStateEnum.Taglist; // Switch to the tab so the user can see the added files
+                MainWindowViewModel.Instance.TabState = elvezo.Model.Enum.TabStateEnum.TagList; // Switch to the tab so the user can see the added files
         }
     }
 

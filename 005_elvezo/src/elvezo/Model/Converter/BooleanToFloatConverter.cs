@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using Avalonia.Data.Converters;
 
-namespace elvezo.Model.Converter;
+namespace elvezo.Converters;
 
 public class BooleanToFloatConverter : IValueConverter
 {

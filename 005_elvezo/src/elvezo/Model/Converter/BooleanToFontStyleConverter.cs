@@ -3,9 +3,9 @@ using System.Globalization;
 using Avalonia.Data.Converters;
 using Avalonia.Media;
 
-namespace elvezo.Model.Converter;
+namespace elvezo.Converters;
 
-internal class BooleanToFontStyleConverter : IValueConverter
+public class BooleanToFontStyleConverter : IValueConverter
 {
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {

@@ -14,6 +14,23 @@ namespace elvezo.Model.Enum
         BurnInMeta,
         ImportExportText,
         CreateLogForSupport,
-        Generator
+        Generator,
+        // Further panels.
+        CreateLog,
+        BurnIn,
+        BurnInMetadata,
+        TextFile,
+        TagText,
+        ScheduleTagGenerate,
+        AIGenerator,
+        Generate,
+        Status,
+        Log,
+        ExtraDebug,
+        MeterPanel,
+        Meter,
+        Markers,
+        Upload,
+        ImportExport
     }
 }

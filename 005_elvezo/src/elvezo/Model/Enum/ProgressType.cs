@@ -6,9 +6,25 @@ namespace elvezo.Model.Enum
     public enum ProgressType
     {
         Importing,
-        Transfering,
+        Transferring,
         Spotting,
         Building,
         Renaming,
+        // Display styles and further jobs.
+        Transfer,
+        Error,
+        Percentage,
+        progressCopy,
+        Indeterminate,
+        DoSearch,
+        MarqueeWithBar,
+        Marquee,
+        Infinite,
+        Scanning,
+        DOWNLOADING,
+        Download,
+        BuildAllWaveforms,
+        Info,
+        MarkType
     }
 }

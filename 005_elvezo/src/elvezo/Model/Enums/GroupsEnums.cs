@@ -17,7 +17,47 @@ namespace elvezo.Model.Enums
         ManageImports,
         ManageUsers,
         ManageTeams,
-        ManageSettings
+        ManageSettings,
+        // Names the callers check; CanPerformOperation files each under one of the kinds above.
+        MetadataEdit,
+        MetadataCellEdit,
+        MarkerEdit,
+        Modify,
+        SoundOperations,
+        Sound_Update,
+        ApplyUCSToFiles,
+        BurnInMetadata,
+        SplitFileManagement,
+        MultiTrackDetection,
+        CreateGroups,
+        CreateData,
+        CreateGroupFromSearchSelection,
+        Collection_Create,
+        EditGroups,
+        UpdateGroup,
+        UpdateData,
+        Write,
+        Collection_Update,
+        DeleteGroups,
+        DeleteData,
+        Collection_Delete,
+        Import,
+        ImportExportData,
+        AddCloudPack,
+        Delete,
+        Results,
+        ImportOperations,
+        Import_Create,
+        CreateImport,
+        RescanFiles,
+        Toggle,
+        EditOptions,
+        EditDatabase,
+        DatabaseEdit,
+        ManageRemapping,
+        ReMapping,
+        CreateWorkspace,
+        ShareDatabases
     }
     
     /// <summary>
@@ -28,6 +68,11 @@ namespace elvezo.Model.Enums
         Reader,
         Editor,
         Curator,
-        Admin
+        Admin,
+        /// <summary>
+        /// The lowest level that may edit: the same value as Editor (the server numbers the levels
+        /// Reader 0, Editor 1, Curator 2, Admin 3).
+        /// </summary>
+        Staff = Editor
     }
 }

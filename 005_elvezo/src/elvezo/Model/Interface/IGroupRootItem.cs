@@ -1,4 +1,3 @@
-using elvezo.Model.Custom;
 using System.Windows.Input;
 
 namespace elvezo.Model.Interface

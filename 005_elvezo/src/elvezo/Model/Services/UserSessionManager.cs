@@ -289,6 +289,15 @@ namespace elvezo.Model.Services
         public bool IsOfflineMode => IsAuthenticated && SessionToken == null;
 
         /// <summary>
+        /// Whether the current database is a shared or remote one, whose records mix with the
+        /// local ones
+        /// </summary>
+        public bool IsMixedDatabaseMode()
+        {
+            return IsCurrentDatabaseShared;
+        }
+
+        /// <summary>
         /// Checks if user can perform a specific operation
         /// </summary>
         public bool CanPerformOperation(OperationType operation)
@@ -310,18 +319,28 @@ namespace elvezo.Model.Services
             return operation switch
             {
                 OperationType.SearchAndPlay => true, // Always allowed
-                OperationType.EditMetadata => CurrentPermissionLevel >= PermissionLevel.Staff,
+                OperationType.EditMetadata or OperationType.MetadataEdit or OperationType.MetadataCellEdit
+                    or OperationType.MarkerEdit or OperationType.Modify or OperationType.SoundOperations
+                    or OperationType.Sound_Update or OperationType.ApplyUCSToFiles or OperationType.BurnInMetadata
+                    or OperationType.SplitFileManagement or OperationType.MultiTrackDetection => CurrentPermissionLevel >= PermissionLevel.Staff,
                 OperationType.DestructiveEdit => CurrentPermissionLevel >= PermissionLevel.Staff,
-                OperationType.AddFiles => CurrentPermissionLevel >= PermissionLevel.Curator,
-                OperationType.CreateGroup => CurrentPermissionLevel >= PermissionLevel.Staff,
-                OperationType.RenameGroup => CurrentPermissionLevel >= PermissionLevel.Staff,
-                OperationType.DeleteGroup => CurrentPermissionLevel >= PermissionLevel.Staff,
+                OperationType.AddFiles or OperationType.Import or OperationType.ImportExportData
+                    or OperationType.AddCloudPack => CurrentPermissionLevel >= PermissionLevel.Curator,
+                OperationType.CreateGroup or OperationType.CreateGroups or OperationType.CreateData
+                    or OperationType.CreateGroupFromSearchSelection or OperationType.Collection_Create => CurrentPermissionLevel >= PermissionLevel.Staff,
+                OperationType.RenameGroup or OperationType.EditGroups or OperationType.UpdateGroup or OperationType.UpdateData
+                    or OperationType.Write or OperationType.Collection_Update => CurrentPermissionLevel >= PermissionLevel.Staff,
+                OperationType.DeleteGroup or OperationType.DeleteGroups or OperationType.DeleteData
+                    or OperationType.Collection_Delete => CurrentPermissionLevel >= PermissionLevel.Staff,
                 OperationType.DeleteRecords => CurrentPermissionLevel >= PermissionLevel.Curator,
-                OperationType.DeleteFiles => CurrentPermissionLevel >= PermissionLevel.Curator,
-                OperationType.ManageImports => CurrentPermissionLevel >= PermissionLevel.Curator,
+                OperationType.DeleteFiles or OperationType.Delete or OperationType.Results => CurrentPermissionLevel >= PermissionLevel.Curator,
+                OperationType.ManageImports or OperationType.ImportOperations or OperationType.Import_Create
+                    or OperationType.CreateImport or OperationType.RescanFiles or OperationType.Toggle => CurrentPermissionLevel >= PermissionLevel.Curator,
                 OperationType.ManageUsers => CurrentPermissionLevel == PermissionLevel.Admin, // Admin only
                 OperationType.ManageTeams => CurrentPermissionLevel == PermissionLevel.Admin, // Admin only
-                OperationType.ManageSettings => CurrentPermissionLevel == PermissionLevel.Admin, // Admin only
+                OperationType.ManageSettings or OperationType.EditOptions or OperationType.EditDatabase
+                    or OperationType.DatabaseEdit or OperationType.ManageRemapping or OperationType.ReMapping
+                    or OperationType.CreateWorkspace or OperationType.ShareDatabases => CurrentPermissionLevel == PermissionLevel.Admin, // Admin only
                 _ => false
             };
         }
