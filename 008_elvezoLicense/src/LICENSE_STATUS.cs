@@ -6,6 +6,7 @@ namespace elvezo.License;
 public static class LICENSE_STATUS
 {
 	public static string UnKnown = "Unknown";
+	public static string Unknown = "Unknown";
 	public static string Activated = "Active";
 	public static string Available = "Available";
     public static string NoneAvailable = "None Available";
@@ -32,6 +33,8 @@ public static class LICENSE_STATUS
 	public static string Updated = "Updated!";
 	public static string NotAuthorized = "Not Authorized!";
     public static string NotUser = "Not User!";
+    public static string NotForDevice = "Not For This Device";
+    public static string Authenticated = "Authenticated";
 
     /// <summary>
     /// Offline and OfflineEnded describe an offline certificate, kept apart from the online

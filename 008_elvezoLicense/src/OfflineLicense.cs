@@ -36,6 +36,15 @@ public class OfflineLicense : License
         WriteCertKey(GetCertFilePath());
     }
 
+    /// <summary>
+    /// A certificate runs until its grace period ends (and no longer than its licence's own dates
+    /// allow).
+    /// </summary>
+    public override bool IsExpired()
+    {
+        return GracePeriodEnd < DateTime.Now || base.IsExpired();
+    }
+
     public CloudLicense GetCloudLicense()
     {
         // This throws InvalidCastException if OriginalLicense is another type, and returns null if
