@@ -663,12 +663,14 @@ public static class DBUtils
                         cmd.Connection = conn;
                         cmd.ExecuteNonQuery();
                     }
-                    using (SqliteCommand cmd = new("Delete From groups_sound Where id Not In (Select idSound From cloudpacks_sound)")) {
+                    using (SqliteCommand cmd = new("Delete From groups_sound Where idSound Not In (Select idSound From cloudpacks_sound)")) {
                         cmd.Connection = conn;
                         cmd.ExecuteNonQuery();
                     }
 
-                    using (SqliteCommand cmd = new("Delete From split")) {
+                    // split is no longer part of the schema (opening a catalogue drops it), so it is
+                    // dropped here too rather than emptied, which failed and stopped the clear.
+                    using (SqliteCommand cmd = new("Drop Table If Exists split")) {
                         cmd.Connection = conn;
                         cmd.ExecuteNonQuery();
                     }
@@ -990,6 +992,116 @@ public static class DBUtils
         catch (Exception ) {
             return false;
         }
+    }
+    #endregion
+    #region Encrypt_4_BBC
+    /// <summary>
+    /// Brought over from the Helper copy of DBUtils (which is not built) because CPServer calls it:
+    /// the EVLEDEX sweep with the server path from Utils.GetServerUrlForBBC. Returns false on any error.
+    /// </summary>
+    public static async Task<bool> EncryptDatabaseWithServerForBBC(string dbPath, string serverName, string password)
+    {
+        string bbcUrl = Utils.GetServerUrlForBBC(serverName);
+        string strConn = new SqliteConnectionStringBuilder()
+        {
+            DataSource = dbPath,
+            Pooling = false,
+            Mode = SqliteOpenMode.ReadWrite
+        }.ToString();
+        try
+        {
+            using (SqliteConnection conn = new SqliteConnection(strConn))
+            {
+                conn.Open();
+
+                using (SqliteCommand allSamplePathCommand = new SqliteCommand("select id, filename, path, folder from sound"))
+                {
+                    allSamplePathCommand.Connection = conn;
+
+                    SqliteDataReader reader = await allSamplePathCommand.ExecuteReaderAsync(System.Data.CommandBehavior.SequentialAccess);
+                    SqliteTransaction transaction = conn.BeginTransaction();
+                    int count = 0;
+                    while (reader.Read())
+                    {
+                        string id = await reader.GetTextReader(0).ReadToEndAsync();
+                        string filename = await reader.GetTextReader(1).ReadToEndAsync();
+                        string path = await reader.GetTextReader(2).ReadLineAsync();
+                        string folder = await reader.GetTextReader(3).ReadLineAsync();
+                        if (!Encryption.IsEncrypt(path))
+                        {
+                            string newPath = "";
+                            int nPos = path.ToLower().IndexOf("sfx/");
+                            if (nPos < 0)
+                                nPos = path.ToLower().IndexOf("nhu/");
+
+                            if (nPos >= 0)
+                            {
+                                string subPath = path.Substring(nPos);
+                                newPath = bbcUrl + "/" + subPath;
+                                if (Path.GetExtension(newPath).ToLower() == ".wav")
+                                    newPath = Path.ChangeExtension(newPath, ".flac");
+                            }
+                            if (newPath == string.Empty)
+                            {
+                                if (Path.GetExtension(path).ToLower() == ".wav")
+                                    path = Path.ChangeExtension(path, ".flac");
+                                path = Encryption.Encrypt(path, password, true);
+                            }
+                            else
+                            {
+                                path = Encryption.Encrypt(newPath, password, true);
+                            }
+                        }
+
+                        if (!Encryption.IsEncrypt(folder))
+                        {
+                            string newPath = "";
+                            int nPos = folder.ToLower().IndexOf("sfx\\");
+                            if (nPos < 0)
+                                nPos = folder.ToLower().IndexOf("nhu\\");
+
+                            if (nPos >= 0)
+                            {
+                                string subPath = folder.Substring(nPos);
+                                newPath = bbcUrl + "\\" + subPath;
+                                newPath = newPath.Replace("\\", "/");
+                            }
+                            if (newPath == string.Empty)
+                            {
+                                folder = Encryption.Encrypt(folder, password, true);
+                            }
+                            else
+                            {
+                                folder = Encryption.Encrypt(newPath, password, true);
+                            }
+                        }
+                        if (Path.GetExtension(filename).ToLower() == ".wav")
+                        {
+                            filename = Path.ChangeExtension(filename, ".flac");
+                        }
+                        string strUpdate = "UPDATE sound SET path=@path, folder=@folder, filename=@filename, type=\"FLAC\" WHERE id=@id";
+                        using (SqliteCommand updateCommand = conn.CreateCommand())
+                        {
+                            updateCommand.CommandText = strUpdate;
+                            updateCommand.Parameters.AddWithValue("@path", path ?? "");
+                            updateCommand.Parameters.AddWithValue("@folder", folder ?? "");
+                            updateCommand.Parameters.AddWithValue("@filename", filename ?? "");
+                            updateCommand.Parameters.AddWithValue("@id", id ?? "");
+                            await updateCommand.ExecuteNonQueryAsync();
+                            count++;
+                        }
+                    }
+
+                    transaction.Commit();
+                }
+                conn.Close();
+            }
+
+            return true;
+        }
+        catch (Exception)
+        { }
+        return false;
     }
     #endregion
     #region Encrypt_4_All

@@ -21,8 +21,24 @@ namespace elvezo.CPM
         private static PSEServer _pseServer = new PSEServer();
         private static SESServer _sesServer = new SESServer();
 
+        /// <summary>
+        /// A service's address: its own one, or, when ELVEZO_CLOUD_SERVER_URL names a local stand-in
+        /// server (the setting Utils.GetServerUrl reads for the cloud-pack server), that server's
+        /// folder for the service.
+        /// </summary>
+        internal static string ServerUrl(string service, string defaultUrl)
+        {
+            string local = Environment.GetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL");
+            return string.IsNullOrEmpty(local) ? defaultUrl : local.TrimEnd('/') + "/" + service;
+        }
+
         // WPServer -> member purchases
         public static PurchasedCPList GetPurchasedCPs(string userId) => _wpServer.GetPurchasedList(userId);
+        /// <summary>
+        /// Activates a CloudPack code on the web shop; the answer is its JSON text, or "" when the
+        /// shop can't be reached.
+        /// </summary>
+        public static string ActivateLicenseForSES(string code) => _wpServer.ActivateLicense(code);
 
         // CPServer -> Cloudpacks
         public static List<CloudPackModel> GetCloudPackData(string serverName, bool isForce) => _cpServer.GetCloudPackData(serverName, isForce).Result;
@@ -66,6 +82,19 @@ namespace elvezo.CPM
         public static string GetPSESearchForLibrary(CancellationTokenSource cts, string searchWord, string libId, int limits, List<KeyValuePair<string, string>> extraValuePairs, string apiKey, string userKey)
             => _pseServer.GetPSESearchForLibrary(cts, searchWord, extraValuePairs, "full", libId, apiKey, userKey, limits, "").Result;
         public static string GetPSESoundsFromId(List<string> ids, List<string> libIds, string apiKey, string userKey) => _pseServer.GetPSESoundsFromId(ids, libIds, apiKey, userKey).Result;
+        /// <summary>
+        /// SoundQ sign-in: the address to open for the client id, then the identity answer for it.
+        /// </summary>
+        public static string GetAuthenticateUrl(string clientId)              => _pseServer.GetAuthenticateUrl(clientId).Result;
+        public static string GetIdentify(string clientId, string apiKey)      => _pseServer.GetIdentify(clientId, apiKey).Result;
+        /// <summary>
+        /// SoundQ searches: the client id stands as the user key; the free search asks for the
+        /// "free" query type, the subscription search for the "full" one.
+        /// </summary>
+        public static string GetFreeSoundSearchForPSE(string searchWord, string clientId, string apiKey)
+            => _pseServer.GetPSESearch(new CancellationTokenSource(), searchWord, "free", apiKey, clientId).Result;
+        public static string GetSoundQSearchForPSE(string searchWord, string clientId, string apiKey)
+            => _pseServer.GetPSESearch(new CancellationTokenSource(), searchWord, "full", apiKey, clientId).Result;
         public static string GetUCSAllForPSE(string apiKey)                   => _pseServer.GetPSEUSCAll(apiKey).Result;
         public static async Task<bool> DownloadWaveFormDataForPSE(string url, string destPath) => await _pseServer.DownloadWaveFromData(url, destPath);
 

@@ -8,7 +8,7 @@ namespace elvezo.CPM
 {
     internal class PSEServer
     {
-        private const string BASE_URL = "https://partner.prosoundeffects.com";
+        private static string BASE_URL => CPManager.ServerUrl("pse", "https://partner.prosoundeffects.com");
         private HttpClient _httpClient;
 
         public PSEServer()
@@ -82,6 +82,39 @@ namespace elvezo.CPM
                 string resString = await res.Content.ReadAsStringAsync();
 
                 return resString;
+            }
+            catch
+            {
+                return "";
+            }
+        }
+
+        public async Task<string> GetAuthenticateUrl(string clientId)
+        {
+            try
+            {
+                string url = $"{BASE_URL}/Authenticate?clientId={Uri.EscapeDataString(clientId)}";
+
+                var res = await _httpClient.GetAsync(url);
+                return await res.Content.ReadAsStringAsync();
+            }
+            catch
+            {
+                return "";
+            }
+        }
+
+        public async Task<string> GetIdentify(string clientId, string apiKey)
+        {
+            try
+            {
+                string url = $"{BASE_URL}/Identify?clientId={Uri.EscapeDataString(clientId)}";
+
+                var request = new HttpRequestMessage(HttpMethod.Get, url);
+                request.Headers.Add("pse-api-key", apiKey);
+
+                var res = await _httpClient.SendAsync(request);
+                return await res.Content.ReadAsStringAsync();
             }
             catch
             {

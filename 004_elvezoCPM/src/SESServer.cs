@@ -9,7 +9,7 @@ namespace elvezo.CPM
 {
     public class SESServer
     {
-        private const string BASE_URL = "https://api.soundeffectssearch.com";
+        private static string BASE_URL => CPManager.ServerUrl("ses", "https://api.soundeffectssearch.com");
         private HttpClient _httpClient;
 
         public SESServer()

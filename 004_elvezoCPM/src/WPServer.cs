@@ -7,7 +7,7 @@ namespace elvezo.CPM
     internal class WPServer
     {
         private HttpClient _httpClient;
-        private const string _url = "https://www.vendor-shop.example/index.php/wp-json/cp";
+        private static string _url => CPManager.ServerUrl("wp", "https://www.vendor-shop.example/index.php/wp-json/cp");
 
         public WPServer()
         {
@@ -71,6 +71,20 @@ namespace elvezo.CPM
             }
 
             return null;
+        }
+
+        public string ActivateLicense(string code)
+        {
+            try
+            {
+                var uri = new Uri(String.Format("{0}/activate_license?code={1}", _url, Uri.EscapeDataString(code)));
+                return _httpClient.GetStringAsync(uri).Result;
+            }
+            catch
+            {
+
+            }
+            return "";
         }
 
         private string GetNeeded()

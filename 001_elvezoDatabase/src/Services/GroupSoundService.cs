@@ -1,16 +1,7 @@
 using elvezo.Database.Domain.Entities;
-using elvezo.Database.Domain.Enums;
 using elvezo.Database.Domain.Interfaces;
-using elvezo.Database.Domain.Interfaces.Multimedia;
 using elvezo.Database.Domain.Interfaces.Services;
-using elvezo.Database.Domain.ViewModels;
-using elvezo.Database.Domain.ViewModels.Groups;
-using elvezo.Database.Domain.ViewModels.Multimedia;
-using elvezo.Database.Domain.ViewModels.Songs;
-using elvezo.Database.Infrastructure.Entity;
 using elvezo.Helper;
-using elvezo.Model.Multimedia.Group;
-using elvezo.Model.Multimedia.Song;
 using Microsoft.EntityFrameworkCore;
 using System.ComponentModel.DataAnnotations;
 using System.Linq.Dynamic.Core;

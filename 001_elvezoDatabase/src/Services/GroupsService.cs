@@ -1,10 +1,6 @@
 using elvezo.Database.Domain.Entities;
 using elvezo.Database.Domain.Interfaces;
-using elvezo.Database.Domain.Interfaces.Multimedia;
 using elvezo.Database.Domain.Interfaces.Services;
-using elvezo.Database.Domain.ViewModels;
-using elvezo.Database.Domain.ViewModels.Groups;
-using elvezo.Database.Domain.ViewModels.Multimedia;
 
 namespace elvezo.Database.Services
 {

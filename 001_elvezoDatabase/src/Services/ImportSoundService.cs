@@ -1,12 +1,6 @@
 using elvezo.Database.Domain.Entities;
-using elvezo.Database.Domain.Models;
-using elvezo.Database.Domain.Enums;
 using elvezo.Database.Domain.Interfaces;
 using elvezo.Database.Domain.Interfaces.Services;
-using elvezo.Database.Domain.ViewModels;
-using elvezo.Database.Domain.ViewModels.Multimedia;
-using elvezo.Database.Domain.ViewModels.Imports;
-using elvezo.Database.Infrastructure.Entity;
 using elvezo.Helper;
 using Microsoft.EntityFrameworkCore;
 using System.ComponentModel.DataAnnotations;

@@ -1,7 +1,6 @@
 using elvezo.Database.Domain.Entities;
 using elvezo.Database.Domain.Interfaces;
 using elvezo.Database.Domain.Interfaces.Services;
-using elvezo.Database.Domain.Models;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 
 

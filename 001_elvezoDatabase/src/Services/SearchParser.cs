@@ -477,7 +477,7 @@ namespace elvezo.Database.Services
         private static (string include, string exclude) ParseSearchQuery(string input, bool isFTS)
         {
             input = Regex.Replace(input, @"\|\|", " || "); // normalize || (no space globally)
-            input = Regex.Replace(input, @"OR", " || "); // normalize || (no space globally)
+            input = Regex.Replace(input, @"\bOR\b", " || "); // the OR keyword, not the letters inside a word such as FLOOR
             input = Regex.Replace(input, @"(?<!\|)\|(?!\|)", " || "); // normalize || (no space globally)
 
             var tokens = Regex.Matches(input, @"""[^""]+""|[^\s]+")

@@ -223,7 +223,7 @@ namespace elvezo.Database.Services
                 FTSQueryBuilder qb = new FTSQueryBuilder();
 
                 //single search parmas
-                (List<string> exactresult, List<string> eliminatedresult) = qb.CreateWhereClause2(searchFieldValuePairs.ToList());
+                qb.CreateWhereClause2(searchFieldValuePairs.ToList());
 
                 //advanced search params
                 foreach (KeyValuePair<string, SearchModel> fieldproperty in fieldValuePairs)
