@@ -1,7 +1,6 @@
 using elvezo.Helper;
 using elvezo.License;
 using elvezo.Model;
-using elvezo.Net;
 using elvezo.Tcp;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -13,7 +12,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Timers;
 
-namespace elvezo.LicenseServer
+namespace elvezo.LLS
 {
     /// <summary>
     /// Singleton that holds the licences found in the licence folder and the one that is active,

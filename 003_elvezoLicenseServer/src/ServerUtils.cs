@@ -12,7 +12,7 @@ using System.Xml;
 using Microsoft.Win32;
 using elvezo.License;
 
-namespace elvezo.LicenseServer;
+namespace elvezo.LLS;
 
 internal partial class ServerUtils
 {

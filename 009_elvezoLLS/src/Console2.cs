@@ -109,7 +109,7 @@ namespace elvezo.LLS
             {
                 foreach (var message in messagesToSend)
                 {
-                    await Server.SendAsync(client.Guid, MESSAGE_TYPE.Log.ToString(), new Dictionary<string, object> { { "Log", message } });
+                    await Server.SendAsync(client.Guid, MESSAGE_TYPE.REQUEST_SERVER_LOGS.ToString(), new Dictionary<string, object> { { "Log", message } });
                 }
             }
         }

@@ -257,7 +257,7 @@ namespace elvezo.LLS
                     var (ip, _) = GetIPPortData(client.IpPort);
                     var clientInfo = _ClientInfos[ip];
                     clientInfo.LastPing = DateTime.Now.Ticks;
-                    await _Server.SendAsync(client.Guid, MESSAGE_TYPE.PING.ToString());
+                    await _Server.SendAsync(client.Guid, MESSAGE_TYPE.REQUEST_LICENSE_EXPIRE.ToString());
                 }
                 catch (IOException ioEx)
                 {
@@ -534,7 +534,7 @@ namespace elvezo.LLS
 
                     if (client != null && LManager.Instance.ActivatedLicense != null)
                     {
-                        await _Server.SendAsync(client.Guid, MESSAGE_TYPE.SERVERINFO.ToString(),
+                        await _Server.SendAsync(client.Guid, MESSAGE_TYPE.RESPONSE_CLIENT_INFO.ToString(),
                             new Dictionary<string, object>
                      {
                          { "Available", LManager.Instance.ActivatedLicense.Quantity },
@@ -706,7 +706,7 @@ namespace elvezo.LLS
                 }
 
                 elvezo.License.License lic = LManager.Instance.ActivatedLicense;
-                return await _Server.SendAsync(guid, MESSAGE_TYPE.SENDLICENSE.ToString(), new Dictionary<string, object>{
+                return await _Server.SendAsync(guid, MESSAGE_TYPE.RESPONSE_CERT_LAN.ToString(), new Dictionary<string, object>{
                                                                                                 { "Type", lic.GetType().Name},
                                                                                                 { "Version", lic.Version.ToString()},
                                                                                                 { "UserName", lic.UserName},
@@ -747,7 +747,7 @@ namespace elvezo.LLS
             {
                 var (clientIP, _) = GetIPPortData(args.Client.IpPort);
                 var strReceivedMessage = Encoding.UTF8.GetString(args.Data);
-                if (strReceivedMessage == MESSAGE_TYPE.PONG.ToString())
+                if (strReceivedMessage == MESSAGE_TYPE.RESPONSE_LICENSE_EXPIRE.ToString())
                 {
                     var metadata = args.Metadata;
                     if (metadata != null)
@@ -765,7 +765,7 @@ namespace elvezo.LLS
                         }
                     }
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.CHANGEADMINLOGIN.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.LS_AdminInfoChange.ToString())
                 {
                     try
                     {
@@ -775,14 +775,14 @@ namespace elvezo.LLS
                             ServerOptions.Instance.MainOption.AdminName = metadata["UserName"].ToString();
                             ServerOptions.Instance.MainOption.AdminPassword = metadata["Password"].ToString();
                             ServerOptions.Instance.SaveMainOption();
-                            await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.SAVEADMINLOGIN.ToString(),
+                            await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.RESPONSE_CHANGE_ADMIN_PASSWORD.ToString(),
                                 new Dictionary<string, object>{
                                 { "status", RESPONSE_CODE.SUCCESS}
                                 });
                         }
                         else
                         {
-                            await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.SAVEADMINLOGIN.ToString(),
+                            await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.RESPONSE_CHANGE_ADMIN_PASSWORD.ToString(),
                                 new Dictionary<string, object>{
                                 { "status", RESPONSE_CODE.BAD_REQUEST}
                                 });
@@ -793,22 +793,22 @@ namespace elvezo.LLS
                         Console2.WriteLine(ex.Message, true);
                     }
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.SYNCLICENSE.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.LS_SyncCloudInfo.ToString())
                 {
                     OnSyncLicense();
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.REQUESTSERVERINFO.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.ClientList.ToString())
                 {
                     try
                     {
                         var clients = _Server.ListClients();
 
-                        var lic = LManager.Instance.ActivatedLicense;
-                        await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.SENDSERVERINFO.ToString(),
+                        var lic = LManager.Instance.ActivatedLicense ?? new EmptyContainer();
+                        await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.RESPONSE_SERVER_INFO.ToString(),
                             new Dictionary<string, object>
                          {
                              { "status", RESPONSE_CODE.SUCCESS },
-                             { "ServerInfo",  Utils.GetLocalIPAddress2() + ":" + 9000},
+                             { "ServerInfo",  Utils.GetLocalIPAddress2() + ":" + _ServerPort},
                              { "UserID",  lic.UserID},
                              { "UserName",  lic.UserName},
                              { "UserEmail",  lic.Email},
@@ -821,7 +821,7 @@ namespace elvezo.LLS
                              { "Quantity", lic.Quantity },
                              { "LicType",  lic.DeviceType.ToString()},
                              { "LicStatus",  lic.LicenseStatus},
-                             { "Available", LManager.Instance.ActivatedLicense.Quantity },
+                             { "Available", lic.Quantity },
                              { "InUse", LManager.Instance.ActivatedQuantity },
                              { "IsOffline", lic.IsOffline.ToString()},
                              { "Connections",  clients.Count()},
@@ -833,7 +833,7 @@ namespace elvezo.LLS
                         Console2.WriteLine(ex.Message, true);
                     }
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.ADMINLOGIN.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.LS_Login.ToString())
                 {
                     try
                     {
@@ -846,11 +846,11 @@ namespace elvezo.LLS
                             {
                                 //Admin Logged In
                                 var clients = _Server.ListClients();
-                                var lic = LManager.Instance.ActivatedLicense;
-                                await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.ADMINLOGINSUCESS.ToString(),
+                                var lic = LManager.Instance.ActivatedLicense ?? new EmptyContainer();
+                                await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.RESPONSE_SERVER_INFO.ToString(),
                             new Dictionary<string, object>
                                     { {"status", RESPONSE_CODE.SUCCESS },
-                                         { "ServerInfo",  Utils.GetLocalIPAddress2() + ":" + 9000},
+                                         { "ServerInfo",  Utils.GetLocalIPAddress2() + ":" + _ServerPort},
                                          { "UserID",  lic.UserID},
                                          { "UserName",  lic.UserName},
                                          { "UserEmail",  lic.Email},
@@ -863,7 +863,7 @@ namespace elvezo.LLS
                                          { "Quantity", lic.Quantity},
                                          { "LicType",  lic.DeviceType.ToString()},
                                          { "LicStatus",  lic.LicenseStatus},
-                                         { "Available", LManager.Instance.ActivatedLicense.Quantity },
+                                         { "Available", lic.Quantity },
                                          { "InUse", LManager.Instance.ActivatedQuantity },
                                          { "Connections",  clients.Count()},
                                          { "Clients",  GetClientInfos()}
@@ -875,7 +875,7 @@ namespace elvezo.LLS
                             }
                             else
                             {
-                                await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.ADMINLOGINSUCESS.ToString(),
+                                await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.RESPONSE_SERVER_INFO.ToString(),
                                     new Dictionary<string, object>{
                                 { "status", RESPONSE_CODE.NOT_FOUND}
                                     });
@@ -889,7 +889,7 @@ namespace elvezo.LLS
                         else
                         {
 
-                            await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.ADMINLOGINSUCESS.ToString(),
+                            await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.RESPONSE_SERVER_INFO.ToString(),
                                 new Dictionary<string, object>{
                                 { "status", RESPONSE_CODE.BAD_REQUEST}
                                 });
@@ -913,7 +913,7 @@ namespace elvezo.LLS
                         var metadata = args.Metadata;
                         if (metadata == null)
                         {
-                            await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.DEVICESERIAL.ToString());
+                            await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.RESPONSE_LICENSE_SERVER_STATUS.ToString());
                             Console.ForegroundColor = ConsoleColor.Red;
                             Console2.WriteLine($"{GetIPPortData(args.Client.IpPort).Item1} requested a License, but there is No Client ID", false);
                             Console.ResetColor();
@@ -924,7 +924,7 @@ namespace elvezo.LLS
                             var id = metadata["id"].ToString();
                             if (id == null || id.Length == 0)
                             {
-                                await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.DEVICESERIAL.ToString());
+                                await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.RESPONSE_LICENSE_SERVER_STATUS.ToString());
                                 Console.ForegroundColor = ConsoleColor.Red;
                                 Console2.WriteLine($"{GetIPPortData(args.Client.IpPort).Item1} requested a License, but there is No Client ID", false);
                                 Console.ResetColor();
@@ -942,7 +942,7 @@ namespace elvezo.LLS
                                         && LManager.Instance.ActivatedLicense.LicenseStatus != LICENSE_STATUS.Available))
 
                                 {
-                                    await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.DEVICESERIAL.ToString(),
+                                    await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.RESPONSE_LICENSE_SERVER_STATUS.ToString(),
 
                                         new Dictionary<string, object>
                                             { { "DeviceSerial", "LAN_" + LManager.Instance._cpu_id + ":" + Environment.MachineName } });
@@ -958,7 +958,7 @@ namespace elvezo.LLS
                                     {
 
                                         var lic = LManager.Instance.ActivatedLicense;
-                                        await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.SENDLICENSE.ToString(),
+                                        await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.RESPONSE_CERT_LAN.ToString(),
                                             new Dictionary<string, object> {
                                                 { "Type", lic.GetType().Name},
                                                 { "Version", lic.Version.ToString()},
@@ -997,7 +997,7 @@ namespace elvezo.LLS
                                     else
                                     {
                                         var lic = LManager.Instance.ActivatedLicense;
-                                        await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.SENDLICENSE.ToString(),
+                                        await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.RESPONSE_CERT_LAN.ToString(),
                                             new Dictionary<string, object> {
                                                 { "Type", lic.GetType().Name},
                                                 { "Version", lic.Version.ToString()},
@@ -1063,11 +1063,11 @@ namespace elvezo.LLS
                         Console2.WriteLine(ex.Message, true);
                     }
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.USER_LOGIN.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_USER_LOGIN.ToString())
                 {
                     await HandleUserLogin(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.USER_LOGOUT.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_USER_LOGOUT.ToString())
                 {
                     await HandleUserLogout(args);
                 }
@@ -1075,67 +1075,71 @@ namespace elvezo.LLS
                 {
                     await HandleSessionReconnect(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.CHANGE_PASSWORD.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_CHANGE_MY_PASSWORD.ToString())
                 {
                     await HandleChangeMyPassword(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.CREATE_USER.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_CREATE_USER.ToString())
                 {
                     await HandleCreateUser(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.UPDATE_USER.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_UPDATE_USER.ToString())
                 {
                     await HandleUpdateUser(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.DELETE_USER.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_DELETE_USER.ToString())
                 {
                     await HandleDeleteUser(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.LIST_USER.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_LIST_USERS.ToString())
                 {
                     await HandleListUsers(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.CHANGE_USER_PASSWORD.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_CHANGE_USER_PASSWORD.ToString())
                 {
                     await HandleChangeUserPassword(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.CREATE_TEAM.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_CREATE_TEAM.ToString())
                 {
                     await HandleCreateTeam(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.UPDATE_TEAM.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_UPDATE_TEAM.ToString())
                 {
                     await HandleUpdateTeam(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.DELETE_TEAM.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_DELETE_TEAM.ToString())
                 {
                     await HandleDeleteTeam(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.LIST_TEAM.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_LIST_TEAMS.ToString())
                 {
                     await HandleListTeams(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.ADD_USER_TO_TEAM.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_GET_TEAM_MEMBERS.ToString())
+                {
+                    await HandleGetTeamMembers(args);
+                }
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_ADD_USER_TO_TEAM.ToString())
                 {
                     await HandleAddUserToTeam(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.REMOVE_USER_FROM_TEAM.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_REMOVE_USER_FROM_TEAM.ToString())
                 {
                     await HandleRemoveUserFromTeam(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.TOGGLE_PERMISSIONS.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_TOGGLE_PERMISSIONS.ToString())
                 {
                     await HandleTogglePermissions(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.TOGGLE_PASSWORD_CHANGING.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_TOGGLE_PASSWORD_CHANGING.ToString())
                 {
                     await HandleTogglePasswordChanging(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.SET_SERVER_OFFLINE.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_SET_SERVER_OFFLINE.ToString())
                 {
                     await HandleSetServerOffline(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.SET_CLIENTS_OFFLINE.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_SET_CLIENTS_OFFLINE.ToString())
                 {
                     await HandleSetClientsOffline(args);
                 }
@@ -1143,31 +1147,31 @@ namespace elvezo.LLS
                 {
                     await HandleGetNextPort(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.REGISTER_DATABASE.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_REGISTER_DATABASE.ToString())
                 {
                     await HandleRegisterDatabase(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.UNREGISTER_DATABASE.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_UNREGISTER_DATABASE.ToString())
                 {
                     await HandleUnregisterDatabase(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.LIST_SHARED_DATABASES.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_LIST_SHARED_DATABASES.ToString())
                 {
                     await HandleListSharedDatabases(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.UPDATE_DATABASE_IP.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_UPDATE_DATABASE_IP.ToString())
                 {
                     await HandleUpdateDatabaseIP(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.ASSIGN_TEAM_TO_DATABASE.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_ASSIGN_TEAM_TO_DATABASE.ToString())
                 {
                     await HandleAssignTeamToDatabase(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.REMOVE_TEAM_FROM_DATABASE.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_REMOVE_TEAM_FROM_DATABASE.ToString())
                 {
                     await HandleRemoveTeamFromDatabase(args);
                 }
-                else if (strReceivedMessage == MESSAGE_TYPE.LIST_DATABASE_TEAMS.ToString())
+                else if (strReceivedMessage == MESSAGE_TYPE.REQUEST_LIST_DATABASE_TEAMS.ToString())
                 {
                     await HandleListDatabaseTeams(args);
                 }
@@ -1265,7 +1269,7 @@ namespace elvezo.LLS
                         LManager.Instance.RefreshLicense();
                         //Send "Info Updated" message to Server Info window and "Licensed" message to Client until next Client info-request
                         var (result, _, msg) = CheckUpdateLicense(lic);
-                        SendMsgToAdmin(MESSAGE_TYPE.SYNCLICENSEDONE.ToString(), new Dictionary<string, object> {
+                        SendMsgToAdmin(MESSAGE_TYPE.RESPONSE_LICENSE_SYNC.ToString(), new Dictionary<string, object> {
                                  { "status", result == true ? 1 : 0},
                                  { "message", result == true ? "License synced successfully!":msg}});
 
@@ -1282,7 +1286,7 @@ namespace elvezo.LLS
                         }
                         LManager.Instance.RefreshLicense();
                         //Send "Info Updated" message to Server Info window until next Client info-request
-                        SendMsgToAdmin(MESSAGE_TYPE.SYNCLICENSEDONE.ToString(), new Dictionary<string, object> {
+                        SendMsgToAdmin(MESSAGE_TYPE.RESPONSE_LICENSE_SYNC.ToString(), new Dictionary<string, object> {
                                  { "message", "Completed the License Syncing!" }});
                     }
                 }
@@ -1349,10 +1353,10 @@ namespace elvezo.LLS
             return false;
         }
 
-        public async void RunServer(CancellationToken stoppingToken)
+        public async Task RunServer(CancellationToken stoppingToken)
         {
             _ServerIp = "0.0.0.0";
-            _ServerPort = 9000;
+            _ServerPort = ServerOptions.Instance.MainOption.ServerPort;
             _Ssl = false;
 
             if (IsPortInUse(_ServerPort))
@@ -1503,14 +1507,14 @@ namespace elvezo.LLS
                 // Check if teams addon is enabled
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.USER_LOGIN_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_USER_LOGIN);
                     return;
                 }
 
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.USER_LOGIN_R, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_USER_LOGIN, 400, "Missing metadata");
                     return;
                 }
 
@@ -1522,14 +1526,14 @@ namespace elvezo.LLS
 
                 if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
                 {
-                    await SendResponse(MESSAGE_TYPE.USER_LOGIN_R, 400, "Missing username or password");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_USER_LOGIN, 400, "Missing username or password");
                     return;
                 }
 
                 var user = _userDb.GetUserByUsername(username);
                 if (user == null || !user.IsActive)
                 {
-                    await SendResponse(MESSAGE_TYPE.USER_LOGIN_R, 401, "Invalid username or password");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_USER_LOGIN, 401, "Invalid username or password");
                     Console.ForegroundColor = ConsoleColor.Yellow;
                     Console2.WriteLine("Failed login attempt for user: " + username, true);
                     Console.ResetColor();
@@ -1538,7 +1542,7 @@ namespace elvezo.LLS
 
                 if (!PasswordHelper.VerifyPassword(password, user.PasswordHash))
                 {
-                    await SendResponse(MESSAGE_TYPE.USER_LOGIN_R, 401, "Invalid username or password");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_USER_LOGIN, 401, "Invalid username or password");
                     Console.ForegroundColor = ConsoleColor.Yellow;
                     Console2.WriteLine("Failed login attempt for user: " + username + " (wrong password)", true);
                     Console.ResetColor();
@@ -1557,7 +1561,7 @@ namespace elvezo.LLS
                 _userDb.UpdateLastLogin(user.Id);
 
                 var teams = _userDb.GetUserTeams(user.Id);
-                await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.USER_LOGIN_R.ToString(), new Dictionary<string, object>
+                await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.RESPONSE_USER_LOGIN.ToString(), new Dictionary<string, object>
                 {
                     { "Status", 200 },
                     { "Message", "Login successful" },
@@ -1577,7 +1581,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine("HandleUserLogin error: " + ex.Message, true);
-                await SendResponse(MESSAGE_TYPE.USER_LOGIN_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_USER_LOGIN, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -1589,19 +1593,19 @@ namespace elvezo.LLS
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.USER_LOGOUT_R, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_USER_LOGOUT, 400, "Missing metadata");
                     return;
                 }
 
                 string sessionToken = metadata["SessionToken"]?.ToString();
                 if (string.IsNullOrEmpty(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.USER_LOGOUT_R, 400, "Missing session token");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_USER_LOGOUT, 400, "Missing session token");
                     return;
                 }
 
                 _userDb.InvalidateSession(sessionToken);
-                await SendResponse(MESSAGE_TYPE.USER_LOGOUT_R, 200, "Logout successful");
+                await SendResponse(MESSAGE_TYPE.RESPONSE_USER_LOGOUT, 200, "Logout successful");
 
                 Console.ForegroundColor = ConsoleColor.White;
                 Console2.WriteLine($"User logged out", true);
@@ -1610,7 +1614,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine("HandleUserLogout error: " + ex.Message, true);
-                await SendResponse(MESSAGE_TYPE.USER_LOGOUT_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_USER_LOGOUT, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -1680,7 +1684,7 @@ namespace elvezo.LLS
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.CHANGE_PASSWORD_R, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CHANGE_MY_PASSWORD, 400, "Missing metadata");
                     return;
                 }
 
@@ -1690,34 +1694,34 @@ namespace elvezo.LLS
 
                 if (string.IsNullOrEmpty(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.CHANGE_PASSWORD_R, 400, "Missing session token");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CHANGE_MY_PASSWORD, 400, "Missing session token");
                     return;
                 }
 
                 if (string.IsNullOrEmpty(currentPassword) || string.IsNullOrEmpty(newPassword))
                 {
-                    await SendResponse(MESSAGE_TYPE.CHANGE_PASSWORD_R, 400, "Current password and new password are required");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CHANGE_MY_PASSWORD, 400, "Current password and new password are required");
                     return;
                 }
 
                 var session = _userDb.GetSessionByToken(sessionToken);
                 if (session == null || !session.IsActive)
                 {
-                    await SendResponse(MESSAGE_TYPE.CHANGE_PASSWORD_R, 401, "Invalid or expired session");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CHANGE_MY_PASSWORD, 401, "Invalid or expired session");
                     return;
                 }
 
                 var user = _userDb.GetUserById(session.UserId);
                 if (user == null || !user.IsActive)
                 {
-                    await SendResponse(MESSAGE_TYPE.CHANGE_PASSWORD_R, 401, "User not found or inactive");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CHANGE_MY_PASSWORD, 401, "User not found or inactive");
                     return;
                 }
 
                 // Verify current password
                 if (!PasswordHelper.VerifyPassword(currentPassword, user.PasswordHash))
                 {
-                    await SendResponse(MESSAGE_TYPE.CHANGE_PASSWORD_R, 403, "Current password is incorrect");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CHANGE_MY_PASSWORD, 403, "Current password is incorrect");
                     Console.ForegroundColor = ConsoleColor.Yellow;
                     Console2.WriteLine("Failed password change attempt for user: " + user.Username, true);
                     Console.ResetColor();
@@ -1727,7 +1731,7 @@ namespace elvezo.LLS
                 var hashedPassword = PasswordHelper.HashPassword(newPassword);
                 _userDb.UpdateUserPassword(user.Id, hashedPassword);
 
-                await SendResponse(MESSAGE_TYPE.CHANGE_PASSWORD_R, 200, "Password changed successfully");
+                await SendResponse(MESSAGE_TYPE.RESPONSE_CHANGE_MY_PASSWORD, 200, "Password changed successfully");
                 Console.ForegroundColor = ConsoleColor.Green;
                 Console2.WriteLine("Password changed for user: " + user.Username, true);
                 Console.ResetColor();
@@ -1735,7 +1739,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine("HandleChangeMyPassword error: " + ex.Message, true);
-                await SendResponse(MESSAGE_TYPE.CHANGE_PASSWORD_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_CHANGE_MY_PASSWORD, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -1747,21 +1751,21 @@ namespace elvezo.LLS
                 // Check if teams addon is enabled
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.CREATE_USER_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_CREATE_USER);
                     return;
                 }
 
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.CREATE_USER_R, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CREATE_USER, 400, "Missing metadata");
                     return;
                 }
 
                 string sessionToken = metadata["SessionToken"]?.ToString();
                 if (!await ValidateAdminSession(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.CREATE_USER_R, 403, "Permission denied - Admin only");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CREATE_USER, 403, "Permission denied - Admin only");
                     return;
                 }
 
@@ -1772,7 +1776,7 @@ namespace elvezo.LLS
 
                 if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
                 {
-                    await SendResponse(MESSAGE_TYPE.CREATE_USER_R, 400, "Username and password required");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CREATE_USER, 400, "Username and password required");
                     return;
                 }
 
@@ -1780,7 +1784,7 @@ namespace elvezo.LLS
                 var existing = _userDb.GetUserByUsername(username);
                 if (existing != null)
                 {
-                    await SendResponse(MESSAGE_TYPE.CREATE_USER_R, 409, "Username already exists");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CREATE_USER, 409, "Username already exists");
                     return;
                 }
 
@@ -1810,7 +1814,7 @@ namespace elvezo.LLS
                     }
                 }
 
-                await SendResponse(MESSAGE_TYPE.CREATE_USER_R, 200, "User created successfully",
+                await SendResponse(MESSAGE_TYPE.RESPONSE_CREATE_USER, 200, "User created successfully",
                     new Dictionary<string, object> { { "UserId", userId } });
 
                 Console.ForegroundColor = ConsoleColor.Green;
@@ -1820,7 +1824,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine("HandleCreateUser error: " + ex.Message, true);
-                await SendResponse(MESSAGE_TYPE.CREATE_USER_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_CREATE_USER, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -1832,21 +1836,21 @@ namespace elvezo.LLS
                 // Check if teams addon is enabled
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.UPDATE_USER_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_UPDATE_USER);
                     return;
                 }
 
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.UPDATE_USER_R, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_UPDATE_USER, 400, "Missing metadata");
                     return;
                 }
 
                 string sessionToken = metadata["SessionToken"]?.ToString();
                 if (!await ValidateAdminSession(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.UPDATE_USER_R, 403, "Permission denied - Admin only");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_UPDATE_USER, 403, "Permission denied - Admin only");
                     return;
                 }
 
@@ -1858,7 +1862,7 @@ namespace elvezo.LLS
                 var user = _userDb.GetUserById(userId);
                 if (user == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.UPDATE_USER_R, 404, "User not found");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_UPDATE_USER, 404, "User not found");
                     return;
                 }
 
@@ -1866,7 +1870,7 @@ namespace elvezo.LLS
                 var session = _userDb.GetSessionByToken(sessionToken);
                 if (session != null && session.UserId == userId && permissionLevel < 2)
                 {
-                    await SendResponse(MESSAGE_TYPE.UPDATE_USER_R, 403, "Cannot demote your own admin account");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_UPDATE_USER, 403, "Cannot demote your own admin account");
                     Console.ForegroundColor = ConsoleColor.Yellow;
                     Console2.WriteLine("User " + user.Username + " attempted to demote their own admin account", true);
                     Console.ResetColor();
@@ -1879,7 +1883,7 @@ namespace elvezo.LLS
                     var existingUser = _userDb.GetUserByUsername(newUsername);
                     if (existingUser != null)
                     {
-                        await SendResponse(MESSAGE_TYPE.UPDATE_USER_R, 409, "Username '" + newUsername + "' already exists");
+                        await SendResponse(MESSAGE_TYPE.RESPONSE_UPDATE_USER, 409, "Username '" + newUsername + "' already exists");
                         return;
                     }
                     user.Username = newUsername;
@@ -1889,7 +1893,7 @@ namespace elvezo.LLS
                 user.PermissionLevel = permissionLevel;
                 _userDb.UpdateUser(user);
 
-                await SendResponse(MESSAGE_TYPE.UPDATE_USER_R, 200, "User updated successfully");
+                await SendResponse(MESSAGE_TYPE.RESPONSE_UPDATE_USER, 200, "User updated successfully");
                 Console.ForegroundColor = ConsoleColor.Green;
                 Console2.WriteLine("User updated: " + user.Username, true);
                 Console.ResetColor();
@@ -1897,7 +1901,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine("HandleUpdateUser error: " + ex.Message, true);
-                await SendResponse(MESSAGE_TYPE.UPDATE_USER_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_UPDATE_USER, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -1909,21 +1913,21 @@ namespace elvezo.LLS
                 // Check if teams addon is enabled
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.DELETE_USER_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_DELETE_USER);
                     return;
                 }
 
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.DELETE_USER_R, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_DELETE_USER, 400, "Missing metadata");
                     return;
                 }
 
                 string sessionToken = metadata["SessionToken"]?.ToString();
                 if (!await ValidateAdminSession(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.DELETE_USER_R, 403, "Permission denied - Admin only");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_DELETE_USER, 403, "Permission denied - Admin only");
                     return;
                 }
 
@@ -1931,7 +1935,7 @@ namespace elvezo.LLS
                 var user = _userDb.GetUserById(userId);
                 if (user == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.DELETE_USER_R, 404, "User not found");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_DELETE_USER, 404, "User not found");
                     return;
                 }
 
@@ -1939,14 +1943,14 @@ namespace elvezo.LLS
                 var session = _userDb.GetSessionByToken(sessionToken);
                 if (session != null && session.UserId == userId)
                 {
-                    await SendResponse(MESSAGE_TYPE.DELETE_USER_R, 400, "Cannot delete your own account");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_DELETE_USER, 400, "Cannot delete your own account");
                     return;
                 }
 
                 string deletedUsername = user.Username;
                 _userDb.DeleteUser(userId);
 
-                await SendResponse(MESSAGE_TYPE.DELETE_USER_R, 200, "User deleted successfully");
+                await SendResponse(MESSAGE_TYPE.RESPONSE_DELETE_USER, 200, "User deleted successfully");
                 Console.ForegroundColor = ConsoleColor.Yellow;
                 Console2.WriteLine("User deleted: " + deletedUsername, true);
                 Console.ResetColor();
@@ -1954,7 +1958,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine("HandleDeleteUser error: " + ex.Message, true);
-                await SendResponse(MESSAGE_TYPE.DELETE_USER_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_DELETE_USER, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -1966,21 +1970,21 @@ namespace elvezo.LLS
                 // Check if teams addon is enabled
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.LIST_USER_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_LIST_USERS);
                     return;
                 }
 
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.LIST_USER_R, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_LIST_USERS, 400, "Missing metadata");
                     return;
                 }
 
                 string sessionToken = metadata["SessionToken"]?.ToString();
                 if (!await ValidateAdminSession(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.LIST_USER_R, 403, "Permission denied - Admin only");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_LIST_USERS, 403, "Permission denied - Admin only");
                     return;
                 }
 
@@ -2013,7 +2017,7 @@ namespace elvezo.LLS
                     });
                 }
 
-                await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.LIST_USER_R.ToString(), new Dictionary<string, object>
+                await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.RESPONSE_LIST_USERS.ToString(), new Dictionary<string, object>
                 {
                     { "Status", 200 },
                     { "Message", "Users retrieved successfully" },
@@ -2023,7 +2027,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine("HandleListUsers error: " + ex.Message, true);
-                await SendResponse(MESSAGE_TYPE.LIST_USER_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_LIST_USERS, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -2035,14 +2039,14 @@ namespace elvezo.LLS
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.CHANGE_USER_PASSWORD_R, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CHANGE_USER_PASSWORD, 400, "Missing metadata");
                     return;
                 }
 
                 string sessionToken = metadata["SessionToken"]?.ToString();
                 if (!await ValidateAdminSession(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.CHANGE_USER_PASSWORD_R, 403, "Permission denied - Admin only");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CHANGE_USER_PASSWORD, 403, "Permission denied - Admin only");
                     return;
                 }
 
@@ -2051,14 +2055,14 @@ namespace elvezo.LLS
 
                 if (string.IsNullOrEmpty(newPassword))
                 {
-                    await SendResponse(MESSAGE_TYPE.CHANGE_USER_PASSWORD_R, 400, "New password required");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CHANGE_USER_PASSWORD, 400, "New password required");
                     return;
                 }
 
                 var user = _userDb.GetUserById(userId);
                 if (user == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.CHANGE_USER_PASSWORD_R, 404, "User not found");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CHANGE_USER_PASSWORD, 404, "User not found");
                     return;
                 }
 
@@ -2066,7 +2070,7 @@ namespace elvezo.LLS
                 _userDb.UpdateUserPassword(userId, hashedPassword);
                 _userDb.InvalidateAllUserSessions(userId);
 
-                await SendResponse(MESSAGE_TYPE.CHANGE_USER_PASSWORD_R, 200, "Password changed successfully");
+                await SendResponse(MESSAGE_TYPE.RESPONSE_CHANGE_USER_PASSWORD, 200, "Password changed successfully");
                 Console.ForegroundColor = ConsoleColor.Green;
                 Console2.WriteLine("Password changed for user: " + user.Username, true);
                 Console.ResetColor();
@@ -2074,7 +2078,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine("HandleChangeUserPassword error: " + ex.Message, true);
-                await SendResponse(MESSAGE_TYPE.CHANGE_USER_PASSWORD_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_CHANGE_USER_PASSWORD, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -2086,7 +2090,7 @@ namespace elvezo.LLS
                 // Check if teams addon is enabled
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.LIST_TEAM_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_LIST_TEAMS);
                     return;
                 }
 
@@ -2109,7 +2113,7 @@ namespace elvezo.LLS
 
                 string teamsJson = Newtonsoft.Json.JsonConvert.SerializeObject(teamList);
 
-                await SendResponse(MESSAGE_TYPE.LIST_TEAM_R, 200, "Success", new Dictionary<string, object>
+                await SendResponse(MESSAGE_TYPE.RESPONSE_LIST_TEAMS, 200, "Success", new Dictionary<string, object>
                 {
                     { "Teams", teamsJson }
                 });
@@ -2118,7 +2122,39 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine($"HandleListTeams error: {ex.Message}", true);
-                await SendResponse(MESSAGE_TYPE.LIST_TEAM_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_LIST_TEAMS, 500, "Server error: " + ex.Message);
+            }
+        }
+
+        // Handle get team members request (requires Teams Plugin): the members' user names
+        private async Task HandleGetTeamMembers(MessageReceivedEventArgs args)
+        {
+            try
+            {
+                if (!IsTeamsAddonEnabled())
+                {
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_GET_TEAM_MEMBERS);
+                    return;
+                }
+
+                var metadata = args.Metadata;
+                if (metadata == null || !metadata.ContainsKey("TeamId"))
+                {
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_GET_TEAM_MEMBERS, 400, "Missing team id");
+                    return;
+                }
+
+                long teamId = long.Parse(metadata["TeamId"].ToString());
+                var members = _userDb.GetTeamMembers(teamId).Select(u => u.Username).ToList();
+                await SendResponse(MESSAGE_TYPE.RESPONSE_GET_TEAM_MEMBERS, 200, "Success", new Dictionary<string, object>
+                {
+                    { "Members", Newtonsoft.Json.JsonConvert.SerializeObject(members) }
+                });
+            }
+            catch (Exception ex)
+            {
+                Console2.WriteLine($"HandleGetTeamMembers error: {ex.Message}", true);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_GET_TEAM_MEMBERS, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -2130,21 +2166,21 @@ namespace elvezo.LLS
                 // Check if teams addon is enabled
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.CREATE_TEAM_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_CREATE_TEAM);
                     return;
                 }
 
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.CREATE_TEAM_R, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CREATE_TEAM, 400, "Missing metadata");
                     return;
                 }
 
                 string sessionToken = metadata["SessionToken"]?.ToString();
                 if (!await ValidateAdminSession(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.CREATE_TEAM_R, 403, "Permission denied - Admin only");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CREATE_TEAM, 403, "Permission denied - Admin only");
                     return;
                 }
 
@@ -2153,14 +2189,14 @@ namespace elvezo.LLS
 
                 if (string.IsNullOrEmpty(teamName))
                 {
-                    await SendResponse(MESSAGE_TYPE.CREATE_TEAM_R, 400, "Team name required");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CREATE_TEAM, 400, "Team name required");
                     return;
                 }
 
                 var existing = _userDb.GetTeamByName(teamName);
                 if (existing != null)
                 {
-                    await SendResponse(MESSAGE_TYPE.CREATE_TEAM_R, 409, "Team already exists");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_CREATE_TEAM, 409, "Team already exists");
                     return;
                 }
 
@@ -2173,7 +2209,7 @@ namespace elvezo.LLS
 
                 long teamId = _userDb.CreateTeam(newTeam);
 
-                await SendResponse(MESSAGE_TYPE.CREATE_TEAM_R, 200, "Team created successfully",
+                await SendResponse(MESSAGE_TYPE.RESPONSE_CREATE_TEAM, 200, "Team created successfully",
                     new Dictionary<string, object> { { "TeamId", teamId } });
 
                 Console.ForegroundColor = ConsoleColor.Green;
@@ -2183,7 +2219,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine("HandleCreateTeam error: " + ex.Message, true);
-                await SendResponse(MESSAGE_TYPE.CREATE_TEAM_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_CREATE_TEAM, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -2195,21 +2231,21 @@ namespace elvezo.LLS
                 // Check if teams addon is enabled
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.UPDATE_TEAM_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_UPDATE_TEAM);
                     return;
                 }
 
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.UPDATE_TEAM_R, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_UPDATE_TEAM, 400, "Missing metadata");
                     return;
                 }
 
                 string sessionToken = metadata["SessionToken"]?.ToString();
                 if (!await ValidateAdminSession(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.UPDATE_TEAM_R, 403, "Permission denied - Admin only");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_UPDATE_TEAM, 403, "Permission denied - Admin only");
                     return;
                 }
 
@@ -2218,14 +2254,14 @@ namespace elvezo.LLS
 
                 if (string.IsNullOrEmpty(teamName))
                 {
-                    await SendResponse(MESSAGE_TYPE.UPDATE_TEAM_R, 400, "Team name required");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_UPDATE_TEAM, 400, "Team name required");
                     return;
                 }
 
                 var team = _userDb.GetTeamById(teamId);
                 if (team == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.UPDATE_TEAM_R, 404, "Team not found");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_UPDATE_TEAM, 404, "Team not found");
                     return;
                 }
 
@@ -2237,7 +2273,7 @@ namespace elvezo.LLS
 
                 _userDb.UpdateTeam(team);
 
-                await SendResponse(MESSAGE_TYPE.UPDATE_TEAM_R, 200, "Team updated successfully");
+                await SendResponse(MESSAGE_TYPE.RESPONSE_UPDATE_TEAM, 200, "Team updated successfully");
                 Console.ForegroundColor = ConsoleColor.Green;
                 Console2.WriteLine("Team updated: " + teamName, true);
                 Console.ResetColor();
@@ -2245,7 +2281,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine("HandleUpdateTeam error: " + ex.Message, true);
-                await SendResponse(MESSAGE_TYPE.UPDATE_TEAM_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_UPDATE_TEAM, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -2257,21 +2293,21 @@ namespace elvezo.LLS
                 // Check if teams addon is enabled
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.DELETE_TEAM_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_DELETE_TEAM);
                     return;
                 }
 
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.DELETE_TEAM_R, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_DELETE_TEAM, 400, "Missing metadata");
                     return;
                 }
 
                 string sessionToken = metadata["SessionToken"]?.ToString();
                 if (!await ValidateAdminSession(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.DELETE_TEAM_R, 403, "Permission denied - Admin only");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_DELETE_TEAM, 403, "Permission denied - Admin only");
                     return;
                 }
 
@@ -2279,14 +2315,14 @@ namespace elvezo.LLS
                 var team = _userDb.GetTeamById(teamId);
                 if (team == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.DELETE_TEAM_R, 404, "Team not found");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_DELETE_TEAM, 404, "Team not found");
                     return;
                 }
 
                 string teamName = team.TeamName;
                 _userDb.DeleteTeam(teamId);
 
-                await SendResponse(MESSAGE_TYPE.DELETE_TEAM_R, 200, "Team deleted successfully");
+                await SendResponse(MESSAGE_TYPE.RESPONSE_DELETE_TEAM, 200, "Team deleted successfully");
                 Console.ForegroundColor = ConsoleColor.Yellow;
                 Console2.WriteLine("Team deleted: " + teamName, true);
                 Console.ResetColor();
@@ -2294,7 +2330,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine("HandleDeleteTeam error: " + ex.Message, true);
-                await SendResponse(MESSAGE_TYPE.DELETE_TEAM_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_DELETE_TEAM, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -2306,14 +2342,14 @@ namespace elvezo.LLS
                 // Check if teams addon is enabled
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.TOGGLE_PERMISSIONS);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_TOGGLE_PERMISSIONS);
                     return;
                 }
 
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.TOGGLE_PERMISSIONS, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_TOGGLE_PERMISSIONS, 400, "Missing metadata");
                     return;
                 }
 
@@ -2326,7 +2362,7 @@ namespace elvezo.LLS
                     string sessionToken = metadata["SessionToken"]?.ToString();
                     if (!await ValidateAdminSession(sessionToken))
                     {
-                        await SendResponse(MESSAGE_TYPE.TOGGLE_PERMISSIONS, 403, "Permission denied - Admin only");
+                        await SendResponse(MESSAGE_TYPE.RESPONSE_TOGGLE_PERMISSIONS, 403, "Permission denied - Admin only");
                         return;
                     }
                 }
@@ -2334,7 +2370,7 @@ namespace elvezo.LLS
                 ServerOptions.Instance.MainOption.PermissionsEnabled = enabled;
                 ServerOptions.Instance.SaveMainOption();
 
-                await SendResponse(MESSAGE_TYPE.TOGGLE_PERMISSIONS, 200,
+                await SendResponse(MESSAGE_TYPE.RESPONSE_TOGGLE_PERMISSIONS, 200,
                     enabled ? "User permissions enabled" : "User permissions disabled",
                     new Dictionary<string, object> { { "PermissionsEnabled", enabled } });
 
@@ -2345,7 +2381,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine("HandleTogglePermissions error: " + ex.Message, true);
-                await SendResponse(MESSAGE_TYPE.TOGGLE_PERMISSIONS, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_TOGGLE_PERMISSIONS, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -2357,14 +2393,14 @@ namespace elvezo.LLS
                 // Check if teams addon is enabled
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.TOGGLE_PASSWORD_CHANGING);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_TOGGLE_PASSWORD_CHANGING);
                     return;
                 }
 
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.TOGGLE_PASSWORD_CHANGING, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_TOGGLE_PASSWORD_CHANGING, 400, "Missing metadata");
                     return;
                 }
 
@@ -2372,7 +2408,7 @@ namespace elvezo.LLS
                 string sessionToken = metadata["SessionToken"]?.ToString();
                 if (!await ValidateAdminSession(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.TOGGLE_PASSWORD_CHANGING, 403, "Permission denied - Admin only");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_TOGGLE_PASSWORD_CHANGING, 403, "Permission denied - Admin only");
                     return;
                 }
 
@@ -2380,7 +2416,7 @@ namespace elvezo.LLS
                 ServerOptions.Instance.MainOption.DisablePasswordChanging = disabled;
                 ServerOptions.Instance.SaveMainOption();
 
-                await SendResponse(MESSAGE_TYPE.TOGGLE_PASSWORD_CHANGING, 200,
+                await SendResponse(MESSAGE_TYPE.RESPONSE_TOGGLE_PASSWORD_CHANGING, 200,
                     disabled ? "Password changing disabled for non-Admin users" : "Password changing enabled for all users",
                     new Dictionary<string, object> { { "DisablePasswordChanging", disabled } });
 
@@ -2391,7 +2427,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine("HandleTogglePasswordChanging error: " + ex.Message, true);
-                await SendResponse(MESSAGE_TYPE.TOGGLE_PASSWORD_CHANGING, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_TOGGLE_PASSWORD_CHANGING, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -2402,21 +2438,21 @@ namespace elvezo.LLS
             {
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.SET_SERVER_OFFLINE);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_SET_SERVER_OFFLINE);
                     return;
                 }
 
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.SET_SERVER_OFFLINE, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_SET_SERVER_OFFLINE, 400, "Missing metadata");
                     return;
                 }
 
                 string sessionToken = metadata["SessionToken"]?.ToString();
                 if (!await ValidateAdminSession(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.SET_SERVER_OFFLINE, 403, "Permission denied - Admin only");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_SET_SERVER_OFFLINE, 403, "Permission denied - Admin only");
                     return;
                 }
 
@@ -2425,7 +2461,7 @@ namespace elvezo.LLS
                 bool offline = bool.Parse(metadata["Offline"].ToString());
                 if (offline)
                 {
-                    await SendResponse(MESSAGE_TYPE.SET_SERVER_OFFLINE, 403, "Cannot enable server offline mode. This can only be enabled in the license by ElveZo Support.");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_SET_SERVER_OFFLINE, 403, "Cannot enable server offline mode. This can only be enabled in the license by ElveZo Support.");
                     Console.ForegroundColor = ConsoleColor.Yellow;
                     Console2.WriteLine($"Blocked attempt to enable server offline mode via client", true);
                     Console.ResetColor();
@@ -2435,7 +2471,7 @@ namespace elvezo.LLS
                 ServerOptions.Instance.MainOption.ServerOfflineOverride = false;
                 ServerOptions.Instance.SaveMainOption();
 
-                await SendResponse(MESSAGE_TYPE.SET_SERVER_OFFLINE, 200,
+                await SendResponse(MESSAGE_TYPE.RESPONSE_SET_SERVER_OFFLINE, 200,
                     "Server internet checks enabled (overriding license setting)",
                     new Dictionary<string, object> { { "ServerOfflineOverride", false } });
 
@@ -2446,7 +2482,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine("HandleSetServerOffline error: " + ex.Message, true);
-                await SendResponse(MESSAGE_TYPE.SET_SERVER_OFFLINE, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_SET_SERVER_OFFLINE, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -2457,21 +2493,21 @@ namespace elvezo.LLS
             {
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.SET_CLIENTS_OFFLINE);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_SET_CLIENTS_OFFLINE);
                     return;
                 }
 
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.SET_CLIENTS_OFFLINE, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_SET_CLIENTS_OFFLINE, 400, "Missing metadata");
                     return;
                 }
 
                 string sessionToken = metadata["SessionToken"]?.ToString();
                 if (!await ValidateAdminSession(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.SET_CLIENTS_OFFLINE, 403, "Permission denied - Admin only");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_SET_CLIENTS_OFFLINE, 403, "Permission denied - Admin only");
                     return;
                 }
 
@@ -2483,7 +2519,7 @@ namespace elvezo.LLS
                     ? "Clients offline mode enabled (overriding license setting)"
                     : "Clients offline mode disabled (overriding license setting)";
 
-                await SendResponse(MESSAGE_TYPE.SET_CLIENTS_OFFLINE, 200,
+                await SendResponse(MESSAGE_TYPE.RESPONSE_SET_CLIENTS_OFFLINE, 200,
                     message,
                     new Dictionary<string, object> { { "ClientsOfflineOverride", offline } });
 
@@ -2494,7 +2530,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine("HandleSetClientsOffline error: " + ex.Message, true);
-                await SendResponse(MESSAGE_TYPE.SET_CLIENTS_OFFLINE, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_SET_CLIENTS_OFFLINE, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -2542,34 +2578,34 @@ namespace elvezo.LLS
             {
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.ADD_USER_TO_TEAM_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_ADD_USER_TO_TEAM);
                     return;
                 }
 
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.ADD_USER_TO_TEAM_R, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_ADD_USER_TO_TEAM, 400, "Missing metadata");
                     return;
                 }
 
                 string sessionToken = metadata["SessionToken"]?.ToString();
                 if (!await ValidateAdminSession(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.ADD_USER_TO_TEAM_R, 403, "Admin permission required");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_ADD_USER_TO_TEAM, 403, "Admin permission required");
                     return;
                 }
 
 
                 if (!long.TryParse(metadata["UserId"]?.ToString(), out long userId))
                 {
-                    await SendResponse(MESSAGE_TYPE.ADD_USER_TO_TEAM_R, 400, "Invalid UserId");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_ADD_USER_TO_TEAM, 400, "Invalid UserId");
                     return;
                 }
 
                 if (!long.TryParse(metadata["TeamId"]?.ToString(), out long teamId))
                 {
-                    await SendResponse(MESSAGE_TYPE.ADD_USER_TO_TEAM_R, 400, "Invalid TeamId");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_ADD_USER_TO_TEAM, 400, "Invalid TeamId");
                     return;
                 }
 
@@ -2577,20 +2613,20 @@ namespace elvezo.LLS
                 var user = _userDb.GetUserById(userId);
                 if (user == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.ADD_USER_TO_TEAM_R, 404, "User not found");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_ADD_USER_TO_TEAM, 404, "User not found");
                     return;
                 }
 
                 var team = _userDb.GetTeamById(teamId);
                 if (team == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.ADD_USER_TO_TEAM_R, 404, "Team not found");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_ADD_USER_TO_TEAM, 404, "Team not found");
                     return;
                 }
 
                 _userDb.AddUserToTeam(userId, teamId);
 
-                await SendResponse(MESSAGE_TYPE.ADD_USER_TO_TEAM_R, 200, $"User '{user.Username}' added to team '{team.TeamName}' successfully");
+                await SendResponse(MESSAGE_TYPE.RESPONSE_ADD_USER_TO_TEAM, 200, $"User '{user.Username}' added to team '{team.TeamName}' successfully");
 
                 Console.ForegroundColor = ConsoleColor.Green;
                 Console2.WriteLine($"User '{user.Username}' added to team '{team.TeamName}'", true);
@@ -2599,7 +2635,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine($"HandleAddUserToTeam error: {ex.Message}", true);
-                await SendResponse(MESSAGE_TYPE.ADD_USER_TO_TEAM_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_ADD_USER_TO_TEAM, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -2610,34 +2646,34 @@ namespace elvezo.LLS
             {
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.REMOVE_USER_FROM_TEAM_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_REMOVE_USER_FROM_TEAM);
                     return;
                 }
 
                 var metadata = args.Metadata;
                 if (metadata == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.REMOVE_USER_FROM_TEAM_R, 400, "Missing metadata");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_REMOVE_USER_FROM_TEAM, 400, "Missing metadata");
                     return;
                 }
 
                 string sessionToken = metadata["SessionToken"]?.ToString();
                 if (!await ValidateAdminSession(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.REMOVE_USER_FROM_TEAM_R, 403, "Admin permission required");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_REMOVE_USER_FROM_TEAM, 403, "Admin permission required");
                     return;
                 }
 
 
                 if (!long.TryParse(metadata["UserId"]?.ToString(), out long userId))
                 {
-                    await SendResponse(MESSAGE_TYPE.REMOVE_USER_FROM_TEAM_R, 400, "Invalid UserId");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_REMOVE_USER_FROM_TEAM, 400, "Invalid UserId");
                     return;
                 }
 
                 if (!long.TryParse(metadata["TeamId"]?.ToString(), out long teamId))
                 {
-                    await SendResponse(MESSAGE_TYPE.REMOVE_USER_FROM_TEAM_R, 400, "Invalid TeamId");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_REMOVE_USER_FROM_TEAM, 400, "Invalid TeamId");
                     return;
                 }
 
@@ -2645,20 +2681,20 @@ namespace elvezo.LLS
                 var user = _userDb.GetUserById(userId);
                 if (user == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.REMOVE_USER_FROM_TEAM_R, 404, "User not found");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_REMOVE_USER_FROM_TEAM, 404, "User not found");
                     return;
                 }
 
                 var team = _userDb.GetTeamById(teamId);
                 if (team == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.REMOVE_USER_FROM_TEAM_R, 404, "Team not found");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_REMOVE_USER_FROM_TEAM, 404, "Team not found");
                     return;
                 }
 
                 _userDb.RemoveUserFromTeam(userId, teamId);
 
-                await SendResponse(MESSAGE_TYPE.REMOVE_USER_FROM_TEAM_R, 200, $"User '{user.Username}' removed from team '{team.TeamName}' successfully");
+                await SendResponse(MESSAGE_TYPE.RESPONSE_REMOVE_USER_FROM_TEAM, 200, $"User '{user.Username}' removed from team '{team.TeamName}' successfully");
 
                 Console.ForegroundColor = ConsoleColor.Yellow;
                 Console2.WriteLine($"User '{user.Username}' removed from team '{team.TeamName}'", true);
@@ -2667,7 +2703,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine($"HandleRemoveUserFromTeam error: {ex.Message}", true);
-                await SendResponse(MESSAGE_TYPE.REMOVE_USER_FROM_TEAM_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_REMOVE_USER_FROM_TEAM, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -2699,7 +2735,7 @@ namespace elvezo.LLS
             {
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.GET_NEXT_PORT_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_GET_NEXT_PORT);
                     return;
                 }
 
@@ -2711,7 +2747,7 @@ namespace elvezo.LLS
 
                 if (nextPort == -1)
                 {
-                    await SendResponse(MESSAGE_TYPE.GET_NEXT_PORT_R, 503, "No ports available in range 9000-9100");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_GET_NEXT_PORT, 503, "No ports available in range 9000-9100");
                     return;
                 }
 
@@ -2719,13 +2755,13 @@ namespace elvezo.LLS
                 {
                     { "Port", nextPort }
                 };
-                await SendResponse(MESSAGE_TYPE.GET_NEXT_PORT_R, 200, "Port assigned", response);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_GET_NEXT_PORT, 200, "Port assigned", response);
                 Console2.WriteLine($"Assigned port {nextPort} for database sharing", true);
             }
             catch (Exception ex)
             {
                 Console2.WriteLine($"HandleGetNextPort error: {ex.Message}", true);
-                await SendResponse(MESSAGE_TYPE.GET_NEXT_PORT_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_GET_NEXT_PORT, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -2736,7 +2772,7 @@ namespace elvezo.LLS
             {
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.REGISTER_DATABASE_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_REGISTER_DATABASE);
                     return;
                 }
 
@@ -2745,7 +2781,7 @@ namespace elvezo.LLS
                     !metadata.ContainsKey("DatabaseName") || !metadata.ContainsKey("Port") ||
                     !metadata.ContainsKey("SessionToken"))
                 {
-                    await SendResponse(MESSAGE_TYPE.REGISTER_DATABASE_R, 400, "Missing required fields");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_REGISTER_DATABASE, 400, "Missing required fields");
                     return;
                 }
 
@@ -2783,7 +2819,7 @@ namespace elvezo.LLS
                 // Final check: reject localhost registration
                 if (hostIP == "127.0.0.1" || hostIP == "::1" || string.IsNullOrEmpty(hostIP))
                 {
-                    await SendResponse(MESSAGE_TYPE.REGISTER_DATABASE_R, 400, "Cannot register database: Unable to determine valid LAN IP address. Please ensure network is connected.");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_REGISTER_DATABASE, 400, "Cannot register database: Unable to determine valid LAN IP address. Please ensure network is connected.");
                     Console2.WriteLine("ERROR: Refusing to store localhost IP in LLS.db - network may be down", true);
                     return;
                 }
@@ -2846,11 +2882,11 @@ namespace elvezo.LLS
 
                 if (responseData != null)
                 {
-                    await SendResponse(MESSAGE_TYPE.REGISTER_DATABASE_R, status, message, responseData);
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_REGISTER_DATABASE, status, message, responseData);
                 }
                 else
                 {
-                    await SendResponse(MESSAGE_TYPE.REGISTER_DATABASE_R, status, message);
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_REGISTER_DATABASE, status, message);
                 }
 
                 if (logMessage != null)
@@ -2863,7 +2899,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine($"HandleRegisterDatabase error: {ex.Message}", true);
-                await SendResponse(MESSAGE_TYPE.REGISTER_DATABASE_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_REGISTER_DATABASE, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -2874,14 +2910,14 @@ namespace elvezo.LLS
             {
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.UNREGISTER_DATABASE_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_UNREGISTER_DATABASE);
                     return;
                 }
 
                 var metadata = args.Metadata;
                 if (metadata == null || !metadata.ContainsKey("DatabaseUUID") || !metadata.ContainsKey("SessionToken"))
                 {
-                    await SendResponse(MESSAGE_TYPE.UNREGISTER_DATABASE_R, 400, "Missing required fields");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_UNREGISTER_DATABASE, 400, "Missing required fields");
                     return;
                 }
 
@@ -2893,7 +2929,7 @@ namespace elvezo.LLS
                 var session = _userDb.GetSessionByToken(sessionToken);
                 if (session == null)
                 {
-                    SendResponse(MESSAGE_TYPE.UNREGISTER_DATABASE_R, 401, "Invalid session");
+                    SendResponse(MESSAGE_TYPE.RESPONSE_UNREGISTER_DATABASE, 401, "Invalid session");
                     return;
                 }
 
@@ -2902,20 +2938,20 @@ namespace elvezo.LLS
 
                 if (database == null)
                 {
-                    SendResponse(MESSAGE_TYPE.UNREGISTER_DATABASE_R, 404, "Database not found");
+                    SendResponse(MESSAGE_TYPE.RESPONSE_UNREGISTER_DATABASE, 404, "Database not found");
                     return;
                 }
 
                 // Permission check: owner or admin can unregister
                 if (database.CreatedByUserId != user.Id && user.PermissionLevel < 3)
                 {
-                    SendResponse(MESSAGE_TYPE.UNREGISTER_DATABASE_R, 403, "Only the owner or admin can unregister this database");
+                    SendResponse(MESSAGE_TYPE.RESPONSE_UNREGISTER_DATABASE, 403, "Only the owner or admin can unregister this database");
                     return;
                 }
 
                     // Mark as inactive instead of deleting
                     _userDb.DeactivateSharedDatabase(dbUUID);
-                SendResponse(MESSAGE_TYPE.UNREGISTER_DATABASE_R, 200, "Database unregistered");
+                SendResponse(MESSAGE_TYPE.RESPONSE_UNREGISTER_DATABASE, 200, "Database unregistered");
 
                 Console.ForegroundColor = ConsoleColor.Yellow;
                     Console2.WriteLine($"Database '{database.DatabaseName}' unregistered by {user.Username}", true);
@@ -2925,7 +2961,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine($"HandleUnregisterDatabase error: {ex.Message}", true);
-                await SendResponse(MESSAGE_TYPE.UNREGISTER_DATABASE_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_UNREGISTER_DATABASE, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -2936,7 +2972,7 @@ namespace elvezo.LLS
             {
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.LIST_SHARED_DATABASES_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_LIST_SHARED_DATABASES);
                     return;
                 }
 
@@ -2949,7 +2985,7 @@ namespace elvezo.LLS
                 {
                     if (metadata == null || !metadata.ContainsKey("SessionToken"))
                     {
-                        await SendResponse(MESSAGE_TYPE.LIST_SHARED_DATABASES_R, 400, "Missing session token");
+                        await SendResponse(MESSAGE_TYPE.RESPONSE_LIST_SHARED_DATABASES, 400, "Missing session token");
                         return;
                     }
                 }
@@ -2966,7 +3002,7 @@ namespace elvezo.LLS
                     var session = _userDb.GetSessionByToken(sessionToken);
                     if (session == null)
                     {
-                        SendResponse(MESSAGE_TYPE.LIST_SHARED_DATABASES_R, 401, "Invalid session");
+                        SendResponse(MESSAGE_TYPE.RESPONSE_LIST_SHARED_DATABASES, 401, "Invalid session");
                         return;
                     }
                     userId = session.UserId;
@@ -3034,14 +3070,14 @@ namespace elvezo.LLS
                         { "UserTeams", string.Join(", ", userTeams) }
                     };
 
-                    SendResponse(MESSAGE_TYPE.LIST_SHARED_DATABASES_R, 200, "Success", responseData);
+                    SendResponse(MESSAGE_TYPE.RESPONSE_LIST_SHARED_DATABASES, 200, "Success", responseData);
                     Console2.WriteLine($"Sent {databaseList.Count} shared databases, {userTeams.Count} user teams (permissionsDisabled={permissionsDisabled})", true);
                 }
             }
             catch (Exception ex)
             {
                 Console2.WriteLine($"HandleListSharedDatabases error: {ex.Message}", true);
-                await SendResponse(MESSAGE_TYPE.LIST_SHARED_DATABASES_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_LIST_SHARED_DATABASES, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -3153,7 +3189,7 @@ namespace elvezo.LLS
             {
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.ASSIGN_TEAM_TO_DATABASE_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_ASSIGN_TEAM_TO_DATABASE);
                     return;
                 }
 
@@ -3162,14 +3198,14 @@ namespace elvezo.LLS
                 
                 if (metadata == null || !metadata.ContainsKey("TeamId") || !metadata.ContainsKey("DatabaseId"))
                 {
-                    await SendResponse(MESSAGE_TYPE.ASSIGN_TEAM_TO_DATABASE_R, 400, "Missing required fields");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_ASSIGN_TEAM_TO_DATABASE, 400, "Missing required fields");
                     return;
                 }
 
                 // Only require SessionToken if permissions are enabled
                 if (!permissionsDisabled && !metadata.ContainsKey("SessionToken"))
                 {
-                    await SendResponse(MESSAGE_TYPE.ASSIGN_TEAM_TO_DATABASE_R, 400, "Missing session token");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_ASSIGN_TEAM_TO_DATABASE, 400, "Missing session token");
                     return;
                 }
 
@@ -3179,13 +3215,13 @@ namespace elvezo.LLS
 
                 if (!permissionsDisabled && string.IsNullOrEmpty(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.ASSIGN_TEAM_TO_DATABASE_R, 400, "Invalid session token");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_ASSIGN_TEAM_TO_DATABASE, 400, "Invalid session token");
                     return;
                 }
 
                 if (_userDb == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.ASSIGN_TEAM_TO_DATABASE_R, 500, "Permission system not initialized");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_ASSIGN_TEAM_TO_DATABASE, 500, "Permission system not initialized");
                     return;
                 }
 
@@ -3199,14 +3235,14 @@ namespace elvezo.LLS
                     var session = _userDb.GetSessionByToken(sessionToken);
                     if (session == null)
                     {
-                        SendResponse(MESSAGE_TYPE.ASSIGN_TEAM_TO_DATABASE_R, 401, "Invalid session");
+                        SendResponse(MESSAGE_TYPE.RESPONSE_ASSIGN_TEAM_TO_DATABASE, 401, "Invalid session");
                         return;
                     }
 
                     var sessionUser = _userDb.GetUserById(session.UserId);
                     if (sessionUser == null || sessionUser.PermissionLevel < 3)
                     {
-                        SendResponse(MESSAGE_TYPE.ASSIGN_TEAM_TO_DATABASE_R, 403, "Admin permission required");
+                        SendResponse(MESSAGE_TYPE.RESPONSE_ASSIGN_TEAM_TO_DATABASE, 403, "Admin permission required");
                         return;
                     }
                     logUsername = sessionUser.Username;
@@ -3218,18 +3254,18 @@ namespace elvezo.LLS
 
                 if (team == null)
                 {
-                    SendResponse(MESSAGE_TYPE.ASSIGN_TEAM_TO_DATABASE_R, 404, "Team not found");
+                    SendResponse(MESSAGE_TYPE.RESPONSE_ASSIGN_TEAM_TO_DATABASE, 404, "Team not found");
                     return;
                 }
 
                 if (database == null)
                 {
-                    SendResponse(MESSAGE_TYPE.ASSIGN_TEAM_TO_DATABASE_R, 404, "Database not found");
+                    SendResponse(MESSAGE_TYPE.RESPONSE_ASSIGN_TEAM_TO_DATABASE, 404, "Database not found");
                     return;
                 }
 
                 _userDb.AssignTeamToDatabase(teamId, databaseId, logUserId);
-                SendResponse(MESSAGE_TYPE.ASSIGN_TEAM_TO_DATABASE_R, 200, "Team assigned to database");
+                SendResponse(MESSAGE_TYPE.RESPONSE_ASSIGN_TEAM_TO_DATABASE, 200, "Team assigned to database");
 
                 Console.ForegroundColor = ConsoleColor.Cyan;
                     Console2.WriteLine($"Team '{team.TeamName}' granted access to database '{database.DatabaseName}' by {logUsername}", true);
@@ -3239,7 +3275,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine($"HandleAssignTeamToDatabase error: {ex.Message}", true);
-                await SendResponse(MESSAGE_TYPE.ASSIGN_TEAM_TO_DATABASE_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_ASSIGN_TEAM_TO_DATABASE, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -3250,7 +3286,7 @@ namespace elvezo.LLS
             {
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.REMOVE_TEAM_FROM_DATABASE_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_REMOVE_TEAM_FROM_DATABASE);
                     return;
                 }
 
@@ -3259,14 +3295,14 @@ namespace elvezo.LLS
                 
                 if (metadata == null || !metadata.ContainsKey("TeamId") || !metadata.ContainsKey("DatabaseId"))
                 {
-                    await SendResponse(MESSAGE_TYPE.REMOVE_TEAM_FROM_DATABASE_R, 400, "Missing required fields");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_REMOVE_TEAM_FROM_DATABASE, 400, "Missing required fields");
                     return;
                 }
 
                 // Only require SessionToken if permissions are enabled
                 if (!permissionsDisabled && !metadata.ContainsKey("SessionToken"))
                 {
-                    await SendResponse(MESSAGE_TYPE.REMOVE_TEAM_FROM_DATABASE_R, 400, "Missing session token");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_REMOVE_TEAM_FROM_DATABASE, 400, "Missing session token");
                     return;
                 }
 
@@ -3276,13 +3312,13 @@ namespace elvezo.LLS
 
                 if (!permissionsDisabled && string.IsNullOrEmpty(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.REMOVE_TEAM_FROM_DATABASE_R, 400, "Invalid session token");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_REMOVE_TEAM_FROM_DATABASE, 400, "Invalid session token");
                     return;
                 }
 
                 if (_userDb == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.REMOVE_TEAM_FROM_DATABASE_R, 500, "Permission system not initialized");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_REMOVE_TEAM_FROM_DATABASE, 500, "Permission system not initialized");
                     return;
                 }
 
@@ -3295,14 +3331,14 @@ namespace elvezo.LLS
                     var session = _userDb.GetSessionByToken(sessionToken);
                     if (session == null)
                     {
-                        SendResponse(MESSAGE_TYPE.REMOVE_TEAM_FROM_DATABASE_R, 401, "Invalid session");
+                        SendResponse(MESSAGE_TYPE.RESPONSE_REMOVE_TEAM_FROM_DATABASE, 401, "Invalid session");
                         return;
                     }
 
                     var sessionUser = _userDb.GetUserById(session.UserId);
                     if (sessionUser == null || sessionUser.PermissionLevel < 3)
                     {
-                        SendResponse(MESSAGE_TYPE.REMOVE_TEAM_FROM_DATABASE_R, 403, "Admin permission required");
+                        SendResponse(MESSAGE_TYPE.RESPONSE_REMOVE_TEAM_FROM_DATABASE, 403, "Admin permission required");
                         return;
                     }
                     logUsername = sessionUser.Username;
@@ -3312,7 +3348,7 @@ namespace elvezo.LLS
                 var database = _userDb.GetSharedDatabaseById(databaseId);
 
                 _userDb.RemoveTeamFromDatabase(teamId, databaseId);
-                SendResponse(MESSAGE_TYPE.REMOVE_TEAM_FROM_DATABASE_R, 200, "Team removed from database");
+                SendResponse(MESSAGE_TYPE.RESPONSE_REMOVE_TEAM_FROM_DATABASE, 200, "Team removed from database");
 
                 Console.ForegroundColor = ConsoleColor.Yellow;
                     Console2.WriteLine($"Team '{team?.TeamName}' access revoked from database '{database?.DatabaseName}' by {logUsername}", true);
@@ -3322,7 +3358,7 @@ namespace elvezo.LLS
             catch (Exception ex)
             {
                 Console2.WriteLine($"HandleRemoveTeamFromDatabase error: {ex.Message}", true);
-                await SendResponse(MESSAGE_TYPE.REMOVE_TEAM_FROM_DATABASE_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_REMOVE_TEAM_FROM_DATABASE, 500, "Server error: " + ex.Message);
             }
         }
 
@@ -3333,7 +3369,7 @@ namespace elvezo.LLS
             {
                 if (!IsTeamsAddonEnabled())
                 {
-                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.LIST_DATABASE_TEAMS_R);
+                    await SendTeamsAddonRequiredResponse(MESSAGE_TYPE.RESPONSE_LIST_DATABASE_TEAMS);
                     return;
                 }
 
@@ -3342,14 +3378,14 @@ namespace elvezo.LLS
                 
                 if (metadata == null || !metadata.ContainsKey("DatabaseId"))
                 {
-                    await SendResponse(MESSAGE_TYPE.LIST_DATABASE_TEAMS_R, 400, "Missing required fields");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_LIST_DATABASE_TEAMS, 400, "Missing required fields");
                     return;
                 }
 
                 // Only require SessionToken if permissions are enabled
                 if (!permissionsDisabled && !metadata.ContainsKey("SessionToken"))
                 {
-                    await SendResponse(MESSAGE_TYPE.LIST_DATABASE_TEAMS_R, 400, "Missing session token");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_LIST_DATABASE_TEAMS, 400, "Missing session token");
                     return;
                 }
 
@@ -3358,13 +3394,13 @@ namespace elvezo.LLS
 
                 if (!permissionsDisabled && string.IsNullOrEmpty(sessionToken))
                 {
-                    await SendResponse(MESSAGE_TYPE.LIST_DATABASE_TEAMS_R, 400, "Invalid session token");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_LIST_DATABASE_TEAMS, 400, "Invalid session token");
                     return;
                 }
 
                 if (_userDb == null)
                 {
-                    await SendResponse(MESSAGE_TYPE.LIST_DATABASE_TEAMS_R, 500, "Permission system not initialized");
+                    await SendResponse(MESSAGE_TYPE.RESPONSE_LIST_DATABASE_TEAMS, 500, "Permission system not initialized");
                     return;
                 }
 
@@ -3375,14 +3411,14 @@ namespace elvezo.LLS
                     var session = _userDb.GetSessionByToken(sessionToken);
                     if (session == null)
                     {
-                        SendResponse(MESSAGE_TYPE.LIST_DATABASE_TEAMS_R, 401, "Invalid session");
+                        SendResponse(MESSAGE_TYPE.RESPONSE_LIST_DATABASE_TEAMS, 401, "Invalid session");
                         return;
                     }
 
                     var user = _userDb.GetUserById(session.UserId);
                     if (user == null || user.PermissionLevel < 3)
                     {
-                        SendResponse(MESSAGE_TYPE.LIST_DATABASE_TEAMS_R, 403, "Admin permission required");
+                        SendResponse(MESSAGE_TYPE.RESPONSE_LIST_DATABASE_TEAMS, 403, "Admin permission required");
                         return;
                     }
                 }
@@ -3401,13 +3437,13 @@ namespace elvezo.LLS
                     { "Teams", teamList }
                 };
 
-                SendResponse(MESSAGE_TYPE.LIST_DATABASE_TEAMS_R, 200, "Success", responseData);
+                SendResponse(MESSAGE_TYPE.RESPONSE_LIST_DATABASE_TEAMS, 200, "Success", responseData);
                 }
             }
             catch (Exception ex)
             {
                 Console2.WriteLine($"HandleListDatabaseTeams error: {ex.Message}", true);
-                await SendResponse(MESSAGE_TYPE.LIST_DATABASE_TEAMS_R, 500, "Server error: " + ex.Message);
+                await SendResponse(MESSAGE_TYPE.RESPONSE_LIST_DATABASE_TEAMS, 500, "Server error: " + ex.Message);
             }
         }
 

@@ -20,5 +20,9 @@ namespace elvezo.LLS
         /// </summary>
         public bool? ServerOfflineOverride = null;
         public bool? ClientsOfflineOverride = null;
+        /// <summary>
+        /// TCP port the server listens on.
+        /// </summary>
+        public int ServerPort = 9000;
     }
 }

@@ -1,4 +1,8 @@
 using elvezo.Helper;
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Console = System.Console;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
@@ -132,7 +136,7 @@ public class LicenseServerService : BackgroundService
 				}
 				// This runs on the worker thread. The finally block logs shutdown and saves
 				// options only after this returns or throws.
-				LServer.Instance.RunServer(stoppingToken);
+				LServer.Instance.RunServer(stoppingToken).Wait();
 			}
 			catch (Exception ex)
 			{

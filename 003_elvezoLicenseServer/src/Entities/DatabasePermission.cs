@@ -1,4 +1,4 @@
-namespace elvezo.LicenseServer.Entities
+namespace elvezo.LLS.Entities
 {
     /// <summary>
     /// Grants one user a PermissionLevel on the database identified by DatabaseUUID.

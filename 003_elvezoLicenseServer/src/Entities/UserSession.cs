@@ -1,6 +1,6 @@
 using System;
 
-namespace elvezo.LicenseServer.Entities
+namespace elvezo.LLS.Entities
 {
     public class UserSession
     {
@@ -8,6 +8,7 @@ namespace elvezo.LicenseServer.Entities
         public long UserId { get; set; }
         public string SessionToken { get; set; }
         public string MACAddress { get; set; }
+        public string ClientId { get; set; }
         public string IPAddress { get; set; }
         public DateTime LoginTime { get; set; }
         public DateTime LastActivityTime { get; set; }

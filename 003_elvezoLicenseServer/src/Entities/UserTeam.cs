@@ -1,6 +1,6 @@
 using System;
 
-namespace elvezo.LicenseServer.Entities
+namespace elvezo.LLS.Entities
 {
     public class UserTeam
     {

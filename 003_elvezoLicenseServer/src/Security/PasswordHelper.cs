@@ -2,7 +2,7 @@ using System;
 using System.Security.Cryptography;
 using System.Text;
 
-namespace elvezo.LicenseServer.Security;
+namespace elvezo.LLS.Security;
 
 /// <summary>
 /// Stored hashes have the format "base64(salt).base64(hash)". Changing SaltSize, KeySize or
