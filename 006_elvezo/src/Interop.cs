@@ -20,6 +20,11 @@ public unsafe struct WAVHDR {
     public ushort      wBitsPerSample;
     public fixed byte  cData[4];
     public uint        dwDataLen;
+    /// <summary>
+    /// Size of the fmt extension (WAVEFORMATEX cbSize) and its bytes; not part of the 44 bytes.
+    /// </summary>
+    public ushort      cbSize;
+    public byte[]      extraBytes;
 }
 /// <summary>
 /// Must mirror the Win32 layout delivered with volume arrival and removal messages.

@@ -1,5 +1,4 @@
 using elvezo.Helper;
-using elvezo.ViewModels;
 using System;
 using System.IO;
 using System.Text;

@@ -1,6 +1,6 @@
 using Avalonia.Controls;
-using FluentAvalonia.UI.Controls;
 using System;
+using elvezo.Helper;
 using System.Text;
 
 namespace elvezo.Chunks

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using Forms;
 using elvezo.Database;
 using elvezo.Database.Domain.Entities;
 using elvezo.Helper;
@@ -9,7 +8,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Text;
-using static elvezo.AppGlobal;
 
 namespace elvezo.Chunks.Writers
 {

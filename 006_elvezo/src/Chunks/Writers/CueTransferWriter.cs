@@ -1,4 +1,5 @@
 using System;
+using elvezo.Helper;
 using System.Text;
 using System.IO;
 using System.Collections.Generic;

@@ -1,5 +1,6 @@
 using elvezo;
 using System;
+using elvezo.Helper;
 using System.Collections.Generic;
 using System.IO;
 

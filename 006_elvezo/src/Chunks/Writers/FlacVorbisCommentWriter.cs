@@ -8,9 +8,6 @@ using System.Data;
 using System.IO;
 using System.Threading;
 using System;
-using static elvezo.Helper.ReaperChunk;
-using elvezo.Helper.BextChnk;
-using static elvezo.Helper.BextChunk;
 
 namespace elvezo.Chunks.Writers
 {

@@ -1,4 +1,5 @@
 using System;
+using elvezo.Helper;
 using System.IO;
 using System.Collections.Generic;
 using System.Text;

@@ -1,0 +1,205 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using Avalonia.Collections;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Metadata;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+
+[assembly: XmlnsDefinition("https://github.com/avaloniaui", "Avalonia.Controls")]
+
+namespace Avalonia.Controls
+{
+    /// <summary>
+    /// The app's data grid: Avalonia's DataGrid with the fork's events (raised with the BH event-args types its
+    /// users take), a Sorted event that tells the new direction, pointer-release and column-resize events, and the
+    /// scroll-bar switches its views set.
+    /// </summary>
+    public class BHDataGrid : DataGrid
+    {
+        public static readonly StyledProperty<bool> IsColumnResizingEnabledProperty =
+            AvaloniaProperty.Register<BHDataGrid, bool>(nameof(IsColumnResizingEnabled), true);
+        public static readonly StyledProperty<bool> RightAlignScrollbarsProperty =
+            AvaloniaProperty.Register<BHDataGrid, bool>(nameof(RightAlignScrollbars), true);
+        public static readonly StyledProperty<bool> ShowHScrollBarProperty =
+            AvaloniaProperty.Register<BHDataGrid, bool>(nameof(ShowHScrollBar), true);
+        public static readonly StyledProperty<bool> ShowVScrollBarProperty =
+            AvaloniaProperty.Register<BHDataGrid, bool>(nameof(ShowVScrollBar), true);
+        public static readonly StyledProperty<bool> AllowFilterProperty =
+            AvaloniaProperty.Register<BHDataGrid, bool>(nameof(AllowFilter));
+        public static readonly StyledProperty<bool> IsFilterEnabledProperty =
+            AvaloniaProperty.Register<BHDataGrid, bool>(nameof(IsFilterEnabled));
+        public static readonly StyledProperty<bool> CanUserAddRowsProperty =
+            AvaloniaProperty.Register<BHDataGrid, bool>(nameof(CanUserAddRows));
+
+        private bool _endedWithEnter;
+        private bool _headerPointerDown;
+
+        public BHDataGrid()
+        {
+            base.BeginningEdit += OnBaseBeginningEdit;
+            base.PreparingCellForEdit += (_, e) =>
+                PreparingCellForEdit?.Invoke(this, new BHDataGridPreparingCellForEditEventArgs(e.Column, e.Row, e.EditingEventArgs, e.EditingElement));
+            base.CellEditEnding += OnBaseCellEditEnding;
+            base.CellEditEnded += (_, e) =>
+            {
+                var enter = _endedWithEnter;
+                _endedWithEnter = false;
+                CellEditEnded?.Invoke(this, new BHDataGridCellEditEndedEventArgs(e.Column, e.Row, e.EditAction, enter));
+            };
+            base.CellPointerPressed += (_, e) =>
+                CellPointerPressed?.Invoke(this, new BHDataGridCellPointerPressedEventArgs(e.Cell, e.Row, e.Column, e.PointerPressedEventArgs));
+            base.ColumnDisplayIndexChanged += (_, e) => ColumnDisplayIndexChanged?.Invoke(this, new BHDataGridColumnEventArgs(e.Column));
+            base.ColumnReordered += (_, e) => ColumnReordered?.Invoke(this, new BHDataGridColumnEventArgs(e.Column));
+            base.LoadingRow += (_, e) => LoadingRow?.Invoke(this, new BHDataGridRowEventArgs(e.Row));
+            base.UnloadingRow += (_, e) => UnloadingRow?.Invoke(this, new BHDataGridRowEventArgs(e.Row));
+            Columns.CollectionChanged += (_, e) =>
+            {
+                if (e.NewItems != null)
+                    foreach (BHDataGridColumn column in e.NewItems)
+                        column.PropertyChanged += OnColumnPropertyChanged;
+                if (e.OldItems != null)
+                    foreach (BHDataGridColumn column in e.OldItems)
+                        column.PropertyChanged -= OnColumnPropertyChanged;
+            };
+            AddHandler(KeyDownEvent, (_, e) => _endedWithEnter = e.Key == Key.Enter, RoutingStrategies.Tunnel, true);
+            AddHandler(PointerPressedEvent, OnAnyPointerPressed, RoutingStrategies.Tunnel, true);
+            AddHandler(PointerReleasedEvent, OnAnyPointerReleased, RoutingStrategies.Tunnel, true);
+            AddHandler(PointerCaptureLostEvent, (_, _) => _headerPointerDown = false, RoutingStrategies.Tunnel, true);
+        }
+
+        protected override Type StyleKeyOverride => typeof(DataGrid);
+
+        /// <summary>Whether the user may drag column edges (with CanUserResizeColumns).</summary>
+        public bool IsColumnResizingEnabled { get => GetValue(IsColumnResizingEnabledProperty); set => SetValue(IsColumnResizingEnabledProperty, value); }
+        public bool RightAlignScrollbars { get => GetValue(RightAlignScrollbarsProperty); set => SetValue(RightAlignScrollbarsProperty, value); }
+        /// <summary>False hides the horizontal scroll bar.</summary>
+        public bool ShowHScrollBar { get => GetValue(ShowHScrollBarProperty); set => SetValue(ShowHScrollBarProperty, value); }
+        /// <summary>False hides the vertical scroll bar.</summary>
+        public bool ShowVScrollBar { get => GetValue(ShowVScrollBarProperty); set => SetValue(ShowVScrollBarProperty, value); }
+        public bool AllowFilter { get => GetValue(AllowFilterProperty); set => SetValue(AllowFilterProperty, value); }
+        public bool IsFilterEnabled { get => GetValue(IsFilterEnabledProperty); set => SetValue(IsFilterEnabledProperty, value); }
+        public bool CanUserAddRows { get => GetValue(CanUserAddRowsProperty); set => SetValue(CanUserAddRowsProperty, value); }
+
+        /// <summary>Raised first when a cell is about to be edited; cancelling it keeps the cell read-only.</summary>
+        public event EventHandler<BHDataGridBeginningEditEventArgs> CanCellEditing;
+        public new event EventHandler<BHDataGridBeginningEditEventArgs> BeginningEdit;
+        public new event EventHandler<BHDataGridPreparingCellForEditEventArgs> PreparingCellForEdit;
+        public new event EventHandler<BHDataGridCellEditEndingEventArgs> CellEditEnding;
+        public new event EventHandler<BHDataGridCellEditEndedEventArgs> CellEditEnded;
+        public new event EventHandler<BHDataGridCellPointerPressedEventArgs> CellPointerPressed;
+        public event EventHandler<BHDataGridCellPointerReleasedEventArgs> CellPointerReleased;
+        public new event EventHandler<BHDataGridColumnEventArgs> ColumnDisplayIndexChanged;
+        public new event EventHandler<BHDataGridColumnEventArgs> ColumnReordered;
+        public new event EventHandler<BHDataGridRowEventArgs> LoadingRow;
+        public new event EventHandler<BHDataGridRowEventArgs> UnloadingRow;
+        /// <summary>Raised after the rows were sorted by a column header click.</summary>
+        public event EventHandler<BHDataGridColumnSortEventArgs> Sorted;
+        /// <summary>Raised while the user drags a column's edge.</summary>
+        public event EventHandler<BHDataGridColumnResizingEventArgs> ColumnResizing;
+
+        /// <summary>The rows that are realized and shown, top to bottom.</summary>
+        public IEnumerable<Control> GetVisibleRows() =>
+            this.GetVisualDescendants().OfType<BHDataGridRow>().Where(r => r.IsVisible).OrderBy(r => r.GetIndex()).Cast<Control>().ToList();
+
+        protected override void OnColumnSorting(DataGridColumnEventArgs e)
+        {
+            base.OnColumnSorting(e);
+            if (e.Handled)
+                return;
+            var column = e.Column;
+            // The grid sorts after this call returns: tell the direction once it has.
+            Dispatcher.UIThread.Post(() =>
+            {
+                var header = this.GetVisualDescendants().OfType<BHDataGridColumnHeader>()
+                    .FirstOrDefault(h => ReferenceEquals(h.Content, column.Header) || Equals(h.Content, column.Header));
+                Sorted?.Invoke(this, new BHDataGridColumnSortEventArgs(column, header, GetSortDirection(column)));
+            });
+        }
+
+        /// <summary>The direction the rows are sorted by <paramref name="column"/>, or null when they aren't.</summary>
+        public ListSortDirection? GetSortDirection(BHDataGridColumn column)
+        {
+            if (CollectionView is not DataGridCollectionView view || view.SortDescriptions.Count == 0)
+                return null;
+            var path = column.SortMemberPath;
+            if (string.IsNullOrEmpty(path) && column is BHDataGridBoundColumn bound && bound.Binding is Binding binding)
+                path = binding.Path;
+            var sort = view.SortDescriptions.FirstOrDefault(s => s.PropertyPath == path);
+            if (sort == null && string.IsNullOrEmpty(path) && view.SortDescriptions.Count == 1)
+                sort = view.SortDescriptions[0];
+            return sort?.Direction;
+        }
+
+        protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
+        {
+            base.OnPropertyChanged(change);
+            if (change.Property == ShowHScrollBarProperty)
+                HorizontalScrollBarVisibility = change.GetNewValue<bool>() ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled;
+            else if (change.Property == ShowVScrollBarProperty)
+                VerticalScrollBarVisibility = change.GetNewValue<bool>() ? ScrollBarVisibility.Auto : ScrollBarVisibility.Disabled;
+            else if (change.Property == IsColumnResizingEnabledProperty && !change.GetNewValue<bool>())
+                CanUserResizeColumns = false;
+        }
+
+        private void OnBaseBeginningEdit(object sender, DataGridBeginningEditEventArgs e)
+        {
+            var args = new BHDataGridBeginningEditEventArgs(e.Column, e.Row, e.EditingEventArgs);
+            CanCellEditing?.Invoke(this, args);
+            if (!args.Cancel)
+                BeginningEdit?.Invoke(this, args);
+            e.Cancel = args.Cancel;
+        }
+
+        private void OnBaseCellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
+        {
+            var args = new BHDataGridCellEditEndingEventArgs(e.Column, e.Row, e.EditingElement, e.EditAction) { Cancel = e.Cancel };
+            CellEditEnding?.Invoke(this, args);
+            e.Cancel = args.Cancel;
+        }
+
+        private void OnAnyPointerPressed(object sender, PointerPressedEventArgs e)
+        {
+            _headerPointerDown = (e.Source as Visual)?.FindAncestorOfType<BHDataGridColumnHeader>(true) != null;
+        }
+
+        private void OnAnyPointerReleased(object sender, PointerReleasedEventArgs e)
+        {
+            _headerPointerDown = false;
+            if (CellPointerReleased == null || e.Source is not Visual source)
+                return;
+            var cell = source.FindAncestorOfType<BHDataGridCell>(true);
+            var row = cell?.FindAncestorOfType<BHDataGridRow>();
+            if (cell == null || row == null)
+                return;
+            var column = Columns.FirstOrDefault(c => ReferenceEquals(c.GetCellContent(row), cell.Content));
+            CellPointerReleased.Invoke(this, new BHDataGridCellPointerReleasedEventArgs(cell, row, column, e));
+        }
+
+        private void OnColumnPropertyChanged(object sender, AvaloniaPropertyChangedEventArgs e)
+        {
+            // Only a drag on a header is the user resizing; widths set by code raise nothing.
+            if (e.Property != BHDataGridColumn.WidthProperty || !_headerPointerDown)
+                return;
+            var oldWidth = e.GetOldValue<BHDataGridLength>();
+            var newWidth = e.GetNewValue<BHDataGridLength>();
+            ColumnResizing?.Invoke(this, new BHDataGridColumnResizingEventArgs((BHDataGridColumn)sender,
+                oldWidth.IsAbsolute ? oldWidth.Value : oldWidth.DisplayValue, newWidth.IsAbsolute ? newWidth.Value : newWidth.DisplayValue));
+        }
+    }
+
+    /// <summary>The fork's text column: a DataGridTextColumn that can sit in a BHDataGrid's column list.</summary>
+    public class BHDataGridTextColumn : DataGridTextColumn
+    {
+    }
+
+    /// <summary>The fork's template column (CellTemplate / CellEditingTemplate).</summary>
+    public class BHDataGridTemplateColumn : DataGridTemplateColumn
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace elvezo
+{
+    /// <summary>
+    /// File format an export job writes.
+    /// </summary>
+    public enum SaveFormat
+    {
+        Wav,
+        Flac
+    }
+}
