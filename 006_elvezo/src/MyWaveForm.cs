@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
-using Utils = elvezo.Helper.Utils;
 // MyWaveForm.cs
 namespace elvezo
 {

@@ -6,7 +6,6 @@ using Avalonia.Platform;
 using Avalonia.Rendering.SceneGraph;
 using RichTextKit;
 using SkiaSharp;
-using Utils = elvezo.Helper.Utils;
 
 namespace elvezo.Services;
 

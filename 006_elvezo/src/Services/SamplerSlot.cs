@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Un4seen.Bass;
 using Avalonia;
 using elvezo.Helper;
-using Utils = elvezo.Helper.Utils;
 
 namespace elvezo.Services
 {

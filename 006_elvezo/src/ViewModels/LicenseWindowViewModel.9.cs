@@ -13,7 +13,6 @@ using elvezo.Model;
 using elvezo.Models.Tools;
 using elvezo.Tcp;
 using Timer = System.Timers.Timer;
-using Utils = elvezo.Helper.Utils;
 using elvezo.License;
 using ReactiveUI;
 using FluentAvalonia.UI.Controls;

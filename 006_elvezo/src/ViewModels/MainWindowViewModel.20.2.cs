@@ -21,7 +21,6 @@ using elvezo.ViewModels.Options;
 using elvezo.ViewModels.Tools;
 using elvezo.Views;
 using elvezo.WPFSoundVisualizationLib;
-using Utils = elvezo.Helper.Utils;
 
 namespace elvezo.ViewModels;
 

@@ -58,7 +58,6 @@ using elvezo.Models.Options;
 using Color = Avalonia.Media.Color;
 using Encryption = elvezo.Helper.Encryption;
 using Point = Avalonia.Point;
-using Utils = elvezo.Helper.Utils;
 
 namespace elvezo.ViewModels;
 

@@ -6,7 +6,6 @@ using elvezo.Model;
 using elvezo.ViewModels;
 using elvezo.ViewModels.Tools;
 using ReactiveUI;
-using Utils = elvezo.Helper.Utils;
 
 namespace elvezo.Models.NodeTree;
 

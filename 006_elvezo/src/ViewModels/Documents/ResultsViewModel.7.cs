@@ -15,7 +15,6 @@ using elvezo.Model.Enum;
 using elvezo.Models;
 using elvezo.ViewModels.Tools;
 using WaveformEngine = elvezo.WPFSoundVisualizationLib.WaveformEngine;
-using Utils = elvezo.Helper.Utils;
 
 namespace elvezo.ViewModels.Documents
 {
