@@ -9,7 +9,6 @@ public enum DEVICE_TYPE
     UNKNOWN = 0,
     USB,
     USB_LICENSE = USB,
-    HID,
     VIRTUAL_USB,
     iLok,
     ILOK_LICENSE = iLok,
@@ -79,7 +78,6 @@ public enum SERVER_ADDON
     Pro_1 = YES,
     LOCK = 2,
     ServerAddon = LOCK,
-    NTS2026 = 3,
     Enterprise = 4
 }
 

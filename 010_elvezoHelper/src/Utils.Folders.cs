@@ -40,7 +40,7 @@ namespace elvezo.Helper
         }
 
         /// <summary>Makes the folder when it is missing and returns it.</summary>
-        public static string EnsureFolder(string path)
+        private static string EnsureFolder(string path)
         {
             try
             {
@@ -51,20 +51,15 @@ namespace elvezo.Helper
             }
             catch (Exception ex)
             {
-                LogWriteNoFolder("Can't create folder " + path + ": " + ex.Message);
+                // The log may live in this very folder: the failure is told on the console.
+                Console.Error.WriteLine("Can't create folder " + path + ": " + ex.Message);
                 OnDirectoryCreationError?.Invoke(ex.Message);
             }
             return path;
         }
 
-        // Creating the log's own folder may fail: that failure is only told on the console.
-        private static void LogWriteNoFolder(string msg)
-        {
-            Console.Error.WriteLine(msg);
-        }
-
         /// <summary>The local data folder, never redirected.</summary>
-        public static string GetLocalAppDataPath()
+        private static string GetLocalAppDataPath()
         {
             var folder = IsMacOS() ? Environment.SpecialFolder.LocalApplicationData : Environment.SpecialFolder.ApplicationData;
             return EnsureFolder(Path.Combine(Environment.GetFolderPath(folder, Environment.SpecialFolderOption.DoNotVerify), "elvezo"));
@@ -153,7 +148,7 @@ namespace elvezo.Helper
         public static string GetAppSESImagesPath() => EnsureFolder(Path.Combine(GetAppCPMPath(), "SES", "Images"));
 
         /// <summary>The signed-in user's cloud-pack folder: CPM/Users/USER_{id} (CPManager.db is there).</summary>
-        public static string GetAppCPMUserPath(string userId) => EnsureFolder(Path.Combine(GetAppCPMPath(), "Users", "USER_" + userId));
+        private static string GetAppCPMUserPath(string userId) => EnsureFolder(Path.Combine(GetAppCPMPath(), "Users", "USER_" + userId));
 
         public static string GetAppCPMUserDBPath(string userId) => EnsureFolder(Path.Combine(GetAppCPMUserPath(userId), "DB"));
 

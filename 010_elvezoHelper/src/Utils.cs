@@ -200,8 +200,6 @@ namespace elvezo.Helper
 
         public static bool IsWindowsOS() => OperatingSystem.IsWindows();
 
-        public static bool IsLinux() => OperatingSystem.IsLinux();
-
         /// <summary>Called at the app's start: makes the app's folders.</summary>
         public static void Init()
         {
@@ -367,7 +365,7 @@ namespace elvezo.Helper
         }
 
         /// <summary>The address CheckInternetAsync tries; ELVEZO_INTERNET_CHECK_URL replaces it.</summary>
-        public static string InternetCheckUrl =>
+        private static string InternetCheckUrl =>
             Environment.GetEnvironmentVariable("ELVEZO_INTERNET_CHECK_URL") is string url && url.Length > 0
                 ? url : "https://www.google.com/generate_204";
 
@@ -612,15 +610,6 @@ namespace elvezo.Helper
             return files.ToArray();
         }
 
-        /// <summary>
-        /// Whether a database path is on this machine: paths of the shared and remote database
-        /// folders are not.
-        /// </summary>
-        public static bool IsLocalDb(string path)
-        {
-            return !(path.Contains("Shared") || path.Contains("Remote"));
-        }
-
         #endregion
 
         #region // Server addresses
@@ -637,40 +626,22 @@ namespace elvezo.Helper
         /// The cloud-pack file server of the chosen server name. ELVEZO_CLOUD_SERVER_URL replaces
         /// the address (a local stand-in server).
         /// </summary>
-        public static string GetServerUrl(string serverName)
+        public static string GetServerUrl(string serverName) => GetBucketUrl(serverName, "cloudpacks");
+
+        public static string GetServerUrlForBBC(string serverName) => GetBucketUrl(serverName, "bbc");
+
+        public static string GetServerUrlForEVLEDEX(string serverName) => GetBucketUrl(serverName, "evledex");
+
+        private static string GetBucketUrl(string serverName, string bucket)
         {
             string over = Environment.GetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL");
             if (!string.IsNullOrEmpty(over))
             {
-                return over.TrimEnd('/') + "/cloudpacks";
+                return over.TrimEnd('/') + "/" + bucket;
             }
-            return $"https://s3.{GetRegion(serverName)}.wasabisys.com/cloudpacks-{GetRegion(serverName)}";
-        }
-
-        public static string GetServerUrlForBBC(string serverName)
-        {
-            string over = Environment.GetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL");
-            if (!string.IsNullOrEmpty(over))
-            {
-                return over.TrimEnd('/') + "/bbc";
-            }
-            return $"https://s3.{GetRegion(serverName)}.wasabisys.com/bbc-{GetRegion(serverName)}";
-        }
-
-        public static string GetServerUrlForEVLEDEX(string serverName)
-        {
-            string over = Environment.GetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL");
-            if (!string.IsNullOrEmpty(over))
-            {
-                return over.TrimEnd('/') + "/evledex";
-            }
-            return $"https://s3.{GetRegion(serverName)}.wasabisys.com/evledex-{GetRegion(serverName)}";
-        }
-
-        private static string GetRegion(string serverName)
-        {
             int idx = Array.IndexOf(CloudPackServers, serverName);
-            return CloudPackRegions[idx < 0 ? 0 : idx];
+            string region = CloudPackRegions[idx < 0 ? 0 : idx];
+            return $"https://s3.{region}.wasabisys.com/{bucket}-{region}";
         }
 
         /// <summary>

@@ -13,8 +13,7 @@ namespace AHD.ID3
     {
         Success = 0,
         OK = Success,
-        Failed = 1,
-        NoTag = 2
+        Failed = 1
     }
 
     public class ID3Version

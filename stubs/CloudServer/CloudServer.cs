@@ -3,7 +3,8 @@
 // stores (PSE partner API, SES API) and the web shop's purchase list. It listens on 127.0.0.1 only.
 // Files are served from the folder it is given; the stores answer from the catalogue files
 // stores/pse.json and stores/ses.json in that folder ({"libraries":[...],"sounds":[...]}, where the
-// text {base} stands for this server's address). Sign-in gives a token to anyone; the shop answers
+// text {base} stands for this server's address). SES sign-in gives a token to anyone, and a PSE user
+// key is any key starting "pse_api_" (the app opens only the vendor's own PSE sign-in page); the shop answers
 // that nothing was bought, and a licence activation code is always refused.
 using System;
 using System.Collections.Concurrent;
@@ -40,8 +41,6 @@ public sealed class CloudServer : IAsyncDisposable
         _app = builder.Build();
 
         // PSE partner API
-        _app.MapGet("/pse/Authorize", (HttpRequest req) => Results.Text($"{BaseUrl}/pse/identity"));
-        _app.MapGet("/pse/identity", () => Results.Text("elvezo://prosoundeffects/login/pse_api_" + Guid.NewGuid().ToString("N")));
         _app.MapGet("/pse/Library", (HttpRequest req) =>
             PseSignedIn(req) ? Json(Catalogue("pse")["libraries"]) : Results.Text("Unauthorized", statusCode: 401));
         _app.MapPost("/pse/Search", PseSearch);

@@ -23,9 +23,7 @@ namespace FlacLibSharp
         private readonly VorbisComment owner;
         private readonly string key;
 
-        public VorbisCommentValues() { }
-
-        public VorbisCommentValues(IEnumerable<string> values) : base(values) { }
+        internal VorbisCommentValues(IEnumerable<string> values) : base(values) { }
 
         internal VorbisCommentValues(VorbisComment owner, string key)
             : base(owner.GetValues(key))

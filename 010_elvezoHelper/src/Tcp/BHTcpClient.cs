@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using elvezo.Helper;
 
 namespace elvezo.Tcp
 {
@@ -24,9 +25,7 @@ namespace elvezo.Tcp
         private ClientMetadata _Server;
         private int _Disconnected;
 
-        public BHTcpClientSettings Settings { get; set; } = new BHTcpClientSettings();
         public BHTcpClientEvents Events { get; set; } = new BHTcpClientEvents();
-        public BHTcpKeepaliveSettings Keepalive { get; set; } = new BHTcpKeepaliveSettings();
         public bool Connected { get; private set; }
 
         public BHTcpClient(string serverIp, int serverPort)
@@ -44,9 +43,9 @@ namespace elvezo.Tcp
             try
             {
                 var connect = tcp.ConnectAsync(_ServerIp, _ServerPort);
-                if (!connect.Wait(TimeSpan.FromSeconds(Math.Max(1, Settings.ConnectTimeoutSeconds))))
+                if (!connect.Wait(TimeSpan.FromSeconds(5)))
                     throw new TimeoutException("Timeout connecting to " + _ServerIp + ":" + _ServerPort);
-                TcpFrame.ApplySocketOptions(tcp.Client, Settings.NoDelay, Keepalive);
+                TcpFrame.ApplySocketOptions(tcp.Client, true, null);
             }
             catch (AggregateException ex)
             {
@@ -64,8 +63,6 @@ namespace elvezo.Tcp
             _Server = new ClientMetadata { IpPort = TcpFrame.FormatIpPort(tcp.Client.RemoteEndPoint) };
             _Disconnected = 0;
             Connected = true;
-            Log("Connected to " + _Server.IpPort);
-            Events.HandleServerConnected(this, new ConnectionEventArgs(_Server));
             Task.Run(() => ReadLoop(_Cts.Token));
         }
 
@@ -80,8 +77,7 @@ namespace elvezo.Tcp
             }
             catch (Exception ex) when (ex is IOException || ex is SocketException || ex is ObjectDisposedException)
             {
-                Log("SendAsync failed: " + ex.Message);
-                HandleDisconnect(DisconnectReason.Normal);
+                HandleDisconnect();
                 return false;
             }
         }
@@ -135,24 +131,18 @@ namespace elvezo.Tcp
                 }
                 catch { }
             }
-            HandleDisconnect(DisconnectReason.Normal);
+            HandleDisconnect();
         }
 
         private async Task ReadLoop(CancellationToken token)
         {
-            var reason = DisconnectReason.Normal;
             try
             {
                 while (!token.IsCancellationRequested)
                 {
                     TcpFrame frame = await TcpFrame.ReadAsync(_Stream, token).ConfigureAwait(false);
-                    if (frame == null)
+                    if (frame == null || frame.Status == FrameStatus.Shutdown)
                         break;
-                    if (frame.Status == FrameStatus.Shutdown)
-                    {
-                        reason = DisconnectReason.Shutdown;
-                        break;
-                    }
                     if (frame.SyncResponse)
                     {
                         if (_PendingSync.TryGetValue(frame.ConversationGuid, out var tcs))
@@ -165,23 +155,19 @@ namespace elvezo.Tcp
                     }
                     catch (Exception ex)
                     {
-                        Events.HandleExceptionEncountered(this, ex);
+                        Utils.LogWrite(LogEventType.Error, "BHTcpClient: " + ex.Message);
                     }
                 }
             }
             catch (OperationCanceledException) { }
-            catch (Exception ex) when (ex is IOException || ex is SocketException || ex is ObjectDisposedException)
-            {
-                Log("Connection lost: " + ex.Message);
-            }
             catch (Exception ex)
             {
-                Events.HandleExceptionEncountered(this, ex);
+                Utils.DeepLogWrite("BHTcpClient: connection to " + _Server?.IpPort + " ended: " + ex.Message);
             }
-            HandleDisconnect(reason);
+            HandleDisconnect();
         }
 
-        private void HandleDisconnect(DisconnectReason reason)
+        private void HandleDisconnect()
         {
             if (Interlocked.Exchange(ref _Disconnected, 1) == 1)
                 return;
@@ -191,14 +177,6 @@ namespace elvezo.Tcp
             try { _Tcp?.Dispose(); } catch { }
             foreach (var pending in _PendingSync.Values)
                 pending.TrySetException(new IOException("Disconnected from the server."));
-            Log("Disconnected from " + _Server?.IpPort + ": " + reason);
-            Events.HandleServerDisconnected(this, new DisconnectionEventArgs(_Server, reason));
-        }
-
-        private void Log(string msg)
-        {
-            if (Settings.DebugMessages)
-                Settings.Logger?.Invoke(Severity.Debug, "[BHTcpClient] " + msg);
         }
 
         public void Dispose()

@@ -157,14 +157,6 @@ namespace elvezo.Tcp
         public bool MutuallyAuthenticate { get; set; } = false;
     }
 
-    public class BHTcpClientSettings
-    {
-        public int ConnectTimeoutSeconds { get; set; } = 5;
-        public Action<Severity, string> Logger { get; set; }
-        public bool DebugMessages { get; set; } = false;
-        public bool NoDelay { get; set; } = true;
-    }
-
     /// <summary>TCP keepalive of each socket; times in seconds.</summary>
     public class BHTcpKeepaliveSettings
     {
@@ -193,15 +185,9 @@ namespace elvezo.Tcp
 
     public class BHTcpClientEvents
     {
-        public event EventHandler<ConnectionEventArgs> ServerConnected;
-        public event EventHandler<DisconnectionEventArgs> ServerDisconnected;
         public event EventHandler<TcpMessageReceivedEventArgs> MessageReceived;
-        public event EventHandler<ExceptionEventArgs> ExceptionEncountered;
 
-        internal void HandleServerConnected(object sender, ConnectionEventArgs args) => ServerConnected?.Invoke(sender, args);
-        internal void HandleServerDisconnected(object sender, DisconnectionEventArgs args) => ServerDisconnected?.Invoke(sender, args);
         internal void HandleMessageReceived(object sender, TcpMessageReceivedEventArgs args) => MessageReceived?.Invoke(sender, args);
-        internal void HandleExceptionEncountered(object sender, Exception ex) => ExceptionEncountered?.Invoke(sender, new ExceptionEventArgs(ex));
     }
 
     public class BHTcpServerCallbacks

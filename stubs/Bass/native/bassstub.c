@@ -1063,7 +1063,6 @@ static DWORD fxcreate(DWORD h, DWORD flags, int kind)
 }
 API DWORD BASS_FX_TempoCreate(DWORD h, DWORD flags) { return fxcreate(h, flags, K_TEMPO); }
 API DWORD BASS_FX_ReverseCreate(DWORD h, float block, DWORD flags) { return fxcreate(h, flags, K_REV); }
-API DWORD BASS_FX_GetVersion(void) { return 0x02041200; }
 
 /* ---------- bassenc: WAV writer fed by the channel's data ---------- */
 API DWORD BASS_Encode_Start(DWORD h, const char *cmd, DWORD flags, void *proc, void *user)

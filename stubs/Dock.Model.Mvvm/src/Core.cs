@@ -10,7 +10,7 @@ using Dock.Model.Core;
 
 namespace Dock.Model.Mvvm.Core
 {
-    public abstract class DockableBase : ObservableObject, IDockable, IDockSelectorInfo
+    public abstract class DockableBase : ObservableObject, IDockable
     {
         private readonly TrackingAdapter _trackingAdapter = new();
 
@@ -81,13 +81,6 @@ namespace Dock.Model.Mvvm.Core
         public DockCapabilityOverrides DockCapabilityOverrides { get => _dockCapabilityOverrides; set => SetProperty(ref _dockCapabilityOverrides, value); }
         public bool IsModified { get => _isModified; set => SetProperty(ref _isModified, value); }
         public string DockGroup { get => _dockGroup; set => SetProperty(ref _dockGroup, value); }
-
-
-        private bool _showInSelector = true;
-        private string _selectorTitle;
-
-        public bool ShowInSelector { get => _showInSelector; set => SetProperty(ref _showInSelector, value); }
-        public string SelectorTitle { get => _selectorTitle; set => SetProperty(ref _selectorTitle, value); }
 
 
         // Members of the customised Dock the app was written for (written from the app's callers).
@@ -216,7 +209,7 @@ namespace Dock.Model.Mvvm.Core
                 var old = _activeDockable;
                 if (ReferenceEquals(old, value))
                     return;
-                (Factory as Dock.Model.Mvvm.Factory)?.OnActiveDockableChanging(old, value);
+                (Factory as Dock.Model.Mvvm.Factory)?.OnActiveDockableChanging(old);
                 SetProperty(ref _activeDockable, value);
                 (old as DockableBase)?.OnDeselected();
                 Factory?.InitActiveDockable(value, this);

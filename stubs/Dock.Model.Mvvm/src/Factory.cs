@@ -14,14 +14,9 @@ namespace Dock.Model.Core.Events
     /// <summary>Raised before a dock's active dockable changes.</summary>
     public class ActiveDockableChangingEventArgs : EventArgs
     {
-        public ActiveDockableChangingEventArgs(IDockable oldDockable, IDockable newDockable)
-        {
-            OldDockable = oldDockable;
-            NewDockable = newDockable;
-        }
+        public ActiveDockableChangingEventArgs(IDockable oldDockable) => OldDockable = oldDockable;
 
         public IDockable OldDockable { get; }
-        public IDockable NewDockable { get; }
     }
 }
 
@@ -40,9 +35,9 @@ namespace Dock.Model.Mvvm
         /// <summary>Raised on the dockable being left, before another one becomes active in its dock.</summary>
         public event EventHandler<ActiveDockableChangingEventArgs> ActiveDockableChanging;
 
-        public virtual void OnActiveDockableChanging(IDockable oldDockable, IDockable newDockable)
+        internal void OnActiveDockableChanging(IDockable oldDockable)
         {
-            ActiveDockableChanging?.Invoke(this, new ActiveDockableChangingEventArgs(oldDockable, newDockable));
+            ActiveDockableChanging?.Invoke(this, new ActiveDockableChangingEventArgs(oldDockable));
         }
 
         /// <summary>Adds a dockable described by <paramref name="param"/> (the document strip's create command
@@ -81,14 +76,7 @@ namespace Dock.Model.Mvvm
         public override ISplitViewDock CreateSplitViewDock() => new Dock.Model.Avalonia.Controls.SplitViewDock();
         public override IDockWindow CreateDockWindow() => new Dock.Model.Avalonia.Core.DockWindow();
 
-        public override IRootDock CreateLayout()
-        {
-            var document = CreateDocumentDock();
-            var root = CreateRootDock();
-            root.VisibleDockables = CreateList<IDockable>(document);
-            root.ActiveDockable = document;
-            root.DefaultDockable = document;
-            return root;
-        }
+        // The app's factory lays out its own docks.
+        public override IRootDock CreateLayout() => CreateRootDock();
     }
 }

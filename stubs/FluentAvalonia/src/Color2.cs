@@ -5,7 +5,7 @@ using Avalonia.Media;
 
 namespace FluentAvalonia.UI.Media
 {
-    public readonly struct Color2 : IEquatable<Color2>
+    public readonly struct Color2
     {
         public Color2(byte r, byte g, byte b, byte a = 255)
         {
@@ -19,13 +19,6 @@ namespace FluentAvalonia.UI.Media
         public byte G { get; }
         public byte B { get; }
         public byte A { get; }
-
-        /// <summary>Hue in degrees (0-360).</summary>
-        public float Hue => ToHsl().H;
-        /// <summary>HSL saturation in percent (0-100).</summary>
-        public float Saturation => ToHsl().S * 100f;
-        /// <summary>HSL lightness in percent (0-100).</summary>
-        public float Lightness => ToHsl().L * 100f;
 
         /// <summary>From 0xAARRGGBB.</summary>
         public static Color2 FromUInt(uint argb) =>
@@ -50,17 +43,8 @@ namespace FluentAvalonia.UI.Media
             return FromHslUnit(h, s, Math.Clamp(l + l * amount, 0f, 1f), A);
         }
 
-        public uint ToUInt() => ((uint)A << 24) | ((uint)R << 16) | ((uint)G << 8) | B;
-
         public static implicit operator Color(Color2 c) => Color.FromArgb(c.A, c.R, c.G, c.B);
         public static implicit operator Color2(Color c) => new(c.R, c.G, c.B, c.A);
-        public static bool operator ==(Color2 a, Color2 b) => a.Equals(b);
-        public static bool operator !=(Color2 a, Color2 b) => !a.Equals(b);
-
-        public bool Equals(Color2 other) => ToUInt() == other.ToUInt();
-        public override bool Equals(object obj) => obj is Color2 c && Equals(c);
-        public override int GetHashCode() => (int)ToUInt();
-        public override string ToString() => $"#{ToUInt():X8}";
 
         private (float H, float S, float L) ToHsl()
         {

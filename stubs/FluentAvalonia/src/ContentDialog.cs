@@ -3,7 +3,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -34,18 +33,6 @@ namespace FluentAvalonia.UI.Controls
         Close
     }
 
-    public class ContentDialogButtonClickEventArgs : EventArgs
-    {
-        public bool Cancel { get; set; }
-    }
-
-    public class ContentDialogClosingEventArgs : EventArgs
-    {
-        internal ContentDialogClosingEventArgs(ContentDialogResult result) => Result = result;
-        public ContentDialogResult Result { get; }
-        public bool Cancel { get; set; }
-    }
-
     public class ContentDialogClosedEventArgs : EventArgs
     {
         internal ContentDialogClosedEventArgs(ContentDialogResult result) => Result = result;
@@ -68,18 +55,6 @@ namespace FluentAvalonia.UI.Controls
             AvaloniaProperty.Register<ContentDialog, bool>(nameof(IsSecondaryButtonEnabled), true);
         public static readonly StyledProperty<ContentDialogButton> DefaultButtonProperty =
             AvaloniaProperty.Register<ContentDialog, ContentDialogButton>(nameof(DefaultButton));
-        public static readonly StyledProperty<ICommand> PrimaryButtonCommandProperty =
-            AvaloniaProperty.Register<ContentDialog, ICommand>(nameof(PrimaryButtonCommand));
-        public static readonly StyledProperty<object> PrimaryButtonCommandParameterProperty =
-            AvaloniaProperty.Register<ContentDialog, object>(nameof(PrimaryButtonCommandParameter));
-        public static readonly StyledProperty<ICommand> SecondaryButtonCommandProperty =
-            AvaloniaProperty.Register<ContentDialog, ICommand>(nameof(SecondaryButtonCommand));
-        public static readonly StyledProperty<object> SecondaryButtonCommandParameterProperty =
-            AvaloniaProperty.Register<ContentDialog, object>(nameof(SecondaryButtonCommandParameter));
-        public static readonly StyledProperty<ICommand> CloseButtonCommandProperty =
-            AvaloniaProperty.Register<ContentDialog, ICommand>(nameof(CloseButtonCommand));
-        public static readonly StyledProperty<object> CloseButtonCommandParameterProperty =
-            AvaloniaProperty.Register<ContentDialog, object>(nameof(CloseButtonCommandParameter));
 
         private ContentDialogHostWindow _host;
         private TaskCompletionSource<ContentDialogResult> _tcs;
@@ -99,19 +74,9 @@ namespace FluentAvalonia.UI.Controls
         public bool IsPrimaryButtonEnabled { get => GetValue(IsPrimaryButtonEnabledProperty); set => SetValue(IsPrimaryButtonEnabledProperty, value); }
         public bool IsSecondaryButtonEnabled { get => GetValue(IsSecondaryButtonEnabledProperty); set => SetValue(IsSecondaryButtonEnabledProperty, value); }
         public ContentDialogButton DefaultButton { get => GetValue(DefaultButtonProperty); set => SetValue(DefaultButtonProperty, value); }
-        public ICommand PrimaryButtonCommand { get => GetValue(PrimaryButtonCommandProperty); set => SetValue(PrimaryButtonCommandProperty, value); }
-        public object PrimaryButtonCommandParameter { get => GetValue(PrimaryButtonCommandParameterProperty); set => SetValue(PrimaryButtonCommandParameterProperty, value); }
-        public ICommand SecondaryButtonCommand { get => GetValue(SecondaryButtonCommandProperty); set => SetValue(SecondaryButtonCommandProperty, value); }
-        public object SecondaryButtonCommandParameter { get => GetValue(SecondaryButtonCommandParameterProperty); set => SetValue(SecondaryButtonCommandParameterProperty, value); }
-        public ICommand CloseButtonCommand { get => GetValue(CloseButtonCommandProperty); set => SetValue(CloseButtonCommandProperty, value); }
-        public object CloseButtonCommandParameter { get => GetValue(CloseButtonCommandParameterProperty); set => SetValue(CloseButtonCommandParameterProperty, value); }
 
         public event TypedEventHandler<ContentDialog, EventArgs> Opened;
-        public event TypedEventHandler<ContentDialog, ContentDialogClosingEventArgs> Closing;
         public event TypedEventHandler<ContentDialog, ContentDialogClosedEventArgs> Closed;
-        public event TypedEventHandler<ContentDialog, ContentDialogButtonClickEventArgs> PrimaryButtonClick;
-        public event TypedEventHandler<ContentDialog, ContentDialogButtonClickEventArgs> SecondaryButtonClick;
-        public event TypedEventHandler<ContentDialog, ContentDialogButtonClickEventArgs> CloseButtonClick;
 
         /// <summary>Shows the dialog over the application's main window.</summary>
         public Task<ContentDialogResult> ShowAsync() => ShowAsync(null);
@@ -144,13 +109,9 @@ namespace FluentAvalonia.UI.Controls
         /// <summary>Closes the dialog with <see cref="ContentDialogResult.None"/>.</summary>
         public void Hide() => Hide(ContentDialogResult.None);
 
-        public void Hide(ContentDialogResult result)
+        private void Hide(ContentDialogResult result)
         {
             if (_host == null)
-                return;
-            var args = new ContentDialogClosingEventArgs(result);
-            OnClosing(args);
-            if (args.Cancel)
                 return;
             _result = result;
             var host = _host;
@@ -159,11 +120,7 @@ namespace FluentAvalonia.UI.Controls
         }
 
         protected virtual void OnOpened() => Opened?.Invoke(this, EventArgs.Empty);
-        protected virtual void OnClosing(ContentDialogClosingEventArgs args) => Closing?.Invoke(this, args);
         protected virtual void OnClosed(ContentDialogClosedEventArgs args) => Closed?.Invoke(this, args);
-        protected virtual void OnPrimaryButtonClick(ContentDialogButtonClickEventArgs args) => PrimaryButtonClick?.Invoke(this, args);
-        protected virtual void OnSecondaryButtonClick(ContentDialogButtonClickEventArgs args) => SecondaryButtonClick?.Invoke(this, args);
-        protected virtual void OnCloseButtonClick(ContentDialogButtonClickEventArgs args) => CloseButtonClick?.Invoke(this, args);
 
         protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
         {
@@ -180,33 +137,12 @@ namespace FluentAvalonia.UI.Controls
             return button;
         }
 
-        private void OnButtonPressed(ContentDialogButton kind)
+        private void OnButtonPressed(ContentDialogButton kind) => Hide(kind switch
         {
-            var args = new ContentDialogButtonClickEventArgs();
-            ICommand command;
-            object parameter;
-            ContentDialogResult result;
-            switch (kind)
-            {
-                case ContentDialogButton.Primary:
-                    OnPrimaryButtonClick(args);
-                    (command, parameter, result) = (PrimaryButtonCommand, PrimaryButtonCommandParameter, ContentDialogResult.Primary);
-                    break;
-                case ContentDialogButton.Secondary:
-                    OnSecondaryButtonClick(args);
-                    (command, parameter, result) = (SecondaryButtonCommand, SecondaryButtonCommandParameter, ContentDialogResult.Secondary);
-                    break;
-                default:
-                    OnCloseButtonClick(args);
-                    (command, parameter, result) = (CloseButtonCommand, CloseButtonCommandParameter, ContentDialogResult.None);
-                    break;
-            }
-            if (args.Cancel)
-                return;
-            if (command != null && command.CanExecute(parameter))
-                command.Execute(parameter);
-            Hide(result);
-        }
+            ContentDialogButton.Primary => ContentDialogResult.Primary,
+            ContentDialogButton.Secondary => ContentDialogResult.Secondary,
+            _ => ContentDialogResult.None
+        });
 
         private void FocusDefaultButton()
         {

@@ -8,11 +8,6 @@ namespace FluentAvalonia.UI.Controls
 {
     public abstract class IconSource : AvaloniaObject
     {
-        public static readonly StyledProperty<IBrush> ForegroundProperty =
-            AvaloniaProperty.Register<IconSource, IBrush>(nameof(Foreground));
-
-        public IBrush Foreground { get => GetValue(ForegroundProperty); set => SetValue(ForegroundProperty, value); }
-
         /// <summary>A new control that draws this icon.</summary>
         public abstract Control CreateIconElement();
     }
@@ -24,13 +19,7 @@ namespace FluentAvalonia.UI.Controls
 
         public Geometry Data { get => GetValue(DataProperty); set => SetValue(DataProperty, value); }
 
-        public override Control CreateIconElement()
-        {
-            var icon = new PathIcon { Data = Data };
-            if (Foreground != null)
-                icon.Foreground = Foreground;
-            return icon;
-        }
+        public override Control CreateIconElement() => new PathIcon { Data = Data };
     }
 
     public class ImageIconSource : IconSource

@@ -13,18 +13,15 @@ namespace FluentAvalonia.UI.Controls
     {
     }
 
-    /// <summary>Common base of the flyout's items; shown with the theme's MenuItem look.</summary>
+    /// <summary>Common base of the flyout's items (their text and icon); shown with the theme's MenuItem look.</summary>
     public abstract class MenuFlyoutItemBase : MenuItem
     {
         protected override Type StyleKeyOverride => typeof(MenuItem);
-    }
 
-    public class MenuFlyoutItem : MenuFlyoutItemBase
-    {
         public static readonly StyledProperty<string> TextProperty =
-            AvaloniaProperty.Register<MenuFlyoutItem, string>(nameof(Text));
+            AvaloniaProperty.Register<MenuFlyoutItemBase, string>(nameof(Text));
         public static readonly StyledProperty<IconSource> IconSourceProperty =
-            AvaloniaProperty.Register<MenuFlyoutItem, IconSource>(nameof(IconSource));
+            AvaloniaProperty.Register<MenuFlyoutItemBase, IconSource>(nameof(IconSource));
 
         public string Text { get => GetValue(TextProperty); set => SetValue(TextProperty, value); }
         public IconSource IconSource { get => GetValue(IconSourceProperty); set => SetValue(IconSourceProperty, value); }
@@ -37,6 +34,10 @@ namespace FluentAvalonia.UI.Controls
             else if (change.Property == IconSourceProperty)
                 Icon = IconSource?.CreateIconElement();
         }
+    }
+
+    public class MenuFlyoutItem : MenuFlyoutItemBase
+    {
     }
 
     public class ToggleMenuFlyoutItem : MenuFlyoutItem
@@ -83,22 +84,6 @@ namespace FluentAvalonia.UI.Controls
 
     public class MenuFlyoutSubItem : MenuFlyoutItemBase
     {
-        public static readonly StyledProperty<string> TextProperty =
-            AvaloniaProperty.Register<MenuFlyoutSubItem, string>(nameof(Text));
-        public static readonly StyledProperty<IconSource> IconSourceProperty =
-            AvaloniaProperty.Register<MenuFlyoutSubItem, IconSource>(nameof(IconSource));
-
-        public string Text { get => GetValue(TextProperty); set => SetValue(TextProperty, value); }
-        public IconSource IconSource { get => GetValue(IconSourceProperty); set => SetValue(IconSourceProperty, value); }
-
-        protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
-        {
-            base.OnPropertyChanged(change);
-            if (change.Property == TextProperty)
-                Header = Text;
-            else if (change.Property == IconSourceProperty)
-                Icon = IconSource?.CreateIconElement();
-        }
     }
 
     /// <summary>A line between items (a MenuItem whose header is "-", which the theme draws as a separator).</summary>

@@ -19,29 +19,10 @@ using FluentAvalonia.UI.Navigation;
 
 namespace FluentAvalonia.UI.Navigation
 {
-    public enum NavigationMode
-    {
-        New,
-        Back,
-        Forward,
-        Refresh
-    }
-
     public class NavigationEventArgs : EventArgs
     {
-        public NavigationEventArgs(object content, NavigationMode mode, NavigationTransitionInfo info, object parameter, Type sourcePageType)
-        {
-            Content = content;
-            NavigationMode = mode;
-            NavigationTransitionInfo = info;
-            Parameter = parameter;
-            SourcePageType = sourcePageType;
-        }
+        public NavigationEventArgs(Type sourcePageType) => SourcePageType = sourcePageType;
 
-        public object Content { get; }
-        public NavigationMode NavigationMode { get; }
-        public NavigationTransitionInfo NavigationTransitionInfo { get; }
-        public object Parameter { get; }
         public Type SourcePageType { get; }
     }
 }
@@ -55,15 +36,13 @@ namespace FluentAvalonia.UI.Media.Animation
 
     public enum SlideNavigationTransitionEffect
     {
-        FromBottom,
-        FromLeft,
         FromRight,
         FromTop
     }
 
     public class SlideNavigationTransitionInfo : NavigationTransitionInfo
     {
-        public SlideNavigationTransitionEffect Effect { get; set; } = SlideNavigationTransitionEffect.FromBottom;
+        public SlideNavigationTransitionEffect Effect { get; set; }
     }
 }
 
@@ -76,15 +55,10 @@ namespace FluentAvalonia.UI.Controls
 
         public bool IsNavigationStackEnabled { get; set; } = true;
         public Type SourcePageType { get; private set; }
-        public bool CanGoBack => _backStack.Count > 0;
 
         public event EventHandler<NavigationEventArgs> Navigated;
 
         protected override Type StyleKeyOverride => typeof(ContentControl);
-
-        public bool Navigate(Type sourcePageType) => Navigate(sourcePageType, null, null);
-
-        public bool Navigate(Type sourcePageType, object parameter) => Navigate(sourcePageType, parameter, null);
 
         public bool Navigate(Type sourcePageType, object parameter, NavigationTransitionInfo infoOverride)
         {
@@ -92,52 +66,44 @@ namespace FluentAvalonia.UI.Controls
                 throw new ArgumentNullException(nameof(sourcePageType));
             if (IsNavigationStackEnabled && SourcePageType != null)
                 _backStack.Add((SourcePageType, _parameter));
-            Show(sourcePageType, parameter, infoOverride, NavigationMode.New);
+            Show(sourcePageType, parameter);
             return true;
         }
 
         public void GoBack()
         {
-            if (!CanGoBack)
+            if (_backStack.Count == 0)
                 return;
             var (type, parameter) = _backStack[^1];
             _backStack.RemoveAt(_backStack.Count - 1);
-            Show(type, parameter, null, NavigationMode.Back);
+            Show(type, parameter);
         }
 
         private object _parameter;
 
-        private void Show(Type type, object parameter, NavigationTransitionInfo info, NavigationMode mode)
+        private void Show(Type type, object parameter)
         {
             var page = Activator.CreateInstance(type);
             SourcePageType = type;
             _parameter = parameter;
             Content = page;
-            Navigated?.Invoke(this, new NavigationEventArgs(page, mode, info, parameter, type));
+            Navigated?.Invoke(this, new NavigationEventArgs(type));
         }
     }
 
     public enum NavigationViewPaneDisplayMode
     {
         Auto,
-        Left,
-        Top,
-        LeftCompact,
-        LeftMinimal
+        Left
     }
 
     public class NavigationViewItemInvokedEventArgs : EventArgs
     {
-        public object InvokedItem { get; init; }
         public NavigationViewItemBase InvokedItemContainer { get; init; }
-        public bool IsSettingsInvoked { get; init; }
     }
 
     public class NavigationViewSelectionChangedEventArgs : EventArgs
     {
-        public object SelectedItem { get; init; }
-        public NavigationViewItemBase SelectedItemContainer { get; init; }
-        public bool IsSettingsSelected { get; init; }
     }
 
     public class NavigationViewBackRequestedEventArgs : EventArgs
@@ -334,13 +300,9 @@ namespace FluentAvalonia.UI.Controls
             }
             else if (change.Property == SelectedItemProperty)
             {
-                SelectionChanged?.Invoke(this, new NavigationViewSelectionChangedEventArgs
-                {
-                    SelectedItem = SelectedItem,
-                    SelectedItemContainer = SelectedItem as NavigationViewItemBase
-                });
+                SelectionChanged?.Invoke(this, new NavigationViewSelectionChangedEventArgs());
             }
-            else if (change.Property == HeaderProperty || change.Property == AlwaysShowHeaderProperty || change.Property == PaneDisplayModeProperty)
+            else if (change.Property == HeaderProperty || change.Property == AlwaysShowHeaderProperty)
             {
                 UpdateHeader(_header);
             }
@@ -354,9 +316,9 @@ namespace FluentAvalonia.UI.Controls
 
         private void UpdateHeader(Control header)
         {
-            // The header shows when set, and in the left modes only when AlwaysShowHeader is on.
+            // The header shows when it is set and AlwaysShowHeader is on.
             if (header != null)
-                header.IsVisible = Header != null && (AlwaysShowHeader || PaneDisplayMode == NavigationViewPaneDisplayMode.LeftMinimal);
+                header.IsVisible = Header != null && AlwaysShowHeader;
         }
 
         private void OnListTapped(object sender, TappedEventArgs e)
@@ -366,11 +328,7 @@ namespace FluentAvalonia.UI.Controls
             var container = source as NavigationViewItemBase ?? source.FindAncestorOfType<NavigationViewItemBase>();
             if (container == null)
                 return;
-            ItemInvoked?.Invoke(this, new NavigationViewItemInvokedEventArgs
-            {
-                InvokedItem = container.Content,
-                InvokedItemContainer = container
-            });
+            ItemInvoked?.Invoke(this, new NavigationViewItemInvokedEventArgs { InvokedItemContainer = container });
         }
     }
 }

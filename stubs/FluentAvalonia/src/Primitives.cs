@@ -12,7 +12,6 @@ namespace FluentAvalonia.UI.Controls.Primitives
     {
         public ContentDialogHostWindow(ContentDialog dialog)
         {
-            Dialog = dialog;
             Title = dialog.Title as string ?? string.Empty;
             SizeToContent = SizeToContent.WidthAndHeight;
             CanResize = false;
@@ -20,8 +19,6 @@ namespace FluentAvalonia.UI.Controls.Primitives
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             Content = dialog;
         }
-
-        public ContentDialog Dialog { get; }
 
         protected override Type StyleKeyOverride => typeof(Window);
 

@@ -20,10 +20,7 @@ namespace MonoMac.AppKit
     {
         public NSImage(string fileName)
         {
-            FileName = fileName;
         }
-
-        public string FileName { get; }
     }
 }
 
@@ -36,10 +33,7 @@ namespace MonoMac.Foundation
 
         public string ResourcePath { get; }
     }
-}
 
-namespace MonoMac.Foundation
-{
     /// <summary>Named by the app (a using alias); no member is called.</summary>
     public class NSFileManager
     {

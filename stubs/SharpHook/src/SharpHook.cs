@@ -9,7 +9,6 @@ namespace SharpHook.Data
     /// <summary>Virtual key codes of the hook (the modifier keys the app tells apart).</summary>
     public enum KeyCode : ushort
     {
-        VcUndefined = 0,
         VcLeftShift = 0xA0,
         VcRightShift = 0xA1,
         VcLeftControl = 0xA2,

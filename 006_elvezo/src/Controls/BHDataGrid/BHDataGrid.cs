@@ -16,8 +16,8 @@ using Avalonia.VisualTree;
 namespace Avalonia.Controls
 {
     /// <summary>
-    /// The app's data grid: Avalonia's DataGrid with the fork's events (raised with the BH event-args types its
-    /// users take), a Sorted event that tells the new direction, pointer-release and column-resize events, and the
+    /// The app's data grid: Avalonia's DataGrid with the fork's events (CanCellEditing before BeginningEdit, an
+    /// edit-ended event that tells whether Enter ended it), a Sorted event that tells the new direction, pointer-release and column-resize events, and the
     /// scroll-bar switches its views set.
     /// </summary>
     public class BHDataGrid : DataGrid
@@ -42,10 +42,6 @@ namespace Avalonia.Controls
 
         public BHDataGrid()
         {
-            base.BeginningEdit += OnBaseBeginningEdit;
-            base.PreparingCellForEdit += (_, e) =>
-                PreparingCellForEdit?.Invoke(this, new BHDataGridPreparingCellForEditEventArgs(e.Column, e.Row, e.EditingEventArgs, e.EditingElement));
-            base.CellEditEnding += OnBaseCellEditEnding;
             base.CellEditEnded += (_, e) =>
             {
                 var enter = _endedWithEnter;
@@ -54,10 +50,6 @@ namespace Avalonia.Controls
             };
             base.CellPointerPressed += (_, e) =>
                 CellPointerPressed?.Invoke(this, new BHDataGridCellPointerPressedEventArgs(e.Cell, e.Row, e.Column, e.PointerPressedEventArgs));
-            base.ColumnDisplayIndexChanged += (_, e) => ColumnDisplayIndexChanged?.Invoke(this, new BHDataGridColumnEventArgs(e.Column));
-            base.ColumnReordered += (_, e) => ColumnReordered?.Invoke(this, new BHDataGridColumnEventArgs(e.Column));
-            base.LoadingRow += (_, e) => LoadingRow?.Invoke(this, new BHDataGridRowEventArgs(e.Row));
-            base.UnloadingRow += (_, e) => UnloadingRow?.Invoke(this, new BHDataGridRowEventArgs(e.Row));
             Columns.CollectionChanged += (_, e) =>
             {
                 if (e.NewItems != null)
@@ -88,16 +80,9 @@ namespace Avalonia.Controls
 
         /// <summary>Raised first when a cell is about to be edited; cancelling it keeps the cell read-only.</summary>
         public event EventHandler<BHDataGridBeginningEditEventArgs> CanCellEditing;
-        public new event EventHandler<BHDataGridBeginningEditEventArgs> BeginningEdit;
-        public new event EventHandler<BHDataGridPreparingCellForEditEventArgs> PreparingCellForEdit;
-        public new event EventHandler<BHDataGridCellEditEndingEventArgs> CellEditEnding;
         public new event EventHandler<BHDataGridCellEditEndedEventArgs> CellEditEnded;
         public new event EventHandler<BHDataGridCellPointerPressedEventArgs> CellPointerPressed;
         public event EventHandler<BHDataGridCellPointerReleasedEventArgs> CellPointerReleased;
-        public new event EventHandler<BHDataGridColumnEventArgs> ColumnDisplayIndexChanged;
-        public new event EventHandler<BHDataGridColumnEventArgs> ColumnReordered;
-        public new event EventHandler<BHDataGridRowEventArgs> LoadingRow;
-        public new event EventHandler<BHDataGridRowEventArgs> UnloadingRow;
         /// <summary>Raised after the rows were sorted by a column header click.</summary>
         public event EventHandler<BHDataGridColumnSortEventArgs> Sorted;
         /// <summary>Raised while the user drags a column's edge.</summary>
@@ -147,20 +132,11 @@ namespace Avalonia.Controls
                 CanUserResizeColumns = false;
         }
 
-        private void OnBaseBeginningEdit(object sender, DataGridBeginningEditEventArgs e)
+        protected override void OnBeginningEdit(BHDataGridBeginningEditEventArgs e)
         {
-            var args = new BHDataGridBeginningEditEventArgs(e.Column, e.Row, e.EditingEventArgs);
-            CanCellEditing?.Invoke(this, args);
-            if (!args.Cancel)
-                BeginningEdit?.Invoke(this, args);
-            e.Cancel = args.Cancel;
-        }
-
-        private void OnBaseCellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
-        {
-            var args = new BHDataGridCellEditEndingEventArgs(e.Column, e.Row, e.EditingElement, e.EditAction) { Cancel = e.Cancel };
-            CellEditEnding?.Invoke(this, args);
-            e.Cancel = args.Cancel;
+            CanCellEditing?.Invoke(this, e);
+            if (!e.Cancel)
+                base.OnBeginningEdit(e);
         }
 
         private void OnAnyPointerPressed(object sender, PointerPressedEventArgs e)

@@ -1,60 +1,9 @@
 using System;
 using System.ComponentModel;
 using Avalonia.Input;
-using Avalonia.Interactivity;
 
 namespace Avalonia.Controls
 {
-    /// <summary>Raised before a cell enters edit mode (BHDataGrid.CanCellEditing and BeginningEdit).</summary>
-    public class BHDataGridBeginningEditEventArgs : CancelEventArgs
-    {
-        public BHDataGridBeginningEditEventArgs(BHDataGridColumn column, BHDataGridRow row, RoutedEventArgs editingEventArgs)
-        {
-            Column = column;
-            Row = row;
-            EditingEventArgs = editingEventArgs;
-        }
-
-        public BHDataGridColumn Column { get; }
-        public BHDataGridRow Row { get; }
-        /// <summary>The key or pointer event that started the edit (null when started from code).</summary>
-        public RoutedEventArgs EditingEventArgs { get; }
-    }
-
-    /// <summary>Raised once the editing element of a cell exists.</summary>
-    public class BHDataGridPreparingCellForEditEventArgs : EventArgs
-    {
-        public BHDataGridPreparingCellForEditEventArgs(BHDataGridColumn column, BHDataGridRow row, RoutedEventArgs editingEventArgs, Control editingElement)
-        {
-            Column = column;
-            Row = row;
-            EditingEventArgs = editingEventArgs;
-            EditingElement = editingElement;
-        }
-
-        public BHDataGridColumn Column { get; }
-        public BHDataGridRow Row { get; }
-        public RoutedEventArgs EditingEventArgs { get; }
-        public Control EditingElement { get; }
-    }
-
-    /// <summary>Raised before a cell edit is committed or cancelled.</summary>
-    public class BHDataGridCellEditEndingEventArgs : CancelEventArgs
-    {
-        public BHDataGridCellEditEndingEventArgs(BHDataGridColumn column, BHDataGridRow row, Control editingElement, BHDataGridEditAction editAction)
-        {
-            Column = column;
-            Row = row;
-            EditingElement = editingElement;
-            EditAction = editAction;
-        }
-
-        public BHDataGridColumn Column { get; }
-        public BHDataGridRow Row { get; }
-        public Control EditingElement { get; }
-        public BHDataGridEditAction EditAction { get; }
-    }
-
     /// <summary>Raised after a cell edit was committed or cancelled.</summary>
     public class BHDataGridCellEditEndedEventArgs : EventArgs
     {
@@ -107,13 +56,6 @@ namespace Avalonia.Controls
         public PointerReleasedEventArgs PointerReleasedEventArgs { get; }
     }
 
-    /// <summary>A column event (display index changed, reordered).</summary>
-    public class BHDataGridColumnEventArgs : HandledEventArgs
-    {
-        public BHDataGridColumnEventArgs(BHDataGridColumn column) => Column = column;
-        public BHDataGridColumn Column { get; }
-    }
-
     /// <summary>Raised after the rows were sorted by a column.</summary>
     public class BHDataGridColumnSortEventArgs : EventArgs
     {
@@ -143,12 +85,5 @@ namespace Avalonia.Controls
         public BHDataGridColumn Column { get; }
         public double OldValue { get; }
         public double NewValue { get; }
-    }
-
-    /// <summary>A row is loaded or unloaded.</summary>
-    public class BHDataGridRowEventArgs : EventArgs
-    {
-        public BHDataGridRowEventArgs(BHDataGridRow row) => Row = row;
-        public BHDataGridRow Row { get; }
     }
 }

@@ -23,8 +23,6 @@ namespace elvezo.Theme.UI.Controls
             AvaloniaProperty.Register<BHColorPickerButton, Color>(nameof(Color), Colors.White, defaultBindingMode: Avalonia.Data.BindingMode.TwoWay);
         public static readonly StyledProperty<ICommand> ColorChangedCommandProperty =
             AvaloniaProperty.Register<BHColorPickerButton, ICommand>(nameof(ColorChangedCommand));
-        public static readonly StyledProperty<ICommand> CanOpenCommandProperty =
-            AvaloniaProperty.Register<BHColorPickerButton, ICommand>(nameof(CanOpenCommand));
 
         private readonly Border _swatch;
 
@@ -42,21 +40,15 @@ namespace elvezo.Theme.UI.Controls
         public Color Color { get => GetValue(ColorProperty); set => SetValue(ColorProperty, value); }
         /// <summary>Run with the new colour each time the user changes it.</summary>
         public ICommand ColorChangedCommand { get => GetValue(ColorChangedCommandProperty); set => SetValue(ColorChangedCommandProperty, value); }
-        /// <summary>Run with the CanOpen arguments before the picker opens.</summary>
-        public ICommand CanOpenCommand { get => GetValue(CanOpenCommandProperty); set => SetValue(CanOpenCommandProperty, value); }
 
         /// <summary>Raised before the picker opens.</summary>
         public event EventHandler<BHCanOpenEventArgs> CanOpen;
-        /// <summary>Raised after the user changed the colour.</summary>
-        public event EventHandler<ColorChangedEventArgs> ColorChanged;
 
         protected override void OnClick()
         {
             base.OnClick();
             var args = new BHCanOpenEventArgs();
             CanOpen?.Invoke(this, args);
-            if (CanOpenCommand?.CanExecute(args) == true)
-                CanOpenCommand.Execute(args);
             if (args.Cancel)
                 return;
 
@@ -64,7 +56,6 @@ namespace elvezo.Theme.UI.Controls
             view.ColorChanged += (_, e) =>
             {
                 Color = e.NewColor;
-                ColorChanged?.Invoke(this, e);
                 if (ColorChangedCommand?.CanExecute(e.NewColor) == true)
                     ColorChangedCommand.Execute(e.NewColor);
             };
