@@ -21,7 +21,7 @@ namespace elvezo.Database;
 /// Facade over the per-table services and the shared DbContext. Nearly every public method logs
 /// errors and returns an empty or zero result instead of throwing.
 /// </summary>
-public class DBProvider : IDBProvider
+public partial class DBProvider : IDBProvider
 {
     private readonly ISoundService _soundService;
     private readonly IFTSSoundService _ftsSoundService;

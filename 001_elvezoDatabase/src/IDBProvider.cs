@@ -9,7 +9,7 @@ namespace elvezo.Database
     /// Single entry point for catalogue storage. Open takes the connection string, and Close ends
     /// its use.
     /// </summary>
-    public interface IDBProvider
+    public partial interface IDBProvider
     {
         DbFactory DBFactory { get; }
         void Open(string connectionString);

@@ -21,7 +21,7 @@ namespace elvezo.Database
     /// catches exceptions, logs the message and returns an empty list, 0, false or "" instead of
     /// throwing, so those values are ambiguous with real empty results.
     /// </summary>
-    public class LSDBProvider : IDBProvider
+    public partial class LSDBProvider : IDBProvider
     {
         static LSDBProvider _Inst = null;
 

@@ -13,7 +13,6 @@ using Avalonia.Platform;
 using Microsoft.Extensions.Logging;
 using FluentAvalonia.Styling;
 using elvezo.Delegate;
-using Avalonia.Controls.BHDataGrid;
 using elvezo.Model.Tools;
 using System.IO;
 using System.IO.Compression;

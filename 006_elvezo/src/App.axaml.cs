@@ -74,6 +74,9 @@ public partial class App : Application
         
         Utils.LogWrite(LogEventType.Info, "Boot - 03");
         AvaloniaXamlLoader.Load(this);
+        // App.axaml's resources are created when first looked up; the menus read
+        // KeyBindingService.Instance before anything looks it up, so it is created here.
+        Resources.TryGetResource("KeyBindingService", null, out _);
         AddApplicationResources();
         
         Utils.LogWrite(LogEventType.Info, "Boot - 04");
@@ -391,6 +394,8 @@ public partial class App : Application
         Resources["FolderToSourceConverter"] = new FolderToSourceConverter();
         Resources["DragDropButtonPlaceToBooleanConverter"] = new DragDropButtonPlaceToBooleanConverter();
         Resources["GestureConverter"] = new GestureConverter();
+        // The menus and templates look the gesture converter up under this shorter key.
+        Resources["GestureConvert"] = Resources["GestureConverter"];
         Resources["StringToImageSourceConverter"] = new StringToImageSourceConverter();
         Resources["MenuIconConverter"] = new MenuIconConverter();
         Resources["PeekItemTypeToImageSourceConverter"] = new PeekItemTypeToImageSourceConverter();

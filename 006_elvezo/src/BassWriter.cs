@@ -280,7 +280,7 @@ public class BassWriter : INotifyPropertyChanged
 
                         error = Bass.BASS_ErrorGetCode();
                         if (error != 0)
-                            elvezo.Helper.Utils.LogWrite(LogEventType.Verbose, "BassWriter_DoWork: BASS Error" + error, sourceFilePath: "/Users/devuser/Desktop/GitHub/elvezo/elvezo/BassWriter.cs", memberName: "writerWorker_DoWork", sourceLineNumber: 332);
+                            elvezo.Helper.Utils.LogWrite(LogEventType.Verbose, "BassWriter_DoWork: BASS Error" + error, file: "/Users/devuser/Desktop/GitHub/elvezo/elvezo/BassWriter.cs", member: "writerWorker_DoWork", line: 332);
 
                         // Shrinks the last read so it stops near endpos. For example, 3000 bytes
                         // left with a 16384-byte buffer gives a 3000-byte read.
@@ -372,7 +372,7 @@ public class BassWriter : INotifyPropertyChanged
             Bass.BASS_ChannelSetAttribute(writerData.MixStream, BASSAttribute.BASS_ATTRIB_VOL, 1);
             error = Bass.BASS_ErrorGetCode();
             if(error != 0)
-                Utils.DeepLogWrite("BASS ERROR:" + error, sourceFilePath: "/Users/devuser/Desktop/GitHub/elvezo/elvezo/BassWriter.cs", memberName: "writerWorker_DoWork", sourceLineNumber: 456);
+                Utils.DeepLogWrite("BASS ERROR:" + error, file: "/Users/devuser/Desktop/GitHub/elvezo/elvezo/BassWriter.cs", member: "writerWorker_DoWork", line: 456);
 
             // Zero means the encoder failed to start. In that case MissingEncoder is raised
             // instead, and only when an Avalonia app is running.

@@ -1,6 +1,5 @@
 using elvezo.Helper;
 using elvezo.Model;
-using elvezo.Theme.Controls;
 using elvezo.ViewModels;
 using elvezo.WPFSoundVisualizationLib;
 using Newtonsoft.Json;

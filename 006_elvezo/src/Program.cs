@@ -223,7 +223,7 @@ internal class Program
     {
         // Referencing a type from each SVG assembly makes sure both assemblies are loaded before
         // the app's markup needs them.
-        GC.KeepAlive(typeof(Avalonia.Svg.SvgImageExtension).Assembly);
+        GC.KeepAlive(typeof(Avalonia.Svg.Skia.SvgImageExtension).Assembly);
         GC.KeepAlive(typeof(Avalonia.Svg.Skia.Svg).Assembly);
         return AppBuilder.Configure<App>()
             .UseReactiveUI()

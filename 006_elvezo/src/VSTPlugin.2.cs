@@ -226,7 +226,7 @@ namespace elvezo
                 
                 // Call SaveProcessOptionWithCooldown for VST window position changes (normal mode only)
                 if (isClosed == 1 && !elvezo.ViewModels.Tools.ProcessViewModel.IsLoadingPreset)
-                    elvezo.ViewModels.Tools.ProcessViewModel.SaveProcessOptionWithCooldown();
+                    elvezo.ViewModels.Tools.ProcessViewModel.Instance.SaveProcessOptionWithCooldown();
                 
                 // Handle manual VST editor close only when user manually closes, not during programmatic actions
                 if (Scope > 0 && isClosed == 1 && !IsProgrammaticEditorAction)

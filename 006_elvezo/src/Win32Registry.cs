@@ -1,6 +1,6 @@
 using System;
 using Microsoft.Win32;
-using ElveZo;
+using elvezo.Helper;
 
 public class Win32Registry
 {

@@ -4,7 +4,7 @@ using elvezo.Helper;
 
 namespace elvezo.Permission
 {
-    public class Permission
+    public partial class Permission
     {
         [DllImport("libPermissionX.dylib", EntryPoint = "init", CallingConvention = CallingConvention.Cdecl)]
         static extern void init();

@@ -16,7 +16,7 @@ namespace elvezo.License;
 /// it may be used on this machine. Certificates (the offline copy of an activated licence) are
 /// RSA-encrypted with RSACrypto, so only an activated licence can leave one.
 /// </summary>
-public class License
+public partial class License
 {
     /// <summary>The vendor's online licence service (a placeholder host, as the code names it).</summary>
     public const string LicenseServiceUrl = "https://licensing.example/trial-license/check";

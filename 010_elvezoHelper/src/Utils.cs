@@ -77,7 +77,7 @@ namespace elvezo.Helper
         /// <summary>
         /// The deep debug log: written to the log file and the listener only while it is on.
         /// </summary>
-        public static void DeepLogWrite(this string msg, [CallerFilePath] string file = "",
+        public static void DeepLogWrite(string msg, [CallerFilePath] string file = "",
             [CallerMemberName] string member = "", [CallerLineNumber] int line = 0)
         {
             DeepLogWrite(LogEventType.Debug, msg, file, member, line);

@@ -116,7 +116,7 @@ namespace AHD.ID3
                     case TagLib.Id3v2.CommentsFrame c:
                         Frames.Add(new CommentsFrame(id, FramesManager.NameOf(id)) { Text = c.Text ?? "", Description = c.Description ?? "", Language = c.Language ?? "eng" });
                         break;
-                    case TagLib.Id3v2.AttachedPictureFrame p:
+                    case TagLib.Id3v2.AttachmentFrame p:
                         Frames.Add(new AttachedPictureFrame(id, FramesManager.NameOf(id), p.Description)
                         {
                             MIME = p.MimeType,

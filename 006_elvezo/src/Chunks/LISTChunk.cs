@@ -48,6 +48,9 @@ namespace elvezo.Chunks
             Parse();
         }
 
+        /// <summary>The block alignment Align pads to (the app's callers name it so).</summary>
+        public int alignment { get => aligment; set => aligment = value; }
+
         private void Parse()
         {
             if (data == null || len < 4)

@@ -8,18 +8,12 @@ using Avalonia;
 using Avalonia.Input;
 using ReactiveUI;
 using elvezo.Helper;
-using elvezo.DatabaseSupport;
-using elvezo.Manager;
 using elvezo.Model.Enum;
 using elvezo.Model.Menu;
 using elvezo.Models;
 using elvezo.ViewModels;
-using elvezo.ViewModels.Database;
-using elvezo.ViewModels.DetailsPanel;
 using elvezo.ViewModels.Docks;
 using elvezo.ViewModels.Documents;
-using elvezo.ViewModels.DialogViewModels;
-using elvezo.ViewModels.Taglist;
 using elvezo.ViewModels.Tools;
 
 namespace elvezo.MenuBinding
@@ -623,6 +617,8 @@ namespace elvezo.MenuBinding
             list.Add(Options_ResultList_Expand_Rows_Dynamically);
             list.Add(Options_ResultsList_Disable_Split_File_Matching);
             list.Add(Options_ResultsList_Is_AutoComplete);
+            list.Add(Options_ResultsList_Show_Album_Art);
+            list.Add(Options_ResultsList_Show_Mini_Waveforms);
 
             return list;
         }
@@ -651,6 +647,7 @@ namespace elvezo.MenuBinding
             list.Add(Database_Show_Offline_Media);
             list.Add(Database_Remove_Offline_Media);
             list.Add(Database_Remove_Duplicate_Records);
+            list.Add(Database_Show_Unburnt_Records);
 
             if (MainWindowViewModel.Instance.Version > VersionControl.WorkGroupBasic)
             {
@@ -772,6 +769,8 @@ namespace elvezo.MenuBinding
             {
                 list.Add(ViewPanel_Marker_Panel);
             }
+
+            list.Add(ViewPanel_Meter_Panel);
 
             list.Add(new MenuItemSeparatorModel());
 
@@ -1213,6 +1212,22 @@ namespace elvezo.MenuBinding
                 IsChecked = elvezoOptions.Instance.GeneralOption.IsAutoCompleteEditing,
             };
 
+            Options_ResultsList_Show_Album_Art = new CheckMenuItemModel()
+            {
+                Label = "Show Album Art",
+                Gesture = null,
+                IsSelectable = true,
+                IsChecked = elvezoOptions.Instance.GeneralOption.IsShowAlbumArt,
+            };
+
+            Options_ResultsList_Show_Mini_Waveforms = new CheckMenuItemModel()
+            {
+                Label = "Show Mini Waveforms",
+                Gesture = null,
+                IsSelectable = true,
+                IsChecked = elvezoOptions.Instance.GeneralOption.IsShowMiniWaveforms,
+            };
+
             Options_Waveform_Disable_Waveform_Zoom = new MenuItemModel()
             {
                 Label = "Disable Waveform Zoom",
@@ -1406,6 +1421,14 @@ namespace elvezo.MenuBinding
             Database_Show_Offline_Media = new MenuItemModel()
             {
                 Label = "Show 'Offline Media'",
+                Gesture = null,
+                IsSelectable = false,
+                Icon = null,
+            };
+
+            Database_Show_Unburnt_Records = new MenuItemModel()
+            {
+                Label = "Show 'Unburnt Records'",
                 Gesture = null,
                 IsSelectable = false,
                 Icon = null,
@@ -1631,6 +1654,13 @@ namespace elvezo.MenuBinding
                 Icon = "/Assets/Markers/BHMarkerMenuItem.svg",
             };
 
+            ViewPanel_Meter_Panel = new MenuItemModel()
+            {
+                Label = "Meter Panel",
+                Gesture = null,
+                Icon = null,
+            };
+
             ViewPanel_Generator_Panel = new MenuItemModel()
             {
                 Label = "AI Generator",
@@ -1762,6 +1792,8 @@ namespace elvezo.MenuBinding
 
         public CheckMenuItemModel Options_ResultsList_Disable_Split_File_Matching;
         public CheckMenuItemModel Options_ResultsList_Is_AutoComplete;
+        public CheckMenuItemModel Options_ResultsList_Show_Album_Art;
+        public CheckMenuItemModel Options_ResultsList_Show_Mini_Waveforms;
         public MenuItemModel Options_Waveform_Use_Waveform_Caching;
         public MenuItemModel Options_Waveform_Cache_Locally;
         public MenuItemModel Options_Waveform_Disable_Waveform_Zoom;
@@ -1792,6 +1824,7 @@ namespace elvezo.MenuBinding
         public MenuItemModel Database_Create_Import_From_Database;
         public MenuItemModel Database_Remove_Offline_Media;
         public MenuItemModel Database_Show_Offline_Media;
+        public MenuItemModel Database_Show_Unburnt_Records;
         // ** Indexing
         public MenuItemModel Database_Indexing_Rebuild_Indexes;
         public MenuItemModel Database_Indexing_Reset_To_Defaults;
@@ -1824,6 +1857,7 @@ namespace elvezo.MenuBinding
         public MenuItemModel ViewPanel_Rename_Panel;
         public MenuItemModel ViewPanel_Process_Panel;
         public MenuItemModel ViewPanel_Marker_Panel;
+        public MenuItemModel ViewPanel_Meter_Panel;
         public MenuItemModel ViewPanel_CloudPacks_MarketPlace;
         public MenuItemModel ViewPanel_Taglist_Panel;
         public MenuItemModel ViewPanel_Hide_Show_Left_Sidebar;

@@ -3,7 +3,6 @@ using elvezo.Database;
 using elvezo.Helper;
 using elvezo.Model;
 using elvezo.Models.Options;
-using elvezo.Msg;
 using elvezo.Services;
 using elvezo.ViewModels;
 using elvezo.ViewModels.Options;

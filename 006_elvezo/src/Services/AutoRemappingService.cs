@@ -5,9 +5,7 @@ using elvezo.Controls;
 using elvezo.Database;
 using elvezo.Helper;
 using elvezo.Models.Options;
-using elvezo.Theme.Services;
 using DynamicData;
-using Svg.ExCSS;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -33,7 +31,7 @@ namespace elvezo.Services
         /// Because this is async void, the caller learns of completion only through the callback.
         /// The callback still runs, with empty sets, when there is no database provider.
         /// </summary>
-        public static async void GetFolderInfoForRemappingFromDB(Action<HashSet<string>, HashSet<(string, string)>> commpletedAction)
+        public static async void GetFolderInfoForRemappingFromDB(Action<HashSet<string>, HashSet<(string SerialOrVolumeName, string NewLocation)>> commpletedAction)
         {
             FolderInfos.Clear();
             DriveInfos.Clear();

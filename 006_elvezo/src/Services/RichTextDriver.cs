@@ -4,7 +4,8 @@ using Avalonia;
 using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Rendering.SceneGraph;
-using RichTextKit;
+using Topten.RichTextKit;
+using RichTextKit = Topten.RichTextKit;
 using SkiaSharp;
 
 namespace elvezo.Services;

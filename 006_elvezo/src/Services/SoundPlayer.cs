@@ -2937,9 +2937,9 @@ namespace elvezo.Services
         /// <summary>
         /// Builds the output-by-input gain matrix and sets it on MixerVST for playback, or on
         /// writer.MixStream when a writer is given. Each cell is the channel's mute value (0 or 1)
-        /// times its fader gain.
+        /// times its fader gain. An empty path (the default) takes the selected sound.
         /// </summary>
-        public void UpdateMatrix(string path, WriterData writer = null)
+        public void UpdateMatrix(string path = "", WriterData writer = null)
         {
             // Free routing mode uses the toggle grid
             if (_AudioOption.IdxChannelOrder == 3 && !MainWindowViewModel.Instance.IsCopyProcessing) {

@@ -21,19 +21,15 @@ using elvezo.Model.Enums;
 using elvezo.Model.Enum;
 using elvezo.Models.NodeTree;
 using elvezo.Model.Interface;
-using elvezo.Model.SimpleType;
-using elvezo.Model.DataBaseInfo;
 using elvezo.Model.Services;
 
 
 using ReactiveUI;
-using elvezo.Model.FileInfo;
 using elvezo.Views;
 using elvezo.Helper;
 using System.Threading;
 using static System.Runtime.InteropServices.JavaScript.JSType;
 using Avalonia.Controls;
-using Interpreter2010;
 
 
 namespace elvezo.ViewModels

@@ -107,7 +107,7 @@ public class DeviceViewModel : ReactiveObject
 public class LicenseViewModel : ReactiveObject
 {
 
-    public Avalonia.Controls.BHDataGridCell? StatusCell = null;
+    public BHDataGridCell? StatusCell = null;
 
     /// <summary>
     /// Status is assigned through its setter after _license is set, so the expired-trial rule and

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using elvezo.Helper;
-using elvezo.Language;
 using elvezo.License;
 using elvezo.Model;
 using elvezo.Model.Enum;
@@ -323,7 +322,7 @@ namespace elvezo.ViewModels
 
                     // The free edition settings are applied before the free license is made, so
                     // the UI reads free edition limits when the license becomes active.
-                    await MainWindow.Instance.UpdateVersion(VersionControl.USE_FREE_EDITION_SETTINGS, isTrialReset: false);
+                    await MainWindow.Instance.UpdateVersion(VersionControl.USE_FREE_EDITION_SETTINGS);
 
                     // endDate comes from the last active license, so the free license's end date
                     // follows from it; it may be null.

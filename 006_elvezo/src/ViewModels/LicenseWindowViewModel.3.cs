@@ -14,7 +14,6 @@ using System.Reactive.Concurrency;
 using System.Threading;
 using System.Threading.Tasks;
 using Usb.Events;
-using elvezo.Common;
 using elvezo.Helper;
 using elvezo.License;
 using elvezo.Models;

@@ -22,7 +22,6 @@ using System.Reactive.Concurrency;
 using elvezo.Tools;
 using System.Runtime.ExceptionServices;
 using Avalonia.Media.TextFormatting;
-using Avalonia.Controls.BHDataGrid;
 using elvezo.ClickTims;
 using System.Runtime.CompilerServices;
 using elvezo.Database.DataModel;

@@ -8,19 +8,15 @@ using System.Net.Mail;
 using Avalonia.Threading;
 using elvezo.CPM;
 using elvezo.Database;
-using elvezo.EmailManager;
 using elvezo.Helper;
 using elvezo.License;
 using elvezo.Model;
 using elvezo.Models;
-using elvezo.Themes;
-using elvezo.ViewModels.Folders;
 using elvezo.ViewModels.Tools;
 using elvezo.Views;
 using ReactiveUI;
-using static elvezo.Tcp.TCPClient;
 using static System.Net.Mime.MediaTypeNames;
-using static elvezo.Model.Enum;
+using elvezo.Model.Enum;
 using System.Reactive.Concurrency;
 using System.Net.NetworkInformation;
 
@@ -507,7 +503,7 @@ namespace elvezo.ViewModels
                 {
                     // Posted at background priority so the device refresh runs after the current
                     // UI work.
-                    Dispatcher.UIThread.Post(() => BtnDeviceRefresh(), DispatcherPriority.Background);
+                    Dispatcher.UIThread.Post(() => OnRefreshAvailableDevice(), DispatcherPriority.Background);
                 }
             }
 
@@ -524,7 +520,7 @@ namespace elvezo.ViewModels
                 {
                     var deactivatedFolder = Utils.GetDeactivatedLicenseFolder();
                     _fileSystemWatcher.EnableRaisingEvents = false;
-                    Scheduler.Schedule(RxApp.TaskpoolScheduler, () => { ScanDeactivatedLicense(unKnownLicenses, deactivatedFolder); });
+                    Scheduler.Schedule(RxApp.TaskpoolScheduler, () => { HandleNotOfficialLicences(unKnownLicenses, deactivatedFolder); });
                 }
             }
 

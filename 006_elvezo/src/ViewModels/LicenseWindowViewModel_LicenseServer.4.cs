@@ -1,7 +1,5 @@
 using Avalonia.Threading;
-using elvezo.Helper.Utils_SharpHook;
 using elvezo.Helper;
-using elvezo.Helper.Utils_Audio;
 using elvezo.License;
 using elvezo.Model;
 using elvezo.Model.Enums;

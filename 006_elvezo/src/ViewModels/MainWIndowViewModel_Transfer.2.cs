@@ -22,23 +22,13 @@ using elvezo.Services;
 using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Options;
 using elvezo.ViewModels.Tools;
-using bsRemote.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData;
 using ReactiveUI;
-using static elvezo.Helper.FileDropWin;
-using static elvezo.Services.AudioMetadataReader;
-using static elvezo.ViewModels.Documents.TagViewModel;
 using static elvezo.ViewModels.Tools.WaveformViewModel;
-using static elvezo.Views.MoyaView;
-using static elvezo.Models.SoundExtractor;
 using static elvezo.Views.MainWindow;
-using static elvezo.Views.StatusBarView;
-using static elvezo.Views.ToastNotificationBar;
 using static ReactiveUI.ReactiveCommand;
-using Git = elvezo.Models.GitSync;
-using LIB = elvezo.ViewModels.Tools.LibraryViewModel;
 using NET = elvezo.ViewModels.Tools.NodeTreeViewModel;
 
 namespace elvezo.ViewModels
@@ -124,7 +114,7 @@ namespace elvezo.ViewModels
                         this.cloudProgressThread.Interrupt();
                         this.cloudProgressThread = null;
                     }
-                    this.ShowCloudControls(false);
+                    ShowCloudControls(false);
 
                     this.PostDLCmd();
                 }
@@ -617,7 +607,7 @@ namespace elvezo.ViewModels
                     {
                         try
                         {
-                            await CloudDL.Instance.GetCloudFiles(cloudFiles, infoBar, ct);
+                            await DownloadCloudFilesForTransfer(cloudFiles, infoBar, ct);
 
                             // Every downloaded tag is pointed at the cache, including any that
                             // failed. The failures are weeded out next by their missing or empty
@@ -710,7 +700,7 @@ namespace elvezo.ViewModels
 
                             // The download's progress bar is reused for the transfer. This call
                             // runs on the task pool thread.
-                            this.Transfer(new TransferInfo() { infoBar = infoBar }, selectedTagModels, false);
+                            QueueTagFilesForTransfer(selectedTagModels, new TransferInfo() { infoBar = infoBar, filesToTransfer = new Queue<TagModel>(), bFromTagList = false });
                         }
                         catch (OperationCanceledException)
                         {
@@ -847,12 +837,12 @@ namespace elvezo.ViewModels
             // message.
             count = 0;
             var transferInfo = new TransferInfo();
-            // Cancel stops any cloud download and disables transferInfo, which the copy loop
-            // checks.
+            // Cancel stops any cloud download and cancels the writer, whose IsCancelled the copy
+            // loop checks.
             ReactiveCommand<Unit, Unit> disable = ReactiveUI.ReactiveCommand.Create(() =>
             {
                 _cloudTransferCancellationSource?.Cancel();
-                transferInfo.Enabled = false;
+                transferInfo.writer.CancelWrite();
                 transferInfo.infoBar.ProgressText = $"Canceling Transferring...";
                 Utils.SetMark("Copy Cancelled By User", true);
                 Utils.ShowMessageNow($"Cancelling File Transfer... {count}");
@@ -902,7 +892,7 @@ namespace elvezo.ViewModels
             transferInfo.filesToTransfer = new Queue<TagModel>();
             transferInfo.bFromTagList = bFromTagList;
             // The copy runs on the task pool so the UI thread is not blocked.
-            RxApp.TaskpoolScheduler.Schedule(() => Copy(transferInfo, selectedTagModels));
+            RxApp.TaskpoolScheduler.Schedule(() => QueueTagFilesForTransfer(selectedTagModels, transferInfo));
         }
 
         /// <summary>

@@ -1,17 +1,12 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
-using elvezo.Database.Implementation.Repositories;
 using elvezo.Helper;
-using elvezo.Helper.Extensions;
-using elvezo.Helper.MyControls;
 using elvezo.Models;
 using elvezo.Models.Options;
 using elvezo.Model.Enum;
 using elvezo.Services;
-using elvezo.Services.TabularLib;
 using elvezo.ViewModels;
-using elvezo.ViewModels.Models;
 using elvezo.ViewModels.Tools;
 using elvezo.WPFSoundVisualizationLib;
 using DynamicData.Binding;

@@ -4,21 +4,14 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using elvezo.Helper;
 using elvezo.Models;
-using elvezo.Models.DropDown;
-using elvezo.Models.DropDown.MenuItems;
 using elvezo.Models.NodeTree;
 using elvezo.Models.Options;
 using elvezo.Models.Tools;
 using elvezo.Services;
-using elvezo.Services.AmazonS3;
 using elvezo.Tcp;
 using elvezo.Theme;
 using elvezo.ViewModels.Documents;
-using static elvezoUpdater.useful.updaterFunctions;
-using elvezo.ViewModels.Editor;
-using elvezo.ViewModels.MenuItems;
 using elvezo.ViewModels.NodeTree;
-using elvezo.ViewModels.Scripting;
 using elvezo.ViewModels.Tools;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -33,15 +26,11 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using static elvezo.Helper.FileSyncDb;
-using elvezo.Helper.GoogleDrive;
 using Newtonsoft.Json;
 using ReactiveUI;
 using Svg.Skia;
 using MyWaveForm = elvezo.WPFSoundVisualizationLib.WaveformEngine;
-using WPFPlaylist = elvezo.WPFSoundVisualizationLib.Playlist;
 using elvezo.WPFSoundVisualizationLib;
-using elvezo.Services.Updater;
 using elvezo.Views;
 using Avalonia.Platform.Storage;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -55,7 +44,6 @@ using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using elvezo.Model;
 using elvezo.Model.Enum;
-using visSoundpool = elvezo.Models.soundpool.visSoundpool;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 
@@ -427,7 +415,7 @@ namespace elvezo.ViewModels
                         // Paths starting with "<" are drive-tagged scan paths and are only handled
                         // when Version >= 2. A tag other than "<Mac Volume" means the file was
                         // scanned on a PC.
-                        if (ritem.sFullPath.StartsWith("<") && Version >= 2)
+                        if (ritem.sFullPath.StartsWith("<") && Version >= VersionControl.Standard)
                         {
                             if (!ritem.sFullPath.StartsWith("<Mac Volume"))
                             {
@@ -701,7 +689,7 @@ namespace elvezo.ViewModels
                                     if (folders[0].Path.HostNameType != UriHostNameType.Basic)
                                         folderPath = folders[0].Path.LocalPath;
 
-                                    RelinkMissingSplitFile(ResultsViewModel.Instance.SelectedSound, folderPath);
+                                    RelinkMissingSplitFiles(ResultsViewModel.Instance.SelectedSound, folderPath);
                                 }
                             });
                             return;
@@ -711,7 +699,7 @@ namespace elvezo.ViewModels
             }
             QAPViewModel.Instance.IsMashBtnVisible = soundPlayer._IsSplitFiles;
 
-            if (soundPlayer._IsSplitFiles && Version >= 2)
+            if (soundPlayer._IsSplitFiles && Version >= VersionControl.Standard)
             {
                 WaveformViewModel.Instance.bShowSaveBtns = true;
             }

@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.BHDataGridServices;
 using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Layout;

@@ -11,7 +11,6 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
 using Avalonia.Platform;
-using elvezo.Database.Database;
 using elvezo.Helper;
 using elvezo.License;
 using elvezo.Model;
@@ -24,9 +23,7 @@ using elvezo.ViewModels.Tools;
 using elvezo.WPFSoundVisualizationLib;
 using Dock.Model.Mvvm.Controls;
 using FluentAvalonia.UI.Controls;
-using Interpreter2010.Evaluator;
 using ReactiveUI;
-using SharpHook.Native;
 using static System.Net.WebRequestMethods;
 using Task = System.Threading.Tasks.Task;
 

@@ -1,12 +1,12 @@
 using elvezo.Chunks;
 using elvezo.Helper;
+using elvezo.Model.Enum;
 using elvezo.Services;
 using elvezo.ViewModels.Documents;
 using elvezo.WPFSoundVisualizationLib;
 using CommunityToolkit.Mvvm.Messaging;
 using Newtonsoft.Json;
 using ReactiveUI;
-using SharpHook.Data;
 using System;
 using System.Collections.Generic;
 using System.IO;

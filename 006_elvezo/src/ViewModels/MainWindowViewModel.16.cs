@@ -8,12 +8,9 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Reactive.Subjects;
-using Usb.Events;
 using AvaloniaEdit.Document;
 using Avalonia.Layout;
 using elvezo.ViewModels.Tools;
-using SharpHook;
-using LibraryItem = elvezo.Models.Tools.LibraryItem;
 using Un4seen.Bass;
 using elvezo.Models.Tools;
 using elvezo.Chunks;
@@ -22,21 +19,15 @@ using Dock.Model.Controls;
 using Un4seen.Bass.AddOn.Enc;
 using Dock.Model.Core;
 using elvezo.Helper;
-using elvezo.Dialogs;
 using Avalonia.Media;
 using Un4seen.Bass.AddOn.Tags;
-using MsBox.Avalonia;
-using MsBox.Avalonia.Enums;
 using elvezo.WPFSoundVisualizationLib;
 namespace elvezo.ViewModels;
 
 public partial class MainWindowViewModel : ReactiveObject
 {
-    public IRootDock Layout { get; set; }
 
-	private long len = 0;
 
-	public ObservableCollection<ExtractChanModel> extractedChansOld = new ObservableCollection<ExtractChanModel>();
 
     
 	/// <summary>

@@ -16,7 +16,7 @@ using elvezo.Model.Enum;
 using elvezo.Services;
 using elvezo.Theme.UI.Controls;
 using elvezo.Views;
-using MarkerClass;
+using static elvezo.MarkerClass;
 using ReactiveUI;
 using Un4seen.Bass;
 using Un4seen.Bass.AddOn.Enc;
@@ -180,7 +180,7 @@ public partial class MainWindowViewModel : ReactiveObject
 				{
 					trimmedSound.channels = 1L;
 				}
-				MarkersViewModel.Instance.SaveMarkerData(trimmedSound, saveAsPeakFile: false, bIsNewFile: true);
+				MarkersViewModel.Instance.SaveMarkerData(trimmedSound, false, true);
 				soundPlayer.InitBASS();
 				// Auto-play is forced off so the reload does not start playback. It is restored at
 				// the end.
@@ -403,11 +403,11 @@ public partial class MainWindowViewModel : ReactiveObject
 				if (TaglistViewModel.Instance.SelectedSounds.Count == 1)
 				{
 					tags.Add(TaglistViewModel.Instance.SelectedSounds[0].TagModel);
-					CopyFile(tags, null, DoPlay: false);
+					CopyFile(tags, null, false);
 					return;
 				}
 			}
-			CopyFile(null, null, DoPlay: false);
+			CopyFile(null, null, false);
 			return;
 		}
 		WaveformViewModel.Instance.mrkPlayHeadVisible = false;
@@ -519,7 +519,7 @@ public partial class MainWindowViewModel : ReactiveObject
 			}
 			if (!string.IsNullOrEmpty(strChannel))
 			{
-				ExtractWF(strChannel, postBuildAll: false, false);
+				ExtractWF(strChannel, false, false);
 			}
 			if (ctrlDown)
 			{
@@ -651,7 +651,7 @@ public partial class MainWindowViewModel : ReactiveObject
 						if (isSplitFile)
 						{
 							string[] splitPaths = sound.SplitSounds.Select((SoundViewModel x) => x.GetFullPath()).ToArray();
-							splitParam = new SplitWFParams(Enabled: true, "", splitPaths, splitPaths.Length);
+							splitParam = new SplitWFParams(true, "", splitPaths, splitPaths.Length);
 						}
 						WaveformEngine.Instance.BuildWaveformData(sound, cachePath, splitParam);
 						// Polls every 20 ms and adds the nominal wait, not measured time, so a 12

@@ -1,18 +1,13 @@
 using Avalonia.Controls;
-using Avalonia.Controls.BHDataGrid;
 using Avalonia.Media;
 using Avalonia.Reactive;
 using Avalonia.Threading;
-using elvezo.Controllers;
 using elvezo.Helper;
 using elvezo.Model.Enum;
 using elvezo.Models;
 using elvezo.Models.Options;
-using elvezo.Models.Options.Descriptor;
 using elvezo.Services;
 using elvezo.Theme.UI.Controls;
-using elvezo.ViewModels.Controls;
-using elvezo.ViewModels.Criteria;
 using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Options;
 using elvezo.ViewModels.Tools;
@@ -23,7 +18,6 @@ using Dock.Avalonia.Controls;
 using Dock.Model.Controls;
 using Dock.Model.Core;
 using FluentAvalonia.UI.Controls;
-using MacAPIStubs;
 using Microsoft.Extensions.DependencyInjection;
 using ReactiveUI;
 using System;
@@ -37,7 +31,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Un4seen.Bass;
 using Un4seen.Bass.AddOn.Enc;
-using Un4seen.Bass.AddOn.EncOGG;
 
 namespace elvezo.ViewModels
 {

@@ -43,7 +43,6 @@ using System.Threading;
 using System.Web;
 using System.Windows.Input;
 using Usb.Events;
-using Avalonia.Controls.BHDataGrid;
 using static elvezo.MenuBinding.KeyDefines;
 using SharpHook;
 using elvezo.MenuBinding;

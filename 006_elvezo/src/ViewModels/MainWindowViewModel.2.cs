@@ -6,7 +6,6 @@ using System.Reactive.Concurrency;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using elvezo.Core;
 using elvezo.Database;
 using elvezo.Helper;
 using elvezo.Models.Options;
@@ -662,7 +661,7 @@ namespace elvezo.ViewModels
             get => _ProgressDialogIsEnableCancel;
             set => this.RaiseAndSetIfChanged(ref _ProgressDialogIsEnableCancel, value);
         }
-        public void ShowProgressDialog(string title, string content, string subtitle, bool isIndeterminate = true, Action cancelAction = null)
+        public void ShowProgressDialog(string title, string content, string subtitle = "", bool isIndeterminate = true, Action cancelAction = null)
         {
             IsVisibleOverlay = true;
             IsVisibleProgressDialog = true;

@@ -9,16 +9,12 @@ using elvezo.Model.Enum;
 using elvezo.ViewModels.Tools;
 using System.Xml.Serialization;
 
-using static elvezo.Helper.Constants;
 using Avalonia.Threading;
-using static elvezo.Helper.Configs;
 using System.Diagnostics;
 using Svg;
 using System.Reactive.Concurrency;
 using elvezo.ViewModels.Documents;
-using elvezo.Cloud;
 using elvezo.License;
-using ID3;
 using System.Reactive.Disposables;
 using elvezo.Models.Tools;
 using elvezo.Database;
@@ -37,12 +33,9 @@ using elvezo.WPFSoundVisualizationLib;
 using TagLib.Flac;
 using TagLib;
 using File = System.IO.File;
-using elvezo.AudioToolBoxService;
 using ReactiveUI;
 using Avalonia.Controls;
-using Interpreter2010.Functions.Math;
 using System.Reactive.Linq;
-using elvezo.Tcp.Models;
 
 namespace elvezo.ViewModels
 {

@@ -7,30 +7,22 @@ using System.Diagnostics;
 using System.Xml.Serialization;
 using System.ServiceModel.Syndication;
 
-using elvezo.Tcp.Model;
 using elvezo.Tcp;
 using elvezo.Services;
-using elvezo.Engine;
 using elvezo.Model;
 using elvezo.Model.Enum;
 using elvezo.Database;
 using elvezo.Models;
-using elvezo.Log;
 using elvezo.Theme;
-using elvezo.LimitControl;
-using elvezo.Data;
 using elvezo.Helper;
 using elvezo.License;
-using elvezo.License.Interface;
 
 using elvezo.WPFSoundVisualizationLib;
 using Un4seen.Bass;
-using Un4seen.Bass.AddOn.Vst;
 
 using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Tools;
 using elvezo.ViewModels.Options;
-using SharpHook;
 
 using Dock.Model.Mvvm.Controls;
 
@@ -46,14 +38,7 @@ using Avalonia.Controls.Notifications;
 using Avalonia;
 using Avalonia.Input;
 using Avalonia.Media;
-using Serilog;
 using Avalonia.Markup.Xaml;
-using Avalonia.Controls.DataGridHierarchical;
-using Avalonia.Controls.DataGridTextSearch;
-using Avalonia.Controls.DataGridFilter;
-using Avalonia.Controls.DataGridSorting;
-using Avalonia.Controls.DataGridDragDrop;
-using Avalonia.Controls.DataGridExtensions;
 using elvezo.Views;
 
 namespace elvezo.ViewModels
@@ -154,8 +139,8 @@ namespace elvezo.ViewModels
                 }
                 else
                 {
-                    nZoomStart = MyWaveForm.Instance.GetFramePositionFromX(WaveformViewModel.Instance.clkDown, end);
-                    nZoomEnd = MyWaveForm.Instance.GetFramePositionFromX(clkUpRemember, end);
+                    nZoomStart = MyWaveForm.Instance.GetFramePositionFromX(WaveformViewModel.Instance.clkDown, end, -1, -1);
+                    nZoomEnd = MyWaveForm.Instance.GetFramePositionFromX(clkUpRemember, end, -1, -1);
                 }
 
                 //Create zoom rectangle (represented by borHighlightLeft and borHighlightRight)
@@ -180,8 +165,8 @@ namespace elvezo.ViewModels
                 else
                 {
                     //calculate frame rectangle based on total frame count
-                    nLeftCoord = MyWaveForm.Instance.GetFramePositionFromX(0, end);
-                    nRightCoord = MyWaveForm.Instance.GetFramePositionFromX(end, end);
+                    nLeftCoord = MyWaveForm.Instance.GetFramePositionFromX(0, end, -1, -1);
+                    nRightCoord = MyWaveForm.Instance.GetFramePositionFromX(end, end, -1, -1);
                 }
 
                 long startPOS = -1, endPOS = -1;

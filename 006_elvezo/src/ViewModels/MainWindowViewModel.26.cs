@@ -288,7 +288,7 @@ public partial class MainWindowViewModel : ReactiveObject
             int skip = 0;
             while (true)
             {
-                var soundQuery = provider.DBFactory.DbContext.Sound
+                var soundQuery = ((elvezo.Database.Infrastructure.elvezoContext)provider.DBFactory.DbContext).Sound
                     .Where(s => s.channels == 1
                         && !s.path.StartsWith("http")
                         && !s.path.StartsWith("Encrypted"))

@@ -33,12 +33,10 @@ using Dock.Model.Core;
 using elvezo.Helper;
 
 using Microsoft.Extensions.DependencyInjection;
-using Avalonia.Controls.BHDataGrid;
 using Avalonia.VisualTree;
 using elvezo.Tcp;
 using System.Timers;
 using elvezo.License;
-using Usb.Events;
 using Newtonsoft.Json;
 using elvezo.ViewModels.Documents;
 using FluentAvalonia.UI.Controls;
@@ -73,13 +71,14 @@ namespace elvezo.ViewModels
         /// </summary>
         public void ScanForDuplicates()
         {
+            IDBProvider dbProvider = ((App)Application.Current).GetDBProvider();
             if (dbProvider is null) return;
 
             bool isCancel = false;
 
             ChangeProgressDialogValue(0.0);
             ChangeProgressDialogMsg("Scanning for duplicate records...");
-            ShowProgressDialog("Scanning...", new Action(() => {
+            ShowProgressDialog("Scanning...", ProgressDialogContent, "", false, new Action(() => {
                 isCancel = true;
             }));
 
@@ -138,13 +137,14 @@ namespace elvezo.ViewModels
         /// feedback during the operation.</remarks>
         public void ScanForOfflineMedia()
         {
+            IDBProvider dbProvider = ((App)Application.Current).GetDBProvider();
             if (dbProvider is null) return;
 
             bool isCancel = false;
 
             ChangeProgressDialogValue(0.0);
             ChangeProgressDialogMsg("Scanning for missing files...");
-            ShowProgressDialog("Scanning...", new Action(() => {
+            ShowProgressDialog("Scanning...", ProgressDialogContent, "", false, new Action(() => {
                 isCancel = true;
             }));
 
@@ -199,6 +199,7 @@ namespace elvezo.ViewModels
         /// </summary>
         public void FindOfflineMedia()
         {
+            IDBProvider dbProvider = ((App)Application.Current).GetDBProvider();
             RxApp.TaskpoolScheduler.Schedule(async () => {
                 List<long> missingIds = new List<long>();
 
@@ -227,6 +228,7 @@ namespace elvezo.ViewModels
         public async void CheckLicense(List<elvezo.License.License> licenses)
         {
             Utils.LogWrite(LogEventType.Info, "Boot (Check License) - 18");
+            LicenseWindowViewModel vm = LicenseWindowViewModel.Instance;
             if (vm.SelectedServerIndex == 0)
             {
                 if (licenses.Count > 0)

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Input;
 using Avalonia.Threading;
-using elvezo.BH4Services;
 using Dock.Avalonia.Controls;
 using Dock.Model.Core;
 using FluentAvalonia.UI.Controls;
@@ -10,13 +9,10 @@ using System;
 using System.Collections.Immutable;
 using System.ComponentModel;
 using System.Windows.Input;
-using elvezo.HelperClasses;
 using Button = Avalonia.Controls.Button;
 using ToolTip = Avalonia.Controls.ToolTip;
-using elvezo.BH4Classes;
 using elvezo.Model.Menu;
 using System.Reactive;
-using baseDatabaseClasses;
 using System.Reactive.Linq;
 
 namespace elvezo.ViewModels

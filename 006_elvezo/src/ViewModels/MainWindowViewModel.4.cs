@@ -25,7 +25,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using static elvezo.Helper.Utils;
 using WaveformOption = elvezo.Models.Options.WaveformOption;
-using elvezoFactory = elvezo.Dock.Factories.elvezoFactory;
 
 namespace elvezo.ViewModels
 {
@@ -323,11 +322,11 @@ namespace elvezo.ViewModels
 
             CopyFileCommand = ReactiveUI.ReactiveCommand.Create(() =>
             {
-                // On the Collection tab the copy works from the node tree; every other tab uses
-                // CopyFile.
+                // The node-tree copy (CopyFileForNodeTree, left out: its transfer pipeline is not
+                // here) is replaced by CopyFile on every tab.
                 if (TabState == TabStateEnum.Collection)
                 {
-                    CopyFileForNodeTree();
+                    CopyFile();
                 }
                 else
                 {
@@ -392,7 +391,7 @@ namespace elvezo.ViewModels
                     WaveformTimelineViewModel.Instance.UpdateWaveform(true);
                 }
             });
-            RemoveOfflineRecordsCommand = ReactiveUI.ReactiveCommand.Create(() => OnRemoveOfflineMedia());
+            RemoveOfflineRecordsCommand = ReactiveUI.ReactiveCommand.Create(() => { if (CanRunDBOperation(elvezo.Model.Enums.OperationType.EditDatabase)) ScanForOfflineMedia(); });
             DeleteRecordCommand = ReactiveUI.ReactiveCommand.Create(() => OnActionDeleteRecord());
             DeleteFileCommand = ReactiveUI.ReactiveCommand.Create(() => OnActionDeleteFile());
             DeleteFileSilentlyCommand = ReactiveUI.ReactiveCommand.Create(() => OnActionDeleteFileSilently());
@@ -700,8 +699,8 @@ namespace elvezo.ViewModels
             MainMenuService.Instance.Database_Open_Database.Command = OpenDBCommand;
             MainMenuService.Instance.Database_Manage_Database.Command = GotoManageDBCommand;
             MainMenuService.Instance.Database_Remove_Offline_Media.Command = RemoveOfflineRecordsCommand;
-            MainMenuService.Instance.Database_Show_Offline_Media.Command = ReactiveCommand.Create(() => { OnShowOfflineMedia(); });
-            MainMenuService.Instance.Database_Remove_Duplicate_Records.Command = ReactiveCommand.Create(() => { OnRemoveDuplicateRecords(); });
+            MainMenuService.Instance.Database_Show_Offline_Media.Command = ReactiveCommand.Create(() => { FindOfflineMedia(); });
+            MainMenuService.Instance.Database_Remove_Duplicate_Records.Command = ReactiveCommand.Create(() => { if (CanRunDBOperation(elvezo.Model.Enums.OperationType.DatabaseEdit)) ScanForDuplicates(); });
             MainMenuService.Instance.Database_Create_Import_From_Database.Command = ReactiveCommand.Create(() => { OnCreateImportFromDB(); });
             MainMenuService.Instance.Database_Show_Unburnt_Records.Command = ReactiveCommand.Create(() => { OnShowUnburntRecords(); });
 

@@ -38,15 +38,12 @@ using System.Reactive.Concurrency;
 using Avalonia.Controls.Presenters;
 using Avalonia.Metadata;
 using elvezo.Services;
-using elvezo.Helpers;
 using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.NodeTree;
 using elvezo.Views.Documents;
-using elvezo.Views.NodeTrees;
 using System.IO.Compression;
 using System.Collections.Immutable;
 using System.Security.Policy;
-using System.ServiceModel.Channels;
 using Avalonia.Media.Immutable;
 using Avalonia.Remote.Protocol;
 using ReactiveUI;
@@ -57,18 +54,12 @@ using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using elvezo.Base.Helper;
 using elvezo.Database;
 using elvezo.Database.Domain.Entities;
-using elvezo.Database.Helper;
-using elvezo.Database.Transfer;
 using elvezo.MenuBinding;
 using elvezo.Models;
 using elvezo.Models.Options;
-using elvezo.Theme.Interfaces;
-using elvezo.Validation;
 using elvezo.ViewModels.Options;
-using elvezo.ViewModels.Settings;
 using elvezo.ViewModels.Tools;
 using elvezo.Views;
 using elvezo.Views.Options;
@@ -76,132 +67,20 @@ using elvezo.Views.Tools;
 using Dock.Model.Mvvm.Controls;
 using FluentAvalonia.UI.Controls;
 using Microsoft.Extensions.DependencyInjection;
-using MessageBox = elvezo.Views.MessageBox;
 using elvezo.MenuBinding;
 using elvezo.Model.Enum;
 using Avalonia.Threading;
-using elvezo.Model.Io;
 using elvezo.Model.Menu;
-using elvezo.Enum;
 using elvezo.License;
 using elvezo.Model.Services;
 using elvezo.Model.Enums;
-using elvezo.WordNetExtension;
-using elvezo.AI;
 using FluentAvalonia.UI.Controls;
-using Models.Reaper;
 
 namespace elvezo.ViewModels;
 
 public partial class MainWindowViewModel : ReactiveObject
 {
     #region Events
-
-    public void OnRemoveOfflineMedia()
-    {
-        if (Instance.IsDBProcessing())
-            return;
-
-        if (!UserSessionManager.Instance.CanPerformOperation(OperationType.EditDatabase))
-        {
-            var message = UserSessionManager.Instance.GetPermissionDeniedMessage(OperationType.EditDatabase);
-            Utils.ShowInfoMessage(LogEventType.Warning, "Permission Denied:", message);
-            return;
-        }
-
-        soundPlayer.Pause();
-        var dbProvider = ((App)Application.Current).GetDBProvider();
-        var strTitle = "Detecting Offline Media:";
-        var strText = "Scanning Records...";
-        var isCancel = false;
-        // The cancel callback only sets isCancel, which the scan loop reads before each row.
-        ShowProgressDialog(strTitle, strText, "scanning...", false, () => isCancel=true);
-        ProgressDialogIsEnableCancel = false;
-        var missingids = new List<long>();
-        // Scanning runs on the task pool. Every dialog update goes back through
-        // RxApp.MainThreadScheduler.
-        Scheduler.Schedule(RxApp.TaskpoolScheduler, () =>
-        {
-            // @Performance-Sensitive: use a simple select (only 4 specified columns to retrieve)
-            var inRows = dbProvider.Sound.AsNoTracking().Select(s => new { s.Id, s.Filename, s.FileModified, s.IsVirtual }).ToList();
-            var idCount = (long)inRows.Count;
-            foreach (var inRow in inRows)
-            {
-                if (isCancel)
-                    break;
-
-                // Virtual records (IsVirtual not 0) are never checked on disk. Only rows with
-                // IsVirtual == 0 can be reported missing.
-                if (inRow.IsVirtual == 0 && !File.Exists(inRow.Filename))
-                    missingids.Add(inRow.Id);
-
-                var id = inRow.Id;
-                RxApp.MainThreadScheduler.Schedule(() =>
-                {
-                    ProgressDialogModel.Text1 = $"Filenames Checked: {id} of {idCount}";
-                    ProgressDialogModel.Text2 = $"Offlines Detected: {missingids.Count}";
-                    // Progress is the row's Id, not its position, set against the row count. With
-                    // Ids 1 to 500 and 500 rows, the last row shows 500 of 500.
-                    ProgressDialogModel.Progress = id;
-                    ProgressDialogModel.ProgressMax = idCount;
-                });
-            }
-
-            // Blocks this pool thread until both view models exist, polling every 300 ms with no
-            // time limit, because the result step below calls NodeTreeViewModel.Instance.
-            while (GridTabControlViewModel.Instance == null || NodeTreeViewModel.Instance == null)
-            {
-                Thread.Sleep(300);
-            }
-
-            RxApp.MainThreadScheduler.Schedule(() =>
-            {
-                HideProgressDialog();
-                
-                string missingFilenames = ""; 
-                if (missingids.Count > 0)
-                {
-                    // Full records are loaded only when something is missing, just to collect
-                    // their filenames one per line.
-                    var missingsounds = dbProvider.Sound.Where(s => missingids.Contains(s.Id)).ToList();
-                    missingsounds.ForEach(m => missingFilenames += m.Filename + "\n");
-                }
-                
-                var okmessage = ((missingids.Count == 0) ? "Totally fine. None were missing.\n\n" : ""); 
-                // Only 1 to 99 missing records add the Offline node. Zero and 100 or more both
-                // take the else branch and show its info message.
-                if (missingids.Count > 0 && missingids.Count < 100)
-                {
-                    NodeTreeViewModel.Instance.AddOfflineNodeTreeOption();
-                }
-                else
-                {
-                    okmessage += $"Aborted Adding the Offlines Node in the NodeTree.\n\nYou are trying to add {missingids.Count} missing records and we assumed that can't be right as a Node.";
-
-                    Utils.ShowInfoMessage($"{missingids.Count} Offline(s) NOT ADDED to your NodeTree", okmessage, 30000, true);
-
-                    // At 100 or more, the filenames are written to RemoveOfflineRecords.txt in the
-                    // scripts folder, replacing any earlier file of that name.
-                    if (missingids.Count > 0 && missingids.Count >= 100)
-                    {
-                        var docPath = Utils.GetScriptsFolder("/RemoveOfflineRecords.txt");
-                        
-                        File.WriteAllText(docPath, missingFilenames);
-                        
-                        var message = $"We don't think those should be ALL Orphans, that's too many to be added as children AND we don't like to crash or freeze the program...\n\n";
-                        message += $"You need to go to '{Utils.GetScriptsFolder()}' and look at the\n";
-                        message += $"'RemoveOfflineRecords.txt' document to see what Sound Ids\n";
-                        message += $"were NOT found to be associated with an existing file.\n\n";
-                        message += $"You can manually remove all {missingids.Count} of those Missing File reords with lua scripts";
-
-                        Utils.ShowMessage(LogEventType.Warning, $"{missingids.Count} Offlines. That's Too Many to Display.", message);
-                    }
-                }
-                return;
-            });
-            return;
-        });
-    }
 
 	private void OnGotoManageDBOption()
 	{
@@ -265,7 +144,7 @@ public partial class MainWindowViewModel : ReactiveObject
 
         // Calls without ?. need their instance to exist already. Calls with ?. are skipped when it
         // is missing.
-        ResultsViewModel.Instance.UpdateVersiono(Version);
+        ResultsViewModel.Instance.UpdateVersion(Version);
 		DetailsViewModel.Instance.UpdateVersion(Version);
 		NodeTreeViewModel.Instance.UpdateVersion(Version);
 		WaveformViewModel.Instance.UpdateVersion(Version);
@@ -280,7 +159,7 @@ public partial class MainWindowViewModel : ReactiveObject
         ManageDBOptionViewModel.Instance?.UpdateVersion(Version);
         ProcessViewModel.Instance?.UpdateVersion(Version);
 		InfoStripViewModel.Instance?.UpdateVersion(Version);
-		KeyBindingService.UpdateVersion(Version);
+		KeyBindingService.Instance.UpdateVersion(Version);
 		ImportWindowViewModel.Instance.UpdateVersion(Version);
 		TeamsOptionViewModel.Instance.UpdateVersion(Version);
 
@@ -830,137 +709,6 @@ public partial class MainWindowViewModel : ReactiveObject
 		}
 	}
 
-	#region DetectSplit
-	public void DetectSplitFilesFromOlderDB()
-	{
-        DetectSplitParams.Reset();
-        ShowProgressDialog("Now Detecting Split Files...", "This may take a while to group and link them to a virtual record in the DB.", "Please be Patient...", true);		
-		
-		Scheduler.Schedule(RxApp.TaskpoolScheduler, () => 
-		{
-		
-			// Soundminer
-			var smCnt = 0;
-			var vSounds = DBUtils.From<Sound>().Where(s => s.IsVirtual == 1).Select().Cast<Sound>().ToList();
-			foreach (var vsound in vSounds)
-			{
-				// Records are virtualized again only when IsController() is true, but progress
-				// advances for each one.
-				if (IsController())
-				{
-					DBUtils.DoVirtualize(vsound);
-					smCnt++;
-				}
-
-				Scheduler.Schedule(RxApp.MainThreadScheduler, () => 
-				{
-					ProgressDialogModel.Text1 = $"Clean Metadata: {vsound.Filename} Complete...";
-					ProgressDialogModel.Text2 = $"Total SM Clean: {smCnt}";
-					ProgressDialogModel.Progress += 1;
-					ProgressDialogModel.ProgressMax = vSounds.Count - 1;
-				});
-			}
-			
-			
-			// Mega Files
-			var megaGroupPrefixs = DBUtils.DetectMegaMasterFileGroupsFromOlderDB();
-			// Each detector that finds groups overwrites PostProcessedPrefixMatches, so afterwards
-			// it holds the last non-empty result in this order.
-			if (megaGroupPrefixs.Count > 0)
-			{
-				DetectSplitParams.PostProcessedPrefixMatches = megaGroupPrefixs;
-				DBUtils.DoVirtualizeLinksFromPrefixsFromOlderDB(megaGroupPrefixs.ToList(), (t1, t2, cnt, max) => Scheduler.Schedule(RxApp.MainThreadScheduler, () => 
-				{
-					ProgressDialogModel.Text1 = t1;
-					ProgressDialogModel.Text2 = t2;
-					ProgressDialogModel.Progress = cnt;
-					ProgressDialogModel.ProgressMax = max;
-				}));
-			}
-            
-		        
-			// Generic Left/Right Files
-			var postProcMatches = DBUtils.DetectVirtualPostProcessedGroupsLeftRightFromOlderDB();
-			if (postProcMatches.Count > 0)
-			{
-				DetectSplitParams.PostProcessedPrefixMatches = postProcMatches;
-				DBUtils.DoVirtualizeLinksFromPrefixsFromOlderDB(postProcMatches.ToList(), (t1, t2, cnt, max) => Scheduler.Schedule(RxApp.MainThreadScheduler, () => 
-				{
-					ProgressDialogModel.Text1 = t1;
-					ProgressDialogModel.Text2 = t2;
-					ProgressDialogModel.Progress = cnt;
-					ProgressDialogModel.ProgressMax = max;
-				}));
-			}
-			
-			
-			// Generic Radio Suffix or Prefix
-			var radioSplits = DBUtils.DetectRadioSplitGroupsFromOlderDB();
-			if (radioSplits.Count > 0)
-			{
-				DetectSplitParams.PostProcessedPrefixMatches = radioSplits;
-                DBUtils.DoVirtualizeLinksFromPrefixsFromOlderDB(radioSplits.ToList(), (t1, t2, cnt, max) => Scheduler.Schedule(RxApp.MainThreadScheduler, () => 
-				{
-					ProgressDialogModel.Text1 = t1;
-					ProgressDialogModel.Text2 = t2;
-					ProgressDialogModel.Progress = cnt;
-					ProgressDialogModel.ProgressMax = max;
-				}));
-			}
-			
-			
-			// Generic Partial Files from Paid Sources
-			var partialFileGroups = DBUtils.DetectPartialFileGroupsFromOlderDB();
-			if (partialFileGroups.Count > 0)
-			{
-				DetectSplitParams.PostProcessedPrefixMatches = partialFileGroups;
-                DBUtils.DoVirtualizeLinksFromPrefixsFromOlderDB(partialFileGroups.ToList(), (t1, t2, cnt, max) => Scheduler.Schedule(RxApp.MainThreadScheduler, () => 
-				{
-					ProgressDialogModel.Text1 = t1;
-					ProgressDialogModel.Text2 = t2;
-					ProgressDialogModel.Progress = cnt;
-					ProgressDialogModel.ProgressMax = max;
-				}));
-			}
-			
-			
-			// Sample-Accurate Split Files
-			var samplAccuSplits = DBUtils.DetectSampleAccurateSplitGroupsFromOlderDB();
-			if (samplAccuSplits.Count > 0)
-			{
-				DetectSplitParams.PostProcessedPrefixMatches = samplAccuSplits;
-                DBUtils.DoVirtualizeLinksFromPrefixsFromOlderDB(samplAccuSplits.ToList(), (t1, t2, cnt, max) => Scheduler.Schedule(RxApp.MainThreadScheduler, () => 
-				{
-					ProgressDialogModel.Text1 = t1;
-					ProgressDialogModel.Text2 = t2;
-					ProgressDialogModel.Progress = cnt;
-					ProgressDialogModel.ProgressMax = max;
-				}));
-			}
-			
-			
-			// Timestamp/Midnight split Files
-			var groups = DBUtils.DetectMidnightSplitGroupsFromOlderDB();
-			if (groups.Count > 0)
-			{
-				DetectSplitParams.PostProcessedPrefixMatches = groups;
-				DBUtils.DoVirtualizeLinksFromPrefixsFromOlderDB(groups.ToList(), (t1, t2, cnt, max) => Scheduler.Schedule(RxApp.MainThreadScheduler, () => 
-				{
-					ProgressDialogModel.Text1 = t1;
-					ProgressDialogModel.Text2 = t2;
-					ProgressDialogModel.Progress = cnt;
-					ProgressDialogModel.ProgressMax = max;
-				}));
-			}
-			
-			// Closed only after all detectors finish; nothing here checks for a cancel.
-			Scheduler.Schedule(RxApp.MainThreadScheduler, () => 
-			{
-				HideProgressDialog();
-			});
-		});
-	}
-	#endregion
 
 	private void OnFocusSearchBox()
 	{

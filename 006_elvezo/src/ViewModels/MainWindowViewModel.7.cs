@@ -13,12 +13,9 @@ using elvezo.Models.Options;
 using elvezo.Services;
 using elvezo.Tcp;
 using elvezo.ViewModels.Documents;
-using elvezo.ViewModels.MetadataTemplates;
 using elvezo.ViewModels.Tools;
 using elvezo.Views;
 using ReactiveUI;
-using SharpHook;
-using SharpHook.Native;
 using System;
 using System.Collections.Concurrent;
 using System.ComponentModel;
@@ -285,7 +282,7 @@ namespace elvezo.ViewModels
                 await Task.Delay(500);
 
                 await Dispatcher.UIThread.InvokeAsync(() => ProgressDialogSubTitle = "Stopping session timers...");
-                StopSessionTimers(makeReAvailable: true);
+                StopSessionTimers(isClosing: true);
                 StopBackupTimer();
                 
                 Utils.LogWrite("OnMainWindow_Closing: 01");

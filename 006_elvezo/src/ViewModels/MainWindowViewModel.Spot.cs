@@ -5,7 +5,6 @@ using elvezo.Model.Enum;
 using elvezo.Models;
 using elvezo.Permission;
 using elvezo.Services;
-using Interpreter2010;
 using ReactiveUI;
 using System;
 using System.Diagnostics;

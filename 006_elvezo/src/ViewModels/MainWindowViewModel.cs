@@ -6,7 +6,7 @@ using elvezo.Model;
 using elvezo.Model.Enum;
 using elvezo.Model.Menu;
 using elvezo.Model.Services;
-using elvezo.Services.bass;
+using elvezo.Services;
 using elvezo.Theme.UI.Controls;
 using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Options;
@@ -563,7 +563,7 @@ namespace elvezo.ViewModels
 
 		private int hdsp;
 		private float attrValue;
-		private DSPPROC myDSPProc;
+		private bass.DSPPROC myDSPProc;
 		public int recordStream = 0;
 		public bool bExtractFlag;
 		public bool IsHttp;
@@ -828,11 +828,11 @@ namespace elvezo.ViewModels
 				.Select(x => x.EventArgs);
 
 			// RenamedEventArgs derives from FileSystemEventArgs, so all three streams merge into
-			// one. ObserveOn puts OnDBFileChanged on the UI thread, because watcher events arrive
+			// one. ObserveOn puts OnDatabaseFolderChanged on the UI thread, because watcher events arrive
 			// on pool threads.
 			Observable.Merge<FileSystemEventArgs>(created, deleted, renamed)
 				.ObserveOn(RxApp.MainThreadScheduler)
-				.Subscribe(OnDBFileChanged);
+				.Subscribe(OnDatabaseFolderChanged);
 
 			// Raising is enabled only after the subscription is attached, so no event arrives
 			// before a handler exists.

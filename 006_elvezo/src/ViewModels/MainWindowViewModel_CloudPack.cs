@@ -12,7 +12,6 @@ using System.Linq;
 using System.Reactive.Concurrency;
 using System.Threading;
 using Un4seen.Bass;
-using static elvezo.Database.Data;
 
 namespace elvezo.ViewModels
 {

@@ -212,7 +212,7 @@ public partial class MainWindowViewModel
 			if (postDLCmd == "")
 				return;
 
-			RxApp.MainThreadScheduler.Schedule(RunPostDLCmd);
+			RxApp.MainThreadScheduler.Schedule(RunPostDownloadCommand);
 		}
 
 		private int GetTransferSampleRate()
@@ -732,7 +732,7 @@ except Exception as e:
 				TagModel tagModel = filesToReferenceForSpot.Dequeue();
 				string desc = descriptionsToSpot.Dequeue();
 				long spotSampleRate = tagModel.sample_rate;
-				GetTransferSampleRate(spotSampleRate);
+				GetTransferSampleRate((int)spotSampleRate);
 
 				// When the option below is off, the description is replaced by the file name,
 				// which keeps its diacritics.

@@ -12,15 +12,15 @@ using elvezo.ViewModels.Options;
 using elvezo.ViewModels.Tools;
 using CommunityToolkit.Mvvm.Messaging;
 using FluentAvalonia.UI.Controls;
-using Usb.Events;
 using ReactiveUI;
 using Dispatcher = Avalonia.Threading.Dispatcher;
+using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using Task = System.Threading.Tasks.Task;
 using TagLib;
 using Window = Avalonia.Controls.Window;
-using ProcessParser = elvezo.Helper.ProcessParser;
-using DiskUsage = elvezo.Helper.DiskUsage;
 using System.Net.Http;
 using Path = System.IO.Path;
 using File = System.IO.File;
@@ -166,7 +166,7 @@ public partial class MainWindowViewModel : ReactiveObject
             if (!isForceRef) {
                 Helper.Utils.DeepLogWrite("SpotToTrack(): Starting node tree copy operation");
                 IsSpotting = true;
-                CopyFileForNodeTree(() => {
+                CopyFile(null, () => {
                     SpotToTargetApp();
                 });
             }

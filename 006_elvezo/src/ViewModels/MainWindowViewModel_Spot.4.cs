@@ -13,7 +13,6 @@ using elvezo.Helper;
 using elvezo.Model;
 using elvezo.Model.Enum;
 using elvezo.Permission;
-using elvezo.Securities;
 using elvezo.Services;
 using ReactiveUI;
 using Avalonia.Controls;
@@ -26,10 +25,8 @@ using Avalonia.Threading;
 using elvezo.Views;
 using elvezo.ViewModels.Options;
 using elvezo.ViewModels.Tools;
-using elvezo.Helpers;
 using elvezo.Models;
 using elvezo.Models.Options;
-using SharpHook.Data;
 
 namespace elvezo.ViewModels;
 

@@ -3,13 +3,11 @@ using Avalonia.Styling;
 using elvezo.Controls;
 using elvezo.Database;
 using elvezo.Helper;
-using elvezo.Logic;
 using elvezo.Model;
 using elvezo.Model.Enum;
 using elvezo.Models;
 using elvezo.Permission;
 using elvezo.Services;
-using elvezo.Services.macOSMiscService;
 using elvezo.ViewModels.Dialogs;
 using elvezo.ViewModels.Options;
 using elvezo.ViewModels.Tools;
@@ -17,9 +15,7 @@ using elvezo.Views;
 using CommunityToolkit.Mvvm.Input;
 using Dock.Model.Controls;
 using Dock.Model.Core;
-using Dock.Model.ReactiveUI.Controls;
 using FluentAvalonia.Interop.Win32;
-using Interpreter2010;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 using ReactiveUI;
@@ -36,7 +32,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text;
 using System.Threading;
-using static elvezo.Services.macOSMiscService.XmlToModelService;
 
 namespace elvezo.ViewModels
 {

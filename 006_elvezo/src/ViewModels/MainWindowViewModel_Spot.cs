@@ -66,7 +66,7 @@ public partial class MainWindowViewModel : ReactiveObject
 			filesDrag.Clear( );
 
 			if (isForceRef == false) {
-				CopyFileForNodeTree(( ) =>
+				CopyFile(null, ( ) =>
 				{
 					XferToTargetApp( );
 				});

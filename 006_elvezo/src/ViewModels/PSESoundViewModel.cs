@@ -1,12 +1,9 @@
 using System;
 using System.Reactive;
 using System.Reactive.Linq;
-using elvezo.CommonTools;
 using elvezo.Models;
 using elvezo.ViewModels.Documents;
-using elvezo.ViewModels.Documents.PreviewItemViewModels;
 using elvezo.Model.Enum;
-using elvezo.Attributes;
 using ReactiveUI;
 
 namespace elvezo.ViewModels

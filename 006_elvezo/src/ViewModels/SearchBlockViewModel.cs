@@ -1,12 +1,10 @@
 using Avalonia.Media;
 using Avalonia.Svg.Skia;
 using Avalonia.Themes.Fluent;
-using elvezo.DataAccess;
 using elvezo.Helper;
 using elvezo.Models;
 using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Tools;
-using elvezo.ViewModels.Utils;
 using elvezo.Model;
 using elvezo.Model.Enum;
 using ReactiveUI;

@@ -6,8 +6,6 @@ using Avalonia.Media.Imaging;
 using elvezo.Database;
 using elvezo.Views;
 using ReactiveUI;
-using Usb.Events;
-using static elvezo.Utils;
 
 namespace elvezo.ViewModels;
 

@@ -16,7 +16,6 @@ using System.IO.Pipes;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Concurrency;
-using elvezo.AvaloniaView.PanelViewModels;
 using FluentAvalonia.Styling;
 using static System.Net.Mime.MediaTypeNames;
 using Un4seen.Bass;
@@ -26,9 +25,6 @@ using elvezo.Theme.UI.Controls;
 using elvezo.Helper;
 using elvezo.Services;
 using elvezo.Models.Options;
-using ID3;
-using ID3.ID3v2Frames.TextFrames;
-using Un4seen.BassAsio;
 
 
 namespace elvezo.ViewModels;

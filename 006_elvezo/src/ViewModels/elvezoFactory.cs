@@ -294,7 +294,7 @@ namespace elvezo.ViewModels
                 // VST rack is enabled. Clearing IsFirstScan blocks later scans.
                 if(e.Dockable is ProcessViewModel && ProcessViewModel.Instance.IsFirstScan && ProcessViewModel.Instance.IsVSTRackEnabled)
                 {
-                    ProcessViewModel.Instance.ScanVST(true);
+                    ProcessViewModel.Instance.ScanVST();
                     ProcessViewModel.Instance.IsFirstScan = false;
                 }
             }

@@ -1,12 +1,9 @@
-using avaloniaExtensions;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
-using elvezo.Enums;
 using elvezo.Helper;
 using elvezo.Models;
 using elvezo.ViewModels;
-using elvezo.ViewModels.Files;
 using elvezo.ViewModels.Tools;
 using System;
 using System.Threading.Tasks;
@@ -18,7 +15,7 @@ namespace elvezo.Views
     {
         public MainWindow()
         {
-            
+            Instance = this;
             InitializeComponent();
 
             var currentProcess = System.Diagnostics.Process.GetCurrentProcess();
@@ -75,7 +72,7 @@ namespace elvezo.Views
             };
 
             //PSE URLを受 け取って処理するメソッド
-            if (Application.Current?.TryGetFeature<IActivatableLifetime>() is { } activatableLifetime)
+            if (Application.Current?.TryGetFeature(typeof(IActivatableLifetime)) is IActivatableLifetime activatableLifetime)
             {
                 activatableLifetime.Activated += (s, a) =>
                 {
@@ -108,7 +105,7 @@ namespace elvezo.Views
             await Task.Delay(300);
 
             Utils.LogWrite(LogEventType.Info, "Boot - 11");
-            MainWindowViewModel.Instance.CheckLicense(bInitialCheck: true);
+            MainWindowViewModel.Instance.CheckLicense(true);
 
             Utils.LogWrite(LogEventType.Info, "Boot - 12");
             // The dock is built only after CheckLicense returns.

@@ -1,3 +1,5 @@
+using System;
+using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -79,7 +81,7 @@ public partial class MainWindow : Window
             && Models.elvezoOptions.Instance.NodeTreeOption.IsUCSPanel)
         {
             // The Contains check stops UCS from being added a second time when this runs again.
-            if (!ViewModels.Tools.NodeTreeViewModel.Instance.NodeTrees.Contains("UCS"))
+            if (!ViewModels.Tools.NodeTreeViewModel.Instance.NodeTrees.ContainsKey("UCS"))
             {
                 ViewModels.Tools.NodeTreeViewModel.Instance.NodeTrees.Add("UCS", ViewModels.elvezoFactory.Instance.UCSTree);
             }
@@ -125,11 +127,6 @@ public partial class MainWindow : Window
         }
     }
 
-    protected override async void OnOpened(EventArgs e)
-    {
-        base.OnOpened(e);
-    }
-    
     protected override void OnClosed(EventArgs e)
     {
         base.OnClosed(e);
@@ -414,7 +411,7 @@ public partial class MainWindow : Window
             var focusedElement = Avalonia.Controls.TopLevel.GetTopLevel(this)?.FocusManager?.GetFocusedElement();
             
             // Don't trigger if user is typing in a TextBox or AutoCompleteBox
-            if (focusedElement is not TextBox && focusedElement is not Theme.UI.Controls.AutoCompleteBox)
+            if (focusedElement is not TextBox && focusedElement is not elvezo.Theme.UI.Controls.AutoCompleteBox)
             {
                 ViewModels.Tools.SearchBarViewModel.Instance?.MicCommand.Execute(null);
                 // The event is marked handled only when the mic was triggered. While typing, the V

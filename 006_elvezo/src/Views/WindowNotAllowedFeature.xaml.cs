@@ -6,7 +6,7 @@ using elvezo.ViewModels;
 
 namespace elvezo.Views;
 
-public class WindowNotAllowedFeature : Window
+public partial class WindowNotAllowedFeature : Window
 {
     public WindowNotAllowedFeature()
     {
@@ -27,12 +27,5 @@ public class WindowNotAllowedFeature : Window
     private void WindowNotAllowedFeature_Opened(object sender, System.EventArgs e)
     {
         MainWindowViewModel.Instance.IsVisibleOverlay = true;
-    }
-    public void InitializeComponent(bool loadXaml = true, bool attachDevTools = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

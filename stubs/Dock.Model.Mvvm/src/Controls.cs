@@ -14,6 +14,10 @@ namespace Dock.Model.Mvvm.Controls
 {
     public class Tool : DockableBase, ITool, IDocument
     {
+        private bool _isVisibleTabItem = true;
+
+        /// <summary>The customised Dock's switch for showing the tool's tab in its tab strip.</summary>
+        public bool IsVisibleTabItem { get => _isVisibleTabItem; set => SetProperty(ref _isVisibleTabItem, value); }
     }
 
     public class Document : DockableBase, IDocument

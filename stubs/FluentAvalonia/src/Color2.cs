@@ -43,6 +43,9 @@ namespace FluentAvalonia.UI.Media
             return FromHslUnit(h, s, Math.Clamp(l + l * amount, 0f, 1f), A);
         }
 
+        /// <summary>The same colour with the given alpha (0-255).</summary>
+        public Color2 WithAlpha(int alpha) => new(R, G, B, (byte)Math.Clamp(alpha, 0, 255));
+
         public static implicit operator Color(Color2 c) => Color.FromArgb(c.A, c.R, c.G, c.B);
         public static implicit operator Color2(Color c) => new(c.R, c.G, c.B, c.A);
 

@@ -10,8 +10,8 @@ namespace elvezo.Chunks.Writers
     {
         NONE = 0,
         NOTE = 1u << 0,
-        SPEED_TIMECODE_RATE = 1u << 1,
-        SPEED_TIMECODE_FLAG = 1u << 2,
+        TIMECODE_RATE = 1u << 1,
+        TIMECODE_FLAG = 1u << 2,
         PROJECT = 1u << 3,
         TAPE = 1u << 4,
         SCENE = 1u << 5,

@@ -37,6 +37,30 @@ namespace Avalonia.Controls
         public static readonly StyledProperty<bool> CanUserAddRowsProperty =
             AvaloniaProperty.Register<BHDataGrid, bool>(nameof(CanUserAddRows));
 
+        public static readonly StyledProperty<Avalonia.Controls.Templates.IDataTemplate> ToggleRowTemplateProperty =
+            AvaloniaProperty.Register<BHDataGrid, Avalonia.Controls.Templates.IDataTemplate>(nameof(ToggleRowTemplate));
+        public static readonly StyledProperty<Avalonia.Media.IBrush> BackgroundExpandedProperty =
+            AvaloniaProperty.Register<BHDataGrid, Avalonia.Media.IBrush>(nameof(BackgroundExpanded));
+
+        /// <summary>The fork's name for the row details template.</summary>
+        public Avalonia.Controls.Templates.IDataTemplate DetailsTemplate
+        {
+            get => RowDetailsTemplate;
+            set => RowDetailsTemplate = value;
+        }
+
+        public Avalonia.Controls.Templates.IDataTemplate ToggleRowTemplate
+        {
+            get => GetValue(ToggleRowTemplateProperty);
+            set => SetValue(ToggleRowTemplateProperty, value);
+        }
+
+        public Avalonia.Media.IBrush BackgroundExpanded
+        {
+            get => GetValue(BackgroundExpandedProperty);
+            set => SetValue(BackgroundExpandedProperty, value);
+        }
+
         private bool _endedWithEnter;
         private bool _headerPointerDown;
 
@@ -59,7 +83,11 @@ namespace Avalonia.Controls
                     foreach (BHDataGridColumn column in e.OldItems)
                         column.PropertyChanged -= OnColumnPropertyChanged;
             };
-            AddHandler(KeyDownEvent, (_, e) => _endedWithEnter = e.Key == Key.Enter, RoutingStrategies.Tunnel, true);
+            AddHandler(KeyDownEvent, (_, e) =>
+            {
+                _endedWithEnter = e.Key == Key.Enter;
+                IsKeyMouseDown = true;
+            }, RoutingStrategies.Tunnel, true);
             AddHandler(PointerPressedEvent, OnAnyPointerPressed, RoutingStrategies.Tunnel, true);
             AddHandler(PointerReleasedEvent, OnAnyPointerReleased, RoutingStrategies.Tunnel, true);
             AddHandler(PointerCaptureLostEvent, (_, _) => _headerPointerDown = false, RoutingStrategies.Tunnel, true);
@@ -87,6 +115,37 @@ namespace Avalonia.Controls
         public event EventHandler<BHDataGridColumnSortEventArgs> Sorted;
         /// <summary>Raised while the user drags a column's edge.</summary>
         public event EventHandler<BHDataGridColumnResizingEventArgs> ColumnResizing;
+
+        /// <summary>The title of the grid's panel (the details grid shows its view model's).</summary>
+        public string Title { get; set; }
+
+        /// <summary>Set by a key press or a pointer press in the grid, so a selection change can tell the
+        /// user's from one made by code (which clears it first).</summary>
+        public bool IsKeyMouseDown { get; set; }
+
+        /// <summary>Whether <paramref name="slot"/> is no row of the grid.</summary>
+        public bool IsSlotOutOfBounds(int slot) => slot < 0 || ItemsSource == null || slot >= ItemsSource.Cast<object>().Count();
+
+        /// <summary>
+        /// Scrolls the row at <paramref name="slot"/> (and the column at <paramref name="columnIndex"/>) into view;
+        /// wantToBeFirst: as the top row; isCheckVisible: not at all when the row is already shown.
+        /// </summary>
+        public void ScrollSlotIntoView(int columnIndex, int slot, bool wantToBeFirst = false, bool isCheckVisible = false)
+        {
+            if (IsSlotOutOfBounds(slot))
+                return;
+            var items = ItemsSource.Cast<object>().ToList();
+            if (isCheckVisible && GetVisibleRows().OfType<DataGridRow>().Any(r => r.GetIndex() == slot))
+                return;
+            var column = columnIndex >= 0 && columnIndex < Columns.Count ? Columns[columnIndex] : null;
+            if (wantToBeFirst)
+            {
+                // With the row a page further down at the bottom, the row itself is the top one.
+                int shown = Math.Max(1, GetVisibleRows().Count());
+                ScrollIntoView(items[Math.Min(slot + shown - 1, items.Count - 1)], column);
+            }
+            ScrollIntoView(items[slot], column);
+        }
 
         /// <summary>The rows that are realized and shown, top to bottom.</summary>
         public IEnumerable<Control> GetVisibleRows() =>
@@ -142,6 +201,7 @@ namespace Avalonia.Controls
         private void OnAnyPointerPressed(object sender, PointerPressedEventArgs e)
         {
             _headerPointerDown = (e.Source as Visual)?.FindAncestorOfType<BHDataGridColumnHeader>(true) != null;
+            IsKeyMouseDown = true;
         }
 
         private void OnAnyPointerReleased(object sender, PointerReleasedEventArgs e)

@@ -1,7 +1,6 @@
 using elvezo.Helper;
 using elvezo.Model.Enum;
 using elvezo.Services;
-using elvezo.Theme.Icons;
 using Dock.Model.Mvvm.Controls;
 using ReactiveUI;
 

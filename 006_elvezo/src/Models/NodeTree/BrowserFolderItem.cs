@@ -1,7 +1,5 @@
 using elvezo.Model;
 using elvezo.Model.Interface;
-using elvezo.Model.Interface.Core;
-using elvezo.Model.Shared;
 using elvezo.ViewModels.Tools;
 using Newtonsoft.Json;
 

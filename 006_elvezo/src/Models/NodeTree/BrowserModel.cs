@@ -1,8 +1,6 @@
 using elvezo.Model;
 using elvezo.Model.Enum;
 using elvezo.Model.Interface;
-using elvezo.Model.Interface.Core;
-using elvezo.Model.Shared;
 using Newtonsoft.Json;
 
 namespace elvezo.Models.NodeTree;

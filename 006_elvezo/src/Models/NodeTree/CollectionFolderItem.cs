@@ -307,8 +307,8 @@ namespace elvezo.Models.NodeTree
         }
 
         /// <summary>
-        /// Cell's type is only known at run time, so BeginEdit is bound dynamically. If binding
-        /// fails or the call throws, the error is logged and nothing else happens.
+        /// Editing starts only when Cell is a TreeDataGridCell. If the call throws, the error is
+        /// logged and nothing else happens.
         /// </summary>
         private void OnRenameFolder()
         {
@@ -320,7 +320,7 @@ namespace elvezo.Models.NodeTree
                 {
                     try
                     {
-                        ((dynamic)Cell).BeginEdit();
+                        (Cell as Avalonia.Controls.Primitives.TreeDataGridCell)?.BeginEdit();
                     }
                     catch (Exception ex)
                     {

@@ -12,16 +12,7 @@ using FluentAvalonia.UI.Controls;
 using elvezo.Model.Interface;
 
 using elvezo.Helper;
-using User = elvezo.Database.Domain.Entities.User;
-using Peer = elvezo.Database.Domain.Entities.Peer;
-using Team = elvezo.Database.Domain.Entities.Team;
 using Group = elvezo.Database.Domain.Entities.Group;
-using FilterSubject = elvezo.Database.Domain.Entities.FilterSubject;
-using FilterVerb = elvezo.Database.Domain.Entities.FilterVerb;
-using FilterObject = elvezo.Database.Domain.Entities.FilterObject;
-using FileCue = elvezo.Database.Domain.Entities.FileCue;
-using FileFilter = elvezo.Database.Domain.Entities.FileFilter;
-using FilterTypeDefinition = elvezo.Database.Domain.Entities.FilterTypeDefinition;
 using elvezo.Models.Options;
 using elvezo.Model.Enum;
 using elvezo.ViewModels;

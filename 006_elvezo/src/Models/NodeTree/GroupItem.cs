@@ -33,7 +33,6 @@ using FluentAvalonia.UI.Controls;
 using elvezo.Models.Options;
 
 using DynamicData;
-using elvezo.Model.ExtensionMethods;
 using System.Threading.Tasks;
 
 // ReSharper disable NotResolvedInText

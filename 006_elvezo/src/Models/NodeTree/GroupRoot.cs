@@ -15,7 +15,6 @@ using elvezo.Model.Enums;
 using elvezo.Model.Interface;
 using elvezo.Model.Services;
 using elvezo.Models.Options;
-using elvezo.ModifierKeys;
 using elvezo.ViewModels;
 using elvezo.ViewModels.Tools;
 using FluentAvalonia.UI.Controls;

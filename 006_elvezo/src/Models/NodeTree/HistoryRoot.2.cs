@@ -96,7 +96,7 @@ namespace elvezo.Models.NodeTree
                     bool isCloudFile = IsCloudSound(soundItem);
                     if (isCloudFile)
                     {
-                        soundItem.UpdateRealPath(false, "", MainWindowViewModel.Instance.strUserID, false); // Decrypt folder path before add into History Store
+                        soundItem.UpdateRealPath(false, "", MainWindowViewModel.Instance.strUserID, false, false); // Decrypt folder path before add into History Store
                     }
                     Children.Insert(0,
                         new HistoryItem

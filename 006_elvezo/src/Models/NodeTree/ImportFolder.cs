@@ -11,6 +11,7 @@ using elvezo.Database;
 using elvezo.Database.Domain.Entities;
 using elvezo.Helper;
 using elvezo.Model;
+using elvezo.Model.Enum;
 using elvezo.Model.Interface;
 using elvezo.ViewModels;
 using elvezo.ViewModels.Tools;

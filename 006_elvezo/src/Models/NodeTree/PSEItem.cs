@@ -15,7 +15,6 @@ using FluentAvalonia.UI.Controls;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using DynamicData;
-using Svg.Model.Drawing;
 using System.Windows.Input;
 using System.Reactive.Concurrency;
 

@@ -13,7 +13,6 @@ using FluentAvalonia.UI.Controls;
 using Newtonsoft.Json.Linq;
 using ReactiveUI;
 using DynamicData;
-using Svg.Model.Drawing;
 using System.Reactive.Concurrency;
 using Newtonsoft.Json;
 

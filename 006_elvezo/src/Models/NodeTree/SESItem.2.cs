@@ -15,7 +15,6 @@ using elvezo.Model;
 using elvezo.Model.Interface;
 using elvezo.ViewModels;
 using elvezo.ViewModels.Tools;
-using Bass.Net.EventArgs;
 using DynamicData;
 using FluentAvalonia.UI.Controls;
 using Newtonsoft.Json.Linq;
@@ -377,7 +376,7 @@ public class SESItem : StoreItem
     /// Lists the sounds of a single library with an empty search word; returns null under the same
     /// conditions as OnSearch.
     /// </summary>
-    public async Task<object> OnSearchForLibrary(CancellationTokenSource cts, string searchWord, string libId)
+    public async Task<string> OnSearchForLibrary(CancellationTokenSource cts, string searchWord, string libId)
     {
      if(!NodeTreeViewModel.Instance.AvailableSESNode())
      {

@@ -1,6 +1,4 @@
 using FluentAvalonia.UI.Controls;
-using elvezo.Configuration;
-using elvezo.Configuration.Options;
 using elvezo.Database.Domain.Entities;
 using elvezo.Helper;
 using elvezo.Model;

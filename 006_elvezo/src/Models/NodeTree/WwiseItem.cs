@@ -4,16 +4,13 @@ using elvezo.Model.Interface;
 using static System.Net.Mime.MediaTypeNames;
 using System.Reactive.Linq;
 using elvezo.ViewModels.Tools;
-using static elvezo.Model.Constant.Constants;
 using elvezo.ViewModels.Documents;
 using System.Collections.Generic;
 using elvezo.ViewModels.Menus;
 using Avalonia.Controls;
 using elvezo.ViewModels;
 using elvezo.Model.Menu;
-using elvezo.Model.Options;
 using elvezo.Services;
-using elvezo.Tcp.Rx.Commands.Wwise;
 using System.Security.AccessControl;
 
 namespace elvezo.Models.NodeTree

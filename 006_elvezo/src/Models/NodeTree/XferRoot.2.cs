@@ -6,7 +6,6 @@ using ReactiveUI;
 using elvezo.Model;
 using elvezo.Model.Interface;
 using elvezo.Models.Options;
-using elvezo.Model.Options;
 using Avalonia.Controls;
 using elvezo.ViewModels.Menus;
 using elvezo.Model.Menu;
@@ -15,7 +14,9 @@ using elvezo.ViewModels;
 using DynamicData.Aggregation;
 using elvezo.Services;
 using System.Linq.Expressions;
+using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.NodeTree;
+using elvezo.ViewModels.Tools;
 
 namespace elvezo.Models.NodeTree
 {

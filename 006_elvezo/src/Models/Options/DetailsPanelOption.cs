@@ -13,6 +13,11 @@ namespace elvezo.Models.Options
         public bool IsHideAlbumArt;
         public bool IsAutoCompleteEditing = true;
         public int FontSize = 14;
+        /// <summary>
+        /// Index of the album-art size choice; 0 is read as unset and becomes 1.
+        /// </summary>
+        public int AlbumArtSize = 1;
+        public bool ShowDetailsFFT;
         public List<HeaderOption> UserDefinedFields = new List<HeaderOption>();
     }
 }

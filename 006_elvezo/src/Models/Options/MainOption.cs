@@ -74,6 +74,13 @@ namespace elvezo.Models.Options
         public long LastCPDate = DateTime.Now.Ticks;
         public long LastRSSDate = DateTime.Now.Ticks;
         public string LastUsedLicenseInfo = "";
+        /// <summary>
+        /// Update versions already announced ("@" before one the user chose not to be reminded of),
+        /// when that choice was made and when the last update message was shown (ticks).
+        /// </summary>
+        public string AlertedVersion = "";
+        public long NotRemindDate;
+        public long LastUpdateMsgTime;
         public int LogInServerIndex;
         public string LogInUserEmail = "";
         public bool IsTrial;

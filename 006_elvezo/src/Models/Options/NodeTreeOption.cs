@@ -11,6 +11,7 @@ namespace elvezo.Models.Options
     public class NodeTreeOption
     {
         public bool IsCollection = true;
+        public bool AddRecordToTaglist;
         public bool IsGroups = true;
         public bool IsImports = true;
         public bool IsUCSCategories = true;

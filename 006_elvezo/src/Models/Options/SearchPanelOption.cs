@@ -15,6 +15,7 @@ namespace elvezo.Models.Options
         public List<SearchBlock> SearchBlocks = new List<SearchBlock>();
         public bool IsAutoComplete = true;
         public bool IsSpellCorrect = true;
+        public bool IsVoiceSearchEnabled;
         public bool IsThesaurus = false;
         public bool IsDeepSearch = false;
         public bool IsLiveUpdateBlocks = false;

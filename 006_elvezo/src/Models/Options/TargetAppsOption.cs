@@ -20,5 +20,9 @@ namespace elvezo.Models.Options
         /// When true, the region name is taken from the description.
         /// </summary>
         public bool   IsUseDescriptionForRegionName = true;
+        /// <summary>
+        /// Spots through the older path instead of the DAW's SDK.
+        /// </summary>
+        public bool   IsUseLegacySpotting;
     }
 }

@@ -5,7 +5,6 @@ using elvezo.Model;
 using elvezo.Model.Enum;
 using elvezo.Model.Interface;
 using elvezo.ViewModels.Options;
-using FileInformation = elvezo.Model.FileInformation;
 
 namespace elvezo.Models.PeekTree;
 

@@ -580,7 +580,7 @@ public class CloudPackItem : ChildItemBase, IChildItemBase
                                             // Model is reloaded from the database, so it is
                                             // non-null after a successful add and the next toggle
                                             // removes the pack.
-                                            Model = await provider.OnGetCloudPackAsync(Id);
+                                            Model = await provider.OnGetCloudPackAsync(idCloudPack);
                                         }
                                         completeAction?.Invoke(true, "added", false);
                                         MainWindowViewModel.Instance.IsAddingCloudPack = false;
@@ -631,7 +631,7 @@ public class CloudPackItem : ChildItemBase, IChildItemBase
                             var provider = ((App)Avalonia.Application.Current!).GetDBProvider();
                             if (provider is not null)
                             {
-                                Model = await provider.OnGetCloudPackAsync(Id);
+                                Model = await provider.OnGetCloudPackAsync(idCloudPack);
                             }
                             completeAction?.Invoke(true, "added", false);
                             MainWindowViewModel.Instance.IsAddingCloudPack = false;
@@ -682,7 +682,7 @@ public class CloudPackItem : ChildItemBase, IChildItemBase
                                     var provider = ((App)Avalonia.Application.Current!).GetDBProvider();
                                     if (provider is not null)
                                     {
-                                        Model = await provider.OnGetCloudPackAsync(Id);
+                                        Model = await provider.OnGetCloudPackAsync(idCloudPack);
                                     }
                                     completeAction?.Invoke(true, "added", false);
                                     MainWindowViewModel.Instance.IsAddingCloudPack = false;

@@ -1,7 +1,5 @@
 using Newtonsoft.Json.Linq;
 using elvezo.CPM;
-using elvezo.DB;
-using elvezo.Frameworks;
 using elvezo.Helper;
 using elvezo.Model;
 using elvezo.Model.Interface;
@@ -55,7 +53,8 @@ public class CloudPackRoot : ParentItemBase, ICloudPackRootItem
         {
             this.RaiseAndSetIfChanged(ref elvezoOptions.Instance.CPMOption.IsExcludeSearch, value);
 
-            SearchBarViewModel.Instance.UpdateExcludeSearchBlock(value);
+            // The search bar and the other cloud-pack roots refresh IsExcludeSearch on this message.
+            MessageBus.Current.SendMessage(new CPMOptionChangedMessage());
 
             if (CPMOptionViewModel.Instance != null && CPMOptionViewModel.Instance.IsExcludeSearch != value)
             {

@@ -1,8 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Media;
-using elvezo.DB;
-using elvezo.Factories;
-using elvezo.Frameworks;
 using elvezo.Helper;
 using elvezo.Model;
 using elvezo.Model.Interface;
@@ -16,6 +13,7 @@ using System.IO;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Windows.Input;
+using CollectionFolderItem = elvezo.Models.NodeTree.CollectionFolderItem;
 
 namespace elvezo.Models.PeekTree;
 /// <summary>

@@ -18,6 +18,8 @@ using elvezo.Model.Interface;
 using elvezo.Services;
 using elvezo.ViewModels;
 using elvezo.Views;
+using CollectionRoot = elvezo.Models.NodeTree.CollectionRoot;
+using CollectionFolderItem = elvezo.Models.NodeTree.CollectionFolderItem;
 
 namespace elvezo.Models.PeekTree;
 

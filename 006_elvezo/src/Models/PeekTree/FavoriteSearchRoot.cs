@@ -9,6 +9,7 @@ using FluentAvalonia.UI.Controls;
 using ReactiveUI;
 using elvezo.Model;
 using elvezo.Model.Interface;
+using FavoriteSearchItem = elvezo.Models.NodeTree.FavoriteSearchItem;
 
 namespace elvezo.Models.PeekTree;
 

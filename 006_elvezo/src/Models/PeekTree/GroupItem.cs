@@ -185,7 +185,7 @@ public class GroupItem : ChildItemBase, System.ComponentModel.IEditableObject
         IList<GroupSound> data = await dbProvider.ReadGroupSound(Model.idGroup);
         foreach (var item in data)
         {
-            if (item.idSound.HasValue && !SoundIds.Contains(item.idSound))
+            if (item.idSound.HasValue && !SoundIds.Contains(item.idSound.Value))
             {
                 SoundIds.Add(item.idSound.Value);
             }
@@ -255,7 +255,8 @@ public class GroupItem : ChildItemBase, System.ComponentModel.IEditableObject
                 int count = SoundIds.Where(x => x == sound.id.Value).Count();
                 if (count > 0)
                 {
-                    sound.GroupItems.Remove(this);
+                    // The sound lists the library tree's group item for this group, not this one.
+                    sound.GroupItems.Remove(sound.GroupItems.FirstOrDefault(g => g.Id == Id));
                 }
             }
             SoundIds.Clear(); //Clear all

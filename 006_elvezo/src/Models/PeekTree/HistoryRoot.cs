@@ -9,13 +9,11 @@ using Avalonia.Animation.Animators;
 using elvezo.Helper;
 using elvezo.Model;
 using elvezo.Model.Interface;
-using elvezo.Model.PeekTree;
 using elvezo.Model.Enum;
 using elvezo.Database.Domain;
 using elvezo.Model.Menu;
 using elvezo.ViewModels.Menus;
 using System.Linq;
-using Avalonia.Controls.BHTreeDataGrid;
 using elvezo.ViewModels;
 
 namespace elvezo.Models.PeekTree

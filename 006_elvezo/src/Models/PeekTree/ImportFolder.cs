@@ -1,10 +1,8 @@
-using Avalonia.Controls.BHTreeDataGrid;
 using elvezo.Database;
 using elvezo.Database.Domain.Entities;
 using elvezo.Helper;
 using elvezo.Model.Enum;
 using elvezo.Model.Interface;
-using elvezo.Tcp.Interface;
 using elvezo.ViewModels;
 using elvezo.ViewModels.Menus;
 using elvezo.ViewModels.Tools;

@@ -221,7 +221,7 @@ namespace elvezo.Models.PeekTree
             BackgroundWorker worker = new();
             worker.DoWork += async (s, e) =>
             {
-                var duplicateHashCodes = await dbProvider.GetDuplicateFileIdsInImport(Model.idImport.Value, (total, count, duplicateCount) =>
+                var duplicateHashCodes = await dbProvider.GetDuplicateFileIdsInImport(Model.idImport.Value, GetRemappedFullPath, (total, count, duplicateCount) =>
                 {
                     Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                     {
@@ -280,7 +280,7 @@ namespace elvezo.Models.PeekTree
             BackgroundWorker worker = new();
             worker.DoWork += async (s, e) =>
             {
-                var missingHashCodes = await dbProvider.GetMissingFileIdsInImport(Model.idImport.Value, pathRemappings.ToArray(), (total, count, missingCount) =>
+                var missingHashCodes = await dbProvider.GetMissingFileIdsInImport(Model.idImport.Value, GetRemappedFullPath, (total, count, missingCount) =>
                 {
                     Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                     {
@@ -337,7 +337,7 @@ namespace elvezo.Models.PeekTree
             BackgroundWorker worker = new();
             worker.DoWork += async (s, e) =>
             {
-                var missingHashCodes = await dbProvider.GetMissingFileIdsInImport(Model.idImport.Value, pathRemappings.ToArray(), (total, count, missingCount) =>
+                var missingHashCodes = await dbProvider.GetMissingFileIdsInImport(Model.idImport.Value, GetRemappedFullPath, (total, count, missingCount) =>
                 {
                     Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                     {
@@ -426,7 +426,7 @@ namespace elvezo.Models.PeekTree
             BackgroundWorker worker = new();
             worker.DoWork += async (s, e) =>
             {
-                var missingHashCodes = await dbProvider.GetDuplicateFileIdsInImport(Model.idImport.Value, (total, count, missingCount) =>
+                var missingHashCodes = await dbProvider.GetDuplicateFileIdsInImport(Model.idImport.Value, GetRemappedFullPath, (total, count, missingCount) =>
                 {
                     Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                     {
@@ -1172,6 +1172,17 @@ namespace elvezo.Models.PeekTree
                     });
                 }
             });
+        }
+
+        /// <summary>
+        /// Full path of a record for the missing and duplicate checks: like GetFullPath, but with the
+        /// path remappings applied through substPath.
+        /// </summary>
+        private string GetRemappedFullPath(Sound sound)
+        {
+            if (Utils.IsMacOS())
+                return Path.GetFullPath(MainWindowViewModel.Instance.substPath(sound.path));
+            return Path.GetFullPath(Path.Combine(MainWindowViewModel.Instance.substPath(sound.folder), sound.filename));
         }
 
         /// <summary>

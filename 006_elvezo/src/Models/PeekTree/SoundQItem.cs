@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using elvezo.CPM;
-using elvezo.DB;
 using elvezo.Helper;
 using FluentAvalonia.UI.Controls;
 using System;

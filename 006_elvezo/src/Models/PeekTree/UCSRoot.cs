@@ -1,16 +1,13 @@
 using Avalonia.Controls;
-using Avalonia.Controls.BHDataGrid;
 using Avalonia.Input;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using elvezo.Helper;
-using elvezo.Library;
 using elvezo.Models.Options;
 using elvezo.Model;
 using elvezo.Model.Interface;
 using elvezo.Services;
 using elvezo.ViewModels.Documents;
-using elvezo.ViewModels.Preferences;
 using elvezo.ViewModels.Tools;
 using Dock.Model.Mvvm.Controls;
 using FluentAvalonia.UI.Controls;

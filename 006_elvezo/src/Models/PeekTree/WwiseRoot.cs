@@ -1,6 +1,4 @@
 using elvezo.Model;
-using elvezo.Model.Commands;
-using elvezo.Model.Helpers;
 using elvezo.Model.Interface;
 using elvezo.Model.Menu;
 using elvezo.ViewModels;

@@ -1,6 +1,4 @@
-using Avalonia.Controls.BHDataGrid;
 using elvezo.Model;
-using elvezo.Model.Commands;
 using elvezo.Model.Enum;
 using elvezo.Model.Interface;
 using elvezo.Model.Menu;
@@ -8,6 +6,7 @@ using elvezo.Services;
 using elvezo.ViewModels;
 using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Menus;
+using elvezo.ViewModels.NodeTree;
 using elvezo.ViewModels.PeekTree;
 using elvezo.ViewModels.Tools;
 using System.Collections.Generic;
@@ -77,7 +76,7 @@ public class XferRoot : ParentItemBase, IXferRootItem
     {
         var selectedRow = CommonTreeDataGridViewModel.Instance.ConvertSoundDataToSelectedRow(xferItem.Sound);
         selectedRow.sFolder = Path.GetDirectoryName(xferItem.tagModel.outputFilename);
-        selectedRow.sSourceFilename = Path.GetFileName(xferItem.tagModel.outputFilename);
+        selectedRow.sFilename = Path.GetFileName(xferItem.tagModel.outputFilename);
 
         SoundPlayer.Instance.Stop();
         ResultsViewModel.Instance.SelectedSound = xferItem.Sound;

@@ -111,7 +111,7 @@ public class VSTItemViewModel : ReactiveObject
                     // While only the dropdown is being updated (UpdateUISelectionOnly) the plugin
                     // has already been set up, so it is not set up again.
                     ProcessViewModel.Instance.VSTSetupPlugin(itemId, value.Name, SoundPlayer.Instance.Mixer,
-                        SoundPlayer.Instance.MixerVST, disposeOnly: false, stealthMode: false);
+                        SoundPlayer.Instance.MixerVST, clearflag: false, isShow: true);
                 }
                 
                 // Automatically show editor after loading plugin (skip during preset restoration or UI updates)
@@ -664,7 +664,7 @@ public class VSTItemViewModel : ReactiveObject
         ProcessViewModel.Instance.VSTPluginList[itemId].Close();
         ProcessViewModel.Instance.VSTSetupPlugin(itemId, "", SoundPlayer.Instance.Mixer,
             SoundPlayer.Instance.MixerVST,
-            disposeOnly: true,stealthMode:true);
+            clearflag: true, isShow: false);
 
         // SelectedVST is set to null, and that setter already clears the eye unless a restore is
         // running; the check below repeats the same rule.
@@ -849,7 +849,7 @@ public class VSTItemViewModel : ReactiveObject
                     {
                         ProcessViewModel.Instance.VSTSetupPlugin(itemId, selectedVST.Name, 
                             SoundPlayer.Instance.Mixer, SoundPlayer.Instance.MixerVST,
-                            disposeOnly: false, stealthMode: true);
+                            clearflag: false, isShow: false);
                         
                         // Update the SelectedVST property directly (bypass the setter that triggers eye toggle)
                         _SelectedVST = selectedVST;

@@ -11,6 +11,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using elvezo.Model;
+using elvezo.Model.Menu;
 using elvezo.Models;
 using elvezo.Tcp;
 using elvezo.MenuBinding;
@@ -33,6 +34,26 @@ namespace elvezo.ViewModels.Docks
     {
         public static ResultListDocumentDock Instance;
 
+        private IList<MenuItemModel> _documentsMenu;
+        /// <summary>
+        /// Items of the tab strip's documents menu button.
+        /// </summary>
+        public IList<MenuItemModel> DocumentsMenu
+        {
+            get => _documentsMenu;
+            set => SetProperty(ref _documentsMenu, value);
+        }
+
+        private ObservableCollection<HeaderSnapshotViewModel> _snapshotItems;
+        /// <summary>
+        /// The four header snapshot buttons of the tab strip.
+        /// </summary>
+        public ObservableCollection<HeaderSnapshotViewModel> SnapshotItems
+        {
+            get => _snapshotItems;
+            set => SetProperty(ref _snapshotItems, value);
+        }
+
         public ResultListDocumentDock()
         {
             // The parameter is the menu key "result", "taglist" or "options". Any other string
@@ -54,7 +75,7 @@ namespace elvezo.ViewModels.Docks
 
             // The snapshot header buttons and the create button exist only when the database
             // version is above One. Otherwise SnapshotItems is never assigned here.
-            if (MainWindowViewModel.Instance.Version > DBVersionInfo.One)
+            if ((int)MainWindowViewModel.Instance.Version > 1)
             {
             //////////////////////////////////////////////////////////////////////////
             // Snapshot
@@ -132,7 +153,7 @@ namespace elvezo.ViewModels.Docks
         }
         public void CreateTaglist(bool isActive=false)
         {
-            if (MainWindowViewModel.Instance.Version > DBVersionInfo.One)
+            if ((int)MainWindowViewModel.Instance.Version > 1)
             {
                 // Finds an existing tag list by a case-insensitive title match, so repeated calls
                 // add at most one tag list.
@@ -191,7 +212,7 @@ namespace elvezo.ViewModels.Docks
 
         public void CreateNewDocument(string val)
         {
-            bool isV1 = MainWindowViewModel.Instance.Version <= DBVersionInfo.One;
+            bool isV1 = (int)MainWindowViewModel.Instance.Version <= 1;
 
             // When CanCreateDocument is false, every key is ignored, including the tag list and
             // options.

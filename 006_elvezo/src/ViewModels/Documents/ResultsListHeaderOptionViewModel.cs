@@ -36,7 +36,7 @@ namespace elvezo.ViewModels.Documents
                 this.RaiseAndSetIfChanged(ref _HeaderOption.IsVisible, value);
                 // Tag must hold the BHDataGridColumn before IsVisible is set, because the lookup
                 // below reads its Header without a null check.
-                var column = Tag as Avalonia.Controls.BHDataGridColumn;
+                var column = Tag as BHDataGridColumn;
                 // The saved option is matched by header text and only the first match is used.
                 // Neither the column nor the saved option changes when no match exists.
                 var item = Models.elvezoOptions.Instance.ResultListHeaderOption.HeaderOptions.Where(x => x.Name == (string)column.Header).FirstOrDefault();

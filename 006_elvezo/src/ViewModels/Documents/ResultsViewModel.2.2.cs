@@ -759,11 +759,11 @@ namespace elvezo.ViewModels.Documents
         }
 
 
-        private void OnDataGridResult_CellPointerReleased(Avalonia.Controls.BHDataGridCellPointerReleasedEventArgs args)
+        private void OnDataGridResult_CellPointerReleased(BHDataGridCellPointerReleasedEventArgs args)
         {
             MouseStatusOnDataGrid = POINTER_STATUS.Released;
         }
-        private void OnDataGridResult_CellPointerPressed(Avalonia.Controls.BHDataGridCellPointerPressedEventArgs e)
+        private void OnDataGridResult_CellPointerPressed(BHDataGridCellPointerPressedEventArgs e)
         {
 
             PointerPoint nowPoint = e.PointerPressedEventArgs.GetCurrentPoint((e.PointerPressedEventArgs.Source as Control));

@@ -5,14 +5,12 @@ using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using elvezo.Database;
-using elvezo.external;
 using elvezo.Helper;
 using elvezo.Model;
 using elvezo.Model.Enum;
 using elvezo.Model.Enums;
 using elvezo.Model.Services;
 using elvezo.Models;
-using elvezo.Models.DragDrop;
 using elvezo.Models.Tools;
 using elvezo.Services;
 using elvezo.ViewModels.Tools;
@@ -764,7 +762,7 @@ namespace elvezo.ViewModels.Documents
                 // If no rows are visible the previous slot is kept; exceptions are only logged.
                 BHDataGridRow lastRow = DataGrid.GetVisibleRows().Select(x => (BHDataGridRow)x).ToList().LastOrDefault();
                 if (lastRow != null)
-                    _prevLastVisibleSlot = lastRow.Slot;
+                    _prevLastVisibleSlot = lastRow.GetIndex();
             }
             catch (Exception ex)
             {
@@ -815,6 +813,215 @@ namespace elvezo.ViewModels.Documents
                                 _leftDownPos = pointerPoint.Position;
                             }
                         }
+                    }
+                }
+            }
+        }
+
+        private async void DoDND(PointerEventArgs e)
+        {
+            MainWindowViewModel.Instance.soundPlayer.Pause();
+            try
+            {
+                MainWindowViewModel.Instance.IsSpotting = false;
+                MainWindowViewModel.Instance.IsXfering = false;
+                var dataGrid = GetDataGridFromChild(e.Source);
+                if (dataGrid == null)
+                    return;
+
+                var selectedItems = dataGrid.SelectedItems.OfType<SoundViewModel>().ToList();
+
+                // No drag happens unless every selected file exists.
+                bool bAllFilesExist = MainWindowViewModel.Instance.DoAllFilesExist(selectedItems);
+                if (!bAllFilesExist)
+                    return;
+                
+                // An Alt-drag carries record ids as text with the prefix "ResultsList---" and
+                // "---" between ids. For example, ids 12 and 34 give "ResultsList---12---34".
+                // Split parents (is_split -2) are expanded into their split sounds' ids.
+                if(Utils.IsAltKeyDown())
+                {
+                    Action<DataObject> dndBuilder = (d) =>
+                        {
+                            try
+                            {
+                                var bradavanSongId = new List<long>();
+                                foreach (var songitem in selectedItems)
+                                {
+                                    if (songitem.is_split != -2)
+                                        bradavanSongId.Add(songitem.id.Value);
+                                    else
+                                    {
+                                        var spSounds = songitem.SplitSounds;
+                                        bradavanSongId.AddRange(spSounds.Select(x => x.id.Value));
+                                    }
+                                }
+                                d.Set(DataFormats.Text, "ResultsList---" + String.Join("---", bradavanSongId.ToArray()));
+                            }
+                            catch
+                            {
+
+                            }
+                        };
+
+                    DataObject dataObj = new DataObject();
+                    dndBuilder(dataObj);
+                    await DragDrop.DoDragDrop(e, dataObj, Avalonia.Input.DragDropEffects.Copy);
+                }
+                else
+                {
+                    // If any store record is selected, the whole selection is sent as text ids:
+                    // qId for store records and the numeric id for the others. No files are put on
+                    // the clipboard.
+                    bool bIsPSESongs = selectedItems.Where(x =>  (x is PSESoundViewModel) || (x is SESSoundViewModel)).ToList().Count > 0;
+                    if (bIsPSESongs)
+                    {
+                        Action<DataObject> dndBuilder = (d) =>
+                            {
+                                try
+                                {
+                                    List<string> bradavanQId = new List<string>();
+                                    foreach (var item in selectedItems)
+                                    {
+                                        if (item is PSESoundViewModel)
+                                            bradavanQId.Add((item as PSESoundViewModel).qId);
+                                        else if (item is SESSoundViewModel)
+                                            bradavanQId.Add((item as SESSoundViewModel).qId);
+                                        else
+                                            bradavanQId.Add((item.id.Value.ToString()));
+                                    }
+                                    d.Set(DataFormats.Text, "ResultsList---" + String.Join("---", bradavanQId.ToArray()));
+                                }
+                                catch(Exception EE)
+                                {
+                                    Utils.LogWrite(LogEventType.ERROR, $"DoDnD Action Factory: {EE.Message}");
+                                }
+                            };
+
+                        DataObject dataObj = new DataObject();
+                        dndBuilder(dataObj);
+                        await DragDrop.DoDragDrop(e, dataObj, Avalonia.Input.DragDropEffects.Copy);
+                    }
+                    else
+                    {
+                        // The file list is cleared before each drag so only this selection is
+                        // pushed. Split parents add each existing split file, and other records
+                        // add their substituted path.
+                        elvezo.Permission.Permission.ClearCliboardFile();
+                        foreach (var sound in selectedItems)
+                        {
+                            if (sound.is_split == -2)
+                            {
+                                var splitSounds = sound.SplitSounds;
+                                if (splitSounds != null)
+                                {
+                                    var a_Path = splitSounds.Select(x => x.GetFullPath()).ToList();
+                                    foreach (var path in a_Path)
+                                    {
+                                        if (path != null && path.Length != 0)
+                                        {
+                                            if (File.Exists(path))
+                                                elvezo.Permission.Permission.SetClipboardFile(path);
+                                        }
+                                    }
+                                }
+
+                            }
+                            else {
+                                var actualPath = MainWindowViewModel.Instance.substPath(sound.GetFullPath());
+                                elvezo.Permission.Permission.SetClipboardFile(actualPath);
+
+                            }
+                            
+                        }
+                        elvezo.Permission.Permission.PushClipboardFile();
+                        MainWindowViewModel.Instance.BringToForeground();
+                        IsDnDFromResults = true;
+                    }
+                    // Xfer history is recorded for the selected tags unless the drag came from
+                    // UCS. IsFromUCS is then reset so it applies to one drag only.
+                    if (IsFromUCS == false)
+                    {
+                        var tagmodels = MainWindowViewModel.Instance.GetSelectedTagModels();
+                        if (elvezoOptions.Instance.XferStoreOption.XferStores == null)
+                            elvezoOptions.Instance.XferStoreOption.XferStores = new List<TagModel>();
+                        foreach (var tag in tagmodels)
+                            NodeTreeViewModel.Instance.AddXferHistory(tag);
+                    }
+                }
+                IsFromUCS = false;
+                IsDragging = false;
+            }
+            catch (Exception EE)
+            {
+                Utils.LogWrite(LogEventType.ERROR, $"DoDnD: {EE.Message}");
+                IsDragging = false;
+            }
+        }
+
+
+        private void OnDataGridResult_CellPointerReleased(BHDataGridCellPointerReleasedEventArgs args)
+        {
+            MouseStatusOnDataGrid = POINTER_STATUS.Released;
+        }
+        private void OnDataGridResult_CellPointerPressed(BHDataGridCellPointerPressedEventArgs e)
+        {
+
+            PointerPoint nowPoint = e.PointerPressedEventArgs.GetCurrentPoint((e.PointerPressedEventArgs.Source as Control));
+            if (nowPoint.Properties.IsLeftButtonPressed)
+            {
+                MainWindowViewModel.Instance.bPitchBallEngaged = false;
+                bPreventPlay = false;
+            }
+            else if (nowPoint.Properties.IsRightButtonPressed)
+            {
+                // A right-click marks the next selection change as non-playing, so opening a cell
+                // menu does not start the sound.
+                bPreventPlay = true;
+                // The groups column is left out here because it gets its own flyout below. Text
+                // cells get a menu built from the header name and the cell text.
+                if (e.Cell != null && e.Column != null && (string)e.Column.Header != "groups")
+                {
+                    SoundPlayer.Instance.Pause();
+                    var txt = e.Cell.Content as Avalonia.Controls.TextBlock;
+                    if (txt != null)
+                    {
+                        var headerName = (string)e.Column.Header;
+                        var cellText = txt.Text;
+                        e.Cell.ContextFlyout = CreateCellContextMenu(headerName, cellText, (SoundViewModel)e.Row.DataContext);
+                    }
+
+                }
+            }
+
+
+            if (e.Cell != null && e.Column != null)
+            {
+                if (nowPoint.Properties.IsLeftButtonPressed)
+                {
+                    MouseStatusOnDataGrid = POINTER_STATUS.Pressed;
+                    if (SelectedSounds.Count > 0)
+                    {
+                        _leftDownPos = nowPoint.Position; 
+                    }
+                }
+                if ((string)e.Column.Header == "groups")
+                {
+                    SoundPlayer.Instance.Pause();
+
+                    var ShowedFlyout = CreateGroupCellContextMenu();
+                    if (ShowedFlyout != null)
+                    {
+                        // _isGroupContextMenuOpened stays true until the flyout closes, which
+                        // blocks selection handling while it is open.
+                        ShowedFlyout.Closed += (object ss, EventArgs ee) =>
+                        {
+                            _isGroupContextMenuOpened = false;
+                        };
+                        ShowedFlyout.ShowMode = FlyoutShowMode.Standard;
+                        ShowedFlyout.Placement = PlacementMode.Pointer;
+                        ShowedFlyout.ShowAt(e.Cell);
+                        _isGroupContextMenuOpened = true;
                     }
                 }
             }

@@ -1,42 +1,30 @@
-using Avalonia.Controls.BHDataGrid;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DynamicData.Kernel;
 using FluentAvalonia.UI.Controls;
 using Microsoft.Extensions.DependencyInjection;
-using elvezoLogger;
-using elvezoLogger.Common;
-using elvezoLogger.Logging;
-using elvezoLogger.Model;
 using elvezo.Database;
 using elvezo.Database.Domain.Entities;
 using elvezo.Database.Services;
 using elvezo.Helper;
 using elvezo.Models;
-using elvezo.Models.Import;
 using elvezo.Models.NodeTree;
 using elvezo.Model;
-using elvezo.Model.Columns;
 using elvezo.Model.Enum;
 using elvezo.Model.Enums;
 using elvezo.Model.Interface;
 using elvezo.Model.Services;
 using elvezo.Services;
 using elvezo.Tcp;
-using elvezo.ViewModels.Controls;
 using elvezo.ViewModels.Dialogs;
-using elvezo.ViewModels.Managers;
 using elvezo.ViewModels.Options;
 using elvezo.ViewModels.Tools;
 using Dock.Model;
 using Dock.Model.Controls;
 using Dock.Model.Mvvm.Controls;
-using MessageBox.Avalonia;
-using MessageBox.Avalonia.DTO;
-using MessageBox.Avalonia.Models;
 using Newtonsoft.Json;
-using SharpHook;
+using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -47,7 +35,6 @@ using System.Reactive.Linq;
 using System.ServiceModel.Syndication;
 using System.Text.Json;
 using System.Threading.Tasks;
-using FileIO = elvezo.Helper.FileIO;
 using VMA=elvezo.ViewModels.Tools.SearchBarViewModel;
 
 namespace elvezo.ViewModels.Documents;
@@ -283,7 +270,7 @@ public partial class ResultsViewModel : Document
             $"Break Split Matches:",
             $"This will separate the {childSounds.Count} split files back into individual records.\n\n" +
             $"They will not be re-grouped on future searches in this database.",
-            changeState: false);
+            isDefaultYes: false);
 
         if (confirm != ContentDialogResult.Primary)
             return;
@@ -570,5 +557,125 @@ public partial class ResultsViewModel : Document
         }
 
         return (searches, extra_fields);
+    }
+
+    /// <summary>
+    /// Builds one row per entry of the "sounds" array. Empty or unparseable input and a missing
+    /// array all give an empty list. An entry that throws is logged and skipped, so one bad
+    /// item does not drop the rest.
+    /// </summary>
+    public List<SESSoundViewModel> ApplySESSounds(string json, string artworkUrl, string vendor)
+    {
+        var result = new List<SESSoundViewModel>();
+        if (string.IsNullOrWhiteSpace(json))
+            return result;
+
+        JToken root;
+        try
+        {
+            root = JToken.Parse(json);
+        }
+        catch (Exception ex)
+        {
+            Utils.DeepLogWrite("JSON Parsing Failed: "+ex.Message);
+            return result;
+        }
+
+        
+        var sounds = root["sounds"] as JArray;
+        if (sounds == null)
+            return result;
+        // Local ids are sequential from 1 in response order, and skipped entries still use up
+        // their number only if they fail after this point.
+        int idCounter = 1; // start from 1
+
+        foreach (var item in sounds)
+        {
+            try
+            {
+                var categories = item["categories"]?.ToString() ?? "";
+                var subCategories = item["subCategories"]?.ToString() ?? "";
+                var sound = new SESSoundViewModel
+                {
+                    id =  idCounter++,
+                    qId = item["id"]?.ToString(),
+                    filename = item["filename"]?.ToString(),
+                    description = item["description"]?.ToString(),
+                    category = categories,
+                    subcategory = subCategories,
+                    location = item["location"]?.ToString(),
+                    channels = item["channelNumber"]?.Value<int>() ?? 0,
+                    notes = item["notes"]?.ToString(),
+                    sample_rate = item["sampleRate"]?.Value<int>() ?? 0,
+                    bit_depth = item["bitDepth"]?.Value<int>() ?? 0,
+                    microphone = item["microphone"]?.ToString(),
+                    length = item["durationSeconds"]?.Value<double>() ?? 0,
+                    is_cloudpack=Model.Enum.CloudPackType.SES,
+                    library=vendor,
+                    downloadUrl="",
+                    previewUrl="",
+                    artworkUrl = artworkUrl,
+                    waveformDataUrl="",
+                    waveformImageUrl="",
+                    type="",
+                    sync_point=0,
+                    originator="",
+                    markers="",
+                    track_title="",
+                    comments="",
+                    unique_id = item["libraryId"]?.ToString(),
+                    is_split=0,
+                };
+
+                if (item["soundFiles"] is JArray soundFiles)
+                {
+                    foreach (var sf in soundFiles)
+                    {
+                        var format = sf["format"]?.ToString()?.ToLowerInvariant();
+                        var url = sf["url"]?.ToString();
+                        
+
+                        // Only the flac, ogg and "wf" formats are kept. If a format appears
+                        // twice, the later one wins.
+                        if (format == "flac") sound.flacUrl = url;
+                        else if (format == "ogg") sound.oggUrl = url;
+                        else if (format == "wf") sound.waveformDataUrl = url;
+                    }
+                }
+                
+                // previewUrl is set to empty above, so folder is the FLAC URL when present and
+                // empty otherwise.
+                sound.folder = !string.IsNullOrEmpty(sound.flacUrl) ? sound.flacUrl : sound.previewUrl;
+                sound.path = sound.folder;
+                if (string.IsNullOrEmpty(sound.type))
+                {
+                    // The type comes from the filename's extension, upper-cased without the
+                    // dot: "rain.wav" gives "WAV". A name without an extension leaves the type
+                    // empty.
+                    var ext = System.IO.Path.GetExtension(sound.filename);
+                    if (!string.IsNullOrEmpty(ext))
+                    {
+                        sound.type = ext.TrimStart('.').ToUpperInvariant();
+                    }
+                }
+                result.Add(sound);
+            }
+            catch (Exception ex)
+            {
+                Utils.DeepLogWrite(ex.Message??"");
+                continue;
+            }
+        }
+
+        return result;
+    }
+    private string GetFilePath(elvezo.Database.Domain.Entities.Sound sound)
+    {
+        // On macOS the stored path is used as is. Elsewhere the file path is built from the
+        // folder and the file name.
+        string playfileName = sound.path;
+        if (!Utils.IsMacOS())
+            playfileName = System.IO.Path.Combine(sound.folder, sound.filename);
+        return playfileName;
     }
 }

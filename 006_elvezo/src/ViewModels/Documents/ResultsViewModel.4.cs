@@ -1,6 +1,5 @@
 using Avalonia.Collections;
 using Avalonia.Controls;
-using Avalonia.Controls.BHDataGrid;
 using Avalonia.Threading;
 using elvezo.Database;
 using elvezo.Database.Domain.Entities;
@@ -10,7 +9,6 @@ using elvezo.Model.Enum;
 using elvezo.Model.Interface;
 using elvezo.Models;
 using elvezo.Models.NodeTree;
-using elvezo.View;
 using elvezo.ViewModels.Tools;
 using DynamicData;
 using Newtonsoft.Json;
@@ -170,7 +168,7 @@ public partial class ResultsViewModel : Dock.Model.Mvvm.Controls.Document
                 var results = await databaseProvider.OnGetSoundAsync(
                     searchFieldValuePairs.ToArray(),
                     extraFieldValuePairs.ToArray(),
-                    recordsToFetch: recordsToFetch);
+                    maxRecords: recordsToFetch);
 
                 Utils.DeepLogWrite($"[SEARCH:{searchId}] Deep search returned {results.Item1?.Count() ?? 0} results");
 
@@ -244,7 +242,7 @@ public partial class ResultsViewModel : Dock.Model.Mvvm.Controls.Document
                     var results = await databaseProvider.OnGetFTSSoundAsync(
                         searchFieldValuePairs.ToArray(),
                         extraFieldValuePairs.ToArray(),
-                        recordsToFetch: recordsToFetch);
+                        maxRecords: recordsToFetch);
 
                     sw.Stop();
                     Utils.DeepLogWrite($"[SEARCH:{searchId}] FTS query completed in {sw.ElapsedMilliseconds}ms, got {results.Item1?.Count() ?? 0} results");

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using elvezo.Common;
 using elvezo.Database.Domain.Entities;
 using elvezo.Models;
 using elvezo.Services;

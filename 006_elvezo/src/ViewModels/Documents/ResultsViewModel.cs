@@ -21,7 +21,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Input;
 using static elvezo.Helper.Utils;
-using static DatabaseSearcher.Logger;
 namespace elvezo.ViewModels.Documents;
 
 public partial class ResultsViewModel:Document
@@ -366,7 +365,7 @@ public partial class ResultsViewModel:Document
     bool _isForceSearch = false;
     CancellationTokenSource? _CancellationToken = null;
     long _currentSearchId = 0;
-    public NodeTree.StoreItem? PSENextSearchItem = null;
+    public elvezo.Models.NodeTree.StoreItem? PSENextSearchItem = null;
     long _cloudRecords = 0;
     public long LocalRecordCount = 0;
     public void SelectAllRecords()
@@ -545,7 +544,7 @@ public partial class ResultsViewModel:Document
                             {
                                 // When auto paging is on, scrolling never loads a page here, for
                                 // either item type.
-                                if (PSENextSearchItem is NodeTree.PSEChildItem childItem && !elvezoOptions.Instance.CPMOption.IsAutoPaging)
+                                if (PSENextSearchItem is elvezo.Models.NodeTree.PSEChildItem childItem && !elvezoOptions.Instance.CPMOption.IsAutoPaging)
                                 {
                                     // The flag is set before the call and cleared only by the
                                     // callback. Every completion path of the search must invoke
@@ -553,7 +552,7 @@ public partial class ResultsViewModel:Document
                                     _IsNextSearching = true;
                                     DoPSEChildSearch(childItem, false, true, () => _IsNextSearching = false);
                                 }
-                                else if (PSENextSearchItem is NodeTree.PSEItem cItem && !elvezoOptions.Instance.CPMOption.IsAutoPaging)
+                                else if (PSENextSearchItem is elvezo.Models.NodeTree.PSEItem cItem && !elvezoOptions.Instance.CPMOption.IsAutoPaging)
                                 {
                                     _IsNextSearching = true;
                                     // The current row count is passed along with the item, so it

@@ -3,7 +3,6 @@ using Avalonia.Media;
 using elvezo.Model.Enum;
 using elvezo.Model.Interface;
 using elvezo.ViewModels.Tools;
-using elvezo.ViewModels.TopMenuItems;
 using Dock.Model.Mvvm.Controls;
 using ReactiveUI;
 

@@ -618,6 +618,28 @@ namespace elvezo.ViewModels.Documents
         }
 
         /// <summary>
+        /// The entry of the selected list that holds the given model, or null.
+        /// </summary>
+        public TagViewModel FindTag(TagModel model)
+        {
+            return SelectedTag?.TagChildren.FirstOrDefault(x => x.TagModel == model);
+        }
+
+        /// <summary>
+        /// Takes one entry out of the selected list and saves the list.
+        /// </summary>
+        public void RemoveFromTag(TagViewModel tag)
+        {
+            if (SelectedTag == null || tag == null)
+                return;
+            _isRemovingTag = true;
+            SelectedTag.TagChildren.Remove(tag);
+            Save(SelectedTag);
+            RefreshTitle();
+            _isRemovingTag = false;
+        }
+
+        /// <summary>
         /// The Delete permission is checked before anything else, including the empty-selection
         /// check.
         /// </summary>
@@ -2283,7 +2305,7 @@ namespace elvezo.ViewModels.Documents
                                 PSESoundViewModel pve = svm as PSESoundViewModel;
 
                                 TagModel tagModel = SelectedSounds[0].TagModel;
-                                pve.UpdateRealPath(tagModel.isReversed, tagModel.tempReversedFile);
+                                pve.UpdateRealPath(tagModel.isReversed, tagModel.tempReversedFile, "", false, false);
 
                                 ResultsViewModel.Instance.FillDetailsPanel(pve, true);
                                 MainWindowViewModel.Instance.SelectedSounds = new List<SoundViewModel>() { pve };

@@ -63,7 +63,7 @@ namespace elvezo.ViewModels.Markers
 
             // At or below this product version only the two bar commands exist. The delete,
             // region-button and end-button commands stay null.
-            IsDisabled = MainWindowViewModel.Instance.Version <= Model.ProductVersions.ElveZo;
+            IsDisabled = (int)MainWindowViewModel.Instance.Version <= 1;
             if (IsDisabled) return;
             else
             {

@@ -37,9 +37,9 @@ namespace elvezo.ViewModels.Markers
         {
             // The sync marker always uses id -1, matching the movingMarkerId value set on press.
             WaveformViewModel.Instance.RemoveMarkerControl(-1);
-            MarkersViewModel.Instance.RemoveMarkerItem(-1);
+            MarkersViewModel.Instance.RemoveMarkerItem(-1, true);
             // Resets the sync point to zero with no data after the sync marker is removed.
-            WaveformViewModel.Instance.UpdateSyncPoint(0, null);
+            WaveformViewModel.Instance.UpdateSyncPoint(0, null, true);
         }
         private void OnSyncButton_PointerMoved(PointerEventArgs e)
         {

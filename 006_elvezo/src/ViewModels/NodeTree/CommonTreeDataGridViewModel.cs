@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Models.TreeDataGrid;
-using Avalonia.Controls.BHDataGrid;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -426,7 +425,7 @@ public class CommonTreeDataGridViewModel : Tool
                                     {
                                         // Update real path for PSE sounds after waveform is ready (avoid truncation when file exists)...
                                         if (cloudSound is PSESoundViewModel psesound)
-                                            psesound.UpdateRealPath();
+                                            psesound.UpdateRealPath(false, "", MainWindowViewModel.Instance.strUserID, false, false);
                                         
                                         // Now call FillDetailsPanel with the real sound (after UpdateRealPath if needed) so waveform loads...
                                         if (ResultsViewModel.Instance != null)
@@ -446,7 +445,7 @@ public class CommonTreeDataGridViewModel : Tool
                             // skipped when the conversion returns null.
                             var sound = ConvertCollectionFileToSelectedRow(item);
                             if (sound != null)
-                                sound.UpdateRealPath(false, "", MainWindowViewModel.Instance.strUserID);
+                                sound.UpdateRealPath(false, "", MainWindowViewModel.Instance.strUserID, false, false);
                             
                             // Call FillDetailsPanel when EXPLICITLY user clicks this - waveform will load automatically
                             if (ResultsViewModel.Instance != null)
@@ -1138,10 +1137,10 @@ public class CommonTreeDataGridViewModel : Tool
 
         // Multi-select is needed for multi-item drags and for the collection pause check.
         NodeTreeData!.RowSelection!.SingleSelect = false;
-        // SelectionChanged runs first and assigns SelectedItem. SelectionChangedAfterSelection
+        // Handlers run in the order they are added: the first assigns SelectedItem, the second
         // then handles Ctrl+click and multi-selection.
         NodeTreeData.RowSelection.SelectionChanged += RowSelection_SelectionChanged;
-        NodeTreeData.RowSelection.SelectionChangedAfterSelection += RowSelection_SelectionChangedAfterSelection;
+        NodeTreeData.RowSelection.SelectionChanged += RowSelection_SelectionChangedAfterSelection;
 
         CreateCommand();
     }

@@ -18,6 +18,12 @@ namespace elvezo.ViewModels.NodeTree
     /// </summary>
     public class MyTemplateColumn<TModel> : TemplateColumn<TModel>
     {
+        // TreeDataGridCell.BeginEdit is not public: the cell is put into editing through its F2 gesture.
+        private static void BeginCellEdit(TreeDataGridCell cell)
+        {
+            cell.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.F2 });
+        }
+
         public MyTemplateColumn(
             object? header,
             IDataTemplate? cellTemplate, 
@@ -125,7 +131,7 @@ namespace elvezo.ViewModels.NodeTree
                             // marshalled to the UI thread before it touches the cell.
                             Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                             {
-                                newCell.BeginEdit();
+                                BeginCellEdit(newCell);
                             });
                         };
                         newTimer.Start();
@@ -162,7 +168,7 @@ namespace elvezo.ViewModels.NodeTree
                         {
                             Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                             {
-                                newCell.BeginEdit();
+                                BeginCellEdit(newCell);
                             });
                         };
                         newTimer.Start();
@@ -305,7 +311,7 @@ namespace elvezo.ViewModels.NodeTree
                         {
                             Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                             {
-                                newCell.BeginEdit();
+                                BeginCellEdit(newCell);
                             });
                         };
                         newTimer.Start();
@@ -347,7 +353,7 @@ namespace elvezo.ViewModels.NodeTree
                         {
                             Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                             {
-                                newCell.BeginEdit();
+                                BeginCellEdit(newCell);
                             });
                         };
                         newTimer.Start();
@@ -388,21 +394,11 @@ namespace elvezo.ViewModels.NodeTree
             // they pick the template for whichever row was created most recently. They depend on
             // being called for this row before the next CreateCell replaces _model.
             _model = row.Model;
-            TemplateCell cell = new TemplateCell(row.Model!, _getCellTemplate, _getCellEditingTemplate, Options);
+            // A TemplateCell can be edited when it has an editing template, so only these four kinds
+            // get one; they are the four that GetCellEditingTemplate resolves.
+            bool canEdit = _model is ImportItem || _model is GroupItem || _model is CollectionRoot || _model is CollectionFolderItem;
+            TemplateCell cell = new TemplateCell(row.Model!, _getCellTemplate, canEdit ? _getCellEditingTemplate : null, Options);
 
-            // This must list the same four kinds that GetCellEditingTemplate has an editing
-            // template for. A kind marked editable here without an entry there would get a null
-            // editing template.
-            if (_model is ImportItem || _model is GroupItem || 
-                _model is CollectionRoot || _model is CollectionFolderItem)
-            {
-                cell.CanEdit = true;
-            }
-            else
-            {
-                cell.CanEdit = false;
-            }
-            
             return cell;
         }
 

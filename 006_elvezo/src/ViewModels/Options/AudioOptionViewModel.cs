@@ -12,7 +12,6 @@ using elvezo.Services;
 using elvezo.Model;
 using elvezo.Model.Enum;
 using ReactiveUI;
-using elvezo.ViewModels.Base;
 using elvezo.ViewModels.Tools;
 using elvezo.Views.Options;
 using System.Reactive.Concurrency;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
-using elvezoDB;
 using elvezo.Models;
 using elvezo.Models.Options;
 using elvezo.Model;

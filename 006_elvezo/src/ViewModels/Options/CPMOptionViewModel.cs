@@ -9,7 +9,6 @@ using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using elvezoDB;
 using elvezo.CPM;
 using elvezo.Helper;
 using elvezo.Model;

@@ -227,7 +227,7 @@ namespace elvezo.ViewModels.Options
                     Utils.ShowMessage(LogEventType.Error, "Login Required:", "You must be logged in to share databases when Teams is enabled.");
                     return;
                 }
-                if (Model.Services.UserSessionManager.Instance.CurrentPermissionLevel < Model.PermissionLevel.Curator)
+                if (Model.Services.UserSessionManager.Instance.CurrentPermissionLevel < Model.Enums.PermissionLevel.Curator)
                 {
                     Utils.ShowMessage(LogEventType.Error, "Permission Denied:", "Only 'Curators' and 'Admins' can share databases.");
                     return;
@@ -477,7 +477,7 @@ namespace elvezo.ViewModels.Options
                          {
                              if (wasActivated)
                              {
-                                 var defaultDB = MainWindowViewModel.Instance.DBOptionVM.LocalDBNameList.Where((x) => { return x.Name.Equals(Utils.GetXmlValue("XMLConfig/add[@key='DBName']")); }).FirstOrDefault();
+                                 var defaultDB = LocalDBNameList.Where((x) => { return x.Name.Equals(Utils.GetXmlValue("XMLConfig/add[@key='DBName']")); }).FirstOrDefault();
                                  MainWindowViewModel.Instance.ProcessHotSwapDBBox(defaultDB);
                              }
                              ShareDBNameList.Remove(ShareDBNameList.Where(x => { return x.FullPath == sharedDbFullPath; }).FirstOrDefault());
@@ -683,7 +683,7 @@ namespace elvezo.ViewModels.Options
             // clients from the task pool. On tab 1 nothing happens.
             if (SelectedTabIndex == 0)
             {
-                MainWindowViewModel.Instance.NewDB(false);
+                MainWindowViewModel.Instance.NewDB(false, null);
             }
             else if (SelectedTabIndex == 2)
             {

@@ -15,7 +15,6 @@ using elvezo.Models;
 using elvezo.Views;
 using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Tools;
-using elvezoControls.Dialogs;
 using Newtonsoft.Json;
 using FluentAvalonia.UI.Controls;
 using elvezo.Model.Enum;

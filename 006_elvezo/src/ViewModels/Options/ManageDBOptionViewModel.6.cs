@@ -20,8 +20,11 @@ namespace elvezo.ViewModels.Options
 {
     public partial class ManageDBOptionViewModel : ReactiveObject
     {
-        private async void ConnectAndPullServerDB(string ipAddress)
+        private async void ConnectAndPullServerDB(Action<bool> completedAction)
         {
+            string ipAddress = $"{GetRemoteIPAddress()}:{RemotePort}";
+            bool isCancelled = false;
+            MainWindowViewModel.Instance.ShowProgressDialog("Pulling (S)erver Database:", RemoteDBName, "Preparing to Transmit...", false, () => isCancelled = true);
             try
             {
                 // An unanswered ping skips the server check and reports a generic connect failure.
@@ -34,7 +37,7 @@ namespace elvezo.ViewModels.Options
                     {
                         // The local copy is named after RemoteDBName with ".db" under the remote
                         // database folder. The cancel path deletes this same path.
-                        string localPath = System.IO.Path.Combine(Utils.GetAppRemoteDatabasePath(), selectedDatabase.RemoteDBName + ".db");
+                        string localPath = System.IO.Path.Combine(Utils.GetAppRemoteDatabasePath(), RemoteDBName + ".db");
                         string connSyncStr = "file:" + localPath;
                         connSyncStr += "?node=secondary&connect=tcp://" + ipAddress;
 
@@ -60,7 +63,7 @@ namespace elvezo.ViewModels.Options
                         // may fill signalRDS_MsgJson with a JSON status; a null or empty message
                         // leaves the state alone, so the last subtitle and progress are shown
                         // again.
-                        while (!conn.IsReady(ref signalRDS_MsgJson) && !isCancelled)
+                        while (!conn.IsReady(out signalRDS_MsgJson) && !isCancelled)
                         {
                             if (signalRDS_MsgJson != null && signalRDS_MsgJson.Length > 0)
                             {

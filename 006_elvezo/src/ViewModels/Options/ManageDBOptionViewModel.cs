@@ -31,6 +31,7 @@ namespace elvezo.ViewModels.Options
     {
         public ManageDBOptionViewModel()
         {
+            Instance = this;
             ManagedCommandButtonCommand = ReactiveCommand.Create<ManageDbCommand>(OnManagedCommandButtonClick);
             AddDatabaseCommand = ReactiveCommand.Create(OnAddDatabase);
             NewCommand = ReactiveCommand.Create(OnNew);
@@ -567,7 +568,7 @@ namespace elvezo.ViewModels.Options
                 }
 
                 /* Team curators and admins can share (SharedAdmin >= 2) */
-                if (elvezo.Model.Services.UserSessionManager.Instance.CurrentPermissionLevel < elvezo.Model.Services.PermissionLevel.Curator)
+                if (elvezo.Model.Services.UserSessionManager.Instance.CurrentPermissionLevel < elvezo.Model.Enums.PermissionLevel.Curator)
                 {
                     if (!isSilent)
                         Utils.ShowMessage(LogEventType.Error, "Permission Denied:", "Only 'Curators' and 'Admins' can share databases.", null);
@@ -649,7 +650,7 @@ namespace elvezo.ViewModels.Options
                 }
                 
                 /* Check if user has permission to share (Curator or higher) */
-                if (elvezo.Model.Services.UserSessionManager.Instance.CurrentPermissionLevel < elvezo.Model.Services.PermissionLevel.Curator)
+                if (elvezo.Model.Services.UserSessionManager.Instance.CurrentPermissionLevel < elvezo.Model.Enums.PermissionLevel.Curator)
                 {
                     Utils.ShowMessage(LogEventType.Error, "Permission Denied:", "Only 'Curators' and 'Admins' can share databases.", null);
                     return;

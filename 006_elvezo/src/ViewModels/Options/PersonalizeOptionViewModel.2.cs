@@ -1,3 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.Linq;
+using System.Windows.Input;
+using Avalonia.Media;
+using Avalonia.Threading;
+using elvezo.Helper;
+using elvezo.Model;
+using elvezo.Models;
+using FluentAvalonia.UI.Controls;
+using ReactiveUI;
+
 namespace elvezo.ViewModels.Options;
 
 
@@ -478,7 +491,7 @@ public class PersonalizeOptionViewModel : ReactiveObject
     private async void OnReset()
     {
         MainWindowViewModel.Instance.soundPlayer.Pause();
-        if (await Utils.ShowQuestion("Reset User Interface to Default Colors?") != ContentDialogResult.Primary) return;
+        if (await Utils.ShowQuestion("Reset User Interface to Default Colors?", "") != ContentDialogResult.Primary) return;
 
         // Theme pushes are suppressed while the defaults are assigned and then applied once below
         // with zero saturation and light offsets, which match the default 50 values.
@@ -509,6 +522,6 @@ public class PersonalizeOptionViewModel : ReactiveObject
 
         IsMonochromeIcon = false;
 
-        Utils.ShowInfoMessage(LogEventType.Information, "Reset Theme Completed:", "", 3000, showSystemNotify: false);
+        Utils.ShowInfoMessage(LogEventType.Information, "Reset Theme Completed:", "", 3000);
     }
 }

@@ -1,4 +1,3 @@
-using Avalonia.Controls.BHDataGrid;
 using elvezo.Helper;
 using elvezo.Model;
 using elvezo.Model.Enums;

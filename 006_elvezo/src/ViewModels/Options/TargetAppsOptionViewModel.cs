@@ -163,7 +163,7 @@ public class TargetAppsOptionViewModel : ReactiveObject
 		get => _TargetAppsOption.IdxPrimaryDAW;
 		set
 		{
-			base.RaiseAndSetIfChanged(ref _TargetAppsOption.IdxPrimaryDAW, value);
+			this.RaiseAndSetIfChanged(ref _TargetAppsOption.IdxPrimaryDAW, value);
 			ChangeControls("primary");
 			elvezoOptions.Instance.SaveTargetAppOption();
 			if (IsFollowSessionFolder)
@@ -178,7 +178,7 @@ public class TargetAppsOptionViewModel : ReactiveObject
 		get => _TargetAppsOption.IdxSecondaryDAW;
 		set
 		{
-			base.RaiseAndSetIfChanged(ref _TargetAppsOption.IdxSecondaryDAW, value);
+			this.RaiseAndSetIfChanged(ref _TargetAppsOption.IdxSecondaryDAW, value);
 			elvezoOptions.Instance.SaveTargetAppOption();
 			ChangeControls("secondary");
 
@@ -261,13 +261,12 @@ public class TargetAppsOptionViewModel : ReactiveObject
 					IsEnabledLegacySpotting = false;
 					_ptVersionChecked = true;
 					Utils.DeepLogWrite("Pro Tools v" + version + " < 2025.06: Forcing legacy spotting");
-					Utils.ShowInfoMessage(
+					Utils.ShowMessage(
 						LogEventType.Warning,
 						"Pro Tools v" + version + " is too old for SDK Spotting:",
 						"Legacy Spotting mode has been enabled automatically. " +
 						"Update to Pro Tools 2025.06 or newer for SDK Spotting support. " +
-						"Press 'S' again to spot.",
-						autoClose: false, dialogResult: true
+						"Press 'S' again to spot."
 					);
 					return false; // Blocked — user should re-spot
 				}
@@ -521,7 +520,7 @@ public class TargetAppsOptionViewModel : ReactiveObject
 		get => _TargetAppsOption.IsBringToForeground;
 		set
 		{
-			base.RaiseAndSetIfChanged(ref _TargetAppsOption.IsBringToForeground, value);
+			this.RaiseAndSetIfChanged(ref _TargetAppsOption.IsBringToForeground, value);
 			elvezoOptions.Instance.SaveTargetAppOption();
 		}
 	}
@@ -531,7 +530,7 @@ public class TargetAppsOptionViewModel : ReactiveObject
 		get => _TargetAppsOption.IsUseDescriptionForRegionName;
 		set
 		{
-			base.RaiseAndSetIfChanged(ref _TargetAppsOption.IsUseDescriptionForRegionName, value);
+			this.RaiseAndSetIfChanged(ref _TargetAppsOption.IsUseDescriptionForRegionName, value);
 			elvezoOptions.Instance.SaveTargetAppOption();
 
 		}
@@ -554,7 +553,7 @@ public class TargetAppsOptionViewModel : ReactiveObject
 		set
 		{
 			bool isChange = _TargetAppsOption.IsUseLegacySpotting != value;
-			base.RaiseAndSetIfChanged(ref _TargetAppsOption.IsUseLegacySpotting, value);
+			this.RaiseAndSetIfChanged(ref _TargetAppsOption.IsUseLegacySpotting, value);
 			elvezoOptions.Instance.SaveTargetAppOption();
 
 			if (isChange && value)
@@ -587,7 +586,7 @@ public class TargetAppsOptionViewModel : ReactiveObject
 		set
 		{
 			bool old = _TargetAppsOption.IsFollowSessionFolder;
-			base.RaiseAndSetIfChanged(ref _TargetAppsOption.IsFollowSessionFolder, value);
+			this.RaiseAndSetIfChanged(ref _TargetAppsOption.IsFollowSessionFolder, value);
 
 			// Note: Updates the tick from the menu/keyboard
 			if (_isPropertyChanged)
@@ -630,7 +629,7 @@ public class TargetAppsOptionViewModel : ReactiveObject
 		get => _TargetAppsOption.IsSpotWithHandles;
 		set
 		{
-			base.RaiseAndSetIfChanged(ref _TargetAppsOption.IsSpotWithHandles, value);
+			this.RaiseAndSetIfChanged(ref _TargetAppsOption.IsSpotWithHandles, value);
 			// Saving and updating the command bar are skipped while UpdateValue is copying values
 			// in from the command bar.
 			if (_isCast)
@@ -646,7 +645,7 @@ public class TargetAppsOptionViewModel : ReactiveObject
 		get => _TargetAppsOption.IdxSpotWithHandles;
 		set
 		{
-			base.RaiseAndSetIfChanged(ref _TargetAppsOption.IdxSpotWithHandles, value);
+			this.RaiseAndSetIfChanged(ref _TargetAppsOption.IdxSpotWithHandles, value);
 			elvezoOptions.Instance.SaveTargetAppOption();
 		}
 	}
@@ -656,7 +655,7 @@ public class TargetAppsOptionViewModel : ReactiveObject
 		get => _TargetAppsOption.IsSpotMultipleFilesInLine;
 		set
 		{
-			base.RaiseAndSetIfChanged(ref _TargetAppsOption.IsSpotMultipleFilesInLine, value);
+			this.RaiseAndSetIfChanged(ref _TargetAppsOption.IsSpotMultipleFilesInLine, value);
 			if (_isCast)
 			{
 				elvezoOptions.Instance.SaveTargetAppOption();
@@ -696,7 +695,7 @@ public class TargetAppsOptionViewModel : ReactiveObject
 		}
 		set
 		{
-			base.RaiseAndSetIfChanged(ref _TargetAppsOption.PrimaryWaveEditorPath, value);
+			this.RaiseAndSetIfChanged(ref _TargetAppsOption.PrimaryWaveEditorPath, value);
 			elvezoOptions.Instance.SaveTargetAppOption();
 			ChangeToolTips();
 		}
@@ -714,7 +713,7 @@ public class TargetAppsOptionViewModel : ReactiveObject
 		}
 		set
 		{
-			base.RaiseAndSetIfChanged(ref _TargetAppsOption.SecondaryWaveEditorPath, value);
+			this.RaiseAndSetIfChanged(ref _TargetAppsOption.SecondaryWaveEditorPath, value);
 			elvezoOptions.Instance.SaveTargetAppOption();
 			ChangeToolTips();
 		}
@@ -723,7 +722,7 @@ public class TargetAppsOptionViewModel : ReactiveObject
 	public bool IsEnableDnDApp
 	{
 		get => _TargetAppsOption.IsEnableDnDApp;
-		set => base.RaiseAndSetIfChanged(ref _TargetAppsOption.IsEnableDnDApp, value);
+		set => this.RaiseAndSetIfChanged(ref _TargetAppsOption.IsEnableDnDApp, value);
 	}
 
 	public string DnDApplicationPath
@@ -738,7 +737,7 @@ public class TargetAppsOptionViewModel : ReactiveObject
 		}
 		set
 		{
-			base.RaiseAndSetIfChanged(ref _TargetAppsOption.DnDApplicationPath, value);
+			this.RaiseAndSetIfChanged(ref _TargetAppsOption.DnDApplicationPath, value);
 			elvezoOptions.Instance.SaveTargetAppOption();
 			ChangeToolTips();
 		}

@@ -1100,7 +1100,7 @@ namespace elvezo.ViewModels.Options
                 dialogViewModel.Initialize(
                     teamName: SelectedTeam.Name,
                     allUsers: Users.ToList(),
-                    currentTeamMembers: currentTeamMembers
+                    currentMembers: currentTeamMembers
                 );
 
                 // Handle dialog events
@@ -1924,25 +1924,25 @@ namespace elvezo.ViewModels.Options
         /// </summary>
         private void OnLoginSuccess(object sender, LoginEventArgs e)
         {
-            RaisePropertyChanged(nameof(IsAuthenticated));
-            RaisePropertyChanged(nameof(IsAdmin));
-            RaisePropertyChanged(nameof(IsCurator));
-            RaisePropertyChanged(nameof(IsEditor));
-            RaisePropertyChanged(nameof(IsReader));
-            RaisePropertyChanged(nameof(IsCuratorOrHigher));
-            RaisePropertyChanged(nameof(IsAdminLoggedIn));
-            RaisePropertyChanged(nameof(CurrentUsername));
-            RaisePropertyChanged(nameof(CurrentPermissionText));
-            RaisePropertyChanged(nameof(CurrentUserDisplay));
-            RaisePropertyChanged(nameof(LoginButtonText));
-            RaisePropertyChanged(nameof(ShowCurrentUserInfo));
-            RaisePropertyChanged(nameof(ShowAdminTabs));
-            RaisePropertyChanged(nameof(CanChangePassword));
-            RaisePropertyChanged(nameof(UserTeamsDisplay));
-            RaisePropertyChanged(nameof(UserTeamsWithColors));
-            RaisePropertyChanged(nameof(HasTeamMemberships));
-            RaisePropertyChanged(nameof(ShowLoginRequiredBanner));
-            RaisePropertyChanged(nameof(PermissionsNotEnabled));
+            this.RaisePropertyChanged(nameof(IsAuthenticated));
+            this.RaisePropertyChanged(nameof(IsAdmin));
+            this.RaisePropertyChanged(nameof(IsCurator));
+            this.RaisePropertyChanged(nameof(IsEditor));
+            this.RaisePropertyChanged(nameof(IsReader));
+            this.RaisePropertyChanged(nameof(IsCuratorOrHigher));
+            this.RaisePropertyChanged(nameof(IsAdminLoggedIn));
+            this.RaisePropertyChanged(nameof(CurrentUsername));
+            this.RaisePropertyChanged(nameof(CurrentPermissionText));
+            this.RaisePropertyChanged(nameof(CurrentUserDisplay));
+            this.RaisePropertyChanged(nameof(LoginButtonText));
+            this.RaisePropertyChanged(nameof(ShowCurrentUserInfo));
+            this.RaisePropertyChanged(nameof(ShowAdminTabs));
+            this.RaisePropertyChanged(nameof(CanChangePassword));
+            this.RaisePropertyChanged(nameof(UserTeamsDisplay));
+            this.RaisePropertyChanged(nameof(UserTeamsWithColors));
+            this.RaisePropertyChanged(nameof(HasTeamMemberships));
+            this.RaisePropertyChanged(nameof(ShowLoginRequiredBanner));
+            this.RaisePropertyChanged(nameof(PermissionsNotEnabled));
 
             // Only log if this wasn't an auto-login
             if (!e.IsAutoLogin)
@@ -1991,7 +1991,7 @@ namespace elvezo.ViewModels.Options
 
         /// <summary>
         /// Re-shares the primary databases saved in options, only when a license is activated and
-        /// reports HasDss. Each saved item is passed with isAutoRestore: true. Any exception stops
+        /// reports HasDss. Each saved item is shared silently (isSilent: true). Any exception stops
         /// the remaining items and goes only to the deep log.
         /// </summary>
         private void RestorePrimaryDBsAfterLogin()
@@ -2014,7 +2014,7 @@ namespace elvezo.ViewModels.Options
                 Utils.DeepLogWrite($"RestorePrimaryDBsAfterLogin: Restoring {savedItems.Count} primary DB(s) after login");
                 foreach (var saved in savedItems)
                 {
-                    ManageDBOptionViewModel.Instance.SharePrimaryDB(saved, false, isAutoRestore: true);
+                    ManageDBOptionViewModel.Instance.SharePrimaryDB(saved, false, isSilent: true);
                 }
             }
             catch (Exception ex)
@@ -2042,25 +2042,25 @@ namespace elvezo.ViewModels.Options
             LSPassword = string.Empty;
 
             // Notify UI of changes
-            RaisePropertyChanged(nameof(IsAuthenticated));
-            RaisePropertyChanged(nameof(IsAdmin));
-            RaisePropertyChanged(nameof(IsCurator));
-            RaisePropertyChanged(nameof(IsEditor));
-            RaisePropertyChanged(nameof(IsReader));
-            RaisePropertyChanged(nameof(IsCuratorOrHigher));
-            RaisePropertyChanged(nameof(IsAdminLoggedIn));
-            RaisePropertyChanged(nameof(CurrentUsername));
-            RaisePropertyChanged(nameof(CurrentPermissionText));
-            RaisePropertyChanged(nameof(CurrentUserDisplay));
-            RaisePropertyChanged(nameof(LoginButtonText));
-            RaisePropertyChanged(nameof(ShowCurrentUserInfo));
-            RaisePropertyChanged(nameof(ShowAdminTabs));
-            RaisePropertyChanged(nameof(CanChangePassword));
-            RaisePropertyChanged(nameof(UserTeamsDisplay));
-            RaisePropertyChanged(nameof(UserTeamsWithColors));
-            RaisePropertyChanged(nameof(HasTeamMemberships));
-            RaisePropertyChanged(nameof(ShowLoginRequiredBanner));
-            RaisePropertyChanged(nameof(PermissionsNotEnabled));
+            this.RaisePropertyChanged(nameof(IsAuthenticated));
+            this.RaisePropertyChanged(nameof(IsAdmin));
+            this.RaisePropertyChanged(nameof(IsCurator));
+            this.RaisePropertyChanged(nameof(IsEditor));
+            this.RaisePropertyChanged(nameof(IsReader));
+            this.RaisePropertyChanged(nameof(IsCuratorOrHigher));
+            this.RaisePropertyChanged(nameof(IsAdminLoggedIn));
+            this.RaisePropertyChanged(nameof(CurrentUsername));
+            this.RaisePropertyChanged(nameof(CurrentPermissionText));
+            this.RaisePropertyChanged(nameof(CurrentUserDisplay));
+            this.RaisePropertyChanged(nameof(LoginButtonText));
+            this.RaisePropertyChanged(nameof(ShowCurrentUserInfo));
+            this.RaisePropertyChanged(nameof(ShowAdminTabs));
+            this.RaisePropertyChanged(nameof(CanChangePassword));
+            this.RaisePropertyChanged(nameof(UserTeamsDisplay));
+            this.RaisePropertyChanged(nameof(UserTeamsWithColors));
+            this.RaisePropertyChanged(nameof(HasTeamMemberships));
+            this.RaisePropertyChanged(nameof(ShowLoginRequiredBanner));
+            this.RaisePropertyChanged(nameof(PermissionsNotEnabled));
 
             // Update dependent UI elements
             MainWindowViewModel.Instance?.UpdateHotSwapDB();
@@ -2155,10 +2155,10 @@ namespace elvezo.ViewModels.Options
         /// </summary>
         public void NotifyUsersChanged()
         {
-            RaisePropertyChanged(nameof(Users));
-            RaisePropertyChanged(nameof(FilteredTeamMembers));
-            RaisePropertyChanged(nameof(UserTeamsWithColors));
-            RaisePropertyChanged(nameof(HasTeamMemberships));
+            this.RaisePropertyChanged(nameof(Users));
+            this.RaisePropertyChanged(nameof(FilteredTeamMembers));
+            this.RaisePropertyChanged(nameof(UserTeamsWithColors));
+            this.RaisePropertyChanged(nameof(HasTeamMemberships));
         }
         public TeamDisplayModel SelectedTeam
         {
@@ -2370,12 +2370,12 @@ namespace elvezo.ViewModels.Options
         public void RefreshLicenseInfo()
         {
             // Force UI refresh for license-related properties
-            RaisePropertyChanged(nameof(LicenseType));
-            RaisePropertyChanged(nameof(LicenseSerial));
-            RaisePropertyChanged(nameof(TotalLicenses));
-            RaisePropertyChanged(nameof(ActiveLicenses));
-            RaisePropertyChanged(nameof(IsOfflineAll));
-            RaisePropertyChanged(nameof(IsClientsOfflineLicense));
+            this.RaisePropertyChanged(nameof(LicenseType));
+            this.RaisePropertyChanged(nameof(LicenseSerial));
+            this.RaisePropertyChanged(nameof(TotalLicenses));
+            this.RaisePropertyChanged(nameof(ActiveLicenses));
+            this.RaisePropertyChanged(nameof(IsOfflineAll));
+            this.RaisePropertyChanged(nameof(IsClientsOfflineLicense));
 
             // Update Server Offline Mode from license (only if not already set by server)
             if (!_ServerOfflineModeSetFromServer)

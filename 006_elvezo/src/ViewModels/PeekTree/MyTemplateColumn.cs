@@ -14,6 +14,9 @@ using System.Collections.Generic;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Timers;
+using CollectionRoot = elvezo.Models.NodeTree.CollectionRoot;
+using CollectionFolderItem = elvezo.Models.NodeTree.CollectionFolderItem;
+using FavoriteSearchItem = elvezo.Models.NodeTree.FavoriteSearchItem;
 
 namespace elvezo.ViewModels.PeekTree
 {
@@ -24,6 +27,12 @@ namespace elvezo.ViewModels.PeekTree
     /// </summary>
     public class MyTemplateColumn<TModel> : TemplateColumn<TModel>
     {
+        // TreeDataGridCell.BeginEdit is not public: the cell is put into editing through its F2 gesture.
+        private static void BeginCellEdit(TreeDataGridCell cell)
+        {
+            cell.RaiseEvent(new Avalonia.Input.KeyEventArgs { RoutedEvent = Avalonia.Input.InputElement.KeyDownEvent, Key = Avalonia.Input.Key.F2 });
+        }
+
         /// <summary>
         /// Bound once to the instance method so every TemplateCell shares the same lookup, and with
         /// it the shared _model field.
@@ -140,7 +149,7 @@ namespace elvezo.ViewModels.PeekTree
                             // main-thread scheduler.
                             Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                             {
-                                cell.BeginEdit();
+                                BeginCellEdit(cell);
                             });
                         };
 
@@ -177,7 +186,7 @@ namespace elvezo.ViewModels.PeekTree
                         {
                             Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                             {
-                                cell.BeginEdit();
+                                BeginCellEdit(cell);
                             });
                         };
 
@@ -300,7 +309,7 @@ namespace elvezo.ViewModels.PeekTree
                         {
                             Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                             {
-                                cell.BeginEdit();
+                                BeginCellEdit(cell);
                             });
                         };
 
@@ -344,7 +353,7 @@ namespace elvezo.ViewModels.PeekTree
                         {
                             Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                             {
-                                cell.BeginEdit();
+                                BeginCellEdit(cell);
                             });
                         };
 
@@ -390,18 +399,10 @@ namespace elvezo.ViewModels.PeekTree
 
             // The cell receives the delegates rather than templates, so lookup happens when the
             // cell needs a template, not here.
-            var templateCell = new TemplateCell(row.Model!, _getCellTemplate, _getCellEditingTemplate, Options);
-
-            // These four kinds must match the four that GetCellEditingTemplate resolves. A kind
-            // marked editable there would otherwise get a null editing template.
-            if (_model is ImportItem || _model is GroupItem || _model is CollectionRoot || _model is CollectionFolderItem)
-            {
-                templateCell.CanEdit = true;
-            }
-            else
-            {
-                templateCell.CanEdit = false;
-            }
+            // A TemplateCell can be edited when it has an editing template, so only these four kinds
+            // get one; they are the four that GetCellEditingTemplate resolves.
+            bool canEdit = _model is ImportItem || _model is GroupItem || _model is CollectionRoot || _model is CollectionFolderItem;
+            var templateCell = new TemplateCell(row.Model!, _getCellTemplate, canEdit ? _getCellEditingTemplate : null, Options);
 
             return templateCell;
         }

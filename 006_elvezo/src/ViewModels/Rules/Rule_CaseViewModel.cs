@@ -169,7 +169,7 @@ namespace elvezo.ViewModels.Rules
                 // targetId is a position in the list after removal. Moving 0 to 2 in [A,B,C,D]
                 // gives [B,C,A,D].
                 RenameViewModel.Instance.ruleControls.RemoveAt(movingId);
-                RenameViewModel.Instance.ruleControls.Insert(targetId, GetView());
+                RenameViewModel.Instance.ruleControls.Insert(targetId, (Control)GetView());
 
                 RenameViewModel.Instance.ruleTypeArray.RemoveAt(movingId);
                 RenameViewModel.Instance.ruleTypeArray.Insert(targetId, "Rule_Case");

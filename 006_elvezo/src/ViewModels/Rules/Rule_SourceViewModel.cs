@@ -194,7 +194,7 @@ namespace elvezo.ViewModels.Rules
                 // list after removal.
                 RenameViewModel.Instance.ruleControls.RemoveAt(movingId);
 
-                RenameViewModel.Instance.ruleControls.Insert(targetId, GetView());
+                RenameViewModel.Instance.ruleControls.Insert(targetId, (Avalonia.Controls.Control)GetView());
 
                 RenameViewModel.Instance.ruleTypeArray.RemoveAt(movingId);
                 RenameViewModel.Instance.ruleTypeArray.Insert(targetId, "Rule_Source");

@@ -8,16 +8,8 @@ using System.Collections.Generic;
 using System.Linq;
 using elvezo.Model;
 using elvezo.Models;
-using elvezoCommon;
-using elvezo.Modal;
 using Avalonia.Controls;
 using elvezo.Services;
-using CommonNetFuncs.Core;
-using elvezoUI.ColumnDragTool;
-using elvezo.Preferences.Library;
-using elvezo.Calculate.Library;
-using elvezo.Preferences.Pages;
-using elvezo.Pages;
 using elvezo.ViewModels.Tools;
 using System.ComponentModel;
 
@@ -290,14 +282,14 @@ namespace elvezo.ViewModels.Rules
 
         public void OnToggleReleased(PointerEventArgs e)
         {
-            int movingId = Views.Tools.RenameView.Instance.MovingId;
-            int targetId = Views.Tools.RenameView.Instance.TargetId;
+            int movingId = elvezo.Views.Tools.RenameView.Instance.MovingId;
+            int targetId = elvezo.Views.Tools.RenameView.Instance.TargetId;
 
             if (targetId != -1 && movingId != -1)
             {
                 // move the dragged control to the target position
                 RenameViewModel.Instance.ruleControls.RemoveAt(movingId);
-                RenameViewModel.Instance.ruleControls.Insert(targetId, GetView());
+                RenameViewModel.Instance.ruleControls.Insert(targetId, (Control)GetView());
                 RenameViewModel.Instance.ruleTypeArray.RemoveAt(movingId);
                 RenameViewModel.Instance.ruleTypeArray.Insert(targetId, "Rule_Strip");
                 RenameViewModel.Instance.ReOrderIdx();

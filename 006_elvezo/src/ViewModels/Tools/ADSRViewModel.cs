@@ -7,9 +7,7 @@ using Avalonia.Media;
 using ReactiveUI;
 using Avalonia;
 using elvezo.Services;
-using elvezo.ViewModels.Workspace.Tabs.Tools;
 using elvezo.Helper;
-using elvezo.Controls.Tools;
 using elvezo.Models.NodeTree;
 
 namespace elvezo.ViewModels.Tools

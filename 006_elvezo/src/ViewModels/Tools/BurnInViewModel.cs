@@ -1,14 +1,12 @@
 using Avalonia.Threading;
 using elvezo.Database;
 using elvezo.Chunks.Writers;
-using elvezo.Chunks.Tags;
 using elvezo.Helper;
 using elvezo.Models;
 using elvezo.Model.Services;
 using elvezo.Model.Enums;
 using elvezo.Services;
 using elvezo.ViewModels.Documents;
-using elvezo.ViewModels.Margins;
 using System.Windows.Input;
 using ReactiveUI;
 using Dock.Model.Mvvm.Controls;

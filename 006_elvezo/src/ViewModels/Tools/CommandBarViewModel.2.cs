@@ -39,8 +39,6 @@ using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.NodeTree;
 using elvezo.ViewModels.Options;
 using elvezo.Model;
-using elvezo.Models.Log;
-using elvezo.Models.MetaData;
 using elvezo.Services;
 
 namespace elvezo.ViewModels.Tools;
@@ -296,7 +294,7 @@ public class CommandBarViewModel : Tool
     {
         elvezoOptions.Instance.MainOption.LastOpenedOptionTab = OptionTabs.TargetApps;
         elvezoFactory.Instance.ShowOptionsPage();
-        Views.Documents.OptionsView.Instance?.OptionNavigate(typeof(Views.Options.TargetAppsOptionView));
+        elvezo.Views.Documents.OptionsView.Instance?.OptionNavigate(typeof(elvezo.Views.Options.TargetAppsOptionView));
     }
     private void OnSelectedTargetApp(string param)
     {

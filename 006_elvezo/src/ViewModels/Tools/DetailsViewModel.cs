@@ -10,7 +10,6 @@ using elvezo.ViewModels.Documents;
 using Dock.Avalonia;
 using Dock.Model.Mvvm.Controls;
 using FluentAvalonia.UI.Controls;
-using Interpreter2010;
 using ReactiveUI;
 using Avalonia.Svg.Skia;
 using System;
@@ -23,7 +22,6 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Windows.Input;
 using Avalonia.Input;
-using Avalonia.Controls.BHDataGridColumns;
 using elvezo.Model;
 using elvezo.Chunks.Writers;
 using Avalonia.Controls.Primitives;
@@ -818,7 +816,7 @@ namespace elvezo.ViewModels.Tools
                 MainWindowViewModel.Instance.ProgressDialogIsIndeterminate = false;
                 MainWindowViewModel.Instance.ShowProgressDialog(
                     "Editing Metadata:",
-                    "Please wait...");
+                    "Please wait...", "");
             }
 
             // Create a copy of the edits to apply in background
@@ -2125,7 +2123,7 @@ namespace elvezo.ViewModels.Tools
                 MainWindowViewModel.Instance.ProgressDialogIsIndeterminate = true;
                 MainWindowViewModel.Instance.ShowProgressDialog(
                     $"Creating Group '{value}'...",
-                    "Searching for matching records...");
+                    "Searching for matching records...", "");
 
                 // Query for all records that have this field value
                 _ = Task.Run(async () =>

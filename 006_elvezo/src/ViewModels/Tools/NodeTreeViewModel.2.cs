@@ -27,7 +27,6 @@ using Dock.Model.Core;
 using Dock.Model.Mvvm.Controls;
 using DynamicData;
 using ReactiveUI;
-using Avalonia.Controls.BHDataGrid;
 using elvezo.Services;
 using elvezo.Model.Interface;
 using elvezo.Models;

@@ -33,7 +33,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reactive.Concurrency;
 using elvezo.Database.Domain.Entities;
-using elvezo.Models.Options.Style;
 using ListExtensions = DynamicData.ListEx;
 using IObservable = System.IObservable<elvezo.Models.NodeTree.ImportItem>;
 
@@ -2137,8 +2136,11 @@ public class NodeTreeViewModel : Tool
             factory?.SetFocusedDockable(dock, viewModel);
         }
 
-        foreach (var item in elvezoFactory.Instance.HostWindows)
+        foreach (var hostWindow in elvezoFactory.Instance.HostWindows)
         {
+            // The host windows are the Dock windows (Avalonia Windows) that float panels.
+            if (hostWindow is not Avalonia.Controls.Window item)
+                continue;
             var rootDock = item.DataContext as RootDock;
             if (rootDock is not null)
             {

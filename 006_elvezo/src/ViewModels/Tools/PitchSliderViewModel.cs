@@ -3,9 +3,7 @@ using FluentAvalonia.UI.Controls;
 using elvezo.Database;
 using elvezo.Helper;
 using elvezo.Model.Enum;
-using elvezo.Extensions;
 using elvezo.MenuBinding;
-using elvezo.Model.Entities;
 using elvezo.Models;
 using elvezo.Services;
 using System;
@@ -534,6 +532,25 @@ namespace elvezo.ViewModels.Tools
             SetProperty(ref _sliderPitch, value, nameof(sliderPitch));
         }
         
+
+        /// <summary>
+        /// A locked slider keeps its setting from sound to sound: once a new stream's sample rate
+        /// (sr) is known, the slider range is set for it and the locked value applied again.
+        /// </summary>
+        public void ReapplyLockedPitch(float sr)
+        {
+            if (!IsPitchSliderLock && !ReapplyPitchAfterTransfer)
+                return;
+            ReapplyPitchAfterTransfer = false;
+            float value = _sliderPitch;
+            SetPitchSliderModeAndValue(sr, IsPitchSliderMode, value);
+            SetSliderPitch(value, false);
+        }
+
+        /// <summary>
+        /// Set by a transfer before it stops playback, so the next stream gets pitch and speed applied again.
+        /// </summary>
+        public bool ReapplyPitchAfterTransfer;
 
         private float _sliderPitch;
         /// <summary>

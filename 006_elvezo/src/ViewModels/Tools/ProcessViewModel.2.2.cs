@@ -6,10 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using elvezo.Helper;
-using elvezo.Models.FormatListener;
 using elvezo.Models.Tools;
-using elvezo.Models.Trivium;
-using elvezo.Other;
 using Dock.Model.Mvvm.Controls;
 using ReactiveUI;
 

@@ -20,8 +20,6 @@ using elvezo.Helper;
 using elvezo.Models;
 using elvezo.Models.Options;
 using elvezo.Models.Tools;
-using elvezo.ViewModels.Controls.BHDataGrid;
-using elvezo.ViewModels.Dialog;
 using Timer = System.Threading.Timer;
 
 namespace elvezo.ViewModels.Tools

@@ -11,23 +11,16 @@ using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using Bass;
 using Dock.Model.Mvvm.Controls;
 using Newtonsoft.Json;
 using ReactiveUI;
 using SharpHook;
 using SharpHook.Reactive;
 using static System.Runtime.InteropServices.JavaScript.JSType;
-using Interpreter.Shared;
 using elvezo.Controls;
-using elvezo.Controls.ViewModels;
 using elvezo.Helper;
-using elvezo.Library;
-using elvezo.Logic;
 using elvezo.Model;
-using elvezo.Properties;
 using elvezo.Services;
-using elvezo.Setting;
 using elvezo.Theme;
 using elvezo.Views;
 using FlacLibSharp;
@@ -246,7 +239,7 @@ namespace elvezo.ViewModels.Tools
         /// Playback is paused before the full scan and the scan work runs off the UI thread so the
         /// dialog stays responsive.
         /// </summary>
-        private async Task ScanVST()
+        public async Task ScanVST()
         {
             var scanParam = new ScanParam();
             try

@@ -5,7 +5,6 @@ using System.Reactive;
 using System.Windows.Input;
 using Avalonia.Controls;
 using Avalonia.Media;
-using elvezo.Database.Model;
 using elvezo.Helper;
 using elvezo.Model;
 using elvezo.Model.Enum;

@@ -4,14 +4,12 @@ using elvezo.Database.Domain.Entities;
 using elvezo.Models;
 using elvezo.Services;
 using elvezo.Helper;
-using Bass.Interop;
 using System.ComponentModel;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Timers;
 using elvezo.ViewModels.Documents;
 using Path = System.IO.Path;
-using elvezo.Database.Code;
 using elvezo.ViewModels.Dialogs;
 
 namespace elvezo.ViewModels.Tools;

@@ -1351,14 +1351,14 @@ namespace elvezo.ViewModels.Tools
                 elvezoOptions.Instance.MainOption.LastOpenedOptionTab = elvezo.Models.Options.OptionTabs.Thesaurus;
                 elvezoFactory.Instance.ShowOptionsPage();
                 // Navigate to the specific Thesaurus option view
-                Views.Documents.OptionsView.Instance?.OptionNavigate(typeof(Views.Options.ThesaurusOptionView));
+                elvezo.Views.Documents.OptionsView.Instance?.OptionNavigate(typeof(elvezo.Views.Options.ThesaurusOptionView));
             }
             else if(param.ToLower() == "autocomplete")
             {
                 elvezoOptions.Instance.MainOption.LastOpenedOptionTab = elvezo.Models.Options.OptionTabs.AutoComplete;
                 elvezoFactory.Instance.ShowOptionsPage();
                 // Navigate to the specific AutoComplete option view
-                Views.Documents.OptionsView.Instance?.OptionNavigate(typeof(Views.Options.AutoCompleteOptionView));
+                elvezo.Views.Documents.OptionsView.Instance?.OptionNavigate(typeof(elvezo.Views.Options.AutoCompleteOptionView));
             }
 
             IsVisibleOptionPanel = false;
@@ -1770,7 +1770,7 @@ namespace elvezo.ViewModels.Tools
                 field = "description";
             }
 
-            SearchBlockViewModel block = new SearchBlockViewModel(field, value, condition);
+            SearchBlockViewModel block = new SearchBlockViewModel(field, value, condition, PeekItemType.None);
             if (SearchBlocks.Count == 0 || BlockPos == SearchBlocks.Count)
             {
                 SearchBlocks.Add(block);
@@ -1846,7 +1846,7 @@ namespace elvezo.ViewModels.Tools
 
                 Conditions = new List<string>(GeneralDataService.TextFieldConditions);
 
-                CurEditBlock = new SearchBlockViewModel(field, "", retainCondition);
+                CurEditBlock = new SearchBlockViewModel(field, "", retainCondition, PeekItemType.None);
                 IsEditMode = true;
                 SetFocusSearchBlockFieldAction();
                 IsFieldDropDownOpen = true; //show dropdown
@@ -1912,7 +1912,7 @@ namespace elvezo.ViewModels.Tools
                     Conditions = new List<string>(GeneralDataService.TextFieldConditions);
                 }
 
-                CurEditBlock = new SearchBlockViewModel(field, "", retainCondition);
+                CurEditBlock = new SearchBlockViewModel(field, "", retainCondition, PeekItemType.None);
                 IsEditMode = true;
                 SetFocusSearchBlockFieldAction();
                 IsFieldDropDownOpen = true; //show dropdown

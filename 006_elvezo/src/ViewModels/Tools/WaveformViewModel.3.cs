@@ -5,6 +5,7 @@ using System.Timers;
 using System.Windows.Input;
 using Avalonia.Input;
 using elvezo.Converters;
+using elvezo.Model.Enum;
 using elvezo.MenuBinding;
 using elvezo.WPFSoundVisualizationLib;
 using CommunityToolkit.Mvvm.Input;
@@ -12,7 +13,6 @@ using Dock.Model.Mvvm.Controls;
 
 using FluentAvalonia.UI.Controls;
 
-using MonoMac.AudioToolbox;
 
 using TagLib;
 
@@ -159,7 +159,7 @@ namespace elvezo.ViewModels.Tools {
             SkipSilenceMenu = new ToggleMenuFlyoutItem() {
                 Text = "Skip Silence",
                 StaysOpenOnClick = true,
-                IsVisible = MainWindowViewModel.Instance.Version >= LicenseType.Premium, //Premium+ only
+                IsVisible = MainWindowViewModel.Instance.Version >= VersionControl.Premium, //Premium+ only
                 IsChecked = IsSkipSilenceEnabled
             };
             SkipSilenceMenu.Click += (s, e) => {
@@ -326,7 +326,7 @@ namespace elvezo.ViewModels.Tools {
             mnuSpectral.ItemsSource = spectralOptions;
             // The spectral submenu is always built, but it is only attached for tiers above Free.
             // Skip Silence, by contrast, requires Premium or higher.
-            if (MainWindowViewModel.Instance.Version > LicenseType.Free)
+            if (MainWindowViewModel.Instance.Version > VersionControl.Free)
                 ContextMenu.Add(mnuSpectral);
             #endregion
 

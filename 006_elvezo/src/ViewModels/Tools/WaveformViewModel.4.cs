@@ -3,7 +3,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using elvezo;
-using elvezo.Dialogs;
 using elvezo.Helper;
 using elvezo.MenuBinding;
 using elvezo.Models;

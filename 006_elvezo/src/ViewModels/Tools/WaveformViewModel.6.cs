@@ -9,13 +9,10 @@ using elvezo.WPFSoundVisualizationLib;
 using elvezo.ViewModels.Documents;
 using Dock.Model.Mvvm.Controls;
 using elvezo.Helper;
-using elvezo.Interfaces;
-using elvezo.Model.Detection;
 using elvezo.Model.Enum;
 using elvezo.Model.Enums;
 using elvezo.Model.Services;
 using elvezo.Models;
-using elvezo.Resources.Strings;
 using elvezo.Services;
 
 namespace elvezo.ViewModels.Tools 

@@ -22,55 +22,33 @@ using elvezo.Models.Tools;
 using elvezo.WPFSoundVisualizationLib;
 using elvezo.Views.Tools;
 using Un4seen.Bass;
+using Un4seen.Bass.AddOn.Mix;
+using LogEventType = elvezo.Helper.LogEventType;
 using TagLib.Flac;
 using elvezo.Models;
-using elvezo.ViewModels.Dialog;
-using elvezo.Views.Dialog;
 using elvezo.Chunks.Writers;
-using Un4seen.BassAddOn.Tags;
 using Newtonsoft.Json;
 using Avalonia.Controls.Shapes;
 using Ellipse = Avalonia.Controls.Shapes.Ellipse;
 using Path = System.IO.Path;
-using elvezo.Dialogs;
 using Usb.Events;
-using Microsoft.Alm.Authentication;
-using Avalonia.Controls.DataGridSearching;
-using elvezo.Base;
 using Avalonia.VisualTree;
 using System.Diagnostics.Eventing.Reader;
-using elvezo.Defines;
 using elvezo.Model.Enum;
-using elvezo.Model.EventArgs;
-using elvezo.Model.Models;
 using elvezo.Model.Services;
-using elvezo.Model.ViewModels;
-using elvezo.Models.Tcp;
-using elvezo.Service.Helpers.Database;
 using elvezo.Services;
 using Svg;
 using static elvezo.ViewModels.Documents.ResultsViewModel;
-using ID3;
 using FlacLibSharp;
-using static elvezo.Chunks.Writers.ixmlExtractor;
-using static elvezo.Utilities.TimeCodeFormatter;
 using static elvezo.WPFSoundVisualizationLib.WaveformTimeline;
-using static elvezo.Services.elvezoQuick;
-using static elvezo.RangeTabControl;
 using static System.Math;
 using System.Diagnostics.Metrics;
-using Avalonia.Controls.BHDataGrid.Controls;
 using Avalonia.Input.TextInput;
 using Avalonia.Rendering.Composition;
 using Avalonia.Input;
-using Avalonia.Controls.DataGridSorting;
 using File = System.IO.File;
-using elvezo.Services.Integration;
-using elvezo.Services.Database;
 using Avalonia.Controls.ApplicationLifetimes;
-using elvezo.ViewModels.Documents.ToneDetectionModels;
 using static elvezo.ViewModels.Tools.WaveformViewModel;
-using ReactiveUI.Avalonia;
 using Avalonia.Media.Imaging;
 
 namespace elvezo.ViewModels.Tools
@@ -200,14 +178,14 @@ namespace elvezo.ViewModels.Tools
                     long totalSampleCount = 0;
                     if (SoundPlayer.Instance.Streams[0] != 0)
                     {
-                        totalSampleCount = Bass.Bass.BASS_ChannelGetLength(SoundPlayer.Instance.Streams[0]);
+                        totalSampleCount = Bass.BASS_ChannelGetLength(SoundPlayer.Instance.Streams[0]);
                     }
                     else
                     {
-                        var s = Bass.Bass.BASS_StreamCreateFile(currentItem.sFullPath, 0, 0, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_STREAM_PRESCAN);
-                        totalSampleCount = Bass.Bass.BASS_ChannelGetLength(s);
+                        var s = Bass.BASS_StreamCreateFile(currentItem.sFullPath, 0, 0, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_STREAM_PRESCAN);
+                        totalSampleCount = Bass.BASS_ChannelGetLength(s);
                         if (s != 0)
-                            Bass.Bass.BASS_StreamFree(s);
+                            Bass.BASS_StreamFree(s);
                     }
                     wfWidth = totalSampleCount / (WaveformTimeline.Instance.Width - 1);
                     int i = (int)Math.Round(sync * (currentItem.channels.Value * 2) / wfWidth);
@@ -312,15 +290,15 @@ namespace elvezo.ViewModels.Tools
                         if (ltype == 1)
                         {
                             if ((nPos + item.SampleCount > end || nPos + item.SampleCount < start))
-                                WaveformView.Instance.HideMarkerAt(id);
+                                WaveformView.Instance.HideMarkerAt(id, true);
                         }
                         else if (item.SampleCount > 0)
                         {
                             if ((nPos + item.SampleCount > end || nPos + item.SampleCount < start))
-                                WaveformView.Instance.HideMarkerAt(id);
+                                WaveformView.Instance.HideMarkerAt(id, true);
                         }
                         else
-                            WaveformView.Instance.HideMarkerAt(id);
+                            WaveformView.Instance.HideMarkerAt(id, true);
                     }
                 }
                 DrawSyncPoint();
@@ -396,9 +374,9 @@ namespace elvezo.ViewModels.Tools
                 }
 
             }
-            var pos = Bass.Bass.BASS_ChannelSeconds2Bytes(SoundPlayer.Instance.Streams[0], sec);
+            var pos = Bass.BASS_ChannelSeconds2Bytes(SoundPlayer.Instance.Streams[0], sec);
 
-            end = Bass.Bass.BASS_ChannelSeconds2Bytes(SoundPlayer.Instance.Streams[0], sec + duration);
+            end = Bass.BASS_ChannelSeconds2Bytes(SoundPlayer.Instance.Streams[0], sec + duration);
 
             if (duration == 0)
             {
@@ -454,8 +432,8 @@ namespace elvezo.ViewModels.Tools
 
                 if (!_zoomed)
                 {
-                    _zoomStart = MyWaveForm.Instance.GetFramePositionFromX((int)nMrkIn, (int)screenWidth);
-                    _zoomEnd = MyWaveForm.Instance.GetFramePositionFromX((int)nMrkOut, (int)screenWidth);
+                    _zoomStart = MyWaveForm.Instance.GetFramePositionFromX((int)nMrkIn, (int)screenWidth, -1, -1);
+                    _zoomEnd = MyWaveForm.Instance.GetFramePositionFromX((int)nMrkOut, (int)screenWidth, -1, -1);
                 }
                 else
                 {
@@ -517,7 +495,7 @@ namespace elvezo.ViewModels.Tools
 
         
 
-        public void UpdateSyncPoint(long syncpoint, SoundViewModel ritem, bool bShowMsg)
+        public void UpdateSyncPoint(long syncpoint, SoundViewModel ritem = null, bool bShowMsg = true)
         {
             if (!UserSessionManager.Instance.CanPerformOperation(Model.Enums.OperationType.MetadataEdit))
             {
@@ -872,90 +850,5 @@ namespace elvezo.ViewModels.Tools
             return svm.sFullPath;
         }
 
-        /// <summary>Run spectral analysis on the given file path.</summary>
-        public async Task RunSpectralAnalysis(string filePath)
-        {
-            if (string.IsNullOrEmpty(filePath)) return;
-
-#if DEBUG
-            var totalSw = System.Diagnostics.Stopwatch.StartNew();
-#endif
-            try
-            {
-#if DEBUG
-                Console.WriteLine($"[SPECTRAL] loadFile (start): {filePath}");
-                System.Diagnostics.Stopwatch sw;
-                if (_spectralBridge == null)
-                {
-                    sw = System.Diagnostics.Stopwatch.StartNew();
-                    _spectralBridge = new Services.BassSpectralBridge();
-                    sw.Stop();
-                    Console.WriteLine($"[SPECTRAL] _spectralBridge = new BassSpectralBridge: {sw.ElapsedMilliseconds}ms");
-                }
-                sw = System.Diagnostics.Stopwatch.StartNew();
-                bool loaded = _spectralBridge.loadFile(filePath);
-                sw.Stop();
-                Console.WriteLine($"[SPECTRAL] loadFile (complete): {sw.ElapsedMilliseconds}ms, success={loaded}");
-#else
-                if (_spectralBridge == null)
-                    _spectralBridge = new Services.BassSpectralBridge();
-                if (!_spectralBridge.loadFile(filePath)) return;
-#endif
-
-                if (Services.DSPAnalysisService.Instance?.MeterEngine == null)
-                {
-                    Services.MeteringRenderSurface.InitializeDSP();
-                }
-
-                if (Services.DSPAnalysisService.Instance?.MeterEngine == null)
-                    return;
-
-#if DEBUG
-                sw = System.Diagnostics.Stopwatch.StartNew();
-#endif
-                var analyzerSettings = new Metering.IModeSettings.MetersAnalyzerSettings
-                {
-                    EnableLoudness = true,
-                    EnableCorrelation = true,
-                    EnableSpectrogram = _showSpectrogram,
-                    SpectrogramWindowSize = 512,
-                    SpectrogramOverlap = 0.75f
-                };
-
-                var result = await _spectralBridge.analyzeFile(
-                    filePath,
-                    progress: null,
-                    analyzerSettings: analyzerSettings
-                );
-#if DEBUG
-                sw.Stop();
-                Console.WriteLine($"[SPECTRAL] analyzeFile (complete): {sw.ElapsedMilliseconds}ms");
-#endif
-
-                if (result != null)
-                {
-                    _currentAnalysis = result;
-#if DEBUG
-                    sw = System.Diagnostics.Stopwatch.StartNew();
-                    RefreshOverlaysFromAnalysis();
-                    sw.Stop();
-                    Console.WriteLine($"[SPECTRAL] RefreshOverlaysFromAnalysis (complete): {sw.ElapsedMilliseconds}ms");
-#else
-                    RefreshOverlaysFromAnalysis();
-#endif
-                }
-            }
-            catch (Exception)
-            {
-                // Analysis failed silently for UI
-            }
-#if DEBUG
-            finally
-            {
-                totalSw.Stop();
-                Console.WriteLine($"[SPECTRAL] TOTAL loadFile: {totalSw.ElapsedMilliseconds}ms");
-            }
-#endif
-        }
     }
 }

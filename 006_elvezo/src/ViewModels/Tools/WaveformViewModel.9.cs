@@ -1,6 +1,5 @@
 using Avalonia.Threading;
 using elvezo.ViewModels.Documents;
-using elvezo.ViewModels.Windows;
 using elvezo.WPFSoundVisualizationLib;
 using Dock.Model.Mvvm.Controls;
 using System;

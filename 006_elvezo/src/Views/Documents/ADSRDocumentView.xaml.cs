@@ -1,5 +1,4 @@
 using System;
-using elvezo.Controls.XYMonitor;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
@@ -9,11 +8,9 @@ using Avalonia.Layout;
 using Avalonia.LogicalTree;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
-using elvezo.Compute;
 using elvezo.Converters;
 using elvezo.Database.Services;
 using elvezo.Models.Documents;
-using elvezo.MultiCore;
 using elvezo.Theme;
 
 namespace elvezo.Views.Documents;

@@ -26,7 +26,7 @@ public partial class OptionsView : UserControl
     /// One transition object is shared by every navigation in this view, so all pages slide in from
     /// the top.
     /// </summary>
-    private readonly SlideNavigationTransitionInfoEx _anim = new()
+    private readonly FluentAvalonia.UI.Media.Animation.SlideNavigationTransitionInfo _anim = new()
     {
         Effect = FluentAvalonia.UI.Media.Animation.SlideNavigationTransitionEffect.FromTop,
     };

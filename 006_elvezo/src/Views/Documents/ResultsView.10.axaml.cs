@@ -9,8 +9,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using System;
 using elvezo.Database;
-using elvezo.Database.Metadata;
-using elvezo.Interface;
 using elvezo.Theme.UI;
 using elvezo.Theme.UI.Controls;
 using Microsoft.Extensions.DependencyInjection;

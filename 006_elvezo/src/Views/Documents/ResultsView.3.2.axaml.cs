@@ -5,7 +5,6 @@ using Avalonia.Markup.Xaml;
 using System;
 using Avalonia.Controls.Primitives;
 using Avalonia.ReactiveUI;
-using Avalonia.Controls.BHDataGrid;
 using elvezo.Model;
 using Avalonia.Controls.Shapes;
 using Avalonia.Media;

@@ -3,7 +3,6 @@ namespace elvezo.Views.Documents;
 using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.BHDataGrid;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Input;

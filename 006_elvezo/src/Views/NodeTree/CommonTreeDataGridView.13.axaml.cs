@@ -2,9 +2,7 @@ using Avalonia.Controls;
 using System;
 using System.IO.IsolatedStorage;
 using Avalonia.Markup.Xaml;
-using elvezo.Model.TreeNode.Node;
 using System.Threading.Channels;
-using elvezo.Model.Multimedia;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -16,7 +14,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 using FluentAvalonia.UI.Controls;
 
 namespace elvezo.Views.NodeTree

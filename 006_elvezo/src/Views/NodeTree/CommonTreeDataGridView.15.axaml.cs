@@ -7,9 +7,8 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 using FluentAvalonia.UI.Controls;
-using Usb.Events;
 
 namespace elvezo.Views.NodeTree;
 

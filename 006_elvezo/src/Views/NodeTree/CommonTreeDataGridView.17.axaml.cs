@@ -1,4 +1,3 @@
-using elvezo.Model.SessionModel;
 using Dock.Model.Mvvm.Controls;
 using System;
 using Dock.Model.Core;
@@ -6,7 +5,6 @@ using FluentAvalonia.UI.Controls;
 using MonoMac.AppKit;
 using Avalonia.Animation;
 using Avalonia.Animation.Easings;
-using Avalonia.Animation.Keyframe;
 using Avalonia.Threading;
 using Avalonia;
 using Avalonia.Controls;
@@ -17,11 +15,8 @@ using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Microsoft.Extensions.DependencyInjection;
 using Avalonia.Controls.Shapes;
-using elvezo.Theme.Converter.NodeIcon;
 using System.Text.Json;
 using ReactiveUI;
-using elvezo.UpdaterStore;
-using Bass.Net;
 using Avalonia.Layout;
 using System.IO;
 using Avalonia.Controls.Documents;
@@ -33,11 +28,10 @@ using TagLib.Jpeg;
 using Avalonia.Input.Raw;
 using Avalonia.Styling;
 using Avalonia.Controls.Selection;
-using Avalonia.Models.TreeDataGrid;
 using MonoMac.Foundation;
 using Avalonia.Data;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 
 namespace elvezo.Views.NodeTree;
 

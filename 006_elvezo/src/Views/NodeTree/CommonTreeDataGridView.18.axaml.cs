@@ -1,7 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.BHDataGrid;
-using Avalonia.Controls.BHTreeDataGrid;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
@@ -12,12 +10,7 @@ using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Svg.Skia;
-using elvezo.ComponentsInit;
-using elvezo.Database.Repositories;
-using elvezo.Models.Common;
 using elvezo.Models.NodeTree;
-using elvezo.Models.ViewModels.NodeTree;
-using elvezo.Themes;
 using ReactiveUI;
 
 namespace elvezo.Views.NodeTree {

@@ -7,7 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 using FluentAvalonia.UI.Controls;
 
 

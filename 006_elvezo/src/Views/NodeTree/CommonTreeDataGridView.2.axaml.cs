@@ -20,8 +20,6 @@ namespace elvezo.Views.NodeTree;
 
 public partial class CommonTreeDataGridView: GlobalUserControl
 {
-    public static CommonTreeDataGridView Instance;
-
     /// <summary>
     /// Wires drop, drag-over, drag-enter and drag-leave handlers on this control for both direct
     /// and bubbled events, so a drop on any nested cell or border reaches them with that element as
@@ -106,7 +104,7 @@ public partial class CommonTreeDataGridView: GlobalUserControl
                     // so the group action does not depend on this list.
                     if (grp != null && files.Count > 0)
                     {
-                        MainWindowViewModel.Instance.AddFilesToGroup(grp);
+                        MainWindowViewModel.Instance.AddSelectedSoundsToGroup(grp);
                     }
                     else if ((effective is UCSRoot || effective is UCSItem) && files.Count > 0)
                     {
@@ -183,7 +181,7 @@ public partial class CommonTreeDataGridView: GlobalUserControl
                     var grp = effective as GroupItem;
                     if (grp != null)
                     {
-                        MainWindowViewModel.Instance.AddFilesToGroup(grp);
+                        MainWindowViewModel.Instance.AddSelectedSoundsToGroup(grp);
                     }
                     else if (effective is CollectionFolderItem cfi && files.Count > 0)
                     {
@@ -249,7 +247,7 @@ public partial class CommonTreeDataGridView: GlobalUserControl
                             // number. For example, "Import-42" gives 42. Text that does not parse
                             // makes Parse throw.
                             long idSound = Int64.Parse(text.Replace("Import-", ""));
-                            MainWindowViewModel.Instance.CombineImport(idSound, import.Model.idImport.Value);
+                            MainWindowViewModel.Instance.CombineImports(NodeTreeViewModel.Instance.Imports.Children, idSound, import.Model.idImport.Value);
                         }
                     }
                     // Results List
@@ -263,7 +261,7 @@ public partial class CommonTreeDataGridView: GlobalUserControl
                         var grp = effective as GroupItem;
                         if (grp != null)
                         {
-                            MainWindowViewModel.Instance.AddFilesToGroup(grp);
+                            MainWindowViewModel.Instance.AddSelectedSoundsToGroup(grp);
                         }
                         else if (effective is CollectionFolderItem cfi)
                         {

@@ -6,8 +6,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.Templates;
 using elvezo.Helper;
 using elvezo.Models.NodeTree;
-using elvezo.Models.Xfers;
-using Dock.Model.ReactiveUI.Controls;
 using System;
 
 #nullable enable

@@ -9,8 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-using elvezo.Core;
-using elvezo.Helper.Themes;
 using elvezo.ViewModels.NodeTree;
 using DynamicData;
 using FluentAvalonia.UI.Controls;
@@ -34,7 +32,7 @@ namespace elvezo.Views.NodeTree
         /// </summary>
         private static IImage LoadSvgImage(string path)
         {
-            return new Avalonia.Svg.SvgImage { Source = Avalonia.Svg.SvgSource.Load(path, AssetsBaseUri) };
+            return new Avalonia.Svg.Skia.SvgImage { Source = Avalonia.Svg.Skia.SvgSource.Load(path, AssetsBaseUri) };
         }
 
         /// <summary>

@@ -1,8 +1,6 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.BHDataGrid;
-using Avalonia.Controls.BHDataGrid.Models;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Input;
@@ -11,7 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 using elvezo.Models;
 using elvezo.ViewModels;
 using Dock.Model.Mvvm.Controls;

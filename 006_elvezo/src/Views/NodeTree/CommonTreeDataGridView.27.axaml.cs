@@ -8,12 +8,10 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 using Avalonia.VisualTree;
 using FluentAvalonia.UI.Controls;
 using System;
-using static elvezo.Helper.MediaHelper;
-using static elvezo.Helper.SharedMethods;
 
 namespace elvezo.Views.NodeTree
 {

@@ -6,7 +6,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 using FluentAvalonia.UI.Controls;
 
 namespace elvezo.Views.NodeTree;

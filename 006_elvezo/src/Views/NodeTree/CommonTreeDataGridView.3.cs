@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
-using Avalonia.Controls.BHDataGrid;
 using Avalonia.Controls.Models.TreeDataGrid;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
@@ -12,21 +11,10 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Svg;
 using Avalonia.Svg.Skia;
 using Avalonia.Threading;
 
-using elvezo.Controllers;
 using elvezo.Helper;
-using elvezo.Helper.TreeList.GridJunction;
-using elvezo.Interface.File;
-using elvezo.Interface.Integration;
-using elvezo.Interface.UI.Events;
-using elvezo.Localization.File;
-using elvezo.Model.Game;
-using elvezo.Model.Navigation;
-using elvezo.Model.Output;
-using elvezo.Model.TreeDataGrid;
 using elvezo.Theme;
 
 using FluentAvalonia.UI.Controls;
@@ -51,9 +39,9 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         InitializeComponent();
     }
 
-    private static Avalonia.Svg.SvgImage LoadSvg(string path)
+    private static Avalonia.Svg.Skia.SvgImage LoadSvg(string path)
     {
-        return new Avalonia.Svg.SvgImage { Source = Avalonia.Svg.SvgSource.Load(path, SvgBaseUri) };
+        return new Avalonia.Svg.Skia.SvgImage { Source = Avalonia.Svg.Skia.SvgSource.Load(path, SvgBaseUri) };
     }
 
     /// <summary>

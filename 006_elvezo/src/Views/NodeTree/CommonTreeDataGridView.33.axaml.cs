@@ -135,7 +135,7 @@ namespace elvezo.Views.NodeTree
             reLoginButton.Padding = new Thickness(0);
             // The base URI names the application assembly, so Path resolves as an embedded asset
             // inside it.
-            reLoginButton.Content = new Avalonia.Svg.Svg(new Uri("avares://elvezo/"))
+            reLoginButton.Content = new Avalonia.Svg.Skia.Svg(new Uri("avares://elvezo/"))
             {
                 Path = "/Assets/NodeTree/BHStoreActivate.svg"
             };

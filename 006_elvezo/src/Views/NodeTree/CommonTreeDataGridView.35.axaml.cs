@@ -7,8 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Avalonia.Svg;
-using elvezo.Model.BoardcastModel;
+using Avalonia.Svg.Skia;
 using elvezo.ViewModels.NodeTree;
 using System;
 

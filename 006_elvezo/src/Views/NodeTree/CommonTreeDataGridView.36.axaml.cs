@@ -4,12 +4,8 @@ using Avalonia.Controls.Templates;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Media;
-using elvezo.Base;
-using elvezo.Database.Speedyfin.Queries;
-using elvezo.Init;
 using elvezo.Models.NodeTree;
 using elvezo.Tcp;
-using elvezo.TreeDataGrids;
 using System;
 using System.Collections.Generic;
 

@@ -7,7 +7,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using DynamicData;
 using DynamicData.Binding;
-using elvezo.Helpers;
 using elvezo.Models.NodeTree;
 using elvezo.ViewModels;
 using elvezo.ViewModels.NodeTree;

@@ -6,7 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 using elvezo.Models.NodeTree;
 using System;
 

@@ -32,9 +32,6 @@ using System.Reactive.Linq;
 using elvezo.Model.Configuration;
 using elvezo.Model.Additional;
 using elvezo.Model.Configuration.ConfigElement;
-using Avalonia.Controls.BHDataGrid;
-using Avalonia.Controls.BHDataGrid.Models;
-using Avalonia.Controls.BHDataGrid.Primitives;
 using static elvezo.Constants;
 
 namespace elvezo.Views.NodeTree;

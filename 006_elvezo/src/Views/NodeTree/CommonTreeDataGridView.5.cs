@@ -6,7 +6,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 using elvezo.Models.NodeTree;
 
 namespace elvezo.Views.NodeTree;

@@ -9,7 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Media.Imaging;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 using Avalonia.VisualTree;
 using FluentAvalonia.UI.Controls;
 using elvezo.Models.NodeTree;

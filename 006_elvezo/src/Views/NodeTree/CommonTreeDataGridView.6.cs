@@ -17,7 +17,7 @@ using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 using System.ComponentModel;
 using System.Windows;
 using Dock.Model.Controls;
@@ -26,13 +26,11 @@ using Dock.Model.Mvvm.Controls;
 using FluentAvalonia.UI.Controls;
 using Avalonia.Media.Imaging;
 using Avalonia.Controls.Converters;
-using elvezo.Viewmodels;
 
 using elvezo.Model;
 using elvezo.Helper;
 using TagLib.Mpeg;
 using elvezo.Tcp;
-using Avalonia.Controls.BHDataGrid;
 
 namespace elvezo.Views.NodeTree
 {

@@ -18,8 +18,6 @@ using System;
 using Avalonia.Threading;
 using elvezo.Model;
 using elvezo.Database;
-using MsBox.Avalonia.Enums;
-using MsBox.Avalonia;
 using Dock.Model.Controls;
 using System.Runtime.Intrinsics.Arm;
 using FluentAvalonia.UI.Controls;

@@ -3,14 +3,7 @@ using Avalonia;
 using Avalonia.Interactivity;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml.Templates;
-using elvezo.Interface.Models;
-using elvezo.Interface.ModelsInternal.NodeTree.Abstract;
-using elvezo.Interface.Services;
-using elvezo.lib;
-using elvezo.Lib.ViewModels.Database.Tabs.Helper;
 using elvezo.Models.NodeTree;
-using elvezo.Utils;
-using elvezo.Interface.ViewModels.Database.Tabs.Helper;
 
 namespace elvezo.Views.NodeTree
 {

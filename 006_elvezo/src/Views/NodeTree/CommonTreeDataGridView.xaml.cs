@@ -7,7 +7,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 using FluentAvalonia.UI.Controls;
 using elvezo.Converters;
 using elvezo.Models.NodeTree;

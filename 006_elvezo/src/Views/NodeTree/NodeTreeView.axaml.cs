@@ -6,7 +6,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 using elvezo.Models.NodeTree;
 using elvezo.Views;
 using Image = Avalonia.Controls.Image;

@@ -20,7 +20,6 @@ using elvezo.Helper;
 
 using elvezo.ViewModels.Documents;
 using elvezo.ViewModels;
-using elvezo.Views.Controls;
 
 using System.Reactive.Concurrency;
 using ReactiveUI;

@@ -2,8 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 
-using SharpHook.Native;
-using SharpHook;
 
 using elvezo.ViewModels;
 using elvezo.ViewModels.Options;

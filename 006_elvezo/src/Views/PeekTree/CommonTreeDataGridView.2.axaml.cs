@@ -8,11 +8,12 @@ using elvezo.ViewModels;
 using elvezo.ViewModels.Tools;
 using System;
 using System.Linq;
+using CollectionFolderItem = elvezo.Models.NodeTree.CollectionFolderItem;
+using CollectionFileItem = elvezo.Models.NodeTree.CollectionFileItem;
 
 namespace elvezo.Views.PeekTree;
 
 public partial class CommonTreeDataGridView : UserControl {
-   public static CommonTreeDataGridView Instance;
 
    /// <summary>
    /// Drag-enter handler for one entry: clears every earlier marker, then lights at most one drop

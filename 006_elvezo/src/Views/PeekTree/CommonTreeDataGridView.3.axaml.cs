@@ -10,24 +10,13 @@ using Avalonia.Styling;
 using Avalonia.Xaml.Interactions.Core;
 using Avalonia.Xaml.Interactivity;
 
-using elvezo.Manager;
 using elvezo.Model.Menu;
-using elvezo.Theme.ViewModels.BrowserTree;
-using elvezo.Theme.ViewModels.CollectionTree;
-using elvezo.Theme.ViewModels.Explorer;
-using elvezo.Theme.ViewModels.ImportTree;
-using elvezo.Theme.ViewModels.GroupTree;
 
 namespace elvezo.Views.PeekTree;
 
 public partial class CommonTreeDataGridView : UserControl
 {
     private TreeDataGrid treeDataGrid;
-
-    public CommonTreeDataGridView()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Builds the view in code; the name scope is completed last so "treeDataGrid" resolves only

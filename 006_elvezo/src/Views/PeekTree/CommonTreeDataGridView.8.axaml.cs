@@ -12,7 +12,6 @@ using elvezo.Models.PeekTree;
 using elvezo.Loader.PeekTree;
 using Avalonia.Interactivity;
 using Avalonia.Input;
-using Avalonia.Controls.BHDataGrid;
 using Avalonia.Controls.Documents;
 using Avalonia.Media;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -20,7 +19,7 @@ using Avalonia.Media.Fonts;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 
 namespace elvezo.Views.PeekTree
 {

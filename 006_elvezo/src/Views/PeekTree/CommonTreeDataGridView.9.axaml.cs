@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using ATL;
 using Avalonia.Controls;
-using Avalonia.Controls.BHDataGrid;
 using Avalonia.Controls.Models.TreeDataGridRowsSource;
 using Avalonia.Controls.Templates;
 using Avalonia.Input;

@@ -6,7 +6,6 @@ using elvezo.Helper;
 using elvezo.Model.Interface;
 using elvezo.Models;
 using elvezo.Models.PeekTree;
-using elvezo.Models.Result;
 using elvezo.ViewModels;
 using elvezo.ViewModels.Tools;
 using DynamicData;
@@ -18,6 +17,9 @@ using System.Linq;
 using System.Reactive;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
+using CollectionRoot = elvezo.Models.NodeTree.CollectionRoot;
+using CollectionFolderItem = elvezo.Models.NodeTree.CollectionFolderItem;
+using CollectionFileItem = elvezo.Models.NodeTree.CollectionFileItem;
 
 namespace elvezo.Views.PeekTree
 {
@@ -251,11 +253,11 @@ namespace elvezo.Views.PeekTree
                         // only folders onto them does nothing.
                         if (targetControl.DataContext is ImportItem importItem && filesAndFolders.ToArray().Length > 0)
                         {
-                            MainWindowViewModel.Instance.ShowImportWindow(filesAndFolders.ToArray(), importItem);
+                            MainWindowViewModel.Instance.ShowImportWindow(filesAndFolders.ToArray(), NodeTreeViewModel.Instance.Imports.Children.FirstOrDefault(x => x.Id == importItem.Id) as elvezo.Models.NodeTree.ImportItem);
                         }
                         else if (targetControl.DataContext is GroupItem group && files.Count > 0)
                         {
-                            MainWindowViewModel.Instance.AddFilesToGroup(group);
+                            MainWindowViewModel.Instance.AddSelectedSoundsToGroup(NodeTreeViewModel.Instance.Groups.Children.FirstOrDefault(x => x.Id == group.Id) as elvezo.Models.NodeTree.GroupItem);
                         }
                         else if (targetControl.DataContext is UCSRoot || targetControl.DataContext is UCSItem)
                         {
@@ -320,7 +322,7 @@ namespace elvezo.Views.PeekTree
 
                     if (targetControl.DataContext is GroupItem group)
                     {
-                        MainWindowViewModel.Instance.AddFilesToGroup(group);
+                        MainWindowViewModel.Instance.AddSelectedSoundsToGroup(NodeTreeViewModel.Instance.Groups.Children.FirstOrDefault(x => x.Id == group.Id) as elvezo.Models.NodeTree.GroupItem);
                     }
                     else if (targetControl.DataContext is CollectionFolderItem collectionFolder && files.Count() > 0)
                     {
@@ -379,7 +381,7 @@ namespace elvezo.Views.PeekTree
                                 // importItem.Model.idImport must have a value, because .Value is
                                 // read without a check.
                                 long importId = long.Parse(text.Replace("Import-", ""));
-                                MainWindowViewModel.Instance.CombineImport(importId, importItem.Model.idImport.Value);
+                                MainWindowViewModel.Instance.CombineImports(NodeTreeViewModel.Instance.Imports.Children, importId, importItem.Model.idImport.Value);
                             }
                         }
                         else if (text.StartsWith("ResultsList---"))
@@ -388,7 +390,7 @@ namespace elvezo.Views.PeekTree
                             string[] paths = text.Split("---");
                             if (targetControl.DataContext is GroupItem group)
                             {
-                                MainWindowViewModel.Instance.AddFilesToGroup(group);
+                                MainWindowViewModel.Instance.AddSelectedSoundsToGroup(NodeTreeViewModel.Instance.Groups.Children.FirstOrDefault(x => x.Id == group.Id) as elvezo.Models.NodeTree.GroupItem);
                             }
                             else if (targetControl.DataContext is CollectionFolderItem collectionFolder)
                             {

@@ -17,7 +17,6 @@ using elvezo.ViewModels.Rules;
 using Avalonia.Xaml.Interactivity;
 using Avalonia.Threading;
 using elvezo.ViewModels;
-using elvezo.ViewModels.Tables;
 using elvezo.Views.Tools;
 using elvezo.ViewModels.Tools;
 

@@ -4,7 +4,6 @@ using Avalonia.Metadata;
 using elvezo.ViewModels.Rules;
 using System;
 using Avalonia.Input;
-using elvezo.Views.Project;
 using elvezo.Views.Tools;
 using Avalonia.Controls.Shapes;
 using Avalonia.Media;

@@ -1,5 +1,4 @@
 using Avalonia.Controls;
-using elvezo.Controls.Backend;
 
 namespace elvezo.Views.Tools;
 

@@ -94,7 +94,7 @@ public partial class DetailsView : GlobalUserControl
             double newValueWidth = e.NewSize.Width - 110;
             if (newValueWidth > 0)
             {
-                vm.ValueCellWidth = new Avalonia.Controls.BHDataGridLength(newValueWidth);
+                vm.ValueCellWidth = new BHDataGridLength(newValueWidth);
             }
         }
     }
@@ -131,7 +131,7 @@ public partial class DetailsView : GlobalUserControl
                 if (fileNames.Count() == 1) // only a single dropped file is handled
                 {
                     var path = fileNames.First();
-                    DeepLogWrite(path);
+                    Utils.DeepLogWrite(path);
                     // Lowercasing lets ".PNG" and ".JPG" match.
                     string ext = System.IO.Path.GetExtension(path)!.ToLower();
                     if (File.Exists(path))

@@ -16,6 +16,16 @@ namespace elvezo.Views.Tools;
 
 public partial class GeneratorView : GlobalUserControl
 {
+    public GeneratorView()
+    {
+        // The converters are registered before the markup is loaded, which looks them up.
+        AddConverterResources();
+        InitializeComponent();
+        Unloaded += OnUnloaded;
+        LostFocus += OnLostFocus;
+        cmbVoices.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildVoiceItem());
+    }
+
     private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
 
     /// <summary>

@@ -105,7 +105,7 @@ public partial class InfoStripView : GlobalUserControl
                     // AbsolutePath would drop the host part.
                     string filePath = UnescapeDataString(item.Path.AbsolutePath);
                     if (item.Path.HostNameType != UriHostNameType.Basic) filePath = item.Path.LocalPath;
-                    DeepLogWrite(filePath);
+                    Utils.DeepLogWrite(filePath);
 
                     // Only a folder changes the transfer path; a single dropped file is logged and
                     // otherwise ignored.

@@ -43,7 +43,8 @@ namespace elvezo.Views.Tools
             var viewModel = (LicenseViewModel)e.Row.DataContext;
 
             // Get the Status column cell (assuming it's the first column - "Status")
-            var statusCell = e.Row.Cells[0];
+            // The grid's rows don't list their cells: the cell is the parent of the column's content.
+            var statusCell = licenseDataGrid.Columns[0].GetCellContent(e.Row)?.Parent as BHDataGridCell;
 
             // Rows whose data is not a licence item are left without a status colour.
             if (viewModel != null)
@@ -122,7 +123,7 @@ namespace elvezo.Views.Tools
                                 // The list is shown and reloaded only after a successful copy; any
                                 // failure skips both and is only logged.
                                 LicenseWindowViewModel.Instance.OnGotoLicense();
-                                LicenseWindowViewModel.Instance.OnRefresh(null);
+                                LicenseWindowViewModel.Instance.OnRefresh();
                             }
                             catch (Exception ex)
                             {

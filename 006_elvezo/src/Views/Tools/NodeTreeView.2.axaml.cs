@@ -6,8 +6,6 @@ using Avalonia.Threading;
 using FluentAvalonia.UI.Controls;
 using elvezo.ViewModels;
 using elvezo.ViewModels.Tools;
-using elvezo.Model.Constants;
-using elvezo.Model.Item;
 using elvezo.Views.NodeTree;
 
 namespace elvezo.Views.Tools;

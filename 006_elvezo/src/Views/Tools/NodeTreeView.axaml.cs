@@ -54,7 +54,7 @@ public partial class NodeTreeView : UserControl
         if (this.DataContext is not NodeTreeViewModel vm) return;
         // Versions at or below STANDARD get no tab menus, and the list stays as it was, so
         // UpdateContextMenuItem has nothing to change.
-        if (vm.Version <= NodeTreeViewModel.VersionType.STANDARD) return;
+        if (vm.Version <= elvezo.Model.Enum.VersionControl.Standard) return;
 
         // Dictionary.Add throws on a duplicate key, so the list is emptied first; otherwise a
         // second OnLoaded would fail here.

@@ -5,10 +5,8 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using FluentAvalonia.UI.Controls;
 using elvezo.ViewModels.Tools;
-using elvezo.Bass;
 using elvezo.Theme;
 using elvezo.Model.Interface;
-using elvezo.Core;
 using System.Reflection.Metadata;
 
 namespace elvezo.Views.Tools;
@@ -26,8 +24,7 @@ public partial class PeekTreeView : UserControl
     {
         InitializeComponent();
 
-        // No element named grdRoot appears in the XAML, so this lookup returns null. It must be
-        // null-checked before any use.
+        // The XAML's root grid.
         _grdRoot = this.FindControl<Grid>("grdRoot");
         _btnMoreOption = this.FindControl<Button>("btnMoreOption");
         // The null check keeps the constructor from throwing if the button's name ever changes in

@@ -18,7 +18,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Media;
 using Avalonia.LogicalTree;
 using Avalonia.VisualTree;
-using static elvezo.Helper.ColorHelper;
 using System.Security.Policy;
 using Avalonia.Layout;
 using System.Xml.Linq;

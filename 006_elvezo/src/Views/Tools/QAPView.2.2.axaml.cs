@@ -4,7 +4,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia;
 using elvezo.ViewModels.Tools;
-using Logger;
 
 namespace elvezo.Views.Tools;
 

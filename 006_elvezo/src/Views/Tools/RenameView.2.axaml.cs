@@ -12,7 +12,6 @@ using System;
 using Avalonia.Layout;
 using Avalonia.VisualTree;
 using System.Linq.Expressions;
-using Logger;
 using elvezo.ViewModels;
 using FluentAvalonia.Core;
 using elvezo.ViewModels.Tools;
@@ -337,7 +336,7 @@ public partial class RenameView : GlobalUserControl
     /// null hides both markers, true shows only rctUpper, and false shows only rctLower. Controls
     /// that are not one of the six rule views are ignored.
     /// </summary>
-    public void CheckWhichControl(object ctrl, bool? IsUpper)
+    public void CheckWhichControl(object ctrl, bool? IsUpper = null)
     {
         // parameterがnullの時は全部消す
         // parameterが中間の時は引数で指定した方を消す

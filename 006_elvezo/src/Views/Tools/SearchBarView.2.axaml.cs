@@ -12,11 +12,7 @@ using Avalonia.Controls.Presenters;
 using Avalonia.Data.Converters;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
-using elvezo.AppHead.Stores;
-using elvezo.Controller;
 using elvezo.Model;
-using elvezo.Store;
-using SharpHook.Data;
 using FluentAvalonia.UI.Controls;
 using elvezo.License;
 using Avalonia.Controls.Primitives;
@@ -27,7 +23,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 using Control = Avalonia.Controls.Control;
 using AutoCompleteBox = elvezo.Theme.UI.Controls.AutoCompleteBox;
 
@@ -50,116 +46,6 @@ public partial class SearchBarView : UserControl
     private AutoCompleteBox txtSearchBox;
     private Button btnOptionIcon;
     private Popup popupSearchOptions;
-
-    public SearchBarView()
-    {
-        InitializeComponent();
-        
-        // These templates and styles are added after InitializeComponent. They are stored on this
-        // control, so they still reach the tree that was already built.
-        this.DataTemplates.Add(new FuncDataTemplate<BHRadioMenuItem>((node, ns) => 
-        {
-            return new RadioMenuItem
-            {
-
-            };
-        }, 
-        supportsRecycling: true));
-        
-        this.DataTemplates.Add(new FuncDataTemplate<BHToggleMenuItem>((node, ns) => 
-        {
-            return new MenuItem
-            {
-
-            };
-        }, 
-            supportsRecycling: true));
-        
-        this.DataTemplates.Add(new FuncDataTemplate<BHMenuItem>((node, ns) => 
-        {
-            return new MenuItem
-            {
-
-            };
-        }, 
-            supportsRecycling: true));
-        
-        // A separator becomes a "-" item that cannot take pointer input or focus, so it can never
-        // be picked as a command.
-        this.DataTemplates.Add(new FuncDataTemplate<BHMenuSeparator>((node, ns) => 
-        {
-            return new MenuItem
-            {
-                Header = "-",
-                IsHitTestVisible = false,
-                Focusable = false
-            };
-        }, 
-            supportsRecycling: true));
-        
-        this.DataTemplates.Add(new FuncDataTemplate<BHMenuSubItem>((node, ns) => 
-        {
-            return new MenuItem
-            {
-
-            };
-        }, 
-        supportsRecycling: true));
-        
-        // Replaces the items panel of every ContextMenu under this control with a StackPanel that
-        // is always 40 high.
-        this.Styles.Add(new Style(x => 
-            x.OfType<ContextMenu>()
-                .Template()
-                .OfType<ItemsPresenter>()
-                .Name("PART_ItemsPresenter"))
-        {
-            Setters =
-            {
-                new Setter(ItemsPresenter.ItemsPanelProperty, new FuncTemplate<Panel>(() => new StackPanel
-                {
-                    Height = 40
-                }))
-            }
-        });
-        this.Styles.Add(new Style(x => 
-            x.OfType<TextBox>().Class("SearchBox")) 
-        { 
-            Setters = 
-            { 
-                new Setter(TextBox.ForegroundProperty, new ImmutableSolidColorBrush(0xCCFFFFFF))
-            } 
-        } 
-        );
-        
-        // Focus and hover give the search box the same gradient background, so keep these two
-        // styles in step.
-        this.Styles.Add(new Style(
-            x => x.OfType<TextBox>()
-                .Class("SearchBox").Class(":focus")
-                .Template().OfType<Border>().Name("PART_BorderElement"))
-            {
-                Setters =
-                {
-                    new Setter(Border.BackgroundProperty, new DynamicResourceExtension("LinearGradiantSearchBoxBrush")),
-                    new Setter(Border.BorderBrushProperty, new ImmutableSolidColorBrush(0xFFFFFF)),
-                }
-            }
-        );
-        
-        this.Styles.Add(new Style(
-        x => x.OfType<TextBox>()
-            .Class("SearchBox").Class(":pointerover")
-            .Template().OfType<Border>().Name("PART_BorderElement"))
-        {
-            Setters =
-            {
-                new Setter(Border.BorderBrushProperty, new ImmutableSolidColorBrush(0xFFFFFF)),
-                new Setter(Border.BackgroundProperty, new DynamicResourceExtension("LinearGradiantSearchBoxBrush"))
-            }
-        }
-        );
-    }
 
     /// <summary>
     /// Builds the whole visual tree in code. The named controls are registered in a fresh NameScope
@@ -978,45 +864,5 @@ public partial class SearchBarView : UserControl
     private static SvgImage LoadSvg(string path)
     {
         return new SvgImage { Source = SvgSource.Load(path, BaseUri) };
-    }
-    
-    public void ClearSearchBlocksMenuItemClickEvent()
-    {
-        var res = MainStoreState.Instance.ClearSearchBlocks();
-        // A null result, and any result that is not ResultNotOk, count as success.
-        if (res != null && res is ResultNotOk resn)
-        {
-            PubSub.EmitNotification(new Notification(resn.Message, GrowlToast.ToastType.Error, 8));
-            // Returning here keeps the success toast from following the error toast.
-            return;
-        }
-        
-        PubSub.EmitNotification(new Notification("Search Blocks, Results Cache have been cleared", GrowlToast.ToastType.Success));
-    }
-    
-    public void DisableSearchBlocksMenuItemClickEvent()
-    {
-        var res = MainStoreState.Instance.DisableSearchBlocks();
-        if (res != null && res is ResultNotOk resn)
-        {
-            PubSub.EmitNotification(new Notification(resn.Message, GrowlToast.ToastType.Error, 8));
-            // Same rule as the clear handler: an error result shows only the error toast.
-            return;
-        }
-        
-        PubSub.EmitNotification(new Notification("All Search Blocks Disabled", GrowlToast.ToastType.Success));
-    }
-    
-    public void EnableSearchBlocksMenuItemClickEvent()
-    {
-        var res = MainStoreState.Instance.EnableSearchBlocks();
-        if (res != null && res is ResultNotOk resn)
-        {
-            PubSub.EmitNotification(new Notification(resn.Message, GrowlToast.ToastType.Error, 8));
-            // Same rule as the clear handler: an error result shows only the error toast.
-            return;
-        }
-        
-        PubSub.EmitNotification(new Notification("All Search Blocks Enabled", GrowlToast.ToastType.Success));
     }
 }

@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using Avalonia.Threading;
 using System.Runtime.CompilerServices;
 using System.Runtime.Intrinsics.Arm;
-using Avalonia_File = elvezo.Avalonia_File;
 using Avalonia.Controls.Primitives;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -31,10 +30,9 @@ using Avalonia.Skia;
 using SkiaSharp;
 using Avalonia.Media.Imaging;
 using Avalonia.Styling;
-using Avalonia.Svg;
+using Avalonia.Svg.Skia;
 using Avalonia.Xaml.Interactivity;
 using Avalonia.Xaml.Interactions.Core;
-using elvezo.Core;
 
 namespace elvezo.Views.Tools
 {
@@ -42,14 +40,21 @@ namespace elvezo.Views.Tools
     {
         Size waveformSize;
         Size waveformCloudSize;
-        Position position;
         Points points;
 
-        public Action StartPlayTimer;
-        public Action StopPlayTimer;
+        public System.Action StartPlayTimer;
+        public System.Action StopPlayTimer;
         private IList<Line> lineHideList = new List<Line>();
 
         public int pixelWidth = -1;
+
+        // The named parts the other pieces of this view use, filled by InitializeComponent.
+        private Grid grdWaveform;
+        private Border btnDND;
+        private Border btnDNDLeft;
+        private Border btnDNDRight;
+        private WaveformTimeline Waveform;
+        private Rectangle RectCloudProgress;
 
         /// <summary>
         /// Disposes every disposable child, plus Waveform and RectCloudProgress. With disposing
@@ -59,10 +64,10 @@ namespace elvezo.Views.Tools
         {
             if (!disposing) return;
             List<IDisposable> dList = new List<IDisposable>();
-            if (Waveform != null)
-                dList.Add(Waveform);
-            if (RectCloudProgress != null)
-                dList.Add(RectCloudProgress);
+            if (Waveform is IDisposable waveformDisposable)
+                dList.Add(waveformDisposable);
+            if (RectCloudProgress is IDisposable rectDisposable)
+                dList.Add(rectDisposable);
             // Only the first Grid found below this control is walked. Panels are searched, not
             // disposed themselves; only their non-panel children are collected.
             foreach (var subItem in this.FindDescendantOfType<Grid>().Children)
@@ -223,7 +228,7 @@ namespace elvezo.Views.Tools
             var rootGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") };
             Content = rootGrid;
 
-            var grdWaveform = new Grid { Name = "grdWaveform", Focusable = false };
+            grdWaveform = new Grid { Name = "grdWaveform", Focusable = false };
             nameScope.Register("grdWaveform", grdWaveform);
             grdWaveform.Classes.Add("removeDel");
             Grid.SetColumn(grdWaveform, 1);
@@ -252,6 +257,7 @@ namespace elvezo.Views.Tools
             rootGrid.Children.Add(grdWaveform);
 
             var waveformtimeline = new WaveformTimeline { Name = "waveformtimeline", Margin = new Thickness(0) };
+            Waveform = waveformtimeline;
             nameScope.Register("waveformtimeline", waveformtimeline);
             waveformtimeline.Bind(Layoutable.WidthProperty, ParentGridBinding("Bounds.Width"));
             waveformtimeline.Bind(Layoutable.HeightProperty, ParentGridBinding("Bounds.Height"));
@@ -267,6 +273,7 @@ namespace elvezo.Views.Tools
                 HorizontalAlignment = HorizontalAlignment.Right
             };
             nameScope.Register("rectCloudProgress", rectCloudProgress);
+            RectCloudProgress = rectCloudProgress;
             rectCloudProgress.Bind(Layoutable.WidthProperty, new Binding("RectCloudProgressWidth"));
             rectCloudProgress.Bind(Visual.IsVisibleProperty, new Binding("IsRectCloudProgressVisible"));
             grdWaveform.Children.Add(rectCloudProgress);
@@ -541,7 +548,7 @@ namespace elvezo.Views.Tools
             // Center drag and drop bar
             var dragButtonGrid = new Grid();
             dragButtonGrid.Bind(Visual.IsVisibleProperty, new Binding("IsVisibleDragButton"));
-            var btnDND = new Border
+            btnDND = new Border
             {
                 Name = "btnDND",
                 HorizontalAlignment = HorizontalAlignment.Left,
@@ -639,7 +646,7 @@ namespace elvezo.Views.Tools
             grdWaveform.Children.Add(regionLengthLabel);
 
             // Side drag and drop bars
-            var btnDNDLeft = new Border
+            btnDNDLeft = new Border
             {
                 Name = "btnDNDLeft",
                 BorderThickness = new Thickness(1),
@@ -657,7 +664,7 @@ namespace elvezo.Views.Tools
             ToolTip.SetTip(btnDNDLeft, GetDragDropToolTip());
             rootGrid.Children.Add(btnDNDLeft);
 
-            var btnDNDRight = new Border
+            btnDNDRight = new Border
             {
                 Name = "btnDNDRight",
                 BorderThickness = new Thickness(1),

@@ -3,12 +3,8 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
-using elvezo.Extensions;
-using elvezo.Lang;
-using elvezo.Logs;
 using elvezo.ViewModels;
 using elvezo.ViewModels.Tools;
-using elvezo.Views.Dialog.Vu;
 using elvezo.Views.Markers;
 using System;
 using System.Collections.Generic;
@@ -68,6 +64,15 @@ namespace elvezo.Views.Tools
             ToolTip.SetIsOpen(btnDND, false);
             ToolTip.SetIsOpen(btnDNDLeft, false);
             ToolTip.SetIsOpen(btnDNDRight, false);
+        }
+
+        /// <summary>
+        /// Marker views are added to the grid after its own parts; every marker scan starts past
+        /// those parts.
+        /// </summary>
+        private void OnInitialized(object? sender, EventArgs e)
+        {
+            originChildrenCount = grdWaveform.Children.Count;
         }
 
         /// <summary>

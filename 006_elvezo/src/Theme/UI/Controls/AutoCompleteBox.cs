@@ -21,6 +21,10 @@ namespace elvezo.Theme.UI.Controls
         public static readonly StyledProperty<int> MaxLinesProperty =
             AvaloniaProperty.Register<AutoCompleteBox, int>(nameof(MaxLines));
 
+        public static readonly StyledProperty<Avalonia.Layout.HorizontalAlignment> TextAlignmentProperty =
+            AvaloniaProperty.Register<AutoCompleteBox, Avalonia.Layout.HorizontalAlignment>(nameof(TextAlignment),
+                Avalonia.Layout.HorizontalAlignment.Left);
+
         private TextBox _textBox;
 
         public AutoCompleteBox()
@@ -41,6 +45,26 @@ namespace elvezo.Theme.UI.Controls
         /// <summary>Lines shown before the text box scrolls (0: no limit).</summary>
         public int MaxLines { get => GetValue(MaxLinesProperty); set => SetValue(MaxLinesProperty, value); }
 
+        /// <summary>Where the text sits in the box (Left, Center, Right).</summary>
+        public Avalonia.Layout.HorizontalAlignment TextAlignment { get => GetValue(TextAlignmentProperty); set => SetValue(TextAlignmentProperty, value); }
+
+        /// <summary>The box's editable text field (null until the template is applied).</summary>
+        public TextBox TextBox => _textBox;
+
+        /// <summary>Selects the whole text.</summary>
+        public void SelectAll() => _textBox?.SelectAll();
+
+        private void ApplyTextAlignment()
+        {
+            if (_textBox != null)
+                _textBox.TextAlignment = TextAlignment switch
+                {
+                    Avalonia.Layout.HorizontalAlignment.Center => Avalonia.Media.TextAlignment.Center,
+                    Avalonia.Layout.HorizontalAlignment.Right => Avalonia.Media.TextAlignment.Right,
+                    _ => Avalonia.Media.TextAlignment.Left
+                };
+        }
+
         protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
         {
             base.OnPropertyChanged(change);
@@ -55,6 +79,8 @@ namespace elvezo.Theme.UI.Controls
                 IsTextCompletionEnabled = change.GetNewValue<bool>();
             else if (change.Property == MaxLinesProperty && _textBox != null)
                 _textBox.MaxLines = change.GetNewValue<int>();
+            else if (change.Property == TextAlignmentProperty)
+                ApplyTextAlignment();
         }
 
         protected override void OnApplyTemplate(Avalonia.Controls.Primitives.TemplateAppliedEventArgs e)
@@ -63,6 +89,7 @@ namespace elvezo.Theme.UI.Controls
             _textBox = e.NameScope.Find<TextBox>("PART_TextBox");
             if (_textBox != null && MaxLines > 0)
                 _textBox.MaxLines = MaxLines;
+            ApplyTextAlignment();
         }
 
         protected override void OnLoaded(RoutedEventArgs e)

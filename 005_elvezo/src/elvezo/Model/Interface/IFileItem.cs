@@ -1,0 +1,9 @@
+namespace elvezo.Model.Interface
+{
+    /// <summary>
+    /// File node inside a collection.
+    /// </summary>
+    public interface IFileItem : IChildItemBase
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace elvezo.Model.Interface
+{
+    /// <summary>
+    /// UCS category node that holds its subcategories.
+    /// </summary>
+    public interface IUCSRootItem : IParentItem, IChildItemBase
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+using elvezo.ViewModels.Options;
+
+namespace elvezo.Views.Options;
+
+public partial class ThesaurusOptionView : UserControl
+{
+    public ThesaurusOptionView()
+    {
+        InitializeComponent();
+        DataContext = ThesaurusOptionViewModel.Instance ?? new ThesaurusOptionViewModel();
+    }
+}
