@@ -37,7 +37,6 @@ namespace elvezo.Model.Enum
         FavoriteSearch,
         Collection,
         MainSearchText,
-        MainSearchBlock,
         Favorite,
         Category,
         Categories,
@@ -84,6 +83,8 @@ namespace elvezo.Model.Enum
         Custom,
         SearchResults,
         SearchGroups,
-        UNKNOWN
+        UNKNOWN,
+        // The main search text's block is the MainSearch kind (its colour is MainSearch's).
+        MainSearchBlock = MainSearch,
     }
 }
