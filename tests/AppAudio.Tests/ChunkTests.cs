@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -7,20 +8,32 @@ using AHD.ID3;
 using AHD.ID3.Frames;
 using elvezo.Chunks;
 using elvezo.Chunks.Writers;
+using elvezo.Database.Domain.Entities;
+using elvezo.FileImport;
+using Utils = elvezo.Helper.Utils;
 
 namespace AppAudio.Tests
 {
     /// <summary>
-    /// Metadata chunks of WAV files: read back through WaveStreamReader and the chunk classes,
-    /// written through the chunk writers.
+    /// Metadata chunks of WAV files: read back as the import reads them (ChunkParser), written
+    /// through the chunk writers.
     /// </summary>
     public class ChunkTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "AppAudio.Tests." + Guid.NewGuid().ToString("N"));
 
+        /// <summary>The app's temp folder: the writers leave there the empty .tmp whose name they took.</summary>
+        private readonly HashSet<string> tmpBefore = new(Directory.GetFiles(Utils.GetTemPath(), "*.tmp"));
+
         public ChunkTests() => Directory.CreateDirectory(dir);
 
-        public void Dispose() => Directory.Delete(dir, true);
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+            foreach (var f in Directory.GetFiles(Utils.GetTemPath(), "*.tmp"))
+                if (!tmpBefore.Contains(f) && new FileInfo(f).Length == 0)
+                    File.Delete(f);
+        }
 
         /// <summary>Two seconds of a 16-bit mono 440 Hz tone.</summary>
         private static byte[] Samples()
@@ -71,6 +84,19 @@ namespace AppAudio.Tests
             return cue;
         }
 
+        /// <summary>The import's reading: ChunkParser.ParseWaveTags, the tags by chunk and name.</summary>
+        private static Dictionary<string, string> ParseTags(string path, out ImportingParameter parms)
+        {
+            parms = new ImportingParameter();
+            var errors = new StringCollection();
+            using var parser = new ChunkParser();
+            Assert.Equal(1, parser.ParseWaveTags(path, parms, errors));
+            Assert.Empty(errors);
+            // A cue chunk repeats names per point: keep the points' positions joined in order.
+            return parser.tags.GroupBy(t => t.Chunk + "." + t.Name)
+                .ToDictionary(g => g.Key, g => string.Join(",", g.Select(t => t.Value)));
+        }
+
         [Fact]
         public void MetadataChunksReadBackAsWritten()
         {
@@ -84,30 +110,97 @@ namespace AppAudio.Tests
             var id3Chunk = new Chunk(0, "id3 ", id3.GetVersion3Buffer());
             string path = MakeWave("read.wav", Samples(), bext, list, ixml, Cues(1000, 9000), id3Chunk);
 
-            using var reader = new WaveStreamReader(path);
-            Assert.Equal(8000, reader.SamplingFrequency);
-            Assert.Equal(16, reader.BitsPerSample);
-            Assert.Equal(32000, reader.Length);
-            Chunk Find(string sig) => reader.chunkList.Single(c => c.signature == sig);
+            var tags = ParseTags(path, out var parms);
 
-            var bextRead = new BextChunk(Find("bext"));
-            Assert.Equal("Door slam, heavy wood", bextRead.Description);
-            Assert.Equal("Field recorder", bextRead.Originator);
+            Assert.True(parms.isBext && parms.isList && parms.isIxml && parms.isCUE && parms.isWAVId3);
+            Assert.Equal("Door slam, heavy wood", tags["WAV.BEXT.Description"]);
+            Assert.Equal("Field recorder", tags["WAV.BEXT.Originator"]);
+            Assert.Equal("Jane", tags["WAV.LIST.Artist"]);
+            Assert.Equal("Door", tags["WAV.LIST.Track_Title"]);
+            Assert.Equal("door wood slam", tags["WAV.LIST.Keywords"]);
+            Assert.Equal("Doors", tags["WAV.IXML.BWF.Project"]);
+            Assert.Equal("12", tags["WAV.IXML.BWF.Scene"]);
+            Assert.Equal("3", tags["WAV.IXML.BWF.Take"]);
+            Assert.Equal("1000,9000", tags["WAV.CUE.PlayOrderPosition"]);
+            Assert.Equal("Door slam", tags["WAV.ID3v2.Title"]);
+        }
 
-            var listRead = new LISTChunk(Find("LIST"));
-            Assert.Equal("Jane", listRead.Artist);
-            Assert.Equal("Door", listRead.Track_Title);
-            Assert.Equal("door wood slam", listRead.Keywords);
+        [Fact]
+        public void AnAiffNamedWavIsHandedToTheAiffParserAndShortFloatIsRefused()
+        {
+            // An AIFF file saved as .wav: the wave parse answers -1, and the import then reads it as AIFF.
+            string aiff = Path.Combine(dir, "aiff.wav");
+            using (var w = new BinaryWriter(File.Create(aiff)))
+            {
+                void Big(int v) => w.Write(new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v });
+                byte[] name = Encoding.ASCII.GetBytes("Wind gust");
+                w.Write(Encoding.ASCII.GetBytes("FORM")); Big(4 + 26 + 8 + name.Length + 1 + 16 + 1600);
+                w.Write(Encoding.ASCII.GetBytes("AIFFCOMM")); Big(18);
+                w.Write(new byte[] { 0, 1 }); Big(800); w.Write(new byte[] { 0, 16 });
+                w.Write(new byte[] { 0x40, 0x0B, 0xFA, 0, 0, 0, 0, 0, 0, 0 }); // 8000 Hz, 80-bit extended
+                w.Write(Encoding.ASCII.GetBytes("NAME")); Big(name.Length); w.Write(name); w.Write((byte)0);
+                w.Write(Encoding.ASCII.GetBytes("SSND")); Big(8 + 1600); w.Write(new byte[8 + 1600]);
+            }
+            var parms = new ImportingParameter();
+            var errors = new StringCollection();
+            using (var parser = new ChunkParser())
+            {
+                Assert.Equal(-1, parser.ParseWaveTags(aiff, parms, errors));
+                Assert.Equal(1, parser.ParseAifTags(aiff, parms, errors));
+                Assert.Equal("Wind gust", parser.tags.Single(t => t.Chunk == "AIF.NAME").Value.TrimEnd('\0'));
+            }
 
-            var ixmlRead = new iXmlChunk(Find("iXML"));
-            Assert.Contains("<SCENE>12</SCENE>", ixmlRead.Xml);
+            // IEEE float below 32 bits is refused before any tag is read.
+            string path = MakeWave("float16.wav", Samples(), new BextChunk { Description = "x" });
+            byte[] bytes = File.ReadAllBytes(path);
+            bytes[20] = 3;
+            File.WriteAllBytes(path, bytes);
+            errors.Clear();
+            using (var parser = new ChunkParser())
+            {
+                Assert.Equal(0, parser.ParseWaveTags(path, new ImportingParameter(), errors));
+                Assert.Empty(parser.tags);
+                Assert.Contains("wrong bits per sample=16", errors[0]);
+            }
+        }
 
-            var cueRead = new CueChunk(Find("cue "));
-            Assert.Equal(new[] { 1000, 9000 }, cueRead.CuePoints.Select(c => c.dwPosition));
+        [Fact]
+        public void CatalogueValuesWrittenByTheChunkWritersReadBackAndAudioIsUnchanged()
+        {
+            byte[] pcm = Samples();
+            string path = MakeWave("burnin.wav", pcm);
+            var sound = new Sound
+            {
+                description = "Thunder roll, distant", originator = "Storm team",
+                project_name = "Weather", scene = "4", take = "2",
+            };
 
-            var tag = new ID3v2();
-            Assert.Equal(Result.OK, tag.LoadFromMemoryStream(path, new MemoryStream(Find("id3 ").data)));
-            Assert.Equal("Door slam", new ID3v2QuickWrapper(tag).Title);
+            // iXML as a metadata edit writes it, field by field (its FillFromSound needs the main
+            // view model for the sync point); bext as the burn-in writes it, filled from the sound.
+            // LISTChunkWriter is internal to the app.
+            using (var ixmlWriter = new iXMLTailWriter(true))
+            {
+                Assert.True(ixmlWriter.Open(path));
+                foreach (var field in new[] { "project_name", "scene", "take", "description" })
+                    Assert.True(ixmlWriter.SetiXMLParameter((iXMLParameterType)iXMLTailWriter.GetiXMLParameterType(field),
+                        (string)sound.GetValue(field)));
+                Assert.True(ixmlWriter.Write());
+            }
+            using (var bextWriter = new BextTransferWriter(false))
+            {
+                Assert.True(bextWriter.Open(path));
+                Assert.True(bextWriter.FillFromSound(sound));
+                Assert.True(bextWriter.Write(false));
+            }
+
+            var tags = ParseTags(path, out _);
+            Assert.Equal("Thunder roll, distant", tags["WAV.BEXT.Description"]);
+            Assert.Equal("Storm team", tags["WAV.BEXT.Originator"]);
+            Assert.Equal("Weather", tags["WAV.IXML.BWF.Project"]);
+            Assert.Equal("4", tags["WAV.IXML.BWF.Scene"]);
+            Assert.Equal("2", tags["WAV.IXML.BWF.Take"]);
+            Assert.Equal("Thunder roll, distant", tags["WAV.IXML.BWF.Description"]);
+            Assert.Equal(pcm, DataOf(path));
         }
 
         [Fact]

@@ -1,25 +1,55 @@
 using Avalonia;
 using Avalonia.Headless;
-using Avalonia.Markup.Xaml.Styling;
-using Avalonia.Themes.Fluent;
+using Avalonia.ReactiveUI;
 
 [assembly: AvaloniaTestApplication(typeof(AppUI.Tests.TestApp))]
 
 namespace AppUI.Tests
 {
-    /// <summary>Headless application with the Fluent theme and the DataGrid styles the app's views use.</summary>
-    public class TestApp : Application
+    /// <summary>
+    /// The app itself (elvezo.App: its App.axaml styles and resources, its database services, the main window view model
+    /// it creates on start) on the headless platform, started as Program.Main starts it, with a temporary home folder.
+    /// </summary>
+    public static class TestApp
     {
-        public static AppBuilder BuildAvaloniaApp() =>
-            AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        /// <summary>The app keeps its options, catalogues and logs under the user's folders: a temporary home here.</summary>
+        public static readonly string Home = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "appui-tests-" + System.Guid.NewGuid().ToString("N"));
 
-        public override void Initialize()
+        private sealed class AppMode : Splat.IModeDetector
         {
-            Styles.Add(new FluentTheme());
-            Styles.Add(new StyleInclude(new System.Uri("avares://AppUI.Tests/"))
+            public bool? InUnitTestRunner() => false;
+        }
+
+        public static AppBuilder BuildAvaloniaApp()
+        {
+            // A folder the app recreated after an earlier run had ended is removed now.
+            foreach (var old in System.IO.Directory.GetDirectories(System.IO.Path.GetTempPath(), "appui-tests-*"))
             {
-                Source = new System.Uri("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml")
-            });
+                try { System.IO.Directory.Delete(old, true); } catch (System.IO.IOException) { } catch (System.UnauthorizedAccessException) { }
+            }
+            System.IO.Directory.CreateDirectory(Home);
+            System.Environment.SetEnvironmentVariable("HOME", Home);
+            System.Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", System.IO.Path.Combine(Home, ".config"));
+            System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.Combine(Home, ".local", "share"));
+            System.AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+            {
+                // The taglist watcher writes the default list again when its folder goes: stopped first.
+                elvezo.ViewModels.Documents.TaglistViewModel.Instance?.StopFileWatcher();
+                for (int i = 0, absent = 0; i < 20 && absent < 3; i++)
+                {
+                    absent = System.IO.Directory.Exists(Home) ? 0 : absent + 1;
+                    try { if (absent == 0) System.IO.Directory.Delete(Home, true); }
+                    catch (System.IO.IOException) { }
+                    catch (System.UnauthorizedAccessException) { }
+                    System.Threading.Thread.Sleep(100);
+                }
+            };
+            // ReactiveUI runs as in the app (UseReactiveUI's UI-thread scheduler), not in its test-runner mode.
+            Splat.ModeDetector.OverrideModeDetector(new AppMode());
+
+            elvezo.Helper.Utils.Init();
+            elvezo.Models.elvezoOptions.Instance.ReadOptions();
+            return AppBuilder.Configure<elvezo.App>().UseReactiveUI().UseHeadless(new AvaloniaHeadlessPlatformOptions());
         }
     }
 }

@@ -92,7 +92,7 @@ namespace elvezo.ViewModels
         public bool IsCreatedWatcherRunning = false;
         private FileSystemWatcher _fileSystemWatcher;
         private License.License _SetAsActiveLicense = null;
-        private bool _IsFirstCheckLicense = true;
+        private bool _IsFirstCheckLicense = false;
         /// <summary>
         /// These index the LAN-server sub-tabs through SelectedServerTabIndex. They are numbered
         /// separately from the main TAB_ constants, so TAB_LOGPANEL and TAB_START are both 1.

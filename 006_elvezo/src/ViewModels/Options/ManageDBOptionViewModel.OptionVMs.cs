@@ -20,8 +20,10 @@ namespace elvezo.ViewModels.Options
     /// </summary>
     public partial class ManageDBOptionViewModel : ReactiveObject
     {
-        /// <summary>The page shown last; the LAN licence server's answers reach the page through it.</summary>
-        public static ManageDBOptionViewModel Instance { get; private set; }
+        /// <summary>The page shown last, made on first use (the start reads it before any page is shown); the LAN
+        /// licence server's answers reach the page through it.</summary>
+        public static ManageDBOptionViewModel Instance { get => _Instance ??= new ManageDBOptionViewModel(); private set => _Instance = value; }
+        private static ManageDBOptionViewModel _Instance;
 
         /// <summary>Completed by the licence server's RESPONSE_GET_NEXT_PORT (-1 when refused).</summary>
         internal TaskCompletionSource<int> _portRequestTcs;

@@ -247,7 +247,7 @@ public partial class NodeTreeView : UserControl
     /// </summary>
     public void UpdateContextMenuItem(string key, bool isShow = true)
     {
-        if (_contextMenuList.ContainsKey(key))
+        if (key != null && _contextMenuList.ContainsKey(key))
         {
             if (isShow)
             {

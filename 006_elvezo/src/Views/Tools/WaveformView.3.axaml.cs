@@ -250,7 +250,7 @@ namespace elvezo.Views.Tools
                 Placement = PlacementMode.Right,
                 ShowMode = FlyoutShowMode.Standard
             };
-            contextFlyout.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("ContextMenu"));
+            contextFlyout.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("DataContext.ContextMenu") { Source = grdWaveform });
             contextFlyout.Opened += GrdWaveform_MenuOpened;
             contextFlyout.Closed += GrdWaveform_MenuClosed;
             grdWaveform.ContextFlyout = contextFlyout;

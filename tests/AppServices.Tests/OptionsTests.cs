@@ -1,0 +1,51 @@
+using System.IO;
+using elvezo.Helper;
+using elvezo.Models;
+
+namespace AppServices.Tests;
+
+/// <summary>The option groups are read from and written to their settings files in the app's data folder.</summary>
+public class OptionsTests
+{
+    [Fact]
+    public void Saved_options_are_read_back_and_a_broken_file_falls_back_to_defaults()
+    {
+        try
+        {
+            ReadWriteAndRead();
+        }
+        finally
+        {
+            // Later tests read the options from the same folder: they start from the defaults again.
+            foreach (var file in Directory.GetFiles(Utils.GetAppDataPath(), "*.settings"))
+                File.Delete(file);
+        }
+    }
+
+    private static void ReadWriteAndRead()
+    {
+        var options = new elvezoOptions();
+        options.ReadOptions();
+        Assert.NotNull(options.MetadataUCSOption);
+        Assert.NotNull(options.GeneralOption);
+        bool bext = options.MetadataUCSOption.IsBextImport;
+
+        options.MetadataUCSOption.IsBextImport = !bext;
+        options.GeneralOption.Language = "de-DE";
+        options.WriteOptions();
+        Assert.True(File.Exists(Path.Combine(Utils.GetAppDataPath(), "MetadataUCS.settings")));
+
+        var reread = new elvezoOptions();
+        reread.ReadOptions();
+        Assert.Equal(!bext, reread.MetadataUCSOption.IsBextImport);
+        Assert.Equal("de-DE", reread.GeneralOption.Language);
+
+        // An unreadable file is deleted and its group starts again from the defaults.
+        File.WriteAllText(Path.Combine(Utils.GetAppDataPath(), "MetadataUCS.settings"), "<not xml");
+        var fresh = new elvezoOptions();
+        fresh.ReadOptions();
+        Assert.Equal(bext, fresh.MetadataUCSOption.IsBextImport);
+        Assert.False(File.Exists(Path.Combine(Utils.GetAppDataPath(), "MetadataUCS.settings")));
+        Assert.Equal("de-DE", fresh.GeneralOption.Language);
+    }
+}
