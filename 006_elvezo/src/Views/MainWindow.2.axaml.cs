@@ -17,6 +17,7 @@ namespace elvezo.Views
         {
             Instance = this;
             InitializeComponent();
+            SetMessageHandlers();
 
             var currentProcess = System.Diagnostics.Process.GetCurrentProcess();
             // A failure in setting priority or activating is logged and construction goes on, so
