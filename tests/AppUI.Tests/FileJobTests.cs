@@ -129,5 +129,42 @@ namespace AppUI.Tests
                 rename.IdxSep = sep;
             }
         }
+
+        [AvaloniaFact]
+        public void Player_opens_a_wav_with_its_true_length_and_channel_count()
+        {
+            const int rate = 48000;
+            string dir = Path.Combine(Path.GetTempPath(), "appui-player-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var player = elvezo.Services.SoundPlayer.Instance;
+            try
+            {
+                // 1.5 s of stereo 16-bit PCM.
+                string path = Path.Combine(dir, "stereo.wav");
+                int frames = rate * 3 / 2;
+                using (var w = new BinaryWriter(File.Create(path)))
+                {
+                    w.Write("RIFF"u8.ToArray()); w.Write(36 + frames * 4); w.Write("WAVE"u8.ToArray());
+                    w.Write("fmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write((short)2); w.Write(rate); w.Write(rate * 4); w.Write((short)4); w.Write((short)16);
+                    w.Write("data"u8.ToArray()); w.Write(frames * 4);
+                    for (int i = 0; i < frames * 2; i++) w.Write((short)(i % 200));
+                }
+
+                player.LoadStreams(path);
+
+                int stream = player.Streams[0];
+                Assert.NotEqual(0, stream);
+                var info = Un4seen.Bass.Bass.BASS_ChannelGetInfo(stream);
+                Assert.Equal(2, info.chans);
+                Assert.Equal(rate, info.freq);
+                double seconds = Un4seen.Bass.Bass.BASS_ChannelBytes2Seconds(stream, Un4seen.Bass.Bass.BASS_ChannelGetLength(stream));
+                Assert.Equal(1.5, seconds, 3);
+            }
+            finally
+            {
+                player.ZeroStreams();
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }
