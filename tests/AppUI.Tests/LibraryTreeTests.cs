@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using elvezo;
+using elvezo.Database;
+using elvezo.Database.Domain.Entities;
+using elvezo.FileImport;
+using elvezo.Models;
+using elvezo.Models.NodeTree;
+using elvezo.ViewModels.Documents;
+using elvezo.ViewModels.Tools;
+
+namespace AppUI.Tests
+{
+    /// <summary>
+    /// The library tree (NodeTreeViewModel and its nodes) of the started app on a temp catalogue the app opens as it
+    /// switches databases; the catalogue's records are written with the app's own import scan and database calls.
+    /// </summary>
+    public class LibraryTreeTests
+    {
+        /// <summary>A temp catalogue the app switches to; on Dispose the app goes back to its own and the folder goes.</summary>
+        private sealed class TreeCatalogue : IDisposable
+        {
+            public string Folder { get; } = Path.Combine(Path.GetTempPath(), "appui-tree-" + Guid.NewGuid().ToString("N"));
+            public IDBProvider Db => App.GetDBProvider();
+            private static App App => (App)Avalonia.Application.Current;
+
+            public TreeCatalogue()
+            {
+                Directory.CreateDirectory(Folder);
+                App.SwitchDB(Path.Combine(Folder, "catalogue.db"));
+            }
+
+            /// <summary>Writes silent WAVs under Folder/name and imports them as the import worker does: an import, its records, their links.</summary>
+            public long Import(string name, params string[] files)
+            {
+                string root = Path.Combine(Folder, name);
+                foreach (var f in files)
+                    WriteWav(Path.Combine(root, f));
+                long first = Db.GetSoundMaxId().Result + 1;
+                Db.BeginTransaction();
+                foreach (var file in ImportBackgroundWorker.SearchFiles(root).OrderBy(f => f))
+                {
+                    var sound = ImportBackgroundWorker.ScanAudioFile(file, new StringCollection(), false, new() { root });
+                    Assert.Equal(1, Db.AddSound(sound).Result);
+                }
+                Db.CommitTransaction();
+                var import = new Import { ImportName = name, FolderPath = root, DateAdded = "2026/01/01 00:00:00", DateScanned = "2026-01-01 00:00:00" };
+                long id = Db.AddImport(import).Result;
+                Db.AddImportSoundId(id.ToString(), first.ToString()).Wait();
+                return id;
+            }
+
+            public void Dispose()
+            {
+                App.SwitchDB(elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString);
+                Directory.Delete(Folder, true);
+            }
+        }
+
+        private static void WriteWav(string path)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            const int rate = 44100, bytes = rate / 10 * 2;
+            using var w = new BinaryWriter(File.Create(path));
+            w.Write("RIFF"u8.ToArray()); w.Write(36 + bytes); w.Write("WAVE"u8.ToArray());
+            w.Write("fmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+            w.Write("data"u8.ToArray()); w.Write(bytes); w.Write(new byte[bytes]);
+        }
+
+        /// <summary>Runs the UI thread's queue until the condition holds (the tree's readers and searches finish off it).</summary>
+        private static void Until(Func<bool> done, int seconds = 10)
+        {
+            var end = DateTime.Now.AddSeconds(seconds);
+            while (!done())
+            {
+                Assert.True(DateTime.Now < end, "timed out");
+                Dispatcher.UIThread.RunJobs();
+                System.Threading.Thread.Sleep(20);
+            }
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        /// <summary>Answers the next Yes/No question the app asks with the given button, as the user would press it.</summary>
+        private static IDisposable Answer(bool yes)
+        {
+            void OnOpened(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+            {
+                var window = (Avalonia.Controls.Window)sender;
+                Dispatcher.UIThread.Post(() =>
+                {
+                    var button = window.GetVisualDescendants().OfType<Avalonia.Controls.Button>().SingleOrDefault(b => b.Name == (yes ? "PrimaryButton" : "CloseButton"));
+                    button?.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+                });
+            }
+            return Avalonia.Controls.Window.WindowOpenedEvent.AddClassHandler<FluentAvalonia.UI.Controls.Primitives.ContentDialogHostWindow>((w, e) => OnOpened(w, e));
+        }
+
+        [AvaloniaFact]
+        public void Browse_lists_the_catalogue_and_choosing_a_node_fills_the_results()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            var results = ResultsViewModel.Instance;
+            using var cat = new TreeCatalogue();
+            cat.Import("Doors", "Door slam.wav", "Door creak.wav");
+            cat.Import("Rain", "Rain light.wav");
+            var group = new Group { GroupName = "Picks", Color = 3, isDimmed = 0 };
+            cat.Db.OnAddGroup(group).Wait();
+            var rain = cat.Db.OnGetAllRecords().Result.Single(s => s.filename == "Rain light.wav");
+            Assert.True(cat.Db.AddFilesToGroup(group.idGroup, new long?[] { rain.id }).Result);
+
+            tree.ReloadNodeTree();
+            Until(() => tree.Imports.Children.Count == 2 && tree.Groups.Children.Count == 1);
+            Assert.Equal(new[] { "Doors", "Rain" }, tree.Imports.Children.Select(c => c.Title));
+            Assert.Equal("Picks", tree.Groups.Children.Single().Title);
+
+            // An import node shows its records, a group node its members.
+            tree.CommonTreeViewModel.SelectedItem = tree.Imports.Children.Single(i => i.Title == "Doors");
+            Until(() => results.SoundTable.Count == 2);
+            Assert.Equal(new[] { "Door creak.wav", "Door slam.wav" }, results.SoundTable.Select(s => s.filename).OrderBy(n => n));
+            tree.CommonTreeViewModel.SelectedItem = tree.Groups.Children.Single();
+            Until(() => results.SoundTable.Count == 1);
+            Assert.Equal("Rain light.wav", results.SoundTable.Single().filename);
+
+            // A favourite search runs its word; a played sound is listed in the history.
+            tree.FavoriteSearches.Add("filename", "creak");
+            var favorite = tree.FavoriteSearches.Children.First();
+            Assert.Equal("creak", favorite.Title);
+            try
+            {
+                tree.CommonTreeViewModel.SelectedItem = favorite;
+                Until(() => results.SoundTable.Count == 1 && results.SoundTable[0].filename == "Door creak.wav");
+            }
+            finally
+            {
+                tree.FavoriteSearches.Children.Remove(favorite);
+                elvezoOptions.Instance.SearchStoreOption.FavoriteSearchStores.RemoveAll(f => f.Value == "creak");
+                SearchBarViewModel.Instance.SearchWord = "";
+            }
+            var played = results.SoundTable.Single();
+            tree.AddPlayHistory(played);
+            Assert.Equal("Door creak.wav", tree.History.Children.First().Title);
+            tree.History.Children.RemoveAt(0);
+        }
+    }
+}
