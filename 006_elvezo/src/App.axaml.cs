@@ -451,6 +451,7 @@ public partial class App : Application
                     new BehaviorCollection { new ContentDialogFocusHandler { Handler = null } }))
             }
         });
+        Utils.NewContentDialog = () => new Theme.UI.Controls.BHContentDialog();
         Styles.Add(new Style(x => x.OfType<ComboBox>())
         {
             Setters =

@@ -12,6 +12,7 @@ using elvezo.Database.Domain.Entities;
 using elvezo.FileImport;
 using elvezo.Models;
 using elvezo.Models.NodeTree;
+using elvezo.ViewModels;
 using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Tools;
 
@@ -87,19 +88,13 @@ namespace AppUI.Tests
         }
 
         /// <summary>Answers the next Yes/No question the app asks with the given button, as the user would press it.</summary>
-        private static IDisposable Answer(bool yes)
-        {
-            void OnOpened(object sender, Avalonia.Interactivity.RoutedEventArgs e)
+        private static IDisposable Answer(bool yes) =>
+            Avalonia.Controls.Control.LoadedEvent.AddClassHandler<FluentAvalonia.UI.Controls.ContentDialog>((dialog, _) => Dispatcher.UIThread.Post(() =>
             {
-                var window = (Avalonia.Controls.Window)sender;
-                Dispatcher.UIThread.Post(() =>
-                {
-                    var button = window.GetVisualDescendants().OfType<Avalonia.Controls.Button>().SingleOrDefault(b => b.Name == (yes ? "PrimaryButton" : "CloseButton"));
-                    button?.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-                });
-            }
-            return Avalonia.Controls.Window.WindowOpenedEvent.AddClassHandler<FluentAvalonia.UI.Controls.Primitives.ContentDialogHostWindow>((w, e) => OnOpened(w, e));
-        }
+                var button = dialog.GetVisualDescendants().OfType<Avalonia.Controls.Button>().Single(b => b.Name == (yes ? "PrimaryButton" : "CloseButton"));
+                button.Command = null;
+                button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+            }));
 
         [AvaloniaFact]
         public void Browse_lists_the_catalogue_and_choosing_a_node_fills_the_results()
@@ -146,6 +141,115 @@ namespace AppUI.Tests
             tree.AddPlayHistory(played);
             Assert.Equal("Door creak.wav", tree.History.Children.First().Title);
             tree.History.Children.RemoveAt(0);
+        }
+
+        /// <summary>The selected result rows, as the results list holds them after a search of the catalogue.</summary>
+        private static System.Collections.Generic.List<SoundViewModel> SelectAll(TreeCatalogue cat)
+        {
+            var rows = cat.Db.OnGetAllRecords().Result.OrderBy(s => s.filename).Select(s => new SoundViewModel(s)).ToList();
+            ResultsViewModel.Instance.SelectedSounds = rows;
+            return rows;
+        }
+
+        [AvaloniaFact]
+        public void Groups_are_added_renamed_filled_and_removed_from_the_tree_and_the_catalogue_follows()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            using var cat = new TreeCatalogue();
+            cat.Import("Doors", "Door slam.wav", "Door creak.wav");
+            tree.ReloadNodeTree();
+            Until(() => tree.Imports.Children.Count == 1);
+
+            tree.Groups.AddCommand.Execute(null);
+            Until(() => tree.Groups.Children.Count == 1);
+            var item = (GroupItem)tree.Groups.Children.Single();
+            Assert.Equal(item.Title, Assert.Single(cat.Db.OnGetGroupAllAsync().Result).GroupName);
+
+            // The cell's edit commits the new name.
+            ((System.ComponentModel.IEditableObject)item).BeginEdit();
+            item.Title = "Keepers";
+            ((System.ComponentModel.IEditableObject)item).EndEdit();
+            Until(() => cat.Db.OnGetGroupAllAsync().Result.Single().GroupName == "Keepers");
+
+            // Dropping the selected results on the group adds them.
+            var rows = SelectAll(cat);
+            MainWindowViewModel.Instance.AddSelectedSoundsToGroup(item);
+            Until(() => cat.Db.ReadGroupSound(item.Model.idGroup).Result.Count == 2);
+            Assert.All(rows, r => Assert.Contains(item, r.GroupItems));
+
+            using (Answer(yes: true))
+            {
+                item.RemoveCommand.Execute(null);
+                Until(() => tree.Groups.Children.Count == 0);
+            }
+            Assert.Empty(cat.Db.OnGetGroupAllAsync().Result);
+            ResultsViewModel.Instance.SelectedSounds = new();
+        }
+
+        private static elvezo.Services.RootCollection Stored(string title) =>
+            System.Reactive.Linq.Observable.ToEnumerable(elvezo.Services.CollectionService.Instance.GetCollectionData()).Single(c => c.Title == title);
+
+        [AvaloniaFact]
+        public void Collections_are_edited_from_the_tree_and_their_file_follows()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            var collections = tree.Collections;
+            using var cat = new TreeCatalogue();
+            cat.Import("Doors", "Door slam.wav", "Door creak.wav");
+
+            // A new collection, its name committed: it gets a first folder and is written.
+            int before = collections.Children.Count;
+            collections.AddCollectionCommand.Execute(null);
+            Until(() => collections.Children.Count == before + 1);
+            var root = (CollectionRoot)collections.Children.Last();
+            string name = root.Title;
+            root.BeginEdit();
+            root.EndEdit();
+            var first = (CollectionFolderItem)root.Children.Single();
+            try
+            {
+                // A second folder, and a sub folder in the first, renamed.
+                root.AddFolderCommand.Execute(null);
+                Until(() => root.Children.Count == 2);
+                var second = (CollectionFolderItem)root.Children[1];
+                first.AddFolderCommand.Execute(null);
+                var sub = (CollectionFolderItem)first.Children.Single();
+                sub.Title = "Hits";
+                sub.EndEdit();
+                Assert.Equal(new[] { "Folder 01", "Folder 02" }, Stored(name).Folders.Select(f => f.Title));
+                Assert.Equal("Hits", Stored(name).Folders[0].Folders.Single().Title);
+
+                // The selected results dropped on the sub folder.
+                SelectAll(cat);
+                sub.AddFiles(2);
+                Assert.Equal(new[] { "Door creak.wav", "Door slam.wav" }, Stored(name).Folders[0].Folders[0].Sounds.Select(x => x.Title));
+
+                // The sub folder moved into the second folder, then the second folder put before the first.
+                collections.OnMove(sub.Id, second);
+                Assert.Empty(Stored(name).Folders[0].Folders);
+                Assert.Equal("Hits", Stored(name).Folders[1].Folders.Single().Title);
+                collections.OnReArrange(second.Id, first, true);
+                Assert.Equal(new[] { "Folder 02", "Folder 01" }, Stored(name).Folders.Select(f => f.Title));
+
+                // One file removed, then the folder with the other (asked first).
+                ((CollectionFileItem)sub.Children[0]).RemoveCommand.Execute(null);
+                Assert.Single(Stored(name).Folders[0].Folders[0].Sounds);
+                using (Answer(yes: true))
+                {
+                    sub.RemoveFolderCommand.Execute(null);
+                    Until(() => Stored(name).Folders[0].Folders.Count == 0);
+                }
+            }
+            finally
+            {
+                ResultsViewModel.Instance.SelectedSounds = new();
+                using (Answer(yes: true))
+                {
+                    root.RemoveRootCommand.Execute(null);
+                    Until(() => !collections.Children.Contains(root));
+                }
+            }
+            Assert.DoesNotContain(System.Reactive.Linq.Observable.ToEnumerable(elvezo.Services.CollectionService.Instance.GetCollectionData()), c => c.Title == name);
         }
     }
 }
