@@ -251,5 +251,47 @@ namespace AppUI.Tests
             }
             Assert.DoesNotContain(System.Reactive.Linq.Observable.ToEnumerable(elvezo.Services.CollectionService.Instance.GetCollectionData()), c => c.Title == name);
         }
+
+        private static string[] ImportFiles(TreeCatalogue cat, long importId) =>
+            cat.Db.OnGetAllSoundInImport(importId).Result.Select(s => s.filename).OrderBy(n => n).ToArray();
+
+        [AvaloniaFact]
+        public void Imports_are_rescanned_combined_and_removed_from_the_tree()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            using var cat = new TreeCatalogue();
+            long doorsId = cat.Import("Doors", "Door slam.wav", "Door creak.wav");
+            long rainId = cat.Import("Rain", "Rain light.wav");
+            tree.ReloadNodeTree();
+            Until(() => tree.Imports.Children.Count == 2);
+            var doors = (ImportItem)tree.Imports.Children.Single(i => i.Title == "Doors");
+
+            // A file gone and a file added on disk: the rescan, confirmed twice, drops the one and imports the other.
+            File.Delete(Path.Combine(cat.Folder, "Doors", "Door creak.wav"));
+            WriteWav(Path.Combine(cat.Folder, "Doors", "Door knock.wav"));
+            using (Answer(yes: true))
+            {
+                doors.RescanCommand.Execute(null);
+                // The import worker's end reads the imports into the tree again (the catalogue is read only then:
+                // a read while the worker writes would share its connection).
+                Until(() => !tree.Imports.Children.Contains(doors) && tree.Imports.Children.Count == 2, 20);
+            }
+            Assert.Equal(new[] { "Door knock.wav", "Door slam.wav" }, ImportFiles(cat, doorsId));
+            doors = (ImportItem)tree.Imports.Children.Single(i => i.Title == "Doors");
+
+            // Dropping the Rain import on the Doors import combines them into Doors.
+            MainWindowViewModel.Instance.CombineImports(tree.Imports.Children, rainId, doorsId);
+            Until(() => tree.Imports.Children.Count == 1);
+            Assert.Equal(doorsId, Assert.Single(cat.Db.OnGetImportAllAsync().Result).idImport);
+            Assert.Equal(new[] { "Door knock.wav", "Door slam.wav", "Rain light.wav" }, ImportFiles(cat, doorsId));
+
+            using (Answer(yes: true))
+            {
+                doors.RemoveCommand.Execute(null);
+                Until(() => tree.Imports.Children.Count == 0);
+            }
+            Assert.Empty(cat.Db.OnGetImportAllAsync().Result);
+            Assert.Empty(cat.Db.OnGetAllRecords().Result);
+        }
     }
 }
