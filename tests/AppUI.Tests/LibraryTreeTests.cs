@@ -293,5 +293,45 @@ namespace AppUI.Tests
             Assert.Empty(cat.Db.OnGetImportAllAsync().Result);
             Assert.Empty(cat.Db.OnGetAllRecords().Result);
         }
+
+        [AvaloniaFact]
+        public void UCS_categories_are_listed_and_one_is_applied_to_the_selected_files()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            using var cat = new TreeCatalogue();
+            cat.Import("Doors", "Door slam.wav", "Door creak.wav");
+            // The category list the app reads from its folder (a short one here).
+            string list = Path.Combine(AppContext.BaseDirectory, "UCS v8.2.tsv");
+            File.WriteAllText(list, "Category\tSubCategory\tCatID\tCatShort\tExplanations\tSynonyms\n" +
+                "DOORS\tWOOD\tDOORWood\tDOOR\tWooden doors.\tcreak, slam\n" +
+                "DOORS\tMETAL\tDOORMetl\tDOOR\tMetal doors.\tclang\n" +
+                "RAIN\tGENERAL\tRAINMisc\tRAIN\tRain.\tdrizzle\n");
+            try
+            {
+                elvezo.ViewModels.NodeTree.UCSTreeViewModel.Instance.ReadCategories();
+                Until(() => tree.UCS.Children.Count == 2);
+                Assert.Equal(new[] { "DOORS", "RAIN" }, tree.UCS.Children.Select(c => c.Title));
+                var wood = (UCSItem)tree.UCS.Children[0].Children.Single(c => c.Title == "WOOD");
+
+                // The selected results dropped on DOORS/WOOD, confirmed.
+                var rows = SelectAll(cat);
+                string mark = null;
+                var status = elvezo.Helper.Utils.OnStatusText;
+                elvezo.Helper.Utils.OnStatusText = (what, text) => mark = what == "Mark" ? text : mark;
+                using (Answer(yes: true))
+                {
+                    MainWindowViewModel.Instance.ApplyUCSToFiles(wood, rows.Count);
+                    // Its status mark tells when every record is written (the catalogue is read only then).
+                    try { Until(() => mark == "2 records added to 'DOORS/WOOD'"); }
+                    finally { elvezo.Helper.Utils.OnStatusText = status; }
+                }
+                Assert.All(cat.Db.OnGetAllRecords().Result, s => Assert.Equal(("DOORS", "WOOD", "DOOR"), (s.category, s.subcategory, s.short_id)));
+            }
+            finally
+            {
+                ResultsViewModel.Instance.SelectedSounds = new();
+                File.Delete(list);
+            }
+        }
     }
 }
