@@ -333,5 +333,49 @@ namespace AppUI.Tests
                 File.Delete(list);
             }
         }
+
+        [AvaloniaFact]
+        public async Task Cloud_pack_node_lists_what_the_cloud_pack_client_reads_from_the_server_and_stores_stay_shut_without_a_licence()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            string served = Path.Combine(Path.GetTempPath(), "appui-cloud-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(served, "cloudpacks", "_000"));
+            Directory.CreateDirectory(Path.Combine(served, "cloudpacks", "_Common"));
+            File.WriteAllText(Path.Combine(served, "cloudpacks", "_000", "_FreeCloudPacks.tsv"), string.Join(Environment.NewLine,
+                "sku\tvendor\tdescription\tis_visible\tdate_added\temail",
+                "XY-000\tXyz Audio\tFree sampler\t1\t01/10/2024\tinfo@xyz.example",
+                "QR-000\tQr Sound\tHidden pack\t0\t01/10/2024\tinfo@qr.example", ""));
+            File.WriteAllText(Path.Combine(served, "cloudpacks", "_Common", "CloudPackList.tsv"), string.Join(Environment.NewLine,
+                "SKU\tcompany\tlibrary_name\tshort_description\tprice\tdate_added\tsale\tsale_start_date\tsale_end_date",
+                "AB-1001A\tAcme\tDoors\tDoor sounds\t49.00\t01/15/2024\t\t\t", ""));
+            var server = await CloudServer.CloudServer.StartAsync(served);
+            string oldUrl = Environment.GetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL");
+            Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", server.BaseUrl);
+            try
+            {
+                // What the licence window runs for a signed-in user (here started behind the sign-in): the free packs
+                // listed to all, the shop's purchases (none: unpaid) from the paid catalogue.
+                var load = typeof(LicenseWindowViewModel).GetMethod("LoadCloudPackItems", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                var run = Task.Run(() => load.Invoke(LicenseWindowViewModel.Instance, new object[] { "12" }));
+                Until(() => run.IsCompleted, 20);
+                Until(() => tree.CloudPacks.Children.Count > 0);
+                var free = (CloudPackItem)Assert.Single(tree.CloudPacks.Children);
+                Assert.Equal(("XY-000", "Xyz Audio", "Free", "Free sampler"), (free.SKU, free.Title, free.Price, free.Description));
+
+                // The store node answers only behind an activated licence: no libraries, no kept key.
+                tree.PSELibrary.OnEnable("pse_api_key");
+                Dispatcher.UIThread.RunJobs();
+                Assert.Empty(tree.PSELibrary.Children);
+                Assert.Equal("", elvezoOptions.Instance.StoreOption.PSE_USER_API);
+            }
+            finally
+            {
+                tree.CloudPacks.Children.Clear();
+                tree.CloudPacks.BackItems.Clear();
+                Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", oldUrl);
+                await server.DisposeAsync();
+                Directory.Delete(served, true);
+            }
+        }
     }
 }
