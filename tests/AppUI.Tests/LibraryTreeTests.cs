@@ -122,6 +122,27 @@ namespace AppUI.Tests
             Until(() => results.SoundTable.Count == 1);
             Assert.Equal("Rain light.wav", results.SoundTable.Single().filename);
 
+            // A search with a word that finds records is listed under the recent searches, and runs again from there.
+            var search = SearchBarViewModel.Instance;
+            search.SearchWord = "slam";
+            results.DoSearch(false);
+            Until(() => tree.RecentSearches.Children.FirstOrDefault()?.Title == "slam");
+            var recent = tree.RecentSearches.Children.First();
+            search.SearchWord = "";
+            results.DoSearch(false);
+            Until(() => results.SoundTable.Count == 3);
+            try
+            {
+                tree.CommonTreeViewModel.SelectedItem = recent;
+                Until(() => results.SoundTable.Count == 1 && results.SoundTable[0].filename == "Door slam.wav");
+            }
+            finally
+            {
+                tree.RecentSearches.Children.Clear();
+                elvezoOptions.Instance.SearchStoreOption.RecentSearchStores.Clear();
+                search.SearchWord = "";
+            }
+
             // A favourite search runs its word; a played sound is listed in the history.
             tree.FavoriteSearches.Add("filename", "creak");
             var favorite = tree.FavoriteSearches.Children.First();

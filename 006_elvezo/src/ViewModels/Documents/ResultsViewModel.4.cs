@@ -356,6 +356,7 @@ public partial class ResultsViewModel : Dock.Model.Mvvm.Controls.Document
                 }
 
                 _SearchingHistory.Add(history);
+                NodeTreeViewModel.Instance.RecentSearches.Add(string.Join(" ", SearchBarViewModel.Instance.GetSearchFields()), SearchBarViewModel.Instance.SearchWord, SearchBarViewModel.Instance.SearchBlocks.ToList());
                 // The history position always moves to the newest entry after a new search.
                 _SearchingHistoryPos = _SearchingHistory.Count - 1;
 
