@@ -57,6 +57,16 @@ namespace AppUI.Tests
                 return id;
             }
 
+            /// <summary>One value read on a connection of its own, so a wait doesn't use the app's while its work runs.</summary>
+            public object Scalar(string sql)
+            {
+                using var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(Folder, "catalogue.db")};Pooling=False;Mode=ReadOnly");
+                conn.Open();
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = sql;
+                return cmd.ExecuteScalar();
+            }
+
             public void Dispose()
             {
                 App.SwitchDB(elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString);
@@ -165,9 +175,9 @@ namespace AppUI.Tests
         }
 
         /// <summary>The selected result rows, as the results list holds them after a search of the catalogue.</summary>
-        private static System.Collections.Generic.List<SoundViewModel> SelectAll(TreeCatalogue cat)
+        private static System.Collections.Generic.List<SoundViewModel> SelectAll(TreeCatalogue cat, string import = null)
         {
-            var rows = cat.Db.OnGetAllRecords().Result.OrderBy(s => s.filename).Select(s => new SoundViewModel(s)).ToList();
+            var rows = cat.Db.OnGetAllRecords().Result.Where(s => import == null || s.folder.EndsWith(import)).OrderBy(s => s.filename).Select(s => new SoundViewModel(s)).ToList();
             ResultsViewModel.Instance.SelectedSounds = rows;
             return rows;
         }
@@ -190,13 +200,13 @@ namespace AppUI.Tests
             ((System.ComponentModel.IEditableObject)item).BeginEdit();
             item.Title = "Keepers";
             ((System.ComponentModel.IEditableObject)item).EndEdit();
-            Until(() => cat.Db.OnGetGroupAllAsync().Result.Single().GroupName == "Keepers");
+            Until(() => (string)cat.Scalar("SELECT GroupName FROM groups") == "Keepers");
 
             // Dropping the selected results on the group adds them.
             var rows = SelectAll(cat);
             MainWindowViewModel.Instance.AddSelectedSoundsToGroup(item);
-            Until(() => cat.Db.ReadGroupSound(item.Model.idGroup).Result.Count == 2);
-            Assert.All(rows, r => Assert.Contains(item, r.GroupItems));
+            Until(() => rows.All(r => r.GroupItems.Contains(item)));
+            Assert.Equal(2, cat.Db.ReadGroupSound(item.Model.idGroup).Result.Count);
 
             using (Answer(yes: true))
             {
@@ -321,6 +331,7 @@ namespace AppUI.Tests
             var tree = NodeTreeViewModel.Instance;
             using var cat = new TreeCatalogue();
             cat.Import("Doors", "Door slam.wav", "Door creak.wav");
+            cat.Import("Rain", "Rain light.wav");
             // The category list the app reads from its folder (a short one here).
             string list = Path.Combine(AppContext.BaseDirectory, "UCS v8.2.tsv");
             File.WriteAllText(list, "Category\tSubCategory\tCatID\tCatShort\tExplanations\tSynonyms\n" +
@@ -335,7 +346,7 @@ namespace AppUI.Tests
                 var wood = (UCSItem)tree.UCS.Children[0].Children.Single(c => c.Title == "WOOD");
 
                 // The selected results dropped on DOORS/WOOD, confirmed.
-                var rows = SelectAll(cat);
+                var rows = SelectAll(cat, "Doors");
                 string mark = null;
                 var status = elvezo.Helper.Utils.OnStatusText;
                 elvezo.Helper.Utils.OnStatusText = (what, text) => mark = what == "Mark" ? text : mark;
@@ -346,7 +357,15 @@ namespace AppUI.Tests
                     try { Until(() => mark == "2 records added to 'DOORS/WOOD'"); }
                     finally { elvezo.Helper.Utils.OnStatusText = status; }
                 }
-                Assert.All(cat.Db.OnGetAllRecords().Result, s => Assert.Equal(("DOORS", "WOOD", "DOOR"), (s.category, s.subcategory, s.short_id)));
+                var records = cat.Db.OnGetAllRecords().Result.OrderBy(s => s.filename).ToList();
+                Assert.Equal(new[] { ("DOORS", "WOOD", "DOOR"), ("DOORS", "WOOD", "DOOR"), ("Rain", "", "") }, records.Select(s => (s.category, s.subcategory, s.short_id)));
+
+                // Choosing the category lists its records.
+                var results = ResultsViewModel.Instance;
+                results.SoundTable.Clear();
+                tree.CommonTreeViewModel.SelectedItem = wood;
+                Until(() => results.SoundTable.Count == 2);
+                Assert.All(results.SoundTable, r => Assert.StartsWith("Door", r.filename));
             }
             finally
             {
