@@ -98,12 +98,13 @@ namespace AppUI.Tests
         }
 
         /// <summary>Answers the next Yes/No question the app asks with the given button, as the user would press it.</summary>
-        private static IDisposable Answer(bool yes) =>
+        private static IDisposable Answer(bool yes, Action answered = null) =>
             Avalonia.Controls.Control.LoadedEvent.AddClassHandler<FluentAvalonia.UI.Controls.ContentDialog>((dialog, _) => Dispatcher.UIThread.Post(() =>
             {
                 var button = dialog.GetVisualDescendants().OfType<Avalonia.Controls.Button>().Single(b => b.Name == (yes ? "PrimaryButton" : "CloseButton"));
                 button.Command = null;
                 button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+                answered?.Invoke();
             }));
 
         [AvaloniaFact]
@@ -188,8 +189,9 @@ namespace AppUI.Tests
             var tree = NodeTreeViewModel.Instance;
             using var cat = new TreeCatalogue();
             cat.Import("Doors", "Door slam.wav", "Door creak.wav");
-            tree.ReloadNodeTree();
-            Until(() => tree.Imports.Children.Count == 1);
+            bool read = false;
+            tree.ReadGroups(() => read = true);
+            Until(() => read && tree.Groups.Children.Count == 0);
 
             tree.Groups.AddCommand.Execute(null);
             Until(() => tree.Groups.Children.Count == 1);
@@ -293,7 +295,7 @@ namespace AppUI.Tests
             using var cat = new TreeCatalogue();
             long doorsId = cat.Import("Doors", "Door slam.wav", "Door creak.wav");
             long rainId = cat.Import("Rain", "Rain light.wav");
-            tree.ReloadNodeTree();
+            tree.ReadImports();
             Until(() => tree.Imports.Children.Count == 2);
             var doors = (ImportItem)tree.Imports.Children.Single(i => i.Title == "Doors");
 
@@ -415,6 +417,60 @@ namespace AppUI.Tests
                 Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", oldUrl);
                 await server.DisposeAsync();
                 Directory.Delete(served, true);
+            }
+        }
+
+        [AvaloniaFact]
+        public void Tree_edits_answered_no_or_into_their_own_sub_folder_leave_the_catalogue_as_it_was()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            using var cat = new TreeCatalogue();
+            long doorsId = cat.Import("Doors", "Door slam.wav");
+            bool read = false;
+            tree.ReadGroups(() => read = true);
+            tree.ReadImports();
+            Until(() => read && tree.Imports.Children.Count == 1);
+
+            // Removals answered No.
+            tree.Groups.AddCommand.Execute(null);
+            Until(() => tree.Groups.Children.Count == 1);
+            var group = (GroupItem)tree.Groups.Children.Single();
+            var import = (ImportItem)tree.Imports.Children.Single();
+            int answered = 0;
+            using (Answer(yes: false, () => answered++))
+            {
+                group.RemoveCommand.Execute(null);
+                import.RemoveCommand.Execute(null);
+                Until(() => answered == 2);
+            }
+            Assert.Same(group, Assert.Single(tree.Groups.Children));
+            Assert.Same(import, Assert.Single(tree.Imports.Children));
+            Assert.Single(cat.Db.OnGetGroupAllAsync().Result);
+            Assert.Equal(doorsId, Assert.Single(cat.Db.OnGetImportAllAsync().Result).idImport);
+
+            // A folder can't go below itself: the collection keeps its shape.
+            var collections = tree.Collections;
+            int before = collections.Children.Count;
+            collections.AddCollectionCommand.Execute(null);
+            Until(() => collections.Children.Count == before + 1);
+            var root = (CollectionRoot)collections.Children.Last();
+            root.BeginEdit();
+            root.EndEdit();
+            try
+            {
+                var folder = (CollectionFolderItem)root.Children.Single();
+                folder.AddFolderCommand.Execute(null);
+                var sub = (CollectionFolderItem)folder.Children.Single();
+                collections.OnReArrange(folder.Id, sub, true);
+                collections.OnMove(sub.Id, folder);
+                Assert.Same(folder, root.Children.Single());
+                Assert.Same(sub, folder.Children.Single());
+                Assert.Equal("Sub Folder 01", Stored(root.Title).Folders.Single().Folders.Single().Title);
+            }
+            finally
+            {
+                elvezo.Services.CollectionService.Instance.Remove(root.GetCollectionPath());
+                collections.Children.Remove(root);
             }
         }
     }
