@@ -69,8 +69,14 @@ namespace AppUI.Tests
 
             public void Dispose()
             {
-                App.SwitchDB(elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString);
-                Directory.Delete(Folder, true);
+                try
+                {
+                    App.SwitchDB(elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString);
+                }
+                finally
+                {
+                    Directory.Delete(Folder, true);
+                }
             }
         }
 
