@@ -443,7 +443,7 @@ public partial class App : Application
                     new BehaviorCollection { new TextBoxGotFocusHandler { Handler = null } }))
             }
         });
-        Styles.Add(new Style(x => x.OfType<ContentDialog>())
+        Styles.Add(new Style(x => x.Is<Theme.UI.Controls.BHContentDialog>())
         {
             Setters =
             {
@@ -451,7 +451,6 @@ public partial class App : Application
                     new BehaviorCollection { new ContentDialogFocusHandler { Handler = null } }))
             }
         });
-        Utils.NewContentDialog = () => new Theme.UI.Controls.BHContentDialog();
         Styles.Add(new Style(x => x.OfType<ComboBox>())
         {
             Setters =

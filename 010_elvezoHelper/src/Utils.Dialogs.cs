@@ -40,9 +40,6 @@ namespace elvezo.Helper
             return ShowDialog(title, message, moveToFront, isClosable);
         }
 
-        /// <summary>Makes the dialog these questions and messages show in; the app hands in its own dialog class.</summary>
-        public static Func<ContentDialog> NewContentDialog { get; set; } = () => new ContentDialog();
-
         private static Task<ContentDialogResult> ShowContentDialog(string title, string message, string primaryText,
             string closeText, ContentDialogButton defaultButton, bool moveToFront, bool isClosable)
         {
@@ -52,12 +49,14 @@ namespace elvezo.Helper
                 {
                     desktop.MainWindow?.Activate();
                 }
-                var dialog = NewContentDialog();
-                dialog.Title = title;
-                dialog.Content = new SelectableTextBlock { Text = message ?? "", TextWrapping = TextWrapping.Wrap };
-                dialog.PrimaryButtonText = primaryText;
-                dialog.CloseButtonText = closeText;
-                dialog.DefaultButton = defaultButton;
+                var dialog = new ContentDialog
+                {
+                    Title = title,
+                    Content = new SelectableTextBlock { Text = message ?? "", TextWrapping = TextWrapping.Wrap },
+                    PrimaryButtonText = primaryText,
+                    CloseButtonText = closeText,
+                    DefaultButton = defaultButton
+                };
                 if (isClosable)
                 {
                     dialog.KeyDown += (_, e) =>
