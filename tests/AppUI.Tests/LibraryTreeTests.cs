@@ -340,18 +340,14 @@ namespace AppUI.Tests
             using var cat = new TreeCatalogue();
             cat.Import("Doors", "Door slam.wav", "Door creak.wav");
             cat.Import("Rain", "Rain light.wav");
-            // The category list the app reads from its folder (a short one here).
-            string list = Path.Combine(AppContext.BaseDirectory, "UCS v8.2.tsv");
-            File.WriteAllText(list, "Category\tSubCategory\tCatID\tCatShort\tExplanations\tSynonyms\n" +
-                "DOORS\tWOOD\tDOORWood\tDOOR\tWooden doors.\tcreak, slam\n" +
-                "DOORS\tMETAL\tDOORMetl\tDOOR\tMetal doors.\tclang\n" +
-                "RAIN\tGENERAL\tRAINMisc\tRAIN\tRain.\tdrizzle\n");
+            // The category list the app ships next to its program.
+            var categories = File.ReadLines(Path.Combine(AppContext.BaseDirectory, "UCS v8.2.tsv")).Skip(1).Select(l => l.Split('\t')[0]).Distinct().ToList();
             try
             {
                 elvezo.ViewModels.NodeTree.UCSTreeViewModel.Instance.ReadCategories();
-                Until(() => tree.UCS.Children.Count == 2);
-                Assert.Equal(new[] { "DOORS", "RAIN" }, tree.UCS.Children.Select(c => c.Title));
-                var wood = (UCSItem)tree.UCS.Children[0].Children.Single(c => c.Title == "WOOD");
+                Until(() => tree.UCS.Children.Count == categories.Count);
+                Assert.Equal(categories, tree.UCS.Children.Select(c => c.Title));
+                var wood = (UCSItem)tree.UCS.Children.Single(c => c.Title == "DOORS").Children.Single(c => c.Title == "WOOD");
 
                 // The selected results dropped on DOORS/WOOD, confirmed.
                 var rows = SelectAll(cat, "Doors");
@@ -378,7 +374,6 @@ namespace AppUI.Tests
             finally
             {
                 ResultsViewModel.Instance.SelectedSounds = new();
-                File.Delete(list);
             }
         }
 
