@@ -394,8 +394,8 @@ namespace elvezo.ViewModels
                 percent += 0.4f;
             else
                 percent -= 0.3f;
-            // Throws if SearchBlockBackgrounds has no entry for Type.
-            this.Background = new SolidColorBrush(Color2.FromUInt(GeneralDataService.SearchBlockBackgrounds[Type]).SaturatePercent(percent), 1);
+            // A kind without its own colour takes the main search's.
+            this.Background = new SolidColorBrush(Color2.FromUInt(GeneralDataService.SearchBlockBackgrounds.GetValueOrDefault(Type, GeneralDataService.SearchBlockBackgrounds[PeekItemType.MainSearch])).SaturatePercent(percent), 1);
 
         }
         private void OnEditMode()

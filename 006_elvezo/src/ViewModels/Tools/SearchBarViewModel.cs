@@ -1770,7 +1770,7 @@ namespace elvezo.ViewModels.Tools
                 field = "description";
             }
 
-            SearchBlockViewModel block = new SearchBlockViewModel(field, value, condition, PeekItemType.None);
+            SearchBlockViewModel block = new SearchBlockViewModel(field, value, condition, PeekItemType.TinyAdvanced);
             if (SearchBlocks.Count == 0 || BlockPos == SearchBlocks.Count)
             {
                 SearchBlocks.Add(block);
@@ -1846,7 +1846,7 @@ namespace elvezo.ViewModels.Tools
 
                 Conditions = new List<string>(GeneralDataService.TextFieldConditions);
 
-                CurEditBlock = new SearchBlockViewModel(field, "", retainCondition, PeekItemType.None);
+                CurEditBlock = new SearchBlockViewModel(field, "", retainCondition, PeekItemType.TinyAdvanced);
                 IsEditMode = true;
                 SetFocusSearchBlockFieldAction();
                 IsFieldDropDownOpen = true; //show dropdown
@@ -1912,7 +1912,7 @@ namespace elvezo.ViewModels.Tools
                     Conditions = new List<string>(GeneralDataService.TextFieldConditions);
                 }
 
-                CurEditBlock = new SearchBlockViewModel(field, "", retainCondition, PeekItemType.None);
+                CurEditBlock = new SearchBlockViewModel(field, "", retainCondition, PeekItemType.TinyAdvanced);
                 IsEditMode = true;
                 SetFocusSearchBlockFieldAction();
                 IsFieldDropDownOpen = true; //show dropdown

@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using elvezo;
+using elvezo.Database.Domain.Entities;
+using elvezo.ViewModels.Documents;
+using elvezo.ViewModels.Tools;
+using FluentAvalonia.UI.Controls;
+
+namespace AppUI.Tests
+{
+    /// <summary>
+    /// The search bar, the results, the details and the metadata panel on sounds the test puts in the app's own catalogue
+    /// (WAV files it writes in a temp folder).
+    /// </summary>
+    public class SearchResultsTests
+    {
+        // A 16-bit mono PCM WAV of the given length.
+        internal static void WriteWav(string path, double seconds, int rate = 44100)
+        {
+            int n = (int)(rate * seconds);
+            using var w = new BinaryWriter(File.Create(path));
+            w.Write("RIFF"u8.ToArray()); w.Write(36 + n * 2); w.Write("WAVE"u8.ToArray());
+            w.Write("fmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+            w.Write("data"u8.ToArray()); w.Write(n * 2);
+            for (int i = 0; i < n; i++) w.Write((short)(Math.Sin(i * 0.05) * 8000));
+        }
+
+        /// <summary>Writes the WAVs and adds their rows to the app's catalogue; gives the folder.</summary>
+        internal static async Task<string> AddSounds(params (string file, string description, string category)[] sounds)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appui-search-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var db = ((App)Avalonia.Application.Current).GetDBProvider();
+            db.BeginTransaction();
+            foreach (var (file, description, category) in sounds)
+            {
+                string path = Path.Combine(dir, file);
+                WriteWav(path, 1.0);
+                await db.AddSound(new Sound
+                {
+                    folder = dir, filename = file, path = path, description = description, category = category,
+                    sample_rate = 44100, bit_depth = 16, channels = 1, length = 1.0
+                });
+            }
+            db.CommitTransaction();
+            return dir;
+        }
+
+        internal static async Task Until(Func<bool> done, int ms = 3000)
+        {
+            for (int i = 0; i < ms / 10 && !done(); i++)
+            {
+                Dispatcher.UIThread.RunJobs();
+                await Task.Delay(10);
+            }
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        private static string[] Rows() => ResultsViewModel.Instance.SoundTable.Select(s => s.filename).OrderBy(f => f).ToArray();
+
+        // Runs the search bar's search and waits until the results show the expected rows.
+        private static async Task<string[]> Search(params string[] expected)
+        {
+            SearchBarViewModel.Instance.SearchCommand.Execute(null);
+            await Until(() => Rows().SequenceEqual(expected));
+            return Rows();
+        }
+
+        // Opens a tool of the main layout in a window, as Dock shows it (its view hands the view model its focus actions).
+        internal static Window Open(string id)
+        {
+            var vm = MainLayoutTests.Dockables(elvezo.ViewModels.MainWindowViewModel.Instance.Layout).Single(d => d.Id == id);
+            var view = new ViewLocator().Build(vm);
+            view.DataContext = vm;
+            var window = new Window { Width = 1200, Height = 700, Content = view };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            return window;
+        }
+
+        [AvaloniaFact]
+        public async Task Search_bar_text_blocks_exclude_history_and_clear_fill_the_results()
+        {
+            var bar = SearchBarViewModel.Instance;
+            string dir = await AddSounds(("qslam.wav", "Wooden door slam", "QDOORS"), ("qcreak.wav", "Metal door creak", "QDOORS"),
+                ("qbark.wav", "Dog barking loud", "QANIMALS"));
+            IDisposable dialogs = null;
+            var window = Open("SearchBar");
+            try
+            {
+                // The search word looks in the checked fields.
+                bar.SearchWord = "qdoors";
+                Assert.Equal(new[] { "qcreak.wav", "qslam.wav" }, await Search("qcreak.wav", "qslam.wav"));
+
+                // A text block (field, condition, word) made as the bar's "+" and Enter make it narrows the search.
+                bar.AddNewSearchBlockCommand.Execute("New");
+                Assert.True(bar.IsEditMode);
+                bar.CurEditBlock.Field = "description";
+                bar.CurEditBlock.Condition = "starts with";
+                bar.CurEditBlock.Word = "Metal";
+                bar.AddNewSearchBlockCommand.Execute("Add");
+                var block = Assert.Single(bar.SearchBlocks);
+                Assert.Equal(new[] { "qcreak.wav" }, await Search("qcreak.wav"));
+
+                // A switched-off block is left out of the search.
+                block.ShowHideCommand.Execute(null);
+                Assert.Equal(new[] { "qcreak.wav", "qslam.wav" }, await Search("qcreak.wav", "qslam.wav"));
+                block.ShowHideCommand.Execute(null);
+
+                // Another word; the history button goes back to the rows of the search before.
+                bar.SearchWord = "barking";
+                bar.SearchBlocks.Clear();
+                Assert.Equal(new[] { "qbark.wav" }, await Search("qbark.wav"));
+                bar.SearchHistoryCommand.Execute(null);
+                await Until(() => Rows().SequenceEqual(new[] { "qcreak.wav", "qslam.wav" }));
+                Assert.Equal(new[] { "qcreak.wav", "qslam.wav" }, Rows());
+
+                // Clear asks first; on Yes every block goes, from the bar and from the saved options.
+                bar.SearchBlocks.Add(block);
+                dialogs = Control.LoadedEvent.AddClassHandler<ContentDialog>((dialog, _) =>
+                {
+                    var yes = dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "PrimaryButton");
+                    yes.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                });
+                bar.ClearSearchBlockCommand.Execute(null);
+                await Until(() => bar.SearchBlocks.Count == 0);
+                Assert.Empty(bar.SearchBlocks);
+                Assert.Empty(elvezo.Models.elvezoOptions.Instance.SearchPanelOption.SearchBlocks);
+
+                // An empty search with no blocks lists the whole catalogue.
+                bar.SearchWord = "";
+                var all = (await ((App)Avalonia.Application.Current).GetDBProvider().OnGetAllRecords()).Select(s => s.filename).OrderBy(f => f).ToArray();
+                Assert.Equal(all, await Search(all));
+            }
+            finally
+            {
+                dialogs?.Dispose();
+                window.Close();
+                bar.SearchBlocks.Clear();
+                elvezo.Models.elvezoOptions.Instance.SearchPanelOption.SearchBlocks.Clear();
+                bar.SearchWord = "";
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}
