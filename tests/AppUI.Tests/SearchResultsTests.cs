@@ -150,5 +150,58 @@ namespace AppUI.Tests
                 Directory.Delete(dir, true);
             }
         }
+            [AvaloniaFact]
+        public async Task Details_edit_of_one_or_several_sounds_reaches_the_catalogue_and_the_file()
+        {
+            var results = ResultsViewModel.Instance;
+            var details = DetailsViewModel.Instance;
+            var db = ((App)Avalonia.Application.Current).GetDBProvider();
+            string dir = await AddSounds(("zdet1.wav", "Zdet first", "ZDET"), ("zdet2.wav", "Zdet second", "ZDET"));
+            // The columns the results grid takes from the saved header options (its view hands them in when it loads).
+            var columns = results.FieldItems;
+            results.FieldItems = new(elvezo.Models.elvezoOptions.Instance.ResultListHeaderOption.HeaderOptions.Select(o => new ResultsListHeaderOptionViewModel(o)));
+            try
+            {
+                SearchBarViewModel.Instance.SearchWord = "zdet";
+                await Search("zdet1.wav", "zdet2.wav");
+                var rows = results.SoundTable.OrderBy(s => s.filename).ToList();
+
+                // The grid's edit of a details row: begin, new value, Enter.
+                void Edit(string field, string value)
+                {
+                    var detail = details.DetailsItem.Single(d => d.field == field);
+                    var gridRow = new DataGridRow { DataContext = detail };
+                    details.DataGridBeginningEditCommand.Execute(new DataGridBeginningEditEventArgs(null, gridRow, null));
+                    detail.value = value;
+                    details.DataGridCellEditEndedCommand.Execute(new BHDataGridCellEditEndedEventArgs(null, gridRow, DataGridEditAction.Commit, true));
+                }
+                async Task<Sound> Record(string file) => (await db.OnGetAllRecords()).Single(s => s.filename == file);
+
+                // One sound: the catalogue and the file's tags take the new description.
+                results.SelectedSounds = rows.Take(1).ToList();
+                results.FillDetailsPanel(rows[0], false);
+                Edit("description", "Zdet door knock");
+                await Until(() => Record("zdet1.wav").Result.description == "Zdet door knock");
+                Assert.Equal("Zdet door knock", (await Record("zdet1.wav")).description);
+                Assert.Equal("Zdet second", (await Record("zdet2.wav")).description);
+                string path = Path.Combine(dir, "zdet1.wav");
+                await Until(() => System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path)).Contains("Zdet door knock"));
+                Assert.Contains("Zdet door knock", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path)));
+
+                // Several sounds: every selected one takes the value.
+                results.SelectedSounds = rows;
+                results.FillDetailsPanel(rows[0], false);
+                Edit("category", "ZKNOCKS");
+                await Until(() => Record("zdet2.wav").Result.category == "ZKNOCKS");
+                Assert.Equal(new[] { "ZKNOCKS", "ZKNOCKS" }, new[] { (await Record("zdet1.wav")).category, (await Record("zdet2.wav")).category });
+            }
+            finally
+            {
+                results.SelectedSounds = new();
+                SearchBarViewModel.Instance.SearchWord = "";
+                results.FieldItems = columns;
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }
