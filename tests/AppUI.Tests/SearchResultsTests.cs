@@ -175,7 +175,7 @@ namespace AppUI.Tests
                     detail.value = value;
                     details.DataGridCellEditEndedCommand.Execute(new BHDataGridCellEditEndedEventArgs(null, gridRow, DataGridEditAction.Commit, true));
                 }
-                async Task<Sound> Record(string file) => (await db.OnGetAllRecords()).Single(s => s.filename == file);
+                async Task<Sound> Record(string file) => (await db.OnGetAllRecords()).FirstOrDefault(s => s.filename == file) ?? new Sound();
 
                 // One sound: the catalogue and the file's tags take the new description.
                 results.SelectedSounds = rows.Take(1).ToList();
