@@ -12,15 +12,11 @@ namespace elvezo.Model.Enum
         TAB_NODETREE,
         TAB_ADSR,
         // Further tabs and states of the results area.
-        TagList,
-        Results,
-        Tag,
         QTag,
         Search,
         TAB_LIBRARY,
         TAB_TAGS,
         TAB_PLAYER,
-        Record,
         Records,
         Lib,
         ResultsList,
@@ -83,6 +79,11 @@ namespace elvezo.Model.Enum
         LocalFiles,
         EditorOpen,
         MarkersTab,
-        TAG_EDIT
+        TAG_EDIT,
+        // The results and the taglist tab under the other names the code gives them.
+        Results = TAB_RESULTS,
+        Record = TAB_RESULTS,
+        TagList = TAB_TAGLIST,
+        Tag = TAB_TAGLIST
     }
 }
