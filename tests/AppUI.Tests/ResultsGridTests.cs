@@ -8,6 +8,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using elvezo.Chunks;
 using elvezo.ViewModels;
 using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Tools;
@@ -76,6 +77,63 @@ namespace AppUI.Tests
             {
                 results.SelectedSounds = new();
                 results.bPreventPlay = false;
+                main.TabState = tab;
+                SearchBarViewModel.Instance.SearchWord = "";
+                Directory.Delete(dir, true);
+            }
+        }
+        [AvaloniaFact]
+        public async Task Metadata_view_lists_the_chunks_of_the_selected_file()
+        {
+            string dir = await SearchResultsTests.AddSounds(("zmeta.wav", "Zmeta door", "ZMETA"));
+            string path = Path.Combine(dir, "zmeta.wav");
+            // The file's chunks as the app's chunk classes write them: bext, LIST, iXML and cue between fmt and data.
+            var list = new LISTChunk { Artist = "Zmeta Jane" };
+            list.Load();
+            var cue = new CueChunk();
+            cue.CuePoints.Add(new CuePoint { dwIdentifier = 1, dwPosition = 4000, fccChunk = "data", dwSampleOffset = 4000 });
+            cue.Rebuild();
+            Chunk[] chunks = { new BextChunk { Description = "Zmeta heavy door" }, list,
+                new iXmlChunk(new Chunk(0, "iXML", System.Text.Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><BWFXML><SCENE>12</SCENE></BWFXML>"))), cue };
+            using (var w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write("RIFF"u8.ToArray()); w.Write(0); w.Write("WAVEfmt "u8.ToArray());
+                w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(44100); w.Write(88200); w.Write((short)2); w.Write((short)16);
+                foreach (var c in chunks) { c.Align(2); c.Save(w); }
+                w.Write("data"u8.ToArray()); w.Write(8000); w.Write(new byte[8000]);
+                w.Seek(4, SeekOrigin.Begin); w.Write((int)w.BaseStream.Length - 8);
+            }
+            var main = MainWindowViewModel.Instance;
+            var tab = main.TabState;
+            var results = ResultsViewModel.Instance;
+            Window window = null;
+            try
+            {
+                SearchBarViewModel.Instance.SearchWord = "zmeta";
+                SearchBarViewModel.Instance.SearchCommand.Execute(null);
+                await SearchResultsTests.Until(() => results.SoundTable.Count == 1);
+                main.TabState = elvezo.Model.Enum.TabStateEnum.TAB_RESULTS;
+                results.SelectedSounds = results.SoundTable.ToList();
+
+                // The Metadata tab opened on the selected sound lists its chunks.
+                var meta = MetadataViewModel.Instance;
+                var view = new elvezo.ViewLocator().Build(meta);
+                view.DataContext = meta;
+                window = new Window { Width = 600, Height = 700, Content = view };
+                window.Show();
+                Dispatcher.UIThread.RunJobs();
+                string Section(string name) => string.Join("|", view.FindControl<TreeViewItem>(name).Items.OfType<TreeViewItem>()
+                    .Select(i => ((TextBlock)((StackPanel)i.Header).Children[0]).Text));
+                Assert.Contains("Description: Zmeta heavy door", Section("treeBext"));
+                Assert.Contains("Zmeta Jane", Section("treeLIST"));
+                Assert.Contains("<SCENE>12</SCENE>", Section("treeIXML"));
+                Assert.Contains("4000", Section("treeCUE"));
+                Assert.False(view.FindControl<TreeViewItem>("treeID3v2").IsVisible);
+            }
+            finally
+            {
+                window?.Close();
+                results.SelectedSounds = new();
                 main.TabState = tab;
                 SearchBarViewModel.Instance.SearchWord = "";
                 Directory.Delete(dir, true);

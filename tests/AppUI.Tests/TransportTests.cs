@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using Avalonia.Headless.XUnit;
+using elvezo.Database.Domain.Entities;
 using elvezo.Services;
+using elvezo.ViewModels;
+using elvezo.WPFSoundVisualizationLib;
 using elvezo.ViewModels.Tools;
 using Un4seen.Bass;
 
@@ -51,6 +54,78 @@ namespace AppUI.Tests
                 strip.Volume = volume;
                 player.Stop();
                 player.ZeroStreams();
+                Directory.Delete(dir, true);
+            }
+        }
+        // Peak of each of the two outputs over what the player's output mixer played last.
+        private static float[] Peaks(int mixer)
+        {
+            var data = new float[2 * 2048];
+            int got = Bass.BASS_ChannelGetData(mixer, data, data.Length * 4 | (int)BASSData.BASS_DATA_FLOAT) / 4;
+            var peaks = new float[2];
+            for (int i = 0; i < got; i++) peaks[i % 2] = Math.Max(peaks[i % 2], Math.Abs(data[i]));
+            return peaks;
+        }
+
+        [AvaloniaFact]
+        public async Task Muting_and_soloing_a_channel_act_on_the_player_and_dim_it_in_the_waveform()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appui-qap-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, "leftonly.wav");
+            // Stereo: a tone on the left channel, silence on the right.
+            using (var w = new BinaryWriter(File.Create(path)))
+            {
+                int n = 44100 * 3;
+                w.Write("RIFF"u8.ToArray()); w.Write(36 + n * 4); w.Write("WAVEfmt "u8.ToArray());
+                w.Write(16); w.Write((short)1); w.Write((short)2); w.Write(44100); w.Write(44100 * 4); w.Write((short)4); w.Write((short)16);
+                w.Write("data"u8.ToArray()); w.Write(n * 4);
+                for (int i = 0; i < n; i++) { w.Write((short)(Math.Sin(i * 0.05) * 8000)); w.Write((short)0); }
+            }
+            var main = MainWindowViewModel.Instance;
+            var player = SoundPlayer.Instance;
+            var qap = QAPViewModel.Instance;
+            var (tab, searched, selected) = (main.TabState, main.bSearched, main.SelectedSounds);
+            // The waveform tool as Dock shows it: its timeline answers the waveform hooks the channel buttons call.
+            var window = SearchResultsTests.Open("Waveform");
+            _ = InfoStripViewModel.Instance ?? new InfoStripViewModel();
+            try
+            {
+                main.TabState = elvezo.Model.Enum.TabStateEnum.TAB_RESULTS;
+                main.bSearched = true;
+                main.SelectedSounds = new() { new SoundViewModel(new Sound { id = -1, folder = dir, filename = "leftonly.wav", path = path, channels = 2, sample_rate = 44100, bit_depth = 16, length = 3 }) };
+                player.Play(path);
+                await SearchResultsTests.Until(() => Peaks(player.Mixer)[0] > 0.1f, 2000);
+                Assert.True(Peaks(player.Mixer)[0] > 0.1f);
+
+                // Mute channel 1: the player's matrix drops it and the waveform dims it.
+                qap.chkMute01 = true;
+                Assert.Contains(1, WaveformTimeline.Instance.waveformCanvas.dimSelChannels);
+                await SearchResultsTests.Until(() => Peaks(player.Mixer)[0] == 0, 2000);
+                Assert.Equal(new[] { 0f, 0f }, Peaks(player.Mixer));
+
+                // Unmute: back on the left.
+                qap.chkMute01 = false;
+                Assert.DoesNotContain(1, WaveformTimeline.Instance.waveformCanvas.dimSelChannels);
+                await SearchResultsTests.Until(() => Peaks(player.Mixer)[0] > 0.1f, 2000);
+                Assert.True(Peaks(player.Mixer)[0] > 0.1f);
+
+                // Solo channel 2 (the silent one): nothing else is heard. Solo channel 1: it plays on both outputs.
+                qap.radioSolo02 = true;
+                Assert.Equal(2, main.iSoloed);
+                await SearchResultsTests.Until(() => Peaks(player.Mixer)[0] == 0, 2000);
+                Assert.Equal(new[] { 0f, 0f }, Peaks(player.Mixer));
+                qap.radioSolo01 = true;
+                await SearchResultsTests.Until(() => Peaks(player.Mixer)[1] > 0.1f, 2000);
+                Assert.All(Peaks(player.Mixer), p => Assert.True(p > 0.1f));
+            }
+            finally
+            {
+                qap.SoloClear();
+                player.Stop();
+                player.ZeroStreams();
+                window.Close();
+                (main.TabState, main.bSearched, main.SelectedSounds) = (tab, searched, selected);
                 Directory.Delete(dir, true);
             }
         }

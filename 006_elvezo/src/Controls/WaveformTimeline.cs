@@ -43,8 +43,9 @@ namespace elvezo.WPFSoundVisualizationLib
         protected override void OnDataContextChanged(EventArgs e)
         {
             base.OnDataContextChanged(e);
-            if (DataContext is not WaveformTimelineViewModel vm)
-                return;
+            // Inside the waveform tool the DataContext is the tool's WaveformViewModel: the control then answers the
+            // hooks of the app's one timeline view model (made here, where nothing else makes it).
+            var vm = DataContext as WaveformTimelineViewModel ?? WaveformTimelineViewModel.Instance ?? new WaveformTimelineViewModel();
             vm.ClearWaveForm = ClearWaveForm;
             vm.UpdateWaveform = UpdateWaveform;
             vm.HighlightSelChannel = channel =>
