@@ -56,8 +56,9 @@ namespace AppUI.Tests
                 Dispatcher.UIThread.RunJobs();
                 Assert.Equal(new[] { "zga.wav", "zgb.wav", "zgc.wav" }, Shown(grid));
 
-                // Rows selected in the grid are the selection the tools work on (selected as a right-click selects, without
-                // audition: clearing the waveform's markers needs the waveform view's hooks).
+                // Rows selected in the grid are the selection the tools work on. Selected without audition (bPreventPlay): an
+                // auditioning selection clears the waveform's markers through WaveformViewModel.ClearMarkerControls, a hook
+                // the built waveform view does not set yet.
                 main.TabState = elvezo.Model.Enum.TabStateEnum.TAB_RESULTS; // as the results tab sets it when it becomes active
                 results.bPreventPlay = true;
                 results.SelectAllRecords();
