@@ -344,7 +344,7 @@ namespace AppUI.Tests
             var categories = File.ReadLines(Path.Combine(AppContext.BaseDirectory, "UCS v8.2.tsv")).Skip(1).Select(l => l.Split('\t')[0]).Distinct().ToList();
             try
             {
-                elvezo.ViewModels.NodeTree.UCSTreeViewModel.Instance.ReadCategories();
+                _ = elvezo.ViewModels.NodeTree.UCSTreeViewModel.Instance; // reads the list when first made
                 Until(() => tree.UCS.Children.Count == categories.Count);
                 Assert.Equal(categories, tree.UCS.Children.Select(c => c.Title));
                 var wood = (UCSItem)tree.UCS.Children.Single(c => c.Title == "DOORS").Children.Single(c => c.Title == "WOOD");

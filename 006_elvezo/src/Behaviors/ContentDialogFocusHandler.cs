@@ -12,7 +12,7 @@ namespace elvezo.Behaviors;
 /// Same pattern as the text-box behaviour: while the dialog holds focus, text-box shortcuts are
 /// lifted so keys reach its controls.
 /// </summary>
-public class ContentDialogFocusHandler : Behavior<FluentAvalonia.UI.Controls.ContentDialog>
+public class ContentDialogFocusHandler : Behavior<BHContentDialog>
 {
     public static readonly StyledProperty<object?> ContextProperty =
         AvaloniaProperty.Register<ContentDialogFocusHandler, object?>(nameof(Context));
