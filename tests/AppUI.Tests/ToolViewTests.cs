@@ -14,7 +14,7 @@ namespace AppUI.Tests
     /// <summary>The tools of the main layout, each opened the way Dock opens it: the app's view locator builds the view for the layout's view model.</summary>
     public class ToolViewTests
     {
-        private static (Window, Control) Open(string id)
+        internal static (Window, Control) Open(string id)
         {
             var vm = MainLayoutTests.Dockables(MainWindowViewModel.Instance.Layout).Single(d => d.Id == id);
             var locator = new elvezo.ViewLocator();

@@ -43,8 +43,8 @@ namespace elvezo.WPFSoundVisualizationLib
         protected override void OnDataContextChanged(EventArgs e)
         {
             base.OnDataContextChanged(e);
-            if (DataContext is not WaveformTimelineViewModel vm)
-                return;
+            // The hooks go to the timeline's view model, which the waveform view's timeline creates when none exists.
+            var vm = DataContext as WaveformTimelineViewModel ?? WaveformTimelineViewModel.Instance ?? new WaveformTimelineViewModel();
             vm.ClearWaveForm = ClearWaveForm;
             vm.UpdateWaveform = UpdateWaveform;
             vm.HighlightSelChannel = channel =>

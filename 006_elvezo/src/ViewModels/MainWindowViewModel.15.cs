@@ -781,11 +781,11 @@ namespace elvezo.ViewModels
 		}
 		/// <summary>
 		/// Moves the sync point to fit an edit made between pixel positions x and y on the
-		/// timeline. A sync point of zero or less means there is none and is returned unchanged.
+		/// timeline. A missing sync point or one of zero or less means there is none and is returned as is.
 		/// </summary>
 		public long GetAdjustedSync(double x, double y, long frameLen, bool isTrim)
 		{
-			long syncpoint = SelectedSound.sync_point.Value;
+			long syncpoint = SelectedSound.sync_point ?? 0;
 			if (syncpoint <= 0)
 				return syncpoint;
 			// The newest entry in syncPointList reflects earlier edits, so it takes precedence

@@ -57,6 +57,7 @@ namespace elvezo.Views.Tools
 
             // The static Instance points at the most recently constructed view.
             Instance = this;
+            if (WaveformViewModel.Instance is { } vm) { vm.GetMousePosition = GetMousePosition; vm.GetGrdWaveformWidth = GetGrdWaveformWidth; vm.GetGrdWaveformHeight = GetGrdWaveformHeight; vm.RemoveMarker = RemoveMarker; vm.SetMarkerText = SetMarkerText; vm.SetMarkerPosition = SetMarkerPosition; vm.ClearMarkerControls = ClearMarkerControls; vm.MoveMarkerControl = MoveMarkerControl; vm.GetMarkerInfo = GetMarkerInfo; }
         }
 
         public void CloseToolTip()

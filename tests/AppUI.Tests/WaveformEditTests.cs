@@ -1,0 +1,176 @@
+using System;
+using System.IO;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using elvezo;
+using elvezo.Model.Enum;
+using elvezo.ViewModels;
+using elvezo.ViewModels.Tools;
+using Xunit.Abstractions;
+
+namespace AppUI.Tests
+{
+    /// <summary>The waveform's edits as its menu and mouse run them, on a stereo WAV the test writes.</summary>
+    public class WaveformEditTests
+    {
+        private readonly ITestOutputHelper o;
+        public WaveformEditTests(ITestOutputHelper o) { this.o = o; }
+
+        private const int Rate = 8000;
+
+        // A 16-bit PCM WAV of interleaved samples.
+        internal static void WriteWav(string path, short[] interleaved, int rate, int channels)
+        {
+            using var w = new BinaryWriter(File.Create(path));
+            w.Write("RIFF"u8.ToArray()); w.Write(36 + interleaved.Length * 2); w.Write("WAVE"u8.ToArray());
+            w.Write("fmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write((short)channels); w.Write(rate); w.Write(rate * 2 * channels); w.Write((short)(2 * channels)); w.Write((short)16);
+            w.Write("data"u8.ToArray()); w.Write(interleaved.Length * 2);
+            foreach (var s in interleaved) w.Write(s);
+        }
+
+        // The channel count and the interleaved 16-bit samples of a PCM WAV.
+        internal static (int channels, short[] samples) ReadWav(string path)
+        {
+            var b = File.ReadAllBytes(path);
+            int channels = 0;
+            for (int p = 12; p + 8 <= b.Length;)
+            {
+                string id = System.Text.Encoding.ASCII.GetString(b, p, 4);
+                int len = BitConverter.ToInt32(b, p + 4);
+                if (id == "fmt ") channels = BitConverter.ToInt16(b, p + 10);
+                if (id == "data")
+                {
+                    len = Math.Min(len, b.Length - p - 8);
+                    var s = new short[len / 2];
+                    Buffer.BlockCopy(b, p + 8, s, 0, s.Length * 2);
+                    return (channels, s);
+                }
+                p += 8 + len + (len & 1);
+            }
+            return (channels, null);
+        }
+
+        // 2 s of stereo: the left channel counts the frame (frame / 4), the right is its negative.
+        private static short[] Ramp(int frames) =>
+            Enumerable.Range(0, frames).SelectMany(i => new[] { (short)(i / 4), (short)(-i / 4) }).ToArray();
+
+        private static Window _waveWindow;
+
+        // The waveform view and the info strip as the main window shows them; the sound is selected and drawn.
+        private static SoundViewModel Load(string dir, string name, short[] samples)
+        {
+            (_waveWindow, _) = ToolViewTests.Open("Waveform");
+            new Window { Content = new elvezo.Views.Tools.InfoStripView() }.Show();
+            WriteWav(Path.Combine(dir, name), samples, Rate, 2);
+            var mw = MainWindowViewModel.Instance;
+            var sound = new SoundViewModel { id = 1, sFolder = dir, sFilename = name, sample_rate = Rate, channels = 2 };
+            mw.SelectedSounds = new() { sound };
+            mw.bIsDrawn = false;
+            mw.isLocalCloud = false;   // as the results row change sets it for a local file
+            mw.WaveformDraw(sound);
+            for (int i = 0; i < 200 && !mw.bIsDrawn; i++) { Dispatcher.UIThread.RunJobs(); System.Threading.Thread.Sleep(20); }
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(mw.bIsDrawn);
+            elvezo.Services.SoundPlayer.Instance.LoadStreams(sound.sFullPath);
+            return sound;
+        }
+
+        // A drag across the waveform from a quarter to the half of its width, Shift held or not.
+        private static void Drag(RawInputModifiers keys)
+        {
+            var grd = elvezo.Views.Tools.WaveformView.Instance.FindControl<Control>("grdWaveform");
+            var origin = grd.TranslatePoint(new Point(0, 0), _waveWindow).Value;
+            double w = WaveformViewModel.Instance.GetGrdWaveformWidth(), y = origin.Y + grd.Bounds.Height / 2;
+            _waveWindow.MouseDown(new Point(origin.X + w / 4, y), MouseButton.Left, keys);
+            _waveWindow.MouseMove(new Point(origin.X + w / 2, y), keys | RawInputModifiers.LeftMouseButton);
+            _waveWindow.MouseUp(new Point(origin.X + w / 2, y), MouseButton.Left, keys);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        [AvaloniaFact]
+        public void Drag_zooms_and_unzooms_shift_drag_selects_and_trim_keeps_only_the_selection()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var mw = MainWindowViewModel.Instance;
+            var wave = WaveformViewModel.Instance;
+            var version = mw.Version;
+            try
+            {
+                Load(dir, "trim.wav", Ramp(Rate * 2));
+
+                // A plain drag zooms into 0.5 s .. 1 s (bytes of 4-byte stereo frames); the menu's unzoom goes back.
+                Drag(RawInputModifiers.None);
+                Assert.True(wave._zoomed);
+                Assert.InRange(wave._zoomStartBytes, Rate / 2 * 4 - 200, Rate / 2 * 4 + 200);
+                Assert.InRange(wave._zoomEndBytes, Rate * 4 - 200, Rate * 4 + 200);
+                mw.UnZoomWaveOneLevelCommand.Execute(null);
+                Assert.False(wave._zoomed);
+                Assert.Empty(wave.zoomList);
+
+                // Shift selects the same span (the yellow range), unzoomed.
+                Drag(RawInputModifiers.Shift);
+                Assert.True(wave.mrkInYellowVisible && wave.selectionRangeVisible);
+                Assert.False(wave._zoomed);
+
+                // Destructive edits belong to the Advanced edition.
+                mw.Version = VersionControl.Advanced;
+                mw.TrimDestructivelyCommand.Execute(null);
+                Dispatcher.UIThread.RunJobs();
+
+                Assert.True(mw.bIsEdited);
+                var (channels, kept) = ReadWav(mw.sFileWithoutRegionName);
+                Assert.Equal(2, channels);
+                // The kept frames are the original ones from 0.5 s on, both channels, and end inside the selection.
+                int first = kept[0] * 4;
+                Assert.InRange(first, Rate / 2 - 4, Rate / 2 + 40);
+                Assert.Equal(-kept[0], kept[1]);
+                Assert.InRange(kept.Length / 2, Rate / 2 - 400, Rate / 2 + 40);
+                for (int i = 0; i < kept.Length / 2; i++)
+                    Assert.Equal((short)((first + i) / 4), kept[2 * i]);
+            }
+            finally
+            {
+                mw.Version = version;
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [AvaloniaFact]
+        public void Reverse_writes_the_frames_in_reverse_order()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var mw = MainWindowViewModel.Instance;
+            var version = mw.Version;
+            try
+            {
+                var samples = Ramp(Rate);
+                Load(dir, "rev.wav", samples);
+                mw.Version = VersionControl.Advanced;
+                mw.ReverseCommand.Execute(null);
+                Dispatcher.UIThread.RunJobs();
+
+                Assert.True(mw.IsReversed);
+                var (channels, reversed) = ReadWav(Path.Combine(mw.appDataTemp, mw.strTempReversedFile));
+                Assert.Equal(2, channels);
+                Assert.Equal(samples.Length, reversed.Length);
+                for (int i = 0; i < samples.Length; i += 2)
+                {
+                    Assert.Equal(samples[samples.Length - 2 - i], reversed[i]);
+                    Assert.Equal(samples[samples.Length - 1 - i], reversed[i + 1]);
+                }
+            }
+            finally
+            {
+                mw.Version = version;
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}
