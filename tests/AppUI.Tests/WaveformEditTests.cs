@@ -11,16 +11,12 @@ using elvezo;
 using elvezo.Model.Enum;
 using elvezo.ViewModels;
 using elvezo.ViewModels.Tools;
-using Xunit.Abstractions;
 
 namespace AppUI.Tests
 {
     /// <summary>The waveform's edits as its menu and mouse run them, on a stereo WAV the test writes.</summary>
     public class WaveformEditTests
     {
-        private readonly ITestOutputHelper o;
-        public WaveformEditTests(ITestOutputHelper o) { this.o = o; }
-
         private const int Rate = 8000;
 
         // A 16-bit PCM WAV of interleaved samples.
@@ -169,6 +165,98 @@ namespace AppUI.Tests
             finally
             {
                 mw.Version = version;
+                Directory.Delete(dir, true);
+            }
+        }
+
+        private static void WaitDrawn()
+        {
+            var mw = MainWindowViewModel.Instance;
+            for (int i = 0; i < 200 && !mw.bIsDrawn; i++) { Dispatcher.UIThread.RunJobs(); System.Threading.Thread.Sleep(20); }
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(mw.bIsDrawn);
+        }
+
+        [AvaloniaFact]
+        public void Sum_to_mono_shows_the_mean_of_the_channels_and_extract_shows_the_chosen_one()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var mw = MainWindowViewModel.Instance;
+            var wave = WaveformViewModel.Instance;
+            var engine = elvezo.WPFSoundVisualizationLib.WaveformEngine.Instance;
+            var tab = mw.TabState;
+            try
+            {
+                // Left: a saw up to 3960; right: a constant 2000.
+                Load(dir, "chans.wav", Enumerable.Range(0, Rate).SelectMany(i => new[] { (short)(i % 100 * 40), (short)2000 }).ToArray());
+                short[][] points = MyWaveForm.Instance.Wave;
+                Assert.Equal(2, engine.WaveformData.Length);
+
+                // Sum to mono (the results list's command): one channel, the mean of both.
+                mw.TabState = TabStateEnum.ResultsList;
+                mw.Sum2MonoCommand.Execute(null);
+                Assert.True(mw.IsSummed2Mono);
+                var mono = Assert.Single(engine.WaveformData);
+                Assert.Equal(points[0].Select((v, i) => (short)((v + points[1][i]) / 2)), mono);
+
+                // The same command again restores both channels.
+                mw.Sum2MonoCommand.Execute(null);
+                Assert.False(mw.IsSummed2Mono);
+                WaitDrawn();
+                Assert.Equal(2, engine.WaveformData.Length);
+                Assert.Equal(3, wave.extractChanBtns.Count);   // channel 1, channel 2, mono
+
+                // Extracting channel 2 (as a recalled tag does, past the tab check) shows only the right channel.
+                mw.TabState = TabStateEnum.Results;
+                elvezo.ViewModels.Documents.ResultsViewModel.Instance.SelectedSounds = new() { mw.SelectedSound };
+                mw.ExtractWF("2", true);
+                Assert.True(wave.IsExtracted);
+                Assert.Equal(2, wave.iExtractedChan);
+                Assert.Equal(points[1], Assert.Single(engine.WaveformData));
+                Assert.All(points[1].Where((_, i) => i % 2 == 0), v => Assert.Equal(2000, v));
+            }
+            finally
+            {
+                mw.TabState = tab;
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [AvaloniaFact]
+        public void Waveform_menu_toggles_auto_gain_and_caching_options()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var mw = MainWindowViewModel.Instance;
+            var options = elvezo.Models.elvezoOptions.Instance.WaveformOption;
+            bool gain = options.IsAutoGainWavefrom, caching = options.IsUseWaveformCaching, local = options.CacheLocally;
+            try
+            {
+                // A quiet file: peaks of +-1000.
+                var quiet = Enumerable.Range(0, Rate).SelectMany(i => new[] { (short)(i % 2 == 0 ? 1000 : -1000), (short)(i % 2 == 0 ? 1000 : -1000) }).ToArray();
+                options.IsAutoGainWavefrom = false;
+                Load(dir, "quiet.wav", quiet);
+                Assert.All(MyWaveForm.Instance.Scales, s => Assert.Equal(65535, s));
+
+                // Auto gain from the menu (no options page open): the next drawing scales to the file's own peaks.
+                mw.WaveformAutoGainCommand.Execute(null);
+                Assert.True(options.IsAutoGainWavefrom);
+                Load(dir, "quiet2.wav", quiet);
+                Assert.All(MyWaveForm.Instance.Scales, s => Assert.InRange(s, 1000, 2100));
+
+                // Use caching and cache locally are separate options.
+                mw.WaveformUseCachingCommand.Execute(null);
+                Assert.Equal(!caching, options.IsUseWaveformCaching);
+                mw.WaveformCacheLocallyCommand.Execute(null);
+                Assert.Equal(!local, options.CacheLocally);
+                Assert.Equal(!caching, options.IsUseWaveformCaching);
+            }
+            finally
+            {
+                options.IsAutoGainWavefrom = gain;
+                options.IsUseWaveformCaching = caching;
+                options.CacheLocally = local;
                 Directory.Delete(dir, true);
             }
         }

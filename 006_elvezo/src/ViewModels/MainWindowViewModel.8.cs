@@ -445,8 +445,7 @@ namespace elvezo.ViewModels
         {
             MenuBinding.MainMenuService.Instance.Options_Waveform_Use_Waveform_Caching.IsChecked = !MenuBinding.MainMenuService.Instance.Options_Waveform_Use_Waveform_Caching.IsChecked;
 
-            if (Options.WaveformOptionViewModel.Instance != null)
-                Options.WaveformOptionViewModel.Instance.IsUseCaching = MenuBinding.MainMenuService.Instance.Options_Waveform_Use_Waveform_Caching.IsChecked;
+            WaveformViewModel.Instance.IsUseCaching = MenuBinding.MainMenuService.Instance.Options_Waveform_Use_Waveform_Caching.IsChecked;
         }
 
         private void OnWaveformHideMarkers()
@@ -469,16 +468,14 @@ namespace elvezo.ViewModels
         {
             MenuBinding.MainMenuService.Instance.Options_Waveform_Cache_Locally.IsChecked = !MenuBinding.MainMenuService.Instance.Options_Waveform_Cache_Locally.IsChecked;
 
-            if (Options.WaveformOptionViewModel.Instance != null)
-                Options.WaveformOptionViewModel.Instance.IsUseCaching = MenuBinding.MainMenuService.Instance.Options_Waveform_Cache_Locally.IsChecked;
+            Models.elvezoOptions.Instance.WaveformOption.CacheLocally = MenuBinding.MainMenuService.Instance.Options_Waveform_Cache_Locally.IsChecked;
         }
 
         private void OnWaveformAutoGain()
         {
             MenuBinding.MainMenuService.Instance.Options_Waveform_Auto_Gain_Waveform.IsChecked = !MenuBinding.MainMenuService.Instance.Options_Waveform_Auto_Gain_Waveform.IsChecked;
             
-            if (Options.WaveformOptionViewModel.Instance != null)
-                Options.WaveformOptionViewModel.Instance.IsAutoGain = MenuBinding.MainMenuService.Instance.Options_Waveform_Auto_Gain_Waveform.IsChecked;
+            WaveformViewModel.Instance.IsAutoGain = MenuBinding.MainMenuService.Instance.Options_Waveform_Auto_Gain_Waveform.IsChecked;
         }
 
         private void OnShowHideCreateLog()

@@ -209,7 +209,8 @@ namespace elvezo.Model
             {PeekItemType.FavoriteSearches, 4281415488},
             {PeekItemType.Thesaurus, 4281811508},
             {PeekItemType.MainSearch, 4283916884},
-            {PeekItemType.ExcludeSearch, 4279852913}
+            {PeekItemType.ExcludeSearch, 4279852913},
+            {PeekItemType.FilterName, 4283453520}   // the waveform's channel and save buttons: a plain grey
         };
 
         /// <summary>

@@ -42,7 +42,7 @@ public partial class WaveformView : UserControl
         border.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("SolidBackgroundFillColorQuarternaryBrush"));
         border.Bind(Border.BorderThicknessProperty, new Binding("BorderThickness"));
         border.Bind(Border.CornerRadiusProperty, new Binding("saveBtnRadius"));
-        border.Bind(Border.BackgroundProperty, new TemplateBinding(TemplatedControl.BackgroundProperty));
+        border[!Border.BackgroundProperty] = new TemplateBinding(TemplatedControl.BackgroundProperty);
         // Values set with Template priority can still be overridden by styles and local values on
         // the parts, just like values set in a XAML template.
         border.SetValue(Border.PaddingProperty, new Thickness(0, 0, 0, 0), BindingPriority.Template);

@@ -53,7 +53,7 @@ namespace elvezo.Views.Tools
             // The command lives on the enclosing ItemsControl's DataContext, not on the per-item
             // DataContext, so the binding walks up to that ancestor; the bound nChannelNum tells
             // the shared command which channel was clicked.
-            button[!Button.CommandProperty] = new Binding("$parent[ItemsControl].DataContext.ExtractChannelClick");
+            button[!Button.CommandProperty] = new Binding("DataContext.ExtractChannelClick") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } };
             button.BorderBrush = new ImmutableSolidColorBrush(0x00FFFFFFu);
             button.Padding = new Thickness(0, 0, 0, 0);
             // The negative left margin pulls adjacent channel buttons together in the WrapPanel.
@@ -82,7 +82,7 @@ namespace elvezo.Views.Tools
             panel.Children.Add(image);
             // ProvideValue needs the caller's service provider to resolve the asset path; if the
             // result is not an IImage the cast yields null and the image stays empty.
-            image.Source = new SvgImageExtension("/Assets/BHMerge.svg").ProvideValue(serviceProvider) as IImage;
+            image.Source = new SvgImage { Source = SvgSource.Load("/Assets/BHMerge.svg", new Uri("avares://elvezo/")) };
             image.Margin = new Thickness(0, 0, 0, 0);
             image.Height = 20;
             // The image and the text are shown by opposite bindings on the same flag, so exactly
@@ -123,7 +123,7 @@ namespace elvezo.Views.Tools
             button.Height = 24;
             // Same pattern as the extract button: one shared command on the ItemsControl's
             // DataContext, with nSaveNum as the parameter to pick the edit action.
-            button[!Button.CommandProperty] = new Binding("$parent[ItemsControl].DataContext.EditButtonsClick");
+            button[!Button.CommandProperty] = new Binding("DataContext.EditButtonsClick") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } };
             button.Padding = new Thickness(0, 0, 0, 0);
             button[!ContentControl.ContentProperty] = new Binding("strSaveName");
             return button;
