@@ -58,13 +58,13 @@ namespace AppUI.Tests
         private static Window _waveWindow;
 
         // The waveform view and the info strip as the main window shows them; the sound is selected and drawn.
-        private static SoundViewModel Load(string dir, string name, short[] samples)
+        private static SoundViewModel Load(string dir, string name, short[] samples, int rate = Rate)
         {
             (_waveWindow, _) = ToolViewTests.Open("Waveform");
             new Window { Content = new elvezo.Views.Tools.InfoStripView() }.Show();
-            WriteWav(Path.Combine(dir, name), samples, Rate, 2);
+            WriteWav(Path.Combine(dir, name), samples, rate, 2);
             var mw = MainWindowViewModel.Instance;
-            var sound = new SoundViewModel { id = 1, sFolder = dir, sFilename = name, sample_rate = Rate, channels = 2 };
+            var sound = new SoundViewModel { id = 1, sFolder = dir, sFilename = name, filename = name, sample_rate = rate, channels = 2 };
             mw.SelectedSounds = new() { sound };
             mw.bIsDrawn = false;
             mw.isLocalCloud = false;   // as the results row change sets it for a local file
@@ -257,6 +257,108 @@ namespace AppUI.Tests
                 options.IsAutoGainWavefrom = gain;
                 options.IsUseWaveformCaching = caching;
                 options.CacheLocally = local;
+                Directory.Delete(dir, true);
+            }
+        }
+
+        private static void Run(object command) => ((System.Windows.Input.ICommand)command).Execute(null);
+
+        [AvaloniaFact]
+        public void Marker_panel_adds_cue_region_and_loop_writes_them_and_deletes_a_cue()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var wave = WaveformViewModel.Instance;
+            var panel = MarkersViewModel.Instance;
+            var options = elvezo.Models.elvezoOptions.Instance.WaveformOption;
+            bool autoWrite = options.IsAutoWrite;
+            var names = new System.Collections.Generic.Queue<string>(new[] { "Hit", "Tail", "Spin" });
+            elvezo.Helper.Utils.OnInputDialog = (_, _, _, _, _) => System.Threading.Tasks.Task.FromResult(names.Dequeue());
+            try
+            {
+                var sound = Load(dir, "marks.wav", Ramp(Rate * 2));
+                options.IsAutoWrite = true;
+
+                // A cue at the play head, in the middle (1 s).
+                wave.mrkPlayHeadMargin = new Thickness((elvezo.WPFSoundVisualizationLib.WaveformTimeline.Instance.Width - 1) / 2, 0, 0, 0);
+                Run(panel.AddCue);
+                Dispatcher.UIThread.RunJobs();
+                // A region and a loop over the selection from 0.5 s to 1 s.
+                Drag(RawInputModifiers.Shift);
+                Run(panel.AddRegion);
+                Dispatcher.UIThread.RunJobs();
+                Drag(RawInputModifiers.Shift);
+                Run(panel.AddLoop);
+                Dispatcher.UIThread.RunJobs();
+
+                Assert.Equal(new[] { "Hit", "Spin", "Tail" }, panel.MarkerItems.Select(m => m.name).OrderBy(n => n));
+
+                // Auto-write has put them into the file: the cue at 1 s, region and loop from 0.5 s for 0.5 s.
+                Assert.NotNull(MarkerClass.LoadMarkerInfo(sound.sFullPath));
+                var marks = MarkerClass.MarkerDict.Values.ToList();
+                Assert.Equal(Rate, Assert.Single(marks, m => m.Text.StartsWith("Hit")).SamplePosition, 8.0);
+                foreach (var name in new[] { "Tail", "Spin" })
+                {
+                    var span = Assert.Single(marks, m => m.Text.StartsWith(name));
+                    Assert.Equal(Rate / 2, span.SamplePosition, 80.0);
+                    Assert.Equal(Rate / 2, span.SampleCount, 80.0);
+                }
+
+                // Deleting the selected cue row removes it from the file as well.
+                panel.SelectMarker(panel.MarkerItems.Single(m => m.name == "Hit").identifier);
+                panel.OnRemoveMarkerItem();
+                Assert.DoesNotContain(panel.MarkerItems, m => m.name == "Hit");
+                Assert.NotNull(MarkerClass.LoadMarkerInfo(sound.sFullPath));
+                Assert.Equal(new[] { "Spin", "Tail" }, MarkerClass.MarkerDict.Values.Select(m => m.Text.Trim('\0')).OrderBy(n => n));
+            }
+            finally
+            {
+                elvezo.Helper.Utils.OnInputDialog = null;
+                options.IsAutoWrite = autoWrite;
+                panel.MarkerItems.Clear();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [AvaloniaFact]
+        public void Auto_detect_finds_the_clicks_and_accept_writes_them_as_cues()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var panel = MarkersViewModel.Instance;
+            var options = elvezo.Models.elvezoOptions.Instance.WaveformOption;
+            bool autoWrite = options.IsAutoWrite;
+            try
+            {
+                // 4 s of near silence with a 2 ms click at 1 s and at 2.8 s (44.1 kHz: one analysis frame is 93 ms,
+                // and onsets are at least 15 frames apart).
+                const int rate = 44100;
+                var rnd = new Random(1);
+                var samples = new short[rate * 4 * 2];
+                for (int f = 0; f < rate * 4; f++)
+                {
+                    bool click = (f >= rate && f < rate + 88) || (f >= rate * 28 / 10 && f < rate * 28 / 10 + 88);
+                    short v = (short)(click ? (f % 2 == 0 ? 28000 : -28000) : rnd.Next(-20, 20));
+                    samples[2 * f] = samples[2 * f + 1] = v;
+                }
+                var sound = Load(dir, "clicks.wav", samples, rate);
+                options.IsAutoWrite = true;
+
+                Run(panel.AutoDetect);
+                for (int i = 0; i < 250 && !panel.IsAutoDetectPreviewActive; i++) { Dispatcher.UIThread.RunJobs(); System.Threading.Thread.Sleep(20); }
+                Assert.True(panel.IsAutoDetectPreviewActive);
+                Run(panel.AcceptAutoDetect);
+
+                Assert.NotNull(MarkerClass.LoadMarkerInfo(sound.sFullPath));
+                var onsets = MarkerClass.MarkerDict.Values.OrderBy(m => m.SamplePosition).ToList();
+                Assert.Equal(2, onsets.Count);
+                Assert.InRange(onsets[0].SamplePosition, rate * 0.85, rate * 1.05);
+                Assert.InRange(onsets[1].SamplePosition, rate * 2.65, rate * 2.85);
+            }
+            finally
+            {
+                options.IsAutoWrite = autoWrite;
+                panel.MarkerItems.Clear();
                 Directory.Delete(dir, true);
             }
         }

@@ -1097,8 +1097,10 @@ namespace elvezo.ViewModels.Tools
 				MarkerPanelModel item = new MarkerPanelModel();
 				item.type = "Region";
 				item.name = markerName;
-				// The row's time comes from the zoom window seconds, while the waveform marker
-				// below uses the yellow in/out pixel margins.
+				// The row's time comes from the seconds of the selected (or zoomed) frames, while the
+				// waveform marker below uses the yellow in/out pixel margins.
+				WaveformViewModel.Instance._zoomStartSec = Math.Round(MyWaveForm.Instance.FrameToSec(WaveformViewModel.Instance._zoomStart, true), 2);
+				WaveformViewModel.Instance._zoomEndSec = Math.Round(MyWaveForm.Instance.FrameToSec(WaveformViewModel.Instance._zoomEnd, false), 2);
 				item.position = ConvertTimeToString(WaveformViewModel.Instance._zoomStartSec, false);
 				item.duration = ConvertTimeToString(WaveformViewModel.Instance._zoomEndSec - WaveformViewModel.Instance._zoomStartSec, true);
 				item.identifier = WaveformView.Instance.GetMarkerCount();
@@ -1181,8 +1183,10 @@ namespace elvezo.ViewModels.Tools
 				MarkerPanelModel item = new MarkerPanelModel();
 				item.type = "Loop";
 				item.name = markerName;
-				// Same timing rule as regions: row time from the zoom window, waveform marker from
+				// Same timing rule as regions: row time from the selected frames, waveform marker from
 				// the yellow margins.
+				WaveformViewModel.Instance._zoomStartSec = Math.Round(MyWaveForm.Instance.FrameToSec(WaveformViewModel.Instance._zoomStart, true), 2);
+				WaveformViewModel.Instance._zoomEndSec = Math.Round(MyWaveForm.Instance.FrameToSec(WaveformViewModel.Instance._zoomEnd, false), 2);
 				item.position = ConvertTimeToString(WaveformViewModel.Instance._zoomStartSec, false);
 				item.duration = ConvertTimeToString(WaveformViewModel.Instance._zoomEndSec - WaveformViewModel.Instance._zoomStartSec, true);
 				item.identifier = WaveformView.Instance.GetMarkerCount();
