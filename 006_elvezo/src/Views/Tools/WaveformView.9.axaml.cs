@@ -80,8 +80,7 @@ namespace elvezo.Views.Tools
 
             var image = new Image();
             panel.Children.Add(image);
-            // ProvideValue needs the caller's service provider to resolve the asset path; if the
-            // result is not an IImage the cast yields null and the image stays empty.
+            // The icon is read from the app's own assets.
             image.Source = new SvgImage { Source = SvgSource.Load("/Assets/BHMerge.svg", new Uri("avares://elvezo/")) };
             image.Margin = new Thickness(0, 0, 0, 0);
             image.Height = 20;
