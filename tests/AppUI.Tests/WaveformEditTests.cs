@@ -133,6 +133,10 @@ namespace AppUI.Tests
             finally
             {
                 mw.Version = version;
+                Settle();
+                // The app keeps the trimmed copy in the temp folder while the edit is open.
+                if (File.Exists(mw.sFileWithoutRegionName))
+                    File.Delete(mw.sFileWithoutRegionName);
                 Directory.Delete(dir, true);
             }
         }
@@ -165,8 +169,19 @@ namespace AppUI.Tests
             finally
             {
                 mw.Version = version;
+                Settle();
                 Directory.Delete(dir, true);
             }
+        }
+
+        // Lets a drawing the edit started finish, then leaves nothing selected or loaded, so nothing late reaches the next test.
+        private static void Settle()
+        {
+            var mw = MainWindowViewModel.Instance;
+            for (int i = 0; i < 200 && !mw.bIsDrawn; i++) { Dispatcher.UIThread.RunJobs(); System.Threading.Thread.Sleep(20); }
+            for (int i = 0; i < 10; i++) { Dispatcher.UIThread.RunJobs(); System.Threading.Thread.Sleep(20); }
+            mw.SelectedSounds = new();
+            elvezo.Services.SoundPlayer.Instance.ZeroStreams();
         }
 
         private static void WaitDrawn()
@@ -219,6 +234,7 @@ namespace AppUI.Tests
             finally
             {
                 mw.TabState = tab;
+                Settle();
                 Directory.Delete(dir, true);
             }
         }
@@ -257,6 +273,7 @@ namespace AppUI.Tests
                 options.IsAutoGainWavefrom = gain;
                 options.IsUseWaveformCaching = caching;
                 options.CacheLocally = local;
+                Settle();
                 Directory.Delete(dir, true);
             }
         }
@@ -316,6 +333,7 @@ namespace AppUI.Tests
                 elvezo.Helper.Utils.OnInputDialog = null;
                 options.IsAutoWrite = autoWrite;
                 panel.MarkerItems.Clear();
+                Settle();
                 Directory.Delete(dir, true);
             }
         }
@@ -359,6 +377,7 @@ namespace AppUI.Tests
             {
                 options.IsAutoWrite = autoWrite;
                 panel.MarkerItems.Clear();
+                Settle();
                 Directory.Delete(dir, true);
             }
         }
