@@ -52,7 +52,7 @@ namespace AppUI.Tests
                 WriteWav(path, samples, rate);
                 byte[] before = DataChunk(path);
 
-                var sound = new SoundViewModel { sFolder = dir, sFilename = "clip.wav", sample_rate = rate };
+                var sound = new SoundViewModel { folder = dir, path = path, filename = "clip.wav", sFolder = dir, sFilename = "clip.wav", sample_rate = rate };
                 wave.TotalSampleCount = samples.Length;
                 wave.ChannelLength = 3.0;
                 wave.ChannelNumber = 1;

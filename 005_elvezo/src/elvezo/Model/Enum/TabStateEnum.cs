@@ -19,8 +19,6 @@ namespace elvezo.Model.Enum
         TAB_PLAYER,
         Records,
         Lib,
-        ResultsList,
-        SearchResults,
         TaglistOpen,
         ResultsTab,
         NodeTree,
@@ -83,6 +81,8 @@ namespace elvezo.Model.Enum
         // The results and the taglist tab under the other names the code gives them.
         Results = TAB_RESULTS,
         Record = TAB_RESULTS,
+        ResultsList = TAB_RESULTS,
+        SearchResults = TAB_RESULTS,
         TagList = TAB_TAGLIST,
         Tag = TAB_TAGLIST
     }
