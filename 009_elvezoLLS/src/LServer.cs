@@ -865,6 +865,7 @@ namespace elvezo.LLS
                                          { "LicStatus",  lic.LicenseStatus},
                                          { "Available", lic.Quantity },
                                          { "InUse", LManager.Instance.ActivatedQuantity },
+                                         { "IsOffline", lic.IsOffline.ToString()},
                                          { "Connections",  clients.Count()},
                                          { "Clients",  GetClientInfos()}
                                     });

@@ -169,13 +169,14 @@ namespace elvezo.Helper
             return skip || File.Exists(EulaMark(sku, userId));
         }
 
-        /// <summary>Records that the user agreed; 0 on success, -1 on failure.</summary>
+        /// <summary>Records that the user agreed; 200 when new, 201 when already recorded, -1 on failure.</summary>
         public static int AddEULA(string sku, string userId)
         {
             try
             {
+                bool isNew = !File.Exists(EulaMark(sku, userId));
                 File.WriteAllText(EulaMark(sku, userId), DateTime.UtcNow.ToString("o"));
-                return 0;
+                return isNew ? 200 : 201;
             }
             catch (Exception ex)
             {

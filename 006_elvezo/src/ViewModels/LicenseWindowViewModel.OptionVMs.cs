@@ -111,7 +111,7 @@ namespace elvezo.ViewModels
         private bool _IsVisibleServerTab = false;
         private bool _IsConnectButtonEnabled = true;
         private string _LSConnectStatus = "Connect";
-        private ObservableCollection<ClientInfo> _ClientInfos;
+        private ObservableCollection<ClientInfo> _ClientInfos = new ObservableCollection<ClientInfo>();
         private string _ServerConnectionFailedMessage = "";
         private string _ServerDeviceSerial = "";
 
