@@ -703,6 +703,14 @@ namespace elvezo.ViewModels
             MainMenuService.Instance.Database_Remove_Duplicate_Records.Command = ReactiveCommand.Create(() => { if (CanRunDBOperation(elvezo.Model.Enums.OperationType.DatabaseEdit)) ScanForDuplicates(); });
             MainMenuService.Instance.Database_Create_Import_From_Database.Command = ReactiveCommand.Create(() => { OnCreateImportFromDB(); });
             MainMenuService.Instance.Database_Show_Unburnt_Records.Command = ReactiveCommand.Create(() => { OnShowUnburntRecords(); });
+            // The items for the current database hand on to the Manage Databases page's commands, on its local tab at the current database.
+            ManageDBOptionViewModel CurrentDB() { var m = ManageDBOptionViewModel.Instance ?? new ManageDBOptionViewModel(); m.SelectedTabIndex = 0; m.SelectedLocalDB = SelectedHotSwapDB; return m; }
+            MainMenuService.Instance.Database_Rename_Current_Database.Command = ReactiveCommand.Create(async () => { var db = CurrentDB().SelectedLocalDB; string name = db == null ? "" : await Utils.ShowInputDialog("Rename Database", "", "/Assets/BHDatabaseDouble.svg", db.Name); if (name.Length > 0) { db.Name = name; ManageDBOptionViewModel.Instance.RenameDatabase(db); } });
+            MainMenuService.Instance.Database_Delete_Current_Database.Command = ReactiveCommand.Create(() => CurrentDB().DeleteDBCommand.Execute(null));
+            MainMenuService.Instance.Database_Upload_Database_To_Server.Command = ReactiveCommand.Create(() => CurrentDB().ShareCommand.Execute(null));
+            MainMenuService.Instance.Database_Clear_All_Records_In_Current_Database.Command = ReactiveCommand.Create(() => CurrentDB().ManagedCommandButtonCommand.Execute(ManageDbCommand.ClearRecords));
+            MainMenuService.Instance.Database_Refresh_UCS_Template_Metadata.Command = ReactiveCommand.Create(() => CurrentDB().ManagedCommandButtonCommand.Execute(ManageDbCommand.RefreshUcs));
+            MainMenuService.Instance.Database_Indexing_Rebuild_Indexes.Command = ReactiveCommand.Create(() => CurrentDB().ManagedCommandButtonCommand.Execute(ManageDbCommand.RebuildIndexes));
 
             ImportFilesCommand = ReactiveUI.ReactiveCommand.Create(() => ImportFiles());
             MainMenuService.Instance.Database_Import_Files.Command = ImportFilesCommand;

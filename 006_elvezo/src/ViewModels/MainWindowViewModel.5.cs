@@ -469,7 +469,7 @@ namespace elvezo.ViewModels {
 		/// </summary>
 		private void OnSelectAllRecords()
 		{
-			if (TabState == TabStateEnum.SearchResults)
+			if (TabState is TabStateEnum.TAB_RESULTS or TabStateEnum.SearchResults)
 				ResultsViewModel.Instance.SelectAllRecords();
 		}
 

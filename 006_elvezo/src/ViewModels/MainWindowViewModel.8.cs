@@ -797,7 +797,7 @@ namespace elvezo.ViewModels
             // Nothing is deleted while the database is processing.
             if (Instance.IsDBProcessing(true)) return;
 
-            ResultsViewModel.Instance.DeleteFile(isSilently: false);
+            ResultsViewModel.Instance.DeleteFile(isSilently: true);
         }
 
         private void OnActionDeleteFile()
@@ -805,11 +805,11 @@ namespace elvezo.ViewModels
             if (Instance.IsDBProcessing(true)) return;
 
             // The Archive tab has no file deletion here.
-            if (TabState == TabStateEnum.Search)
+            if (TabState is TabStateEnum.TAB_RESULTS or TabStateEnum.SearchResults)
             {
-                ResultsViewModel.Instance.DeleteFile(true);
+                ResultsViewModel.Instance.DeleteFile();
             }
-            else if (TabState == TabStateEnum.TagList)
+            else if (TabState is TabStateEnum.TAB_TAGS or TabStateEnum.TagList)
             {
                 TaglistViewModel.Instance.OnDeleteSelectedFromDisk();
             }
@@ -820,11 +820,11 @@ namespace elvezo.ViewModels
             if (Instance.IsDBProcessing(true)) return;
 
             // The Archive tab has no record deletion here.
-            if (TabState == TabStateEnum.Search)
+            if (TabState is TabStateEnum.TAB_RESULTS or TabStateEnum.SearchResults)
             {
                 ResultsViewModel.Instance.DeleteRecords();
             }
-            else if (TabState == TabStateEnum.TagList)
+            else if (TabState is TabStateEnum.TAB_TAGS or TabStateEnum.TagList)
             {
                 TaglistViewModel.Instance.OnRemoveSelectedFromList();
             }            

@@ -150,8 +150,9 @@ namespace elvezo.ViewModels
         private void ElvezoFactory_WindowClosed(object sender, WindowClosedEventArgs e)
         {
             // Reads the closing window's own factory, whose focused dockable is treated as the one
-            // closed with the window. If nothing is focused, no cleanup runs.
-            var dock = ((elvezoFactory)e.Window.Factory).FocusedDockable;
+            // closed with the window. If nothing is focused, or the window has no factory (the main
+            // view's root window when the view is detached), no cleanup runs.
+            var dock = (e.Window?.Factory as elvezoFactory)?.FocusedDockable;
             if(dock != null)
             {
                 OnDockClosed(dock);
@@ -2270,6 +2271,7 @@ namespace elvezo.ViewModels
                     DetailsDock.ActiveDockable = _Process;
                     break;
                 case DetailsPanelType.Marker:
+                case DetailsPanelType.Markers:
                     if (!DetailsDock.VisibleDockables.Contains(_Marker))
                     {
                         AddDockable(DetailsDock, _Marker);
@@ -2277,6 +2279,7 @@ namespace elvezo.ViewModels
                     DetailsDock.ActiveDockable = _Marker;
                     break;
                 case DetailsPanelType.Generate:
+                case DetailsPanelType.Generator:
                     if (!DetailsDock.VisibleDockables.Contains(_Generator))
                     {
                         AddDockable(DetailsDock, _Generator);
@@ -2284,6 +2287,7 @@ namespace elvezo.ViewModels
                     DetailsDock.ActiveDockable = _Generator;
                     break;
                 case DetailsPanelType.MeterPanel:
+                case DetailsPanelType.Meter:
                     if(!DetailsDock.VisibleDockables.Contains(_MeterPanel))
                     {
                         AddDockable(DetailsDock, _MeterPanel);
@@ -2298,6 +2302,7 @@ namespace elvezo.ViewModels
                     DetailsDock.ActiveDockable = _Meta;
                     break;
                 case DetailsPanelType.BurnIn:
+                case DetailsPanelType.BurnInMetadata:
                     if (!DetailsDock.VisibleDockables.Contains(_BurnIn))
                     {
                         AddDockable(DetailsDock, _BurnIn);
@@ -2305,11 +2310,19 @@ namespace elvezo.ViewModels
                     DetailsDock.ActiveDockable = _BurnIn;
                     break;
                 case DetailsPanelType.TextFile:
+                case DetailsPanelType.ImportExport:
                     if (!DetailsDock.VisibleDockables.Contains(_TextFile))
                     {
                         AddDockable(DetailsDock, _TextFile);
                     }
                     DetailsDock.ActiveDockable = _TextFile;
+                    break;
+                case DetailsPanelType.Upload:
+                    if (!DetailsDock.VisibleDockables.Contains(_Upload))
+                    {
+                        AddDockable(DetailsDock, _Upload);
+                    }
+                    DetailsDock.ActiveDockable = _Upload;
                     break;
                 case DetailsPanelType.ExtraDebug:
                     // The first call adds the tab, turns deep debug logging on and starts the
