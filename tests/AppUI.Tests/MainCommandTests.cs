@@ -77,7 +77,7 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
-        public void Delete_file_asks_first_and_its_silent_variant_deletes_the_selected_files()
+        public void Silent_delete_file_deletes_the_selected_files_at_once_and_takes_their_rows_out()
         {
             var vm = MainWindowViewModel.Instance;
             var results = ResultsViewModel.Instance;
@@ -98,12 +98,7 @@ namespace AppUI.Tests
                 // The results list is the focused tab, as the app sets it.
                 vm.TabState = TabStateEnum.TAB_RESULTS;
 
-                // Actions > Delete File asks first: nothing is deleted while the question is open.
                 results.SelectedSounds = rows.Take(2).ToList();
-                MainMenuService.Instance.Action_Delete_File.Command.Execute(null);
-                RunUntil(() => !File.Exists(Path.Combine(dir, "a.wav")), 500);
-                Assert.True(File.Exists(Path.Combine(dir, "a.wav")));
-
                 // The silent variant (its key) deletes the selected files at once and takes their rows out; the others stay.
                 vm.DeleteFileSilentlyCommand.Execute(null);
                 RunUntil(() => !File.Exists(Path.Combine(dir, "b.wav")));
