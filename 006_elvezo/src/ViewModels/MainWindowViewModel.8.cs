@@ -794,7 +794,7 @@ namespace elvezo.ViewModels
             // Nothing is deleted while the database is processing.
             if (Instance.IsDBProcessing(true)) return;
 
-            ResultsViewModel.Instance.DeleteFile(isSilently: false);
+            ResultsViewModel.Instance.DeleteFile(isSilently: true);
         }
 
         private void OnActionDeleteFile()
@@ -802,11 +802,11 @@ namespace elvezo.ViewModels
             if (Instance.IsDBProcessing(true)) return;
 
             // The Archive tab has no file deletion here.
-            if (TabState == TabStateEnum.Search)
+            if (TabState == TabStateEnum.SearchResults)
             {
-                ResultsViewModel.Instance.DeleteFile(true);
+                ResultsViewModel.Instance.DeleteFile();
             }
-            else if (TabState == TabStateEnum.TagList)
+            else if (TabState is TabStateEnum.TAB_TAGS or TabStateEnum.TagList)
             {
                 TaglistViewModel.Instance.OnDeleteSelectedFromDisk();
             }
@@ -817,11 +817,11 @@ namespace elvezo.ViewModels
             if (Instance.IsDBProcessing(true)) return;
 
             // The Archive tab has no record deletion here.
-            if (TabState == TabStateEnum.Search)
+            if (TabState == TabStateEnum.SearchResults)
             {
                 ResultsViewModel.Instance.DeleteRecords();
             }
-            else if (TabState == TabStateEnum.TagList)
+            else if (TabState is TabStateEnum.TAB_TAGS or TabStateEnum.TagList)
             {
                 TaglistViewModel.Instance.OnRemoveSelectedFromList();
             }            
