@@ -151,7 +151,7 @@ namespace elvezo.ViewModels
         {
             // Reads the closing window's own factory, whose focused dockable is treated as the one
             // closed with the window. If nothing is focused, no cleanup runs.
-            var dock = ((elvezoFactory)e.Window.Factory).FocusedDockable;
+            var dock = (e.Window.Factory as elvezoFactory)?.FocusedDockable;
             if(dock != null)
             {
                 OnDockClosed(dock);

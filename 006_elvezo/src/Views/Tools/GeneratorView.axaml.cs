@@ -23,7 +23,7 @@ public partial class GeneratorView : GlobalUserControl
         InitializeComponent();
         Unloaded += OnUnloaded;
         LostFocus += OnLostFocus;
-        cmbVoices.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildVoiceItem());
+        this.FindControl<ComboBox>("cmbVoices").ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildVoiceItem());
     }
 
     private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
