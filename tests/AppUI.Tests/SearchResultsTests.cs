@@ -175,7 +175,16 @@ namespace AppUI.Tests
                     detail.value = value;
                     details.DataGridCellEditEndedCommand.Execute(new BHDataGridCellEditEndedEventArgs(null, gridRow, DataGridEditAction.Commit, true));
                 }
-                async Task<Sound> Record(string file) => (await db.OnGetAllRecords()).FirstOrDefault(s => s.filename == file) ?? new Sound();
+                // A read that meets the app's own work on the catalogue's connection comes back empty: read again.
+                async Task<Sound> Record(string file)
+                {
+                    for (int i = 0; ; i++)
+                    {
+                        var found = (await db.OnGetAllRecords()).FirstOrDefault(s => s.filename == file);
+                        if (found != null || i == 50) return found ?? new Sound();
+                        await Task.Delay(20);
+                    }
+                }
 
                 // One sound: the catalogue and the file's tags take the new description.
                 results.SelectedSounds = rows.Take(1).ToList();
@@ -192,7 +201,7 @@ namespace AppUI.Tests
                 results.SelectedSounds = rows;
                 results.FillDetailsPanel(rows[0], false);
                 Edit("category", "ZKNOCKS");
-                await Until(() => Record("zdet2.wav").Result.category == "ZKNOCKS");
+                await Until(() => Record("zdet1.wav").Result.category == "ZKNOCKS" && Record("zdet2.wav").Result.category == "ZKNOCKS");
                 Assert.Equal(new[] { "ZKNOCKS", "ZKNOCKS" }, new[] { (await Record("zdet1.wav")).category, (await Record("zdet2.wav")).category });
             }
             finally
