@@ -1,0 +1,109 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using elvezo;
+using elvezo.Models;
+using elvezo.ViewModels;
+using elvezo.WPFSoundVisualizationLib;
+
+namespace AppUI.Tests
+{
+    /// <summary>
+    /// The waveform of a file as the app draws it: WaveformEngine.OpenFile decodes the file on its worker into peak
+    /// pairs held by MyWaveForm, which writes them to the sound's .wf cache; checkCacheDrawing loads them back.
+    /// </summary>
+    public class WaveformPeaksTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));
+        private readonly bool _caching = elvezoOptions.Instance.WaveformOption.IsUseWaveformCaching;
+        private static bool _shown;
+
+        public WaveformPeaksTests()
+        {
+            Directory.CreateDirectory(_dir);
+            // The main view as the app shows it (its info strip and waveform tools take the drawn peaks); it stays open.
+            if (!_shown)
+                _shown = MainLayoutTests.ShowMainView().Item2 != null;
+            elvezoOptions.Instance.WaveformOption.IsUseWaveformCaching = true;
+        }
+
+        public void Dispose()
+        {
+            elvezoOptions.Instance.WaveformOption.IsUseWaveformCaching = _caching;
+            MainWindowViewModel.Instance.sCachePath = "";
+            MyWaveForm.Instance = null;
+            Directory.Delete(_dir, true);
+        }
+
+        // 1 s of 16-bit mono PCM at 44.1 kHz: a sine of the given amplitude (0: silence).
+        private string WriteWav(string name, short amplitude)
+        {
+            const int rate = 44100;
+            string path = Path.Combine(_dir, name);
+            using var w = new BinaryWriter(File.Create(path));
+            w.Write("RIFF"u8.ToArray()); w.Write(36 + rate * 2); w.Write("WAVE"u8.ToArray());
+            w.Write("fmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+            w.Write("data"u8.ToArray()); w.Write(rate * 2);
+            for (int i = 0; i < rate; i++)
+                w.Write((short)Math.Round(amplitude * Math.Sin(2 * Math.PI * 100 * i / rate)));
+            return path;
+        }
+
+        // Opens the file as the waveform view does and waits for the worker to write the cache.
+        private static short[][] Draw(string path, string cache)
+        {
+            MainWindowViewModel.Instance.sCachePath = cache;
+            MyWaveForm.Instance = null;
+            Assert.True(WaveformEngine.Instance.OpenFile(path, false, false, false, false));
+            var clock = Stopwatch.StartNew();
+            while (!File.Exists(cache) && clock.Elapsed < TimeSpan.FromSeconds(10))
+            {
+                Dispatcher.UIThread.RunJobs();
+                System.Threading.Thread.Sleep(20);
+            }
+            Assert.True(File.Exists(cache), "no .wf cache written");
+            return MyWaveForm.Instance.Wave;
+        }
+
+        [AvaloniaFact]
+        public void Peaks_of_a_file_are_cached_and_reloaded_from_the_cache()
+        {
+            string path = WriteWav("tone.wav", 12000);
+            string cache = Path.Combine(_dir, "cache", "tone.wf");
+
+            short[][] wave = Draw(path, cache);
+
+            Assert.Equal(1, MyWaveForm.Instance.ChannelNumber);
+            Assert.Equal(44100, MyWaveForm.Instance.TotalSampleCount);
+            var points = Assert.Single(wave);
+            Assert.InRange(points.Max(), (short)11500, (short)12000);
+            Assert.InRange(points.Min(), (short)-12000, (short)-11500);
+
+            // The next draw of the unchanged file takes the peaks from the cache.
+            File.SetLastWriteTime(path, DateTime.Now.AddMinutes(-1));
+            MainWindowViewModel.Instance.sCachePath = cache;
+            Assert.True(WaveformEngine.Instance.checkCacheDrawing(path, true));
+            Assert.Equal(points, MyWaveForm.Instance.Wave[0]);
+            Assert.Equal(path, MyWaveForm.Instance.FileName);
+
+            // A file changed after its cache was written is drawn anew.
+            File.SetLastWriteTime(path, DateTime.Now.AddMinutes(1));
+            Assert.False(WaveformEngine.Instance.checkCacheDrawing(path, true));
+        }
+
+        [AvaloniaFact]
+        public void A_silent_file_gives_flat_peaks()
+        {
+            string path = WriteWav("silence.wav", 0);
+
+            short[][] wave = Draw(path, Path.Combine(_dir, "silence.wf"));
+
+            var points = Assert.Single(wave);
+            Assert.NotEmpty(points);
+            Assert.All(points, p => Assert.Equal(0, p));
+        }
+    }
+}
