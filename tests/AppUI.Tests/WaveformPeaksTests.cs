@@ -19,14 +19,13 @@ namespace AppUI.Tests
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));
         private readonly bool _caching = elvezoOptions.Instance.WaveformOption.IsUseWaveformCaching;
-        private static bool _shown;
 
         public WaveformPeaksTests()
         {
             Directory.CreateDirectory(_dir);
             // The main view as the app shows it (its info strip and waveform tools take the drawn peaks); it stays open.
-            if (!_shown)
-                _shown = MainLayoutTests.ShowMainView().Item2 != null;
+            if (elvezo.ViewModels.Tools.InfoStripViewModel.Instance == null)
+                MainLayoutTests.ShowMainView();
             elvezoOptions.Instance.WaveformOption.IsUseWaveformCaching = true;
         }
 

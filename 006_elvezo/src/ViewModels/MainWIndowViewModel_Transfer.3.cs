@@ -238,7 +238,7 @@ namespace elvezo.ViewModels
 
                 if (!Utils.IsMacOS())
                 {
-                    outputPath = string.Format(@"{0}\{1}", transferPath, sNewName);
+                    outputPath = Path.Combine(transferPath, sNewName);
                 }
                 else
                 {

@@ -1076,7 +1076,9 @@ API DWORD BASS_Encode_Start(DWORD h, const char *cmd, DWORD flags, void *proc, v
     Enc *e = &enc[i]; memset(e, 0, sizeof *e);
     int fp = (flags >> 1) & 7;   /* BASS_ENCODE_FP_8BIT/16/24/32 convert float data, FP_AUTO to the original resolution */
     if (fp == 7) fp = c->origres >= 8 && c->origres <= 32 ? (c->origres + 7) / 8 : 2;
-    e->isf = c->fmt == 4 && !fp; e->bits = c->fmt == 4 ? (fp ? fp * 8 : 32) : c->fmt * 8;
+    int flt = c->fmt == 4;   /* with BASS_CONFIG_FLOATDSP on, an encoder (a DSP) takes float data from any channel */
+    for (int k = 0; k < ncfg; k++) if (cfgkey[k] == 9 && cfgval[k]) flt = 1;
+    e->isf = flt && !fp; e->bits = flt ? (fp ? fp * 8 : 32) : c->fmt * 8;
     e->chans = c->chans; e->freq = c->freq; e->chan = h; e->f = f; e->head = !(flags & 1);
     if (e->head) {
         unsigned char w[44] = "RIFF\0\0\0\0WAVEfmt \x10\0\0\0"; DWORD br = e->freq * e->chans * e->bits / 8;
