@@ -24,6 +24,7 @@ namespace AppUI.Tests
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "appui-export-" + Guid.NewGuid().ToString("N"));
         private readonly elvezoOptions _options = elvezoOptions.Instance;
         private readonly (string, int, int, int, int) _saved;
+        private readonly float _pitch;
 
         public ExportTests()
         {
@@ -31,6 +32,7 @@ namespace AppUI.Tests
             // The main view as the app shows it (the writer's completion reads its info strip); it stays open.
             if (elvezo.ViewModels.Tools.InfoStripViewModel.Instance == null)
                 MainLayoutTests.ShowMainView();
+            _pitch = PitchSliderViewModel.Instance.sliderPitch;
             var t = _options.TransfersOption;
             _saved = (_options.InfoStripOption.TransferPath, t.IdxSampleRate, t.IdxBitDepth, t.IdxFileFormat, RenameViewModel.Instance.IdxBase);
         }
@@ -40,6 +42,7 @@ namespace AppUI.Tests
             var t = _options.TransfersOption;
             (_options.InfoStripOption.TransferPath, t.IdxSampleRate, t.IdxBitDepth, t.IdxFileFormat, RenameViewModel.Instance.IdxBase) = _saved;
             MainWindowViewModel.Instance.IsTransfering = false;
+            PitchSliderViewModel.Instance.UpdateSliderVisualOnly(_pitch);
             Directory.Delete(_dir, true);
         }
 
@@ -88,11 +91,11 @@ namespace AppUI.Tests
             return tag.outputFilename;
         }
 
-        // Channels, rate and bit depth from the fmt chunk, and the data chunk's length.
-        private static (int, int, int, int) Format(string path)
+        // Channels, rate and bit depth from the fmt chunk, the data chunk's length and the first cue point's sample offset.
+        private static (int, int, int, int, int) Format(string path)
         {
             var b = File.ReadAllBytes(path);
-            int channels = 0, rate = 0, bits = 0, data = 0;
+            int channels = 0, rate = 0, bits = 0, data = 0, cue = -1;
             for (int p = 12; p + 8 <= b.Length;)
             {
                 string id = System.Text.Encoding.ASCII.GetString(b, p, 4);
@@ -101,9 +104,11 @@ namespace AppUI.Tests
                     (channels, rate, bits) = (BitConverter.ToInt16(b, p + 10), BitConverter.ToInt32(b, p + 12), BitConverter.ToInt16(b, p + 22));
                 else if (id == "data")
                     data = len;
+                else if (id == "cue ")
+                    cue = BitConverter.ToInt32(b, p + 32);
                 p += 8 + len + (len & 1);
             }
-            return (channels, rate, bits, data);
+            return (channels, rate, bits, data, cue);
         }
 
         [AvaloniaFact]
@@ -116,14 +121,18 @@ namespace AppUI.Tests
             _options.TransfersOption.IdxFileFormat = 0; // WAV
             RenameViewModel.Instance.IdxBase = 1;       // the target is named after the description
 
+            // The pitch slider at the clip's own rate (Hz mode), as when the clip is loaded: no pitch change.
+            PitchSliderViewModel.Instance.UpdateSliderVisualOnly(44100);
             string first = Export(source);
 
             Assert.Equal(Path.Combine(_dir, "out", "Door slam.wav"), first);
-            var (channels, rate, bits, dataBytes) = Format(first);
+            var (channels, rate, bits, dataBytes, cue) = Format(first);
             Assert.Equal((1, 48000, 24), (channels, rate, bits));
             // 0.5 s at 48 kHz, 3 bytes a sample; the writer's loop stops once the source position plus the last read
             // reaches the end, a few milliseconds early.
             Assert.InRange(dataBytes, 23000 * 3, 24000 * 3);
+            // The source's cue point follows, moved to the output rate.
+            Assert.Equal(12000, cue);
             // The same clip again: the existing output stays and the new one gets a unique name.
             string second = Export(source);
             Assert.Equal(Path.Combine(_dir, "out", "Door slam (2).wav"), second);

@@ -241,10 +241,10 @@ private static readonly IntPtr HWND_TOP = new IntPtr(0);
                                             for (int x = 0; x < cue.CuePoints.Count; x++)
                                             {
                                                 var cuePoint = cue.CuePoints[x];
-                                                cuePoint.dwChunkStart = Convert.ToInt32(ratio * speedScale * cuePoint.dwChunkStart + 0.5);
-                                                cuePoint.dwBlockStart = Convert.ToInt32(ratio * speedScale * cuePoint.dwBlockStart + 0.5);
-                                                cuePoint.dwPosition = Convert.ToInt32(ratio * speedScale * cuePoint.dwPosition + 0.5);
-                                                cuePoint.dwSampleOffset = Convert.ToInt32(ratio * speedScale * cuePoint.dwSampleOffset + 0.5);
+                                                cuePoint.dwChunkStart = Convert.ToInt32(ratio * speedScale * cuePoint.dwChunkStart);
+                                                cuePoint.dwBlockStart = Convert.ToInt32(ratio * speedScale * cuePoint.dwBlockStart);
+                                                cuePoint.dwPosition = Convert.ToInt32(ratio * speedScale * cuePoint.dwPosition);
+                                                cuePoint.dwSampleOffset = Convert.ToInt32(ratio * speedScale * cuePoint.dwSampleOffset);
                                                 // The edited point is stored back into the list so
                                                 // the change holds even when the element is a value
                                                 // type.
