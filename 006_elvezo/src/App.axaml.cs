@@ -443,7 +443,7 @@ public partial class App : Application
                     new BehaviorCollection { new TextBoxGotFocusHandler { Handler = null } }))
             }
         });
-        Styles.Add(new Style(x => x.OfType<ContentDialog>())
+        Styles.Add(new Style(x => x.Is<Theme.UI.Controls.BHContentDialog>())
         {
             Setters =
             {
