@@ -3,6 +3,8 @@ using Avalonia.Headless;
 using Avalonia.ReactiveUI;
 
 [assembly: AvaloniaTestApplication(typeof(AppUI.Tests.TestApp))]
+// One app for all tests: the test classes run one after another, not side by side on its shared state.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace AppUI.Tests
 {
