@@ -51,7 +51,7 @@ namespace AppUI.Tests
             {
                 App.SwitchDB(elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString);
                 NodeTreeViewModel.Instance.ReadImports();
-                Until(() => NodeTreeViewModel.Instance.Imports.Children.All(i => i.Title != "Library"));
+                LibraryTreeTests.Until(() => NodeTreeViewModel.Instance.Imports.Children.All(i => i.Title != "Library"), 20);
             }
             finally
             {
@@ -69,31 +69,10 @@ namespace AppUI.Tests
             w.Write("data"u8.ToArray()); w.Write(bytes); w.Write(new byte[bytes]);
         }
 
-        private static void Until(Func<bool> done, int seconds = 20)
-        {
-            var end = DateTime.Now.AddSeconds(seconds);
-            while (!done())
-            {
-                Assert.True(DateTime.Now < end, "timed out");
-                Dispatcher.UIThread.RunJobs();
-                System.Threading.Thread.Sleep(20);
-            }
-            Dispatcher.UIThread.RunJobs();
-        }
-
         private bool Shown(string text)
         {
             lock (_messages) return _messages.Any(m => m.Contains(text));
         }
-
-        /// <summary>Presses Yes on every question the app asks while it is held.</summary>
-        private static IDisposable AnswerYes() =>
-            Avalonia.Controls.Control.LoadedEvent.AddClassHandler<FluentAvalonia.UI.Controls.ContentDialog>((dialog, _) => Dispatcher.UIThread.Post(() =>
-            {
-                var button = dialog.GetVisualDescendants().OfType<Avalonia.Controls.Button>().Single(b => b.Name == "PrimaryButton");
-                button.Command = null;
-                button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-            }));
 
         [AvaloniaFact]
         public void A_folder_is_imported_by_the_worker_and_a_rescan_adds_only_new_files()
@@ -118,7 +97,7 @@ namespace AppUI.Tests
             window.IsNewImport = true;
             window.ImportCommand.Execute(null);
             var tree = NodeTreeViewModel.Instance;
-            Until(() => !MainWindowViewModel.Instance.IsImporting && tree.Imports.Children.Any(i => i.Title == "Library"));
+            LibraryTreeTests.Until(() => !MainWindowViewModel.Instance.IsImporting && tree.Imports.Children.Any(i => i.Title == "Library"), 20);
 
             var rows = App.GetDBProvider().OnGetAllRecords().Result.OrderBy(s => s.filename).ToList();
             Assert.Equal(new[] { "Door slam.wav", "Rain light.wav" }, rows.Select(s => s.filename));
@@ -129,17 +108,17 @@ namespace AppUI.Tests
             Assert.Equal(0.5, rows[1].length.Value, 2);
             var import = (ImportItem)tree.Imports.Children.Single(i => i.Title == "Library");
 
-            using (AnswerYes())
+            using (LibraryTreeTests.Answer(yes: true))
             {
                 // Nothing changed on disk: the rescan says so and adds nothing.
                 import.RescanCommand.Execute(null);
-                Until(() => Shown("no changes"));
+                LibraryTreeTests.Until(() => Shown("no changes"), 20);
                 Assert.Equal(2, App.GetDBProvider().OnGetAllRecords().Result.Count);
 
                 // One new file: the worker runs as a rescan of only that file.
                 WriteWav(Path.Combine(library, "Doors", "Door knock.wav"), 1, 44100, 16, 0.1);
                 import.RescanCommand.Execute(null);
-                Until(() => Shown("Import Rescan Completed:") && !MainWindowViewModel.Instance.IsImporting);
+                LibraryTreeTests.Until(() => Shown("Import Rescan Completed:") && !MainWindowViewModel.Instance.IsImporting, 20);
             }
             Assert.True(Shown("Imported 1 from 1 files"));
             Assert.Equal(new[] { "Door knock.wav", "Door slam.wav", "Rain light.wav" },

@@ -91,7 +91,7 @@ namespace AppUI.Tests
         }
 
         /// <summary>Runs the UI thread's queue until the condition holds (the tree's readers and searches finish off it).</summary>
-        private static void Until(Func<bool> done, int seconds = 10)
+        internal static void Until(Func<bool> done, int seconds = 10)
         {
             var end = DateTime.Now.AddSeconds(seconds);
             while (!done())
@@ -104,7 +104,7 @@ namespace AppUI.Tests
         }
 
         /// <summary>Answers the next Yes/No question the app asks with the given button, as the user would press it.</summary>
-        private static IDisposable Answer(bool yes, Action answered = null) =>
+        internal static IDisposable Answer(bool yes, Action answered = null) =>
             Avalonia.Controls.Control.LoadedEvent.AddClassHandler<FluentAvalonia.UI.Controls.ContentDialog>((dialog, _) => Dispatcher.UIThread.Post(() =>
             {
                 var button = dialog.GetVisualDescendants().OfType<Avalonia.Controls.Button>().Single(b => b.Name == (yes ? "PrimaryButton" : "CloseButton"));

@@ -806,7 +806,7 @@ namespace elvezo.ViewModels
             {
                 ResultsViewModel.Instance.DeleteFile();
             }
-            else if (TabState is TabStateEnum.TAB_TAGS or TabStateEnum.TagList)
+            else if (TabState == TabStateEnum.TagList)
             {
                 TaglistViewModel.Instance.OnDeleteSelectedFromDisk();
             }
@@ -821,7 +821,7 @@ namespace elvezo.ViewModels
             {
                 ResultsViewModel.Instance.DeleteRecords();
             }
-            else if (TabState is TabStateEnum.TAB_TAGS or TabStateEnum.TagList)
+            else if (TabState == TabStateEnum.TagList)
             {
                 TaglistViewModel.Instance.OnRemoveSelectedFromList();
             }            

@@ -2271,7 +2271,6 @@ namespace elvezo.ViewModels
                     DetailsDock.ActiveDockable = _Process;
                     break;
                 case DetailsPanelType.Marker:
-                case DetailsPanelType.Markers:
                     if (!DetailsDock.VisibleDockables.Contains(_Marker))
                     {
                         AddDockable(DetailsDock, _Marker);
@@ -2279,7 +2278,6 @@ namespace elvezo.ViewModels
                     DetailsDock.ActiveDockable = _Marker;
                     break;
                 case DetailsPanelType.Generate:
-                case DetailsPanelType.Generator:
                     if (!DetailsDock.VisibleDockables.Contains(_Generator))
                     {
                         AddDockable(DetailsDock, _Generator);
@@ -2287,7 +2285,6 @@ namespace elvezo.ViewModels
                     DetailsDock.ActiveDockable = _Generator;
                     break;
                 case DetailsPanelType.MeterPanel:
-                case DetailsPanelType.Meter:
                     if(!DetailsDock.VisibleDockables.Contains(_MeterPanel))
                     {
                         AddDockable(DetailsDock, _MeterPanel);
@@ -2302,7 +2299,6 @@ namespace elvezo.ViewModels
                     DetailsDock.ActiveDockable = _Meta;
                     break;
                 case DetailsPanelType.BurnIn:
-                case DetailsPanelType.BurnInMetadata:
                     if (!DetailsDock.VisibleDockables.Contains(_BurnIn))
                     {
                         AddDockable(DetailsDock, _BurnIn);
@@ -2310,7 +2306,6 @@ namespace elvezo.ViewModels
                     DetailsDock.ActiveDockable = _BurnIn;
                     break;
                 case DetailsPanelType.TextFile:
-                case DetailsPanelType.ImportExport:
                     if (!DetailsDock.VisibleDockables.Contains(_TextFile))
                     {
                         AddDockable(DetailsDock, _TextFile);

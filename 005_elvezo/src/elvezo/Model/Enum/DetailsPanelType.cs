@@ -14,11 +14,9 @@ namespace elvezo.Model.Enum
         BurnInMeta,
         ImportExportText,
         CreateLogForSupport,
-        Generator,
         // Further panels.
         CreateLog,
         BurnIn,
-        BurnInMetadata,
         TextFile,
         TagText,
         ScheduleTagGenerate,
@@ -28,9 +26,12 @@ namespace elvezo.Model.Enum
         Log,
         ExtraDebug,
         MeterPanel,
-        Meter,
-        Markers,
         Upload,
-        ImportExport
+        // The same panels under the other names their callers give them.
+        Generator = Generate,
+        BurnInMetadata = BurnIn,
+        Meter = MeterPanel,
+        Markers = Marker,
+        ImportExport = TextFile
     }
 }

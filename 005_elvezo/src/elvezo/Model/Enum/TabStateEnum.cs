@@ -15,7 +15,6 @@ namespace elvezo.Model.Enum
         QTag,
         Search,
         TAB_LIBRARY,
-        TAB_TAGS,
         TAB_PLAYER,
         Records,
         Lib,
@@ -84,6 +83,7 @@ namespace elvezo.Model.Enum
         ResultsList = TAB_RESULTS,
         SearchResults = TAB_RESULTS,
         TagList = TAB_TAGLIST,
-        Tag = TAB_TAGLIST
+        Tag = TAB_TAGLIST,
+        TAB_TAGS = TAB_TAGLIST
     }
 }
