@@ -170,7 +170,7 @@ namespace elvezo.Chunks
                 if (id.ToLower() == "ltxt" && size >= 8)
                 {
                     int cueId = BitConverter.ToInt32(data, body);
-                    int length = Convert.ToInt32(ratio * speedScale * BitConverter.ToInt32(data, body + 4) + 0.5);
+                    int length = Convert.ToInt32(ratio * speedScale * BitConverter.ToInt32(data, body + 4));
                     BitConverter.GetBytes(length).CopyTo(data, body + 4);
                     loops[cueId] = length;
                 }

@@ -53,8 +53,8 @@ namespace elvezo.Chunks
             for (int i = 0; i < LoopPoints.Count; i++)
             {
                 LoopPoint lp = LoopPoints[i];
-                lp.start = Convert.ToInt32(ratio * speedScale * lp.start + 0.5);
-                lp.end = Convert.ToInt32(ratio * speedScale * lp.end + 0.5);
+                lp.start = Convert.ToInt32(ratio * speedScale * lp.start);
+                lp.end = Convert.ToInt32(ratio * speedScale * lp.end);
                 LoopPoints[i] = lp;
                 int p = 36 + i * 24;
                 BitConverter.GetBytes(lp.start).CopyTo(data, p + 8);
