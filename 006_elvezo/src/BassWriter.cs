@@ -131,6 +131,8 @@ public class BassWriter : INotifyPropertyChanged
             return;
         }
         var tempPath = Utils.GetTempFileName();
+        // Only the name is taken: the encoder makes the file, so one that fails to start leaves none (checked below).
+        File.Delete(tempPath);
 
 
         int encoder = 0;

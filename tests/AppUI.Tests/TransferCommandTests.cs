@@ -1,0 +1,268 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.Headless.XUnit;
+using elvezo.Database.Domain.Entities;
+using elvezo.Helper;
+using elvezo.Model.Enum;
+using elvezo.Models;
+using elvezo.ViewModels;
+using elvezo.ViewModels.Documents;
+using elvezo.ViewModels.Tools;
+
+namespace AppUI.Tests
+{
+    /// <summary>
+    /// The main window's transfer commands as the menus and keys call them: copy to the transfer folder from the results
+    /// list and the taglist (WAV and FLAC), spot to track, spot with handles and transfer to pool, handed to the target
+    /// host (Pro Tools through its native stand-in, REAPER through the permission library's call).
+    /// </summary>
+    public class TransferCommandTests : IDisposable
+    {
+        private readonly string _dir = Directory.CreateTempSubdirectory("appui-xfercmd-").FullName;
+        private readonly elvezoOptions _options = elvezoOptions.Instance;
+        private readonly List<string> _said = new();
+        private readonly Func<InfoMessage, Task> _show;
+        private readonly (string, int, int, bool, int, bool, TabStateEnum) _saved;
+        private readonly int _secondary = elvezoOptions.Instance.TargetAppsOption.IdxSecondaryDAW;
+
+        /// <summary>
+        /// The app's main window (MainWindow.Instance: the commands focus it and take its storage provider), without
+        /// its start-up on opening (the licence check and the timers): the test app starts behind the licence check.
+        /// The message handlers it sets are put back.
+        /// </summary>
+        private sealed class StartedMainWindow : elvezo.Views.MainWindow
+        {
+            protected override void OnOpened(EventArgs e) { }
+        }
+
+        internal static void MainWindowUp()
+        {
+            if (elvezo.Views.MainWindow.Instance != null)
+                return;
+            var (show, input, status, bar) = (Utils.OnShowMessage, Utils.OnInputDialog, Utils.OnStatusText, Utils.MainInfoBar);
+            new StartedMainWindow().Show();
+            (Utils.OnShowMessage, Utils.OnInputDialog, Utils.OnStatusText, Utils.MainInfoBar) = (show, input, status, bar);
+        }
+
+        public TransferCommandTests()
+        {
+            MainWindowUp();
+            // The main view as the app shows it (the writer's end reads its info strip); it stays open.
+            if (InfoStripViewModel.Instance == null)
+                MainLayoutTests.ShowMainView();
+            var t = _options.TargetAppsOption;
+            _saved = (_options.InfoStripOption.TransferPath, _options.TransfersOption.IdxFileFormat, t.IdxPrimaryDAW, t.IsSpotWithHandles,
+                t.IdxSpotWithHandles, t.IsUseLegacySpotting, MainWindowViewModel.Instance.TabState);
+            _options.InfoStripOption.TransferPath = Path.Combine(_dir, "out");
+            Directory.CreateDirectory(_options.InfoStripOption.TransferPath);
+            _options.TransfersOption.IdxFileFormat = 0;
+            t.IsUseLegacySpotting = false;
+            // The messages the app shows, seen as they go out.
+            _show = Utils.OnShowMessage;
+            Utils.OnShowMessage = m =>
+            {
+                lock (_said) _said.Add(m.Title + " " + m.Message);
+                return _show?.Invoke(m) ?? Task.CompletedTask;
+            };
+        }
+
+        public void Dispose()
+        {
+            var t = _options.TargetAppsOption;
+            (_options.InfoStripOption.TransferPath, _options.TransfersOption.IdxFileFormat, t.IdxPrimaryDAW, t.IsSpotWithHandles,
+                t.IdxSpotWithHandles, t.IsUseLegacySpotting, MainWindowViewModel.Instance.TabState) = _saved;
+            t.IdxSecondaryDAW = _secondary;
+            Utils.OnShowMessage = _show;
+            var main = MainWindowViewModel.Instance;
+            main.IsSpotting = main.IsXfering = main.IsTransfering = false;
+            ResultsViewModel.Instance.SelectedSounds = new();
+            TaglistViewModel.Instance.SelectedTag?.TagChildren.Clear();
+            Directory.Delete(_dir, true);
+        }
+
+        private bool Said(string text)
+        {
+            lock (_said) return _said.Any(m => m.Contains(text));
+        }
+
+        private string[] Out(string pattern = "*") => Directory.GetFiles(_options.InfoStripOption.TransferPath, pattern).Select(Path.GetFileName).ToArray();
+
+        // A 16-bit mono 48 kHz PCM WAV of a sine, added to the app's open catalogue; its results row.
+        private SoundViewModel Sound(string name, double seconds = 0.5)
+        {
+            string path = Path.Combine(_dir, name);
+            int frames = (int)(48000 * seconds);
+            using (var w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write("RIFF"u8.ToArray()); w.Write(36 + frames * 2); w.Write("WAVE"u8.ToArray());
+                w.Write("fmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16);
+                w.Write("data"u8.ToArray()); w.Write(frames * 2);
+                for (int i = 0; i < frames; i++) w.Write((short)(Math.Sin(i * 0.03) * 9000));
+            }
+            var db = ((elvezo.App)Avalonia.Application.Current).GetDBProvider();
+            db.BeginTransaction();
+            db.AddSound(new Sound
+            {
+                folder = _dir, filename = name, path = path, description = Path.GetFileNameWithoutExtension(name), sample_rate = 48000,
+                channels = 1, bit_depth = 16, length = seconds, is_split = 0, is_cloudpack = 0,
+            }).GetAwaiter().GetResult();
+            db.CommitTransaction();
+            return new SoundViewModel(db.OnGetAllRecords().GetAwaiter().GetResult().Single(s => s.path == path));
+        }
+
+        // A WAV's length in seconds from its fmt and data chunks.
+        private static double Seconds(string path)
+        {
+            var b = File.ReadAllBytes(path);
+            int rate = 0, block = 0, data = 0;
+            for (int p = 12; p + 8 <= b.Length; p += 8 + BitConverter.ToInt32(b, p + 4) + (BitConverter.ToInt32(b, p + 4) & 1))
+            {
+                string id = System.Text.Encoding.ASCII.GetString(b, p, 4);
+                if (id == "fmt ")
+                    (rate, block) = (BitConverter.ToInt32(b, p + 12), BitConverter.ToInt16(b, p + 20));
+                else if (id == "data")
+                    data = BitConverter.ToInt32(b, p + 4);
+            }
+            return (double)data / block / rate;
+        }
+
+        // The sounds put on the taglist as Add to Taglist puts the selected results there.
+        private List<TagViewModel> Tag(params SoundViewModel[] sounds)
+        {
+            var main = MainWindowViewModel.Instance;
+            var taglist = TaglistViewModel.Instance;
+            taglist.SelectedTag = taglist.TagList[0];
+            taglist.SelectedTag.TagChildren.Clear();
+            main.TabState = TabStateEnum.TAB_RESULTS;
+            ResultsViewModel.Instance.SelectedSounds = sounds.ToList();
+            main.AddTaglistCommand.Execute(null);
+            main.TabState = TabStateEnum.TAB_TAGLIST;
+            return taglist.SelectedTag.TagChildren.ToList();
+        }
+
+        // Runs the command and waits until its transfer has started and ended.
+        private static void Transfer(Action command)
+        {
+            var main = MainWindowViewModel.Instance;
+            bool started = false;
+            command();
+            LibraryTreeTests.Until(() => (started |= main.IsTransfering) && !main.IsTransfering, 20);
+            // The writer's end and the host hand-off are posted to the UI thread.
+            LibraryTreeTests.Until(() => true);
+            System.Threading.Thread.Sleep(200);
+            LibraryTreeTests.Until(() => true);
+        }
+
+        [AvaloniaFact]
+        public void Copy_file_from_the_results_list_renders_the_selected_sound_not_the_taglist()
+        {
+            var main = MainWindowViewModel.Instance;
+            var door = Sound("door.wav");
+            Tag(Sound("horn.wav"));
+            main.TabState = TabStateEnum.TAB_RESULTS;
+            ResultsViewModel.Instance.SelectedSounds = new() { door };
+
+            Transfer(() => main.CopyFileCommand.Execute(null));
+
+            var written = Assert.Single(Out("*.wav"));
+            Assert.StartsWith("door", written);
+            Assert.True(new FileInfo(Path.Combine(_options.InfoStripOption.TransferPath, written)).Length > 44);
+        }
+
+        [AvaloniaFact]
+        public void Taglist_copy_marks_its_rows_transferred_and_a_flac_copy_the_encoder_cannot_make_leaves_them_to_do()
+        {
+            var main = MainWindowViewModel.Instance;
+            var rows = Tag(Sound("rain.wav"), Sound("wind.wav"));
+
+            // FLAC: the BASS stand-in has no FLAC encoder (BASS_ERROR_NOTAVAIL), so nothing is written and no row counts as sent.
+            _options.TransfersOption.IdxFileFormat = (int)TransferFileFormat.FLAC;
+            Transfer(() => main.CopyTagFileCommand.Execute(null));
+            Assert.Empty(Out());
+            Assert.All(rows, r => Assert.False(r.IsChecked));
+
+            // WAV: both are written and their rows are marked transferred.
+            _options.TransfersOption.IdxFileFormat = (int)TransferFileFormat.WAV;
+            Transfer(() => main.CopyTagFileCommand.Execute(null));
+            Assert.Equal(2, Out("*.wav").Length);
+            Assert.All(rows, r => Assert.True(r.IsChecked));
+        }
+
+        [AvaloniaFact]
+        public void Spot_to_track_renders_the_sound_and_hands_it_to_pro_tools_whose_failure_is_shown()
+        {
+            var main = MainWindowViewModel.Instance;
+            _options.TargetAppsOption.IdxPrimaryDAW = Array.FindIndex(elvezo.Model.GeneralDataService.TargetApps, a => a.sTargetAppProc == "ProTools");
+            _options.TargetAppsOption.IsSpotWithHandles = false;
+            var door = Sound("slam.wav");
+            main.TabState = TabStateEnum.TAB_RESULTS;
+            ResultsViewModel.Instance.SelectedSounds = new() { door };
+            var before = DateTime.Now;
+
+            Transfer(() => main.SpotToTrackCommand.Execute(false));
+
+            // The new SDK takes a copy: the render goes to the app's temp folder and is imported from there.
+            LibraryTreeTests.Until(() => Said("Pro Tools Spot Failed:"), 10);
+            Assert.True(Said("Pro Tools is not running (no host connection)"));
+            Assert.Contains(Directory.GetFiles(main.appDataTemp, "slam*.wav"), f => File.GetLastWriteTime(f) >= before.AddSeconds(-1));
+            Assert.False(main.IsSpotting);
+        }
+
+        [AvaloniaFact]
+        public void Spot_with_handles_renders_the_taglist_region_with_its_handles()
+        {
+            var main = MainWindowViewModel.Instance;
+            _options.TargetAppsOption.IdxPrimaryDAW = Array.FindIndex(elvezo.Model.GeneralDataService.TargetApps, a => a.sTargetAppProc == "ProTools");
+            _options.TargetAppsOption.IsSpotWithHandles = false;
+            _options.TargetAppsOption.IdxSpotWithHandles = (int)SpotHandleType.Msec500;
+            var row = Tag(Sound("thunder.wav", 3)).Single();
+            // The region 1.0 s to 1.5 s of the 3 s take, as the waveform's marks put it on the tag.
+            var tag = row.TagModel;
+            (tag.mrkYellowVisible, tag.zoomStartBytes, tag.zoomEndBytes, tag.startSec, tag.endSec) = (true, 96000, 144000, 1.0, 1.5);
+            var before = DateTime.Now;
+
+            // The command bar's Spot with Handles switch, then Spot Taglist.
+            main.SpotFileWithHandlesCommand.Execute(null);
+            Assert.True(_options.TargetAppsOption.IsSpotWithHandles);
+            Transfer(() => main.SpotToTrackFromTagCommand.Execute(null));
+
+            LibraryTreeTests.Until(() => Said("Pro Tools Spot Failed:"), 10);
+            var render = Directory.GetFiles(main.appDataTemp, "thunder*.wav").Where(f => File.GetLastWriteTime(f) >= before.AddSeconds(-1)).ToList();
+            // The handles take the region's start back to 0 and its end on by twice the handle: 0 to 2.5 s.
+            Assert.Equal(2.5, Seconds(Assert.Single(render)), 1);
+        }
+
+        [AvaloniaFact]
+        public void Transfer_to_pool_renders_the_sound_and_tells_when_the_reaper_plugin_does_not_answer()
+        {
+            var main = MainWindowViewModel.Instance;
+            _options.TargetAppsOption.IdxPrimaryDAW = Array.FindIndex(elvezo.Model.GeneralDataService.TargetApps, a => a.sTargetAppProc == "Reaper");
+            var door = Sound("creak.wav");
+            main.TabState = TabStateEnum.TAB_RESULTS;
+            ResultsViewModel.Instance.SelectedSounds = new() { door };
+
+            Transfer(() => main.XferToPoolCommand.Execute(false));
+
+            LibraryTreeTests.Until(() => Said("RPI Plugin NOT Running!"), 10);
+            Assert.StartsWith("creak", Assert.Single(Out("*.wav")));
+        }
+
+        [AvaloniaFact]
+        public void Spotting_with_no_target_app_chosen_says_so_and_renders_nothing()
+        {
+            var main = MainWindowViewModel.Instance;
+            _options.TargetAppsOption.IdxPrimaryDAW = 0;
+            _options.TargetAppsOption.IdxSecondaryDAW = 0;
+            main.TabState = TabStateEnum.TAB_RESULTS;
+            ResultsViewModel.Instance.SelectedSounds = new() { Sound("bell.wav") };
+
+            main.SpotToTrackCommand.Execute(false);
+            LibraryTreeTests.Until(() => Said("No Target App Selected:"), 10);
+            Assert.Empty(Out());
+            Assert.False(main.IsSpotting);
+        }
+    }
+}
