@@ -1,0 +1,264 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using elvezo;
+using elvezo.Database.Domain.Entities;
+using elvezo.Helper;
+using elvezo.Model.Enum;
+using elvezo.Models;
+using elvezo.ViewModels;
+using elvezo.ViewModels.Documents;
+
+namespace AppUI.Tests
+{
+    /// <summary>
+    /// The main window's file commands as the menus and keys call them: new catalogue, import files, delete records and
+    /// files (results list and taglist), remove offline records, show folder contents and select all, on records the
+    /// test adds to the app's open catalogue and small WAVs it writes.
+    /// </summary>
+    public class FileCommandTests : IDisposable
+    {
+        private readonly string _dir = Directory.CreateTempSubdirectory("appui-filecmd-").FullName;
+        private readonly List<string> _said = new();
+        private readonly Func<InfoMessage, Task> _show;
+        private readonly TabStateEnum _tab = MainWindowViewModel.Instance.TabState;
+        private static App App => (App)Avalonia.Application.Current;
+
+        public FileCommandTests()
+        {
+            TransferCommandTests.MainWindowUp();
+            _show = Utils.OnShowMessage;
+            Utils.OnShowMessage = m =>
+            {
+                lock (_said) _said.Add(m.Title + " " + m.Message);
+                return _show?.Invoke(m) ?? Task.CompletedTask;
+            };
+        }
+
+        public void Dispose()
+        {
+            Utils.OnShowMessage = _show;
+            MainWindowViewModel.Instance.TabState = _tab;
+            var results = ResultsViewModel.Instance;
+            foreach (var r in results.SoundTable.Where(r => r.folder == _dir).ToList()) results.SoundTable.Remove(r);
+            results.SelectedSounds = new();
+            TaglistViewModel.Instance.SelectedTag?.TagChildren.Clear();
+            Directory.Delete(_dir, true);
+        }
+
+        private bool Said(string text)
+        {
+            lock (_said) return _said.Any(m => m.Contains(text));
+        }
+
+        // Silent 16-bit mono WAVs added to the app's open catalogue; their results rows, shown in the results list.
+        private List<SoundViewModel> Rows(params string[] names)
+        {
+            var db = App.GetDBProvider();
+            db.BeginTransaction();
+            foreach (var name in names)
+            {
+                string path = Path.Combine(_dir, name);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                using (var w = new BinaryWriter(File.Create(path)))
+                {
+                    w.Write("RIFF"u8.ToArray()); w.Write(36 + 4800); w.Write("WAVE"u8.ToArray());
+                    w.Write("fmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(24000); w.Write(48000); w.Write((short)2); w.Write((short)16);
+                    w.Write("data"u8.ToArray()); w.Write(4800); w.Write(new byte[4800]);
+                }
+                db.AddSound(new Sound
+                {
+                    folder = Path.GetDirectoryName(path), filename = Path.GetFileName(path), path = path, description = name, sample_rate = 24000,
+                    channels = 1, bit_depth = 16, length = 0.1, is_split = 0, is_cloudpack = 0,
+                }).GetAwaiter().GetResult();
+            }
+            db.CommitTransaction();
+            var paths = names.Select(n => Path.Combine(_dir, n)).ToList();
+            var rows = db.OnGetAllRecords().GetAwaiter().GetResult().Where(s => paths.Contains(s.path)).OrderBy(s => paths.IndexOf(s.path))
+                .Select(s => new SoundViewModel(s)).ToList();
+            foreach (var r in rows) ResultsViewModel.Instance.SoundTable.Add(r);
+            MainWindowViewModel.Instance.TabState = TabStateEnum.TAB_RESULTS;
+            return rows;
+        }
+
+        private static List<long> Ids() => App.GetDBProvider().OnGetAllRecords().GetAwaiter().GetResult().Select(s => s.id.Value).ToList();
+
+        [AvaloniaFact]
+        public void New_catalogue_is_created_under_the_typed_name_and_opened_and_a_name_with_illegal_characters_makes_none()
+        {
+            var main = MainWindowViewModel.Instance;
+            var input = Utils.OnInputDialog;
+            string before = elvezoOptions.Instance.MainOption.LastDBItem.FullPath;
+            string name = "Foley " + Guid.NewGuid().ToString("N")[..6];
+            string file = Path.Combine(Utils.GetAppDatabasePath(), name + ".db");
+            try
+            {
+                Utils.OnInputDialog = (_, _, _, _, _) => Task.FromResult("bad:name?");
+                main.NewDBCommand.Execute(false);
+                LibraryTreeTests.Until(() => Said("That File Name Contained Invalid Characters"));
+                Assert.Empty(Directory.GetFiles(Utils.GetAppDatabasePath(), "bad*"));
+
+                Utils.OnInputDialog = (_, _, _, _, _) => Task.FromResult(name);
+                main.NewDBCommand.Execute(false);
+                LibraryTreeTests.Until(() => File.Exists(file), 20);
+                // It becomes the selected catalogue (the app opens the selection once its window has loaded).
+                LibraryTreeTests.Until(() => main.SelectedHotSwapDB?.FullPath == file, 20);
+                Assert.True(new FileInfo(file).Length > 0);
+            }
+            finally
+            {
+                Utils.OnInputDialog = input;
+                // Back to the catalogue the app had open, as picking it in the catalogue box does.
+                main.ProcessHotSwapDBBox(before);
+                LibraryTreeTests.Until(() => main.SelectedHotSwapDB?.FullPath == before, 20);
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+                foreach (var f in Directory.GetFiles(Utils.GetAppDatabasePath(), name + "*")) File.Delete(f);
+            }
+        }
+
+        [AvaloniaFact]
+        public void Import_files_opens_the_import_window_on_the_dropped_folder_and_waits_while_an_import_runs()
+        {
+            var main = MainWindowViewModel.Instance;
+            string folder = Path.Combine(_dir, "Ambience");
+            Directory.CreateDirectory(folder);
+            var window = ImportWindowViewModel.Instance;
+            try
+            {
+                main.IsVisibleImportView = false;
+                main.ImportFiles(new[] { folder });
+                Assert.True(main.IsVisibleImportView);
+                Assert.Equal(folder, window.ImportPath);
+                Assert.StartsWith("Ambience", window.ImportName);
+
+                // The menu item while another import runs: no window, a message.
+                main.IsVisibleImportView = false;
+                main.IsImporting = true;
+                main.ImportFilesCommand.Execute(null);
+                Assert.False(main.IsVisibleImportView);
+                Assert.True(Said("Importing in Progress:"));
+            }
+            finally
+            {
+                main.IsImporting = false;
+                main.IsVisibleImportView = false;
+                window.Clear();
+            }
+        }
+
+        [AvaloniaFact]
+        public void Delete_record_and_delete_file_take_the_selected_rows_out_after_the_question()
+        {
+            var main = MainWindowViewModel.Instance;
+            var results = ResultsViewModel.Instance;
+            var rows = Rows("a.wav", "b.wav", "c.wav");
+
+            // Delete Record: the records leave the catalogue and the list, their files stay.
+            results.SelectedSounds = new() { rows[0] };
+            using (LibraryTreeTests.Answer(yes: true))
+            {
+                main.DeleteRecordCommand.Execute(null);
+                LibraryTreeTests.Until(() => !results.SoundTable.Contains(rows[0]));
+            }
+            Assert.DoesNotContain(rows[0].id.Value, Ids());
+            Assert.True(File.Exists(rows[0].GetFullPath()));
+
+            // Delete File answered No: nothing goes.
+            results.SelectedSounds = new() { rows[1] };
+            bool answered = false;
+            using (LibraryTreeTests.Answer(yes: false, () => answered = true))
+            {
+                main.DeleteFileCommand.Execute(null);
+                LibraryTreeTests.Until(() => answered);
+            }
+            LibraryTreeTests.Until(() => true);
+            Assert.True(File.Exists(rows[1].GetFullPath()));
+            Assert.Contains(rows[1], results.SoundTable);
+
+            // Answered Yes: the file goes and its row leaves the list; the record stays for Remove Offline Media.
+            using (LibraryTreeTests.Answer(yes: true))
+            {
+                main.DeleteFileCommand.Execute(null);
+                LibraryTreeTests.Until(() => !File.Exists(rows[1].GetFullPath()));
+            }
+            LibraryTreeTests.Until(() => !results.SoundTable.Contains(rows[1]));
+            Assert.Contains(rows[1].id.Value, Ids());
+            Assert.Contains(rows[2], results.SoundTable);
+        }
+
+        [AvaloniaFact]
+        public void Delete_file_on_the_taglist_deletes_the_selected_tags_files_and_takes_them_off_the_list()
+        {
+            var main = MainWindowViewModel.Instance;
+            var taglist = TaglistViewModel.Instance;
+            var rows = Rows("tag1.wav", "tag2.wav");
+            taglist.SelectedTag = taglist.TagList[0];
+            taglist.SelectedTag.TagChildren.Clear();
+            ResultsViewModel.Instance.SelectedSounds = rows;
+            main.AddTaglistCommand.Execute(null);
+            main.TabState = TabStateEnum.TAB_TAGLIST;
+            var tags = taglist.SelectedTag.TagChildren.ToList();
+            Assert.Equal(2, tags.Count);
+            taglist.SelectedSounds = new() { tags[0] };
+
+            using (LibraryTreeTests.Answer(yes: true))
+            {
+                main.DeleteFileCommand.Execute(null);
+                LibraryTreeTests.Until(() => !taglist.SelectedTag.TagChildren.Contains(tags[0]));
+            }
+            Assert.False(File.Exists(rows[0].GetFullPath()));
+            Assert.True(File.Exists(rows[1].GetFullPath()));
+            Assert.Contains(tags[1], taglist.SelectedTag.TagChildren);
+        }
+
+        [AvaloniaFact]
+        public void Remove_offline_records_takes_out_the_records_whose_files_are_gone()
+        {
+            var main = MainWindowViewModel.Instance;
+            var rows = Rows("here.wav", "gone.wav");
+            File.Delete(rows[1].GetFullPath());
+
+            using (LibraryTreeTests.Answer(yes: true))
+            {
+                main.RemoveOfflineRecordsCommand.Execute(null);
+                LibraryTreeTests.Until(() => Said("records removed from the database"), 20);
+            }
+            var ids = Ids();
+            Assert.Contains(rows[0].id.Value, ids);
+            Assert.DoesNotContain(rows[1].id.Value, ids);
+        }
+
+        [AvaloniaFact]
+        public void Show_folder_contents_lists_the_selected_sounds_folder_and_select_all_selects_every_row()
+        {
+            var main = MainWindowViewModel.Instance;
+            var results = ResultsViewModel.Instance;
+            var rows = Rows(Path.Combine("Doors", "slam.wav"), Path.Combine("Doors", "creak.wav"), Path.Combine("Rain", "light.wav"));
+            // The results list as the app shows it: the view locator builds its view (its grid is the one Select All selects in).
+            var view = new ViewLocator().Build(results);
+            view.DataContext = results;
+            var window = new Window { Width = 1000, Height = 700, Content = view };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            try
+            {
+                results.SelectedSounds = new() { rows[0] };
+                main.ShowFolderContentsCommand.Execute(null);
+                LibraryTreeTests.Until(() => results.SoundTable.Count == 2 && results.SoundTable.All(s => s.folder == Path.Combine(_dir, "Doors")), 20);
+                Assert.Equal(new[] { "creak.wav", "slam.wav" }, results.SoundTable.Select(s => s.filename).OrderBy(n => n));
+
+                main.SelectAllRecordsCommand.Execute(null);
+                LibraryTreeTests.Until(() => results.SelectedSounds.Count == 2);
+            }
+            finally
+            {
+                window.Close();
+            }
+        }
+    }
+}
