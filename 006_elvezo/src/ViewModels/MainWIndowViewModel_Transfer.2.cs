@@ -61,7 +61,7 @@ namespace elvezo.ViewModels
             }
 
             bool bPSED = false;
-            if (isSingle && TabState == TabStateEnum.TAB_RESULTS && ResultsViewModel.Instance.SelectedSounds.Count > 0)
+            if (isSingle && TabState == TabStateEnum.OnSearch && ResultsViewModel.Instance.SelectedSounds.Count > 0)
             {
                 if (ResultsViewModel.Instance.SelectedSounds[0] is PSESoundViewModel ss)
                 {
@@ -147,7 +147,7 @@ namespace elvezo.ViewModels
                 selectedTagModels = new List<TagModel>();
                 count = TaglistViewModel.Instance.GetTagCount();
 
-                if (TabState == TabStateEnum.TAB_RESULTS && !bFromTagList)
+                if (TabState == TabStateEnum.OnSearch && !bFromTagList)
                 {
                     // Extracted channels only apply to a single selection. For several sounds
                     // nActiveChannels stays null.

@@ -40,7 +40,6 @@ namespace elvezo.Model.Enum
         TaglistTabState,
         BGM,
         Effects,
-        OnSearch,
         SoundStudioPSE,
         History,
         Tracks,
@@ -82,6 +81,7 @@ namespace elvezo.Model.Enum
         Record = TAB_RESULTS,
         ResultsList = TAB_RESULTS,
         SearchResults = TAB_RESULTS,
+        OnSearch = TAB_RESULTS,
         TagList = TAB_TAGLIST,
         Tag = TAB_TAGLIST,
         TAB_TAGS = TAB_TAGLIST
