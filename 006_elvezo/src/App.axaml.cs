@@ -393,6 +393,8 @@ public partial class App : Application
         Resources["LocalFileToImageSourceConverter"] = new LocalFileToImageSourceConverter();
         Resources["FolderToSourceConverter"] = new FolderToSourceConverter();
         Resources["DragDropButtonPlaceToBooleanConverter"] = new DragDropButtonPlaceToBooleanConverter();
+        // The waveform's drag-and-drop bar looks it up under this shorter key.
+        Resources["DragDropButtonPlaceConverter"] = Resources["DragDropButtonPlaceToBooleanConverter"];
         Resources["GestureConverter"] = new GestureConverter();
         // The menus and templates look the gesture converter up under this shorter key.
         Resources["GestureConvert"] = Resources["GestureConverter"];
