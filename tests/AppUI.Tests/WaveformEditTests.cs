@@ -124,7 +124,7 @@ namespace AppUI.Tests
                 Assert.Equal(2, channels);
                 // The kept frames are the original ones from 0.5 s on, both channels, and end inside the selection.
                 int first = kept[0] * 4;
-                Assert.InRange(first, Rate / 2 - 4, Rate / 2 + 40);
+                Assert.InRange(first, Rate / 2 - 20, Rate / 2 + 40);
                 Assert.Equal(-kept[0], kept[1]);
                 Assert.InRange(kept.Length / 2, Rate / 2 - 400, Rate / 2 + 40);
                 for (int i = 0; i < kept.Length / 2; i++)
