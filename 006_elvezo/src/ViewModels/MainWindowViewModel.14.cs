@@ -192,7 +192,7 @@ namespace elvezo.ViewModels
             // The Tag tab needs at least one selected sound.
             int tempSampling = 0;
 
-            if (TabState == TabStateEnum.View)                                // viewtag
+            if (TabState == TabStateEnum.Results)                                // viewtag
             {
                 tempSampling = (int)ResultsViewModel.Instance.SelectedSound.sample_rate;
             }
@@ -361,7 +361,7 @@ namespace elvezo.ViewModels
         /// </summary>
         private void PlayDirection()
         {
-            InfoStripViewModel.Instance.IsDirection = !InfoStripViewModel.Instance.IsDirection;
+            InfoStripViewModel.Instance.Forward = !InfoStripViewModel.Instance.IsDirection;
         }
 
         /// <summary>

@@ -596,6 +596,8 @@ namespace elvezo.ViewModels {
 				TabState = TabStateEnum.SearchResults;
 				isLocalCloud = false;
 
+				// The row the results selected without playing is the one to load.
+				UpdateSelectedSoundsFromResults();
 				var sq = SelectedSound;
 				IsPreviewCloud = false;
 				dgdGlobalRowChanged(sq);

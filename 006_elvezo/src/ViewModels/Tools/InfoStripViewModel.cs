@@ -148,6 +148,7 @@ namespace elvezo.ViewModels.Tools
                 if (_MainOption.IsDirection == value) return;
                 _MainOption.IsDirection = value;
                 OnPropertyChanged();
+                OnPropertyChanged(nameof(Forward));
                 elvezoOptions.Instance.SaveMainOption();
             }
         }
@@ -224,6 +225,17 @@ namespace elvezo.ViewModels.Tools
         public bool Autoplay { get => IsAutoPlay; set => IsAutoPlay = value; }
         public bool Continue { get => IsContinue; set => IsContinue = value; }
         public bool Shuffle { get => IsShuffle; set => IsShuffle = value; }
+        /// <summary>The direction toggle: checked plays the loaded sound backwards, through the main window's handlers.</summary>
+        public bool Forward
+        {
+            get => IsDirection;
+            set
+            {
+                IsDirection = value;
+                if (value) MainWindowViewModel.Instance.chkDirection_Checked();
+                else MainWindowViewModel.Instance.chkDirection_UnChecked();
+            }
+        }
 
         public float Volume
         {

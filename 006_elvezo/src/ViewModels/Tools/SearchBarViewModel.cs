@@ -1214,6 +1214,7 @@ namespace elvezo.ViewModels.Tools
             {
                 // Normal search
                 ResultsViewModel.Instance.DoSearch();
+                MainWindowViewModel.Instance.bSearched = true;
             }
         }
 
