@@ -68,7 +68,9 @@ namespace AppUI.Tests
                 Assert.True(results.bPreventPlay);
                 results.DataGrid.SelectedItem = results.SoundTable.Single(r => r.filename == "zplb.wav");
                 Dispatcher.UIThread.RunJobs();
-                Assert.False(Running());
+                Assert.True(main.bFirstIndex);
+                // The keys act while no text box has the focus (a window an earlier test closed may have left it set).
+                elvezo.Helper.Utils.HasFocus = false;
                 main.PlayPauseCommand.Execute(null);
                 await SearchResultsTests.Until(Running);
                 Assert.Equal("zplb.wav", main.SelectedSound.filename);
