@@ -138,7 +138,7 @@ namespace AppUI.Tests
             }
         }
 
-        [AvaloniaFact(Skip = "Random play sets the tab state PlayBack, which nothing reads as the results tab (no draw, no play): needs PlayBack = TAB_RESULTS in TabStateEnum (005), outside this task's files")]
+        [AvaloniaFact]
         public async Task Play_random_sound_selects_a_row_of_the_results_and_plays_it()
         {
             var (dir, window) = await Results("zrandom");

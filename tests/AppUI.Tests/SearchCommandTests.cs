@@ -86,7 +86,7 @@ namespace AppUI.Tests
             }
         }
 
-        [AvaloniaFact(Skip = "Deep search runs the full-text query too: ResultsViewModel.4.cs:171 calls OnGetSoundAsync without isFTS: false; outside this task's files")]
+        [AvaloniaFact]
         public async Task Deep_search_finds_a_word_inside_another()
         {
             var main = MainWindowViewModel.Instance;

@@ -192,7 +192,7 @@ namespace elvezo.ViewModels
             // The Tag tab needs at least one selected sound.
             int tempSampling = 0;
 
-            if (TabState == TabStateEnum.Results)                                // viewtag
+            if (TabState == TabStateEnum.View)                                // viewtag
             {
                 tempSampling = (int)ResultsViewModel.Instance.SelectedSound.sample_rate;
             }

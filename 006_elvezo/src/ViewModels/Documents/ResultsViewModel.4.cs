@@ -168,7 +168,7 @@ public partial class ResultsViewModel : Dock.Model.Mvvm.Controls.Document
                 var results = await databaseProvider.OnGetSoundAsync(
                     searchFieldValuePairs.ToArray(),
                     extraFieldValuePairs.ToArray(),
-                    maxRecords: recordsToFetch);
+                    maxRecords: recordsToFetch, isFTS: false);
 
                 Utils.DeepLogWrite($"[SEARCH:{searchId}] Deep search returned {results.Item1?.Count() ?? 0} results");
 
