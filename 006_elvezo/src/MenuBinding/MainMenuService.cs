@@ -626,10 +626,6 @@ namespace elvezo.MenuBinding
 
         #region DATABASE MENU
 
-        /// <summary>
-        /// The indexing list is built but never attached to the returned menu, so none of its
-        /// entries appear in the Database menu.
-        /// </summary>
         ObservableCollection<MenuItemModel> GetDatabaseChildrenMenu()
         {
             var list = new ObservableCollection<MenuItemModel>();
@@ -668,6 +664,8 @@ namespace elvezo.MenuBinding
             indexing.Add(Database_Indexing_Desc_Keywords);
             indexing.Add(Database_Indexing_Fname_Desc_Kwrds);
             indexing.Add(Database_Indexing_Fname_Desk_Cat_Kwrds);
+            list.Add(new MenuItemSeparatorModel());
+            list.Add(new MenuItemModel { Label = "Indexing", Children = new ObservableCollection<MenuItemModel>(indexing) });
 
             return list;
         }
