@@ -101,8 +101,6 @@ namespace AppUI.Tests
         public ManageDatabaseTests()
         {
             Directory.CreateDirectory(_outside);
-            if (InfoStripViewModel.Instance == null)
-                MainLayoutTests.ShowMainView();
             // The app opens a chosen catalogue only once its main window has loaded.
             Main.IsInitializing = false;
             _show = Utils.OnShowMessage;
@@ -127,6 +125,8 @@ namespace AppUI.Tests
                 _window?.Dispose();
                 foreach (var f in Directory.GetFiles(Utils.GetAppDatabasePath(), _prefix + "*", SearchOption.AllDirectories))
                     File.Delete(f);
+                // The app's folder watcher takes them off its lists before the test ends.
+                LibraryTreeTests.Until(() => Main.AllDBNameList.All(d => !d.Name.StartsWith(_prefix)));
                 Directory.Delete(_outside, true);
             }
         }
@@ -137,6 +137,9 @@ namespace AppUI.Tests
         /// <summary>A new catalogue in the app's databases folder, made as Create New Database makes it, once the page lists it.</summary>
         private HotSwapDBViewModel Make(string name)
         {
+            // The main view as the app shows it (the tree and results an opened catalogue is read into); it stays open.
+            if (InfoStripViewModel.Instance == null)
+                MainLayoutTests.ShowMainView();
             string path = Path.Combine(Utils.GetAppDatabasePath(), _prefix + name + ".db");
             Assert.True(DBUtils.CreateDatabase(path));
             LibraryTreeTests.Until(() => Page.LocalDBNameList.Any(d => d.FullPath == path));
@@ -194,6 +197,7 @@ namespace AppUI.Tests
         [AvaloniaFact]
         public void Add_copies_a_picked_catalogue_into_the_databases_folder_and_activates_it()
         {
+            Make("Other");
             string picked = Path.Combine(_outside, _prefix + "Foley.db");
             Assert.True(DBUtils.CreateDatabase(picked));
             Window.Picked.Enqueue(picked);
