@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Linq;
+using Avalonia.Headless.XUnit;
+using elvezo;
+using elvezo.MenuBinding;
+using elvezo.Models;
+using elvezo.ViewModels;
+using elvezo.ViewModels.Tools;
+
+namespace AppUI.Tests
+{
+    /// <summary>
+    /// The import window's own path (Database > Import to Database, its folder picker, its Import button) into a temp
+    /// catalogue the app switches to; what the worker then writes is ImportWorkerTests' part.
+    /// </summary>
+    public class ImportWindowTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "appui-importwin-" + Guid.NewGuid().ToString("N"));
+        private static App App => (App)Avalonia.Application.Current;
+
+        public ImportWindowTests()
+        {
+            Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                App.SwitchDB(elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString);
+                NodeTreeViewModel.Instance.ReadImports();
+                LibraryTreeTests.Until(() => NodeTreeViewModel.Instance.Imports.Children.All(i => i.Title != "Foley Hits"), 20);
+            }
+            finally
+            {
+                Directory.Delete(_dir, true);
+            }
+        }
+
+        [AvaloniaFact]
+        public void Choosing_a_folder_names_the_import_after_it_and_import_brings_it_into_the_active_catalogue()
+        {
+            if (InfoStripViewModel.Instance == null)
+                MainLayoutTests.ShowMainView();
+            App.SwitchDB(Path.Combine(_dir, "catalogue.db"));
+            string folder = Path.Combine(_dir, "Foley Hits");
+            Directory.CreateDirectory(folder);
+            const int rate = 22050;
+            using (var w = new BinaryWriter(File.Create(Path.Combine(folder, "Punch.wav"))))
+            {
+                w.Write("RIFF"u8.ToArray()); w.Write(36 + rate * 2); w.Write("WAVE"u8.ToArray());
+                w.Write("fmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+                w.Write("data"u8.ToArray()); w.Write(rate * 2); w.Write(new byte[rate * 2]);
+            }
+            File.SetLastWriteTime(Path.Combine(folder, "Punch.wav"), DateTime.Now.AddMinutes(-1));
+            var main = MainWindowViewModel.Instance;
+            var window = ImportWindowViewModel.Instance;
+
+            using var picking = new ManageDatabaseTests.PickingMainWindow();
+            // The import view the main window holds (it focuses the name field once shown).
+            var shown = new Avalonia.Controls.Window { Content = new elvezo.Views.Tools.ImportView() };
+            shown.Show();
+            MainMenuService.Instance.Database_Import_Files.Command.Execute(null);
+            Assert.True(main.IsVisibleImportView);
+
+            // Import before a folder is chosen: the window asks for one and starts nothing.
+            window.ImportCommand.Execute(null);
+            Assert.Equal("Please select a Folder.", window.SelectedPath);
+            Assert.True(main.IsVisibleImportView);
+
+            // Select: the picked folder becomes the import's folder and, while no name is typed, its name.
+            picking.Picked.Enqueue(folder);
+            window.SelectFolderCommand.Execute(null);
+            LibraryTreeTests.Until(() => window.ImportPath == folder && window.btnSelect);
+            Assert.Equal("Foley Hits", window.ImportName);
+            Assert.EndsWith("Foley Hits", window.SelectedPath);
+
+            window.ImportCommand.Execute(null);
+            Assert.False(main.IsVisibleImportView);
+            LibraryTreeTests.Until(() => !main.IsImporting && NodeTreeViewModel.Instance.Imports.Children.Any(i => i.Title == "Foley Hits"), 20);
+            Assert.Equal("Punch.wav", App.GetDBProvider().OnGetAllRecords().Result.Single().filename);
+            shown.Close();
+        }
+    }
+}
