@@ -25,6 +25,7 @@ namespace AppUI.Tests
         private readonly elvezoOptions _options = elvezoOptions.Instance;
         private readonly (string, int, int, int, int) _saved;
         private readonly float _pitch;
+        private readonly bool? _pitchMode;
 
         public ExportTests()
         {
@@ -33,6 +34,7 @@ namespace AppUI.Tests
             if (elvezo.ViewModels.Tools.InfoStripViewModel.Instance == null)
                 MainLayoutTests.ShowMainView();
             _pitch = PitchSliderViewModel.Instance.sliderPitch;
+            _pitchMode = _options.MainOption.IsPitchSliderMode;
             var t = _options.TransfersOption;
             _saved = (_options.InfoStripOption.TransferPath, t.IdxSampleRate, t.IdxBitDepth, t.IdxFileFormat, RenameViewModel.Instance.IdxBase);
         }
@@ -43,6 +45,7 @@ namespace AppUI.Tests
             (_options.InfoStripOption.TransferPath, t.IdxSampleRate, t.IdxBitDepth, t.IdxFileFormat, RenameViewModel.Instance.IdxBase) = _saved;
             MainWindowViewModel.Instance.IsTransfering = false;
             PitchSliderViewModel.Instance.UpdateSliderVisualOnly(_pitch);
+            _options.MainOption.IsPitchSliderMode = _pitchMode;
             Directory.Delete(_dir, true);
         }
 
@@ -111,7 +114,7 @@ namespace AppUI.Tests
             return (channels, rate, bits, data, cue);
         }
 
-        [AvaloniaFact(Skip = "Fails at times after the other app tests (state left by them); to be looked at")]
+        [AvaloniaFact]
         public void A_clip_is_written_at_the_transfer_format_under_its_target_name_and_a_clash_gets_a_new_name()
         {
             string source = WriteSource();
@@ -122,6 +125,7 @@ namespace AppUI.Tests
             RenameViewModel.Instance.IdxBase = 1;       // the target is named after the description
 
             // The pitch slider at the clip's own rate (Hz mode), as when the clip is loaded: no pitch change.
+            _options.MainOption.IsPitchSliderMode = false;
             PitchSliderViewModel.Instance.UpdateSliderVisualOnly(44100);
             string first = Export(source);
 

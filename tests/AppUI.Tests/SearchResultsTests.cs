@@ -150,12 +150,11 @@ namespace AppUI.Tests
                 Directory.Delete(dir, true);
             }
         }
-            [AvaloniaFact(Skip = "Fails at times: the catalogue read after the edit meets the app's own work on its connection; to be looked at")]
+        [AvaloniaFact]
         public async Task Details_edit_of_a_sound_reaches_the_catalogue_and_the_file()
         {
             var results = ResultsViewModel.Instance;
             var details = DetailsViewModel.Instance;
-            var db = ((App)Avalonia.Application.Current).GetDBProvider();
             string dir = await AddSounds(("zdet1.wav", "Zdet first", "ZDET"), ("zdet2.wav", "Zdet second", "ZDET"));
             // The columns the results grid takes from the saved header options (its view hands them in when it loads).
             var columns = results.FieldItems;
@@ -175,27 +174,40 @@ namespace AppUI.Tests
                     detail.value = value;
                     details.DataGridCellEditEndedCommand.Execute(new BHDataGridCellEditEndedEventArgs(null, gridRow, DataGridEditAction.Commit, true));
                 }
-                // A read that meets the app's own work on the catalogue's connection comes back empty: read again.
-                async Task<Sound> Record(string file)
+                // The catalogue read on a connection of its own (as the tree tests read theirs), not on the app's, which the
+                // edit's own work uses from the task pool meanwhile.
+                string Description(string file)
                 {
-                    for (int i = 0; ; i++)
-                    {
-                        var found = (await db.OnGetAllRecords()).FirstOrDefault(s => s.filename == file);
-                        if (found != null || i == 50) return found ?? new Sound();
-                        await Task.Delay(20);
-                    }
+                    using var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={elvezo.Models.elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString};Pooling=False;Mode=ReadOnly");
+                    conn.Open();
+                    using var cmd = conn.CreateCommand();
+                    cmd.CommandText = "SELECT description FROM sound WHERE filename = $file";
+                    cmd.Parameters.AddWithValue("$file", file);
+                    return cmd.ExecuteScalar() as string;
                 }
 
                 // One sound: the catalogue and the file's tags take the new description.
                 results.SelectedSounds = rows.Take(1).ToList();
                 results.FillDetailsPanel(rows[0], false);
                 Edit("description", "Zdet door knock");
-                await Until(() => Record("zdet1.wav").Result.description == "Zdet door knock");
-                Assert.Equal("Zdet door knock", (await Record("zdet1.wav")).description);
-                Assert.Equal("Zdet second", (await Record("zdet2.wav")).description);
+                await Until(() => Description("zdet1.wav") == "Zdet door knock", 10000);
+                Assert.Equal("Zdet door knock", Description("zdet1.wav"));
+                Assert.Equal("Zdet second", Description("zdet2.wav"));
+                // The file's tags are written chunk by chunk, the bext chunk last, each through a temp copy that then
+                // replaces the file: a read in between finds no file.
                 string path = Path.Combine(dir, "zdet1.wav");
-                await Until(() => System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path)).Contains("Zdet door knock"));
-                Assert.Contains("Zdet door knock", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path)));
+                string Bext()
+                {
+                    try
+                    {
+                        var text = System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path));
+                        int at = text.IndexOf("bext", StringComparison.Ordinal) + 8;
+                        return at < 8 ? "" : text.Substring(at, Math.Min(256, text.Length - at)).TrimEnd('\0');
+                    }
+                    catch (IOException) { return ""; }
+                }
+                await Until(() => Bext() == "Zdet door knock", 10000);
+                Assert.Equal("Zdet door knock", Bext());
             }
             finally
             {

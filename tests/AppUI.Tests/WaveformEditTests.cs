@@ -29,19 +29,23 @@ namespace AppUI.Tests
             foreach (var s in interleaved) w.Write(s);
         }
 
-        // The channel count and the interleaved 16-bit samples of a PCM WAV.
+        // The channel count and the interleaved samples of a 16-bit PCM or a 32-bit float WAV (as 16-bit values): the app's
+        // own encodes are float once its player has turned on BASS_CONFIG_FLOATDSP.
         internal static (int channels, short[] samples) ReadWav(string path)
         {
             var b = File.ReadAllBytes(path);
             int channels = 0;
+            bool isFloat = false;
             for (int p = 12; p + 8 <= b.Length;)
             {
                 string id = System.Text.Encoding.ASCII.GetString(b, p, 4);
                 int len = BitConverter.ToInt32(b, p + 4);
-                if (id == "fmt ") channels = BitConverter.ToInt16(b, p + 10);
+                if (id == "fmt ") (channels, isFloat) = (BitConverter.ToInt16(b, p + 10), BitConverter.ToInt16(b, p + 8) == 3);
                 if (id == "data")
                 {
                     len = Math.Min(len, b.Length - p - 8);
+                    if (isFloat)
+                        return (channels, Enumerable.Range(0, len / 4).Select(i => (short)Math.Round(BitConverter.ToSingle(b, p + 8 + 4 * i) * 32768)).ToArray());
                     var s = new short[len / 2];
                     Buffer.BlockCopy(b, p + 8, s, 0, s.Length * 2);
                     return (channels, s);
@@ -141,7 +145,7 @@ namespace AppUI.Tests
             }
         }
 
-        [AvaloniaFact(Skip = "Fails at times in CI (the frame count read back doubles): to be looked at")]
+        [AvaloniaFact]
         public void Reverse_writes_the_frames_in_reverse_order()
         {
             string dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));
