@@ -125,8 +125,7 @@ namespace AppUI.Tests
                 _window?.Dispose();
                 foreach (var f in Directory.GetFiles(Utils.GetAppDatabasePath(), _prefix + "*", SearchOption.AllDirectories))
                     File.Delete(f);
-                // The app's folder watcher takes them off its lists before the test ends.
-                LibraryTreeTests.Until(() => Main.AllDBNameList.All(d => !d.Name.StartsWith(_prefix)));
+                // The app's folder watcher is disposed before this (TestApp.DisposeFolderWatchers): no list update runs on.
                 Directory.Delete(_outside, true);
             }
         }

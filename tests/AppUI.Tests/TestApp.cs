@@ -5,6 +5,7 @@ using Avalonia.ReactiveUI;
 [assembly: AvaloniaTestApplication(typeof(AppUI.Tests.TestApp))]
 // One app for all tests: the test classes run one after another, not side by side on its shared state.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+[assembly: AppUI.Tests.DisposeFolderWatchers]
 
 namespace AppUI.Tests
 {
@@ -52,6 +53,32 @@ namespace AppUI.Tests
             elvezo.Helper.Utils.Init();
             elvezo.Models.elvezoOptions.Instance.ReadOptions();
             return AppBuilder.Configure<elvezo.App>().UseReactiveUI().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        }
+    }
+
+    /// <summary>
+    /// Each test starts an app of its own, whose view models watch folders; the next test's app doesn't end them. Each watcher
+    /// holds one of the user's 128 inotify instances, so after each test the watchers of the app it started are disposed.
+    /// </summary>
+    [System.AttributeUsage(System.AttributeTargets.Assembly)]
+    internal sealed class DisposeFolderWatchersAttribute : Xunit.Sdk.BeforeAfterTestAttribute
+    {
+        private static readonly System.Type[] Watching =
+        {
+            typeof(elvezo.ViewModels.MainWindowViewModel), typeof(elvezo.ViewModels.Documents.TaglistViewModel),
+            typeof(elvezo.ViewModels.Tools.ProcessViewModel), typeof(elvezo.ViewModels.Tools.RenameViewModel),
+            typeof(elvezo.ViewModels.LicenseWindowViewModel)
+        };
+
+        public override void After(System.Reflection.MethodInfo methodUnderTest)
+        {
+            const System.Reflection.BindingFlags all = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+            foreach (var type in Watching)
+                foreach (var instance in type.GetFields(all | System.Reflection.BindingFlags.Static))
+                    if (instance.FieldType == type && instance.GetValue(null) is { } owner)
+                        foreach (var field in type.GetFields(all | System.Reflection.BindingFlags.Instance))
+                            if (field.FieldType == typeof(System.IO.FileSystemWatcher))
+                                (field.GetValue(owner) as System.IO.FileSystemWatcher)?.Dispose();
         }
     }
 }
