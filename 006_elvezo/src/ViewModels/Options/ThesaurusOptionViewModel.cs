@@ -230,9 +230,9 @@ public class ThesaurusOptionViewModel : ReactiveObject
                 serializer.Serialize(writer, newThesaurus);
             }
 
-            // The global options now point to the imported object; the _thesaurusOption field
-            // still holds the object captured at construction.
+            // The global options and this page's add, remove and filter now use the imported object.
             elvezoOptions.Instance.ThesaurusOption = newThesaurus;
+            _thesaurusOption = newThesaurus;
 
             // Update UI on main thread
             await Dispatcher.UIThread.InvokeAsync(() =>
