@@ -27,6 +27,13 @@ namespace AppUI.Tests
     {
         private static App App => (App)Application.Current;
 
+        public OptionPagesTests()
+        {
+            // The pages reach the tools of the main view, which is open whenever the options are; it stays open.
+            if (elvezo.ViewModels.Tools.InfoStripViewModel.Instance == null)
+                MainLayoutTests.ShowMainView();
+        }
+
         /// <summary>The settings files read again, as the app reads them when it starts.</summary>
         private static elvezoOptions Reread()
         {
@@ -141,7 +148,8 @@ namespace AppUI.Tests
             // The import asks for its file through the main window's picker.
             Picker.Use(new Picker());
             Picker.Next = file;
-            var main = new elvezo.Views.MainWindow();
+            // Only its storage provider is used: a main window object without its layout (building that would replace the tools the other tests use).
+            elvezo.Views.MainWindow.Instance = (elvezo.Views.MainWindow)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(elvezo.Views.MainWindow));
             var window = Show(new ThesaurusOptionView());
             var vm = (ThesaurusOptionViewModel)((Control)window.Content).DataContext;
             try
@@ -167,7 +175,6 @@ namespace AppUI.Tests
             finally
             {
                 window.Close();
-                main.Close();
                 elvezo.Views.MainWindow.Instance = null;
                 Picker.Use(null);
                 elvezoOptions.Instance.ThesaurusOption = before;
