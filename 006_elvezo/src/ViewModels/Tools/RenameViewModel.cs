@@ -300,10 +300,13 @@ namespace elvezo.ViewModels.Tools
                 return name;
             try
             {
-                var row = ResultsViewModel.Instance?.SelectedSound;
+                // The sound being named: the file the transfer is writing when it is one of the selected rows, its place numbering it.
+                var selected = ResultsViewModel.Instance?.SelectedSounds;
+                var tag = MainWindowViewModel.Instance?.currentProcessedTagModel;
+                var row = selected?.FirstOrDefault(s => tag != null && s.id == tag.id) ?? ResultsViewModel.Instance?.SelectedSound;
                 if (row == null)
                     return name;
-                string result = renameRulesMgr.GetNewAttribute(row);
+                string result = renameRulesMgr.GetNewAttribute(row, false, Math.Max(selected?.IndexOf(row) ?? 0, 0), selected?.Count > 1);
                 return string.IsNullOrEmpty(result) ? name : Path.GetFileNameWithoutExtension(result);
             }
             catch (Exception ex)

@@ -44,6 +44,9 @@ public partial class RenameView : GlobalUserControl
         // Hooked on the items panel so pointer positions can be measured against the whole rule
         // list, not one row.
         rulePanel.PointerMoved += OnItemsPanelPointerMoved;
+        // The panel shows the view model's rule panels while this view is on screen (a rule panel has one parent at a time).
+        AttachedToVisualTree += (s, e) => rulePanel.ItemsSource = RenameViewModel.Instance.ruleControls;
+        DetachedFromVisualTree += (s, e) => rulePanel.ItemsSource = null;
         PropertyChanged += OnPropertyChanged;
         
         // Setup accessibility
