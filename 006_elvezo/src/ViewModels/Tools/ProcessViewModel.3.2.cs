@@ -1106,6 +1106,8 @@ public partial class ProcessViewModel : Tool
         }
         catch (Exception ex) {
             Utils.LogWrite(LogEventType.Error, "VST scan error: " + ex.Message);
+            // A scanner that failed (or never started) leaves no process for Cancel to stop.
+            process = null;
             // The exception is captured by the lambda, so its message is still available when the
             // dispatcher runs the update later.
             Dispatcher.UIThread.InvokeAsync(() => {
