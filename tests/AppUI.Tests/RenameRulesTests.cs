@@ -21,7 +21,7 @@ namespace AppUI.Tests
     public class RenameRulesTests
     {
         [AvaloniaFact]
-        public void Rules_added_to_the_tool_show_their_panels_in_the_view_and_a_dragged_panel_moves_its_rule()
+        public void Rules_added_to_the_tool_show_their_panels_in_the_view_and_a_dragged_panel_moves_and_still_edits_its_rule()
         {
             var rename = RenameViewModel.Instance;
             var (window, view) = ToolViewTests.Open("Rename");
@@ -39,19 +39,25 @@ namespace AppUI.Tests
                 Dispatcher.UIThread.RunJobs();
 
                 // Both panels are on screen in the view's rule panel, in rule order.
-                var shown = view.FindControl<Avalonia.Controls.ItemsControl>("rulePanel").GetVisualDescendants().Where(v => v is Rule_SourceView || v is Rule_ReplaceView).ToList();
+                var shown = view.FindControl<ItemsControl>("rulePanel").GetVisualDescendants().Where(v => v is Rule_SourceView || v is Rule_ReplaceView).ToList();
                 Assert.Equal(new Avalonia.Visual[] { source, replace }, shown);
 
-                // The source panel dragged below the replacement: panel, kind and rule move together.
-                RenameView.Instance.MovingId = 0;
-                RenameView.Instance.TargetId = 1;
-                ((Rule_SourceViewModel)source.DataContext).OnToggleReleased(null);
+                // The replacement panel dragged above the source: panel, kind and rule move together,
+                // and the moved panel still edits its own rule.
+                var replaceVm = (Rule_ReplaceViewModel)replace.DataContext;
+                RenameView.Instance.MovingId = 1;
+                RenameView.Instance.TargetId = 0;
+                replaceVm.OnToggleReleased(null);
                 Dispatcher.UIThread.RunJobs();
-                Assert.Equal(new Avalonia.Controls.Control[] { replace, source }, rename.ruleControls);
                 Assert.Equal(new[] { "Rule_Replace", "Rule_Source" }, rename.ruleTypeArray);
                 Assert.IsType<RenameReplaceRule>(rename.renameRulesMgr.m_bradavanRenameRules[0]);
-                Assert.Equal(new Avalonia.Visual[] { replace, source },
-                    view.FindControl<Avalonia.Controls.ItemsControl>("rulePanel").GetVisualDescendants().Where(v => v is Rule_SourceView || v is Rule_ReplaceView));
+                Assert.Equal(new[] { typeof(Rule_ReplaceView), typeof(Rule_SourceView) },
+                    view.FindControl<ItemsControl>("rulePanel").GetVisualDescendants().Where(v => v is Rule_SourceView || v is Rule_ReplaceView).Select(v => v.GetType()));
+                var moved = (Rule_ReplaceViewModel)rename.ruleControls[0].DataContext;
+                Assert.Same(replaceVm, moved);
+                moved.SourceText = "_";
+                moved.TargetText = " ";
+                Assert.Equal(" ", ((RenameReplaceRule)rename.renameRulesMgr.m_bradavanRenameRules[0]).GetTargetStr());
             }
             finally
             {

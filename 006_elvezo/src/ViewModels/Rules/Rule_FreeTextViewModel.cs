@@ -139,6 +139,9 @@ namespace elvezo.ViewModels.Rules
                 newMovingView.id = RenameViewModel.Instance.GetControlID();
 
                 newMovingView.DataContext = movingView.DataContext;
+                // This view model now drives the new panel: its id, view and drag callbacks are the new panel's.
+                GetViewId = newMovingView.GetViewId; GetView = newMovingView.GetView;
+                ToggleButtonPressed = newMovingView.ToggleButtonPressed; ToggleButtonReleased = newMovingView.ToggleButtonReleased;
 
                 // ruleControls, ruleTypeArray and the manager's list are moved alike, so one index
                 // names the same rule in all three. The handlers index the manager's list by

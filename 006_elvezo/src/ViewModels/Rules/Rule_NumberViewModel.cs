@@ -188,6 +188,9 @@ namespace elvezo.ViewModels.Rules
                 newMovingView.id = RenameViewModel.Instance.GetControlID();
 
                 newMovingView.DataContext = movingView.DataContext;
+                // This view model now drives the new panel: its id, view and drag callbacks are the new panel's.
+                GetViewId = newMovingView.GetViewId; GetView = newMovingView.GetView;
+                ToggleButtonPressed = newMovingView.ToggleButtonPressed; ToggleButtonReleased = newMovingView.ToggleButtonReleased;
 
                 // Remove, then insert: targetId counts positions after removal. Moving 3 to 1 in
                 // [A,B,C,D] gives [A,D,B,C].

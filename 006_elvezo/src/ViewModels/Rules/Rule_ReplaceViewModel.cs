@@ -163,6 +163,9 @@ namespace elvezo.ViewModels.Rules
                 movingView.id = RenameViewModel.Instance.GetControlID();
 
                 newMovingView.DataContext = movingView.DataContext;
+                // This view model now drives the new panel: its id, view and drag callbacks are the new panel's.
+                GetViewId = newMovingView.GetViewId; GetView = newMovingView.GetView;
+                ToggleButtonPressed = newMovingView.ToggleButtonPressed; ToggleButtonReleased = newMovingView.ToggleButtonReleased;
 
                 // Removing and then inserting keeps the list length. targetId is a position in the
                 // shortened list.
