@@ -256,7 +256,7 @@ public partial class MainView : UserControl
         btnSync.Classes.Add("img");
         btnSync.Opacity = 0.7;
         btnSync.Focusable = false;
-        btnSync.Bind(Visual.IsVisibleProperty, new Binding("IsLiveDBServer"));
+        btnSync.Bind(Visual.IsVisibleProperty, new Binding("IsLiveDSServer"));
         btnSync.Background = Brushes.Transparent;
         ToolTip.SetTip(btnSync, "Refresh NodeTree and Check (S)erver Database.");
         syncStatus.Children.Add(btnSync);
@@ -274,7 +274,7 @@ public partial class MainView : UserControl
         btnOffline.Opacity = 0.7;
         btnOffline.VerticalAlignment = VerticalAlignment.Center;
         btnOffline.Focusable = false;
-        btnOffline.Bind(Visual.IsVisibleProperty, new Binding("!IsLiveDBServer"));
+        btnOffline.Bind(Visual.IsVisibleProperty, new Binding("!IsLiveDSServer"));
         btnOffline.Background = Brushes.Transparent;
         ToolTip.SetTip(btnOffline, "The Database Server is currently offline, but changes you make will still sync when it comes back online.");
         syncStatus.Children.Add(btnOffline);
