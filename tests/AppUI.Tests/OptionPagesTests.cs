@@ -232,6 +232,8 @@ namespace AppUI.Tests
         public void Audio_page_lists_the_output_devices_and_saves_the_chosen_one()
         {
             var options = elvezoOptions.Instance;
+            // The app has one audio page: the one an earlier test's app opened is not this one.
+            AudioOptionViewModel.Instance = null;
             var window = Show(new AudioOptionView());
             var vm = (AudioOptionViewModel)((Control)window.Content).DataContext;
             int before = -1;
