@@ -125,7 +125,8 @@ namespace AppUI.Tests
                 _window?.Dispose();
                 foreach (var f in Directory.GetFiles(Utils.GetAppDatabasePath(), _prefix + "*", SearchOption.AllDirectories))
                     File.Delete(f);
-                // The app's folder watcher is disposed before this (TestApp.DisposeFolderWatchers): no list update runs on.
+                // The app's folder watcher takes them off its lists before the test ends.
+                LibraryTreeTests.Until(() => Main.AllDBNameList.All(d => !d.Name.StartsWith(_prefix)));
                 Directory.Delete(_outside, true);
             }
         }

@@ -57,8 +57,8 @@ namespace AppUI.Tests
     }
 
     /// <summary>
-    /// Each test starts an app of its own, whose view models watch folders; the next test's app doesn't end them. Each watcher
-    /// holds one of the user's 128 inotify instances, so after each test the watchers of the app it started are disposed.
+    /// Tests start apps of their own, whose view models watch folders; a view model a later app replaces keeps its watchers.
+    /// Each holds one of the user's 128 inotify instances, so before each test the watchers of replaced view models are disposed.
     /// </summary>
     [System.AttributeUsage(System.AttributeTargets.Assembly)]
     internal sealed class DisposeFolderWatchersAttribute : Xunit.Sdk.BeforeAfterTestAttribute
@@ -69,16 +69,23 @@ namespace AppUI.Tests
             typeof(elvezo.ViewModels.Tools.ProcessViewModel), typeof(elvezo.ViewModels.Tools.RenameViewModel),
             typeof(elvezo.ViewModels.LicenseWindowViewModel)
         };
+        private const System.Reflection.BindingFlags All = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+        private static readonly System.Collections.Generic.List<object> Seen = new();
 
-        public override void After(System.Reflection.MethodInfo methodUnderTest)
+        public override void Before(System.Reflection.MethodInfo methodUnderTest)
         {
-            const System.Reflection.BindingFlags all = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
+            var current = new System.Collections.Generic.List<object>();
             foreach (var type in Watching)
-                foreach (var instance in type.GetFields(all | System.Reflection.BindingFlags.Static))
+                foreach (var instance in type.GetFields(All | System.Reflection.BindingFlags.Static))
                     if (instance.FieldType == type && instance.GetValue(null) is { } owner)
-                        foreach (var field in type.GetFields(all | System.Reflection.BindingFlags.Instance))
-                            if (field.FieldType == typeof(System.IO.FileSystemWatcher))
-                                (field.GetValue(owner) as System.IO.FileSystemWatcher)?.Dispose();
+                        current.Add(owner);
+            foreach (var old in Seen)
+                if (!current.Contains(old))
+                    foreach (var field in old.GetType().GetFields(All | System.Reflection.BindingFlags.Instance))
+                        if (field.FieldType == typeof(System.IO.FileSystemWatcher))
+                            (field.GetValue(old) as System.IO.FileSystemWatcher)?.Dispose();
+            Seen.Clear();
+            Seen.AddRange(current);
         }
     }
 }
