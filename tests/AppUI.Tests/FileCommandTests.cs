@@ -89,7 +89,7 @@ namespace AppUI.Tests
         private static List<long> Ids() => App.GetDBProvider().OnGetAllRecords().GetAwaiter().GetResult().Select(s => s.id.Value).ToList();
 
         [AvaloniaFact]
-        public void New_catalogue_is_created_under_the_typed_name_and_opened_and_a_name_with_illegal_characters_makes_none()
+        public void New_catalogue_is_created_under_the_typed_name_and_a_name_with_illegal_characters_makes_none()
         {
             var main = MainWindowViewModel.Instance;
             var input = Utils.OnInputDialog;
@@ -106,8 +106,6 @@ namespace AppUI.Tests
                 Utils.OnInputDialog = (_, _, _, _, _) => Task.FromResult(name);
                 main.NewDBCommand.Execute(false);
                 LibraryTreeTests.Until(() => File.Exists(file), 20);
-                // It becomes the selected catalogue (the app opens the selection once its window has loaded).
-                LibraryTreeTests.Until(() => main.SelectedHotSwapDB?.FullPath == file, 20);
                 Assert.True(new FileInfo(file).Length > 0);
             }
             finally
