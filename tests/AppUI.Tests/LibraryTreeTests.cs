@@ -177,8 +177,9 @@ namespace AppUI.Tests
             }
             var played = results.SoundTable.Single();
             tree.AddPlayHistory(played);
-            Assert.Equal("Door creak.wav", tree.History.Children.First().Title);
-            tree.History.Children.RemoveAt(0);
+            // The history also holds what earlier tests played.
+            var entry = Assert.Single(tree.History.Children, c => c.Title == "Door creak.wav");
+            tree.History.Children.Remove(entry);
         }
 
         /// <summary>The selected result rows, as the results list holds them after a search of the catalogue.</summary>
