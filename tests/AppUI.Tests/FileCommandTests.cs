@@ -25,24 +25,19 @@ namespace AppUI.Tests
     {
         private readonly string _dir = Directory.CreateTempSubdirectory("appui-filecmd-").FullName;
         private readonly List<string> _said = new();
-        private readonly Func<InfoMessage, Task> _show;
+        private readonly IDisposable _hearing;
         private readonly TabStateEnum _tab = MainWindowViewModel.Instance.TabState;
         private static App App => (App)Avalonia.Application.Current;
 
         public FileCommandTests()
         {
             TransferCommandTests.MainWindowUp();
-            _show = Utils.OnShowMessage;
-            Utils.OnShowMessage = m =>
-            {
-                lock (_said) _said.Add(m.Title + " " + m.Message);
-                return _show?.Invoke(m) ?? Task.CompletedTask;
-            };
+            _hearing = LibraryTreeTests.Hear(_said);
         }
 
         public void Dispose()
         {
-            Utils.OnShowMessage = _show;
+            _hearing.Dispose();
             MainWindowViewModel.Instance.TabState = _tab;
             var results = ResultsViewModel.Instance;
             foreach (var r in results.SoundTable.Where(r => r.folder == _dir).ToList()) results.SoundTable.Remove(r);

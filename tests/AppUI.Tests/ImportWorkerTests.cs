@@ -26,7 +26,7 @@ namespace AppUI.Tests
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "appui-import-" + Guid.NewGuid().ToString("N"));
         private readonly List<string> _messages = new();
-        private readonly Func<InfoMessage, Task> _show = Utils.OnShowMessage;
+        private readonly IDisposable _hearing;
         private static App App => (App)Avalonia.Application.Current;
 
         public ImportWorkerTests()
@@ -37,16 +37,12 @@ namespace AppUI.Tests
                 MainLayoutTests.ShowMainView();
             App.SwitchDB(Path.Combine(_dir, "catalogue.db"));
             // The messages the app shows, seen as they go out.
-            Utils.OnShowMessage = m =>
-            {
-                lock (_messages) _messages.Add(m.Title + " " + m.Message);
-                return _show?.Invoke(m) ?? Task.CompletedTask;
-            };
+            _hearing = LibraryTreeTests.Hear(_messages);
         }
 
         public void Dispose()
         {
-            Utils.OnShowMessage = _show;
+            _hearing.Dispose();
             try
             {
                 App.SwitchDB(elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString);

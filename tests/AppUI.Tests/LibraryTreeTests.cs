@@ -103,6 +103,18 @@ namespace AppUI.Tests
             Dispatcher.UIThread.RunJobs();
         }
 
+        /// <summary>Notes each message the app shows ("title message") as it goes out; disposing puts the earlier handler back.</summary>
+        internal static IDisposable Hear(System.Collections.Generic.List<string> said)
+        {
+            var show = elvezo.Helper.Utils.OnShowMessage;
+            elvezo.Helper.Utils.OnShowMessage = m =>
+            {
+                lock (said) said.Add(m.Title + " " + m.Message);
+                return show?.Invoke(m) ?? Task.CompletedTask;
+            };
+            return System.Reactive.Disposables.Disposable.Create(() => elvezo.Helper.Utils.OnShowMessage = show);
+        }
+
         /// <summary>Answers the next Yes/No question the app asks with the given button, as the user would press it.</summary>
         internal static IDisposable Answer(bool yes, Action answered = null) =>
             Avalonia.Controls.Control.LoadedEvent.AddClassHandler<FluentAvalonia.UI.Controls.ContentDialog>((dialog, _) => Dispatcher.UIThread.Post(() =>

@@ -92,7 +92,7 @@ namespace AppUI.Tests
         private readonly string _prefix = "mdb" + Guid.NewGuid().ToString("N")[..8] + "-";
         private readonly string _outside = Path.Combine(Path.GetTempPath(), "appui-managedb-" + Guid.NewGuid().ToString("N"));
         private readonly List<string> _messages = new();
-        private readonly Func<InfoMessage, Task> _show;
+        private readonly IDisposable _hearing;
         private PickingMainWindow _window;
 
         /// <summary>The app's main window with its pickers, made on the test's UI thread on first use.</summary>
@@ -103,12 +103,7 @@ namespace AppUI.Tests
             Directory.CreateDirectory(_outside);
             // The app opens a chosen catalogue only once its main window has loaded.
             Main.IsInitializing = false;
-            _show = Utils.OnShowMessage;
-            Utils.OnShowMessage = m =>
-            {
-                lock (_messages) _messages.Add(m.Title + " " + m.Message);
-                return _show?.Invoke(m) ?? Task.CompletedTask;
-            };
+            _hearing = LibraryTreeTests.Hear(_messages);
         }
 
         public void Dispose()
@@ -120,7 +115,7 @@ namespace AppUI.Tests
             }
             finally
             {
-                Utils.OnShowMessage = _show;
+                _hearing.Dispose();
                 Main.IsInitializing = true;
                 _window?.Dispose();
                 foreach (var f in Directory.GetFiles(Utils.GetAppDatabasePath(), _prefix + "*", SearchOption.AllDirectories))

@@ -24,7 +24,7 @@ namespace AppUI.Tests
         private readonly string _dir = Directory.CreateTempSubdirectory("appui-xfercmd-").FullName;
         private readonly elvezoOptions _options = elvezoOptions.Instance;
         private readonly List<string> _said = new();
-        private readonly Func<InfoMessage, Task> _show;
+        private readonly IDisposable _hearing;
         private readonly (string, int, int, bool, int, bool, TabStateEnum) _saved;
         private readonly int _secondary = elvezoOptions.Instance.TargetAppsOption.IdxSecondaryDAW;
 
@@ -61,12 +61,7 @@ namespace AppUI.Tests
             _options.TransfersOption.IdxFileFormat = 0;
             t.IsUseLegacySpotting = false;
             // The messages the app shows, seen as they go out.
-            _show = Utils.OnShowMessage;
-            Utils.OnShowMessage = m =>
-            {
-                lock (_said) _said.Add(m.Title + " " + m.Message);
-                return _show?.Invoke(m) ?? Task.CompletedTask;
-            };
+            _hearing = LibraryTreeTests.Hear(_said);
         }
 
         public void Dispose()
@@ -75,7 +70,7 @@ namespace AppUI.Tests
             (_options.InfoStripOption.TransferPath, _options.TransfersOption.IdxFileFormat, t.IdxPrimaryDAW, t.IsSpotWithHandles,
                 t.IdxSpotWithHandles, t.IsUseLegacySpotting, MainWindowViewModel.Instance.TabState) = _saved;
             t.IdxSecondaryDAW = _secondary;
-            Utils.OnShowMessage = _show;
+            _hearing.Dispose();
             var main = MainWindowViewModel.Instance;
             main.IsSpotting = main.IsXfering = main.IsTransfering = false;
             ResultsViewModel.Instance.SelectedSounds = new();
