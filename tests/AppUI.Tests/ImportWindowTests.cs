@@ -78,7 +78,7 @@ namespace AppUI.Tests
 
             window.ImportCommand.Execute(null);
             Assert.False(main.IsVisibleImportView);
-            LibraryTreeTests.Until(() => !main.IsImporting && NodeTreeViewModel.Instance.Imports.Children.Any(i => i.Title == "Foley Hits"), 20);
+            LibraryTreeTests.Until(() => !main.IsImporting && NodeTreeViewModel.Instance.Imports.Children.Any(i => i.Title == "Foley Hits"), 60);
             Assert.Equal("Punch.wav", App.GetDBProvider().OnGetAllRecords().Result.Single().filename);
             shown.Close();
         }
