@@ -85,7 +85,7 @@ namespace AppUI.Tests
             vm.ProcessFileCopyQueue(transfer);
 
             var clock = Stopwatch.StartNew();
-            while ((vm.IsTransfering || transfer.writer.IsRunning) && clock.Elapsed < TimeSpan.FromSeconds(15))
+            while ((vm.IsTransfering || transfer.writer.IsRunning) && clock.Elapsed < TimeSpan.FromSeconds(30))
             {
                 Dispatcher.UIThread.RunJobs();
                 System.Threading.Thread.Sleep(20);

@@ -83,7 +83,7 @@ namespace AppUI.Tests
 
         private static List<long> Ids() => App.GetDBProvider().OnGetAllRecords().GetAwaiter().GetResult().Select(s => s.id.Value).ToList();
 
-        [AvaloniaFact(Skip = "Fails at times in CI: the new catalogue is activated by a callback that under load comes after the test has ended and removed the file")]
+        [AvaloniaFact]
         public void New_catalogue_is_created_under_the_typed_name_and_a_name_with_illegal_characters_makes_none()
         {
             var main = MainWindowViewModel.Instance;
@@ -100,7 +100,8 @@ namespace AppUI.Tests
 
                 Utils.OnInputDialog = (_, _, _, _, _) => Task.FromResult(name);
                 main.NewDBCommand.Execute(false);
-                LibraryTreeTests.Until(() => File.Exists(file), 20);
+                // The new catalogue is made and then activated by a callback; the test goes back only after that.
+                LibraryTreeTests.Until(() => File.Exists(file) && main.SelectedHotSwapDB?.FullPath == file && main.SelectedHotSwapDB.IsOpened, 60);
                 Assert.True(new FileInfo(file).Length > 0);
             }
             finally
@@ -108,7 +109,7 @@ namespace AppUI.Tests
                 Utils.OnInputDialog = input;
                 // Back to the catalogue the app had open, as picking it in the catalogue box does.
                 main.ProcessHotSwapDBBox(before);
-                LibraryTreeTests.Until(() => main.SelectedHotSwapDB?.FullPath == before, 20);
+                LibraryTreeTests.Until(() => main.SelectedHotSwapDB?.FullPath == before && main.SelectedHotSwapDB.IsOpened, 60);
                 Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
                 foreach (var f in Directory.GetFiles(Utils.GetAppDatabasePath(), name + "*")) File.Delete(f);
             }
@@ -219,7 +220,7 @@ namespace AppUI.Tests
             using (LibraryTreeTests.Answer(yes: true))
             {
                 main.RemoveOfflineRecordsCommand.Execute(null);
-                LibraryTreeTests.Until(() => Said("records removed from the database"), 20);
+                LibraryTreeTests.Until(() => Said("records removed from the database"), 60);
             }
             var ids = Ids();
             Assert.Contains(rows[0].id.Value, ids);
@@ -242,7 +243,7 @@ namespace AppUI.Tests
             {
                 results.SelectedSounds = new() { rows[0] };
                 main.ShowFolderContentsCommand.Execute(null);
-                LibraryTreeTests.Until(() => results.SoundTable.Count == 2 && results.SoundTable.All(s => s.folder == Path.Combine(_dir, "Doors")), 20);
+                LibraryTreeTests.Until(() => results.SoundTable.Count == 2 && results.SoundTable.All(s => s.folder == Path.Combine(_dir, "Doors")), 60);
                 Assert.Equal(new[] { "creak.wav", "slam.wav" }, results.SoundTable.Select(s => s.filename).OrderBy(n => n));
 
                 main.SelectAllRecordsCommand.Execute(null);

@@ -47,7 +47,7 @@ namespace AppUI.Tests
             {
                 App.SwitchDB(elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString);
                 NodeTreeViewModel.Instance.ReadImports();
-                LibraryTreeTests.Until(() => NodeTreeViewModel.Instance.Imports.Children.All(i => i.Title != "Library"), 20);
+                LibraryTreeTests.Until(() => NodeTreeViewModel.Instance.Imports.Children.All(i => i.Title != "Library"), 60);
             }
             finally
             {
@@ -93,7 +93,7 @@ namespace AppUI.Tests
             window.IsNewImport = true;
             window.ImportCommand.Execute(null);
             var tree = NodeTreeViewModel.Instance;
-            LibraryTreeTests.Until(() => !MainWindowViewModel.Instance.IsImporting && tree.Imports.Children.Any(i => i.Title == "Library"), 20);
+            LibraryTreeTests.Until(() => !MainWindowViewModel.Instance.IsImporting && tree.Imports.Children.Any(i => i.Title == "Library"), 60);
 
             var rows = App.GetDBProvider().OnGetAllRecords().Result.OrderBy(s => s.filename).ToList();
             Assert.Equal(new[] { "Door slam.wav", "Rain light.wav" }, rows.Select(s => s.filename));
@@ -108,13 +108,13 @@ namespace AppUI.Tests
             {
                 // Nothing changed on disk: the rescan says so and adds nothing.
                 import.RescanCommand.Execute(null);
-                LibraryTreeTests.Until(() => Shown("no changes"), 20);
+                LibraryTreeTests.Until(() => Shown("no changes"), 60);
                 Assert.Equal(2, App.GetDBProvider().OnGetAllRecords().Result.Count);
 
                 // One new file: the worker runs as a rescan of only that file.
                 WriteWav(Path.Combine(library, "Doors", "Door knock.wav"), 1, 44100, 16, 0.1);
                 import.RescanCommand.Execute(null);
-                LibraryTreeTests.Until(() => Shown("Import Rescan Completed:") && !MainWindowViewModel.Instance.IsImporting, 20);
+                LibraryTreeTests.Until(() => Shown("Import Rescan Completed:") && !MainWindowViewModel.Instance.IsImporting, 60);
             }
             Assert.True(Shown("Imported 1 from 1 files"));
             Assert.Equal(new[] { "Door knock.wav", "Door slam.wav", "Rain light.wav" },

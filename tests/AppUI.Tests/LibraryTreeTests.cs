@@ -91,7 +91,7 @@ namespace AppUI.Tests
         }
 
         /// <summary>Runs the UI thread's queue until the condition holds (the tree's readers and searches finish off it).</summary>
-        internal static void Until(Func<bool> done, int seconds = 10)
+        internal static void Until(Func<bool> done, int seconds = 30)
         {
             var end = DateTime.Now.AddSeconds(seconds);
             while (!done())
@@ -326,7 +326,7 @@ namespace AppUI.Tests
                 doors.RescanCommand.Execute(null);
                 // The import worker's end reads the imports into the tree again (the catalogue is read only then:
                 // a read while the worker writes would share its connection).
-                Until(() => !tree.Imports.Children.Contains(doors) && tree.Imports.Children.Count == 2, 20);
+                Until(() => !tree.Imports.Children.Contains(doors) && tree.Imports.Children.Count == 2, 60);
             }
             Assert.Equal(new[] { "Door knock.wav", "Door slam.wav" }, ImportFiles(cat, doorsId));
             doors = (ImportItem)tree.Imports.Children.Single(i => i.Title == "Doors");
@@ -413,7 +413,7 @@ namespace AppUI.Tests
                 // listed to all, the shop's purchases (none: unpaid) from the paid catalogue.
                 var load = typeof(LicenseWindowViewModel).GetMethod("LoadCloudPackItems", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                 var run = Task.Run(() => load.Invoke(LicenseWindowViewModel.Instance, new object[] { "12" }));
-                Until(() => run.IsCompleted, 20);
+                Until(() => run.IsCompleted, 60);
                 Until(() => tree.CloudPacks.Children.Count > 0);
                 var free = (CloudPackItem)Assert.Single(tree.CloudPacks.Children);
                 Assert.Equal(("XY-000", "Xyz Audio", "Free", "Free sampler"), (free.SKU, free.Title, free.Price, free.Description));

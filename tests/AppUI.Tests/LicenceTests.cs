@@ -19,7 +19,7 @@ namespace AppUI.Tests
             List<elvezo.License.License> found = null;
             vm.FirstCheckLicense(licences => found = licences);
             var clock = Stopwatch.StartNew();
-            while (found == null && clock.Elapsed < TimeSpan.FromSeconds(15))
+            while (found == null && clock.Elapsed < TimeSpan.FromSeconds(30))
             {
                 Dispatcher.UIThread.RunJobs();
                 System.Threading.Thread.Sleep(20);

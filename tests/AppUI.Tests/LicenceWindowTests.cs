@@ -104,7 +104,7 @@ namespace AppUI.Tests
 
             vm.AgreeCommand.Execute(null);
             var clock = Stopwatch.StartNew();
-            while (closed == 0 && clock.Elapsed < TimeSpan.FromSeconds(10))
+            while (closed == 0 && clock.Elapsed < TimeSpan.FromSeconds(30))
             {
                 Dispatcher.UIThread.RunJobs();
                 System.Threading.Thread.Sleep(20);

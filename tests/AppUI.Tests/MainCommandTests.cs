@@ -16,7 +16,7 @@ namespace AppUI.Tests
     /// <summary>The main window view model's commands, the ones the main menu and its keys are bound to.</summary>
     public class MainCommandTests
     {
-        private static void RunUntil(Func<bool> done, int ms = 5000)
+        private static void RunUntil(Func<bool> done, int ms = 15000)
         {
             var end = DateTime.Now.AddMilliseconds(ms);
             while (!done() && DateTime.Now < end)

@@ -150,7 +150,7 @@ namespace AppUI.Tests
             int said;
             lock (_messages) said = _messages.Count(m => m.Contains("is now activated"));
             open();
-            LibraryTreeTests.Until(() => Active() == path && Main.SelectedHotSwapDB?.IsOpened == true && Shown("is now activated", said + 1), 20);
+            LibraryTreeTests.Until(() => Active() == path && Main.SelectedHotSwapDB?.IsOpened == true && Shown("is now activated", said + 1), 60);
         }
 
         /// <summary>Makes the catalogue the active one as the page's Activate button does.</summary>
@@ -287,7 +287,7 @@ namespace AppUI.Tests
             using (LibraryTreeTests.Answer(yes: true))
             {
                 Page.ManagedCommandButtonCommand.Execute(ManageDbCommand.BackupDatabase);
-                LibraryTreeTests.Until(() => File.Exists(copy) && !Main.IsVisibleProgressDialog, 20);
+                LibraryTreeTests.Until(() => File.Exists(copy) && !Main.IsVisibleProgressDialog, 60);
             }
             Assert.Equal(2L, Scalar(copy, "Select count(*) From sound"));
         }
@@ -303,7 +303,7 @@ namespace AppUI.Tests
             using (LibraryTreeTests.Answer(yes: true))
             {
                 Page.ManagedCommandButtonCommand.Execute(ManageDbCommand.ClearRecords);
-                LibraryTreeTests.Until(() => Shown("All Local Records Removed"), 20);
+                LibraryTreeTests.Until(() => Shown("All Local Records Removed"), 60);
             }
             Assert.Equal(0L, Scalar(db.FullPath, "Select count(*) From sound"));
             Assert.Equal(db.FullPath, Active());
@@ -332,7 +332,7 @@ namespace AppUI.Tests
             using (LibraryTreeTests.Answer(yes: true))
             {
                 indexing.Children.Single(i => i.Label == "Rebuild Indexes").Command.Execute(null);
-                LibraryTreeTests.Until(() => Shown("Database Index Rebuild Completed"), 20);
+                LibraryTreeTests.Until(() => Shown("Database Index Rebuild Completed"), 60);
             }
             Assert.Equal(1L, Scalar(db.FullPath, found));
         }

@@ -105,7 +105,7 @@ namespace AppUI.Tests
                 taglist.AddTag();
                 main.TabState = TabStateEnum.TagList;
                 main.CopyTagFileCommand.Execute(null);
-                LibraryTreeTests.Until(() => Directory.GetFiles(transfer, "*.wav").Length == 2, 15);
+                LibraryTreeTests.Until(() => Directory.GetFiles(transfer, "*.wav").Length == 2, 60);
                 Assert.Equal(new[] { "car-horn.wav", "door-slam.wav" }, Directory.GetFiles(transfer, "*.wav").Select(Path.GetFileName).OrderBy(f => f));
             }
             finally

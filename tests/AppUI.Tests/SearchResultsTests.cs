@@ -54,7 +54,7 @@ namespace AppUI.Tests
             return dir;
         }
 
-        internal static async Task Until(Func<bool> done, int ms = 3000)
+        internal static async Task Until(Func<bool> done, int ms = 10000)
         {
             for (int i = 0; i < ms / 10 && !done(); i++)
             {
@@ -150,7 +150,7 @@ namespace AppUI.Tests
                 Directory.Delete(dir, true);
             }
         }
-        [AvaloniaFact(Skip = "Fails at times in CI: its file writes run on into the next test's app, which then fails at its start")]
+        [AvaloniaFact]
         public async Task Details_edit_of_a_sound_reaches_the_catalogue_and_the_file()
         {
             var results = ResultsViewModel.Instance;

@@ -50,6 +50,13 @@ namespace AppUI.Tests
             // ReactiveUI runs as in the app (UseReactiveUI's UI-thread scheduler), not in its test-runner mode.
             Splat.ModeDetector.OverrideModeDetector(new AppMode());
 
+            // Each test sets the headless platform up anew; a worker of an earlier test's app that asks for the UI dispatcher
+            // before the platform is set up gets one running on this same loop, not one that can't run (PushFrame throws).
+            const System.Reflection.BindingFlags any = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            object root = typeof(AvaloniaLocator).GetProperty("CurrentMutable", any)!.GetValue(null)!;
+            object bind = typeof(AvaloniaLocator).GetMethod("Bind", any)!.MakeGenericMethod(typeof(Avalonia.Threading.IDispatcherImpl)).Invoke(root, null)!;
+            var loop = new Avalonia.Controls.Platform.ManagedDispatcherImpl(null);
+            bind.GetType().GetMethod("ToConstant", any)!.MakeGenericMethod(loop.GetType()).Invoke(bind, new object[] { loop });
             elvezo.Helper.Utils.Init();
             elvezo.Models.elvezoOptions.Instance.ReadOptions();
             return AppBuilder.Configure<elvezo.App>().UseReactiveUI().UseHeadless(new AvaloniaHeadlessPlatformOptions());

@@ -144,7 +144,7 @@ namespace AppUI.Tests
             var main = MainWindowViewModel.Instance;
             bool started = false;
             command();
-            LibraryTreeTests.Until(() => (started |= main.IsTransfering) && !main.IsTransfering, 20);
+            LibraryTreeTests.Until(() => (started |= main.IsTransfering) && !main.IsTransfering, 60);
             // The writer's end and the host hand-off are posted to the UI thread.
             LibraryTreeTests.Until(() => true);
             System.Threading.Thread.Sleep(200);
@@ -200,7 +200,7 @@ namespace AppUI.Tests
             Transfer(() => main.SpotToTrackCommand.Execute(false));
 
             // The new SDK takes a copy: the render goes to the app's temp folder and is imported from there.
-            LibraryTreeTests.Until(() => Said("Pro Tools Spot Failed:"), 10);
+            LibraryTreeTests.Until(() => Said("Pro Tools Spot Failed:"), 60);
             Assert.True(Said("Pro Tools is not running (no host connection)"));
             Assert.Contains(Directory.GetFiles(main.appDataTemp, "slam*.wav"), f => File.GetLastWriteTime(f) >= before.AddSeconds(-1));
             Assert.False(main.IsSpotting);
@@ -224,7 +224,7 @@ namespace AppUI.Tests
             Assert.True(_options.TargetAppsOption.IsSpotWithHandles);
             Transfer(() => main.SpotToTrackFromTagCommand.Execute(null));
 
-            LibraryTreeTests.Until(() => Said("Pro Tools Spot Failed:"), 10);
+            LibraryTreeTests.Until(() => Said("Pro Tools Spot Failed:"), 60);
             var render = Directory.GetFiles(main.appDataTemp, "thunder*.wav").Where(f => File.GetLastWriteTime(f) >= before.AddSeconds(-1)).ToList();
             // The handles take the region's start back to 0 and its end on by twice the handle: 0 to 2.5 s.
             Assert.Equal(2.5, Seconds(Assert.Single(render)), 1);
@@ -241,7 +241,7 @@ namespace AppUI.Tests
 
             Transfer(() => main.XferToPoolCommand.Execute(false));
 
-            LibraryTreeTests.Until(() => Said("RPI Plugin NOT Running!"), 10);
+            LibraryTreeTests.Until(() => Said("RPI Plugin NOT Running!"), 60);
             Assert.StartsWith("creak", Assert.Single(Out("*.wav")));
         }
 
@@ -255,7 +255,7 @@ namespace AppUI.Tests
             ResultsViewModel.Instance.SelectedSounds = new() { Sound("bell.wav") };
 
             main.SpotToTrackCommand.Execute(false);
-            LibraryTreeTests.Until(() => Said("No Target App Selected:"), 10);
+            LibraryTreeTests.Until(() => Said("No Target App Selected:"), 60);
             Assert.Empty(Out());
             Assert.False(main.IsSpotting);
         }

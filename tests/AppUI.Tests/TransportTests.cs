@@ -31,7 +31,7 @@ namespace AppUI.Tests
                 player.Play(path);
                 Assert.True(player.IsPlaying());
                 long start = Bass.BASS_ChannelGetPosition(player.Streams[0]);
-                await SearchResultsTests.Until(() => Bass.BASS_ChannelGetPosition(player.Streams[0]) > start, 1000);
+                await SearchResultsTests.Until(() => Bass.BASS_ChannelGetPosition(player.Streams[0]) > start, 10000);
                 Assert.True(Bass.BASS_ChannelGetPosition(player.Streams[0]) > start);
 
                 // The strip's volume is the player's mixer volume.
@@ -95,28 +95,28 @@ namespace AppUI.Tests
                 main.bSearched = true;
                 main.SelectedSounds = new() { new SoundViewModel(new Sound { id = -1, folder = dir, filename = "leftonly.wav", path = path, channels = 2, sample_rate = 44100, bit_depth = 16, length = 3 }) };
                 player.Play(path);
-                await SearchResultsTests.Until(() => Peaks(player.Mixer)[0] > 0.1f, 2000);
+                await SearchResultsTests.Until(() => Peaks(player.Mixer)[0] > 0.1f, 5000);
                 Assert.True(Peaks(player.Mixer)[0] > 0.1f);
 
                 // Mute channel 1: the player's matrix drops it and the waveform dims it.
                 qap.chkMute01 = true;
                 Assert.Contains(1, WaveformTimeline.Instance.waveformCanvas.dimSelChannels);
-                await SearchResultsTests.Until(() => Peaks(player.Mixer)[0] == 0, 2000);
+                await SearchResultsTests.Until(() => Peaks(player.Mixer)[0] == 0, 5000);
                 Assert.Equal(new[] { 0f, 0f }, Peaks(player.Mixer));
 
                 // Unmute: back on the left.
                 qap.chkMute01 = false;
                 Assert.DoesNotContain(1, WaveformTimeline.Instance.waveformCanvas.dimSelChannels);
-                await SearchResultsTests.Until(() => Peaks(player.Mixer)[0] > 0.1f, 2000);
+                await SearchResultsTests.Until(() => Peaks(player.Mixer)[0] > 0.1f, 5000);
                 Assert.True(Peaks(player.Mixer)[0] > 0.1f);
 
                 // Solo channel 2 (the silent one): nothing else is heard. Solo channel 1: it plays on both outputs.
                 qap.radioSolo02 = true;
                 Assert.Equal(2, main.iSoloed);
-                await SearchResultsTests.Until(() => Peaks(player.Mixer)[0] == 0, 2000);
+                await SearchResultsTests.Until(() => Peaks(player.Mixer)[0] == 0, 5000);
                 Assert.Equal(new[] { 0f, 0f }, Peaks(player.Mixer));
                 qap.radioSolo01 = true;
-                await SearchResultsTests.Until(() => Peaks(player.Mixer)[1] > 0.1f, 2000);
+                await SearchResultsTests.Until(() => Peaks(player.Mixer)[1] > 0.1f, 5000);
                 Assert.All(Peaks(player.Mixer), p => Assert.True(p > 0.1f));
             }
             finally

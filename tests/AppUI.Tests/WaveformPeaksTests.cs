@@ -58,7 +58,7 @@ namespace AppUI.Tests
             MyWaveForm.Instance = null;
             Assert.True(WaveformEngine.Instance.OpenFile(path, false, false, false, false));
             var clock = Stopwatch.StartNew();
-            while (!File.Exists(cache) && clock.Elapsed < TimeSpan.FromSeconds(10))
+            while (!File.Exists(cache) && clock.Elapsed < TimeSpan.FromSeconds(30))
             {
                 Dispatcher.UIThread.RunJobs();
                 System.Threading.Thread.Sleep(20);
