@@ -130,7 +130,7 @@ namespace AppUI.Tests
         private static string Active() => ((DBProvider)App.GetDBProvider()).GetSqliteConnection().DataSource;
 
         /// <summary>A new catalogue in the app's databases folder, made as Create New Database makes it, once the page lists it.</summary>
-        private HotSwapDBViewModel Make(string name)
+        internal HotSwapDBViewModel Make(string name)
         {
             // The main view as the app shows it (the tree and results an opened catalogue is read into); it stays open.
             if (InfoStripViewModel.Instance == null)
@@ -154,7 +154,7 @@ namespace AppUI.Tests
         }
 
         /// <summary>Makes the catalogue the active one as the page's Activate button does.</summary>
-        private void Activate(HotSwapDBViewModel db)
+        internal void Activate(HotSwapDBViewModel db)
         {
             Page.SelectedTabIndex = 0;
             Page.SelectedLocalDB = db;
@@ -162,7 +162,7 @@ namespace AppUI.Tests
         }
 
         /// <summary>Records for the named files written into the active catalogue as the import worker writes them: the records, an import, their links.</summary>
-        private void AddSounds(params string[] files)
+        internal void AddSounds(params string[] files)
         {
             var db = App.GetDBProvider();
             long first = db.GetSoundMaxId().Result + 1;
@@ -175,7 +175,7 @@ namespace AppUI.Tests
         }
 
         /// <summary>One value read from a catalogue file on a connection of its own.</summary>
-        private static object Scalar(string path, string sql)
+        internal static object Scalar(string path, string sql)
         {
             using var conn = new SqliteConnection($"Data Source={path};Pooling=False;Mode=ReadOnly");
             conn.Open();
@@ -184,7 +184,7 @@ namespace AppUI.Tests
             return cmd.ExecuteScalar();
         }
 
-        private bool Shown(string text, int times = 1)
+        internal bool Shown(string text, int times = 1)
         {
             lock (_messages) return _messages.Count(m => m.Contains(text)) >= times;
         }

@@ -637,6 +637,10 @@ namespace elvezo.MenuBinding
             list.Add(new MenuItemSeparatorModel());
 
             list.Add(Database_Manage_Database);
+            list.Add(Database_Rename_Current_Database);
+            list.Add(Database_Delete_Current_Database);
+            list.Add(Database_Clear_All_Records_In_Current_Database);
+            list.Add(Database_Upload_Database_To_Server);
 
             list.Add(new MenuItemSeparatorModel());
 

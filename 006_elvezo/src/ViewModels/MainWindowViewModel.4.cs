@@ -709,7 +709,6 @@ namespace elvezo.ViewModels
             MainMenuService.Instance.Database_Delete_Current_Database.Command = ReactiveCommand.Create(() => CurrentDB().DeleteDBCommand.Execute(null));
             MainMenuService.Instance.Database_Upload_Database_To_Server.Command = ReactiveCommand.Create(() => CurrentDB().ShareCommand.Execute(null));
             MainMenuService.Instance.Database_Clear_All_Records_In_Current_Database.Command = ReactiveCommand.Create(() => CurrentDB().ManagedCommandButtonCommand.Execute(ManageDbCommand.ClearRecords));
-            MainMenuService.Instance.Database_Refresh_UCS_Template_Metadata.Command = ReactiveCommand.Create(() => CurrentDB().ManagedCommandButtonCommand.Execute(ManageDbCommand.RefreshUcs));
             MainMenuService.Instance.Database_Indexing_Rebuild_Indexes.Command = ReactiveCommand.Create(() => CurrentDB().ManagedCommandButtonCommand.Execute(ManageDbCommand.RebuildIndexes));
 
             ImportFilesCommand = ReactiveUI.ReactiveCommand.Create(() => ImportFiles());
