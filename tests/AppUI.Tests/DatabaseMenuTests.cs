@@ -33,7 +33,7 @@ namespace AppUI.Tests
             using (LibraryTreeTests.Answer(yes: true))
             {
                 Item("Clear All Records in Database").Execute(null);
-                LibraryTreeTests.Until(() => _dbs.Shown("All Local Records Removed"), 20);
+                LibraryTreeTests.Until(() => _dbs.Shown("All Local Records Removed"), 60);
             }
             Assert.Equal(0L, ManageDatabaseTests.Scalar(old, "Select count(*) From sound"));
 

@@ -91,6 +91,8 @@ namespace AppUI.Tests
             string before = elvezoOptions.Instance.MainOption.LastDBItem.FullPath;
             string name = "Foley " + Guid.NewGuid().ToString("N")[..6];
             string file = Path.Combine(Utils.GetAppDatabasePath(), name + ".db");
+            // The app opens a chosen catalogue only once its main window has loaded.
+            main.IsInitializing = false;
             try
             {
                 Utils.OnInputDialog = (_, _, _, _, _) => Task.FromResult("bad:name?");
@@ -110,6 +112,7 @@ namespace AppUI.Tests
                 // Back to the catalogue the app had open, as picking it in the catalogue box does.
                 main.ProcessHotSwapDBBox(before);
                 LibraryTreeTests.Until(() => main.SelectedHotSwapDB?.FullPath == before && main.SelectedHotSwapDB.IsOpened, 60);
+                main.IsInitializing = true;
                 Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
                 foreach (var f in Directory.GetFiles(Utils.GetAppDatabasePath(), name + "*")) File.Delete(f);
             }

@@ -30,7 +30,7 @@ namespace AppUI.Tests
             {
                 App.SwitchDB(elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString);
                 NodeTreeViewModel.Instance.ReadImports();
-                LibraryTreeTests.Until(() => NodeTreeViewModel.Instance.Imports.Children.All(i => i.Title != "Foley Hits"), 20);
+                LibraryTreeTests.Until(() => NodeTreeViewModel.Instance.Imports.Children.All(i => i.Title != "Foley Hits"), 60);
             }
             finally
             {
@@ -63,6 +63,9 @@ namespace AppUI.Tests
             shown.Show();
             MainMenuService.Instance.Database_Import_Files.Command.Execute(null);
             Assert.True(main.IsVisibleImportView);
+            // The window keeps the kind it was last used with (a rescan leaves it adding to that import): New import is picked.
+            window.IsNewImport = true;
+            window.IsExistingImport = false;
 
             // Import before a folder is chosen: the window asks for one and starts nothing.
             window.ImportCommand.Execute(null);

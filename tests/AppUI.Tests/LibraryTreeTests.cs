@@ -188,10 +188,11 @@ namespace AppUI.Tests
                 SearchBarViewModel.Instance.SearchWord = "";
             }
             var played = results.SoundTable.Single();
+            // What earlier tests played goes first: the history knows a sound by its record id, which another catalogue's sound may share.
+            tree.History.Children.Clear();
             tree.AddPlayHistory(played);
-            // The history also holds what earlier tests played.
-            var entry = Assert.Single(tree.History.Children, c => c.Title == "Door creak.wav");
-            tree.History.Children.Remove(entry);
+            Assert.Equal("Door creak.wav", Assert.Single(tree.History.Children).Title);
+            tree.History.Children.Clear();
         }
 
         /// <summary>The selected result rows, as the results list holds them after a search of the catalogue.</summary>
