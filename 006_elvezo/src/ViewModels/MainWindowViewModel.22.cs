@@ -733,6 +733,7 @@ public partial class MainWindowViewModel : ReactiveObject
     {
         soundPlayer.Pause();
         ImportWindowViewModel importWindowViewModel = ImportWindowViewModel.Instance;
+        importWindowViewModel.SubClear();
         importWindowViewModel.Clear();
         importWindowViewModel.CloseAction += () =>
         {
