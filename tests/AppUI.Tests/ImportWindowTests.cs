@@ -61,12 +61,11 @@ namespace AppUI.Tests
             // The import view the main window holds (it focuses the name field once shown).
             var shown = new Avalonia.Controls.Window { Content = new elvezo.Views.Tools.ImportView() };
             shown.Show();
-            // A rescan before leaves the window adding its new files to that import; the menu opens it for a new import.
-            window.IsRescan = true;
-            window.IsNewImport = false;
-            window.IsExistingImport = true;
             MainMenuService.Instance.Database_Import_Files.Command.Execute(null);
             Assert.True(main.IsVisibleImportView);
+            // The window keeps the kind it was last used with (a drop on an import adds to that import): New import is picked.
+            window.IsNewImport = true;
+            window.IsExistingImport = false;
 
             // Import before a folder is chosen: the window asks for one and starts nothing.
             window.ImportCommand.Execute(null);

@@ -327,7 +327,9 @@ namespace AppUI.Tests
                 doors.RescanCommand.Execute(null);
                 // The import worker's end reads the imports into the tree again (the catalogue is read only then:
                 // a read while the worker writes would share its connection).
-                Until(() => !tree.Imports.Children.Contains(doors) && tree.Imports.Children.Count == 2, 60);
+                // The rescan's worker imports the new file after the missing one is dropped; its end resets the import window.
+                Until(() => !tree.Imports.Children.Contains(doors) && tree.Imports.Children.Count == 2 && !ImportWindowViewModel.Instance.IsRescan
+                    && (long)ManageDatabaseTests.Scalar(Path.Combine(cat.Folder, "catalogue.db"), "Select count(*) From sound Where filename = 'Door knock.wav'") == 1, 60);
             }
             Assert.Equal(new[] { "Door knock.wav", "Door slam.wav" }, ImportFiles(cat, doorsId));
             doors = (ImportItem)tree.Imports.Children.Single(i => i.Title == "Doors");

@@ -733,7 +733,6 @@ public partial class MainWindowViewModel : ReactiveObject
     {
         soundPlayer.Pause();
         ImportWindowViewModel importWindowViewModel = ImportWindowViewModel.Instance;
-        importWindowViewModel.SubClear();
         importWindowViewModel.Clear();
         importWindowViewModel.CloseAction += () =>
         {
