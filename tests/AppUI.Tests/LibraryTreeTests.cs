@@ -329,7 +329,8 @@ namespace AppUI.Tests
                 // a read while the worker writes would share its connection).
                 // The rescan's worker imports the new file after the missing one is dropped; its end resets the import window.
                 Until(() => !tree.Imports.Children.Contains(doors) && tree.Imports.Children.Count == 2 && !ImportWindowViewModel.Instance.IsRescan
-                    && (long)ManageDatabaseTests.Scalar(Path.Combine(cat.Folder, "catalogue.db"), "Select count(*) From sound Where filename = 'Door knock.wav'") == 1, 60);
+                    && (long)ManageDatabaseTests.Scalar(Path.Combine(cat.Folder, "catalogue.db"),
+                        $"Select count(*) From imports_sound i Join sound s On s.id = i.idSound Where s.filename = 'Door knock.wav' And i.idImport = {doorsId}") > 0, 60);
             }
             Assert.Equal(new[] { "Door knock.wav", "Door slam.wav" }, ImportFiles(cat, doorsId));
             doors = (ImportItem)tree.Imports.Children.Single(i => i.Title == "Doors");
