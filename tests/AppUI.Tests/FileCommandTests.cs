@@ -60,12 +60,7 @@ namespace AppUI.Tests
             {
                 string path = Path.Combine(_dir, name);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                using (var w = new BinaryWriter(File.Create(path)))
-                {
-                    w.Write("RIFF"u8.ToArray()); w.Write(36 + 4800); w.Write("WAVE"u8.ToArray());
-                    w.Write("fmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(24000); w.Write(48000); w.Write((short)2); w.Write((short)16);
-                    w.Write("data"u8.ToArray()); w.Write(4800); w.Write(new byte[4800]);
-                }
+                WaveformEditTests.WriteWav(path, new short[2400], 24000, 1);
                 db.AddSound(new Sound
                 {
                     folder = Path.GetDirectoryName(path), filename = Path.GetFileName(path), path = path, description = name, sample_rate = 24000,

@@ -46,13 +46,7 @@ namespace AppUI.Tests
             App.SwitchDB(Path.Combine(_dir, "catalogue.db"));
             string folder = Path.Combine(_dir, "Foley Hits");
             Directory.CreateDirectory(folder);
-            const int rate = 22050;
-            using (var w = new BinaryWriter(File.Create(Path.Combine(folder, "Punch.wav"))))
-            {
-                w.Write("RIFF"u8.ToArray()); w.Write(36 + rate * 2); w.Write("WAVE"u8.ToArray());
-                w.Write("fmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
-                w.Write("data"u8.ToArray()); w.Write(rate * 2); w.Write(new byte[rate * 2]);
-            }
+            WaveformEditTests.WriteWav(Path.Combine(folder, "Punch.wav"), new short[22050], 22050, 1);
             File.SetLastWriteTime(Path.Combine(folder, "Punch.wav"), DateTime.Now.AddMinutes(-1));
             var main = MainWindowViewModel.Instance;
             var window = ImportWindowViewModel.Instance;

@@ -90,13 +90,7 @@ namespace AppUI.Tests
         {
             string path = Path.Combine(_dir, name);
             int frames = (int)(48000 * seconds);
-            using (var w = new BinaryWriter(File.Create(path)))
-            {
-                w.Write("RIFF"u8.ToArray()); w.Write(36 + frames * 2); w.Write("WAVE"u8.ToArray());
-                w.Write("fmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(48000); w.Write(96000); w.Write((short)2); w.Write((short)16);
-                w.Write("data"u8.ToArray()); w.Write(frames * 2);
-                for (int i = 0; i < frames; i++) w.Write((short)(Math.Sin(i * 0.03) * 9000));
-            }
+            WaveformEditTests.WriteWav(path, Enumerable.Range(0, frames).Select(i => (short)(Math.Sin(i * 0.03) * 9000)).ToArray(), 48000, 1);
             var db = ((elvezo.App)Avalonia.Application.Current).GetDBProvider();
             db.BeginTransaction();
             db.AddSound(new Sound
