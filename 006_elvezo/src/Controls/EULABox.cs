@@ -23,8 +23,9 @@ namespace elvezo.Controls
             {
                 try
                 {
-                    // Push the current bounds into the driver, then size the control to its measured height.
-                    RichTextDriver.Bounds = this.Bounds;
+                    // Push the control's own area (its origin, not its place in the parent) into the driver, then
+                    // size the control to its measured height.
+                    RichTextDriver.Bounds = new Rect(this.Bounds.Size);
                     var measured = RichTextDriver.MeasuredHeight;
                     this.Height = measured + 20f;
                 }

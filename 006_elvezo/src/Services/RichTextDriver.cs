@@ -20,6 +20,9 @@ public class RichTextDriver : ICustomDrawOperation
     
     float _measuredHeight = 0;
 
+    // The text colour on the dark background the driver clears to.
+    static readonly SKColor TextColor = new SKColor((uint)(System.Drawing.Color.FromArgb(175, 255, 255, 255)).ToArgb());
+
     private string _xml = string.Empty;
     
     public float Scale = 1;
@@ -124,6 +127,7 @@ public class RichTextDriver : ICustomDrawOperation
             FontFamily = fontFamily, 
             FontSize = 18 * Scale, 
             LineHeight = 1.0f,
+            TextColor = TextColor,
         };
         
         while (xRoot != null)
@@ -131,7 +135,7 @@ public class RichTextDriver : ICustomDrawOperation
             if (xRoot.Name == "rtfVisualText") 
             {
                 string strText = "";
-                var style = new Style();
+                var style = new Style() { TextColor = TextColor };
 
                 var txtNode = xRoot.SelectSingleNode(".//text");
                 if (txtNode != null)
@@ -161,10 +165,10 @@ public class RichTextDriver : ICustomDrawOperation
                             var gFg = (fgKolorNode.SelectSingleNode(".//green")?.InnerText)!;
                             var bFg = (fgKolorNode.SelectSingleNode(".//blue")?.InnerText)!;
                             
-                            // Text with a foreground colour is drawn white at alpha 175. The
+                            // Text with a foreground colour is drawn white at alpha 175, as plain text is. The
                             // stored values are still parsed, so a value outside 0 to 255 throws.
                             style.TextColor = new SKColor(byte.Parse(rFg), byte.Parse(gFg), byte.Parse(bFg), 255);
-                            style.TextColor = new SKColor((uint)(System.Drawing.Color.FromArgb(175, 255, 255, 255)).ToArgb());
+                            style.TextColor = TextColor;
                         }
 
                         var alignment = (fmtNode.SelectSingleNode(".//alignment")?.InnerText)!;

@@ -829,6 +829,8 @@ namespace elvezo.Models.NodeTree
                 if (!isAgree)
                 {
                     IsProcessing = false;
+                    IsShowHide = false;
+                    ProcessingTitle = Description;
                     completeAction?.Invoke(false, "no eula", false);
                 }
                 else

@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using elvezo.Controls;
+using elvezo.Models.NodeTree;
+using elvezo.ViewModels;
+using elvezo.ViewModels.Tools;
+using elvezo.Views.Tools;
+using SkiaSharp;
+
+namespace AppUI.Tests
+{
+    /// <summary>
+    /// The upload panel against the S3 stand-in, the generator panel against its web stand-in and the cloud-pack EULA
+    /// window, each started from its control in the app.
+    /// </summary>
+    public class UploadGeneratorTests
+    {
+        private static void Click(Control root, string content)
+        {
+            // Pressed and released with the mouse over its middle, as the user clicks it.
+            var button = root.GetVisualDescendants().OfType<Button>().Single(b => (b.Content as string) == content);
+            var window = (Window)TopLevel.GetTopLevel(button);
+            var at = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window).Value;
+            window.MouseDown(at, MouseButton.Left);
+            window.MouseUp(at, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        [AvaloniaFact]
+        public async Task Eula_text_is_drawn_light_inside_its_box_and_dont_agree_returns_the_pack_row()
+        {
+            TransferCommandTests.MainWindowUp();
+            string served = Directory.CreateTempSubdirectory("appui-eula-").FullName;
+            Directory.CreateDirectory(Path.Combine(served, "cloudpacks", "_000", "_EULA"));
+            File.WriteAllText(Path.Combine(served, "cloudpacks", "_000", "_EULA", "QE.rtf"),
+                @"{\rtf1\ansi{\fonttbl{\f0 DejaVu Sans;}}\f0\fs24 Plain licence text of the test pack.\par Second paragraph.\par}");
+            var server = await CloudServer.CloudServer.StartAsync(served);
+            string oldUrl = Environment.GetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL");
+            Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", server.BaseUrl);
+            var tree = NodeTreeViewModel.Instance;
+            var item = new CloudPackItem { Id = "9901", SKU = "QE-000", Price = "Free", Title = "Qe Audio", Company = "Qe Audio", Description = "Test pack" };
+            try
+            {
+                // The row as its add button leaves it while the queue takes it: waiting.
+                tree.CloudPacks.Children.Add(item);
+                item.IsProcessing = true;
+                item.IsShowHide = true;
+                item.ProcessingTitle = "Please wait...";
+                tree.CloudPacks.EnqueueCloudPackItem(item);
+                LibraryTreeTests.Until(() => MainWindowViewModel.Instance.IsVisibleEULAView && EULAView.Instance.FindControl<EULABox>("rtfViewer").RichTextDriver != null);
+
+                // The text is laid out in the box's own area (origin 0,0) and drawn light on the dark background.
+                var box = EULAView.Instance.FindControl<EULABox>("rtfViewer");
+                LibraryTreeTests.Until(() => box.IsEffectivelyVisible && box.Bounds.Width > 0 && box.RichTextDriver.MeasuredHeight > 0);
+                var driver = box.RichTextDriver;
+                LibraryTreeTests.Until(() =>
+                {
+                    Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+                    return driver.Bounds.Width > 0;
+                });
+                Assert.Equal(new Rect(box.Bounds.Size), driver.Bounds);
+                using var bitmap = new SKBitmap((int)box.Bounds.Width, (int)box.Bounds.Height);
+                using (var canvas = new SKCanvas(bitmap))
+                {
+                    var impl = Avalonia.Skia.Helpers.DrawingContextHelper.WrapSkiaCanvas(canvas, new Vector(96, 96));
+                    var context = (ImmediateDrawingContext)Activator.CreateInstance(typeof(ImmediateDrawingContext),
+                        BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new object[] { impl, true }, null);
+                    driver.Render(context);
+                }
+                int light = 0;
+                for (int y = 0; y < bitmap.Height; y++)
+                    for (int x = 0; x < bitmap.Width; x++)
+                        if (bitmap.GetPixel(x, y).Red > 120)
+                            light++;
+                Assert.True(light > 50, $"{light} light pixels");
+
+                // Don't Agree closes the window and the row is back to its normal state.
+                Click(EULAView.Instance, "Don't Agree");
+                LibraryTreeTests.Until(() => !item.IsShowHide && item.ProcessingTitle == "Test pack" && !item.IsProcessing);
+                Assert.False(MainWindowViewModel.Instance.IsVisibleEULAView);
+                Assert.Null(item.Model);
+            }
+            finally
+            {
+                tree.CloudPacks.Children.Remove(item);
+                Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", oldUrl);
+                await server.DisposeAsync();
+                Directory.Delete(served, true);
+            }
+        }
+    }
+}
