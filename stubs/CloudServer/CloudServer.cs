@@ -64,6 +64,9 @@ public sealed class CloudServer : IAsyncDisposable
                 }));
         _app.MapGet("/wp/activate_license", () => Json(new JsonObject { ["success"] = false, ["license"] = "invalid" }));
 
+        // The generator panel's text-to-sound and text-to-speech service (GeneratorService.cs).
+        GeneratorService.Map(_app);
+
         // Everything else: a file under the folder (cloud packs, images, EULAs, waveform data...).
         _app.MapGet("/{**path}", (string path) =>
         {

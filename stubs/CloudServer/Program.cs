@@ -14,7 +14,7 @@ public static class Program
         int port = args.Length > 1 ? int.Parse(args[1]) : 0;
         await using var server = await CloudServer.StartAsync(folder, port);
         Console.WriteLine($"Serving {Path.GetFullPath(folder)} at {server.BaseUrl}");
-        Console.WriteLine($"Point the app at it with: ELVEZO_CLOUD_SERVER_URL={server.BaseUrl}");
+        Console.WriteLine($"Point the app at it with: ELVEZO_CLOUD_SERVER_URL={server.BaseUrl} ELVEZO_GENERATOR_URL={server.BaseUrl}");
         await server.WaitForShutdownAsync();
     }
 }

@@ -38,6 +38,62 @@ namespace AppUI.Tests
             Dispatcher.UIThread.RunJobs();
         }
 
+        private static System.Windows.Input.ICommand ViewItem(string label) =>
+            MainWindowViewModel.Instance.MenuViewModel.Items.First(i => i.Label == "_View").Children.First(i => i.Label == label).Command;
+
+        [AvaloniaFact]
+        public async Task Generator_panel_speaks_the_prompt_in_the_chosen_voice_saves_it_and_adds_it_to_the_taglist()
+        {
+            string served = Directory.CreateTempSubdirectory("appui-gen-").FullName;
+            var server = await CloudServer.CloudServer.StartAsync(served);
+            string oldUrl = Environment.GetEnvironmentVariable("ELVEZO_GENERATOR_URL");
+            Environment.SetEnvironmentVariable("ELVEZO_GENERATOR_URL", server.BaseUrl);
+            var mw = MainWindowViewModel.Instance;
+            var option = elvezo.Models.elvezoOptions.Instance.GeneratorOption ??= new elvezo.Models.Options.GeneratorOption();
+            var saved = (mw.Version, option.OutputFolder, option.AutoImport, option.GenerationType);
+            var taglist = elvezo.ViewModels.Documents.TaglistViewModel.Instance;
+            Window window = null;
+            try
+            {
+                // View > AI Generator opens the panel (not in the Free edition).
+                mw.Version = elvezo.Model.Enum.VersionControl.Advanced;
+                option.OutputFolder = Path.Combine(served, "out");
+                ViewItem("AI Generator").Execute(null);
+                (window, var view) = ToolViewTests.Open("Generator");
+
+                // The service's voices are listed; the user picks one, speech, a prompt and Add to Taglist.
+                var voices = view.FindControl<ComboBox>("cmbVoices");
+                LibraryTreeTests.Until(() => voices.ItemCount == 3);
+                voices.SelectedIndex = 1;
+                view.GetVisualDescendants().OfType<RadioButton>().Single(r => (r.Content as string) == "Speech").IsChecked = true;
+                view.GetVisualDescendants().OfType<TextBox>().Single(t => t.AcceptsReturn).Text = "door opens slowly";
+                view.GetVisualDescendants().OfType<CheckBox>().Single().IsChecked = true;
+                LibraryTreeTests.Until(() => taglist.SelectedTag != null);
+                int before = taglist.SelectedTag.TagChildren.Count;
+                Click(view, "Generate");
+
+                LibraryTreeTests.Until(() => taglist.SelectedTag.TagChildren.Count == before + 1);
+                var added = taglist.SelectedTag.TagChildren.Last();
+                string file = Path.Combine(added.Path, added.FileName);
+                Assert.Equal(option.OutputFolder, Path.GetDirectoryName(file));
+                Assert.StartsWith("Speech-Bram-door_opens_slowly", added.FileName);
+                // A mono 44.1 kHz WAV with sound in it.
+                byte[] wav = File.ReadAllBytes(file);
+                Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(wav, 0, 4));
+                Assert.Equal((1, 44100), (BitConverter.ToInt16(wav, 22), BitConverter.ToInt32(wav, 24)));
+                Assert.Contains(Enumerable.Range(22, (wav.Length - 44) / 2).Select(i => BitConverter.ToInt16(wav, i * 2)), v => Math.Abs((int)v) > 5000);
+                taglist.SelectedTag.TagChildren.Remove(added);
+            }
+            finally
+            {
+                window?.Close();
+                (mw.Version, option.OutputFolder, option.AutoImport, option.GenerationType) = saved;
+                Environment.SetEnvironmentVariable("ELVEZO_GENERATOR_URL", oldUrl);
+                await server.DisposeAsync();
+                Directory.Delete(served, true);
+            }
+        }
+
         [AvaloniaFact]
         public async Task Eula_text_is_drawn_light_inside_its_box_and_dont_agree_returns_the_pack_row()
         {

@@ -21,6 +21,7 @@ public partial class GeneratorView : GlobalUserControl
         // The converters are registered before the markup is loaded, which looks them up.
         AddConverterResources();
         InitializeComponent();
+        Loaded += OnLoaded;
         Unloaded += OnUnloaded;
         LostFocus += OnLostFocus;
         this.FindControl<ComboBox>("cmbVoices").ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildVoiceItem());
@@ -32,7 +33,21 @@ public partial class GeneratorView : GlobalUserControl
     /// Settings are saved both on unload and on lost focus, so a change is kept even if the panel
     /// is never closed.
     /// </summary>
-    private void OnUnloaded(object? sender, RoutedEventArgs e) => GeneratorViewModel.Instance?.SaveSettings();
+    private void OnUnloaded(object? sender, RoutedEventArgs e)
+    {
+        if (GeneratorViewModel.Instance == null) return;
+        GeneratorViewModel.Instance.FilesGenerated -= OnFilesGenerated;
+        GeneratorViewModel.Instance.SaveSettings();
+    }
+
+    /// <summary>The shown panel takes the generated files and reads the service's voice list.</summary>
+    private void OnLoaded(object? sender, RoutedEventArgs e)
+    {
+        if (GeneratorViewModel.Instance == null) return;
+        GeneratorViewModel.Instance.FilesGenerated -= OnFilesGenerated;
+        GeneratorViewModel.Instance.FilesGenerated += OnFilesGenerated;
+        _ = GeneratorViewModel.Instance.LoadVoicesAsync();
+    }
 
     private void OnLostFocus(object? sender, RoutedEventArgs e) => GeneratorViewModel.Instance?.SaveSettings();
 
