@@ -31,6 +31,8 @@ namespace AppUI.Tests
         {
             // Pressed and released with the mouse over its middle, as the user clicks it.
             var button = root.GetVisualDescendants().OfType<Button>().Single(b => (b.Content as string) == content);
+            button.BringIntoView();
+            Dispatcher.UIThread.RunJobs();
             var window = (Window)TopLevel.GetTopLevel(button);
             var at = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window).Value;
             window.MouseDown(at, MouseButton.Left);
@@ -40,6 +42,89 @@ namespace AppUI.Tests
 
         private static System.Windows.Input.ICommand ViewItem(string label) =>
             MainWindowViewModel.Instance.MenuViewModel.Items.First(i => i.Label == "_View").Children.First(i => i.Label == label).Command;
+
+        /// <summary>The S3 stand-in (npm s3rver, installed in stubs/S3rver) on a free loopback port with one bucket.</summary>
+        private static (System.Diagnostics.Process, string) StartS3(string folder, string bucket)
+        {
+            string root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "elvezo.sln")))
+                root = Path.GetDirectoryName(root);
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var start = new System.Diagnostics.ProcessStartInfo("node") { UseShellExecute = false };
+            foreach (string arg in new[] { Path.Combine(root, "stubs", "S3rver", "node_modules", "s3rver", "bin", "s3rver.js"),
+                "--directory", folder, "--address", "127.0.0.1", "--port", port.ToString(), "--configure-bucket", bucket, "--silent" })
+                start.ArgumentList.Add(arg);
+            var process = System.Diagnostics.Process.Start(start);
+            LibraryTreeTests.Until(() =>
+            {
+                using var client = new System.Net.Sockets.TcpClient();
+                try { client.Connect(System.Net.IPAddress.Loopback, port); return true; }
+                catch (System.Net.Sockets.SocketException) { return false; }
+            });
+            return (process, $"http://127.0.0.1:{port}");
+        }
+
+        [AvaloniaFact]
+        public async Task Upload_panel_validates_the_taglist_files_and_uploads_them_into_the_storage_bucket()
+        {
+            string dir = Directory.CreateTempSubdirectory("appui-upload-").FullName;
+            var (s3, url) = StartS3(Path.Combine(dir, "s3"), "packs");
+            string oldUrl = Environment.GetEnvironmentVariable("ELVEZO_S3_URL");
+            Environment.SetEnvironmentVariable("ELVEZO_S3_URL", url);
+            var taglist = elvezo.ViewModels.Documents.TaglistViewModel.Instance;
+            LibraryTreeTests.Until(() => taglist.SelectedTag != null);
+            var kept = taglist.SelectedTag.TagChildren.ToList();
+            Window window = null;
+            try
+            {
+                // Two sounds in the taglist.
+                string[] files = { Path.Combine(dir, "door.wav"), Path.Combine(dir, "rain.wav") };
+                foreach (string file in files)
+                    SearchResultsTests.WriteWav(file, 0.5);
+                taglist.SelectedTag.TagChildren.Clear();
+                taglist.AddGeneratedFilesToTaglist(files);
+
+                // View > Upload Panel; the user names the pack, enters the storage's keys and bucket, validates and uploads.
+                ViewItem("Upload Panel").Execute(null);
+                (window, var view) = ToolViewTests.Open("Upload");
+                var boxes = view.GetVisualDescendants().OfType<TextBox>().ToList();
+                boxes.Single(b => b.Watermark == "My Sound Pack").Text = "My Doors";
+                boxes.Single(b => b.Watermark == "Enter access key").Text = "S3RVER";
+                boxes.Single(b => b.Watermark == "Enter secret key").Text = "S3RVER";
+                boxes.Single(b => b.Watermark == "my-bucket").Text = "packs";
+                Click(view, "Validate");
+                var vm = (UploadViewModel)view.DataContext;
+                LibraryTreeTests.Until(() => vm.IsValidated);
+                Assert.Equal(2, vm.FileCount);
+                Click(view, "Start Upload");
+                LibraryTreeTests.Until(() => !vm.IsProcessing && vm.StatusMessage.StartsWith("Uploaded"), 60);
+                Assert.Equal("Uploaded 2 file(s) to packs.", vm.StatusMessage);
+
+                // The objects are in the stand-in's bucket with the files' bytes.
+                using var client = new Amazon.S3.AmazonS3Client(new Amazon.Runtime.BasicAWSCredentials("S3RVER", "S3RVER"),
+                    new Amazon.S3.AmazonS3Config { ServiceURL = url, ForcePathStyle = true });
+                var listed = await client.ListObjectsV2Async(new Amazon.S3.Model.ListObjectsV2Request { BucketName = "packs" });
+                Assert.Equal(new[] { "My Doors/door.wav", "My Doors/rain.wav" }, listed.S3Objects.Select(o => o.Key).OrderBy(k => k));
+                using var got = await client.GetObjectAsync("packs", "My Doors/rain.wav");
+                using var bytes = new MemoryStream();
+                await got.ResponseStream.CopyToAsync(bytes);
+                Assert.Equal(File.ReadAllBytes(files[1]), bytes.ToArray());
+            }
+            finally
+            {
+                window?.Close();
+                taglist.SelectedTag.TagChildren.Clear();
+                foreach (var item in kept)
+                    taglist.SelectedTag.TagChildren.Add(item);
+                Environment.SetEnvironmentVariable("ELVEZO_S3_URL", oldUrl);
+                s3.Kill(true);
+                s3.WaitForExit();
+                Directory.Delete(dir, true);
+            }
+        }
 
         [AvaloniaFact]
         public async Task Generator_panel_speaks_the_prompt_in_the_chosen_voice_saves_it_and_adds_it_to_the_taglist()

@@ -747,6 +747,7 @@ namespace elvezo.MenuBinding
             }
 
             list.Add(ViewPanel_Generator_Panel);
+            list.Add(ViewPanel_Upload_Panel);
 
             if (MainWindowViewModel.Instance.Version >= VersionControl.SoundFX)
             {
@@ -1670,6 +1671,13 @@ namespace elvezo.MenuBinding
                 Icon = "/Assets/BHGenerator.svg",
             };
 
+            ViewPanel_Upload_Panel = new MenuItemModel()
+            {
+                Label = "Upload Panel",
+                Gesture = null,
+                Icon = null,
+            };
+
             HelpPanel_CreateLog_Panel = new MenuItemModel()
             {
                 Label = "Create Log For Support",
@@ -1852,6 +1860,7 @@ namespace elvezo.MenuBinding
         public MenuItemModel ViewPanel_Quick_Access_Panel;
         public MenuItemModel ViewPanel_Metadata_Viewer_Panel;
         public MenuItemModel ViewPanel_Generator_Panel;
+        public MenuItemModel ViewPanel_Upload_Panel;
 
         public MenuItemModel ViewPanel_BurnIn_Metadata_Panel;
         public MenuItemModel ViewPanel_Import_Export_Text_File;

@@ -30,10 +30,12 @@ public class UploadStorageService : IDisposable
     {
         _bucketName = bucketName;
         
+        // ELVEZO_S3_URL points the uploads at another S3-compatible endpoint (a local stand-in), by bucket path.
+        string endpoint = Environment.GetEnvironmentVariable("ELVEZO_S3_URL");
         var config = new AmazonS3Config
         {
-            ServiceURL = GetServiceUrl(provider, region),
-            ForcePathStyle = provider == StorageProviderType.Wasabi,
+            ServiceURL = string.IsNullOrEmpty(endpoint) ? GetServiceUrl(provider, region) : endpoint,
+            ForcePathStyle = provider == StorageProviderType.Wasabi || !string.IsNullOrEmpty(endpoint),
             UseHttp = false,
             Timeout = TimeSpan.FromMinutes(10),
             MaxErrorRetry = 3,

@@ -528,6 +528,7 @@ namespace elvezo.ViewModels
             MainMenuService.Instance.ViewPanel_Hide_Show_Right_Sidebar.CommandParameter = false;
             MainMenuService.Instance.ViewPanel_Metadata_Viewer_Panel.Command = ShowHideMetadataCommand;
             MainMenuService.Instance.ViewPanel_Generator_Panel.Command = ReactiveCommand.Create(() => OnShowHideGenerator());
+            MainMenuService.Instance.ViewPanel_Upload_Panel.Command = ShowHideUploadCommand;
             MainMenuService.Instance.ViewPanel_BurnIn_Metadata_Panel.Command = ShowHideBurnInMetadataCommand;
             MainMenuService.Instance.ViewPanel_Import_Export_Text_File.Command = ShowHideImportExportTextCommand;
             MainMenuService.Instance.ViewPanel_Details_Panel.Command = ShowHideDetailsCommand;

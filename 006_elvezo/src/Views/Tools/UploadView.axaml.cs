@@ -14,5 +14,7 @@ public partial class UploadView : GlobalUserControl
         InitializeComponent();
         // Each new view overwrites this, so Instance holds the latest one.
         Instance = this;
+        // The Collection source lists the catalogue's groups as they are when the panel is shown.
+        Loaded += (_, _) => _ = UploadViewModel.Instance?.LoadGroupsAsync();
     }
 }
