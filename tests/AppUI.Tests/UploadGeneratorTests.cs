@@ -119,6 +119,7 @@ namespace AppUI.Tests
                 taglist.SelectedTag.TagChildren.Clear();
                 foreach (var item in kept)
                     taglist.SelectedTag.TagChildren.Add(item);
+                taglist.Save(taglist.SelectedTag);
                 Environment.SetEnvironmentVariable("ELVEZO_S3_URL", oldUrl);
                 s3.Kill(true);
                 s3.WaitForExit();
@@ -168,6 +169,7 @@ namespace AppUI.Tests
                 Assert.Equal((1, 44100), (BitConverter.ToInt16(wav, 22), BitConverter.ToInt32(wav, 24)));
                 Assert.Contains(Enumerable.Range(22, (wav.Length - 44) / 2).Select(i => BitConverter.ToInt16(wav, i * 2)), v => Math.Abs((int)v) > 5000);
                 taglist.SelectedTag.TagChildren.Remove(added);
+                taglist.Save(taglist.SelectedTag);
             }
             finally
             {
