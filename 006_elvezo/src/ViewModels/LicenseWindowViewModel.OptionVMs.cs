@@ -15,6 +15,7 @@ using elvezo.Models;
 using elvezo.Tcp;
 using elvezo.ViewModels.Options;
 using ReactiveUI;
+using Usb.Events;
 
 namespace elvezo.ViewModels
 {
@@ -67,6 +68,7 @@ namespace elvezo.ViewModels
             LSConnectCommand = ReactiveCommand.Create(OnLSConnect);
             LSDisconnectCommand = ReactiveCommand.Create(OnLSDisconnect);
             CopyServerDeviceSerialCommand = ReactiveCommand.Create(OnCopyServerDeviceSerial);
+            SelectedServerCommand = ReactiveCommand.Create(() => { IsVisibleServerTab = true; GotoLANServerTabAndAutoConnection(); });
 
             try
             {
@@ -101,9 +103,9 @@ namespace elvezo.ViewModels
         private string _UserName = "";
         private string _AvailableDevicesInfo = "";
         private bool _IsStartTrialButtonEnabled = true;
-        private string _StartTrialButtonText = "";
+        private string _StartTrialButtonText = "'Activate' Trial License";
         private bool _IsStartFreeButtonEnabled = true;
-        private string _StartFreeButtonText = "";
+        private string _StartFreeButtonText = "'Activate' FREE License";
         private string _StartTrialInfo = "";
         private string _StartFreeInfo = "";
         private string _GotItButtonText = "Got It!";
@@ -295,12 +297,14 @@ namespace elvezo.ViewModels
         }
 
         /// <summary>
-        /// The window watches for USB licence devices while it is shown. The USB device stand-in
-        /// (Usb.Events) raises no device events, so there is nothing to register or remove; devices
-        /// are listed on demand by OnRefreshAvailableDevice.
+        /// The window watches for USB licence devices while it is shown, and reads this machine's
+        /// serial (the System device of the activation list) from the watcher. The USB device
+        /// stand-in (Usb.Events) raises no device events, so there is nothing else to register or
+        /// remove; devices are listed on demand by OnRefreshAvailableDevice.
         /// </summary>
         public void AddUSBWatcher()
         {
+            _cpu_id ??= UsbEventWatcher.Instance.GetSystemSerialNumber(true);
         }
 
         private void RemoveUSBWatcher()

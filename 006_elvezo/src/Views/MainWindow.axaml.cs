@@ -16,7 +16,7 @@ public partial class MainWindow : Window
     public StackPanel globalInfoBarPanel;
     
     private Services.SoundPlayer soundPlayer;
-    private string? _SelectedNodeName;
+    private string? _SelectedNodeName = string.Empty;
     private bool _isClosing;
     
     /// <summary>

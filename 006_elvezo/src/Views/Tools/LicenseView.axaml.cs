@@ -26,6 +26,8 @@ namespace elvezo.Views.Tools
             Instance = this;
             DataContext = LicenseWindowViewModel.Instance;
             licenseDataGrid.LoadingRow += DataGrid_LoadingRow;
+            // A .key file dropped onto the view is copied into the licence folder.
+            SetupDnd(".key", null, DragDropEffects.Copy);
 
             closeButton.IsView = true;
             closeButton.CloseAction += () =>
@@ -133,6 +135,31 @@ namespace elvezo.Views.Tools
                     }
                 }
             });
+        }
+
+        // The server refuses a seat by closing the connection, so the admin login connects again first.
+        private void OnAdminLoginClick(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is LicenseWindowViewModel viewModel && viewModel.TryConnectToLLS())
+            {
+                viewModel.OnLSLogin(adminNameBox.Text ?? "", adminPasswordBox.Text ?? "");
+            }
+        }
+
+        private void OnAdminInfoChangeClick(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is LicenseWindowViewModel viewModel && viewModel.TryConnectToLLS())
+            {
+                viewModel.OnLSAdminInfoChange(newAdminNameBox.Text ?? "", newAdminPasswordBox.Text ?? "");
+            }
+        }
+
+        private void OnSyncClick(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is LicenseWindowViewModel viewModel && viewModel.TryConnectToLLS())
+            {
+                viewModel.OnLSSync();
+            }
         }
 
         private void OnServerIPKeyDown(object sender, KeyEventArgs e)
