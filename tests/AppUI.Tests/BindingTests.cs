@@ -18,6 +18,8 @@ namespace AppUI.Tests
             var vm = LicenseWindowViewModel.Instance;
             var licence = new elvezo.License.License { DeviceSerial = "DEV-SERIAL-4711", LicenseStatus = elvezo.License.LICENSE_STATUS.Available };
             vm.Licenses.Add(new LicenseViewModel(licence));
+            // The list's tab, where the licence window shows the licences it found.
+            vm.OnGotoLicense();
             var view = new LicenseView();
             var window = new Window { Width = 900, Height = 600, Content = view };
             try
