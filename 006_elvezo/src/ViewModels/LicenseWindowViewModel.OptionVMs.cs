@@ -68,7 +68,7 @@ namespace elvezo.ViewModels
             LSConnectCommand = ReactiveCommand.Create(OnLSConnect);
             LSDisconnectCommand = ReactiveCommand.Create(OnLSDisconnect);
             CopyServerDeviceSerialCommand = ReactiveCommand.Create(OnCopyServerDeviceSerial);
-            SelectedServerCommand = ReactiveCommand.Create(() => { IsVisibleServerTab = true; GotoLANServerTabAndAutoConnection(); });
+            SelectedServerCommand = ReactiveCommand.Create(GotoLANServerTabAndAutoConnection);
 
             try
             {

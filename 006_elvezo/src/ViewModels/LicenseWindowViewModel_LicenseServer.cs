@@ -608,6 +608,7 @@ namespace elvezo.ViewModels
         public void GotoLANServerTabAndAutoConnection()
         {
             // With no server address, the trial tab is shown instead of connecting.
+            IsVisibleServerTab = true;
             SelectedTabIndex = 8;
             if (LSIPAddress.Length > 0)
             {
