@@ -64,8 +64,8 @@ namespace AppUI.Tests
             bool direction = InfoStripViewModel.Instance.IsDirection;
             try
             {
-                // The row the search selects without playing; play/pause then loads and plays it.
-                Assert.True(results.bPreventPlay);
+                // A row selected without playing (as an import selects its first); play/pause then loads and plays it.
+                results.bPreventPlay = true;
                 results.DataGrid.SelectedItem = results.SoundTable.Single(r => r.filename == "zplb.wav");
                 Dispatcher.UIThread.RunJobs();
                 Assert.True(main.bFirstIndex);

@@ -68,6 +68,7 @@ namespace AppUI.Tests
 
                 // One row: the details panel takes it.
                 results.bPreventPlay = true;
+                grid.SelectedItems.Clear(); // the row the search selected first is still the grid's current one
                 grid.SelectedItem = results.SoundTable.Single(s => s.filename == "zgb.wav");
                 await SearchResultsTests.Until(() => results.SelectedSounds.Count == 1);
                 Assert.Equal("zgb.wav", Assert.Single(results.SelectedSounds).filename);

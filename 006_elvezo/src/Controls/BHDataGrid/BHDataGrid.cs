@@ -63,6 +63,7 @@ namespace Avalonia.Controls
 
         private bool _endedWithEnter;
         private bool _headerPointerDown;
+        private bool _selectionChangedByPress;
 
         public BHDataGrid()
         {
@@ -91,6 +92,8 @@ namespace Avalonia.Controls
             AddHandler(PointerPressedEvent, OnAnyPointerPressed, RoutingStrategies.Tunnel, true);
             AddHandler(PointerReleasedEvent, OnAnyPointerReleased, RoutingStrategies.Tunnel, true);
             AddHandler(PointerCaptureLostEvent, (_, _) => _headerPointerDown = false, RoutingStrategies.Tunnel, true);
+            SelectionChanged += (_, _) => _selectionChangedByPress = true;
+            AddHandler(PointerPressedEvent, OnRowPointerPressed, RoutingStrategies.Bubble, true);
         }
 
         protected override Type StyleKeyOverride => typeof(DataGrid);
@@ -111,6 +114,8 @@ namespace Avalonia.Controls
         public new event EventHandler<BHDataGridCellEditEndedEventArgs> CellEditEnded;
         public new event EventHandler<BHDataGridCellPointerPressedEventArgs> CellPointerPressed;
         public event EventHandler<BHDataGridCellPointerReleasedEventArgs> CellPointerReleased;
+        /// <summary>Raised after a left press on a row that left the selection as it was (a click on the selected row).</summary>
+        public event EventHandler<SelectionChangedEventArgs> SelectionPostChanged;
         /// <summary>Raised after the rows were sorted by a column header click.</summary>
         public event EventHandler<BHDataGridColumnSortEventArgs> Sorted;
         /// <summary>Raised while the user drags a column's edge.</summary>
@@ -200,8 +205,17 @@ namespace Avalonia.Controls
 
         private void OnAnyPointerPressed(object sender, PointerPressedEventArgs e)
         {
+            _selectionChangedByPress = false;
             _headerPointerDown = (e.Source as Visual)?.FindAncestorOfType<BHDataGridColumnHeader>(true) != null;
             IsKeyMouseDown = true;
+        }
+
+        private void OnRowPointerPressed(object sender, PointerPressedEventArgs e)
+        {
+            if (_selectionChangedByPress || SelectionPostChanged == null || !e.GetCurrentPoint(this).Properties.IsLeftButtonPressed
+                || (e.Source as Visual)?.FindAncestorOfType<BHDataGridRow>(true) == null)
+                return;
+            SelectionPostChanged.Invoke(this, new SelectionChangedEventArgs(SelectionChangedEvent, Array.Empty<object>(), Array.Empty<object>()) { Source = this });
         }
 
         private void OnAnyPointerReleased(object sender, PointerReleasedEventArgs e)
