@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -145,6 +146,39 @@ namespace AppUI.Tests
                 NodeTreeViewModel.Instance.ReadImports();
                 LibraryTreeTests.Until(() => NodeTreeViewModel.Instance.Imports.Children.All(i => i.Title != "Zfirst"), 60);
                 Directory.Delete(dir, true);
+            }
+        }
+
+        [AvaloniaFact]
+        public async Task Header_right_click_opens_the_fields_panel_whose_show_all_shows_the_hidden_columns()
+        {
+            string dir = await SearchResultsTests.AddSounds(("zfld.wav", "Zfld", "ZFLD"));
+            var (window, grid) = await Search("zfld", 1);
+            var results = ResultsViewModel.Instance;
+            var hidden = results.FieldItems.Where(f => !f.IsVisible).ToList();
+            try
+            {
+                Assert.False(grid.Columns.Single(c => (string)c.Header == "path").IsVisible);
+                var header = grid.GetVisualDescendants().OfType<DataGridColumnHeader>().Single(h => Equals(h.Content, "description"));
+                var point = header.TranslatePoint(new Point(header.Bounds.Width / 2, header.Bounds.Height / 2), window).Value;
+                window.MouseDown(point, MouseButton.Right);
+                window.MouseUp(point, MouseButton.Right);
+                Dispatcher.UIThread.RunJobs();
+                var panel = grid.FindAncestorOfType<elvezo.Views.Documents.ResultsView>().FindControl<Popup>("popupFieldsPanel");
+                Assert.True(panel.IsOpen);
+                var fields = ((Control)panel.Child).GetVisualDescendants().OfType<CheckBox>().ToList();
+                Assert.Contains(fields, c => Equals(c.Content, "path") && c.IsChecked == false);
+
+                Click(window, ((Control)panel.Child).GetVisualDescendants().OfType<Button>().Single(b => b.Name == "btnShowAllFields"));
+                Assert.True(grid.Columns.Single(c => (string)c.Header == "path").IsVisible);
+                Assert.Contains(fields, c => Equals(c.Content, "path") && c.IsChecked == true);
+            }
+            finally
+            {
+                foreach (var field in hidden)
+                    field.IsVisible = false;
+                elvezoOptions.Instance.SaveHeaderOption();
+                CleanUp(window, dir);
             }
         }
 

@@ -44,7 +44,7 @@ public partial class ResultsView : UserControl
         return icon;
     }
 
-    private static Control CreateFieldText(string field)
+    private Control CreateFieldText(string field)
     {
         var text = new TextBlock
         {
@@ -54,13 +54,13 @@ public partial class ResultsView : UserControl
         text.Bind(TextBlock.TextProperty, new Binding(field));
         // "#Name" binds to a named control in this view's name scope, so text size and line count
         // follow the sliders live; OneWay keeps the text from writing back to them.
-        text.Bind(TextBlock.MaxLinesProperty, new Binding("#MaxLinesSlider.Value") { Mode = BindingMode.OneWay });
-        text.Bind(TextBlock.FontSizeProperty, new Binding("#FontSizeSlider.Value") { Mode = BindingMode.OneWay });
+        text.Bind(TextBlock.MaxLinesProperty, ElementBinding("#MaxLinesSlider.Value", BindingMode.OneWay));
+        text.Bind(TextBlock.FontSizeProperty, ElementBinding("#FontSizeSlider.Value", BindingMode.OneWay));
 
         return text;
     }
 
-    private static Control CreateFieldEditor(string field)
+    private Control CreateFieldEditor(string field)
     {
         var editor = new elvezo.Theme.UI.Controls.AutoCompleteBox
         {
@@ -70,7 +70,7 @@ public partial class ResultsView : UserControl
 
         editor.Bind(elvezo.Theme.UI.Controls.AutoCompleteBox.TextProperty, new Binding(field));
         // The editor follows the font-size slider only, not the line-count one.
-        editor.Bind(TemplatedControl.FontSizeProperty, new Binding("#FontSizeSlider.Value") { Mode = BindingMode.OneWay });
+        editor.Bind(TemplatedControl.FontSizeProperty, ElementBinding("#FontSizeSlider.Value", BindingMode.OneWay));
         editor.IsAutoComplete = true;
         // Completion fills text inline instead of opening a suggestion list.
         editor.IsAutoSuggest = false;
@@ -83,17 +83,17 @@ public partial class ResultsView : UserControl
         return editor;
     }
 
-    private static Control CreateCategoryText() => CreateFieldText("category");
+    private Control CreateCategoryText() => CreateFieldText("category");
 
-    private static Control CreateCategoryEditor() => CreateFieldEditor("category");
+    private Control CreateCategoryEditor() => CreateFieldEditor("category");
 
-    private static Control CreateDescriptionText() => CreateFieldText("description");
+    private Control CreateDescriptionText() => CreateFieldText("description");
 
-    private static Control CreateDescriptionEditor() => CreateFieldEditor("description");
+    private Control CreateDescriptionEditor() => CreateFieldEditor("description");
 
-    private static Control CreateSubcategoryText() => CreateFieldText("subcategory");
+    private Control CreateSubcategoryText() => CreateFieldText("subcategory");
 
-    private static Control CreateSubcategoryEditor() => CreateFieldEditor("subcategory");
+    private Control CreateSubcategoryEditor() => CreateFieldEditor("subcategory");
 
-    private static Control CreateKeywordsText() => CreateFieldText("keywords");
+    private Control CreateKeywordsText() => CreateFieldText("keywords");
 }

@@ -56,32 +56,32 @@ public partial class ResultsView : UserControl
   /// <summary>
   /// Builds the read-only library cell.
   /// </summary>
-  private static Control BuildLibraryCell() => BuildTextCell("library");
+  private Control BuildLibraryCell() => BuildTextCell("library");
 
   /// <summary>
   /// Builds the editable library cell.
   /// </summary>
-  private static Control BuildLibraryEditor() => BuildEditorCell("library");
+  private Control BuildLibraryEditor() => BuildEditorCell("library");
 
   /// <summary>
   /// Builds the read-only location cell.
   /// </summary>
-  private static Control BuildLocationCell() => BuildTextCell("location");
+  private Control BuildLocationCell() => BuildTextCell("location");
 
   /// <summary>
   /// Builds the editable location cell.
   /// </summary>
-  private static Control BuildLocationEditor() => BuildEditorCell("location");
+  private Control BuildLocationEditor() => BuildEditorCell("location");
 
   /// <summary>
   /// Builds the read-only project name cell.
   /// </summary>
-  private static Control BuildProjectNameCell() => BuildTextCell("project_name");
+  private Control BuildProjectNameCell() => BuildTextCell("project_name");
 
   /// <summary>
   /// Builds the editable project name cell.
   /// </summary>
-  private static Control BuildProjectNameEditor() => BuildEditorCell("project_name");
+  private Control BuildProjectNameEditor() => BuildEditorCell("project_name");
 
   /// <summary>
   /// Builds a text cell bound to the given path, following the line count and font size sliders.
@@ -89,13 +89,13 @@ public partial class ResultsView : UserControl
   /// <param name="path">
   /// The binding path of the shown value.
   /// </param>
-  private static Control BuildTextCell(string path)
+  private Control BuildTextCell(string path)
   {
     var textBlock = new TextBlock { Margin = new Thickness(14, 0, 0, 0) };
     textBlock.Bind(TextBlock.TextProperty, new Binding(path));
     // Follows MaxLinesSlider one way, resolved by name like the font size binding.
-    textBlock.Bind(TextBlock.MaxLinesProperty, new Binding("#MaxLinesSlider.Value") { Mode = BindingMode.OneWay });
-    textBlock.Bind(TextBlock.FontSizeProperty, new Binding("#FontSizeSlider.Value") { Mode = BindingMode.OneWay });
+    textBlock.Bind(TextBlock.MaxLinesProperty, ElementBinding("#MaxLinesSlider.Value", BindingMode.OneWay));
+    textBlock.Bind(TextBlock.FontSizeProperty, ElementBinding("#FontSizeSlider.Value", BindingMode.OneWay));
     return textBlock;
   }
 
@@ -105,7 +105,7 @@ public partial class ResultsView : UserControl
   /// <param name="path">
   /// The binding path of the edited value.
   /// </param>
-  private static Control BuildEditorCell(string path)
+  private Control BuildEditorCell(string path)
   {
     var autoCompleteBox = new ThemeAutoCompleteBox
     {
@@ -115,7 +115,7 @@ public partial class ResultsView : UserControl
       IsAutoSuggest = false
     };
     autoCompleteBox.Bind(ThemeAutoCompleteBox.TextProperty, new Binding(path));
-    autoCompleteBox.Bind(TemplatedControl.FontSizeProperty, new Binding("#FontSizeSlider.Value") { Mode = BindingMode.OneWay });
+    autoCompleteBox.Bind(TemplatedControl.FontSizeProperty, ElementBinding("#FontSizeSlider.Value", BindingMode.OneWay));
     autoCompleteBox.HorizontalAlignment = HorizontalAlignment.Stretch;
     autoCompleteBox.VerticalAlignment = VerticalAlignment.Stretch;
     ScrollViewer.SetVerticalScrollBarVisibility(autoCompleteBox, ScrollBarVisibility.Disabled);
