@@ -244,6 +244,8 @@ namespace AppUI.Tests
                 LibraryTreeTests.Until(() => results.SoundTable.Count == 2 && results.SoundTable.All(s => s.folder == Path.Combine(_dir, "Doors")), 60);
                 Assert.Equal(new[] { "creak.wav", "slam.wav" }, results.SoundTable.Select(s => s.filename).OrderBy(n => n));
 
+                // Selected without audition: an auditioning selection clears the markers of the waveform view, not shown here.
+                results.bPreventPlay = true;
                 main.SelectAllRecordsCommand.Execute(null);
                 LibraryTreeTests.Until(() => results.SelectedSounds.Count == 2);
             }
