@@ -70,7 +70,7 @@ namespace AppUI.Tests
 
                 Assert.True(vm.TryConnectToLLS());
                 vm.OnLSLogin("admin", "admin");
-                WaitFor(() => vm.LicenseServerInfo?.ServerInfo != null);
+                WaitFor(() => vm.LicenseServerInfo?.ServerInfo?.EndsWith(":" + server.Port) == true);
                 Assert.EndsWith(":" + server.Port, vm.LicenseServerInfo.ServerInfo);
                 Assert.Equal(1, vm.SelectedServerTabIndex);
 
