@@ -178,7 +178,9 @@ public class NativeMenuConverter : IValueConverter
             if (icon == null || icon.Length == 0)
                 return null;
             var assets = Avalonia.Platform.AssetLoader.Open(new Uri("avares://elvezo" + icon));
-            using (var svg = new SKSvg())
+            // Not disposed: Skia gives every blank SVG one shared empty picture, whose wrapper the window's
+            // SVG images hold too; disposing it here left them drawing a freed picture (SIGSEGV).
+            var svg = new SKSvg();
             {
                 assets.Position = 0;
                 if (svg.Load(assets) != null)
