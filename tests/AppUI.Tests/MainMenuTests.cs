@@ -1,0 +1,110 @@
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using elvezo.MenuBinding;
+using elvezo.ViewModels;
+using elvezo.ViewModels.Tools;
+using elvezo.Views;
+
+namespace AppUI.Tests
+{
+    /// <summary>
+    /// The main menu as the main window shows it where there is no system menu bar: the NativeMenuBar above the main view,
+    /// its items clicked with the mouse as a user picks them.
+    /// </summary>
+    public class MainMenuTests
+    {
+        private static MainWindowViewModel Main => MainWindowViewModel.Instance;
+
+        /// <summary>The menu bar's item with this header: a top-level item, or one of the open item's submenu.</summary>
+        private static MenuItem Item(Control owner, string header)
+        {
+            Dispatcher.UIThread.RunJobs();
+            var items = owner is MenuItem open ? open.GetLogicalChildren().OfType<MenuItem>() : owner.GetVisualDescendants().OfType<MenuItem>();
+            return items.Single(i => i.Header as string == header);
+        }
+
+        /// <summary>A left click in the middle of the item, on the window or popup that shows it.</summary>
+        private static void Click(MenuItem item)
+        {
+            var top = TopLevel.GetTopLevel(item);
+            var at = item.TranslatePoint(new Point(item.Bounds.Width / 2, item.Bounds.Height / 2), top).Value;
+            top.MouseDown(at, MouseButton.Left);
+            top.MouseUp(at, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        [AvaloniaFact]
+        public void Menu_bar_shows_the_main_menu_and_its_items_run_their_commands()
+        {
+            TransferCommandTests.MainWindowUp();
+            var window = MainWindow.Instance;
+            bool licence = Main.IsVisibleLicenseView;
+            var fts = MainMenuService.Instance.Database_Indexing_FTS_Virtual_Table;
+            // The window on the app's main window view model, as App sets it.
+            object context = window.DataContext;
+            window.DataContext = Main;
+            // The window's press handler, as its start-up on opening (skipped here) hands it on.
+            var position = Main.GetMousePosition;
+            Main.GetMousePosition = window.GetMousePosition;
+            // Past the licence view, as the user closes it.
+            Main.IsVisibleLicenseView = false;
+            try
+            {
+                Dispatcher.UIThread.RunJobs();
+                var bar = window.GetVisualDescendants().OfType<NativeMenuBar>().Single();
+                Assert.True(bar.IsEffectivelyVisible);
+                Assert.Equal(new[] { "Actions", "Database", "View", "Help" },
+                    bar.GetVisualDescendants().OfType<MenuItem>().Select(i => i.Header as string));
+
+                // Database > Import to Database opens the import view.
+                Main.IsVisibleImportView = false;
+                var database = Item(bar, "Database");
+                Click(database);
+                Assert.True(database.IsSubMenuOpen);
+                Click(Item(database, "Import to Database"));
+                Assert.True(Main.IsVisibleImportView);
+                Main.IsVisibleImportView = false;
+                ImportWindowViewModel.Instance.Clear();
+
+                // View > Hide/Show Left Sidebar takes the library tree out of the layout and puts it back.
+                var view = Item(bar, "View");
+                Click(view);
+                Click(Item(view, "Hide/Show Left Sidebar"));
+                Assert.DoesNotContain("NodeTree", MainLayoutTests.Dockables(Main.Layout).Select(d => d.Id));
+                Click(view);
+                Click(Item(view, "Hide/Show Left Sidebar"));
+                Assert.Contains("NodeTree", MainLayoutTests.Dockables(Main.Layout).Select(d => d.Id));
+
+                // A checked item shows its check in the menu the app builds again (as on an edition change).
+                fts.IsChecked = true;
+                Main.MenuViewModel = MainMenuService.Instance.GetMainMenu();
+                Main.MenuItems = Main.MenuViewModel.Items;
+                database = Item(bar, "Database");
+                Click(database);
+                var indexing = Item(database, "Indexing");
+                Click(indexing);
+                var shown = Item(indexing, "FTS Virtual Table");
+                Assert.Equal(MenuItemToggleType.CheckBox, shown.ToggleType);
+                Assert.True(shown.IsChecked);
+                Assert.False(Item(indexing, "Description+Filename").IsChecked);
+            }
+            finally
+            {
+                Main.IsVisibleImportView = false;
+                Main.IsVisibleLicenseView = licence;
+                fts.IsChecked = false;
+                Main.MenuViewModel = MainMenuService.Instance.GetMainMenu();
+                Main.MenuItems = Main.MenuViewModel.Items;
+                window.DataContext = context;
+                Main.GetMousePosition = position;
+            }
+        }
+    }
+}
