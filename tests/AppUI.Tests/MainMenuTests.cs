@@ -33,6 +33,9 @@ namespace AppUI.Tests
         /// <summary>A left click in the middle of the item, on the window or popup that shows it.</summary>
         private static void Click(MenuItem item)
         {
+            // Pointers hit what was last drawn: the window is drawn as it stands first.
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
             var top = TopLevel.GetTopLevel(item);
             var at = item.TranslatePoint(new Point(item.Bounds.Width / 2, item.Bounds.Height / 2), top).Value;
             top.MouseDown(at, MouseButton.Left);
@@ -43,12 +46,17 @@ namespace AppUI.Tests
         [AvaloniaFact]
         public void Menu_bar_shows_the_main_menu_and_its_items_run_their_commands()
         {
+            // A main window of this test's app: one an earlier test made is drawn by that test's platform, which has ended.
+            var before = MainWindow.Instance;
+            MainWindow.Instance = null;
             TransferCommandTests.MainWindowUp();
             var window = MainWindow.Instance;
             bool licence = Main.IsVisibleLicenseView;
             var fts = MainMenuService.Instance.Database_Indexing_FTS_Virtual_Table;
-            // The window on the app's main window view model, as App sets it.
-            object context = window.DataContext;
+            // The window on the app's main window view model, as App sets it; its main view stays as the tests keep it
+            // (the views it would dock are other tests' to show).
+            var mainView = window.GetVisualDescendants().OfType<MainView>().Single();
+            mainView.DataContext = null;
             window.DataContext = Main;
             // The window's press handler, as its start-up on opening (skipped here) hands it on.
             var position = Main.GetMousePosition;
@@ -102,8 +110,10 @@ namespace AppUI.Tests
                 fts.IsChecked = false;
                 Main.MenuViewModel = MainMenuService.Instance.GetMainMenu();
                 Main.MenuItems = Main.MenuViewModel.Items;
-                window.DataContext = context;
+                window.DataContext = null;
+                mainView.ClearValue(StyledElement.DataContextProperty);
                 Main.GetMousePosition = position;
+                MainWindow.Instance = before ?? window;
             }
         }
     }
