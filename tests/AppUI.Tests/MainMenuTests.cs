@@ -90,11 +90,8 @@ namespace AppUI.Tests
                 Click(Item(view, "Hide/Show Left Sidebar"));
                 Assert.Contains("NodeTree", MainLayoutTests.Dockables(Main.Layout).Select(d => d.Id));
 
-                // A checked item shows its check in the menu the app builds again (as on an edition change).
+                // An item checked after the menu is shown shows its check.
                 fts.IsChecked = true;
-                Main.MenuViewModel = MainMenuService.Instance.GetMainMenu();
-                Main.MenuItems = Main.MenuViewModel.Items;
-                database = Item(bar, "Database");
                 Click(database);
                 var indexing = Item(database, "Indexing");
                 Click(indexing);

@@ -85,6 +85,8 @@ public class MenuItemModel : ReactiveObject, IMenuItem
         set
         {
             this.RaiseAndSetIfChanged(ref _IsChecked, value);
+            if (NativeMenuItem != null)
+                NativeMenuItem.IsChecked = value;
         }
     }
     public bool IsEnabled
