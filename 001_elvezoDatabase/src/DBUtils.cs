@@ -709,9 +709,9 @@ public static class DBUtils
     }
 
     /// <summary>
-    /// Runs the bundled sqlite3 executable with .recover, and its output goes to completedAction.
-    /// The database path is wrapped in double quotes so paths with spaces survive. Returns true
-    /// whether or not the tool exists.
+    /// Runs the bundled sqlite3 executable with .recover, reads the SQL it gives into a new
+    /// database and puts that in place of the damaged one; completedAction gets the outcome.
+    /// Returns true whether or not the tool exists.
     /// </summary>
     public static bool RepairDatabase(string dbPath, Action<string> completedAction)
     {
@@ -719,7 +719,8 @@ public static class DBUtils
 
 		if (System.IO.File.Exists(filePath)) 
         {
-            ProcessCmd.ExecuteCommandAsync($"{filePath} \"{dbPath}\" -cmd \".recover\" \".exit\"", completedAction);
+            ProcessCmd.ExecuteCommandAsync(filePath, new[] { dbPath, "-cmd", ".recover", ".exit" }, recovered =>
+                completedAction?.Invoke(ReplaceWithRecovered(filePath, dbPath, recovered)));
 		}
 		else {
             if (completedAction != null) {
@@ -729,6 +730,44 @@ public static class DBUtils
 
         return true;
     }
+    /// <summary>
+    /// Builds a new database from the SQL that .recover gave (or, where this sqlite3 can't recover,
+    /// from .dump, which reads past damaged pages) and moves it over dbPath. Returns the outcome
+    /// ("Error: ..." when the damaged file was left as it was).
+    /// </summary>
+    private static string ReplaceWithRecovered(string sqlite3, string dbPath, string sql)
+    {
+        if (!sql.TrimEnd().EndsWith("COMMIT;"))
+            sql = ProcessCmd.ExecuteCommand(sqlite3, new[] { dbPath, ".dump" });
+        if (!sql.Contains("CREATE TABLE"))
+            return "Error: nothing could be recovered from " + dbPath;
+        string script = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".sql");
+        string recoveredPath = dbPath + "-recovered";
+        try
+        {
+            File.WriteAllText(script, sql);
+            File.Delete(recoveredPath);
+            ProcessCmd.ExecuteCommand(sqlite3, new[] { recoveredPath, $".read '{script}'" });
+            string check = ProcessCmd.ExecuteCommand(sqlite3, new[] { recoveredPath, "PRAGMA integrity_check;" }).Trim();
+            if (check != "ok")
+                return "Error: the recovered database is not sound: " + check;
+            foreach (var side in new[] { "-wal", "-shm", "-journal" })
+                File.Delete(dbPath + side);
+            File.Move(recoveredPath, dbPath, true);
+            return "Repaired: " + dbPath;
+        }
+        catch (Exception ex)
+        {
+            Utils.LogWrite(LogEventType.Error, "RepairDatabase: " + ex.Message);
+            return "Error: " + ex.Message;
+        }
+        finally
+        {
+            File.Delete(script);
+            File.Delete(recoveredPath);
+        }
+    }
+
     /// <summary>
     /// Compacts the file on a worker thread. Failures are logged, not thrown. completedAction may
     /// be null.
@@ -777,7 +816,7 @@ public static class DBUtils
 
 		if (System.IO.File.Exists(filePath))
         {
-            ProcessCmd.ExecuteCommandAsync($"{filePath} \"{dbPath}\" -cmd \".backup '{backupPath}'\" \".exit\"", completedAction);
+            ProcessCmd.ExecuteCommandAsync(filePath, new[] { dbPath, "-cmd", $".backup '{backupPath}'", ".exit" }, completedAction);
 		}
 
         return true;
@@ -852,7 +891,7 @@ public static class DBUtils
 
 		if (System.IO.File.Exists(filePath)) 
         {
-            ProcessCmd.ExecuteCommandAsync($"{filePath} \"{dbPath}\" -cmd \".tables\" \".indexes\" \".exit\"", completedAction);
+            ProcessCmd.ExecuteCommandAsync(filePath, new[] { dbPath, "-cmd", ".tables", ".indexes", ".exit" }, completedAction);
 		}
 		else {
 			if (completedAction != null) {

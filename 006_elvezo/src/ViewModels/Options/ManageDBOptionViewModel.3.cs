@@ -32,18 +32,30 @@ namespace elvezo.ViewModels.Options
         {
             if (!isEscape)
             {
+                // The open catalogue is closed for the move and opened again under its new name.
+                bool isOpen = vm.FullPath == elvezoOptions.Instance.MainOption.LastDBItem.FullPath;
                 try
                 {
                     string oldFullPath = vm.FullPath;
                     // The new path keeps the old folder and always gets ".db", e.g.
                     // "C:\dbs\Sounds.db" with Name "Drums" becomes "C:\dbs\Drums.db".
                     string newFullPath = Path.Combine(Path.GetDirectoryName(vm.FullPath), (vm.Name) + ".db");
+                    if (isOpen)
+                        ((App)Application.Current).UnConfigureService();
                     File.Move(oldFullPath, newFullPath);
                     elvezoOptions.Instance.RenameBacupHistory(oldFullPath, newFullPath, BackupPath);
                     // FullPath changes only after the move and the backup-history rename succeed.
                     // The catch rebuilds the shown name from FullPath, so FullPath has to hold the
                     // old path until then.
                     vm.FullPath = newFullPath;
+                    // A local catalogue's connection string is its path.
+                    if (vm.ConnectionString == oldFullPath)
+                        vm.ConnectionString = newFullPath;
+                    if (isOpen)
+                    {
+                        elvezoOptions.Instance.MainOption.LastDBItem = vm.GetModel();
+                        elvezoOptions.Instance.SaveMainOption();
+                    }
 
                     if (MainWindowViewModel.Instance is not null)
                     {
@@ -54,6 +66,8 @@ namespace elvezo.ViewModels.Options
                 {
                     vm.Name = Path.GetFileNameWithoutExtension(vm.FullPath);
                 }
+                if (isOpen)
+                    ((App)Application.Current).SwitchDB(elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString);
 
             }
             else // escape pressed, reset to the saved name (minues .db)
@@ -444,16 +458,19 @@ namespace elvezo.ViewModels.Options
                                 Scheduler.Schedule(RxApp.TaskpoolScheduler, async () =>
                                 {
                                     // Create a TaskCompletionSource to wait for completion
-                                    var tcs = new TaskCompletionSource<bool>();
+                                    var tcs = new TaskCompletionSource<string>();
                                     
                                     DBUtils.RepairDatabase(selectedDB.FullPath, repairResult =>
                                     {
                                         // Repair completed
-                                        tcs.SetResult(true);
+                                        tcs.SetResult(repairResult);
                                     });
                                     
                                     // Wait for repair to complete
-                                    await tcs.Task;
+                                    string repaired = await tcs.Task;
+                                    // The open catalogue's file was replaced: the app opens the repaired one.
+                                    if (isSelectedDBActivated)
+                                        ((App)Application.Current).SwitchDB(elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString);
                                     
                                     // Now clean up junk records
                                     var dbProvider = ((App)Application.Current).GetDBProvider();
@@ -467,7 +484,10 @@ namespace elvezo.ViewModels.Options
                                     {
                                         MainWindowViewModel.Instance.HideProgressDialog();
                                         string junkMsg = junkIds > 0 ? $"\n\nRemoved {junkIds} junk record(s)." : "\n\nNo junk records found.";
-                                        Utils.ShowInfoMessage(LogEventType.Information, "Database Repair:", $"The selected DB '{selectedDB.Name}' was just repaired.{junkMsg}", 3000);
+                                        if (repaired.StartsWith("Error"))
+                                            Utils.ShowInfoMessage(LogEventType.Error, "Database Repair Failed:", $"'{selectedDB.Name}': {repaired}", 3000);
+                                        else
+                                            Utils.ShowInfoMessage(LogEventType.Information, "Database Repair:", $"The selected DB '{selectedDB.Name}' was just repaired.{junkMsg}", 3000);
                                     });
                                 });
                             }
