@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using elvezo.ViewModels.Options;
 
 namespace elvezo.Views.Options;
@@ -12,13 +13,13 @@ public partial class ManageDatabaseOptionView : UserControl
         DataContext = ManageDBOptionViewModel.Instance;
         // The name box edits the selected catalogue's name in place: Enter or Rename moves the file, Escape puts the name back.
         btnRename.Click += (_, _) => Rename();
-        txtRename.KeyDown += (_, e) =>
+        txtRename.AddHandler(KeyDownEvent, (_, e) =>
         {
             if (e.Key == Key.Enter)
                 Rename();
             else if (e.Key == Key.Escape && ManageDBOptionViewModel.Instance.SelectedLocalDB is { } db)
                 ManageDBOptionViewModel.Instance.RenameDatabase(db, true);
-        };
+        }, RoutingStrategies.Bubble, handledEventsToo: true);
     }
 
     private void Rename()

@@ -9,5 +9,7 @@ public partial class ThesaurusOptionView : UserControl
     {
         InitializeComponent();
         DataContext = ThesaurusOptionViewModel.Instance ?? new ThesaurusOptionViewModel();
+        // The Delete key removes the rows selected in this grid (OnRemoveUserThesaurusFromDatagrid).
+        ((ThesaurusOptionViewModel)DataContext).UserThesaurusDataGrid = UserThesaurusDataGrid;
     }
 }

@@ -1,0 +1,211 @@
+using System;
+using System.IO;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Threading;
+using elvezo;
+using elvezo.Database;
+using elvezo.Models;
+using elvezo.ViewModels;
+using elvezo.ViewModels.Options;
+using elvezo.Views.Options;
+using elvezo.MenuBinding;
+using Microsoft.Data.Sqlite;
+using Avalonia.Headless.XUnit;
+
+namespace AppUI.Tests
+{
+    /// <summary>
+    /// Jobs run from the options pages' own controls (clicked, typed into) in a shown page, on catalogues made with
+    /// ManageDatabaseTests' helpers (which also put the app's own catalogue back and remove the files).
+    /// </summary>
+    public class OptionPageJobsTests : IDisposable
+    {
+        private readonly ManageDatabaseTests _dbs = new();
+        private readonly string _outside = Path.Combine(Path.GetTempPath(), "appui-pagejobs-" + Guid.NewGuid().ToString("N"));
+        private ManageDatabaseTests.PickingMainWindow _picking;
+        private Window _window;
+
+        private static App App => (App)Application.Current;
+        private static ManageDBOptionViewModel Page => ManageDBOptionViewModel.Instance;
+
+        public OptionPageJobsTests() => Directory.CreateDirectory(_outside);
+
+        public void Dispose()
+        {
+            _window?.Close();
+            _picking?.Dispose();
+            _dbs.Dispose();
+            Directory.Delete(_outside, true);
+        }
+
+        /// <summary>The catalogue file the app's database provider reads and writes now.</summary>
+        private static string Active() => ((DBProvider)App.GetDBProvider()).GetSqliteConnection().DataSource;
+
+        private T Show<T>(T page) where T : Control
+        {
+            _window = new Window { Width = 1400, Height = 1400, Content = page };
+            _window.Show();
+            Dispatcher.UIThread.RunJobs();
+            return page;
+        }
+
+        /// <summary>A click on the control as the user makes it (its command runs).</summary>
+        private void Click(Control control)
+        {
+            Dispatcher.UIThread.RunJobs();
+            var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), _window).Value;
+            _window.MouseDown(point, MouseButton.Left);
+            _window.MouseUp(point, MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        /// <summary>The Manage Databases page shown on its Local tab with the catalogue at the path selected in its list.</summary>
+        private ManageDatabaseOptionView ShowLocal(string selected)
+        {
+            var page = Show(new ManageDatabaseOptionView());
+            page.FindControl<TabControl>("tabDatabases").SelectedIndex = 0;
+            var list = page.FindControl<ListBox>("lstLocal");
+            LibraryTreeTests.Until(() => Page.LocalDBNameList.Any(d => d.FullPath == selected));
+            list.SelectedItem = Page.LocalDBNameList.Single(d => d.FullPath == selected);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(selected, Page.SelectedLocalDB.FullPath);
+            return page;
+        }
+
+        /// <summary>The name prefix of the test's catalogues (ManageDatabaseTests removes every file that has it).</summary>
+        private static string Prefix(HotSwapDBViewModel made, string name) => made.Name[..^name.Length];
+
+        [AvaloniaFact]
+        public void Manage_databases_page_adds_a_picked_catalogue_and_backs_it_up_into_the_backup_folder_under_its_own_name()
+        {
+            string prefix = Prefix(_dbs.Make("Other"), "Other");
+            // A name a shell would read as a command: the backup tool is started with it as it is.
+            string picked = Path.Combine(_outside, prefix + "odd$(echo X).db");
+            Assert.True(DBUtils.CreateDatabase(picked));
+            string added = Path.Combine(elvezo.Helper.Utils.GetAppDatabasePath(), Path.GetFileName(picked));
+            var page = Show(new ManageDatabaseOptionView());
+            page.FindControl<TabControl>("tabDatabases").SelectedIndex = 0;
+            _picking = new ManageDatabaseTests.PickingMainWindow();
+            _picking.Picked.Enqueue(picked);
+
+            using (LibraryTreeTests.Answer(yes: true))
+            {
+                Click(page.FindControl<Button>("btnAddDatabase"));
+                LibraryTreeTests.Until(() => Active() == added && MainWindowViewModel.Instance.SelectedHotSwapDB?.IsOpened == true && _dbs.Shown("is now activated"), 60);
+            }
+            _dbs.AddSounds("Door slam.wav", "Rain light.wav");
+
+            ShowLocal(added);
+            string backup = Path.Combine(Page.BackupPath, Path.GetFileName(picked));
+            _picking.Picked.Enqueue(backup);
+            try
+            {
+                using (LibraryTreeTests.Answer(yes: true))
+                {
+                    Click(((ManageDatabaseOptionView)_window.Content).FindControl<Button>("btnBackup"));
+                    LibraryTreeTests.Until(() => File.Exists(backup) && !MainWindowViewModel.Instance.IsVisibleProgressDialog, 60);
+                }
+                Assert.Equal(2L, ManageDatabaseTests.Scalar(backup, "Select count(*) From sound"));
+                Assert.False(File.Exists(Path.Combine(Page.BackupPath, prefix + "oddX.db")));
+            }
+            finally
+            {
+                File.Delete(backup);
+            }
+        }
+
+        [AvaloniaFact]
+        public void Renaming_the_open_catalogue_on_the_page_reopens_the_renamed_file_and_remembers_it()
+        {
+            var db = _dbs.Make("Open");
+            string old = db.FullPath;
+            string renamed = Path.Combine(Path.GetDirectoryName(old), Prefix(db, "Open") + "Renamed.db");
+            _dbs.Activate(db);
+            _dbs.AddSounds("Door slam.wav", "Rain light.wav");
+            var page = ShowLocal(old);
+
+            var box = page.FindControl<TextBox>("txtRename");
+            box.Focus();
+            box.Text = Path.GetFileNameWithoutExtension(renamed);
+            _window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+            LibraryTreeTests.Until(() => File.Exists(renamed) && Active() == renamed);
+
+            Assert.False(File.Exists(old));
+            Assert.Equal(renamed, elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString);
+            var saved = new elvezoOptions();
+            saved.ReadOptions();
+            Assert.Equal(renamed, saved.MainOption.LastDBItem.ConnectionString);
+            // The app goes on with the renamed catalogue's rows, not a new empty file under the old name.
+            Assert.Equal(2, App.GetDBProvider().OnGetAllRecords().Result.Count);
+            Assert.False(File.Exists(old));
+        }
+
+        [AvaloniaFact]
+        public void Repair_on_the_page_replaces_a_catalogue_with_a_damaged_page_by_its_recovered_rows()
+        {
+            var broken = _dbs.Make("Broken");
+            _dbs.Activate(broken);
+            _dbs.AddSounds("Door slam.wav", "Rain light.wav");
+            _dbs.Activate(_dbs.Make("Other"));
+            // An index over the sounds whose page is then overwritten with garbage.
+            const string byIndex = "Select count(*) From sound Indexed By t_filename Where filename > ''";
+            long page, size;
+            using (var conn = new SqliteConnection($"Data Source={broken.FullPath};Pooling=False"))
+            {
+                conn.Open();
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = "Create Index t_filename On sound(filename)";
+                cmd.ExecuteNonQuery();
+                cmd.CommandText = "Select rootpage From sqlite_master Where name = 't_filename'";
+                page = (long)cmd.ExecuteScalar();
+                cmd.CommandText = "PRAGMA page_size";
+                size = (long)cmd.ExecuteScalar();
+            }
+            using (var file = new FileStream(broken.FullPath, FileMode.Open, FileAccess.Write))
+            {
+                file.Seek((page - 1) * size, SeekOrigin.Begin);
+                file.Write(Enumerable.Repeat((byte)0xFF, (int)size).ToArray());
+            }
+            Assert.Throws<SqliteException>(() => ManageDatabaseTests.Scalar(broken.FullPath, byIndex));
+
+            var shown = ShowLocal(broken.FullPath);
+            using (LibraryTreeTests.Answer(yes: true))
+            {
+                Click(shown.FindControl<Button>("btnRepair"));
+                LibraryTreeTests.Until(() => _dbs.Shown("was just repaired") || _dbs.Shown("Repair Failed"), 120);
+            }
+            Assert.True(_dbs.Shown("was just repaired"));
+            Assert.Equal("ok", ManageDatabaseTests.Scalar(broken.FullPath, "PRAGMA integrity_check"));
+            Assert.Equal(2L, ManageDatabaseTests.Scalar(broken.FullPath, byIndex));
+            Assert.Equal(1L, ManageDatabaseTests.Scalar(broken.FullPath, "Select count(*) From v_sound Where v_sound Match 'door*'"));
+        }
+
+        [AvaloniaFact]
+        public void Target_apps_page_removes_the_wave_editor_with_its_button()
+        {
+            if (elvezo.ViewModels.Tools.InfoStripViewModel.Instance == null)
+                MainLayoutTests.ShowMainView();
+            var apps = TargetAppsOptionViewModel.Instance;
+            string before = apps.PrimaryWaveEditorToolTip;
+            try
+            {
+                apps.PrimaryWaveEditorPath = "/usr/bin/audacity";
+                var page = Show(new TargetAppsOptionView());
+                var box = page.FindControl<TextBox>("txtPrimaryWaveEditor");
+                Assert.Equal("audacity", box.Text);
+
+                Click(page.FindControl<Button>("btnRemovePrimary"));
+                Assert.Equal("(not set)", box.Text);
+                Assert.NotEqual("/usr/bin/audacity", apps.PrimaryWaveEditorToolTip);
+            }
+            finally
+            {
+                apps.PrimaryWaveEditorPath = before == ToolTipService.Instance.PrimaryWaveEditoDefaultToolTip ? "" : before;
+            }
+        }
+    }
+}
