@@ -100,6 +100,8 @@ namespace AppUI.Tests
             _dbs.AddSounds("Door slam.wav", "Rain light.wav");
 
             ShowLocal(added);
+            // The folder the user picks the backup's place in.
+            Directory.CreateDirectory(Page.BackupPath);
             string backup = Path.Combine(Page.BackupPath, Path.GetFileName(picked));
             _picking.Picked.Enqueue(backup);
             try
@@ -114,7 +116,8 @@ namespace AppUI.Tests
             }
             finally
             {
-                File.Delete(backup);
+                if (File.Exists(backup))
+                    File.Delete(backup);
             }
         }
 

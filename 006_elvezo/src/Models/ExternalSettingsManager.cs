@@ -465,6 +465,39 @@ namespace elvezo.Models
         }
         
         /// <summary>
+        /// Creates the flag file that has CheckAndProcessPrefsWipeFlag wipe the preferences at the next start
+        /// </summary>
+        public void CreatePrefsWipeFlag()
+        {
+            File.WriteAllText(Path.Combine(GetLocalAppDataPath(), PREFS_WIPE_FLAG_FILE), DateTime.Now.ToString());
+        }
+
+        /// <summary>
+        /// Makes an external settings location on the drive and copies the settings in use into its AppData folder
+        /// </summary>
+        public bool CloneSettings(string drivePath)
+        {
+            if (!CreateExternalSettings(drivePath))
+                return false;
+            try
+            {
+                string appData = Path.Combine(drivePath, SETTINGS_ROOT_FOLDER, APPDATA_SUBFOLDER);
+                foreach (var file in Directory.GetFiles(elvezoOptions.GetBaseFolderPath(), "*.settings"))
+                {
+                    string name = Path.GetFileName(file);
+                    if (name != EXT_SETTINGS_FLAG_FILE && name != PREFS_WIPE_FLAG_FILE)
+                        File.Copy(file, Path.Combine(appData, name), true);
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, $"Error cloning settings: {ex.Message}");
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Creates the flag file to indicate external settings are enabled
         /// </summary>
         public void CreateExternalSettingsFlag()

@@ -23,6 +23,21 @@ public class LocalizationService
 
     public string Language { get; private set; } = DefaultLanguage;
 
+    /// <summary>The languages a string table is shipped for (Assets/Strings/&lt;language&gt;.json).</summary>
+    public List<string> AvailableLanguages
+    {
+        get
+        {
+            var languages = new List<string>();
+            foreach (var uri in AssetLoader.GetAssets(new Uri("avares://elvezo/Assets/Strings/"), null))
+                if (uri.AbsolutePath.EndsWith(".json"))
+                    languages.Add(System.IO.Path.GetFileNameWithoutExtension(uri.AbsolutePath));
+            if (!languages.Contains(DefaultLanguage))
+                languages.Insert(0, DefaultLanguage);
+            return languages;
+        }
+    }
+
     /// <summary>Loads the table of the language the options hold.</summary>
     public void InitializeFromOptions()
     {

@@ -10,6 +10,7 @@ namespace elvezo.Models.Options
         public bool IsRetainDimmedRecords;
         public bool IsExpandRowsDynamically;
         public bool IsDisableSplitPlayback;
+        public bool IsLegacySplitDetection;
         public bool IsShowAlbumArt = true;
         public bool IsShowMiniWaveforms = true;
         public bool IsShowSearchResultMetadata;

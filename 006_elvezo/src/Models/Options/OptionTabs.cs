@@ -18,6 +18,8 @@ namespace elvezo.Models.Options
         CPM,
         Personalize,
         ReMapping,
-        Teams
+        Teams,
+        NodeTree,
+        Server
     }
 }

@@ -1,10 +1,16 @@
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using elvezo.Model.Enum;
 using elvezo.Models;
 using elvezo.Models.Options;
+using elvezo.Helper;
+using elvezo.Services;
+using FluentAvalonia.UI.Controls;
 using ReactiveUI;
 
 namespace elvezo.ViewModels.Options
@@ -29,7 +35,14 @@ namespace elvezo.ViewModels.Options
         public GeneralOptionViewModel()
         {
             Instance = this;
+            OpenSettingsFolderCommand = ReactiveCommand.Create<string>(path => Utils.OpenUrl(path));
+            ResetPreferencesCommand = ReactiveCommand.CreateFromTask(OnResetPreferences);
+            CloneSettingsCommand = ReactiveCommand.Create(OnCloneSettings);
         }
+
+        public ICommand OpenSettingsFolderCommand { get; }
+        public ICommand ResetPreferencesCommand { get; }
+        public ICommand CloneSettingsCommand { get; }
 
         public VersionControl Version
         {
@@ -122,6 +135,82 @@ namespace elvezo.ViewModels.Options
         {
             get => _Options.IsExternalSettings;
             set { this.RaiseAndSetIfChanged(ref _Options.IsExternalSettings, value); IsDirty = true; }
+        }
+
+        public bool IsLegacySplitDetection
+        {
+            get => _Options.IsLegacySplitDetection;
+            set { this.RaiseAndSetIfChanged(ref _Options.IsLegacySplitDetection, value); IsDirty = true; }
+        }
+
+        /// <summary>The languages the tooltips come in (LocalizationService's string tables).</summary>
+        public List<string> AvailableLanguages => LocalizationService.Instance.AvailableLanguages;
+
+        public int SelectedLanguageIdx
+        {
+            get => AvailableLanguages.IndexOf(_Options.Language);
+            set
+            {
+                if (value < 0 || value >= AvailableLanguages.Count)
+                    return;
+                _Options.Language = AvailableLanguages[value];
+                IsDirty = true;
+                LocalizationService.Instance.InitializeFromOptions();
+                this.RaisePropertyChanged();
+            }
+        }
+
+        /// <summary>Where the settings are read and written: the external drive's folder when one is in use.</summary>
+        public bool IsExternalSettingsActive => ExternalSettingsManager.Instance.IsUsingExternalSettings;
+        public string SettingsLocationTypeLabel => IsExternalSettingsActive ? "External Settings:" : "Local Settings:";
+        public string CurrentSettingsPath => IsExternalSettingsActive ? ExternalSettingsManager.Instance.ActiveLocationPath : elvezoOptions.GetBaseFolderPath();
+        public string ShortenedSettingsPath => Shorten(CurrentSettingsPath);
+        public string DocumentsFolderPath => Utils.GetDocumentFolder();
+        public string ShortenedDocumentsPath => Shorten(DocumentsFolderPath);
+
+        /// <summary>A path with the home folder written as "~".</summary>
+        private static string Shorten(string path)
+        {
+            string home = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
+            return !string.IsNullOrEmpty(home) && path != null && path.StartsWith(home) ? "~" + path.Substring(home.Length) : path;
+        }
+
+        /// <summary>The drives the settings can be cloned to.</summary>
+        public List<string> ExternalSettingsList => DriveInfo.GetDrives()
+            .Where(d => d.IsReady && (d.DriveType == DriveType.Removable || d.DriveType == DriveType.Network))
+            .Select(d => d.RootDirectory.FullName).ToList();
+
+        private int _SelectedExternalSettingsIdx = -1;
+        public int SelectedExternalSettingsIdx
+        {
+            get => _SelectedExternalSettingsIdx;
+            set => this.RaiseAndSetIfChanged(ref _SelectedExternalSettingsIdx, value);
+        }
+
+        /// <summary>"Prefs Wipe": the settings files are deleted when the app starts next.</summary>
+        private async System.Threading.Tasks.Task OnResetPreferences()
+        {
+            var result = await Utils.ShowQuestion("Wipe Preferences?", "All settings go back to their defaults the next time elvezo starts.");
+            if (result != ContentDialogResult.Primary)
+                return;
+            ExternalSettingsManager.Instance.CreatePrefsWipeFlag();
+            Utils.ShowInfoMessage(LogEventType.Information, "Preferences Wipe:", "Restart elvezo to start with default settings.");
+        }
+
+        /// <summary>"Clone": the settings in use are copied to the drive chosen beside the button.</summary>
+        private void OnCloneSettings()
+        {
+            var drives = ExternalSettingsList;
+            if (SelectedExternalSettingsIdx < 0 || SelectedExternalSettingsIdx >= drives.Count)
+            {
+                Utils.ShowInfoMessage(LogEventType.Warning, "Clone Settings:", "Choose a drive to clone the settings to first.");
+                return;
+            }
+            string drive = drives[SelectedExternalSettingsIdx];
+            if (ExternalSettingsManager.Instance.CloneSettings(drive))
+                Utils.ShowInfoMessage(LogEventType.Success, "Settings Cloned:", $"The settings are on '{drive}'. Switch on 'Use External Settings' to use them.");
+            else
+                Utils.ShowInfoMessage(LogEventType.Error, "Clone Settings Failed:", drive);
         }
 
         public bool IsTooltipsDelayed

@@ -437,6 +437,10 @@ public class PersonalizeOptionViewModel : ReactiveObject
         ResetCommand = ReactiveCommand.Create(OnReset);
         PlayCommand = ReactiveCommand.Create<AlertSoundType>(OnTestPlay);
         SliderPointerReleasedCommand = ReactiveCommand.Create(OnSlider_PointerReleased);
+        // A colour picked in a custom-colour picker reaches the theme, the meters or the waveform.
+        ChangeAccentCustomColorCommand = ReactiveCommand.Create<Color>(color => AccentCustomColor = color);
+        ChangeMeterCustomColorCommand = ReactiveCommand.Create<Color>(color => MeterCustomColor = color);
+        ChangeWaveformCustomColorCommand = ReactiveCommand.Create<Color>(color => WaveformCustomColor = color);
         ChangeBackground();
 
         // These assignments must stay before isFirst is cleared, otherwise opening the page would
@@ -465,6 +469,10 @@ public class PersonalizeOptionViewModel : ReactiveObject
     public ICommand PlayCommand { get; set; }
 
     public ICommand SliderPointerReleasedCommand { get; }
+
+    public ICommand ChangeAccentCustomColorCommand { get; }
+    public ICommand ChangeMeterCustomColorCommand { get; }
+    public ICommand ChangeWaveformCustomColorCommand { get; }
 
     private void OnTestPlay(AlertSoundType alertType)
     {

@@ -360,6 +360,27 @@ public partial class OptionsView : UserControl
         if (MainWindowViewModel.Instance.Version > VersionControl.Standard)
             items.Add(itemReMapping);
 
+        // The library tree's sections page is listed in every edition.
+        items.Add(new NavigationViewItem
+        {
+            Content = "Library Tree",
+            IconSource = GetSvgIconSource("/Assets/NodeTree/BHCollections.svg"),
+            Tag = typeof(NodeTreeOptionView),
+            Opacity = 0.8,
+        });
+
+        // The licence server page only with the licence's server add-on.
+        if (LicenseWindowViewModel.Instance?.ActivatedLicense?.GetLicense()?.ServerAddOn == SERVER_ADDON.ServerAddon)
+        {
+            items.Add(new NavigationViewItem
+            {
+                Content = "License Server",
+                IconSource = GetSvgIconSource("/Assets/BHDatabaseDouble.svg"),
+                Tag = typeof(ServerOptionView),
+                Opacity = 0.8,
+            });
+        }
+
         // With no license view model or no activated license, the comparison is false and no Teams
         // item is added.
         if (LicenseWindowViewModel.Instance?.ActivatedLicense?.Type == DEVICE_TYPE.Teams)
@@ -420,6 +441,8 @@ public partial class OptionsView : UserControl
             OptionTabs.ReMapping => typeof(ReMappingOptionView),
             OptionTabs.ManageDatabase => typeof(ManageDatabaseOptionView),
             OptionTabs.Teams => typeof(TeamsOptionView),
+            OptionTabs.NodeTree => typeof(NodeTreeOptionView),
+            OptionTabs.Server => typeof(ServerOptionView),
 
             _ => typeof(MetadataOptionView)
         };
@@ -457,6 +480,10 @@ public partial class OptionsView : UserControl
             return OptionTabs.ManageDatabase;
         if (type == typeof(TeamsOptionView))
             return OptionTabs.Teams;
+        if (type == typeof(NodeTreeOptionView))
+            return OptionTabs.NodeTree;
+        if (type == typeof(ServerOptionView))
+            return OptionTabs.Server;
 
         return OptionTabs.None;
     }
