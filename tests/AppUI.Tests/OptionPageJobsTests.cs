@@ -210,5 +210,26 @@ namespace AppUI.Tests
                 apps.PrimaryWaveEditorPath = before == ToolTipService.Instance.PrimaryWaveEditoDefaultToolTip ? "" : before;
             }
         }
+
+        [AvaloniaFact]
+        public void General_page_prefs_wipe_leaves_the_flag_that_wipes_the_settings_at_the_next_start()
+        {
+            if (elvezo.ViewModels.Tools.InfoStripViewModel.Instance == null)
+                MainLayoutTests.ShowMainView();
+            string flag = Path.Combine(elvezoOptions.GetBaseFolderPath(), "PrefsWipe.settings");
+            var page = Show(new GeneralOptionView());
+            try
+            {
+                using (LibraryTreeTests.Answer(yes: true))
+                {
+                    Click(page.FindControl<Button>("btnResetPreferences"));
+                    LibraryTreeTests.Until(() => File.Exists(flag));
+                }
+            }
+            finally
+            {
+                File.Delete(flag);
+            }
+        }
     }
 }
