@@ -6,6 +6,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.LogicalTree;
 using elvezo;
 using elvezo.Database;
 using elvezo.Models;
@@ -229,6 +230,32 @@ namespace AppUI.Tests
             finally
             {
                 File.Delete(flag);
+            }
+        }
+
+        [AvaloniaFact]
+        public void Teams_page_permission_switch_sends_its_change_to_the_licence_server()
+        {
+            if (elvezo.ViewModels.Tools.InfoStripViewModel.Instance == null)
+                MainLayoutTests.ShowMainView();
+            var said = new System.Collections.Generic.List<string>();
+            using var hearing = LibraryTreeTests.Hear(said);
+            var page = Show(new TeamsOptionView());
+            var tabs = page.GetLogicalDescendants().OfType<TabControl>().Single();
+            tabs.SelectedIndex = TeamsOptionViewModel.TAB_SETTINGS;
+            Dispatcher.UIThread.RunJobs();
+            var permissions = page.FindControl<ToggleSwitch>("tglPermissions");
+            bool was = TeamsOptionViewModel.Instance.PermissionsEnabled;
+            try
+            {
+                // No licence server answers here: the change the switch sends finds no connection.
+                Click(permissions);
+                Assert.Equal(!was, TeamsOptionViewModel.Instance.PermissionsEnabled);
+                LibraryTreeTests.Until(() => { lock (said) return said.Any(m => m.Contains("Not connected to License Server")); });
+            }
+            finally
+            {
+                TeamsOptionViewModel.Instance.PermissionsEnabled = was;
             }
         }
     }
