@@ -33,7 +33,7 @@ namespace elvezo.ViewModels.Options
             if (!isEscape)
             {
                 // The open catalogue is closed for the move and opened again under its new name.
-                bool isOpen = vm.FullPath == elvezoOptions.Instance.MainOption.LastDBItem.FullPath;
+                bool isOpen = vm.FullPath == elvezoOptions.Instance.MainOption.LastDBItem?.FullPath;
                 try
                 {
                     string oldFullPath = vm.FullPath;
