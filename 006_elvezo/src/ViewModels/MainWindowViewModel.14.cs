@@ -233,10 +233,11 @@ namespace elvezo.ViewModels
 
             long position = BassMix.BASS_Mixer_ChannelGetPosition(soundPlayer.Streams[0]);
 
+            // The position is in bytes of the stream, as in SkipForward.
             if (Utils.IsCtrlOrCMDKeyDown())
-                position -= sampling * (channels * 20);                          // CTRL key for BIG jumps.
+                position -= Bass.BASS_ChannelSeconds2Bytes(soundPlayer.Streams[0], 20);   // CTRL key for BIG jumps.
             else
-                position -= sampling * channels;
+                position -= Bass.BASS_ChannelSeconds2Bytes(soundPlayer.Streams[0], 1);
 
             if (position < 0)
                 position = 0;
@@ -278,10 +279,11 @@ namespace elvezo.ViewModels
                 channels = chInfo.chans;
             }
 
+            // The position is in bytes of the stream: a second is its rate times its channels times its sample size.
             if (Utils.IsCtrlOrCMDKeyDown())
-                position += sampling * (channels * 20);                        // CTRL key for BIG jumps.
+                position += Bass.BASS_ChannelSeconds2Bytes(soundPlayer.Streams[0], 20);   // CTRL key for BIG jumps.
             else
-                position += sampling * channels;
+                position += Bass.BASS_ChannelSeconds2Bytes(soundPlayer.Streams[0], 1);
 
             if (!soundPlayer.IsPlaying())
                 soundPlayer.TogglePausePlay(sound.sFullPath);

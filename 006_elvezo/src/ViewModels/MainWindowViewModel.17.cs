@@ -124,7 +124,8 @@ public partial class MainWindowViewModel : ReactiveObject
 				else
 				{
 					startX = WaveformViewModel.Instance.mrkInYellowMargin.Left;
-					endX = WaveformViewModel.Instance.mrkOutYellowMargin.Left;
+					// The out marker's margin sits its offset left of the selection's end (as OnAddRegion reads it).
+					endX = WaveformViewModel.Instance.mrkOutYellowMargin.Left + WaveformViewModel.Instance.mrkOutYellowMarginOffset;
 				}
 				List<double> globalIntervals = GetGlobalIntervals(startX, endX, WaveformViewModel.Instance.delRgnList, isTrim);
 				long totalFrames = MyWaveForm.Instance.TotalSampleCount / MyWaveForm.Instance.ChannelNumber;

@@ -612,6 +612,8 @@ namespace elvezo.ViewModels
             }
             if (soundItem == null)
                 return;
+            // A selected sound can be pitched.
+            PitchSliderViewModel.Instance.IsPitchSliderEnabled = true;
 
             // The database rate is preferred. The engine's rate is used only when the stored value
             // is 0.

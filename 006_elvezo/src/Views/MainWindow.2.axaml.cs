@@ -18,6 +18,7 @@ namespace elvezo.Views
             Instance = this;
             InitializeComponent();
             SetMessageHandlers();
+            JoinTransportKeys();
 
             var currentProcess = System.Diagnostics.Process.GetCurrentProcess();
             // A failure in setting priority or activating is logged and construction goes on, so

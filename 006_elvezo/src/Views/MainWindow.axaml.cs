@@ -109,6 +109,21 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>
+    /// The transport keys of the key-binding service (its gesture texts, "None" while a text box has the focus) joined to
+    /// the view model's commands: Space plays and pauses, Right and Left skip a second, the tilde key retriggers.
+    /// </summary>
+    private void JoinTransportKeys()
+    {
+        foreach (var (gesture, command) in new[] { ("Space", "PlayPauseCommand"), ("Right", "SkipForwardCommand"), ("Left", "SkipReverseCommand"), ("Tilde", "RetriggerPlaybackCommand") })
+        {
+            var key = new KeyBinding();
+            key.Bind(KeyBinding.GestureProperty, new Avalonia.Data.Binding("DataContext.KeyBindingService." + gesture) { Source = this, Converter = new Converters.GestureConverter() });
+            key.Bind(KeyBinding.CommandProperty, new Avalonia.Data.Binding("DataContext." + command) { Source = this });
+            KeyBindings.Add(key);
+        }
+    }
+
     private void MainWindow_Activated(object? sender, EventArgs e)
     {
         ViewModels.MainWindowViewModel.Instance.CheckPSEUrl("");

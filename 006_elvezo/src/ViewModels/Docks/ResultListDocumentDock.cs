@@ -56,8 +56,8 @@ namespace elvezo.ViewModels.Docks
 
         public ResultListDocumentDock()
         {
-            // The parameter is the menu key "result", "taglist" or "options". Any other string
-            // does nothing.
+            // The parameter is the menu key "result", "taglist" or "options" (none from the tab strip's "+", which adds a
+            // results list). Any other string does nothing.
             CreateDocument = ReactiveCommand.Create<string>(CreateNewDocument);
 
             // Bind the document menu items to their commands.
@@ -221,7 +221,8 @@ namespace elvezo.ViewModels.Docks
                 return;
             }
 
-            if (val == "result")
+            // The tab strip's "+" passes no key: it adds a results list.
+            if (val == "result" || val == null)
             {
                 // Counts the visible tabs whose title contains "Results" and adds one. With
                 // "Results" and "Results 2" open this gives 3, so the new tab is "Results 3" at

@@ -44,6 +44,8 @@ public partial class ResultsViewModel
     public async void DoSearch(bool autoPlay = true)
     {
         int count = await DoSearchWithExtraField(PeekItemType.Search);
+        // The results list has been filled by a search: its rows can now be auditioned and pitched.
+        MainWindowViewModel.Instance.bSearched = true;
         if (autoPlay && count > 0 && SelectedSound != null)
         {
             _PlayingSoundVM = SelectedSound;

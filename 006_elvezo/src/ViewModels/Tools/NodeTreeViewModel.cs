@@ -904,9 +904,14 @@ public class NodeTreeViewModel : Tool
         LoadNodeTree(-1);
     }
 
+    /// <summary>
+    /// Floats the section's panel (opened first when it is not) in a window of its own, as the factory floats tools.
+    /// </summary>
     private void OnFloatPanel(string arg)
     {
-
+        NewPanel(arg, true);
+        if (NodeTrees.TryGetValue(arg, out var panel))
+            (MainWindowViewModel.Instance?.Factory as elvezoFactory)?.FloatDockable(panel);
     }
 
     /// <summary>

@@ -68,6 +68,19 @@ namespace elvezo.Views.Tools
             this.FindControl<TextBox>("txtTimeDisplay").SelectAll();
         }
 
+        /// <summary>
+        /// The mode menu's items: semitones, percent or sample rate, as the view model's mode (null, true, false).
+        /// </summary>
+        private void OnPitchModeClicked(object sender, RoutedEventArgs e)
+        {
+            PitchSliderViewModel.Instance.IsPitchSliderMode = ((sender as MenuItem)?.Tag as string) switch
+            {
+                "Semi" => null,
+                "Pct" => true,
+                _ => false
+            };
+        }
+
         private void OnRoundRobinClicked(object sender, RoutedEventArgs e)
         {
             // Llamamos a la función de ciclo

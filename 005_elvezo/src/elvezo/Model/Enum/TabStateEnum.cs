@@ -67,8 +67,6 @@ namespace elvezo.Model.Enum
         NONE,
         EDIT,
         WORD,
-        EditDirty,
-        EditNotDirty,
         Wave,
         LocalFiles,
         EditorOpen,
@@ -84,6 +82,9 @@ namespace elvezo.Model.Enum
         PlayBack = TAB_RESULTS,
         TagList = TAB_TAGLIST,
         Tag = TAB_TAGLIST,
-        TAB_TAGS = TAB_TAGLIST
+        TAB_TAGS = TAB_TAGLIST,
+        // The waveform's edit states (its channel buttons act in them): a sound of the results list or of the taglist.
+        EditDirty = TAB_RESULTS,
+        EditNotDirty = TAB_TAGLIST
     }
 }
