@@ -124,6 +124,14 @@ public partial class MainWindow : Window
         }
     }
 
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        // The view model reads the pointer's position (a press on the window) through the window.
+        if (DataContext is ViewModels.MainWindowViewModel vm)
+            vm.GetMousePosition = GetMousePosition;
+    }
+
     private void MainWindow_Activated(object? sender, EventArgs e)
     {
         ViewModels.MainWindowViewModel.Instance.CheckPSEUrl("");

@@ -235,6 +235,12 @@ public partial class NodeTreeView : UserControl
                 _contextMenuList["Stores"],
             }
         };
+        // Each section's flyout also floats its panel in a window of its own (as NodeTreeView.2 lists them).
+        foreach (var (button, key, name) in new (Button, string, string)[] { (btnImport, "Imports", "Import"), (btnGroup, "Groups", "Groups"),
+            (btnCloudPack, "CloudPacks", "CloudPacks"), (btnCategory, "UCS", "UCS"), (btnCollection, "Collections", "Collections"),
+            (btnFavorite, "FavoriteSearches", "Favorites"), (btnRecent, "RecentSearches", "Recents"), (btnHistory, "History", "History"),
+            (btnPath, "Paths", "Paths"), (btnXfer, "Xfers", "Xfers") })
+            ((List<MenuFlyoutItem>)((FAMenuFlyout)button.ContextFlyout).ItemsSource).Add(new MenuFlyoutItem { Text = $"Float '{name}' Panel", Command = vm.FloatPanelCommand, CommandParameter = key });
         // A key present in vm.NodeTrees gets the "Show" wording, an absent one the "Make" wording.
         foreach (var key in _contextMenuList.Keys)
         {
