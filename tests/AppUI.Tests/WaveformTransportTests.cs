@@ -90,18 +90,19 @@ namespace AppUI.Tests
         }
 
         // 3 s of stereo in the catalogue: the left channel a ramp up (frame / 6), the right its negative; found by the search
-        // bar and picked in the results grid (the search selects it without playing).
+        // bar and picked in the results grid (listed without playing).
         private async Task<SoundViewModel> Picked(string word)
         {
             _dir = await SearchResultsTests.AddSounds(("zwt.wav", word + " ramp", word));
             WaveformEditTests.WriteWav(Path.Combine(_dir, "zwt.wav"), Enumerable.Range(0, Rate * 3).SelectMany(i => new[] { (short)(i / 6), (short)(-i / 6) }).ToArray(), Rate, 2);
             Show();
             var results = ResultsViewModel.Instance;
-            // The search bar's search (again while the results view's first listing may still replace its rows).
+            // The search bar's words listed without playing, as a tree click lists (again while the results view's first
+            // listing may still replace its rows).
             SearchBarViewModel.Instance.SearchWord = word;
             for (int i = 0; i < 3 && !results.SoundTable.Any(r => r.folder == _dir); i++)
             {
-                SearchBarViewModel.Instance.SearchCommand.Execute(null);
+                results.DoSearch(false);
                 await SearchResultsTests.Until(() => results.SoundTable.Any(r => r.folder == _dir));
             }
             var row = results.SoundTable.Single(r => r.folder == _dir);
