@@ -258,14 +258,15 @@ namespace elvezo
                 {
                     string strSource = ((RenameSourceRule)m_bradavanRenameRules[k]).GetSourceText();
                     // When the target is the filename, this replaces anything earlier rules built,
-                    // and the extension is split off later. For any other target, only the name
-                    // without its extension is appended.
+                    // and its extension is kept apart, so the later rules act on the name only. For
+                    // any other target, only the name without its extension is appended.
                     if (strSource.Equals("filename"))
                     {
                         string strFilename = MainWindowViewModel.Instance.getSourceFieldValue(p_clsRowData, strSource);
                         if (strTargetField.Equals("filename"))
                         {
-                            strResult = strFilename;
+                            strExtension = Path.GetExtension(strFilename);
+                            strResult = Path.GetFileNameWithoutExtension(strFilename);
                             bFullFilename = true;
                         }
                         else
@@ -416,16 +417,11 @@ namespace elvezo
             // keep the extension of a filename
             if (strTargetField.Equals("filename"))
             {
-                // For filename targets, both the result and the original lose their extension
-                // here, and the extension is appended at the very end. It comes from the result
-                // when a full filename source was used, otherwise from the original. For example,
-                // original "door.wav" and result "Slam" give "Slam.wav".
-                if (bFullFilename)
-                {
-                    strExtension = Path.GetExtension(strResult);
-                    strResult = Path.GetFileNameWithoutExtension(strResult);
-                }
-                else
+                // For filename targets, the original loses its extension here, and the extension
+                // is appended at the very end. It was taken from the filename source when one was
+                // used, otherwise it comes from the original. For example, original "door.wav" and
+                // result "Slam" give "Slam.wav".
+                if (!bFullFilename)
                 {
                     strExtension = Path.GetExtension(strOriginal);
                 }

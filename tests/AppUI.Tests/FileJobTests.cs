@@ -94,7 +94,7 @@ namespace AppUI.Tests
                 rename.IdxField = Array.IndexOf(rename.FieldList, "filename");
                 rename.IdxMode = 0;
 
-                // The whole filename, "_" replaced, upper case: the extension is the result's.
+                // The whole filename, "_" replaced, upper case: the extension is kept apart from the rules.
                 rules.ClearRules();
                 rules.AddRenameRule(new RenameSourceRule());
                 ((RenameSourceRule)rules.m_bradavanRenameRules[0]).SetSourceText("filename");
@@ -105,7 +105,7 @@ namespace AppUI.Tests
                 var upper = new RenameCaseRule();
                 upper.SetCaseActionType(CaseActionType.MakeUppercase);
                 rules.AddRenameRule(upper);
-                Assert.Equal(new[] { "DOOR-SLAM.WAV", "CAR-HORN-2.WAV" }, rows.Select((r, i) => rules.GetNewAttribute(r, false, i, true)));
+                Assert.Equal(new[] { "DOOR-SLAM.wav", "CAR-HORN-2.wav" }, rows.Select((r, i) => rules.GetNewAttribute(r, false, i, true)));
 
                 // Text and a number per selected row after the original name, "_" between: the original's extension.
                 rules.ClearRules();

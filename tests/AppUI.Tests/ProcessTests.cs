@@ -11,21 +11,17 @@ namespace AppUI.Tests
     public class ProcessTests
     {
         [AvaloniaFact]
-        public async System.Threading.Tasks.Task Plug_in_scan_shows_its_progress_dialog_and_reports_that_the_scanner_could_not_run()
+        public async System.Threading.Tasks.Task Plug_in_scan_shows_its_progress_dialog_whose_cancel_asks_once()
         {
             var process = ProcessViewModel.Instance;
             ScanVstDialog dialog = null;
-            int known = process.VSTPlugins.Count;
             using var opened = Control.LoadedEvent.AddClassHandler<ScanVstDialog>((d, _) => dialog = d);
             try
             {
-                // The scan hands the plug-in paths to the vendor's scanner program, which is not here:
-                // the dialog says so and the known plug-ins stay as they were.
+                // The scan runs the scanner program (its stand-in here) under the dialog.
                 await process.ScanVST();
-                LibraryTreeTests.Until(() => dialog?.ViewModel?.StatusText.StartsWith("Error:") == true);
+                LibraryTreeTests.Until(() => dialog != null);
                 Assert.Equal("VST3 Full Scan In Progress...", dialog.ViewModel.Title);
-                Assert.Equal(0, dialog.ViewModel.Progress);
-                Assert.Equal(known, process.VSTPlugins.Count);
 
                 // Its cancel button asks the scan to stop once.
                 int cancelled = 0;

@@ -353,7 +353,12 @@ public class TextFileViewModel : Tool
             var all = await provider.OnGetAllRecords();
             var byPath = new Dictionary<string, Sound>(StringComparer.OrdinalIgnoreCase);
             foreach (var sound in all)
+            {
                 byPath.TryAdd(FullPathOf(sound) ?? "", sound);
+                // The export writes the stored path, so a path column read back finds its row by it too.
+                if (!string.IsNullOrEmpty(sound.path))
+                    byPath.TryAdd(sound.path, sound);
+            }
             var byName = all.GroupBy(x => x.filename ?? "", StringComparer.OrdinalIgnoreCase).ToDictionary(x => x.Key, x => x.First(), StringComparer.OrdinalIgnoreCase);
 
             int colPath = ColumnOf("path"), colFolder = ColumnOf("folder"), colName = ColumnOf("filename"), colGroups = ColumnOf("groups");

@@ -123,7 +123,19 @@ namespace elvezo.ViewModels.Tools
         public VSTPresetItemViewModel SelectedPresetRack
         {
             get => _SelectedPresetRack;
-            set => SetProperty(ref _SelectedPresetRack, value);
+            set
+            {
+                if (!SetProperty(ref _SelectedPresetRack, value) || value == null)
+                    return;
+                UpdateButtonStates();
+                // A rack preset chosen in the list loads into the rack; the reselection after a save keeps the rack as it is.
+                if (_isReselectionAfterSave)
+                {
+                    _isReselectionAfterSave = false;
+                    return;
+                }
+                PrepareAndLoadPreset(value);
+            }
         }
 
         private int _SelectedPresetTabIndex;
@@ -369,15 +381,25 @@ namespace elvezo.ViewModels.Tools
 
         #region Slots
 
+        private System.Windows.Input.ICommand _AddVSTSlotCommand;
+        /// <summary>Adds a rack slot at the end.</summary>
+        public System.Windows.Input.ICommand AddVSTSlotCommand => _AddVSTSlotCommand ??= ReactiveUI.ReactiveCommand.Create(OnAddVSTSlot);
+
+        private System.Windows.Input.ICommand _ScanVSTCommand;
+        /// <summary>Scans for VST3 plug-ins (a full scan).</summary>
+        public System.Windows.Input.ICommand ScanVSTCommand => _ScanVSTCommand ??= ReactiveUI.ReactiveCommand.CreateFromTask(ScanVST);
+
         /// <summary>Adds a rack slot at the end.</summary>
         private void OnAddVSTSlot()
         {
             int itemId = VSTItemList.Count + 2;
             var item = new VSTItemViewModel(itemId);
-            item.SetViewId(VSTItemList.Count);
+            // Its id is its index in VSTPluginList (0 and 1 are the monitors).
+            item.SetViewId(itemId);
             VSTItemList.Add(item);
+            // Every slot holds a plug-in object (closed until one is loaded): the slots close and reopen it.
             while (VSTPluginList.Count <= itemId)
-                VSTPluginList.Add(null);
+                VSTPluginList.Add(new VSTPlugin());
             RefreshVSTDropdowns(true);
             UpdateButtonStates();
         }
@@ -404,7 +426,7 @@ namespace elvezo.ViewModels.Tools
         /// <summary>Enables the preset and slot buttons for the current state of the rack.</summary>
         public void UpdateButtonStates()
         {
-            IsUpdateEnable = (SelectedPresetTabIndex == 0 ? SelectedPresetMon : SelectedPresetRack) is { } preset
+            IsUpdateEnable = (SelectedPresetTabIndex == 0 ? SelectedPresetRack : SelectedPresetMon) is { } preset
                 && preset.Title != DEFAULT_RACK_TEXT;
             IsAddSlotEnable = IsVSTRackEnabled;
         }
@@ -622,7 +644,7 @@ namespace elvezo.ViewModels.Tools
         private void OnDeletePresetCommand()
         {
             IsDeletePresetMode = false;
-            var preset = SelectedPresetTabIndex == 0 ? SelectedPresetMon : SelectedPresetRack;
+            var preset = SelectedPresetTabIndex == 0 ? SelectedPresetRack : SelectedPresetMon;
             if (preset == null || preset.Title == DEFAULT_RACK_TEXT || string.IsNullOrEmpty(preset.FullPath))
                 return;
             try

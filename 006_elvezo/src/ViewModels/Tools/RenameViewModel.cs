@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -14,6 +16,9 @@ using elvezo.Models;
 using elvezo.Models.Options;
 using elvezo.Services;
 using elvezo.ViewModels.Documents;
+using elvezo.ViewModels.Rules;
+using elvezo.Views.Rules;
+using ReactiveUI;
 
 namespace elvezo.ViewModels.Tools
 {
@@ -79,9 +84,20 @@ namespace elvezo.ViewModels.Tools
         private RenameTransferOption Transfer => elvezoOptions.Instance.RenameTransferOption ??= new RenameTransferOption();
         private RenameBatchOption Batch => elvezoOptions.Instance.RenameBatchOption ??= new RenameBatchOption();
 
+        /// <summary>The rule functions (same order as RenameBatchFunctionList; IdxFunction picks one).</summary>
+        public ObservableCollection<PresetListItemViewModel> FunctionList { get; } = new ObservableCollection<PresetListItemViewModel>(
+            GeneralDataService.RenameBatchFunctionList.Select(x => new PresetListItemViewModel { Title = x }));
+
+        /// <summary>Adds a rule panel of the kind named by its parameter ("Rule_Source", "Rule_Case"...).</summary>
+        public ICommand AddRuleCommand { get; }
+        /// <summary>Gives each selected row the new value of the target field (a new filename renames the file).</summary>
+        public ICommand RenameCommand { get; }
+
         public RenameViewModel()
         {
             Instance = this;
+            AddRuleCommand = ReactiveCommand.Create<string>(kind => AddRuleControl(kind));
+            RenameCommand = ReactiveCommand.CreateFromTask(RenameSelected);
         }
 
         /// <summary>Sets an option value, raises the change and marks the options to be saved.</summary>
@@ -249,7 +265,133 @@ namespace elvezo.ViewModels.Tools
         public int IdxFunction
         {
             get => Batch.IdxFunction;
-            set => Change(Batch.IdxFunction, value, v => Batch.IdxFunction = v, nameof(IdxFunction));
+            set
+            {
+                bool fromRuleDelete = m_bRenameFunctionChanged;
+                m_bRenameFunctionChanged = false;
+                int old = Batch.IdxFunction;
+                Change(old, value, v => Batch.IdxFunction = v, nameof(IdxFunction));
+                // A function chosen in the list lays out its rules (a rule panel deleted only clears the choice).
+                if (!fromRuleDelete && old != value)
+                    ApplyFunction(value);
+            }
+        }
+
+        /// <summary>
+        /// Replaces the rules with those of a function of RenameBatchFunctionList: its target field,
+        /// mode and a source rule (or a strip rule clearing the target).
+        /// </summary>
+        private void ApplyFunction(int idx)
+        {
+            string function = idx > 0 && idx < GeneralDataService.RenameBatchFunctionList.Length ? GeneralDataService.RenameBatchFunctionList[idx] : "";
+            (string target, int mode, string source) = function switch
+            {
+                "Add [filename] to [description]" => ("description", 2, "filename"),
+                "Replace [filename] with [description]" => ("filename", 0, "description"),
+                "Replace [description] with [filename]" => ("description", 0, "filename"),
+                "Add [description] to [filename] - Pre" => ("filename", 1, "description"),
+                "Add [description] to [filename] - Post" => ("filename", 2, "description"),
+                "Clear Value for Destination [field]" => (FieldList[IdxField], 0, null),
+                _ => (null, 0, null)
+            };
+            if (target == null)
+                return;
+            while (ruleControls.Count > 0)
+                delRuleControl(ruleControls.Count - 1);
+            IdxField = Array.IndexOf(FieldList, target);
+            IdxMode = mode;
+            if (source == null)
+            {
+                var strip = (Rule_StripViewModel)AddRuleControl("Rule_Strip").DataContext;
+                strip.IdxStrip = Array.IndexOf(GeneralDataService.RenameBatchStripList, "Clear Text");
+            }
+            else
+            {
+                var rule = (Rule_SourceViewModel)AddRuleControl("Rule_Source").DataContext;
+                rule.IdxSourceField = rule.SourceFieldList.IndexOf(source);
+            }
+        }
+
+        /// <summary>
+        /// Adds a rule panel of the given kind at the end, with its rule at the same index, and
+        /// shows the new output.
+        /// </summary>
+        public Control AddRuleControl(string kind)
+        {
+            Control view;
+            switch (kind)
+            {
+                case "Rule_Source": view = new Rule_SourceView(); renameRulesMgr.AddRenameRule(new RenameSourceRule()); break;
+                case "Rule_Strip": view = new Rule_StripView(); renameRulesMgr.AddRenameRule(new RenameStripRule()); break;
+                case "Rule_Case": view = new Rule_CaseView(); renameRulesMgr.AddRenameRule(new RenameCaseRule()); break;
+                case "Rule_Replace": view = new Rule_ReplaceView(); renameRulesMgr.AddRenameRule(new RenameReplaceRule()); break;
+                case "Rule_FreeText": view = new Rule_FreeTextView(); renameRulesMgr.AddRenameRule(new RenameFreeTextRule()); break;
+                case "Rule_Number": view = new Rule_NumberView(); renameRulesMgr.AddRenameRule(new RenameNumberRule()); break;
+                default: return null;
+            }
+            ruleControls.Add(view);
+            ruleTypeArray.Add(kind);
+            ReOrderIdx();
+            // A source panel shows its first field: its rule takes that field at once.
+            if (view.DataContext is Rule_SourceViewModel source)
+                ((RenameSourceRule)renameRulesMgr.m_bradavanRenameRules[ruleControls.Count - 1]).SetSourceText(source.SourceFieldList[source.IdxSourceField]);
+            IsDirty = true;
+            displayRenameOutput();
+            return view;
+        }
+
+        /// <summary>
+        /// Runs the rules over the selected rows: each row's target field takes its new value, a new
+        /// filename renames the file on disk (the extension is kept), and the changed rows are saved
+        /// to the catalogue. Returns the number of rows changed.
+        /// </summary>
+        public async Task<int> RenameSelected()
+        {
+            var selected = ResultsViewModel.Instance?.SelectedSounds?.ToList();
+            if (selected == null || selected.Count == 0 || renameRulesMgr.GetRuleCount() == 0)
+                return 0;
+            string field = FieldList[IdxField];
+            var changed = new List<SoundViewModel>();
+            for (int i = 0; i < selected.Count; i++)
+            {
+                var row = selected[i];
+                string value = renameRulesMgr.GetNewAttribute(row, false, i, selected.Count > 1);
+                if (value == "Not Allowed for HTTP Files:")
+                {
+                    Utils.ShowMessage(LogEventType.Warning, "Rename:", "Web files can't be renamed.");
+                    return 0;
+                }
+                if (field == "filename" && (Path.GetFileNameWithoutExtension(value).Length == 0 || Utils.ContainsInvalidChars(value)))
+                    continue;
+                string oldValue = row.GetValue(field)?.ToString() ?? "";
+                if (value == oldValue)
+                    continue;
+                string oldPath = row.GetFullPath();
+                row.SetValueWithModelChanging(field, value);
+                if (field == "filename" && File.Exists(oldPath))
+                {
+                    try
+                    {
+                        File.Move(oldPath, row.GetFullPath());
+                    }
+                    catch (Exception ex)
+                    {
+                        row.SetValueWithModelChanging(field, oldValue);
+                        Utils.ShowMessage(LogEventType.eError, "File Renaming Error", ex.Message);
+                        continue;
+                    }
+                }
+                changed.Add(row);
+            }
+            var db = ((App)Application.Current)?.GetDBProvider();
+            if (db != null)
+            {
+                foreach (var row in changed)
+                    await db.OnUpdateSound(row.Model);
+            }
+            Utils.SetMark($"Rename: {changed.Count} of {selected.Count} Records", true);
+            displayRenameOutput();
+            return changed.Count;
         }
 
         public int IdxPreset
