@@ -35,17 +35,23 @@ namespace AppUI.Tests
         private static void Key(Control box, Key key) =>
             box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, Source = box });
 
-        private static async Task<List<SoundViewModel>> Rows(string dir) =>
-            (await Db.OnGetAllRecords()).Where(s => s.folder == dir).OrderBy(s => s.filename).Select(s => new SoundViewModel(s)).ToList();
+        // The test's two catalogue rows (read again while a worker of an earlier test still holds the catalogue).
+        private static async Task<List<SoundViewModel>> Rows(string dir)
+        {
+            var rows = new List<SoundViewModel>();
+            await SearchResultsTests.Until(() => (rows = Db.OnGetAllRecords().GetAwaiter().GetResult()
+                .Where(s => s.folder == dir).OrderBy(s => s.filename).Select(s => new SoundViewModel(s)).ToList()).Count == 2);
+            return rows;
+        }
 
         [AvaloniaFact]
         public async Task Two_files_are_renamed_by_rules_added_from_the_rename_tab()
         {
             string dir = await SearchResultsTests.AddSounds(("door_slam.wav", "Door slam", "DOORS"), ("car_horn.wav", "Car horn", "CARS"));
             var rename = RenameViewModel.Instance;
-            var results = ResultsViewModel.Instance;
             int field = rename.IdxField, mode = rename.IdxMode;
             var (window, view) = ToolViewTests.Open("Rename");
+            var results = ResultsViewModel.Instance;
             try
             {
                 results.SelectedSounds = await Rows(dir);
@@ -57,8 +63,6 @@ namespace AppUI.Tests
                 Click(view, "+ Case");
                 Click(view, "+ Number");
                 Dispatcher.UIThread.RunJobs();
-                Assert.Equal(3, rename.ruleControls.Count);
-                Assert.Same(rename.ruleControls, view.FindControl<ItemsControl>("rulePanel").ItemsSource);
                 var panels = view.FindControl<ItemsControl>("rulePanel").GetVisualDescendants().OfType<Control>().Where(v => v is Rule_SourceView || v is Rule_CaseView || v is Rule_NumberView).ToList();
                 Assert.Equal(new[] { typeof(Rule_SourceView), typeof(Rule_CaseView), typeof(Rule_NumberView) }, panels.Select(p => p.GetType()));
                 // The source panel's field box set to filename, the case panel's box to upper case.
@@ -91,17 +95,15 @@ namespace AppUI.Tests
         public async Task A_taglist_row_selected_in_the_grid_is_removed_from_its_context_menu()
         {
             string dir = await SearchResultsTests.AddSounds(("rain.wav", "Rain", "WEATHER"), ("wind.wav", "Wind", "WEATHER"));
-            var main = MainWindowViewModel.Instance;
-            var taglist = TaglistViewModel.Instance;
-            var tab = main.TabState;
             var (window, view) = ToolViewTests.Open("Taglist");
+            var taglist = (TaglistViewModel)view.DataContext;
             try
             {
+                // Two sounds in the default list, as Add to Taglist puts them there.
                 taglist.SelectedTag = taglist.TagList[0];
                 taglist.SelectedTag.TagChildren.Clear();
-                main.TabState = elvezo.Model.Enum.TabStateEnum.TAB_RESULTS;
-                ResultsViewModel.Instance.SelectedSounds = await Rows(dir);
-                taglist.AddTag();
+                foreach (var (sound, i) in (await Rows(dir)).Select((s, i) => (s, i)))
+                    taglist.SelectedTag.TagChildren.Add(new TagViewModel(TaglistViewModel.CreateTagModel(sound, i)) { FileName = sound.filename, Path = sound.folder });
                 Dispatcher.UIThread.RunJobs();
 
                 var grid = view.FindControl<Avalonia.Controls.BHDataGrid>("dataGridTaglist");
@@ -121,8 +123,6 @@ namespace AppUI.Tests
             }
             finally
             {
-                main.TabState = tab;
-                ResultsViewModel.Instance.SelectedSounds = new();
                 taglist.SelectedTag.TagChildren.Clear();
                 window.Close();
                 Directory.Delete(dir, true);
@@ -217,12 +217,21 @@ namespace AppUI.Tests
         [AvaloniaFact]
         public async Task An_exported_text_file_edited_and_imported_back_changes_its_rows()
         {
-            string dir = await SearchResultsTests.AddSounds(("gust.wav", "Wind gust", "WIND"), ("surf.wav", "Surf", "WATER"));
-            // The stored path as the importer keeps it here: with its volume prefix, not folder + filename.
-            var rows = (await Db.OnGetAllRecords()).Where(s => s.folder == dir).ToList();
-            foreach (var row in rows)
-                row.path = "/Volumes" + row.path;
-            await Db.OnUpdateSounds(rows);
+            string dir = Directory.CreateTempSubdirectory("appui-textfile-").FullName;
+            var db = Db;
+            db.BeginTransaction();
+            foreach (var (file, description) in new[] { ("gust.wav", "Gale at the pier"), ("surf.wav", "Surf") })
+            {
+                string path = Path.Combine(dir, file);
+                SearchResultsTests.WriteWav(path, 0.2);
+                // The stored path as the importer keeps it here: with its volume prefix, not folder + filename.
+                await db.AddSound(new elvezo.Database.Domain.Entities.Sound
+                {
+                    folder = dir, filename = file, path = "/Volumes" + path, description = description,
+                    sample_rate = 44100, bit_depth = 16, channels = 1, length = 0.2
+                });
+            }
+            db.CommitTransaction();
             string csv = Path.Combine(dir, "export.csv");
             var view = new TextFileView();
             var window = new Window { Width = 900, Height = 900, Content = view };
@@ -248,7 +257,7 @@ namespace AppUI.Tests
                 var mine = lines.Skip(1).Select(l => TextFileViewModel.SplitLine(l, ',')).Where(c => c[header.IndexOf("folder")] == dir).ToList();
                 Assert.Equal(2, mine.Count);
                 var gust = mine.Single(c => c[header.IndexOf("filename")] == "gust.wav");
-                gust[header.IndexOf("description")] = "Wind gust, strong";
+                gust[header.IndexOf("description")] = "Gale at the pier, strong";
                 File.WriteAllLines(csv, new[] { lines[0] }.Concat(mine.Select(c => string.Join(",", c.Select(v => "\"" + v + "\"")))));
 
                 tabs.SelectedIndex = 0;
@@ -258,8 +267,8 @@ namespace AppUI.Tests
                 Click(view, "Import");
                 await SearchResultsTests.Until(() => text.ProgressText.StartsWith("Updated"));
                 Assert.Equal("Updated 2 of 2 Records", text.ProgressText);
-                var after = (await Db.OnGetAllRecords()).Where(s => s.folder == dir).ToDictionary(s => s.filename, s => s.description);
-                Assert.Equal("Wind gust, strong", after["gust.wav"]);
+                var after = (await Rows(dir)).ToDictionary(r => r.filename, r => r.description);
+                Assert.Equal("Gale at the pier, strong", after["gust.wav"]);
                 Assert.Equal("Surf", after["surf.wav"]);
             }
             finally

@@ -197,6 +197,9 @@ public partial class ProcessView : GlobalUserControl, IDisposable
     /// </summary>
     private void ProcessView_Loaded(object sender, RoutedEventArgs e)
     {
+        // The tab shown: its preset lists are read again (a preset may have been written meanwhile).
+        ProcessViewModel.Instance?.RefreshPresetsWithTemporaryFileWatcher();
+
         // Initialize the drag visual
         InitializeDragVisual();
         // Find the grid control
