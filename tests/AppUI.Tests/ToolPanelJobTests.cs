@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -92,11 +93,12 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
-        public async Task A_taglist_row_selected_in_the_grid_is_removed_from_its_context_menu()
+        public async Task A_taglist_row_selected_in_the_grid_is_removed_from_its_context_menu_and_a_taglist_is_renamed_in_its_box()
         {
             string dir = await SearchResultsTests.AddSounds(("rain.wav", "Rain", "WEATHER"), ("wind.wav", "Wind", "WEATHER"));
             var (window, view) = ToolViewTests.Open("Taglist");
             var taglist = (TaglistViewModel)view.DataContext;
+            string folder = elvezo.Helper.Utils.GetTaglistFolder(), named = "Walla " + Guid.NewGuid().ToString("N")[..6];
             try
             {
                 // Two sounds in the default list, as Add to Taglist puts them there.
@@ -120,12 +122,32 @@ namespace AppUI.Tests
                 grid.ContextMenu.Close();
                 Assert.Equal(new[] { "wind.wav" }, taglist.TagChildren.Select(t => t.FileName));
                 Assert.Equal(new[] { "wind.wav" }, grid.ItemsSource.Cast<TagViewModel>().Select(t => t.FileName));
+
+                // A taglist double-clicked in the list shows its rename box; Enter there renames its file.
+                File.Copy(Path.Combine(folder, "default.xml"), Path.Combine(folder, named + ".xml"));
+                taglist.LoadTaglist(false);
+                Dispatcher.UIThread.RunJobs();
+                var row = view.FindControl<ListBox>("lstTaglists").GetVisualDescendants().OfType<Panel>().First(p => (p.DataContext as TagItemViewModel)?.Title == named && p.Children.OfType<TextBox>().Any());
+                var at = Avalonia.VisualExtensions.TranslatePoint(row, new Avalonia.Point(5, 5), window).Value;
+                window.MouseDown(at, MouseButton.Left);
+                window.MouseUp(at, MouseButton.Left);
+                window.MouseDown(at, MouseButton.Left);
+                window.MouseUp(at, MouseButton.Left);
+                Dispatcher.UIThread.RunJobs();
+                Assert.True(((TagItemViewModel)row.DataContext).IsEditing);
+                var box = row.Children.OfType<TextBox>().Single();
+                box.Text = named + " renamed";
+                Key(box, Avalonia.Input.Key.Enter);
+                Assert.True(File.Exists(Path.Combine(folder, named + " renamed.xml")));
+                Assert.False(File.Exists(Path.Combine(folder, named + ".xml")));
             }
             finally
             {
                 taglist.SelectedTag.TagChildren.Clear();
                 window.Close();
                 Directory.Delete(dir, true);
+                foreach (var file in Directory.GetFiles(folder, named + "*.xml"))
+                    File.Delete(file);
             }
         }
 
