@@ -78,9 +78,17 @@ namespace AppUI.Tests
                 await SearchResultsTests.Until(() => File.Exists(Path.Combine(dir, "DOOR_SLAM1.wav")));
                 Assert.Equal(new[] { "CAR_HORN0.wav", "DOOR_SLAM1.wav" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f));
                 Assert.Equal(new[] { "CAR_HORN0.wav", "DOOR_SLAM1.wav" }, (await Rows(dir)).Select(r => r.filename));
+
+                // A function chosen in the Functions list lays out its rules: the filename replaced by the description.
+                view.FindControl<TabControl>("tabPreset").SelectedIndex = 1;
+                Dispatcher.UIThread.RunJobs();
+                view.FindControl<ListBox>("internalPresetListBox").SelectedIndex = Array.IndexOf(elvezo.Model.GeneralDataService.RenameBatchFunctionList, "Replace [filename] with [description]");
+                Assert.Equal(new[] { "Rule_Source" }, rename.ruleTypeArray);
+                Assert.Equal("Car horn.wav", view.FindControl<TextBlock>("txtBatchOututput").Text);
             }
             finally
             {
+                rename.IdxFunction = 0;
                 rename.renameRulesMgr.ClearRules();
                 rename.ruleControls.Clear();
                 rename.ruleTypeArray.Clear();
