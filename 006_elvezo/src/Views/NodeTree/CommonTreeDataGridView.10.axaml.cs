@@ -23,7 +23,7 @@ namespace elvezo.Views.NodeTree
         {
             // Matches only StoreRoot items; each time the template is applied it builds fresh
             // content, ignoring the item and name scope passed in.
-            return new FuncDataTemplate<StoreRoot>((item, scope) => BuildStoreRootContent());
+            return new FuncDataTemplate<StoreRoot>((item, scope) => BuildStoreNodeHeader());
         }
     }
 }

@@ -19,7 +19,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl {
         var template = new DataTemplate {
             DataType = typeof(CloudPackRoot),
             Content = (Func<IServiceProvider, object>)(_ =>
-                new TemplateResult<Control>(BuildCloudPackRootContent(provider), new NameScope()))
+                CellResult(scope => BuildCloudPackHeader(provider, scope)))
         };
         return template;
     }

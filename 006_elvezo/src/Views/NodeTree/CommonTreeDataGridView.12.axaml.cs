@@ -10,6 +10,6 @@ public partial class CommonTreeDataGridView : GlobalUserControl
     {
         // This template matches only FavoriteSearchRoot items and builds new content each time it
         // is applied.
-        return new FuncDataTemplate<FavoriteSearchRoot>((root, scope) => BuildFavoriteSearchRootContent(root));
+        return new FuncDataTemplate<FavoriteSearchRoot>((root, scope) => BuildFavoriteSearchHeader());
     }
 }

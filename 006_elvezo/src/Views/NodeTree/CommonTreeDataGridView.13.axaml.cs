@@ -22,11 +22,11 @@ namespace elvezo.Views.NodeTree
     public partial class CommonTreeDataGridView : GlobalUserControl
     {
         /// <summary>
-        /// Geometry for the pin icon shown only while hovering an unpinned header; PinnedGeometry
+        /// Geometry for the pin icon shown only while hovering an unpinned header; FavoriteSearchPinnedGeometry
         /// is the same outline turned a quarter turn, drawn while pinned.
         /// </summary>
-        private const string PinGeometry = "m1119 0 0 218.834 1121.5042 0 177.2397 0 46.8138 0 0 673.827 0 416.57 0 32.417-1345.5577 0 0 230.153-224.0546 0 0-672.133-894.3935 0 0-225.764 894.3935 0 0-673.904zm1121.4996 444.598-1121.4996 0 0 448.063 1121.4996 0 0-448.063z";
-        private const string PinnedGeometry = "m0 1345.575 218.834 0 0-1121.5042 0-177.2397 0-46.8138 673.827 0 416.57 0 32.417 0 0 1345.5577 230.153 0 0 224.0546-672.133 0 0 894.3935-225.764 0 0-894.3935-673.904 0 0-224.0546zm444.598-1121.4996 0 1121.4996 448.063 0 0-1121.4996-448.063 0z";
+        private const string FavoriteSearchPinGeometry = "m1119 0 0 218.834 1121.5042 0 177.2397 0 46.8138 0 0 673.827 0 416.57 0 32.417-1345.5577 0 0 230.153-224.0546 0 0-672.133-894.3935 0 0-225.764 894.3935 0 0-673.904zm1121.4996 444.598-1121.4996 0 0 448.063 1121.4996 0 0-448.063z";
+        private const string FavoriteSearchPinnedGeometry = "m0 1345.575 218.834 0 0-1121.5042 0-177.2397 0-46.8138 673.827 0 416.57 0 32.417 0 0 1345.5577 230.153 0 0 224.0546-672.133 0 0 894.3935-225.764 0 0-894.3935-673.904 0 0-224.0546zm444.598-1121.4996 0 1121.4996 448.063 0 0-1121.4996-448.063 0z";
 
         /// <summary>
         /// Builds the favourites header in code. Every binding is relative to the row's data
@@ -54,14 +54,14 @@ namespace elvezo.Views.NodeTree
             // Two pin buttons overlap in the same cell at the left. The first shows on hover, but
             // its path hides itself once pinned, so an empty button is left there. The second
             // shows only while pinned, so at most one icon is ever drawn.
-            grid.Children.Add(CreatePinButton("IsMouseOver", PinGeometry, "!IsPinned"));
-            grid.Children.Add(CreatePinButton("IsPinned", PinnedGeometry, null));
+            grid.Children.Add(CreateFavoriteSearchPinButton("IsMouseOver", FavoriteSearchPinGeometry, "!IsPinned"));
+            grid.Children.Add(CreateFavoriteSearchPinButton("IsPinned", FavoriteSearchPinnedGeometry, null));
 
             // The expander arrow is created hidden and has no binding here, so it stays invisible
             // unless other code changes it.
             var expanderImage = new Image
             {
-                Source = LoadSvgImage("/Assets/NodeTree/BHExpanderClosed.svg"),
+                Source = LoadFavoriteSearchSvgImage("/Assets/NodeTree/BHExpanderClosed.svg"),
                 Width = 10,
                 Height = 10,
                 HorizontalAlignment = HorizontalAlignment.Left,
@@ -72,14 +72,14 @@ namespace elvezo.Views.NodeTree
             };
             grid.Children.Add(expanderImage);
 
-            grid.Children.Add(CreateCountBall());
-            grid.Children.Add(CreateTitlePanel());
+            grid.Children.Add(CreateFavoriteSearchCountBall());
+            grid.Children.Add(CreateFavoriteSearchTitlePanel());
             grid.Children.Add(CreateMoreOptionsButton());
 
             return grid;
         }
 
-        private static Button CreatePinButton(string visibilityPath, string geometry, string pathVisibilityPath)
+        private static Button CreateFavoriteSearchPinButton(string visibilityPath, string geometry, string pathVisibilityPath)
         {
             // Not focusable, so clicking a pin does not take keyboard focus away from the tree.
             var button = new Button
@@ -131,7 +131,7 @@ namespace elvezo.Views.NodeTree
             return button;
         }
 
-        private static Viewbox CreateCountBall()
+        private static Viewbox CreateFavoriteSearchCountBall()
         {
             // The Viewbox scales the 24-unit circle (a 12-radius arc pair starting at x=0, y=12)
             // and its text down into a 20x20 box, less the 2-pixel grid margin.
@@ -197,7 +197,7 @@ namespace elvezo.Views.NodeTree
             return ball;
         }
 
-        private static StackPanel CreateTitlePanel()
+        private static StackPanel CreateFavoriteSearchTitlePanel()
         {
             var titlePanel = new StackPanel
             {
@@ -211,7 +211,7 @@ namespace elvezo.Views.NodeTree
                 Width = 24,
                 Height = 24,
                 Opacity = 0.7,
-                Source = LoadSvgImage("/Assets/NodeTree/BHFavorites.svg")
+                Source = LoadFavoriteSearchSvgImage("/Assets/NodeTree/BHFavorites.svg")
             });
 
             var titleText = new TextBlock
@@ -231,7 +231,7 @@ namespace elvezo.Views.NodeTree
         {
             var moreButton = new Button
             {
-                Content = new Image { Source = LoadSvgImage("/Assets/BHMoreSimple.svg") },
+                Content = new Image { Source = LoadFavoriteSearchSvgImage("/Assets/BHMoreSimple.svg") },
                 Focusable = false,
                 Height = 20,
                 Width = 20,
@@ -260,21 +260,21 @@ namespace elvezo.Views.NodeTree
             menu.Opened += MoreOptionMenu_Opened;
             menu.Closed += MoreOptionMenu_Closed;
 
-            menu.Items.Add(CreateMenuItem("Remove All 'Favorites'", "RemoveAllCommand", null));
+            menu.Items.Add(CreateFavoriteSearchMenuItem("Remove All 'Favorites'", "RemoveAllCommand", null));
             menu.Items.Add(new MenuFlyoutSeparator());
-            menu.Items.Add(CreateMenuItem("Remove 'Favorites' Node", "RemoveNodeCommand", null));
+            menu.Items.Add(CreateFavoriteSearchMenuItem("Remove 'Favorites' Node", "RemoveNodeCommand", null));
             menu.Items.Add(new MenuFlyoutSeparator());
             // Both pin and unpin items run the same PinNodeCommand, so that command toggles the
             // state. Opposite IsPinned bindings make sure only the item that fits the current
             // state is listed.
-            menu.Items.Add(CreateMenuItem("Pin 'Favorites' Node", "PinNodeCommand", "!IsPinned"));
-            menu.Items.Add(CreateMenuItem("Unpin 'Favorites' Node", "PinNodeCommand", "IsPinned"));
+            menu.Items.Add(CreateFavoriteSearchMenuItem("Pin 'Favorites' Node", "PinNodeCommand", "!IsPinned"));
+            menu.Items.Add(CreateFavoriteSearchMenuItem("Unpin 'Favorites' Node", "PinNodeCommand", "IsPinned"));
 
             moreButton.Flyout = menu;
             return moreButton;
         }
 
-        private static MenuFlyoutItem CreateMenuItem(string text, string commandPath, string visibilityPath)
+        private static MenuFlyoutItem CreateFavoriteSearchMenuItem(string text, string commandPath, string visibilityPath)
         {
             var item = new MenuFlyoutItem
             {
@@ -289,7 +289,7 @@ namespace elvezo.Views.NodeTree
             return item;
         }
 
-        private static SvgImage LoadSvgImage(string path)
+        private static SvgImage LoadFavoriteSearchSvgImage(string path)
         {
             return new SvgImage
             {

@@ -30,8 +30,8 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         // The grid defines no rows or columns, so every child lands in the same cell. Horizontal
         // alignment and left margins do the job of columns, and the order of adding sets the
         // z-order.
-        grid.Children.Add(CreatePinButton("IsMouseOver", PinnedPathData, "!IsPinned"));
-        grid.Children.Add(CreatePinButton("IsPinned", UnpinPathData, null));
+        grid.Children.Add(CreateRecentSearchPinButton("IsMouseOver", PinnedPathData, "!IsPinned"));
+        grid.Children.Add(CreateRecentSearchPinButton("IsPinned", UnpinPathData, null));
 
         var expanderImage = new Image
         {
@@ -46,7 +46,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         };
         grid.Children.Add(expanderImage);
 
-        grid.Children.Add(CreateCountBall());
+        grid.Children.Add(CreateRecentSearchCountBall());
 
         var titlePanel = new StackPanel
         {
@@ -73,12 +73,12 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         titlePanel.Children.Add(titleText);
         grid.Children.Add(titlePanel);
 
-        grid.Children.Add(CreateOptionsButton(serviceProvider));
+        grid.Children.Add(CreateRecentSearchOptionsButton(serviceProvider));
 
         return grid;
     }
 
-    private static Button CreatePinButton(string visibleBinding, string pathData, string pathVisibleBinding)
+    private static Button CreateRecentSearchPinButton(string visibleBinding, string pathData, string pathVisibleBinding)
     {
         var button = new Button
         {
@@ -132,7 +132,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         return button;
     }
 
-    private static Viewbox CreateCountBall()
+    private static Viewbox CreateRecentSearchCountBall()
     {
         var ballBox = new Viewbox
         {
@@ -193,7 +193,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         return ballBox;
     }
 
-    private Button CreateOptionsButton(IServiceProvider serviceProvider)
+    private Button CreateRecentSearchOptionsButton(IServiceProvider serviceProvider)
     {
         var optionsButton = new Button
         {

@@ -13,13 +13,13 @@ public partial class CommonTreeDataGridView : GlobalUserControl
     /// Builds a DataTemplate that matches HistoryRoot items, so the history folder node renders
     /// with its own content.
     /// </summary>
-    private static object BuildHistoryRootTemplate(IServiceProvider serviceProvider)
+    private object BuildHistoryRootTemplate(IServiceProvider serviceProvider)
     {
         var historyRootTemplate = new DataTemplate
         {
             DataType = typeof(HistoryRoot),
             Content = new Func<IServiceProvider?, object?>(_ =>
-                new TemplateResult<Control>((Control)Build_29(serviceProvider), new NameScope()))
+                new TemplateResult<Control>(BuildHistoryNodeHeader(serviceProvider), new NameScope()))
         };
 
         return historyRootTemplate;

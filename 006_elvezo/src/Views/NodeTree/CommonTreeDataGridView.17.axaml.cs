@@ -33,6 +33,7 @@ using Avalonia.Data;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Svg.Skia;
 
+using Orientation = Avalonia.Layout.Orientation;
 namespace elvezo.Views.NodeTree;
 
 public partial class CommonTreeDataGridView : GlobalUserControl {
@@ -57,14 +58,14 @@ public partial class CommonTreeDataGridView : GlobalUserControl {
         // hidden while the node is pinned. When the row is pinned and hovered, only the second
         // button's glyph shows, even though both buttons are visible and overlap at the same left
         // margin.
-        grdHistory.Children.Add(CreatePinButton(
+        grdHistory.Children.Add(CreateHistoryPinButton(
             "IsMouseOver",
             "m1119 0 0 218.834 1121.5042 0 177.2397 0 46.8138 0 0 673.827 0 416.57 0 32.417-1345.5577 0 0 230.153-224.0546 0 0-672.133-894.3935 0 0-225.764 894.3935 0 0-673.904zm1121.4996 444.598-1121.4996 0 0 448.063 1121.4996 0 0-448.063z",
             "!IsPinned"));
         // Pinned indicator. Passing null for the icon path keeps its glyph always visible, so the
         // button's own IsPinned binding alone decides whether it appears. Both pin buttons invoke
         // the same PinNodeCommand.
-        grdHistory.Children.Add(CreatePinButton(
+        grdHistory.Children.Add(CreateHistoryPinButton(
             "IsPinned",
             "m0 1345.575 218.834 0 0-1121.5042 0-177.2397 0-46.8138 673.827 0 416.57 0 32.417 0 0 1345.5577 230.153 0 0 224.0546-672.133 0 0 894.3935-225.764 0 0-894.3935-673.904 0 0-224.0546zm444.598-1121.4996 0 1121.4996 448.063 0 0-1121.4996-448.063 0z",
             null));
@@ -81,8 +82,8 @@ public partial class CommonTreeDataGridView : GlobalUserControl {
             IsVisible = false
         });
 
-        grdHistory.Children.Add(CreateChildCountBall());
-        grdHistory.Children.Add(CreateTitlePanel(serviceProvider));
+        grdHistory.Children.Add(CreateHistoryChildCountBall());
+        grdHistory.Children.Add(CreateHistoryTitlePanel(serviceProvider));
         grdHistory.Children.Add(CreateMoreOptionButton(serviceProvider));
 
         return grdHistory;
@@ -93,7 +94,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl {
     /// Viewbox scales it down to the button size. If iconVisibilityPath is null, the icon has no
     /// visibility binding.
     /// </summary>
-    private static Button CreatePinButton(string visibilityPath, string iconData, string? iconVisibilityPath)
+    private static Button CreateHistoryPinButton(string visibilityPath, string iconData, string? iconVisibilityPath)
     {
         var icon = new Avalonia.Controls.Shapes.Path
         {
@@ -137,7 +138,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl {
         return button;
     }
 
-    private static Viewbox CreateChildCountBall()
+    private static Viewbox CreateHistoryChildCountBall()
     {
         var circle = new Avalonia.Controls.Shapes.Path
         {
@@ -197,7 +198,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl {
         return ball;
     }
 
-    private static StackPanel CreateTitlePanel(IServiceProvider serviceProvider)
+    private static StackPanel CreateHistoryTitlePanel(IServiceProvider serviceProvider)
     {
         var panel = new StackPanel
         {

@@ -15,20 +15,10 @@ using ReactiveUI;
 
 namespace elvezo.Views.NodeTree {
     public partial class CommonTreeDataGridView : GlobalUserControl {
-        /// <summary>
-        /// Builds the grid columns and then the context menu once, after InitializeComponent, so
-        /// the controls loaded from XAML already exist when they are configured.
-        /// </summary>
-        public CommonTreeDataGridView() {
-            InitializeComponent();
-            CreateDataGridColumns();
-            CreateDataGridContextMenu();
-        }
-
         private IDataTemplate CreatePathRootTemplate() {
             // Ignores the item and scope, so every PathRoot row gets the same content no matter
             // which root path it holds.
-            return new FuncDataTemplate<PathRoot>((item, scope) => CreatePathRootContent());
+            return new FuncDataTemplate<PathRoot>((item, scope) => BuildPathNodeHeader());
         }
     }
 }

@@ -19,7 +19,7 @@ namespace elvezo.Views.NodeTree
         /// Base URI for the avares scheme, so relative asset paths like "/Assets/..." resolve
         /// inside the elvezo assembly.
         /// </summary>
-        private static readonly Uri AssetBaseUri = new Uri("avares://elvezo/");
+        private static readonly Uri PathAssetBaseUri = new Uri("avares://elvezo/");
 
         private const string UnpinnedGlyph = "m1119 0 0 218.834 1121.5042 0 177.2397 0 46.8138 0 0 673.827 0 416.57 0 32.417-1345.5577 0 0 230.153-224.0546 0 0-672.133-894.3935 0 0-225.764 894.3935 0 0-673.904zm1121.4996 444.598-1121.4996 0 0 448.063 1121.4996 0 0-448.063z";
 
@@ -29,7 +29,7 @@ namespace elvezo.Views.NodeTree
         /// A full circle made of two half-circle arcs, from (0,12) to (24,12) and back, filling a
         /// 24x24 box.
         /// </summary>
-        private const string BallGeometry = "M0,12a12,12 0 1,1 24,0a12,12 0 1,1 -24,0";
+        private const string PathBallGeometry = "M0,12a12,12 0 1,1 24,0a12,12 0 1,1 -24,0";
 
         private Control BuildPathNodeHeader()
         {
@@ -49,14 +49,14 @@ namespace elvezo.Views.NodeTree
             // Both pin buttons sit in the same spot. This one shows only while the row is hovered,
             // and its unpinned glyph only while the node is not pinned, so hovering an unpinned
             // node previews the pin.
-            grdPath.Children.Add(CreatePinButton("IsMouseOver", UnpinnedGlyph, "!IsPinned"));
+            grdPath.Children.Add(CreatePathPinButton("IsMouseOver", UnpinnedGlyph, "!IsPinned"));
             // Added after the hover button, so it is drawn on top. It is visible whenever the node
             // is pinned, so a pinned node shows its pin even without hover.
-            grdPath.Children.Add(CreatePinButton("IsPinned", PinnedGlyph, null));
+            grdPath.Children.Add(CreatePathPinButton("IsPinned", PinnedGlyph, null));
 
             grdPath.Children.Add(new Image
             {
-                Source = LoadSvg("/Assets/NodeTree/BHExpanderClosed.svg"),
+                Source = LoadPathSvg("/Assets/NodeTree/BHExpanderClosed.svg"),
                 Width = 10,
                 Height = 10,
                 HorizontalAlignment = HorizontalAlignment.Left,
@@ -68,8 +68,8 @@ namespace elvezo.Views.NodeTree
 
             // The ball and the title do not collide because the ball is left-aligned with a 20
             // margin while the title panel is centered.
-            grdPath.Children.Add(CreateChildCountBall());
-            grdPath.Children.Add(CreateTitlePanel());
+            grdPath.Children.Add(CreatePathChildCountBall());
+            grdPath.Children.Add(CreatePathTitlePanel());
 
             // The 30 right margin places the 24-wide add button to the left of the 20-wide options
             // button, which has a 10 right margin.
@@ -84,7 +84,7 @@ namespace elvezo.Views.NodeTree
             return grdPath;
         }
 
-        private static Button CreatePinButton(string visibleBinding, string glyph, string glyphVisibleBinding)
+        private static Button CreatePathPinButton(string visibleBinding, string glyph, string glyphVisibleBinding)
         {
             var button = new Button
             {
@@ -138,11 +138,11 @@ namespace elvezo.Views.NodeTree
         /// <summary>
         /// Builds the round badge that shows the number of child entries.
         /// </summary>
-        private static Viewbox CreateChildCountBall()
+        private static Viewbox CreatePathChildCountBall()
         {
             var ball = new Path
             {
-                Data = Geometry.Parse(BallGeometry),
+                Data = Geometry.Parse(PathBallGeometry),
                 StrokeJoin = PenLineJoin.Round,
                 StrokeThickness = 2,
                 VerticalAlignment = VerticalAlignment.Center
@@ -151,13 +151,13 @@ namespace elvezo.Views.NodeTree
             // stays readable inside it.
             ball.Bind(Shape.StrokeProperty, new DynamicResourceExtension("SystemAccentColor"));
 
-            var countText = CreateBallText();
+            var countText = CreatePathBallText();
             // Text and visibility are bound to the same count, so a count of zero hides the number
             // and the "--" text below takes its place.
             countText.Bind(TextBlock.TextProperty, new Binding("Children.Count"));
             countText.Bind(Visual.IsVisibleProperty, new Binding("Children.Count"));
 
-            var emptyText = CreateBallText();
+            var emptyText = CreatePathBallText();
             emptyText.Text = "--";
             emptyText.Bind(Visual.IsVisibleProperty, new Binding("!Children.Count"));
 
@@ -187,7 +187,7 @@ namespace elvezo.Views.NodeTree
             return viewbox;
         }
 
-        private static TextBlock CreateBallText()
+        private static TextBlock CreatePathBallText()
         {
             var textBlock = new TextBlock
             {
@@ -202,7 +202,7 @@ namespace elvezo.Views.NodeTree
             return textBlock;
         }
 
-        private static StackPanel CreateTitlePanel()
+        private static StackPanel CreatePathTitlePanel()
         {
             var panel = new StackPanel
             {
@@ -216,7 +216,7 @@ namespace elvezo.Views.NodeTree
                 Width = 24,
                 Height = 24,
                 Opacity = 0.7,
-                Source = LoadSvg("/Assets/NodeTree/BHPaths.svg")
+                Source = LoadPathSvg("/Assets/NodeTree/BHPaths.svg")
             });
 
             var title = new TextBlock
@@ -236,7 +236,7 @@ namespace elvezo.Views.NodeTree
         {
             var button = new Button
             {
-                Content = new Image { Source = LoadSvg(svgPath) },
+                Content = new Image { Source = LoadPathSvg(svgPath) },
                 Focusable = false,
                 Height = size,
                 Width = size,
@@ -271,13 +271,13 @@ namespace elvezo.Views.NodeTree
 
             // The pin and unpin items have opposite visibility bindings, so exactly one shows at a
             // time. Both call the same toggle command.
-            menu.Items.Add(CreatePinMenuItem("Pin 'Paths' Node", "!IsPinned"));
-            menu.Items.Add(CreatePinMenuItem("Unpin 'Paths' Node", "IsPinned"));
+            menu.Items.Add(CreatePathPinMenuItem("Pin 'Paths' Node", "!IsPinned"));
+            menu.Items.Add(CreatePathPinMenuItem("Unpin 'Paths' Node", "IsPinned"));
 
             return menu;
         }
 
-        private static MenuFlyoutItem CreatePinMenuItem(string text, string visibleBinding)
+        private static MenuFlyoutItem CreatePathPinMenuItem(string text, string visibleBinding)
         {
             var item = new MenuFlyoutItem
             {
@@ -288,10 +288,10 @@ namespace elvezo.Views.NodeTree
             return item;
         }
 
-        private static IImage LoadSvg(string path)
+        private static IImage LoadPathSvg(string path)
         {
-            // The path is resolved against AssetBaseUri, so callers pass assembly-relative paths.
-            return new SvgImage { Source = SvgSource.Load(path, AssetBaseUri) };
+            // The path is resolved against PathAssetBaseUri, so callers pass assembly-relative paths.
+            return new SvgImage { Source = SvgSource.Load(path, PathAssetBaseUri) };
         }
     }
 }

@@ -16,11 +16,12 @@ using Dock.Model.Core;
 using FluentAvalonia.UI.Controls;
 using ReactiveUI;
 
+using Orientation = Avalonia.Layout.Orientation;
 namespace elvezo.Views.NodeTree
 {
     public partial class CommonTreeDataGridView : GlobalUserControl
     {
-        private const string PinGeometry = "m1119 0 0 218.834 1121.5042 0 177.2397 0 46.8138 0 0 673.827 0 416.57 0 32.417-1345.5577 0 0 230.153-224.0546 0 0-672.133-894.3935 0 0-225.764 894.3935 0 0-673.904zm1121.4996 444.598-1121.4996 0 0 448.063 1121.4996 0 0-448.063z";
+        private const string CloudPackPinGeometry = "m1119 0 0 218.834 1121.5042 0 177.2397 0 46.8138 0 0 673.827 0 416.57 0 32.417-1345.5577 0 0 230.153-224.0546 0 0-672.133-894.3935 0 0-225.764 894.3935 0 0-673.904zm1121.4996 444.598-1121.4996 0 0 448.063 1121.4996 0 0-448.063z";
         private const string UnpinGeometry = "m0 1345.575 218.834 0 0-1121.5042 0-177.2397 0-46.8138 673.827 0 416.57 0 32.417 0 0 1345.5577 230.153 0 0 224.0546-672.133 0 0 894.3935-225.764 0 0-894.3935-673.904 0 0-224.0546zm444.598-1121.4996 0 1121.4996 448.063 0 0-1121.4996-448.063 0z";
         private const string CircleGeometry = "M0,12a12,12 0 1,1 24,0a12,12 0 1,1 -24,0";
 
@@ -50,16 +51,16 @@ namespace elvezo.Views.NodeTree
             // hovering but hides its glyph once pinned; the second shows only while pinned. When
             // the node is pinned and hovered, both are visible and stacked, and only the unpin
             // glyph is drawn.
-            grdCloudPack.Children.Add(CreatePinButton("IsMouseOver", PinGeometry, "!IsPinned"));
+            grdCloudPack.Children.Add(CreateCloudPackPinButton("IsMouseOver", CloudPackPinGeometry, "!IsPinned"));
             // A null glyph path means the unpin glyph has no visibility binding of its own and
             // follows the button.
-            grdCloudPack.Children.Add(CreatePinButton("IsPinned", UnpinGeometry, null));
+            grdCloudPack.Children.Add(CreateCloudPackPinButton("IsPinned", UnpinGeometry, null));
             // The expired notice and the info panel both sit in row 1. IsExpired shows one and
             // hides the other's grid, so they never overlap.
-            grdCloudPack.Children.Add(CreateExpiredButton());
+            grdCloudPack.Children.Add(CreateCloudPackExpiredButton());
             grdCloudPack.Children.Add(CreateInfoPanel());
             grdCloudPack.Children.Add(CreateCounterPanel());
-            grdCloudPack.Children.Add(CreateTitlePanel(serviceProvider));
+            grdCloudPack.Children.Add(CreateCloudPackTitlePanel(serviceProvider));
             grdCloudPack.Children.Add(CreateOptionsPanel(serviceProvider));
 
             return grdCloudPack;
@@ -69,7 +70,7 @@ namespace elvezo.Views.NodeTree
         /// visibilityPath drives the whole button, while pathVisibilityPath, if given, hides only
         /// the glyph. The button can then stay clickable even when no glyph is drawn.
         /// </summary>
-        private static Button CreatePinButton(string visibilityPath, string geometry, string pathVisibilityPath)
+        private static Button CreateCloudPackPinButton(string visibilityPath, string geometry, string pathVisibilityPath)
         {
             var button = new Button
             {
@@ -115,7 +116,7 @@ namespace elvezo.Views.NodeTree
             return button;
         }
 
-        private static Button CreateExpiredButton()
+        private static Button CreateCloudPackExpiredButton()
         {
             var button = new Button
             {
@@ -235,7 +236,7 @@ namespace elvezo.Views.NodeTree
                 Margin = new Thickness(0, -3, 0, 0)
             };
             // The binding uses the default mode for IsChecked. Toggling here writes
-            // IsExcludeSearch, which swaps the title icon and style in CreateTitlePanel.
+            // IsExcludeSearch, which swaps the title icon and style in CreateCloudPackTitlePanel.
             excludeSwitch.Bind(ToggleButton.IsCheckedProperty, new Binding("IsExcludeSearch"));
             ToolTip.SetTip(excludeSwitch, "Exclude CloudPacks from Searches");
 
@@ -261,7 +262,7 @@ namespace elvezo.Views.NodeTree
             return panel;
         }
 
-        private static StackPanel CreateTitlePanel(IServiceProvider serviceProvider)
+        private static StackPanel CreateCloudPackTitlePanel(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel
             {
@@ -350,17 +351,17 @@ namespace elvezo.Views.NodeTree
             // BuildCloudPackHeader are not static while the other builders are.
             menu.Opened += MoreOptionMenu_Opened;
             menu.Closed += MoreOptionMenu_Closed;
-            menu.Items.Add(CreateMenuItem("Activate All 'CloudPacks'", "ActivateAllCommand", null));
-            menu.Items.Add(CreateMenuItem("Deativate All 'CloudPacks'", "DeactivateAllCommand", null));
+            menu.Items.Add(CreateCloudPackMenuItem("Activate All 'CloudPacks'", "ActivateAllCommand", null));
+            menu.Items.Add(CreateCloudPackMenuItem("Deativate All 'CloudPacks'", "DeactivateAllCommand", null));
             menu.Items.Add(new MenuFlyoutSeparator());
-            menu.Items.Add(CreateMenuItem("CloudPack Options", "GoToOptionCommand", null));
+            menu.Items.Add(CreateCloudPackMenuItem("CloudPack Options", "GoToOptionCommand", null));
             menu.Items.Add(new MenuFlyoutSeparator());
-            menu.Items.Add(CreateMenuItem("Remove 'CloudPacks' Node", "RemoveNodeCommand", null));
+            menu.Items.Add(CreateCloudPackMenuItem("Remove 'CloudPacks' Node", "RemoveNodeCommand", null));
             menu.Items.Add(new MenuFlyoutSeparator());
             // Pin and Unpin call the same PinNodeCommand, so it acts as a toggle. Only the label
             // matching IsPinned is visible.
-            menu.Items.Add(CreateMenuItem("Pin 'CloudPacks' Node", "PinNodeCommand", "!IsPinned"));
-            menu.Items.Add(CreateMenuItem("Unpin 'CloudPacks' Node", "PinNodeCommand", "IsPinned"));
+            menu.Items.Add(CreateCloudPackMenuItem("Pin 'CloudPacks' Node", "PinNodeCommand", "!IsPinned"));
+            menu.Items.Add(CreateCloudPackMenuItem("Unpin 'CloudPacks' Node", "PinNodeCommand", "IsPinned"));
             optionsButton.Flyout = menu;
 
             var grid = new Grid
@@ -376,7 +377,7 @@ namespace elvezo.Views.NodeTree
         /// A null visibilityPath leaves the item always visible. The command is bound from the
         /// flyout item's data context.
         /// </summary>
-        private static MenuFlyoutItem CreateMenuItem(string text, string commandPath, string visibilityPath)
+        private static MenuFlyoutItem CreateCloudPackMenuItem(string text, string commandPath, string visibilityPath)
         {
             var item = new MenuFlyoutItem { Text = text };
             if (visibilityPath != null)

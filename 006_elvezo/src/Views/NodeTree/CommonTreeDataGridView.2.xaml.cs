@@ -15,9 +15,7 @@ using FluentAvalonia.UI.Controls;
 using Newtonsoft.Json;
 using ReactiveUI;
 using elvezo.ViewModels.NodeTree;
-using Ball = elvezo.Models.ElveZoDB.Ball;
 using ShapePath = Avalonia.Controls.Shapes.Path;
-using Transfer = elvezo.ViewModels.NodeTree.Transfer;
 
 namespace elvezo.Views.NodeTree;
 
@@ -27,10 +25,10 @@ public partial class CommonTreeDataGridView : GlobalUserControl
     /// Alpha 00 makes this white brush fully transparent. It still counts as a background, so it
     /// stays hit-testable, unlike a null brush.
     /// </summary>
-    private static readonly IBrush TransparentBrush = new ImmutableSolidColorBrush(0x00FFFFFFu);
+    private static readonly IBrush XferTransparentBrush = new ImmutableSolidColorBrush(0x00FFFFFFu);
 
-    private const string PinIconData = "m1119 0 0 218.834 1121.5042 0 177.2397 0 46.8138 0 0 673.827 0 416.57 0 32.417-1345.5577 0 0 230.153-224.0546 0 0-672.133-894.3935 0 0-225.764 894.3935 0 0-673.904zm1121.4996 444.598-1121.4996 0 0 448.063 1121.4996 0 0-448.063z";
-    private const string PinnedIconData = "m0 1345.575 218.834 0 0-1121.5042 0-177.2397 0-46.8138 673.827 0 416.57 0 32.417 0 0 1345.5577 230.153 0 0 224.0546-672.133 0 0 894.3935-225.764 0 0-894.3935-673.904 0 0-224.0546zm444.598-1121.4996 0 1121.4996 448.063 0 0-1121.4996-448.063 0z";
+    private const string XferPinIconData = "m1119 0 0 218.834 1121.5042 0 177.2397 0 46.8138 0 0 673.827 0 416.57 0 32.417-1345.5577 0 0 230.153-224.0546 0 0-672.133-894.3935 0 0-225.764 894.3935 0 0-673.904zm1121.4996 444.598-1121.4996 0 0 448.063 1121.4996 0 0-448.063z";
+    private const string XferPinnedIconData = "m0 1345.575 218.834 0 0-1121.5042 0-177.2397 0-46.8138 673.827 0 416.57 0 32.417 0 0 1345.5577 230.153 0 0 224.0546-672.133 0 0 894.3935-225.764 0 0-894.3935-673.904 0 0-224.0546zm444.598-1121.4996 0 1121.4996 448.063 0 0-1121.4996-448.063 0z";
     /// <summary>
     /// Two arcs of radius 12 draw a full circle in a 24 by 24 box.
     /// </summary>
@@ -53,15 +51,15 @@ public partial class CommonTreeDataGridView : GlobalUserControl
 
         // Both pin buttons share one grid cell; the pin button shows while the pointer is over the
         // row, and its icon hides once IsPinned is true.
-        grid.Children.Add(CreatePinButton("IsMouseOver", "Pin 'Xfers'", PinIconData, "!IsPinned"));
+        grid.Children.Add(CreateXferPinButton("IsMouseOver", "Pin 'Xfers'", XferPinIconData, "!IsPinned"));
         // The unpin button shows whenever IsPinned is true, even without the pointer over the row,
         // and sends the same PinNodeCommand as the pin button.
-        grid.Children.Add(CreatePinButton("IsPinned", "Unpin 'Xfers'", PinnedIconData, null));
+        grid.Children.Add(CreateXferPinButton("IsPinned", "Unpin 'Xfers'", XferPinnedIconData, null));
 
         // Collapsed-expander glyph, added hidden; nothing in this method makes it visible.
         grid.Children.Add(new Image
         {
-            Source = LoadSvg(serviceProvider, "/Assets/NodeTree/BHExpanderClosed.svg") as IImage,
+            Source = LoadXferSvg(serviceProvider, "/Assets/NodeTree/BHExpanderClosed.svg") as IImage,
             Width = 10,
             Height = 10,
             HorizontalAlignment = HorizontalAlignment.Left,
@@ -84,7 +82,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
             Width = 24,
             Height = 24,
             Opacity = 0.7,
-            Source = LoadSvg(serviceProvider, "/Assets/NodeTree/BHXfersColored.svg") as IImage
+            Source = LoadXferSvg(serviceProvider, "/Assets/NodeTree/BHXfersColored.svg") as IImage
         });
         var title = new TextBlock
         {
@@ -97,7 +95,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         titlePanel.Children.Add(title);
         grid.Children.Add(titlePanel);
 
-        grid.Children.Add(CreateOptionsButton(serviceProvider));
+        grid.Children.Add(CreateXferOptionsButton(serviceProvider));
 
         return grid;
     }
@@ -107,7 +105,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
     /// visibilityPath controls the whole button; iconVisibilityPath, when not null, controls only
     /// the icon.
     /// </summary>
-    private static Button CreatePinButton(string visibilityPath, string toolTip, string iconData, string iconVisibilityPath)
+    private static Button CreateXferPinButton(string visibilityPath, string toolTip, string iconData, string iconVisibilityPath)
     {
         var button = new Button
         {
@@ -118,9 +116,9 @@ public partial class CommonTreeDataGridView : GlobalUserControl
             Opacity = 0.9,
             HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(4, 0, 0, 0),
-            Background = TransparentBrush,
+            Background = XferTransparentBrush,
             Padding = new Thickness(0),
-            BorderBrush = TransparentBrush,
+            BorderBrush = XferTransparentBrush,
             BorderThickness = new Thickness(0)
         };
         button.Classes.Add("img");
@@ -184,14 +182,14 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         circle.Bind(ShapePath.StrokeProperty, new DynamicResourceExtension("SystemAccentColor"));
         ballGrid.Children.Add(circle);
 
-        var count = CreateBallText();
+        var count = CreateXferBallText();
         count.Bind(TextBlock.TextProperty, new Binding("Children.Count"));
         // An int bound to IsVisible converts to bool, so a count of zero hides the number and any
         // other count shows it.
         count.Bind(Visual.IsVisibleProperty, new Binding("Children.Count"));
         ballGrid.Children.Add(count);
 
-        var empty = CreateBallText();
+        var empty = CreateXferBallText();
         empty.Text = "--";
         // Negating the count gives the reverse, so "--" shows only when there are no children;
         // exactly one of the two texts is visible.
@@ -202,7 +200,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         return ball;
     }
 
-    private static TextBlock CreateBallText()
+    private static TextBlock CreateXferBallText()
     {
         var text = new TextBlock
         {
@@ -215,11 +213,11 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         return text;
     }
 
-    private Button CreateOptionsButton(IServiceProvider serviceProvider)
+    private Button CreateXferOptionsButton(IServiceProvider serviceProvider)
     {
         var button = new Button
         {
-            Content = LoadSvg(serviceProvider, "/Assets/BHMoreSimple.svg"),
+            Content = LoadXferSvg(serviceProvider, "/Assets/BHMoreSimple.svg"),
             Focusable = false,
             Height = 20,
             Width = 20,
@@ -229,9 +227,9 @@ public partial class CommonTreeDataGridView : GlobalUserControl
             HorizontalContentAlignment = HorizontalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Right,
             Margin = new Thickness(0, 0, 10, 0),
-            Background = TransparentBrush,
+            Background = XferTransparentBrush,
             Padding = new Thickness(4),
-            BorderBrush = TransparentBrush,
+            BorderBrush = XferTransparentBrush,
             BorderThickness = new Thickness(0)
         };
         // The options button shows only while the pointer is over the row.
@@ -251,14 +249,14 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         flyout.Closed += MoreOptionMenu_Closed;
         // Both entries are added to Items while ItemsSource is also bound to OptionMenuItems
         // above; they stay mutually exclusive through the IsPinned binding.
-        flyout.Items.Add(CreatePinMenuItem("Pin 'Xfers' Node", "!IsPinned"));
-        flyout.Items.Add(CreatePinMenuItem("Unpin 'Xfers' Node", "IsPinned"));
+        flyout.Items.Add(CreateXferPinMenuItem("Pin 'Xfers' Node", "!IsPinned"));
+        flyout.Items.Add(CreateXferPinMenuItem("Unpin 'Xfers' Node", "IsPinned"));
 
         button.Flyout = flyout;
         return button;
     }
 
-    private static MenuFlyoutItem CreatePinMenuItem(string text, string visibilityPath)
+    private static MenuFlyoutItem CreateXferPinMenuItem(string text, string visibilityPath)
     {
         var item = new MenuFlyoutItem { Text = text };
         item.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
@@ -270,7 +268,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
     /// Resolves an SVG asset path through the given service provider. The result is used as button
     /// content directly, or cast to IImage for an Image source.
     /// </summary>
-    private static object LoadSvg(IServiceProvider serviceProvider, string path)
+    private static object LoadXferSvg(IServiceProvider serviceProvider, string path)
     {
         return new SvgImageExtension(path).ProvideValue(serviceProvider);
     }

@@ -17,7 +17,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
     /// <summary>
     /// Template applies only to XferRoot items.
     /// </summary>
-    private DataTemplate CreateXferRootTemplate()
+    private DataTemplate CreateXferRootTemplate(IServiceProvider serviceProvider)
     {
         // Content builds a fresh control tree with its own NameScope on every call, so each
         // XferRoot row gets separate controls and names never clash between rows.
@@ -25,7 +25,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         {
             DataType = typeof(XferRoot),
             Content = (Func<IServiceProvider?, object?>)(_ =>
-                new TemplateResult<Control>(CreateXferRootContent(), new NameScope()))
+                new TemplateResult<Control>(BuildXferNodeHeader(serviceProvider), new NameScope()))
         };
     }
 }

@@ -21,18 +21,18 @@ namespace elvezo.Views.NodeTree
     public partial class CommonTreeDataGridView : GlobalUserControl
     {
         /// <summary>
-        /// Base for resolving the relative asset paths given to LoadSvgImage, for example
+        /// Base for resolving the relative asset paths given to LoadModuleSvgImage, for example
         /// "/Assets/NodeTree/BHModules.svg" under this assembly's avares root.
         /// </summary>
-        private static readonly Uri AssetsBaseUri = new Uri("avares://elvezo/");
+        private static readonly Uri ModuleAssetsBaseUri = new Uri("avares://elvezo/");
 
         /// <summary>
         /// Each call loads and parses a fresh SVG source, so every built row pays for its own icon
         /// loads.
         /// </summary>
-        private static IImage LoadSvgImage(string path)
+        private static IImage LoadModuleSvgImage(string path)
         {
-            return new Avalonia.Svg.Skia.SvgImage { Source = Avalonia.Svg.Skia.SvgSource.Load(path, AssetsBaseUri) };
+            return new Avalonia.Svg.Skia.SvgImage { Source = Avalonia.Svg.Skia.SvgSource.Load(path, ModuleAssetsBaseUri) };
         }
 
         /// <summary>
@@ -139,7 +139,7 @@ namespace elvezo.Views.NodeTree
             // in layout but is never drawn.
             var expanderImage = new Image
             {
-                Source = LoadSvgImage("/Assets/NodeTree/BHExpanderClosed.svg"),
+                Source = LoadModuleSvgImage("/Assets/NodeTree/BHExpanderClosed.svg"),
                 Width = 10,
                 Height = 10,
                 HorizontalAlignment = HorizontalAlignment.Left,
@@ -215,7 +215,7 @@ namespace elvezo.Views.NodeTree
                 Width = 24,
                 Height = 24,
                 Opacity = 0.7,
-                Source = LoadSvgImage("/Assets/NodeTree/BHModules.svg")
+                Source = LoadModuleSvgImage("/Assets/NodeTree/BHModules.svg")
             };
 
             var titleText = new TextBlock
@@ -265,7 +265,7 @@ namespace elvezo.Views.NodeTree
 
             var moreButton = new Button
             {
-                Content = new Image { Source = LoadSvgImage("/Assets/BHMoreSimple.svg") },
+                Content = new Image { Source = LoadModuleSvgImage("/Assets/BHMoreSimple.svg") },
                 Focusable = false,
                 Height = 20,
                 Width = 20,

@@ -19,11 +19,11 @@ namespace elvezo.Views.NodeTree
 {
 	public partial class CommonTreeDataGridView : GlobalUserControl
 	{
-		private static readonly Uri AssetsBaseUri = new Uri("avares://elvezo/");
+		private static readonly Uri CollectionsAssetsBaseUri = new Uri("avares://elvezo/");
 
-		private const string PinIconData = "m1119 0 0 218.834 1121.5042 0 177.2397 0 46.8138 0 0 673.827 0 416.57 0 32.417-1345.5577 0 0 230.153-224.0546 0 0-672.133-894.3935 0 0-225.764 894.3935 0 0-673.904zm1121.4996 444.598-1121.4996 0 0 448.063 1121.4996 0 0-448.063z";
+		private const string CollectionsPinIconData = "m1119 0 0 218.834 1121.5042 0 177.2397 0 46.8138 0 0 673.827 0 416.57 0 32.417-1345.5577 0 0 230.153-224.0546 0 0-672.133-894.3935 0 0-225.764 894.3935 0 0-673.904zm1121.4996 444.598-1121.4996 0 0 448.063 1121.4996 0 0-448.063z";
 
-		private const string PinnedIconData = "m0 1345.575 218.834 0 0-1121.5042 0-177.2397 0-46.8138 673.827 0 416.57 0 32.417 0 0 1345.5577 230.153 0 0 224.0546-672.133 0 0 894.3935-225.764 0 0-894.3935-673.904 0 0-224.0546zm444.598-1121.4996 0 1121.4996 448.063 0 0-1121.4996-448.063 0z";
+		private const string CollectionsPinnedIconData = "m0 1345.575 218.834 0 0-1121.5042 0-177.2397 0-46.8138 673.827 0 416.57 0 32.417 0 0 1345.5577 230.153 0 0 224.0546-672.133 0 0 894.3935-225.764 0 0-894.3935-673.904 0 0-224.0546zm444.598-1121.4996 0 1121.4996 448.063 0 0-1121.4996-448.063 0z";
 
 		private const string CircleData = "M0,12a12,12 0 1,1 24,0a12,12 0 1,1 -24,0";
 
@@ -52,16 +52,16 @@ namespace elvezo.Views.NodeTree
 			// Shown while the pointer is over the header. Its icon is hidden once the node is
 			// pinned, so a pinned node shows only the second button's icon. Both buttons share the
 			// pin command, which toggles.
-			grid.Children.Add(CreatePinButton(new Binding("IsMouseOver"), PinIconData, new Binding("!IsPinned")));
+			grid.Children.Add(CreateCollectionsPinButton(new Binding("IsMouseOver"), CollectionsPinIconData, new Binding("!IsPinned")));
 			// Shown whenever the node is pinned, pointer or not. A null icon binding leaves the
 			// pinned icon always visible inside it.
-			grid.Children.Add(CreatePinButton(new Binding("IsPinned"), PinnedIconData, null));
+			grid.Children.Add(CreateCollectionsPinButton(new Binding("IsPinned"), CollectionsPinnedIconData, null));
 
 			// Expander glyph is created hidden and nothing here binds its visibility. It only
 			// reserves its place in the layout.
 			grid.Children.Add(new Image
 			{
-				Source = LoadSvg("/Assets/NodeTree/BHExpanderClosed.svg"),
+				Source = LoadCollectionsSvg("/Assets/NodeTree/BHExpanderClosed.svg"),
 				Width = 10,
 				Height = 10,
 				HorizontalAlignment = HorizontalAlignment.Left,
@@ -72,7 +72,7 @@ namespace elvezo.Views.NodeTree
 			});
 
 			grid.Children.Add(CreateCountBadge());
-			grid.Children.Add(CreateTitlePanel());
+			grid.Children.Add(CreateCollectionsTitlePanel());
 
 			// The margins stack the two right-aligned buttons: add sits 30 px from the edge, clear
 			// of the 20 px options button at 10 px.
@@ -89,7 +89,7 @@ namespace elvezo.Views.NodeTree
 			return grid;
 		}
 
-		private static Button CreatePinButton(IBinding visibility, string iconData, IBinding iconVisibility)
+		private static Button CreateCollectionsPinButton(IBinding visibility, string iconData, IBinding iconVisibility)
 		{
 			var icon = new Path
 			{
@@ -189,7 +189,7 @@ namespace elvezo.Views.NodeTree
 			return text;
 		}
 
-		private static StackPanel CreateTitlePanel()
+		private static StackPanel CreateCollectionsTitlePanel()
 		{
 			var title = new TextBlock
 			{
@@ -211,7 +211,7 @@ namespace elvezo.Views.NodeTree
 				Width = 24,
 				Height = 24,
 				Opacity = 0.7,
-				Source = LoadSvg("/Assets/NodeTree/BHCollections.svg")
+				Source = LoadCollectionsSvg("/Assets/NodeTree/BHCollections.svg")
 			});
 			panel.Children.Add(title);
 			return panel;
@@ -221,7 +221,7 @@ namespace elvezo.Views.NodeTree
 		{
 			var button = new Button
 			{
-				Content = new Image { Source = LoadSvg(iconPath) },
+				Content = new Image { Source = LoadCollectionsSvg(iconPath) },
 				Focusable = false,
 				Height = size,
 				Width = size,
@@ -254,23 +254,23 @@ namespace elvezo.Views.NodeTree
 			menu.Opened += MoreOptionMenu_Opened;
 			menu.Closed += MoreOptionMenu_Closed;
 
-			menu.Items.Add(CreateMenuItem("Create New 'Collection'", "AddCollectionCommand"));
-			menu.Items.Add(CreateMenuItem("Import Folder Structure", "ImportFolderStructureCommand"));
+			menu.Items.Add(CreateCollectionsMenuItem("Create New 'Collection'", "AddCollectionCommand"));
+			menu.Items.Add(CreateCollectionsMenuItem("Import Folder Structure", "ImportFolderStructureCommand"));
 			menu.Items.Add(new MenuFlyoutSeparator());
-			menu.Items.Add(CreateMenuItem("Remove All 'Collections'", "RemoveAllCollectionsCommand"));
-			menu.Items.Add(CreateMenuItem("Mark All UnTransferred", "MarkAsUnTransferedCommand"));
+			menu.Items.Add(CreateCollectionsMenuItem("Remove All 'Collections'", "RemoveAllCollectionsCommand"));
+			menu.Items.Add(CreateCollectionsMenuItem("Mark All UnTransferred", "MarkAsUnTransferedCommand"));
 			menu.Items.Add(new MenuFlyoutSeparator());
-			menu.Items.Add(CreateMenuItem("Sort 'Collections'", "SortCollectionCommand"));
-			menu.Items.Add(CreateMenuItem("Show 'Collections' File Location", "ShowCollectionsFolderCommand"));
+			menu.Items.Add(CreateCollectionsMenuItem("Sort 'Collections'", "SortCollectionCommand"));
+			menu.Items.Add(CreateCollectionsMenuItem("Show 'Collections' File Location", "ShowCollectionsFolderCommand"));
 			menu.Items.Add(new MenuFlyoutSeparator());
-			menu.Items.Add(CreateMenuItem("Import Legacy 'Collection' File", "ImportCollectionFileCommand"));
+			menu.Items.Add(CreateCollectionsMenuItem("Import Legacy 'Collection' File", "ImportCollectionFileCommand"));
 			menu.Items.Add(new MenuFlyoutSeparator());
-			menu.Items.Add(CreateMenuItem("Remove 'Collections' Node", "RemoveNodeCommand"));
+			menu.Items.Add(CreateCollectionsMenuItem("Remove 'Collections' Node", "RemoveNodeCommand"));
 			menu.Items.Add(new MenuFlyoutSeparator());
 			// These two items share one command and differ only in visibility. Exactly one of them
 			// shows, depending on the pinned state.
-			menu.Items.Add(CreateMenuItem("Pin 'Collections' Node", "PinNodeCommand", "!IsPinned"));
-			menu.Items.Add(CreateMenuItem("Unpin 'Collections' Node", "PinNodeCommand", "IsPinned"));
+			menu.Items.Add(CreateCollectionsMenuItem("Pin 'Collections' Node", "PinNodeCommand", "!IsPinned"));
+			menu.Items.Add(CreateCollectionsMenuItem("Unpin 'Collections' Node", "PinNodeCommand", "IsPinned"));
 			return menu;
 		}
 
@@ -278,7 +278,7 @@ namespace elvezo.Views.NodeTree
 		/// With no visibility path the item is always visible. Bindings resolve against the
 		/// flyout's data context, so the command names must exist on the node's view model.
 		/// </summary>
-		private static MenuFlyoutItem CreateMenuItem(string text, string commandPath, string visibilityPath = null)
+		private static MenuFlyoutItem CreateCollectionsMenuItem(string text, string commandPath, string visibilityPath = null)
 		{
 			var item = new MenuFlyoutItem { Text = text };
 			if (visibilityPath != null)
@@ -291,9 +291,9 @@ namespace elvezo.Views.NodeTree
 		/// Relative asset paths resolve against the application's avares base, so "/Assets/X.svg"
 		/// maps into this assembly's resources.
 		/// </summary>
-		private static IImage LoadSvg(string path)
+		private static IImage LoadCollectionsSvg(string path)
 		{
-			return new SvgImage { Source = SvgSource.Load(path, AssetsBaseUri) };
+			return new SvgImage { Source = SvgSource.Load(path, CollectionsAssetsBaseUri) };
 		}
 	}
 }

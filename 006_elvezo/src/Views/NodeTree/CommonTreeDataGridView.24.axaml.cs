@@ -10,9 +10,9 @@ public partial class CommonTreeDataGridView : GlobalUserControl
     /// Builds a template for CollectionRoot items; the root itself is not passed to the content
     /// builder.
     /// </summary>
-    private static IDataTemplate CreateCollectionRootTemplate()
+    private IDataTemplate CreateCollectionRootTemplate()
     {
         // The name scope argument is ignored; each call builds fresh content.
-        return new FuncDataTemplate<CollectionRoot>((root, _) => BuildCollectionRootContent());
+        return new FuncDataTemplate<CollectionRoot>((root, _) => BuildCollectionRoot());
     }
 }

@@ -18,11 +18,11 @@ public partial class CommonTreeDataGridView : GlobalUserControl
     /// Relative asset paths passed to SvgSource.Load are resolved against this avares URI, so the
     /// leading-slash paths below resolve from the assembly root rather than this view's folder.
     /// </summary>
-    private static readonly Uri SvgBaseUri = new Uri("avares://elvezo/Views/NodeTree/CommonTreeDataGridView.axaml");
+    private static readonly Uri CollectionRootSvgBaseUri = new Uri("avares://elvezo/Views/NodeTree/CommonTreeDataGridView.axaml");
 
-    private static SvgImage LoadSvgImage(string path)
+    private static SvgImage LoadCollectionRootSvgImage(string path)
     {
-        return new SvgImage { Source = SvgSource.Load(path, SvgBaseUri) };
+        return new SvgImage { Source = SvgSource.Load(path, CollectionRootSvgBaseUri) };
     }
 
     private static Button CreateImageButton(string svgPath)
@@ -32,7 +32,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         // keyboard focus off the tree row.
         var button = new Button
         {
-            Content = new Image { Source = LoadSvgImage(svgPath) },
+            Content = new Image { Source = LoadCollectionRootSvgImage(svgPath) },
             Focusable = false,
             Height = 20d,
             Width = 20d,
@@ -48,7 +48,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         return button;
     }
 
-    private static MenuFlyoutItem CreateMenuItem(string text, string commandPath)
+    private static MenuFlyoutItem CreateCollectionRootMenuItem(string text, string commandPath)
     {
         var item = new MenuFlyoutItem { Text = text };
         item.Bind(MenuFlyoutItem.CommandProperty, new Binding(commandPath));
@@ -77,7 +77,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
             Width = 22d,
             Height = 22d,
             Opacity = 0.7,
-            Source = LoadSvgImage("/Assets/NodeTree/BHCollections.svg")
+            Source = LoadCollectionRootSvgImage("/Assets/NodeTree/BHCollections.svg")
         });
 
         var titleText = new TextBlock
@@ -124,13 +124,13 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         moreOptionMenu.Opened += MoreOptionMenu_Opened;
         moreOptionMenu.Closed += MoreOptionMenu_Closed;
 
-        moreOptionMenu.Items.Add(CreateMenuItem("Create Sub Folder", "AddFolderCommand"));
-        moreOptionMenu.Items.Add(CreateMenuItem("Show Contents (if in current DB)", "ShowContentsCommand"));
-        moreOptionMenu.Items.Add(CreateMenuItem("Sort 'Collection'", "SortFolderCommand"));
-        moreOptionMenu.Items.Add(CreateMenuItem("Mark All UnTransferred", "MarkAsUnTransferedCommand"));
+        moreOptionMenu.Items.Add(CreateCollectionRootMenuItem("Create Sub Folder", "AddFolderCommand"));
+        moreOptionMenu.Items.Add(CreateCollectionRootMenuItem("Show Contents (if in current DB)", "ShowContentsCommand"));
+        moreOptionMenu.Items.Add(CreateCollectionRootMenuItem("Sort 'Collection'", "SortFolderCommand"));
+        moreOptionMenu.Items.Add(CreateCollectionRootMenuItem("Mark All UnTransferred", "MarkAsUnTransferedCommand"));
         moreOptionMenu.Items.Add(new MenuFlyoutSeparator());
-        moreOptionMenu.Items.Add(CreateMenuItem("Import Folder Structure", "ImportFolderStructureCommand"));
-        moreOptionMenu.Items.Add(CreateMenuItem("Export 'Collection'", "ExportCollectionCommand"));
+        moreOptionMenu.Items.Add(CreateCollectionRootMenuItem("Import Folder Structure", "ImportFolderStructureCommand"));
+        moreOptionMenu.Items.Add(CreateCollectionRootMenuItem("Export 'Collection'", "ExportCollectionCommand"));
         moreOptionMenu.Items.Add(new MenuFlyoutSeparator());
 
         var removeCollectionItem = new MenuFlyoutItem();
@@ -140,13 +140,13 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         removeCollectionItem.Bind(MenuFlyoutItem.CommandProperty, new Binding("RemoveRootCommand"));
         moreOptionMenu.Items.Add(removeCollectionItem);
 
-        var createDatabaseItem = CreateMenuItem("Create Database from 'Collection'", "CreateDBFromCollectionCommand");
+        var createDatabaseItem = CreateCollectionRootMenuItem("Create Database from 'Collection'", "CreateDBFromCollectionCommand");
         // This item is built and bound but hidden, so it never shows in the menu unless IsVisible
         // is changed elsewhere.
         createDatabaseItem.IsVisible = false;
         moreOptionMenu.Items.Add(createDatabaseItem);
 
-        moreOptionMenu.Items.Add(CreateMenuItem("Remove 'Offline Media'", "RemoveOfflineMediaCommand"));
+        moreOptionMenu.Items.Add(CreateCollectionRootMenuItem("Remove 'Offline Media'", "RemoveOfflineMediaCommand"));
 
         moreOptionButton.Flyout = moreOptionMenu;
         actionPanel.Children.Add(moreOptionButton);

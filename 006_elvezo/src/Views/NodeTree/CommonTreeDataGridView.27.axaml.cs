@@ -21,12 +21,7 @@ namespace elvezo.Views.NodeTree
         /// Fully transparent rather than null, so the empty areas of the row and the icon buttons
         /// still take pointer hits for hover, drag and right-click.
         /// </summary>
-        private static readonly IBrush TransparentBrush = new ImmutableSolidColorBrush(0x00FFFFFFu);
-
-        public CommonTreeDataGridView()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
+        private static readonly IBrush CollectionFolderTransparentBrush = new ImmutableSolidColorBrush(0x00FFFFFFu);
 
         private Control BuildFolderNode(IServiceProvider serviceProvider)
         {
@@ -42,7 +37,7 @@ namespace elvezo.Views.NodeTree
                     new RowDefinition(new GridLength(0, GridUnitType.Auto))
                 },
                 Focusable = true,
-                Background = TransparentBrush,
+                Background = CollectionFolderTransparentBrush,
                 HorizontalAlignment = HorizontalAlignment.Stretch
             };
 
@@ -54,14 +49,14 @@ namespace elvezo.Views.NodeTree
             // The opened and closed handlers are attached before the items are added.
             moreOptionMenu.Opened += MoreOptionMenu_Opened;
             moreOptionMenu.Closed += MoreOptionMenu_Closed;
-            moreOptionMenu.Items.Add(CreateMenuItem("Create Sub Folder", "AddFolderCommand"));
+            moreOptionMenu.Items.Add(CreateCollectionFolderMenuItem("Create Sub Folder", "AddFolderCommand"));
             moreOptionMenu.Items.Add(new MenuFlyoutSeparator());
-            moreOptionMenu.Items.Add(CreateMenuItem("Remove Folder", "RemoveFolderCommand"));
-            moreOptionMenu.Items.Add(CreateMenuItem("Mark All UnTransferred", "MarkAsUnTransferedCommand"));
-            moreOptionMenu.Items.Add(CreateMenuItem("Show Contents (if in current DB)", "ShowContentsCommand"));
-            moreOptionMenu.Items.Add(CreateMenuItem("Make Root Collection", "MakeRootCollectionCommand"));
+            moreOptionMenu.Items.Add(CreateCollectionFolderMenuItem("Remove Folder", "RemoveFolderCommand"));
+            moreOptionMenu.Items.Add(CreateCollectionFolderMenuItem("Mark All UnTransferred", "MarkAsUnTransferedCommand"));
+            moreOptionMenu.Items.Add(CreateCollectionFolderMenuItem("Show Contents (if in current DB)", "ShowContentsCommand"));
+            moreOptionMenu.Items.Add(CreateCollectionFolderMenuItem("Make Root Collection", "MakeRootCollectionCommand"));
             moreOptionMenu.Items.Add(new MenuFlyoutSeparator());
-            moreOptionMenu.Items.Add(CreateMenuItem("Sort Folder", "SortFolderCommand"));
+            moreOptionMenu.Items.Add(CreateCollectionFolderMenuItem("Sort Folder", "SortFolderCommand"));
             root.ContextFlyout = moreOptionMenu;
 
             root.Children.Add(CreateDropLine("borderTop", 0, "IsVisibleTopBorder", "TopDropLineBrush"));
@@ -105,7 +100,7 @@ namespace elvezo.Views.NodeTree
             return root;
         }
 
-        private static MenuFlyoutItem CreateMenuItem(string text, string commandPath)
+        private static MenuFlyoutItem CreateCollectionFolderMenuItem(string text, string commandPath)
         {
             var item = new MenuFlyoutItem { Text = text };
             // Menu items and buttons bind commands by name against the row's data context, so a
@@ -161,9 +156,9 @@ namespace elvezo.Views.NodeTree
                 VerticalAlignment = VerticalAlignment.Center,
                 VerticalContentAlignment = VerticalAlignment.Center,
                 HorizontalContentAlignment = HorizontalAlignment.Center,
-                Background = TransparentBrush,
+                Background = CollectionFolderTransparentBrush,
                 Padding = new Thickness(0),
-                BorderBrush = TransparentBrush,
+                BorderBrush = CollectionFolderTransparentBrush,
                 BorderThickness = new Thickness(0)
             };
             // The add and remove buttons appear only while the row reports IsMouseOver, so they

@@ -13,14 +13,14 @@ namespace elvezo.Views.NodeTree;
 
 public partial class CommonTreeDataGridView : GlobalUserControl
 {
-    private DataTemplate CreateCollectionFolderItemTemplate()
+    private DataTemplate CreateCollectionFolderItemTemplate(IServiceProvider serviceProvider)
     {
         // The content is a factory rather than a built control, so each folder row gets its own
         // new control; one control instance cannot sit in several rows at once.
         return new DataTemplate
         {
             DataType = typeof(CollectionFolderItem),
-            Content = (Func<IServiceProvider, object>)(_ => CreateCollectionFolderItemContent())
+            Content = (Func<IServiceProvider, object>)(_ => CellResult(_ => BuildFolderNode(serviceProvider)))
         };
     }
 
@@ -32,7 +32,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         return new DataTemplate
         {
             DataType = typeof(CollectionFileItem),
-            Content = (Func<IServiceProvider, object>)(_ => CreateCollectionFileItemContent())
+            Content = (Func<IServiceProvider, object>)(_ => CellResult(_ => BuildNodeCell()))
         };
     }
 }

@@ -32,16 +32,11 @@ public partial class CommonTreeDataGridView : GlobalUserControl
     /// Relative asset paths such as "/Assets/NodeTree/BHWwise.svg" resolve against this base, so
     /// the SVGs must be packaged as Avalonia resources of the elvezo assembly.
     /// </summary>
-    private static readonly Uri SvgBaseUri = new Uri("avares://elvezo/");
+    private static readonly Uri WwiseSvgBaseUri = new Uri("avares://elvezo/");
 
-    public CommonTreeDataGridView()
+    private static Avalonia.Svg.Skia.SvgImage LoadWwiseSvg(string path)
     {
-        InitializeComponent();
-    }
-
-    private static Avalonia.Svg.Skia.SvgImage LoadSvg(string path)
-    {
-        return new Avalonia.Svg.Skia.SvgImage { Source = Avalonia.Svg.Skia.SvgSource.Load(path, SvgBaseUri) };
+        return new Avalonia.Svg.Skia.SvgImage { Source = Avalonia.Svg.Skia.SvgSource.Load(path, WwiseSvgBaseUri) };
     }
 
     /// <summary>
@@ -145,7 +140,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
 
         var imgExpander = new Image
         {
-            Source = LoadSvg("/Assets/NodeTree/BHExpanderClosed.svg"),
+            Source = LoadWwiseSvg("/Assets/NodeTree/BHExpanderClosed.svg"),
             Width = 10,
             Height = 10,
             HorizontalAlignment = HorizontalAlignment.Left,
@@ -239,7 +234,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
                     Width = 24,
                     Height = 24,
                     Opacity = 0.7,
-                    Source = LoadSvg("/Assets/NodeTree/BHWwise.svg")
+                    Source = LoadWwiseSvg("/Assets/NodeTree/BHWwise.svg")
                 },
                 txtTitle
             }
@@ -249,7 +244,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         // Options button with its menu
         var btnMore = new Button
         {
-            Content = new Image { Source = LoadSvg("/Assets/BHMoreSimple.svg") },
+            Content = new Image { Source = LoadWwiseSvg("/Assets/BHMoreSimple.svg") },
             Focusable = false,
             Height = 20,
             Width = 20,

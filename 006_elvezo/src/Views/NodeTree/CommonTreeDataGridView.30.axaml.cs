@@ -1,3 +1,4 @@
+using System;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
@@ -18,11 +19,11 @@ namespace elvezo.Views.NodeTree
 		/// Builds the template for items waiting to be imported; it matches only data of type
 		/// ImportItem.
 		/// </summary>
-		private static IDataTemplate CreateImportItemTemplate()
+		private IDataTemplate CreateImportItemTemplate(IServiceProvider serviceProvider)
 		{
 			// The item and name scope are ignored, so each call builds fresh content with no
 			// per-item values.
-			return new FuncDataTemplate<ImportItem>((item, _) => CreateImportItemContent());
+			return new FuncDataTemplate<ImportItem>((item, _) => (Control)XamlClosure_12.Build_57(serviceProvider));
 		}
     }
 }

@@ -148,7 +148,7 @@ namespace elvezo.Views.NodeTree
         {
             // Builds a fresh control tree for each child item; the item and scope arguments are
             // not used.
-            return new FuncDataTemplate<SESChildItem>((item, scope) => BuildChildItemContent());
+            return new FuncDataTemplate<SESChildItem>((item, scope) => BuildStoreItemContent());
         }
     }
 }

@@ -21,7 +21,7 @@ namespace elvezo.Views.NodeTree
         /// Column 0 holds the icon, column 1 holds the title over the processing caption, and row 1
         /// is sized Auto so it collapses when the caption is empty.
         /// </summary>
-        private Control BuildNodeHeader()
+        private Control BuildSESNodeHeader()
         {
             var grid = new Grid
             {
@@ -129,7 +129,7 @@ namespace elvezo.Views.NodeTree
         private IDataTemplate BuildSesItemTemplate()
         {
             // The template ignores the item and scope, so every SESItem gets identical content.
-            return new FuncDataTemplate<SESItem>((item, scope) => BuildSesItemContent());
+            return new FuncDataTemplate<SESItem>((item, scope) => BuildSESNodeHeader());
         }
     }
 }

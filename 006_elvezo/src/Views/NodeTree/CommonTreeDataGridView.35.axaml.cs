@@ -19,7 +19,7 @@ namespace elvezo.Views.NodeTree
         /// Returns null when the key is missing or the resource is not an IValueConverter, so a
         /// binding that uses it then passes the value through without conversion.
         /// </summary>
-        private IValueConverter? FindConverter(string key)
+        private IValueConverter? FindPSEConverter(string key)
         {
             return this.FindResource(key) as IValueConverter;
         }
@@ -28,7 +28,7 @@ namespace elvezo.Views.NodeTree
         /// Builds a node's header row in code. Every binding has no Source, so it resolves against
         /// the DataContext the row inherits.
         /// </summary>
-        private Grid BuildNodeHeader()
+        private Grid BuildPSENodeHeader()
         {
             var root = new Grid
             {
@@ -41,7 +41,7 @@ namespace elvezo.Views.NodeTree
             // BooleanToOpacity converter as a string.
             root.Bind(OpacityProperty, new Binding("IsShowHide")
             {
-                Converter = FindConverter("BooleanToOpacity"),
+                Converter = FindPSEConverter("BooleanToOpacity"),
                 ConverterParameter = "0.4"
             });
 
@@ -78,7 +78,7 @@ namespace elvezo.Views.NodeTree
             iconButton.Content = iconImage;
             iconImage.Bind(Image.SourceProperty, new Binding("ImgUrl")
             {
-                Converter = FindConverter("ImageSourceConverter")
+                Converter = FindPSEConverter("ImageSourceConverter")
             });
             iconImage.HorizontalAlignment = HorizontalAlignment.Center;
             iconImage.VerticalAlignment = VerticalAlignment.Center;
@@ -104,7 +104,7 @@ namespace elvezo.Views.NodeTree
             // The binding is negated, so the converter receives true for hidden nodes.
             title.Bind(TextBlock.FontStyleProperty, new Binding("!IsShowHide")
             {
-                Converter = FindConverter("FontStyleConverter")
+                Converter = FindPSEConverter("FontStyleConverter")
             });
             title.Margin = new Thickness(4, 0, 4, 0);
             title.TextTrimming = TextTrimming.CharacterEllipsis;

@@ -13,8 +13,6 @@ namespace elvezo.Views.NodeTree;
 
 public partial class CommonTreeDataGridView : GlobalUserControl
 {
-    public required List<BaseItem> Items { get; set; }
-
     /// <summary>
     /// Builds the DataTemplate applied to CloudPackItem entries; the Func runs each time a control
     /// is needed, so every item gets freshly built content.

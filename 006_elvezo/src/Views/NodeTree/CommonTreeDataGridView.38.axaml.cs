@@ -24,7 +24,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
 
     private IDataTemplate CreateFavoriteSearchItemTemplate()
     {
-        return new FuncDataTemplate<FavoriteSearchItem>((_, _) => BuildFavoriteSearchItemContent());
+        return new FuncDataTemplate<FavoriteSearchItem>((_, _) => CreateFavoriteItemContent());
     }
 
     /// <summary>

@@ -12,7 +12,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
-using elvezo.App.Dialog;
 using elvezo.Helper;
 using elvezo.Models;
 using elvezo.ViewModels;
@@ -24,12 +23,6 @@ namespace elvezo.Views.NodeTree;
 
 public partial class CommonTreeDataGridView : GlobalUserControl
 {
-    public CommonTreeDataGridView()
-    {
-        // Must run before any named controls from the XAML are accessed.
-        InitializeComponent();
-
-    }
     /// <summary>
     /// Styled property so the name column template can be set from XAML or styles and inherit
     /// through the usual Avalonia property system.
@@ -43,6 +36,6 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         // FuncDataTemplate<ModuleRoot> matches only items of type ModuleRoot, so other node types
         // fall through to other templates. Both lambda arguments are ignored, so each match builds
         // fresh content from CreateModuleRootContent rather than reusing a shared control.
-        return new FuncDataTemplate<ModuleRoot>((_, _) => CreateModuleRootContent());
+        return new FuncDataTemplate<ModuleRoot>((_, _) => BuildModuleRow());
     }
 }

@@ -16,14 +16,6 @@ namespace elvezo.Views.NodeTree;
 public partial class CommonTreeDataGridView : GlobalUserControl
 {
     /// <summary>
-    /// Loads the paired XAML, whose data templates pick each row's look by item type: header,
-    /// transfer or Wwise item.
-    /// </summary>
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-    /// <summary>
     /// Holds no resources, so there is nothing to release.
     /// </summary>
     public void Dispose()

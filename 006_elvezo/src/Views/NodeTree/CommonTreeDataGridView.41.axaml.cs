@@ -14,11 +14,6 @@ namespace elvezo.Views.NodeTree;
 
 public partial class CommonTreeDataGridView : GlobalUserControl
 {
-    public CommonTreeDataGridView()
-    {
-        InitializeComponent();
-    }
-
     private static Control BuildColumnHeader(IServiceProvider serviceProvider)
     {
         // Title takes the remaining width; the two icon columns size to their 18px buttons. The
@@ -106,10 +101,10 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         return title;
     }
 
-    private static IDataTemplate CreateTweakerRootTemplate(IServiceProvider serviceProvider)
+    private IDataTemplate CreateTweakerRootTemplate(IServiceProvider serviceProvider)
     {
         // Tweaker roots get their own layout, chosen by matching the TweakerRoot type before any
         // more general template.
-        return new FuncDataTemplate<TweakerRoot>((_, _) => BuildTweakerRootContent(serviceProvider));
+        return new FuncDataTemplate<TweakerRoot>((_, _) => BuildTweakerHeader());
     }
 }

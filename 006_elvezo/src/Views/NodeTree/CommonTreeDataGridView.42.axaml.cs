@@ -178,7 +178,7 @@ namespace elvezo.Views.NodeTree
             ToolTip.SetTip(midiDeviceComboBox, "Select MIDI input device for triggering samples (auto-refreshes on open)");
             // The template ignores both arguments and builds a fresh control for each item through
             // BuildMidiDeviceItem. Anything that item needs has to come from its DataContext.
-            midiDeviceComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildMidiDeviceItem());
+            midiDeviceComboBox.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildDeviceNameCell());
             midiDeviceComboBox.Styles.Add(new Style(x => x.OfType<ComboBox>())
             {
                 Setters =

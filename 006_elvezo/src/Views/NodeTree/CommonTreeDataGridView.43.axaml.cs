@@ -27,6 +27,6 @@ public partial class CommonTreeDataGridView : GlobalUserControl
 	{
 		// This template matches only TweakerSlotItem data. It ignores the item and scope, and
 		// every entry gets freshly built content.
-		return new FuncDataTemplate<TweakerSlotItem>((item, scope) => BuildTweakerSlotContent());
+		return new FuncDataTemplate<TweakerSlotItem>((item, scope) => BuildSlotTemplate(item, scope));
 	}
 }

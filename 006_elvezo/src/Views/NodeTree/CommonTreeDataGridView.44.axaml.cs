@@ -21,11 +21,6 @@ namespace elvezo.Views.NodeTree
 {
     public partial class CommonTreeDataGridView : GlobalUserControl
     {
-        public CommonTreeDataGridView()
-        {
-            this.InitializeComponent();
-        }
-
         /// <summary>
         /// Builds one sampler slot row in code; it takes no state from data and binds every value
         /// by property name against the DataContext the row inherits, so a renamed view-model

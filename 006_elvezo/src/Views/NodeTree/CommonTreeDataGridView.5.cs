@@ -13,13 +13,13 @@ namespace elvezo.Views.NodeTree;
 
 public partial class CommonTreeDataGridView : GlobalUserControl
 {
-    private static readonly Uri SvgBaseUri = new Uri("avares://elvezo/");
+    private static readonly Uri BrowserSvgBaseUri = new Uri("avares://elvezo/");
 
-    private static SvgImage LoadSvg(string path)
+    private static SvgImage LoadBrowserSvg(string path)
     {
         // Relative asset paths such as "/Assets/BHFolder.svg" resolve against the avares base URI,
         // so they must name resources in the elvezo assembly.
-        return new SvgImage { Source = SvgSource.Load(path, SvgBaseUri) };
+        return new SvgImage { Source = SvgSource.Load(path, BrowserSvgBaseUri) };
     }
 
     /// <summary>
@@ -59,7 +59,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
             Width = 24,
             Height = 24,
             Opacity = 0.7,
-            Source = LoadSvg("/Assets/NodeTree/BHBrowser.svg")
+            Source = LoadBrowserSvg("/Assets/NodeTree/BHBrowser.svg")
         });
 
         var title = new TextBlock
@@ -78,7 +78,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         // title panel stays in the middle of the 32-pixel header.
         var moreButton = new Button
         {
-            Content = new Image { Source = LoadSvg("/Assets/BHMoreSimple.svg") },
+            Content = new Image { Source = LoadBrowserSvg("/Assets/BHMoreSimple.svg") },
             Focusable = false,
             Height = 20,
             Width = 20,
@@ -135,7 +135,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
             Width = 22,
             Height = 22,
             Opacity = 0.7,
-            Source = LoadSvg("/Assets/BHFolder.svg")
+            Source = LoadBrowserSvg("/Assets/BHFolder.svg")
         });
 
         var title = new TextBlock
@@ -171,6 +171,6 @@ public partial class CommonTreeDataGridView : GlobalUserControl
 
     private IDataTemplate CreateCollectionTemplate()
     {
-        return new FuncDataTemplate<CollectionModel>((_, scope) => BuildCollectionItem(scope));
+        return new FuncDataTemplate<CollectionModel>((_, scope) => BuildCollectionsHeader());
     }
 }

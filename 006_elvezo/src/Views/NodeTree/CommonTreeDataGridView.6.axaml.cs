@@ -83,7 +83,7 @@ namespace elvezo.Views.NodeTree
         {
             // Group-root items get a separate row built by Build_17 instead of this subcategory
             // cell.
-            return new FuncDataTemplate<GroupRoot>((item, nameScope) => (Control)Build_17(serviceProvider));
+            return new FuncDataTemplate<GroupRoot>((item, nameScope) => BuildGroupHeader(item, nameScope));
         }
     }
 }

@@ -28,9 +28,9 @@ namespace elvezo.Views.NodeTree
     public partial class CommonTreeDataGridView : GlobalUserControl
     {
         /// <summary>
-        /// Base for every SVG path passed to LoadSvg. Changing it breaks all header icons at once.
+        /// Base for every SVG path passed to LoadGroupSvg. Changing it breaks all header icons at once.
         /// </summary>
-        private static readonly Uri AssetBaseUri = new Uri("avares://elvezo/");
+        private static readonly Uri GroupAssetBaseUri = new Uri("avares://elvezo/");
 
         /// <summary>Builds the header row of the 'Groups' node</summary>
         private Control BuildGroupHeader(object item, INameScope nameScope)
@@ -49,13 +49,13 @@ namespace elvezo.Views.NodeTree
             // Hover pin button. It shows while the pointer is over the row, but its icon shows
             // only when the node is not pinned, so hovering a pinned row adds nothing visible
             // here.
-            grdGroup.Children.Add(CreatePinButton(
+            grdGroup.Children.Add(CreateGroupPinButton(
                 "IsMouseOver",
                 "m1119 0 0 218.834 1121.5042 0 177.2397 0 46.8138 0 0 673.827 0 416.57 0 32.417-1345.5577 0 0 230.153-224.0546 0 0-672.133-894.3935 0 0-225.764 894.3935 0 0-673.904zm1121.4996 444.598-1121.4996 0 0 448.063 1121.4996 0 0-448.063z",
                 "!IsPinned"));
             // Pinned pin button. It shows whenever the node is pinned, with its icon always
             // visible. Both pin buttons run the same PinNodeCommand.
-            grdGroup.Children.Add(CreatePinButton(
+            grdGroup.Children.Add(CreateGroupPinButton(
                 "IsPinned",
                 "m0 1345.575 218.834 0 0-1121.5042 0-177.2397 0-46.8138 673.827 0 416.57 0 32.417 0 0 1345.5577 230.153 0 0 224.0546-672.133 0 0 894.3935-225.764 0 0-894.3935-673.904 0 0-224.0546zm444.598-1121.4996 0 1121.4996 448.063 0 0-1121.4996-448.063 0z",
                 null));
@@ -128,7 +128,7 @@ namespace elvezo.Views.NodeTree
                 Width = 20,
                 Height = 20,
                 Opacity = 0.7,
-                Source = LoadSvg("/Assets/NodeTree/BHGroups.svg")
+                Source = LoadGroupSvg("/Assets/NodeTree/BHGroups.svg")
             });
             titlePanel.Children.Add(titleText);
             grdGroup.Children.Add(titlePanel);
@@ -148,24 +148,24 @@ namespace elvezo.Views.NodeTree
             // opening.
             moreMenu.Opened += MoreOptionMenu_Opened;
             moreMenu.Closed += MoreOptionMenu_Closed;
-            moreMenu.Items.Add(CreateMenuItem("Create 'Group'", "AddCommand"));
+            moreMenu.Items.Add(CreateGroupMenuItem("Create 'Group'", "AddCommand"));
             moreMenu.Items.Add(new MenuFlyoutSeparator());
-            moreMenu.Items.Add(CreateMenuItem("Show All 'Groups'", "ShowAllCommand"));
-            moreMenu.Items.Add(CreateMenuItem("Hide All 'Groups'", "HideAllCommand"));
+            moreMenu.Items.Add(CreateGroupMenuItem("Show All 'Groups'", "ShowAllCommand"));
+            moreMenu.Items.Add(CreateGroupMenuItem("Hide All 'Groups'", "HideAllCommand"));
             moreMenu.Items.Add(new MenuFlyoutSeparator());
-            moreMenu.Items.Add(CreateMenuItem("Remove All 'Groups'", "RemoveAllCommand"));
+            moreMenu.Items.Add(CreateGroupMenuItem("Remove All 'Groups'", "RemoveAllCommand"));
             moreMenu.Items.Add(new MenuFlyoutSeparator());
-            moreMenu.Items.Add(CreateMenuItem("Remove 'Groups' Node", "RemoveNodeCommand"));
+            moreMenu.Items.Add(CreateGroupMenuItem("Remove 'Groups' Node", "RemoveNodeCommand"));
             moreMenu.Items.Add(new MenuFlyoutSeparator());
 
             // The pin and unpin items share PinNodeCommand as a toggle. Only one of them is
             // visible for a given IsPinned, so the label always names the action the command will
             // take.
-            var pinItem = CreateMenuItem("Pin 'Groups' Node", "PinNodeCommand");
+            var pinItem = CreateGroupMenuItem("Pin 'Groups' Node", "PinNodeCommand");
             pinItem.Bind(Visual.IsVisibleProperty, new Binding("!IsPinned"));
             moreMenu.Items.Add(pinItem);
 
-            var unpinItem = CreateMenuItem("Unpin 'Groups' Node", "PinNodeCommand");
+            var unpinItem = CreateGroupMenuItem("Unpin 'Groups' Node", "PinNodeCommand");
             unpinItem.Bind(Visual.IsVisibleProperty, new Binding("IsPinned"));
             moreMenu.Items.Add(unpinItem);
 
@@ -176,7 +176,7 @@ namespace elvezo.Views.NodeTree
             return grdGroup;
         }
 
-        private static Button CreatePinButton(string visibleBinding, string iconData, string iconVisibleBinding)
+        private static Button CreateGroupPinButton(string visibleBinding, string iconData, string iconVisibleBinding)
         {
             var icon = new Path
             {
@@ -226,7 +226,7 @@ namespace elvezo.Views.NodeTree
         {
             var button = new Button
             {
-                Content = LoadSvg(svgPath),
+                Content = LoadGroupSvg(svgPath),
                 Focusable = false,
                 Height = size,
                 Width = size,
@@ -263,18 +263,18 @@ namespace elvezo.Views.NodeTree
             return text;
         }
 
-        private static MenuFlyoutItem CreateMenuItem(string text, string command)
+        private static MenuFlyoutItem CreateGroupMenuItem(string text, string command)
         {
             var item = new MenuFlyoutItem { Text = text };
             item.Bind(MenuFlyoutItem.CommandProperty, new Binding(command));
             return item;
         }
 
-        private static SvgImage LoadSvg(string path)
+        private static SvgImage LoadGroupSvg(string path)
         {
             // Relative asset paths such as "/Assets/BHPlusThin.svg" are resolved against the
             // avares base URI of this assembly.
-            return new SvgImage { Source = SvgSource.Load(path, AssetBaseUri) };
+            return new SvgImage { Source = SvgSource.Load(path, GroupAssetBaseUri) };
         }
 
         private static void BindResource(AvaloniaObject target, AvaloniaProperty property, string key)

@@ -15,14 +15,14 @@ namespace elvezo.Views.NodeTree
         /// Builds the template that gives ImportRoot nodes their own layout in the tree grid;
         /// DataType restricts it to ImportRoot items.
         /// </summary>
-        private static DataTemplate CreateImportRootTemplate()
+        private DataTemplate CreateImportRootTemplate()
         {
             // Content is given as a factory delegate, so BuildImportRootContent runs each time the
             // template builds a control rather than once.
             return new DataTemplate
             {
                 DataType = typeof(ImportRoot),
-                Content = (Func<IServiceProvider, object>)BuildImportRootContent
+                Content = (Func<IServiceProvider, object>)(_ => CellResult(_ => BuildImportNodeHeader()))
             };
         }
 

@@ -27,7 +27,7 @@ namespace elvezo.Views.NodeTree
 {
     public partial class CommonTreeDataGridView : GlobalUserControl
     {
-        private static readonly Uri AssetsBaseUri = new Uri("avares://elvezo/");
+        private static readonly Uri ImportAssetsBaseUri = new Uri("avares://elvezo/");
 
         /// <summary>
         /// The header is one Grid with no rows or columns, so every child shares a single cell.
@@ -54,24 +54,24 @@ namespace elvezo.Views.NodeTree
             // Both pin buttons overlay the same spot at left 4 and run the same PinNodeCommand, so
             // the command is expected to toggle. This first button shows on hover, but its icon is
             // hidden while pinned.
-            grdImport.Children.Add(CreatePinButton("IsMouseOver",
+            grdImport.Children.Add(CreateImportPinButton("IsMouseOver",
                 "m1119 0 0 218.834 1121.5042 0 177.2397 0 46.8138 0 0 673.827 0 416.57 0 32.417-1345.5577 0 0 230.153-224.0546 0 0-672.133-894.3935 0 0-225.764 894.3935 0 0-673.904zm1121.4996 444.598-1121.4996 0 0 448.063 1121.4996 0 0-448.063z",
                 "!IsPinned"));
             // This button is shown whenever the node is pinned. When hovered and pinned, both
             // buttons are visible in the same place, but only this one draws an icon. Unpinned and
             // not hovered, neither shows.
-            grdImport.Children.Add(CreatePinButton("IsPinned",
+            grdImport.Children.Add(CreateImportPinButton("IsPinned",
                 "m0 1345.575 218.834 0 0-1121.5042 0-177.2397 0-46.8138 673.827 0 416.57 0 32.417 0 0 1345.5577 230.153 0 0 224.0546-672.133 0 0 894.3935-225.764 0 0-894.3935-673.904 0 0-224.0546zm444.598-1121.4996 0 1121.4996 448.063 0 0-1121.4996-448.063 0z",
                 null));
-            grdImport.Children.Add(CreateChildCountBall());
-            grdImport.Children.Add(CreateTitlePanel());
+            grdImport.Children.Add(CreateImportChildCountBall());
+            grdImport.Children.Add(CreateImportTitlePanel());
             grdImport.Children.Add(CreateAddImportPanel());
-            grdImport.Children.Add(CreateOptionsButton());
+            grdImport.Children.Add(CreateImportOptionsButton());
 
             return grdImport;
         }
 
-        private static Button CreatePinButton(string visiblePath, string iconData, string iconVisiblePath)
+        private static Button CreateImportPinButton(string visiblePath, string iconData, string iconVisiblePath)
         {
             var button = new Button
             {
@@ -118,7 +118,7 @@ namespace elvezo.Views.NodeTree
             return button;
         }
 
-        private static Viewbox CreateChildCountBall()
+        private static Viewbox CreateImportChildCountBall()
         {
             var ball = new Viewbox
             {
@@ -176,7 +176,7 @@ namespace elvezo.Views.NodeTree
             return text;
         }
 
-        private static StackPanel CreateTitlePanel()
+        private static StackPanel CreateImportTitlePanel()
         {
             var panel = new StackPanel
             {
@@ -190,7 +190,7 @@ namespace elvezo.Views.NodeTree
                 Width = 24,
                 Height = 24,
                 Opacity = 0.7,
-                Source = LoadSvgImage("/Assets/NodeTree/BHImports.svg")
+                Source = LoadImportSvgImage("/Assets/NodeTree/BHImports.svg")
             });
 
             var title = new TextBlock
@@ -219,7 +219,7 @@ namespace elvezo.Views.NodeTree
 
             var addButton = new Button
             {
-                Content = new Image { Source = LoadSvgImage("/Assets/BHPlusThin.svg") },
+                Content = new Image { Source = LoadImportSvgImage("/Assets/BHPlusThin.svg") },
                 Focusable = false,
                 Height = 24,
                 Width = 24,
@@ -243,11 +243,11 @@ namespace elvezo.Views.NodeTree
             return panel;
         }
 
-        private Button CreateOptionsButton()
+        private Button CreateImportOptionsButton()
         {
             var optionsButton = new Button
             {
-                Content = new Image { Source = LoadSvgImage("/Assets/BHMoreSimple.svg") },
+                Content = new Image { Source = LoadImportSvgImage("/Assets/BHMoreSimple.svg") },
                 Focusable = false,
                 Height = 20,
                 Width = 20,
@@ -278,15 +278,15 @@ namespace elvezo.Views.NodeTree
 
             // Each menu command path is resolved against the header's DataContext, the same as the
             // button bindings.
-            var importToDb = CreateMenuItem("Import to Database", "SelectFolderToImportCommand");
+            var importToDb = CreateImportMenuItem("Import to Database", "SelectFolderToImportCommand");
             importToDb.Bind(Visual.IsVisibleProperty, CreateVersionBinding());
             menu.Items.Add(importToDb);
 
-            var createEmpty = CreateMenuItem("Create Empty 'Import'", "CreateEmptyImportCommand");
+            var createEmpty = CreateImportMenuItem("Create Empty 'Import'", "CreateEmptyImportCommand");
             createEmpty.Bind(Visual.IsVisibleProperty, CreateVersionBinding());
             menu.Items.Add(createEmpty);
 
-            var createFromDb = CreateMenuItem("Create 'Import' from Database", "CreateImportFromDBCommand");
+            var createFromDb = CreateImportMenuItem("Create 'Import' from Database", "CreateImportFromDBCommand");
             createFromDb.Bind(Visual.IsVisibleProperty, CreateVersionBinding());
             menu.Items.Add(createFromDb);
 
@@ -294,8 +294,8 @@ namespace elvezo.Views.NodeTree
             importSeparator.Bind(Visual.IsVisibleProperty, CreateVersionBinding());
             menu.Items.Add(importSeparator);
 
-            menu.Items.Add(CreateMenuItem("Show All 'Imports'", "ShowAllCommand"));
-            menu.Items.Add(CreateMenuItem("Hide All 'Imports'", "HideAllCommand"));
+            menu.Items.Add(CreateImportMenuItem("Show All 'Imports'", "ShowAllCommand"));
+            menu.Items.Add(CreateImportMenuItem("Hide All 'Imports'", "HideAllCommand"));
 
             var showSeparator = new MenuFlyoutSeparator();
             showSeparator.Bind(Visual.IsVisibleProperty, CreateVersionBinding());
@@ -311,29 +311,29 @@ namespace elvezo.Views.NodeTree
             includeSubfolders.Bind(ToggleMenuFlyoutItem.IsCheckedProperty, new Binding("IsIncludeSubfolders"));
             menu.Items.Add(includeSubfolders);
 
-            var ucsOptions = CreateMenuItem("UCS/Chunk Options", "GoToUCSChunkOptionsCommand");
+            var ucsOptions = CreateImportMenuItem("UCS/Chunk Options", "GoToUCSChunkOptionsCommand");
             // The converter turns the OptionIcon value into an icon source. If the converter
             // resource is not found, the raw value is bound unconverted.
             ucsOptions.Bind(MenuFlyoutItem.IconSourceProperty, new Binding("OptionIcon")
             {
-                Converter = FindConverter("ImageSourceConverter")
+                Converter = FindImportConverter("ImageSourceConverter")
             });
             ucsOptions.Bind(Visual.IsVisibleProperty, CreateVersionBinding());
             menu.Items.Add(ucsOptions);
 
             menu.Items.Add(new MenuFlyoutSeparator());
 
-            menu.Items.Add(CreateMenuItem("Remove 'Imports' Node", "RemoveNodeCommand"));
+            menu.Items.Add(CreateImportMenuItem("Remove 'Imports' Node", "RemoveNodeCommand"));
 
             menu.Items.Add(new MenuFlyoutSeparator());
 
             // The pin and unpin entries run the same PinNodeCommand and are mutually exclusive
             // through IsPinned. At any time, only one of them is visible.
-            var pinNode = CreateMenuItem("Pin 'Imports' Node", "PinNodeCommand");
+            var pinNode = CreateImportMenuItem("Pin 'Imports' Node", "PinNodeCommand");
             pinNode.Bind(Visual.IsVisibleProperty, new Binding("!IsPinned"));
             menu.Items.Add(pinNode);
 
-            var unpinNode = CreateMenuItem("Unpin 'Imports' Node", "PinNodeCommand");
+            var unpinNode = CreateImportMenuItem("Unpin 'Imports' Node", "PinNodeCommand");
             unpinNode.Bind(Visual.IsVisibleProperty, new Binding("IsPinned"));
             menu.Items.Add(unpinNode);
 
@@ -345,7 +345,7 @@ namespace elvezo.Views.NodeTree
         /// This creates a text item whose command comes from a binding path on the DataContext.
         /// There is no icon and no parameter.
         /// </summary>
-        private static MenuFlyoutItem CreateMenuItem(string text, string commandPath)
+        private static MenuFlyoutItem CreateImportMenuItem(string text, string commandPath)
         {
             var item = new MenuFlyoutItem { Text = text };
             item.Bind(MenuFlyoutItem.CommandProperty, new Binding(commandPath));
@@ -360,7 +360,7 @@ namespace elvezo.Views.NodeTree
         {
             return new Binding("Version")
             {
-                Converter = FindConverter("VersionConverter"),
+                Converter = FindImportConverter("VersionConverter"),
                 ConverterParameter = "ultra|stand"
             };
         }
@@ -369,14 +369,14 @@ namespace elvezo.Views.NodeTree
         /// The lookup tries this control's resource chain first, then the application resources. If
         /// the key is missing or the resource is not an IValueConverter, the result is null.
         /// </summary>
-        private IValueConverter FindConverter(string key)
+        private IValueConverter FindImportConverter(string key)
         {
             return (this.FindResource(key) ?? Application.Current?.FindResource(key)) as IValueConverter;
         }
 
-        private static IImage LoadSvgImage(string path)
+        private static IImage LoadImportSvgImage(string path)
         {
-            return new SvgImage { Source = SvgSource.Load(path, AssetsBaseUri) };
+            return new SvgImage { Source = SvgSource.Load(path, ImportAssetsBaseUri) };
         }
     }
 }

@@ -16,6 +16,7 @@ namespace elvezo.Views.NodeTree
         public CommonTreeDataGridView()
         {
             InitializeComponent();
+            RegisterNodeCellTemplates();
             // The static Instance always points at the most recently constructed view.
             Instance = this;
             SetupDnD();

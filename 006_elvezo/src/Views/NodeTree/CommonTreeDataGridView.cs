@@ -22,8 +22,8 @@ namespace elvezo.Views.NodeTree
     public partial class CommonTreeDataGridView : GlobalUserControl
     {
         private const string UnpinnedGeometry = "m1119 0 0 218.834 1121.5042 0 177.2397 0 46.8138 0 0 673.827 0 416.57 0 32.417-1345.5577 0 0 230.153-224.0546 0 0-672.133-894.3935 0 0-225.764 894.3935 0 0-673.904zm1121.4996 444.598-1121.4996 0 0 448.063 1121.4996 0 0-448.063z";
-        private const string PinnedGeometry = "m0 1345.575 218.834 0 0-1121.5042 0-177.2397 0-46.8138 673.827 0 416.57 0 32.417 0 0 1345.5577 230.153 0 0 224.0546-672.133 0 0 894.3935-225.764 0 0-894.3935-673.904 0 0-224.0546zm444.598-1121.4996 0 1121.4996 448.063 0 0-1121.4996-448.063 0z";
-        private const string BallGeometry = "M0,12a12,12 0 1,1 24,0a12,12 0 1,1 -24,0";
+        private const string StorePinnedGeometry = "m0 1345.575 218.834 0 0-1121.5042 0-177.2397 0-46.8138 673.827 0 416.57 0 32.417 0 0 1345.5577 230.153 0 0 224.0546-672.133 0 0 894.3935-225.764 0 0-894.3935-673.904 0 0-224.0546zm444.598-1121.4996 0 1121.4996 448.063 0 0-1121.4996-448.063 0z";
+        private const string StoreBallGeometry = "M0,12a12,12 0 1,1 24,0a12,12 0 1,1 -24,0";
 
         /// <summary>
         /// Builds the header row of a 'Store' node.
@@ -50,13 +50,13 @@ namespace elvezo.Views.NodeTree
 
             // Children share the grid's first row by default, so the order here is back to front:
             // later children draw on top of earlier ones in the same 32-pixel row.
-            grdStore.Children.Add(CreatePinButton(UnpinnedGeometry, "IsMouseOver", "!IsPinned"));
-            grdStore.Children.Add(CreateExpiredButton());
+            grdStore.Children.Add(CreateStorePinButton(UnpinnedGeometry, "IsMouseOver", "!IsPinned"));
+            grdStore.Children.Add(CreateStoreExpiredButton());
             // The pinned icon has no path-level condition and shows whenever IsPinned is true,
             // whether or not the pointer is over the node.
-            grdStore.Children.Add(CreatePinButton(PinnedGeometry, "IsPinned", null));
+            grdStore.Children.Add(CreateStorePinButton(StorePinnedGeometry, "IsPinned", null));
             grdStore.Children.Add(CreateStatusPanel());
-            grdStore.Children.Add(CreateTitlePanel());
+            grdStore.Children.Add(CreateStoreTitlePanel());
             grdStore.Children.Add(CreateOptionsPanel());
 
             return grdStore;
@@ -66,7 +66,7 @@ namespace elvezo.Views.NodeTree
         /// Both buttons bind to PinNodeCommand; the bound state decides whether a press pins or
         /// unpins. When pathVisibilityPath is null, the icon is always visible inside its button.
         /// </summary>
-        private static Button CreatePinButton(string geometry, string visibilityPath, string? pathVisibilityPath)
+        private static Button CreateStorePinButton(string geometry, string visibilityPath, string? pathVisibilityPath)
         {
             var pinPath = CreateAccentPath(geometry);
             if (pathVisibilityPath != null)
@@ -115,7 +115,7 @@ namespace elvezo.Views.NodeTree
             return path;
         }
 
-        private static Button CreateExpiredButton()
+        private static Button CreateStoreExpiredButton()
         {
             var expiredButton = new Button
             {
@@ -143,20 +143,20 @@ namespace elvezo.Views.NodeTree
         {
             var ballPath = new ShapePath
             {
-                Data = Geometry.Parse(BallGeometry),
+                Data = Geometry.Parse(StoreBallGeometry),
                 StrokeJoin = PenLineJoin.Round,
                 StrokeThickness = 2,
                 VerticalAlignment = VerticalAlignment.Center
             };
             ballPath.Bind(ShapePath.StrokeProperty, new DynamicResourceExtension("SystemAccentColor"));
 
-            var countText = CreateBallText();
+            var countText = CreateStoreBallText();
             countText.Bind(TextBlock.TextProperty, new Binding("Children.Count"));
             // An int bound to IsVisible is coerced to a boolean: a count of 0 hides the number,
             // and any other count shows it.
             countText.Bind(Visual.IsVisibleProperty, new Binding("Children.Count"));
 
-            var emptyText = CreateBallText();
+            var emptyText = CreateStoreBallText();
             emptyText.Text = "--";
             // This is the inverse of the count binding, so exactly one of the count and "--"
             // shows: with 0 children the badge reads "--", and with 5 it reads "5".
@@ -212,7 +212,7 @@ namespace elvezo.Views.NodeTree
             };
         }
 
-        private static TextBlock CreateBallText()
+        private static TextBlock CreateStoreBallText()
         {
             var text = new TextBlock
             {
@@ -227,7 +227,7 @@ namespace elvezo.Views.NodeTree
             return text;
         }
 
-        private static StackPanel CreateTitlePanel()
+        private static StackPanel CreateStoreTitlePanel()
         {
             var storeImage = new Image
             {
@@ -235,7 +235,7 @@ namespace elvezo.Views.NodeTree
                 Height = 24,
                 Opacity = 0.7,
                 IsVisible = true,
-                Source = new SvgImage { Source = LoadSvg("/Assets/NodeTree/BHStores.svg") }
+                Source = new SvgImage { Source = LoadStoreSvg("/Assets/NodeTree/BHStores.svg") }
             };
 
             var titleText = CreateTitleText();
@@ -274,7 +274,7 @@ namespace elvezo.Views.NodeTree
         {
             var optionsButton = new Button
             {
-                Content = new Image { Source = new SvgImage { Source = LoadSvg("/Assets/BHMoreSimple.svg") } },
+                Content = new Image { Source = new SvgImage { Source = LoadStoreSvg("/Assets/BHMoreSimple.svg") } },
                 Focusable = false,
                 Height = 20,
                 Width = 20,
@@ -301,17 +301,17 @@ namespace elvezo.Views.NodeTree
             // builds.
             moreOptionMenu.Opened += MoreOptionMenu_Opened;
             moreOptionMenu.Closed += MoreOptionMenu_Closed;
-            moreOptionMenu.Items.Add(CreateMenuItem("Activate All 'Stores'", "ActivateAllCommand", null));
-            moreOptionMenu.Items.Add(CreateMenuItem("Deativate All 'Stores'", "DeactivateAllCommand", null));
+            moreOptionMenu.Items.Add(CreateStoreMenuItem("Activate All 'Stores'", "ActivateAllCommand", null));
+            moreOptionMenu.Items.Add(CreateStoreMenuItem("Deativate All 'Stores'", "DeactivateAllCommand", null));
             moreOptionMenu.Items.Add(new MenuFlyoutSeparator());
-            moreOptionMenu.Items.Add(CreateMenuItem("Store Options", "GoToOptionCommand", null));
+            moreOptionMenu.Items.Add(CreateStoreMenuItem("Store Options", "GoToOptionCommand", null));
             moreOptionMenu.Items.Add(new MenuFlyoutSeparator());
-            moreOptionMenu.Items.Add(CreateMenuItem("Remove 'Store' Node", "RemoveNodeCommand", null));
+            moreOptionMenu.Items.Add(CreateStoreMenuItem("Remove 'Store' Node", "RemoveNodeCommand", null));
             moreOptionMenu.Items.Add(new MenuFlyoutSeparator());
             // These two items share PinNodeCommand and are mutually exclusive through IsPinned, so
             // the menu always shows exactly one of Pin and Unpin.
-            moreOptionMenu.Items.Add(CreateMenuItem("Pin 'Store' Node", "PinNodeCommand", "!IsPinned"));
-            moreOptionMenu.Items.Add(CreateMenuItem("Unpin 'Store' Node", "PinNodeCommand", "IsPinned"));
+            moreOptionMenu.Items.Add(CreateStoreMenuItem("Pin 'Store' Node", "PinNodeCommand", "!IsPinned"));
+            moreOptionMenu.Items.Add(CreateStoreMenuItem("Unpin 'Store' Node", "PinNodeCommand", "IsPinned"));
             optionsButton.Flyout = moreOptionMenu;
 
             return new Grid
@@ -322,7 +322,7 @@ namespace elvezo.Views.NodeTree
             };
         }
 
-        private static MenuFlyoutItem CreateMenuItem(string text, string commandPath, string? visibilityPath)
+        private static MenuFlyoutItem CreateStoreMenuItem(string text, string commandPath, string? visibilityPath)
         {
             var item = new MenuFlyoutItem { Text = text };
             if (visibilityPath != null)
@@ -333,7 +333,7 @@ namespace elvezo.Views.NodeTree
             return item;
         }
 
-        private static SvgSource? LoadSvg(string path)
+        private static SvgSource? LoadStoreSvg(string path)
         {
             return SvgSource.Load(path, new Uri("avares://elvezo/"));
         }

@@ -14,12 +14,12 @@ namespace elvezo.Views.NodeTree;
 
 public partial class CommonTreeDataGridView : GlobalUserControl
 {
-	private static readonly Uri AssetBaseUri = new Uri("avares://elvezo/");
+	private static readonly Uri SearchItemAssetBaseUri = new Uri("avares://elvezo/");
 
 	/// <summary>
 	/// Fully transparent white, so image buttons draw only their icon with no fill or border.
 	/// </summary>
-	private static readonly IBrush TransparentBrush = new ImmutableSolidColorBrush(0x00FFFFFFu);
+	private static readonly IBrush SearchItemTransparentBrush = new ImmutableSolidColorBrush(0x00FFFFFFu);
 
 	private static Control CreateFavoriteItemContent()
 	{
@@ -32,7 +32,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
 			Width = 22,
 			Height = 22,
 			Opacity = 0.7,
-			Source = LoadSvg("/Assets/NodeTree/BHFavorites.svg")
+			Source = LoadSearchItemSvg("/Assets/NodeTree/BHFavorites.svg")
 		});
 
 		grid.Children.Add(CreateTitleTextBlock());
@@ -69,7 +69,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
 			Height = 20,
 			Opacity = 0.6,
 			VerticalAlignment = VerticalAlignment.Center,
-			Source = LoadSvg("/Assets/NodeTree/BHRecentItem.svg")
+			Source = LoadSearchItemSvg("/Assets/NodeTree/BHRecentItem.svg")
 		});
 
 		grid.Children.Add(CreateTitleTextBlock());
@@ -84,6 +84,28 @@ public partial class CommonTreeDataGridView : GlobalUserControl
 	private static IDataTemplate CreateHistoryItemTemplate()
 	{
 		return new FuncDataTemplate<HistoryItem>((_, _) => CreateHistoryItemContent());
+	}
+
+	private static Control CreateHistoryItemContent()
+	{
+		var grid = CreateItemGrid("Auto,*,Auto");
+
+		grid.Children.Add(new Image
+		{
+			Width = 20,
+			Height = 20,
+			Opacity = 0.6,
+			VerticalAlignment = VerticalAlignment.Center,
+			Source = LoadSearchItemSvg("/Assets/NodeTree/BHHistory.svg")
+		});
+
+		grid.Children.Add(CreateTitleTextBlock());
+
+		var removeButton = CreateImageButton(2, "Remove This Item", "RemoveCommand", "/Assets/BHDeleteXBlue.svg");
+		removeButton.Bind(Visual.IsVisibleProperty, new Binding("IsMouseOver"));
+		grid.Children.Add(removeButton);
+
+		return grid;
 	}
 
 	private static Grid CreateItemGrid(string columns)
@@ -121,10 +143,10 @@ public partial class CommonTreeDataGridView : GlobalUserControl
 			Focusable = false,
 			VerticalAlignment = VerticalAlignment.Center,
 			HorizontalAlignment = HorizontalAlignment.Center,
-			BorderBrush = TransparentBrush,
+			BorderBrush = SearchItemTransparentBrush,
 			Padding = new Thickness(0),
-			Content = new Image { Source = LoadSvg(iconPath) },
-			Background = TransparentBrush
+			Content = new Image { Source = LoadSearchItemSvg(iconPath) },
+			Background = SearchItemTransparentBrush
 		};
 		button.Classes.Add("img");
 		Grid.SetColumn(button, column);
@@ -133,8 +155,8 @@ public partial class CommonTreeDataGridView : GlobalUserControl
 		return button;
 	}
 
-	private static SvgImage LoadSvg(string path)
+	private static SvgImage LoadSearchItemSvg(string path)
 	{
-		return new SvgImage { Source = SvgSource.Load(path, AssetBaseUri) };
+		return new SvgImage { Source = SvgSource.Load(path, SearchItemAssetBaseUri) };
 	}
 }
