@@ -160,7 +160,9 @@ namespace elvezo.Database.Services
                 if (Utils.IsMacOS())
                     extraWhereConditions.Add("(id in (select id from sound where path IN (" + soundStr + ")))");
                 else
-                    extraWhereConditions.Add("(id in (select id from sound where folder || '\\' || filename IN (" + soundStr + ")))");
+                    // The folder and file name are joined with this system's separator, the form the
+                    // collection's file paths take.
+                    extraWhereConditions.Add("(id in (select id from sound where folder || '" + System.IO.Path.DirectorySeparatorChar + "' || filename IN (" + soundStr + ")))");
             }
 
             if (excludeGroups.Count > 0)

@@ -1040,10 +1040,12 @@ namespace elvezo.FileImport
                         // Also link the records from _filesSVMDic to the import by their paths
                         if (_filesSVMDic.Count > 0)
                         {
-                            // Records without a path are left out. path holds the file name on
-                            // macOS and the pc_path form elsewhere.
+                            // Records without a path are left out, and so are the records the id
+                            // range above linked already (each sound is linked once). path holds
+                            // the file name on macOS and the pc_path form elsewhere.
                             var existingPaths = _filesSVMDic.Values
                                 .Where(s => !string.IsNullOrEmpty(s.path))
+                                .Where(s => !(_lastSoundId > 0 && s.id >= _lastSoundId))
                                 .Select(s => s.path!)
                                 .ToList();
                             if (existingPaths.Count > 0)

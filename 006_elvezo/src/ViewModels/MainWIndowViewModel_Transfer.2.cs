@@ -259,7 +259,10 @@ namespace elvezo.ViewModels
                         }
                     }
                 }
-                else if (TabState == TabStateEnum.OnHistory && !bFromTagList)
+                // A click on a tree file row sets TAB_PLAYER, focus on the tree TAB_NODETREE: both copy
+                // the tree's selected row.
+                else if ((TabState == TabStateEnum.OnHistory || TabState == TabStateEnum.TAB_PLAYER ||
+                          TabState == TabStateEnum.TAB_NODETREE) && !bFromTagList)
                 {
                     SoundViewModel soundViewModel = null;
                     // Only history, transfer and collection items give a sound. Any other selected

@@ -324,7 +324,7 @@ namespace elvezo.ViewModels
             {
                 // The node-tree copy (CopyFileForNodeTree, left out: its transfer pipeline is not
                 // here) is replaced by CopyFile on every tab.
-                if (TabState == TabStateEnum.Collection)
+                if (TabState == TabStateEnum.Collection || TabState == TabStateEnum.TAB_PLAYER || TabState == TabStateEnum.TAB_NODETREE)
                 {
                     CopyFile();
                 }
@@ -342,10 +342,10 @@ namespace elvezo.ViewModels
             OpenContainingFolderCommand = ReactiveUI.ReactiveCommand.Create(() => CommandBarViewModel.Instance.OpenContainingFolderCommand?.Execute(null));
             AddTaglistCommand = ReactiveUI.ReactiveCommand.Create(() =>
             {
-                // Playback is paused first. The Collection tab adds tags through
-                // AddTagForCollection, and all other tabs use AddTag.
+                // Playback is paused first. The Collection tab and the tree (a clicked file row or
+                // the focused tree) add tags through AddTagForCollection, and all other tabs use AddTag.
                 Instance.soundPlayer.Pause();
-                if (TabState == TabStateEnum.Collection)
+                if (TabState == TabStateEnum.Collection || TabState == TabStateEnum.TAB_PLAYER || TabState == TabStateEnum.TAB_NODETREE)
                 {
                     TaglistViewModel.Instance.AddTagForCollection();
                 }

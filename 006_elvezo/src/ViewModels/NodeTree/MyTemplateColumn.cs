@@ -55,25 +55,26 @@ namespace elvezo.ViewModels.NodeTree
         }
         
         /// <summary>
-        /// Picks the rename template for the current model. Only imports, groups, collection roots
-        /// and collection folders have one.
+        /// Picks the rename template for the edited row's model (the cell's data context). Only
+        /// imports, groups, collection roots and collection folders have one.
         /// </summary>
         public IDataTemplate GetCellEditingTemplate(Control anchor)
         {
             string key = "";
-            if (_model is ImportItem)
+            object model = anchor.DataContext;
+            if (model is ImportItem)
             {
                 key = "ImportItemEditCell";
             }
-            else if (_model is GroupItem)
+            else if (model is GroupItem)
             {
                 key = "GroupItemEditCell";
             }
-            else if (_model is CollectionRoot)
+            else if (model is CollectionRoot)
             {
                 key = "CollectionRootEditCell";
             }
-            else if (_model is CollectionFolderItem)
+            else if (model is CollectionFolderItem)
             {
                 key = "CollectionFolderEditCell";
             }
@@ -390,9 +391,10 @@ namespace elvezo.ViewModels.NodeTree
 
         public override ICell CreateCell(IRow<TModel> row)
         {
-            // The template getters below read _model instead of the row passed to the cell, so
-            // they pick the template for whichever row was created most recently. They depend on
-            // being called for this row before the next CreateCell replaces _model.
+            // The display template getter reads _model instead of the row passed to the cell, so
+            // it picks the template for whichever row was created most recently. It depends on
+            // being called for this row before the next CreateCell replaces _model; the editing
+            // template is taken from the edited cell's row.
             _model = row.Model;
             // A TemplateCell can be edited when it has an editing template, so only these four kinds
             // get one; they are the four that GetCellEditingTemplate resolves.
