@@ -25,7 +25,7 @@ namespace AppUI.Tests
     public class LibraryTreeTests
     {
         /// <summary>A temp catalogue the app switches to; on Dispose the app goes back to its own and the folder goes.</summary>
-        private sealed class TreeCatalogue : IDisposable
+        internal sealed class TreeCatalogue : IDisposable
         {
             public string Folder { get; } = Path.Combine(Path.GetTempPath(), "appui-tree-" + Guid.NewGuid().ToString("N"));
             public IDBProvider Db => App.GetDBProvider();

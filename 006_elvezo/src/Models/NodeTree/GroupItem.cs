@@ -139,7 +139,7 @@ namespace elvezo.Models.NodeTree
             _UndoTitle = "";
 
             // Commands
-            ChangeColorCommand = ReactiveCommand.Create(OnChangeColor); // Change the group color visually
+            ChangeColorCommand = ReactiveCommand.Create<Color>(_ => OnChangeColor()); // Change the group color visually (the picker hands the new colour, already set on Color)
             CanOpenColorPickerCommand = ReactiveCommand.Create<BHCanOpenEventArgs>(OnCanOpenColorPicker);
             RemoveCommand = ReactiveCommand.Create(OnRemove);
             FirstCommand = ReactiveCommand.Create(OnFirstCommand);

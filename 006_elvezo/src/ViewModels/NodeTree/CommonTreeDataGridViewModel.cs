@@ -774,6 +774,8 @@ public class CommonTreeDataGridViewModel : Tool
     
     private void OnPointerMoved(PointerEventArgs args)
     {
+        // The node under the pointer shows its hover buttons (remove, explode, favourite...).
+        SetMouseOverItem((args.Source as StyledElement)?.DataContext as IChildItemBase);
         // Only initiate drag if we have a valid left mouse down and sufficient movement
         if (_leftDownPos == s_InvalidPoint || _dragSourceDataContext == null)
             return;
@@ -1076,8 +1078,23 @@ public class CommonTreeDataGridViewModel : Tool
             }
         }
     }
+    private IChildItemBase _mouseOverItem;
+
+    /// <summary>Marks the node under the pointer as hovered and the one it left as not.</summary>
+    private void SetMouseOverItem(IChildItemBase item)
+    {
+        if (ReferenceEquals(_mouseOverItem, item))
+            return;
+        if (_mouseOverItem != null)
+            _mouseOverItem.IsMouseOver = false;
+        _mouseOverItem = item;
+        if (item != null)
+            item.IsMouseOver = true;
+    }
+
     private void OnPointerExited(PointerEventArgs args)
     {
+        SetMouseOverItem(null);
         // Cancel drag and reset state if pointer leaves window
         IsDragging = false;
         // Dropping the pending drag here stops a later move from starting a drag the user never

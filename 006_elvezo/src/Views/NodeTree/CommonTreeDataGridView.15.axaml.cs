@@ -225,7 +225,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         };
         // The binding on ItemsSource and the direct adds to Items below both target the same menu.
         // The menu items must stay compatible with whatever OptionMenuItems supplies.
-        optionsFlyout.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("OptionMenuItems"));
+        optionsFlyout.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("DataContext.OptionMenuItems") { Source = optionsButton });
         // Opened and Closed are handled elsewhere in this class.
         optionsFlyout.Opened += MoreOptionMenu_Opened;
         optionsFlyout.Closed += MoreOptionMenu_Closed;

@@ -258,7 +258,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl {
             Placement = PlacementMode.Bottom,
             ShowMode = FlyoutShowMode.Standard
         };
-        flyout.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("OptionMenuItems"));
+        flyout.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("DataContext.OptionMenuItems") { Source = button });
         // These handlers are instance members, which is why this builder, unlike the static ones,
         // is not static.
         flyout.Opened += MoreOptionMenu_Opened;

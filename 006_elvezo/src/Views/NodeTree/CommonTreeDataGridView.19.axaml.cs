@@ -78,7 +78,7 @@ namespace elvezo.Views.NodeTree
             grdPath.Children.Add(addButton);
 
             var moreButton = CreateIconButton("/Assets/BHMoreSimple.svg", 20, new Thickness(0, 0, 10, 0), "'Path' Options");
-            moreButton.Flyout = CreateMoreOptionMenu();
+            moreButton.Flyout = CreateMoreOptionMenu(moreButton);
             grdPath.Children.Add(moreButton);
 
             return grdPath;
@@ -258,14 +258,14 @@ namespace elvezo.Views.NodeTree
             return button;
         }
 
-        private FAMenuFlyout CreateMoreOptionMenu()
+        private FAMenuFlyout CreateMoreOptionMenu(Control anchor)
         {
             var menu = new FAMenuFlyout
             {
                 Placement = PlacementMode.Bottom,
                 ShowMode = FlyoutShowMode.Standard
             };
-            menu.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("OptionMenuItems"));
+            menu.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("DataContext.OptionMenuItems") { Source = anchor });
             menu.Opened += MoreOptionMenu_Opened;
             menu.Closed += MoreOptionMenu_Closed;
 

@@ -242,7 +242,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
             Placement = PlacementMode.Bottom,
             ShowMode = FlyoutShowMode.Standard
         };
-        flyout.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("OptionMenuItems"));
+        flyout.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("DataContext.OptionMenuItems") { Source = button });
         // These handlers are attached to every flyout this method builds, and the method runs for
         // each header.
         flyout.Opened += MoreOptionMenu_Opened;

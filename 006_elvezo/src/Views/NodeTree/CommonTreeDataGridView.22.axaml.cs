@@ -255,7 +255,7 @@ namespace elvezo.Views.NodeTree
             // The flyout's items come from the view model's OptionMenuItems while the two pin
             // entries are also added to Items directly; the final menu depends on how FAMenuFlyout
             // treats both being set.
-            moreOptionMenu.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("OptionMenuItems"));
+            moreOptionMenu.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("DataContext.OptionMenuItems") { Source = titlePanel });
             // Opened and Closed handlers are attached once per built row and never detached here,
             // so they live as long as the flyout does.
             moreOptionMenu.Opened += MoreOptionMenu_Opened;

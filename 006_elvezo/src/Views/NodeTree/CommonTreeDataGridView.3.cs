@@ -269,7 +269,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
             Placement = PlacementMode.Bottom,
             ShowMode = FlyoutShowMode.Standard
         };
-        moreOptionMenu.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("OptionMenuItems"));
+        moreOptionMenu.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("DataContext.OptionMenuItems") { Source = btnMore });
         // The handlers are attached on every header build and never detached here, so each built
         // row keeps this view referenced through its flyout.
         moreOptionMenu.Opened += MoreOptionMenu_Opened;

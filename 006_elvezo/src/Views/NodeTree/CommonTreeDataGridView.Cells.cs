@@ -130,12 +130,14 @@ public partial class CommonTreeDataGridView
     }
 
     /// <summary>
-    /// The services the builders written as compiled XAML ask for: the view as root object and
-    /// resource parent, and the app's asset folder as base address of relative asset paths.
+    /// The services the builders written as compiled XAML ask for: the view as root object, value
+    /// target and resource parent, and the app's asset folder as base address of relative asset paths.
     /// </summary>
     private sealed class CellServices(CommonTreeDataGridView view) : IServiceProvider, IRootObjectProvider, IUriContext,
-        IAvaloniaXamlIlParentStackProvider
+        IAvaloniaXamlIlParentStackProvider, IProvideValueTarget
     {
+        public object TargetObject => view;
+        public object TargetProperty => null;
         public object GetService(Type serviceType) => serviceType.IsInstanceOfType(this) ? this : null;
         public object RootObject => view;
         public object IntermediateRootObject => view;
