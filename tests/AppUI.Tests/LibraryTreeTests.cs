@@ -80,7 +80,7 @@ namespace AppUI.Tests
             }
         }
 
-        private static void WriteWav(string path)
+        internal static void WriteWav(string path)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             const int rate = 44100, bytes = rate / 10 * 2;

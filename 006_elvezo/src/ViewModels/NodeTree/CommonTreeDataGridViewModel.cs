@@ -775,7 +775,9 @@ public class CommonTreeDataGridViewModel : Tool
     private void OnPointerMoved(PointerEventArgs args)
     {
         // The node under the pointer shows its hover buttons (remove, explode, favourite...).
-        SetMouseOverItem((args.Source as StyledElement)?.DataContext as IChildItemBase);
+        // (a button's content presenter holds its image as data context: the row's node is further up).
+        SetMouseOverItem((args.Source as Visual)?.GetSelfAndVisualAncestors().OfType<StyledElement>()
+            .Select(e => e.DataContext).OfType<IChildItemBase>().FirstOrDefault());
         // Only initiate drag if we have a valid left mouse down and sufficient movement
         if (_leftDownPos == s_InvalidPoint || _dragSourceDataContext == null)
             return;

@@ -55,13 +55,20 @@ namespace elvezo.ViewModels.NodeTree
         }
         
         /// <summary>
-        /// Picks the rename template for the edited row's model (the cell's data context). Only
-        /// imports, groups, collection roots and collection folders have one.
+        /// The model of the row the cell shows: a template cell holds it as its content once it is
+        /// realized; until then the last created row's model stands in.
+        /// </summary>
+        private object RowModel(Control anchor) =>
+            anchor is TreeDataGridTemplateCell { Content: { } content } ? content : _model;
+
+        /// <summary>
+        /// Picks the rename template for the edited row's model. Only imports, groups, collection
+        /// roots and collection folders have one.
         /// </summary>
         public IDataTemplate GetCellEditingTemplate(Control anchor)
         {
             string key = "";
-            object model = anchor.DataContext;
+            object model = RowModel(anchor);
             if (model is ImportItem)
             {
                 key = "ImportItemEditCell";
@@ -96,21 +103,22 @@ namespace elvezo.ViewModels.NodeTree
         }
         
         /// <summary>
-        /// Picks the display template for the current model and stores the anchor control on many
+        /// Picks the display template for the realized row's model and stores the anchor control on many
         /// node kinds. For new groups, imports, collections and folders, it also schedules the cell
         /// to start editing.
         /// </summary>
         public IDataTemplate GetCellTemplate(Control anchor)
         {
             string key = "";
+            object model = RowModel(anchor);
             // The first branch whose type matches wins. A model that also matches a later check
             // gets the earlier key, so moving a branch can change which template a node shows.
-            if (_model is GroupRoot gr)
+            if (model is GroupRoot gr)
             {
                 key = "GroupRootCell";
                 gr.Cell = anchor;
             }
-            else if (_model is GroupItem gi)
+            else if (model is GroupItem gi)
             {
                 key = "GroupItemCell";
                 if (gi.Title == NodeTreeViewModel.Instance.Groups.NewGroupName)
@@ -141,12 +149,12 @@ namespace elvezo.ViewModels.NodeTree
                 // Every group item records its current cell, whether or not it is new.
                 gi.Cell = anchor;
             }
-            else if (_model is ImportRoot ir)
+            else if (model is ImportRoot ir)
             {
                 key = "ImportRootCell";
                 ir.Cell = anchor;
             }
-            else if (_model is ImportItem ii)
+            else if (model is ImportItem ii)
             {
                 // Import items record their cell before the new-name check. Import roots and
                 // folders record theirs in their own branches.
@@ -176,116 +184,116 @@ namespace elvezo.ViewModels.NodeTree
                     }
                 }
             }
-            else if (_model is ImportFolder imf)
+            else if (model is ImportFolder imf)
             {
                 key = "ImportFolderCell";
                 imf.Cell = anchor;
             }
-            else if (_model is CloudPackRoot cpr)
+            else if (model is CloudPackRoot cpr)
             {
                 key = "CloudPackRootCell";
                 cpr.Cell = anchor;
             }
-            else if (_model is CloudPackItem cpi)
+            else if (model is CloudPackItem cpi)
             {
                 // Child and leaf items of most kinds do not record their cell. Only roots and the
                 // renameable kinds keep one.
                 key = "CloudPackItemCell";
             }
-            else if (_model is StoreRoot sr)
+            else if (model is StoreRoot sr)
             {
                 key = "StoreRootCell";
                 sr.Cell = anchor;
-            }else if (_model is PSEChildItem pci)
+            }else if (model is PSEChildItem pci)
             {
                 key = "PSEChildItemCell";
-            }else if (_model is PSEItem pe)
+            }else if (model is PSEItem pe)
             {
                 key = "PSEItemCell";
-            }else if (_model is SESChildItem sci)
+            }else if (model is SESChildItem sci)
             {
                 key = "SESChildItemCell";
-            }else if (_model is SESItem se)
+            }else if (model is SESItem se)
             {
                 key = "SESItemCell";
             }
-            else if (_model is StoreItem si)
+            else if (model is StoreItem si)
             {
                 key = "StoreItemCell";
             }
-            else if (_model is FavoriteSearchRoot fsf)
+            else if (model is FavoriteSearchRoot fsf)
             {
                 key = "FavoriteSearchRootCell";
                 fsf.Cell = anchor;
             }
-            else if (_model is FavoriteSearchItem fsi)
+            else if (model is FavoriteSearchItem fsi)
             {
                 key = "FavoriteSearchItemCell";
             }
-            else if (_model is RecentSearchRoot rsf)
+            else if (model is RecentSearchRoot rsf)
             {
                 key = "RecentSearchRootCell";
                 rsf.Cell = anchor;
             }
-            else if (_model is RecentSearchItem rsi)
+            else if (model is RecentSearchItem rsi)
             {
                 key = "RecentSearchItemCell";
             }
-            else if (_model is HistoryRoot hf)
+            else if (model is HistoryRoot hf)
             {
                 key = "HistoryRootCell";
                 hf.Cell = anchor;
             }
-            else if (_model is HistoryItem him)
+            else if (model is HistoryItem him)
             {
                 key = "HistoryItemCell";
             }
-            else if (_model is PathRoot rf)
+            else if (model is PathRoot rf)
             {
                 key = "PathRootCell";
                 rf.Cell = anchor;
             }
-            else if (_model is PathItem pim)
+            else if (model is PathItem pim)
             {
                 key = "PathItemCell";
             }
-            else if (_model is XferRoot xrf)
+            else if (model is XferRoot xrf)
             {
                 key = "XferRootCell";
                 xrf.Cell = anchor;
             }
-            else if (_model is XferItem xim)
+            else if (model is XferItem xim)
             {
                 key = "XferItemCell";
             }
-            else if (_model is WwiseRoot wrf)
+            else if (model is WwiseRoot wrf)
             {
                 key = "WwiseRootCell";
                 wrf.Cell = anchor;
             }
-            else if (_model is WwiseItem wim)
+            else if (model is WwiseItem wim)
             {
                 key = "WwiseItemCell";
             }
-            else if (_model is ModuleRoot wmr)
+            else if (model is ModuleRoot wmr)
             {
                 key = "ModuleRootCell";
                 wmr.Cell = anchor;
             }
-            else if (_model is ModuleItem wrti)
+            else if (model is ModuleItem wrti)
             {
                 key = "ModuleItemCell";
             }
-            else if (_model is TweakerRoot twr)
+            else if (model is TweakerRoot twr)
             {
                 key = "TweakerRootCell";
                 twr.Cell = anchor;
             }
-            else if (_model is TweakerSlotItem twi)
+            else if (model is TweakerSlotItem twi)
             {
                 key = "TweakerSlotItemCell";
             }
-            else if (_model is CollectionModel cm)
+            else if (model is CollectionModel cm)
             {
                 key = "CollectionModelCell";
                 cm.Cell = anchor;
@@ -293,7 +301,7 @@ namespace elvezo.ViewModels.NodeTree
                 // expanded state to the newly created row.
                 if (cm.IsExpanded) cm.Expand();
             }
-            else if (_model is CollectionRoot cr)
+            else if (model is CollectionRoot cr)
             {
                 key = "CollectionRootCell";
                 cr.Cell = anchor;
@@ -319,7 +327,7 @@ namespace elvezo.ViewModels.NodeTree
                     }
                 }
             }
-            else if (_model is CollectionFolderItem cfi)
+            else if (model is CollectionFolderItem cfi)
             {
                 key = "CollectionFolderItemCell";
                 cfi.Cell = anchor;
@@ -361,19 +369,19 @@ namespace elvezo.ViewModels.NodeTree
                     }
                 }
             }
-            else if (_model is CollectionFileItem cfii)
+            else if (model is CollectionFileItem cfii)
             {
                 key = "CollectionFileItemCell";
             }
-            else if (_model is UCSModel ucsm)
+            else if (model is UCSModel ucsm)
             {
                 key = "UCSModelCell";
                 ucsm.Cell = anchor;
-            }else if (_model is UCSRoot ucsr)
+            }else if (model is UCSRoot ucsr)
             {
                 key = "UCSRootCell";
                 ucsr.Cell = anchor;
-            }else if (_model is UCSItem ucsi)
+            }else if (model is UCSItem ucsi)
             {
                 key = "UCSItemCell";
             }
@@ -391,10 +399,8 @@ namespace elvezo.ViewModels.NodeTree
 
         public override ICell CreateCell(IRow<TModel> row)
         {
-            // The display template getter reads _model instead of the row passed to the cell, so
-            // it picks the template for whichever row was created most recently. It depends on
-            // being called for this row before the next CreateCell replaces _model; the editing
-            // template is taken from the edited cell's row.
+            // The template getters take the model from the realized cell (its content); _model
+            // stands in only for a cell not yet realized.
             _model = row.Model;
             // A TemplateCell can be edited when it has an editing template, so only these four kinds
             // get one; they are the four that GetCellEditingTemplate resolves.

@@ -1,3 +1,4 @@
+using System.Linq;
 using Avalonia.Data.Converters;
 using System;
 using System.Globalization;
@@ -17,6 +18,12 @@ namespace elvezo.ViewModels.Tools
 
             string licenseType = value.ToString().ToLower();
             string versionFeature = parameter.ToString().ToLower();
+
+            // A list such as "ultra|stand|lite" names several editions: a licence shows the feature
+            // when its name starts with one of them or its tier admits one of them.
+            if (versionFeature.Contains('|'))
+                return versionFeature.Split('|', StringSplitOptions.RemoveEmptyEntries).Any(f => licenseType.StartsWith(f) ||
+                    Convert(value, targetType, f == "stand" ? "standard" : f, culture) is true);
 
             // Hierarchical feature access: higher tiers include all lower tier features
             // 'ultra' or 'enterprise' parameter = show only for ultra/enterprise

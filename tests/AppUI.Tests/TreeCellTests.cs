@@ -1,0 +1,245 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Input;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using elvezo.Model.Enum;
+using elvezo.Models.NodeTree;
+using elvezo.ViewModels;
+using elvezo.ViewModels.Documents;
+using elvezo.ViewModels.Tools;
+using ImportWindowViewModel = elvezo.ViewModels.ImportWindowViewModel;
+using elvezo.Views.NodeTree;
+using FluentAvalonia.UI.Controls;
+using static AppUI.Tests.LibraryTreeTests;
+
+namespace AppUI.Tests
+{
+    /// <summary>
+    /// The library tree's node cells in the shown main view: each node's jobs run from its own buttons and menus.
+    /// </summary>
+    public class TreeCellTests
+    {
+        private static CommonTreeDataGridView TreeView(Control main) =>
+            main.GetVisualDescendants().OfType<CommonTreeDataGridView>().First();
+
+        /// <summary>The shown cell content of a node's row (waits for the row to be realized).</summary>
+        private static Control Cell(Control main, object node)
+        {
+            Control cell = null;
+            Until(() => (cell = Row(main, node)?.GetVisualDescendants().OfType<ContentPresenter>()
+                .Select(p => p.Child).FirstOrDefault(c => c != null && c.DataContext == node)) != null);
+            return cell;
+        }
+
+        private static TreeDataGridRow Row(Control main, object node) =>
+            TreeView(main).GetVisualDescendants().OfType<TreeDataGridRow>().FirstOrDefault(r => r.DataContext == node);
+
+        private static Point Center(Window window, Control control) =>
+            control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window).Value;
+
+        /// <summary>The pointer moved onto the control, as the user moves the mouse over a row.</summary>
+        private static void Hover(Window window, Control control)
+        {
+            window.MouseMove(Center(window, control));
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        private static void Click(Window window, Control control, MouseButton button = MouseButton.Left)
+        {
+            var at = Center(window, control);
+            window.MouseMove(at);
+            window.MouseDown(at, button);
+            window.MouseUp(at, button);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        /// <summary>The cell's shown button that runs the command (waits for it to show).</summary>
+        private static Button ButtonOf(Control cell, ICommand command)
+        {
+            Button button = null;
+            Until(() => (button = cell.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Command == command && b.IsEffectivelyVisible)) != null);
+            return button;
+        }
+
+        /// <summary>Right-clicks the cell and picks the item of its context menu.</summary>
+        private static void Choose(Window window, Control cell, string text)
+        {
+            Click(window, cell.GetVisualDescendants().OfType<TextBlock>().First(), MouseButton.Right);
+            var menu = (MenuFlyout)cell.ContextFlyout;
+            Until(() => menu.IsOpen);
+            var item = menu.Items.OfType<MenuFlyoutItem>().Single(i => i.Text == text);
+            item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            menu.Hide();
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        /// <summary>The edition the test's user holds for the while of the test.</summary>
+        private static IDisposable Edition(VersionControl version)
+        {
+            var main = MainWindowViewModel.Instance;
+            var was = main.Version;
+            main.Version = version;
+            return System.Reactive.Disposables.Disposable.Create(() => main.Version = was);
+        }
+
+        [AvaloniaFact]
+        public void Import_rows_show_their_cells_explode_rescan_and_rename_in_place_from_them()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            using var edition = Edition(VersionControl.Ultra);
+            using var cat = new TreeCatalogue();
+            long doorsId = cat.Import("Doors", "Door slam.wav", "Door creak.wav");
+            tree.ReadImports();
+            Until(() => tree.Imports.Children.Count == 1);
+            var (window, main) = MainLayoutTests.ShowMainView();
+            try
+            {
+                // Every root shows the first commit's cell: its header with buttons, not a plain title.
+                foreach (var root in new object[] { tree.Imports, tree.Groups, tree.FavoriteSearches, tree.RecentSearches, tree.History })
+                    Assert.NotEmpty(Cell(main, root).GetVisualDescendants().OfType<Button>());
+                tree.Imports.Expand();
+                var doors = (ImportItem)tree.Imports.Children.Single();
+                var cell = Cell(main, doors);
+
+                // The explode button (shown while the pointer is over the row) lists the import's root folder.
+                Hover(window, cell);
+                Click(window, ButtonOf(cell, doors.ExplodeFolderCommand));
+                Until(() => doors.Children.OfType<ImportFolder>().Any(), 30);
+                var folder = doors.Children.OfType<ImportFolder>().Single();
+                Assert.Equal("Doors", folder.Title);
+                Assert.Contains("Relocate Root Folder", ((MenuFlyout)Cell(main, folder).ContextFlyout).Items.OfType<MenuFlyoutItem>().Select(i => i.Text));
+
+                // Renamed in place from its menu: the row's editor takes the new name, Enter keeps it.
+                cell = Cell(main, doors);
+                Choose(window, cell, "Rename 'Import'");
+                TextBox box = null;
+                Until(() => (box = Row(main, doors)?.GetVisualDescendants().OfType<TextBox>().FirstOrDefault()) != null);
+                box.Text = "Doors and hinges";
+                box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+                Until(() => (string)cat.Scalar($"SELECT ImportName FROM imports WHERE idImport = {doorsId}") == "Doors and hinges");
+
+                // The rescan button imports a file added on disk, linked once to the import.
+                WriteWav(Path.Combine(cat.Folder, "Doors", "Door knock.wav"));
+                doors = (ImportItem)tree.Imports.Children.Single();
+                cell = Cell(main, doors);
+                using (Answer(yes: true))
+                {
+                    Click(window, ButtonOf(cell, doors.RescanCommand));
+                    Until(() => !ImportWindowViewModel.Instance.IsRescan && (long)cat.Scalar(
+                        "SELECT count(*) FROM imports_sound i JOIN sound s ON s.id = i.idSound WHERE s.filename = 'Door knock.wav'") > 0, 60);
+                }
+                Assert.Equal(1L, cat.Scalar($"SELECT count(*) FROM imports_sound i JOIN sound s ON s.id = i.idSound WHERE s.filename = 'Door knock.wav' AND i.idImport = {doorsId}"));
+            }
+            finally
+            {
+                window.Close();
+            }
+        }
+        [AvaloniaFact]
+        public void Group_rows_add_colour_and_remove_groups_from_their_buttons()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            using var cat = new TreeCatalogue();
+            bool read = false;
+            tree.ReadGroups(() => read = true);
+            Until(() => read && tree.Groups.Children.Count == 0);
+            var (window, main) = MainLayoutTests.ShowMainView();
+            try
+            {
+                // The groups header's add button (shown while the pointer is over it) makes a group; its name cell opens
+                // for editing, Enter keeps the name.
+                var header = Cell(main, tree.Groups);
+                Hover(window, header);
+                Click(window, ButtonOf(header, tree.Groups.AddCommand));
+                Until(() => tree.Groups.Children.Count == 1);
+                var group = (GroupItem)tree.Groups.Children.Single();
+                TextBox box = null;
+                Until(() => (box = Row(main, group)?.GetVisualDescendants().OfType<TextBox>().FirstOrDefault()) != null);
+                box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+                Until(() => (long)cat.Scalar("SELECT count(*) FROM groups") == 1);
+
+                // The colour button opens the picker; the colour picked is stored with the group.
+                var cell = Cell(main, group);
+                var picker = cell.GetVisualDescendants().OfType<elvezo.Theme.UI.Controls.BHColorPickerButton>().Single();
+                ColorView colours = null;
+                using (Control.LoadedEvent.AddClassHandler<ColorView>((view, _) => colours = view))
+                {
+                    Click(window, picker);
+                    Until(() => colours != null);
+                }
+                colours.Color = Avalonia.Media.Color.FromArgb(255, 0x12, 0x34, 0x56);
+                Until(() => (long)cat.Scalar("SELECT Color FROM groups") == unchecked((int)0xFF123456u));
+
+                // The remove button (shown while the pointer is over the row), confirmed, removes the group.
+                // The picker put away.
+                var popup = Avalonia.LogicalTree.LogicalExtensions.GetLogicalAncestors(colours).OfType<Popup>().First();
+                popup.Close();
+                Until(() => !popup.IsOpen);
+                using (Answer(yes: true))
+                {
+                    cell = Cell(main, group);
+                    Hover(window, cell);
+                    Click(window, ButtonOf(cell, group.RemoveCommand));
+                    Until(() => tree.Groups.Children.Count == 0);
+                }
+                Assert.Equal(0L, cat.Scalar("SELECT count(*) FROM groups"));
+            }
+            finally
+            {
+                window.Close();
+            }
+        }
+
+        [AvaloniaFact]
+        public void Search_rows_favourite_a_recent_search_and_remove_a_history_entry_from_their_buttons()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            var results = ResultsViewModel.Instance;
+            var search = SearchBarViewModel.Instance;
+            using var cat = new TreeCatalogue();
+            cat.Import("Doors", "Door slam.wav", "Door creak.wav");
+            tree.RecentSearches.Children.Clear();
+            tree.History.Children.Clear();
+            var (window, main) = MainLayoutTests.ShowMainView();
+            try
+            {
+                search.SearchWord = "slam";
+                results.DoSearch(false);
+                Until(() => tree.RecentSearches.Children.FirstOrDefault()?.Title == "slam" && results.SoundTable.Count == 1);
+                tree.RecentSearches.Expand();
+                var recent = (RecentSearchItem)tree.RecentSearches.Children.First();
+                var cell = Cell(main, recent);
+                Hover(window, cell);
+                Click(window, ButtonOf(cell, recent.AddToFavoriteCommand));
+                Until(() => tree.FavoriteSearches.Children.Any(f => f.Title == "slam"));
+
+                tree.AddPlayHistory(results.SoundTable.Single());
+                tree.History.Expand();
+                var played = (HistoryItem)Assert.Single(tree.History.Children);
+                cell = Cell(main, played);
+                Hover(window, cell);
+                Click(window, ButtonOf(cell, played.RemoveCommand));
+                Until(() => tree.History.Children.Count == 0);
+            }
+            finally
+            {
+                window.Close();
+                tree.RecentSearches.Children.Clear();
+                tree.FavoriteSearches.Children.Clear();
+                elvezo.Models.elvezoOptions.Instance.SearchStoreOption.RecentSearchStores.Clear();
+                elvezo.Models.elvezoOptions.Instance.SearchStoreOption.FavoriteSearchStores.RemoveAll(f => f.Value == "slam");
+                search.SearchWord = "";
+            }
+        }
+    }
+}
