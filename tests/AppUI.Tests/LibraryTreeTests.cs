@@ -196,7 +196,7 @@ namespace AppUI.Tests
         }
 
         /// <summary>The selected result rows, as the results list holds them after a search of the catalogue.</summary>
-        private static System.Collections.Generic.List<SoundViewModel> SelectAll(TreeCatalogue cat, string import = null)
+        internal static System.Collections.Generic.List<SoundViewModel> SelectAll(TreeCatalogue cat, string import = null)
         {
             var rows = cat.Db.OnGetAllRecords().Result.Where(s => import == null || s.folder.EndsWith(import)).OrderBy(s => s.filename).Select(s => new SoundViewModel(s)).ToList();
             ResultsViewModel.Instance.SelectedSounds = rows;

@@ -241,5 +241,83 @@ namespace AppUI.Tests
                 search.SearchWord = "";
             }
         }
+        /// <summary>Sets a field of the catalogue's records, as an edit of their metadata leaves it.</summary>
+        private static void Write(TreeCatalogue cat, string sql)
+        {
+            using var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(cat.Folder, "catalogue.db")};Pooling=False");
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = sql;
+            cmd.ExecuteNonQuery();
+        }
+
+        [AvaloniaFact]
+        public void UCS_tab_shows_the_categories_and_a_click_on_one_lists_its_records()
+        {
+            var results = ResultsViewModel.Instance;
+            var ucs = elvezo.ViewModels.NodeTree.UCSTreeViewModel.Instance;
+            using var cat = new TreeCatalogue();
+            cat.Import("Doors", "Door slam.wav", "Door creak.wav");
+            cat.Import("Rain", "Rain light.wav");
+            Write(cat, "UPDATE sound SET category = 'DOORS', subcategory = 'WOOD' WHERE filename LIKE 'Door%'");
+            var (window, main) = MainLayoutTests.ShowMainView();
+            try
+            {
+                // The UCS tab of the tree panel, chosen as the user chooses it.
+                var tab = main.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == elvezoFactory.Instance.UCSTree && c.GetType().Name.Contains("TabStripItem"));
+                Click(window, tab);
+                UCSTreeView view = null;
+                Until(() => (view = main.GetVisualDescendants().OfType<UCSTreeView>().FirstOrDefault()) != null);
+                var doors = ucs.Items.Single(c => c.Title == "DOORS");
+                TreeDataGridRow row = null;
+                Until(() => (row = view.GetVisualDescendants().OfType<TreeDataGridRow>().FirstOrDefault(r => r.DataContext == doors)) != null);
+                results.SoundTable.Clear();
+                Click(window, row.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "DOORS"));
+                Until(() => results.SoundTable.Count == 2);
+                Assert.All(results.SoundTable, r => Assert.StartsWith("Door", r.filename));
+            }
+            finally
+            {
+                elvezoFactory.Instance.ShowNodeTreeItem(NodeTreeViewModel.Instance);
+                window.Close();
+            }
+        }
+
+        [AvaloniaFact]
+        public void Choosing_a_collection_lists_its_files()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            var collections = tree.Collections;
+            var results = ResultsViewModel.Instance;
+            using var cat = new TreeCatalogue();
+            cat.Import("Doors", "Door slam.wav", "Door creak.wav");
+            cat.Import("Rain", "Rain light.wav");
+            int before = collections.Children.Count;
+            collections.AddCollectionCommand.Execute(null);
+            Until(() => collections.Children.Count == before + 1);
+            var root = (CollectionRoot)collections.Children.Last();
+            try
+            {
+                root.BeginEdit();
+                root.EndEdit();
+                SelectAll(cat, "Doors");
+                ((CollectionFolderItem)root.Children.Single()).AddFiles(2);
+
+                // The collection node chosen in the tree (a click selects it) searches its files.
+                results.SoundTable.Clear();
+                tree.CommonTreeViewModel.SelectedItem = root;
+                Until(() => results.SoundTable.Count == 2);
+                Assert.Equal(new[] { "Door creak.wav", "Door slam.wav" }, results.SoundTable.Select(s => s.filename).OrderBy(n => n));
+            }
+            finally
+            {
+                ResultsViewModel.Instance.SelectedSounds = new();
+                using (Answer(yes: true))
+                {
+                    root.RemoveRootCommand.Execute(null);
+                    Until(() => !collections.Children.Contains(root));
+                }
+            }
+        }
     }
 }
