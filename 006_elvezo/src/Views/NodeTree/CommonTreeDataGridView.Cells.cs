@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.Templates;
@@ -99,6 +100,33 @@ public partial class CommonTreeDataGridView
         menu.Items.Add(CreateImportMenuItem("Show in File Manager", "OpenFolderInExplorerCommand"));
         grid.ContextFlyout = menu;
         grid.Children.Add(new Image { Width = 20, Height = 20, Opacity = 0.7, Source = LoadImportSvgImage("/Assets/BHFolder.svg") });
+        var title = new TextBlock { Margin = new Thickness(4, 0, 4, 0), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+        title.Bind(TextBlock.FontSizeProperty, new Binding("FontSize"));
+        Grid.SetColumn(title, 1);
+        grid.Children.Add(title);
+        return grid;
+    }
+
+    /// <summary>The categories node: icon and title; its menu lists the records with or without a UCS category.</summary>
+    private static Control CreateUcsModelContent(INameScope scope) =>
+        CreateUcsContent("/Assets/NodeTree/BHCategories.svg",
+            ("Display UCS Records", "DisplayUCSRecordsCommand"), ("Display Non-UCS Records", "DisplayNonUCSRecordsCommand"));
+
+    /// <summary>A subcategory: icon and title; its menu makes a filter block of the subcategory.</summary>
+    private static Control CreateUcsItemContent(INameScope scope) =>
+        CreateUcsContent("/Assets/NodeTree/BHCategoriesSub.svg", ("Create Subcategory Filter Block", "CreateSubcategoryFilterBlockCommand"));
+
+    private static Control CreateUcsContent(string icon, params (string Text, string Command)[] menuItems)
+    {
+        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), Background = Brushes.Transparent, HorizontalAlignment = HorizontalAlignment.Stretch };
+        DragDrop.SetAllowDrop(grid, true);
+        var menu = new FAMenuFlyout();
+        foreach (var (text, command) in menuItems)
+            menu.Items.Add(CreateImportMenuItem(text, command));
+        grid.ContextFlyout = menu;
+        grid.Children.Add(new Image { Width = 22, Height = 22, Opacity = 0.7, Source = LoadImportSvgImage(icon) });
         var title = new TextBlock { Margin = new Thickness(4, 0, 4, 0), VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis };
         title.Bind(TextBlock.TextProperty, new Binding("Title"));
         title.Bind(ToolTip.TipProperty, new Binding("ToolTip"));

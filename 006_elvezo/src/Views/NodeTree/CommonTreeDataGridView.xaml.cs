@@ -71,7 +71,7 @@ namespace elvezo.Views.NodeTree
         /// </summary>
         private FuncDataTemplate<UCSModel> CreateUcsModelTemplate()
         {
-            return new FuncDataTemplate<UCSModel>((_, scope) => CreateUcsRootContent(scope));
+            return new FuncDataTemplate<UCSModel>((_, scope) => CreateUcsModelContent(scope));
         }
 
         private FuncDataTemplate<UCSRoot> CreateUcsRootTemplate()
@@ -81,7 +81,7 @@ namespace elvezo.Views.NodeTree
 
         private FuncDataTemplate<UCSItem> CreateUcsItemTemplate()
         {
-            return new FuncDataTemplate<UCSItem>((_, scope) => CreateUcsRootContent(scope));
+            return new FuncDataTemplate<UCSItem>((_, scope) => CreateUcsItemContent(scope));
         }
 
         private static Control CreateUcsRootContent(INameScope scope)
