@@ -319,5 +319,47 @@ namespace AppUI.Tests
                 }
             }
         }
+
+        [AvaloniaFact]
+        public void Copy_with_a_history_row_chosen_writes_that_sound()
+        {
+            TransferCommandTests.MainWindowUp();
+            var tree = NodeTreeViewModel.Instance;
+            var results = ResultsViewModel.Instance;
+            var main = MainWindowViewModel.Instance;
+            var options = elvezo.Models.elvezoOptions.Instance;
+            var saved = (options.InfoStripOption.TransferPath, options.TransfersOption.IdxFileFormat, main.TabState);
+            using var cat = new TreeCatalogue();
+            cat.Import("Doors", "Door slam.wav", "Door creak.wav");
+            string written = Path.Combine(cat.Folder, "out");
+            Directory.CreateDirectory(written);
+            (options.InfoStripOption.TransferPath, options.TransfersOption.IdxFileFormat) = (written, 0);
+            var (window, view) = MainLayoutTests.ShowMainView();
+            try
+            {
+                results.DoSearch(false);
+                Until(() => results.SoundTable.Count == 2);
+                tree.History.Children.Clear();
+                tree.AddPlayHistory(results.SoundTable.Single(s => s.filename == "Door creak.wav"));
+                // The results list holds the other sound selected: the copy must take the tree's row.
+                results.SelectedSounds = new() { results.SoundTable.Single(s => s.filename == "Door slam.wav") };
+                tree.History.Expand();
+                var played = tree.History.Children.Single();
+                Click(window, Cell(view, played).GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == played.Title));
+                Until(() => tree.CommonTreeViewModel.PrevSelectedItem == played);
+
+                var copy = view.GetVisualDescendants().OfType<Button>().First(b => b.Command == CommandBarViewModel.Instance.CopyFileCommand && b.IsEffectivelyVisible);
+                Click(window, copy);
+                Until(() => Directory.GetFiles(written, "*.wav").Length > 0 && !main.IsTransfering, 60);
+                Assert.StartsWith("Door creak", Path.GetFileName(Assert.Single(Directory.GetFiles(written, "*.wav"))));
+            }
+            finally
+            {
+                (options.InfoStripOption.TransferPath, options.TransfersOption.IdxFileFormat, main.TabState) = saved;
+                tree.History.Children.Clear();
+                results.SelectedSounds = new();
+                window.Close();
+            }
+        }
     }
 }

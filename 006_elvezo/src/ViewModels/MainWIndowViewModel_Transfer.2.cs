@@ -298,15 +298,16 @@ namespace elvezo.ViewModels
 
                             // Cloud stock paths are decrypted with the shared stock key and all
                             // others with the user id. For a URL, the folder is everything before
-                            // the last '/'.
+                            // the last '/'. The full path is read as the file's path below is (the
+                            // stored path carries its platform prefix).
                             string directory = "";
                             if (soundViewModel.is_cloudpack == CloudPackType.CloudStock)
                             {
-                                directory = Encryption.Decrypt(soundViewModel.path, "YOUR_STOCK_CLOUD_KEY");
+                                directory = Encryption.Decrypt(soundViewModel.GetFullPath(), "YOUR_STOCK_CLOUD_KEY");
                             }
                             else
                             {
-                                directory = Encryption.Decrypt(soundViewModel.path, strUserID);
+                                directory = Encryption.Decrypt(soundViewModel.GetFullPath(), strUserID);
                             }
                             if (directory.ToLower().StartsWith("http"))
                             {
