@@ -25,7 +25,7 @@ namespace AppUI.Tests
     public class LibraryTreeTests
     {
         /// <summary>A temp catalogue the app switches to; on Dispose the app goes back to its own and the folder goes.</summary>
-        private sealed class TreeCatalogue : IDisposable
+        internal sealed class TreeCatalogue : IDisposable
         {
             public string Folder { get; } = Path.Combine(Path.GetTempPath(), "appui-tree-" + Guid.NewGuid().ToString("N"));
             public IDBProvider Db => App.GetDBProvider();
@@ -80,7 +80,7 @@ namespace AppUI.Tests
             }
         }
 
-        private static void WriteWav(string path)
+        internal static void WriteWav(string path)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             const int rate = 44100, bytes = rate / 10 * 2;
@@ -196,7 +196,7 @@ namespace AppUI.Tests
         }
 
         /// <summary>The selected result rows, as the results list holds them after a search of the catalogue.</summary>
-        private static System.Collections.Generic.List<SoundViewModel> SelectAll(TreeCatalogue cat, string import = null)
+        internal static System.Collections.Generic.List<SoundViewModel> SelectAll(TreeCatalogue cat, string import = null)
         {
             var rows = cat.Db.OnGetAllRecords().Result.Where(s => import == null || s.folder.EndsWith(import)).OrderBy(s => s.filename).Select(s => new SoundViewModel(s)).ToList();
             ResultsViewModel.Instance.SelectedSounds = rows;

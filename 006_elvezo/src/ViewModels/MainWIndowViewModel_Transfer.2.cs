@@ -259,7 +259,10 @@ namespace elvezo.ViewModels
                         }
                     }
                 }
-                else if (TabState == TabStateEnum.OnHistory && !bFromTagList)
+                // A click on a tree file row sets TAB_PLAYER, focus on the tree TAB_NODETREE: both copy
+                // the tree's selected row.
+                else if ((TabState == TabStateEnum.OnHistory || TabState == TabStateEnum.TAB_PLAYER ||
+                          TabState == TabStateEnum.TAB_NODETREE) && !bFromTagList)
                 {
                     SoundViewModel soundViewModel = null;
                     // Only history, transfer and collection items give a sound. Any other selected
@@ -295,15 +298,16 @@ namespace elvezo.ViewModels
 
                             // Cloud stock paths are decrypted with the shared stock key and all
                             // others with the user id. For a URL, the folder is everything before
-                            // the last '/'.
+                            // the last '/'. The full path is read as the file's path below is (the
+                            // stored path carries its platform prefix).
                             string directory = "";
                             if (soundViewModel.is_cloudpack == CloudPackType.CloudStock)
                             {
-                                directory = Encryption.Decrypt(soundViewModel.path, "YOUR_STOCK_CLOUD_KEY");
+                                directory = Encryption.Decrypt(soundViewModel.GetFullPath(), "YOUR_STOCK_CLOUD_KEY");
                             }
                             else
                             {
-                                directory = Encryption.Decrypt(soundViewModel.path, strUserID);
+                                directory = Encryption.Decrypt(soundViewModel.GetFullPath(), strUserID);
                             }
                             if (directory.ToLower().StartsWith("http"))
                             {
