@@ -69,10 +69,10 @@ public class MaintenanceTests
         await cat.AddSounds(Catalogue.NewSound("/lib", "rain.wav", "Heavy rain"));
         var backup = cat.File("backup.db");
 
-        // The tool's .recover script comes back to the caller (Debian's sqlite3 lacks the page
-        // reader .recover needs past its opening lines; the app only waits for it to end).
+        // The recovered catalogue replaces the file and keeps its rows.
         var recovered = await Completion<string>(done => DBUtils.RepairDatabase(cat.Path, done));
-        Assert.StartsWith("BEGIN;", recovered);
+        Assert.Equal("Repaired: " + cat.Path, recovered);
+        Assert.Equal(1, Catalogue.Scalar(cat.Path, "SELECT count(*) FROM sound"));
 
         await Completion<string>(done => DBUtils.BackupDatabase(cat.Path, backup, done));
         Assert.Equal(1, Catalogue.Scalar(backup, "SELECT count(*) FROM sound"));
