@@ -9,6 +9,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
+using FluentAvalonia.UI.Controls;
 
 namespace elvezo.Views.NodeTree
 {
@@ -33,7 +34,8 @@ namespace elvezo.Views.NodeTree
                     new ColumnDefinition(new GridLength(1.0, GridUnitType.Star)),
                     new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto)),
                     new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto))
-                }
+                },
+                RowDefinitions = new RowDefinitions("Auto,Auto")
             };
             // Both bindings sit on the whole grid, so every child fades with PanelOpacity. When
             // IsDisabled is true, every child also stops taking input, including the button and
@@ -190,7 +192,135 @@ namespace elvezo.Views.NodeTree
                 }
             });
 
+            // A small button beside the list lists the MIDI inputs again (opening the list does too, and
+            // tells of new ones).
+            Button midiRefreshButton = CreateTweakerPresetButton("\u21BB", "RefreshMidiDevicesCommand");
+            ToolTip.SetTip(midiRefreshButton, "Refresh MIDI devices");
+            midiStatus.Children.Add(midiRefreshButton);
+
+            StackPanel presetRow = BuildTweakerPresetRow();
+            ownerPanel.Children.Add(presetRow);
+            Grid.SetRow(presetRow, 1);
+            Grid.SetColumnSpan(presetRow, 5);
+
             return ownerPanel;
+        }
+
+        /// <summary>
+        /// The preset row under the header: picking a preset in the list loads it into the slots; Save
+        /// asks a name in its popup (and whether to replace a preset of that name), Update asks before
+        /// it writes the slots over the chosen preset. The list's menu updates without asking or
+        /// deletes the chosen preset.
+        /// </summary>
+        private StackPanel BuildTweakerPresetRow()
+        {
+            StackPanel presetRow = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 6.0,
+                Margin = new Thickness(22.0, 4.0, 0.0, 2.0)
+            };
+            presetRow.Children.Add(new TextBlock
+            {
+                Text = "Preset:",
+                FontSize = 11.0,
+                Foreground = new ImmutableSolidColorBrush(4287137928u),
+                VerticalAlignment = VerticalAlignment.Center
+            });
+
+            ComboBox presetComboBox = new ComboBox { Width = 160.0, Height = 26.0, FontSize = 11.0 };
+            presetComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("Presets"));
+            presetComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedPreset"));
+            ToolTip.SetTip(presetComboBox, "Pick a preset to load it into the slots");
+            FAMenuFlyout presetMenu = new FAMenuFlyout();
+            presetMenu.Items.Add(CreateImportMenuItem("Update Preset", "UpdatePresetCommand"));
+            presetMenu.Items.Add(CreateImportMenuItem("Delete Preset", "DeletePresetCommand"));
+            presetComboBox.ContextFlyout = presetMenu;
+            presetRow.Children.Add(presetComboBox);
+
+            Button saveButton = CreateTweakerPresetButton("Save", "SavePresetCommand");
+            ToolTip.SetTip(saveButton, "Save the slots as a new preset");
+            presetRow.Children.Add(saveButton);
+
+            TextBox nameBox = new TextBox { Watermark = "Preset name", FontSize = 11.0 };
+            nameBox.Bind(TextBox.TextProperty, new Binding("SavePresetName") { Mode = BindingMode.TwoWay });
+            TextBlock saveError = new TextBlock { FontSize = 11.0, Foreground = new ImmutableSolidColorBrush(4294928000u) };
+            saveError.Bind(TextBlock.TextProperty, new Binding("SavePresetError"));
+            saveError.Bind(Visual.IsVisibleProperty, new Binding("HasSaveError"));
+            Button confirmSaveButton = CreateTweakerPresetButton("Save Preset", "ConfirmSavePresetCommand");
+            confirmSaveButton.Click += OnTweakerPresetConfirmClick;
+            confirmSaveButton.Bind(Visual.IsVisibleProperty, new Binding("!IsReplaceConfirmVisible"));
+            TextBlock replaceMessage = new TextBlock { FontSize = 11.0, TextWrapping = TextWrapping.Wrap };
+            replaceMessage.Bind(TextBlock.TextProperty, new Binding("ReplaceConfirmMessage"));
+            Button replaceButton = CreateTweakerPresetButton("Replace", "ConfirmReplacePresetCommand");
+            replaceButton.Click += OnTweakerPresetConfirmClick;
+            StackPanel replacePanel = new StackPanel { Spacing = 6.0 };
+            replacePanel.Bind(Visual.IsVisibleProperty, new Binding("IsReplaceConfirmVisible"));
+            replacePanel.Children.Add(replaceMessage);
+            replacePanel.Children.Add(CreateTweakerButtonPair(replaceButton, CreateTweakerPresetButton("Cancel", "CancelReplaceCommand")));
+            presetRow.Children.Add(CreateTweakerPresetPopup(saveButton, "IsSaveFlyoutOpen", nameBox, saveError, confirmSaveButton, replacePanel));
+
+            Button updateButton = CreateTweakerPresetButton("Update", "ShowUpdateConfirmCommand");
+            updateButton.Bind(InputElement.IsEnabledProperty, new Binding("CanDeletePreset"));
+            ToolTip.SetTip(updateButton, "Save the slots over the chosen preset");
+            presetRow.Children.Add(updateButton);
+
+            TextBlock updateMessage = new TextBlock { FontSize = 11.0, TextWrapping = TextWrapping.Wrap };
+            updateMessage.Bind(TextBlock.TextProperty, new Binding("SelectedPreset.Title") { StringFormat = "Update '{0}' with the current slots?" });
+            presetRow.Children.Add(CreateTweakerPresetPopup(updateButton, "IsUpdateConfirmOpen", updateMessage,
+                CreateTweakerButtonPair(CreateTweakerPresetButton("Update", "ConfirmUpdateCommand"), CreateTweakerPresetButton("Cancel", "CancelUpdateCommand"))));
+
+            return presetRow;
+        }
+
+        private static Button CreateTweakerPresetButton(string content, string commandPath)
+        {
+            Button button = new Button
+            {
+                Content = content,
+                FontSize = 11.0,
+                Padding = new Thickness(8.0, 3.0, 8.0, 3.0),
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            button.Bind(Button.CommandProperty, new Binding(commandPath));
+            return button;
+        }
+
+        private static StackPanel CreateTweakerButtonPair(Button confirm, Button cancel)
+        {
+            StackPanel pair = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6.0 };
+            pair.Children.Add(confirm);
+            pair.Children.Add(cancel);
+            return pair;
+        }
+
+        /// <summary>
+        /// A popup under its button, open while the root's flag is set; a click outside closes it and
+        /// clears the flag through the two-way binding.
+        /// </summary>
+        private static Popup CreateTweakerPresetPopup(Control target, string isOpenPath, params Control[] content)
+        {
+            Popup popup = new Popup
+            {
+                PlacementTarget = target,
+                Placement = PlacementMode.Bottom,
+                IsLightDismissEnabled = true
+            };
+            popup.Bind(Popup.IsOpenProperty, new Binding(isOpenPath) { Mode = BindingMode.TwoWay });
+            StackPanel panel = new StackPanel { Spacing = 6.0, Width = 220.0 };
+            foreach (Control control in content)
+                panel.Children.Add(control);
+            Border border = new Border
+            {
+                BorderThickness = new Thickness(1.0),
+                CornerRadius = new CornerRadius(6.0),
+                Padding = new Thickness(10.0),
+                Child = panel
+            };
+            border.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("ContentDialogBorderBrush"));
+            border.Bind(Border.BackgroundProperty, new DynamicResourceExtension("SolidBackgroundFillColorPrimary"));
+            popup.Child = border;
+            return popup;
         }
     }
 }

@@ -58,8 +58,8 @@ namespace elvezo.Views.NodeTree
             var soloMute = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
             Grid.SetColumn(soloMute, 0);
             header.Children.Add(soloMute);
-            soloMute.Children.Add(CreateFlagToggle("S", "IsSolo", "Solo", 0xFFFFFACD));
-            soloMute.Children.Add(CreateFlagToggle("M", "IsMuted", "Mute", 0xFFFFB366));
+            soloMute.Children.Add(CreateFlagToggle("S", "IsSolo", "ToggleSoloCommand", "Solo", 0xFFFFFACD));
+            soloMute.Children.Add(CreateFlagToggle("M", "IsMuted", "ToggleMuteCommand", "Mute", 0xFFFFB366));
 
             // A transparent, borderless button makes the whole name area clickable while looking
             // like plain text.
@@ -282,9 +282,10 @@ namespace elvezo.Views.NodeTree
 
         /// <summary>
         /// Solo and mute toggles share one look; only the checked background differs, and the
-        /// checked text is dark so it stays readable on those light fills.
+        /// checked text is dark so it stays readable on those light fills. The command flips the flag;
+        /// the toggle only shows it (one way), so a click flips it once.
         /// </summary>
-        private static ToggleButton CreateFlagToggle(string content, string checkedPath, string tip, uint checkedBackground)
+        private static ToggleButton CreateFlagToggle(string content, string checkedPath, string commandPath, string tip, uint checkedBackground)
         {
             var toggle = new ToggleButton
             {
@@ -296,7 +297,8 @@ namespace elvezo.Views.NodeTree
                 Padding = new Thickness(0),
                 Cursor = new Cursor(StandardCursorType.Hand)
             };
-            toggle.Bind(ToggleButton.IsCheckedProperty, new Binding(checkedPath));
+            toggle.Bind(ToggleButton.IsCheckedProperty, new Binding(checkedPath) { Mode = BindingMode.OneWay });
+            toggle.Bind(Button.CommandProperty, new Binding(commandPath));
             ToolTip.SetTip(toggle, tip);
             AddToggleStyles(toggle, 0xFFAAAAAA, checkedBackground, 0xFF333333);
             return toggle;

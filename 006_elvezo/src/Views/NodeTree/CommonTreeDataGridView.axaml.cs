@@ -34,6 +34,18 @@ namespace elvezo.Views.NodeTree
             TweakerRoot.Instance?.ShowADSRPanel();
         }
 
+        /// <summary>
+        /// The save and replace buttons of the preset popup: each command answers whether the preset
+        /// was written, and the popup closes once it was; a name error or the replace prompt keeps it open.
+        /// </summary>
+        private void OnTweakerPresetConfirmClick(object sender, RoutedEventArgs e)
+        {
+            if (sender is not Button { DataContext: TweakerRoot root, Command: ReactiveCommand<Unit, bool> confirm }) return;
+            // Handled, so the button does not run the command a second time after this click.
+            e.Handled = true;
+            confirm.Execute().Subscribe(saved => { if (saved) root.IsSaveFlyoutOpen = false; });
+        }
+
         private void MidiDeviceComboBox_DropDownOpened(object sender, EventArgs e)
         {
             TweakerRoot.Instance?.RefreshMidiDevicesWithNotification(sender as ComboBox);
@@ -70,7 +82,7 @@ namespace elvezo.Views.NodeTree
             // 音量スライダーの場合（Minimum=0, Maximum=1）
             if (slider.Name == "VolumeSlider" || (slider.Minimum == 0 && slider.Maximum == 1))
             {
-                tweakerItem.ResetVolume();
+                tweakerItem.ResetVolumeCommand.Execute(null);
                 // Marking the press handled on the tunnel pass stops the slider from receiving it,
                 // so the click does not also move the value after the reset.
                 e.Handled = true;
@@ -78,7 +90,7 @@ namespace elvezo.Views.NodeTree
             // パンスライダーの場合（Minimum=-1, Maximum=1）
             else if (slider.Name == "PanSlider" || (slider.Minimum == -1 && slider.Maximum == 1))
             {
-                tweakerItem.ResetPan();
+                tweakerItem.ResetPanCommand.Execute(null);
                 e.Handled = true;
             }
         }

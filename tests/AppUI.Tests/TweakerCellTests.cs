@@ -1,0 +1,150 @@
+using System;
+using System.IO;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using elvezo.Model.Enum;
+using elvezo.Models.NodeTree;
+using elvezo.Services;
+using elvezo.ViewModels;
+using elvezo.ViewModels.Tools;
+using elvezo.Views.NodeTree;
+using static AppUI.Tests.LibraryTreeTests;
+
+namespace AppUI.Tests
+{
+    /// <summary>The Tweaker add-on's rows in the library tree: presets from the root's cell, solo/mute/reset from a slot's.</summary>
+    public class TweakerCellTests
+    {
+        /// <summary>
+        /// The main view with the Tweaker root shown and expanded, as a Temple user with the Tweaker add-on who shows
+        /// the Modules section sees it; disposing takes the section away and puts the flags and slots back.
+        /// </summary>
+        private static IDisposable ShowTweaker(out Window window, out Control main, out TweakerRoot root)
+        {
+            var vm = MainWindowViewModel.Instance;
+            var tree = NodeTreeViewModel.Instance;
+            var was = (vm.HasTweaker, vm.Version);
+            (vm.HasTweaker, vm.Version) = (true, VersionControl.Temple);
+            if (!tree.CommonTreeViewModel.Exists(tree.Modules))
+                tree.CommonTreeViewModel.Add(tree.Modules);
+            tree.Modules.Expand();
+            root = (TweakerRoot)tree.Modules.Children.Single();
+            root.Expand();
+            // A wide window: the slots' cells are at least 420 wide, more than the tree's share of the default one.
+            var shown = new Window { Width = 2400, Height = 900, Content = new elvezo.Views.MainView { DataContext = vm } };
+            shown.Show();
+            Dispatcher.UIThread.RunJobs();
+            (window, main) = (shown, (Control)shown.Content);
+            var tweaker = root;
+            return System.Reactive.Disposables.Disposable.Create(() =>
+            {
+                shown.Close();
+                tweaker.ResetAllSlots();
+                tree.CommonTreeViewModel.Remove(tree.Modules);
+                (vm.HasTweaker, vm.Version) = was;
+            });
+        }
+
+        /// <summary>The shown cell content of a node's row (waits for the row to be realized).</summary>
+        private static Control Cell(Control main, object node)
+        {
+            Control cell = null;
+            Until(() => (cell = main.GetVisualDescendants().OfType<CommonTreeDataGridView>().First().GetVisualDescendants()
+                .OfType<TreeDataGridRow>().FirstOrDefault(r => r.DataContext == node)?.GetVisualDescendants().OfType<ContentPresenter>()
+                .Select(p => p.Child).FirstOrDefault(c => c != null && c.DataContext == node)) != null);
+            return cell;
+        }
+
+        private static void Click(Window window, Control control, RawInputModifiers modifiers = RawInputModifiers.None)
+        {
+            var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window).Value;
+            window.MouseMove(at);
+            window.MouseDown(at, MouseButton.Left, modifiers);
+            window.MouseUp(at, MouseButton.Left, modifiers);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        private static T Shown<T>(Control within, Func<T, bool> which) where T : Control
+        {
+            T found = null;
+            Until(() => (found = within.GetVisualDescendants().OfType<T>().FirstOrDefault(c => which(c) && c.IsEffectivelyVisible)) != null);
+            return found;
+        }
+
+        [AvaloniaFact]
+        public void Slots_saved_as_a_preset_from_the_root_cell_load_again_when_the_preset_is_picked()
+        {
+            string wav = Path.Combine(TestApp.Home, "tweaker", "Pad.wav");
+            WriteWav(wav);
+            using var shown = ShowTweaker(out var window, out var main, out var root);
+            var slot = root.Children.OfType<TweakerSlotItem>().First();
+            slot.LoadFileIntoSlot(wav);
+            slot.Volume = 0.3;
+            var cell = Cell(main, root);
+
+            // Save opens the name popup; the name typed and its Save Preset button write the preset and close it.
+            Click(window, Shown<Button>(cell, b => b.Command == root.SavePresetCommand));
+            var popup = Shown<Popup>(cell, p => p.IsOpen);
+            var form = (Control)popup.Child;
+            Shown<TextBox>(form, _ => true).Text = "Rain pad";
+            Click(window, Shown<Button>(form, b => b.Command == root.ConfirmSavePresetCommand));
+            string file = Path.Combine(TweakerPresetService.GetTweakerPresetsFolder(), "Rain pad.json");
+            Until(() => File.Exists(file) && !popup.IsOpen);
+            try
+            {
+                // The list resets the slots with its first entry and loads the saved preset when it is picked.
+                var presets = Shown<ComboBox>(cell, c => c.ItemsSource == root.Presets);
+                presets.SelectedItem = root.Presets.First();
+                Until(() => !slot.IsLoaded && slot.Volume == TweakerSlotItem.DefaultVolume);
+                presets.SelectedItem = root.Presets.Single(p => p.Title == "Rain pad");
+                Until(() => slot.IsLoaded && slot.FilePath == wav && slot.Volume == 0.3);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [AvaloniaFact]
+        public void Slot_cell_solos_mutes_and_resets_volume_and_pan_from_its_controls()
+        {
+            using var shown = ShowTweaker(out var window, out var main, out var root);
+            var slots = root.Children.OfType<TweakerSlotItem>().ToList();
+            var (first, second) = (slots[0], slots[1]);
+            var cell = Cell(main, first);
+            var solo = Shown<ToggleButton>(cell, t => Equals(t.Content, "S"));
+            var mute = Shown<ToggleButton>(cell, t => Equals(t.Content, "M"));
+            var otherMute = Shown<ToggleButton>(Cell(main, second), t => Equals(t.Content, "M"));
+
+            // S solos the slot (the others go quiet) and, pressed again, gives the others back their sound.
+            Click(window, solo);
+            Until(() => first.IsSolo && second.IsMuted);
+            Assert.True(solo.IsChecked == true && otherMute.IsChecked == true);
+            Click(window, solo);
+            Until(() => !first.IsSolo && !second.IsMuted);
+            Assert.False(solo.IsChecked == true || otherMute.IsChecked == true);
+
+            // M mutes the slot once per click.
+            Click(window, mute);
+            Until(() => first.IsMuted && mute.IsChecked == true);
+            Click(window, mute);
+            Until(() => !first.IsMuted && mute.IsChecked == false);
+
+            // The reset modifier (Cmd on macOS, Shift elsewhere) with a click puts a slider back to its default.
+            var reset = elvezo.Helper.Utils.IsMacOS() ? RawInputModifiers.Meta : RawInputModifiers.Shift;
+            (first.Volume, first.Pan) = (0.2, 0.5);
+            Click(window, Shown<Slider>(cell, s => s.Name == "VolumeSlider"), reset);
+            Until(() => first.Volume == TweakerSlotItem.DefaultVolume);
+            Click(window, Shown<Slider>(cell, s => s.Name == "PanSlider"), reset);
+            Until(() => first.Pan == TweakerSlotItem.DefaultPan);
+        }
+    }
+}
