@@ -99,6 +99,10 @@ namespace elvezo.Views.NodeTree
                 moreOptionMenu.Opened += view.MoreOptionMenu_Opened;
                 moreOptionMenu.Closed += view.MoreOptionMenu_Closed;
                 moreOptionMenu.Items.Add(CreateMenuItem("Rename 'Import'", "RenameCommand"));
+                // Shown only while the import is exploded into more than one root folder.
+                var collapseRootFolders = CreateMenuItem("Collapse Root Folders", "CollapseRootFoldersCommand");
+                collapseRootFolders.Bind(Visual.IsVisibleProperty, new Binding("HasMultipleRootFolders"));
+                moreOptionMenu.Items.Add(collapseRootFolders);
                 moreOptionMenu.Items.Add(new FluentAvalonia.UI.Controls.MenuFlyoutSeparator());
                 moreOptionMenu.Items.Add(CreateMenuItem("Show 'Offline Media'", "ShowOfflineMediaCommand"));
                 moreOptionMenu.Items.Add(CreateMenuItem("Show 'Duplicate Records'", "ShowDuplicateRecordsCommand"));
