@@ -49,6 +49,7 @@ namespace elvezo.Views.NodeTree
             // The opened and closed handlers are attached before the items are added.
             moreOptionMenu.Opened += MoreOptionMenu_Opened;
             moreOptionMenu.Closed += MoreOptionMenu_Closed;
+            moreOptionMenu.Items.Add(CreateCollectionFolderMenuItem("Rename Folder", "RenameFolderCommand"));
             moreOptionMenu.Items.Add(CreateCollectionFolderMenuItem("Create Sub Folder", "AddFolderCommand"));
             moreOptionMenu.Items.Add(new MenuFlyoutSeparator());
             moreOptionMenu.Items.Add(CreateCollectionFolderMenuItem("Remove Folder", "RemoveFolderCommand"));
