@@ -1,0 +1,233 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using elvezo.Database.Domain.Entities;
+using elvezo.Model.Enum;
+using elvezo.Model.Services;
+using elvezo.Models.NodeTree;
+using elvezo.Theme.UI.Controls;
+using elvezo.ViewModels;
+using elvezo.ViewModels.Tools;
+using elvezo.Views.NodeTree;
+using FluentAvalonia.UI.Controls;
+using static AppUI.Tests.LibraryTreeTests;
+
+namespace AppUI.Tests
+{
+    /// <summary>
+    /// Jobs of the library tree's node menus and buttons, and of the tree's own options menu, in the shown main view.
+    /// </summary>
+    public class TreeNodeMenuTests
+    {
+        private static TreeDataGridRow Row(Control main, object node) =>
+            main.GetVisualDescendants().OfType<CommonTreeDataGridView>().First()
+                .GetVisualDescendants().OfType<TreeDataGridRow>().FirstOrDefault(r => r.DataContext == node);
+
+        /// <summary>The shown cell content of a node's row (waits for the row to be realized).</summary>
+        private static Control Cell(Control main, object node)
+        {
+            Control cell = null;
+            Until(() => (cell = Row(main, node)?.GetVisualDescendants().OfType<ContentPresenter>()
+                .Select(p => p.Child).FirstOrDefault(c => c != null && c.DataContext == node)) != null);
+            return cell;
+        }
+
+        private static void Click(Window window, Control control, MouseButton button = MouseButton.Left)
+        {
+            var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window).Value;
+            window.MouseMove(at);
+            window.MouseDown(at, button);
+            window.MouseUp(at, button);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        /// <summary>Picks the item of an opened menu, as the user clicks it.</summary>
+        private static void Pick(MenuFlyout menu, string text)
+        {
+            Until(() => menu.IsOpen);
+            var item = menu.Items.OfType<MenuFlyoutItem>().Single(i => i.Text == text && i.IsVisible);
+            item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            menu.Hide();
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        /// <summary>Right-clicks the cell's title and picks the item of its context menu.</summary>
+        private static void Choose(Window window, Control cell, string text)
+        {
+            Click(window, cell.GetVisualDescendants().OfType<TextBlock>().First(), MouseButton.Right);
+            Pick((MenuFlyout)cell.ContextFlyout, text);
+        }
+
+        private static IDisposable Edition(VersionControl version)
+        {
+            var main = MainWindowViewModel.Instance;
+            var was = main.Version;
+            main.Version = version;
+            return System.Reactive.Disposables.Disposable.Create(() => main.Version = was);
+        }
+
+        [AvaloniaFact]
+        public void Group_colour_button_keeps_the_picker_shut_for_a_user_without_write_permission()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            var session = UserSessionManager.Instance;
+            using var cat = new TreeCatalogue();
+            bool read = false;
+            tree.ReadGroups(() => read = true);
+            Until(() => read && tree.Groups.Children.Count == 0);
+            tree.Groups.AddCommand.Execute(null);
+            Until(() => tree.Groups.Children.Count == 1);
+            tree.Groups.NewGroupName = "";
+            var group = (GroupItem)tree.Groups.Children.Single();
+            var (window, main) = MainLayoutTests.ShowMainView();
+            var said = new List<string>();
+            ColorView colours = null;
+            try
+            {
+                var picker = Cell(main, group).GetVisualDescendants().OfType<BHColorPickerButton>().Single();
+                // A reader on a shared catalogue with permissions on: no write permission.
+                session.SetPermissionsEnabled(true);
+                session.IsCurrentDatabaseShared = true;
+                using (Hear(said))
+                using (Control.LoadedEvent.AddClassHandler<ColorView>((view, _) => colours = view))
+                {
+                    Click(window, picker);
+                    Until(() => said.Any(m => m.StartsWith("Permission Denied")) || colours != null);
+                }
+                Assert.Null(colours);
+            }
+            finally
+            {
+                session.SetPermissionsEnabled(false);
+                session.IsCurrentDatabaseShared = false;
+                window.Close();
+            }
+        }
+
+        [AvaloniaFact]
+        public void Import_menu_collapses_the_root_folders_of_an_exploded_import()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            using var edition = Edition(VersionControl.Ultra);
+            using var cat = new TreeCatalogue();
+            string doors = Path.Combine(cat.Folder, "Doors"), rain = Path.Combine(cat.Folder, "Rain");
+            WriteWav(Path.Combine(doors, "Hinges", "Door creak.wav"));
+            WriteWav(Path.Combine(rain, "Light", "Rain light.wav"));
+            cat.Db.AddImport(new Import { ImportName = "Both", FolderPath = doors + "$$$" + rain, DateAdded = "2026/01/01 00:00:00", DateScanned = "2026-01-01 00:00:00" }).Wait();
+            tree.ReadImports();
+            Until(() => tree.Imports.Children.Count == 1);
+            var (window, main) = MainLayoutTests.ShowMainView();
+            try
+            {
+                tree.Imports.Expand();
+                var both = (ImportItem)tree.Imports.Children.Single();
+                both.ExplodeFolderCommand.Execute(null);
+                Until(() => both.HasMultipleRootFolders);
+                var folders = both.Children.OfType<ImportFolder>().ToList();
+                Assert.Equal(2, folders.Count);
+                foreach (var folder in folders)
+                    folder.Expand();
+
+                Choose(window, Cell(main, both), "Collapse Root Folders");
+                Assert.All(folders, f => Assert.False(f.IsExpanded));
+            }
+            finally
+            {
+                window.Close();
+            }
+        }
+
+        [AvaloniaFact]
+        public void Collection_folder_menu_renames_the_folder_in_place()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            var collections = tree.Collections;
+            using var edition = Edition(VersionControl.Temple);
+            using var cat = new TreeCatalogue();
+            int before = collections.Children.Count;
+            collections.AddCollectionCommand.Execute(null);
+            Until(() => collections.Children.Count == before + 1);
+            var root = (CollectionRoot)collections.Children.Last();
+            string name = root.Title;
+            root.BeginEdit();
+            root.EndEdit();
+            var folder = (CollectionFolderItem)root.Children.Single();
+            // The Collections root shown in the tree, as in the Temple edition's layout.
+            tree.CommonTreeViewModel.Add(collections);
+            var (window, main) = MainLayoutTests.ShowMainView();
+            try
+            {
+                collections.Expand();
+                root.Expand();
+                Choose(window, Cell(main, folder), "Rename Folder");
+                TextBox box = null;
+                Until(() => (box = Row(main, folder)?.GetVisualDescendants().OfType<TextBox>().FirstOrDefault()) != null);
+                box.Text = "Hits";
+                box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+                Until(() => System.Reactive.Linq.Observable.ToEnumerable(elvezo.Services.CollectionService.Instance.GetCollectionData())
+                    .Single(c => c.Title == name).Folders.Single().Title == "Hits");
+            }
+            finally
+            {
+                window.Close();
+                tree.CommonTreeViewModel.Remove(collections);
+                using (Answer(yes: true))
+                {
+                    root.RemoveRootCommand.Execute(null);
+                    Until(() => !collections.Children.Contains(root));
+                }
+            }
+        }
+
+        [AvaloniaFact]
+        public void Show_All_Nodes_in_the_tree_options_brings_back_the_roots_a_section_button_hid()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            var shown = tree.CommonTreeViewModel.Items.ToList();
+            var option = elvezo.Models.elvezoOptions.Instance.NodeTreeSnapshotOption;
+            var layout = option.Snapshot0;
+            var (window, main) = MainLayoutTests.ShowMainView();
+            try
+            {
+                // A plain click on the History section button leaves History alone in the tree.
+                var panel = main.GetVisualDescendants().OfType<elvezo.Views.Tools.NodeTreeView>().First();
+                var buttons = panel.GetVisualDescendants().OfType<Button>().ToList();
+                Click(window, buttons.Single(b => b.Name == "btnHistory"));
+                Until(() => Row(main, tree.History) != null);
+                Assert.Null(Row(main, tree.Imports));
+                Assert.DoesNotContain(tree.RecentSearches, tree.CommonTreeViewModel.Items);
+
+                // The tree's options button (shown while the pointer is over its header) offers Show All Nodes.
+                var options = buttons.Single(b => b.Name == "btnMoreOption");
+                var header = panel.GetVisualDescendants().OfType<Border>().Single(b => b.Name == "brdMousePanel");
+                window.MouseMove(header.TranslatePoint(new Point(header.Bounds.Width / 2, header.Bounds.Height / 2), window).Value);
+                Until(() => options.IsEffectivelyVisible);
+                Click(window, options);
+                Pick((MenuFlyout)options.Flyout, "Show All Nodes");
+                Until(() => Row(main, tree.Imports) != null);
+                Assert.Contains(tree.RecentSearches, tree.CommonTreeViewModel.Items);
+                Assert.Contains(tree.History, tree.CommonTreeViewModel.Items);
+            }
+            finally
+            {
+                // The working layout and the roots put back as they were.
+                option.Snapshot0 = layout;
+                tree.CommonTreeViewModel.Clear();
+                foreach (var root in shown)
+                    tree.CommonTreeViewModel.Add(root);
+                window.Close();
+            }
+        }
+    }
+}
