@@ -68,7 +68,18 @@ public partial class CommonTreeDataGridView
     private static object BuildUCSRootCell(IServiceProvider _) => TitleCell(bold: true);
     private static object BuildGroupRootCell(IServiceProvider _) => TitleCell(bold: true);
     private static object BuildImportRootCell(IServiceProvider _) => TitleCell(bold: true);
-    private static object BuildCloudPackRootCell(IServiceProvider _) => TitleCell(bold: true);
+    /// <summary>
+    /// The CloudPacks title; its context menu (over the whole row) asks for a CPM activation code.
+    /// </summary>
+    private static object BuildCloudPackRootCell(IServiceProvider _) => new FuncDataTemplate<object>((item, scope) =>
+    {
+        var cell = (TextBlock)TitleCell(bold: true).Build(item);
+        cell.Background = Brushes.Transparent;
+        var activateCode = new MenuFlyoutItem { Text = "Activate Code" };
+        activateCode.Bind(MenuFlyoutItem.CommandProperty, new Binding("ActivateCodeCommand"));
+        cell.ContextFlyout = new FAMenuFlyout { Items = { activateCode } };
+        return cell;
+    });
     private static object BuildFavoriteSearchRootCell(IServiceProvider _) => TitleCell(bold: true);
     private static object BuildRecentSearchRootCell(IServiceProvider _) => TitleCell(bold: true);
     private static object BuildHistoryRootCell(IServiceProvider _) => TitleCell(bold: true);
