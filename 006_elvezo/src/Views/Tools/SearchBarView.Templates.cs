@@ -9,6 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using elvezo.ViewModels;
+using elvezo.ViewModels.Tools;
 
 namespace elvezo.Views.Tools;
 
@@ -51,21 +52,91 @@ public partial class SearchBarView
 
     /// <summary>
     /// A search block: the main search word as an accent chip with its remove button, or any
-    /// other block's own content.
+    /// other block as its own chip.
     /// </summary>
     private static IDataTemplate CreateSearchBlockTemplate() => new FuncDataTemplate<object>((item, scope) =>
     {
         var host = new ContentControl { Name = "PART_Control" };
         host.Bind(ContentControl.ContentProperty, new Binding());
         host.DataTemplates.Add(new FuncDataTemplate<MainSearchBlockViewModel>((block, s) => BuildMainSearchBlock()));
-        host.DataTemplates.Add(new FuncDataTemplate<SearchBlockViewModel>((block, s) =>
-        {
-            var content = new ContentControl();
-            content.Bind(ContentControl.ContentProperty, new Binding("Block"));
-            return content;
-        }));
+        host.DataTemplates.Add(new FuncDataTemplate<SearchBlockViewModel>((block, s) => BuildSearchBlock()));
         return host;
     });
+
+    /// <summary>
+    /// A filter block's chip: its icon switches the block off (the chip dims and shows the hidden
+    /// icon, and the search leaves the block out) and on again; then field, word and remove button.
+    /// </summary>
+    private static Control BuildSearchBlock()
+    {
+        var border = new Border { Margin = new Thickness(2, 0), CornerRadius = new CornerRadius(6), Padding = new Thickness(0), Height = 24 };
+        border.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
+        border.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("AccentFillColorDefaultBrush"));
+        border.Bind(Border.BorderThicknessProperty, new Binding("BorderThickness"));
+        border.Bind(Visual.OpacityProperty, new Binding("!IsDisabled") { Converter = new BooleanToOpacityConverter() });
+        border.Bind(Border.BackgroundProperty, new Binding("Background"));
+
+        var button = new Button
+        {
+            Background = Brushes.Transparent,
+            BorderBrush = Brushes.Transparent,
+            Height = 22,
+            Padding = new Thickness(0),
+            VerticalContentAlignment = VerticalAlignment.Center
+        };
+        button.Classes.Add("txt");
+        button.Bind(Visual.OpacityProperty, new Binding("Opacity"));
+        button.Bind(Button.CommandProperty, new Binding("EditModeCommand"));
+        button.Bind(ToolTip.TipProperty, new Binding("Tag"));
+
+        var panel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(4, 0), VerticalAlignment = VerticalAlignment.Center };
+        var icon = new Image();
+        icon.Bind(Image.SourceProperty, new Binding("Icon"));
+        panel.Children.Add(ShowHideButton(icon, "!IsDisabled"));
+        panel.Children.Add(ShowHideButton(new Image { Source = LoadSvg("/Assets/NodeTree/BHHidden.svg") }, "IsDisabled"));
+        var field = new TextBlock { FontSize = 10, FontWeight = FontWeight.Bold, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        field.Bind(TextBlock.TextProperty, new Binding("Field"));
+        panel.Children.Add(field);
+        var colon = new TextBlock { Text = ":", FontSize = 10, FontWeight = FontWeight.Bold, Margin = new Thickness(2, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        colon.Bind(Visual.IsVisibleProperty, new Binding("!!Word.Length"));
+        panel.Children.Add(colon);
+        var word = new TextBlock
+        {
+            FontSize = 10,
+            FontWeight = FontWeight.Bold,
+            Foreground = new SolidColorBrush(Color.Parse("#B3B6AE")),
+            Margin = new Thickness(2, 0, 0, 0),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        word.Bind(TextBlock.TextProperty, new Binding("Word"));
+        panel.Children.Add(word);
+        var remove = RemoveButton("RemoveCommand");
+        remove.Bind(Visual.IsVisibleProperty, new Binding("IsVisibleCloseButton"));
+        panel.Children.Add(remove);
+
+        button.Content = panel;
+        border.Child = button;
+        return border;
+    }
+
+    private static Button ShowHideButton(Image image, string visibilityPath)
+    {
+        var button = new Button
+        {
+            Width = 14,
+            Height = 14,
+            Padding = new Thickness(0),
+            Background = Brushes.Transparent,
+            BorderBrush = Brushes.Transparent,
+            BorderThickness = new Thickness(0),
+            VerticalAlignment = VerticalAlignment.Center,
+            Content = image
+        };
+        button.Classes.Add("img");
+        button.Bind(Button.CommandProperty, new Binding("ShowHideCommand"));
+        button.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
+        return button;
+    }
 
     private static Control BuildMainSearchBlock()
     {
@@ -102,6 +173,15 @@ public partial class SearchBarView
         word.Bind(TextBlock.TextProperty, new Binding("Word"));
         panel.Children.Add(word);
 
+        panel.Children.Add(RemoveButton("RemoveMainSearchCommand"));
+
+        button.Content = panel;
+        border.Child = button;
+        return border;
+    }
+
+    private static Button RemoveButton(string commandPath)
+    {
         var remove = new Button
         {
             Background = Brushes.Transparent,
@@ -120,11 +200,7 @@ public partial class SearchBarView
             }
         };
         remove.Classes.Add("img");
-        remove.Bind(Button.CommandProperty, new Binding("RemoveMainSearchCommand"));
-        panel.Children.Add(remove);
-
-        button.Content = panel;
-        border.Child = button;
-        return border;
+        remove.Bind(Button.CommandProperty, new Binding(commandPath));
+        return remove;
     }
 }
