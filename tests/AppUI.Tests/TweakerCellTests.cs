@@ -90,6 +90,12 @@ namespace AppUI.Tests
             slot.Volume = 0.3;
             var cell = Cell(main, root);
 
+            // A note played on the loaded slot sounds until the root's Stop button stops every note.
+            root.PlayVirtualNote(slot.RootNote);
+            Until(() => SamplerService.Instance.HasActiveNotes());
+            Click(window, Shown<Button>(cell, b => b.Command == root.AllStopCommand));
+            Until(() => !SamplerService.Instance.HasActiveNotes());
+
             // Save opens the name popup; the name typed and its Save Preset button write the preset and close it.
             Click(window, Shown<Button>(cell, b => b.Command == root.SavePresetCommand));
             var popup = Shown<Popup>(cell, p => p.IsOpen);

@@ -197,6 +197,9 @@ namespace elvezo.Views.NodeTree
             Button midiRefreshButton = CreateTweakerPresetButton("\u21BB", "RefreshMidiDevicesCommand");
             ToolTip.SetTip(midiRefreshButton, "Refresh MIDI devices");
             midiStatus.Children.Add(midiRefreshButton);
+            Button allStopButton = CreateTweakerPresetButton("Stop", "AllStopCommand");
+            ToolTip.SetTip(allStopButton, "Stop all playing notes");
+            midiStatus.Children.Add(allStopButton);
 
             StackPanel presetRow = BuildTweakerPresetRow();
             ownerPanel.Children.Add(presetRow);
