@@ -81,6 +81,8 @@ namespace AppUI.Tests
         [AvaloniaFact]
         public void Eula_import_feature_windows_and_team_dialog_open_on_their_view_models()
         {
+            // The app's cloud packs open the EULA on EULAView.Instance: the main view's one is put back afterwards.
+            var shownEula = EULAView.Instance;
             var eula = new EULAView();
             var import = new ImportView();
             var team = new TeamMemberManagementDialog { DataContext = new elvezo.ViewModels.Dialogs.TeamMemberManagementViewModel() };
@@ -93,6 +95,7 @@ namespace AppUI.Tests
                 w.Close();
             }
             Assert.Same(EULAWindowViewModel.Instance, eula.DataContext);
+            EULAView.Instance = shownEula ?? EULAView.Instance;
             Assert.Same(ImportWindowViewModel.Instance, import.DataContext);
 
             // The feature windows: the not-allowed one as the free-edition message opens it, naming the feature.

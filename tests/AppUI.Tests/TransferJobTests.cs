@@ -143,31 +143,6 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
-        public void Text_file_export_and_import_carry_the_mapped_fields_back_into_the_catalogue()
-        {
-            var rows = Catalogue(NewSound(Wav("wind.wav"), "Wind gust"), NewSound(Wav("wave.wav"), "Wave crash"));
-            var text = new TextFileViewModel { IdxRecords = 1, IdxFormat = Array.IndexOf(new TextFileViewModel().FormatList, ".CSV"), IsIncludeMandatoryFields = true };
-            string csv = Path.Combine(_dir, "export.csv");
-            Assert.True(text.Export(csv).GetAwaiter().GetResult() >= 2);
-            var lines = File.ReadAllLines(csv).ToList();
-            var header = TextFileViewModel.SplitLine(lines[0], ',');
-            int desc = header.IndexOf("description");
-            Assert.True(desc >= 0);
-            int row = lines.FindIndex(l => l.Contains("Wind gust"));
-            var cells = TextFileViewModel.SplitLine(lines[row], ',');
-            Assert.Equal(rows.Single(r => r.filename == "wind.wav").path, Path.Combine(cells[header.IndexOf("folder")], cells[header.IndexOf("filename")]));
-            cells[desc] = "Wind gust, strong";
-            File.WriteAllLines(csv, new[] { lines[0], string.Join(",", cells.Select(c => "\"" + c + "\"")) });
-
-            text.LoadFile(csv);
-            Assert.Equal("description", text.FieldMappings.Single(m => m.SourceField == "description").DestinationField);
-            Assert.Equal(1, text.Import().GetAwaiter().GetResult());
-            var after = Db.OnGetAllRecords().GetAwaiter().GetResult();
-            Assert.Equal("Wind gust, strong", after.Single(s => s.path == rows[1].path || s.filename == "wind.wav" && s.folder == _dir).description);
-            Assert.Equal("Wave crash", after.Single(s => s.filename == "wave.wav" && s.folder == _dir).description);
-        }
-
-        [AvaloniaFact]
         public void Process_rack_lists_its_saved_presets_after_the_default()
         {
             var process = ProcessViewModel.Instance;

@@ -82,6 +82,7 @@ namespace AppUI.Tests
         {
             var tree = NodeTreeViewModel.Instance;
             var session = UserSessionManager.Instance;
+            bool signedIn = session.IsAuthenticated;
             using var cat = new TreeCatalogue();
             bool read = false;
             tree.ReadGroups(() => read = true);
@@ -111,6 +112,9 @@ namespace AppUI.Tests
             {
                 session.SetPermissionsEnabled(false);
                 session.IsCurrentDatabaseShared = false;
+                // Turning permissions off signs the session in (legacy mode): a session that was out goes out again.
+                if (!signedIn)
+                    session.Logout();
                 window.Close();
             }
         }
@@ -163,8 +167,9 @@ namespace AppUI.Tests
             root.BeginEdit();
             root.EndEdit();
             var folder = (CollectionFolderItem)root.Children.Single();
-            // The Collections root shown in the tree, as in the Temple edition's layout.
-            tree.CommonTreeViewModel.Add(collections);
+            // The Collections root shown in the tree, as in the Temple edition's layout (on top, so its rows are
+            // realized however many roots earlier imports left below).
+            tree.CommonTreeViewModel.Insert(0, collections);
             var (window, main) = MainLayoutTests.ShowMainView();
             try
             {

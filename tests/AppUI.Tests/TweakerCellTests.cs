@@ -33,8 +33,9 @@ namespace AppUI.Tests
             var tree = NodeTreeViewModel.Instance;
             var was = (vm.HasTweaker, vm.Version);
             (vm.HasTweaker, vm.Version) = (true, VersionControl.Temple);
+            // On top, so its rows are realized however many roots earlier imports left below.
             if (!tree.CommonTreeViewModel.Exists(tree.Modules))
-                tree.CommonTreeViewModel.Add(tree.Modules);
+                tree.CommonTreeViewModel.Insert(0, tree.Modules);
             tree.Modules.Expand();
             root = (TweakerRoot)tree.Modules.Children.Single();
             root.Expand();
