@@ -18,21 +18,13 @@ using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Tools;
 using elvezo.Views.Tools;
 using FluentAvalonia.UI.Controls;
+using static AppUI.Tests.TreeCellTests;
 
 namespace AppUI.Tests
 {
     /// <summary>The peek panel's CloudPacks node and the search bar's filter blocks, run from their own controls.</summary>
     public class PeekAndSearchBlockTests
     {
-        private static void Click(Window window, Control control, MouseButton button = MouseButton.Left)
-        {
-            var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window).Value;
-            window.MouseMove(at);
-            window.MouseDown(at, button);
-            window.MouseUp(at, button);
-            Dispatcher.UIThread.RunJobs();
-        }
-
         [AvaloniaFact]
         public void CloudPacks_node_menu_asks_for_an_activation_code_and_sends_an_SES_code_to_the_shop()
         {

@@ -33,7 +33,7 @@ namespace AppUI.Tests
             main.GetVisualDescendants().OfType<CommonTreeDataGridView>().First();
 
         /// <summary>The shown cell content of a node's row (waits for the row to be realized).</summary>
-        private static Control Cell(Control main, object node)
+        internal static Control Cell(Control main, object node)
         {
             Control cell = null;
             Until(() => (cell = Row(main, node)?.GetVisualDescendants().OfType<ContentPresenter>()
@@ -41,7 +41,7 @@ namespace AppUI.Tests
             return cell;
         }
 
-        private static TreeDataGridRow Row(Control main, object node) =>
+        internal static TreeDataGridRow Row(Control main, object node) =>
             TreeView(main).GetVisualDescendants().OfType<TreeDataGridRow>().FirstOrDefault(r => r.DataContext == node);
 
         private static Point Center(Window window, Control control) =>
@@ -54,12 +54,13 @@ namespace AppUI.Tests
             Dispatcher.UIThread.RunJobs();
         }
 
-        private static void Click(Window window, Control control, MouseButton button = MouseButton.Left)
+        internal static void Click(Window window, Control control, MouseButton button = MouseButton.Left,
+            RawInputModifiers modifiers = RawInputModifiers.None)
         {
             var at = Center(window, control);
             window.MouseMove(at);
-            window.MouseDown(at, button);
-            window.MouseUp(at, button);
+            window.MouseDown(at, button, modifiers);
+            window.MouseUp(at, button, modifiers);
             Dispatcher.UIThread.RunJobs();
         }
 
@@ -72,7 +73,7 @@ namespace AppUI.Tests
         }
 
         /// <summary>Right-clicks the cell and picks the item of its context menu.</summary>
-        private static void Choose(Window window, Control cell, string text)
+        internal static void Choose(Window window, Control cell, string text)
         {
             Click(window, cell.GetVisualDescendants().OfType<TextBlock>().First(), MouseButton.Right);
             var menu = (MenuFlyout)cell.ContextFlyout;
@@ -84,7 +85,7 @@ namespace AppUI.Tests
         }
 
         /// <summary>The edition the test's user holds for the while of the test.</summary>
-        private static IDisposable Edition(VersionControl version)
+        internal static IDisposable Edition(VersionControl version)
         {
             var main = MainWindowViewModel.Instance;
             var was = main.Version;

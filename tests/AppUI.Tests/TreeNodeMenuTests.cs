@@ -22,6 +22,7 @@ using elvezo.ViewModels.Tools;
 using elvezo.Views.NodeTree;
 using FluentAvalonia.UI.Controls;
 using static AppUI.Tests.LibraryTreeTests;
+using static AppUI.Tests.TreeCellTests;
 
 namespace AppUI.Tests
 {
@@ -30,28 +31,6 @@ namespace AppUI.Tests
     /// </summary>
     public class TreeNodeMenuTests
     {
-        private static TreeDataGridRow Row(Control main, object node) =>
-            main.GetVisualDescendants().OfType<CommonTreeDataGridView>().First()
-                .GetVisualDescendants().OfType<TreeDataGridRow>().FirstOrDefault(r => r.DataContext == node);
-
-        /// <summary>The shown cell content of a node's row (waits for the row to be realized).</summary>
-        private static Control Cell(Control main, object node)
-        {
-            Control cell = null;
-            Until(() => (cell = Row(main, node)?.GetVisualDescendants().OfType<ContentPresenter>()
-                .Select(p => p.Child).FirstOrDefault(c => c != null && c.DataContext == node)) != null);
-            return cell;
-        }
-
-        private static void Click(Window window, Control control, MouseButton button = MouseButton.Left)
-        {
-            var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window).Value;
-            window.MouseMove(at);
-            window.MouseDown(at, button);
-            window.MouseUp(at, button);
-            Dispatcher.UIThread.RunJobs();
-        }
-
         /// <summary>Picks the item of an opened menu, as the user clicks it.</summary>
         private static void Pick(MenuFlyout menu, string text)
         {
@@ -60,21 +39,6 @@ namespace AppUI.Tests
             item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             menu.Hide();
             Dispatcher.UIThread.RunJobs();
-        }
-
-        /// <summary>Right-clicks the cell's title and picks the item of its context menu.</summary>
-        private static void Choose(Window window, Control cell, string text)
-        {
-            Click(window, cell.GetVisualDescendants().OfType<TextBlock>().First(), MouseButton.Right);
-            Pick((MenuFlyout)cell.ContextFlyout, text);
-        }
-
-        private static IDisposable Edition(VersionControl version)
-        {
-            var main = MainWindowViewModel.Instance;
-            var was = main.Version;
-            main.Version = version;
-            return System.Reactive.Disposables.Disposable.Create(() => main.Version = was);
         }
 
         [AvaloniaFact]

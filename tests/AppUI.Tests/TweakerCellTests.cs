@@ -17,6 +17,7 @@ using elvezo.ViewModels;
 using elvezo.ViewModels.Tools;
 using elvezo.Views.NodeTree;
 using static AppUI.Tests.LibraryTreeTests;
+using static AppUI.Tests.TreeCellTests;
 
 namespace AppUI.Tests
 {
@@ -52,25 +53,6 @@ namespace AppUI.Tests
                 tree.CommonTreeViewModel.Remove(tree.Modules);
                 (vm.HasTweaker, vm.Version) = was;
             });
-        }
-
-        /// <summary>The shown cell content of a node's row (waits for the row to be realized).</summary>
-        private static Control Cell(Control main, object node)
-        {
-            Control cell = null;
-            Until(() => (cell = main.GetVisualDescendants().OfType<CommonTreeDataGridView>().First().GetVisualDescendants()
-                .OfType<TreeDataGridRow>().FirstOrDefault(r => r.DataContext == node)?.GetVisualDescendants().OfType<ContentPresenter>()
-                .Select(p => p.Child).FirstOrDefault(c => c != null && c.DataContext == node)) != null);
-            return cell;
-        }
-
-        private static void Click(Window window, Control control, RawInputModifiers modifiers = RawInputModifiers.None)
-        {
-            var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window).Value;
-            window.MouseMove(at);
-            window.MouseDown(at, MouseButton.Left, modifiers);
-            window.MouseUp(at, MouseButton.Left, modifiers);
-            Dispatcher.UIThread.RunJobs();
         }
 
         private static T Shown<T>(Control within, Func<T, bool> which) where T : Control
@@ -148,9 +130,9 @@ namespace AppUI.Tests
             // The reset modifier (Cmd on macOS, Shift elsewhere) with a click puts a slider back to its default.
             var reset = elvezo.Helper.Utils.IsMacOS() ? RawInputModifiers.Meta : RawInputModifiers.Shift;
             (first.Volume, first.Pan) = (0.2, 0.5);
-            Click(window, Shown<Slider>(cell, s => s.Name == "VolumeSlider"), reset);
+            Click(window, Shown<Slider>(cell, s => s.Name == "VolumeSlider"), modifiers: reset);
             Until(() => first.Volume == TweakerSlotItem.DefaultVolume);
-            Click(window, Shown<Slider>(cell, s => s.Name == "PanSlider"), reset);
+            Click(window, Shown<Slider>(cell, s => s.Name == "PanSlider"), modifiers: reset);
             Until(() => first.Pan == TweakerSlotItem.DefaultPan);
         }
     }

@@ -76,18 +76,7 @@ public partial class SearchBarView
         border.Bind(Visual.OpacityProperty, new Binding("!IsDisabled") { Converter = new BooleanToOpacityConverter() });
         border.Bind(Border.BackgroundProperty, new Binding("Background"));
 
-        var button = new Button
-        {
-            Background = Brushes.Transparent,
-            BorderBrush = Brushes.Transparent,
-            Height = 22,
-            Padding = new Thickness(0),
-            VerticalContentAlignment = VerticalAlignment.Center
-        };
-        button.Classes.Add("txt");
-        button.Bind(Visual.OpacityProperty, new Binding("Opacity"));
-        button.Bind(Button.CommandProperty, new Binding("EditModeCommand"));
-        button.Bind(ToolTip.TipProperty, new Binding("Tag"));
+        var button = ChipButton("EditModeCommand");
 
         var panel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(4, 0), VerticalAlignment = VerticalAlignment.Center };
         var icon = new Image();
@@ -153,18 +142,7 @@ public partial class SearchBarView
         border.Bind(Border.BorderThicknessProperty, new Binding("BorderThickness"));
         border.Bind(Border.BackgroundProperty, new DynamicResourceExtension("SystemAccentColor"));
 
-        var button = new Button
-        {
-            Background = Brushes.Transparent,
-            BorderBrush = Brushes.Transparent,
-            Height = 22,
-            Padding = new Thickness(0),
-            VerticalContentAlignment = VerticalAlignment.Center
-        };
-        button.Classes.Add("txt");
-        button.Bind(Visual.OpacityProperty, new Binding("Opacity"));
-        button.Bind(Button.CommandProperty, new Binding("CloseEditModeCommand"));
-        button.Bind(ToolTip.TipProperty, new Binding("Tag"));
+        var button = ChipButton("CloseEditModeCommand");
 
         var panel = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(4, 0), VerticalAlignment = VerticalAlignment.Center };
         panel.Children.Add(new TextBlock { Text = "M", FontSize = 10, Margin = new Thickness(4, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
@@ -178,6 +156,24 @@ public partial class SearchBarView
         button.Content = panel;
         border.Child = button;
         return border;
+    }
+
+    /// <summary>The chip's whole face: a flat button running the block's command, its tag as tooltip.</summary>
+    private static Button ChipButton(string commandPath)
+    {
+        var button = new Button
+        {
+            Background = Brushes.Transparent,
+            BorderBrush = Brushes.Transparent,
+            Height = 22,
+            Padding = new Thickness(0),
+            VerticalContentAlignment = VerticalAlignment.Center
+        };
+        button.Classes.Add("txt");
+        button.Bind(Visual.OpacityProperty, new Binding("Opacity"));
+        button.Bind(Button.CommandProperty, new Binding(commandPath));
+        button.Bind(ToolTip.TipProperty, new Binding("Tag"));
+        return button;
     }
 
     private static Button RemoveButton(string commandPath)
