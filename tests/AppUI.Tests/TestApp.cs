@@ -57,6 +57,11 @@ namespace AppUI.Tests
             object bind = typeof(AvaloniaLocator).GetMethod("Bind", any)!.MakeGenericMethod(typeof(Avalonia.Threading.IDispatcherImpl)).Invoke(root, null)!;
             var loop = new Avalonia.Controls.Platform.ManagedDispatcherImpl(null);
             bind.GetType().GetMethod("ToConstant", any)!.MakeGenericMethod(loop.GetType()).Invoke(bind, new object[] { loop });
+            // Likewise a font manager such a worker made outside any test's set-up outlives it and is disposed with a
+            // later test (its system fonts gone for every window after): each test gets a font manager of its own.
+            bind = typeof(AvaloniaLocator).GetMethod("Bind", any)!.MakeGenericMethod(typeof(Avalonia.Media.FontManager)).Invoke(root, null)!;
+            bind.GetType().GetMethod("ToFunc", any)!.MakeGenericMethod(typeof(Avalonia.Media.FontManager))
+                .Invoke(bind, new object[] { (System.Func<Avalonia.Media.FontManager>)(() => null) });
             elvezo.Helper.Utils.Init();
             elvezo.Models.elvezoOptions.Instance.ReadOptions();
             return AppBuilder.Configure<elvezo.App>().UseReactiveUI().UseHeadless(new AvaloniaHeadlessPlatformOptions());
