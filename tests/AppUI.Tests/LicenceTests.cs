@@ -17,10 +17,11 @@ namespace AppUI.Tests
         {
             var vm = LicenseWindowViewModel.Instance;
             List<elvezo.License.License> found = null;
-            vm.FirstCheckLicense(licences => found = licences);
             var clock = Stopwatch.StartNew();
             while (found == null && clock.Elapsed < TimeSpan.FromSeconds(30))
             {
+                // A check an earlier test's refresh started may still run: the call is dropped until it has ended.
+                vm.FirstCheckLicense(licences => found = licences);
                 Dispatcher.UIThread.RunJobs();
                 System.Threading.Thread.Sleep(20);
             }

@@ -184,6 +184,10 @@ namespace AppUI.Tests
         [AvaloniaFact]
         public async Task Eula_text_is_drawn_light_inside_its_box_and_dont_agree_returns_the_pack_row()
         {
+            // The EULA opens on the view of the main window made last: one made now, drawn by this test's platform (a window
+            // an earlier test made is drawn by a platform that has ended).
+            var before = elvezo.Views.MainWindow.Instance;
+            elvezo.Views.MainWindow.Instance = null;
             TransferCommandTests.MainWindowUp();
             string served = Directory.CreateTempSubdirectory("appui-eula-").FullName;
             Directory.CreateDirectory(Path.Combine(served, "cloudpacks", "_000", "_EULA"));
@@ -238,6 +242,7 @@ namespace AppUI.Tests
             finally
             {
                 tree.CloudPacks.Children.Remove(item);
+                elvezo.Views.MainWindow.Instance = before ?? elvezo.Views.MainWindow.Instance;
                 Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", oldUrl);
                 await server.DisposeAsync();
                 Directory.Delete(served, true);
