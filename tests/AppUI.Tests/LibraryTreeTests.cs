@@ -239,8 +239,20 @@ namespace AppUI.Tests
             ResultsViewModel.Instance.SelectedSounds = new();
         }
 
-        private static elvezo.Services.RootCollection Stored(string title) =>
+        internal static elvezo.Services.RootCollection Stored(string title) =>
             System.Reactive.Linq.Observable.ToEnumerable(elvezo.Services.CollectionService.Instance.GetCollectionData()).Single(c => c.Title == title);
+
+        /// <summary>A new collection from the Collections root's add command, its name committed: it gets a first folder and is written.</summary>
+        internal static CollectionRoot NewCollection(CollectionModel collections)
+        {
+            int before = collections.Children.Count;
+            collections.AddCollectionCommand.Execute(null);
+            Until(() => collections.Children.Count == before + 1);
+            var root = (CollectionRoot)collections.Children.Last();
+            root.BeginEdit();
+            root.EndEdit();
+            return root;
+        }
 
         [AvaloniaFact]
         public void Collections_are_edited_from_the_tree_and_their_file_follows()
@@ -251,13 +263,8 @@ namespace AppUI.Tests
             cat.Import("Doors", "Door slam.wav", "Door creak.wav");
 
             // A new collection, its name committed: it gets a first folder and is written.
-            int before = collections.Children.Count;
-            collections.AddCollectionCommand.Execute(null);
-            Until(() => collections.Children.Count == before + 1);
-            var root = (CollectionRoot)collections.Children.Last();
+            var root = NewCollection(collections);
             string name = root.Title;
-            root.BeginEdit();
-            root.EndEdit();
             var first = (CollectionFolderItem)root.Children.Single();
             try
             {

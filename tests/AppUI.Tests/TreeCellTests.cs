@@ -76,9 +76,14 @@ namespace AppUI.Tests
         internal static void Choose(Window window, Control cell, string text)
         {
             Click(window, cell.GetVisualDescendants().OfType<TextBlock>().First(), MouseButton.Right);
-            var menu = (MenuFlyout)cell.ContextFlyout;
+            Pick((MenuFlyout)cell.ContextFlyout, text);
+        }
+
+        /// <summary>Picks the item of an opened menu, as the user clicks it.</summary>
+        internal static void Pick(MenuFlyout menu, string text)
+        {
             Until(() => menu.IsOpen);
-            var item = menu.Items.OfType<MenuFlyoutItem>().Single(i => i.Text == text);
+            var item = menu.Items.OfType<MenuFlyoutItem>().Single(i => i.Text == text && i.IsVisible);
             item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             menu.Hide();
             Dispatcher.UIThread.RunJobs();

@@ -31,16 +31,6 @@ namespace AppUI.Tests
     /// </summary>
     public class TreeNodeMenuTests
     {
-        /// <summary>Picks the item of an opened menu, as the user clicks it.</summary>
-        private static void Pick(MenuFlyout menu, string text)
-        {
-            Until(() => menu.IsOpen);
-            var item = menu.Items.OfType<MenuFlyoutItem>().Single(i => i.Text == text && i.IsVisible);
-            item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-            menu.Hide();
-            Dispatcher.UIThread.RunJobs();
-        }
-
         [AvaloniaFact]
         public void Group_colour_button_keeps_the_picker_shut_for_a_user_without_write_permission()
         {
@@ -123,13 +113,8 @@ namespace AppUI.Tests
             var collections = tree.Collections;
             using var edition = Edition(VersionControl.Temple);
             using var cat = new TreeCatalogue();
-            int before = collections.Children.Count;
-            collections.AddCollectionCommand.Execute(null);
-            Until(() => collections.Children.Count == before + 1);
-            var root = (CollectionRoot)collections.Children.Last();
+            var root = NewCollection(collections);
             string name = root.Title;
-            root.BeginEdit();
-            root.EndEdit();
             var folder = (CollectionFolderItem)root.Children.Single();
             // The Collections root shown in the tree, as in the Temple edition's layout (on top, so its rows are
             // realized however many roots earlier imports left below).
@@ -144,8 +129,7 @@ namespace AppUI.Tests
                 Until(() => (box = Row(main, folder)?.GetVisualDescendants().OfType<TextBox>().FirstOrDefault()) != null);
                 box.Text = "Hits";
                 box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
-                Until(() => System.Reactive.Linq.Observable.ToEnumerable(elvezo.Services.CollectionService.Instance.GetCollectionData())
-                    .Single(c => c.Title == name).Folders.Single().Title == "Hits");
+                Until(() => Stored(name).Folders.Single().Title == "Hits");
             }
             finally
             {
