@@ -62,9 +62,31 @@ namespace AppUI.Tests
             bind = typeof(AvaloniaLocator).GetMethod("Bind", any)!.MakeGenericMethod(typeof(Avalonia.Media.FontManager)).Invoke(root, null)!;
             bind.GetType().GetMethod("ToFunc", any)!.MakeGenericMethod(typeof(Avalonia.Media.FontManager))
                 .Invoke(bind, new object[] { (System.Func<Avalonia.Media.FontManager>)(() => null) });
+            Root = root;
             elvezo.Helper.Utils.Init();
             elvezo.Models.elvezoOptions.Instance.ReadOptions();
-            return AppBuilder.Configure<elvezo.App>().UseReactiveUI().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+            return AppBuilder.Configure<elvezo.App>().UseReactiveUI().UseHeadless(new AvaloniaHeadlessPlatformOptions())
+                .AfterPlatformServicesSetup(_ => HangScopeOnRoot());
+        }
+
+        private static object Root;
+
+        /// <summary>
+        /// A test whose clean-up fails (work it left behind throws on the dispatcher's last run) leaves its locator scope
+        /// current, and each later test's scope would sit on it and its disposed font manager (every window after fails
+        /// with 'fonts:SystemFonts' not found): as each test's platform is set up, its scope is hung on the shared root
+        /// again and the left scope's font manager is dropped.
+        /// </summary>
+        private static void HangScopeOnRoot()
+        {
+            const System.Reflection.BindingFlags any = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var parent = typeof(AvaloniaLocator).GetField("_parentScope", any)!;
+            object current = typeof(AvaloniaLocator).GetProperty("Current", any)!.GetValue(null)!;
+            object left = parent.GetValue(current);
+            if (current == Root || left == null || left == Root)
+                return;
+            ((System.Collections.IDictionary)typeof(AvaloniaLocator).GetField("_registry", any)!.GetValue(left)!).Remove(typeof(Avalonia.Media.FontManager));
+            parent.SetValue(current, Root);
         }
     }
 
