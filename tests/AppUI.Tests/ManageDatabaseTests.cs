@@ -126,8 +126,12 @@ namespace AppUI.Tests
             }
         }
 
-        /// <summary>The catalogue file the app's database provider reads and writes now.</summary>
-        private static string Active() => ((DBProvider)App.GetDBProvider()).GetSqliteConnection().DataSource;
+        /// <summary>The catalogue file the app's database provider reads and writes now (none while a switch closes its connection).</summary>
+        internal static string Active()
+        {
+            try { return ((DBProvider)App.GetDBProvider()).GetSqliteConnection().DataSource; }
+            catch (ObjectDisposedException) { return null; }
+        }
 
         /// <summary>A new catalogue in the app's databases folder, made as Create New Database makes it, once the page lists it.</summary>
         internal HotSwapDBViewModel Make(string name)

@@ -44,7 +44,7 @@ namespace AppUI.Tests
         }
 
         /// <summary>The catalogue file the app's database provider reads and writes now.</summary>
-        private static string Active() => ((DBProvider)App.GetDBProvider()).GetSqliteConnection().DataSource;
+        private static string Active() => ManageDatabaseTests.Active();
 
         private T Show<T>(T page) where T : Control
         {
