@@ -66,19 +66,23 @@ namespace AppUI.Tests
             elvezo.Helper.Utils.Init();
             elvezo.Models.elvezoOptions.Instance.ReadOptions();
             return AppBuilder.Configure<elvezo.App>().UseReactiveUI().UseHeadless(new AvaloniaHeadlessPlatformOptions())
-                .AfterPlatformServicesSetup(_ => HangScopeOnRoot());
+                .AfterPlatformServicesSetup(_ => ForgetFailedCleanUp());
         }
 
         private static object Root;
 
         /// <summary>
         /// A test whose clean-up fails (work it left behind throws on the dispatcher's last run) leaves its locator scope
-        /// current, and each later test's scope would sit on it and its disposed font manager (every window after fails
-        /// with 'fonts:SystemFonts' not found): as each test's platform is set up, its scope is hung on the shared root
-        /// again and the left scope's font manager is dropped.
+        /// and its dispatcher's synchronization context current. Each later test's scope would sit on that scope and its
+        /// disposed font manager (every window after fails with 'fonts:SystemFonts' not found), and its app would keep
+        /// that context (awaits then resume on a dispatcher no one runs, and the test hangs). As each test's platform is
+        /// set up, the left context is dropped so the app installs its own, its scope is hung on the shared root again
+        /// and the left scope's font manager is dropped.
         /// </summary>
-        private static void HangScopeOnRoot()
+        private static void ForgetFailedCleanUp()
         {
+            if (System.Threading.SynchronizationContext.Current is Avalonia.Threading.AvaloniaSynchronizationContext)
+                System.Threading.SynchronizationContext.SetSynchronizationContext(null);
             const System.Reflection.BindingFlags any = System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
             var parent = typeof(AvaloniaLocator).GetField("_parentScope", any)!;
             object current = typeof(AvaloniaLocator).GetProperty("Current", any)!.GetValue(null)!;
