@@ -475,12 +475,7 @@ namespace AppUI.Tests
 
             // A folder can't go below itself: the collection keeps its shape.
             var collections = tree.Collections;
-            int before = collections.Children.Count;
-            collections.AddCollectionCommand.Execute(null);
-            Until(() => collections.Children.Count == before + 1);
-            var root = (CollectionRoot)collections.Children.Last();
-            root.BeginEdit();
-            root.EndEdit();
+            var root = NewCollection(collections);
             try
             {
                 var folder = (CollectionFolderItem)root.Children.Single();

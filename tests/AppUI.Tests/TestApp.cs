@@ -57,8 +57,8 @@ namespace AppUI.Tests
             object bind = typeof(AvaloniaLocator).GetMethod("Bind", any)!.MakeGenericMethod(typeof(Avalonia.Threading.IDispatcherImpl)).Invoke(root, null)!;
             var loop = new Avalonia.Controls.Platform.ManagedDispatcherImpl(null);
             bind.GetType().GetMethod("ToConstant", any)!.MakeGenericMethod(loop.GetType()).Invoke(bind, new object[] { loop });
-            // Likewise a font manager such a worker made outside any test's set-up outlives it and is disposed with a
-            // later test (its system fonts gone for every window after): each test gets a font manager of its own.
+            // Likewise the shared locator holds no font manager, so each test's app makes its own (a shared one would be
+            // disposed with the first test's clean-up; the font failures seen were a failed clean-up, see ForgetFailedCleanUp).
             bind = typeof(AvaloniaLocator).GetMethod("Bind", any)!.MakeGenericMethod(typeof(Avalonia.Media.FontManager)).Invoke(root, null)!;
             bind.GetType().GetMethod("ToFunc", any)!.MakeGenericMethod(typeof(Avalonia.Media.FontManager))
                 .Invoke(bind, new object[] { (System.Func<Avalonia.Media.FontManager>)(() => null) });

@@ -298,14 +298,9 @@ namespace AppUI.Tests
             using var cat = new TreeCatalogue();
             cat.Import("Doors", "Door slam.wav", "Door creak.wav");
             cat.Import("Rain", "Rain light.wav");
-            int before = collections.Children.Count;
-            collections.AddCollectionCommand.Execute(null);
-            Until(() => collections.Children.Count == before + 1);
-            var root = (CollectionRoot)collections.Children.Last();
+            var root = NewCollection(collections);
             try
             {
-                root.BeginEdit();
-                root.EndEdit();
                 SelectAll(cat, "Doors");
                 ((CollectionFolderItem)root.Children.Single()).AddFiles(2);
 
