@@ -27,6 +27,7 @@ namespace AppUI.Tests
         public LicenceViewTests()
         {
             // The start check the main window runs on opening: no key file here, so the licence view comes up.
+            LicenceTests.SettleLicenceCheck();
             Environment.SetEnvironmentVariable("ELVEZO_INTERNET_CHECK_URL", "http://127.0.0.1:9/");
             MainWindowViewModel.Instance.CheckLicense(true);
             _view = new LicenseView();
@@ -35,7 +36,12 @@ namespace AppUI.Tests
             Dispatcher.UIThread.RunJobs();
         }
 
-        public void Dispose() => _window.Close();
+        public void Dispose()
+        {
+            // The trial and key-drop tests end as their refresh shows the welcome tab, before its check has ended.
+            LicenceTests.SettleLicenceCheck();
+            _window.Close();
+        }
 
         private T Find<T>(string name) where T : Control => _view.FindControl<T>(name);
 

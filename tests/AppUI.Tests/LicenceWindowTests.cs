@@ -29,6 +29,7 @@ namespace AppUI.Tests
         {
             // The internet probe refuses on loopback; the vendor's licence service host does not resolve.
             Environment.SetEnvironmentVariable("ELVEZO_INTERNET_CHECK_URL", "http://127.0.0.1:9/");
+            LicenceTests.SettleLicenceCheck();
             var vm = LicenseWindowViewModel.Instance;
             vm.StartTrialCommand.Execute(null);
             Assert.Equal("Cancel", vm.StartTrialButtonText);
