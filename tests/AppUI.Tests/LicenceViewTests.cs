@@ -26,8 +26,8 @@ namespace AppUI.Tests
 
         public LicenceViewTests()
         {
-            // The start check the main window runs on opening: no key file here, so the licence view comes up.
             LicenceTests.SettleLicenceCheck();
+            // The start check the main window runs on opening: no key file here, so the licence view comes up.
             Environment.SetEnvironmentVariable("ELVEZO_INTERNET_CHECK_URL", "http://127.0.0.1:9/");
             MainWindowViewModel.Instance.CheckLicense(true);
             _view = new LicenseView();

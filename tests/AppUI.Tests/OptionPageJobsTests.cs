@@ -43,9 +43,6 @@ namespace AppUI.Tests
             Directory.Delete(_outside, true);
         }
 
-        /// <summary>The catalogue file the app's database provider reads and writes now.</summary>
-        private static string Active() => ManageDatabaseTests.Active();
-
         private T Show<T>(T page) where T : Control
         {
             _window = new Window { Width = 1400, Height = 1400, Content = page };
@@ -96,7 +93,7 @@ namespace AppUI.Tests
             using (LibraryTreeTests.Answer(yes: true))
             {
                 Click(page.FindControl<Button>("btnAddDatabase"));
-                LibraryTreeTests.Until(() => Active() == added && MainWindowViewModel.Instance.SelectedHotSwapDB?.IsOpened == true && _dbs.Shown("is now activated"), 60);
+                LibraryTreeTests.Until(() => ManageDatabaseTests.Active() == added && MainWindowViewModel.Instance.SelectedHotSwapDB?.IsOpened == true && _dbs.Shown("is now activated"), 60);
             }
             _dbs.AddSounds("Door slam.wav", "Rain light.wav");
 
@@ -136,7 +133,7 @@ namespace AppUI.Tests
             box.Focus();
             box.Text = Path.GetFileNameWithoutExtension(renamed);
             _window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-            LibraryTreeTests.Until(() => File.Exists(renamed) && Active() == renamed);
+            LibraryTreeTests.Until(() => File.Exists(renamed) && ManageDatabaseTests.Active() == renamed);
 
             Assert.False(File.Exists(old));
             Assert.Equal(renamed, elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString);
