@@ -732,13 +732,21 @@ public static class DBUtils
     }
     /// <summary>
     /// Builds a new database from the SQL that .recover gave (or, where this sqlite3 can't recover,
-    /// from .dump, which reads past damaged pages) and moves it over dbPath. Returns the outcome
-    /// ("Error: ..." when the damaged file was left as it was).
+    /// from .dump, which reads past damaged pages) and moves it over dbPath, unless it lost a table
+    /// the damaged file has. Returns the outcome ("Error: ..." when the damaged file was left as it was).
     /// </summary>
     private static string ReplaceWithRecovered(string sqlite3, string dbPath, string sql)
     {
         if (!sql.TrimEnd().EndsWith("COMMIT;"))
+        {
             sql = ProcessCmd.ExecuteCommand(sqlite3, new[] { dbPath, ".dump" });
+            // On a damaged file .dump still writes every row it could read, those past the damaged
+            // page too, but ends with a rollback that would throw them all away (and its error message
+            // follows): the rows it wrote are committed instead.
+            int rollback = sql.LastIndexOf("ROLLBACK; -- due to errors");
+            if (rollback >= 0)
+                sql = sql.Substring(0, rollback) + "COMMIT;\n";
+        }
         if (!sql.Contains("CREATE TABLE"))
             return "Error: nothing could be recovered from " + dbPath;
         string script = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".sql");
@@ -751,6 +759,11 @@ public static class DBUtils
             string check = ProcessCmd.ExecuteCommand(sqlite3, new[] { recoveredPath, "PRAGMA integrity_check;" }).Trim();
             if (check != "ok")
                 return "Error: the recovered database is not sound: " + check;
+            const string tables = "SELECT name FROM sqlite_master WHERE type = 'table';";
+            var lost = Lines(ProcessCmd.ExecuteCommand(sqlite3, new[] { dbPath, tables }))
+                .Except(Lines(ProcessCmd.ExecuteCommand(sqlite3, new[] { recoveredPath, tables }))).ToList();
+            if (lost.Count > 0)
+                return "Error: the recovered database lost its tables: " + string.Join(", ", lost);
             foreach (var side in new[] { "-wal", "-shm", "-journal" })
                 File.Delete(dbPath + side);
             File.Move(recoveredPath, dbPath, true);
@@ -767,6 +780,8 @@ public static class DBUtils
             File.Delete(recoveredPath);
         }
     }
+
+    private static string[] Lines(string output) => output.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
     /// <summary>
     /// Compacts the file on a worker thread. Failures are logged, not thrown. completedAction may

@@ -166,23 +166,59 @@ namespace AppUI.Tests
                 cmd.CommandText = "PRAGMA page_size";
                 size = (long)cmd.ExecuteScalar();
             }
-            using (var file = new FileStream(broken.FullPath, FileMode.Open, FileAccess.Write))
-            {
-                file.Seek((page - 1) * size, SeekOrigin.Begin);
-                file.Write(Enumerable.Repeat((byte)0xFF, (int)size).ToArray());
-            }
+            Overwrite(broken.FullPath, page, size);
             Assert.Throws<SqliteException>(() => ManageDatabaseTests.Scalar(broken.FullPath, byIndex));
 
-            var shown = ShowLocal(broken.FullPath);
+            Repair(broken.FullPath);
+            Assert.True(_dbs.Shown("was just repaired"));
+            Assert.Equal("ok", ManageDatabaseTests.Scalar(broken.FullPath, "PRAGMA integrity_check"));
+            Assert.Equal(2L, ManageDatabaseTests.Scalar(broken.FullPath, byIndex));
+            Assert.Equal(1L, ManageDatabaseTests.Scalar(broken.FullPath, "Select count(*) From v_sound Where v_sound Match 'door*'"));
+        }
+
+        /// <summary>The catalogue's page (numbered from 1) overwritten with garbage on disk.</summary>
+        private static void Overwrite(string path, long page, long size)
+        {
+            using var file = new FileStream(path, FileMode.Open, FileAccess.Write);
+            file.Seek((page - 1) * size, SeekOrigin.Begin);
+            file.Write(Enumerable.Repeat((byte)0xFF, (int)size).ToArray());
+        }
+
+        /// <summary>The catalogue selected on the page and its Repair button clicked and answered yes, till the app says how it went.</summary>
+        private void Repair(string path)
+        {
+            var shown = ShowLocal(path);
             using (LibraryTreeTests.Answer(yes: true))
             {
                 Click(shown.FindControl<Button>("btnRepair"));
                 LibraryTreeTests.Until(() => _dbs.Shown("was just repaired") || _dbs.Shown("Repair Failed"), 120);
             }
+        }
+
+        [AvaloniaFact]
+        public void Repair_on_the_page_keeps_the_rows_outside_a_damaged_page_of_the_sound_table()
+        {
+            var broken = _dbs.Make("Sounds");
+            _dbs.Activate(broken);
+            // Long names, so that a page holds a few of the records.
+            _dbs.AddSounds(Enumerable.Range(1, 40).Select(i => $"Door slam {i} {new string('x', 200)}.wav").ToArray());
+            _dbs.Activate(_dbs.Make("Other"));
+            // A leaf page of the sound table between others, so rows stand before and after it.
+            const string leaves = "From dbstat Where name = 'sound' And pagetype = 'leaf' Order By pageno Limit 1 Offset 1";
+            long page = (long)ManageDatabaseTests.Scalar(broken.FullPath, "Select pageno " + leaves);
+            long lost = (long)ManageDatabaseTests.Scalar(broken.FullPath, "Select ncell " + leaves);
+            Overwrite(broken.FullPath, page, (long)ManageDatabaseTests.Scalar(broken.FullPath, "PRAGMA page_size"));
+
+            Repair(broken.FullPath);
             Assert.True(_dbs.Shown("was just repaired"));
             Assert.Equal("ok", ManageDatabaseTests.Scalar(broken.FullPath, "PRAGMA integrity_check"));
-            Assert.Equal(2L, ManageDatabaseTests.Scalar(broken.FullPath, byIndex));
-            Assert.Equal(1L, ManageDatabaseTests.Scalar(broken.FullPath, "Select count(*) From v_sound Where v_sound Match 'door*'"));
+            Assert.Equal(40 - lost, ManageDatabaseTests.Scalar(broken.FullPath, "Select count(*) From sound"));
+            Assert.Equal(40 - lost, ManageDatabaseTests.Scalar(broken.FullPath, "Select count(*) From sound Where id In (Select rowid From v_sound Where v_sound Match 'door*')"));
+            Assert.Equal(1L, ManageDatabaseTests.Scalar(broken.FullPath, "Select count(*) From imports"));
+
+            // Opened, the app reads them.
+            _dbs.Activate(broken);
+            Assert.Equal(40 - lost, App.GetDBProvider().OnGetAllRecords().Result.Count);
         }
 
         [AvaloniaFact]
