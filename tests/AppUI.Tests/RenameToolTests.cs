@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using elvezo;
 using elvezo.Models;
 using elvezo.Models.Options;
@@ -16,6 +19,18 @@ namespace AppUI.Tests
     /// <summary>The rename tool: its rule panels and their view models, its settings and its presets list.</summary>
     public class RenameToolTests
     {
+        /// <summary>Takes the rename tool's rules and chosen rows away and sets its field and mode back.</summary>
+        internal static void Reset(int field, int mode)
+        {
+            var rename = RenameViewModel.Instance;
+            rename.renameRulesMgr.ClearRules();
+            rename.ruleControls.Clear();
+            rename.ruleTypeArray.Clear();
+            ResultsViewModel.Instance.SelectedSounds = new();
+            rename.IdxField = field;
+            rename.IdxMode = mode;
+        }
+
         [AvaloniaFact]
         public void Rule_panels_edit_their_rules_and_the_preview_shows_the_new_name()
         {
@@ -55,12 +70,50 @@ namespace AppUI.Tests
             }
             finally
             {
-                rename.renameRulesMgr.ClearRules();
-                rename.ruleControls.Clear();
-                rename.ruleTypeArray.Clear();
-                results.SelectedSounds = new();
-                rename.IdxField = field;
-                rename.IdxMode = mode;
+                Reset(field, mode);
+            }
+        }
+
+        [AvaloniaFact]
+        public void Replace_free_text_and_number_panels_take_their_boxes_and_go_with_their_delete_image()
+        {
+            var rename = RenameViewModel.Instance;
+            var results = ResultsViewModel.Instance;
+            int field = rename.IdxField, mode = rename.IdxMode;
+            var (window, view) = ToolViewTests.Open("Rename");
+            try
+            {
+                results.SelectedSounds = new() { new SoundViewModel { id = 900102, folder = Path.GetTempPath(), filename = "door_slam.wav" } };
+                view.FindControl<ComboBox>("cmbTargetField").SelectedItem = "filename";
+                view.FindControl<ComboBox>("cmbMode").SelectedIndex = 0;
+                foreach (var add in new[] { "+ Source", "+ Replace", "+ Free Text", "+ Number" })
+                    ToolPanelJobTests.Click(view, add);
+                Dispatcher.UIThread.RunJobs();
+                var panels = view.FindControl<ItemsControl>("rulePanel").GetVisualDescendants().OfType<UserControl>().ToList();
+                Assert.Equal(new[] { typeof(Rule_SourceView), typeof(Rule_ReplaceView), typeof(Rule_FreeTextView), typeof(Rule_NumberView) }, panels.Select(p => p.GetType()));
+                panels[0].GetVisualDescendants().OfType<ComboBox>().Single().SelectedItem = "filename";
+
+                // Each panel's boxes, typed into, set its rule.
+                void Type(Control panel, string box, string text) => panel.GetVisualDescendants().OfType<TextBox>().Single(b => b.Name == box).Text = text;
+                Type(panels[1], "txtSourceText", "_");
+                Type(panels[1], "txtTargetText", " ");
+                Type(panels[2], "txtFreeText", " take");
+                Type(panels[3], "txtPreText", " #");
+                Type(panels[3], "txtStartNumber", "7");
+                Type(panels[3], "txtMinDigits", "3");
+                var output = view.FindControl<TextBlock>("txtBatchOututput");
+                Assert.Equal("door slam take #007.wav", output.Text);
+
+                // The free text panel's delete image takes its rule away.
+                ToolPanelJobTests.Click(panels[2].GetVisualDescendants().OfType<Button>().Single(b => b.Classes.Contains("DelRuleBtn")));
+                Dispatcher.UIThread.RunJobs();
+                Assert.Equal(new[] { "Rule_Source", "Rule_Replace", "Rule_Number" }, rename.ruleTypeArray);
+                Assert.Equal("door slam #007.wav", output.Text);
+            }
+            finally
+            {
+                Reset(field, mode);
+                window.Close();
             }
         }
 

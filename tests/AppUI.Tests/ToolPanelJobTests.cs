@@ -29,11 +29,13 @@ namespace AppUI.Tests
         private static elvezo.Database.IDBProvider Db => ((App)Avalonia.Application.Current).GetDBProvider();
 
         // Presses a button as a click does (the button runs its command and raises Click).
-        private static void Click(Control root, string content) =>
-            typeof(Button).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(root.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == content), null);
+        internal static void Click(Button button) =>
+            typeof(Button).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(button, null);
 
-        private static void Key(Control box, Key key) =>
+        internal static void Click(Control root, string content) =>
+            Click(root.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == content));
+
+        internal static void Key(Control box, Key key) =>
             box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key, Source = box });
 
         // The test's two catalogue rows (read again while a worker of an earlier test still holds the catalogue).
@@ -89,12 +91,7 @@ namespace AppUI.Tests
             finally
             {
                 rename.IdxFunction = 0;
-                rename.renameRulesMgr.ClearRules();
-                rename.ruleControls.Clear();
-                rename.ruleTypeArray.Clear();
-                results.SelectedSounds = new();
-                rename.IdxField = field;
-                rename.IdxMode = mode;
+                RenameToolTests.Reset(field, mode);
                 window.Close();
                 Directory.Delete(dir, true);
             }
@@ -166,7 +163,7 @@ namespace AppUI.Tests
             string racks = elvezo.Helper.Utils.GetVSTRackFolder();
             string preset = Path.Combine(racks, "Verb rack " + Guid.NewGuid().ToString("N")[..6]);
             string saved = "Saved rack " + Guid.NewGuid().ToString("N")[..6];
-            string bundle = Path.Combine(TestApp.Home, ".vst3", "TestVerb.vst3");
+            string bundle = Path.Combine(TestApp.Home, ".vst3", "TestVerb.vst3"), workingFolder = Environment.CurrentDirectory;
             Directory.CreateDirectory(preset);
             File.WriteAllText(Path.Combine(preset, "2_Plate Verb.preset"), "");
             Directory.CreateDirectory(bundle);
@@ -201,7 +198,9 @@ namespace AppUI.Tests
                 Assert.True(Directory.Exists(Path.Combine(racks, saved)));
                 Assert.Contains(process.PresetRacks, p => p.Title == saved);
 
-                // The scan runs the scanner, which finds the bundle; its dialog closes when it ends.
+                // The scan runs the scanner beside the app, whatever the working folder, which finds the bundle; its
+                // dialog closes when it ends.
+                Environment.CurrentDirectory = TestApp.Home;
                 Click(view, "Scan Plug-ins");
                 await SearchResultsTests.Until(() => process.VSTPlugins.ContainsKey("TestVerb") && dialog != null && dialog.GetVisualRoot() == null, 30000);
                 Assert.Equal("VST3 Full Scan In Progress...", dialog.ViewModel.Title);
@@ -210,6 +209,7 @@ namespace AppUI.Tests
             }
             finally
             {
+                Environment.CurrentDirectory = workingFolder;
                 window.Close();
                 foreach (var folder in new[] { preset, Path.Combine(racks, saved), bundle }.Where(Directory.Exists))
                     Directory.Delete(folder, true);

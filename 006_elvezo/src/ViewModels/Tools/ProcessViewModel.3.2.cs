@@ -968,8 +968,8 @@ public partial class ProcessViewModel : Tool
                 skipPatterns.Add(patternItem);
             }
             
-            // Create process start info
-            var info = new ProcessStartInfo(strExeFilePath);
+            // Create process start info: the scanner lies beside the app, whatever the working folder
+            var info = new ProcessStartInfo(Path.Combine(Utils.GetAppLocalPath(), strExeFilePath));
             info.CreateNoWindow = true;
             info.WindowStyle = ProcessWindowStyle.Hidden;
             info.ErrorDialog = false;

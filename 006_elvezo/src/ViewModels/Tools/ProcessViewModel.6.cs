@@ -186,10 +186,9 @@ namespace elvezo.ViewModels.Tools
                     string[] nameParts = filename.Split("_");
                     if (nameParts.Length >= 2 && int.TryParse(nameParts[0], out int slotIndex))
                     {
-                        // Index 0 and 1 keep their value, higher indices are shifted by one; e.g.
-                        // file index 3 counts as itemId 4, so the required count grows faster than
-                        // the index past slot 1.
-                        int itemId = slotIndex <= 1 ? slotIndex : slotIndex + 1;
+                        // File index N is the slot of itemId N + 1, as the preset files are named
+                        // and read back (LoadVST3PresetsData).
+                        int itemId = slotIndex + 1;
                         maxSlotNeeded = Math.Max(maxSlotNeeded, itemId); // max slot index needed
                     }
                 }
