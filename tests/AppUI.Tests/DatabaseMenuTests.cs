@@ -57,5 +57,27 @@ namespace AppUI.Tests
                 Utils.OnInputDialog = input;
             }
         }
+
+        [AvaloniaFact]
+        public void Remove_duplicate_records_from_the_menu_takes_the_removed_rows_off_the_results_list()
+        {
+            var db = _dbs.Make("Twice");
+            _dbs.Activate(db);
+            // The same folder imported twice: each file has a second record.
+            _dbs.AddSounds("Door slam.wav", "Rain light.wav");
+            _dbs.AddSounds("Door slam.wav", "Rain light.wav");
+            var results = elvezo.ViewModels.Documents.ResultsViewModel.Instance;
+            results.DoSearch(false);
+            LibraryTreeTests.Until(() => results.SoundTable.Count == 4);
+
+            using (MainMenuTests.MenuBar(out var bar))
+            using (LibraryTreeTests.Answer(yes: true))
+            {
+                MainMenuTests.Pick(bar, "Database", "Remove 'Duplicate Records'");
+                LibraryTreeTests.Until(() => _dbs.Shown("2 Duplicates were Removed"), 60);
+            }
+            LibraryTreeTests.Until(() => results.SoundTable.Count == 2);
+            Assert.Equal(2L, ManageDatabaseTests.Scalar(db.FullPath, $"Select count(*) From sound Where id in ({string.Join(",", results.SoundTable.Select(r => r.id))})"));
+        }
     }
 }

@@ -226,6 +226,37 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Build_all_waveforms_from_the_menu_builds_only_the_missing_cache_files_when_asked_to()
+        {
+            var main = MainWindowViewModel.Instance;
+            var rows = Rows("cached.wav", "uncached.wav");
+            // The first row selected, as a click on it leaves it; its cache file is there already.
+            ResultsViewModel.Instance.SelectedSounds = new() { rows[0] };
+            string cached = main.CreateCachePath(rows[0], false), uncached = main.CreateCachePath(rows[1], false);
+            Directory.CreateDirectory(Path.GetDirectoryName(cached));
+            File.WriteAllText(cached, "kept");
+
+            // The build worker's handlers, as the main window's start-up on loading (skipped here) hands them on.
+            var work = (System.ComponentModel.DoWorkEventHandler)Delegate.CreateDelegate(typeof(System.ComponentModel.DoWorkEventHandler), main, "buildWaveformWorker_DoWork");
+            main.buildWaveformWorker.DoWork += work;
+            main.buildWaveformWorker.RunWorkerCompleted += main.buildWaveformWorker_RunWorkerCompleted;
+            try
+            {
+                using var menu = MainMenuTests.MenuBar(out var bar);
+                using var answer = LibraryTreeTests.Answer("SecondaryButton");
+                MainMenuTests.Pick(bar, "Actions", "Waveform   >>", "Build All Waveforms");
+                LibraryTreeTests.Until(() => Said("Waveform Building Completed (Build Missing)"), 60);
+            }
+            finally
+            {
+                main.buildWaveformWorker.DoWork -= work;
+                main.buildWaveformWorker.RunWorkerCompleted -= main.buildWaveformWorker_RunWorkerCompleted;
+            }
+            Assert.True(File.Exists(uncached));
+            Assert.Equal("kept", File.ReadAllText(cached));
+        }
+
+        [AvaloniaFact]
         public void Show_folder_contents_lists_the_selected_sounds_folder_and_select_all_selects_every_row()
         {
             var main = MainWindowViewModel.Instance;

@@ -116,10 +116,13 @@ namespace AppUI.Tests
         }
 
         /// <summary>Answers the next Yes/No question the app asks with the given button, as the user would press it.</summary>
-        internal static IDisposable Answer(bool yes, Action answered = null) =>
+        internal static IDisposable Answer(bool yes, Action answered = null) => Answer(yes ? "PrimaryButton" : "CloseButton", answered);
+
+        /// <summary>Answers the next dialog the app shows with its button of this name (PrimaryButton, SecondaryButton, CloseButton).</summary>
+        internal static IDisposable Answer(string name, Action answered = null) =>
             Avalonia.Controls.Control.LoadedEvent.AddClassHandler<FluentAvalonia.UI.Controls.ContentDialog>((dialog, _) => Dispatcher.UIThread.Post(() =>
             {
-                var button = dialog.GetVisualDescendants().OfType<Avalonia.Controls.Button>().Single(b => b.Name == (yes ? "PrimaryButton" : "CloseButton"));
+                var button = dialog.GetVisualDescendants().OfType<Avalonia.Controls.Button>().Single(b => b.Name == name);
                 button.Command = null;
                 button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
                 answered?.Invoke();

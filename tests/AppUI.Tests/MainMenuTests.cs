@@ -43,8 +43,23 @@ namespace AppUI.Tests
             Dispatcher.UIThread.RunJobs();
         }
 
-        [AvaloniaFact]
-        public void Menu_bar_shows_the_main_menu_and_its_items_run_their_commands()
+        /// <summary>Opens each menu of the path on the menu bar in turn and clicks its last item, as a user picks it.</summary>
+        internal static void Pick(NativeMenuBar bar, params string[] path)
+        {
+            Control owner = bar;
+            foreach (var header in path)
+            {
+                var item = Item(owner, header);
+                Click(item);
+                owner = item;
+            }
+        }
+
+        /// <summary>
+        /// The menu bar of a main window of this test's app on the app's main window view model, past the licence view as the
+        /// user closes it; disposing puts the window, the view model and its menu back.
+        /// </summary>
+        internal static System.IDisposable MenuBar(out NativeMenuBar bar)
         {
             // A main window of this test's app: one an earlier test made is drawn by that test's platform, which has ended.
             var before = MainWindow.Instance;
@@ -52,7 +67,6 @@ namespace AppUI.Tests
             TransferCommandTests.MainWindowUp();
             var window = MainWindow.Instance;
             bool licence = Main.IsVisibleLicenseView;
-            var fts = MainMenuService.Instance.Database_Indexing_FTS_Virtual_Table;
             // The window on the app's main window view model, as App sets it; its main view stays as the tests keep it
             // (the views it would dock are other tests' to show).
             var mainView = window.GetVisualDescendants().OfType<MainView>().Single();
@@ -63,10 +77,27 @@ namespace AppUI.Tests
             Main.GetMousePosition = window.GetMousePosition;
             // Past the licence view, as the user closes it.
             Main.IsVisibleLicenseView = false;
+            Dispatcher.UIThread.RunJobs();
+            bar = window.GetVisualDescendants().OfType<NativeMenuBar>().Single();
+            return System.Reactive.Disposables.Disposable.Create(() =>
+            {
+                Main.IsVisibleLicenseView = licence;
+                Main.MenuViewModel = MainMenuService.Instance.GetMainMenu();
+                Main.MenuItems = Main.MenuViewModel.Items;
+                window.DataContext = null;
+                mainView.ClearValue(StyledElement.DataContextProperty);
+                Main.GetMousePosition = position;
+                MainWindow.Instance = before ?? window;
+            });
+        }
+
+        [AvaloniaFact]
+        public void Menu_bar_shows_the_main_menu_and_its_items_run_their_commands()
+        {
+            var fts = MainMenuService.Instance.Database_Indexing_FTS_Virtual_Table;
             try
             {
-                Dispatcher.UIThread.RunJobs();
-                var bar = window.GetVisualDescendants().OfType<NativeMenuBar>().Single();
+                using var menu = MenuBar(out var bar);
                 Assert.True(bar.IsEffectivelyVisible);
                 Assert.Equal(new[] { "Actions", "Database", "View", "Help" },
                     bar.GetVisualDescendants().OfType<MenuItem>().Select(i => i.Header as string));
@@ -103,14 +134,29 @@ namespace AppUI.Tests
             finally
             {
                 Main.IsVisibleImportView = false;
-                Main.IsVisibleLicenseView = licence;
                 fts.IsChecked = false;
-                Main.MenuViewModel = MainMenuService.Instance.GetMainMenu();
-                Main.MenuItems = Main.MenuViewModel.Items;
-                window.DataContext = null;
-                mainView.ClearValue(StyledElement.DataContextProperty);
-                Main.GetMousePosition = position;
-                MainWindow.Instance = before ?? window;
+            }
+        }
+
+        [AvaloniaFact]
+        public void Help_create_log_for_support_shows_the_log_panel_with_deep_logging_and_hides_it_again()
+        {
+            var factory = elvezoFactory.Instance;
+            using var menu = MenuBar(out var bar);
+            try
+            {
+                Pick(bar, "Help", "Create Log For Support");
+                Assert.Same(factory.ExtraLog, factory.DetailsDock.ActiveDockable);
+                Assert.True(elvezo.Helper.Utils.IsDebugLog);
+
+                Pick(bar, "Help", "Create Log For Support");
+                Assert.DoesNotContain(factory.ExtraLog, factory.DetailsDock.VisibleDockables);
+                Assert.False(elvezo.Helper.Utils.IsDebugLog);
+            }
+            finally
+            {
+                if (factory.DetailsDock.VisibleDockables.Contains(factory.ExtraLog))
+                    factory.ShowHidePanelForDetails(elvezo.Model.Enum.DetailsPanelType.CreateLog);
             }
         }
     }

@@ -117,6 +117,8 @@ namespace elvezo.ViewModels
                                 }
 
                                 Utils.ShowMessage(LogEventType.Information, "Remove Duplicate Records:", $"{duplicateIds.Count} Duplicates were Removed from the Database.");
+
+                                ResultsViewModel.Instance.DoSearch(false);
                             }
                         }
                     }

@@ -89,6 +89,8 @@ namespace FluentAvalonia.UI.Controls
                 throw new InvalidOperationException("The dialog is already open.");
 
             owner ??= FindMainWindow();
+            // A dialog made hidden (IsVisible = false) until it is shown is shown here.
+            IsVisible = true;
             _result = ContentDialogResult.None;
             _tcs = new TaskCompletionSource<ContentDialogResult>();
             _host = new ContentDialogHostWindow(this);

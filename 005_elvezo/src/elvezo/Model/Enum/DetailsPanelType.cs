@@ -15,7 +15,6 @@ namespace elvezo.Model.Enum
         ImportExportText,
         CreateLogForSupport,
         // Further panels.
-        CreateLog,
         BurnIn,
         TextFile,
         TagText,
@@ -24,7 +23,6 @@ namespace elvezo.Model.Enum
         Generate,
         Status,
         Log,
-        ExtraDebug,
         MeterPanel,
         Upload,
         // The same panels under the other names their callers give them.
@@ -32,6 +30,8 @@ namespace elvezo.Model.Enum
         BurnInMetadata = BurnIn,
         Meter = MeterPanel,
         Markers = Marker,
-        ImportExport = TextFile
+        ImportExport = TextFile,
+        CreateLog = CreateLogForSupport,
+        ExtraDebug = CreateLogForSupport
     }
 }

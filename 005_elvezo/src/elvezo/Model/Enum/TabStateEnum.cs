@@ -61,7 +61,6 @@ namespace elvezo.Model.Enum
         Timeline,
         Node,
         NodeTreeResult,
-        Result,
         Archive,
         TabReport,
         NONE,
@@ -74,6 +73,7 @@ namespace elvezo.Model.Enum
         TAG_EDIT,
         // The results and the taglist tab under the other names the code gives them.
         Results = TAB_RESULTS,
+        Result = TAB_RESULTS,
         Record = TAB_RESULTS,
         ResultsList = TAB_RESULTS,
         SearchResults = TAB_RESULTS,
