@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -150,6 +151,58 @@ namespace AppUI.Tests
                 Directory.Delete(dir, true);
             }
         }
+        [AvaloniaFact]
+        public async Task Recent_search_clicked_after_the_back_button_lists_its_own_sounds()
+        {
+            var bar = SearchBarViewModel.Instance;
+            var tree = NodeTreeViewModel.Instance;
+            string dir = await AddSounds(("door_slam.wav", "Zrdoor slam", "ZRECENT"), ("door_creak.wav", "Zrdoor creak", "ZRECENT"),
+                ("glass_break.wav", "Zrglass break", "ZRECENT"), ("rain_heavy.wav", "Zrrain heavy", "ZRECENT"), ("wind_gust.wav", "Zrwind gust", "ZRECENT"));
+            string[] Shown() => ResultsViewModel.Instance.SoundTable.Where(s => s.folder == dir).Select(s => s.filename).OrderBy(f => f).ToArray();
+            // Each sound is listed on its own row (the rows added here are not split files).
+            var general = elvezo.Models.elvezoOptions.Instance.GeneralOption;
+            bool split = general.IsDisableSplitPlayback;
+            general.IsDisableSplitPlayback = true;
+            var (window, main) = MainLayoutTests.ShowMainView();
+            try
+            {
+                // Three searches typed in the search box, each run with Enter.
+                var box = main.GetVisualDescendants().OfType<Control>().Single(c => c.Name == "txtSearchBox");
+                foreach (var (word, expected) in new[] { ("zrdoor", new[] { "door_creak.wav", "door_slam.wav" }), ("zrglass", new[] { "glass_break.wav" }), ("zrrain", new[] { "rain_heavy.wav" }) })
+                {
+                    bar.SearchWord = "";
+                    box.Focus();
+                    window.KeyTextInput(word);
+                    window.KeyPressQwerty(Avalonia.Input.PhysicalKey.Enter, Avalonia.Input.RawInputModifiers.None);
+                    await Until(() => Shown().SequenceEqual(expected) && tree.RecentSearches.Children.FirstOrDefault()?.Title == word);
+                    Assert.Equal(expected, Shown());
+                }
+
+                // The search bar's Back button lists the search before.
+                var back = main.GetVisualDescendants().OfType<Button>().Single(b => b.Command == bar.SearchHistoryCommand && b.IsEffectivelyVisible);
+                TreeCellTests.Click(window, back);
+                await Until(() => Shown().SequenceEqual(new[] { "glass_break.wav" }));
+                Assert.Equal(new[] { "glass_break.wav" }, Shown());
+
+                // The first search clicked in the tree's Recent Searches lists its sounds again.
+                tree.RecentSearches.Expand();
+                var recent = tree.RecentSearches.Children.Single(c => c.Title == "zrdoor");
+                TreeCellTests.Click(window, TreeCellTests.Cell(main, recent).GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "zrdoor"));
+                await Until(() => Shown().SequenceEqual(new[] { "door_creak.wav", "door_slam.wav" }));
+                Assert.Equal("zrdoor", bar.SearchWord);
+                Assert.Equal(new[] { "door_creak.wav", "door_slam.wav" }, Shown());
+            }
+            finally
+            {
+                window.Close();
+                tree.RecentSearches.Children.Clear();
+                elvezo.Models.elvezoOptions.Instance.SearchStoreOption.RecentSearchStores.Clear();
+                bar.SearchWord = "";
+                general.IsDisableSplitPlayback = split;
+                Directory.Delete(dir, true);
+            }
+        }
+
         [AvaloniaFact]
         public async Task Details_edit_of_a_sound_reaches_the_catalogue_and_the_file()
         {

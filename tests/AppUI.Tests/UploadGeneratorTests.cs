@@ -182,7 +182,7 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
-        public async Task Eula_text_is_drawn_light_inside_its_box_and_dont_agree_returns_the_pack_row()
+        public async Task Pack_row_click_opens_its_eula_drawn_light_inside_its_box_and_one_dont_agree_returns_the_row()
         {
             // The EULA opens on the view of the main window made last: one made now, drawn by this test's platform (a window
             // an earlier test made is drawn by a platform that has ended).
@@ -196,16 +196,20 @@ namespace AppUI.Tests
             var server = await CloudServer.CloudServer.StartAsync(served);
             string oldUrl = Environment.GetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL");
             Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", server.BaseUrl);
+            // A signed-in user whose licence lets free packs stream (the app's own licence check reads it).
+            var licences = LicenseWindowViewModel.Instance;
+            var licence = licences.ActivatedLicense;
+            licences.ActivatedLicense = new LicenseViewModel(new elvezo.License.License { UserID = "12", SubscriptionEnd = DateTime.Now.AddYears(1) });
             var tree = NodeTreeViewModel.Instance;
-            var item = new CloudPackItem { Id = "9901", SKU = "QE-000", Price = "Free", Title = "Qe Audio", Company = "Qe Audio", Description = "Test pack" };
+            // A pack row as the tree makes them: not staying selected once clicked.
+            var item = new CloudPackItem { Id = "9901", SKU = "QE-000", Price = "Free", Title = "Qe Audio", Company = "Qe Audio", Description = "Test pack", IsStayingOnSelect = false };
+            var (window, main) = MainLayoutTests.ShowMainView();
             try
             {
-                // The row as its add button leaves it while the queue takes it: waiting.
+                // One click on the pack's row queues it: its EULA opens.
                 tree.CloudPacks.Children.Add(item);
-                item.IsProcessing = true;
-                item.IsShowHide = true;
-                item.ProcessingTitle = "Please wait...";
-                tree.CloudPacks.EnqueueCloudPackItem(item);
+                tree.CloudPacks.Expand();
+                TreeCellTests.Click(window, TreeCellTests.Cell(main, item).GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == item.Title));
                 LibraryTreeTests.Until(() => MainWindowViewModel.Instance.IsVisibleEULAView && EULAView.Instance.FindControl<EULABox>("rtfViewer").RichTextDriver != null);
 
                 // The text is laid out in the box's own area (origin 0,0) and drawn light on the dark background.
@@ -233,15 +237,20 @@ namespace AppUI.Tests
                             light++;
                 Assert.True(light > 50, $"{light} light pixels");
 
-                // Don't Agree closes the window and the row is back to its normal state.
+                // One Don't Agree closes the window for good (the pack was queued once) and the row is back to its normal state.
                 Click(EULAView.Instance, "Don't Agree");
                 LibraryTreeTests.Until(() => !item.IsShowHide && item.ProcessingTitle == "Test pack" && !item.IsProcessing);
+                var settled = DateTime.Now.AddSeconds(1);
+                LibraryTreeTests.Until(() => DateTime.Now > settled);
                 Assert.False(MainWindowViewModel.Instance.IsVisibleEULAView);
+                Assert.False(tree.CloudPacks.IsProcessingQueue);
                 Assert.Null(item.Model);
             }
             finally
             {
+                window.Close();
                 tree.CloudPacks.Children.Remove(item);
+                licences.ActivatedLicense = licence;
                 elvezo.Views.MainWindow.Instance = before ?? elvezo.Views.MainWindow.Instance;
                 Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", oldUrl);
                 await server.DisposeAsync();

@@ -1157,7 +1157,9 @@ public class CommonTreeDataGridViewModel : Tool
         // Multi-select is needed for multi-item drags and for the collection pause check.
         NodeTreeData!.RowSelection!.SingleSelect = false;
         // Handlers run in the order they are added: the first assigns SelectedItem, the second
-        // then handles Ctrl+click and multi-selection.
+        // then handles Ctrl+click and multi-selection. The second assigns nothing: an item that
+        // does not stay selected has cleared SelectedItem by then, and assigning it again would run
+        // its action a second time.
         NodeTreeData.RowSelection.SelectionChanged += RowSelection_SelectionChanged;
         NodeTreeData.RowSelection.SelectionChanged += RowSelection_SelectionChangedAfterSelection;
 
@@ -1265,11 +1267,6 @@ public class CommonTreeDataGridViewModel : Tool
                     }
                 }
             }
-            
-            // Assigns only when nothing is selected, so it does not override the item set in
-            // SelectionChanged.
-            if (SelectedItem is null)
-                SelectedItem = item;
         }
         {
             var selectedItems = NodeTreeData?.RowSelection?.SelectedItems?.ToList();
