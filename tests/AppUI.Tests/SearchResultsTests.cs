@@ -11,6 +11,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using elvezo;
 using elvezo.Database.Domain.Entities;
+using elvezo.ViewModels;
 using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Tools;
 using FluentAvalonia.UI.Controls;
@@ -200,6 +201,61 @@ namespace AppUI.Tests
                 bar.SearchWord = "";
                 general.IsDisableSplitPlayback = split;
                 Directory.Delete(dir, true);
+            }
+        }
+
+        [AvaloniaFact]
+        public async Task Search_box_lists_the_matches_of_both_sound_stores()
+        {
+            // The stores' stand-in with one matching sound in the PSE catalogue and two in the SES one.
+            string served = Directory.CreateTempSubdirectory("appui-stores-").FullName;
+            Directory.CreateDirectory(Path.Combine(served, "stores"));
+            File.WriteAllText(Path.Combine(served, "stores", "pse.json"), @"{""libraries"": [{""library"": {""id"": ""L1"", ""name"": ""Doors"", ""totalSounds"": 1, ""childLibraries"": []}}],
+                ""sounds"": [{""id"": ""p1"", ""libraryId"": ""L1"", ""library"": ""Doors"", ""filename"": ""zibble_door.wav"", ""category"": ""Doors""}]}");
+            File.WriteAllText(Path.Combine(served, "stores", "ses.json"), @"{""libraries"": [{""library"": {""id"": ""S1"", ""name"": ""Weather"", ""publisherName"": ""SES"", ""totalSounds"": 2, ""childLibraries"": []}}],
+                ""sounds"": [{""id"": ""r1"", ""libraryId"": ""S1"", ""filename"": ""zibble_rain.wav"", ""soundFiles"": []}, {""id"": ""r2"", ""libraryId"": ""S1"", ""filename"": ""zibble_wind.wav"", ""soundFiles"": []}]}");
+            var server = await CloudServer.CloudServer.StartAsync(served);
+            string oldUrl = Environment.GetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL");
+            Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", server.BaseUrl);
+            string account = Path.Combine(elvezo.Helper.Utils.GetDocumentFolder(), "SES_account.txt");
+            File.WriteAllLines(account, new[] { "client", "secret", "user", "password" });
+            // A signed-in user whose licence opens both stores (the app's own checks read it); both stores signed in.
+            var licences = LicenseWindowViewModel.Instance;
+            var licence = licences.ActivatedLicense;
+            licences.ActivatedLicense = new LicenseViewModel(new elvezo.License.License { UserID = "1", SubscriptionEnd = DateTime.Now.AddYears(1) });
+            var tree = NodeTreeViewModel.Instance;
+            var bar = SearchBarViewModel.Instance;
+            var (window, main) = MainLayoutTests.ShowMainView();
+            try
+            {
+                tree.PSELibrary.OnEnable("pse_api_key");
+                tree.SESLibrary.OnReLogin();
+                await Until(() => tree.PSELibrary.Children.Count == 1 && tree.SESLibrary.Children.Count == 1);
+                Assert.Equal(("Doors", "Weather"), (tree.PSELibrary.Children[0].Title, tree.SESLibrary.Children[0].Title));
+
+                // The word typed in the search box and Enter: no sound of the catalogue, every match of both stores.
+                bar.SearchWord = "";
+                main.GetVisualDescendants().OfType<Control>().Single(c => c.Name == "txtSearchBox").Focus();
+                window.KeyTextInput("zibble");
+                window.KeyPressQwerty(Avalonia.Input.PhysicalKey.Enter, Avalonia.Input.RawInputModifiers.None);
+                string[] Shown() => ResultsViewModel.Instance.SoundTable.Select(s => s.filename).OrderBy(f => f).ToArray();
+                var expected = new[] { "zibble_door.wav", "zibble_rain.wav", "zibble_wind.wav" };
+                await Until(() => Shown().SequenceEqual(expected));
+                Assert.Equal(expected, Shown());
+            }
+            finally
+            {
+                window.Close();
+                tree.SESLibrary.OnReLogin();
+                tree.PSELibrary.Children.Clear();
+                tree.PSELibrary.ClearStatus();
+                elvezo.Models.elvezoOptions.Instance.StoreOption.PSE_USER_API = "";
+                licences.ActivatedLicense = licence;
+                bar.SearchWord = "";
+                File.Delete(account);
+                Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", oldUrl);
+                await server.DisposeAsync();
+                Directory.Delete(served, true);
             }
         }
 
