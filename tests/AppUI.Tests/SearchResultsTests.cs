@@ -205,7 +205,7 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
-        public async Task Search_box_lists_the_matches_of_both_sound_stores()
+        public async Task Search_box_lists_the_matches_of_both_sound_stores_on_an_empty_catalogue()
         {
             // The stores' stand-in with one matching sound in the PSE catalogue and two in the SES one.
             string served = Directory.CreateTempSubdirectory("appui-stores-").FullName;
@@ -225,6 +225,8 @@ namespace AppUI.Tests
             licences.ActivatedLicense = new LicenseViewModel(new elvezo.License.License { UserID = "1", SubscriptionEnd = DateTime.Now.AddYears(1) });
             var tree = NodeTreeViewModel.Instance;
             var bar = SearchBarViewModel.Instance;
+            // An empty catalogue.
+            using var catalogue = new LibraryTreeTests.TreeCatalogue();
             var (window, main) = MainLayoutTests.ShowMainView();
             try
             {
@@ -233,7 +235,7 @@ namespace AppUI.Tests
                 await Until(() => tree.PSELibrary.Children.Count == 1 && tree.SESLibrary.Children.Count == 1);
                 Assert.Equal(("Doors", "Weather"), (tree.PSELibrary.Children[0].Title, tree.SESLibrary.Children[0].Title));
 
-                // The word typed in the search box and Enter: no sound of the catalogue, every match of both stores.
+                // The word typed in the search box and Enter: every match of both stores.
                 bar.SearchWord = "";
                 main.GetVisualDescendants().OfType<Control>().Single(c => c.Name == "txtSearchBox").Focus();
                 window.KeyTextInput("zibble");
