@@ -4,12 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using elvezo;
 using elvezo.Database.Domain.Entities;
+using elvezo.ViewModels;
 using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Tools;
 using FluentAvalonia.UI.Controls;
@@ -150,6 +152,115 @@ namespace AppUI.Tests
                 Directory.Delete(dir, true);
             }
         }
+        [AvaloniaFact]
+        public async Task Recent_search_clicked_after_the_back_button_lists_its_own_sounds()
+        {
+            var bar = SearchBarViewModel.Instance;
+            var tree = NodeTreeViewModel.Instance;
+            string dir = await AddSounds(("door_slam.wav", "Zrdoor slam", "ZRECENT"), ("door_creak.wav", "Zrdoor creak", "ZRECENT"),
+                ("glass_break.wav", "Zrglass break", "ZRECENT"), ("rain_heavy.wav", "Zrrain heavy", "ZRECENT"), ("wind_gust.wav", "Zrwind gust", "ZRECENT"));
+            string[] Shown() => ResultsViewModel.Instance.SoundTable.Where(s => s.folder == dir).Select(s => s.filename).OrderBy(f => f).ToArray();
+            // Each sound is listed on its own row (the rows added here are not split files).
+            var general = elvezo.Models.elvezoOptions.Instance.GeneralOption;
+            bool split = general.IsDisableSplitPlayback;
+            general.IsDisableSplitPlayback = true;
+            var (window, main) = MainLayoutTests.ShowMainView();
+            try
+            {
+                // Three searches typed in the search box, each run with Enter.
+                var box = main.GetVisualDescendants().OfType<Control>().Single(c => c.Name == "txtSearchBox");
+                foreach (var (word, expected) in new[] { ("zrdoor", new[] { "door_creak.wav", "door_slam.wav" }), ("zrglass", new[] { "glass_break.wav" }), ("zrrain", new[] { "rain_heavy.wav" }) })
+                {
+                    bar.SearchWord = "";
+                    box.Focus();
+                    window.KeyTextInput(word);
+                    window.KeyPressQwerty(Avalonia.Input.PhysicalKey.Enter, Avalonia.Input.RawInputModifiers.None);
+                    await Until(() => Shown().SequenceEqual(expected) && tree.RecentSearches.Children.FirstOrDefault()?.Title == word);
+                    Assert.Equal(expected, Shown());
+                }
+
+                // The search bar's Back button lists the search before.
+                var back = main.GetVisualDescendants().OfType<Button>().Single(b => b.Command == bar.SearchHistoryCommand && b.IsEffectivelyVisible);
+                TreeCellTests.Click(window, back);
+                await Until(() => Shown().SequenceEqual(new[] { "glass_break.wav" }));
+                Assert.Equal(new[] { "glass_break.wav" }, Shown());
+
+                // The first search clicked in the tree's Recent Searches lists its sounds again.
+                tree.RecentSearches.Expand();
+                var recent = tree.RecentSearches.Children.Single(c => c.Title == "zrdoor");
+                TreeCellTests.Click(window, TreeCellTests.Cell(main, recent).GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "zrdoor"));
+                await Until(() => Shown().SequenceEqual(new[] { "door_creak.wav", "door_slam.wav" }));
+                Assert.Equal("zrdoor", bar.SearchWord);
+                Assert.Equal(new[] { "door_creak.wav", "door_slam.wav" }, Shown());
+            }
+            finally
+            {
+                window.Close();
+                tree.RecentSearches.Children.Clear();
+                elvezo.Models.elvezoOptions.Instance.SearchStoreOption.RecentSearchStores.Clear();
+                bar.SearchWord = "";
+                general.IsDisableSplitPlayback = split;
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [AvaloniaFact]
+        public async Task Search_box_lists_the_matches_of_both_sound_stores_on_an_empty_catalogue()
+        {
+            // The stores' stand-in with one matching sound in the PSE catalogue and two in the SES one.
+            string served = Directory.CreateTempSubdirectory("appui-stores-").FullName;
+            Directory.CreateDirectory(Path.Combine(served, "stores"));
+            File.WriteAllText(Path.Combine(served, "stores", "pse.json"), @"{""libraries"": [{""library"": {""id"": ""L1"", ""name"": ""Doors"", ""totalSounds"": 1, ""childLibraries"": []}}],
+                ""sounds"": [{""id"": ""p1"", ""libraryId"": ""L1"", ""library"": ""Doors"", ""filename"": ""zibble_door.wav"", ""category"": ""Doors""}]}");
+            File.WriteAllText(Path.Combine(served, "stores", "ses.json"), @"{""libraries"": [{""library"": {""id"": ""S1"", ""name"": ""Weather"", ""publisherName"": ""SES"", ""totalSounds"": 2, ""childLibraries"": []}}],
+                ""sounds"": [{""id"": ""r1"", ""libraryId"": ""S1"", ""filename"": ""zibble_rain.wav"", ""soundFiles"": []}, {""id"": ""r2"", ""libraryId"": ""S1"", ""filename"": ""zibble_wind.wav"", ""soundFiles"": []}]}");
+            var server = await CloudServer.CloudServer.StartAsync(served);
+            string oldUrl = Environment.GetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL");
+            Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", server.BaseUrl);
+            string account = Path.Combine(elvezo.Helper.Utils.GetDocumentFolder(), "SES_account.txt");
+            File.WriteAllLines(account, new[] { "client", "secret", "user", "password" });
+            // A signed-in user whose licence opens both stores (the app's own checks read it); both stores signed in.
+            var licences = LicenseWindowViewModel.Instance;
+            var licence = licences.ActivatedLicense;
+            licences.ActivatedLicense = new LicenseViewModel(new elvezo.License.License { UserID = "1", SubscriptionEnd = DateTime.Now.AddYears(1) });
+            var tree = NodeTreeViewModel.Instance;
+            var bar = SearchBarViewModel.Instance;
+            // An empty catalogue.
+            using var catalogue = new LibraryTreeTests.TreeCatalogue();
+            var (window, main) = MainLayoutTests.ShowMainView();
+            try
+            {
+                tree.PSELibrary.OnEnable("pse_api_key");
+                tree.SESLibrary.OnReLogin();
+                await Until(() => tree.PSELibrary.Children.Count == 1 && tree.SESLibrary.Children.Count == 1);
+                Assert.Equal(("Doors", "Weather"), (tree.PSELibrary.Children[0].Title, tree.SESLibrary.Children[0].Title));
+
+                // The word typed in the search box and Enter: every match of both stores.
+                bar.SearchWord = "";
+                main.GetVisualDescendants().OfType<Control>().Single(c => c.Name == "txtSearchBox").Focus();
+                window.KeyTextInput("zibble");
+                window.KeyPressQwerty(Avalonia.Input.PhysicalKey.Enter, Avalonia.Input.RawInputModifiers.None);
+                string[] Shown() => ResultsViewModel.Instance.SoundTable.Select(s => s.filename).OrderBy(f => f).ToArray();
+                var expected = new[] { "zibble_door.wav", "zibble_rain.wav", "zibble_wind.wav" };
+                await Until(() => Shown().SequenceEqual(expected));
+                Assert.Equal(expected, Shown());
+            }
+            finally
+            {
+                window.Close();
+                tree.SESLibrary.OnReLogin();
+                tree.PSELibrary.Children.Clear();
+                tree.PSELibrary.ClearStatus();
+                elvezo.Models.elvezoOptions.Instance.StoreOption.PSE_USER_API = "";
+                licences.ActivatedLicense = licence;
+                bar.SearchWord = "";
+                File.Delete(account);
+                Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", oldUrl);
+                await server.DisposeAsync();
+                Directory.Delete(served, true);
+            }
+        }
+
         [AvaloniaFact]
         public async Task Details_edit_of_a_sound_reaches_the_catalogue_and_the_file()
         {
