@@ -116,22 +116,31 @@ namespace AppUI.Tests
             }
         }
 
+        /// <summary>
+        /// The system's opener as a script in the folder, first on the PATH, that records what it was handed (no browser
+        /// starts); the file it writes to. The caller puts the PATH back.
+        /// </summary>
+        internal static string RecordingOpener(string dir)
+        {
+            string record = Path.Combine(dir, "opened.txt");
+            string opener = Path.Combine(dir, "xdg-open");
+            File.WriteAllText(opener, "#!/bin/sh\necho \"$1\" >> \"" + record + "\"\n");
+            File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + Environment.GetEnvironmentVariable("PATH"));
+            return record;
+        }
+
         [AvaloniaFact]
         public void Help_and_news_commands_hand_the_vendor_addresses_to_the_system_and_survive_no_network()
         {
             var vm = MainWindowViewModel.Instance;
             string dir = Path.Combine(Path.GetTempPath(), "appui-open-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            string record = Path.Combine(dir, "opened.txt");
             string path = Environment.GetEnvironmentVariable("PATH");
             string check = Environment.GetEnvironmentVariable("ELVEZO_INTERNET_CHECK_URL");
             try
             {
-                // The system's opener is a script that records what it was handed: no browser starts.
-                string opener = Path.Combine(dir, "xdg-open");
-                File.WriteAllText(opener, "#!/bin/sh\necho \"$1\" >> \"" + record + "\"\n");
-                File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-                Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+                string record = RecordingOpener(dir);
 
                 vm.CheckForUpdateCommand.Execute(null);
                 vm.GotoKnowledgeBaseCommand.Execute(null);

@@ -1,4 +1,7 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -7,8 +10,13 @@ using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Dock.Model.Core;
+using elvezo.Helper;
 using elvezo.MenuBinding;
+using elvezo.Model.Enum;
+using elvezo.Theme.UI.Controls;
 using elvezo.ViewModels;
+using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Tools;
 using elvezo.Views;
 
@@ -18,7 +26,7 @@ namespace AppUI.Tests
     /// The main menu as the main window shows it where there is no system menu bar: the NativeMenuBar above the main view,
     /// its items clicked with the mouse as a user picks them.
     /// </summary>
-    public class MainMenuTests
+    public class MainMenuTests : IDisposable
     {
         private static MainWindowViewModel Main => MainWindowViewModel.Instance;
 
@@ -31,7 +39,7 @@ namespace AppUI.Tests
         }
 
         /// <summary>A left click in the middle of the item, on the window or popup that shows it.</summary>
-        private static void Click(MenuItem item)
+        private static void Click(Control item)
         {
             // Pointers hit what was last drawn: the window is drawn as it stands first.
             AvaloniaHeadlessPlatform.ForceRenderTimerTick();
@@ -43,26 +51,54 @@ namespace AppUI.Tests
             Dispatcher.UIThread.RunJobs();
         }
 
+        private readonly MainWindow _before = MainWindow.Instance;
+        private readonly MainWindow _window;
+        private readonly MainView _mainView;
+        private readonly bool _licence = Main.IsVisibleLicenseView;
+        private readonly Func<PointerEventArgs, Point> _position = Main.GetMousePosition;
+        private readonly (Func<InfoMessage, Task>, Func<string, string, string, string, bool, Task<string>>, Action<string, string>, Panel) _handlers =
+            (Utils.OnShowMessage, Utils.OnInputDialog, Utils.OnStatusText, Utils.MainInfoBar);
+
+        /// <summary>
+        /// A main window of this test's app (one an earlier test made is drawn by that test's platform, which has ended), on
+        /// the app's main window view model as App sets it, past the licence view as the user closes it; it shows the app's
+        /// messages while the test runs.
+        /// </summary>
+        public MainMenuTests()
+        {
+            _window = new TransferCommandTests.StartedMainWindow();
+            _window.Show();
+            // Its main view stays as the tests keep it (the views it would dock are other tests' to show).
+            _mainView = _window.GetVisualDescendants().OfType<MainView>().Single();
+            _mainView.DataContext = null;
+            _window.DataContext = Main;
+            // The window's press handler, as its start-up on opening (skipped here) hands it on.
+            Main.GetMousePosition = _window.GetMousePosition;
+            Main.IsVisibleLicenseView = false;
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        public void Dispose()
+        {
+            Main.IsVisibleImportView = false;
+            Main.IsVisibleLicenseView = _licence;
+            Main.MenuViewModel = MainMenuService.Instance.GetMainMenu();
+            Main.MenuItems = Main.MenuViewModel.Items;
+            _window.DataContext = null;
+            _mainView.ClearValue(StyledElement.DataContextProperty);
+            Main.GetMousePosition = _position;
+            (Utils.OnShowMessage, Utils.OnInputDialog, Utils.OnStatusText, Utils.MainInfoBar) = _handlers;
+            // Hidden, not closed (its views stay with the view models): a window left shown keeps the next one's from
+            // being hit.
+            _window.Hide();
+            MainWindow.Instance = _before;
+        }
+
         [AvaloniaFact]
         public void Menu_bar_shows_the_main_menu_and_its_items_run_their_commands()
         {
-            // A main window of this test's app: one an earlier test made is drawn by that test's platform, which has ended.
-            var before = MainWindow.Instance;
-            MainWindow.Instance = null;
-            TransferCommandTests.MainWindowUp();
-            var window = MainWindow.Instance;
-            bool licence = Main.IsVisibleLicenseView;
+            var window = _window;
             var fts = MainMenuService.Instance.Database_Indexing_FTS_Virtual_Table;
-            // The window on the app's main window view model, as App sets it; its main view stays as the tests keep it
-            // (the views it would dock are other tests' to show).
-            var mainView = window.GetVisualDescendants().OfType<MainView>().Single();
-            mainView.DataContext = null;
-            window.DataContext = Main;
-            // The window's press handler, as its start-up on opening (skipped here) hands it on.
-            var position = Main.GetMousePosition;
-            Main.GetMousePosition = window.GetMousePosition;
-            // Past the licence view, as the user closes it.
-            Main.IsVisibleLicenseView = false;
             try
             {
                 Dispatcher.UIThread.RunJobs();
@@ -102,15 +138,92 @@ namespace AppUI.Tests
             }
             finally
             {
-                Main.IsVisibleImportView = false;
-                Main.IsVisibleLicenseView = licence;
                 fts.IsChecked = false;
-                Main.MenuViewModel = MainMenuService.Instance.GetMainMenu();
-                Main.MenuItems = Main.MenuViewModel.Items;
-                window.DataContext = null;
-                mainView.ClearValue(StyledElement.DataContextProperty);
-                Main.GetMousePosition = position;
-                MainWindow.Instance = before ?? window;
+            }
+        }
+
+        [AvaloniaFact]
+        public async Task Keys_the_menu_shows_run_their_items()
+        {
+            string dir = await SearchResultsTests.AddSounds(("menukey.wav", "Menu key door", "DOORS"));
+            var rows = (await ((elvezo.App)Application.Current).GetDBProvider().OnGetAllRecords()).Where(s => s.folder == dir).Select(s => new SoundViewModel(s)).ToList();
+            var taglist = TaglistViewModel.Instance;
+            var documents = MainLayoutTests.Dockables(Main.Layout).OfType<IDock>().First(d => d.VisibleDockables?.OfType<ResultsViewModel>().Any() == true);
+            var (shown, tab) = (documents.ActiveDockable, Main.TabState);
+            // A results row selected on the results tab, the default taglist open.
+            documents.ActiveDockable = documents.VisibleDockables.OfType<ResultsViewModel>().First();
+            Main.TabState = TabStateEnum.TAB_RESULTS;
+            ResultsViewModel.Instance.SelectedSounds = rows;
+            taglist.SelectedTag = taglist.TagList[0];
+            taglist.SelectedTag.TagChildren.Clear();
+            try
+            {
+                // T, as the menu shows on Actions > Add to Taglist, adds the row to the taglist.
+                _window.KeyPress(Key.T, RawInputModifiers.None, PhysicalKey.T, "t");
+                Assert.Equal(new[] { "menukey.wav" }, taglist.SelectedTag.TagChildren.Select(t => t.FileName));
+
+                // Ctrl+, (View > Options Page) shows the options page.
+                _window.KeyPress(Key.OemComma, RawInputModifiers.Control, PhysicalKey.Comma, ",");
+                Assert.IsType<OptionsViewModel>(documents.ActiveDockable);
+            }
+            finally
+            {
+                documents.ActiveDockable = shown;
+                Main.TabState = tab;
+                ResultsViewModel.Instance.SelectedSounds = new();
+                taglist.SelectedTag.TagChildren.Clear();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [AvaloniaFact]
+        public void Messages_left_open_cover_no_button_of_the_licence_view()
+        {
+            var licence = LicenseWindowViewModel.Instance;
+            var (tab, trial) = (licence.SelectedTabIndex, licence.IsVisibleTrialTab);
+            Main.IsVisibleLicenseView = true;
+            licence.SelectedTabIndex = LicenseWindowViewModel.TAB_WELCOME;
+            try
+            {
+                // Two messages the app shows, each staying until the user closes it.
+                Utils.ShowMessage(LogEventType.Information, "Open Database:", "'Foley' is now activated.");
+                Utils.ShowMessage(LogEventType.Warning, "Database Sharing:", "This is NOT on by default in the Trial.");
+                Dispatcher.UIThread.RunJobs();
+                Assert.Equal(2, Utils.MainInfoBar.Children.OfType<BHInfoBar>().Count(b => b.IsEffectivelyVisible));
+
+                Click(_window.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "btnLANServer"));
+                Assert.Equal(LicenseWindowViewModel.TAB_LANSERVER, licence.SelectedTabIndex);
+            }
+            finally
+            {
+                (licence.SelectedTabIndex, licence.IsVisibleTrialTab) = (tab, trial);
+            }
+        }
+
+        [AvaloniaFact]
+        public void Share_refusal_shows_its_action_button_which_opens_the_licence_page()
+        {
+            string dir = Directory.CreateTempSubdirectory("appui-share-").FullName;
+            string path = Environment.GetEnvironmentVariable("PATH");
+            try
+            {
+                string record = MainCommandTests.RecordingOpener(dir);
+                var database = Item(_window.GetVisualDescendants().OfType<NativeMenuBar>().Single(), "Database");
+                Click(database);
+                Click(Item(database, "Share Database with Team"));
+                Dispatcher.UIThread.RunJobs();
+                var refusal = Utils.MainInfoBar.Children.OfType<BHInfoBar>().Single(b => b.Title == "Database Server License NOT Found:");
+                var action = Assert.IsType<Button>(refusal.ActionButton);
+                Assert.Equal("Get Database Server License", action.Content);
+
+                Click(action);
+                LibraryTreeTests.Until(() => File.Exists(record));
+                Assert.Equal(new[] { "https://vendor.example/kb/database-sharing-and-sync/" }, File.ReadAllLines(record));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(dir, true);
             }
         }
     }

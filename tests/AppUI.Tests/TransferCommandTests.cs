@@ -33,7 +33,7 @@ namespace AppUI.Tests
         /// its start-up on opening (the licence check and the timers): the test app starts behind the licence check.
         /// The message handlers it sets are put back.
         /// </summary>
-        private sealed class StartedMainWindow : elvezo.Views.MainWindow
+        internal sealed class StartedMainWindow : elvezo.Views.MainWindow
         {
             protected override void OnOpened(EventArgs e) { }
         }

@@ -167,6 +167,52 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void A_space_typed_in_the_taglist_rename_box_stays_in_the_new_name()
+        {
+            string folder = elvezo.Helper.Utils.GetTaglistFolder(), id = Guid.NewGuid().ToString("N")[..6], named = "Walla " + id;
+            File.Copy(Path.Combine(folder, "default.xml"), Path.Combine(folder, named + ".xml"));
+            TaglistViewModel.Instance.LoadTaglist(false);
+            Show();
+            _main.ShowTaglistPageCommand.Execute(null);
+            Dispatcher.UIThread.RunJobs();
+            try
+            {
+                // The taglist double-clicked in the list shows its rename box, which takes the focus.
+                var list = Shown<elvezo.Views.Documents.TaglistView>().FindControl<ListBox>("lstTaglists");
+                var row = list.GetVisualDescendants().OfType<Panel>().First(p => (p.DataContext as TagItemViewModel)?.Title == named && p.Children.OfType<TextBox>().Any());
+                var at = row.TranslatePoint(new Point(5, 5), _window).Value;
+                for (int i = 0; i < 2; i++)
+                {
+                    _window.MouseDown(at, MouseButton.Left);
+                    _window.MouseUp(at, MouseButton.Left);
+                }
+                Dispatcher.UIThread.RunJobs();
+                var box = row.Children.OfType<TextBox>().Single();
+                Assert.True(box.IsFocused);
+
+                // Typed as the platform types: a key's text goes to the box only when nothing took its key press.
+                KeyEventArgs pressed = null;
+                box.AddHandler(InputElement.KeyDownEvent, (_, e) => pressed = e, RoutingStrategies.Tunnel);
+                _window.KeyTextInput("V5");
+                _window.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
+                if (!pressed.Handled)
+                    _window.KeyTextInput(" ");
+                _window.KeyTextInput(id);
+                _window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+                Dispatcher.UIThread.RunJobs();
+                Assert.True(File.Exists(Path.Combine(folder, "V5 " + id + ".xml")));
+                Assert.False(File.Exists(Path.Combine(folder, named + ".xml")));
+            }
+            finally
+            {
+                _window.FocusManager?.ClearFocus();
+                foreach (var file in Directory.GetFiles(folder, "*" + id + ".xml"))
+                    File.Delete(file);
+                TaglistViewModel.Instance.LoadTaglist(false);
+            }
+        }
+
+        [AvaloniaFact]
         public async Task A_played_row_shows_a_shape_per_channel_in_its_lane_and_the_play_head()
         {
             await Played(await Picked("zwtdraw"));

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Avalonia.Controls;
-using Avalonia.Layout;
 using Avalonia.Threading;
 using elvezo.Helper;
 using elvezo.Theme.UI.Controls;
@@ -18,9 +17,8 @@ public partial class MainWindow
 {
     private void SetMessageHandlers()
     {
-        globalInfoBarPanel = new StackPanel { VerticalAlignment = VerticalAlignment.Top, Margin = new Avalonia.Thickness(8, 40, 8, 0), Spacing = 4 };
-        if (Content is Panel root)
-            root.Children.Add(globalInfoBarPanel);
+        // The bars stand in the window's layout above its content, so none covers a control; each stays until closed.
+        globalInfoBarPanel = this.FindControl<StackPanel>("InfoBarPanel");
         Utils.MainInfoBar = globalInfoBarPanel;
         Utils.OnShowMessage = m =>
         {
@@ -76,6 +74,12 @@ public partial class MainWindow
                 _ => MessageType.Informational,
             },
         };
+        if (!string.IsNullOrEmpty(m.ActionText) && m.Action != null)
+        {
+            var action = new Button { Content = m.ActionText };
+            action.Click += (_, _) => m.Action();
+            bar.ActionButton = action;
+        }
         globalInfoBarPanel.Children.Add(bar);
         if (m.DurationMsec > 0)
             DispatcherTimer.RunOnce(() => globalInfoBarPanel.Children.Remove(bar), TimeSpan.FromMilliseconds(m.DurationMsec));

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -7,6 +9,9 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
 using FluentAvalonia.Core;
+using elvezo.MenuBinding;
+using elvezo.Model.Menu;
+using ReactiveUI;
 namespace elvezo.Views;
 
 public partial class MainWindow : Window
@@ -124,12 +129,67 @@ public partial class MainWindow : Window
         }
     }
 
+    private readonly List<KeyBinding> _menuKeys = new();
+    private IDisposable _menuItemsWatch;
+
+    /// <summary>
+    /// The key-binding service's property for each gesture text as the service starts (a new service holds its first
+    /// texts; the app's stays the one in use), so a menu item's gesture is followed where the service turns it off.
+    /// </summary>
+    private static readonly Lazy<Dictionary<string, string>> ServiceKeys = new(() =>
+    {
+        var inUse = KeyBindingService.Instance;
+        var first = new KeyBindingService();
+        KeyBindingService.Instance = inUse;
+        return typeof(KeyBindingService).GetProperties().Where(p => p.PropertyType == typeof(string))
+            .GroupBy(p => (string)p.GetValue(first) ?? "").ToDictionary(g => g.Key, g => g.First().Name);
+    });
+
+    /// <summary>
+    /// The main menu's keys: the menu bar only shows an item's gesture, so each item with one is joined to its command on
+    /// the window as the transport keys are, the gesture bound to the service's text ("None" while a text box has the
+    /// focus, so a key typed there stays the box's). A disabled item's key does nothing.
+    /// </summary>
+    private void JoinMenuKeys(IEnumerable<MenuItemModel> items)
+    {
+        foreach (var key in _menuKeys)
+            KeyBindings.Remove(key);
+        _menuKeys.Clear();
+        var pending = new Stack<MenuItemModel>(items ?? Enumerable.Empty<MenuItemModel>());
+        while (pending.Count > 0)
+        {
+            var item = pending.Pop();
+            foreach (var child in item.Children ?? Enumerable.Empty<MenuItemModel>())
+                pending.Push(child);
+            if (item is MenuItemSeparatorModel || string.IsNullOrEmpty(item.Gesture) || item.Gesture == "?")
+                continue;
+            var key = new KeyBinding();
+            key.Bind(KeyBinding.GestureProperty, ServiceKeys.Value.TryGetValue(item.Gesture, out var name)
+                ? new Avalonia.Data.Binding("DataContext.KeyBindingService." + name) { Source = this, Converter = new Converters.GestureConverter() }
+                : new Avalonia.Data.Binding(nameof(MenuItemModel.Gesture)) { Source = item, Converter = new Converters.GestureConverter() });
+            key.Bind(KeyBinding.CommandProperty, new Avalonia.Data.MultiBinding
+            {
+                Bindings = { new Avalonia.Data.Binding(nameof(MenuItemModel.Command)) { Source = item }, new Avalonia.Data.Binding(nameof(MenuItemModel.IsEnabled)) { Source = item } },
+                Converter = new Avalonia.Data.Converters.FuncMultiValueConverter<object, object>(v => v.Last() is true ? v.First() : null),
+            });
+            key.Bind(KeyBinding.CommandParameterProperty, new Avalonia.Data.Binding(nameof(MenuItemModel.CommandParameter)) { Source = item });
+            _menuKeys.Add(key);
+            KeyBindings.Add(key);
+        }
+    }
+
     protected override void OnDataContextChanged(EventArgs e)
     {
         base.OnDataContextChanged(e);
+        _menuItemsWatch?.Dispose();
+        JoinMenuKeys(null);
         // The view model reads the pointer's position (a press on the window) through the window.
         if (DataContext is ViewModels.MainWindowViewModel vm)
+        {
             vm.GetMousePosition = GetMousePosition;
+            // The menu is built again when the edition changes.
+            _menuItemsWatch = vm.WhenAnyValue(v => v.MenuItems).Subscribe(JoinMenuKeys);
+        }
     }
 
     private void MainWindow_Activated(object? sender, EventArgs e)
