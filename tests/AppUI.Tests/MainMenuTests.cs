@@ -185,13 +185,18 @@ namespace AppUI.Tests
             licence.SelectedTabIndex = LicenseWindowViewModel.TAB_WELCOME;
             try
             {
-                // Two messages the app shows, each staying until the user closes it.
-                Utils.ShowMessage(LogEventType.Information, "Open Database:", "'Foley' is now activated.");
-                Utils.ShowMessage(LogEventType.Warning, "Database Sharing:", "This is NOT on by default in the Trial.");
+                // Messages the app shows as catalogues are switched, each staying until the user closes it.
+                foreach (var name in new[] { "Foley", "Ambience", "Doors", "Weather", "Vehicles" })
+                    Utils.ShowMessage(LogEventType.Information, "Open Database:", "'" + name + "' is now activated.");
                 Dispatcher.UIThread.RunJobs();
-                Assert.Equal(2, Utils.MainInfoBar.Children.OfType<BHInfoBar>().Count(b => b.IsEffectivelyVisible));
+                var bars = Utils.MainInfoBar.Children.OfType<BHInfoBar>().ToList();
+                Assert.Equal(5, bars.Count(b => b.IsEffectivelyVisible));
 
-                Click(_window.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "btnLANServer"));
+                // None lies over the button, which takes its click.
+                var server = _window.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "btnLANServer");
+                Rect Placed(Visual v) => new(v.TranslatePoint(new Point(), _window).Value, v.Bounds.Size);
+                Assert.DoesNotContain(bars, b => Placed(b).Intersects(Placed(server)));
+                Click(server);
                 Assert.Equal(LicenseWindowViewModel.TAB_LANSERVER, licence.SelectedTabIndex);
             }
             finally

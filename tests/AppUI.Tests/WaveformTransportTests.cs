@@ -173,6 +173,8 @@ namespace AppUI.Tests
             File.Copy(Path.Combine(folder, "default.xml"), Path.Combine(folder, named + ".xml"));
             TaglistViewModel.Instance.LoadTaglist(false);
             Show();
+            var documents = MainLayoutTests.Dockables(_main.Layout).OfType<Dock.Model.Core.IDock>().First(d => d.VisibleDockables?.OfType<ResultsViewModel>().Any() == true);
+            var (shown, tab) = (documents.ActiveDockable, _main.TabState);
             _main.ShowTaglistPageCommand.Execute(null);
             Dispatcher.UIThread.RunJobs();
             try
@@ -192,7 +194,7 @@ namespace AppUI.Tests
 
                 // Typed as the platform types: a key's text goes to the box only when nothing took its key press.
                 KeyEventArgs pressed = null;
-                box.AddHandler(InputElement.KeyDownEvent, (_, e) => pressed = e, RoutingStrategies.Tunnel);
+                box.AddHandler(InputElement.KeyDownEvent, (_, e) => pressed = e, RoutingStrategies.Tunnel, true);
                 _window.KeyTextInput("V5");
                 _window.KeyPress(Key.Space, RawInputModifiers.None, PhysicalKey.Space, " ");
                 if (!pressed.Handled)
@@ -206,6 +208,7 @@ namespace AppUI.Tests
             finally
             {
                 _window.FocusManager?.ClearFocus();
+                (documents.ActiveDockable, _main.TabState) = (shown, tab);
                 foreach (var file in Directory.GetFiles(folder, "*" + id + ".xml"))
                     File.Delete(file);
                 TaglistViewModel.Instance.LoadTaglist(false);
