@@ -106,10 +106,14 @@ namespace AppUI.Tests
             }
         }
 
-        /// <summary>The menu bar of a main window set up as for this class's tests; disposing puts it all back.</summary>
+        /// <summary>
+        /// The menu bar of a main window set up as for this class's tests, the app's messages and dialogs left with the
+        /// caller's handlers; disposing puts it all back.
+        /// </summary>
         internal static IDisposable MenuBar(out NativeMenuBar bar)
         {
             var menu = new MainMenuTests();
+            (Utils.OnShowMessage, Utils.OnInputDialog, Utils.OnStatusText, Utils.MainInfoBar) = menu._handlers;
             bar = menu._window.GetVisualDescendants().OfType<NativeMenuBar>().Single();
             return menu;
         }
