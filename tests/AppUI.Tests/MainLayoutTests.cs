@@ -23,10 +23,10 @@ namespace AppUI.Tests
         }
 
         /// <summary>The main window's content on the app's main window view model, as the app shows it.</summary>
-        internal static (Window, MainView) ShowMainView()
+        internal static (Window, MainView) ShowMainView(double width = 1400, double height = 900)
         {
             var view = new MainView { DataContext = MainWindowViewModel.Instance };
-            var window = new Window { Width = 1400, Height = 900, Content = view };
+            var window = new Window { Width = width, Height = height, Content = view };
             window.Show();
             Dispatcher.UIThread.RunJobs();
             return (window, view);

@@ -24,9 +24,9 @@ namespace AppUI.Tests
     public class ResultsGridEditTests
     {
         /// <summary>The main view as the app shows it with the rows the search bar finds for <paramref name="word"/>.</summary>
-        private static async Task<(Window window, BHDataGrid grid)> Search(string word, int rows)
+        private static async Task<(Window window, BHDataGrid grid)> Search(string word, int rows, double width = 1400, double height = 900)
         {
-            var (window, view) = MainLayoutTests.ShowMainView();
+            var (window, view) = MainLayoutTests.ShowMainView(width, height);
             var grid = view.GetVisualDescendants().OfType<BHDataGrid>().Single(g => g.Name == "dataGridResults");
             SearchBarViewModel.Instance.SearchWord = word;
             SearchBarViewModel.Instance.SearchCommand.Execute(null);
@@ -227,6 +227,84 @@ namespace AppUI.Tests
             {
                 main.Version = version;
                 elvezoOptions.Instance.MetadataUCSOption.IsEditDatabaseOnly = databaseOnly;
+                CleanUp(window, dir);
+            }
+        }
+
+        [AvaloniaFact]
+        public async Task Keywords_ticked_in_the_details_fields_panel_get_an_editable_details_row()
+        {
+            string dir = await SearchResultsTests.AddSounds(("zkey.wav", "Zkey", "ZKEY"));
+            var db = ((App)Application.Current).GetDBProvider();
+            var sound = (await db.OnGetAllRecords()).Single(s => s.filename == "zkey.wav");
+            sound.keywords = "knock wood";
+            await db.OnUpdateSound(sound);
+            var details = DetailsViewModel.Instance;
+            var options = elvezoOptions.Instance;
+            bool userDefined = options.DetailsPanelOption.IsUserDefinedDisplay;
+            var keywords = details.FieldItems.Single(f => f.Name == "keywords");
+            bool keywordsShown = keywords.IsVisible;
+            using var edition = TreeCellTests.Edition(VersionControl.Ultra);
+            options.DetailsPanelOption.IsUserDefinedDisplay = false;
+            keywords.IsSkipRefresh = false;
+            keywords.IsVisible = false;
+            keywords.IsSkipRefresh = true;
+            var (window, grid) = await Search("zkey", 1, 1280, 770);
+            try
+            {
+                // The details settings: the user-defined display switched on, then its fields button, inside the settings.
+                var view = grid.FindAncestorOfType<elvezo.Views.MainView>().GetVisualDescendants().OfType<elvezo.Views.Tools.DetailsView>().Single();
+                Click(window, view.FindControl<Button>("btnMoreOption"));
+                var settings = (Control)view.FindControl<Popup>("popupMoreOptions").Child;
+                Click(window, settings.GetVisualDescendants().OfType<ToggleSwitch>().Single(t => Equals(t.OnContent, "User Defined Display")));
+                Assert.True(details.IsUserDefinedDisplay);
+                Click(window, view.FindControl<Button>("btnFieldsPanel"));
+                var fields = view.FindControl<Popup>("popupFieldsPanel");
+                Assert.True(fields.IsOpen);
+
+                // Keywords, which the results grid has no column for, ticked there: the details show its editable row.
+                Click(window, ((Control)fields.Child).GetVisualDescendants().OfType<CheckBox>().Single(c => Equals(c.Content, "keywords")));
+                Dispatcher.UIThread.RunJobs();
+                var row = view.FindControl<BHDataGrid>("dataGridDetails").GetVisibleRows().Select(r => r.DataContext).OfType<elvezo.Models.Tools.DetailPanelModel>().Single(d => d.field == "keywords");
+                Assert.Equal("knock wood", row.value);
+                Assert.True(row.isEditable);
+            }
+            finally
+            {
+                keywords.IsVisible = keywordsShown;
+                details.IsVisibleFieldsPanel = false;
+                details.IsVisibleMoreOptionPanel = false;
+                options.DetailsPanelOption.IsUserDefinedDisplay = userDefined;
+                CleanUp(window, dir);
+            }
+        }
+
+        [AvaloniaFact]
+        public async Task Pitch_slider_dragged_by_hand_at_the_default_window_size_stops_between_its_ends()
+        {
+            string dir = await SearchResultsTests.AddSounds(("zpitch.wav", "Zpitch", "ZPITCH"));
+            var pitch = PitchSliderViewModel.Instance;
+            var was = pitch.sliderPitch;
+            var (window, grid) = await Search("zpitch", 1, 1280, 770);
+            try
+            {
+                // The selected row lets the slider be set; its thumb is dragged 40 px to the right.
+                Assert.True(pitch.IsPitchSliderEnabled);
+                var slider = grid.FindAncestorOfType<elvezo.Views.MainView>().GetVisualDescendants().OfType<Slider>().Single(s => s.Name == "sliderPitch");
+                var thumb = slider.GetVisualDescendants().OfType<Thumb>().Single();
+                var from = thumb.TranslatePoint(new Point(thumb.Bounds.Width / 2, thumb.Bounds.Height / 2), window).Value;
+                double before = slider.Value;
+                window.MouseDown(from, MouseButton.Left);
+                window.MouseMove(from + new Point(20, 0), RawInputModifiers.LeftMouseButton);
+                window.MouseMove(from + new Point(40, 0), RawInputModifiers.LeftMouseButton);
+                window.MouseUp(from + new Point(40, 0), MouseButton.Left);
+                Dispatcher.UIThread.RunJobs();
+                Assert.True(slider.Value > before);
+                Assert.True(slider.Value < slider.Maximum);
+            }
+            finally
+            {
+                pitch.sliderPitch = was;
                 CleanUp(window, dir);
             }
         }

@@ -1,12 +1,16 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using elvezo.Database.Domain.Entities;
 using elvezo.Services;
 using elvezo.ViewModels;
 using elvezo.WPFSoundVisualizationLib;
 using elvezo.ViewModels.Tools;
+using elvezo.Views.Tools;
 using Un4seen.Bass;
 
 namespace AppUI.Tests
@@ -126,6 +130,43 @@ namespace AppUI.Tests
                 player.ZeroStreams();
                 window.Close();
                 (main.TabState, main.bSearched, main.SelectedSounds) = (tab, searched, selected);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [AvaloniaFact]
+        public async Task Info_strip_meters_show_the_left_and_right_levels_while_a_sound_plays()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appui-meters-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var player = SoundPlayer.Instance;
+            var strip = new InfoStripView();
+            var window = new Window { Width = 1400, Height = 60, Content = strip };
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            var left = strip.FindControl<ProgressBar>("meterLeft");
+            var right = strip.FindControl<ProgressBar>("meterRight");
+            try
+            {
+                // Stereo: a loud tone on the left, a quiet one on the right.
+                string path = Path.Combine(dir, "levels.wav");
+                WaveformEditTests.WriteWav(path, Enumerable.Range(0, 44100 * 3).SelectMany(i => new[] { (short)(Math.Sin(i * 0.05) * 24000), (short)(Math.Sin(i * 0.05) * 4000) }).ToArray(), 44100, 2);
+                player.Play(path);
+                await SearchResultsTests.Until(() => left.Value > 0.5);
+                Assert.InRange(left.Value, 0.5, 1);
+                Assert.InRange(right.Value, 0.05, 0.2);
+
+                // Stopped, they fall back to nothing.
+                player.Stop();
+                await SearchResultsTests.Until(() => left.Value == 0);
+                Assert.Equal(0, left.Value);
+                Assert.Equal(0, right.Value);
+            }
+            finally
+            {
+                player.Stop();
+                player.ZeroStreams();
+                window.Close();
                 Directory.Delete(dir, true);
             }
         }

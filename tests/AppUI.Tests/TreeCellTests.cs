@@ -83,7 +83,7 @@ namespace AppUI.Tests
         internal static void Pick(MenuFlyout menu, string text)
         {
             Until(() => menu.IsOpen);
-            var item = menu.Items.OfType<MenuFlyoutItem>().Single(i => i.Text == text && i.IsVisible);
+            var item = (menu.ItemsSource ?? menu.Items).OfType<MenuFlyoutItem>().Single(i => i.Text == text && i.IsVisible);
             item.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             menu.Hide();
             Dispatcher.UIThread.RunJobs();

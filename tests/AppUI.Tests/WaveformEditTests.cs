@@ -7,6 +7,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using elvezo;
 using elvezo.Model.Enum;
 using elvezo.ViewModels;
@@ -382,6 +383,80 @@ namespace AppUI.Tests
                 options.IsAutoWrite = autoWrite;
                 panel.MarkerItems.Clear();
                 Settle();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [AvaloniaFact]
+        public void Marker_and_region_buttons_of_the_markers_tab_take_their_clicks_at_the_default_window_size()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var panel = MarkersViewModel.Instance;
+            var names = new System.Collections.Generic.Queue<string>(new[] { "Knock", "Span" });
+            elvezo.Helper.Utils.OnInputDialog = (_, _, _, _, _) => System.Threading.Tasks.Task.FromResult(names.Dequeue());
+            // The main window's default size (1280 x 800) less its menu bar.
+            var (window, view) = MainLayoutTests.ShowMainView(1280, 770);
+            try
+            {
+                Load(dir, "knock.wav", Ramp(Rate * 2));
+                var tab = view.GetVisualDescendants().OfType<Dock.Avalonia.Controls.ToolTabStripItem>().Single(t => (t.DataContext as Dock.Model.Core.IDockable)?.Id == "Marker");
+                TreeCellTests.Click(window, tab);
+                var markers = view.GetVisualDescendants().OfType<elvezo.Views.Tools.MarkersView>().Single();
+                var buttons = markers.GetVisualDescendants().OfType<Button>().ToList();
+
+                // The Marker button adds a cue at the play head; the Region button a region over the selection.
+                TreeCellTests.Click(window, buttons.Single(b => b.Command == panel.AddCue));
+                Drag(RawInputModifiers.Shift);
+                TreeCellTests.Click(window, buttons.Single(b => b.Command == panel.AddRegion));
+                Assert.Equal(new[] { "Knock", "Span" }, panel.MarkerItems.Select(m => m.name).OrderBy(n => n));
+            }
+            finally
+            {
+                elvezo.Helper.Utils.OnInputDialog = null;
+                panel.MarkerItems.Clear();
+                window.Close();
+                Settle();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [AvaloniaFact]
+        public void Waveform_menu_trims_to_the_selection_and_its_overwrite_item_writes_the_edit_over_the_file()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            using var edition = TreeCellTests.Edition(VersionControl.Advanced);
+            var wave = WaveformViewModel.Instance;
+            bool editItems = wave.TrimToSelectionMenu.IsVisible;
+            try
+            {
+                // The edit items of the menu, shown as the edition switch shows them for an edition that edits.
+                wave.IsMnuEditVisible = true;
+                var sound = Load(dir, "over.wav", Ramp(Rate * 2));
+                elvezo.ViewModels.Documents.ResultsViewModel.Instance.SelectedSounds = new() { sound };
+                var grd = elvezo.Views.Tools.WaveformView.Instance.FindControl<Control>("grdWaveform");
+                var menu = (MenuFlyout)grd.ContextFlyout;
+                Drag(RawInputModifiers.Shift);
+                TreeCellTests.Click(_waveWindow, grd, MouseButton.Right);
+                TreeCellTests.Pick(menu, "Trim to Selection");
+                var (_, trimmed) = ReadWav(MainWindowViewModel.Instance.sFileWithoutRegionName);
+
+                // The right-click menu's overwrite item puts the trimmed sound in place of the file.
+                TreeCellTests.Click(_waveWindow, grd, MouseButton.Right);
+                TreeCellTests.Pick(menu, "Overwrite Edited File");
+                var (channels, written) = ReadWav(sound.sFullPath);
+                Assert.Equal(2, channels);
+                Assert.InRange(written.Length, Rate / 2 * 2 - 800, Rate / 2 * 2 + 80);
+                Assert.Equal(trimmed, written);
+            }
+            finally
+            {
+                wave.IsMnuEditVisible = editItems;
+                elvezo.ViewModels.Documents.ResultsViewModel.Instance.SelectedSounds = new();
+                Settle();
+                if (File.Exists(MainWindowViewModel.Instance.sFileWithoutRegionName))
+                    File.Delete(MainWindowViewModel.Instance.sFileWithoutRegionName);
                 Directory.Delete(dir, true);
             }
         }

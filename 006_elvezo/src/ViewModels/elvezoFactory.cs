@@ -633,10 +633,13 @@ namespace elvezo.ViewModels
                 CanDrag = false
             };
 
+            // The command bar stands on its own row above the pitch slider, so the slider has the
+            // width of the results column to be set by hand.
             _CommandBar = new CommandBarViewModel
             {
                 Id = "CommandBar",
                 Title = "CommandBar",
+                Dock = DockMode.Top,
                 CanClose = false,
                 CanPin = false,
                 CanFloat = false,

@@ -504,9 +504,13 @@ namespace elvezo.ViewModels.Documents
             string filepath = soundItem.GetFullPath();
 
             List<DetailPanelModel> columnData = new List<DetailPanelModel> { };
-            foreach (ResultsListHeaderOptionViewModel optionItem in FieldItems)
+            // The rows are the results grid's columns, then the fields the Details panel lists
+            // that have no column there (keywords), so each field ticked in its fields panel has
+            // a row.
+            List<string> fields = FieldItems.Select(x => x.Name).ToList();
+            fields.AddRange(DetailsViewModel.Instance.FieldItems.Select(x => x.Name).Where(x => !fields.Contains(x)));
+            foreach (string field in fields)
             {
-                string field = optionItem.Name;
                 // "path" is shown only on macOS and "folder" only on other platforms.
                 if (!Utils.IsMacOS() && field == "path") continue;
                 if (Utils.IsMacOS() && field == "folder") continue;

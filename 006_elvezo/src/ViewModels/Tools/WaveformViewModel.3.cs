@@ -89,6 +89,8 @@ namespace elvezo.ViewModels.Tools {
             // the other edit items.
             ExtraMenu = new MenuFlyoutItem() {
                 Text = TxtOverwriteBtn,
+                Command = SaveButtonsClick,
+                CommandParameter = 1,
                 HotKey = KeyGesture.Parse(KeyBindingService.Instance.Ctrl_S),
                 IsEnabled = IsMnuOverwriteEditActive,
                 IsVisible = IsMnuEditVisible
@@ -96,6 +98,8 @@ namespace elvezo.ViewModels.Tools {
             ContextMenu.Add(ExtraMenu);
             SaveFileAsMenu = new MenuFlyoutItem() {
                 Text = "Save File As...",
+                Command = SaveButtonsClick,
+                CommandParameter = 2,
                 HotKey = KeyGesture.Parse(KeyBindingService.Instance.Ctrl_Shift_S),
                 IsVisible = IsMnuEditVisible,
             };
