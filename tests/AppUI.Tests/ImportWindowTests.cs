@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using elvezo;
 using elvezo.MenuBinding;
 using elvezo.Models;
@@ -78,6 +81,55 @@ namespace AppUI.Tests
             LibraryTreeTests.Until(() => !main.IsImporting && NodeTreeViewModel.Instance.Imports.Children.Any(i => i.Title == "Foley Hits"), 60);
             Assert.Equal("Punch.wav", App.GetDBProvider().OnGetAllRecords().Result.Single().filename);
             shown.Close();
+        }
+
+        [AvaloniaFact]
+        public void A_folder_added_to_the_existing_import_chosen_in_the_view_lands_in_that_import()
+        {
+            if (InfoStripViewModel.Instance == null)
+                MainLayoutTests.ShowMainView();
+            using var cat = new LibraryTreeTests.TreeCatalogue();
+            cat.Import("Doors", "Door slam.wav");
+            long rainId = cat.Import("Rain", "Rain light.wav");
+            NodeTreeViewModel.Instance.ReadImports();
+            LibraryTreeTests.Until(() => NodeTreeViewModel.Instance.Imports.Children.Count == 2);
+            string folder = Path.Combine(cat.Folder, "More rain");
+            LibraryTreeTests.WriteWav(Path.Combine(folder, "Rain heavy.wav"));
+            File.SetLastWriteTime(Path.Combine(folder, "Rain heavy.wav"), DateTime.Now.AddMinutes(-1));
+            var main = MainWindowViewModel.Instance;
+
+            using var picking = new ManageDatabaseTests.PickingMainWindow();
+            var view = new elvezo.Views.Tools.ImportView();
+            var shown = new Window { Width = 800, Height = 600, Content = view };
+            shown.Show();
+            try
+            {
+                MainMenuService.Instance.Database_Import_Files.Command.Execute(null);
+                Dispatcher.UIThread.RunJobs();
+                TreeCellTests.Click(shown, view.GetVisualDescendants().OfType<RadioButton>().Single(b => (string)b.Content == "Add to existing import"));
+
+                // The import list shows the tree's imports by title; Rain (not the first) is chosen from it.
+                var imports = view.FindControl<ComboBox>("cmbImportItems");
+                TreeCellTests.Click(shown, imports);
+                LibraryTreeTests.Until(() => imports.IsDropDownOpen);
+                ComboBoxItem rain = null;
+                LibraryTreeTests.Until(() => (rain = shown.GetVisualDescendants().OfType<ComboBoxItem>()
+                    .FirstOrDefault(i => i.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Rain"))) != null);
+                TreeCellTests.Click(shown, rain);
+
+                picking.Picked.Enqueue(folder);
+                TreeCellTests.Click(shown, view.GetVisualDescendants().OfType<Button>().Single(b => b.Command == ImportWindowViewModel.Instance.SelectFolderCommand));
+                LibraryTreeTests.Until(() => ImportWindowViewModel.Instance.ImportPath == folder && ImportWindowViewModel.Instance.btnSelect);
+                TreeCellTests.Click(shown, view.GetVisualDescendants().OfType<Button>().Single(b => b.Command == ImportWindowViewModel.Instance.ImportCommand));
+
+                LibraryTreeTests.Until(() => !main.IsImporting && (long)cat.Scalar(
+                    "SELECT count(*) FROM imports_sound i JOIN sound s ON s.id = i.idSound WHERE s.filename = 'Rain heavy.wav'") > 0, 60);
+                Assert.Equal(rainId, cat.Scalar("SELECT i.idImport FROM imports_sound i JOIN sound s ON s.id = i.idSound WHERE s.filename = 'Rain heavy.wav'"));
+            }
+            finally
+            {
+                shown.Close();
+            }
         }
     }
 }

@@ -140,6 +140,37 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Library_tree_page_shows_the_stored_node_switches_after_a_restart()
+        {
+            static ToggleSwitch Imports(Window window) =>
+                ((Control)window.Content).GetVisualDescendants().OfType<ToggleSwitch>().Single(t => (string)t.OnContent == "Imports");
+            var window = Show(new NodeTreeOptionView());
+            try
+            {
+                // Imports switched off on the page: the tree hides it and leaving the options writes it.
+                Assert.True(Imports(window).IsChecked);
+                TreeCellTests.Click(window, Imports(window));
+                Assert.False(elvezo.ViewModels.Tools.NodeTreeViewModel.Instance.IsImports);
+                LeaveOptions();
+                Assert.False(Reread().NodeTreeOption.IsImports);
+                window.Close();
+
+                // Started again (a new tree settings model, as the tree makes on start), the page shows it off.
+                new elvezo.Models.NodeTree.NodeTreeSettingsModel();
+                window = Show(new NodeTreeOptionView());
+                Assert.False(Imports(window).IsChecked);
+                TreeCellTests.Click(window, Imports(window));
+                Assert.True(elvezo.ViewModels.Tools.NodeTreeViewModel.Instance.IsImports);
+            }
+            finally
+            {
+                window.Close();
+                elvezo.ViewModels.Tools.NodeTreeViewModel.Instance.IsImports = true;
+                elvezoOptions.Instance.SaveNodeTreeOption();
+            }
+        }
+
+        [AvaloniaFact]
         public void Thesaurus_file_is_imported_and_user_entries_are_added_and_removed()
         {
             string file = Path.Combine(Path.GetTempPath(), "appui-thesaurus-" + Guid.NewGuid().ToString("N") + ".xml");

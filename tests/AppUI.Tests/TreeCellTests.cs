@@ -174,7 +174,8 @@ namespace AppUI.Tests
                 box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
                 Until(() => (long)cat.Scalar("SELECT count(*) FROM groups") == 1);
 
-                // The colour button opens the picker; the colour picked is stored with the group.
+                // The colour button opens the picker; the colour clicked in its palette tab is stored with the group and
+                // shown on the button.
                 var cell = Cell(main, group);
                 var picker = cell.GetVisualDescendants().OfType<elvezo.Theme.UI.Controls.BHColorPickerButton>().Single();
                 ColorView colours = null;
@@ -183,8 +184,14 @@ namespace AppUI.Tests
                     Click(window, picker);
                     Until(() => colours != null);
                 }
-                colours.Color = Avalonia.Media.Color.FromArgb(255, 0x12, 0x34, 0x56);
-                Until(() => (long)cat.Scalar("SELECT Color FROM groups") == unchecked((int)0xFF123456u));
+                Until(() => colours.GetVisualDescendants().OfType<TabItem>().Count() == 3);
+                Click(window, colours.GetVisualDescendants().OfType<TabItem>().ElementAt(1));
+                ListBoxItem swatch = null;
+                Until(() => (swatch = colours.GetVisualDescendants().OfType<ListBoxItem>().FirstOrDefault(i => i.IsEffectivelyVisible && i.DataContext is Avalonia.Media.Color c && c != picker.Color)) != null);
+                var chosen = (Avalonia.Media.Color)swatch.DataContext;
+                Click(window, swatch);
+                Until(() => (long)cat.Scalar("SELECT Color FROM groups") == unchecked((int)chosen.ToUInt32()));
+                Assert.Equal(chosen, ((Avalonia.Media.ISolidColorBrush)((Border)picker.Content).Background).Color);
 
                 // The remove button (shown while the pointer is over the row), confirmed, removes the group.
                 // The picker put away.

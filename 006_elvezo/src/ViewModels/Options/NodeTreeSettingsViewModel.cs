@@ -1,3 +1,4 @@
+using elvezo.Models;
 using elvezo.Models.NodeTree;
 using elvezo.ViewModels.Tools;
 using ReactiveUI;
@@ -236,22 +237,22 @@ namespace elvezo.ViewModels.Options
         #region Private Members
 
         /// <summary>
-        /// These backing fields read NodeTreeSettingsModel.Instance when the object is constructed,
-        /// before the constructor body runs. The settings model must therefore be loaded before
-        /// this page is created.
+        /// These backing fields are read when the object is constructed, before the constructor
+        /// body runs: the node flags from the stored tree options (what the tree shows and
+        /// NodeTree.settings holds), the count indexes from NodeTreeSettingsModel.Instance.
         /// </summary>
-        private bool _IsCollection = NodeTreeSettingsModel.Instance.IsCollection;
-        private bool _IsGroups = NodeTreeSettingsModel.Instance.IsGroups;
-        private bool _IsImports = NodeTreeSettingsModel.Instance.IsImports;
-        private bool _IsCategories = NodeTreeSettingsModel.Instance.IsCategories;
-        private bool _IsCloudPacks = NodeTreeSettingsModel.Instance.IsCloudPacks;
-        private bool _IsFavorites = NodeTreeSettingsModel.Instance.IsFavorites;
-        private bool _IsRecents = NodeTreeSettingsModel.Instance.IsRecents;
-        private bool _IsPaths = NodeTreeSettingsModel.Instance.IsPaths;
-        private bool _IsHistory = NodeTreeSettingsModel.Instance.IsHistory;
-        private bool _IsXfers = NodeTreeSettingsModel.Instance.IsXfers;
-        private bool _IsWwise = NodeTreeSettingsModel.Instance.IsWwise;
-        private bool _IsModules = NodeTreeSettingsModel.Instance.IsModules;
+        private bool _IsCollection = elvezoOptions.Instance.NodeTreeOption.IsCollection;
+        private bool _IsGroups = elvezoOptions.Instance.NodeTreeOption.IsGroups;
+        private bool _IsImports = elvezoOptions.Instance.NodeTreeOption.IsImports;
+        private bool _IsCategories = elvezoOptions.Instance.NodeTreeOption.IsUCSCategories;
+        private bool _IsCloudPacks = elvezoOptions.Instance.NodeTreeOption.IsCloudPacks;
+        private bool _IsFavorites = elvezoOptions.Instance.NodeTreeOption.IsFavorites;
+        private bool _IsRecents = elvezoOptions.Instance.NodeTreeOption.IsRecents;
+        private bool _IsPaths = elvezoOptions.Instance.NodeTreeOption.IsPaths;
+        private bool _IsHistory = elvezoOptions.Instance.NodeTreeOption.IsHistory;
+        private bool _IsXfers = elvezoOptions.Instance.NodeTreeOption.IsXfers;
+        private bool _IsWwise = elvezoOptions.Instance.NodeTreeOption.IsWwise;
+        private bool _IsModules = elvezoOptions.Instance.NodeTreeOption.IsModules;
 
         private int _RecentsMaxCountIdx = NodeTreeSettingsModel.Instance.RecentsMaxCountIdx;
         private int _PathsMaxCountIdx = NodeTreeSettingsModel.Instance.PathsMaxCountIdx;

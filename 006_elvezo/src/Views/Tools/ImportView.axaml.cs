@@ -22,14 +22,8 @@ public partial class ImportView : GlobalUserControl
    }
     public void FocusImportName()
     {
-        // Selects entire text and sets focus for the first field
+        // Selects entire text and sets focus for the name field
         txtImportName.SelectAll();
         txtImportName.Focus();
-
-        // Selects entire text and sets focus for the second field
-        txtImportName2.SelectAll();
-        // Focus ends on the second field because it is focused last, but both fields keep their
-        // full-text selection.
-        txtImportName2.Focus();
     }
 }
