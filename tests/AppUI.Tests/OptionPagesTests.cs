@@ -67,12 +67,12 @@ namespace AppUI.Tests
 
             public IStorageProvider CreateProvider(TopLevel topLevel) => Create<IStorageProvider>(null);
 
-            /// <summary>Registers the factory windows take their storage provider from (the locator's setter is left out of Avalonia's reference assembly).</summary>
-            public static void Use(IStorageProviderFactory factory)
+            /// <summary>Registers the platform service (here the factory windows take their storage provider from; the locator's setter is left out of Avalonia's reference assembly).</summary>
+            public static void Use<T>(T service)
             {
                 var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable").GetValue(null);
-                var bind = locator.GetType().GetMethod("Bind").MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(locator, null);
-                bind.GetType().GetMethod("ToConstant").MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(bind, new object[] { factory });
+                var bind = locator.GetType().GetMethod("Bind").MakeGenericMethod(typeof(T)).Invoke(locator, null);
+                bind.GetType().GetMethod("ToConstant").MakeGenericMethod(typeof(T)).Invoke(bind, new object[] { service });
             }
 
             private static T Create<T>(string path) where T : class
@@ -177,7 +177,7 @@ namespace AppUI.Tests
             File.WriteAllText(file, "<Thesaurus><WL><v>rain</v><v>drizzle</v><v>shower</v></WL><WL><v>door</v><v>gate</v></WL></Thesaurus>");
             var before = elvezoOptions.Instance.ThesaurusOption;
             // The import asks for its file through the main window's picker.
-            Picker.Use(new Picker());
+            Picker.Use<IStorageProviderFactory>(new Picker());
             Picker.Next = file;
             // Only its storage provider is used: a main window object without its layout (building that would replace the tools the other tests use).
             elvezo.Views.MainWindow.Instance = (elvezo.Views.MainWindow)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(elvezo.Views.MainWindow));
@@ -207,7 +207,7 @@ namespace AppUI.Tests
             {
                 window.Close();
                 elvezo.Views.MainWindow.Instance = null;
-                Picker.Use(null);
+                Picker.Use<IStorageProviderFactory>(null);
                 elvezoOptions.Instance.ThesaurusOption = before;
                 elvezoOptions.Instance.Save(before);
                 File.Delete(file);

@@ -9,6 +9,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Input.Raw;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -210,6 +211,161 @@ namespace AppUI.Tests
             finally
             {
                 window.Close();
+            }
+        }
+
+        /// <summary>
+        /// An X display of the test's own (Xvfb) on which a key is held down as a keyboard holds it (XTEST), with the app's
+        /// global key hook started on it as the program starts it. Disposing releases the key, stops the hook and the display.
+        /// </summary>
+        private sealed class HeldKey : IDisposable
+        {
+            private readonly System.Diagnostics.Process _server;
+            private readonly IntPtr _display;
+            private readonly byte _key;
+            private readonly string _before = Environment.GetEnvironmentVariable("DISPLAY");
+            private static readonly Type Program = typeof(elvezo.App).Assembly.GetType("elvezo.Program");
+
+            public HeldKey(ulong keySym)
+            {
+                _server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp") { RedirectStandardOutput = true });
+                string display = ":" + _server.StandardOutput.ReadLine();
+                Environment.SetEnvironmentVariable("DISPLAY", display);
+                _display = XOpenDisplay(display);
+                _key = XKeysymToKeycode(_display, keySym);
+                Program.GetMethod("StartGlobalHook", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
+                XTestFakeKeyEvent(_display, _key, true, 0);
+                XFlush(_display);
+            }
+
+            public void Dispose()
+            {
+                XTestFakeKeyEvent(_display, _key, false, 0);
+                XFlush(_display);
+                System.Threading.Thread.Sleep(100);
+                Program.GetMethod("StopGlobalHook", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
+                XCloseDisplay(_display);
+                Environment.SetEnvironmentVariable("DISPLAY", _before);
+                _server.Kill();
+                _server.WaitForExit();
+            }
+
+            [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+            private static extern IntPtr XOpenDisplay(string name);
+            [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+            private static extern int XCloseDisplay(IntPtr display);
+            [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+            private static extern int XFlush(IntPtr display);
+            [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+            private static extern byte XKeysymToKeycode(IntPtr display, ulong keySym);
+            [System.Runtime.InteropServices.DllImport("libXtst.so.6")]
+            private static extern int XTestFakeKeyEvent(IntPtr display, uint keyCode, bool isPress, ulong delay);
+        }
+
+        /// <summary>
+        /// The platform's drag (Avalonia lets no test class implement it, so it answers through a proxy): the drag the app
+        /// starts is dropped on the target control, as the user lets go over it.
+        /// </summary>
+        public class DropOn : System.Reflection.DispatchProxy
+        {
+            internal Window Window;
+            internal Control Target;
+
+            protected override object Invoke(System.Reflection.MethodInfo method, object[] args)
+            {
+                var (window, at, effects) = (Window, Center(Window, Target), (DragDropEffects)args[2]);
+                var done = new System.Threading.Tasks.TaskCompletionSource<DragDropEffects>();
+                // The pointer reaches the target once the app's press and move have been handled.
+                Dispatcher.UIThread.Post(() =>
+                {
+                    foreach (var type in new[] { RawDragEventType.DragEnter, RawDragEventType.DragOver, RawDragEventType.Drop })
+                    {
+                        if (args[1] is IDataTransfer transfer)
+                            window.DragDrop(at, type, transfer, effects);
+                        else
+                            window.DragDrop(at, type, (IDataObject)args[1], effects);
+                    }
+                    done.SetResult(effects);
+                });
+                return done.Task;
+            }
+        }
+
+        [AvaloniaFact]
+        public void Holding_Alt_and_dragging_result_rows_onto_a_group_or_a_collection_folder_adds_them()
+        {
+            TransferCommandTests.MainWindowUp();
+            var tree = NodeTreeViewModel.Instance;
+            var results = ResultsViewModel.Instance;
+            using var edition = Edition(VersionControl.Temple);
+            using var cat = new TreeCatalogue();
+            cat.Import("Doors", "Knock.wav", "Slam.wav");
+            bool read = false;
+            tree.ReadGroups(() => read = true);
+            Until(() => read && tree.Groups.Children.Count == 0);
+            tree.Groups.AddCommand.Execute(null);
+            Until(() => tree.Groups.Children.Count == 1);
+            var group = (GroupItem)tree.Groups.Children.Single();
+            var collection = NewCollection(tree.Collections);
+            var folder = (CollectionFolderItem)collection.Children.Single();
+            // The Collections root shown in the tree (on top, so its rows are realized), as in the Temple edition's layout.
+            tree.CommonTreeViewModel.Insert(0, tree.Collections);
+            var (window, main) = MainLayoutTests.ShowMainView();
+            var source = System.Reflection.DispatchProxy.Create<Avalonia.Input.Platform.IPlatformDragSource, DropOn>();
+            var drop = (DropOn)(object)source;
+            drop.Window = window;
+            OptionPagesTests.Picker.Use(source);
+            try
+            {
+                // The catalogue's rows listed in the results (a search groups the test's silent mono files as split parts).
+                results.SoundTable.Clear();
+                foreach (var row in SelectAll(cat))
+                    results.SoundTable.Add(row);
+                results.bPreventPlay = true;
+                results.SelectAllRecords();
+                Until(() => results.SelectedSounds.Count == 2);
+                var grid = main.GetVisualDescendants().OfType<Avalonia.Controls.BHDataGrid>().Single(g => g.Name == "dataGridResults");
+
+                // Alt held on the display: the hook tells the app, and a drag of the selected rows carries their ids.
+                using (new HeldKey(0xFFE9))
+                {
+                    Until(() => elvezo.Helper.Utils.IsAltKeyDown());
+                    tree.Groups.Expand();
+                    collection.Expand();
+                    foreach (var target in new object[] { group, folder })
+                    {
+                        var title = target is GroupItem g ? g.Title : folder.Title;
+                        // A new node's name opens for editing: Enter keeps it.
+                        if (Row(main, target)?.GetVisualDescendants().OfType<TextBox>().FirstOrDefault() is { } box)
+                            box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+                        TextBlock name = null;
+                        Until(() => (name = Cell(main, target).GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == title && t.IsEffectivelyVisible)) != null);
+                        drop.Target = name;
+                        var file = grid.GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == results.SoundTable[0].filename);
+                        var at = file.TranslatePoint(new Point(2, file.Bounds.Height / 2), window).Value;
+                        window.MouseMove(at);
+                        window.MouseDown(at, MouseButton.Left);
+                        window.MouseMove(at + new Point(40, 0));
+                        window.MouseMove(at + new Point(100, 0));
+                        window.MouseUp(at + new Point(100, 0), MouseButton.Left);
+                        Dispatcher.UIThread.RunJobs();
+                    }
+                    Until(() => (long)cat.Scalar("SELECT count(*) FROM groups_sound") == 2 && folder.Children.Count == 2);
+                }
+                Assert.Equal(new[] { "Knock.wav", "Slam.wav" }, folder.Children.Select(f => f.Title).OrderBy(t => t));
+            }
+            finally
+            {
+                OptionPagesTests.Picker.Use<Avalonia.Input.Platform.IPlatformDragSource>(null);
+                results.bPreventPlay = false;
+                results.SelectedSounds = new();
+                window.Close();
+                tree.CommonTreeViewModel.Remove(tree.Collections);
+                using (Answer(yes: true))
+                {
+                    collection.RemoveRootCommand.Execute(null);
+                    Until(() => !tree.Collections.Children.Contains(collection));
+                }
             }
         }
 

@@ -1,8 +1,13 @@
 using System;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
+using elvezo.Helper;
 using elvezo.ViewModels.Documents;
 
 namespace elvezo.Views.Documents;
@@ -21,6 +26,19 @@ public partial class ResultsView : UserControl
         SetColumnTemplates(grid, "category", CreateCategoryText, CreateCategoryEditor);
         SetColumnTemplates(grid, "subcategory", CreateSubcategoryText, CreateSubcategoryEditor);
         SetColumnTemplates(grid, "library", BuildLibraryCell, BuildLibraryEditor);
+        // An Alt-press on a selected row starts a drag of the whole selection (its drop on a group or collection adds
+        // the rows): the grid keeps the selection instead of narrowing it to the pressed row, and once the cell has
+        // had the press the view model arms the drag (the grid handles a cell's press, so the grid-level press the
+        // view model listens to never comes).
+        bool AltPressOnSelection(PointerPressedEventArgs e) => Utils.IsAltKeyDown()
+            && e.GetCurrentPoint(grid).Properties.IsLeftButtonPressed
+            && (e.Source as Visual)?.FindAncestorOfType<DataGridRow>(true) is { } row && grid.SelectedItems.Contains(row.DataContext);
+        grid.AddHandler(PointerPressedEvent, (_, e) => e.Handled |= AltPressOnSelection(e), RoutingStrategies.Tunnel);
+        grid.AddHandler(PointerPressedEvent, (_, e) =>
+        {
+            if (AltPressOnSelection(e))
+                (DataContext as ResultsViewModel)?.dataGridResults_PointerPressed.Execute(e);
+        }, RoutingStrategies.Bubble, handledEventsToo: true);
         var fields = this.FindControl<ItemsControl>("listFields");
         fields.ItemsPanel = ColumnListItemsPanel;
         fields.ItemTemplate = ColumnListItemTemplate;

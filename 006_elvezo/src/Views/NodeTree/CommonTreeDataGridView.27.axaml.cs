@@ -66,6 +66,9 @@ namespace elvezo.Views.NodeTree
             var content = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
+                // Taken by the pointer across the whole row (between the title's letters too), so a drop
+                // there reaches this row's drop target rather than the row grid, which takes no drops.
+                Background = CollectionFolderTransparentBrush,
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Center
             };
