@@ -67,12 +67,12 @@ namespace AppUI.Tests
 
             public IStorageProvider CreateProvider(TopLevel topLevel) => Create<IStorageProvider>(null);
 
-            /// <summary>Registers the factory windows take their storage provider from (the locator's setter is left out of Avalonia's reference assembly).</summary>
-            public static void Use(IStorageProviderFactory factory)
+            /// <summary>Registers the platform service (here the factory windows take their storage provider from; the locator's setter is left out of Avalonia's reference assembly).</summary>
+            public static void Use<T>(T service)
             {
                 var locator = typeof(AvaloniaLocator).GetProperty("CurrentMutable").GetValue(null);
-                var bind = locator.GetType().GetMethod("Bind").MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(locator, null);
-                bind.GetType().GetMethod("ToConstant").MakeGenericMethod(typeof(IStorageProviderFactory)).Invoke(bind, new object[] { factory });
+                var bind = locator.GetType().GetMethod("Bind").MakeGenericMethod(typeof(T)).Invoke(locator, null);
+                bind.GetType().GetMethod("ToConstant").MakeGenericMethod(typeof(T)).Invoke(bind, new object[] { service });
             }
 
             private static T Create<T>(string path) where T : class
@@ -140,13 +140,44 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Library_tree_page_shows_the_stored_node_switches_after_a_restart()
+        {
+            static ToggleSwitch Imports(Window window) =>
+                ((Control)window.Content).GetVisualDescendants().OfType<ToggleSwitch>().Single(t => (string)t.OnContent == "Imports");
+            var window = Show(new NodeTreeOptionView());
+            try
+            {
+                // Imports switched off on the page: the tree hides it and leaving the options writes it.
+                Assert.True(Imports(window).IsChecked);
+                TreeCellTests.Click(window, Imports(window));
+                Assert.False(elvezo.ViewModels.Tools.NodeTreeViewModel.Instance.IsImports);
+                LeaveOptions();
+                Assert.False(Reread().NodeTreeOption.IsImports);
+                window.Close();
+
+                // Started again (a new tree settings model, as the tree makes on start), the page shows it off.
+                new elvezo.Models.NodeTree.NodeTreeSettingsModel();
+                window = Show(new NodeTreeOptionView());
+                Assert.False(Imports(window).IsChecked);
+                TreeCellTests.Click(window, Imports(window));
+                Assert.True(elvezo.ViewModels.Tools.NodeTreeViewModel.Instance.IsImports);
+            }
+            finally
+            {
+                window.Close();
+                elvezo.ViewModels.Tools.NodeTreeViewModel.Instance.IsImports = true;
+                elvezoOptions.Instance.SaveNodeTreeOption();
+            }
+        }
+
+        [AvaloniaFact]
         public void Thesaurus_file_is_imported_and_user_entries_are_added_and_removed()
         {
             string file = Path.Combine(Path.GetTempPath(), "appui-thesaurus-" + Guid.NewGuid().ToString("N") + ".xml");
             File.WriteAllText(file, "<Thesaurus><WL><v>rain</v><v>drizzle</v><v>shower</v></WL><WL><v>door</v><v>gate</v></WL></Thesaurus>");
             var before = elvezoOptions.Instance.ThesaurusOption;
             // The import asks for its file through the main window's picker.
-            Picker.Use(new Picker());
+            Picker.Use<IStorageProviderFactory>(new Picker());
             Picker.Next = file;
             // Only its storage provider is used: a main window object without its layout (building that would replace the tools the other tests use).
             elvezo.Views.MainWindow.Instance = (elvezo.Views.MainWindow)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(elvezo.Views.MainWindow));
@@ -176,7 +207,7 @@ namespace AppUI.Tests
             {
                 window.Close();
                 elvezo.Views.MainWindow.Instance = null;
-                Picker.Use(null);
+                Picker.Use<IStorageProviderFactory>(null);
                 elvezoOptions.Instance.ThesaurusOption = before;
                 elvezoOptions.Instance.Save(before);
                 File.Delete(file);
