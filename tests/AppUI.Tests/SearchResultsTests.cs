@@ -217,9 +217,7 @@ namespace AppUI.Tests
             var server = await CloudServer.CloudServer.StartAsync(served);
             string oldUrl = Environment.GetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL");
             Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", server.BaseUrl);
-            string account = Path.Combine(elvezo.Helper.Utils.GetDocumentFolder(), "SES_account.txt");
-            File.WriteAllLines(account, new[] { "client", "secret", "user", "password" });
-            // A signed-in user whose licence opens both stores (the app's own checks read it); both stores signed in.
+            // A signed-in user whose licence opens both stores (the app's own checks read it).
             var licences = LicenseWindowViewModel.Instance;
             var licence = licences.ActivatedLicense;
             licences.ActivatedLicense = new LicenseViewModel(new elvezo.License.License { UserID = "1", SubscriptionEnd = DateTime.Now.AddYears(1) });
@@ -227,11 +225,25 @@ namespace AppUI.Tests
             var bar = SearchBarViewModel.Instance;
             // An empty catalogue.
             using var catalogue = new LibraryTreeTests.TreeCatalogue();
+            var shown = tree.CommonTreeViewModel.Items.ToList();
+            bool stores = tree.IsStores;
+            var layout = elvezo.Models.elvezoOptions.Instance.NodeTreeSnapshotOption.Snapshot0;
             var (window, main) = MainLayoutTests.ShowMainView();
+            // Both stores were signed in on an earlier run of the app: their keys are saved in the options, as signing in saves them.
+            string sesToken = Newtonsoft.Json.Linq.JObject.Parse(await elvezo.CPM.CPManager.LoginSES("user", "password", "Y2xpZW50OnNlY3JldA=="))["access_token"].ToString();
+            var saved = elvezo.Models.elvezoOptions.Instance.StoreOption;
+            saved.PSE_USER_API = elvezo.Helper.Encryption.Encrypt("pse_api_key", licences.LoginId, false);
+            saved.SES_USER_API = elvezo.Helper.Encryption.Encrypt(sesToken, licences.LoginId, false);
             try
             {
-                tree.PSELibrary.OnEnable("pse_api_key");
-                tree.SESLibrary.OnReLogin();
+                // The licensed app's edition set-up lists the SES row under Stores; the tree's Stores button shows that section.
+                tree.UpdateVersion(MainWindowViewModel.Instance.Version);
+                var sections = main.GetVisualDescendants().OfType<elvezo.Views.Tools.NodeTreeView>().First();
+                TreeCellTests.Click(window, sections.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "btnStore"));
+                tree.Stores.Expand();
+                // The icon of each store's row signs it in again from its saved key.
+                foreach (elvezo.Models.NodeTree.StoreItem store in new elvezo.Models.NodeTree.StoreItem[] { tree.PSELibrary, tree.SESLibrary })
+                    TreeCellTests.Click(window, TreeCellTests.ButtonOf(TreeCellTests.Cell(main, store), store.EnableDisableCommand));
                 await Until(() => tree.PSELibrary.Children.Count == 1 && tree.SESLibrary.Children.Count == 1);
                 Assert.Equal(("Doors", "Weather"), (tree.PSELibrary.Children[0].Title, tree.SESLibrary.Children[0].Title));
 
@@ -248,13 +260,19 @@ namespace AppUI.Tests
             finally
             {
                 window.Close();
-                tree.SESLibrary.OnReLogin();
+                tree.IsStores = stores;
+                elvezo.Models.elvezoOptions.Instance.NodeTreeSnapshotOption.Snapshot0 = layout;
+                tree.CommonTreeViewModel.Clear();
+                foreach (var root in shown)
+                    tree.CommonTreeViewModel.Add(root);
+                tree.Stores.Children.Remove(tree.SESLibrary);
+                tree.SESLibrary.Children.Clear();
+                tree.SESLibrary.ClearStatus();
                 tree.PSELibrary.Children.Clear();
                 tree.PSELibrary.ClearStatus();
-                elvezo.Models.elvezoOptions.Instance.StoreOption.PSE_USER_API = "";
+                saved.PSE_USER_API = saved.SES_USER_API = "";
                 licences.ActivatedLicense = licence;
                 bar.SearchWord = "";
-                File.Delete(account);
                 Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", oldUrl);
                 await server.DisposeAsync();
                 Directory.Delete(served, true);

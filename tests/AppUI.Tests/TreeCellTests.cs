@@ -65,7 +65,7 @@ namespace AppUI.Tests
         }
 
         /// <summary>The cell's shown button that runs the command (waits for it to show).</summary>
-        private static Button ButtonOf(Control cell, ICommand command)
+        internal static Button ButtonOf(Control cell, ICommand command)
         {
             Button button = null;
             Until(() => (button = cell.GetVisualDescendants().OfType<Button>().FirstOrDefault(b => b.Command == command && b.IsEffectivelyVisible)) != null);

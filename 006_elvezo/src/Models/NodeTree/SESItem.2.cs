@@ -37,8 +37,8 @@ public class SESItem : StoreItem
         public string? Password { get; set; }
     }
     /// <summary>
-    /// Built from the first two lines of the credentials file on re-login; it stays empty
-    /// otherwise, and the search methods return null while it is empty.
+    /// Built from the first two lines of the credentials file on re-login, to ask for the access
+    /// token; a session restored from the saved token leaves it empty.
     /// </summary>
     private string ApiKey = "";
     private string _continuationToken = "";
@@ -341,13 +341,13 @@ public class SESItem : StoreItem
         {
             elvezoOptions.Instance.StoreOption.SES_USER_API = "";
             elvezoOptions.Instance.SaveStoreOption();
-            // Returns null when the node is unavailable or when there is no ApiKey or ClientId, so
-            // callers must check for null.
+            // Returns null when the node is unavailable or when there is no ClientId, so callers
+            // must check for null.
             return null;
         }
         // A new search resets the paging token.
         _continuationToken = "";
-        if (ApiKey.Length > 0 && ClientId.Length>0)
+        if (ClientId.Length > 0)
         {
             return await CPManager.GetSearchForSES(
                 cts, 
@@ -385,7 +385,7 @@ public class SESItem : StoreItem
          return null;
      }
         _continuationToken = "";
-        if (ApiKey.Length > 0 && ClientId.Length >0)
+        if (ClientId.Length > 0)
             return await CPManager.GetSoundsForSES(cts, "", libId, ClientId);
         return null;
     }
