@@ -244,6 +244,8 @@ namespace AppUI.Tests
                 XFlush(_display);
                 System.Threading.Thread.Sleep(100);
                 Program.GetMethod("StopGlobalHook", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
+                // The hook's reader reads the display every 20 ms: it has let go of it before the server goes.
+                System.Threading.Thread.Sleep(200);
                 XCloseDisplay(_display);
                 Environment.SetEnvironmentVariable("DISPLAY", _before);
                 _server.Kill();
