@@ -253,7 +253,11 @@ namespace AppUI.Tests
             try
             {
                 // The details settings: the user-defined display switched on, then its fields button, inside the settings.
-                var view = grid.FindAncestorOfType<elvezo.Views.MainView>().GetVisualDescendants().OfType<elvezo.Views.Tools.DetailsView>().Single();
+                // The Details tab chosen (another tab of its dock may be the one shown).
+                var main = grid.FindAncestorOfType<elvezo.Views.MainView>();
+                Click(window, main.GetVisualDescendants().OfType<Dock.Avalonia.Controls.ToolTabStripItem>().Single(t => (t.DataContext as Dock.Model.Core.IDockable)?.Id == "Details"));
+                Dispatcher.UIThread.RunJobs();
+                var view = main.GetVisualDescendants().OfType<elvezo.Views.Tools.DetailsView>().Single();
                 Click(window, view.FindControl<Button>("btnMoreOption"));
                 var settings = (Control)view.FindControl<Popup>("popupMoreOptions").Child;
                 Click(window, settings.GetVisualDescendants().OfType<ToggleSwitch>().Single(t => Equals(t.OnContent, "User Defined Display")));
