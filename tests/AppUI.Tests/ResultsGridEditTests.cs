@@ -253,9 +253,10 @@ namespace AppUI.Tests
             try
             {
                 // The details settings: the user-defined display switched on, then its fields button, inside the settings.
-                // The Details tab chosen (another tab of its dock may be the one shown).
+                // The Details panel shown (as the View menu shows it: another panel of its dock may be the one shown, and
+                // the panels earlier tests added may have pushed its tab out of the strip).
                 var main = grid.FindAncestorOfType<elvezo.Views.MainView>();
-                Click(window, main.GetVisualDescendants().OfType<Dock.Avalonia.Controls.ToolTabStripItem>().Single(t => (t.DataContext as Dock.Model.Core.IDockable)?.Id == "Details"));
+                elvezo.ViewModels.elvezoFactory.Instance.ShowHidePanelForDetails(DetailsPanelType.Details);
                 Dispatcher.UIThread.RunJobs();
                 var view = main.GetVisualDescendants().OfType<elvezo.Views.Tools.DetailsView>().Single();
                 Click(window, view.FindControl<Button>("btnMoreOption"));

@@ -400,8 +400,10 @@ namespace AppUI.Tests
             try
             {
                 Load(dir, "knock.wav", Ramp(Rate * 2));
-                var tab = view.GetVisualDescendants().OfType<Dock.Avalonia.Controls.ToolTabStripItem>().Single(t => (t.DataContext as Dock.Model.Core.IDockable)?.Id == "Marker");
-                TreeCellTests.Click(window, tab);
+                // The Markers panel shown as the View menu shows it (the panels earlier tests added may have pushed its tab
+                // out of the strip).
+                elvezo.ViewModels.elvezoFactory.Instance.ShowHidePanelForDetails(elvezo.Model.Enum.DetailsPanelType.Marker);
+                Dispatcher.UIThread.RunJobs();
                 var markers = view.GetVisualDescendants().OfType<elvezo.Views.Tools.MarkersView>().Single();
                 var buttons = markers.GetVisualDescendants().OfType<Button>().ToList();
 
