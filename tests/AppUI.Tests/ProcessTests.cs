@@ -2,8 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using elvezo.Controls;
@@ -70,7 +73,7 @@ namespace AppUI.Tests
 
                 // Save Preset stores the slot's plug-in under the slot's number.
                 ToolPanelJobTests.Click(view, "Save Preset");
-                var name = view.FindControl<TextBox>("SavePresetTextBox");
+                var name = view.FindControl<TextBox>("PresetFilterTextBox");
                 name.Text = saved;
                 ToolPanelJobTests.Key(name, Avalonia.Input.Key.Enter);
                 Assert.NotEmpty(File.ReadAllText(Path.Combine(racks, saved, "1_Fake.preset")));
@@ -95,6 +98,94 @@ namespace AppUI.Tests
                     Directory.Delete(folder, true);
                 process.VSTItemList.Clear();
                 process.ReadPresetRacks();
+            }
+        }
+
+        [AvaloniaFact]
+        public void Save_Preset_focuses_the_preset_box_and_Enter_there_saves_the_rack_under_the_name_typed_in_it()
+        {
+            var process = ProcessViewModel.Instance;
+            string saved = "Rack " + Guid.NewGuid().ToString("N")[..6], folder = Path.Combine(elvezo.Helper.Utils.GetVSTRackFolder(), saved);
+            var (window, view) = ToolViewTests.Open("Process");
+            try
+            {
+                ToolPanelJobTests.Click(view, "Save Preset");
+                Dispatcher.UIThread.RunJobs();
+                var box = view.FindControl<TextBox>("PresetFilterTextBox");
+                Assert.True(box.IsFocused);
+                window.KeyTextInput(saved);
+                window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+                Assert.True(Directory.Exists(folder));
+                Assert.Contains(process.PresetRacks, p => p.Title == saved);
+                Assert.False(process.IsSavePresetMode);
+            }
+            finally
+            {
+                window.Close();
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+                process.ReadPresetRacks();
+            }
+        }
+
+        // The rack's slots' plug-in boxes, in slot order.
+        private static System.Collections.Generic.List<elvezo.Theme.UI.Controls.BHFilterComboBox> Slots(Control view) =>
+            view.FindControl<ItemsControl>("VSTItemPanel").GetVisualDescendants().OfType<elvezo.Theme.UI.Controls.BHFilterComboBox>().ToList();
+
+        [AvaloniaFact]
+        public void Every_slot_added_is_taken_away_by_its_Remove_Slot_one_per_click()
+        {
+            var process = ProcessViewModel.Instance;
+            process.VSTItemList.Clear();
+            elvezo.Models.elvezoOptions.Instance.ProcessOption.VSTItemCount = new elvezo.Models.Options.ProcessOption().VSTItemCount;
+            var (window, view) = ToolViewTests.Open("Process");
+            try
+            {
+                for (int i = 0; i < 7; i++)
+                    ToolPanelJobTests.Click(view, "Add Slot");
+                Dispatcher.UIThread.RunJobs();
+                for (int left = 6; left >= 0; left--)
+                {
+                    var last = Slots(view).Last();
+                    var menu = (MenuFlyout)last.ContextFlyout;
+                    menu.ShowAt(last);
+                    TreeCellTests.Pick(menu, "Remove Slot");
+                    Assert.Equal(left, process.VSTItemList.Count);
+                    Assert.Equal(left, Slots(view).Count);
+                }
+            }
+            finally
+            {
+                window.Close();
+                process.VSTItemList.Clear();
+            }
+        }
+
+        [AvaloniaFact]
+        public void A_click_on_a_slots_bypass_box_bypasses_the_slot_and_a_second_click_lets_it_play()
+        {
+            var process = ProcessViewModel.Instance;
+            process.VSTItemList.Clear();
+            var (window, view) = ToolViewTests.Open("Process");
+            try
+            {
+                ToolPanelJobTests.Click(view, "Add Slot");
+                Dispatcher.UIThread.RunJobs();
+                var box = view.FindControl<ItemsControl>("VSTItemPanel").GetVisualDescendants().OfType<CheckBox>().Single(c => c.Name == "chkBypassVST");
+                var at = box.TranslatePoint(new Point(box.Bounds.Width / 2, box.Bounds.Height / 2), window).Value;
+                foreach (bool bypassed in new[] { true, false })
+                {
+                    window.MouseDown(at, MouseButton.Left);
+                    window.MouseUp(at, MouseButton.Left);
+                    Dispatcher.UIThread.RunJobs();
+                    Assert.Equal(bypassed, box.IsChecked);
+                    Assert.Equal(bypassed, process.VSTItemList.Single().chkBypassVSTActive);
+                }
+            }
+            finally
+            {
+                window.Close();
+                process.VSTItemList.Clear();
             }
         }
     }

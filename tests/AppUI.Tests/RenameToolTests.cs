@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using elvezo;
@@ -109,6 +112,42 @@ namespace AppUI.Tests
                 Dispatcher.UIThread.RunJobs();
                 Assert.Equal(new[] { "Rule_Source", "Rule_Replace", "Rule_Number" }, rename.ruleTypeArray);
                 Assert.Equal("door slam #007.wav", output.Text);
+            }
+            finally
+            {
+                Reset(field, mode);
+                window.Close();
+            }
+        }
+
+        [AvaloniaFact]
+        public void The_number_panels_min_digits_box_is_scrolled_to_in_a_short_panel_and_takes_what_is_typed()
+        {
+            var rename = RenameViewModel.Instance;
+            int field = rename.IdxField, mode = rename.IdxMode;
+            var (window, view) = ToolViewTests.Open("Rename");
+            try
+            {
+                ResultsViewModel.Instance.SelectedSounds = new() { new SoundViewModel { id = 900103, folder = Path.GetTempPath(), filename = "door_slam.wav" } };
+                view.FindControl<ComboBox>("cmbTargetField").SelectedItem = "filename";
+                view.FindControl<ComboBox>("cmbMode").SelectedIndex = 0;
+                // A short rename dock: the Number panel's last box lies below it.
+                window.Height = 260;
+                ToolPanelJobTests.Click(view, "+ Number");
+                Dispatcher.UIThread.RunJobs();
+                var box = view.FindControl<ItemsControl>("rulePanel").GetVisualDescendants().OfType<TextBox>().Single(b => b.Name == "txtMinDigits");
+                Point At() => box.TranslatePoint(new Point(box.Bounds.Width / 2, box.Bounds.Height / 2), window).Value;
+
+                // The wheel over the rules scrolls the box into the panel; a click there puts the caret in it.
+                window.MouseWheel(new Point(100, 200), new Vector(0, -10));
+                Dispatcher.UIThread.RunJobs();
+                Assert.InRange(At().Y, 0, window.Height);
+                window.MouseDown(At(), MouseButton.Left);
+                window.MouseUp(At(), MouseButton.Left);
+                Assert.True(box.IsFocused);
+                window.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, "a");
+                window.KeyTextInput("3");
+                Assert.Equal("000.wav", view.FindControl<TextBlock>("txtBatchOututput").Text);
             }
             finally
             {

@@ -191,7 +191,7 @@ namespace AppUI.Tests
 
                 // Save Preset asks for a name; Enter in the name box saves the rack under it.
                 Click(view, "Save Preset");
-                var name = view.FindControl<TextBox>("SavePresetTextBox");
+                var name = view.FindControl<TextBox>("PresetFilterTextBox");
                 Assert.True(name.IsVisible);
                 name.Text = saved;
                 Key(name, Avalonia.Input.Key.Enter);

@@ -397,6 +397,8 @@ namespace elvezo.ViewModels.Tools
             // Its id is its index in VSTPluginList (0 and 1 are the monitors).
             item.SetViewId(itemId);
             VSTItemList.Add(item);
+            // The slot's id stays under the slot count its Remove Slot reads.
+            elvezoOptions.Instance.ProcessOption.VSTItemCount = Math.Max(elvezoOptions.Instance.ProcessOption.VSTItemCount, itemId + 1);
             // Every slot holds a plug-in object (closed until one is loaded): the slots close and reopen it.
             while (VSTPluginList.Count <= itemId)
                 VSTPluginList.Add(new VSTPlugin());
@@ -577,13 +579,6 @@ namespace elvezo.ViewModels.Tools
             set => SetProperty(ref _IsDeletePresetMode, value);
         }
 
-        private string _NewPresetName = "";
-        public string NewPresetName
-        {
-            get => _NewPresetName;
-            set => SetProperty(ref _NewPresetName, value ?? "");
-        }
-
         /// <summary>Set by the view: puts the keyboard focus into the preset name box.</summary>
         public Action FocusPresetTextBox { get; set; }
 
@@ -595,7 +590,7 @@ namespace elvezo.ViewModels.Tools
         public System.Windows.Input.ICommand CancelSaveCommand => _CancelSaveCommand ??= ReactiveUI.ReactiveCommand.Create(() =>
         {
             IsSavePresetMode = false;
-            NewPresetName = "";
+            PresetFilterText = "";
         });
 
         private System.Windows.Input.ICommand _DeletePresetCommand;
@@ -612,7 +607,7 @@ namespace elvezo.ViewModels.Tools
                 FocusPresetTextBox?.Invoke();
                 return;
             }
-            string name = (NewPresetName ?? "").Trim();
+            string name = (PresetFilterText ?? "").Trim();
             if (name.Length == 0 || name == DEFAULT_RACK_TEXT || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
             {
                 Utils.SetMark("Enter a valid preset name", true);
@@ -623,7 +618,7 @@ namespace elvezo.ViewModels.Tools
             foreach (var item in VSTItemList)
                 item.SavePreset(folder);
             IsSavePresetMode = false;
-            NewPresetName = "";
+            PresetFilterText = "";
             ReadPresetRacks();
             OnSavePreset(new VSTPresetItemViewModel { Title = name, FullPath = folder });
         }

@@ -189,10 +189,10 @@ public partial class RenameView : GlobalUserControl
             try
             {
                 // All four heights follow the view height. For example, a height of 600 gives
-                // stackRule 460, dockRule 360, stackPreset 270 and tabPreset 190. Any exception
-                // from these assignments is swallowed.
-                stackRule.Height = this.Bounds.Height - 140;             // 290をベースに作成
-                dockRule.Height = stackRule.Height - 100;               // 200をベースに作成
+                // stackRule 460, dockRule 360 (at least: the rules grow them and the view scrolls),
+                // stackPreset 270 and tabPreset 190. Any exception from these assignments is swallowed.
+                stackRule.MinHeight = this.Bounds.Height - 140;          // 290をベースに作成
+                dockRule.MinHeight = stackRule.MinHeight - 100;         // 200をベースに作成
                 stackPreset.Height = this.Bounds.Height - 330;          // 480をベースに作成
                 tabPreset.Height = stackPreset.Height - 80;             // 400をベースに作成
             }
