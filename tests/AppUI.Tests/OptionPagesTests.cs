@@ -171,6 +171,36 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Library_tree_page_recents_count_starts_from_the_tree_option_stores_it_and_cuts_the_tree_list()
+        {
+            var tree = elvezo.ViewModels.Tools.NodeTreeViewModel.Instance;
+            var option = elvezoOptions.Instance.NodeTreeOption;
+            string was = option.MaxShownRSearches;
+            option.MaxShownRSearches = "20";
+            for (int i = 0; i < 12; i++)
+                tree.RecentSearches.Children.Add(new elvezo.Models.NodeTree.RecentSearchItem { Title = "zmax" + i, Value = "zmax" + i, Field = "" });
+            var window = Show(new NodeTreeOptionView());
+            try
+            {
+                // The Recents box shows the tree's count; choosing 10 in it cuts the tree's list and is written with the options.
+                var recents = ((Control)window.Content).GetVisualDescendants().OfType<ComboBox>().First();
+                Assert.Equal("20", ((ComboBoxItem)recents.SelectedItem).Content);
+                recents.SelectedIndex = 0;
+                Dispatcher.UIThread.RunJobs();
+                Assert.Equal(10, tree.RecentSearches.Children.Count);
+                LeaveOptions();
+                Assert.Equal("10", Reread().NodeTreeOption.MaxShownRSearches);
+            }
+            finally
+            {
+                window.Close();
+                tree.RecentSearches.Children.Clear();
+                option.MaxShownRSearches = was;
+                elvezoOptions.Instance.SaveNodeTreeOption();
+            }
+        }
+
+        [AvaloniaFact]
         public void Thesaurus_file_is_imported_and_user_entries_are_added_and_removed()
         {
             string file = Path.Combine(Path.GetTempPath(), "appui-thesaurus-" + Guid.NewGuid().ToString("N") + ".xml");

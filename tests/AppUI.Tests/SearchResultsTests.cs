@@ -205,7 +205,7 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
-        public async Task Search_box_lists_the_matches_of_both_sound_stores_on_an_empty_catalogue()
+        public async Task Search_box_lists_the_matches_of_both_sound_stores_on_an_empty_catalogue_and_a_store_row_lists_its_own_once()
         {
             // The stores' stand-in with one matching sound in the PSE catalogue and two in the SES one.
             string served = Directory.CreateTempSubdirectory("appui-stores-").FullName;
@@ -256,6 +256,12 @@ namespace AppUI.Tests
                 var expected = new[] { "zibble_door.wav", "zibble_rain.wav", "zibble_wind.wav" };
                 await Until(() => Shown().SequenceEqual(expected));
                 Assert.Equal(expected, Shown());
+
+                // A click on the SES row lists that store's matches alone, each once.
+                TreeCellTests.Click(window, TreeCellTests.Cell(main, tree.SESLibrary).GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == tree.SESLibrary.Title));
+                var ses = new[] { "zibble_rain.wav", "zibble_wind.wav" };
+                await Until(() => Shown().SequenceEqual(ses));
+                Assert.Equal(ses, Shown());
             }
             finally
             {

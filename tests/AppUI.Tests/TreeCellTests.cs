@@ -412,6 +412,38 @@ namespace AppUI.Tests
                 search.SearchWord = "";
             }
         }
+        [AvaloniaFact]
+        public void Favourite_search_row_clicked_again_runs_its_search_again()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            var results = ResultsViewModel.Instance;
+            using var cat = new TreeCatalogue();
+            cat.Import("Doors", "Door slam.wav", "Door creak.wav");
+            tree.FavoriteSearches.Add("filename", "creak");
+            var favorite = tree.FavoriteSearches.Children.First();
+            var (window, main) = MainLayoutTests.ShowMainView();
+            try
+            {
+                // Each click on the same row lists its sound, the second one too (the row is deselected after its search).
+                tree.FavoriteSearches.Expand();
+                for (int click = 0; click < 2; click++)
+                {
+                    results.SoundTable.Clear();
+                    Click(window, Cell(main, favorite).GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == "creak"));
+                    Until(() => results.SoundTable.Count == 1 && results.SoundTable[0].filename == "Door creak.wav");
+                }
+            }
+            finally
+            {
+                window.Close();
+                tree.FavoriteSearches.Children.Remove(favorite);
+                tree.RecentSearches.Children.Clear();
+                elvezo.Models.elvezoOptions.Instance.SearchStoreOption.RecentSearchStores.Clear();
+                elvezo.Models.elvezoOptions.Instance.SearchStoreOption.FavoriteSearchStores.RemoveAll(f => f.Value == "creak");
+                SearchBarViewModel.Instance.SearchWord = "";
+            }
+        }
+
         /// <summary>Sets a field of the catalogue's records, as an edit of their metadata leaves it.</summary>
         private static void Write(TreeCatalogue cat, string sql)
         {

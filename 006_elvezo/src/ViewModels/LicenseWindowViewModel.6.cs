@@ -665,6 +665,7 @@ namespace elvezo.ViewModels
                     }
                     NodeTreeViewModel.Instance.ReadCloudPacks();
                     NodeTreeViewModel.Instance.ReadPSENode();
+                    NodeTreeViewModel.Instance.ReadSESNode();
                 });
 
                 // The stamp moves only after a forced fetch has returned without throwing. A

@@ -415,9 +415,9 @@ public partial class ResultsViewModel : Dock.Model.Mvvm.Controls.Document
                             NodeTreeViewModel.Instance.SESLibrary.IsExcludeSearch == false &&
                             NodeTreeViewModel.Instance.SESLibrary.Children.Count > 0)
                         {
-                            DoSESSearch(NodeTreeViewModel.Instance.SESLibrary, false, null, totalCount);
+                            DoSESSearch(NodeTreeViewModel.Instance.SESLibrary, false, null, totalCount, true);
                         }
-                    }, totalCount, false, wordList);
+                    }, totalCount, true, wordList);
                 }
             }
             else
@@ -428,7 +428,7 @@ public partial class ResultsViewModel : Dock.Model.Mvvm.Controls.Document
                     NodeTreeViewModel.Instance.SESLibrary.Children.Count > 0 && szSInput.Length > 0)
                 {
                     _cloudRecords = 0;
-                    DoSESSearch(NodeTreeViewModel.Instance.SESLibrary, false, null, totalCount);
+                    DoSESSearch(NodeTreeViewModel.Instance.SESLibrary, false, null, totalCount, true);
                 }
             }
         }

@@ -68,7 +68,7 @@ public partial class ResultsViewModel : Document
             if (NodeTreeViewModel.Instance.SESLibrary != null && !NodeTreeViewModel.Instance.SESLibrary.IsExcludeSearch && NodeTreeViewModel.Instance.SESLibrary.Children.Count > 0)
             {
                 // Results go into the current tab, carrying the running total forward.
-                owner.DoSESSearch(NodeTreeViewModel.Instance.SESLibrary, isNextSearch: false, null, totalCount);
+                owner.DoSESSearch(NodeTreeViewModel.Instance.SESLibrary, isNextSearch: false, null, totalCount, isAppend: true);
             }
         }
     }

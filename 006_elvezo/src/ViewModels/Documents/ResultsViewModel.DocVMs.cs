@@ -91,12 +91,15 @@ public partial class ResultsViewModel
     /// <summary>
     /// Lists the sound-effects store's results for the search bar's word: a first page, or the
     /// next one. Rows are added to the table as they come; totalCount (the local rows already
-    /// listed) and isAppend are passed on by the callers and the rows are always appended.
+    /// listed) is passed on by the callers. As in DoPSEChildSearch, only a fresh search (neither
+    /// appended nor a next page) clears the table first; the search bar's store search appends.
     /// </summary>
     public void DoPSESearch(PSEItem sqItem, bool isNextSearch = false, Action? completedAction = null, long totalCount = 0,
         bool isAppend = false, List<KeyValuePair<string, string>>? extraValuePairs = null)
     {
         PrepareStoreSearch(isNextSearch);
+        if (isNextSearch == false && isAppend == false)
+            ClearForStoreSearch();
         long startTime = _sw.ElapsedMilliseconds;
         int limitRecords = elvezoOptions.Instance.GeneralOption.MaxRecordsReturned;
         Task.Run(() => PSESearchTask(sqItem, isNextSearch, limitRecords, startTime, extraValuePairs, completedAction));
@@ -109,6 +112,8 @@ public partial class ResultsViewModel
         bool isAppend = false, List<KeyValuePair<string, string>>? extraValuePairs = null)
     {
         PrepareStoreSearch(isNextSearch);
+        if (isNextSearch == false && isAppend == false)
+            ClearForStoreSearch();
         long startTime = _sw.ElapsedMilliseconds;
         int limitRecords = elvezoOptions.Instance.GeneralOption.MaxRecordsReturned;
         Task.Run(() => SESSearchTask(sqItem, isNextSearch, limitRecords, startTime, extraValuePairs, completedAction));

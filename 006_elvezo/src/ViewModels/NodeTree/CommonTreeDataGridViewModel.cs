@@ -515,11 +515,14 @@ public class CommonTreeDataGridViewModel : Tool
                 }
             }
             // Items without IsStayingOnSelect are deselected, which runs the setter again with
-            // null. That second pass stops at the null check after notifying.
+            // null. That second pass stops at the null check after notifying. The tree's row
+            // selection is cleared too (once its SelectionChanged is over), so a next click on the
+            // same row selects it again and runs its action again.
             if (!value.IsStayingOnSelect)
             {
                 SelectedItem!.IsSelected = false; // Problem with keyboard when holding down to scroll up+down...100 msgs appear ie...
                 SelectedItem = null;
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => NodeTreeData?.RowSelection?.Clear());
             }
         }
     }

@@ -8,8 +8,8 @@ namespace elvezo.ViewModels.Options
 {
     /// <summary>
     /// Options-page view model for the navigation tree. Each section flag is pushed to both the
-    /// stored settings model and the live tree view model, and the per-section count indexes are
-    /// pushed only to the stored settings.
+    /// stored settings model and the live tree view model, and the per-section counts to the tree's
+    /// options and its lists.
     /// </summary>
     public class NodeTreeSettingsViewModel : ReactiveUI.ReactiveObject
     {
@@ -175,8 +175,13 @@ namespace elvezo.ViewModels.Options
         }
 
         /// <summary>
-        /// This holds an index, not a count, and it is written to the stored settings as is. Unlike
-        /// the section flags, it is not forwarded to the live tree.
+        /// The counts of the page's "Set Maximum Shown" boxes, in their order.
+        /// </summary>
+        private static readonly string[] MaxCounts = { "10", "20", "30", "40", "50", "100" };
+
+        /// <summary>
+        /// This holds the box's index; its count is stored as the tree's option (the one the
+        /// tree's own Max. Shown menu sets) and the tree's list is cut to it.
         /// </summary>
         public int RecentsMaxCountIdx
         {
@@ -185,7 +190,9 @@ namespace elvezo.ViewModels.Options
             {
                 this.RaiseAndSetIfChanged(ref _RecentsMaxCountIdx, value);
 
-                NodeTreeSettingsModel.Instance.RecentsMaxCountIdx = value;
+                if (value < 0) return;
+                elvezoOptions.Instance.NodeTreeOption.MaxShownRSearches = MaxCounts[value];
+                NodeTreeViewModel.Instance.RecentSearches.ResetMaxShownItems(int.Parse(MaxCounts[value]));
             }
         }
 
@@ -196,7 +203,9 @@ namespace elvezo.ViewModels.Options
             {
                 this.RaiseAndSetIfChanged(ref _PathsMaxCountIdx, value);
 
-                NodeTreeSettingsModel.Instance.PathsMaxCountIdx = value;
+                if (value < 0) return;
+                elvezoOptions.Instance.NodeTreeOption.MaxShownPaths = MaxCounts[value];
+                NodeTreeViewModel.Instance.Paths.ResetMaxShownItems(int.Parse(MaxCounts[value]));
             }
         }
 
@@ -207,7 +216,9 @@ namespace elvezo.ViewModels.Options
             {
                 this.RaiseAndSetIfChanged(ref _HistoryMaxCountIdx, value);
 
-                NodeTreeSettingsModel.Instance.HistoryMaxCountIdx = value;
+                if (value < 0) return;
+                elvezoOptions.Instance.NodeTreeOption.MaxShownPlayHistory = MaxCounts[value];
+                NodeTreeViewModel.Instance.History.ResetMaxShownItems(int.Parse(MaxCounts[value]));
             }
         }
 
@@ -218,7 +229,9 @@ namespace elvezo.ViewModels.Options
             {
                 this.RaiseAndSetIfChanged(ref _XfersMaxCountIdx, value);
 
-                NodeTreeSettingsModel.Instance.XfersMaxCountIdx = value;
+                if (value < 0) return;
+                elvezoOptions.Instance.NodeTreeOption.MaxShownXfers = MaxCounts[value];
+                NodeTreeViewModel.Instance.Xfers?.ResetMaxShownItems(int.Parse(MaxCounts[value]));
             }
         }
 
@@ -229,7 +242,9 @@ namespace elvezo.ViewModels.Options
             {
                 this.RaiseAndSetIfChanged(ref _WwiseMaxCountIdx, value);
 
-                NodeTreeSettingsModel.Instance.WwiseMaxCountIdx = value;
+                if (value < 0) return;
+                elvezoOptions.Instance.NodeTreeOption.MaxShownWwise = MaxCounts[value];
+                NodeTreeViewModel.Instance.Wwise?.ResetMaxShownItems(int.Parse(MaxCounts[value]));
             }
         }
 
@@ -239,7 +254,7 @@ namespace elvezo.ViewModels.Options
         /// <summary>
         /// These backing fields are read when the object is constructed, before the constructor
         /// body runs: the node flags from the stored tree options (what the tree shows and
-        /// NodeTree.settings holds), the count indexes from NodeTreeSettingsModel.Instance.
+        /// NodeTree.settings holds), the count indexes from the same options' counts.
         /// </summary>
         private bool _IsCollection = elvezoOptions.Instance.NodeTreeOption.IsCollection;
         private bool _IsGroups = elvezoOptions.Instance.NodeTreeOption.IsGroups;
@@ -254,11 +269,11 @@ namespace elvezo.ViewModels.Options
         private bool _IsWwise = elvezoOptions.Instance.NodeTreeOption.IsWwise;
         private bool _IsModules = elvezoOptions.Instance.NodeTreeOption.IsModules;
 
-        private int _RecentsMaxCountIdx = NodeTreeSettingsModel.Instance.RecentsMaxCountIdx;
-        private int _PathsMaxCountIdx = NodeTreeSettingsModel.Instance.PathsMaxCountIdx;
-        private int _HistoryMaxCountIdx = NodeTreeSettingsModel.Instance.HistoryMaxCountIdx;
-        private int _XfersMaxCountIdx = NodeTreeSettingsModel.Instance.XfersMaxCountIdx;
-        private int _WwiseMaxCountIdx = NodeTreeSettingsModel.Instance.WwiseMaxCountIdx;
+        private int _RecentsMaxCountIdx = Array.IndexOf(MaxCounts, elvezoOptions.Instance.NodeTreeOption.MaxShownRSearches);
+        private int _PathsMaxCountIdx = Array.IndexOf(MaxCounts, elvezoOptions.Instance.NodeTreeOption.MaxShownPaths);
+        private int _HistoryMaxCountIdx = Array.IndexOf(MaxCounts, elvezoOptions.Instance.NodeTreeOption.MaxShownPlayHistory);
+        private int _XfersMaxCountIdx = Array.IndexOf(MaxCounts, elvezoOptions.Instance.NodeTreeOption.MaxShownXfers);
+        private int _WwiseMaxCountIdx = Array.IndexOf(MaxCounts, elvezoOptions.Instance.NodeTreeOption.MaxShownWwise);
 
         #endregion
 
