@@ -3,7 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using elvezo.Database.Domain.Entities;
 using elvezo.Helper;
 using elvezo.Model.Enum;
@@ -237,6 +242,47 @@ namespace AppUI.Tests
 
             LibraryTreeTests.Until(() => Said("RPI Plugin NOT Running!"), 60);
             Assert.StartsWith("creak", Assert.Single(Out("*.wav")));
+        }
+
+        [AvaloniaFact]
+        public void Choosing_pro_tools_in_the_command_bar_then_showing_a_message_keeps_the_window_laying_out()
+        {
+            var handlers = (Utils.OnShowMessage, Utils.OnInputDialog, Utils.OnStatusText, Utils.MainInfoBar);
+            var (before, licence) = (elvezo.Views.MainWindow.Instance, MainWindowViewModel.Instance.IsVisibleLicenseView);
+            // The main window with its docked layout, past the licence view as the user closes it; it shows the app's
+            // messages in its bar while the test runs.
+            var window = new StartedMainWindow { DataContext = MainWindowViewModel.Instance };
+            MainWindowViewModel.Instance.IsVisibleLicenseView = false;
+            window.Show();
+            // Pointers hit what was last drawn: the window is drawn as it stands first.
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+            try
+            {
+                // The spot button's arrow opens the target-app menu; Pro Tools is picked.
+                var spot = window.GetVisualDescendants().OfType<SplitButton>().Single(b => b.Command == CommandBarViewModel.Instance.SpotToTrackCommand);
+                TreeCellTests.Click(window, spot.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "PART_SecondaryButton"));
+                var menu = (MenuFlyout)spot.Flyout;
+                LibraryTreeTests.Until(() => menu.IsOpen);
+                menu.Items.OfType<MenuItem>().Single(i => (string)i.Header == "Pro Tools").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                menu.Hide();
+                Dispatcher.UIThread.RunJobs();
+                Assert.Equal("/Assets/TargetApps/BHProTools.svg", spot.GetVisualDescendants().OfType<Avalonia.Svg.Skia.Svg>().Single().Path);
+
+                // A message's bar pushes the layout down, and the docked panels' images are measured again.
+                Utils.ShowMessage(LogEventType.Error, "Pro Tools Spot Failed:", "Pro Tools is not running (no host connection)");
+                LibraryTreeTests.Until(() => Utils.MainInfoBar.Children.Count == 1);
+                AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+                Dispatcher.UIThread.RunJobs();
+                Assert.True(Utils.MainInfoBar.Children[0].Bounds.Height > 0);
+                Assert.True(spot.Bounds.Height > 0);
+            }
+            finally
+            {
+                (Utils.OnShowMessage, Utils.OnInputDialog, Utils.OnStatusText, Utils.MainInfoBar) = handlers;
+                window.Hide();
+                (elvezo.Views.MainWindow.Instance, MainWindowViewModel.Instance.IsVisibleLicenseView) = (before, licence);
+            }
         }
 
         [AvaloniaFact]

@@ -487,6 +487,49 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Expanding_a_collection_folder_lists_its_files_each_with_its_remove_button()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            using var cat = new TreeCatalogue();
+            cat.Import("Doors", "Knock.wav", "Slam.wav");
+            var collection = NewCollection(tree.Collections);
+            var folder = (CollectionFolderItem)collection.Children.Single();
+            SelectAll(cat);
+            folder.AddFiles(2);
+            // The Collections root shown in the tree (on top, so its rows are realized), as in the Temple edition's layout.
+            tree.CommonTreeViewModel.Insert(0, tree.Collections);
+            var (window, main) = MainLayoutTests.ShowMainView();
+            try
+            {
+                collection.Expand();
+                ToggleButton expander = null;
+                Until(() => (expander = Row(main, folder)?.GetVisualDescendants().OfType<ToggleButton>().FirstOrDefault(t => t.IsEffectivelyVisible)) != null);
+                Click(window, expander);
+
+                // Each file's row is listed under the folder, its remove button shown while the pointer is over it.
+                var files = folder.Children.Cast<CollectionFileItem>().ToList();
+                Assert.Equal(new[] { "Knock.wav", "Slam.wav" }, files.Select(f => f.Title).OrderBy(t => t));
+                foreach (var file in files)
+                {
+                    var cell = Cell(main, file);
+                    Hover(window, cell);
+                    Assert.NotNull(ButtonOf(cell, file.RemoveCommand));
+                }
+            }
+            finally
+            {
+                ResultsViewModel.Instance.SelectedSounds = new();
+                window.Close();
+                tree.CommonTreeViewModel.Remove(tree.Collections);
+                using (Answer(yes: true))
+                {
+                    collection.RemoveRootCommand.Execute(null);
+                    Until(() => !tree.Collections.Children.Contains(collection));
+                }
+            }
+        }
+
+        [AvaloniaFact]
         public void Copy_with_a_history_row_chosen_writes_that_sound()
         {
             TransferCommandTests.MainWindowUp();

@@ -92,7 +92,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
 
         var removeButton = new Button
         {
-            Content = new Image { Source = new SvgImage { Source = SvgSource.Load("/Assets/BHDeleteXThin.svg", null) } },
+            Content = new Image { Source = new SvgImage { Source = SvgSource.Load("/Assets/BHDeleteXThin.svg", CollectionsAssetsBaseUri) } },
             Focusable = false,
             Padding = new Thickness(0),
             Height = 14,
