@@ -2,9 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using elvezo.Database.Domain.Entities;
 using elvezo.Services;
 using elvezo.ViewModels;
@@ -135,26 +138,35 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
-        public async Task Info_strip_meters_show_the_left_and_right_levels_while_a_sound_plays()
+        public async Task Info_strip_meters_lie_in_the_strip_and_show_the_left_and_right_levels_while_a_sound_plays()
         {
             string dir = Path.Combine(Path.GetTempPath(), "appui-meters-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             var player = SoundPlayer.Instance;
-            var strip = new InfoStripView();
-            var window = new Window { Width = 1400, Height = 60, Content = strip };
-            window.Show();
-            Dispatcher.UIThread.RunJobs();
+            // The main view as the app shows it, the info strip in its row at the foot of the window.
+            var (window, view) = MainLayoutTests.ShowMainView();
+            var strip = view.GetVisualDescendants().OfType<InfoStripView>().Single();
             var left = strip.FindControl<ProgressBar>("meterLeft");
             var right = strip.FindControl<ProgressBar>("meterRight");
+            var shown = new System.Collections.Generic.List<double>();
+            using var watch = left.GetObservable(RangeBase.ValueProperty).Subscribe(v => shown.Add(v));
             try
             {
-                // Stereo: a loud tone on the left, a quiet one on the right.
+                // Both bars lie inside the strip's row.
+                Rect Placed(Visual v) => new(v.TranslatePoint(new Point(), window).Value, v.Bounds.Size);
+                var row = Placed(strip.GetVisualParent());
+                Assert.True(row.Contains(Placed(left)) && row.Contains(Placed(right)), $"{Placed(left)} {Placed(right)} not in {row}");
+
+                // Stereo: a loud tone on the left, a quiet one on the right. The bars show their one measure (RMS 0.52 and
+                // 0.09), never also their peaks (0.73 and 0.12).
                 string path = Path.Combine(dir, "levels.wav");
                 WaveformEditTests.WriteWav(path, Enumerable.Range(0, 44100 * 3).SelectMany(i => new[] { (short)(Math.Sin(i * 0.05) * 24000), (short)(Math.Sin(i * 0.05) * 4000) }).ToArray(), 44100, 2);
                 player.Play(path);
-                await SearchResultsTests.Until(() => left.Value > 0.5);
-                Assert.InRange(left.Value, 0.5, 1);
-                Assert.InRange(right.Value, 0.05, 0.2);
+                await SearchResultsTests.Until(() => left.Value > 0.45);
+                await SearchResultsTests.Until(() => false, 500);
+                Assert.InRange(left.Value, 0.45, 0.6);
+                Assert.InRange(right.Value, 0.05, 0.1);
+                Assert.DoesNotContain(shown, v => v > 0.6);
 
                 // Stopped, they fall back to nothing.
                 player.Stop();

@@ -408,5 +408,40 @@ namespace AppUI.Tests
                 ResultsViewModel.Instance = results;
             }
         }
+
+        [AvaloniaFact]
+        public void Documents_menu_beside_the_plus_shows_the_tabs_and_its_keys_add_and_close_a_results_list()
+        {
+            Show();
+            var dock = elvezo.ViewModels.Docks.ResultListDocumentDock.Instance;
+            var results = ResultsViewModel.Instance;
+            var had = dock.VisibleDockables.ToList();
+            var menu = _window.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "btnDocumentsMenu" && b.IsEffectivelyVisible);
+            MenuItem Item(string header) => _window.GetVisualDescendants().OfType<MenuItem>().Single(i => i.Header as string == header);
+            try
+            {
+                // The strip's menu: its Options and Taglist items show those tabs.
+                Click(menu);
+                Click(Item("Show Options Tab"));
+                Assert.IsType<OptionsViewModel>(dock.ActiveDockable);
+                Click(menu);
+                Click(Item("Show Taglist Tab"));
+                Assert.IsType<TaglistViewModel>(dock.ActiveDockable);
+
+                // Ctrl+T, as the menu shows on Add Results Tab, adds a results list; Ctrl+W (Close Selected Tab) closes it.
+                _window.KeyPress(Key.T, RawInputModifiers.Control, PhysicalKey.T, "t");
+                var added = dock.VisibleDockables.OfType<ResultsViewModel>().Except(had).Single();
+                Assert.Same(added, dock.ActiveDockable);
+                _window.KeyPress(Key.W, RawInputModifiers.Control, PhysicalKey.W, "w");
+                Assert.DoesNotContain(added, dock.VisibleDockables);
+            }
+            finally
+            {
+                foreach (var extra in dock.VisibleDockables.Except(had).ToList())
+                    dock.RemoveDocument(extra);
+                dock.Factory?.SetActiveDockable(results);
+                ResultsViewModel.Instance = results;
+            }
+        }
     }
 }

@@ -78,9 +78,8 @@ namespace elvezo.Services
 
         private void UpdateTimerState()
         {
-            // The info strip's level bars are always shown, so they keep the timer running too.
             bool shouldBeRunning =
-                (_waveformOverlayActive || _meterPanelActive || _detailsFFTActive || ViewModels.Tools.InfoStripViewModel.Instance != null) &&
+                (_waveformOverlayActive || _meterPanelActive || _detailsFFTActive) &&
                 SoundPlayer.Instance != null &&
                 SoundPlayer.Instance.IsPlaying();
 
@@ -146,7 +145,6 @@ namespace elvezo.Services
                 {
                     CurrentPeakL = levels[0];
                     CurrentPeakR = levels[1];
-                    SetInfoStripMeters();
 
                     // One-pole smoothing of the squared peak, once per tick. From silence with a
                     // steady peak of 1.0, this gives 0.15 after one tick (RMS 0.387) and 0.2775
@@ -192,18 +190,6 @@ namespace elvezo.Services
             CurrentRmsL = CurrentRmsR = 0;
             _rmsSquaredL = _rmsSquaredR = 0;
             CurrentVuL = CurrentVuR = 0;
-            SetInfoStripMeters();
-        }
-
-        // The info strip's left and right bars show the peaks the Meters tab shows.
-        private void SetInfoStripMeters()
-        {
-            var strip = ViewModels.Tools.InfoStripViewModel.Instance;
-            if (strip != null)
-            {
-                strip.LeftMeter = CurrentPeakL;
-                strip.RightMeter = CurrentPeakR;
-            }
         }
     }
 }

@@ -187,8 +187,9 @@ public partial class MainWindow : Window
         if (DataContext is ViewModels.MainWindowViewModel vm)
         {
             vm.GetMousePosition = GetMousePosition;
-            // The menu is built again when the edition changes.
-            _menuItemsWatch = vm.WhenAnyValue(v => v.MenuItems).Subscribe(JoinMenuKeys);
+            // The menu is built again when the edition changes; the document strip's menu (ResultListDocumentDock.DocumentsMenu,
+            // built as the dock builds it for the edition) has its keys joined with it.
+            _menuItemsWatch = vm.WhenAnyValue(v => v.MenuItems).Subscribe(items => JoinMenuKeys(items?.Concat(MainMenuService.Instance.GetDocumentsMenu())));
         }
     }
 
