@@ -452,56 +452,24 @@ namespace AppUI.Tests
         public async Task SES_store_signed_in_before_a_restart_lists_its_libraries_after_the_start_s_cloud_pack_load()
         {
             var tree = NodeTreeViewModel.Instance;
-            string served = Directory.CreateTempSubdirectory("appui-stores-").FullName;
-            Directory.CreateDirectory(Path.Combine(served, "stores"));
-            File.WriteAllText(Path.Combine(served, "stores", "ses.json"), @"{""libraries"": [{""library"": {""id"": ""S1"", ""name"": ""Weather"", ""publisherName"": ""SES"", ""totalSounds"": 0, ""childLibraries"": []}}], ""sounds"": []}");
-            var server = await CloudServer.CloudServer.StartAsync(served);
-            string oldUrl = Environment.GetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL");
-            Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", server.BaseUrl);
-            // A signed-in user whose licence opens the SES store, signed in to it on an earlier run (its token saved in the options).
-            var licences = LicenseWindowViewModel.Instance;
-            var licence = licences.ActivatedLicense;
-            licences.ActivatedLicense = new LicenseViewModel(new elvezo.License.License { UserID = "1", SubscriptionEnd = DateTime.Now.AddYears(1) });
-            var saved = elvezoOptions.Instance.StoreOption;
-            string token = Newtonsoft.Json.Linq.JObject.Parse(await elvezo.CPM.CPManager.LoginSES("user", "password", "Y2xpZW50OnNlY3JldA=="))["access_token"].ToString();
-            saved.SES_USER_API = elvezo.Helper.Encryption.Encrypt(token, licences.LoginId, false);
             long lastLoad = elvezoOptions.Instance.MainOption.LastCPDate;
-            var shown = tree.CommonTreeViewModel.Items.ToList();
-            bool stores = tree.IsStores;
-            var layout = elvezoOptions.Instance.NodeTreeSnapshotOption.Snapshot0;
-            var (window, main) = MainLayoutTests.ShowMainView();
+            // A signed-in user whose licence opens the SES store, signed in to it on an earlier run (its token saved in the options).
+            await using var signedIn = await SearchResultsTests.SignedInStores.Start(@"{""libraries"": [], ""sounds"": []}",
+                @"{""libraries"": [{""library"": {""id"": ""S1"", ""name"": ""Weather"", ""publisherName"": ""SES"", ""totalSounds"": 0, ""childLibraries"": []}}], ""sounds"": []}");
             try
             {
-                tree.UpdateVersion(MainWindowViewModel.Instance.Version);
-                var sections = main.GetVisualDescendants().OfType<elvezo.Views.Tools.NodeTreeView>().First();
-                TreeCellTests.Click(window, sections.GetVisualDescendants().OfType<Avalonia.Controls.Button>().Single(b => b.Name == "btnStore"));
-                tree.Stores.Expand();
                 // What the licence window runs at start for a signed-in user: the SES row lists its library without a new sign-in.
                 var load = typeof(LicenseWindowViewModel).GetMethod("LoadCloudPackItems", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                await Task.Run(() => load.Invoke(licences, new object[] { "1" }));
+                await Task.Run(() => load.Invoke(LicenseWindowViewModel.Instance, new object[] { "1" }));
                 Until(() => tree.SESLibrary.Children.Count == 1);
                 tree.SESLibrary.IsExpanded = true;
-                Assert.Equal("Weather", TreeCellTests.Cell(main, tree.SESLibrary.Children[0]).GetVisualDescendants().OfType<Avalonia.Controls.TextBlock>().First().Text);
+                Assert.Equal("Weather", TreeCellTests.Cell(signedIn.Main, tree.SESLibrary.Children[0]).GetVisualDescendants().OfType<Avalonia.Controls.TextBlock>().First().Text);
             }
             finally
             {
-                window.Close();
-                tree.IsStores = stores;
-                elvezoOptions.Instance.NodeTreeSnapshotOption.Snapshot0 = layout;
-                tree.CommonTreeViewModel.Clear();
-                foreach (var root in shown)
-                    tree.CommonTreeViewModel.Add(root);
-                tree.Stores.Children.Remove(tree.SESLibrary);
-                tree.SESLibrary.Children.Clear();
-                tree.SESLibrary.ClearStatus();
                 tree.CloudPacks.Children.Clear();
                 tree.CloudPacks.BackItems.Clear();
-                saved.SES_USER_API = "";
                 elvezoOptions.Instance.MainOption.LastCPDate = lastLoad;
-                licences.ActivatedLicense = licence;
-                Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", oldUrl);
-                await server.DisposeAsync();
-                Directory.Delete(served, true);
             }
         }
 

@@ -207,40 +207,17 @@ namespace AppUI.Tests
         [AvaloniaFact]
         public async Task Search_box_lists_the_matches_of_both_sound_stores_on_an_empty_catalogue_and_a_store_row_lists_its_own_once()
         {
-            // The stores' stand-in with one matching sound in the PSE catalogue and two in the SES one.
-            string served = Directory.CreateTempSubdirectory("appui-stores-").FullName;
-            Directory.CreateDirectory(Path.Combine(served, "stores"));
-            File.WriteAllText(Path.Combine(served, "stores", "pse.json"), @"{""libraries"": [{""library"": {""id"": ""L1"", ""name"": ""Doors"", ""totalSounds"": 1, ""childLibraries"": []}}],
-                ""sounds"": [{""id"": ""p1"", ""libraryId"": ""L1"", ""library"": ""Doors"", ""filename"": ""zibble_door.wav"", ""category"": ""Doors""}]}");
-            File.WriteAllText(Path.Combine(served, "stores", "ses.json"), @"{""libraries"": [{""library"": {""id"": ""S1"", ""name"": ""Weather"", ""publisherName"": ""SES"", ""totalSounds"": 2, ""childLibraries"": []}}],
-                ""sounds"": [{""id"": ""r1"", ""libraryId"": ""S1"", ""filename"": ""zibble_rain.wav"", ""soundFiles"": []}, {""id"": ""r2"", ""libraryId"": ""S1"", ""filename"": ""zibble_wind.wav"", ""soundFiles"": []}]}");
-            var server = await CloudServer.CloudServer.StartAsync(served);
-            string oldUrl = Environment.GetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL");
-            Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", server.BaseUrl);
-            // A signed-in user whose licence opens both stores (the app's own checks read it).
-            var licences = LicenseWindowViewModel.Instance;
-            var licence = licences.ActivatedLicense;
-            licences.ActivatedLicense = new LicenseViewModel(new elvezo.License.License { UserID = "1", SubscriptionEnd = DateTime.Now.AddYears(1) });
-            var tree = NodeTreeViewModel.Instance;
-            var bar = SearchBarViewModel.Instance;
             // An empty catalogue.
             using var catalogue = new LibraryTreeTests.TreeCatalogue();
-            var shown = tree.CommonTreeViewModel.Items.ToList();
-            bool stores = tree.IsStores;
-            var layout = elvezo.Models.elvezoOptions.Instance.NodeTreeSnapshotOption.Snapshot0;
-            var (window, main) = MainLayoutTests.ShowMainView();
-            // Both stores were signed in on an earlier run of the app: their keys are saved in the options, as signing in saves them.
-            string sesToken = Newtonsoft.Json.Linq.JObject.Parse(await elvezo.CPM.CPManager.LoginSES("user", "password", "Y2xpZW50OnNlY3JldA=="))["access_token"].ToString();
-            var saved = elvezo.Models.elvezoOptions.Instance.StoreOption;
-            saved.PSE_USER_API = elvezo.Helper.Encryption.Encrypt("pse_api_key", licences.LoginId, false);
-            saved.SES_USER_API = elvezo.Helper.Encryption.Encrypt(sesToken, licences.LoginId, false);
+            // The stores' stand-in with one matching sound in the PSE catalogue and two in the SES one; both stores were signed
+            // in on an earlier run of the app.
+            await using var signedIn = await SignedInStores.Start(@"{""libraries"": [{""library"": {""id"": ""L1"", ""name"": ""Doors"", ""totalSounds"": 1, ""childLibraries"": []}}],
+                ""sounds"": [{""id"": ""p1"", ""libraryId"": ""L1"", ""library"": ""Doors"", ""filename"": ""zibble_door.wav"", ""category"": ""Doors""}]}",
+                @"{""libraries"": [{""library"": {""id"": ""S1"", ""name"": ""Weather"", ""publisherName"": ""SES"", ""totalSounds"": 2, ""childLibraries"": []}}],
+                ""sounds"": [{""id"": ""r1"", ""libraryId"": ""S1"", ""filename"": ""zibble_rain.wav"", ""soundFiles"": []}, {""id"": ""r2"", ""libraryId"": ""S1"", ""filename"": ""zibble_wind.wav"", ""soundFiles"": []}]}");
+            var (tree, bar, window, main) = (NodeTreeViewModel.Instance, SearchBarViewModel.Instance, signedIn.Window, signedIn.Main);
             try
             {
-                // The licensed app's edition set-up lists the SES row under Stores; the tree's Stores button shows that section.
-                tree.UpdateVersion(MainWindowViewModel.Instance.Version);
-                var sections = main.GetVisualDescendants().OfType<elvezo.Views.Tools.NodeTreeView>().First();
-                TreeCellTests.Click(window, sections.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "btnStore"));
-                tree.Stores.Expand();
                 // The icon of each store's row signs it in again from its saved key.
                 foreach (elvezo.Models.NodeTree.StoreItem store in new elvezo.Models.NodeTree.StoreItem[] { tree.PSELibrary, tree.SESLibrary })
                     TreeCellTests.Click(window, TreeCellTests.ButtonOf(TreeCellTests.Cell(main, store), store.EnableDisableCommand));
@@ -265,23 +242,73 @@ namespace AppUI.Tests
             }
             finally
             {
-                window.Close();
-                tree.IsStores = stores;
-                elvezo.Models.elvezoOptions.Instance.NodeTreeSnapshotOption.Snapshot0 = layout;
+                bar.SearchWord = "";
+            }
+        }
+
+        /// <summary>
+        /// The stores' stand-in serving the given PSE and SES catalogues, a licensed user whose licence opens both stores
+        /// (the app's own checks read it) and both stores' keys saved in the options, as signing in saves them; the main
+        /// view shown with the tree's Stores section, as the licensed app's edition set-up lists it. Disposing puts all back.
+        /// </summary>
+        internal sealed class SignedInStores : IAsyncDisposable
+        {
+            private readonly string _served = Directory.CreateTempSubdirectory("appui-stores-").FullName;
+            private CloudServer.CloudServer _server;
+            private string _oldUrl;
+            private LicenseViewModel _licence;
+            private List<elvezo.Model.Interface.IChildItemBase> _shown;
+            private bool _stores;
+            private List<elvezo.Models.Options.SnapshotOption> _layout;
+            public Window Window { get; private set; }
+            public elvezo.Views.MainView Main { get; private set; }
+
+            internal static async Task<SignedInStores> Start(string pseJson, string sesJson)
+            {
+                var s = new SignedInStores();
+                var tree = NodeTreeViewModel.Instance;
+                Directory.CreateDirectory(Path.Combine(s._served, "stores"));
+                File.WriteAllText(Path.Combine(s._served, "stores", "pse.json"), pseJson);
+                File.WriteAllText(Path.Combine(s._served, "stores", "ses.json"), sesJson);
+                s._server = await CloudServer.CloudServer.StartAsync(s._served);
+                s._oldUrl = Environment.GetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL");
+                Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", s._server.BaseUrl);
+                var licences = LicenseWindowViewModel.Instance;
+                s._licence = licences.ActivatedLicense;
+                licences.ActivatedLicense = new LicenseViewModel(new elvezo.License.License { UserID = "1", SubscriptionEnd = DateTime.Now.AddYears(1) });
+                string sesToken = Newtonsoft.Json.Linq.JObject.Parse(await elvezo.CPM.CPManager.LoginSES("user", "password", "Y2xpZW50OnNlY3JldA=="))["access_token"].ToString();
+                var saved = elvezo.Models.elvezoOptions.Instance.StoreOption;
+                saved.PSE_USER_API = elvezo.Helper.Encryption.Encrypt("pse_api_key", licences.LoginId, false);
+                saved.SES_USER_API = elvezo.Helper.Encryption.Encrypt(sesToken, licences.LoginId, false);
+                (s._shown, s._stores, s._layout) = (tree.CommonTreeViewModel.Items.ToList(), tree.IsStores, elvezo.Models.elvezoOptions.Instance.NodeTreeSnapshotOption.Snapshot0);
+                (s.Window, s.Main) = MainLayoutTests.ShowMainView();
+                tree.UpdateVersion(MainWindowViewModel.Instance.Version);
+                var sections = s.Main.GetVisualDescendants().OfType<elvezo.Views.Tools.NodeTreeView>().First();
+                TreeCellTests.Click(s.Window, sections.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "btnStore"));
+                tree.Stores.Expand();
+                return s;
+            }
+
+            public async ValueTask DisposeAsync()
+            {
+                var tree = NodeTreeViewModel.Instance;
+                Window.Close();
+                tree.IsStores = _stores;
+                elvezo.Models.elvezoOptions.Instance.NodeTreeSnapshotOption.Snapshot0 = _layout;
                 tree.CommonTreeViewModel.Clear();
-                foreach (var root in shown)
+                foreach (var root in _shown)
                     tree.CommonTreeViewModel.Add(root);
                 tree.Stores.Children.Remove(tree.SESLibrary);
                 tree.SESLibrary.Children.Clear();
                 tree.SESLibrary.ClearStatus();
                 tree.PSELibrary.Children.Clear();
                 tree.PSELibrary.ClearStatus();
+                var saved = elvezo.Models.elvezoOptions.Instance.StoreOption;
                 saved.PSE_USER_API = saved.SES_USER_API = "";
-                licences.ActivatedLicense = licence;
-                bar.SearchWord = "";
-                Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", oldUrl);
-                await server.DisposeAsync();
-                Directory.Delete(served, true);
+                LicenseWindowViewModel.Instance.ActivatedLicense = _licence;
+                Environment.SetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL", _oldUrl);
+                await _server.DisposeAsync();
+                Directory.Delete(_served, true);
             }
         }
 
