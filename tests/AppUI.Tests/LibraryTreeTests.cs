@@ -454,7 +454,7 @@ namespace AppUI.Tests
             var tree = NodeTreeViewModel.Instance;
             long lastLoad = elvezoOptions.Instance.MainOption.LastCPDate;
             // A signed-in user whose licence opens the SES store, signed in to it on an earlier run (its token saved in the options).
-            await using var signedIn = await SearchResultsTests.SignedInStores.Start(@"{""libraries"": [], ""sounds"": []}",
+            await using var signedIn = await SearchResultsTests.SignedInStores.Start(null,
                 @"{""libraries"": [{""library"": {""id"": ""S1"", ""name"": ""Weather"", ""publisherName"": ""SES"", ""totalSounds"": 0, ""childLibraries"": []}}], ""sounds"": []}");
             try
             {

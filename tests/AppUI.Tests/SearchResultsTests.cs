@@ -247,8 +247,8 @@ namespace AppUI.Tests
         }
 
         /// <summary>
-        /// The stores' stand-in serving the given PSE and SES catalogues, a licensed user whose licence opens both stores
-        /// (the app's own checks read it) and both stores' keys saved in the options, as signing in saves them; the main
+        /// The stores' stand-in serving the given PSE (if any) and SES catalogues, a licensed user whose licence opens both
+        /// stores (the app's own checks read it) and those stores' keys saved in the options, as signing in saves them; the main
         /// view shown with the tree's Stores section, as the licensed app's edition set-up lists it. Disposing puts all back.
         /// </summary>
         internal sealed class SignedInStores : IAsyncDisposable
@@ -268,7 +268,8 @@ namespace AppUI.Tests
                 var s = new SignedInStores();
                 var tree = NodeTreeViewModel.Instance;
                 Directory.CreateDirectory(Path.Combine(s._served, "stores"));
-                File.WriteAllText(Path.Combine(s._served, "stores", "pse.json"), pseJson);
+                if (pseJson != null)
+                    File.WriteAllText(Path.Combine(s._served, "stores", "pse.json"), pseJson);
                 File.WriteAllText(Path.Combine(s._served, "stores", "ses.json"), sesJson);
                 s._server = await CloudServer.CloudServer.StartAsync(s._served);
                 s._oldUrl = Environment.GetEnvironmentVariable("ELVEZO_CLOUD_SERVER_URL");
@@ -278,7 +279,8 @@ namespace AppUI.Tests
                 licences.ActivatedLicense = new LicenseViewModel(new elvezo.License.License { UserID = "1", SubscriptionEnd = DateTime.Now.AddYears(1) });
                 string sesToken = Newtonsoft.Json.Linq.JObject.Parse(await elvezo.CPM.CPManager.LoginSES("user", "password", "Y2xpZW50OnNlY3JldA=="))["access_token"].ToString();
                 var saved = elvezo.Models.elvezoOptions.Instance.StoreOption;
-                saved.PSE_USER_API = elvezo.Helper.Encryption.Encrypt("pse_api_key", licences.LoginId, false);
+                if (pseJson != null)
+                    saved.PSE_USER_API = elvezo.Helper.Encryption.Encrypt("pse_api_key", licences.LoginId, false);
                 saved.SES_USER_API = elvezo.Helper.Encryption.Encrypt(sesToken, licences.LoginId, false);
                 (s._shown, s._stores, s._layout) = (tree.CommonTreeViewModel.Items.ToList(), tree.IsStores, elvezo.Models.elvezoOptions.Instance.NodeTreeSnapshotOption.Snapshot0);
                 (s.Window, s.Main) = MainLayoutTests.ShowMainView();
