@@ -171,6 +171,9 @@ namespace AppUI.Tests
             {
                 ToolPanelJobTests.Click(view, "Add Slot");
                 Dispatcher.UIThread.RunJobs();
+                // Pointers hit what was last drawn: the new slot is drawn first.
+                AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+                Dispatcher.UIThread.RunJobs();
                 var box = view.FindControl<ItemsControl>("VSTItemPanel").GetVisualDescendants().OfType<CheckBox>().Single(c => c.Name == "chkBypassVST");
                 var at = box.TranslatePoint(new Point(box.Bounds.Width / 2, box.Bounds.Height / 2), window).Value;
                 foreach (bool bypassed in new[] { true, false })
