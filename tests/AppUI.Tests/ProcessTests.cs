@@ -128,6 +128,53 @@ namespace AppUI.Tests
             }
         }
 
+        // The row of the rack preset list that shows the preset, drawn (pointers hit what was last drawn).
+        private static ListBoxItem PresetRow(Control view, string title)
+        {
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+            return view.FindControl<ListBox>("lstPresetRacks").GetVisualDescendants().OfType<ListBoxItem>()
+                .Single(r => ((VSTPresetItemViewModel)r.DataContext).Title == title);
+        }
+
+        [AvaloniaFact]
+        public async Task A_preset_rows_remove_button_shows_under_the_pointer_and_Enter_in_the_preset_box_removes_the_preset_Escape_keeps_it()
+        {
+            var process = ProcessViewModel.Instance;
+            string saved = "Rack " + Guid.NewGuid().ToString("N")[..6], folder = Path.Combine(elvezo.Helper.Utils.GetVSTRackFolder(), saved);
+            Directory.CreateDirectory(folder);
+            var (window, view) = ToolViewTests.Open("Process");
+            // The pointer moved onto the preset's row: the remove button it shows, if any.
+            Button RemoveShown(string title)
+            {
+                var row = PresetRow(view, title);
+                window.MouseMove(row.TranslatePoint(new Point(row.Bounds.Width / 2, row.Bounds.Height / 2), window).Value);
+                Dispatcher.UIThread.RunJobs();
+                return row.GetVisualDescendants().OfType<Button>().SingleOrDefault(b => b.IsEffectivelyVisible);
+            }
+            try
+            {
+                Assert.Null(RemoveShown(ProcessViewModel.DEFAULT_RACK_TEXT));
+                foreach (var (key, kept) in new[] { (Key.Escape, true), (Key.Enter, false) })
+                {
+                    TreeCellTests.Click(window, RemoveShown(saved));
+                    Assert.True(view.FindControl<TextBox>("PresetFilterTextBox").IsFocused);
+                    window.KeyPress(key, RawInputModifiers.None, key == Key.Enter ? PhysicalKey.Enter : PhysicalKey.Escape, null);
+                    Assert.Equal(kept, Directory.Exists(folder));
+                    Assert.Equal(kept, process.PresetRacks.Any(p => p.Title == saved));
+                }
+            }
+            finally
+            {
+                // The remove button selected the preset, which loads it: that ends before the next test.
+                await SearchResultsTests.Until(() => !ProcessViewModel.IsLoadingPreset);
+                window.Close();
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+                process.ReadPresetRacks();
+            }
+        }
+
         // The rack's slots' plug-in boxes, in slot order.
         private static System.Collections.Generic.List<elvezo.Theme.UI.Controls.BHFilterComboBox> Slots(Control view) =>
             view.FindControl<ItemsControl>("VSTItemPanel").GetVisualDescendants().OfType<elvezo.Theme.UI.Controls.BHFilterComboBox>().ToList();
@@ -189,6 +236,53 @@ namespace AppUI.Tests
             {
                 window.Close();
                 process.VSTItemList.Clear();
+            }
+        }
+
+        [AvaloniaFact]
+        public async Task The_default_rack_clicked_after_a_two_plug_in_preset_is_recalled_leaves_the_rack_empty()
+        {
+            var process = ProcessViewModel.Instance;
+            string racks = elvezo.Helper.Utils.GetVSTRackFolder(), saved = "Two " + Guid.NewGuid().ToString("N")[..6];
+            var names = new[] { "Fake", "Other" };
+            var bundles = names.Select(n => Path.Combine(TestApp.Home, ".vst3", n + ".vst3")).ToList();
+            bundles.ForEach(b => Directory.CreateDirectory(b));
+            process.VSTItemList.Clear();
+            var (window, view) = ToolViewTests.Open("Process");
+            ScanVstDialog dialog = null;
+            using var opened = Control.LoadedEvent.AddClassHandler<ScanVstDialog>((d, _) => dialog = d);
+            try
+            {
+                // The two bundles scanned, two slots holding them saved as a preset.
+                ToolPanelJobTests.Click(view, "Scan Plug-ins");
+                await SearchResultsTests.Until(() => names.All(process.VSTPlugins.ContainsKey) && dialog != null && dialog.GetVisualRoot() == null, 30000);
+                ToolPanelJobTests.Click(view, "Add Slot");
+                ToolPanelJobTests.Click(view, "Add Slot");
+                Dispatcher.UIThread.RunJobs();
+                foreach (var (slot, name) in Slots(view).Zip(names))
+                    slot.SelectedItem = slot.Items.OfType<elvezo.Models.Tools.VSTWhiteListItemViewModel>().Single(p => p.Name == name);
+                ToolPanelJobTests.Click(view, "Save Preset");
+                var box = view.FindControl<TextBox>("PresetFilterTextBox");
+                box.Text = saved;
+                ToolPanelJobTests.Key(box, Key.Enter);
+
+                // The preset recalled (after the default rack), then the default rack clicked: the rack stays empty while the
+                // recall's loading would still run.
+                TreeCellTests.Click(window, PresetRow(view, ProcessViewModel.DEFAULT_RACK_TEXT));
+                TreeCellTests.Click(window, PresetRow(view, saved));
+                await SearchResultsTests.Until(() => process.VSTItemList.Select(s => s.SelectedVST?.Name).SequenceEqual(names) && !ProcessViewModel.IsLoadingPreset);
+                Assert.Equal(names, process.VSTItemList.Select(s => s.SelectedVST?.Name));
+                TreeCellTests.Click(window, PresetRow(view, ProcessViewModel.DEFAULT_RACK_TEXT));
+                await SearchResultsTests.Until(() => process.VSTItemList.Any(s => s.SelectedVST != null), 5000);
+                Assert.All(process.VSTItemList, s => Assert.Null(s.SelectedVST));
+            }
+            finally
+            {
+                window.Close();
+                foreach (var folder in bundles.Append(Path.Combine(racks, saved)).Where(Directory.Exists))
+                    Directory.Delete(folder, true);
+                process.VSTItemList.Clear();
+                process.ReadPresetRacks();
             }
         }
     }

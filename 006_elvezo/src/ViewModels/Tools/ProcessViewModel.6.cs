@@ -506,18 +506,9 @@ namespace elvezo.ViewModels.Tools
                 }
             }
 
-            // Sorting by itemId makes the chain below load slots in rack order regardless of the
+            // Sorting by itemId makes the caller's chain load slots in rack order regardless of the
             // order Directory.GetFiles returns files.
             presetsToLoad = presetsToLoad.OrderBy(x => x.slotIndex).ToList();
-
-            // CRITICAL: Start sequential chain with a fixed starting index
-            if (presetsToLoad.Count > 0)
-            {
-                Utils.DeepLogWrite($"Loading {presetsToLoad.Count} plugins SEQUENTIALLY in correct order");
-                // The chain is started here and again by the caller with the returned list, so
-                // each non-empty VST3 preset set is passed to LoadNextPluginSequentially twice.
-                LoadNextPluginSequentially(presetsToLoad, presetPath, 0);  // Start with 0, not nextIndex
-            }
 
             return presetsToLoad;
         }

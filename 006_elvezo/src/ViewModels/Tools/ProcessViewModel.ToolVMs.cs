@@ -633,6 +633,7 @@ namespace elvezo.ViewModels.Tools
             else
                 SelectedPresetRack = item;
             IsDeletePresetMode = true;
+            FocusPresetTextBox?.Invoke();
         }
 
         /// <summary>Deletes the selected rack preset folder (the default rack stays).</summary>

@@ -519,6 +519,20 @@ public partial class ProcessView : GlobalUserControl, IDisposable
     }
 
     /// <summary>
+    /// IsPointerOver on the preset row's view model shows the row's remove button.
+    /// </summary>
+    private void PresetItem_PointerEntered(object sender, PointerEventArgs e)
+    {
+        if (sender is Grid row && row.DataContext is VSTPresetItemViewModel model)
+            model.IsPointerOver = true;
+    }
+    private void PresetItem_PointerExited(object sender, PointerEventArgs e)
+    {
+        if (sender is Grid row && row.DataContext is VSTPresetItemViewModel model)
+            model.IsPointerOver = false;
+    }
+
+    /// <summary>
     /// Sets hover state on the plugin row's view model. Rows whose DataContext is not a
     /// VSTPluginViewModel are ignored.
     /// </summary>
