@@ -49,7 +49,7 @@ namespace AppUI.Tests
             control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window).Value;
 
         /// <summary>The pointer moved onto the control, as the user moves the mouse over a row.</summary>
-        private static void Hover(Window window, Control control)
+        internal static void Hover(Window window, Control control)
         {
             window.MouseMove(Center(window, control));
             Dispatcher.UIThread.RunJobs();

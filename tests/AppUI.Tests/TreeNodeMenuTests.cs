@@ -18,6 +18,7 @@ using elvezo.Model.Services;
 using elvezo.Models.NodeTree;
 using elvezo.Theme.UI.Controls;
 using elvezo.ViewModels;
+using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Tools;
 using elvezo.Views.NodeTree;
 using FluentAvalonia.UI.Controls;
@@ -180,6 +181,110 @@ namespace AppUI.Tests
                 foreach (var root in shown)
                     tree.CommonTreeViewModel.Add(root);
                 window.Close();
+            }
+        }
+
+        [AvaloniaFact]
+        public void Recent_searches_options_menu_cuts_the_list_to_a_max_shown_count_and_clears_it()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            var option = elvezo.Models.elvezoOptions.Instance.NodeTreeOption;
+            string was = option.MaxShownRSearches;
+            option.MaxShownRSearches = "30";
+            for (int i = 0; i < 12; i++)
+                tree.RecentSearches.Add("", "zopt" + i);
+            Until(() => tree.RecentSearches.Children.Count == 12);
+            var (window, main) = MainLayoutTests.ShowMainView();
+            var shown = new List<MenuFlyoutItemBase>();
+            // Opens the root's options menu (its button shows while the pointer is over the root) and clicks down the path of
+            // its entries (a click on a sub-menu opens it).
+            void ChooseOption(params string[] path)
+            {
+                var header = Cell(main, tree.RecentSearches);
+                Hover(window, header);
+                var options = header.GetVisualDescendants().OfType<Button>().Single(b => (string)ToolTip.GetTip(b) == "'Recent Search' Options");
+                Until(() => options.IsEffectivelyVisible);
+                shown.Clear();
+                Click(window, options);
+                MenuFlyoutItemBase item = null;
+                foreach (var text in path)
+                {
+                    Until(() => (item = shown.LastOrDefault(i => i.Text == text && i.IsEffectivelyVisible && i.Bounds.Height > 0)) != null);
+                    Click(window, item);
+                }
+            }
+            try
+            {
+                using (Control.LoadedEvent.AddClassHandler<MenuFlyoutItemBase>((item, _) => shown.Add(item)))
+                {
+                    // Max. Shown 10: the count is checked and stored in the tree's option, the list cut to it.
+                    ChooseOption("Max. Shown", "10");
+                    Until(() => option.MaxShownRSearches == "10" && tree.RecentSearches.Children.Count == 10);
+                    Assert.Equal(new[] { "10" }, shown.OfType<RadioMenuFlyoutItem>().Where(i => i.IsChecked).Select(i => i.Text));
+                    Assert.Contains(shown, i => i.Text == "Pin 'Recents' Node");
+
+                    // Clear empties the list and the stored recent searches.
+                    ChooseOption("Clear 'Recent Searches'");
+                    Until(() => tree.RecentSearches.Children.Count == 0);
+                    Assert.Empty(elvezo.Models.elvezoOptions.Instance.SearchStoreOption.RecentSearchStores);
+                }
+            }
+            finally
+            {
+                window.Close();
+                tree.RecentSearches.Children.Clear();
+                elvezo.Models.elvezoOptions.Instance.SearchStoreOption.RecentSearchStores.Clear();
+                option.MaxShownRSearches = was;
+            }
+        }
+
+        [AvaloniaFact]
+        public void New_group_clicked_again_after_another_search_lists_its_rows_again()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            var results = ResultsViewModel.Instance;
+            var search = SearchBarViewModel.Instance;
+            using var cat = new TreeCatalogue();
+            cat.Import("Doors", "Door slam.wav", "Door creak.wav");
+            cat.Import("Rain", "Rain light.wav");
+            bool read = false;
+            tree.ReadGroups(() => read = true);
+            Until(() => read && tree.Groups.Children.Count == 0);
+            var (window, main) = MainLayoutTests.ShowMainView();
+            try
+            {
+                // A group made with the groups header's add button (its name kept with Enter), the two door rows put in it.
+                var header = Cell(main, tree.Groups);
+                Hover(window, header);
+                Click(window, ButtonOf(header, tree.Groups.AddCommand));
+                Until(() => tree.Groups.Children.Count == 1);
+                var group = (GroupItem)tree.Groups.Children.Single();
+                TextBox box = null;
+                Until(() => (box = Row(main, group)?.GetVisualDescendants().OfType<TextBox>().FirstOrDefault()) != null);
+                box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+                var doors = cat.Db.OnGetAllRecords().Result.Where(s => s.filename.StartsWith("Door")).Select(s => (long?)s.id).ToArray();
+                Assert.True(cat.Db.AddFilesToGroup(long.Parse(group.Id), doors).Result);
+
+                // After another search (its word then cleared), each click on the group's row lists its two rows, the second
+                // click too.
+                for (int click = 0; click < 2; click++)
+                {
+                    search.SearchWord = "rain";
+                    results.DoSearch(false);
+                    Until(() => results.SoundTable.Count == 1 && results.SoundTable[0].filename == "Rain light.wav");
+                    search.SearchWord = "";
+                    TextBlock title = null;
+                    Until(() => (title = Cell(main, group).GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == group.Title)) != null);
+                    Click(window, title);
+                    Until(() => results.SoundTable.Count == 2 && results.SoundTable.All(s => s.filename.StartsWith("Door")));
+                }
+            }
+            finally
+            {
+                window.Close();
+                tree.RecentSearches.Children.Clear();
+                elvezo.Models.elvezoOptions.Instance.SearchStoreOption.RecentSearchStores.Clear();
+                search.SearchWord = "";
             }
         }
     }

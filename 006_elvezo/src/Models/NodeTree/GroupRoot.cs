@@ -242,6 +242,7 @@ public class GroupRoot : ParentItemBase, IGroupRootItem
                     Id = model.idGroup.ToString()!,
                     Title = model.GroupName,
                     IsShowHide = model.isDimmed is 1 ? false : true,
+                    IsStayingOnSelect = false,
                     FontSize = FontSize
                 };
 

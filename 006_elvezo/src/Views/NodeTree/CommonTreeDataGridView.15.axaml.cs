@@ -223,9 +223,6 @@ public partial class CommonTreeDataGridView : GlobalUserControl
             Placement = PlacementMode.Bottom,
             ShowMode = FlyoutShowMode.Standard
         };
-        // The binding on ItemsSource and the direct adds to Items below both target the same menu.
-        // The menu items must stay compatible with whatever OptionMenuItems supplies.
-        optionsFlyout.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("DataContext.OptionMenuItems") { Source = optionsButton });
         // Opened and Closed are handled elsewhere in this class.
         optionsFlyout.Opened += MoreOptionMenu_Opened;
         optionsFlyout.Closed += MoreOptionMenu_Closed;
@@ -241,6 +238,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         unpinItem.Bind(Visual.IsVisibleProperty, new Binding("IsPinned"));
         unpinItem.Bind(MenuFlyoutItem.CommandProperty, new Binding("PinNodeCommand"));
         optionsFlyout.Items.Add(unpinItem);
+        BindOptionMenuItems(optionsFlyout, optionsButton);
 
         optionsButton.Flyout = optionsFlyout;
         return optionsButton;

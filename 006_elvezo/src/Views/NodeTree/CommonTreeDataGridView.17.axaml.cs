@@ -258,7 +258,6 @@ public partial class CommonTreeDataGridView : GlobalUserControl {
             Placement = PlacementMode.Bottom,
             ShowMode = FlyoutShowMode.Standard
         };
-        flyout.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("DataContext.OptionMenuItems") { Source = button });
         // These handlers are instance members, which is why this builder, unlike the static ones,
         // is not static.
         flyout.Opened += MoreOptionMenu_Opened;
@@ -275,6 +274,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl {
         unpinItem.Bind(Visual.IsVisibleProperty, new Binding("IsPinned"));
         unpinItem.Bind(MenuFlyoutItem.CommandProperty, new Binding("PinNodeCommand"));
         flyout.Items.Add(unpinItem);
+        BindOptionMenuItems(flyout, button);
 
         button.Flyout = flyout;
         return button;

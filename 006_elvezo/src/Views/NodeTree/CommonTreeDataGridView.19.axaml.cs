@@ -265,7 +265,6 @@ namespace elvezo.Views.NodeTree
                 Placement = PlacementMode.Bottom,
                 ShowMode = FlyoutShowMode.Standard
             };
-            menu.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("DataContext.OptionMenuItems") { Source = anchor });
             menu.Opened += MoreOptionMenu_Opened;
             menu.Closed += MoreOptionMenu_Closed;
 
@@ -273,6 +272,7 @@ namespace elvezo.Views.NodeTree
             // time. Both call the same toggle command.
             menu.Items.Add(CreatePathPinMenuItem("Pin 'Paths' Node", "!IsPinned"));
             menu.Items.Add(CreatePathPinMenuItem("Unpin 'Paths' Node", "IsPinned"));
+            BindOptionMenuItems(menu, anchor);
 
             return menu;
         }

@@ -242,15 +242,14 @@ public partial class CommonTreeDataGridView : GlobalUserControl
             Placement = PlacementMode.Bottom,
             ShowMode = FlyoutShowMode.Standard
         };
-        flyout.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("DataContext.OptionMenuItems") { Source = button });
         // These handlers are attached to every flyout this method builds, and the method runs for
         // each header.
         flyout.Opened += MoreOptionMenu_Opened;
         flyout.Closed += MoreOptionMenu_Closed;
-        // Both entries are added to Items while ItemsSource is also bound to OptionMenuItems
-        // above; they stay mutually exclusive through the IsPinned binding.
+        // Both entries stay mutually exclusive through the IsPinned binding.
         flyout.Items.Add(CreateXferPinMenuItem("Pin 'Xfers' Node", "!IsPinned"));
         flyout.Items.Add(CreateXferPinMenuItem("Unpin 'Xfers' Node", "IsPinned"));
+        BindOptionMenuItems(flyout, button);
 
         button.Flyout = flyout;
         return button;

@@ -269,7 +269,6 @@ public partial class CommonTreeDataGridView : GlobalUserControl
             Placement = PlacementMode.Bottom,
             ShowMode = FlyoutShowMode.Standard
         };
-        moreOptionMenu.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("DataContext.OptionMenuItems") { Source = btnMore });
         // The handlers are attached on every header build and never detached here, so each built
         // row keeps this view referenced through its flyout.
         moreOptionMenu.Opened += MoreOptionMenu_Opened;
@@ -286,6 +285,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
         unpinItem.Bind(Visual.IsVisibleProperty, new Binding("IsPinned"));
         unpinItem.Bind(MenuFlyoutItem.CommandProperty, new Binding("PinNodeCommand"));
         moreOptionMenu.Items.Add(unpinItem);
+        BindOptionMenuItems(moreOptionMenu, btnMore);
 
         btnMore.Flyout = moreOptionMenu;
         grdWwise.Children.Add(btnMore);

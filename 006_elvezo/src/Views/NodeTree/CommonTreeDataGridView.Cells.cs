@@ -1,9 +1,12 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -11,6 +14,7 @@ using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Media;
 using Avalonia.Svg.Skia;
+using elvezo.Model.Menu;
 using elvezo.Models.NodeTree;
 using FluentAvalonia.UI.Controls;
 
@@ -70,7 +74,40 @@ public partial class CommonTreeDataGridView
         };
         foreach (var cell in cells)
             treeDataGrid.Resources[cell.Key] = cell.Value;
+        // The roots' options menus list their OptionMenuItems with the peek tree's menu templates.
+        DataTemplates.Add(new FuncDataTemplate<BHRadioMenuItem>(PeekTree.CommonTreeDataGridView.BuildRadioMenuItemTemplate));
+        DataTemplates.Add(new FuncDataTemplate<BHMenuItem>(PeekTree.CommonTreeDataGridView.BuildMenuItemTemplate));
+        DataTemplates.Add(new FuncDataTemplate<BHMenuSeparator>(PeekTree.CommonTreeDataGridView.BuildMenuSeparatorTemplate));
+        DataTemplates.Add(new FuncDataTemplate<BHMenuSubItem>(PeekTree.CommonTreeDataGridView.BuildMenuSubItemTemplate));
     }
+
+    /// <summary>
+    /// Moves the entries already added to an options menu behind the node's OptionMenuItems, all in its
+    /// ItemsSource: a menu takes either its Items or an ItemsSource, not both.
+    /// </summary>
+    private void BindOptionMenuItems(FAMenuFlyout menu, Control source)
+    {
+        var entries = menu.Items.ToList();
+        menu.Items.Clear();
+        menu.Bind(FAMenuFlyout.ItemsSourceProperty, new Binding("DataContext.OptionMenuItems")
+        {
+            Source = source,
+            Converter = new FuncValueConverter<IEnumerable, IEnumerable>(items => MenuEntries(items).Concat(entries).ToList())
+        });
+    }
+
+    /// <summary>
+    /// The menu entries the menu templates make of the menu models, a sub-menu's models too: an entry is its own
+    /// container in the menu, where a model would be put in a menu item of its own around the entry.
+    /// </summary>
+    private List<object> MenuEntries(IEnumerable items) => items?.Cast<object>().Select(item =>
+    {
+        var entry = DataTemplates.First(t => t.Match(item)).Build(item);
+        entry.DataContext = item;
+        if (entry is MenuFlyoutSubItem)
+            entry.Bind(MenuFlyoutSubItem.ItemsSourceProperty, new Binding("SubItems") { Converter = new FuncValueConverter<IEnumerable, IEnumerable>(MenuEntries) });
+        return (object)entry;
+    }).ToList() ?? new List<object>();
 
     /// <summary>The content of a template built in code, with the name scope its controls register in.</summary>
     private static TemplateResult<Control> CellResult(Func<INameScope, Control> build)

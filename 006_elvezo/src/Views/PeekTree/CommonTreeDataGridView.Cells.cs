@@ -31,7 +31,7 @@ public partial class CommonTreeDataGridView
 
     private static object BuildImageSourceConverter(IServiceProvider _) => new StringToImageSourceConverter();
 
-    private static Control BuildRadioMenuItemTemplate(BHRadioMenuItem item, INameScope scope)
+    internal static Control BuildRadioMenuItemTemplate(BHRadioMenuItem item, INameScope scope)
     {
         var menuItem = new RadioMenuFlyoutItem();
         BindMenuItemBase(menuItem);
@@ -39,7 +39,7 @@ public partial class CommonTreeDataGridView
         return menuItem;
     }
 
-    private static Control BuildMenuItemTemplate(BHMenuItem item, INameScope scope)
+    internal static Control BuildMenuItemTemplate(BHMenuItem item, INameScope scope)
     {
         var menuItem = new MenuFlyoutItem();
         BindMenuItemBase(menuItem);
@@ -48,9 +48,9 @@ public partial class CommonTreeDataGridView
         return menuItem;
     }
 
-    private static Control BuildMenuSeparatorTemplate(BHMenuSeparator item, INameScope scope) => new MenuFlyoutSeparator();
+    internal static Control BuildMenuSeparatorTemplate(BHMenuSeparator item, INameScope scope) => new MenuFlyoutSeparator();
 
-    private static Control BuildMenuSubItemTemplate(BHMenuSubItem item, INameScope scope)
+    internal static Control BuildMenuSubItemTemplate(BHMenuSubItem item, INameScope scope)
     {
         var menuItem = new MenuFlyoutSubItem();
         menuItem.Bind(MenuFlyoutSubItem.TextProperty, new Binding("Text"));
