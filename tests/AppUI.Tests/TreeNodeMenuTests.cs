@@ -191,8 +191,12 @@ namespace AppUI.Tests
             var option = elvezo.Models.elvezoOptions.Instance.NodeTreeOption;
             string was = option.MaxShownRSearches;
             option.MaxShownRSearches = "30";
+            var stored = elvezo.Models.elvezoOptions.Instance.SearchStoreOption;
+            tree.RecentSearches.Children.Clear();
+            stored.RecentSearchStores?.Clear();
+            // 12 searches, stored as a search from the search bar stores them.
             for (int i = 0; i < 12; i++)
-                tree.RecentSearches.Add("", "zopt" + i);
+                tree.RecentSearches.Add("", "zopt" + i, new List<SearchBlockViewModel>());
             Until(() => tree.RecentSearches.Children.Count == 12);
             var (window, main) = MainLayoutTests.ShowMainView();
             var shown = new List<MenuFlyoutItemBase>();
@@ -226,14 +230,15 @@ namespace AppUI.Tests
                     // Clear empties the list and the stored recent searches.
                     ChooseOption("Clear 'Recent Searches'");
                     Until(() => tree.RecentSearches.Children.Count == 0);
-                    Assert.Empty(elvezo.Models.elvezoOptions.Instance.SearchStoreOption.RecentSearchStores);
+                    Assert.Empty(stored.RecentSearchStores);
                 }
             }
             finally
             {
                 window.Close();
                 tree.RecentSearches.Children.Clear();
-                elvezo.Models.elvezoOptions.Instance.SearchStoreOption.RecentSearchStores.Clear();
+                stored.RecentSearchStores.Clear();
+                elvezo.Models.elvezoOptions.Instance.SaveSearchStoreOption();
                 option.MaxShownRSearches = was;
             }
         }
