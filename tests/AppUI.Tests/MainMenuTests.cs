@@ -39,7 +39,7 @@ namespace AppUI.Tests
         }
 
         /// <summary>A left click in the middle of the item, on the window or popup that shows it.</summary>
-        private static void Click(Control item)
+        internal static void Click(Control item)
         {
             // Pointers hit what was last drawn: the window is drawn as it stands first.
             AvaloniaHeadlessPlatform.ForceRenderTimerTick();
@@ -94,8 +94,8 @@ namespace AppUI.Tests
             MainWindow.Instance = _before;
         }
 
-        /// <summary>Opens each menu of the path on the menu bar in turn and clicks its last item, as a user picks it.</summary>
-        internal static void Pick(NativeMenuBar bar, params string[] path)
+        /// <summary>Opens each menu of the path on the menu bar (or an open menu's window) in turn and clicks its last item, as a user picks it.</summary>
+        internal static void Pick(Control bar, params string[] path)
         {
             Control owner = bar;
             foreach (var header in path)

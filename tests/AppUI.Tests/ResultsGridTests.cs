@@ -85,6 +85,42 @@ namespace AppUI.Tests
             }
         }
         [AvaloniaFact]
+        public async Task Font_size_of_the_document_strip_menu_and_the_size_slider_size_the_results_cells()
+        {
+            string dir = await SearchResultsTests.AddSounds(("zfont.wav", "Zfont bell", "ZFONT"));
+            var (window, view) = MainLayoutTests.ShowMainView();
+            var resultsView = view.GetVisualDescendants().OfType<elvezo.Views.Documents.ResultsView>().First();
+            var results = (ResultsViewModel)resultsView.DataContext;
+            double was = results.ResultsListFontSize;
+            TextBlock Cell() => resultsView.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault(t => t.Text == "zfont.wav");
+            try
+            {
+                SearchBarViewModel.Instance.SearchWord = "zfont";
+                SearchBarViewModel.Instance.SearchCommand.Execute(null);
+                await SearchResultsTests.Until(() => Cell() != null);
+
+                // 18 pt chosen in the strip's menu sizes the cells at once and is the stored size.
+                MainLayoutTests.PickDocumentsMenu(view, "Font Size", "18 pt");
+                Assert.Equal(18, Cell().FontSize);
+                Assert.Equal(18, elvezo.Models.elvezoOptions.Instance.MainOption.ResultsListFontSize);
+
+                // The Size slider writes the same size: one step up with its key.
+                var slider = resultsView.GetVisualDescendants().OfType<Slider>().Single(s => s.Name == "FontSizeSlider");
+                slider.Focus();
+                window.KeyPress(Key.Right, RawInputModifiers.None, PhysicalKey.ArrowRight, null);
+                Dispatcher.UIThread.RunJobs();
+                Assert.Equal(19, elvezo.Models.elvezoOptions.Instance.MainOption.ResultsListFontSize);
+                Assert.Equal(19, Cell().FontSize);
+            }
+            finally
+            {
+                results.ResultsListFontSize = was;
+                SearchBarViewModel.Instance.SearchWord = "";
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [AvaloniaFact]
         public async Task Metadata_view_lists_the_chunks_of_the_selected_file()
         {
             string dir = await SearchResultsTests.AddSounds(("zmeta.wav", "Zmeta door", "ZMETA"));

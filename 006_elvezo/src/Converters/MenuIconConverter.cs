@@ -58,15 +58,17 @@ public class MenuIconConverter : IValueConverter
         // show only one of them.
         if (item.IsSelectable)
         {
+            // The box only shows the tick: a click on it is the item's click (its command flips IsChecked), not a toggle of
+            // its own that would leave the command unrun.
             var checkbox = new CheckBox
             {
 				BorderThickness = new Avalonia.Thickness(0),
+                IsHitTestVisible = false,
             };
 
             // Bind the visibility of the CheckBox control to IsSelectable
             checkbox.Bind(Avalonia.Controls.Control.IsVisibleProperty, new Avalonia.Data.Binding("IsSelectable"));
-            // Two-way toggling depends on the DataContext, which is the same MenuItemModel,
-            // exposing IsChecked.
+            // The DataContext is the same MenuItemModel, exposing IsChecked.
             checkbox.Bind(Avalonia.Controls.Primitives.ToggleButton.IsCheckedProperty, new Avalonia.Data.Binding("IsChecked"));
 
             // add the Checkbox control to Grid

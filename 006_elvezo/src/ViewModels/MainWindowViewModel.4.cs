@@ -585,9 +585,10 @@ namespace elvezo.ViewModels
 
             MainMenuService.Instance.Options_ResultList_Dim_Played_Records.Command = ReactiveCommand.Create(() =>
             {
-                // The menu item's checked state is read when the command runs. If the options view
+                // A click on the item flips its tick, and the option takes the tick. If the options view
                 // model exists, the value is set through it; otherwise it goes straight into the
                 // stored option.
+                MainMenuService.Instance.Options_ResultList_Dim_Played_Records.IsChecked = !MainMenuService.Instance.Options_ResultList_Dim_Played_Records.IsChecked;
                 bool isChecked =  MainMenuService.Instance.Options_ResultList_Dim_Played_Records.IsChecked;
                 if (GeneralOptionViewModel.Instance != null)
                 {
@@ -603,6 +604,7 @@ namespace elvezo.ViewModels
             });
             MainMenuService.Instance.Options_ResultList_Retain_Dimmed_Records.Command = ReactiveCommand.Create(() =>
             {
+                MainMenuService.Instance.Options_ResultList_Retain_Dimmed_Records.IsChecked = !MainMenuService.Instance.Options_ResultList_Retain_Dimmed_Records.IsChecked;
                 bool isChecked =  MainMenuService.Instance.Options_ResultList_Retain_Dimmed_Records.IsChecked;
                 if (GeneralOptionViewModel.Instance != null)
                 {
@@ -633,6 +635,7 @@ namespace elvezo.ViewModels
 
             MainMenuService.Instance.Options_ResultList_Expand_Rows_Dynamically.Command = ReactiveCommand.Create(() =>
             {
+                MainMenuService.Instance.Options_ResultList_Expand_Rows_Dynamically.IsChecked = !MainMenuService.Instance.Options_ResultList_Expand_Rows_Dynamically.IsChecked;
                 bool isChecked =  MainMenuService.Instance.Options_ResultList_Expand_Rows_Dynamically.IsChecked;
                 if (GeneralOptionViewModel.Instance != null)
                 {
@@ -649,6 +652,7 @@ namespace elvezo.ViewModels
 
             MainMenuService.Instance.Options_ResultsList_Disable_Split_File_Matching.Command = ReactiveCommand.Create(() =>
             {
+                MainMenuService.Instance.Options_ResultsList_Disable_Split_File_Matching.IsChecked = !MainMenuService.Instance.Options_ResultsList_Disable_Split_File_Matching.IsChecked;
                 bool isChecked =  MainMenuService.Instance.Options_ResultsList_Disable_Split_File_Matching.IsChecked;
                 // This option is written only to the stored options and never goes through
                 // GeneralOptionViewModel, unlike the neighbouring result-list toggles. The search
@@ -662,6 +666,7 @@ namespace elvezo.ViewModels
 
             MainMenuService.Instance.Options_ResultsList_Is_AutoComplete.Command = ReactiveCommand.Create(() =>
             {
+                MainMenuService.Instance.Options_ResultsList_Is_AutoComplete.IsChecked = !MainMenuService.Instance.Options_ResultsList_Is_AutoComplete.IsChecked;
                 // This is a stored-option-only write, like split file matching. The value is taken
                 // from the menu item's checked state when the command runs.
                 elvezoOptions.Instance.GeneralOption.IsAutoCompleteEditing = MainMenuService.Instance.Options_ResultsList_Is_AutoComplete.IsChecked;
@@ -669,6 +674,7 @@ namespace elvezo.ViewModels
 
             MainMenuService.Instance.Options_ResultsList_Show_Album_Art.Command = ReactiveCommand.Create(() =>
             {
+                MainMenuService.Instance.Options_ResultsList_Show_Album_Art.IsChecked = !MainMenuService.Instance.Options_ResultsList_Show_Album_Art.IsChecked;
                 // Same pattern as Dim Played Records: the value goes through the options view
                 // model when it exists, otherwise straight into the stored option.
                 bool isChecked =  MainMenuService.Instance.Options_ResultsList_Show_Album_Art.IsChecked;
@@ -684,6 +690,7 @@ namespace elvezo.ViewModels
 
             MainMenuService.Instance.Options_ResultsList_Show_Mini_Waveforms.Command = ReactiveCommand.Create(() =>
             {
+                MainMenuService.Instance.Options_ResultsList_Show_Mini_Waveforms.IsChecked = !MainMenuService.Instance.Options_ResultsList_Show_Mini_Waveforms.IsChecked;
                 // Same pattern as Show Album Art above.
                 bool isChecked =  MainMenuService.Instance.Options_ResultsList_Show_Mini_Waveforms.IsChecked;
                 if (GeneralOptionViewModel.Instance != null)

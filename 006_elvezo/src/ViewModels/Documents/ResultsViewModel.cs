@@ -230,8 +230,13 @@ public partial class ResultsViewModel:Document
     {
         get => elvezoOptions.Instance.MainOption.ResultsListFontSize;
         // SetProperty takes a ref here, so the value is written straight into the option object.
-        // This requires ResultsListFontSize to be a field, not a property.
-        set { SetProperty(ref elvezoOptions.Instance.MainOption.ResultsListFontSize, value); }
+        // This requires ResultsListFontSize to be a field, not a property. Every results list shows
+        // that one option, so each is told of a change (SetProperty tells only this one).
+        set
+        {
+            if (SetProperty(ref elvezoOptions.Instance.MainOption.ResultsListFontSize, value))
+                foreach (var vm in Inst_List) vm.OnPropertyChanged(nameof(ResultsListFontSize));
+        }
     }
 
     private bool _IsCheckedFontSize10 = false;
