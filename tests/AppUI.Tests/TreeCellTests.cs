@@ -152,6 +152,24 @@ namespace AppUI.Tests
                 window.Close();
             }
         }
+        /// <summary>
+        /// The groups header's add button (shown while the pointer is over it) makes a group; its name cell opens for
+        /// editing, Enter keeps the name.
+        /// </summary>
+        internal static GroupItem CreateGroup(Window window, Control main)
+        {
+            var groups = NodeTreeViewModel.Instance.Groups;
+            var header = Cell(main, groups);
+            Hover(window, header);
+            Click(window, ButtonOf(header, groups.AddCommand));
+            Until(() => groups.Children.Count == 1);
+            var group = (GroupItem)groups.Children.Single();
+            TextBox box = null;
+            Until(() => (box = Row(main, group)?.GetVisualDescendants().OfType<TextBox>().FirstOrDefault()) != null);
+            box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+            return group;
+        }
+
         [AvaloniaFact]
         public void Group_rows_add_colour_and_remove_groups_from_their_buttons()
         {
@@ -163,16 +181,7 @@ namespace AppUI.Tests
             var (window, main) = MainLayoutTests.ShowMainView();
             try
             {
-                // The groups header's add button (shown while the pointer is over it) makes a group; its name cell opens
-                // for editing, Enter keeps the name.
-                var header = Cell(main, tree.Groups);
-                Hover(window, header);
-                Click(window, ButtonOf(header, tree.Groups.AddCommand));
-                Until(() => tree.Groups.Children.Count == 1);
-                var group = (GroupItem)tree.Groups.Children.Single();
-                TextBox box = null;
-                Until(() => (box = Row(main, group)?.GetVisualDescendants().OfType<TextBox>().FirstOrDefault()) != null);
-                box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+                var group = CreateGroup(window, main);
                 Until(() => (long)cat.Scalar("SELECT count(*) FROM groups") == 1);
 
                 // The colour button opens the picker; the colour clicked in its palette tab is stored with the group and

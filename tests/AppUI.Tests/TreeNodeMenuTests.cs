@@ -259,14 +259,7 @@ namespace AppUI.Tests
             try
             {
                 // A group made with the groups header's add button (its name kept with Enter), the two door rows put in it.
-                var header = Cell(main, tree.Groups);
-                Hover(window, header);
-                Click(window, ButtonOf(header, tree.Groups.AddCommand));
-                Until(() => tree.Groups.Children.Count == 1);
-                var group = (GroupItem)tree.Groups.Children.Single();
-                TextBox box = null;
-                Until(() => (box = Row(main, group)?.GetVisualDescendants().OfType<TextBox>().FirstOrDefault()) != null);
-                box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+                var group = CreateGroup(window, main);
                 var doors = cat.Db.OnGetAllRecords().Result.Where(s => s.filename.StartsWith("Door")).Select(s => (long?)s.id).ToArray();
                 Assert.True(cat.Db.AddFilesToGroup(long.Parse(group.Id), doors).Result);
 
