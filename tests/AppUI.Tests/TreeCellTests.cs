@@ -164,10 +164,21 @@ namespace AppUI.Tests
             Click(window, ButtonOf(header, groups.AddCommand));
             Until(() => groups.Children.Count == 1);
             var group = (GroupItem)groups.Children.Single();
-            TextBox box = null;
-            Until(() => (box = Row(main, group)?.GetVisualDescendants().OfType<TextBox>().FirstOrDefault()) != null);
-            box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+            KeepNewName(main, group);
             return group;
+        }
+
+        /// <summary>
+        /// A new node's name box opens on its own a moment after its row first shows (a timer): waits for it and keeps
+        /// the name with Enter, so the box can't open later and take a click meant for the row.
+        /// </summary>
+        internal static void KeepNewName(Control main, object node)
+        {
+            TextBox box = null;
+            Until(() => (box = Row(main, node)?.GetVisualDescendants().OfType<TextBox>().FirstOrDefault()) != null);
+            box.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
         }
 
         [AvaloniaFact]
@@ -537,11 +548,14 @@ namespace AppUI.Tests
             var folder = (CollectionFolderItem)collection.Children.Single();
             SelectAll(cat);
             folder.AddFiles(2);
+            // Shown folded, so that a click on its expander lists its files.
+            folder.Collapse();
             // The Collections root shown in the tree (on top, so its rows are realized), as in the Temple edition's layout.
             tree.CommonTreeViewModel.Insert(0, tree.Collections);
             var (window, main) = MainLayoutTests.ShowMainView();
             try
             {
+                KeepNewName(main, collection);
                 collection.Expand();
                 ToggleButton expander = null;
                 Until(() => (expander = Row(main, folder)?.GetVisualDescendants().OfType<ToggleButton>().FirstOrDefault(t => t.IsEffectivelyVisible)) != null);

@@ -125,6 +125,7 @@ namespace AppUI.Tests
             {
                 collections.Expand();
                 root.Expand();
+                KeepNewName(main, root);
                 Choose(window, Cell(main, folder), "Rename Folder");
                 TextBox box = null;
                 Until(() => (box = Row(main, folder)?.GetVisualDescendants().OfType<TextBox>().FirstOrDefault()) != null);
