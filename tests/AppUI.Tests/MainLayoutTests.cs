@@ -13,6 +13,7 @@ using elvezo.Model;
 using elvezo.Models;
 using elvezo.ViewModels;
 using elvezo.ViewModels.Docks;
+using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Options;
 using elvezo.Views;
 using elvezo.Views.Documents;
@@ -73,8 +74,9 @@ namespace AppUI.Tests
             var (_, view) = ShowMainView();
             var dock = ResultListDocumentDock.Instance;
             int count = elvezoOptions.Instance.MainOption.SnapshotCount;
-            var grid = view.GetVisualDescendants().OfType<ResultsView>().First().GetVisualDescendants().OfType<BHDataGrid>().Single(g => g.Name == "dataGridResults");
-            var description = grid.Columns.Single(c => (string)c.Header == "description");
+            BHDataGrid Grid() => view.GetVisualDescendants().OfType<ResultsView>().First().GetVisualDescendants().OfType<BHDataGrid>().Single(g => g.Name == "dataGridResults");
+            Control Tab(object document) => view.GetVisualDescendants().OfType<Control>().First(c => c.DataContext == document && c.GetType().Name.Contains("TabStripItem"));
+            var description = Grid().Columns.Single(c => (string)c.Header == "description");
             string stored = Path.Combine(Utils.GetAppDataPath(), "ResultsListSnapshot1.settings");
             Button[] Slots() => view.GetVisualDescendants().OfType<Button>().Where(b => b.DataContext is HeaderSnapshotViewModel && b.IsEffectivelyVisible).ToArray();
             try
@@ -90,9 +92,15 @@ namespace AppUI.Tests
                 MainMenuTests.Click(slot);
                 Utils.LastSpecialKeyDown = Key.None;
                 Assert.True(File.Exists(stored));
-                description.IsVisible = false;
+
+                // After the Taglist tab and back the dock shows a grid built anew, which the slot lays out.
+                MainMenuTests.Click(Tab(TaglistViewModel.Instance));
+                MainMenuTests.Click(Tab(ResultsViewModel.Instance));
+                var shown = Grid().Columns.Single(c => (string)c.Header == "description");
+                Assert.NotSame(description, shown);
+                shown.IsVisible = false;
                 MainMenuTests.Click(slot);
-                Assert.True(description.IsVisible);
+                Assert.True(shown.IsVisible);
             }
             finally
             {

@@ -226,9 +226,12 @@ public partial class ResultsViewModel
     // The view has loaded: the results grid is found in it and its columns take the saved layout.
     private void OnLoaded(RoutedEventArgs e)
     {
-        if (DataGrid == null && e?.Source is Avalonia.Visual visual)
+        if (e?.Source is Avalonia.Visual visual)
         {
             DataGrid = visual as BHDataGrid ?? GetVisualDescendants(visual).OfType<BHDataGrid>().FirstOrDefault();
+            // The dock builds the view again when its tab is shown again: the old grid's scroll bar is looked up anew.
+            if (_resultsGrid != DataGrid)
+                _dataGridHScrollViewer = null;
             _resultsGrid = DataGrid;
         }
         BuildFieldItems();

@@ -516,7 +516,7 @@ public partial class ResultsViewModel:Document
 
             // The scrollbar lookup runs lazily on collection changes, because DataGrid may still
             // be null when the constructor runs. Once a scrollbar is found the field is non-null,
-            // so the value handler is attached only once. If none is found, the search repeats on
+            // so the value handler is attached once per grid. If none is found, the search repeats on
             // each later change.
             if (_dataGridHScrollViewer == null && DataGrid != null)
             {
