@@ -143,6 +143,7 @@ namespace AppUI.Tests
             var process = ProcessViewModel.Instance;
             string saved = "Rack " + Guid.NewGuid().ToString("N")[..6], folder = Path.Combine(elvezo.Helper.Utils.GetVSTRackFolder(), saved);
             Directory.CreateDirectory(folder);
+            process.VSTItemList.Clear();
             var (window, view) = ToolViewTests.Open("Process");
             // The pointer moved onto the preset's row: the remove button it shows, if any.
             Button RemoveShown(string title)
@@ -155,6 +156,11 @@ namespace AppUI.Tests
             try
             {
                 Assert.Null(RemoveShown(ProcessViewModel.DEFAULT_RACK_TEXT));
+                // A slot added and bypassed from its box: the rack that no remove must load a preset over.
+                ToolPanelJobTests.Click(view, "Add Slot");
+                Dispatcher.UIThread.RunJobs();
+                AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+                TreeCellTests.Click(window, view.FindControl<ItemsControl>("VSTItemPanel").GetVisualDescendants().OfType<CheckBox>().Single(c => c.Name == "chkBypassVST"));
                 foreach (var (key, kept) in new[] { (Key.Escape, true), (Key.Enter, false) })
                 {
                     TreeCellTests.Click(window, RemoveShown(saved));
@@ -162,15 +168,17 @@ namespace AppUI.Tests
                     window.KeyPress(key, RawInputModifiers.None, key == Key.Enter ? PhysicalKey.Enter : PhysicalKey.Escape, null);
                     Assert.Equal(kept, Directory.Exists(folder));
                     Assert.Equal(kept, process.PresetRacks.Any(p => p.Title == saved));
+                    Assert.True(process.VSTItemList.Single().chkBypassVSTActive);
                 }
             }
             finally
             {
-                // The remove button selected the preset, which loads it: that ends before the next test.
+                // A preset load that a remove started (it should start none) ends before the next test.
                 await SearchResultsTests.Until(() => !ProcessViewModel.IsLoadingPreset);
                 window.Close();
                 if (Directory.Exists(folder))
                     Directory.Delete(folder, true);
+                process.VSTItemList.Clear();
                 process.ReadPresetRacks();
             }
         }

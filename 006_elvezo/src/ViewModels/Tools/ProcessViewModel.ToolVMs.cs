@@ -623,15 +623,15 @@ namespace elvezo.ViewModels.Tools
             OnSavePreset(new VSTPresetItemViewModel { Title = name, FullPath = folder });
         }
 
-        /// <summary>Asks to confirm the deletion of a preset (the item is selected).</summary>
+        /// <summary>Asks to confirm the deletion of a preset (the item is selected, a rack preset without loading it).</summary>
         public void EnterDeleteMode(VSTPresetItemViewModel item)
         {
             if (item == null || item.Title == DEFAULT_RACK_TEXT)
                 return;
             if (PresetMons.Contains(item))
                 SelectedPresetMon = item;
-            else
-                SelectedPresetRack = item;
+            else if (SetProperty(ref _SelectedPresetRack, item, nameof(SelectedPresetRack)))
+                UpdateButtonStates();
             IsDeletePresetMode = true;
             FocusPresetTextBox?.Invoke();
         }
