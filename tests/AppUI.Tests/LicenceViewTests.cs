@@ -90,13 +90,18 @@ namespace AppUI.Tests
             Assert.Equal("'Activate' Trial License", start.Content);
         }
 
+        /// <summary>The device scan the activation tab starts has ended: its last step puts the cloud licence entry first.</summary>
+        internal static bool Scanned(LicenseWindowViewModel vm) => vm.AvailableDevices.FirstOrDefault()?.Name.StartsWith("Cloud License") == true;
+
         [AvaloniaFact]
         public void Activation_tab_lists_this_machines_device()
         {
             Click(Find<Button>("btnGotoActivate"));
             Assert.Same(Find<TabItem>("activationTab"), Find<TabControl>("SideBar").SelectedItem);
             var devices = Find<ListBox>("deviceList");
-            LibraryTreeTests.Until(() => Shows(devices, "System") && _vm.AvailableDevicesInfo.StartsWith("You have"));
+            // The scan ends with its internet check (no internet here, so it shows its message): waited for, so that no
+            // part of it is left to run as the test's dispatcher is shut down.
+            LibraryTreeTests.Until(() => Shows(devices, "System") && Scanned(_vm) && _vm.AvailableDevicesInfo.StartsWith("You have"));
             Assert.Contains(_vm.AvailableDevices, d => d.Name == "System");
         }
 

@@ -226,6 +226,9 @@ namespace AppUI.Tests
             finally
             {
                 (licence.SelectedTabIndex, licence.IsVisibleTrialTab) = (tab, trial);
+                // The activation tab, shown again, scans the devices anew.
+                if (tab == LicenseWindowViewModel.TAB_ACTIVATION)
+                    LibraryTreeTests.Until(() => LicenceViewTests.Scanned(licence));
             }
         }
 

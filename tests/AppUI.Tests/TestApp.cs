@@ -65,19 +65,22 @@ namespace AppUI.Tests
             Root = root;
             elvezo.Helper.Utils.Init();
             elvezo.Models.elvezoOptions.Instance.ReadOptions();
-            return AppBuilder.Configure<elvezo.App>().UseReactiveUI().UseHeadless(new AvaloniaHeadlessPlatformOptions())
-                .AfterPlatformServicesSetup(_ => ForgetFailedCleanUp());
+            var app = AppBuilder.Configure<elvezo.App>().UseReactiveUI().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+            var runtime = app.RuntimePlatformServicesInitializer;
+            return app.UseRuntimePlatformSubsystem(() => { ForgetFailedCleanUp(); runtime(); }, app.RuntimePlatformServicesName);
         }
 
         private static object Root;
 
         /// <summary>
         /// A test whose clean-up fails (work it left behind throws on the dispatcher's last run) leaves its locator scope
-        /// and its dispatcher's synchronization context current. Each later test's scope would sit on that scope and its
-        /// disposed font manager (every window after fails with 'fonts:SystemFonts' not found), and its app would keep
-        /// that context (awaits then resume on a dispatcher no one runs, and the test hangs). As each test's platform is
-        /// set up, the left context is dropped so the app installs its own, its scope is hung on the shared root again
-        /// and the left scope's font manager is dropped.
+        /// and its dispatcher's synchronization context current, and each later test's scope, when it ends, makes that scope
+        /// current again. Each later test's scope would sit on that scope: on its disposed font manager (every window after
+        /// fails with 'fonts:SystemFonts' not found) and on its render loop, which the headless platform's compositor takes
+        /// though its timer no longer ticks (no later window is drawn, so no click hits anything); and its app would keep
+        /// that context (awaits then resume on a dispatcher no one runs, and the test hangs). Before each test's platform is
+        /// set up (its compositor takes the render loop it finds), the left context is dropped so the app installs its own,
+        /// its scope is hung on the shared root again and the left scope's font manager is dropped.
         /// </summary>
         private static void ForgetFailedCleanUp()
         {
