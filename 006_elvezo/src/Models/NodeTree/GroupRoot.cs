@@ -301,9 +301,9 @@ public class GroupRoot : ParentItemBase, IGroupRootItem
         {
             return;
         }
-        // The read runs on the task pool, and the results are written into the items on the main
-        // thread.
-        Scheduler.Schedule(RxApp.TaskpoolScheduler, async () =>
+        // The read runs on the main thread, as the tree's other reads do: the catalogue's contexts
+        // share one connection, and a read on the task pool could break a search running there.
+        Scheduler.Schedule(RxApp.MainThreadScheduler, async () =>
         {
             var result = await provider.OnGetGroupAllSoundAsync();
 

@@ -2394,10 +2394,9 @@ public class NodeTreeViewModel : Tool
                 });
             });
 
-        await Task.Run(() =>
-        {
-            return logObv.Connect();
-        });
+        // Connected on this thread, not the task pool: building a group can write its colour back
+        // (OnChangeColor), and the catalogue's contexts share one connection with the searches.
+        logObv.Connect();
     }
 
     public void EnablePSEItem(string apiKey)
