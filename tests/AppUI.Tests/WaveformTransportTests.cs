@@ -113,12 +113,12 @@ namespace AppUI.Tests
         }
 
         // A key pressed and released on the main window, no control holding the focus.
-        private void Press(Key key, PhysicalKey physical)
+        private void Press(Key key, PhysicalKey physical, RawInputModifiers modifiers = RawInputModifiers.None)
         {
             elvezo.Helper.Utils.HasFocus = false;
             _window.FocusManager?.ClearFocus();
-            _window.KeyPress(key, RawInputModifiers.None, physical, null);
-            _window.KeyRelease(key, RawInputModifiers.None, physical, null);
+            _window.KeyPress(key, modifiers, physical, null);
+            _window.KeyRelease(key, modifiers, physical, null);
             Dispatcher.UIThread.RunJobs();
         }
 
@@ -164,6 +164,45 @@ namespace AppUI.Tests
             Press(Key.Right, PhysicalKey.ArrowRight);
             long moved = Pos() - before;
             Assert.InRange(moved, Second, Second + Second / 2);
+        }
+
+        [AvaloniaFact]
+        public async Task Number_pad_pitches_the_playing_row_ctrl_a_on_the_grid_selects_every_row_and_shift_t_flips_the_thesaurus()
+        {
+            var search = SearchBarViewModel.Instance;
+            bool thesaurus = search.IsThesaurus;
+            string other = null;
+            try
+            {
+                await Played(await Picked("zwtwin"));
+                // Add then 5 pitch 5 semitones up, Subtract then 3 down 3, 0 resets.
+                foreach (var (key, physical, semitones) in new[] { (Key.Add, PhysicalKey.NumPadAdd, 0), (Key.NumPad5, PhysicalKey.NumPad5, 5),
+                    (Key.Subtract, PhysicalKey.NumPadSubtract, 5), (Key.NumPad3, PhysicalKey.NumPad3, -3), (Key.NumPad0, PhysicalKey.NumPad0, 0) })
+                {
+                    Press(key, physical);
+                    Assert.Equal(Rate * MathF.Pow(2, semitones / 12f), Player.Pitch, 0);
+                }
+
+                // Ctrl (its key down) then A with the grid focused selects every row (a second row listed).
+                other = await SearchResultsTests.AddSounds(("zwt2.wav", "zwtwin other", "zwtwin"));
+                ResultsViewModel.Instance.DoSearch(false);
+                await SearchResultsTests.Until(() => ResultsViewModel.Instance.SoundTable.Count(r => r.description.StartsWith("zwtwin")) == 2);
+                var grid = ResultsViewModel.Instance.DataGrid;
+                grid.Focus();
+                _window.KeyPress(Key.LeftCtrl, RawInputModifiers.Control, PhysicalKey.ControlLeft, null);
+                _window.KeyPress(Key.A, RawInputModifiers.Control, PhysicalKey.A, "a");
+                Dispatcher.UIThread.RunJobs();
+                Assert.Equal(2, grid.SelectedItems.Count);
+
+                Press(Key.T, PhysicalKey.T, RawInputModifiers.Shift);
+                Assert.Equal(!thesaurus, search.IsThesaurus);
+            }
+            finally
+            {
+                search.IsThesaurus = thesaurus;
+                if (other != null)
+                    Directory.Delete(other, true);
+            }
         }
 
         [AvaloniaFact]

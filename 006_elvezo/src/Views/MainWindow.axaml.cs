@@ -115,14 +115,21 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The transport keys of the key-binding service (its gesture texts, "None" while a text box has the focus) joined to
-    /// the view model's commands: Space plays and pauses, Right and Left skip a second, the tilde key retriggers.
+    /// The keys that only a key reaches, of the key-binding service (its gesture texts, "None" while a text box has the
+    /// focus) joined to the view model's commands: Space plays and pauses, Right and Left skip a second, the tilde key
+    /// retriggers; the number pad sets the pitch (Subtract and Add its direction), A and Z un-zoom, Escape restores the
+    /// playback, and the select-all, undo, search bar and command bar keys.
     /// </summary>
     private void JoinTransportKeys()
     {
-        foreach (var (gesture, command) in new[] { ("Space", "PlayPauseCommand"), ("Right", "SkipForwardCommand"), ("Left", "SkipReverseCommand"), ("Tilde", "RetriggerPlaybackCommand") })
+        foreach (var (gesture, command, parameter) in new (string, string, string)[] { ("Space", "PlayPauseCommand", null), ("Right", "SkipForwardCommand", null), ("Left", "SkipReverseCommand", null), ("Tilde", "RetriggerPlaybackCommand", null),
+            ("Ctrl_A", "SelectAllRecordsCommand", null), ("Ctrl_Z", "UnDelRegionOneLevelCommand", null), ("A", "UnZoomWaveformFullCommand", null), ("Z", "UnZoomWaveOneLevelCommand", null),
+            ("Subtract", "PitchDirectionCommand", "-"), ("Add", "PitchDirectionCommand", "+"), ("Escape", "RestorePlaybackCommand", null), ("L", "LoopRegionCommand", null), ("Q", "PlayDirectionCommand", null),
+            ("Ctrl_D", "FocusSearchBlockCommand", null), ("Shift_T", "EnableThesaurusCommand", null), ("Shift_D", "EnableDeepSearchCommand", null), ("Ctrl_Shift_F", "AddSearchBlockCommand", null),
+            ("Ctrl_Shift_L", "AddLockBlockCommand", null), ("Ctrl_Shift_D", "DisableBlockCommand", null), ("Ctrl_Shift_E", "EnableBlockCommand", null), ("Shift_I", "SpotFileInLineCommand", null),
+            ("Shift_H", "SpotFileWithHandlesCommand", null) }.Concat(Enumerable.Range(0, 10).Select(n => ("Num" + n, "SetPitchCommand", n.ToString()))))
         {
-            var key = new KeyBinding();
+            var key = new KeyBinding { CommandParameter = parameter };
             key.Bind(KeyBinding.GestureProperty, new Avalonia.Data.Binding("DataContext.KeyBindingService." + gesture) { Source = this, Converter = new Converters.GestureConverter() });
             key.Bind(KeyBinding.CommandProperty, new Avalonia.Data.Binding("DataContext." + command) { Source = this });
             KeyBindings.Add(key);
