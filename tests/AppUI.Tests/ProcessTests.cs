@@ -71,6 +71,19 @@ namespace AppUI.Tests
                 Assert.Equal("Fake", process.VSTPluginList[slot.ItemId].Name);
                 Assert.NotEqual(0, process.VSTPluginList[slot.ItemId].Stream);
 
+                // Its first parameter turned and its bypass box ticked, Add Slot leaves the slot as it is (the added slot
+                // taken away again).
+                elvezo.VSTPlugin.BASS_VST3_SetParam(process.VSTPluginList[slot.ItemId].Stream, 0, 0.5f);
+                AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+                TreeCellTests.Click(window, view.FindControl<ItemsControl>("VSTItemPanel").GetVisualDescendants().OfType<CheckBox>().Single(c => c.Name == "chkBypassVST"));
+                ToolPanelJobTests.Click(view, "Add Slot");
+                Dispatcher.UIThread.RunJobs();
+                Assert.Equal(0.5f, elvezo.VSTPlugin.BASS_VST3_GetParam(process.VSTPluginList[slot.ItemId].Stream, 0));
+                Assert.True(slot.chkBypassVSTActive && process.VSTPluginList[slot.ItemId].ByPass);
+                var added = (MenuFlyout)Slots(view).Last().ContextFlyout;
+                added.ShowAt(Slots(view).Last());
+                TreeCellTests.Pick(added, "Remove Slot");
+
                 // Save Preset stores the slot's plug-in under the slot's number.
                 ToolPanelJobTests.Click(view, "Save Preset");
                 var name = view.FindControl<TextBox>("PresetFilterTextBox");
@@ -156,6 +169,8 @@ namespace AppUI.Tests
             try
             {
                 Assert.Null(RemoveShown(ProcessViewModel.DEFAULT_RACK_TEXT));
+                // The default rack recalled: the row Escape selects again.
+                TreeCellTests.Click(window, PresetRow(view, ProcessViewModel.DEFAULT_RACK_TEXT));
                 // A slot added and bypassed from its box: the rack that no remove must load a preset over.
                 ToolPanelJobTests.Click(view, "Add Slot");
                 Dispatcher.UIThread.RunJobs();
@@ -168,6 +183,11 @@ namespace AppUI.Tests
                     window.KeyPress(key, RawInputModifiers.None, key == Key.Enter ? PhysicalKey.Enter : PhysicalKey.Escape, null);
                     Assert.Equal(kept, Directory.Exists(folder));
                     Assert.Equal(kept, process.PresetRacks.Any(p => p.Title == saved));
+                    Assert.True(process.VSTItemList.Single().chkBypassVSTActive);
+                    if (!kept)
+                        continue;
+                    // The default rack selected again, a click on it loads nothing (the slot stays bypassed).
+                    TreeCellTests.Click(window, PresetRow(view, ProcessViewModel.DEFAULT_RACK_TEXT));
                     Assert.True(process.VSTItemList.Single().chkBypassVSTActive);
                 }
             }

@@ -402,7 +402,8 @@ namespace elvezo.ViewModels.Tools
             // Every slot holds a plug-in object (closed until one is loaded): the slots close and reopen it.
             while (VSTPluginList.Count <= itemId)
                 VSTPluginList.Add(new VSTPlugin());
-            RefreshVSTDropdowns(true);
+            // Only the new slot gets its list: a new list makes a slot reselect and reopen its plug-in.
+            RefreshVSTDropdowns();
             UpdateButtonStates();
         }
 
@@ -597,7 +598,15 @@ namespace elvezo.ViewModels.Tools
         public System.Windows.Input.ICommand DeletePresetCommand => _DeletePresetCommand ??= ReactiveUI.ReactiveCommand.Create(OnDeletePresetCommand);
 
         private System.Windows.Input.ICommand _CancelDeleteCommand;
-        public System.Windows.Input.ICommand CancelDeleteCommand => _CancelDeleteCommand ??= ReactiveUI.ReactiveCommand.Create(() => { IsDeletePresetMode = false; });
+        public System.Windows.Input.ICommand CancelDeleteCommand => _CancelDeleteCommand ??= ReactiveUI.ReactiveCommand.Create(() =>
+        {
+            IsDeletePresetMode = false;
+            // The rack preset selected before the remove click is selected again, without loading it.
+            if (SetProperty(ref _SelectedPresetRack, _presetRackBeforeDelete, nameof(SelectedPresetRack)))
+                UpdateButtonStates();
+        });
+
+        private VSTPresetItemViewModel _presetRackBeforeDelete;
 
         private void OnSavePresetCommand()
         {
@@ -628,6 +637,8 @@ namespace elvezo.ViewModels.Tools
         {
             if (item == null || item.Title == DEFAULT_RACK_TEXT)
                 return;
+            if (!IsDeletePresetMode)
+                _presetRackBeforeDelete = _SelectedPresetRack;
             if (PresetMons.Contains(item))
                 SelectedPresetMon = item;
             else if (SetProperty(ref _SelectedPresetRack, item, nameof(SelectedPresetRack)))
