@@ -128,6 +128,8 @@ namespace elvezo.ViewModels.Tools
                 if (!SetProperty(ref _SelectedPresetRack, value) || value == null)
                     return;
                 UpdateButtonStates();
+                // A row chosen while a remove waits is the one its Escape selects again.
+                _presetRackBeforeDelete = value;
                 // A rack preset chosen in the list loads into the rack; the reselection after a save keeps the rack as it is.
                 if (_isReselectionAfterSave)
                 {
