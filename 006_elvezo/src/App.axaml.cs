@@ -132,9 +132,14 @@ public partial class App : Application
 
     
 
+    private bool _avaloniaServicesRegistered;
+
     public override void RegisterServices()
     {
-        base.RegisterServices();
+        // Avalonia's own services (input and focus managers) once, at the start: the windows keep the first ones.
+        if (!_avaloniaServicesRegistered)
+            base.RegisterServices();
+        _avaloniaServicesRegistered = true;
         
         // Determine initial database connection
         var options = elvezoOptions.Instance;

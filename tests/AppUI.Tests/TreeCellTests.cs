@@ -392,6 +392,38 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void A_catalogue_made_from_the_database_menu_leaves_a_drag_the_input_manager_that_the_main_windows_input_reaches()
+        {
+            var main = MainWindowViewModel.Instance;
+            string before = elvezo.Models.elvezoOptions.Instance.MainOption.LastDBItem.FullPath, name = "Drag " + Guid.NewGuid().ToString("N")[..6];
+            string file = Path.Combine(elvezo.Helper.Utils.GetAppDatabasePath(), name + ".db");
+            // The app opens a chosen catalogue only once its main window has loaded.
+            main.IsInitializing = false;
+            try
+            {
+                using (MainMenuTests.MenuBar(out var bar))
+                {
+                    elvezo.Helper.Utils.OnInputDialog = (_, _, _, _, _) => System.Threading.Tasks.Task.FromResult(name);
+                    MainMenuTests.Pick(bar, "Database", "Create New Database");
+                    Until(() => main.SelectedHotSwapDB?.FullPath == file && main.SelectedHotSwapDB.IsOpened, 60);
+                    // A drag takes its input from the input manager of the app's services: the one the window sends its input to.
+                    var locator = typeof(AvaloniaLocator).GetProperty("Current").GetValue(null);
+                    var input = locator.GetType().GetMethod("GetService").Invoke(locator, new object[] { typeof(IInputManager) });
+                    var windows = typeof(TopLevel).GetField("_inputManager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(TopLevel.GetTopLevel(bar));
+                    Assert.Same(windows, input);
+                }
+            }
+            finally
+            {
+                main.ProcessHotSwapDBBox(before);
+                Until(() => main.SelectedHotSwapDB?.FullPath == before && main.SelectedHotSwapDB.IsOpened, 60);
+                main.IsInitializing = true;
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+                foreach (var f in Directory.GetFiles(elvezo.Helper.Utils.GetAppDatabasePath(), name + "*")) File.Delete(f);
+            }
+        }
+
+        [AvaloniaFact]
         public void Search_rows_favourite_a_recent_search_and_remove_a_history_entry_from_their_buttons()
         {
             var tree = NodeTreeViewModel.Instance;
