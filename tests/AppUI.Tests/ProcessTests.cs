@@ -203,6 +203,12 @@ namespace AppUI.Tests
             }
         }
 
+        private static void DoubleTap(Window window, Control row)
+        {
+            TreeCellTests.Click(window, row);
+            TreeCellTests.Click(window, row);
+        }
+
         // The rack's slots' plug-in boxes, in slot order.
         private static System.Collections.Generic.List<elvezo.Theme.UI.Controls.BHFilterComboBox> Slots(Control view) =>
             view.FindControl<ItemsControl>("VSTItemPanel").GetVisualDescendants().OfType<elvezo.Theme.UI.Controls.BHFilterComboBox>().ToList();
@@ -303,6 +309,24 @@ namespace AppUI.Tests
                 TreeCellTests.Click(window, PresetRow(view, ProcessViewModel.DEFAULT_RACK_TEXT));
                 await SearchResultsTests.Until(() => process.VSTItemList.Any(s => s.SelectedVST != null), 5000);
                 Assert.All(process.VSTItemList, s => Assert.Null(s.SelectedVST));
+
+                // A double-tap on a reset row (rack, then monitor) warns and opens no rename box; one on the saved preset does.
+                var said = new System.Collections.Generic.List<string>();
+                using (LibraryTreeTests.Hear(said))
+                {
+                    DoubleTap(window, PresetRow(view, ProcessViewModel.DEFAULT_RACK_TEXT));
+                    TreeCellTests.Click(window, view.GetVisualDescendants().OfType<TabItem>().Single(t => (string)t.Header == "Monitor"));
+                    DoubleTap(window, view.FindControl<ListBox>("lstPresetMons").GetVisualDescendants().OfType<ListBoxItem>()
+                        .Single(r => ((VSTPresetItemViewModel)r.DataContext).Title == ProcessViewModel.DEFAULT_MON_TEXT));
+                }
+                Assert.Equal(2, said.Count(m => m.Contains("You can't rename the 'Default' item")));
+                Assert.DoesNotContain(process.PresetRacks.Concat(process.PresetMons), p => p.IsEditing);
+                TreeCellTests.Click(window, view.GetVisualDescendants().OfType<TabItem>().Single(t => (string)t.Header == "Rack"));
+                // (its load, once chosen, ended first: a double-tap is two clicks close in time)
+                TreeCellTests.Click(window, PresetRow(view, saved));
+                await SearchResultsTests.Until(() => !ProcessViewModel.IsLoadingPreset);
+                DoubleTap(window, PresetRow(view, saved));
+                Assert.True(process.PresetRacks.Single(p => p.Title == saved).IsEditing);
             }
             finally
             {

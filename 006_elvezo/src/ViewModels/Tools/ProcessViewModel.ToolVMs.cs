@@ -36,8 +36,8 @@ namespace elvezo.ViewModels.Tools
     {
         public static ProcessViewModel Instance;
 
-        public const string DEFAULT_MON_TEXT = "_default";
-        public const string DEFAULT_RACK_TEXT = "_default";
+        public const string DEFAULT_MON_TEXT = "(-- reset monitor section --)";
+        public const string DEFAULT_RACK_TEXT = "(-- reset main rack --)";
 
         public ProcessViewModel()
         {
@@ -432,7 +432,7 @@ namespace elvezo.ViewModels.Tools
         public void UpdateButtonStates()
         {
             IsUpdateEnable = (SelectedPresetTabIndex == 0 ? SelectedPresetRack : SelectedPresetMon) is { } preset
-                && preset.Title != DEFAULT_RACK_TEXT;
+                && preset.Title is not (DEFAULT_RACK_TEXT or DEFAULT_MON_TEXT);
             IsAddSlotEnable = IsVSTRackEnabled;
         }
 
@@ -619,7 +619,7 @@ namespace elvezo.ViewModels.Tools
                 return;
             }
             string name = (PresetFilterText ?? "").Trim();
-            if (name.Length == 0 || name == DEFAULT_RACK_TEXT || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+            if (name.Length == 0 || name == "_default" || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
             {
                 Utils.SetMark("Enter a valid preset name", true);
                 return;
@@ -654,7 +654,7 @@ namespace elvezo.ViewModels.Tools
         {
             IsDeletePresetMode = false;
             var preset = SelectedPresetTabIndex == 0 ? SelectedPresetRack : SelectedPresetMon;
-            if (preset == null || preset.Title == DEFAULT_RACK_TEXT || string.IsNullOrEmpty(preset.FullPath))
+            if (preset == null || preset.Title is DEFAULT_RACK_TEXT or DEFAULT_MON_TEXT || string.IsNullOrEmpty(preset.FullPath))
                 return;
             try
             {

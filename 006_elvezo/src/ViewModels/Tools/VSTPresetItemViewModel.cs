@@ -66,7 +66,7 @@ namespace elvezo.ViewModels.Tools
             set
             {
                 // Hover is ignored for the reset entries, so no remove affordance appears on them.
-                if (Title == ProcessViewModel.DEFAULT_RACK_TEXT || Title == "(-- reset main rack --)" || Title == "(-- reset monitor section --)")
+                if (Title == "(-- reset main rack --)" || Title == "(-- reset monitor section --)")
                 {
                     return;
                 }
