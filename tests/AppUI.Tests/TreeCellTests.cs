@@ -625,5 +625,53 @@ namespace AppUI.Tests
                 window.Close();
             }
         }
+
+        [AvaloniaFact]
+        public void Before_any_search_a_row_listed_by_the_import_node_gets_its_own_rate_and_copies_unpitched()
+        {
+            TransferCommandTests.MainWindowUp();
+            var tree = NodeTreeViewModel.Instance;
+            var results = ResultsViewModel.Instance;
+            var main = MainWindowViewModel.Instance;
+            var pitch = PitchSliderViewModel.Instance;
+            var options = elvezo.Models.elvezoOptions.Instance;
+            var saved = (options.InfoStripOption.TransferPath, options.TransfersOption.IdxFileFormat, main.TabState, main.bSearched, pitch.IsPitchSliderMode, pitch.sliderPitch);
+            // As on a fresh start: no search-bar search yet, the slider in Hz at its minimum.
+            (main.bSearched, main.TabState) = (false, TabStateEnum.Results);
+            pitch.SetPitchSliderModeAndValue(48000, false, 50);
+            using var cat = new TreeCatalogue();
+            cat.Import("Doors", "Door slam.wav", "Door creak.wav");
+            tree.ReadImports();
+            Until(() => tree.Imports.Children.Count == 1);
+            string written = Path.Combine(cat.Folder, "out");
+            Directory.CreateDirectory(written);
+            (options.InfoStripOption.TransferPath, options.TransfersOption.IdxFileFormat) = (written, 0);
+            var (window, view) = MainLayoutTests.ShowMainView();
+            try
+            {
+                tree.Imports.Expand();
+                var doors = tree.Imports.Children.Single();
+                Click(window, Cell(view, doors).GetVisualDescendants().OfType<TextBlock>().First(t => t.Text == doors.Title));
+                Until(() => results.SoundTable.Count == 2 && results.SelectedIdx == 0);
+
+                // A click on the other row (a 44.1 kHz file) puts the slider at its rate; the copy keeps the plain name.
+                var grid = view.GetVisualDescendants().OfType<BHDataGrid>().Single(g => g.Name == "dataGridResults");
+                Until(() => grid.GetVisibleRows().Count() == 2);
+                Click(window, grid.GetVisibleRows().OfType<DataGridRow>().Single(r => r.GetIndex() == 1));
+                Until(() => results.SelectedIdx == 1);
+                Assert.Equal("44100 Hz", view.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == "txtTimeDisplay").Text);
+                var copy = view.GetVisualDescendants().OfType<Button>().First(b => b.Command == CommandBarViewModel.Instance.CopyFileCommand && b.IsEffectivelyVisible);
+                Click(window, copy);
+                Until(() => Directory.GetFiles(written, "*.wav").Length > 0 && !main.IsTransfering, 60);
+                Assert.Equal(results.SoundTable[1].filename, Path.GetFileName(Assert.Single(Directory.GetFiles(written, "*.wav"))));
+            }
+            finally
+            {
+                (options.InfoStripOption.TransferPath, options.TransfersOption.IdxFileFormat, main.TabState, main.bSearched) = (saved.Item1, saved.Item2, saved.Item3, saved.Item4);
+                pitch.SetPitchSliderModeAndValue(44100, saved.Item5, saved.Item6);
+                results.SelectedSounds = new();
+                window.Close();
+            }
+        }
     }
 }

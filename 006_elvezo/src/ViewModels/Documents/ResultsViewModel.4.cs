@@ -487,6 +487,7 @@ public partial class ResultsViewModel : Dock.Model.Mvvm.Controls.Document
             }
         }
 
+        MainWindowViewModel.Instance.bSearched = true;
         if (SoundTable.Count > 0)
         {
             // Set before SelectedIdx changes, so the selection change triggered by the next line

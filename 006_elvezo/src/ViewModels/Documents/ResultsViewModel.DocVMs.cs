@@ -487,6 +487,7 @@ public partial class ResultsViewModel
         LocalRecordCount = rows.Count;
         Utils.ClearWaveform();
         Utils.SetWaveformLabel(rows.Count == 0 ? "No Records Found" : label);
+        MainWindowViewModel.Instance.bSearched = true;
         if (rows.Count > 0)
         {
             bPreventPlay = true;
