@@ -256,6 +256,8 @@ public class BassWriter : INotifyPropertyChanged
                 {
                     // Seeks the source before the first read, so output starts at startpos.
                     Bass.BASS_ChannelSetPosition(writerData.Stream0, startpos);
+                    // The range's output bytes at the writer's rate and format, and those written.
+                    long outLen = Bass.BASS_ChannelSeconds2Bytes(encoder, Bass.BASS_ChannelBytes2Seconds(writerData.Stream0, endpos - startpos)), written = 0;
 
                     // Process audio data in chunks
                     while ((bytes = Bass.BASS_ChannelGetData(encoder, bufferArray, BufferSize)) != -1)
@@ -273,9 +275,9 @@ public class BassWriter : INotifyPropertyChanged
 
                         // Get current progress
                         long pos = Bass.BASS_ChannelGetPosition(writerData.Stream0, BASSMode.BASS_POS_BYTE);
-                        // Stops once the source reaches the end bound or the mixer returns
+                        // Stops once the range's output has been written or the mixer returns
                         // nothing.
-                        if (pos >= endpos || bytes == 0)
+                        if ((written += bytes) >= outLen || bytes == 0)
                         {
                             break;
                         }
@@ -284,11 +286,11 @@ public class BassWriter : INotifyPropertyChanged
                         if (error != 0)
                             elvezo.Helper.Utils.LogWrite(LogEventType.Verbose, "BassWriter_DoWork: BASS Error" + error, file: "/Users/devuser/Desktop/GitHub/elvezo/elvezo/BassWriter.cs", member: "writerWorker_DoWork", line: 332);
 
-                        // Shrinks the last read so it stops near endpos. For example, 3000 bytes
-                        // left with a 16384-byte buffer gives a 3000-byte read.
-                        if (endpos - pos < BufferSize)
+                        // Shrinks the last read so it ends with the range's output. For example,
+                        // 3000 bytes left with a 16384-byte buffer gives a 3000-byte read.
+                        if (outLen - written < BufferSize)
                         {
-                            BufferSize = (int)(endpos - pos);
+                            BufferSize = (int)(outLen - written);
                         }
                         // Calculate progress
                         double progress = CalculateProgress(pos, startpos, endpos);
@@ -383,6 +385,7 @@ public class BassWriter : INotifyPropertyChanged
                    // -2 never equals a real position or -1, so the stall check cannot fire on the
                    // first pass.
                    long lastPos = -2;
+                   long outLen = Bass.BASS_ChannelSeconds2Bytes(encoder, Bass.BASS_ChannelBytes2Seconds(writerData.Stream0, endpos - startpos)), written = 0;
                
                    while ( Bass.BASS_ChannelIsActive(encoder) == BASSActive.BASS_ACTIVE_PLAYING)
                    {
@@ -404,9 +407,9 @@ public class BassWriter : INotifyPropertyChanged
                            elvezo.Helper.Utils.LogWrite(LogEventType.Verbose, "BassWriter_DoWork: BASS Error" + error, "/Users/devuser/Desktop/GitHub/elvezo/elvezo/BassWriter.cs", "writerWorker_DoWork", 492);
 
                        // Trims the final read the same way as in the FLAC loop.
-                       if (endpos - pos < BufferSize)
+                       if (outLen - written < BufferSize)
                        {
-                           BufferSize = (int)(endpos - pos);
+                           BufferSize = (int)(outLen - written);
                        }
 
                        int bytes = Bass.BASS_ChannelGetData( encoder, buf, BufferSize); 
@@ -435,7 +438,7 @@ public class BassWriter : INotifyPropertyChanged
                        else
                        {
                            // end of recording, or incomplete data download
-                           if (pos + bytes >= endpos)
+                           if ((written += bytes) >= outLen)
                            {
                                writerWorker.ReportProgress(PROGRESS_UPDATE_INTERVAL);
                                break;

@@ -90,17 +90,17 @@ namespace AppUI.Tests
 
         private string[] Out(string pattern = "*") => Directory.GetFiles(_options.InfoStripOption.TransferPath, pattern).Select(Path.GetFileName).ToArray();
 
-        // A 16-bit mono 48 kHz PCM WAV of a sine, added to the app's open catalogue; its results row.
-        private SoundViewModel Sound(string name, double seconds = 0.5)
+        // A 16-bit mono PCM WAV of a sine (48 kHz unless told), added to the app's open catalogue; its results row.
+        private SoundViewModel Sound(string name, double seconds = 0.5, int rate = 48000)
         {
             string path = Path.Combine(_dir, name);
-            int frames = (int)(48000 * seconds);
-            WaveformEditTests.WriteWav(path, Enumerable.Range(0, frames).Select(i => (short)(Math.Sin(i * 0.03) * 9000)).ToArray(), 48000, 1);
+            int frames = (int)(rate * seconds);
+            WaveformEditTests.WriteWav(path, Enumerable.Range(0, frames).Select(i => (short)(Math.Sin(i * 0.03) * 9000)).ToArray(), rate, 1);
             var db = ((elvezo.App)Avalonia.Application.Current).GetDBProvider();
             db.BeginTransaction();
             db.AddSound(new Sound
             {
-                folder = _dir, filename = name, path = path, description = Path.GetFileNameWithoutExtension(name), sample_rate = 48000,
+                folder = _dir, filename = name, path = path, description = Path.GetFileNameWithoutExtension(name), sample_rate = rate,
                 channels = 1, bit_depth = 16, length = seconds, is_split = 0, is_cloudpack = 0,
             }).GetAwaiter().GetResult();
             db.CommitTransaction();
@@ -164,6 +164,37 @@ namespace AppUI.Tests
             var written = Assert.Single(Out("*.wav"));
             Assert.StartsWith("door", written);
             Assert.True(new FileInfo(Path.Combine(_options.InfoStripOption.TransferPath, written)).Length > 44);
+        }
+
+        [AvaloniaFact]
+        public void Copy_from_the_command_bar_writes_the_whole_take_at_its_own_rate_and_converted()
+        {
+            var main = MainWindowViewModel.Instance;
+            var t = _options.TransfersOption;
+            var saved = (t.IdxSampleRate, t.IdxBitDepth);
+            var (window, view) = MainLayoutTests.ShowMainView();
+            try
+            {
+                var copy = view.GetVisualDescendants().OfType<Button>().First(b => b.Command == CommandBarViewModel.Instance.CopyFileCommand && b.IsEffectivelyVisible);
+                double Frames(string name, int rate) => Seconds(Path.Combine(_options.InfoStripOption.TransferPath, Assert.Single(Out(name + "*.wav")))) * rate;
+                main.TabState = TabStateEnum.TAB_RESULTS;
+                // Options > Transfers keeping the original rate and depth: 1.3 s at 44.1 kHz is 57,330 frames.
+                (t.IdxSampleRate, t.IdxBitDepth) = (0, 0);
+                ResultsViewModel.Instance.SelectedSounds = new() { Sound("surf.wav", 1.3, 44100) };
+                Transfer(() => TreeCellTests.Click(window, copy));
+                Assert.InRange(Frames("surf", 44100), 57329, 57331);
+
+                // 1 s at 48 kHz converted to 96 kHz is 96,000 frames.
+                t.IdxSampleRate = 4;
+                ResultsViewModel.Instance.SelectedSounds = new() { Sound("gust.wav", 1) };
+                Transfer(() => TreeCellTests.Click(window, copy));
+                Assert.InRange(Frames("gust", 96000), 95999, 96001);
+            }
+            finally
+            {
+                (t.IdxSampleRate, t.IdxBitDepth) = saved;
+                window.Close();
+            }
         }
 
         [AvaloniaFact]
