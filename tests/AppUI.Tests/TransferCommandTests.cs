@@ -171,7 +171,7 @@ namespace AppUI.Tests
         {
             var main = MainWindowViewModel.Instance;
             var t = _options.TransfersOption;
-            var saved = (t.IdxSampleRate, t.IdxBitDepth);
+            var saved = (t.IdxSampleRate, t.IdxBitDepth, main.bSearched);
             var (window, view) = MainLayoutTests.ShowMainView();
             try
             {
@@ -180,19 +180,37 @@ namespace AppUI.Tests
                 main.TabState = TabStateEnum.TAB_RESULTS;
                 // Options > Transfers keeping the original rate and depth: 1.3 s at 44.1 kHz is 57,330 frames.
                 (t.IdxSampleRate, t.IdxBitDepth) = (0, 0);
-                ResultsViewModel.Instance.SelectedSounds = new() { Sound("surf.wav", 1.3, 44100) };
-                Transfer(() => TreeCellTests.Click(window, copy));
+                // Each row is listed (as by a search) and clicked, which loads it at its own rate; then Copy (a copy can end
+                // between two looks at IsTransfering, so its file and the flag's fall tell that it is done).
+                main.bSearched = true;
+                var results = ResultsViewModel.Instance;
+                results.SoundTable.Clear();
+                results.SoundTable.Add(Sound("surf.wav", 1.3, 44100));
+                results.SoundTable.Add(Sound("gust.wav", 1));
+                var grid = view.GetVisualDescendants().OfType<BHDataGrid>().Single(g => g.Name == "dataGridResults");
+                void CopyRow(int index, int rate, string name)
+                {
+                    LibraryTreeTests.Until(() => grid.GetVisibleRows().Count() == 2);
+                    TreeCellTests.Click(window, grid.GetVisibleRows().OfType<DataGridRow>().Single(r => r.GetIndex() == index));
+                    LibraryTreeTests.Until(() => results.SelectedIdx == index && elvezo.Services.SoundPlayer.Instance.Pitch == rate);
+                    TreeCellTests.Click(window, copy);
+                    LibraryTreeTests.Until(() => Out(name + "*.wav").Length == 1 && !main.IsTransfering, 60);
+                }
+                CopyRow(0, 44100, "surf");
                 Assert.InRange(Frames("surf", 44100), 57329, 57331);
+                // ...and it ends with the source's tone, not the silence of a mixer that dropped its resampler's last input.
+                var (_, tail) = WaveformEditTests.ReadWav(Path.Combine(_options.InfoStripOption.TransferPath, Assert.Single(Out("surf*.wav"))));
+                for (int i = 57000; i < 57329; i++)
+                    Assert.InRange((double)tail[i], Math.Sin(i * 0.03) * 9000 - 300, Math.Sin(i * 0.03) * 9000 + 300);
 
                 // 1 s at 48 kHz converted to 96 kHz is 96,000 frames.
                 t.IdxSampleRate = 4;
-                ResultsViewModel.Instance.SelectedSounds = new() { Sound("gust.wav", 1) };
-                Transfer(() => TreeCellTests.Click(window, copy));
+                CopyRow(1, 48000, "gust");
                 Assert.InRange(Frames("gust", 96000), 95999, 96001);
             }
             finally
             {
-                (t.IdxSampleRate, t.IdxBitDepth) = saved;
+                (t.IdxSampleRate, t.IdxBitDepth, main.bSearched) = saved;
                 window.Close();
             }
         }

@@ -59,7 +59,7 @@ enum { S_STOPPED = 0, S_PLAYING = 1, S_STALLED = 2, S_PAUSED = 3 };
 #define HIST 16384
 #define RSB 256
 
-typedef struct { float prev[MAXCH], cur[MAXCH]; long long ph, one; float *buf; int n, at, primed, tail; } Res;   /* phase in 1/one input frames */
+typedef struct { float prev[MAXCH], cur[MAXCH]; long long ph, one; float *buf; int n, at, primed, tail, done; } Res;   /* phase in 1/one input frames */
 typedef struct { DWORD h, type; QWORD param; SYNCPROC proc; void *user; } Sync;
 typedef struct { DWORD h; DSPPROC proc; void *user; int prio; } Dsp;
 typedef struct { int attr, on, stop; float from, to; double t0, dur; } Slide;
@@ -233,7 +233,7 @@ static int rs_read(Res *r, Chan *s, float *out, int n, double from, double to)
     int sc = s->chans, o = 0;
     long long one = llround(to * 1000), step = llround(from * 1000);
     if (!r->buf) r->buf = malloc(RSB * MAXCH * sizeof(float));
-    if (!r->primed) { memset(r->prev, 0, sizeof r->prev); memset(r->cur, 0, sizeof r->cur); r->ph = 2 * one; r->n = r->at = r->tail = 0; r->primed = 1; }
+    if (!r->primed) { memset(r->prev, 0, sizeof r->prev); memset(r->cur, 0, sizeof r->cur); r->ph = 2 * one; r->n = r->at = r->tail = r->done = 0; r->primed = 1; }
     else if (r->one != one) r->ph = (long long)((double)r->ph * one / r->one);
     r->one = one;
     while (o < n) {
@@ -241,7 +241,7 @@ static int rs_read(Res *r, Chan *s, float *out, int n, double from, double to)
             if (r->at >= r->n) {
                 r->at = 0; r->n = pull(s, r->buf, RSB);
                 if (r->n <= 0) {   /* past the last input frame once, holding it, so the output lasts as long as the input */
-                    r->n = 0; if (r->tail || r->ph >= 2 * one) return o;
+                    r->n = 0; if (r->tail || r->ph >= 2 * one) { r->done = 1; return o; }
                     r->tail = 1; memcpy(r->prev, r->cur, sc * sizeof(float)); r->ph -= one; continue;
                 }
             }
@@ -301,7 +301,7 @@ static int mix(Chan *m, float *out, int n)
     float *tmp = malloc((size_t)n * MAXCH * sizeof(float)); int maxn = 0, active = 0;
     for (int i = 0; i < MAXC; i++) {
         Chan *s = &ch[i];
-        if (!s->kind || s->mixer != m->h || s->ended || (s->mflags & CH_PAUSE)) continue;
+        if (!s->kind || s->mixer != m->h || (s->ended && (!s->rm.primed || s->rm.done)) || (s->mflags & CH_PAUSE)) continue;
         active++;
         double rate = s->afreq > 0 ? s->afreq : s->freq;
         int got = (rate == m->freq && !s->rm.primed) ? pull(s, tmp, n) : rs_read(&s->rm, s, tmp, n, rate, m->freq);
@@ -708,7 +708,7 @@ API BOOL BASS_ChannelStop(DWORD h)
 {
     enter();
     Chan *c = chanof(h); if (!c) RET(0, E_HANDLE);
-    if (isdec(c)) c->ended = 1; else c->state = S_STOPPED;
+    if (isdec(c)) c->ended = c->rm.done = 1; else c->state = S_STOPPED;   /* a stop drops what the mixer's resampler holds */
     RET(1, E_OK);
 }
 API BOOL BASS_ChannelPause(DWORD h)
@@ -768,7 +768,7 @@ static void slides(Chan *c, double now)
     for (int i = 0; i < 4; i++) {
         Slide *s = &c->sl[i]; if (!s->on) continue;
         double t = s->dur > 0 ? (now - s->t0) / s->dur : 1;
-        if (t >= 1) { setattr(c, s->attr, s->to); s->on = 0; if (s->stop) { if (isdec(c)) c->ended = 1; else c->state = S_STOPPED; } }
+        if (t >= 1) { setattr(c, s->attr, s->to); s->on = 0; if (s->stop) { if (isdec(c)) c->ended = c->rm.done = 1; else c->state = S_STOPPED; } }
         else setattr(c, s->attr, (float)(s->from + (s->to - s->from) * t));
     }
 }
@@ -958,7 +958,7 @@ API BOOL BASS_SampleStop(DWORD h)
 {
     enter();
     Chan *s = get(h); if (!s || s->kind != K_SAMPLE) RET(0, E_HANDLE);
-    for (int i = 0; i < MAXC; i++) if (ch[i].kind == K_MEM && ch[i].samp == h) { if (isdec(&ch[i])) ch[i].ended = 1; else ch[i].state = S_STOPPED; }
+    for (int i = 0; i < MAXC; i++) if (ch[i].kind == K_MEM && ch[i].samp == h) { if (isdec(&ch[i])) ch[i].ended = ch[i].rm.done = 1; else ch[i].state = S_STOPPED; }
     RET(1, E_OK);
 }
 
