@@ -768,7 +768,7 @@ static void slides(Chan *c, double now)
     for (int i = 0; i < 4; i++) {
         Slide *s = &c->sl[i]; if (!s->on) continue;
         double t = s->dur > 0 ? (now - s->t0) / s->dur : 1;
-        if (t >= 1) { setattr(c, s->attr, s->to); s->on = 0; if (s->stop) { if (isdec(c)) c->ended = c->rm.done = 1; else c->state = S_STOPPED; } }
+        if (t >= 1) { setattr(c, s->attr, s->to); s->on = 0; if (s->stop) { if (isdec(c)) c->ended = 1; else c->state = S_STOPPED; } }
         else setattr(c, s->attr, (float)(s->from + (s->to - s->from) * t));
     }
 }
@@ -958,7 +958,7 @@ API BOOL BASS_SampleStop(DWORD h)
 {
     enter();
     Chan *s = get(h); if (!s || s->kind != K_SAMPLE) RET(0, E_HANDLE);
-    for (int i = 0; i < MAXC; i++) if (ch[i].kind == K_MEM && ch[i].samp == h) { if (isdec(&ch[i])) ch[i].ended = ch[i].rm.done = 1; else ch[i].state = S_STOPPED; }
+    for (int i = 0; i < MAXC; i++) if (ch[i].kind == K_MEM && ch[i].samp == h) { if (isdec(&ch[i])) ch[i].ended = 1; else ch[i].state = S_STOPPED; }
     RET(1, E_OK);
 }
 
