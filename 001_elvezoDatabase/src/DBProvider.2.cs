@@ -76,7 +76,7 @@ namespace elvezo.Database
                     {
                         if (changed)
                         {
-                            _importsService.Update(import);
+                            _importsService.Update(import).Wait();
                         }
 
                         continue;
@@ -87,13 +87,14 @@ namespace elvezo.Database
                     // rejoined with "$$$", the separator used for FolderPath throughout.
                     var uniqueFolders = folders.Distinct();
                     import.FolderPath = string.Join("$$$", uniqueFolders.Distinct().ToArray());
-                    _importsService.Update(import);
+                    _importsService.Update(import).Wait();
 
                 }
 
             }
-            catch
+            catch (Exception ex)
             {
+                Utils.LogWrite(LogEventType.Error, ex.Message);
             }
         }
 
@@ -164,11 +165,11 @@ namespace elvezo.Database
                 // Empty rating values are read as 3. Empty bit depth, channel, sample rate and
                 // sync point values are read as 0, so the numeric entity fields can be filled.
                 // colorcode is taken from the group whose name matches the sound's group field.
-                var query = "SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,"
-                    + "case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode,"
+                var query = "SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,"
+                    + "case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode,"
                     + "subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,"
-                    + "case when rating='' or rating=null then 3 else rating end as rating, tape, scene,"
-                    + "case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take,"
+                    + "case when rating='' or rating is null then 3 else rating end as rating, tape, scene,"
+                    + "case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take,"
                     + "track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode "
                     + "FROM sound nolock WHERE id in (select idSound from imports_sound where idImport=" + importId.ToString() + ")";
                 return await _soundService.FromSqlRaw(query);
@@ -654,13 +655,13 @@ namespace elvezo.Database
         {
             try
             {
-                BeginTransaction();
+                await _soundService.BeginTransaction();
                 var imports = await _importsService.GetAll();
                 foreach (var import in imports)
                 {
                     await _importsService.DeleteWithoutTransaction(import.idImport);
                 }
-                CommitTransaction();
+                await _soundService.CommitTransaction();
 
                 await _dbFactory.DbContext.SaveChangesAsync();
                 _dbFactory.DbContext.ChangeTracker.Clear();
@@ -701,9 +702,8 @@ namespace elvezo.Database
                 {
                     if (!string.IsNullOrEmpty(pair.Key) && !string.IsNullOrEmpty(pair.Value) && sPath.StartsWith(pair.Key, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        // Replace changes every occurrence of the key, case-insensitively, not
-                        // only the leading one.
-                        return sPath.Replace(pair.Key, pair.Value, StringComparison.InvariantCultureIgnoreCase);
+                        // Only the leading key is replaced.
+                        return pair.Value + sPath.Substring(pair.Key.Length);
                     }
                 }
             }
@@ -725,11 +725,11 @@ namespace elvezo.Database
                 var missingIds = new List<long>();
 
                 // Rows with is_split equal to -2 are excluded from the scan.
-                var allSounds = await _soundService.FromSqlRaw("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,"
-                    + "case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, "
+                var allSounds = await _soundService.FromSqlRaw("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,"
+                    + "case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, "
                     + "subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,"
-                    + "case when rating='' or rating=null then 3 else rating end as rating, tape, scene,"
-                    + "case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take,"
+                    + "case when rating='' or rating is null then 3 else rating end as rating, tape, scene,"
+                    + "case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take,"
                     + "track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode "
                     + " FROM sound nolock Where is_split != -2;");
                 var total = allSounds.Count;
@@ -777,11 +777,11 @@ namespace elvezo.Database
             {
                 var missingIds = new List<long>();
 
-                var allSounds = await _soundService.FromSqlRaw("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,"
-                    + "case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, "
+                var allSounds = await _soundService.FromSqlRaw("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,"
+                    + "case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, "
                     + "subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,"
-                    + "case when rating='' or rating=null then 3 else rating end as rating, tape, scene,"
-                    + "case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take,"
+                    + "case when rating='' or rating is null then 3 else rating end as rating, tape, scene,"
+                    + "case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take,"
                     + "track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode "
                     + "FROM sound nolock Where is_split!=-2 AND id In (Select idSound From imports_sound Where idImport=" + importId.ToString() + ");");
 
@@ -828,11 +828,11 @@ namespace elvezo.Database
                 var duplicateFolders = new HashSet<string>();
                 var duplicateIds = new List<long>();
 
-                var allSounds = await _soundService.FromSqlRaw("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,"
-                    + "case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, "
+                var allSounds = await _soundService.FromSqlRaw("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,"
+                    + "case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, "
                     + "subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,"
-                    + "case when rating='' or rating=null then 3 else rating end as rating, tape, scene,"
-                    + "case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take,"
+                    + "case when rating='' or rating is null then 3 else rating end as rating, tape, scene,"
+                    + "case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take,"
                     + "track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode "
                     + " FROM sound nolock Where is_split!=-2 ;");
 
@@ -884,11 +884,11 @@ namespace elvezo.Database
                 var duplicateFolders = new HashSet<string>();
                 var duplicateIds = new List<long>();
 
-                var allSounds = await _soundService.FromSqlRaw("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,"
-                    + "case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, "
+                var allSounds = await _soundService.FromSqlRaw("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,"
+                    + "case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, "
                     + "subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,"
-                    + "case when rating='' or rating=null then 3 else rating end as rating, tape, scene,"
-                    + "case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take,"
+                    + "case when rating='' or rating is null then 3 else rating end as rating, tape, scene,"
+                    + "case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take,"
                     + "track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode "
                     + "FROM sound nolock Where is_split!=-2 AND id In (Select idSound From imports_sound Where idImport=" + importId.ToString() + ");");
 
@@ -943,7 +943,7 @@ namespace elvezo.Database
                 {
                     missingIds = new List<ImportSound>().ToArray();
                 }
-                BeginTransaction();
+                await _soundService.BeginTransaction();
 
                 var IdsContainingAnotherImport = new List<long>();
 
@@ -1011,7 +1011,7 @@ namespace elvezo.Database
                     await _soundService.DeleteWithoutTransaction(sound.id);
                 }
 
-                CommitTransaction();
+                await _soundService.CommitTransaction();
             }
             catch (Exception ex)
             {
@@ -1116,16 +1116,15 @@ namespace elvezo.Database
 
                 if (records.Count() > 0)
                 {
-                    BeginTransaction();
+                    await _soundService.BeginTransaction();
                     foreach (var item in records)
                     {
-                        // Only the folder is rewritten off macOS, so the file name must stay the
-                        // same across the relink.
+                        // Off macOS the folder and the file name are both taken from newPath.
                         if (Utils.IsMacOS())
                             item.path = newPath;
-                        else item.folder = Path.GetDirectoryName(newPath);
+                        else { item.folder = Path.GetDirectoryName(newPath); item.filename = Path.GetFileName(newPath); }
                     }
-                    CommitTransaction();
+                    await _soundService.CommitTransaction();
                 }
             }
             catch (Exception ex)
@@ -1243,13 +1242,13 @@ namespace elvezo.Database
                         // to "D:\Lib" still remaps.
                         if (from.StartsWith(to))
                         {
-                            item.path = item.path.Replace(from, to);
+                            item.path = to + item.path.Substring(from.Length);
                         }
                         else
                         {
                             if (!item.path.StartsWith(to))
                             {
-                                item.path = item.path.Replace(from, to);
+                                item.path = to + item.path.Substring(from.Length);
                             }
                         }
                     }
@@ -1258,13 +1257,13 @@ namespace elvezo.Database
                     {
                         if (from.StartsWith(to))
                         {
-                            item.folder = item.folder.Replace(from, to);
+                            item.folder = to + item.folder.Substring(from.Length);
                         }
                         else
                         {
                             if (!item.folder.StartsWith(to))
                             {
-                                item.folder = item.folder.Replace(from, to);
+                                item.folder = to + item.folder.Substring(from.Length);
                             }
                         }
                     }
@@ -1297,13 +1296,13 @@ namespace elvezo.Database
                     {
                         if (from.StartsWith(to))
                         {
-                            item.path = item.path.Replace(from, to);
+                            item.path = to + item.path.Substring(from.Length);
                         }
                         else
                         {
                             if (!item.path.StartsWith(to))
                             {
-                                item.path = item.path.Replace(from, to);
+                                item.path = to + item.path.Substring(from.Length);
                             }
                         }
                     }
@@ -1312,13 +1311,13 @@ namespace elvezo.Database
                     {
                         if (from.StartsWith(to))
                         {
-                            item.folder = item.folder.Replace(from, to);
+                            item.folder = to + item.folder.Substring(from.Length);
                         }
                         else
                         {
                             if (!item.folder.StartsWith(to))
                             {
-                                item.folder = item.folder.Replace(from, to);
+                                item.folder = to + item.folder.Substring(from.Length);
                             }
                         }
                     }
@@ -1342,7 +1341,7 @@ namespace elvezo.Database
                             {
                                 if (dir.StartsWith(from))
                                 {
-                                    var newDir = dir.Replace(from, to);
+                                    var newDir = to + dir.Substring(from.Length);
                                     newFolders.Add(newDir);
                                     bNew = true;
 
@@ -1355,7 +1354,7 @@ namespace elvezo.Database
                                 {
                                     if (dir.StartsWith(from))
                                     {
-                                        var newDir = dir.Replace(from, to);
+                                        var newDir = to + dir.Substring(from.Length);
                                         newFolders.Add(newDir);
                                         bNew = true;
 
@@ -1589,10 +1588,9 @@ namespace elvezo.Database
                     }
                     else
                     {
-                        // Elsewhere, the folder and the file name are matched as two separate IN
-                        // lists. For example, "C:\A\x.wav" adds "C:\A" to the folder list and
-                        // "x.wav" to the filename list.
-                        sql += $" folder IN('{string.Join("','", files.Select(x => Path.GetDirectoryName(x)?.Replace("'", "''")))}') AND filename IN('{string.Join("','", files.Select(x => Path.GetFileName(x)?.Replace("'", "''")))}');";
+                        // Elsewhere, the folder and the file name are matched as a pair. For
+                        // example, "C:\A\x.wav" adds the pair ("C:\A", "x.wav").
+                        sql += " (folder, filename) IN (VALUES (NULL, NULL)" + string.Concat(files.Select(x => ",('" + Path.GetDirectoryName(x)?.Replace("'", "''") + "','" + Path.GetFileName(x)?.Replace("'", "''") + "')")) + ");";
                     }
 
                     command.CommandText = sql;
@@ -1612,6 +1610,7 @@ namespace elvezo.Database
             catch (Exception ex)
             {
                 Utils.LogWrite(LogEventType.Error, ex.Message);
+                DetachDatabase("COLDB");
             }
 
             return Task.FromResult(ret);
@@ -1651,7 +1650,7 @@ namespace elvezo.Database
                 }
                 catch
                 {
-
+                    return 0;
                 }
 
                 // Stays 0 when the sound table is empty, because max(id) then gives NULL. In that
@@ -1664,12 +1663,13 @@ namespace elvezo.Database
                     {
                         command.CommandText = sql;
                         _dbFactory.DbContext.Database.OpenConnection();
-                        maxId = (long?)command.ExecuteScalar();
+                        maxId = (command.ExecuteScalar() as long?) ?? 0;
                     }
                 }
                 catch
                 {
-
+                    DetachDatabase("CPDB");
+                    return 0;
                 }
 
                 try
@@ -1692,6 +1692,8 @@ namespace elvezo.Database
                 }
                 catch
                 {
+                    DetachDatabase("CPDB");
+                    return 0;
                 }
 
                 sql = "Detach Database CPDB;";
@@ -1715,7 +1717,15 @@ namespace elvezo.Database
                     dateString = purchasedDate;
                 cpItem = new CloudPack() { DateAdded = dateString, PurchasedDate = purchasedDate, CPName = dispName, CompanyName = companyName, DownloadPath = downloadPath, idGroup = 0, isDimmed = 0, SKU = sku, Desc = desc, 
                     Team = team, UserId = Convert.ToInt32(userId)};
-                await _cloudPackService.Add(cpItem);
+                try
+                {
+                    await _cloudPackService.Add(cpItem);
+                }
+                catch
+                {
+                    await _dbFactory.DbContext.Database.ExecuteSqlRawAsync("DELETE FROM sound WHERE id > {0}", maxId);
+                    throw;
+                }
 
                 if (cpItem.idCloudPack != null)
                 {
@@ -2009,7 +2019,7 @@ namespace elvezo.Database
                     {
                         // Returns the text 'ok' or 'ko'. When the answer is 'ko', FROMDB is
                         // detached before returning.
-                        command.CommandText = $"select case when (select exists(SELECT name FROM sqlite_master WHERE type='table' and name='sound'))=1 then 'ok' else 'ko' end";
+                        command.CommandText = $"select case when (select exists(SELECT name FROM FROMDB.sqlite_master WHERE type='table' and name='sound'))=1 then 'ok' else 'ko' end";
                         var dbStatus = (string)command.ExecuteScalar();
                         if (dbStatus == "ko")
                         {
@@ -2083,6 +2093,7 @@ namespace elvezo.Database
                                 // treat ids from it upward as belonging to this import.
                                 return (lastImportId, lastSoundId + 1);
                             }
+                            await _dbFactory.DbContext.Database.ExecuteSqlRawAsync("DELETE FROM sound WHERE id > {0}", lastSoundId);
                         }
                     }
                 }
