@@ -76,7 +76,7 @@ public partial class DBProvider : IDBProvider
                 {
                     if (isUpdate)
                     {
-                        _importsService.Update(importItem);
+                        _importsService.Update(importItem).GetAwaiter().GetResult();
                     }
                     continue;
                 }
@@ -85,11 +85,12 @@ public partial class DBProvider : IDBProvider
                 // so from then on they take the branch above.
                 var folderPaths = Utils.SplitPaths(importPath).Distinct();
                 importItem.FolderPath = string.Join("$$$", folderPaths.Distinct().ToArray());
-                _importsService.Update(importItem);
+                _importsService.Update(importItem).GetAwaiter().GetResult();
             }
         }
         catch (Exception ex)
         {
+            Helper.Utils.LogWrite(LogEventType.Error, ex.Message);
         }
     }
 
@@ -163,7 +164,7 @@ public partial class DBProvider : IDBProvider
             // Empty numeric columns read as 0 (rating as 3) and NULL flags as 0, so rows map onto
             // the numeric properties. colorcode comes from the collection whose groupname equals
             // the sound's [group] value. SQLite parses nolock as a table alias.
-            var sql = @"SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode,subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take,track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode FROM sound nolock WHERE id in (select idSound from imports_sound where idImport=" + importId.ToString() + ")";
+            var sql = @"SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode,subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take,track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode FROM sound nolock WHERE id in (select idSound from imports_sound where idImport=" + importId.ToString() + ")";
 
             return await _soundService.FromSqlRaw(sql);
         }
@@ -710,8 +711,7 @@ public partial class DBProvider : IDBProvider
     /// <summary>
     /// The first mapping whose key prefixes the path wins, and mappings with an empty key or value
     /// are ignored. Example: key "D:\SFX" and value "E:\Lib" turn "d:\sfx\rain.wav" into
-    /// "E:\Lib\rain.wav". Replace rewrites every case-insensitive occurrence of the key, not only
-    /// the prefix.
+    /// "E:\Lib\rain.wav". Only the prefix is rewritten.
     /// </summary>
     private string GetRemappingPath(string sPath, KeyValuePair<string, string>[] pathMappings)
     {
@@ -723,7 +723,7 @@ public partial class DBProvider : IDBProvider
                 {
                     if (sPath.StartsWith(mapping.Key, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        return sPath.Replace(mapping.Key, mapping.Value, StringComparison.InvariantCultureIgnoreCase);
+                        return mapping.Value + sPath.Substring(mapping.Key.Length);
                     }
                 }
             }
@@ -745,7 +745,7 @@ public partial class DBProvider : IDBProvider
             List<long> missingIds = new List<long>();
             // Same column list and defaults as OnGetAllSoundInImport, with rows of is_split -2
             // left out.
-            var sql = "SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split != -2;";
+            var sql = "SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split != -2;";
             var sounds = await _soundService.FromSqlRaw(sql);
             var count = sounds.Count;
             var index = 0;
@@ -779,7 +779,7 @@ public partial class DBProvider : IDBProvider
         try
         {
             List<long> missingIds = new List<long>();
-            var sql = "SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 AND id In (Select idSound From imports_sound Where idImport=" + importId.ToString() + ");";
+            var sql = "SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 AND id In (Select idSound From imports_sound Where idImport=" + importId.ToString() + ");";
             var sounds = await _soundService.FromSqlRaw(sql);
             var count = sounds.Count;
             var index = 0;
@@ -815,7 +815,7 @@ public partial class DBProvider : IDBProvider
         {
             HashSet<string> duplicateFolders = new HashSet<string>();
             List<long> duplicateIds = new List<long>();
-            var sql = "SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 ;";
+            var sql = "SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 ;";
             var sounds = await _soundService.FromSqlRaw(sql);
             var count = sounds.Count;
             var index = 0;
@@ -855,7 +855,7 @@ public partial class DBProvider : IDBProvider
         {
             HashSet<string> duplicateFolders = new HashSet<string>();
             List<long> duplicateIds = new List<long>();
-            var sql = "SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 AND id In (Select idSound From imports_sound Where idImport=" + importId.ToString() + ");";
+            var sql = "SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 AND id In (Select idSound From imports_sound Where idImport=" + importId.ToString() + ");";
             var sounds = await _soundService.FromSqlRaw(sql);
             var count = sounds.Count;
             var index = 0;
@@ -1079,7 +1079,7 @@ public partial class DBProvider : IDBProvider
                 BeginTransaction();
                 foreach (var item in sounds)
                 {
-                    // Set path on macOS, folder on other platforms
+                    // Set path on macOS, folder and filename on other platforms
                     if (Utils.IsMacOS())
                     {
                         item.path = newPath;
@@ -1087,6 +1087,7 @@ public partial class DBProvider : IDBProvider
                     else
                     {
                         item.folder = Path.GetDirectoryName(newPath);
+                        item.filename = Path.GetFileName(newPath);
                     }
                 }
                 CommitTransaction();
@@ -1208,14 +1209,14 @@ public partial class DBProvider : IDBProvider
                     // the first clause is what lets those paths through.
                     if (from.StartsWith(to) || !sound.path.StartsWith(to))
                     {
-                        sound.path = sound.path.Replace(from, to);
+                        sound.path = to + sound.path.Substring(from.Length);
                     }
                 }
                 if ((sound.folder != null) && sound.folder.StartsWith(from))
                 {
                     if (from.StartsWith(to) || !sound.folder.StartsWith(to))
                     {
-                        sound.folder = sound.folder.Replace(from, to);
+                        sound.folder = to + sound.folder.Substring(from.Length);
                     }
                 }
             }
@@ -1241,18 +1242,18 @@ public partial class DBProvider : IDBProvider
                 if ((sound.path != null) && sound.path.StartsWith(from))
                 {
                     // Same guard as in OnRemappingSoundRecords. StartsWith(string) with no
-                    // comparison argument is culture-sensitive, while Replace(string, string) is
-                    // ordinal and rewrites every occurrence of from, not only the prefix.
+                    // comparison argument is culture-sensitive, and only the leading from is
+                    // rewritten.
                     if (from.StartsWith(to) || !sound.path.StartsWith(to))
                     {
-                        sound.path = sound.path.Replace(from, to);
+                        sound.path = to + sound.path.Substring(from.Length);
                     }
                 }
                 if ((sound.folder != null) && sound.folder.StartsWith(from))
                 {
                     if (from.StartsWith(to) || !sound.folder.StartsWith(to))
                     {
-                        sound.folder = sound.folder.Replace(from, to);
+                        sound.folder = to + sound.folder.Substring(from.Length);
                     }
                 }
             }
@@ -1275,7 +1276,7 @@ public partial class DBProvider : IDBProvider
                         {
                             if (item.StartsWith(from))
                             {
-                                string newItem = item.Replace(from, to);
+                                string newItem = to + item.Substring(from.Length);
                                 newPaths.Add(newItem);
                                 bfound = true;
                                 continue;
@@ -1480,14 +1481,14 @@ public partial class DBProvider : IDBProvider
             {
                 query = add_collectiondata_sql;
                 // On macOS rows are matched by the full path column. On other platforms they are
-                // matched by the folder and filename columns, derived from each file path.
+                // matched by the folder and filename pair of each file path.
                 if (Utils.IsMacOS())
                 {
                     query += " path IN('" + string.Join("','", files.Select(x => x?.Replace("'", "''"))) + "');";
                 }
                 else
                 {
-                    query += " folder IN('" + string.Join("','", files.Select(x => Path.GetDirectoryName(x)?.Replace("'", "''"))) + "') AND filename IN('" + string.Join("','", files.Select(x => Path.GetFileName(x)?.Replace("'", "''"))) + "');";
+                    query += " (folder, filename) IN (VALUES (NULL, NULL)" + string.Concat(files.Select(x => ",('" + Path.GetDirectoryName(x)?.Replace("'", "''") + "','" + Path.GetFileName(x)?.Replace("'", "''") + "')")) + ");";
                 }
                 command.CommandText = query;
                 _dbFactory.DbContext.Database.OpenConnection();
@@ -1504,6 +1505,7 @@ public partial class DBProvider : IDBProvider
         catch (Exception ex)
         {
             Helper.Utils.LogWrite(LogEventType.Error, ex.Message);
+            DetachDatabase("COLDB");
         }
 
         return Task.FromResult(affectedCnt);
@@ -1543,9 +1545,11 @@ public partial class DBProvider : IDBProvider
 
                  }
              }
-             catch
+             catch (Exception ex)
              {
+                 Helper.Utils.LogWrite(LogEventType.Error, ex.Message);
              }
+             bool copied = false;
              long? maxId = 0;
              query       = "SELECT max(id) FROM sound";
              try
@@ -1553,14 +1557,14 @@ public partial class DBProvider : IDBProvider
                  using var command = conn.CreateCommand();
                  command.CommandText = query;
                  _dbFactory.DbContext.Database.OpenConnection();
-                 // On an empty sound table MAX returns NULL, which comes back as DBNull. The cast
-                 // then throws, the catch leaves maxId at 0, and the later link step takes every
-                 // row.
-                 maxId = (long?)command.ExecuteScalar();
+                 // On an empty sound table MAX returns NULL, which comes back as DBNull and is
+                 // read as 0, so the later link step takes every row.
+                 maxId = (command.ExecuteScalar() as long?) ?? 0;
              }
              catch
              {
-                 
+                 DetachDatabase("CPDB");
+                 return 0;
              }
 
              try
@@ -1579,6 +1583,7 @@ public partial class DBProvider : IDBProvider
                      }
                      _dbFactory.DbContext.Database.OpenConnection();
                      command.ExecuteNonQuery();
+                     copied = true;
                  }
              }
              catch
@@ -1601,6 +1606,11 @@ public partial class DBProvider : IDBProvider
              {
              }
              
+             if (!copied)
+             {
+                 Helper.Utils.LogWrite(LogEventType.Error, $"AddCPDBToCurrentDB: copying sounds for {dispName} did not complete");
+                 return 0;
+             }
              // ToShortDateString follows the current culture. For SKUs containing "-000" the
              // purchase date string is stored instead.
              var dt = DateTime.Now.ToShortDateString();
@@ -1620,7 +1630,15 @@ public partial class DBProvider : IDBProvider
                  UserId        = Convert.ToInt32(userId),
              };
              
-             await _cloudPackService.Add(cpItem);
+             try
+             {
+                 await _cloudPackService.Add(cpItem);
+             }
+             catch
+             {
+                 await _dbFactory.DbContext.Database.ExecuteSqlRawAsync("DELETE FROM sound WHERE id > {0}", maxId);
+                 throw;
+             }
 
              if (cpItem.idCloudPack != null)
              {
@@ -1915,7 +1933,7 @@ public partial class DBProvider : IDBProvider
             {
                 using (var command = conn.CreateCommand())
                 {
-                    command.CommandText = "select case when (select exists(SELECT name FROM sqlite_master WHERE type='table' and name='sound'))=1 then 'ok' else 'ko' end";
+                    command.CommandText = "select case when (select exists(SELECT name FROM FROMDB.sqlite_master WHERE type='table' and name='sound'))=1 then 'ok' else 'ko' end";
                     var rslt = (string)command.ExecuteScalar();
                     if (rslt == "ko")
                     {
@@ -1959,7 +1977,8 @@ public partial class DBProvider : IDBProvider
                         var lastImportId = await AddImport(newImport);
 
                         // AddImport returns 0 on permission denial or failure. In that case no
-                        // links are written and the method ends with (0, 0).
+                        // links are written, the copied rows are deleted again and the method
+                        // ends with (0, 0).
                         if (lastImportId > 0)
                         {
                             var sDb = lastImportId.ToString();
@@ -1967,6 +1986,7 @@ public partial class DBProvider : IDBProvider
                             DetachDatabase();
                             return (lastImportId, lastSoundId + 1);
                         }
+                        await _dbFactory.DbContext.Database.ExecuteSqlRawAsync("DELETE FROM sound WHERE id > {0}", lastSoundId);
                     }
                 }
             } catch {  }

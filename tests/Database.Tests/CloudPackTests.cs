@@ -66,4 +66,14 @@ public class CloudPackTests
             Encryption.Decrypt(Catalogue.Text(pack, "SELECT path FROM sound"), "bh-000"));
         Assert.Equal("robin.flac", Catalogue.Text(pack, "SELECT filename FROM sound"));
     }
+
+    [Fact]
+    public async Task APackWhoseDownloadIsMissingIsNotRecorded()
+    {
+        using var cat = new Catalogue();
+        await cat.AddSounds(Catalogue.NewSound("/lib", "own.wav", "own sound"));
+
+        Assert.Equal(0, await cat.Db.AddCPDBToCurrentDB(cat.File("ABC-123.db"), Server, "Rain Pack", "ABC-123", cat.Folder, "Maker", "2024-02-02", "Rain and wind", "", "7"));
+        Assert.Empty(await cat.Db.OnGetCloudPackAllAsync());
+    }
 }

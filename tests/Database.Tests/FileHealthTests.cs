@@ -47,4 +47,18 @@ public class FileHealthTests
         Assert.Equal(1, Catalogue.Scalar(cat.Path, "SELECT count(*) FROM sound WHERE folder='/other/sfx'"));
         Assert.Equal("/new/sfx$$$/other/sfx", Assert.Single(await cat.Db.OnGetImportAllAsync()).FolderPath);
     }
+
+    [Fact]
+    public async Task RemappingRewritesOnlyTheLeadingRoot()
+    {
+        using var cat = new Catalogue();
+        await cat.AddSounds(Catalogue.NewSound("/old/rain/old", "rain.wav", "old rain"));
+        await cat.Db.AddImport(new Import { ImportName = "Old", FolderPath = "/old/rain/old" });
+
+        Assert.True(await cat.Db.OnRemapping("/old", "/new"));
+
+        var rain = Assert.Single(await cat.Db.OnGetAllRecords());
+        Assert.Equal(("/new/rain/old/rain.wav", "/new/rain/old"), (rain.path, rain.folder));
+        Assert.Equal("/new/rain/old", Assert.Single(await cat.Db.OnGetImportAllAsync()).FolderPath);
+    }
 }
