@@ -160,6 +160,7 @@ namespace elvezo.Database
                         // Products are joined with spaces, which the full-text engine reads as
                         // implicit AND.
                         string exp = "(" + element.Replace(" * ", " ") + ")";
+                        string negated = "";
                         for (int i = 0; i < exp.Length; i++)
                         {
                             char c = exp[i];
@@ -173,13 +174,13 @@ namespace elvezo.Database
                                 {
                                     if (_wordDic[c2.ToString()].StartsWith("\""))
                                     {
-                                        code = code + " NOT " + _wordDic[c2.ToString()];
+                                        negated = negated + " NOT " + _wordDic[c2.ToString()];
                                     }
                                     else
                                     {
                                         // Bare words are quoted and given a trailing * so they
                                         // match as prefixes; quoted phrases are kept exact.
-                                        code = code + " NOT " + "\"" + _wordDic[c2.ToString()] + "\"*";
+                                        negated = negated + " NOT " + "\"" + _wordDic[c2.ToString()] + "\"*";
                                     }
                                 }
                                 else
@@ -206,6 +207,7 @@ namespace elvezo.Database
                                 }
                             }
                         }
+                        code = code.Substring(0, code.Length - 1) + negated + ")";
                         list.Add(code);
                     }
                 }
@@ -455,6 +457,18 @@ namespace elvezo.Database
                 }
                 return (word, _symbolDic[word]);
             }
+            else if (word.StartsWith("-\"") && word.EndsWith("\""))
+            {
+                string w2 = word.Substring(1);
+                if (!_tokens.Contains(w2))
+                {
+                    _tokens.Add(w2);
+                    _symbolDic.Add(w2, _startSymbol.ToString());
+                    _wordDic.Add(_startSymbol.ToString(), w2);
+                    _startSymbol++;
+                }
+                return (word, "-" + _symbolDic[w2]);
+            }
             else if(word.Contains("||"))
             {
                 string[] words = word.Split("||");
@@ -463,8 +477,12 @@ namespace elvezo.Database
 
                 foreach (string word2 in words)
                 {
+                    if (word2.Trim() == "")
+                    {
+                        continue;
+                    }
 
-                    var (s3, s4) = PreProcessWord(word2);
+                    var (s3, s4) = PreProcessWord(word2.Trim());
                     
 
                     if(s1 == "")

@@ -45,6 +45,9 @@ public class SharedCatalogueTests
     [InlineData("rain || wind", "has either", "rain.wav shower.wav wind.wav")]
     [InlineData("rain -roof", "contains", "shower.wav")]
     [InlineData("(rain || wind) cold", "contains", "wind.wav")]
+    [InlineData("rain -\"rain shower\"", "contains", "rain.wav")]
+    [InlineData("wind || \"rain shower\"", "has either", "shower.wav wind.wav")]
+    [InlineData("rain ||", "contains", "rain.wav shower.wav")]
     public async Task SharedProviderFiltersAFieldByABooleanExpression(string value, string condition, string expected)
     {
         var folder = Directory.CreateTempSubdirectory("elvezo-shared-").FullName;
