@@ -131,9 +131,8 @@ namespace elvezo.Database
                             // column.
                             int m = count - expression[j] + 'a' - 1;
                             m = m * 2;
-                            // Looks at j + 1 unguarded, so the expression must not end on a
-                            // variable letter.
-                            if (Check(expression[j + 1]) == 2)
+                            // Looks at j + 1 only when it lies inside the expression.
+                            if (j + 1 < expression.Length && Check(expression[j + 1]) == 2)
                             {
                                 m++; j++;
                             }
@@ -215,11 +214,14 @@ namespace elvezo.Database
                     index++;
                 }
             }
-            // Only row 0 is true: every variable is false, and the answer is fixed as a single
-            // complemented literal.
+            // Only row 0 is true: every variable is false, and the answer is the product of all
+            // complemented variables.
             if ((N == 1) && (A[N - 1] == 0))
             {
-                Answer = "a'";
+                for (int i = count - 1; i >= 0; i--)
+                {
+                    Answer = Answer + (char)('a' + i) + '\'';
+                }
                 return Answer;
             }
 
@@ -362,7 +364,7 @@ namespace elvezo.Database
                             bool isRedundunt = false;
                             foreach (var Ap in primeImplicant._implicants)
                             {
-                                if (IsSuperSet(Ai, Ap))
+                                if (IsSuperSet(Ap, Ai))
                                 {
                                     isRedundunt = true;
                                     break;
@@ -406,7 +408,7 @@ namespace elvezo.Database
                             }
                         }
                     }
-                    if (flag3 && counter == 1)
+                    if (flag3 && counter == 1 && !essentialImplicant._implicants.Contains(temp))
                     {
                         essentialImplicant._implicants.Add(temp);
                     }
@@ -549,6 +551,7 @@ namespace elvezo.Database
                     {
                         maxdigit++;//should help 11,12,14 combinations
                     }
+                    maxdigit = Math.Max(maxdigit, count);
                     int[,] TEMP = new int[size, maxdigit];
                     for (int i = 0; i < size; i++)
                     {
