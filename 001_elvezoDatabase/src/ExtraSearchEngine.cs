@@ -98,32 +98,35 @@ namespace elvezo.Database
                     else if (condition == ">=")
                     {
                         if (hasMinusPrefix)
-                            searchedData = searchedData.Where(key + "<=@0", value);
+                            searchedData = searchedData.Where(key + "<@0", value);
                         else
                             searchedData = searchedData.Where(key + ">=@0", value);
                     }
                     else if (condition == "<=")
                     {
                         if (hasMinusPrefix)
-                            searchedData = searchedData.Where(key + ">=@0", value);
+                            searchedData = searchedData.Where(key + ">@0", value);
                         else
                             searchedData = searchedData.Where(key + "<=@0", value);
                     }
                 }
                 else if (key == "folder" && condition == "starts with")
                 {
-                    // All folder values are gathered and applied after the loop as one OR filter,
-                    // not one AND filter per folder. The minus prefix is dropped here without
-                    // negating anything.
-                    folders.Add(value);
+                    // Folder values without the minus prefix are gathered and applied after the loop
+                    // as one OR filter, not one AND filter per folder. A folder with the minus
+                    // prefix is excluded by its own filter.
+                    if (hasMinusPrefix)
+                        searchedData = searchedData.Where("QueryUtils.ExactFolderWith(" + (Utils.IsMacOS() ? "path" : "folder") + ", @0)=false", value);
+                    else
+                        folders.Add(value);
                 }
                 else
                 {
                     // Strict matching takes a whole-value, case-insensitive equality in place of
-                    // the chosen condition and ignores the minus prefix.
+                    // the chosen condition; the minus prefix negates it.
                     if (isStrictUCSSearch && (key == "category" || key == "subcategory"))
                     {
-                        searchedData = searchedData.Where(@"QueryUtils.EqualWithIgnore(" + key + ", @0)=true", value);
+                        searchedData = searchedData.Where(@"QueryUtils.EqualWithIgnore(" + key + ", @0)=" + (hasMinusPrefix ? "false" : "true"), value);
                         continue;
                     }
                     if (condition == "starts with")
@@ -244,21 +247,24 @@ namespace elvezo.Database
                     else if (condition == ">=")
                     {
                         if (hasMinusPrefix)
-                            searchedData = searchedData.Where(key + "<=@0", value);
+                            searchedData = searchedData.Where(key + "<@0", value);
                         else
                             searchedData = searchedData.Where(key + ">=@0", value);
                     }
                     else if (condition == "<=")
                     {
                         if (hasMinusPrefix)
-                            searchedData = searchedData.Where(key + ">=@0", value);
+                            searchedData = searchedData.Where(key + ">@0", value);
                         else
                             searchedData = searchedData.Where(key + "<=@0", value);
                     }
                 }
                 else if (key == "folder" && condition == "starts with")
                 {
-                    folders.Add(value);
+                    if (hasMinusPrefix)
+                        searchedData = searchedData.Where("QueryUtils.ExactFolderWith(" + (Utils.IsMacOS() ? "path" : "folder") + ", @0)=false", value);
+                    else
+                        folders.Add(value);
                 }
                 else if (key == "collection")
                 {
@@ -280,7 +286,7 @@ namespace elvezo.Database
                 {
                     if (isStrictUCSSearch && (key == "category" || key == "subcategory"))
                     {
-                        searchedData = searchedData.Where(@"QueryUtils.EqualWithIgnore(" + key + ", @0)=true", value);
+                        searchedData = searchedData.Where(@"QueryUtils.EqualWithIgnore(" + key + ", @0)=" + (hasMinusPrefix ? "false" : "true"), value);
                         continue;
                     }
                     if (condition == "starts with")
