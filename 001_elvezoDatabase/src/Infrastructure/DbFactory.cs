@@ -14,6 +14,7 @@ namespace elvezo.Database.Infrastructure
         private bool _isInitialized = false;
         private readonly object _initLock = new object();
         private readonly ConcurrentDictionary<int, WeakReference<elvezoContext>> _threadContexts = new();
+        private readonly ConcurrentDictionary<int, elvezoContext> _liveContexts = new();
 
         /// <summary>
         /// Each managed thread gets its own context, because one DbContext must not be used by
@@ -60,8 +61,9 @@ namespace elvezo.Database.Infrastructure
 
             // Create new context for this thread
             var newContext = _instanceFunc.Invoke();
-            // Only a weak reference is stored, so a context nobody else holds can be collected and
-            // a later call on the same thread creates a fresh one without its tracked changes.
+            // A strong reference is kept per thread as well, so the context and its tracked changes
+            // stay alive until it is disposed or replaced.
+            _liveContexts[threadId] = newContext;
             _threadContexts.AddOrUpdate(threadId,
                 new WeakReference<elvezoContext>(newContext),
                 (key, oldValue) => new WeakReference<elvezoContext>(newContext));
@@ -110,7 +112,7 @@ namespace elvezo.Database.Infrastructure
 
             foreach (var kvp in _threadContexts)
             {
-                if (!kvp.Value.TryGetTarget(out var context) || context.IsDisposed())
+                if (!kvp.Value.TryGetTarget(out _))
                 {
                     deadKeys.Add(kvp.Key);
                 }
@@ -230,6 +232,7 @@ namespace elvezo.Database.Infrastructure
             }
 
             _threadContexts.Clear();
+            _liveContexts.Clear();
 
             Utils.LogWrite(LogEventType.Information, "DbFactory disposed successfully");
         }
