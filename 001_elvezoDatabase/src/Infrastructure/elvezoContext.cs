@@ -25,13 +25,16 @@ namespace elvezo.Database.Infrastructure
         public virtual DbSet<ImportSound> ImportSounds { get; set; }
         public virtual DbSet<GroupSound> GroupSounds { get; set; }
 
+        private static readonly ILoggerFactory ConsoleLoggerFactory =
+            LoggerFactory.Create(x => x.AddConsole().AddFilter(y => y >= LogLevel.Debug));
+
         /// <summary>
         /// Every context logs to the console at Debug level with parameter values included, so SQL
         /// arguments appear in the output.
         /// </summary>
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
-            optionsBuilder.UseLoggerFactory(LoggerFactory.Create(x => x.AddConsole().AddFilter(y => y >= LogLevel.Debug)))
+            optionsBuilder.UseLoggerFactory(ConsoleLoggerFactory)
             .EnableSensitiveDataLogging()
             .EnableDetailedErrors();
             base.OnConfiguring(optionsBuilder);
