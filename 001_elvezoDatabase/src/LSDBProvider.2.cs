@@ -172,7 +172,8 @@ namespace elvezo.Database
                 await Task.Run(() =>
                 {
 
-                    _Conn.Execute(sql);
+                    foreach (var statement in sql.Split(';', StringSplitOptions.RemoveEmptyEntries))
+                        _Conn.Execute(statement);
                 });
             }
             catch (System.Exception ex)
@@ -244,7 +245,7 @@ namespace elvezo.Database
                 // importId is a long, so concatenating it into the SQL cannot inject text. Empty
                 // or null numeric columns are mapped to 0 and rating to 3, so the object mapper
                 // never has to parse an empty string.
-                importQuery = "SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode,subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take,track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode FROM sound nolock WHERE id in (select idSound from imports_sound where idImport=" + importId.ToString() + ")";
+                importQuery = "SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode,subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take,track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode FROM sound nolock WHERE id in (select idSound from imports_sound where idImport=" + importId.ToString() + ")";
 
                 return await Task.FromResult(_Conn.Query<Sound>(importQuery).ToList());
             }
@@ -674,7 +675,7 @@ namespace elvezo.Database
                 {
                     // Pack sounds are excluded by their cloudpacks_sound link, so only local
                     // records are removed. Every import and import link is deleted as well.
-                    var allSounds = conn.Query<Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where id Not In (Select idSound From cloudpacks_sound);");
+                    var allSounds = conn.Query<Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where id Not In (Select idSound From cloudpacks_sound);");
                     // The rows are selected before the transaction starts. Group links are removed
                     // per deleted sound, while the import tables are cleared completely.
                     BeginTransaction(conn);
@@ -728,7 +729,7 @@ namespace elvezo.Database
                 {
                     // This does the same as the static overload but uses the shared connection and
                     // its transaction helpers.
-                    var allSounds = _Conn.Query<Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where id Not In (Select idSound From cloudpacks_sound);");
+                    var allSounds = _Conn.Query<Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where id Not In (Select idSound From cloudpacks_sound);");
                     BeginTransaction();
                     foreach (Sound soundItem in allSounds)
                     {
@@ -798,7 +799,7 @@ namespace elvezo.Database
                 {
                     List<long> arrMissing = new List<long>();
                     // Rows with is_split -2 are excluded. Open deletes these rows anyway.
-                    var all = _Conn.Query<Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split != -2;").ToList();
+                    var all = _Conn.Query<Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split != -2;").ToList();
 
                     int total = all.Count;
                     int located = 0;
@@ -847,7 +848,7 @@ namespace elvezo.Database
                 return await Task.Run(() =>
                 {
                     List<long> arrMissing = new List<long>();
-                    var all = _Conn.Query<Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 AND id In (Select idSound From imports_sound Where idImport=" + importId.ToString() +");");
+                    var all = _Conn.Query<Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 AND id In (Select idSound From imports_sound Where idImport=" + importId.ToString() +");");
 
                     int total = all.Count;
                     int located = 0;
@@ -890,7 +891,7 @@ namespace elvezo.Database
                     HashSet<string> visited = new HashSet<string>();
 
                     List<long> arrRemove = new List<long>();
-                    var all = _Conn.Query<Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 ;").ToList();
+                    var all = _Conn.Query<Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 ;").ToList();
 
                     int total = all.Count;
                     int located = 0;
@@ -938,7 +939,7 @@ namespace elvezo.Database
                     HashSet<string> visited = new HashSet<string>();
 
                     List<long> arrRemove = new List<long>();
-                    var all = _Conn.Query<Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 AND id In (Select idSound From imports_sound Where idImport=" + importId.ToString() + ");").ToList();
+                    var all = _Conn.Query<Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 AND id In (Select idSound From imports_sound Where idImport=" + importId.ToString() + ");").ToList();
 
                     int total = all.Count;
                     int located = 0;
@@ -1066,9 +1067,9 @@ namespace elvezo.Database
                             var gsArr = gs.Where(x => x.idSound == id).ToList();
                             if (gsArr.Count > 0)
                             {
-                                // Only the first group link of each id is deleted. Any further
-                                // group memberships of that sound remain.
-                                _Conn.Delete(gsArr[0]);
+                                // Every group link of each id is deleted.
+                                foreach (var groupSound in gsArr)
+                                    _Conn.Delete(groupSound);
                             }
                         }
                     }
@@ -1193,11 +1194,11 @@ namespace elvezo.Database
                             }
                             else
                             {
-                                // On platforms other than macOS only the folder is rewritten. The
-                                // filename is kept, so newPath is expected to end in the same file
-                                // name.
+                                // On platforms other than macOS the folder and the filename are
+                                // both taken from newPath.
                                 var folderPath = Path.GetDirectoryName(newPath);
                                 item.folder = folderPath;
+                                item.filename = Path.GetFileName(newPath);
                             }
                             _Conn.Update(item);
                         }
@@ -1219,9 +1220,17 @@ namespace elvezo.Database
                 await Task.Run(() =>
                 {
                     this.BeginTransaction();
-                    foreach (Sound item in sounds)
+                    try
                     {
-                        _Conn.Update(item);
+                        foreach (Sound item in sounds)
+                        {
+                            _Conn.Update(item);
+                        }
+                    }
+                    catch
+                    {
+                        if (_Conn.IsInTransaction) { _Conn.Rollback(); }
+                        throw;
                     }
                     this.CommitTransaction();
                 });
@@ -1312,10 +1321,9 @@ namespace elvezo.Database
                             // example, remapping "/Vol/Lib" to "/Vol" still applies.
                             if (from.StartsWith(to) || !item.path.StartsWith(to))
                             {
-                                // Replace swaps every occurrence of from, not just the prefix. For
-                                // example, path "/a/x/a/y" with from "/a" and to "/b" becomes
-                                // "/b/x/b/y".
-                                item.path = item.path.Replace(from, to);
+                                // Only the leading from is swapped. For example, path "/a/x/a/y"
+                                // with from "/a" and to "/b" becomes "/b/x/a/y".
+                                item.path = to + item.path.Substring(from.Length);
                                 isChanged = true;
                             }
                         }
@@ -1323,7 +1331,7 @@ namespace elvezo.Database
                         {
                             if (from.StartsWith(to) || !item.folder.StartsWith(to))
                             {
-                                item.folder = item.folder.Replace(from, to);
+                                item.folder = to + item.folder.Substring(from.Length);
                                 isChanged = true;
                             }
                         }
@@ -1364,7 +1372,7 @@ namespace elvezo.Database
                         {
                             if (from.StartsWith(to) || !item.path.StartsWith(to))
                             {
-                                item.path = item.path.Replace(from, to);
+                                item.path = to + item.path.Substring(from.Length);
                                 isChanged = true;
                             }
                         }
@@ -1372,7 +1380,7 @@ namespace elvezo.Database
                         {
                             if (from.StartsWith(to) || !item.folder.StartsWith(to))
                             {
-                                item.folder = item.folder.Replace(from, to);
+                                item.folder = to + item.folder.Substring(from.Length);
                                 isChanged = true;
                             }
                         }
@@ -1410,7 +1418,7 @@ namespace elvezo.Database
                                 // prefix.
                                 if ((from.StartsWith(to) || !folder.StartsWith(to)) && folder.StartsWith(from))
                                 {
-                                    var sFolderNew = folder.Replace(from, to);
+                                    var sFolderNew = to + folder.Substring(from.Length);
                                     arrNew.Add(sFolderNew);
 
                                     bChanged = true;
@@ -1582,29 +1590,33 @@ namespace elvezo.Database
                 {
                     string queryAttachDB = "ATTACH DATABASE ? AS COLDB;";
 
-                    // COLDB must be detached again afterwards. If the insert throws, it stays
-                    // attached and the next ATTACH with the same alias fails.
+                    // COLDB must be detached again afterwards, which the finally below does even
+                    // when the insert throws.
                     _Conn.Execute(queryAttachDB, dbPath);
+                    try
+                    {
 
                     string sQuery = add_collectiondata_sql;
                     if (Utils.IsMacOS())
                     {
                         // Single quotes are doubled so file names go into the IN list as literals.
                         // On macOS matching is by full path; elsewhere it is by folder and
-                        // filename separately.
+                        // filename as a pair.
                         sQuery = sQuery + $" path IN('" + string.Join("','", files.Select(x => x.Replace("'", "''"))) + "');";
                     }
                     else
                     {
-                        // Folder and filename are matched independently. A row whose folder is in
-                        // the set and whose filename belongs to a different file in the set is
-                        // copied too.
-                        sQuery = sQuery + $" folder IN('" + string.Join("','", files.Select(x => Path.GetDirectoryName(x)?.Replace("'", "''"))) + "') AND filename IN('" + string.Join("','", files.Select(x => Path.GetFileName(x).Replace("'", "''"))) + "');";
+                        // Folder and filename are matched as pairs, so only the selected files are
+                        // copied. The leading NULL row never matches.
+                        sQuery = sQuery + $" (folder, filename) IN (VALUES (NULL, NULL)" + string.Concat(files.Select(x => ",('" + Path.GetDirectoryName(x)?.Replace("'", "''") + "','" + Path.GetFileName(x).Replace("'", "''") + "')")) + ");";
                     }
 
                     result = _Conn.Execute(sQuery);
-
+                    }
+                    finally
+                    {
                     _Conn.Execute("DETACH DATABASE COLDB;");
+                    }
 
                     return result;
                 });
@@ -1646,35 +1658,40 @@ namespace elvezo.Database
 
                     _Conn.Execute(queryAttachDB, cpDBPath);
 
-                    var allSounds = _Conn.Query<Sound>("select * from CPDB.sound");
-
-                    bool bFree = sku.EndsWith("-000");
-
                     long idMaxRecord = 0;
 
-                    List<Sound> cpyItems = new();
-                    foreach (var item in allSounds)
+                    try
                     {
-                        var cloned = new Sound();
-                        cloned.CopyWithoutId(item);
+                        var allSounds = _Conn.Query<Sound>("select * from CPDB.sound");
 
-                        // Packs whose SKU ends in "-000" get is_cloudpack 3, all others get 1.
-                        // CleanUpOrphansAsync deletes every row where is_cloudpack is not 0, so
-                        // both kinds are removed there.
-                        cloned.is_cloudpack = bFree ? 3 : 1;
-                        cpyItems.Add(cloned);
+                        bool bFree = sku.EndsWith("-000");
+
+                        List<Sound> cpyItems = new();
+                        foreach (var item in allSounds)
+                        {
+                            var cloned = new Sound();
+                            cloned.CopyWithoutId(item);
+
+                            // Packs whose SKU ends in "-000" get is_cloudpack 3, all others get 1.
+                            // CleanUpOrphansAsync deletes every row where is_cloudpack is not 0, so
+                            // both kinds are removed there.
+                            cloned.is_cloudpack = bFree ? 3 : 1;
+                            cpyItems.Add(cloned);
+                        }
+
+                        // The second argument makes InsertAll run in its own transaction. This matches
+                        // the one batch the max-id arithmetic above expects.
+                        _Conn.InsertAll(cpyItems,true);
+
+                        //get max id from the sound
+                        idMaxRecord = (long)cpyItems[0].id! - 1;
                     }
+                    finally
+                    {
+                        queryAttachDB = "Detach Database CPDB;";
 
-                    // The second argument makes InsertAll run in its own transaction. This matches
-                    // the one batch the max-id arithmetic above expects.
-                    _Conn.InsertAll(cpyItems,true);
-
-                    //get max id from the sound
-                    idMaxRecord = (long)cpyItems[0].id! - 1;
-
-                    queryAttachDB = "Detach Database CPDB;";
-
-                    _Conn.Execute(queryAttachDB);
+                        _Conn.Execute(queryAttachDB);
+                    }
 
                     string dateAdded = DateTime.Now.ToShortDateString();
                     // Packs whose SKU contains "-000" take the purchase date as their added date.
@@ -1687,16 +1704,18 @@ namespace elvezo.Database
                     // outer catch, which returns 0 after the sounds have already been copied.
                     CloudPack cloudPack = new CloudPack() { DateAdded = dateAdded, PurchasedDate = purchasedDate, CPName = dispName, CompanyName = companyName, DownloadPath = downloadPath, idGroup = 0, isDimmed = 0, SKU = sku, Desc = desc, Team = team, UserId = Convert.ToInt32(userId) };
 
-                    // A failed insert is swallowed and leaves idCloudPack null. In that case no
-                    // cloudpacks_sound rows are written and 0 is returned, while the copied sound
-                    // rows stay in the table.
+                    // A failed insert is logged and leaves idCloudPack null. In that case the copied
+                    // sound rows are removed again, no cloudpacks_sound rows are written and 0 is
+                    // returned.
                     try
                     {
                         _Conn.Insert(cloudPack);
 
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Utils.LogWrite(LogEventType.Error, ex.Message);
+                        _Conn.Execute("DELETE FROM sound WHERE id > ?", idMaxRecord);
                     }
 
                     if (cloudPack.idCloudPack != null)
@@ -1965,8 +1984,8 @@ namespace elvezo.Database
                 return await Task.Run(async () =>
                 {
 
-                    // This connection is opened per call. It is closed only on the success path;
-                    // when the copy throws it is left open.
+                    // This connection is opened per call and is closed in the finally below on
+                    // every path.
                     var db = new SQLiteConnection(dbPath, true);
 
                     long lastSoundId = 0;
@@ -2006,6 +2025,10 @@ namespace elvezo.Database
                         Utils.LogWrite(LogEventType.Error, ex.Message);
                         return (0, 0);
                     }
+                    finally
+                    {
+                        db.Dispose();
+                    }
 
                     try
                     {
@@ -2016,15 +2039,16 @@ namespace elvezo.Database
 
                             long lastImportId = (long)importID;
                             // AddImport returns 0 when the insert fails. No import links are
-                            // written in that case.
+                            // written in that case and the copied rows are deleted again.
                             if (lastImportId > 0)
                             {
-                                // The links take ids from lastSoundId + 1, which leaves out the
-                                // first copied row. The tuple returned below uses the same offset.
-                                await AddImportSoundId(lastImportId.ToString(), (lastSoundId + 1).ToString());
+                                // The links take ids from lastSoundId, the first copied row. The
+                                // tuple returned below uses the same id.
+                                await AddImportSoundId(lastImportId.ToString(), lastSoundId.ToString());
 
-                                return (lastImportId, lastSoundId + 1);
+                                return (lastImportId, lastSoundId);
                             }
+                            _Conn.Execute("DELETE FROM sound WHERE id >= ?", lastSoundId);
                         }
                     }
                     catch (System.Exception ex)
