@@ -191,7 +191,10 @@ namespace elvezo.Database
                     "DELETE FROM cloudpacks";
                 await Task.Run(() =>
                 {
-                    _Conn.Execute(sql);
+                    foreach (string statement in sql.Split(';'))
+                    {
+                        if (!string.IsNullOrWhiteSpace(statement)) { _Conn.Execute(statement); }
+                    }
                 });
             }
             catch (System.Exception ex)
@@ -265,7 +268,7 @@ namespace elvezo.Database
                 // colorcode is looked up from groups by the row's group name. In SQLite, nolock
                 // here is only an alias for the sound table. importId is a long, so concatenating
                 // it adds only digits.
-                string sql = "SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode,subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take,track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode FROM sound nolock WHERE id in (select idSound from imports_sound where idImport=" + importId + ")";
+                string sql = "SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode,subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take,track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode FROM sound nolock WHERE id in (select idSound from imports_sound where idImport=" + importId + ")";
 
                 return await Task<IList<elvezo.Database.Domain.Entities.Sound>>.FromResult(_Conn.Query<elvezo.Database.Domain.Entities.Sound>(sql).ToList());
             }
@@ -761,7 +764,7 @@ namespace elvezo.Database
                 {
                     // The sounds are read before deletion so that their ids are still known for
                     // the group-link pass below.
-                    List<Sound> allSounds = conn.Query<Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where id Not In (Select idSound From cloudpacks_sound);"
+                    List<Sound> allSounds = conn.Query<Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where id Not In (Select idSound From cloudpacks_sound);"
                     );
 
                     LSDBProvider.BeginTransaction(conn);
@@ -814,7 +817,7 @@ namespace elvezo.Database
             {
                 await Task.Run(() =>
                 {
-                    List<Sound> allSounds = _Conn.Query<Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where id Not In (Select idSound From cloudpacks_sound);"
+                    List<Sound> allSounds = _Conn.Query<Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where id Not In (Select idSound From cloudpacks_sound);"
                     );
 
                     this.BeginTransaction();
@@ -892,7 +895,7 @@ namespace elvezo.Database
                 return await Task<List<long>>.Run(() =>
                 {
                     var missingSoundIds = new List<long>();
-                    var query = _Conn.Query<elvezo.Database.Domain.Entities.Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split != -2;").ToList();
+                    var query = _Conn.Query<elvezo.Database.Domain.Entities.Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split != -2;").ToList();
 
                     int count = query.Count;
                     int i = 0;
@@ -950,7 +953,7 @@ namespace elvezo.Database
                 {
                     var missingSoundIds = new List<long>();
 
-                    var query = _Conn.Query<elvezo.Database.Domain.Entities.Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 AND id In (Select idSound From imports_sound Where idImport=" + importId + ");").ToList();
+                    var query = _Conn.Query<elvezo.Database.Domain.Entities.Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 AND id In (Select idSound From imports_sound Where idImport=" + importId + ");").ToList();
 
                     int count = query.Count;
                     int i = 0;
@@ -1002,7 +1005,7 @@ namespace elvezo.Database
                 {
                     var pathHash = new HashSet<string>();
                     var duplicateSoundIds = new List<long>();
-                    var query = _Conn.Query<elvezo.Database.Domain.Entities.Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 ;").ToList();
+                    var query = _Conn.Query<elvezo.Database.Domain.Entities.Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 ;").ToList();
 
                     int count = query.Count;
                     int i = 0;
@@ -1051,7 +1054,7 @@ namespace elvezo.Database
                 {
                     var pathHash = new HashSet<string>();
                     var duplicateSoundIds = new List<long>();
-                    var query = _Conn.Query<elvezo.Database.Domain.Entities.Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth=null then 0 else bit_depth end as bit_depth,case when channels='' or channels=null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate=null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating=null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point=null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 AND id In (Select idSound From imports_sound Where idImport=" + importId + ");").ToList();
+                    var query = _Conn.Query<elvezo.Database.Domain.Entities.Sound>("SELECT id,path,filename,description,length,case when bit_depth='' or bit_depth is null then 0 else bit_depth end as bit_depth,case when channels='' or channels is null then 0 else channels end as channels,date_added,case when sample_rate='' or sample_rate is null then 0 else sample_rate end as sample_rate,type,cd_title, artist, coding_history, original_date, originator_ref, originator,ifnull(timecode,0) as timecode, subcategory, category, comments, episode, frame_rate, [group], library, location, project_name,case when rating='' or rating is null then 3 else rating end as rating, tape, scene,case when sync_point='' or sync_point is null then 0 else sync_point end as sync_point, take, track_title, composer, designer, publisher, folder, genre,keywords,copyright,recordist,manufacturer,notes,microphone,directory, origination_time,unique_id,bpm,mood,short_id,cue_number,style,markers,ifnull(is_edited,0) as is_edited,ifnull(is_split,0) as is_split, ifnull(is_cloudpack, 0) as is_cloudpack,user1,user2,user3,user4,user5,user6,user7,user8,dummy,(select color from groups where groupname=[group]) as colorcode  FROM sound nolock Where is_split!=-2 AND id In (Select idSound From imports_sound Where idImport=" + importId + ");").ToList();
 
                     int count = query.Count;
                     int i = 0;
@@ -1205,8 +1208,11 @@ namespace elvezo.Database
                             var filtGroups = tableGroup.Where(x => x.idSound == id).ToList();
                             if (filtGroups.Count > 0)
                             {
-                                // Only the first matching group link of each id is deleted here.
-                                _Conn.Delete(filtGroups[0]);
+                                // Every matching group link of each id is deleted here.
+                                foreach (var g in filtGroups)
+                                {
+                                    _Conn.Delete(g);
+                                }
                             }
                         }
                     }
@@ -1265,7 +1271,7 @@ namespace elvezo.Database
             {
                 await Task.Run(() =>
                 {
-                    var query = _Conn.Table<elvezo.Database.Domain.Entities.Sound>().Where(x => x.id >= maxId);
+                    var query = _Conn.Table<elvezo.Database.Domain.Entities.Sound>().Where(x => x.id >= maxId).ToList();
                     string sql = "DELETE FROM sound WHERE id IN (" + string.Join(",", query.Select(x => $"'{x.id}'")) + ")";
                     _Conn.Execute(sql);
 
@@ -1337,10 +1343,11 @@ namespace elvezo.Database
                             }
                             else
                             {
-                                // Only the folder is replaced, and the stored filename is kept.
+                                // The folder and the filename are both taken from newPath.
                                 // For example, relinking D:\a\x.wav to E:\b\y.wav leaves folder
-                                // E:\b with filename x.wav.
+                                // E:\b with filename y.wav.
                                 sound.folder = Path.GetDirectoryName(newPath);
+                                sound.filename = Path.GetFileName(newPath);
                             }
 
                             _Conn.Update(sound);
@@ -1364,9 +1371,17 @@ namespace elvezo.Database
                 {
                     this.BeginTransaction();
 
-                    foreach (var sound in sounds)
+                    try
                     {
-                        _Conn.Update(sound);
+                        foreach (var sound in sounds)
+                        {
+                            _Conn.Update(sound);
+                        }
+                    }
+                    catch
+                    {
+                        if (_Conn.IsInTransaction) { _Conn.Rollback(); }
+                        throw;
                     }
 
                     this.CommitTransaction();
@@ -1471,13 +1486,13 @@ namespace elvezo.Database
                             }
                             else
                             {
-                                // Replace changes every occurrence, not only the prefix. The guard
+                                // Only the leading from is replaced. The guard
                                 // above stops a row that was already remapped from being remapped
                                 // again when from is a prefix of to. For example, with from "/Vol"
                                 // and to "/Vol2", "/Vol2/a.wav" is skipped; without the guard it
                                 // would become "/Vol22/a.wav". When from starts with to, the guard
                                 // is off, because every matching row also starts with to.
-                                item.path = item.path.Replace(from, to);
+                                item.path = to + item.path.Substring(from.Length);
                                 isChanged = true;
                             }
                         }
@@ -1490,7 +1505,7 @@ namespace elvezo.Database
                             }
                             else
                             {
-                                item.folder = item.folder.Replace(from, to);
+                                item.folder = to + item.folder.Substring(from.Length);
                                 isChanged = true;
                             }
                         }
@@ -1539,7 +1554,7 @@ namespace elvezo.Database
                             }
                             else
                             {
-                                soundItem.path = soundItem.path.Replace(from, to);
+                                soundItem.path = to + soundItem.path.Substring(from.Length);
                                 isChanged = true;
                             }
                         }
@@ -1552,7 +1567,7 @@ namespace elvezo.Database
                             }
                             else
                             {
-                                soundItem.folder = soundItem.folder.Replace(from, to);
+                                soundItem.folder = to + soundItem.folder.Substring(from.Length);
                                 isChanged = true;
                             }
                         }
@@ -1588,7 +1603,7 @@ namespace elvezo.Database
                                  }
                                 else if (folderPath.StartsWith(from))
                                 {
-                                    string folder = folderPath.Replace(from, to);
+                                    string folder = to + folderPath.Substring(from.Length);
                                     folders.Add(folder);
                                     isChanged = true;
                                 }
@@ -1783,27 +1798,33 @@ namespace elvezo.Database
                     // insert only appends rows.
                     string attachDB = "ATTACH DATABASE ? AS COLDB;";
                     _Conn.Execute(attachDB, dbPath);
-                    string addsql = add_collectiondata_sql;
-
-                    // On macOS rows are matched by their full path. Elsewhere the folder and the
-                    // filename are tested against two separate IN lists, so any row whose folder
-                    // is in the first list and whose filename is in the second is copied.
-                    if (Utils.IsMacOS())
+                    try
                     {
-                        // Single quotes are doubled because the values are written into the SQL
-                        // text as literals.
-                        addsql += " path IN('" + String.Join("','", files.Select(x => x.Replace("'", "''"))) + "');";
-                    }
-                    else
-                    {
-                        addsql += " folder IN('" + String.Join("','", files.Select(x => Path.GetDirectoryName(x)?.Replace("'", "''")).ToList()) + "') AND filename IN('" + String.Join("','", files.Select(x => Path.GetFileName(x)?.Replace("'", "''")).ToList()) + "');";
-                    }
+                        string addsql = add_collectiondata_sql;
 
-                    // Execute returns the number of rows inserted into COLDB.sound, which becomes
-                    // the exported count.
-                    csv_exported = _Conn.Execute(addsql);
-                    string detachDB = "DETACH DATABASE COLDB;";
-                    _Conn.Execute(detachDB);
+                        // On macOS rows are matched by their full path. Elsewhere the folder and the
+                        // filename are tested together as a pair, so only rows matching one of the
+                        // given files are copied.
+                        if (Utils.IsMacOS())
+                        {
+                            // Single quotes are doubled because the values are written into the SQL
+                            // text as literals.
+                            addsql += " path IN('" + String.Join("','", files.Select(x => x.Replace("'", "''"))) + "');";
+                        }
+                        else
+                        {
+                            addsql += " (folder, filename) IN (VALUES (NULL, NULL)" + String.Concat(files.Select(x => ",('" + Path.GetDirectoryName(x)?.Replace("'", "''") + "','" + Path.GetFileName(x)?.Replace("'", "''") + "')")) + ");";
+                        }
+
+                        // Execute returns the number of rows inserted into COLDB.sound, which becomes
+                        // the exported count.
+                        csv_exported = _Conn.Execute(addsql);
+                    }
+                    finally
+                    {
+                        string detachDB = "DETACH DATABASE COLDB;";
+                        _Conn.Execute(detachDB);
+                    }
                     return csv_exported;
                 });
             }
@@ -1842,34 +1863,39 @@ namespace elvezo.Database
                     // are reachable as CPDB.*.
                     string attachDB = "Attach Database ? As CPDB;";
                     _Conn.Execute(attachDB, cpDBPath);
-                    List<Sound> cpdataSoundInfo = _Conn.Query<Sound>("select * from CPDB.sound");
-                    // A SKU ending in "-000" sets is_cloudpack to 3 on every copied sound; any
-                    // other SKU sets 1. These are the same values that add_freecpdata_sql and
-                    // add_cpdata_sql write.
-                    bool isFree = sku.EndsWith("-000");
                     long startId = 0;
-                    var sounds = new List<Sound>();
-                    foreach (var sound in cpdataSoundInfo)
+                    try
                     {
-                        var s = new Sound();
-                        // Fresh objects are filled from the pack rows so that the local AutoIncPK
-                        // table assigns new keys on insert.
-                        s.CopyWithoutId(sound);
-                        s.is_cloudpack = isFree ? 3 : 1;
-                        sounds.Add(s);
+                        List<Sound> cpdataSoundInfo = _Conn.Query<Sound>("select * from CPDB.sound");
+                        // A SKU ending in "-000" sets is_cloudpack to 3 on every copied sound; any
+                        // other SKU sets 1. These are the same values that add_freecpdata_sql and
+                        // add_cpdata_sql write.
+                        bool isFree = sku.EndsWith("-000");
+                        var sounds = new List<Sound>();
+                        foreach (var sound in cpdataSoundInfo)
+                        {
+                            var s = new Sound();
+                            // Fresh objects are filled from the pack rows so that the local AutoIncPK
+                            // table assigns new keys on insert.
+                            s.CopyWithoutId(sound);
+                            s.is_cloudpack = isFree ? 3 : 1;
+                            sounds.Add(s);
+                        }
+                        // The second argument runs the whole batch in one transaction. sqlite-net sets
+                        // each object's auto-increment id after its insert.
+                        _Conn.InsertAll(sounds, true);
+
+                        // InsertAll has written the new keys back into these objects, so the first key
+                        // minus one marks where the pack's rows begin. For example, if the pack's rows
+                        // get ids 501 to 800, startId is 500. If CPDB.sound has no rows, sounds[0]
+                        // throws here and the outer catch returns 0.
+                        startId = (long)sounds[0].id - 1;
                     }
-                    // The second argument runs the whole batch in one transaction. sqlite-net sets
-                    // each object's auto-increment id after its insert.
-                    _Conn.InsertAll(sounds, true);
-
-                    // InsertAll has written the new keys back into these objects, so the first key
-                    // minus one marks where the pack's rows begin. For example, if the pack's rows
-                    // get ids 501 to 800, startId is 500. If CPDB.sound has no rows, sounds[0]
-                    // throws here and the outer catch returns 0.
-                    startId = (long)sounds[0].id - 1;
-
-                    attachDB = "Detach Database CPDB;";
-                    _Conn.Execute(attachDB);
+                    finally
+                    {
+                        attachDB = "Detach Database CPDB;";
+                        _Conn.Execute(attachDB);
+                    }
 
                     var dateTimeNow = DateTime.Now.ToShortDateString();
 
@@ -1895,17 +1921,18 @@ namespace elvezo.Database
                         Team = team,
                         UserId = Convert.ToInt32(userId)
                     };
-                    // An insert failure is swallowed here. idCloudPack then stays null, no links
-                    // are written and 0 is returned, while the copied sounds stay in the table.
+                    // An insert failure is logged here. idCloudPack then stays null, the copied
+                    // sounds are removed again, no links are written and 0 is returned.
                     // UserId above comes from Convert.ToInt32, which gives 0 for null and throws
                     // FormatException for non-numeric text.
                     try
                     {
                         _Conn.Insert(inputGroup);
                     }
-                    catch(Exception)
+                    catch(Exception ex)
                     {
-
+                        Utils.LogWrite(LogEventType.Error, ex.Message);
+                        _Conn.Execute("DELETE FROM sound WHERE id > ?", startId);
                     }
 
                     //Add contents for the CP
@@ -2228,14 +2255,16 @@ namespace elvezo.Database
                                 lastSoundId = (long)(sound.id == null ? 0 : sound.id);
                             }
                         }
-
-                        importDB.Close();
-                        importDB.Dispose();
                     }
                     catch (Exception ex)
                     {
                         Utils.LogWrite(LogEventType.Error, ex.Message);
                         return (0, 0);
+                    }
+                    finally
+                    {
+                        importDB.Close();
+                        importDB.Dispose();
                     }
 
                     try
@@ -2255,9 +2284,10 @@ namespace elvezo.Database
 
                             if (lastImportId > 0)
                             {
-                                await AddImportSoundId(lastImportId.ToString(), (lastSoundId + 1).ToString());
-                                return (lastImportId, lastSoundId + 1);
+                                await AddImportSoundId(lastImportId.ToString(), lastSoundId.ToString());
+                                return (lastImportId, lastSoundId);
                             }
+                            _Conn.Execute("DELETE FROM sound WHERE id >= ?", lastSoundId);
                         }
                     }
                     catch (Exception ex)

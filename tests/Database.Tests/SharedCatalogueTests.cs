@@ -72,4 +72,52 @@ public class SharedCatalogueTests
             Directory.Delete(folder, true);
         }
     }
+
+    [Fact]
+    public async Task SharedProviderLinksEverySoundOfAnotherCatalogueToTheNewImport()
+    {
+        using var source = new Catalogue("source.db");
+        await source.AddSounds(Catalogue.NewSound("/ext", "a.wav", "alpha"), Catalogue.NewSound("/ext", "b.wav", "beta"));
+        var folder = Directory.CreateTempSubdirectory("elvezo-shared-").FullName;
+        var db = LSDBProvider.Instance;
+        try
+        {
+            db.Open(Path.Combine(folder, "shared.db"));
+            var (importId, _) = await db.CreateImportFromDB(source.Path, "External");
+
+            Assert.Equal(new[] { "a.wav", "b.wav" }, (await db.OnGetAllSoundInImport(importId)).Select(s => s.filename).OrderBy(f => f));
+        }
+        finally
+        {
+            db.Close();
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public async Task SharedProviderCleanUpRemovesThePacksWithTheirSounds()
+    {
+        var folder = Directory.CreateTempSubdirectory("elvezo-shared-").FullName;
+        var pack = Path.Combine(folder, "ABC-123.db");
+        Assert.True(DBUtils.CreateDatabase(pack));
+        Catalogue.Execute(pack, "INSERT INTO sound(path, filename, description, length, bit_depth, channels, date_added, sample_rate, folder, type) " +
+                                "VALUES('/packs/drops.wav', 'drops.wav', 'pack drops', 1, 24, 2, '2024-01-01', 48000, '/packs', 'WAV')");
+        var db = LSDBProvider.Instance;
+        try
+        {
+            db.Open(Path.Combine(folder, "shared.db"));
+            await db.AddSound(Catalogue.NewSound("/lib", "own.wav", "own sound"));
+            Assert.NotEqual(0, await db.AddCPDBToCurrentDB(pack, "EU Central", "Rain Pack", "ABC-123", folder, "Maker", "2024-02-02", "Rain", "", "7"));
+
+            await db.CleanUpOrphansAsync();
+
+            Assert.Empty(await db.OnGetCloudPackAllAsync());
+            Assert.Equal(1, await db.OnGetTotalCount());
+        }
+        finally
+        {
+            db.Close();
+            Directory.Delete(folder, true);
+        }
+    }
 }

@@ -170,29 +170,9 @@ namespace elvezo.Database.Services
                     }
                     else
                     {
-                        // Elsewhere a collection is matched as folder IN (...) AND filename IN
-                        // (...) taken separately. So a file whose name appears in one listed
-                        // folder and which sits in another listed folder also matches. For
-                        // example, a/x and b/y also match a/y.
-                        List<string> filenames = new List<string>();
-                        List<string> foldernames = new List<string>();
-                        foreach (string cid in collections2)
-                        {
-                            filenames.Add(Path.GetFileName(cid));
-
-                            string parent_name = Path.GetDirectoryName(cid);
-                            // GetDirectoryName returns null for a root or an empty path, so that
-                            // entry adds only its file name. Duplicate folders are listed once.
-                            if (parent_name != null && !foldernames.Contains(parent_name))
-                            {
-                                foldernames.Add(parent_name);
-                            }
-                        }
-
-                        string concatednIds_folders = string.Join(",", foldernames.Select(x => { return "'" + x.ToString().Replace("'", "''") + "'"; }).ToArray());
-                        string concatednIds_filenames = string.Join(",", filenames.Select(x => { return "'" + x.ToString().Replace("'", "''") + "'"; }).ToArray());
-
-                        fullpath_clausal1 = "((folder IN(" + concatednIds_folders + ")) AND (filename IN(" + concatednIds_filenames + ")))";
+                        // Elsewhere a collection is matched by each entry's folder and filename pair.
+                        string concatednIds = string.Join(",", collections2.Select(x => { return "'" + x.ToString().Replace("'", "''") + "'"; }).ToArray());
+                        fullpath_clausal1 = "(folder || '" + Path.DirectorySeparatorChar + "' || filename IN(" + concatednIds + "))";
                     }
                 }
 
@@ -329,22 +309,8 @@ namespace elvezo.Database.Services
                     }
                     else
                     {
-                        List<string> filenames = new List<string>();
-                        List<string> foldernames = new List<string>();
-                        foreach (string cid in collections2)
-                        {
-                            filenames.Add(Path.GetFileName(cid));
-                            string? parent_name = Path.GetDirectoryName(cid);
-                            if (parent_name != null && !foldernames.Contains(parent_name))
-                            {
-                                foldernames.Add(parent_name);
-                            }
-                        }
-
-                        string concatednIds_folders = string.Join(",", foldernames.Select(x => { return "'" + x.ToString().Replace("'", "''") + "'"; }).ToArray());
-                        string concatednIds_filenames = string.Join(",", filenames.Select(x => { return "'" + x.ToString().Replace("'", "''") + "'"; }).ToArray());
-
-                        collectionSQL = "((folder IN(" + concatednIds_folders + ")) AND (filename IN(" + concatednIds_filenames + ")))";
+                        string concatednIds = string.Join(",", collections2.Select(x => { return "'" + x.ToString().Replace("'", "''") + "'"; }).ToArray());
+                        collectionSQL = "(folder || '" + Path.DirectorySeparatorChar + "' || filename IN(" + concatednIds + "))";
                     }
                 }
 

@@ -407,12 +407,12 @@ namespace elvezo.ViewModels
                     {
                         // A path that already starts with ToText is treated as already remapped
                         // and is skipped. The exception is when FromText itself starts with
-                        // ToText, because then the prefix cannot tell the two apart. Replace swaps
-                        // every occurrence of FromText, not only the leading one.
+                        // ToText, because then the prefix cannot tell the two apart. Only the
+                        // leading FromText is swapped.
                         if ( item.FromText.StartsWith(item.ToText) ||  !sPath.StartsWith(item .ToText))
                         {
                             if (sPath.StartsWith(item.FromText, StringComparison.InvariantCultureIgnoreCase))
-                                return sPath.Replace(item.FromText, item.ToText, StringComparison.InvariantCultureIgnoreCase);
+                                return item.ToText + sPath.Substring(item.FromText.Length);
                         }
                     }
                 }
