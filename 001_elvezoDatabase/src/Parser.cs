@@ -158,6 +158,11 @@ public class Parser
         }
         
         // Inside brackets this returns at ")" and leaves it for parse_factor to consume.
+        if (m_currenttoken.type != token_type.kTerminate && m_currenttoken.type != token_type.kCloseBracket)
+        {
+            m_err = $"unexpected token '{m_currenttoken.value}'";
+            m_haserr = true;
+        }
         return node;
     }
 
@@ -262,6 +267,7 @@ public class Parser
         }
 
         // Any other token, such as an operator, ")" or end of input, cannot start a factor.
+        m_err = $"unexpected token '{current_token.value}'";
         m_haserr = true;
         return null;
     }
@@ -277,6 +283,7 @@ public class Parser
         }
         else
         {
+            m_err = $"expected {type}";
             m_haserr = true;
         }
 
