@@ -48,7 +48,7 @@ namespace elvezo.Database.QueryBuilder
                         andTerms.Add($"\"{term.Substring(0, term.Length - 1)}\"*)");
                     else if (term != "OR" && term != "AND")
                         andTerms.Add($"\"{term}\"*");
-                    else
+                    else if (andTerms.Count > 0)
                         andTerms.Add(term);
                 }
                 foreach (var term in exceptTerms)
@@ -136,7 +136,7 @@ namespace elvezo.Database.QueryBuilder
                         if (condition == "starts with") andTerms.Add($"^\"{term}\"*");
                         else andTerms.Add($"\"{term}\"*");
                     }
-                    else
+                    else if (andTerms.Count > 0)
                     {
                         andTerms.Add(term);
                     }
@@ -178,16 +178,16 @@ namespace elvezo.Database.QueryBuilder
                 if (fieldString == "import")
                 {
                     if (searchModel.Value.StartsWith("-"))
-                        importValues.Add(searchModel.Value.Substring(1));
+                        notImportValues.Add(searchModel.Value.Substring(1));
                     else
-                        notImportValues.Add(searchModel.Value);
+                        importValues.Add(searchModel.Value);
                 }
                 else if (fieldString == "group")
                 {
                     if (searchModel.Value.StartsWith("-"))
-                        groupValues.Add(searchModel.Value.Substring(1));
+                        notGroupValues.Add(searchModel.Value.Substring(1));
                     else
-                        notGroupValues.Add(searchModel.Value);
+                        groupValues.Add(searchModel.Value);
                 }
                 else if (searchModel.Value.Length > 0)
                 AddSearchParam(fieldString, searchModel.Value, searchModel.Condition);
