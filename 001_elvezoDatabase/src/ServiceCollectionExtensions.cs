@@ -4,7 +4,11 @@ using elvezo.Database.Domain.Interfaces.Services;
 using elvezo.Database.Infrastructure;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.DependencyInjection;
+using System.Data.Common;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Net.Sockets;
 using elvezo.Database.Services;
 
@@ -32,18 +36,13 @@ public static class ServiceCollectionExtensions
         ConnectionString = connectionString;
         services.AddDbContextFactory<elvezoContext>(options =>
         {
-            var conn = new SqliteConnection(connectionString);
             // Extension loading has to be enabled on each new connection, before the context opens
             // it.
-            conn.EnableExtensions(true);
-
-            options.UseSqlite(conn);
+            options.UseSqlite(connectionString).AddInterceptors(new EnableExtensionsInterceptor());
         }, ServiceLifetime.Singleton);
         services.AddDbContext<elvezoContext>(options =>
         {
-            var conn = new SqliteConnection(connectionString);
-            conn.EnableExtensions(true);
-            options.UseSqlite(conn);
+            options.UseSqlite(connectionString).AddInterceptors(new EnableExtensionsInterceptor());
         }, ServiceLifetime.Transient, ServiceLifetime.Scoped);
         
         // Each call of the scoped delegate creates a new context from the factory. The caller owns
@@ -73,5 +72,20 @@ public static class ServiceCollectionExtensions
 
     private static void ProcessClientRequest(TcpClient client)
     {
+    }
+
+    private sealed class EnableExtensionsInterceptor : DbConnectionInterceptor
+    {
+        public override InterceptionResult ConnectionOpening(DbConnection connection, ConnectionEventData eventData, InterceptionResult result)
+        {
+            ((SqliteConnection)connection).EnableExtensions(true);
+            return result;
+        }
+
+        public override ValueTask<InterceptionResult> ConnectionOpeningAsync(DbConnection connection, ConnectionEventData eventData, InterceptionResult result, CancellationToken cancellationToken = default)
+        {
+            ((SqliteConnection)connection).EnableExtensions(true);
+            return new ValueTask<InterceptionResult>(result);
+        }
     }
 }

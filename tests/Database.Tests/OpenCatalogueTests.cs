@@ -24,6 +24,17 @@ public class OpenCatalogueTests
     }
 
     [Fact]
+    public async Task CountsReadOnSeveralThreadsAtOnceAllSucceed()
+    {
+        using var cat = new Catalogue();
+        await cat.AddSounds(Catalogue.NewSound("/lib/rain", "rain_01.wav", "Heavy rain on roof"));
+
+        var counts = await Task.WhenAll(Enumerable.Range(0, 32).Select(_ => Task.Run(() => cat.Db.OnGetTotalCount())));
+
+        Assert.All(counts, count => Assert.Equal(1, count));
+    }
+
+    [Fact]
     public void CreateDatabaseMakesACurrentSchemaThatOpensThroughDbFactory()
     {
         using var cat = new Catalogue();
