@@ -15,7 +15,7 @@ public class CloudPackService : ICloudPackService
     public CloudPackService(IUnitOfWork unitOfWork) => _unitOfWork = unitOfWork;
 
     /// <summary>
-    /// If the insert fails, it is rolled back and the exception is swallowed, so the caller is not
+    /// If the insert fails, it is rolled back and the exception is rethrown, so the caller is
     /// told about the failure.
     /// </summary>
     public async Task Add(CloudPack import)
@@ -29,6 +29,7 @@ public class CloudPackService : ICloudPackService
         catch 
         {
             await _unitOfWork.RollbackTransaction();
+            throw;
         }
     }
 
@@ -39,8 +40,8 @@ public class CloudPackService : ICloudPackService
             await _unitOfWork.BeginTransaction();
             var workRepos = _unitOfWork.Repository<CloudPack>();
             var current = await workRepos.FindAsync(id);
-            // A missing id throws inside the try, which means it only causes a rollback and a
-            // silent return.
+            // A missing id throws inside the try, which means it causes a rollback and the
+            // exception is rethrown.
             if (current == null) throw new KeyNotFoundException();
             await workRepos.DeleteAsync(current, true);
             await _unitOfWork.CommitTransaction();
@@ -48,12 +49,13 @@ public class CloudPackService : ICloudPackService
         catch 
         {
             await _unitOfWork.RollbackTransaction();
+            throw;
         }
     }
 
     /// <summary>
     /// Runs within whatever transaction the caller has open. A missing id or any error is
-    /// swallowed.
+    /// passed on to the caller.
     /// </summary>
     public async Task DeleteWithoutTransaction(long? id)
     {
@@ -66,7 +68,7 @@ public class CloudPackService : ICloudPackService
         }
         catch 
         {
-            
+            throw;
         }
     }
 
@@ -75,7 +77,7 @@ public class CloudPackService : ICloudPackService
 
     public async Task<CloudPack> GetOne(long? importId) => await _unitOfWork.Repository<CloudPack>().FindAsync(importId);
     /// <summary>
-    /// Only the fields listed below are copied onto the tracked entity. Unlike Add and Delete, this
+    /// Only the fields listed below are copied onto the tracked entity. Like Add and Delete, this
     /// method rethrows after rolling back.
     /// </summary>
     public async Task Update(CloudPack cp)
