@@ -25,8 +25,9 @@ public class CloudPackSoundService : ICloudPackSoundService
         }
         catch 
         {
-            // A failed insert is rolled back and not reported.
+            // A failed insert is rolled back and rethrown.
             await _unitOfWork.RollbackTransaction();
+            throw;
         }
     }
 
@@ -44,6 +45,7 @@ public class CloudPackSoundService : ICloudPackSoundService
         catch 
         {
             await _unitOfWork.RollbackTransaction();
+            throw;
         }
     }
 
@@ -72,7 +74,7 @@ public class CloudPackSoundService : ICloudPackSoundService
     }
     
     /// <summary>
-    /// A failed commit is rolled back and the exception is not rethrown.
+    /// A failed commit is rolled back and the exception is rethrown.
     /// </summary>
     public async Task CommitTransaction()
     {
@@ -83,6 +85,7 @@ public class CloudPackSoundService : ICloudPackSoundService
         catch(Exception)
         {
             await _unitOfWork.RollbackTransaction();
+            throw;
         }
     }
 
