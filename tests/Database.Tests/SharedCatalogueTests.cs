@@ -120,4 +120,50 @@ public class SharedCatalogueTests
             Directory.Delete(folder, true);
         }
     }
+
+    [Fact]
+    public async Task SharedProviderSkipsALoneHyphenInTheSearchText()
+    {
+        var folder = Directory.CreateTempSubdirectory("elvezo-shared-").FullName;
+        var db = LSDBProvider.Instance;
+        try
+        {
+            db.Open(Path.Combine(folder, "shared.db"));
+            await db.AddSound(Catalogue.NewSound("/lib", "rain.wav", "Heavy rain on roof"));
+            await db.AddSound(Catalogue.NewSound("/lib", "shower.wav", "Light rain shower"));
+
+            var (found, count) = db.OnGetFTSSoundAsyncEx2(new[] { KeyValuePair.Create("description", "rain - roof") }, Array.Empty<KeyValuePair<string, SearchModel>>(), 100);
+
+            Assert.Equal("rain.wav", Assert.Single(found).filename);
+            Assert.Equal(1, count);
+        }
+        finally
+        {
+            db.Close();
+            Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public async Task SharedProviderLikeSearchKeepsAnUppercaseWordHoldingAnd()
+    {
+        var folder = Directory.CreateTempSubdirectory("elvezo-shared-").FullName;
+        var db = LSDBProvider.Instance;
+        try
+        {
+            db.Open(Path.Combine(folder, "shared.db"));
+            await db.AddSound(Catalogue.NewSound("/lib", "sand.wav", "SANDPAPER on wood"));
+            await db.AddSound(Catalogue.NewSound("/lib", "bags.wav", "Paper bags"));
+
+            var (found, count) = db.OnGetFTSSoundAsyncEx2(new[] { KeyValuePair.Create("description", "SANDPAPER") }, Array.Empty<KeyValuePair<string, SearchModel>>(), 100, false);
+
+            Assert.Equal("sand.wav", Assert.Single(found).filename);
+            Assert.Equal(1, count);
+        }
+        finally
+        {
+            db.Close();
+            Directory.Delete(folder, true);
+        }
+    }
 }

@@ -96,7 +96,8 @@ namespace elvezo.Database.Services
                     key = key.Substring(1);
                     key = CheckFTS5String(key);
                     // Excluded words keep a prefix "*" so "-dog" also excludes "dogs".
-                    notWords.Add(key + "*");
+                    if (key.Length > 0)
+                        notWords.Add(key + "*");
                 }
                 else if (key.StartsWith("\""))
                 {
@@ -305,6 +306,8 @@ namespace elvezo.Database.Services
             }
             else if ((count > 0) && (count % 2 != 0))
             {	// nested
+                pos = retstr.LastIndexOf("\"");
+                retstr = retstr.Substring(0, pos) + retstr.Substring(pos + 1);
                 retstr = removeMissingQuotes(retstr);
             }
 
@@ -448,7 +451,7 @@ namespace elvezo.Database.Services
                             // A following "OR" makes this term accumulate into fieldQuery and the
                             // next one close the group; offset 1 skips the OR once all fields are
                             // handled.
-                            if (terms[0] == "OR")
+                            if (terms[0] == "\"OR\"")
                             {
                                 fieldQuery += _qStr + " " + "OR" + " ";
                                 offset = 1;
@@ -630,8 +633,8 @@ namespace elvezo.Database.Services
                 }
                 else if (_str == "OR")
                 {
-                    // A middle OR is emitted quoted as "OR", which AddSearchParam compares against
-                    // bare OR.
+                    // A middle OR is emitted quoted as "OR", which AddSearchParam reads as the OR
+                    // operator.
                     if (strs.Count > 0)
                         retstrs.Add("\"" + _str + "\"");
                 }
@@ -713,8 +716,8 @@ namespace elvezo.Database.Services
             fieldNames = fieldNames.Replace(" ", "_");
             if (sFieldValues.Length == 0) return "";
 
-            // Every "AND" substring is removed, including inside words.
-            sFieldValues = sFieldValues.Replace("AND", " ").Replace("(", "").Replace(")", "");
+            // Every standalone "AND" word is removed.
+            sFieldValues = Regex.Replace(sFieldValues, "\\bAND\\b", " ").Replace("(", "").Replace(")", "");
 
             foreach (string strSource3 in WhiteSpaceToToken(sFieldValues, "%").Split('%'))
             {
@@ -727,7 +730,7 @@ namespace elvezo.Database.Services
                         if (line.StartsWith("-") && line.Length > 1)
                         {
                             notString = " Not LIKE ";
-                            line = strSource3.Substring(1);
+                            line = line.Substring(1);
                         }
 
                         line = line.Replace("'", "''");
@@ -756,7 +759,7 @@ namespace elvezo.Database.Services
             {
                 // "_" is a LIKE wildcard, so it is escaped with a backslash and ESCAPE '\\' when
                 // the pattern has one.
-                str = (sLine.ToLower().Contains("_")) ? "ifnull([" + sFields + "],'')" + sLine.Replace("_", "\\_") + " ESCAPE '\\' " : "ifnull([" + sFields + "],'')" + sLine;
+                str = (sLine.ToLower().Contains("_")) ? "ifnull([" + GetFullFieldName(sFields) + "],'')" + sLine.Replace("_", "\\_") + " ESCAPE '\\' " : "ifnull([" + GetFullFieldName(sFields) + "],'')" + sLine;
             }
             else
             {

@@ -590,7 +590,7 @@ namespace elvezo.Database.Services
             {
                 // Without OR, terms split on spaces outside double quotes, so a quoted phrase
                 // stays one LIKE term. Backslash splits further, and every term is ANDed.
-                sFieldValues = sFieldValues.Replace("AND", " ").Replace("(", "").Replace(")", "");
+                sFieldValues = Regex.Replace(sFieldValues, "\\bAND\\b", " ").Replace("(", "").Replace(")", "");
                 string[] searchStr = WhiteSpaceToToken(sFieldValues, "%").Split('%');
 
                 List<string> sClauseList = new List<string>();
@@ -603,12 +603,11 @@ namespace elvezo.Database.Services
 
                         if (val.Length > 0)
                         {
-                            // A lone "-" is kept as a literal LIKE term. The dash strip uses the
-                            // whole space-separated token, not the backslash piece.
+                            // A lone "-" is kept as a literal LIKE term.
                             if (val.StartsWith("-") == true && val.Length > 1)
                             {
                                 comparsion = " Not LIKE ";
-                                val = s.Substring(1);
+                                val = val.Substring(1);
                             }
 
 
@@ -691,7 +690,7 @@ namespace elvezo.Database.Services
             }
             else
             {
-                sFieldValues = sFieldValues.Replace("AND", " ").Replace("(", "").Replace(")", "");
+                sFieldValues = Regex.Replace(sFieldValues, "\\bAND\\b", " ").Replace("(", "").Replace(")", "");
                 string[] searchStr = WhiteSpaceToToken(sFieldValues, "%").Split('%');
 
                 List<string> sClauseList = new List<string>();
@@ -707,7 +706,7 @@ namespace elvezo.Database.Services
                             if (val.StartsWith("-") == true && val.Length > 1)
                             {
                                 comparsion = " Not LIKE ";
-                                val = s.Substring(1);
+                                val = val.Substring(1);
                             }
 
                             sClauseList.Add(multiFieldSql(srcFieldName, comparsion + "'%" + val + "%'"));
@@ -820,16 +819,16 @@ namespace elvezo.Database.Services
         private string multiFieldSql(string sFields, string sLine)
         {
             string sql;
-            // A name with no "+" after its first character is one column. The "+" form expands
+            // A name with no "+" after its first character is one column. Every name expands
             // through GetFullFieldName.
             if (sFields.IndexOf("+", 0) < 1)
             {
                 // "_" is a LIKE wildcard, so it is escaped with a backslash when present. This
                 // also affects "_" inside the operator text only if one appears there.
                 if (sLine.Contains("_"))
-                    sql = "ifnull(" + BracketIdentifier(sFields) + ",'')" + (sLine.Replace("_", "\\_")) + " ESCAPE '\\' ";
+                    sql = "ifnull(" + BracketIdentifier(GetFullFieldName(sFields)) + ",'')" + (sLine.Replace("_", "\\_")) + " ESCAPE '\\' ";
                 else
-                    sql = "ifnull(" + BracketIdentifier(sFields) + ",'')" + sLine;
+                    sql = "ifnull(" + BracketIdentifier(GetFullFieldName(sFields)) + ",'')" + sLine;
             }
             else
             {
