@@ -28,7 +28,7 @@ namespace elvezo.Database.Services
         {
             try
             {
-                // Add swallows any failure after rolling back, so a caller cannot tell from the
+                // Add rolls back on any failure and rethrows it, so a caller can tell from the
                 // returned task whether the insert was stored.
                 await _unitOfWork.BeginTransaction();
                 await _unitOfWork.Repository<GroupSound>()
@@ -39,6 +39,7 @@ namespace elvezo.Database.Services
             catch
             {
                 await _unitOfWork.RollbackTransaction();
+                throw;
             }
         }
         public async Task AddWithoutTransaction(GroupSound import)
@@ -46,12 +47,13 @@ namespace elvezo.Database.Services
             try
             {
                 // The false argument is passed so that it joins work already begun by
-                // BeginTransaction; failures here are swallowed with no rollback.
+                // BeginTransaction; failures here propagate to the caller with no rollback.
                 await _unitOfWork.Repository<GroupSound>()
                     .InsertAsync(import, false);
             }
             catch
             {
+                throw;
             }
         }
 
@@ -72,9 +74,11 @@ namespace elvezo.Database.Services
                 await workRepos.DeleteAsync(cp);
                 await _unitOfWork.CommitTransaction();
             }
-            catch
+            catch (Exception ex)
             {
                 await _unitOfWork.RollbackTransaction();
+                if (ex is not KeyNotFoundException)
+                    throw;
             }
         }
         
@@ -93,7 +97,7 @@ namespace elvezo.Database.Services
 
                 await workRepos.DeleteAsync(cp, false);
             }
-            catch
+            catch (KeyNotFoundException)
             {
             }
         }
@@ -103,7 +107,7 @@ namespace elvezo.Database.Services
         }
 
         /// <summary>
-        /// A failed commit is rolled back and not rethrown, so callers see success either way.
+        /// A failed commit is rolled back and rethrown to the caller.
         /// </summary>
         public async Task CommitTransaction()
         {
@@ -114,6 +118,7 @@ namespace elvezo.Database.Services
             catch (Exception)
             {
                 await _unitOfWork.RollbackTransaction();
+                throw;
             }
         }
         public async Task<IList<GroupSound>> GetAll()
@@ -172,7 +177,7 @@ namespace elvezo.Database.Services
             catch
             {
                 await _unitOfWork.RollbackTransaction();
-                // Unlike Add and Delete, Update rethrows after rolling back, so callers must
+                // Update rethrows after rolling back, so callers must
                 // handle KeyNotFoundException.
                 throw;
             }
