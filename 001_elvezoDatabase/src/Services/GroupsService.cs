@@ -24,8 +24,8 @@ namespace elvezo.Database.Services
         {
             try
             {
-                // On any failure the transaction is rolled back and the error swallowed, so a
-                // failed add leaves no trace to the caller.
+                // On any failure the transaction is rolled back and the error rethrown to the
+                // caller.
                 await _unitOfWork.BeginTransaction();
 
                 //insert the entity
@@ -39,6 +39,7 @@ namespace elvezo.Database.Services
             {
                 //if an error occurs, revert to previous state
                 await _unitOfWork.RollbackTransaction();
+                throw;
             }
         }
 
@@ -62,9 +63,14 @@ namespace elvezo.Database.Services
 
                 await _unitOfWork.CommitTransaction();
             }
+            catch (KeyNotFoundException)
+            {
+                await _unitOfWork.RollbackTransaction();
+            }
             catch
             {
                 await _unitOfWork.RollbackTransaction();
+                throw;
             }
         }
 
@@ -112,8 +118,7 @@ namespace elvezo.Database.Services
             catch
             {
                 await _unitOfWork.RollbackTransaction();
-                // Rethrown after rollback so callers learn the update failed, unlike Add and
-                // Delete here.
+                // Rethrown after rollback so callers learn the update failed.
                 throw;
             }
         }
