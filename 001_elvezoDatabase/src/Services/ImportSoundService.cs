@@ -21,7 +21,7 @@ namespace elvezo.Database.Services
         }
 
         /// <summary>
-        /// Errors are caught and rolled back without rethrow, so callers cannot detect a failed
+        /// Errors are caught, rolled back and rethrown, so callers can detect a failed
         /// insert.
         /// </summary>
         public async Task Add(ImportSound import)
@@ -37,6 +37,7 @@ namespace elvezo.Database.Services
             catch (Exception e)
             {
                 await _unitOfWork.RollbackTransaction();
+                throw;
             }
         }
         public async Task AddWithoutTransaction(ImportSound import)
@@ -44,12 +45,13 @@ namespace elvezo.Database.Services
             try
             {
                 // Passing false leaves saving to an outer transaction begun through
-                // BeginTransaction; exceptions are swallowed.
+                // BeginTransaction; exceptions are rethrown.
                 await _unitOfWork.Repository<ImportSound>()
                     .InsertAsync(import, false);
             }
             catch (Exception e)
             {
+                throw;
             }
         }
 
@@ -59,7 +61,7 @@ namespace elvezo.Database.Services
             {
                 await _unitOfWork.BeginTransaction();
                 var workRepos = _unitOfWork.Repository<ImportSound>();
-                // An unknown or null id throws here and the catch turns it into a silent no-op
+                // An unknown or null id throws here and the catch rethrows it
                 // after rollback.
                 var cp = await workRepos.FindAsync(id);
                 if (cp == null)
@@ -71,6 +73,7 @@ namespace elvezo.Database.Services
             catch (Exception e)
             {
                 await _unitOfWork.RollbackTransaction();
+                throw;
             }
         }
         
@@ -98,7 +101,7 @@ namespace elvezo.Database.Services
         }
 
         /// <summary>
-        /// A commit failure triggers rollback and is then swallowed.
+        /// A commit failure triggers rollback and is then rethrown.
         /// </summary>
         public async Task CommitTransaction()
         {
@@ -109,6 +112,7 @@ namespace elvezo.Database.Services
             catch (Exception ex)
             {
                 await _unitOfWork.RollbackTransaction();
+                throw;
             }
         }
         public async Task<IList<ImportSound>> GetAll()
