@@ -36,6 +36,7 @@ namespace elvezo.Database.Services
             catch
             {
                 await _unitOfWork.RollbackTransaction();
+                throw;
             }
 
             // Always returns 0, whether or not the insert succeeded, so the value carries neither
@@ -63,6 +64,7 @@ namespace elvezo.Database.Services
             catch
             {
                 await _unitOfWork.RollbackTransaction();
+                throw;
             }
         }
         
