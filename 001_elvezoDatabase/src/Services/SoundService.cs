@@ -36,9 +36,10 @@ namespace elvezo.Database.Services
             }
             catch (Exception)
             {
-                // Any failure is rolled back and swallowed, so the caller cannot tell a failed
+                // Any failure is rolled back and rethrown, so the caller can tell a failed
                 // insert from a successful one.
                 await _unitOfWork.RollbackTransaction();
+                throw;
             }
         }
 
@@ -52,6 +53,7 @@ namespace elvezo.Database.Services
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -74,9 +76,10 @@ namespace elvezo.Database.Services
                     await _unitOfWork.CommitTransaction();
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
                 await _unitOfWork.RollbackTransaction();
+                if (e is not KeyNotFoundException) throw;
             }
         }
 
@@ -116,8 +119,9 @@ namespace elvezo.Database.Services
             }
             catch (Exception)
             {
-                // A failed commit is rolled back and not rethrown.
+                // A failed commit is rolled back and rethrown.
                 await _unitOfWork.RollbackTransaction();
+                throw;
             }
         }
 
@@ -132,7 +136,7 @@ namespace elvezo.Database.Services
         }
 
         /// <summary>
-        /// Unlike Add and Delete, this rethrows after rollback, so a missing id surfaces as
+        /// Unlike Delete, this rethrows after rollback on a missing id, so a missing id surfaces as
         /// KeyNotFoundException.
         /// </summary>
         public async Task Update(Sound sound)
