@@ -165,7 +165,7 @@ public class SymbolicsParser
         var parts = expression.Split("+", StringSplitOptions.RemoveEmptyEntries);
         foreach (var part in parts)
         {
-            var part1 = part.Trim();
+            var part1 = DropPowersAndCoefficients(part.Trim());
             var tokens = part1.Split("*", StringSplitOptions.RemoveEmptyEntries);
             int c = 0;
             foreach (var token in tokens)
@@ -196,6 +196,25 @@ public class SymbolicsParser
         }
 
         return dict;
+    }
+
+    private static string DropPowersAndCoefficients(string product)
+    {
+        var factors = new List<string>();
+        foreach (var factor in product.Split("*", StringSplitOptions.RemoveEmptyEntries))
+        {
+            var f = factor.Trim();
+            var caret = f.IndexOf('^');
+            if (caret >= 0)
+            {
+                f = f.Substring(0, caret);
+            }
+            if (!int.TryParse(f, out _))
+            {
+                factors.Add(f);
+            }
+        }
+        return String.Join("*", factors);
     }
     /// <summary>
     /// Trims the spaces around "||", so "a || b" becomes "a||b" and stays a single token when the
@@ -320,6 +339,7 @@ public class SymbolicsParser
             }
         }
         
-        return (symbol: String.Join(" AND ", symbolWords), symbolicWord: String.Join(" AND ", words));
+        return (symbol: String.Join(" AND ", symbolWords).Replace(" AND OR AND ", " OR ").Replace(" AND AND AND ", " AND "),
+            symbolicWord: String.Join(" AND ", words).Replace(" AND OR AND ", " OR ").Replace(" AND AND AND ", " AND "));
     }
 }

@@ -191,7 +191,7 @@ namespace elvezo.Database.Services
                         }
                         else
                         {
-                            clause = SymbolicsParser.CreateWhereClauseForFTSQuery(key, value, value.Contains("||"));
+                            clause = SymbolicsParser.CreateWhereClauseForFTSQuery(key, value, value.Contains("||") || value.Contains(" OR "));
                         }
 
                         FTSTerms.Add(string.Format("({0})", clause));
