@@ -1051,7 +1051,7 @@ namespace elvezo.LicenseServer.Data
                 cmd.CommandText = @"
                         INSERT OR IGNORE INTO TeamDatabases (TeamId, SharedDatabaseId, AddedDate, AddedByUserId)
                         VALUES (@teamId, @sharedDatabaseId, @addedDate, @addedByUserId);
-                        SELECT last_insert_rowid();";
+                        SELECT Id FROM TeamDatabases WHERE TeamId = @teamId AND SharedDatabaseId = @sharedDatabaseId;";
 
                 cmd.Parameters.AddWithValue("@teamId", teamId);
                 cmd.Parameters.AddWithValue("@sharedDatabaseId", sharedDatabaseId);
@@ -1085,8 +1085,7 @@ namespace elvezo.LicenseServer.Data
         public List<Team> GetTeamsForDatabase(long sharedDatabaseId)
         {
             var teams = new List<Team>();
-            // Errors are logged and swallowed. The caller then gets whatever teams were read
-            // before the failure, possibly an empty list.
+            // Errors are logged and then rethrown, so the caller never gets a partial list.
             try
             {
                 using var cmd = _connection.CreateCommand();
@@ -1106,6 +1105,7 @@ namespace elvezo.LicenseServer.Data
             catch (Exception ex)
             {
                 Console.WriteLine($"GetTeamsForDatabase error: {ex.Message}");
+                throw;
             }
             return teams;
         }

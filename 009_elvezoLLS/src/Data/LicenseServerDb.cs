@@ -1119,13 +1119,11 @@ namespace elvezo.LLS.Data
             {
                 using var cmd = _connection!.CreateCommand();
                 // INSERT OR IGNORE makes assigning an existing pair a no-op because of
-                // UNIQUE(TeamId, SharedDatabaseId). In that case nothing is inserted, and
-                // last_insert_rowid() reports the connection's last inserted row instead of a new
-                // Id.
+                // UNIQUE(TeamId, SharedDatabaseId). The Id of the pair's row is returned either way.
                 cmd.CommandText = @"
                         INSERT OR IGNORE INTO TeamDatabases (TeamId, SharedDatabaseId, AddedDate, AddedByUserId)
                         VALUES (@teamId, @sharedDatabaseId, @addedDate, @addedByUserId);
-                        SELECT last_insert_rowid();";
+                        SELECT Id FROM TeamDatabases WHERE TeamId = @teamId AND SharedDatabaseId = @sharedDatabaseId;";
 
                 cmd.Parameters.AddWithValue("@teamId", teamId);
                 cmd.Parameters.AddWithValue("@sharedDatabaseId", sharedDatabaseId);
@@ -1152,8 +1150,8 @@ namespace elvezo.LLS.Data
         }
 
         /// <summary>
-        /// Errors are written to the console and the teams read so far are returned. An empty list
-        /// can therefore also mean that the read failed.
+        /// Errors are written to the console and then rethrown, so the caller never gets a partial
+        /// list.
         /// </summary>
         public List<Team> GetTeamsForDatabase(long sharedDatabaseId)
         {
@@ -1177,6 +1175,7 @@ namespace elvezo.LLS.Data
             catch (Exception ex)
             {
                 Console.WriteLine($"GetTeamsForDatabase error: {ex.Message}");
+                throw;
             }
             return teams;
         }
