@@ -54,6 +54,7 @@ namespace elvezo.LicenseServer
 		private bool _MutualAuth = true;
 		private BHTcpServer _Server;
 		private Guid _LastGuid = Guid.Empty;
+		private readonly System.Threading.AsyncLocal<Guid> _ReplyGuid = new System.Threading.AsyncLocal<Guid>();
 		private string _AdminClient = "";
 		private bool _IsCancelPingThread;
 		class TimeSerialRecord
@@ -253,7 +254,7 @@ namespace elvezo.LicenseServer
 						try
 						{
 							var legacyData = System.IO.File.ReadAllText(legacyFilePath);
-							var legacyClients = System.Text.Json.JsonSerializer.Deserialize<System.Collections.Concurrent.ConcurrentDictionary<string, TimeSerialRecord>>(legacyData);
+							var legacyClients = System.Text.Json.JsonSerializer.Deserialize<System.Collections.Concurrent.ConcurrentDictionary<string, TimeSerialRecord>>(legacyData, new System.Text.Json.JsonSerializerOptions { IncludeFields = true });
 							
 							if (legacyClients != null && legacyClients.Count > 0)
 							{
@@ -804,6 +805,7 @@ namespace elvezo.LicenseServer
 		private async void MessageReceived(object sender, MessageReceivedEventArgs args)
 		{
 			_LastGuid = args.Client.Guid;
+			_ReplyGuid.Value = args.Client.Guid;
 			if (args.Data != null)
 			{
 				var ipPort = GetIPPortData(args.Client.IpPort);
@@ -814,7 +816,7 @@ namespace elvezo.LicenseServer
 					if (metadata != null)
 						lock (_lock)
 						{
-							var id = metadata["id"].ToString();
+							var id = metadata.TryGetValue("id", out var idValue) ? idValue?.ToString() : null;
 							if (id != null && _activeClients.ContainsKey(id))
 							{
 								var now = DateTime.UtcNow;
@@ -829,7 +831,7 @@ namespace elvezo.LicenseServer
 					try
 					{
 						var metadata = args.Metadata;
-						if (metadata != null)
+						if (metadata != null && ipPort.Item1 == _AdminClient)
 						{
 							ServerOptions.Instance.MainOption.AdminName = metadata["UserName"].ToString();
 							ServerOptions.Instance.MainOption.AdminPassword = metadata["Password"].ToString();
@@ -1458,7 +1460,7 @@ namespace elvezo.LicenseServer
                 var teamNames = string.Join(", ", teams.Select(t => t.TeamName));
 
                 // Send success response
-                await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.MESSAGE_User_Login_Response.ToString(), new Dictionary<string, object>
+                await _Server.SendAsync(_ReplyGuid.Value, MESSAGE_TYPE.MESSAGE_User_Login_Response.ToString(), new Dictionary<string, object>
                 {
                     { "Status", 200 },
                     { "Message", "Login successful" },
@@ -1561,7 +1563,7 @@ namespace elvezo.LicenseServer
                 var teams = _userDb.GetUserTeams(user.Id);
                 var teamNames = string.Join(", ", teams.Select(t => t.TeamName));
 
-                await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.MESSAGE_Session_Reconnect_Response.ToString(), new Dictionary<string, object>
+                await _Server.SendAsync(_ReplyGuid.Value, MESSAGE_TYPE.MESSAGE_Session_Reconnect_Response.ToString(), new Dictionary<string, object>
                 {
                     { "Status", 200 },
                     { "Message", "Session reconnected" },
@@ -1774,7 +1776,7 @@ namespace elvezo.LicenseServer
                 if (currentSession != null && currentSession.UserId == userId)
                 {
                     // Prevent users from removing their own admin permissions
-                    if (permissionLevel < 2) // Trying to change their own permission level below 2
+                    if (permissionLevel < 3) // Trying to change their own permission level below 3
                     {
                         await SendResponse(MESSAGE_TYPE.MESSAGE_Update_User_Response, 403, "Cannot demote your own admin account");
                         Console.ForegroundColor = ConsoleColor.Yellow;
@@ -1917,7 +1919,7 @@ namespace elvezo.LicenseServer
                     });
                 }
 
-                await _Server.SendAsync(_LastGuid, MESSAGE_TYPE.MESSAGE_List_Users_Response.ToString(), new Dictionary<string, object>
+                await _Server.SendAsync(_ReplyGuid.Value, MESSAGE_TYPE.MESSAGE_List_Users_Response.ToString(), new Dictionary<string, object>
                 {
                     { "Status", 200 },
                     { "Message", "Users retrieved successfully" },
@@ -2563,7 +2565,7 @@ namespace elvezo.LicenseServer
                 }
             }
 
-            await _Server.SendAsync(_LastGuid, messageType.ToString(), response);
+            await _Server.SendAsync(_ReplyGuid.Value, messageType.ToString(), response);
         }
 
         #endregion
@@ -2654,7 +2656,12 @@ namespace elvezo.LicenseServer
                     {
                         // Check if database already registered
                         var existing = _userDb.GetSharedDatabaseByUUID(databaseUUID);
-                        if (existing != null)
+                        if (existing != null && existing.CreatedByUserId != user.Id && user.PermissionLevel < 3)
+                        {
+                            responseStatus = 403;
+                            responseMessage = "Only the owner or admin can re-register this database";
+                        }
+                        else if (existing != null)
                         {
                             // Update IP if different
                             existing.HostIP = clientIP ?? "unknown";
@@ -2894,6 +2901,11 @@ namespace elvezo.LicenseServer
                     {
                         responseStatus = 404;
                         responseMessage = "Database not found";
+                    }
+                    else if (database.CreatedByUserId != session.UserId && (_userDb.GetUserById(session.UserId)?.PermissionLevel ?? 0) < 3)
+                    {
+                        responseStatus = 403;
+                        responseMessage = "Only the owner or admin can update this database";
                     }
                     else
                     {

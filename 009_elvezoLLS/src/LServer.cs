@@ -48,7 +48,10 @@ namespace elvezo.LLS
         private bool _DebugMessages = true;
         private bool _AcceptInvalidCerts = true;
         private bool _MutualAuth = true;
-        private Guid _LastGuid = Guid.Empty;
+        // Kept per message flow, so a reply goes to the client whose message is being handled
+        // even when another client's message arrives meanwhile.
+        private readonly AsyncLocal<Guid> _ReplyGuid = new AsyncLocal<Guid>();
+        private Guid _LastGuid { get => _ReplyGuid.Value; set => _ReplyGuid.Value = value; }
         private string _AdminClient = "";
         
         // user permission system
@@ -113,7 +116,7 @@ namespace elvezo.LLS
                         try
                         {
                             var legacyLoaded = JsonSerializer.Deserialize<ConcurrentDictionary<string, TimeSerialRecord>>(
-                                File.ReadAllText(sFilePath));
+                                File.ReadAllText(sFilePath), new JsonSerializerOptions { IncludeFields = true });
                             if (legacyLoaded != null && legacyLoaded.Count > 0)
                             {
                                 Console2.WriteLine($"Migrating {legacyLoaded.Count} active clients from {_infosFile} to database...", true);
@@ -755,7 +758,7 @@ namespace elvezo.LLS
                         lock (_lock)
                         {
                             // Update the timer status
-                            var serial = metadata["id"].ToString();
+                            var serial = metadata.TryGetValue("id", out var idValue) ? idValue?.ToString() : null;
                             if (serial != null && _activeClients.ContainsKey(serial))
                             {
                                 var now = DateTime.UtcNow;
@@ -770,7 +773,7 @@ namespace elvezo.LLS
                     try
                     {
                         var metadata = args.Metadata;
-                        if (metadata != null)
+                        if (metadata != null && clientIP == _AdminClient)
                         {
                             ServerOptions.Instance.MainOption.AdminName = metadata["UserName"].ToString();
                             ServerOptions.Instance.MainOption.AdminPassword = metadata["Password"].ToString();
@@ -1869,7 +1872,7 @@ namespace elvezo.LLS
 
                 // Prevent admin from lowering their own permission level (removing their own admin rights)
                 var session = _userDb.GetSessionByToken(sessionToken);
-                if (session != null && session.UserId == userId && permissionLevel < 2)
+                if (session != null && session.UserId == userId && permissionLevel < 3)
                 {
                     await SendResponse(MESSAGE_TYPE.RESPONSE_UPDATE_USER, 403, "Cannot demote your own admin account");
                     Console.ForegroundColor = ConsoleColor.Yellow;
@@ -2847,7 +2850,11 @@ namespace elvezo.LLS
                         else
                         {
                             var existing = _userDb.GetSharedDatabaseByUUID(dbUUID);
-                            if (existing != null)
+                            if (existing != null && existing.CreatedByUserId != user.Id && user.PermissionLevel < 3)
+                            {
+                                status = 403; message = "Only the owner or admin can re-register this database";
+                            }
+                            else if (existing != null)
                             {
                                 existing.HostIP = hostIP ?? "unknown";
                                 existing.Port = port;
@@ -3155,9 +3162,12 @@ namespace elvezo.LLS
                         {
                             status = 404; message = "Database not found";
                         }
+                        else if (database.CreatedByUserId != session.UserId && (_userDb.GetUserById(session.UserId)?.PermissionLevel ?? 0) < 3)
+                        {
+                            status = 403; message = "Only the owner or admin can update this database";
+                        }
                         else
                         {
-                            // Any authenticated user may update the IP
                             _userDb.UpdateSharedDatabaseIP(dbUUID, newHostIP);
                             status = 200; message = "IP updated";
                             responseData = new Dictionary<string, object> { { "NewIP", newHostIP } };

@@ -101,6 +101,21 @@ public class SeatTests
         Assert.Equal(1, TestClient.Int(info, "Connections"));
         Assert.Equal(0, TestClient.Int(info, "InUse"));
     }
+
+    [Fact]
+    public async Task HeartbeatAnswerWithoutAnIdLeavesTheServerRunning()
+    {
+        using var server = new LlsProcess();
+        using (var app = new TestClient(server.Port))
+        {
+            await app.SendAsync("RESPONSE_LICENSE_EXPIRE", new Dictionary<string, object> { { "Version", "1" } });
+            await Task.Delay(2000);
+        }
+
+        using var probe = new TestClient(server.Port);
+        SyncResponse answer = await probe.Client.SendAndWaitAsync(5000, "IsOnline");
+        Assert.Equal("Okay", answer.Metadata["IsOnline"].ToString());
+    }
 }
 
 public class TeamsGateTests
