@@ -188,6 +188,7 @@ namespace elvezo.LicenseServer
                     ServerUtils.ServerLogWrite(LogEventType.Info, "==========  License Server Crash Occurred  =============");
                     ServerUtils.ServerLogWrite(LogEventType.Error, ex.Message);
                     ServerUtils.ServerLogWrite(LogEventType.Error, ex.StackTrace);
+                    throw;
                 }
                 finally
                 {
@@ -223,14 +224,17 @@ namespace elvezo.LicenseServer
             {
                 string osInfo = "";
 
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select Caption, Version, BuildNumber FROM Win32_OperatingSystem");
-                // If several rows come back, only the last one is kept because osInfo is
-                // reassigned on each pass.
-                foreach (ManagementObject mo in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select Caption, Version, BuildNumber FROM Win32_OperatingSystem"))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    osInfo = $"{mo["Caption"]}" + Environment.NewLine;
-                    osInfo += $"Version: {mo["Version"]}" + Environment.NewLine;
-                    osInfo += $"BuildNumber: {mo["BuildNumber"]}";
+                    // If several rows come back, only the last one is kept because osInfo is
+                    // reassigned on each pass.
+                    foreach (ManagementObject mo in results)
+                    {
+                        osInfo = $"{mo["Caption"]}" + Environment.NewLine;
+                        osInfo += $"Version: {mo["Version"]}" + Environment.NewLine;
+                        osInfo += $"BuildNumber: {mo["BuildNumber"]}";
+                    }
                 }
 
                 return osInfo;

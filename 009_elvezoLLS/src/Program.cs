@@ -150,6 +150,7 @@ public class LicenseServerService : BackgroundService
 				ServerUtils.ServerLogWrite(LogEventType.Information, "==========  License Server Crash Occurred  =============");
 				ServerUtils.ServerLogWrite(LogEventType.Error, ex.Message);
 				ServerUtils.ServerLogWrite(LogEventType.Error, ex.StackTrace);
+				throw;
 			}
 			finally
 			{
@@ -185,8 +186,8 @@ public class LicenseServerService : BackgroundService
 			string osp = "";
 			// If WMI returns several rows, the last one wins. If it returns none, the result is an
 			// empty string.
-			var searcherOS = new ManagementObjectSearcher("Select Caption, Version, BuildNumber FROM Win32_OperatingSystem");
-			var osResults = searcherOS.Get();
+			using var searcherOS = new ManagementObjectSearcher("Select Caption, Version, BuildNumber FROM Win32_OperatingSystem");
+			using var osResults = searcherOS.Get();
 
 			foreach (ManagementObject os in osResults)
 			{
