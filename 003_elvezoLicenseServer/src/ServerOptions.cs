@@ -67,16 +67,21 @@ namespace elvezo.LicenseServer
         private bool isSaving = false;
         public void WriteOptions()
         {
-            // Guards against re-entry while Save is running; exceptions from Save leave isSaving
-            // set, blocking later writes.
+            // Guards against re-entry while Save is running; isSaving is cleared even when Save
+            // throws.
             if (isSaving == true)
                 return;
 
             isSaving = true;
 
-            Save(MainOption);
-
-            isSaving = false;
+            try
+            {
+                Save(MainOption);
+            }
+            finally
+            {
+                isSaving = false;
+            }
         }
 
         public void SaveMainOption()
@@ -123,18 +128,24 @@ namespace elvezo.LicenseServer
             Type type = obj.GetType();
             string filename = type.Name.Replace("Option", "");
             string path = Path.Combine(Utils.GetAppDataPath(), filename + ".settings");
-            // The old file is deleted before writing; if serialization then fails, the previous
-            // settings are lost.
-            if (File.Exists(path))
-            {
-                File.Delete(path);
-            }
+            // The settings are written to a temporary file first and only then replace the old
+            // file, so a failed write keeps the previous settings.
+            string tmpPath = path + ".tmp";
 
             XmlSerializer serializer = new XmlSerializer(type, type.GetNestedTypes());
-            using (XmlTextWriter xmlTextWriter = new XmlTextWriter(path, null))
+            using (XmlTextWriter xmlTextWriter = new XmlTextWriter(tmpPath, null))
             {
                 xmlTextWriter.Formatting = Formatting.Indented;
                 serializer.Serialize(xmlTextWriter, obj);
+            }
+
+            if (File.Exists(path))
+            {
+                File.Replace(tmpPath, path, null);
+            }
+            else
+            {
+                File.Move(tmpPath, path);
             }
         }
 

@@ -66,8 +66,14 @@ public class ServerOptions
             return;
         }
         isSaving = true;
-        Save(MainOption);
-        isSaving = false;
+        try
+        {
+            Save(MainOption);
+        }
+        finally
+        {
+            isSaving = false;
+        }
     }
 
     public void SaveMainOption()
@@ -113,16 +119,14 @@ public class ServerOptions
         string sName = type.Name.Replace("Option", "");
         string filename = Path.Combine(elvezo.Helper.Utils.GetAppDataPath(), sName + @".settings");
 
-        if(File.Exists(filename))
-        {
-            File.Delete(filename);
-        }
-
+        // Written to a temporary file first, which then replaces the old one, so a failed write
+        // keeps the previous settings.
         XmlSerializer xmlSerializer = new XmlSerializer(type, type.GetNestedTypes());
-        using(XmlTextWriter tsw = new XmlTextWriter(filename, null))
+        using(XmlTextWriter tsw = new XmlTextWriter(filename + ".tmp", null))
         {   
             tsw.Formatting  =System.Xml.Formatting.Indented;
             xmlSerializer.Serialize(tsw, obj);
         }
+        File.Move(filename + ".tmp", filename, true);
     }
 }
