@@ -318,6 +318,14 @@ namespace elvezo.CPM
                         }
                         return "";
                     }
+                    catch (AggregateException ex) when (ex.InnerException is TaskCanceledException || ex.InnerException is HttpRequestException { HttpRequestError: HttpRequestError.ConnectionError })
+                    {
+                        if (completedAction != null)
+                        {
+                            completedAction("Timeout");
+                        }
+                        return "";
+                    }
                     catch (Exception ex)
                     {
                         if (completedAction != null)
@@ -651,10 +659,9 @@ namespace elvezo.CPM
                     httpClientHandler.UseProxy = false;
                     using (var client = new HttpClient(httpClientHandler))
                     {
-                        // The status code is not checked here, unlike in the free catalog path.
-                        // Any non-empty error body is cached as cp.tsv and parsed on later calls
-                        // until isForce is used.
-                        string content = await (await client.GetAsync(new Uri(Utils.GetServerUrl(serverName) + "/" + CPListUrl))).Content.ReadAsStringAsync();
+                        // A non-success response is never cached, which lets the next call retry.
+                        HttpResponseMessage cpResponse = await client.GetAsync(new Uri(Utils.GetServerUrl(serverName) + "/" + CPListUrl));
+                        string content = cpResponse.IsSuccessStatusCode ? await cpResponse.Content.ReadAsStringAsync() : "";
                         if (content.Length > 0)
                         {
                             using (TextWriter tWriter = new StreamWriter(file_path))
