@@ -40,6 +40,11 @@ namespace elvezo.CPM
                     using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3)))
                     {
                         var response = await _httpClient.SendAsync(request, cts.Token);
+                        if (!response.IsSuccessStatusCode)
+                        {
+                            Utils.DeepLogWrite("DownloadWaveFromData: Server returned " + response.StatusCode + " for URL: " + url);
+                            return false;
+                        }
                         string content = await response.Content.ReadAsStringAsync();
                         if(content != null)
                         {
@@ -165,7 +170,7 @@ namespace elvezo.CPM
                 {
                     var id = ids[i];
                     var libId = libIds[i];
-                    query_string += "{ \"soundId\": " + JsonText(id) + ", \"libraryId\": " + JsonText(libId) + " },";
+                    query_string += (i > 0 ? "," : "") + "{ \"soundId\": " + JsonText(id) + ", \"libraryId\": " + JsonText(libId) + " }";
                 }
 
                 query_string += "] }";

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -12,6 +13,12 @@ public class StoreTests
 {
     private const string ApiKey = "YOUR_PSE_API_KEY";
     private const string UserKey = "pse_api_test";
+    private readonly CloudServerFixture _f;
+
+    public StoreTests(CloudServerFixture fixture)
+    {
+        _f = fixture;
+    }
 
     [Fact]
     public void PurchasedPacksOfAUserAreReadAndAnErrorAnswerGivesNone()
@@ -76,5 +83,13 @@ public class StoreTests
         Assert.Equal(new[] { "r1", "r2" }, inLibrary["sounds"].Select(s => s["id"].ToString()));
 
         Assert.False((await CPManager.GetLibrariesForSES("not-a-token")).Item1);
+    }
+
+    [Fact]
+    public async Task PseWaveformDataTheServerLacksIsNotSaved()
+    {
+        string dest = Path.Combine(_f.Root, "pse-missing.json");
+        Assert.False(await CPManager.DownloadWaveFormDataForPSE(_f.Host.BaseUrl + "/pse/missing.json", dest));
+        Assert.False(File.Exists(dest));
     }
 }
