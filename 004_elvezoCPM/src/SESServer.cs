@@ -138,6 +138,7 @@ namespace elvezo.CPM
             string url = BASE_URL + "/sounds";
 
             _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            _httpClient.DefaultRequestHeaders.Accept.Clear();
             _httpClient.DefaultRequestHeaders.Accept.ParseAdd("*/*");
 
             var farguments = new FormUrlEncodedContent(
@@ -180,12 +181,16 @@ namespace elvezo.CPM
                     using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
                     {
                         var response = await _httpClient.SendAsync(request, cts.Token);
-                        string content = await response.Content.ReadAsStringAsync();
+                        if (!response.IsSuccessStatusCode)
+                        {
+                            return false;
+                        }
+                        byte[] content = await response.Content.ReadAsByteArrayAsync();
                         if (content != null)
                         {
-                            using (TextWriter fs = new StreamWriter(destPath))
+                            using (Stream fs = new FileStream(destPath, FileMode.Create))
                             {
-                                fs.Write(content);
+                                fs.Write(content, 0, content.Length);
                                 fs.Flush();
                                 return true;
                             }
@@ -211,6 +216,7 @@ namespace elvezo.CPM
         {
             string url = BASE_URL + "/search";
             _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            _httpClient.DefaultRequestHeaders.Accept.Clear();
             _httpClient.DefaultRequestHeaders.Accept.ParseAdd("*/*");
 
             var farguments = new FormUrlEncodedContent(

@@ -92,4 +92,14 @@ public class StoreTests
         Assert.False(await CPManager.DownloadWaveFormDataForPSE(_f.Host.BaseUrl + "/pse/missing.json", dest));
         Assert.False(File.Exists(dest));
     }
+
+    [Fact]
+    public async Task SesWaveformDataIsSavedByteForByte()
+    {
+        byte[] data = { 0x52, 0x49, 0x46, 0x46, 0xFF, 0xFE, 0x00, 0x80, 0xC3 };
+        _f.Write("ses/r1.wf", data);
+        string dest = Path.Combine(_f.Root, "ses-r1.wf");
+        Assert.True(await CPManager.DownloadWaveFormDataForSES(_f.Host.BaseUrl + "/ses/r1.wf", dest));
+        Assert.Equal(data, File.ReadAllBytes(dest));
+    }
 }
