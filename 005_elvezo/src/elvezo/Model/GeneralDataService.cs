@@ -566,9 +566,8 @@ namespace elvezo.Model
         private static void ReadEnglishWords()
         {
             _EnglishWords = new List<string>();
-            // This is a relative path, so it resolves against the current working directory, not
-            // the application base directory the thesaurus uses.
-            var path = "English.txt";
+            // Resolved against the application base directory, the same as the thesaurus.
+            var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "English.txt");
             if (File.Exists(path))
             {
                 using var fs = new FileStream(path, FileMode.Open, FileAccess.Read);
