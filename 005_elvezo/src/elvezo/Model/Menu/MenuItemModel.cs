@@ -121,7 +121,9 @@ public class MenuItemModel : ReactiveObject, IMenuItem
         Icon = menuItem.Value.Icon;
         Gesture = menuItem.Value.Gesture;
         Command = menuItem.Value.Command;
+        CommandParameter = menuItem.Value.CommandParameter;
         IsSelectable = menuItem.Value.IsSelectable;
+        IsChecked = menuItem.Value.IsChecked;
         IsEnabled = menuItem.Value.IsEnabled;
         IsVisible = menuItem.Value.IsVisible;
         Children = children;
@@ -135,6 +137,8 @@ public class MenuItemModel : ReactiveObject, IMenuItem
             ToolTip = ToolTip,
             Icon = Icon,
             Gesture = Gesture,
+            Command = Command,
+            CommandParameter = CommandParameter,
             IsSelectable = IsSelectable,
             IsChecked = IsChecked,
             IsEnabled = IsEnabled,
