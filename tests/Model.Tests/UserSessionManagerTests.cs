@@ -99,4 +99,21 @@ public class UserSessionManagerTests : IDisposable
         Assert.Equal(PermissionLevel.Admin, _session.CurrentPermissionLevel);
         Assert.True(_session.CanPerformOperation(OperationType.ManageSettings));
     }
+
+    [Fact]
+    public void TurningPermissionsOnWithNoOneLoggedInLeavesSearchOnly()
+    {
+        _session.SetPermissionsEnabled(false);
+        _session.SetPermissionsEnabled(true);
+        Assert.False(_session.IsAuthenticated);
+        Assert.False(_session.CanPerformOperation(OperationType.EditMetadata));
+    }
+
+    [Fact]
+    public void StoredCredentialsKeepAPasswordWithTheSeparator()
+    {
+        _session.SetLoginSuccess(5, "ann", "a@example.com", (int)PermissionLevel.Staff, "tok", null);
+        _session.StoreCredentials("ann", "pa|ss");
+        Assert.Equal(("ann", "pa|ss", "tok"), _session.LoadStoredCredentials());
+    }
 }

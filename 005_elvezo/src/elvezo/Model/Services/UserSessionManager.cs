@@ -201,6 +201,10 @@ namespace elvezo.Model.Services
             }
             else
             {
+                if (CurrentUsername == null)
+                {
+                    IsAuthenticated = false;
+                }
                 Utils.DeepLogWrite("Permissions enabled - authentication required", "UserSessionManager", "SetPermissionsEnabled");
             }
         }
@@ -266,6 +270,9 @@ namespace elvezo.Model.Services
         /// </summary>
         public void SetOfflineUserFromCert(string username, int permissionLevel)
         {
+            CurrentUserId = 0;
+            CurrentEmail = null;
+            UserTeams.Clear();
             CurrentUsername = username;
             CurrentPermissionLevel = (PermissionLevel)permissionLevel;
             CanImport = true;
@@ -435,9 +442,11 @@ namespace elvezo.Model.Services
 
                 if (parts.Length >= 3)
                 {
-                    SessionToken = parts[2]; // Restore session token for validation
+                    var token = parts[parts.Length - 1];
+                    var password = string.Join("|", parts, 1, parts.Length - 2);
+                    SessionToken = token; // Restore session token for validation
                     Utils.DeepLogWrite($"Loaded stored credentials for user: {parts[0]}", "UserSessionManager", "LoadStoredCredentials");
-                    return (parts[0], parts[1], parts[2]);
+                    return (parts[0], password, token);
                 }
             }
             catch (Exception ex)
