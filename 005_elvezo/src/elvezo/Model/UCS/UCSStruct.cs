@@ -37,8 +37,7 @@ namespace elvezo.Model.UCS
                 // row.
                 if (token.Length >= 4)
                 {
-                    // The first accepted line is read as the header, then stored as an entry like
-                    // every other row.
+                    // The first accepted line is read as the header and is not stored as an entry.
                     if (count == 0)
                     {
                         for (int i = 0; i < token.Length; i++)
@@ -61,6 +60,8 @@ namespace elvezo.Model.UCS
                                 nCatIDCol = i;
                             }
                         }
+                        count++;
+                        continue;
                     }
 
                     // A row shorter than a found column index throws here.
