@@ -171,6 +171,7 @@ namespace elvezo {
             {
                 // "localhost" is swapped for the machine's own address only on remote connections.
                 // Local connection strings are passed on unchanged.
+                string requestedConnString = connString;
                 if(_isRemoteDB && connString.Contains("localhost"))
                 {
                     connString = connString.Replace("localhost", Utils.GetLocalIPAddress2());
@@ -180,10 +181,15 @@ namespace elvezo {
                 {
                     dbProvider.Open(connString);
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Utils.LogWrite(LogEventType.Error, "Failed to open database: " + ex.Message);
                     elvezoOptions.Instance.MainOption.LastDBItem = elvezoOptions.Instance.MainOption.GetDefaultDB();
                     string connstr = elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString;
+                    if (connstr == requestedConnString)
+                    {
+                        throw;
+                    }
                     ConfigureService(connstr);
                 }
             }
