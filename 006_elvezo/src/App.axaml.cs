@@ -199,12 +199,17 @@ public partial class App : Application
             {
                 dbProvider.Open(connString);
             }
-            catch
+            catch (Exception ex)
             {
+                Utils.LogWrite(LogEventType.Error, $"Failed to open database: {ex.Message}");
                 // Attempt to recover by opening default DB when the last DB fails
                 var options = elvezoOptions.Instance;
                 options.MainOption.LastDBItem = options.MainOption.GetDefaultDB();
                 var defaultConnString = options.MainOption.LastDBItem.ConnectionString;
+                if (connString == defaultConnString)
+                {
+                    throw;
+                }
                 ConfigureService(defaultConnString);
             }
         }
@@ -248,6 +253,7 @@ public partial class App : Application
                 }
             }
 
+            (ServiceProvider as IDisposable)?.Dispose();
             _services.Clear();
             _services = null;
         }
