@@ -43,6 +43,9 @@ public partial class App : Application
         if (myContract == null)
         {
             Console.WriteLine("Deserialization failed. JSON content might be invalid.");
+            if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime failedLifetime)
+                failedLifetime.MainWindow = new ActivateWindow();
+            base.OnFrameworkInitializationCompleted();
         }
         else
         {
