@@ -285,6 +285,11 @@ namespace elvezo {
 									}
 
 									fStreamPosition += len;
+									// Odd-length chunks are followed by one pad byte.
+									if (len % 2 != 0) {
+										br.BaseStream.Seek(1, SeekOrigin.Current);
+										fStreamPosition++;
+									}
 									// Ends the scan once the position reaches the end of the file.
 									if (fStreamPosition >= length) success = false;
 
