@@ -254,8 +254,27 @@ public class BassWriter : INotifyPropertyChanged
                 }
                 else
                 {
-                    // Seeks the source before the first read, so output starts at startpos.
-                    Bass.BASS_ChannelSetPosition(writerData.Stream0, startpos);
+                    // Seeks every per-channel source through the mixer before the first read, so
+                    // output starts at startpos with the tracks aligned.
+                    BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream0, startpos);
+                    if (writerData.Stream1 != 0)
+                    {
+                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream1, startpos);
+                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream2, startpos);
+                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream3, startpos);
+                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream4, startpos);
+                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream5, startpos);
+                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream6, startpos);
+                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream7, startpos);
+                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream8, startpos);
+                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream9, startpos);
+                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream10, startpos);
+                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream11, startpos);
+                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream12, startpos);
+                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream13, startpos);
+                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream14, startpos);
+                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream15, startpos);
+                    }
                     // The range's output bytes at the writer's rate and format, and those written.
                     long outLen = Bass.BASS_ChannelSeconds2Bytes(encoder, Bass.BASS_ChannelBytes2Seconds(writerData.Stream0, endpos - startpos)), written = 0;
 
@@ -265,6 +284,7 @@ public class BassWriter : INotifyPropertyChanged
                         // Check for cancellation
                         if (_isCancelling || writerWorker.CancellationPending)
                         {
+                            BassEnc.BASS_Encode_Stop(encoder);
                             if (File.Exists( tempPath ))
                             {
                                 File.Delete(tempPath);
@@ -345,7 +365,9 @@ public class BassWriter : INotifyPropertyChanged
             // when the channel is freed.
             Flags |= BASSEncode.BASS_ENCODE_PCM;
             Flags |= BASSEncode.BASS_ENCODE_AUTOFREE;
-            chanEncode = elvezo.Services.bassenc.BASS_Encode_Start(encoder, Marshal.StringToHGlobalAnsi(tempPath), (int)Flags, null, IntPtr.Zero);
+            IntPtr tempPathPtr = Marshal.StringToHGlobalAnsi(tempPath);
+            chanEncode = elvezo.Services.bassenc.BASS_Encode_Start(encoder, tempPathPtr, (int)Flags, null, IntPtr.Zero);
+            Marshal.FreeHGlobal(tempPathPtr);
 
             float[] buf = new float[BufferSize];
 
@@ -493,6 +515,15 @@ public class BassWriter : INotifyPropertyChanged
             catch (Exception ex)
             {
                 Utils.LogWrite(LogEventType.Verbose, "BassWriter Dowork: outputPath Duplicate Error" + outputPath + " : " + ex.Message, "/Users/devuser/Desktop/GitHub/elvezo/elvezo/BassWriter.cs", "writerWorker_DoWork", 609);
+                try
+                {
+                    if (File.Exists(tempPath))
+                        File.Delete(tempPath);
+                }
+                catch (Exception)
+                {
+                }
+                e.Cancel = true;
             }
         }
 

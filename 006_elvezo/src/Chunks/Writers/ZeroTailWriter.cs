@@ -86,7 +86,9 @@ namespace elvezo.Chunks.Writers
             // is then parsed directly from disk.
             try
             {
-                handle = bass.BASS_StreamCreateFile(false, SoundPlayer.Instance.GetIntPtrForPath(sourceFileName), 0L, 0L, bass.BASS_STREAM_DECODE);
+                IntPtr pathPtr = SoundPlayer.Instance.GetIntPtrForPath(sourceFileName);
+                handle = bass.BASS_StreamCreateFile(false, pathPtr, 0L, 0L, bass.BASS_STREAM_DECODE);
+                Marshal.FreeHGlobal(pathPtr);
                 if (handle == 0)
                 {
                     return false;
@@ -606,7 +608,9 @@ namespace elvezo.Chunks.Writers
 
             try
             {
-                handle = bass.BASS_StreamCreateFile(false, SoundPlayer.Instance.GetIntPtrForPath(sourceFileName), 0L, 0L, bass.BASS_STREAM_DECODE);
+                IntPtr pathPtr = SoundPlayer.Instance.GetIntPtrForPath(sourceFileName);
+                handle = bass.BASS_StreamCreateFile(false, pathPtr, 0L, 0L, bass.BASS_STREAM_DECODE);
+                Marshal.FreeHGlobal(pathPtr);
                 if (handle == 0)
                 {
                     return false;
