@@ -112,6 +112,10 @@ namespace elvezo
                     };
                     aTimer.Start();
                 }
+                else
+                {
+                    Un4seen.Bass.Bass.BASS_SampleFree(stream);
+                }
             }
             catch (Exception ex)
             {
