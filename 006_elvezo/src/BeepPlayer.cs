@@ -111,6 +111,10 @@ namespace elvezo
                     };
                     timer.Start();
                 }
+                else
+                {
+                    Bass.BASS_SampleFree(sample);
+                }
             }
             catch (Exception ex)
             {
