@@ -117,6 +117,25 @@ namespace AppUI.Tests
             Assert.Equal(5000, knobVm.Value);
         }
 
+        [AvaloniaFact]
+        public void ComboBox_with_no_selection_takes_a_letter_no_item_starts_with_and_still_jumps_to_a_match()
+        {
+            // The app's style gives every ComboBox its letter-jump behaviour.
+            var box = new ComboBox { Width = 200, ItemsSource = new[] { "Rain", "Wind" } };
+            var window = Show(box);
+            box.Focus();
+            box.IsDropDownOpen = true;
+            Dispatcher.UIThread.RunJobs();
+
+            window.KeyPressQwerty(PhysicalKey.Q, RawInputModifiers.None);
+            window.KeyPressQwerty(PhysicalKey.W, RawInputModifiers.None);
+            window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+            Dispatcher.UIThread.RunJobs();
+
+            Assert.Equal("Wind", box.SelectedItem);
+            window.Close();
+        }
+
         private sealed class RelayCommand : System.Windows.Input.ICommand
         {
             private readonly System.Action<object> _run;

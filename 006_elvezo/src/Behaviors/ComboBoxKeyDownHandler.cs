@@ -121,8 +121,9 @@ public class ComboBoxKeyDownHandler : Behavior<ComboBox>
                 // Search starts at the item after the last match and wraps round; it stops at the
                 // starting item, so that item itself is never matched.
                 var cnt = (_curSelPos + 1) % source.ItemCount;
+                var steps = _curSelPos >= 0 ? source.ItemCount - 1 : source.ItemCount;
 
-                while (cnt != _curSelPos)
+                while (steps-- > 0)
                 {
                     // Only string items are matched; the first non-string item ends the search.
                     if (source.Items.ElementAtOrDefault(cnt) is not string item) break;
