@@ -36,7 +36,7 @@ public class TextBoxKeyDownHandler : Behavior<Avalonia.Controls.TextBox>
         AssociatedObject.AddHandler(
             InputElement.KeyDownEvent,
             AssociateObject_KeyDown,
-            RoutingStrategies.Bubble | RoutingStrategies.Tunnel);
+            RoutingStrategies.Tunnel);
     }
 
     protected override void OnDetaching()
