@@ -248,10 +248,10 @@ namespace elvezo.Chunks
             get
             {
                 string text = InnerText;
-                // The five-character prefix counts the four-character creator ID plus one
-                // following character; shorter text yields empty for both Application and Data.
-                if (text.Length >= 5)  // 4 chars + 1 null terminator
-                    return text.Substring(0, 5);
+                // The four-character creator ID is returned when at least one character
+                // follows it; shorter text yields empty for both Application and Data.
+                if (text.Length >= 5)  // 4 chars + at least 1 following char
+                    return text.Substring(0, 4);
                 return "";
             }
         }
@@ -265,8 +265,8 @@ namespace elvezo.Chunks
             get
             {
                 string text = InnerText;
-                if (text.Length >= 5)  // Need at least 4 chars + null terminator
-                    return text.Substring(5);  // Skip the 4-character app ID + null
+                if (text.Length >= 5)  // Need at least 4 chars + 1 data char
+                    return text.Substring(4);  // Skip the 4-character app ID
                 return "";
             }
         }
@@ -339,10 +339,8 @@ namespace elvezo.Chunks
 
             // 2. Reading format version chunk data
             int index = 0;
-            // Read in host byte order via BitConverter, which on little-endian hosts differs from
-            // the big-endian order AIFF uses, so the raw bytes may not match AIFCVersion1 unless
-            // swapped elsewhere.
-            timestamp = BitConverter.ToUInt32(data, index);
+            // Read in the big-endian order AIFF uses, independent of the host byte order.
+            timestamp = ((uint)data[index] << 24) | ((uint)data[index + 1] << 16) | ((uint)data[index + 2] << 8) | data[index + 3];
             index += 4;
         }
 
