@@ -23,7 +23,7 @@ namespace elvezo.Chunks
 
             // Reads the text through the Xml getter, so the bytes copied from source are decoded
             // before any repair is tried.
-            string xml = Utils.EscapeXMLValue(Xml.Trim());
+            string xml = Xml.Trim();
 
             // Text of four characters or fewer is too short to test for the "<?xml" header and is
             // left unrepaired before formatting.
@@ -47,8 +47,7 @@ namespace elvezo.Chunks
 
                     }
 
-                    // The setter re-reads data rather than this string, so the repaired text
-                    // itself is not what gets stored.
+                    // The setter stores this repaired text.
                     Xml = xml;
                 }
             }
@@ -137,12 +136,12 @@ namespace elvezo.Chunks
             }
             set
             {
-                // Only the length of value is used; the stored text is re-derived from data, and
-                // an empty value resets the block to two zero bytes.
+                // The stored text is derived from value, and an empty value resets the block to
+                // two zero bytes.
                 len = value.Length;
                 if (len > 0)
                 {
-                    string xml = System.Text.Encoding.UTF8.GetString(data);
+                    string xml = value;
                     xml = Utils.ReplaceString(xml, "utf-16", "utf-8",
                         StringComparison.InvariantCultureIgnoreCase);
                     xml = Utils.ReplaceString(xml, " standalone=\"yes\"", "",
@@ -303,9 +302,8 @@ namespace elvezo.Chunks
                                 "<BWav_Start>0:00</BWav_Start>\r\n" +
                                 "<BWav_Time>0:00</BWav_Time>\r\n" +
                                 "<BWav_Description>";
-            // A description holding markup characters is inserted raw, so this overload can fail
-            // in LoadXml.
-            xmlString += desc.Length > 0 ? desc : " ";
+            // Markup characters in the description are escaped before it is inserted.
+            xmlString += desc.Length > 0 ? System.Security.SecurityElement.Escape(desc) : " ";
             xmlString += "</BWav_Description>\r\n" +
                         "</BWav_Indexes>\r\n";
             System.Xml.XmlDocument xmlDocument = new System.Xml.XmlDocument();
@@ -333,7 +331,7 @@ namespace elvezo.Chunks
                                 "<BWav_Start>0:00</BWav_Start>\r\n" +
                                 "<BWav_Time>0:00</BWav_Time>\r\n" +
                                 "<BWav_Description>";
-            xmlString += desc.Length > 0 ? desc : " ";
+            xmlString += desc.Length > 0 ? System.Security.SecurityElement.Escape(desc) : " ";
             xmlString += "</BWav_Description>\r\n" +
                         "</BWav_Indexes>\r\n";
             System.Xml.XmlDocument xmlDocument = new System.Xml.XmlDocument();
