@@ -35,6 +35,7 @@ namespace elvezo.Chunks
             // object affect both.
             data = source.data;
             position = source.position;
+            aligment = source.aligment;
         }
 
         public Chunk(long pos, string sign, byte[] bytes)
