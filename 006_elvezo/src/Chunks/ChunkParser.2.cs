@@ -557,10 +557,6 @@ namespace elvezo.Chunks
                 if (temp.Length > 0)
                     tags.Add(new Tag(prefix + ".IXML.BWF", "MusicalInstrument", temp));
 
-                temp = ixml.MediaLibraryManufacturerName;
-                if (temp.Length > 0)
-                    tags.Add(new Tag(prefix + ".IXML.BWF", "MediaLibraryManufacturerName", temp));
-
                 temp = ixml.MediaRecordingMethod;
                 if (temp.Length > 0)
                     tags.Add(new Tag(prefix + ".IXML.BWF", "MediaRecordingMethod", temp));
@@ -1159,9 +1155,8 @@ namespace elvezo.Chunks
                                 byte[] data = binReader.ReadBytes((int)val);
                                 if (val % 2 == 1) binReader.BaseStream.Seek(1, SeekOrigin.Current);
                                 list.Add(new Chunk(size, aif, data));
-                                // An ANNO chunk sets isAppl here. During the tag pass, ParseAnno
-                                // sets isAuth instead.
-                                parms.isAppl = true;
+                                // An ANNO chunk sets isAuth here, as ParseAnno does in the tag pass.
+                                parms.isAuth = true;
                             }
                             else if (aif.ToUpper().CompareTo("SNDM") == 0)
                             {
@@ -1642,8 +1637,11 @@ namespace elvezo.Chunks
                 // The match is exact and case-sensitive on "COMM", as stored by the scan after
                 // trimming.
                 Chunk tt = list.Find(x => x.signature == "COMM");
-                CommChunk c = new CommChunk(tt);
-                samplingFrequency = (int)c.sampleRate;
+                if (tt != null)
+                {
+                    CommChunk c = new CommChunk(tt);
+                    samplingFrequency = (int)c.sampleRate;
+                }
             }
             else if (Utils.isMP3File(filePath))
             {
@@ -1928,7 +1926,7 @@ namespace elvezo.Chunks
                         }
                     }
                 }
-                else if (tag.signature.ToLower().CompareTo("cue ") == 0)
+                else if (tag.signature.ToLower().Trim().CompareTo("cue") == 0)
                 {
                     CueChunk cue = new CueChunk(tag);
                     if (cue.CuePoints.Count > 0)
