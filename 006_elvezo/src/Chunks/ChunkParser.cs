@@ -473,9 +473,6 @@ namespace elvezo.Chunks
                 val = chu.MusicalInstrument;
                 if (val.Length > 0)
                     tags.Add(new Tag(prefix + ".IXML.BWF", "MusicalInstrument", val));
-                val = chu.MediaLibraryManufacturerName;
-                if (val.Length > 0)
-                    tags.Add(new Tag(prefix + ".IXML.BWF", "MediaLibraryManufacturerName", val));
                 val = chu.MediaRecordingMethod;
                 if (val.Length > 0)
                     tags.Add(new Tag(prefix + ".IXML.BWF", "MediaRecordingMethod", val));
@@ -1123,7 +1120,7 @@ namespace elvezo.Chunks
                                         if ((chLen & 1) == 1)
                                             reader.BaseStream.Seek(1, SeekOrigin.Current);
                                         list.Add(new Chunk(pos, sChunkId, data));
-                                        parms.isAppl = true;
+                                        parms.isAuth = true;
                                     }
                                     //---  SNDM:  copy to list   ---
                                     else if (sChunkId.ToUpper().CompareTo("SNDM") == 0)
@@ -1581,8 +1578,9 @@ namespace elvezo.Chunks
                 list = ChunkParser.GetChunkListFromAIFFile(filePath);
                 // The COMM chunk is looked up by its exact upper-case id, as stored by
                 // GetChunkListFromAIFFile.
-                CommChunk c = new CommChunk(list.Find((Chunk x) => x.signature == "COMM"));
-                iSample = (int)c.sampleRate;
+                Chunk comm = list.Find((Chunk x) => x.signature == "COMM");
+                if (comm != null)
+                    iSample = (int)new CommChunk(comm).sampleRate;
             }
             else if (Utils.isMP3File(filePath))
             {
@@ -1913,8 +1911,8 @@ namespace elvezo.Chunks
                     }
                     continue;
                 }
-                // Only the four-character id with its trailing space matches here.
-                if (chunk.signature.ToLower().CompareTo("cue ") == 0)
+                // WAV ids keep their trailing space and AIFF ids are stored trimmed, so both match.
+                if (chunk.signature.ToLower().Trim().CompareTo("cue") == 0)
                 {
                     CueChunk c = new CueChunk(chunk);
                     if(c.CuePoints.Count > 0)
