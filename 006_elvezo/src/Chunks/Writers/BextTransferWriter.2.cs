@@ -210,6 +210,7 @@ namespace elvezo.Chunks.Writers
                                     if (posStart < fileLength && posStart + chunkLength <= fileLength)
                                     {
                                         byte[] data = br.ReadBytes((int)chunkLength);
+                                        br.ReadBytes((int)(chunkLength % 2));
                                         if (chunkLength != 0)
                                         {
                                             Chunk c = new Chunk(posReadStart, id, data);
@@ -439,12 +440,13 @@ namespace elvezo.Chunks.Writers
                             Utils.WaveHeaderdWrite(bw, hdr);
 
                             bext.Save(bw);
+                            chunkSize += bext.len + 8;
                             UInt32 tuint = 0;
                             foreach (Chunk c in reader.chunkList)
                             {
                                 // The old bext is skipped because the new one was already written
-                                // right after the header. Its size is still added to chunkSize.
-                                if (c.signature.ToLower().CompareTo("bext") == 0) { chunkSize += c.len + 8; continue; }
+                                // right after the header. Only the new bext size is counted in chunkSize.
+                                if (c.signature.ToLower().CompareTo("bext") == 0) { continue; }
 
                                 // fmt is skipped here because WaveHeaderdWrite has already written
                                 // the format from hdr.
@@ -463,11 +465,11 @@ namespace elvezo.Chunks.Writers
                                         tuint += Convert.ToUInt32(got);
                                     }
                                     // RIFF chunks are word aligned. An odd data length gets one
-                                    // zero pad byte, and tuint then includes the pad in the RIFF
+                                    // zero pad byte, and chunkSize then includes the pad in the RIFF
                                     // size.
                                     if ((tuint % 2) != 0)  //добавляем 0 в конце нечетного блока данных
                                     {
-                                        byte b = 0; bw.Write(b); tuint += 1;
+                                        byte b = 0; bw.Write(b); chunkSize += 1;
                                     }
                                     continue;
                                 }
@@ -528,8 +530,9 @@ namespace elvezo.Chunks.Writers
                     if (reader != null) { reader.Close(); }
                     if (bw != null) { bw.Close(); }
                     // If the move did not happen, the temporary file still exists and is removed
-                    // here. Any error while deleting it is only logged.
-                    if (File.Exists(tempFile))
+                    // here, but kept when the original is already gone. Any error while deleting
+                    // it is only logged.
+                    if (File.Exists(tempFile) && File.Exists(origFile))
                     {
                         try { File.Delete(tempFile); }
                         catch (Exception ex2)
@@ -671,6 +674,7 @@ namespace elvezo.Chunks.Writers
                                             // 6784.
                                             block_size = (((chunkLength - total) >= block_size) ? block_size : (int)(chunkLength - total));
                                         }
+                                        bw.Write(br.ReadBytes((int)(chunkLength % 2)));
                                     }
                                     else
                                     {
@@ -679,11 +683,12 @@ namespace elvezo.Chunks.Writers
                                         // out of the rewritten file.
                                         if (chunkLength > 4194304)    //  4M
                                         {
-                                            br.BaseStream.Seek(chunkLength, SeekOrigin.Current);
+                                            br.BaseStream.Seek(chunkLength + (chunkLength % 2), SeekOrigin.Current);
                                         }
                                         else
                                         {
                                             byte[] data = br.ReadBytes((int)chunkLength);
+                                            byte[] pad = br.ReadBytes((int)(chunkLength % 2));
                                             // The old iXML is kept only as the base for the new
                                             // one, so it is not copied here.
                                             if (id.ToUpper().CompareTo("IXML") == 0)
@@ -696,6 +701,10 @@ namespace elvezo.Chunks.Writers
                                             {
                                                 //  удаляем старые XMP
                                             }
+                                            else if (id.ToUpper().CompareTo("BEXT") == 0)
+                                            {
+                                                //  not write old bext - the new one is already written
+                                            }
                                             else if ((id.ToUpper().CompareTo("ID3 ") == 0) && (!isId3Writeable))
                                             {
                                                 //  not write old ID3 - we remove it
@@ -705,6 +714,7 @@ namespace elvezo.Chunks.Writers
                                                 bw.Write(chunkIDB);
                                                 bw.Write(tuintIN);
                                                 bw.Write(data);
+                                                bw.Write(pad);
                                             }
                                         }
                                     }
@@ -770,7 +780,7 @@ namespace elvezo.Chunks.Writers
             {
                 if (br != null) { br.Close(); }
                 if (bw != null) { bw.Close(); }
-                if (File.Exists(tempFile))
+                if (File.Exists(tempFile) && File.Exists(origFile))
                 {
                     try { File.Delete(tempFile); }
                     catch (Exception ex2)
