@@ -97,6 +97,35 @@ namespace AppAudio.Tests
                 .ToDictionary(g => g.Key, g => string.Join(",", g.Select(t => t.Value)));
         }
 
+        /// <summary>An AIFF file: COMM, a 9-byte NAME with its pad byte, and 800 frames of 16-bit mono SSND.</summary>
+        private string MakeAiff(string name)
+        {
+            string path = Path.Combine(dir, name);
+            using var w = new BinaryWriter(File.Create(path));
+            void Big(int v) => w.Write(new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v });
+            w.Write(Encoding.ASCII.GetBytes("FORM")); Big(4 + 26 + 18 + 16 + 1600);
+            w.Write(Encoding.ASCII.GetBytes("AIFFCOMM")); Big(18);
+            w.Write(new byte[] { 0, 1 }); Big(800); w.Write(new byte[] { 0, 16 });
+            w.Write(new byte[] { 0x40, 0x0B, 0xFA, 0, 0, 0, 0, 0, 0, 0 });
+            w.Write(Encoding.ASCII.GetBytes("NAME")); Big(9); w.Write(Encoding.ASCII.GetBytes("Wind gust")); w.Write((byte)0);
+            w.Write(Encoding.ASCII.GetBytes("SSND")); Big(8 + 1600); w.Write(new byte[8 + 1600]);
+            return path;
+        }
+
+        /// <summary>The chunk ids of an AIFF file in order, stepping over the pad byte after an odd body.</summary>
+        private static List<string> AiffChunkIds(string path)
+        {
+            byte[] b = File.ReadAllBytes(path);
+            var ids = new List<string>();
+            for (int p = 12; p + 8 <= b.Length; )
+            {
+                int len = (b[p + 4] << 24) | (b[p + 5] << 16) | (b[p + 6] << 8) | b[p + 7];
+                ids.Add(Encoding.ASCII.GetString(b, p, 4));
+                p += 8 + len + (len & 1);
+            }
+            return ids;
+        }
+
         [Fact]
         public void MetadataChunksReadBackAsWritten()
         {
@@ -238,6 +267,43 @@ namespace AppAudio.Tests
                 Assert.Equal("Field team", read.Artist);
                 Assert.Equal("Ambience", read.Genre);
             }
+        }
+
+        [Fact]
+        public void BextWrittenTwiceToAnAiffWithAnOddChunkLeavesOneBextAndTheOtherChunksWhole()
+        {
+            string path = MakeAiff("wind.aif");
+            for (int i = 0; i < 2; i++)
+                using (var bextWriter = new BextTransferWriter(false))
+                {
+                    Assert.True(bextWriter.Open(path));
+                    Assert.True(bextWriter.Write(false));
+                }
+
+            Assert.Equal(new[] { "bext", "COMM", "NAME", "SSND", "iXML" }, AiffChunkIds(path));
+            using var parser = new ChunkParser();
+            Assert.Equal(1, parser.ParseAifTags(path, new ImportingParameter(), new StringCollection()));
+            Assert.Equal("Wind gust", parser.tags.Single(t => t.Chunk == "AIF.NAME").Value.TrimEnd('\0'));
+        }
+
+        [Fact]
+        public void BextWrittenToAnEightBitWaveWithAnOddSampleCountKeepsTheSizesAndAudio()
+        {
+            byte[] pcm = Samples().Take(8001).ToArray();
+            string path = MakeWave("odd.wav", pcm);
+            byte[] bytes = File.ReadAllBytes(path);
+            BitConverter.GetBytes(8000).CopyTo(bytes, 28); // bytes per second
+            bytes[32] = 1; bytes[34] = 8;                  // block align 1, 8 bits
+            File.WriteAllBytes(path, bytes);
+
+            using (var bextWriter = new BextTransferWriter(false))
+            {
+                Assert.True(bextWriter.Open(path));
+                Assert.True(bextWriter.Write(false));
+            }
+
+            Assert.Equal(new FileInfo(path).Length - 8, BitConverter.ToInt32(File.ReadAllBytes(path), 4));
+            Assert.Equal(pcm, DataOf(path));
         }
     }
 }

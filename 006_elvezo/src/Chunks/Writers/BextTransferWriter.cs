@@ -251,6 +251,11 @@ namespace elvezo.Chunks.Writers
                                     if (startPos < fileSize && (startPos + (long)size) <= fileSize)
                                     {
                                         buf = sr.ReadBytes((int)size);
+                                        if ((size % 2) != 0)
+                                        {
+                                            sr.BaseStream.Seek(1, SeekOrigin.Current);
+                                            startPos++;
+                                        }
                                         // Zero-size chunks are not added to chunkList and do not
                                         // advance the chunk index.
                                         if (size != 0)
@@ -462,7 +467,7 @@ namespace elvezo.Chunks.Writers
             }
             catch (Exception e)
             {
-                Utils.LogWrite(LogEventType.ERROR, className + String.Format(": Couldn't set writable attribute for file", Path.GetFileName(this.fileName), e.ToString()));
+                Utils.LogWrite(LogEventType.ERROR, className + String.Format(": Couldn't set writable attribute for file {0}\r\n{1}", Path.GetFileName(this.fileName), e.ToString()));
                 return false;
             }
 
@@ -523,6 +528,7 @@ namespace elvezo.Chunks.Writers
                             Utils.WaveHeaderdWrite(sw, header);
 
                             bext.Save(sw);
+                            iOffsetBext += bext.len + 8;
                             uint uNumInBytes = 0;
 
                             foreach (Chunk item in Reader.chunkList)
@@ -530,7 +536,6 @@ namespace elvezo.Chunks.Writers
                                 if (item.signature.ToLower().CompareTo("bext") == 0)
                                 {
                                     // Skip bext
-                                    iOffsetBext = iOffsetBext + (item.len + 8);
                                 }
                                 else if (item.signature.ToLower().CompareTo("fmt ") == 0)
                                 {
@@ -554,7 +559,7 @@ namespace elvezo.Chunks.Writers
                                     {
                                         byte nl = 0;
                                         sw.Write(nl);
-                                        uNumInBytes += 1;
+                                        iOffsetBext += 1;
                                     }
                                 }
                                 else if (item.signature.ToLower().CompareTo("ixml") == 0 ||
@@ -626,7 +631,7 @@ namespace elvezo.Chunks.Writers
                     if (sw != null) sw.Close();
                     // After a successful move the temp file no longer exists. This only removes a
                     // leftover from a failed write.
-                    if (File.Exists(tempfileName))
+                    if (File.Exists(tempfileName) && File.Exists(Source))
                     {
                         try { System.IO.File.Delete(tempfileName); }
                         catch (Exception e) { Utils.LogWrite(LogEventType.WARNING, "BextTransferWriter: Couldn't delete temp. file " + tempfileName + "\n" + e.ToString()); }
@@ -772,6 +777,12 @@ namespace elvezo.Chunks.Writers
                                                     else
                                                         iBuffLen = (int)((tChunkSize - uNumInBytes) >= iBuffLen ? (uint)iBuffLen : (tChunkSize - uNumInBytes));
                                                 }
+                                                if ((tChunkSize % 2) != 0)
+                                                {
+                                                    sr.BaseStream.Seek(1, SeekOrigin.Current);
+                                                    sw.Write((byte)0);
+                                                    startPos++;
+                                                }
                                             }
                                             else
                                             {
@@ -779,17 +790,26 @@ namespace elvezo.Chunks.Writers
                                                 // skipped with a seek and never reach the output.
                                                 if (tChunkSize > 4194304)
                                                 {
-                                                    sr.BaseStream.Seek(tChunkSize, SeekOrigin.Current);
+                                                    sr.BaseStream.Seek(tChunkSize + (tChunkSize % 2), SeekOrigin.Current);
                                                 }
                                                 else
                                                 {
                                                     byte[] chunkData = sr.ReadBytes((int)tChunkSize);
+                                                    if ((tChunkSize % 2) != 0)
+                                                    {
+                                                        sr.BaseStream.Seek(1, SeekOrigin.Current);
+                                                        startPos++;
+                                                    }
 
                                                     if (sFormId.ToUpper().CompareTo("IXML") == 0)
                                                     {
                                                         // The source iXML is held back and written after all
                                                         // other chunks, updated with bext values.
                                                         ixmlChunk = new iXmlChunk(new Chunk(0, sFormId, chunkData));
+                                                    }
+                                                    else if (sFormId.ToUpper().CompareTo("BEXT") == 0)
+                                                    {
+                                                        // skip old bext, the new one is already written
                                                     }
                                                     else if (sFormId.ToUpper().CompareTo("AXML") == 0)
                                                     {
@@ -804,6 +824,8 @@ namespace elvezo.Chunks.Writers
                                                         sw.Write(buf);
                                                         sw.Write(chunkSize);
                                                         sw.Write(chunkData);
+                                                        if ((tChunkSize % 2) != 0)
+                                                            sw.Write((byte)0);
                                                     }
                                                 }
 
@@ -871,7 +893,7 @@ namespace elvezo.Chunks.Writers
                 {
                     if (sr != null) sr.Close();
                     if (sw != null) sw.Close();
-                    if (File.Exists(tempfileName))
+                    if (File.Exists(tempfileName) && File.Exists(Source))
                     {
                         try { System.IO.File.Delete(tempfileName); }
                         catch (Exception e) { Utils.LogWrite(LogEventType.WARNING, "BextTransferWriter: Couldn't delete temporary file " + tempfileName + "\n" + e.ToString()); }

@@ -204,12 +204,12 @@ namespace elvezo.Chunks.Writers
                                 }
 
                                 // An odd-length data payload gets one zero pad byte, which is
-                                // counted in dataLength.
+                                // counted in chunkLength, not in dataLength.
                                 if ((dataLength % 2) != 0)
                                 {
                                     byte b = (byte)0;
                                     binaryWriter.Write(b);
-                                    dataLength++;
+                                    chunkLength++;
                                 }
 
                                 Helper.Utils.DeepLogWrite($"{className}: Wrote data chunk, size={dataLength}");
@@ -271,8 +271,8 @@ namespace elvezo.Chunks.Writers
                     binaryWriter.Close();
 
                 // After a successful move the temporary path no longer exists, so this cleanup
-                // only acts after a failure.
-                if (File.Exists(tempFile))
+                // only acts after a failure, and keeps the file when the original is already gone.
+                if (File.Exists(tempFile) && File.Exists(outputFile))
                 {
                     try
                     {
