@@ -67,6 +67,8 @@ namespace elvezo.Chunks.Writers
             open = false;
             bradavan = null;
             isListExist = false;
+            smpl = null;
+            isSmplExist = false;
             chunkList.Clear();
         }
         /// <summary>
@@ -84,9 +86,9 @@ namespace elvezo.Chunks.Writers
         {
             // Any name that starts with "http" is refused before the file is touched, so only
             // local paths get read.
+            Clear();
             if (fName.StartsWith("http"))
                 return false;
-            Clear();
             if (!Utils.isWaveFile(fName) && !Utils.isAiffFile(fName))
                 return false;
             int i = 0;
@@ -293,11 +295,13 @@ namespace elvezo.Chunks.Writers
                                     }
                                 }
                                 // pos moves past the body even when the chunk was skipped. The
-                                // loop ends once pos reaches the file size. This does not add an
-                                // IFF pad byte after odd-length bodies.
-                                pos += len;
+                                // loop ends once pos reaches the file size. The IFF pad byte
+                                // after an odd-length body is skipped as well.
+                                pos += len + (len % 2);
                                 if (pos >= size)
                                     cont = false;
+                                else
+                                    reader.BaseStream.Seek(pos, SeekOrigin.Begin);
                             } while (cont);
                         chunkCount = chunkList.Count;
                             if (chunkCount <= 1)
@@ -383,10 +387,13 @@ namespace elvezo.Chunks.Writers
                             for (int i = 0; i < pad; i++)
                                 bPad[i] = 0;
                             int newLen = (int)(last.len + pad);
-                            // This writes the length little-endian even for AIFF, where the 2-byte
-                            // alignment adds a pad byte whenever the last chunk's length is odd.
+                            // AIFF lengths are written big-endian; the 2-byte alignment adds a
+                            // pad byte whenever the last chunk's length is odd.
                             wr.Seek((int)last.position + 4, SeekOrigin.Begin);
-                            wr.Write(newLen);
+                            if (isAiffFile)
+                                wr.Write(Endian.SwapUInt32((uint)newLen));
+                            else
+                                wr.Write(newLen);
                             wr.Seek(0, SeekOrigin.End); // go to the end of file
                             wr.Write(bPad); // add trailing zeroes plus 1 zero
                         }
@@ -504,13 +511,13 @@ namespace elvezo.Chunks.Writers
         /// <returns>True if successfull</returns>
         public bool Write(Chunk cueChunk, Chunk listChunk=null, Chunk smplChunk=null)
         {
-            // Files that are neither WAV nor AIFF report success without being written.
-            if (!Utils.isWaveFile(fileName) && !Utils.isAiffFile(fileName))
-                return true;
             if (!open)
             {
                 return false;
             }
+            // Files that are neither WAV nor AIFF report success without being written.
+            if (!Utils.isWaveFile(fileName) && !Utils.isAiffFile(fileName))
+                return true;
             try
             {
                 FileInfo fi = new FileInfo(fileName);
@@ -540,11 +547,11 @@ namespace elvezo.Chunks.Writers
             {
                 // Appending is allowed only when the file has neither a cue nor an adtl LIST, so
                 // no stale copy of either chunk is left behind.
-                if (!exists && !isListExist)
+                if (!exists && !isListExist && (smplChunk == null || Utils.isAiffFile(fileName)))
                 {
                     return Append(cueChunk);
                 }
-                if (last && !isListExist)
+                if (last && !isListExist && (smplChunk == null || Utils.isAiffFile(fileName)))
                 {
                     return Replace(cueChunk);
                 }
@@ -581,10 +588,10 @@ namespace elvezo.Chunks.Writers
                             uint dataLen = 0;
                             foreach (Chunk ch in stream.chunkList)
                             {
-                                // The cue, LIST, smpl and fmt chunks from the source are left out.
+                                // The cue, adtl LIST, smpl and fmt chunks from the source are left out.
                                 // The header writer writes fmt again, and the new smpl, cue and
                                 // LIST chunks are appended after the copy.
-                                if ((ch.signature.ToLower().CompareTo("cue ") != 0) && (ch.signature.ToLower().CompareTo("list") != 0) && (ch.signature.ToLower().CompareTo("smpl") != 0) && (ch.signature.ToLower().CompareTo("fmt ") != 0))
+                                if ((ch.signature.ToLower().CompareTo("cue ") != 0) && !((ch.signature.ToLower().CompareTo("list") == 0) && ch.InnerText.ToLower().StartsWith("adtl")) && (ch.signature.ToLower().CompareTo("smpl") != 0) && (ch.signature.ToLower().CompareTo("fmt ") != 0))
                                 {
                                     if (ch.signature.ToLower().CompareTo("data") == 0)
                                     {
@@ -598,12 +605,12 @@ namespace elvezo.Chunks.Writers
                                             dataLen += Convert.ToUInt32(read);
                                         }
                                         // Sample data of odd length gets one zero pad byte, and
-                                        // the pad byte is included in dataLen.
+                                        // the pad byte is included in totalLength, not in dataLen.
                                         if ((dataLen % 2) != 0) // add this for PROTOOLS compatibility
                                         {
                                             byte zerobyte = 0x00;
                                             writer.Write(zerobyte);
-                                            dataLen++;
+                                            totalLength++;
                                         }
                                     }
                                     else
@@ -687,7 +694,7 @@ namespace elvezo.Chunks.Writers
                         stream.Close();
                     if (writer != null)
                         writer.Close();
-                    if (File.Exists(tempFile))
+                    if (File.Exists(tempFile) && File.Exists(fileName))
                     {
                         try
                         {
@@ -704,8 +711,8 @@ namespace elvezo.Chunks.Writers
             {
                 BinaryReader reader = null;
                 Int64 size = 0;
-                // AIFF is always rebuilt in full. It needs both cue and LIST, and listChunk is
-                // used below without a null check.
+                // AIFF is always rebuilt in full. It needs the cue; without a listChunk the
+                // label list read by Open is written, if there is one.
                 if (cueChunk == null)
                     return false;
                 try
@@ -798,6 +805,7 @@ namespace elvezo.Chunks.Writers
                                                         break;
                                                     read = (int)(((len - dataLen) >= read) ? (uint)read : (len - dataLen));
                                                 }
+                                                writer.Write(reader.ReadBytes((int)(len % 2)));
                                             }
                                             else
                                             {
@@ -805,11 +813,12 @@ namespace elvezo.Chunks.Writers
                                                 // left out of the output.
                                                 if (len > (4 * 1024 * 1024))
                                                 {
-                                                    reader.BaseStream.Seek(len, SeekOrigin.Current);
+                                                    reader.BaseStream.Seek(len + (len % 2), SeekOrigin.Current);
                                                 }
                                                 else
                                                 {
                                                     Byte[] d = reader.ReadBytes((int)len);
+                                                    Byte[] pad = reader.ReadBytes((int)(len % 2));
                                                     // The old CUE and LIST chunks are dropped, because
                                                     // new ones are written at the end.
                                                     if ((signature.ToUpper().CompareTo("CUE ") != 0) && (signature.ToUpper().CompareTo("LIST") != 0))
@@ -817,6 +826,7 @@ namespace elvezo.Chunks.Writers
                                                         writer.Write(b);
                                                         writer.Write(temp);
                                                         writer.Write(d);
+                                                        writer.Write(pad);
                                                     }
                                                 }
                                             }
@@ -831,19 +841,25 @@ namespace elvezo.Chunks.Writers
                         reader.Close();
                     }
                     // write list and cue chunk at the end of file
-                    int lenToAligment = listChunk.len;
-                    int odd = lenToAligment % 2;
-                    if (odd != 0)
-                        lenToAligment = lenToAligment + 1;
-                    StringBuilder cLlistId = new StringBuilder(listChunk.signature);
-                    for (int k = 0; k < 4; k++)
-                        writer.Write(Convert.ToByte(cLlistId[k]));
-                    writer.Write(Endian.SwapUInt32((UInt32)lenToAligment));
-                    writer.Write(listChunk.data);
-                    if (odd != 0) // sign odd chunk
+                    if (listChunk == null)
+                        listChunk = bradavan;
+                    int lenToAligment, odd;
+                    if (listChunk != null)
                     {
-                        byte tempB = 0x00; // and write 1 byte
-                        writer.Write(tempB);
+                        lenToAligment = listChunk.len;
+                        odd = lenToAligment % 2;
+                        if (odd != 0)
+                            lenToAligment = lenToAligment + 1;
+                        StringBuilder cLlistId = new StringBuilder(listChunk.signature);
+                        for (int k = 0; k < 4; k++)
+                            writer.Write(Convert.ToByte(cLlistId[k]));
+                        writer.Write(Endian.SwapUInt32((UInt32)lenToAligment));
+                        writer.Write(listChunk.data);
+                        if (odd != 0) // sign odd chunk
+                        {
+                            byte tempB = 0x00; // and write 1 byte
+                            writer.Write(tempB);
+                        }
                     }
                     lenToAligment = cueChunk.len;
                     odd = lenToAligment % 2;
@@ -882,7 +898,7 @@ namespace elvezo.Chunks.Writers
                         reader.Close();
                     if (writer != null)
                         writer.Close();
-                    if (File.Exists(tempFile))
+                    if (File.Exists(tempFile) && File.Exists(fileName))
                     {
                         try
                         {
