@@ -305,5 +305,43 @@ namespace AppAudio.Tests
             Assert.Equal(new FileInfo(path).Length - 8, BitConverter.ToInt32(File.ReadAllBytes(path), 4));
             Assert.Equal(pcm, DataOf(path));
         }
+
+        [Fact]
+        public void CueWithALoopWrittenToAWaveWithoutCueKeepsTheLoop()
+        {
+            string path = MakeWave("loop.wav", Samples());
+            var smpl = new byte[36 + 24];
+            BitConverter.GetBytes(1).CopyTo(smpl, 28);      // one loop
+            BitConverter.GetBytes(1).CopyTo(smpl, 36);      // its id
+            BitConverter.GetBytes(400).CopyTo(smpl, 44);    // start
+            BitConverter.GetBytes(12000).CopyTo(smpl, 48);  // end
+
+            using (var cueWriter = new CueTransferWriter())
+            {
+                Assert.True(cueWriter.Open(path));
+                Assert.True(cueWriter.Write(Cues(400), null, new Chunk(0, "smpl", smpl)));
+            }
+
+            using var reader = new WaveStreamReader(path);
+            Assert.Equal(smpl, reader.chunkList.Single(c => c.signature == "smpl").data);
+        }
+
+        [Fact]
+        public void CueRewrittenInAWaveWithAnInfoListKeepsTheList()
+        {
+            var list = new LISTChunk { Artist = "Jane", Track_Title = "Door" };
+            list.Load();
+            string path = MakeWave("info.wav", Samples(), Cues(100), list);
+
+            using (var cueWriter = new CueTransferWriter())
+            {
+                Assert.True(cueWriter.Open(path));
+                Assert.True(cueWriter.Write(Cues(400, 9000)));
+            }
+
+            var tags = ParseTags(path, out _);
+            Assert.Equal("Jane", tags["WAV.LIST.Artist"]);
+            Assert.Equal("400,9000", tags["WAV.CUE.PlayOrderPosition"]);
+        }
     }
 }

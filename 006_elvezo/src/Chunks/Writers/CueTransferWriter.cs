@@ -65,6 +65,8 @@ namespace elvezo.Chunks.Writers
 			open = false;
 			bradavan = null;
 			isListExist = false;
+			smpl = null;
+			isSmplExist = false;
 			chunkList.Clear();
 		}
 
@@ -79,11 +81,12 @@ namespace elvezo.Chunks.Writers
 		/// <param name="fName">Filename</param>
 		public bool Open(string fName)
 		{
-			// This check runs before Clear, so a rejected URL leaves the state from an earlier
-			// Open in place.
+			// This check runs before Clear, so a rejected URL clears the state from an earlier
+			// Open itself.
 			if (fName.StartsWith("http"))
 			{
 				// It's a web resource, I can't open it.
+				Clear();
 				return false;
 			}
 
@@ -265,6 +268,7 @@ namespace elvezo.Chunks.Writers
                                             if (pos + (long)chunkSize <= length)
                                             {
                                                 byte[] data = reader.ReadBytes((int)chunkSize);
+                                                reader.ReadBytes((int)(chunkSize % 2));
                                                 // Zero-size chunks are read but not listed, and they
                                                 // do not advance indexCounter.
                                                 if (chunkSize != 0)
@@ -403,7 +407,10 @@ namespace elvezo.Chunks.Writers
 
 							int tmpLen = lastChunk.len + beln;
 							bw.Seek((int)lastChunk.position + 4, SeekOrigin.Begin);
-							bw.Write(tmpLen);
+							if (isAiff)
+								bw.Write(Endian.SwapUInt32((uint)tmpLen));
+							else
+								bw.Write(tmpLen);
 
 							bw.Seek(0, SeekOrigin.End);
 							bw.Write(buffer);
@@ -550,6 +557,11 @@ namespace elvezo.Chunks.Writers
 		/// <returns>True on SUCCESS, otherwise False</returns>
 		public bool Write(Chunk cueChunk, Chunk listChunk = null, Chunk smplChunk = null)
 		{
+			if (open == false)
+			{
+				return false;
+			}
+
 			// Files that are neither WAV nor AIFF are left unchanged and reported as success.
 			if (!Utils.isWaveFile(fileName))
 			{
@@ -557,11 +569,6 @@ namespace elvezo.Chunks.Writers
 				{
 					return true;
 				}
-			}
-
-			if (open == false)
-			{
-				return false;
 			}
 
 			System.IO.FileInfo fi = null;
@@ -596,9 +603,9 @@ namespace elvezo.Chunks.Writers
 			}
 
 			// Fast paths: with no cue chunk and no adtl list, Append is used; when the cue chunk
-			// is last and there is no list, Replace is used. smplChunk is not written on either
-			// path.
-			if(cueChunk != null)
+			// is last and there is no list, Replace is used. Neither writes smplChunk, so a WAV
+			// given one takes the full rewrite.
+			if(cueChunk != null && (smplChunk == null || Utils.isAiffFile(fileName)))
 			{
 				if (!exists)
 				{
@@ -651,10 +658,10 @@ namespace elvezo.Chunks.Writers
 							UInt32 addToLenDataChunk = 0;
 							foreach (Chunk chunk in wsrFile.chunkList)
 							{
-								// Existing cue, smpl and every LIST chunk are dropped. The new
+								// Existing cue, smpl and adtl LIST chunks are dropped. The new
 								// ones are written after the copied chunks.
 								if (chunk.signature.ToLower().CompareTo("cue ") == 0 ||
-									chunk.signature.ToLower().CompareTo("list") == 0 ||
+									(chunk.signature.ToLower().CompareTo("list") == 0 && chunk.InnerText.ToLower().StartsWith("adtl")) ||
 									chunk.signature.ToLower().CompareTo("smpl") == 0 ||
 									chunk.signature.ToLower().CompareTo("fmt ") == 0)
 								{
@@ -673,12 +680,12 @@ namespace elvezo.Chunks.Writers
 									}
 
 									// RIFF chunks must be word aligned, so an odd data length gets
-									// one zero byte, counted in the data length.
+									// one zero byte, counted in the RIFF size but not the data length.
 									if (addToLenDataChunk % 2 != 0)
 									{
 										byte zero = 0;
 										bw.Write(zero);
-										addToLenDataChunk++;
+										posXml++;
 									}
 								}
 								else if(chunk.signature.ToLower().CompareTo("ixml") == 0)
@@ -784,8 +791,8 @@ namespace elvezo.Chunks.Writers
 						bw.Close();
 
 					// After a successful Move the temp name no longer exists, so this only removes
-					// what a failed run left behind.
-					if (File.Exists(tmpFileName))
+					// what a failed run left behind, unless the original is already gone.
+					if (File.Exists(tmpFileName) && File.Exists(fileName))
 					{
 						try
 						{
@@ -919,6 +926,7 @@ namespace elvezo.Chunks.Writers
 
 													readSize = (chunkSize - addToLenDataChunk) >= readSize ? (int)readSize : (int)(chunkSize - addToLenDataChunk);
 												}
+												bw.Write(br.ReadBytes((int)(chunkSize % 2)));
 											}
 											else
 											{
@@ -927,19 +935,21 @@ namespace elvezo.Chunks.Writers
 												if (chunkSize > 4194304)
 												{
 													// skip an oversized chunk
-													br.BaseStream.Seek((long)chunkSize, SeekOrigin.Current);
+													br.BaseStream.Seek((long)chunkSize + (chunkSize % 2), SeekOrigin.Current);
 												}
 												else
 												{
 													// Old cue and LIST chunks are dropped. The new LIST
 													// and cue are appended after the loop.
 													byte[] data = br.ReadBytes((int)chunkSize);
+													byte[] pad = br.ReadBytes((int)(chunkSize % 2));
 													// Don't copy 'cue ' with 'LIST'
 													if (tag.ToUpper().CompareTo("CUE ") != 0 && tag.ToUpper().CompareTo("LIST") != 0)
 													{
 														bw.Write(signature);
 														bw.Write(x);
 														bw.Write(data);
+														bw.Write(pad);
 													}
 												}
 											}
@@ -955,26 +965,31 @@ namespace elvezo.Chunks.Writers
 						br.Close();
 					}
 
-					chunkLen = listChunk.len;
-					// An odd length is padded to even, and the size field records the padded
-					// length, e.g. 13 is written as 14 followed by one zero byte.
-					paddingByte = chunkLen % 2;
-					if (paddingByte != 0)
+					if (listChunk == null)
+						listChunk = bradavan;
+					if (listChunk != null)
 					{
-						chunkLen += paddingByte;
-					}
+						chunkLen = listChunk.len;
+						// An odd length is padded to even, and the size field records the padded
+						// length, e.g. 13 is written as 14 followed by one zero byte.
+						paddingByte = chunkLen % 2;
+						if (paddingByte != 0)
+						{
+							chunkLen += paddingByte;
+						}
 
-					sb123 = new StringBuilder(listChunk.signature);
-					for (int i = 0; i < 4; i++)
-					{
-						bw.Write(Convert.ToByte(sb123[i]));
-					}
-					bw.Write(Endian.SwapUInt32((uint)chunkLen));
-					bw.Write(listChunk.data);
-					if (paddingByte != 0)
-					{
-						byte zero = 0;
-						bw.Write(zero);
+						sb123 = new StringBuilder(listChunk.signature);
+						for (int i = 0; i < 4; i++)
+						{
+							bw.Write(Convert.ToByte(sb123[i]));
+						}
+						bw.Write(Endian.SwapUInt32((uint)chunkLen));
+						bw.Write(listChunk.data);
+						if (paddingByte != 0)
+						{
+							byte zero = 0;
+							bw.Write(zero);
+						}
 					}
 
 					chunkLen = cueChunk.len;
@@ -1026,7 +1041,7 @@ namespace elvezo.Chunks.Writers
 					if (bw != null)
 						bw.Close();
 
-					if (File.Exists(tmpFileName))
+					if (File.Exists(tmpFileName) && File.Exists(fileName))
 					{
 						try
 						{
