@@ -814,7 +814,7 @@ namespace elvezo.Chunks.Writers
 
                 // File.Move will not overwrite an existing file, so the original must be deleted
                 // before the temp copy takes its name. If Move throws after Delete, the finally
-                // block still removes the temp file.
+                // block keeps the temp file so the audio is not lost.
                 File.Delete(fileName);
                 File.Move(tempFile, fileName);
             }
@@ -827,7 +827,7 @@ namespace elvezo.Chunks.Writers
             {
                 // Runs on success and failure alike. After a successful Move the temp path no
                 // longer exists, so this only cleans up after an exception.
-                if (File.Exists(tempFile))
+                if (File.Exists(tempFile) && File.Exists(fileName))
                 {
                     try
                     {
