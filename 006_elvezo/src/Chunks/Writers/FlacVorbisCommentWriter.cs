@@ -594,8 +594,8 @@ namespace elvezo.Chunks.Writers
             {
                 // Securely sets writable attribute for file
                 FileInfo fileInfo = new FileInfo(fileName);
-                // The read-only flag is cleared up front because the later File.Delete of the
-                // original fails on a read-only file on Windows. The flag stays cleared even if
+                // The read-only flag is cleared up front because overwriting the original later
+                // fails on a read-only file on Windows. The flag stays cleared even if
                 // the write then fails.
                 if (fileInfo.IsReadOnly)
                 {
@@ -604,7 +604,7 @@ namespace elvezo.Chunks.Writers
             }
             catch (Exception ex)
             {
-                Utils.LogWrite(LogEventType.Error, className + String.Format(": Couldn't set writable attribute for file", Path.GetFileName(fileName), ex.ToString()));
+                Utils.LogWrite(LogEventType.Error, className + String.Format(": Couldn't set writable attribute for file {0}\n{1}", Path.GetFileName(fileName), ex.ToString()));
                 return false;
             }
 
@@ -619,7 +619,7 @@ namespace elvezo.Chunks.Writers
                 File.Copy(fileName, temp_fileName);
 
                 // The using block has to end before the swap, so the FlacFile no longer holds the
-                // copy when it is moved.
+                // copy when it is copied back.
                 using (FlacLibSharp.FlacFile flacFile = new FlacLibSharp.FlacFile(temp_fileName))
                 {
                     // When a caller passes vc it becomes the base block instead of the one read
@@ -799,10 +799,9 @@ namespace elvezo.Chunks.Writers
                             System.Threading.Thread.Sleep(50 * retry);
                         }
 
-                        // File.Delete does not throw when the path is already gone, so a retry
-                        // after a failed Move goes straight to the Move again.
-                        File.Delete(fileName);
-                        File.Move(temp_fileName, fileName);
+                        // The original is overwritten in place and is not deleted first, so it
+                        // is still there when the target cannot be opened.
+                        File.Copy(temp_fileName, fileName, true);
                         replaceSuccess = true;
                     }
                     catch (IOException) when (retry < 2)
@@ -824,8 +823,8 @@ namespace elvezo.Chunks.Writers
             }
             finally
             {
-                // After a successful Move the temp path no longer exists, so this only removes a
-                // copy left behind by a failure. A failed delete is logged and does not change the
+                // This removes the temp copy after both success and failure. A failed delete is
+                // logged and does not change the
                 // return value.
                 if (System.IO.File.Exists(temp_fileName))
                 {
