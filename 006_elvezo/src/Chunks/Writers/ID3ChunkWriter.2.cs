@@ -19,12 +19,11 @@ public class ID3ChunkWriter : IDisposable {
     string fileExt;
     bool dirty;
     /// <summary>
-    /// The tag objects are static, so every instance shares them: constructing a new writer resets
-    /// both to null and replaces them, which changes what any earlier instance still reads and
-    /// saves.
+    /// Each instance holds its own tag objects: the constructor resets both to null and then
+    /// loads them for its own file.
     /// </summary>
-    static ID3v1 id3v1 = null;
-    static ID3v2 id3v2 = null;
+    ID3v1 id3v1 = null;
+    ID3v2 id3v2 = null;
     /// <summary>
     /// Each accessor wraps the shared id3v2 in a new ID3v2QuickWrapper, so a null id3v2 reaches the
     /// wrapper unchecked. Setters that mirror into ID3v1 do so only when the MP3 had a v1 tag.
@@ -379,7 +378,7 @@ public class ID3ChunkWriter : IDisposable {
             ID3TagWrapper tid3 = new ID3TagWrapper(fileSource, true);
             if (tid3.HasID3V2) sourceTag = tid3.ID3v2;
         } else if (ext == ".flac") {
-            FlacFile fid3 = new FlacFile(fileSource);
+            using FlacFile fid3 = new FlacFile(fileSource);
             List<Picture> pictList;
             pictList = fid3.GetAllPictures();
             if (pictList != null && pictList.Count > 0) {
@@ -407,15 +406,14 @@ public class ID3ChunkWriter : IDisposable {
                 }
             }
         }
-        if (data == null) return false;
+        if (data == null || id3v2 == null) return false;
         string shortDescription = "Attached picture frame";
 
         string ident = "APIC";
         AttachedPictureFrame newFrm = new AttachedPictureFrame(ident, shortDescription, null);
         newFrm.MIME = MIME; newFrm.PictureType = AHD.ID3.Types.ID3FrameConsts.PictureTypes[3]; newFrm.PictureData = data;
-        // Adding the frame does not set dirty, so a later Save writes the picture only if some
-        // other field changed or a description was filled in.
         id3v2.AddFrameToFrames(newFrm);
+        dirty = true;
         result = true; 
         return result;
     }
@@ -490,7 +488,7 @@ public class ID3ChunkWriter : IDisposable {
                 }
             }
             else if (fileExt == ".flac") {
-                FlacFile fid3 = new FlacFile(fileName);
+                using FlacFile fid3 = new FlacFile(fileName);
                 List<Picture> pictList = fid3.GetAllPictures();
                 return pictList != null && pictList.Count > 0;
             }
