@@ -343,5 +343,29 @@ namespace AppAudio.Tests
             Assert.Equal("Jane", tags["WAV.LIST.Artist"]);
             Assert.Equal("400,9000", tags["WAV.CUE.PlayOrderPosition"]);
         }
+
+        [Fact]
+        public void Id3WriterSavesItsOwnFileTagWhileASecondWriterIsOpen()
+        {
+            Chunk Id3(string title)
+            {
+                var id3 = new ID3v2();
+                new ID3v2QuickWrapper(id3) { Title = title };
+                return new Chunk(0, "id3 ", id3.GetVersion3Buffer());
+            }
+            string door = MakeWave("door.wav", Samples(), Id3("Door"));
+            string window = MakeWave("window.wav", Samples(), Id3("Window"));
+
+            using (var doorWriter = new ID3ChunkWriter(door))
+            using (var windowWriter = new ID3ChunkWriter(window))
+            {
+                doorWriter.Genre = "Foley";
+                Assert.True(doorWriter.Save());
+            }
+
+            using var check = new ID3ChunkWriter(door);
+            Assert.Equal("Door", check.Track_Title);
+            Assert.Equal("Foley", check.Genre);
+        }
     }
 }

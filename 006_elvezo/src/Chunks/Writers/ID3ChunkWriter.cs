@@ -31,8 +31,8 @@ namespace elvezo.Chunks.Writers
         private string fileName;
         private string fileExt;
         private bool dirty;
-        private static ID3v1 id3v1;
-        private static ID3v2 id3v2;
+        private ID3v1 id3v1;
+        private ID3v2 id3v2;
 
         public string CD_Title
         {
@@ -284,8 +284,8 @@ namespace elvezo.Chunks.Writers
         {
             this.fileName = filename;
             this.fileExt = Path.GetExtension(this.fileName).ToLower();
-            // The tag fields are static, so they are cleared before loading. Otherwise a WAV
-            // opened after an MP3 would still hold that MP3's ID3v1 tag and mirror values into it.
+            // The tag fields are cleared before loading, so a file that cannot be read leaves
+            // no tag behind.
             id3v1 = null; id3v2 = null;
             isBextWriteable = isIxmlWriteable = true;
 
@@ -1042,6 +1042,9 @@ namespace elvezo.Chunks.Writers
             if (pictureData == null)
                 return false;
 
+            if (id3v2 == null)
+                return false;
+
             string pictureDescription = "Attached picture frame";
             var frame = new AttachedPictureFrame("APIC", pictureDescription, null, 0);
             frame.MIME = imageType;
@@ -1050,6 +1053,7 @@ namespace elvezo.Chunks.Writers
             frame.PictureType = ID3FrameConsts.PictureTypes[3];
             frame.PictureData = pictureData;
             id3v2.AddFrameToFrames(frame);
+            dirty = true;
 
             return true;
         }
