@@ -233,6 +233,8 @@ public class ID3RiffWriter : IDisposable
 							continue;
 
 						byte[] bck = fs.ReadBytes((int)ck_len);
+						if (ck_len % 2 != 0)
+							fs.BaseStream.Seek(1, SeekOrigin.Current);
 
 						Chunk ch = new Chunk(saved_pos, sig, bck);
 
@@ -361,7 +363,10 @@ public class ID3RiffWriter : IDisposable
 						// The size field of the last chunk sits 4 bytes after its id, at position
 						// + 4.
 						bw.Seek((int)last.position + 4, SeekOrigin.Begin);
-						bw.Write(chksz);
+						if (bigend)
+							bw.Write(Endian.SwapUInt32((uint)chksz));
+						else
+							bw.Write(chksz);
 						bw.Seek(0, SeekOrigin.End);
 						bw.Write(align);
 					}
@@ -542,11 +547,11 @@ public class ID3RiffWriter : IDisposable
 							rslt.Frames.Add(tf_n);
 						}
 						break;
-					// A TYER frame is carried over as TDRC, using the version-4 frame name.
-					case "TYER":
+					// A TDRC frame is carried over as TYER, using the version-3 frame name.
+					case "TDRC":
 						{
-							string key_n = "TDRC";
-							AHD.ID3.Frames.TextFrame tf_n = new AHD.ID3.Frames.TextFrame(key_n, FramesV4[key_n].Name);
+							string key_n = "TYER";
+							AHD.ID3.Frames.TextFrame tf_n = new AHD.ID3.Frames.TextFrame(key_n, FramesV3[key_n].Name);
 							tf_n.Text = ((AHD.ID3.Frames.TextFrame)fr).Text;
 							rslt.Frames.Add(tf_n);
 						}
@@ -596,7 +601,7 @@ public class ID3RiffWriter : IDisposable
 		{
 			Utils.LogWrite(
 				LogEventType.Error,
-				className + string.Format(": Couldn't set writable attribute for file",
+				className + string.Format(": Couldn't set writable attribute for file {0}\r\n{1}",
 				Path.GetFileName(fName),
 				ex.ToString()));
 			return false;
@@ -736,6 +741,7 @@ public class ID3RiffWriter : IDisposable
 						if(isBextWriteable)
 						{
 							bext.Save(bw);
+							appChunkSize += (bext.len + 8);
 						}
 						#endregion
 
@@ -746,10 +752,8 @@ public class ID3RiffWriter : IDisposable
 						{
 							if (ch.signature.ToLower().CompareTo("bext") == 0)
 							{
-								// Skipped bext still adds its size to appChunkSize because the
-								// header block above already wrote a bext chunk. Its size comes
-								// from the source chunk, not from the rewritten one.
-								appChunkSize += (ch.len + 8);
+								// The source bext is skipped because the header block above
+								// already wrote the rewritten bext chunk and counted its size.
 								continue;
 							}
 							else if (ch.signature.ToLower().CompareTo("axml") == 0 ||
@@ -771,12 +775,12 @@ public class ID3RiffWriter : IDisposable
 
 								// An odd data length gets one zero pad byte so the next chunk
 								// starts on an even offset, and the pad byte is counted in
-								// datalenTotal.
+								// appChunkSize, not in datalenTotal.
 								if (datalenTotal % 2 != 0)
 								{
 									byte zero = 0x00;
 									bw.Write(zero);
-									datalenTotal++;
+									appChunkSize++;
 								}
 							}
 							else if (ch.signature.ToLower().CompareTo("id3 ") == 0)
@@ -859,7 +863,7 @@ public class ID3RiffWriter : IDisposable
 					bw.Close();
 				}
 
-				if (File.Exists(newName))
+				if (File.Exists(newName) && File.Exists(fName))
 				{
 					try
 					{
@@ -995,6 +999,7 @@ public class ID3RiffWriter : IDisposable
 									break;
 								bufsize = (int)((ck_len - datalenTotal) >= bufsize ? (uint)bufsize : ck_len - datalenTotal);
 							}
+							bw.Write(br.ReadBytes((int)(ck_len % 2)));
 							#endregion
 						}
 						else
@@ -1005,11 +1010,13 @@ public class ID3RiffWriter : IDisposable
 							{
 								// Skipping past the chunk leaves the stream at the next chunk's
 								// id.
-								br.BaseStream.Seek(ck_len, SeekOrigin.Current);
+								br.BaseStream.Seek(ck_len + (ck_len % 2), SeekOrigin.Current);
 							}
 							else
 							{
 								byte[] bck = br.ReadBytes((int)ck_len);
+								if (ck_len % 2 != 0)
+									br.BaseStream.Seek(1, SeekOrigin.Current);
 								if (sig.ToUpper().CompareTo("ID3 ") == 0)
 								{
 									continue;
@@ -1031,6 +1038,8 @@ public class ID3RiffWriter : IDisposable
 								bw.Write(fid);
 								bw.Write(chunk_len);
 								bw.Write(bck);
+								if (ck_len % 2 != 0)
+									bw.Write((byte)0);
 							}
 						}
 						#endregion
@@ -1097,7 +1106,7 @@ public class ID3RiffWriter : IDisposable
 					bw.Close();
 				}
 
-				if (File.Exists(newName))
+				if (File.Exists(newName) && File.Exists(fName))
 				{
 					try
 					{
