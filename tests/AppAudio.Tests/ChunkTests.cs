@@ -367,5 +367,23 @@ namespace AppAudio.Tests
             Assert.Equal("Door", check.Track_Title);
             Assert.Equal("Foley", check.Genre);
         }
+
+        [Fact]
+        public void Id3Version4YearIsKeptWhenWrittenToAWave()
+        {
+            string path = MakeWave("year.wav", Samples());
+            var tag = new ID3v2 { TagVersion = new ID3Version(4, 0) };
+            new ID3v2QuickWrapper(tag) { Title = "Rain", Year = "1999" };
+
+            using (var id3Writer = new ID3RiffWriter())
+            {
+                Assert.True(id3Writer.Open(path));
+                Assert.True(id3Writer.Write(tag));
+            }
+
+            using var id3Reader = new ID3RiffWriter();
+            Assert.True(id3Reader.Open(path));
+            Assert.Contains(id3Reader.ID3v2.Frames, f => f is TextFrame t && t.Text == "1999");
+        }
     }
 }

@@ -268,6 +268,7 @@ namespace elvezo.Chunks.Writers
                                     if (pos < length && (pos + chunklen) <= length)
                                     {
                                         readbuf = reader.ReadBytes((int)chunklen);
+                                        reader.ReadBytes((int)(chunklen % 2));
                                         // Zero-length chunks are not listed, so they do not count
                                         // toward index.
                                         if (chunklen != 0)
@@ -385,7 +386,10 @@ namespace elvezo.Chunks.Writers
                             // The chunk length field sits 4 bytes after the chunk start, right
                             // after its signature.
                             writer.Seek((int)ck.position + 4, SeekOrigin.Begin);
-                            writer.Write(len);
+                            if (aiff)
+                                writer.Write(Endian.SwapUInt32((uint)len));
+                            else
+                                writer.Write(len);
 
                             writer.Seek(0, SeekOrigin.End);
                             writer.Write(resbuf);
@@ -544,11 +548,11 @@ namespace elvezo.Chunks.Writers
                             text.Text = ((TextFrame)frame).Text;
                             id3V2v3.Frames.Add(text);
                             break;
-                        // The text of TYER is carried over under the TDRC ID.
-                        case "TYER": // Год записи из v4 в v3 переносить нельзя
-                            // нужно перенести в фрейм TDRC где в v4 хранится год
-                            string newID = "TDRC";
-                            TextFrame tframe = new TextFrame(newID, framesV4[newID].Name);
+                        // The text of TDRC is carried over under the TYER ID.
+                        case "TDRC": // Год записи из v4 в v3 переносить нельзя
+                            // нужно перенести в фрейм TYER где в v3 хранится год
+                            string newID = "TYER";
+                            TextFrame tframe = new TextFrame(newID, framesV3[newID].Name);
                             tframe.Text = ((TextFrame)frame).Text;
                             id3V2v3.Frames.Add(tframe);
                             break;
@@ -724,7 +728,7 @@ namespace elvezo.Chunks.Writers
                             // BEXT is written straight after the header, whatever its position in
                             // the source file.
                             Utils.WaveHeaderdWrite(writer, wav);
-                            if (isBextWriteable) bext_old.Save(writer);
+                            if (isBextWriteable) { bext_old.Save(writer); othlen += bext_old.len + 8; }
                             uint datalen = 0;
                             foreach (Chunk ck in waveFile.chunkList)
                             {
@@ -732,7 +736,7 @@ namespace elvezo.Chunks.Writers
                                 {
                                     // The source BEXT is not copied again here, because it was
                                     // already written above.
-                                    othlen += ck.len + 8;
+                                    continue;
                                 }
                                 else if (ck.signature.ToLower().CompareTo("axml") == 0)
                                 {
@@ -756,13 +760,13 @@ namespace elvezo.Chunks.Writers
                                         writer.Write(buffer, 0, n);
                                         datalen += Convert.ToUInt32(n);
                                     }
-                                    // Odd-length audio data gets one zero pad byte, and the count
-                                    // includes it. For example, 1001 becomes 1002.
+                                    // Odd-length audio data gets one zero pad byte, counted in
+                                    // othlen, not in datalen.
                                     if ((datalen % 2) != 0)
                                     {
                                         byte bb = 0;
                                         writer.Write(bb);
-                                        datalen++;
+                                        othlen++;
                                     }
                                 }
                                 else if (ck.signature.ToLower().CompareTo("id3 ") == 0)
@@ -816,8 +820,8 @@ namespace elvezo.Chunks.Writers
                     if (waveFile != null) { waveFile.Close(); waveFile = null; }
                     if (writer != null) { writer.Close(); writer = null; }
                     // After a successful move the temporary file is gone. It is still present only
-                    // when a step failed.
-                    if (File.Exists(tempfile))
+                    // when a step failed, and is kept when the original is already gone.
+                    if (File.Exists(tempfile) && File.Exists(fName))
                     {
                         try
                         {
@@ -922,6 +926,7 @@ namespace elvezo.Chunks.Writers
                                                 // full 196608-byte read.
                                                 rl = (int)(((chunklen - rb) >= rl) ? rl : (int)(chunklen - rb));
                                             }
+                                            if ((chunklen % 2) != 0) { writer.Write((byte)0); }
                                         }
                                         else if (chunklen > 4194304)
                                         {
@@ -944,6 +949,7 @@ namespace elvezo.Chunks.Writers
                                                     writer.Write(readbuf);
                                                     writer.Write(rawlen);
                                                     writer.Write(chunkbuf);
+                                                    if ((chunklen % 2) != 0) { writer.Write((byte)0); }
                                                 }
                                             }
                                         }
@@ -953,6 +959,7 @@ namespace elvezo.Chunks.Writers
                             // pos only decides when the loop ends. The reader position itself
                             // moves through the reads and the seek.
                             pos += chunklen;
+                            if ((chunklen % 2) != 0) { pos++; reader.BaseStream.Seek(1, SeekOrigin.Current); }
                             if (pos >= length) { cont = false; }
                         } while (cont);
                         reader.Close(); reader = null;
@@ -994,7 +1001,7 @@ namespace elvezo.Chunks.Writers
                 {
                     if (reader != null) { reader.Close(); reader = null; }
                     if (writer != null) { writer.Close(); writer = null; }
-                    if (File.Exists(tempfile))
+                    if (File.Exists(tempfile) && File.Exists(fName))
                     {
                         try
                         {
