@@ -519,7 +519,7 @@ namespace elvezo.Chunks.Writers
             }
             catch (Exception e)
             {
-                Utils.LogWrite(LogEventType.Information, className + String.Format(": Couldn't set writable attribute for file", Path.GetFileName(fName), e.ToString()));
+                Utils.LogWrite(LogEventType.Information, className + String.Format(": Couldn't set writable attribute for file {0}: {1}", Path.GetFileName(fName), e.ToString()));
                 return false;
             }
 
@@ -548,6 +548,7 @@ namespace elvezo.Chunks.Writers
                         list.Align(0);
                         Utils.WaveHeaderdWrite(writer, wavHeader);
                         uint dataSize = 0;
+                        uint dataPad = 0;
 
                         foreach (Chunk chunk in wavReader.chunkList)
                         {
@@ -577,7 +578,7 @@ namespace elvezo.Chunks.Writers
                                 {
                                     byte zero = 0;
                                     writer.Write(zero);
-                                    dataSize++;
+                                    dataPad = 1;
                                 }
                                 continue;
                             }
@@ -605,17 +606,16 @@ namespace elvezo.Chunks.Writers
                         // RIFF size is data + 44-byte canonical header - 8 + the other chunks +
                         // the format extension; for example 1000 data bytes with 40 bytes of other
                         // chunks and no extension give 1076.
-                        Utils.WaveDataHeaderLengthdWrite(writer, (uint)(dataSize + 44 - 8 + listHeaderSize + extraParamSize),
+                        Utils.WaveDataHeaderLengthdWrite(writer, (uint)(dataSize + dataPad + 44 - 8 + listHeaderSize + extraParamSize),
                             dataSize, dataHeaderSize);
                     }
                     writer.Close();
                     writer = null;
                 }
 
-                // Delete then Move is not atomic: if Move fails, the original is gone and finally
-                // deletes the temporary copy.
-                File.Delete(fName);
-                File.Move(fileName, fName);
+                // The original is overwritten in place and is never deleted before the new
+                // content is copied over it.
+                File.Copy(fileName, fName, true);
             }
             catch (Exception e)
             {
@@ -652,13 +652,13 @@ namespace elvezo.Chunks.Writers
                 // FillFromSound.
                 if (newValue == string.Empty) { return false; }
                 ulong parameter_value = GetLISTParameterType(dbColumnName);
-                // The result of SetLISTParameter is ignored; a closed writer still returns true
-                // here.
-                SetLISTParameter((LISTParameterType)parameter_value, newValue);
+                // A closed writer sets nothing and returns false here.
+                if (!SetLISTParameter((LISTParameterType)parameter_value, newValue))
+                    return false;
             }
             catch (Exception e)
             {
-                Utils.LogWrite(LogEventType.Information, string.Format("ID3ChunkWriter : Couldn't set new LIST value for file", Path.GetFileName(fName), e.ToString()));
+                Utils.LogWrite(LogEventType.Information, string.Format("ID3ChunkWriter : Couldn't set new LIST value for file {0}: {1}", Path.GetFileName(fName), e.ToString()));
 
                 return false;
             }
