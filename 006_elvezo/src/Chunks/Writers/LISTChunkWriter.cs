@@ -143,7 +143,7 @@ namespace elvezo.Chunks.Writers
                 Utils.SetMark("LISTChunkWriter: LIST chunk reading error.");
             }
 
-            if (list == null)
+            if (list == null || chunkList.Count == 0)
                 return;
 
             int count = chunkList.Count;
@@ -677,6 +677,7 @@ namespace elvezo.Chunks.Writers
                         Utils.WaveHeaderdWrite(binaryWriter, wav);
 
                         uint dataLength = 0;
+                        uint dataPad = 0;
                         foreach (var chunk in wsr.chunkList)
                         {
                             /*
@@ -715,12 +716,12 @@ namespace elvezo.Chunks.Writers
                                     dataLength += (UInt32)Convert.ToUInt32(nRead);
                                 }
                                 // An odd-length data payload gets one zero pad byte, which is
-                                // counted in dataLength. For example, 1001 bytes read gives 1002.
+                                // counted in dataPad and not in dataLength.
                                 if ((dataLength % 2) != 0)
                                 {
                                     byte b = (byte)0;
                                     binaryWriter.Write(b);
-                                    dataLength++;
+                                    dataPad = 1;
                                 }
 
                                 continue;
@@ -759,9 +760,9 @@ namespace elvezo.Chunks.Writers
                         }
 
                         // The RIFF size adds the padded data length, the fixed header bytes and
-                        // the other chunks. For example, with dataLength 1002, chunkLength 120 and
-                        // cbSize 0 the size is 1002 + 36 + 120 = 1158.
-                        Utils.WaveDataHeaderLengthdWrite(binaryWriter, (uint)(dataLength + 44 - 8 + chunkLength + cbSize), dataLength, dataPos);
+                        // the other chunks. For example, with dataLength 1001, dataPad 1,
+                        // chunkLength 120 and cbSize 0 the size is 1002 + 36 + 120 = 1158.
+                        Utils.WaveDataHeaderLengthdWrite(binaryWriter, (uint)(dataLength + dataPad + 44 - 8 + chunkLength + cbSize), dataLength, dataPos);
 
                     }
 
@@ -796,7 +797,7 @@ namespace elvezo.Chunks.Writers
                 /*
                  * 20.05.2017 Удаляем временный файл
                  */
-                if (File.Exists(tempFile))
+                if (File.Exists(tempFile) && File.Exists(fName))
                 {
                     try
                     {
@@ -832,9 +833,9 @@ namespace elvezo.Chunks.Writers
                     return false;
 
                 UInt64 type = GetLISTParameterType(dbColumnName);
-                // The result is not checked. An unknown column, which maps to NONE, or a file that
-                // is not open still returns true.
-                this.SetLISTParameter((LISTParameterType)type, newValue);
+                // A file that is not open sets nothing and returns false here.
+                if (!this.SetLISTParameter((LISTParameterType)type, newValue))
+                    return false;
             }
             catch (Exception e)
             {
