@@ -385,5 +385,26 @@ namespace AppAudio.Tests
             Assert.True(id3Reader.Open(path));
             Assert.Contains(id3Reader.ID3v2.Frames, f => f is TextFrame t && t.Text == "1999");
         }
+
+        [Fact]
+        public void ZeroTailOnAWaveWithoutBextKeepsItsChunksAndHeaderSize()
+        {
+            byte[] pcm = Samples();
+            // An axml block as the app formats it (no declaration).
+            string indexes = System.Xml.Linq.XElement.Parse("<BWav_Indexes><BWav_Index>01</BWav_Index><BWav_Start>0:00</BWav_Start>" +
+                "<BWav_Time>0:00</BWav_Time><BWav_Description>Door slam</BWav_Description></BWav_Indexes>").ToString();
+            string source = MakeWave("tail.wav", pcm, new Chunk(0, "axml", Encoding.UTF8.GetBytes(indexes)));
+            string output = Path.Combine(dir, "tail_out.wav");
+
+            using (var writer = new ZeroTailWriter())
+                Assert.True(writer.Write(source, output, 0.5));
+
+            byte[] bytes = File.ReadAllBytes(output);
+            Assert.Equal(bytes.Length - 8, BitConverter.ToInt32(bytes, 4));
+            Assert.Equal(pcm.Concat(new byte[8000]).ToArray(), DataOf(output));
+            using var reader = new WaveStreamReader(output);
+            Assert.Contains("<BWav_Description>Door slam</BWav_Description>",
+                Encoding.UTF8.GetString(reader.chunkList.Single(c => c.signature == "axml").data));
+        }
     }
 }

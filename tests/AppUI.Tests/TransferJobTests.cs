@@ -161,5 +161,25 @@ namespace AppUI.Tests
                 process.ReadPresetRacks();
             }
         }
+
+        [AvaloniaFact]
+        public void A_silent_tail_added_to_an_aiff_counts_in_its_frame_count()
+        {
+            // An 8 kHz 16-bit mono AIFF of 800 frames; the tail is 0.5 s, 4000 frames.
+            string source = Path.Combine(_dir, "gust.aif"), output = Path.Combine(_dir, "gust_tail.aif");
+            using (var w = new BinaryWriter(File.Create(source)))
+            {
+                void Big(int v) => w.Write(new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v });
+                w.Write("FORM"u8.ToArray()); Big(4 + 26 + 16 + 1600);
+                w.Write("AIFFCOMM"u8.ToArray()); Big(18); w.Write(new byte[] { 0, 1 }); Big(800);
+                w.Write(new byte[] { 0, 16, 0x40, 0x0B, 0xFA, 0, 0, 0, 0, 0, 0, 0 });
+                w.Write("SSND"u8.ToArray()); Big(8 + 1600); w.Write(new byte[8 + 1600]);
+            }
+            using (var tail = new elvezo.Chunks.Writers.ZeroTailWriter())
+                Assert.True(tail.Write(source, output, 0.5));
+
+            byte[] comm = ChunkParser.GetChunkListFromAIFFile(output).Single(c => c.signature == "COMM").data;
+            Assert.Equal(800 + 4000, (comm[2] << 24) | (comm[3] << 16) | (comm[4] << 8) | comm[5]);
+        }
     }
 }

@@ -80,6 +80,9 @@ namespace elvezo.Chunks.Writers
             BinaryWriter outputWriter = null;
             bass.BASS_CHANNELINFO chanInfo = new bass.BASS_CHANNELINFO();
             int handle = 0;
+            long commFramesPos = -1;
+            uint commFrames = 0;
+            uint addedFrames = 0;
 
             // BASS is opened here only to learn channel count, rate and original resolution for
             // sizing the silence; the stream is freed before any bytes are written, since the AIFF
@@ -203,6 +206,11 @@ namespace elvezo.Chunks.Writers
                             // bytes of silence.
                             int bitsPerSample = (int)((chanInfo.origres == 0) ? 16 : chanInfo.origres);
                             uint zeroLength = (uint)((chanInfo.chans * chanInfo.freq * bitsPerSample / 8) * zeroTime + 0.5);
+                            uint frameBytes = (uint)(chanInfo.chans * bitsPerSample / 8);
+                            if (frameBytes > 0)
+                            {
+                                addedFrames = zeroLength / frameBytes;
+                            }
                             
                             // Debug logging
                             Utils.DeepLogWrite($"WriteAiff: Adding {zeroTime} seconds of silence. " +
@@ -253,6 +261,10 @@ namespace elvezo.Chunks.Writers
                                 }
                             }
                             outputWriter.Write(datz, 0, (int)zeroLength);
+                            if (percent % 2 != 0)
+                            {
+                                outputWriter.Write((byte)0);
+                            }
                         }
                         else
                         {
@@ -276,10 +288,24 @@ namespace elvezo.Chunks.Writers
                                 outputWriter.Write(byteBuf);
                                 outputWriter.Write(psize);
                                 byte[] dd = sourceReader.ReadBytes((int)nsize);
+                                if (signature.ToUpper().CompareTo("COMM") == 0 && dd.Length >= 6)
+                                {
+                                    commFramesPos = outputWriter.BaseStream.Position + 2;
+                                    commFrames = ((uint)dd[2] << 24) | ((uint)dd[3] << 16) | ((uint)dd[4] << 8) | dd[5];
+                                }
                                 outputWriter.Write(dd);
+                                if (nsize % 2 != 0)
+                                {
+                                    outputWriter.Write((byte)0);
+                                }
                             }
                         }
                         pos += nsize;
+                        if ((nsize % 2) != 0 && pos < fileLength)
+                        {
+                            sourceReader.BaseStream.Seek(1, SeekOrigin.Current);
+                            pos++;
+                        }
 
                         if (pos >= fileLength)
                         {
@@ -328,6 +354,11 @@ namespace elvezo.Chunks.Writers
                 // FORM size is the whole file minus the 8-byte FORM header, patched in big-endian.
                 // As a uint it limits output to 4 GB, and the seek overload used above takes an
                 // int offset.
+                if (commFramesPos >= 0)
+                {
+                    outputWriter.Seek((int)commFramesPos, SeekOrigin.Begin);
+                    outputWriter.Write(Endian.SwapUInt32(commFrames + addedFrames));
+                }
                 uint lo = (uint)outputWriter.Seek(0, SeekOrigin.End);
                 lo -= 8;
                 outputWriter.Seek(4, SeekOrigin.Begin);
@@ -404,9 +435,11 @@ namespace elvezo.Chunks.Writers
                                 break;
                             }
                         }
+                        bool bextAdded = false;
                         if (bextChunk == null)
                         {
                             bextChunk = new BextChunk();
+                            bextAdded = true;
                         }
 
                         WAVHDR wavHeader = Utils.WaveHeaderFill(sourceReader);
@@ -431,7 +464,7 @@ namespace elvezo.Chunks.Writers
                         // headerJunkLength counts every extra chunk with its 8-byte header so the
                         // RIFF size can be rebuilt at the end.
                         uint lenData = 0;
-                        headerJunkLength = 0;
+                        headerJunkLength = bextAdded ? bextChunk.len + 8 : 0;
                         foreach (Chunk c in sourceReader.chunkList)
                         {
                             if (c.signature.ToLower().CompareTo("bext") == 0)
@@ -653,6 +686,8 @@ namespace elvezo.Chunks.Writers
                 {
                     bass.BASS_ChannelSetPosition(handle, 0L, bass.BASS_POS_BYTE);
                     IntPtr ptrData = Marshal.AllocHGlobal(data.Length);
+                    try
+                    {
                     // Decoding stops at the reported length even if BASS returns more, so the data
                     // matches what the header described.
                     while ((lenData = bass.BASS_ChannelGetData(handle, ptrData, 20000)) != -1)
@@ -671,7 +706,11 @@ namespace elvezo.Chunks.Writers
                             dataLength -= lenData;
                         }
                     }
-                    Marshal.FreeHGlobal(ptrData);
+                    }
+                    finally
+                    {
+                        Marshal.FreeHGlobal(ptrData);
+                    }
 
                     // write zero data
                     int bitsPerSample = (int)((info.origres == 0) ? 16 : info.origres);
@@ -775,6 +814,10 @@ namespace elvezo.Chunks.Writers
             try
             {
                 string outputDir = Path.GetDirectoryName(sanitizedOutput);
+                if (string.IsNullOrEmpty(outputDir))
+                {
+                    outputDir = Directory.GetCurrentDirectory();
+                }
                 if (!Directory.Exists(outputDir))
                 {
                     Utils.DeepLogWrite($"Write ERROR: Output directory {outputDir} does not exist");
