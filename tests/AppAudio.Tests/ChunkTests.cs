@@ -406,5 +406,25 @@ namespace AppAudio.Tests
             Assert.Contains("<BWav_Description>Door slam</BWav_Description>",
                 Encoding.UTF8.GetString(reader.chunkList.Single(c => c.signature == "axml").data));
         }
+
+        [Fact]
+        public void IXmlWrittenToAnAiffWithAnOddLengthChunkKeepsTheSound()
+        {
+            string path = MakeAiff("odd.aif");
+            using (var writer = new iXMLTailWriter(true))
+            {
+                Assert.True(writer.Open(path));
+                Assert.True(writer.SetiXMLParameter((iXMLParameterType)iXMLTailWriter.GetiXMLParameterType("project_name"), "Weather"));
+                Assert.True(writer.Write());
+            }
+
+            var parms = new ImportingParameter();
+            var errors = new StringCollection();
+            using var parser = new ChunkParser();
+            Assert.Equal(1, parser.ParseAifTags(path, parms, errors));
+            Assert.True(parms.isSSND);
+            Assert.Equal("Wind gust", parser.tags.Single(t => t.Chunk == "AIF.NAME").Value.TrimEnd('\0'));
+            Assert.Equal("Weather", parser.tags.Single(t => t.Chunk == "AIF.IXML.BWF" && t.Name == "Project").Value);
+        }
     }
 }

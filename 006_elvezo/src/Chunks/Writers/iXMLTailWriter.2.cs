@@ -343,6 +343,7 @@ namespace elvezo.Chunks.Writers
                             if (size != 0)
                             {
                                 byte[] data = reader.ReadBytes((int)size);
+                                reader.BaseStream.Seek(size % 2, System.IO.SeekOrigin.Current);
                                 Chunk chunk = new Chunk(init, sign, data);
                                 if (chunk.signature.ToLower().CompareTo("ixml") == 0)
                                 {
@@ -1409,21 +1410,20 @@ namespace elvezo.Chunks.Writers
 
                             if (isBextWriteable)
                             {
-                                // The BEXT chunk is written right after the header. Its length is
-                                // counted later in oldBextLength only through the source chunk's
-                                // length, not through the new aligned one.
+                                // The BEXT chunk is written right after the header. Its aligned
+                                // length is counted in oldBextLength.
                                 xbext.Save(tagwriter);
+                                oldBextLength += xbext.len + 8;
                             }
                             uint dataSize = 0;
                             foreach (Chunk chunk in reader.chunkList)
                             {
 
                                 // Source BEXT chunks are not copied here because the BEXT was
-                                // already written above. Their length still counts toward the RIFF
-                                // size.
+                                // already written above. Their length does not count toward the
+                                // RIFF size.
                                 if (chunk.signature.ToLower().CompareTo("bext") == 0)
                                 {
-                                    oldBextLength += chunk.len + 8;
                                     continue;
                                 }
 
@@ -1676,6 +1676,7 @@ namespace elvezo.Chunks.Writers
                                         bytesToRead = (size - readenDataSize) >= bytesToRead ? bytesToRead : (int)(size - readenDataSize);
                                     }
                                 }
+                                reader.BaseStream.Seek(res, SeekOrigin.Current);
 
                                 // The pad is added to size so that seek, advanced below by size,
                                 // stays in step with the writer's output.
@@ -1687,11 +1688,12 @@ namespace elvezo.Chunks.Writers
                             }
                             else if (size > 1024 * 1024 * 4)//4 Mb
                             {
-                                reader.BaseStream.Seek(size, SeekOrigin.Current);
+                                reader.BaseStream.Seek(size + res, SeekOrigin.Current);
                             }
                             else
                             {
                                 byte[] data = reader.ReadBytes((int)size);
+                                reader.BaseStream.Seek(res, SeekOrigin.Current);
                                 // The old iXML is dropped because the current one is appended
                                 // after the loop. BEXT is dropped when not writeable, ID3 when not
                                 // writeable, and AXML always.
