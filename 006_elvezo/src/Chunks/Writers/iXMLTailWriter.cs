@@ -452,6 +452,7 @@ namespace elvezo.Chunks.Writers
                                     {
 
                                         byte[] data = reader.ReadBytes((int)len_chunk);
+                                        reader.BaseStream.Seek(len_chunk % 2, SeekOrigin.Current);
 
                                         // Zero-length chunks are read past but not added to the
                                         // list. The next pass continues from the current stream
@@ -1405,7 +1406,7 @@ namespace elvezo.Chunks.Writers
             }
             catch (Exception ex)
             {
-                Utils.LogWrite(LogEventType.Error, className + String.Format(": Couldn't set writable attribute for file", Path.GetFileName(fName), ex));
+                Utils.LogWrite(LogEventType.Error, className + String.Format(": Couldn't set writable attribute for file {0}: {1}", Path.GetFileName(fName), ex));
                 return false;
             }
 
@@ -1502,6 +1503,7 @@ namespace elvezo.Chunks.Writers
                             if (isBextWriteable)
                             {
                                 bextChunk.Save(writer);
+                                lenChunkOther += bextChunk.len + 8;
                             }
 
                             uint len = 0;
@@ -1513,7 +1515,6 @@ namespace elvezo.Chunks.Writers
                                 // writable. The new iXML is always written last.
                                 if (chunk.signature.ToLower().CompareTo("bext") == 0)
                                 {
-                                    lenChunkOther += chunk.len + 8;
                                     continue;
                                 }
                                 else if (chunk.signature.ToLower().CompareTo("axml") == 0)
@@ -1775,6 +1776,7 @@ namespace elvezo.Chunks.Writers
                                                     size2 = (int)size2;
                                                 }
                                             }
+                                            reader.BaseStream.Seek(align, SeekOrigin.Current);
                                             if (align == 1)
                                             {
                                                 len_chunk += (uint)align;
@@ -1787,11 +1789,12 @@ namespace elvezo.Chunks.Writers
                                             // are skipped and not written to the new file.
                                             if (len_chunk > (4 * 1024 * 1024))
                                             {
-                                                reader.BaseStream.Seek(len_chunk, SeekOrigin.Current);
+                                                reader.BaseStream.Seek(len_chunk + align, SeekOrigin.Current);
                                             }
                                             else
                                             {
                                                 byte[] data = reader.ReadBytes((int)len_chunk);
+                                                reader.BaseStream.Seek(align, SeekOrigin.Current);
                                                 // IXML and AXML are always dropped. BEXT and ID3 are
                                                 // copied only when their writable flags allow it.
                                                 if (str.ToUpper().CompareTo("IXML") != 0 &&
