@@ -185,13 +185,13 @@ namespace elvezo.Chunks
 		}
 
 		/// <summary>
-		/// Whatever value is given, this only removes the track list. The saved string is not
-		/// assigned to Xml, so data still holds the old bytes until another setter runs.
+		/// Whatever value is given, this only removes the track list. The saved string is
+		/// assigned to Xml, so data holds the updated bytes.
 		/// </summary>
 		private void BWF_TrackList_SetEmpty(string name, string value)
 		{
 			ixml.RemoveTrackList();
-			ixml.saveToString();
+			Xml = ixml.saveToString();
 		}
 		private string Speed_Element(string name)
 		{
