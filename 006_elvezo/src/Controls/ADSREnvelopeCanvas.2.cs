@@ -122,15 +122,17 @@ namespace elvezo.Controls
                 ControlPointStrokeProperty);
         }
 
+        private readonly System.ComponentModel.PropertyChangedEventHandler _envelopeChangedHandler;
+
         /// <summary>
-        /// The handler is attached to a shared singleton and never detached, so the view model
-        /// keeps every canvas ever created alive. InvokeAsync lets the change be raised from any
+        /// The handler is attached to a shared singleton while the canvas is in the visual tree
+        /// and detached when it leaves. InvokeAsync lets the change be raised from any
         /// thread.
         /// </summary>
         public ADSREnvelopeCanvas()
         {
-            // Subscribe to ViewModel's EnvelopePoints changes to trigger redraw
-            ADSRViewModel.Instance.PropertyChanged += (s, e) =>
+            // Handle ViewModel's EnvelopePoints changes to trigger redraw
+            _envelopeChangedHandler = (s, e) =>
             {
                 if (e.PropertyName == nameof(ADSRViewModel.EnvelopePoints))
                 {
@@ -138,6 +140,18 @@ namespace elvezo.Controls
                     Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => InvalidateVisual());
                 }
             };
+        }
+
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+            ADSRViewModel.Instance.PropertyChanged += _envelopeChangedHandler;
+        }
+
+        protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnDetachedFromVisualTree(e);
+            ADSRViewModel.Instance.PropertyChanged -= _envelopeChangedHandler;
         }
 
         /// <summary>
