@@ -147,7 +147,8 @@ namespace elvezo.Controls
                 PointsProperty,
                 CenterLineYProperty,
                 PlayheadXProperty,
-                IsPlayheadVisibleProperty);
+                IsPlayheadVisibleProperty,
+                IsReadOnlyProperty);
         }
 
         public override void Render(DrawingContext context)
