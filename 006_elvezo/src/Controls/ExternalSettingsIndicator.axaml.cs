@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
@@ -10,6 +11,7 @@ namespace elvezo.Controls
     {
         private TextBlock _indicatorText;
         private ToolTip _toolTip;
+        private System.Timers.Timer _timer;
 
         public ExternalSettingsIndicator()
         {
@@ -17,12 +19,24 @@ namespace elvezo.Controls
             DataContext = this;
             
             // Simple poll to update visibility and tooltip if external state changes dynamically
-            var timer = new System.Timers.Timer(1000);
-            timer.Elapsed += (s, e) => { UpdateVisibility(); };
-            timer.Start();
+            _timer = new System.Timers.Timer(1000);
+            _timer.Elapsed += (s, e) => { UpdateVisibility(); };
+            _timer.Start();
             
             // Sets the initial state now instead of waiting one second for the first tick.
             UpdateVisibility();
+        }
+
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+            _timer.Start();
+        }
+
+        protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnDetachedFromVisualTree(e);
+            _timer.Stop();
         }
 
         private void InitializeComponent()
