@@ -31,7 +31,7 @@ namespace elvezo.Controls
         /// Ring buffers of RadarSamples (360) entries, one per degree; _radarHead is the next write
         /// position.
         /// </summary>
-        private readonly float[] _radarHistory = new float[360];
+        private readonly float[] _radarHistory = Enumerable.Repeat(float.NegativeInfinity, 360).ToArray();
         private readonly float[] _radarPeak = new float[360];
 
         /// <summary>
