@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Avalonia.Controls;
@@ -7,6 +9,7 @@ using Avalonia.Data;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using elvezo.Controls;
@@ -134,6 +137,40 @@ namespace AppUI.Tests
 
             Assert.Equal("Wind", box.SelectedItem);
             window.Close();
+        }
+
+        [AvaloniaFact]
+        public void MiniWaveform_row_given_another_file_during_its_cache_read_shows_no_waveform_of_the_first()
+        {
+            var main = elvezo.ViewModels.MainWindowViewModel.Instance;
+            var version = main.Version;
+            string dir = Path.Combine(Path.GetTempPath(), "appui-mini-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "_wfCache"));
+            // The first file's .wf cache, as the main waveform writes it (long, so its read takes a while); the second has none.
+            var points = Enumerable.Range(0, 400000).Select(i => (short)(i % 2 == 0 ? 8000 : -8000)).ToArray();
+            File.WriteAllText(Path.Combine(dir, "_wfCache", "zmini-rain.wf"),
+                Newtonsoft.Json.JsonConvert.SerializeObject(new MiniWaveformData { Wave = new[] { points }, ChannelNumber = 1, ChannelLength = 1 }));
+            var row = new MiniWaveformControl { Width = 200, Height = 40, WaveformFill = Brushes.Lime, FilePath = Path.Combine(dir, "zmini-rain.wav") };
+            try
+            {
+                main.Version = elvezo.Model.Enum.VersionControl.Advanced;
+                var window = Show(row);
+                // The grid reuses the row for another file while the first file's cache is still being read.
+                row.FilePath = Path.Combine(dir, "zmini-wind.wav");
+                System.Threading.Thread.Sleep(2000);
+                Dispatcher.UIThread.RunJobs();
+
+                var drawn = new DrawingGroup();
+                using (var context = drawn.Open())
+                    row.Render(context);
+                Assert.DoesNotContain(drawn.Children, d => d is GeometryDrawing g && g.Brush == row.WaveformFill);
+                window.Close();
+            }
+            finally
+            {
+                main.Version = version;
+                Directory.Delete(dir, true);
+            }
         }
 
         private sealed class RelayCommand : System.Windows.Input.ICommand

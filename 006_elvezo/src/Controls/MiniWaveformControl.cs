@@ -337,10 +337,10 @@ namespace elvezo.Controls
             }
 
             DateTime now = DateTime.UtcNow;
-            // Throttle shared by all controls: a call is dropped only when it comes within 50 ms
-            // of the last one and the ratio moved less than 0.01. Example: 0.300 then 0.305 after
-            // 20 ms is dropped, while 0.312 passes.
-            if ((now - _lastPlayheadNotifyTime).TotalMilliseconds < PlayheadUpdateIntervalMs &&
+            // Throttle shared by all controls: a playing call is dropped only when it comes within
+            // 50 ms of the last one and the ratio moved less than 0.01. Example: 0.300 then 0.305
+            // after 20 ms is dropped, while 0.312 passes.
+            if (isPlaying && (now - _lastPlayheadNotifyTime).TotalMilliseconds < PlayheadUpdateIntervalMs &&
                 Math.Abs(positionRatio - _lastNotifiedPlayheadRatio) < 0.01)
             {
                 return;
@@ -349,9 +349,9 @@ namespace elvezo.Controls
             _lastNotifiedPlayheadRatio = positionRatio;
 
             // Fast path: while the same record keeps playing, only the control that already shows
-            // the playhead is updated, with no broadcast. Two null record ids compare equal here.
+            // the playhead is updated, with no broadcast. A null record id never takes this path.
             // Any other change goes to every control so that stale playheads clear.
-            if (_currentPlayheadControl != null && 
+            if (_currentPlayheadControl != null && recordId.HasValue &&
                 _currentPlayheadRecordId == recordId && isPlaying)
             {
                 _currentPlayheadControl.UpdatePlayheadDirect(positionRatio, isPlaying);
@@ -576,6 +576,7 @@ namespace elvezo.Controls
             }
 
             _isLoading = true;
+            string loadPath = FilePath;
 
             // The file is read and parsed off the UI thread. All field updates are marshalled
             // back.
@@ -588,6 +589,8 @@ namespace elvezo.Controls
                     {
                         Dispatcher.UIThread.InvokeAsync(() =>
                         {
+                            if (!string.Equals(FilePath, loadPath, StringComparison.Ordinal))
+                                return;
                             _waveformData = wfData.Wave;
                             _channels = wfData.ChannelNumber;
                             _duration = wfData.ChannelLength > 0 ? wfData.ChannelLength : (FileLength ?? 0);
@@ -746,6 +749,7 @@ namespace elvezo.Controls
                     // Set after the copy, so the deferred loader does not then read the disk
                     // cache.
                     _loadAttempted = true;
+                    InvalidateVisual();
                 }
                 else
                 {
@@ -780,6 +784,7 @@ namespace elvezo.Controls
         private void LoadWaveformFromCacheAsync(string cachePath)
         {
             _isLoading = true;
+            string loadPath = FilePath;
 
             Task.Run(() =>
             {
@@ -790,6 +795,8 @@ namespace elvezo.Controls
                     {
                         Dispatcher.UIThread.InvokeAsync(() =>
                         {
+                            if (!string.Equals(FilePath, loadPath, StringComparison.Ordinal))
+                                return;
                             _waveformData = wfData.Wave;
                             _channels = wfData.ChannelNumber;
                             _duration = wfData.ChannelLength > 0 ? wfData.ChannelLength : (FileLength ?? 0);
@@ -873,6 +880,7 @@ namespace elvezo.Controls
 
             _isLoading = true;
             _loadAttempted = true;
+            string loadPath = FilePath;
 
             Task.Run(() =>
             {
@@ -884,6 +892,8 @@ namespace elvezo.Controls
                     {
                         Dispatcher.UIThread.InvokeAsync(() =>
                         {
+                            if (!string.Equals(FilePath, loadPath, StringComparison.Ordinal))
+                                return;
                             _waveformData = wfData.Wave;
                             _channels = wfData.ChannelNumber;
                             _duration = wfData.ChannelLength > 0 ? wfData.ChannelLength : (FileLength ?? 0);
@@ -994,6 +1004,7 @@ namespace elvezo.Controls
             }
 
             _isLoading = true;
+            string loadPath = FilePath;
 
             Task.Run(() =>
             {
@@ -1004,6 +1015,8 @@ namespace elvezo.Controls
                     {
                         Dispatcher.UIThread.InvokeAsync(() =>
                         {
+                            if (!string.Equals(FilePath, loadPath, StringComparison.Ordinal))
+                                return;
                             _waveformData = wfData.Wave;
                             _channels = wfData.ChannelNumber;
                             _duration = wfData.ChannelLength > 0 ? wfData.ChannelLength : (FileLength ?? 0);
@@ -1064,8 +1077,8 @@ namespace elvezo.Controls
             {
                 if (CenterLineStroke != null)
                 {
-                    // The pen is built once, from the brush set at first draw.
-                    if (_cachedCenterLinePen == null)
+                    // The pen is rebuilt whenever the brush differs from the one it was built with.
+                    if (_cachedCenterLinePen == null || _cachedCenterLinePen.Brush != CenterLineStroke)
                         _cachedCenterLinePen = new Pen(CenterLineStroke, 0.5);
 
                     context.DrawLine(
@@ -1121,7 +1134,7 @@ namespace elvezo.Controls
             {
                 if (CenterLineStroke != null)
                 {
-                    if (_cachedCenterLinePen == null)
+                    if (_cachedCenterLinePen == null || _cachedCenterLinePen.Brush != CenterLineStroke)
                         _cachedCenterLinePen = new Pen(CenterLineStroke, 0.5);
 
                     context.DrawLine(
@@ -1135,7 +1148,7 @@ namespace elvezo.Controls
             if (_playheadRatio >= 0 && _playheadRatio <= 1 && PlayheadStroke != null)
             {
                 double playheadX = _playheadRatio * bounds.Width;
-                if (_cachedPlayheadPen == null)
+                if (_cachedPlayheadPen == null || _cachedPlayheadPen.Brush != PlayheadStroke)
                     _cachedPlayheadPen = new Pen(PlayheadStroke, 1.5);
 
                 context.DrawLine(
@@ -1282,8 +1295,10 @@ namespace elvezo.Controls
                 }
                 else
                 {
-                    // Built once, from the WaveformStroke value set at first draw.
-                    strokePen = _cachedStrokePen ?? (_cachedStrokePen = new Pen(WaveformStroke, 0.5));
+                    // Rebuilt whenever WaveformStroke differs from the brush the pen was built with.
+                    strokePen = (_cachedStrokePen != null && _cachedStrokePen.Brush == WaveformStroke)
+                        ? _cachedStrokePen
+                        : (_cachedStrokePen = new Pen(WaveformStroke, 0.5));
                 }
 
                 if (fillBrush != null)
