@@ -21,7 +21,7 @@ public class AddEditModeImageConverter : IValueConverter
 		string source = "avares://elvezo/Assets/BHPlus.svg";
 
 		// A new SvgImage is loaded from the asset stream on every call.
-		var stream = AssetLoader.Open(new Uri(source));
+		using var stream = AssetLoader.Open(new Uri(source));
 		var svgSource = SvgSource.LoadFromStream(stream);
 		var svgImage = new SvgImage { Source = svgSource };
 
