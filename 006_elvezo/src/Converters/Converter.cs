@@ -60,7 +60,7 @@ namespace elvezo.Converters
 
             // Every call opens the asset stream and parses the SVG again. Nothing is cached
             // between conversions.
-            var storm = AssetLoader.Open(new Uri($"{imagePath}"));
+            using var storm = AssetLoader.Open(new Uri($"{imagePath}"));
             var newSource = SvgSource.LoadFromStream(storm);
             var image = new SvgImage { Source = newSource };
             return image;
@@ -84,7 +84,7 @@ namespace elvezo.Converters
             {
                 imagePath = $"avares://elvezo/Assets/Documents/BHTabOptions.svg";
             }
-            else if (documentTitle.Contains("Taglist"))
+            else if (documentTitle != null && documentTitle.Contains("Taglist"))
             {
                 imagePath = $"avares://elvezo/Assets/Documents/BHTabTaglist.svg";
             }
@@ -93,7 +93,7 @@ namespace elvezo.Converters
                 imagePath = $"avares://elvezo/Assets/Documents/BHTabNotify.svg";
             }
 
-            var storm = AssetLoader.Open(new Uri($"{imagePath}"));
+            using var storm = AssetLoader.Open(new Uri($"{imagePath}"));
             var newSource = SvgSource.LoadFromStream(storm);
             var image = new SvgImage { Source = newSource };
             return image;
@@ -114,10 +114,10 @@ namespace elvezo.Converters
 
             if (parameter != null)
             {
-                // The parameter has to be a string, and it is parsed with the current culture.
+                // The parameter has to be a string, and it is parsed with the invariant culture.
                 // With parameter "10" and a bound value of 50, the result is 40. With no parameter
                 // the value is returned unchanged.
-                arg = double.Parse((string)parameter);
+                arg = double.Parse((string)parameter, System.Globalization.CultureInfo.InvariantCulture);
             }
 
             return value - arg;
@@ -166,7 +166,7 @@ namespace elvezo.Converters
                 imagePath = $"avares://elvezo/Assets/Markers/BHMarkerBlueDouble.svg";
             }
 
-            var storm = AssetLoader.Open(new Uri($"{imagePath}"));
+            using var storm = AssetLoader.Open(new Uri($"{imagePath}"));
             var newSource = SvgSource.LoadFromStream(storm);
             var image = new SvgImage { Source = newSource };
             return image;
@@ -191,6 +191,7 @@ namespace elvezo.Converters
         {
             // When the control is set, the parameter value is written back to the source, which
             // suits radio-button style groups.
+            if (value is false) return BindingOperations.DoNothing;
             var param = int.Parse(parameter.ToString());
             return param;
         }
