@@ -37,7 +37,7 @@ public class MenuIconConverter : IValueConverter
             // An icon path that does not exist makes AssetLoader.Open throw, and the binding gets
             // no panel.
             string source = "avares://elvezo" + relitivePath;
-            var stream = AssetLoader.Open(new Uri(source));
+            using var stream = AssetLoader.Open(new Uri(source));
             var svgSource = SvgSource.LoadFromStream(stream);
             var svgImage = new SvgImage { Source = svgSource };
 
