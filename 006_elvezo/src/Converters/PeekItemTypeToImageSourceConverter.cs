@@ -57,7 +57,7 @@ public class PeekItemTypeToImageSourceConverter : IValueConverter
 			return null;
 
 		// Each call loads and builds a new SvgImage; none are cached.
-		var stream = AssetLoader.Open(new Uri(imageSource));
+		using var stream = AssetLoader.Open(new Uri(imageSource));
 		var svgSource = SvgSource.LoadFromStream(stream);
 		var svgImage = new SvgImage { Source = svgSource };
 
