@@ -23,21 +23,21 @@ public class StringToImageSourceConverter : IValueConverter
 		if (relitivePath.Contains("SES.png"))
 		{
 			string source = "avares://elvezo/Assets/CPM/SES.png";
-			var stream1 = AssetLoader.Open(new Uri(source));
+			using var stream1 = AssetLoader.Open(new Uri(source));
 			var Image1 = new Bitmap(stream1);
 			return Image1;
 		}
 		else if (relitivePath.Contains("PSE.png"))
 		{
 			string source = "avares://elvezo/Assets/CPM/PSE.png";
-			var stream1 = AssetLoader.Open(new Uri(source));
+			using var stream1 = AssetLoader.Open(new Uri(source));
 			var Image1 = new Bitmap(stream1);
 			return Image1;
 		}
 		else if (System.IO.Path.GetExtension(relitivePath).Contains("svg"))
 		{
             string source = "avares://elvezo" + relitivePath;
-            var stream = AssetLoader.Open(new Uri(source));
+            using var stream = AssetLoader.Open(new Uri(source));
             var svgSource = SvgSource.LoadFromStream(stream);
             var svgImage = new SvgImage { Source = svgSource };
             return svgImage;
@@ -51,7 +51,7 @@ public class StringToImageSourceConverter : IValueConverter
             // A path with no packed asset is treated as a file system path.
             if (AssetLoader.Exists(uri))
             {
-                var stream = AssetLoader.Open(uri);
+                using var stream = AssetLoader.Open(uri);
                 return new Bitmap(stream);
             }
             else
