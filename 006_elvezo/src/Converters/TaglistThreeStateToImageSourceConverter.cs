@@ -28,7 +28,7 @@ public class TaglistThreeStateToImageSourceConverter : IValueConverter
 
 		if (!string.IsNullOrEmpty(imageSource))
 		{
-			var stream = AssetLoader.Open(new Uri(imageSource));
+			using var stream = AssetLoader.Open(new Uri(imageSource));
 			var svgSource = SvgSource.LoadFromStream(stream);
 			var svgImage = new SvgImage { Source = svgSource };
 
