@@ -86,7 +86,7 @@ namespace ElveZo.Chunks
                 for (int i = 0; i < 4; i++)
                     writer.Write(Convert.ToByte(sb[i]));
                 writer.Write(len);
-                writer.Write(data);
+                if (data != null) writer.Write(data);
             }
             catch (Exception ex)
             {
