@@ -1090,7 +1090,7 @@ namespace ElveZo.Chunks
                                     {
                                         Byte[] Value = bs.ReadBytes((int) Size);
                                         chunkList.Add(new Chunk(lCurPos, chunkName, Value));
-                                        parms.isAppl = true;
+                                        parms.isAuth = true;
                                     }
                                     else if (chunkName.ToUpper().CompareTo("SNDM") == 0)
                                     {
@@ -1112,7 +1112,12 @@ namespace ElveZo.Chunks
 
                         // lCurPos tracks the reader position by hand: 4 bytes of name, 4 bytes of
                         // size, then the body. For example, 12 + 8 + 18 = 38 after a COMM chunk
-                        // whose body is 18 bytes.
+                        // whose body is 18 bytes. An odd-sized body is followed by one pad byte.
+                        if ((Size & 1) != 0 && lCurPos + Size < lEndPos)
+                        {
+                            bs.BaseStream.Seek(1, SeekOrigin.Current);
+                            lCurPos += 1;
+                        }
                         lCurPos += Size;
                         // The scan stops once the tracked position reaches the stream length, so a
                         // truncated final chunk ends the loop instead of throwing.
