@@ -93,8 +93,8 @@ namespace ElveZo.Chunks
 					if (data[n] == 0) break;
 					sb.Append(Convert.ToChar(data[n]).ToString());
 				}
-				// Every '&' becomes '_' before the text reaches callers and the parsers below.
-				return sb.ToString().Replace("utf-16", "utf-8").Replace("&", "_");
+				// A utf-16 declaration is reported as utf-8 before the text reaches callers and the parsers below.
+				return sb.ToString().Replace("utf-16", "utf-8");
 			}
 			set
 			{
@@ -134,6 +134,7 @@ namespace ElveZo.Chunks
 				// the document element.
 				xmlDoc.LoadXml(Xml);
 				XmlNode rootNode = xmlDoc.SelectSingleNode("BWav_Indexes");
+				if (rootNode == null) return 0;
 				XmlNodeList bwav_indexes = rootNode.SelectNodes("BWav_Index");
 				return bwav_indexes.Count;
 			}
@@ -156,6 +157,7 @@ namespace ElveZo.Chunks
 			xmlDoc.XmlResolver = null;
 			xmlDoc.LoadXml(Xml);
 			XmlNode rootNode = xmlDoc.SelectSingleNode("BWav_Indexes");
+			if (rootNode == null) return "";
 			XmlNodeList bwav_indexes = rootNode.SelectNodes("BWav_Description");
 			// Each element list is indexed on its own, so index n is the n-th BWav_Description
 			// wherever it sits; out of range gives "".
@@ -172,6 +174,7 @@ namespace ElveZo.Chunks
 			xmlDoc.XmlResolver = null;
 			xmlDoc.LoadXml(Xml);
 			XmlNode rootNode = xmlDoc.SelectSingleNode("BWav_Indexes");
+			if (rootNode == null) return "";
 			XmlNodeList bwav_indexes = rootNode.SelectNodes("BWav_Start");
 			if (index < 0 || index >= bwav_indexes.Count) return "";
 			return bwav_indexes[index].InnerText;
@@ -186,6 +189,7 @@ namespace ElveZo.Chunks
 			xmlDoc.XmlResolver = null;
 			xmlDoc.LoadXml(Xml);
 			XmlNode rootNode = xmlDoc.SelectSingleNode("BWav_Indexes");
+			if (rootNode == null) return "";
 			XmlNodeList bwav_indexes = rootNode.SelectNodes("BWav_Time");
 			if (index < 0 || index >= bwav_indexes.Count) return "";
 			return bwav_indexes[index].InnerText;
@@ -200,10 +204,10 @@ namespace ElveZo.Chunks
 			xmlDoc.XmlResolver = null;
 			xmlDoc.LoadXml(Xml);
 			XmlNode rootNode = xmlDoc.SelectSingleNode("BWav_Indexes");
+			if (rootNode == null) return false;
 			XmlNodeList bwav_indexes = rootNode.SelectNodes("BWav_Description");
-			string str = ((index >= 0 && index < bwav_indexes.Count) ? bwav_indexes[index].InnerText : "");
-			// An entry whose current text is empty is treated as missing and cannot be set.
-			if (str.Length == 0) return false;
+			// An index outside the element list is treated as missing and cannot be set.
+			if (index < 0 || index >= bwav_indexes.Count) return false;
 			bwav_indexes[index].InnerText = description;
 			return SaveXML2Bytes(xmlDoc);
 		}
@@ -217,9 +221,9 @@ namespace ElveZo.Chunks
 			xmlDoc.XmlResolver = null;
 			xmlDoc.LoadXml(Xml);
 			XmlNode rootNode = xmlDoc.SelectSingleNode("BWav_Indexes");
+			if (rootNode == null) return false;
 			XmlNodeList bwav_indexes = rootNode.SelectNodes("BWav_Time");
-			string str = ((index >= 0 && index < bwav_indexes.Count) ? bwav_indexes[index].InnerText : "");
-			if (str.Length == 0) return false;
+			if (index < 0 || index >= bwav_indexes.Count) return false;
 			bwav_indexes[index].InnerText = time;
 			return SaveXML2Bytes(xmlDoc);
 		}
@@ -233,9 +237,9 @@ namespace ElveZo.Chunks
 			xmlDoc.XmlResolver = null;
 			xmlDoc.LoadXml(Xml);
 			XmlNode rootNode = xmlDoc.SelectSingleNode("BWav_Indexes");
+			if (rootNode == null) return false;
 			XmlNodeList bwav_indexes = rootNode.SelectNodes("BWav_Start");
-			string str = ((index >= 0 && index < bwav_indexes.Count) ? bwav_indexes[index].InnerText : "");
-			if (str.Length == 0) return false;
+			if (index < 0 || index >= bwav_indexes.Count) return false;
 			bwav_indexes[index].InnerText = time;
 			return SaveXML2Bytes(xmlDoc);
 		}
