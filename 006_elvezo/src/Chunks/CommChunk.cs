@@ -21,7 +21,7 @@ namespace elvezo.Chunks
 			position = source.position;
 			//Now break it down.
 			Clear();
-			if (this.len < 21)
+			if (this.len < 18)
 				return;
 			int currentIndex = 0;
 			//Channels

@@ -30,7 +30,7 @@ namespace ElveZo.Chunks {
 			Clear();
 			// Fields read unconditionally span 2+4+2+10 = 18 bytes; shorter data leaves every
 			// value cleared.
-			if (this.len < 21) { // 4byte + 2 + 4 + 2 + 10 + 4 + 0 : min (format code:4byte)
+			if (this.len < 18) { // 2 + 4 + 2 + 10 : min
 				return;  // invalid comm chunk data length
 			}
 			int pos = 0;
