@@ -82,6 +82,12 @@ namespace AppUI.Tests
                 Assert.True(bext.Write(new BextChunk { Description = "Door slam, heavy wood" }, false));
             }
             WriteWav(Path.Combine(library, "Rain light.wav"), 1, 44100, 16, 0.5);
+            using (var bext = new BextTransferWriter(false))
+            {
+                // A key=value line of the description whose name has no prefix character.
+                Assert.True(bext.Open(Path.Combine(library, "Rain light.wav")));
+                Assert.True(bext.Write(new BextChunk { Description = "Rain\nnote=on a tin roof" }, false));
+            }
             File.WriteAllText(Path.Combine(library, "notes.txt"), "not audio");
             // The library was on disk before the import (the catalogue keeps its scan time to the second).
             foreach (var f in Directory.GetFiles(library, "*", SearchOption.AllDirectories))
@@ -102,6 +108,7 @@ namespace AppUI.Tests
             Assert.Equal("Door slam, heavy wood", rows[0].description);
             Assert.Equal((1L, 44100L, 16L), (rows[1].channels, rows[1].sample_rate, rows[1].bit_depth));
             Assert.Equal(0.5, rows[1].length.Value, 2);
+            Assert.Equal("on a tin roof", rows[1].notes);
             var import = (ImportItem)tree.Imports.Children.Single(i => i.Title == "Library");
 
             using (LibraryTreeTests.Answer(yes: true))

@@ -833,7 +833,7 @@ namespace ElveZo
 						{
 							project = ts[1];
 						}
-						else if (name.ToLower().CompareTo("note") == 0)
+						else if (name.ToLower().CompareTo("note") == 0 || ts[0].ToLower().CompareTo("note") == 0)
 						{
 							note = ts[1];
 						}
@@ -1339,11 +1339,12 @@ namespace ElveZo
 				dbPath = Path;
 				dbConnection.Open();
 
-				SQLiteCommand command = new SQLiteCommand();
-
-				command = dbConnection.CreateCommand();
-				command.CommandText = createCommandTex;
-				command.ExecuteNonQuery();
+				using (SQLiteCommand command = new SQLiteCommand())
+				{
+					command.Connection = dbConnection;
+					command.CommandText = createCommandTex;
+					command.ExecuteNonQuery();
+				}
 			}
 			catch (Exception e)
 			{
@@ -1732,7 +1733,7 @@ namespace ElveZo
 			// The dictionary removes duplicates. Empty and NULL values are skipped, and the result
 			// is sorted with the current culture's string ordering.
 			Dictionary<string, string> mydict = new Dictionary<string, string>();
-			string cmd = "SELECT " + field.ToString() + " FROM sound";
+			string cmd = "SELECT [" + field.ToString() + "] FROM sound";
 			using (SQLiteCommand fmd = new SQLiteCommand(cmd, dbConnection))
 			{
 				using (SQLiteDataReader rdr = fmd.ExecuteReader())

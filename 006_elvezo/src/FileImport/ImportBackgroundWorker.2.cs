@@ -2883,7 +2883,7 @@ public class ImportBackgroundWorker : BackgroundWorker
                         {
                             strProject = energy_tmp_items[1].Trim();
                         }
-                        else if (strKey.ToLower().CompareTo("note") == 0 )
+                        else if (strKey.ToLower().CompareTo("note") == 0 || energy_tmp_items[0].ToLower().CompareTo("note") == 0)
                         {
                             strNote = energy_tmp_items[1].Trim();
                         }

@@ -3119,8 +3119,7 @@ namespace elvezo.FileImport
                     string[] attribs = lines[i].Split(trimEqual);
                     // A line counts when it contains '=' and has a name of at least four
                     // characters. The name matches either whole or without its first character, so
-                    // "sSCENE=12" and "scene=12" both set scene to "12". "note" matches only with
-                    // the first character removed, for example "snote=...".
+                    // "sSCENE=12" and "scene=12" both set scene to "12".
                     if (attribs.Length > 1 && attribs[0].Length >= 4)
                     {
                         string strAttrib = attribs[0].Substring(1);
@@ -3134,7 +3133,7 @@ namespace elvezo.FileImport
                             strTape = attribs[1].Trim();
                         else if (strAttrib.ToLower().CompareTo("project") == 0 || attribs[0].ToLower().CompareTo("project") == 0)
                             projectMixer = attribs[1].Trim();
-                        else if (strAttrib.ToLower().CompareTo("note") == 0)
+                        else if (strAttrib.ToLower().CompareTo("note") == 0 || attribs[0].ToLower().CompareTo("note") == 0)
                             strNote = attribs[1].Trim();
                     }
                 }
