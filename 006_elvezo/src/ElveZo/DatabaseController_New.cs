@@ -1034,9 +1034,7 @@ namespace ElveZo
                         project = u[1];
                         continue;
 					}
-                    // Unlike the other keys, note is matched only after dropping the first
-                    // character.
-                    if (v.ToLower().CompareTo("note") == 0)
+                    if (v.ToLower().CompareTo("note") == 0 || u[0].ToLower().CompareTo("note") == 0)
 					{
                         note = u[1];
                         continue;
@@ -1639,14 +1637,19 @@ namespace ElveZo
                 {
                     System.IO.File.Delete(Path);
                 }
-                SQLiteConnection c = new SQLiteConnection(string.Format("Data Source={0}", Path));
+                using (SQLiteConnection c = new SQLiteConnection(string.Format("Data Source={0}", Path)))
+                {
                 c.Open();
                 SQLiteCommand mycommand = new SQLiteCommand();
                 mycommand = c.CreateCommand();
+                using (mycommand)
+                {
 
                 mycommand.CommandText = createCommandTex;
 
                 mycommand.ExecuteNonQuery(); 
+                }
+                }
             }
             catch (Exception e)
             {
@@ -1923,7 +1926,8 @@ namespace ElveZo
 			return 0;
 		}
 		
-		string sql=string.Format(hideContextMenuCommandText,fieldname,fieldname);
+		string sql=string.Format(hideContextMenuCommandText,fieldname,fieldname.Trim('[', ']'));
+		fieldname = fieldname.Trim('[', ']');
 			try
 			{
                 DbCommand cmd = clsGetConnection.GetCommand();
@@ -2010,7 +2014,8 @@ namespace ElveZo
             return 0;
         }
 
-        string sql = string.Format(showContextMenuCommandText, fieldname, fieldname);
+        string sql = string.Format(showContextMenuCommandText, fieldname, fieldname.Trim('[', ']'));
+        fieldname = fieldname.Trim('[', ']');
         try
         {
             DbCommand cmd = clsGetConnection.GetCommand();
@@ -2101,7 +2106,8 @@ namespace ElveZo
                 return 0;
             }
 
-            string sql = string.Format(deleteContextMenuCommandText, fieldname, fieldname);
+            string sql = string.Format(deleteContextMenuCommandText, fieldname, fieldname.Trim('[', ']'));
+            fieldname = fieldname.Trim('[', ']');
             try
             {
 
@@ -2311,7 +2317,7 @@ namespace ElveZo
         // Only the dictionary's keys are used; they remove duplicates before sorting.
         Dictionary<string, string> d = new Dictionary<string, string>();
 
-        string sql = "SELECT " + field.ToString() + " FROM sound";
+        string sql = "SELECT [" + field.Trim('[', ']') + "] FROM sound";
         DbCommand cmd = clsGetConnection.GetCommand();
         cmd.Connection = dbConnection;
         cmd.CommandText = sql;
@@ -2501,7 +2507,7 @@ namespace ElveZo
             }
             catch (Exception e) 
             {
-                Utils.LogWrite(LogEventType.Error, string.Format("DatabaseController: setTimeOut {0}", "", e.Message));
+                Utils.LogWrite(LogEventType.Error, string.Format("DatabaseController: setTimeOut {0}\n{1}", "", e.Message));
                          
             }
 
