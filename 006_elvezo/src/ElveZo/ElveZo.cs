@@ -57,8 +57,8 @@ namespace ElveZo
 	/// </summary>
 	internal struct COPYDATASTRUCT     
 	{
-		public int dwData;
+		public System.IntPtr dwData;
 		public int cbData;    
-		public int lpData;
+		public System.IntPtr lpData;
 	}
 }
