@@ -299,7 +299,7 @@ FROM            sound";
             { this._countCommand = (countTakesGT1Query + @"SELECT id,path,filename,description,start,length,ifnull(bitrate,0) as bitrate,ifnull(channels,0) as channels,date_added,ifnull(sample_rate,0) as sample_rate,type,ifnull(hide_me,0) as hide_me, cd_title, artist, coding_history, original_date, originator_ref, 
                          originator,ifnull(timecode,0) as timecode, category_short, category,ifnull([index],0) as [index], comment, episode, frame_rate, [group], library, location, project_name,ifnull(rating,0) as rating, tape, scene,ifnull(snap_point,0) as snap_point, take, 
                          track_title, composer, designer, publisher, folder, genre
-                         FROM sound" + searchParams + strLimit + countTakesGT1Right); }
+                         FROM sound" + searchParams + countTakesGT1Right); }
             else
             { this._countCommand = ("SELECT COUNT(*) FROM sound" + searchParams); }; //usual method
             

@@ -388,7 +388,7 @@ namespace ElveZo.ElveZoDataTableAdapters {
             }
 
             if (Count.Length > 0)
-                _countCommand = Count + "SELECT id,path,filename,description,start,length,ifnull(bitrate,0) as bitrate,ifnull(channels,0) as channels,date_added,ifnull(sample_rate,0) as sample_rate,type,ifnull(hide_me,0) as hide_me, cd_title, artist, coding_history, original_date, originator_ref, \r\n                         originator,ifnull(timecode,0) as timecode, category_short, category,ifnull([index],0) as [index], comment, episode, frame_rate, [group], library, location, project_name,ifnull(rating,0) as rating, tape, scene,ifnull(snap_point,0) as snap_point, take, \r\n                         track_title, composer, designer, publisher, folder, genre\r\n                         FROM sound" + search + line_limit + query2;
+                _countCommand = Count + "SELECT id,path,filename,description,start,length,ifnull(bitrate,0) as bitrate,ifnull(channels,0) as channels,date_added,ifnull(sample_rate,0) as sample_rate,type,ifnull(hide_me,0) as hide_me, cd_title, artist, coding_history, original_date, originator_ref, \r\n                         originator,ifnull(timecode,0) as timecode, category_short, category,ifnull([index],0) as [index], comment, episode, frame_rate, [group], library, location, project_name,ifnull(rating,0) as rating, tape, scene,ifnull(snap_point,0) as snap_point, take, \r\n                         track_title, composer, designer, publisher, folder, genre\r\n                         FROM sound" + search + query2;
             else
                 _countCommand = "SELECT COUNT(*) FROM sound" + search;
             
@@ -421,21 +421,30 @@ namespace ElveZo.ElveZoDataTableAdapters {
             using (var cmd = new global::System.Data.SQLite.SQLiteCommand())
             {
                 cmd.Connection = this.Connection;
+                global::System.Data.ConnectionState previousConnectionState = cmd.Connection.State;
                 if (cmd.Connection.State != global::System.Data.ConnectionState.Open)
                     cmd.Connection.Open();
                 cmd.CommandText = "SELECT DISTINCT " + column + " FROM sound " +
                                     "ORDER BY " + column;
                 cmd.CommandType = global::System.Data.CommandType.Text;
-                using (var rdr = cmd.ExecuteReader())
+                try
                 {
-                    while (rdr.Read())
+                    using (var rdr = cmd.ExecuteReader())
                     {
-                        var res = rdr[0].ToString();
-                        if (res.Length > 0) // don't allow non values
+                        while (rdr.Read())
                         {
-                            bradavan.Items.Add(res.ToString());
+                            var res = rdr[0].ToString();
+                            if (res.Length > 0) // don't allow non values
+                            {
+                                bradavan.Items.Add(res.ToString());
+                            }
                         }
                     }
+                }
+                finally
+                {
+                    if (previousConnectionState == global::System.Data.ConnectionState.Closed)
+                        cmd.Connection.Close();
                 }
             }
             bradavan.Visibility = System.Windows.Visibility.Visible;
