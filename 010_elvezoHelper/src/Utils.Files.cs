@@ -75,13 +75,9 @@ namespace elvezo.Helper
 
         public static string GetTemPath() => EnsureFolder(Path.Combine(GetAppDataPath(), "Tmp"));
 
-        /// <summary>A new empty file in the app's temporary folder.</summary>
-        public static string GetTempFileName()
-        {
-            string path = Path.Combine(GetTemPath(), Guid.NewGuid().ToString("N") + ".tmp");
-            File.WriteAllBytes(path, Array.Empty<byte>());
-            return path;
-        }
+        /// <summary>A new file name in the app's temporary folder; no file is made: each caller writes its own,
+        /// most under another extension.</summary>
+        public static string GetTempFileName() => Path.Combine(GetTemPath(), Guid.NewGuid().ToString("N") + ".tmp");
 
         public static string GetTransferPathFolder() => EnsureFolder(Path.Combine(GetDocumentFolder(), "Transfer"));
 

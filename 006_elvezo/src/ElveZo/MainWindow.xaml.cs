@@ -111,7 +111,9 @@ namespace ElveZo
             BinaryWriter bnwrter = null;
 
             // Temp path for new playback file.
-            string strNewPlaybackFile = System.IO.Path.ChangeExtension(System.IO.Path.GetTempFileName(), ".wav");
+            string strTempName = System.IO.Path.GetTempFileName();
+            File.Delete(strTempName);
+            string strNewPlaybackFile = System.IO.Path.ChangeExtension(strTempName, ".wav");
 
             string sFile = ritem.sFullPath;
             int i = ritem.index;
@@ -288,6 +290,7 @@ namespace ElveZo
                         catch (Exception exp)
                         {
                             ShowError("SavePlaybackRegion", "Couldn't move to file: " + sFile, exp.Message);
+                            return false;
                         }
 
                         bSuccess = true;
@@ -405,7 +408,7 @@ namespace ElveZo
                 return;
             }
 
-            Point x = e.GetPosition(null);
+            Point x = e.GetPosition(treePeekTree);
             Vector diff = this.startPeekTreePoint - x;
             if ((e.LeftButton == MouseButtonState.Pressed) && (Math.Abs(diff.X) > SystemParameters.MinimumHorizontalDragDistance) && (Math.Abs(diff.Y) > SystemParameters.MinimumVerticalDragDistance))
             {
