@@ -62,9 +62,8 @@ namespace ElveZo
                 int order = -1;
                 double width = -1.0f;
 
-                // An empty separator array splits on any whitespace, so the tabs written by
-                // ToString separate the fields.
-                string[] parts = val.Split(new char[] { });
+                // The fields are separated by the tabs written by ToString.
+                string[] parts = val.Split(new char[] { '\t' });
                 foreach (string s in parts)
                 {
                     string[] t = s.Split(new char[] { '=' });
@@ -78,7 +77,7 @@ namespace ElveZo
                         }
                         else if (t[0].CompareTo("DisplayName") == 0)
                         {
-                            name = t[1];
+                            name = s.Substring(t[0].Length + 1);
                         }
                         else if (t[0].CompareTo("DisplayOrder") == 0)
                         {
@@ -120,12 +119,10 @@ namespace ElveZo
 			xmlDoc.XmlResolver = null;
 			try {
 				System.Text.StringBuilder sb = new System.Text.StringBuilder();				
-				// Each byte becomes the char with the same code, so multi-byte UTF-8 sequences are
-				// not decoded into single characters.
-				foreach(byte b in btSource)
-					sb.Append(System.Convert.ToChar(b));				
+				// The bytes are decoded as UTF-8, or by the byte-order mark when one is present.
+				sb.Append(new System.IO.StreamReader(new System.IO.MemoryStream(btSource), System.Text.Encoding.UTF8, true).ReadToEnd());
 				string sXML = sb.ToString();
-                	sXML.Replace(@"utf-16", "utf-8");									
+                	sXML = sXML.Replace(@"utf-16", "utf-8");
 				xmlDoc.LoadXml(sXML);				
 			} catch (System.Exception ex) {
                     Utils.LogWrite(LogEventType.Error, ex.Message);
@@ -147,7 +144,7 @@ namespace ElveZo
                 	UpdateKey(strKey, strValue);
                 	return;
             	}
-				System.Xml.XmlNode xnRoot = xmlDoc.DocumentElement;
+				System.Xml.XmlNode xnRoot = xmlDoc.SelectSingleNode(sRootNode) ?? xmlDoc.DocumentElement;
 				System.Xml.XmlElement xeNode = xmlDoc.CreateElement(strKey);
 				xeNode.InnerText = strValue;
 				xnRoot.AppendChild(xeNode);
