@@ -131,8 +131,6 @@ public class BassWriter : INotifyPropertyChanged
             return;
         }
         var tempPath = Utils.GetTempFileName();
-        // Only the name is taken: the encoder makes the file, so one that fails to start leaves none (checked below).
-        File.Delete(tempPath);
 
 
         int encoder = 0;
@@ -256,25 +254,7 @@ public class BassWriter : INotifyPropertyChanged
                 {
                     // Seeks every per-channel source through the mixer before the first read, so
                     // output starts at startpos with the tracks aligned.
-                    BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream0, startpos);
-                    if (writerData.Stream1 != 0)
-                    {
-                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream1, startpos);
-                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream2, startpos);
-                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream3, startpos);
-                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream4, startpos);
-                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream5, startpos);
-                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream6, startpos);
-                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream7, startpos);
-                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream8, startpos);
-                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream9, startpos);
-                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream10, startpos);
-                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream11, startpos);
-                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream12, startpos);
-                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream13, startpos);
-                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream14, startpos);
-                        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream15, startpos);
-                    }
+                    SeekSources(writerData, startpos);
                     // The range's output bytes at the writer's rate and format, and those written.
                     long outLen = Bass.BASS_ChannelSeconds2Bytes(encoder, Bass.BASS_ChannelBytes2Seconds(writerData.Stream0, endpos - startpos)), written = 0;
 
@@ -376,25 +356,7 @@ public class BassWriter : INotifyPropertyChanged
 
             // Every per-channel source is seeked to the same start so the tracks stay aligned.
             // Stream2 to Stream15 are only touched when Stream1 is set.
-            BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream0, startpos);
-            if (writerData.Stream1 != 0)
-            {
-                BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream1, startpos);
-                BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream2, startpos);
-                BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream3, startpos);
-                BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream4, startpos);
-                BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream5, startpos);
-                BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream6, startpos);
-                BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream7, startpos);
-                BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream8, startpos);
-                BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream9, startpos);
-                BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream10, startpos);
-                BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream11, startpos);
-                BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream12, startpos);
-                BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream13, startpos);
-                BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream14, startpos);
-                BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream15, startpos);
-            }
+            SeekSources(writerData, startpos);
             Bass.BASS_ChannelSetAttribute(writerData.MixStream, BASSAttribute.BASS_ATTRIB_VOL, 1);
             error = Bass.BASS_ErrorGetCode();
             if(error != 0)
@@ -538,6 +500,30 @@ public class BassWriter : INotifyPropertyChanged
         MainWindowViewModel.Instance.ProcessingPerFileFinished(writerData, transferInfo, outputPath);
     }
     // Buffered file copying method
+    /// <summary>Seeks every per-channel source through the mixer to startpos.</summary>
+    private static void SeekSources(WriterData writerData, long startpos)
+    {
+        BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream0, startpos);
+        if (writerData.Stream1 != 0)
+        {
+            BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream1, startpos);
+            BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream2, startpos);
+            BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream3, startpos);
+            BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream4, startpos);
+            BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream5, startpos);
+            BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream6, startpos);
+            BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream7, startpos);
+            BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream8, startpos);
+            BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream9, startpos);
+            BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream10, startpos);
+            BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream11, startpos);
+            BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream12, startpos);
+            BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream13, startpos);
+            BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream14, startpos);
+            BassMix.BASS_Mixer_ChannelSetPosition(writerData.Stream15, startpos);
+        }
+    }
+
     private void BufferedFileCopy(string source, string dest)
     {
         // Copies rather than moves, so tempPath may sit on another volume. FileMode.Create

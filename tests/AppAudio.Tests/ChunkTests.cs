@@ -22,18 +22,9 @@ namespace AppAudio.Tests
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "AppAudio.Tests." + Guid.NewGuid().ToString("N"));
 
-        /// <summary>The app's temp folder: the writers leave there the empty .tmp whose name they took.</summary>
-        private readonly HashSet<string> tmpBefore = new(Directory.GetFiles(Utils.GetTemPath(), "*.tmp"));
-
         public ChunkTests() => Directory.CreateDirectory(dir);
 
-        public void Dispose()
-        {
-            Directory.Delete(dir, true);
-            foreach (var f in Directory.GetFiles(Utils.GetTemPath(), "*.tmp"))
-                if (!tmpBefore.Contains(f) && new FileInfo(f).Length == 0)
-                    File.Delete(f);
-        }
+        public void Dispose() => Directory.Delete(dir, true);
 
         /// <summary>Two seconds of a 16-bit mono 440 Hz tone.</summary>
         private static byte[] Samples()
