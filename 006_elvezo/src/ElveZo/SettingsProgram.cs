@@ -553,7 +553,7 @@ namespace ElveZo
                        firstRun = 1;
                    }
 
-                   firstRun = i; 
+                   i = firstRun;
                }
                this.strDatabase = ReadString(ref cfgAppSettings, "Elvezo.Database", strDefDatabase, bLogValues);
                // read MRU DBs
@@ -1224,6 +1224,10 @@ namespace ElveZo
                cfgAppSettings.UpdateKey("Elvezo.RecentSearchesValues" + n, key.Value.Values.ToString());
                n++;
            }
+           for (; n < iPeekTreeMaxRecentSearches; n++)
+           {
+               cfgAppSettings.UpdateKey("Elvezo.RecentSearchesHeader" + n, "");
+           }
            cfgAppSettings.UpdateKey("Elvezo.FaveSearchesCount", (iPeekTreeMaxFaves).ToString());
            n = 0;
            p = (iPeekTreeMaxFaves > FaveSearches.Count ? FaveSearches.Count : iPeekTreeMaxFaves); 
@@ -1242,6 +1246,10 @@ namespace ElveZo
                cfgAppSettings.UpdateKey("Elvezo.FaveSearchesValues" + n, key.Value.Values.ToString());
                n++;
            }
+           for (; n < iPeekTreeMaxFaves; n++)
+           {
+               cfgAppSettings.UpdateKey("Elvezo.FaveSearchesHeader" + n, "");
+           }
 
            cfgAppSettings.UpdateKey("Elvezo.storedPlaylistCount", iPeekTreeMaxRecentPlaylist.ToString());
            n = 0;
@@ -1259,6 +1267,10 @@ namespace ElveZo
                cfgAppSettings.UpdateKey("Elvezo.storedPlaylistFileName" + n, key2.Value.sFilename.ToString());
                cfgAppSettings.UpdateKey("Elvezo.storedPlaylistFolder" + n, key2.Value.sFolder.ToString());
                n++;
+           }
+           for (; n < iPeekTreeMaxRecentPlaylist; n++)
+           {
+               cfgAppSettings.UpdateKey("Elvezo.storedPlaylistFileName" + n, "");
            }
 
            cfgAppSettings.UpdateKey("Elvezo.RecentTransferedFilesCount", iPeekTreeMaxRecentTransferedFiles.ToString());
@@ -1280,6 +1292,10 @@ namespace ElveZo
                cfgAppSettings.UpdateKey("Elvezo.RecentTransferedFilesRgn" + n, key3.Value.sRgn.ToString());
                n++;
            }
+           for (; n < iPeekTreeMaxRecentTransferedFiles; n++)
+           {
+               cfgAppSettings.UpdateKey("Elvezo.RecentTransferedFilesSrcFn" + n, "");
+           }
 
            cfgAppSettings.UpdateKey("Elvezo.RecentXferPathsCount", iPeekTreeMaxRecentXferPaths.ToString());
            n = 0;
@@ -1296,6 +1312,10 @@ namespace ElveZo
                key4 = itRecentXferPaths.Current;
                cfgAppSettings.UpdateKey("Elvezo.RecentXferPathsFolder" + n, key4.Value.sFolder.ToString());
                n++;
+           }
+           for (; n < iPeekTreeMaxRecentXferPaths; n++)
+           {
+               cfgAppSettings.UpdateKey("Elvezo.RecentXferPathsFolder" + n, "");
            }
 
               cfgAppSettings.UpdateKey("ElveZo.HideMe", "-1");
