@@ -86,6 +86,7 @@ namespace ElveZo
 			{
 				get { return _Volume; }
 				set { 
+					_Volume = value;
 					// In split stereo, volume and pitch go to both streams so the two halves stay
 					// matched.
 					Bass.BASS_ChannelSetAttribute(Stream, BASSAttribute.BASS_ATTRIB_VOL, value);
@@ -95,7 +96,7 @@ namespace ElveZo
 					}
 				}
 			}
-			public float Pan { get { return _Pan; } set { Bass.BASS_ChannelSetAttribute(Stream, BASSAttribute.BASS_ATTRIB_PAN, value); } }
+			public float Pan { get { return _Pan; } set { _Pan = value; Bass.BASS_ChannelSetAttribute(Stream, BASSAttribute.BASS_ATTRIB_PAN, value); } }
 			public float Pitch
 			{ 
 				set
@@ -170,12 +171,15 @@ namespace ElveZo
 				// WASAPI or ReWire.
 				if (Bass.BASS_Init(0, sampleRate, BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero))
 				{
+					if (_IsRewireEnabled) {InitReWire();}
+				}
+				else
+				{
 					BASSError code = Bass.BASS_ErrorGetCode();
 					if (code != BASSError.BASS_OK)
 					{
 						Utils.LogWrite(LogEventType.Error, "SoundPlayer.InitBass: BASS_Init failed with error code " + code.ToString());
 					}
-					if (_IsRewireEnabled) {InitReWire();}
 				}
 
 				if (Mixer == 0)
@@ -315,14 +319,14 @@ namespace ElveZo
 					{
 						if (!_IsRewireEnabled) {
 							BassMix.BASS_Mixer_StreamAddChannel(Mixer, Stream, BASSFlag.BASS_MIXER_DOWNMIX);
-						} else {							BassMix.BASS_Mixer_StreamAddChannel(Mixer, Stream, BASSFlag.BASS_SPEAKER_FRONT);	}
+						} else {							BassMix.BASS_Mixer_StreamAddChannel(Mixer, Stream, BASSFlag.BASS_SPEAKER_FRONT | BASSFlag.BASS_MIXER_BUFFER);	}
 						
 					}
 					else  // Split Stereo: left file to the front left speaker, right file to the front right speaker
 					{
 						// Split stereo: the left file goes to the front-left speaker and the right
 						// file to the front-right speaker.
-						BassMix.BASS_Mixer_StreamAddChannel(Mixer, Stream, BASSFlag.BASS_SPEAKER_FRONT | BASSFlag.BASS_SPEAKER_LEFT);
+						BassMix.BASS_Mixer_StreamAddChannel(Mixer, Stream, BASSFlag.BASS_SPEAKER_FRONT | BASSFlag.BASS_SPEAKER_LEFT | BASSFlag.BASS_MIXER_BUFFER);
 						BassMix.BASS_Mixer_StreamAddChannel(Mixer, Stream2, BASSFlag.BASS_SPEAKER_FRONT | BASSFlag.BASS_SPEAKER_RIGHT);
 						WindowMain.self.lblMarker.Content = "Split Stereo File Playback";
 						WindowMain.self.lblMarker.Visibility = System.Windows.Visibility.Visible;
@@ -383,10 +387,10 @@ namespace ElveZo
 					}
 					else  // Reset the position of the master and slave varibles
 					{
-						BassMix.BASS_Mixer_ChannelSetPosition(Stream, 0, BASSMode.BASS_POS_BYTES);
+						BassMix.BASS_Mixer_ChannelSetPosition(Stream, WindowMain.self.chkDirection.IsChecked == true ? Bass.BASS_ChannelGetLength(Stream) : 0, BASSMode.BASS_POS_BYTES);
 						if (_IsSplitStereo)
 						{
-							BassMix.BASS_Mixer_ChannelSetPosition(Stream2, 0, BASSMode.BASS_POS_BYTES);
+							BassMix.BASS_Mixer_ChannelSetPosition(Stream2, WindowMain.self.chkDirection.IsChecked == true ? Bass.BASS_ChannelGetLength(Stream2) : 0, BASSMode.BASS_POS_BYTES);
 						}
 					}
 
@@ -499,6 +503,7 @@ namespace ElveZo
 				if (Stream2 != 0)
 				{
 					BassMix.BASS_Mixer_ChannelRemove(Stream2);
+					Bass.BASS_StreamFree(Stream2);
 				}
 					if (BassWasapi.BASS_WASAPI_IsStarted())
 					{
@@ -524,6 +529,7 @@ namespace ElveZo
 				if (Stream2 != 0)
 				{
 					BassMix.BASS_Mixer_ChannelRemove(Stream2);
+					Bass.BASS_StreamFree(Stream2);
 				}
 				if (!_IsRewireEnabled)
 				{
@@ -634,12 +640,12 @@ namespace ElveZo
 					if (bytesFFT == -1) return 0;
 					return (int)bytesFFT;
 				} 
-				return BassMix.BASS_Mixer_ChannelGetData(Mixer, fftDataBuffer, maxFFT);
+				return BassMix.BASS_Mixer_ChannelGetData(Stream, fftDataBuffer, maxFFT);
 			}
 			public int GetFFTFrequencyIndex(int frequency)
 			{
 				// 4096 must match the FFT4096 size in maxFFT.
-				return Un4seen.Bass.Utils.FFTFrequency2Index(frequency, 4096, sampleFrequency);
+				return Un4seen.Bass.Utils.FFTFrequency2Index(frequency, 4096, sampleRate);
 			}
 		#endregion
 		#region Helpers
