@@ -166,4 +166,27 @@ public class SharedCatalogueTests
             Directory.Delete(folder, true);
         }
     }
+
+    [Fact]
+    public async Task SharedProviderLikeSearchExcludesANegatedTermAfterOr()
+    {
+        var folder = Directory.CreateTempSubdirectory("elvezo-shared-").FullName;
+        var db = LSDBProvider.Instance;
+        try
+        {
+            db.Open(Path.Combine(folder, "shared.db"));
+            await db.AddSound(Catalogue.NewSound("/lib", "rain.wav", "Heavy rain on roof"));
+            await db.AddSound(Catalogue.NewSound("/lib", "shower.wav", "Light rain shower"));
+
+            var (found, count) = db.OnGetFTSSoundAsyncEx2(new[] { KeyValuePair.Create("description", "rain OR -roof") }, Array.Empty<KeyValuePair<string, SearchModel>>(), 100, false);
+
+            Assert.Equal("shower.wav", Assert.Single(found).filename);
+            Assert.Equal(1, count);
+        }
+        finally
+        {
+            db.Close();
+            Directory.Delete(folder, true);
+        }
+    }
 }

@@ -550,7 +550,7 @@ namespace elvezo.Database.Services
                 // its own OR list, and the groups are ANDed.
                 if (sFieldValues.Contains(")AND("))
                 {
-                    string[] aValues = System.Text.RegularExpressions.Regex.Split(sFieldValues, "AND");
+                    string[] aValues = System.Text.RegularExpressions.Regex.Split(sFieldValues, "\\bAND\\b");
                     for (int i = 0; i < aValues.Length; i++)
                     {
                         string clause = CreateORList(aValues[i].Replace("(", "").Replace(")", ""), srcFieldName);
@@ -663,7 +663,7 @@ namespace elvezo.Database.Services
                 string sClause = "";
                 if (sFieldValues.Contains(")AND("))
                 {
-                    string[] aValues = System.Text.RegularExpressions.Regex.Split(sFieldValues, "AND");
+                    string[] aValues = System.Text.RegularExpressions.Regex.Split(sFieldValues, "\\bAND\\b");
                     for (int i = 0; i < aValues.Length; i++)
                     {
                         string clause = CreateORList(aValues[i].Replace("(", "").Replace(")", ""), srcFieldName);
@@ -727,7 +727,7 @@ namespace elvezo.Database.Services
             // Each " -term" becomes its own OR piece, so exclusions can be pulled out of the
             // chain. Positive pieces are ORed and exclusions are ANDed, then the two groups are
             // joined with And. For example "a OR b -c" gives (a OR b) And (not c).
-            sFieldValues = sFieldValues.Replace(" -", " OR -");
+            sFieldValues = sFieldValues.Replace(" -", " OR -").Replace(" OR OR -", " OR -");
             string sArray = " (", eArray = " (";
             string[] sArray1 = System.Text.RegularExpressions.Regex.Split(sFieldValues, " OR ");
             if (sArray1.Length >= 2)

@@ -55,7 +55,7 @@ namespace ElveZo
                 if (sFieldValues.Contains(")AND("))
                 {
                     // eg.: Tag:((word OR word)AND(word OR word))
-                    string[] arrFieldValues = Regex.Split(sFieldValues, "AND");
+                    string[] arrFieldValues = Regex.Split(sFieldValues, @"\bAND\b");
                     for (int i = 0; i < arrFieldValues.Length; i++)
                     {
                         string addString = CreateORList(arrFieldValues[i].Replace("(", "").Replace(")", ""), lowerfieldname);
@@ -87,7 +87,7 @@ namespace ElveZo
 
                 // AND inside a term list becomes whitespace, so those terms are joined by
                 // sFieldBool like any other words.
-                sFieldValues = sFieldValues.Replace("AND", " ").Replace("(", "").Replace(")", "");         // (word AND word)
+                sFieldValues = Regex.Replace(sFieldValues, @"\bAND\b", " ").Replace("(", "").Replace(")", "");         // (word AND word)
                 string sFieldValue = WhiteSpaceToToken(sFieldValues, "%");
 
                 string[] arrArgs = sFieldValue.Split('%');
@@ -119,7 +119,7 @@ namespace ElveZo
         {
             // Inserting OR before " -" splits negative terms into separate items, so "a -b"
             // becomes "a OR -b".
-            sFieldValues = sFieldValues.Replace(" -", " OR -");
+            sFieldValues = sFieldValues.Replace(" -", " OR -").Replace(" OR OR -", " OR -");
             string sOR = " (";
             string sNot = " (";
 
