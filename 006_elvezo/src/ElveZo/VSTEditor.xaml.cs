@@ -57,6 +57,7 @@ namespace ElveZo
                 {
                     // embed
                     Un4seen.Bass.AddOn.Vst.BassVst.BASS_VST_EmbedEditor(vstHandle, this.Handle);
+                    VSTEditorEmbedded = true;
                     // get again new info
                     Un4seen.Bass.AddOn.Vst.BassVst.BASS_VST_GetInfo(vstHandle, info);
                     // resize client area, if width or height is greater 0
@@ -76,6 +77,8 @@ namespace ElveZo
             }
             catch
             {
+                VSTEditorEmbedded = false;
+                this.Hide();
             }
         }
 
