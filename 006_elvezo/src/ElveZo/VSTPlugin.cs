@@ -245,7 +245,7 @@ namespace ElveZo
             }
             // Only the field is reset here; the engine's bypass state is not touched.
             ByPass = false;
-            return Stream == 0;
+            return Stream != 0;
         }
 
         /// <summary>
