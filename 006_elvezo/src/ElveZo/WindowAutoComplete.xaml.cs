@@ -36,12 +36,13 @@ namespace ElveZo {
         private void bthRemove_Click(object sender, RoutedEventArgs e) {
             bool removedOne = false;
             foreach (DataRowView row in bradavanAutoComplete.SelectedItems) {
-                // Removing at x shifts the next item into slot x, which this loop then skips, so
-                // adjacent duplicates can survive one click.
+                // Removing at x shifts the next item into slot x, so x is stepped back to check
+                // that slot again and adjacent duplicates are removed too.
                 for (int x = 0; x < WindowMain.settings.Search1Values.Count; x++) {
                     string foo = settings.Search1Values[x].SearchTerms.ToLower();
                     if (foo.Equals(Convert.ToString( row["root"]).ToLower().Trim())) {
                         WindowMain.settings.Search1Values.RemoveAt(x);
+                        x--;
                     }
                 }
                 // Set for any selection, even when nothing matched, so settings are saved whenever
