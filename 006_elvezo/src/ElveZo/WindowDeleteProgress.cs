@@ -74,7 +74,8 @@ namespace ElveZo
             }
 
             string type = (rparams.bDeleteFiles) ? "file(s)" : "record(s)";
-            msg = "Succesfully delete " + (rfiles + 1).ToString() + " " + type;
+            rfiles = rparams.iFile;
+            msg = "Succesfully delete " + rfiles.ToString() + " " + type;
             Utils.LogWrite(LogEventType.Information, msg);
             DataRow drow;
             int id;
@@ -137,7 +138,7 @@ namespace ElveZo
             }
             if (WindowMain.self.dbc.Open() == false)
             {
-                WindowMain.ShowError(title, "Couldn't open current database");
+                throw new InvalidOperationException(title + ": Couldn't open current database");
             }
             else
             {
@@ -174,9 +175,10 @@ namespace ElveZo
                 }
                 catch (Exception ex)
                 {
-                    // A database failure is only logged, and file and table removal still go
-                    // ahead.
+                    // A database failure is logged and ends the operation as an error, before
+                    // any file or table removal.
                     Utils.LogWrite(LogEventType.Warning, title + ": " + ex.Message);
+                    throw;
                 }
                 foreach (DataRow row in parms.deletedRows)
                 {
@@ -214,10 +216,13 @@ namespace ElveZo
                         }
                         // Rows.Find needs a primary key on _SoundDataTable. Remove needs row to
                         // belong to that table.
-                        if (WindowMain.self._SoundDataTable.Rows.Find(row["id"]) != null)
+                        WindowMain.self.Dispatcher.Invoke(new Action(() =>
                         {
-                            WindowMain.self._SoundDataTable.Rows.Remove(row);
-                        }
+                            if (WindowMain.self._SoundDataTable.Rows.Find(row["id"]) != null)
+                            {
+                                WindowMain.self._SoundDataTable.Rows.Remove(row);
+                            }
+                        }));
                     }
                     catch (Exception ex)
                     {
