@@ -31,15 +31,15 @@ namespace ElveZo
         }
 
         /// <summary>
-        /// Aborts only when both the name and the folder are empty; if either is filled in, the
-        /// import goes ahead.
+        /// Aborts when the name or the folder is empty; the import goes ahead only when both are
+        /// filled in.
         /// </summary>
         void btnImport_Click(object sender, RoutedEventArgs e)
         {
             string importname;
             importname = this.txtImportName.Text.ToString();
             // Verify if any inputs are incorrect and abort if needed
-            if (importname == "" && folderpath == "")
+            if (importname == "" || folderpath == "")
             {
                 this.lblFolder.Content = "No Folder Selected!!";
                 return;
