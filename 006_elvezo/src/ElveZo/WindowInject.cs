@@ -89,7 +89,7 @@ namespace ElveZo
             BinaryWriter writer = null;
             // The new file is built at a temporary path, and the original is replaced only after
             // it has been fully written.
-            string tempFilename = System.IO.Path.ChangeExtension(System.IO.Path.GetTempFileName(), ".wav");
+            string tempFilename = System.IO.Path.ChangeExtension(System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName()), ".wav");
 
             try
             {
@@ -206,10 +206,9 @@ namespace ElveZo
 
                     reader.Close();
                 }
-                // The original is deleted first because File.Copy without overwrite fails if the
-                // target exists.
-                File.Delete(Filename);
-                File.Copy(tempFilename, Filename);
+                // The original is overwritten in place by the copy, so it is never removed
+                // before the new content is in place.
+                File.Copy(tempFilename, Filename, true);
 
             }
             catch (Exception ex)

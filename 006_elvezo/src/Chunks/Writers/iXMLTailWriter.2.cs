@@ -1514,7 +1514,7 @@ namespace elvezo.Chunks.Writers
 
                     // The original file is deleted before the move, because File.Move does not
                     // overwrite an existing target. If the move fails, only the temporary copy is
-                    // left, and the finally block then deletes it.
+                    // left, and the finally block keeps it.
                     File.Delete(fName);
                     File.Move(TmpFileName, fName);
                 }
@@ -1533,9 +1533,9 @@ namespace elvezo.Chunks.Writers
                     {
                         tagwriter.Close();
                     }
-                    // The temporary file is removed on every path. After a successful move it no
-                    // longer exists, so this only cleans up after failures.
-                    if (File.Exists(TmpFileName))
+                    // The temporary file is removed only while the original still exists. After a
+                    // successful move it no longer exists, so this only cleans up after failures.
+                    if (File.Exists(TmpFileName) && File.Exists(fName))
                     {
                         try
                         {
@@ -1778,7 +1778,7 @@ namespace elvezo.Chunks.Writers
                     }
 
                     // The original is replaced through delete and then move. If the move fails,
-                    // the finally block removes the temporary copy.
+                    // the finally block keeps the temporary copy.
                     File.Delete(fName);
                     File.Move(TmpFileName, fName);
                 }
@@ -1796,7 +1796,7 @@ namespace elvezo.Chunks.Writers
                     {
                         tagwriter.Close();
                     }
-                    if (File.Exists(TmpFileName))
+                    if (File.Exists(TmpFileName) && File.Exists(fName))
                     {
                         try
                         {
