@@ -104,16 +104,15 @@ namespace ElveZo
                                     }
                                 } catch {}
 
-                                string link = String.Format(@"See detailed report: <A HREF=""file:/// {0}"">Import errors</A>", err_file);
+                                string link = String.Format(@"See detailed report: <A HREF=""file:///{0}"">Import errors</A>", err_file);
 
-                                // When there is no folder, the report link is left out and the
-                                // title reads as a success even though there were errors.
+                                // When there is no folder, the message leaves out the folder line.
                                 if (ores.folder.Length > 0) {
                                     logmsg = ((res).ToString() + " from " + total.ToString() + " files\r\n\r\nFolder: " + ores.folder);
                                     ShowMessage(LogEventType.Warning, "Imported with errors ", logmsg, link);
                                 } else {
                                     logmsg = ((res).ToString() + " from " + total.ToString() + " files");
-                                    ShowMessage(LogEventType.Warning, "Succesfully Imported ", logmsg);
+                                    ShowMessage(LogEventType.Warning, "Imported with errors ", logmsg, link);
                                 }
                             }
                             else
@@ -169,11 +168,15 @@ namespace ElveZo
                 DatabaseController_New newDbc = new DatabaseController_New();
                 try
                 {
-                        // A failed open is only reported; the code still goes on to record the
-                        // chosen file as the current database.
+                        // A failed open is reported and the chosen file is not recorded as the
+                        // current database.
                         if (!newDbc.Open())
                         {
                             ShowMessage(LogEventType.Error, "Couldn't connect to database", openFileDialog1.FileName, "Wrong format or file locked");
+                            OpenResults failed = (OpenResults)e.Argument;
+                            failed.code = -1;
+                            e.Result = failed;
+                            return;
                         }
                         int idx = -1;
                         for (int nI = 0; nI < settings.MRUDatabases.Count; nI++)
@@ -393,6 +396,7 @@ namespace ElveZo
                     // user cancel, so files imported before the cancel are kept.
                     transaction.Commit();
                     transaction.Dispose();
+                    newDbc2.Close();
                     // Closes the shared dbc connection at the end of the import.
                     dbc.Close();
 
@@ -658,6 +662,7 @@ namespace ElveZo
                     // new dbc.
                     clsGetConnection.whichCon = "sqlite";
                     clsGetConnection.dbName = settings.strDatabase;
+                    dbc.Close();
                     dbc = new DatabaseController_New();
                     dbc.Open();
                     FillResults(false, 0);
@@ -669,9 +674,9 @@ namespace ElveZo
 
         public void SaveAsDatabase(string newDatabaseName)
         {
-            // File.Copy throws if the target exists; the save dialog's own overwrite prompt does
-            // not change this.
-            File.Copy(settings.strDatabase, newDatabaseName);
+            // File.Copy overwrites an existing target, which the save dialog has already asked
+            // the user to confirm.
+            File.Copy(settings.strDatabase, newDatabaseName, true);
             if (System.IO.File.Exists(newDatabaseName))
             {
                 try
@@ -693,6 +698,7 @@ namespace ElveZo
                     lblDBLocation.ToolTip = settings.strDatabase;
                     clsGetConnection.whichCon = "sqlite";
                     clsGetConnection.dbName = settings.strDatabase;
+                    dbc.Close();
                     dbc = new DatabaseController_New();
                     dbc.Open();
                     FillResults(false, 0);
