@@ -241,7 +241,7 @@ namespace ElveZo
             {
                 try
                 {
-                    rf = CreateRegionFile(ritem.sFullPath, settings.strTransferPath + "\\" + dstFilename, _SoundTimes[ritem.id].StartBytes, (_SoundTimes[ritem.id].StartBytes + _SoundTimes[ritem.id].LengthBytes));
+                    rf = CreateRegionFile(ritem.sFullPath, settings.strTransferPath + "\\" + dstFilename, _SoundTimes[SelectedItem.id].StartBytes, (_SoundTimes[SelectedItem.id].StartBytes + _SoundTimes[SelectedItem.id].LengthBytes));
                 }
                 catch (Exception ex)
                 {
@@ -339,11 +339,11 @@ namespace ElveZo
             string dstFilename = "";
             if (isZoomedFile)
             {
-                dstFilename = ritem.CreateRegionName(cmbFileNaming.SelectedIndex, _zoomStart, _zoomEnd, settings.strTransferPath.Length);
+                dstFilename = ritem.CreateRegionName(cmbFileNaming.SelectedIndex, _zoomStart, _zoomEnd, System.IO.Path.GetTempPath().Length);
             }
             else
             {
-                dstFilename = ritem.CreateName(cmbFileNaming.SelectedIndex, settings.strTransferPath.Length);
+                dstFilename = ritem.CreateName(cmbFileNaming.SelectedIndex, System.IO.Path.GetTempPath().Length);
             }
 
             // Remove any wildass characters from Filename:
@@ -903,10 +903,10 @@ namespace ElveZo
                     ritem.maxlength = 180;
                     break;
             }
-            // The dstFilename and trackimport computed here are not used for the result. Note that
-            // settings.strTransferPath.Length throws if no transfer path is set, before
-            // CopyFileToTransferPath can show its message.
-            string dstFilename = ritem.CreateName(cmbFileNaming.SelectedIndex, settings.strTransferPath.Length);
+            // The dstFilename and trackimport computed here are not used for the result. A missing
+            // transfer path counts as length zero here, so CopyFileToTransferPath can still show
+            // its message.
+            string dstFilename = ritem.CreateName(cmbFileNaming.SelectedIndex, (settings.strTransferPath ?? "").Length);
 
 
             string trackimport = "";
@@ -960,10 +960,10 @@ namespace ElveZo
             switch (cmbLanguage.SelectedIndex)
             {
                 case 0:
-                    trackimport = spotXferApp.sImportTrackEng;
+                    trackimport = spotXferApp.sImportPoolEng;
                     break;
                 case 1:
-                    trackimport = spotXferApp.sImportTrackDeutsch;
+                    trackimport = spotXferApp.sImportPoolDeutsch;
                     break;
             }
 
@@ -1078,7 +1078,7 @@ namespace ElveZo
 
                         editorwindow = ss.ToString();
 
-                        if (editorwindow.Contains(trackimport))
+                        if (!string.IsNullOrEmpty(trackimport) && editorwindow.Contains(trackimport))
                         {
 
                             System.Windows.Forms.SendKeys.SendWait(spotXferApp.sKeysXfer2);
@@ -1087,11 +1087,15 @@ namespace ElveZo
                             //Copy in file name:
 
                             string strCopyTemp = "";
-                            // The pasted path is rebuilt from the naming scheme rather than taken
-                            // from the returned filepath. It has to match the name
+                            // The pasted path is taken from the returned filepath, and only rebuilt
+                            // from the naming scheme when that is empty. It has to match the name
                             // GetFileForSpotXferToPool produced, or the dialog will point at a
                             // missing file.
-                            if ((_zoomed == false) && (mnuReferenceFile.IsChecked))
+                            if (filepath.Length > 0)
+                            {
+                                strCopyTemp = filepath;
+                            }
+                            else if ((_zoomed == false) && (mnuReferenceFile.IsChecked))
                             {
                                 strCopyTemp = ritem.sFullPath;
                             }
