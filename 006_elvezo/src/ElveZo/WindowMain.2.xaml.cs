@@ -686,6 +686,7 @@ namespace ElveZo
                     return;
                 }
 
+                sHeader = sHeader.Replace("[", "").Replace("]", "");
                 settings.resultColumns[sHeader].Visilibity = false;
                 string strHeader;
 
@@ -714,6 +715,7 @@ namespace ElveZo
 
             if (settings.resultColumns.ContainsKey(sHeader.Replace("[", "").Replace("]", "")))
             {
+                sHeader = sHeader.Replace("[", "").Replace("]", "");
                 settings.resultColumns[sHeader].Visilibity = true;
                 string strHeader;
 
