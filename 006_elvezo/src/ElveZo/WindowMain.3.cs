@@ -460,10 +460,13 @@ public partial class WindowMain : System.Windows.Window, System.Windows.Forms.IW
             int randomNumber = RandomNumber(0, count);
             dataGridResults.SelectedItem = dataGridResults.Items[randomNumber];
             dataGridResults.ScrollIntoView(dataGridResults.Items[randomNumber]);
+            dataGridResults.UpdateLayout();
             // The container can only be found for a realised row, which is why ScrollIntoView runs
             // first.
             Microsoft.Windows.Controls.DataGridRow row = (Microsoft.Windows.Controls.DataGridRow)dataGridResults.ItemContainerGenerator.ContainerFromItem(dataGridResults.Items[randomNumber]);
-            row.MoveFocus(new System.Windows.Input.TraversalRequest(System.Windows.Input.FocusNavigationDirection.Next));
+            if (row != null) {
+                row.MoveFocus(new System.Windows.Input.TraversalRequest(System.Windows.Input.FocusNavigationDirection.Next));
+            }
             dgdGlobalRowChanged(null);
         }
     }
@@ -779,9 +782,9 @@ public partial class WindowMain : System.Windows.Window, System.Windows.Forms.IW
         }
         catch {
         }
-        // This is computed from pos before the zoom offset is added back. While zoomed it is
-        // therefore relative to the zoom start.
-        double currentSeconds = Un4seen.Bass.Bass.BASS_ChannelBytes2Seconds(_SoundPlayer.Stream, pos);
+        // This is computed before pos gets the zoom offset back, so the offset is added here to
+        // measure from the file start.
+        double currentSeconds = Un4seen.Bass.Bass.BASS_ChannelBytes2Seconds(_SoundPlayer.Stream, _zoomed ? pos + _zoomStartBytes : pos);
         // responsible for stopping playback at the end marker, and skipping  
         // sections that are not between markers when "Continuous" is checked
         if (chkLoopPlayback.IsChecked != null && (bool)chkLoopPlayback.IsChecked) {
