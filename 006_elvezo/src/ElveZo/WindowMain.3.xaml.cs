@@ -28,7 +28,7 @@ namespace ElveZo
             // A temporary file made for the previous selection is deleted once another row is
             // chosen. It is kept when the same file is selected again, compared without regard to
             // case.
-            if (sFileWithoutRegionName.Length > 0 && File.Exists(sFileWithoutRegionName) && (rItem != null && sFileWithoutRegionName.ToLower().CompareTo(rItem.sFullPath.ToLower()) != 0))
+            if (sFileWithoutRegionName.Length > 0 && File.Exists(sFileWithoutRegionName) && (rItem == null || sFileWithoutRegionName.ToLower().CompareTo(rItem.sFullPath.ToLower()) != 0))
             {
                 //only file which was not selected... remove
                 try
@@ -578,7 +578,7 @@ namespace ElveZo
                 // that.
                 if (cmbBrowserFavs.Items.Count > 24)
                 {
-                    cmbBrowserFavs.Items.RemoveAt(23);
+                    cmbBrowserFavs.Items.RemoveAt(cmbBrowserFavs.Items.Count - 1);
                 }
             }
 
@@ -699,7 +699,8 @@ namespace ElveZo
         #region Copy an associated file to Transfer
         /// <summary>
         /// Copies every selected file to the transfer path, overwriting existing copies because
-        /// bCopyAlways is set before each copy. A failure is only written to debug output.
+        /// bCopyAlways is set before each copy. A failure, which CopyFileToTransferPath reports
+        /// itself, is written to debug output and not announced as copied.
         /// </summary>
         private void CopyFile()
         {
@@ -709,8 +710,11 @@ namespace ElveZo
             {
                 bCopyAlways = true;
                 e = CopyFileToTransferPath(r);
-                if (e.Length > 0)
-                    Debug.WriteLine("couldnt copy file:" + e);
+                if (e.Length == 0)
+                {
+                    Debug.WriteLine("couldnt copy file:" + r.sFullPath);
+                    continue;
+                }
                 numfiles++;
 
                 lblInfo.Content = "FILE COPIED!!";
