@@ -167,12 +167,12 @@ namespace ElveZo
             _SoundPlayer.Stop();
 
             int nDevice = 0;
-            // BASS_Init returns true on success, so the error code is only inspected after a
-            // successful call. Any code other than BASS_OK is reported as -4.
-            if (Bass.BASS_Init(nDevice, 44100, BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero))
+            // BASS_Init returns false on failure. A device that is already initialised is not an
+            // error; any other code is reported as -4.
+            if (!Bass.BASS_Init(nDevice, 44100, BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero))
             {
                 BASSError ErrCode = Bass.BASS_ErrorGetCode();
-                if (ErrCode != BASSError.BASS_OK)
+                if (ErrCode != BASSError.BASS_OK && ErrCode != BASSError.BASS_ERROR_ALREADY)
                 {
                     dbc.Close();
                     allFiles.Clear();
@@ -477,6 +477,7 @@ namespace ElveZo
 
                     // Update DB (add records)
                     nParseTags = DBAddFile(fileName, fs.tags, parms, strErrors, tr);
+                    if (nParseTags <= 0) { return false; }
                 }
                 finally
                 {
@@ -761,9 +762,9 @@ namespace ElveZo
                 wmd.ShowDialog();
                 if (wmd.isCancel)
                 {
-                    // On cancel, the previous selection is restored from RemovedItems.
-                    cmbDBHotSwapItem selectedItem = (cmbDBHotSwapItem)e.RemovedItems[0];
-                    cbo.SelectedItem = selectedItem; return;
+                    // On cancel, the previous selection, if any, is restored from RemovedItems.
+                    cmbDBHotSwapItem selectedItem = e.RemovedItems.Count > 0 ? (cmbDBHotSwapItem)e.RemovedItems[0] : null;
+                    if (selectedItem != null) { cbo.SelectedItem = selectedItem; } return;
                 }
                 else
                 {
@@ -775,11 +776,10 @@ namespace ElveZo
                     lblDBHotSwap.ToolTip = settings.strDatabase;
                     lblDBLocation.Content = Utils.TruncatePath(settings.strDatabase, 40);
                     lblDBLocation.ToolTip = settings.strDatabase;
-                    // The connection ends up pointing at item.Path, and strDatabase is overwritten
-                    // with it after the dialog's name was shown in the labels.
+                    // The connection and strDatabase point at the database chosen in the dialog.
                     clsGetConnection.whichCon = "sqlite";
-                    clsGetConnection.dbName = item.Path;
-                    settings.strDatabase = item.Path;
+                    clsGetConnection.dbName = wmd.nameDatabase;
+                    settings.strDatabase = wmd.nameDatabase;
                 }
             }
             else
