@@ -471,13 +471,13 @@ namespace ElveZo
 				if (mnuWaveformCaching.IsChecked)
 				{
 					// The cache is written only for these extensions or for files over 10,000,000
-					// bytes. CompareTo is case-sensitive, so ".MP3" does not match.
+					// bytes. The extension is lower-cased first, so ".MP3" also matches.
 					string[] audioExtensionList = new string[] {".mp3", ".ogg", ".wma", ".wmv", ".m4a", ".mp4", ".aac", ".flac" };
 					SelectedRow ritem = GetFileInfo();
 					FileInfo fiOrigFile = new FileInfo(ritem.sFullPath);
 					bool allowCache = false;
 
-					string x = fiOrigFile.Extension;
+					string x = fiOrigFile.Extension.ToLowerInvariant();
 
 					foreach (string m in audioExtensionList)
 					{
@@ -505,6 +505,7 @@ namespace ElveZo
 				// transparent background.
 				MemoryStream ms = new MemoryStream();
 				img.Save(ms, ImageFormat.Png);
+				img.Dispose();
 				PngBitmapDecoder bmd = new PngBitmapDecoder(ms, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
 				return bmd.Frames[0];
 			}
