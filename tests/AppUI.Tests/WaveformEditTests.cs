@@ -81,15 +81,15 @@ namespace AppUI.Tests
             return sound;
         }
 
-        // A drag across the waveform from a quarter to the half of its width, Shift held or not.
-        private static void Drag(RawInputModifiers keys)
+        // A drag across the waveform from a quarter to the half of its width (or between the given parts of it), Shift held or not.
+        private static void Drag(RawInputModifiers keys, double from = 0.25, double to = 0.5)
         {
             var grd = elvezo.Views.Tools.WaveformView.Instance.FindControl<Control>("grdWaveform");
             var origin = grd.TranslatePoint(new Point(0, 0), _waveWindow).Value;
             double w = WaveformViewModel.Instance.GetGrdWaveformWidth(), y = origin.Y + grd.Bounds.Height / 2;
-            _waveWindow.MouseDown(new Point(origin.X + w / 4, y), MouseButton.Left, keys);
-            _waveWindow.MouseMove(new Point(origin.X + w / 2, y), keys | RawInputModifiers.LeftMouseButton);
-            _waveWindow.MouseUp(new Point(origin.X + w / 2, y), MouseButton.Left, keys);
+            _waveWindow.MouseDown(new Point(origin.X + w * from, y), MouseButton.Left, keys);
+            _waveWindow.MouseMove(new Point(origin.X + w * to, y), keys | RawInputModifiers.LeftMouseButton);
+            _waveWindow.MouseUp(new Point(origin.X + w * to, y), MouseButton.Left, keys);
             Dispatcher.UIThread.RunJobs();
         }
 
@@ -142,6 +142,38 @@ namespace AppUI.Tests
                 // The app keeps the trimmed copy in the temp folder while the edit is open.
                 if (File.Exists(mw.sFileWithoutRegionName))
                     File.Delete(mw.sFileWithoutRegionName);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [AvaloniaFact]
+        public void A_zoom_after_an_unzoom_zooms_on_inside_the_view_it_shows()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var mw = MainWindowViewModel.Instance;
+            var wave = WaveformViewModel.Instance;
+            try
+            {
+                Load(dir, "zoom.wav", Ramp(Rate * 2)).sync_point = 0;   // as its catalogue row has it
+
+                // Zoom twice, back one level, then zoom into the other half of the first zoom.
+                Drag(RawInputModifiers.None);
+                Drag(RawInputModifiers.None);
+                mw.UnZoomWaveOneLevelCommand.Execute(null);
+                Drag(RawInputModifiers.None, 0.5, 0.75);
+                var (start, end) = (wave._zoomStart, wave._zoomEnd);
+
+                // A further drag zooms inside that view, and one level back shows it again.
+                Drag(RawInputModifiers.None);
+                Assert.InRange(wave._zoomStart, start, end);
+                Assert.InRange(wave._zoomEnd, start, end);
+                mw.UnZoomWaveOneLevelCommand.Execute(null);
+                Assert.Equal((start, end), (wave._zoomStart, wave._zoomEnd));
+            }
+            finally
+            {
+                Settle();
                 Directory.Delete(dir, true);
             }
         }

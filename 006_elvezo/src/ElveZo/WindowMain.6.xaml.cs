@@ -187,6 +187,9 @@ namespace ElveZo {
         /// and zoomLevel is 4.
         /// </summary>
         private void AddToZoomList() {
+            if (this.zoomList.Count > this.zoomLevel + 2) {
+                this.zoomList.RemoveRange(this.zoomLevel + 2, this.zoomList.Count - (this.zoomLevel + 2));
+            }
             this.zoomList.Add(this._zoomStart);
             this.zoomList.Add(this._zoomEnd);
             if (this.zoomList.Count > 2) {
@@ -431,6 +434,7 @@ namespace ElveZo {
     public void FillDetails(string fileName) {
         // ClearDetails leaves a single blank row. The rows found by the worker are added after it.
         ClearDetails();
+        if (FillDetailsWorker != null && FillDetailsWorker.IsBusy) { FillDetailsWorker.CancelAsync(); }
         FillDetailsWorker = new System.ComponentModel.BackgroundWorker();
         FillDetailsWorker.WorkerSupportsCancellation = true;
         FillDetailsWorker.WorkerReportsProgress = false;
@@ -446,6 +450,7 @@ namespace ElveZo {
     /// </summary>
     public void FillDetailsWorker_FillDetailsCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e) {
         try {
+            if (sender != FillDetailsWorker) { return; }
             if (e.Error != null) {
                 ShowMessage(LogEventType.Error,  "Error Filling Details Panel", e.Error.ToString());
                 return;

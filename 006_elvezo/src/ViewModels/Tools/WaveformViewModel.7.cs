@@ -32,6 +32,9 @@ namespace elvezo.ViewModels.Tools
         /// </summary>
         public void AddToZoomList()
         {
+            // Pairs above the current one, left by an unzoom, are dropped so the new pair lands at zoomLevel + 2.
+            if (zoomList.Count > zoomLevel + 2)
+                zoomList.RemoveRange(zoomLevel + 2, zoomList.Count - (zoomLevel + 2));
             zoomList.Add(_zoomStart);
             zoomList.Add(_zoomEnd);
             if (zoomList.Count > 2)
