@@ -84,7 +84,7 @@ namespace ElveZo
 			}
 			catch (Exception ex)
 			{
-				Utils.LogWrite(LogEventType.Error, string.Format("FillDetailsWorker_FillDetails: {0}", strDetailFullpath, ex.Message));
+				Utils.LogWrite(LogEventType.Error, string.Format("FillDetailsWorker_FillDetails: {0} {1}", strDetailFullpath, ex.Message));
 			}
 			finally
 			{
@@ -695,10 +695,10 @@ namespace ElveZo
 			Point mousePos = e.GetPosition(null);
 			Vector diff = startDragPoint - mousePos;
 
-			// Both axes must pass the system drag threshold, so a purely horizontal or purely
-			// vertical move does not start a drag.
+			// A move past the system drag threshold on either axis starts a drag, so a purely
+			// horizontal or purely vertical move also starts one.
 			if (e.LeftButton == MouseButtonState.Pressed &&
-					(Math.Abs(diff.X) > SystemParameters.MinimumHorizontalDragDistance &&
+					(Math.Abs(diff.X) > SystemParameters.MinimumHorizontalDragDistance ||
 					Math.Abs(diff.Y) > SystemParameters.MinimumVerticalDragDistance))
 			{
 				// Playback is stopped before the drag starts, which holds for both checks that
