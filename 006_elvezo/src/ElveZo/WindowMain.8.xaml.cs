@@ -178,6 +178,8 @@ namespace ElveZo
             // each end is rounded to 2 decimals. length is worked out before the rounding.
             double startLine = Bass.BASS_ChannelBytes2Seconds(handle, _zoomStartBytes);
             double endLine = Bass.BASS_ChannelBytes2Seconds(handle, _zoomEndBytes);
+            if (handle != 0)
+                Bass.BASS_StreamFree(handle);
             double length = endLine - startLine;
             string toNuendo;
             string result = "";
@@ -246,6 +248,8 @@ namespace ElveZo
                     {
                         int hs = Bass.BASS_StreamCreateFile(file, 0L, 0L, BASSFlag.BASS_UNICODE);
                         double l = Bass.BASS_ChannelBytes2Seconds(hs, Bass.BASS_ChannelGetLength(hs));
+                        if (hs != 0)
+                            Bass.BASS_StreamFree(hs);
                         toNuendo = "insert file\t" + file + "\t" + description + "\t" + "0" + "\t" + "0" + "\t" + "0" + "\t" + l;
                         result = CallNuendo(toNuendo);
                     }
@@ -259,6 +263,8 @@ namespace ElveZo
                 {
                     int hs = Bass.BASS_StreamCreateFile(file, 0L, 0L, BASSFlag.BASS_UNICODE);
                     double l = Bass.BASS_ChannelBytes2Seconds(hs, Bass.BASS_ChannelGetLength(hs));
+                    if (hs != 0)
+                        Bass.BASS_StreamFree(hs);
                     // The two position fields are track index and timeline start. With in-line
                     // spotting, files follow each other on one track. Otherwise each file goes on
                     // the next track at 0.
@@ -780,7 +786,7 @@ namespace ElveZo
             }
             try
             {
-                handle = Bass.BASS_StreamCreateFile(sourceFile, 0L, 0L, BASSFlag.BASS_UNICODE);
+                handle = Bass.BASS_StreamCreateFile(sourceFile, 0L, 0L, BASSFlag.BASS_UNICODE | BASSFlag.BASS_STREAM_DECODE);
                 if (handle == 0)
                 {
                     ShowError("WriteFileWithoutRegionBass", string.Format("Couldn't open BASS stream {0} (error = {1})", Path.GetFileName(sourceFile), Bass.BASS_ErrorGetCode()));
