@@ -87,7 +87,7 @@ namespace ElveZo
                 {
                     // Matches by substring, so a session name contained in another line's name
                     // also matches. The last matching line in the file wins.
-                    if (line.Contains(strSessionOrProjectName))
+                    if (strSessionOrProjectName.Length > 0 && line.Contains(strSessionOrProjectName))
                     {
 
                         // Everything after the last tab is taken as the path. A line without a tab
@@ -755,7 +755,7 @@ namespace ElveZo
                 }
 
                 point.X = (double)n;
-                position = Bass.BASS_StreamGetFilePosition(stream, BASSStreamFilePosition.BASS_FILEPOS_END);
+                position = Bass.BASS_ChannelGetLength(stream);
 
                 // If every block back to the leading offset is quiet, Y keeps the leading-silence
                 // value of n. X then equals Y, and SkipSilence does nothing.
