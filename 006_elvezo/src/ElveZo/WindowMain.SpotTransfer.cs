@@ -152,9 +152,9 @@ namespace ElveZo
                                     // A path starting with two backslashes is a network share.
                                     // Such files are copied to the pool even in reference mode,
                                     // and only local files are referenced in place.
-                                    if (!rowFileSelected.sFullPath.StartsWith("\\\\"))
+                                    if (!selName.sFullPath.StartsWith("\\\\"))
                                     {
-                                        spotPTItem.Name = rowFileSelected.sFullPath;
+                                        spotPTItem.Name = selName.sFullPath;
                                     }
                                     else
                                     {
@@ -198,9 +198,9 @@ namespace ElveZo
                                 {
                                     if (mnuReferenceFile.IsChecked)
                                     {
-                                        if (!rowFileSelected.sFullPath.StartsWith("\\\\"))
+                                        if (!selName.sFullPath.StartsWith("\\\\"))
                                         {
-                                            spotPTItem.Name = rowFileSelected.sFullPath;
+                                            spotPTItem.Name = selName.sFullPath;
                                         }
                                         else
                                         {
@@ -248,7 +248,7 @@ namespace ElveZo
                                 bool bSpotRegion = false;
                                 // This row may have no entry in _SoundTimes, because the
                                 // ContainsKey check above runs only when markers are enabled.
-                                if (_SoundTimes[selName.id].isActive && !mnuDisablePlaybackMarkers.IsChecked)
+                                if (!mnuDisablePlaybackMarkers.IsChecked && _SoundTimes[selName.id].isActive)
                                     bSpotRegion = true;
 
                                 if (!bSpotRegion)
@@ -383,7 +383,7 @@ namespace ElveZo
                     spotPyramixItem.Name = "";
                     // Pyramix repeats the Pro Tools 10 rules, with two differences: an active
                     // marker counts as a region even with zero start and length, and reference
-                    // mode uses the focused file's path without a network-share check.
+                    // mode uses each row's own path without a network-share check.
                     if (!(_zoomed && rowFileSelectedPyramix.sFullPath.CompareTo(selName.sFullPath) == 0))
                     {
                         bool bSpotRegion = false;
@@ -400,9 +400,9 @@ namespace ElveZo
                         {
                             if (mnuReferenceFile.IsChecked)
                             {
-                                // Every unzoomed item in reference mode gets the focused file's
-                                // path, not the path of its own row.
-                                spotPyramixItem.Name = rowFileSelectedPyramix.sFullPath;
+                                // Every unzoomed item in reference mode gets the path of its
+                                // own row.
+                                spotPyramixItem.Name = selName.sFullPath;
                             }
                         }
                         else
@@ -426,7 +426,7 @@ namespace ElveZo
                             {
                                 if (mnuReferenceFile.IsChecked)
                                 {
-                                    spotPyramixItem.Name = rowFileSelectedPyramix.sFullPath;
+                                    spotPyramixItem.Name = selName.sFullPath;
                                 }
                             }
                         }
