@@ -707,7 +707,7 @@ namespace ElveZo
                         iDefaultItem = i;
 
                     // HDD and Network
-                    if ((di.DriveType & DriveType.NoRootDirectory) != DriveType.NoRootDirectory)
+                    if (di.DriveType != DriveType.NoRootDirectory)
                         if (di.DriveType == DriveType.Fixed || di.DriveType == DriveType.Network)
                         {
                             if (di.Name.CompareTo(settings.sCacheDrive) == 0)
