@@ -479,7 +479,7 @@ namespace ElveZo
                         volumes.RemoveAt( index );
                     }
                 }
-                else // It is an arrival. 
+                else if ( index == -1 ) // It is an arrival of a drive not yet listed.
                 {
                     DriveInfo[] systemDrives = DriveInfo.GetDrives();
                     DriveType driveType = DriveType.Unknown;
