@@ -92,6 +92,8 @@ namespace ElveZo
                     }
                     catch (Exception ex)
                     {
+                        if (dbc != null && File.Exists(settings.strDatabase))
+                            dbc.Open();
                         ShowError("DeleteDatabase", ex.Message);
                     }
                 }
@@ -112,14 +114,18 @@ namespace ElveZo
             {
                 if (ShowQuestion("Do you want to delete all records in current database ?", "") == 6)
                 {
-                    // The connection is closed only on the "yes" path.
+                    // The connection is closed on every path once privileges have been checked.
                     dbc.deleteAllRecords();
                     dbc.Close();
                     FillResults(false, 0);
                     lblInfo.Content = "RECORDS CLEARED!!";
                     InfoAnimation_BeginStoryboard.Storyboard.Begin();
                 }
+                else
+                    dbc.Close();
             }
+            else
+                dbc.Close();
         }
 
 
