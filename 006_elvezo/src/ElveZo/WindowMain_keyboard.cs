@@ -47,20 +47,18 @@ namespace ElveZo
                         int workingLeft = workingRect.Location.X;
                         int workingTop = workingRect.Location.Y;
 
-                        // Full primary-screen width is the marker for the docked state. Comparing
-                        // against the primary screen means a window docked on a wider or narrower
-                        // secondary monitor never matches, and F1 docks it again.
-                        if (this.self.Width == Screen.PrimaryScreen.Bounds.Width)
+                        // Full working-area width of the current monitor is the marker for the
+                        // docked state.
+                        if (this.self.Width == workingWidth)
                         {
                             // Setting Width and Height to 0 lets the window's minimum-size
                             // constraints pick the undocked size. Left and Top use ActualWidth and
                             // ActualHeight, which still hold the pre-change size at this point.
                             this.self.Width = 0;
                             self.Left = workingLeft + (workingWidth - self.ActualWidth) / 2;
-                            // The vertical centre ignores workingTop, so on a monitor whose
-                            // working area does not start at y=0 the window is centred relative to
-                            // zero.
-                            self.Top = (workingHeight - self.ActualHeight) / 2;
+                            // The vertical centre is offset by workingTop so the window stays on
+                            // the same monitor.
+                            self.Top = workingTop + (workingHeight - self.ActualHeight) / 2;
                             self.Height = 0;
                         }
                         else
@@ -68,10 +66,8 @@ namespace ElveZo
                             this.self.Left = workingLeft;
                             this.self.Height = workingHeight / 2;
                             // ActualHeight has not yet been updated to the new Height here, so Top
-                            // is computed from the previous height. For example, a 1040-pixel-high
-                            // area with a current height of 300 gives Top 740, although the new
-                            // Height is 520.
-                            this.self.Top = workingHeight - this.self.ActualHeight;
+                            // is computed from the new Height instead.
+                            this.self.Top = workingTop + workingHeight - this.self.Height;
                             this.self.Width = workingWidth;
                         }
 
@@ -278,9 +274,12 @@ namespace ElveZo
                             {
 
                                 // ContainerFromIndex returns null for rows that have no generated
-                                // container, such as virtualized rows that are off screen. The "tb
-                                // != null" test skips those rows.
+                                // container, such as virtualized rows that are off screen. Those
+                                // rows are skipped.
                                 DataGridRow dgr = (DataGridRow)dgdBrowser.ItemContainerGenerator.ContainerFromIndex(i);
+
+                                if (dgr == null)
+                                    continue;
 
                                 TextBlock tb = dgdBrowser.Columns[0].GetCellContent(dgr) as TextBlock;
 
@@ -310,7 +309,7 @@ namespace ElveZo
                     // nothing below uses samplerate. SetPitch fetches its own copy.
                     SelectedRow sr = GetFileInfo();
 
-                    long samplerate = sr.samplerate;
+                    long samplerate = sr != null ? sr.samplerate : 0;
 
                     switch (e.Key)
                     {
@@ -1111,6 +1110,13 @@ namespace ElveZo
                 // ask for confirmation on non-WAVE files.
                 if (_SoundPlayer._IsSplitStereo == false)
                 {
+
+                    if ((sFileWithoutRegionName.Length) > 0)
+                    {
+                        ShowMessageBox(true, "File must be saved before a 2nd edit can be made.\r\nUse (Ctrl+S) to Save or select another file to Cancel", false);
+                        e.Handled = true;
+                        return;
+                    }
 
                     sFileWithoutRegionName = CreateFileFromRegion(row, _rangeStart, _rangeEnd);
 
