@@ -72,9 +72,9 @@ namespace ElveZo
                 msg = "Delete operation succesfully completed";
                 Utils.LogWrite(LogEventType.Information, msg);
                 Results = ElveZoResults.OK;
+                msg = "Succesfully splitted " + rfiles.ToString() + " files";
+                Utils.LogWrite(LogEventType.Information, msg);
             }
-            msg = "Succesfully splitted " + (rfiles + 1).ToString() + " files";
-            Utils.LogWrite(LogEventType.Information, msg);
 
             Close();
         }
