@@ -84,6 +84,12 @@ namespace ElveZo
                 Utils.LogWrite(LogEventType.Warning, msg);
                 Results = ElveZoResults.CANCEL;
             }
+            else if (e.Result is bool && !(bool)e.Result)
+            {
+                msg = "Couldn't open current database";
+                Utils.LogWrite(LogEventType.Error, msg);
+                Results = ElveZoResults.ERROR;
+            }
             else
             {
                 if (type == "rm_playback")
@@ -137,7 +143,7 @@ namespace ElveZo
             if (!WindowMain.self.dbc.Open())
 	        {
 		        WindowMain.ShowError(title, "Couldn't open current database");
-		        return true;
+		        return false;
 	        }
 
             // This is the only point where a cancel request is honoured.
@@ -163,7 +169,7 @@ namespace ElveZo
             if (!WindowMain.self.dbc.Open())
 	        {
 		        WindowMain.ShowError(title, "Couldn't open current Database");
-		        return true;
+		        return false;
 	        }
 
             if (worker.CancellationPending)
