@@ -15,8 +15,8 @@ namespace ElveZo
             InitializeComponent();
             main = mainLocal;
             FileInfo fi = new FileInfo(WindowMain.settings.strDatabase);
-            // Replace removes every ".db" in the name, not only the extension.
-            this.txtboxRename.Text = fi.Name.Replace(".db", "");
+            // Only a trailing ".db" extension is removed from the name.
+            this.txtboxRename.Text = fi.Name.EndsWith(".db", StringComparison.Ordinal) ? fi.Name.Substring(0, fi.Name.Length - 3) : fi.Name;
         }
 
         private void btnCancel_Click(object sender, RoutedEventArgs e)
