@@ -327,7 +327,7 @@ namespace ElveZo
 
                 // Only the first group containing the word is used, even when the word appears in
                 // several.
-                if (ParentList.Count() > 0 && !settings.disabledIDs.Contains(ParentList[0].ToString()))
+                if (ParentList.Count() > 0 && !("," + settings.disabledIDs).Contains("," + ParentList[0].ToString() + ","))
                 {
                     var Descendants = from p in xdoc.Descendants("WL")
                                       where p.Attribute("id").Value == ParentList[0].ToString()

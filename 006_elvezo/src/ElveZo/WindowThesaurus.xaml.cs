@@ -239,9 +239,9 @@ namespace ElveZo {
 					foreach (var word in distinctWords) {
 						String id = Convert.ToString(dataSETThesaurus.Tables["WL"].Select("WL_ID='" + word.u.ToString() + "'")[0]["id"]);
 						bool valChk = true;
-						// disabledIDs is a comma-terminated list searched by substring, so id 1
-						// also matches when 12 is disabled.
-						if (disabledIDs.Contains(id)) {
+						// disabledIDs is a comma-terminated list; each id is matched whole
+						// between commas.
+						if (("," + disabledIDs).Contains("," + id + ",")) {
 							valChk = false;
 						}
 
@@ -419,7 +419,7 @@ namespace ElveZo {
             if (sourceCheckBox != null) {
                 DataRowView drv = (DataRowView)sourceCheckBox.DataContext;
                 if (sourceCheckBox.IsChecked == true) {
-                    x = x.Replace(Convert.ToString(drv[1]) + ",", "");
+                    x = ("," + x).Replace("," + Convert.ToString(drv[1]) + ",", ",").Substring(1);
                 } else {
                     x = x + Convert.ToString(drv[1]) + ",";
                 }
