@@ -234,9 +234,10 @@ namespace ElveZo
 				WindowMain.settings.VSTBlackList.Add(pluginScan);
 				VSTBlackList.Add(pluginScan,pluginScan);
 
+				string plugin=pluginScan;
 				this.Dispatcher.BeginInvoke((Action)(() =>   
 				{
-					bradavanBoxVSTBlackList.Items.Add(pluginScan);
+					bradavanBoxVSTBlackList.Items.Add(plugin);
 				}), null);
 			}
 		}
@@ -483,6 +484,8 @@ namespace ElveZo
 														AddPluginToWhitelist(subPlugInfo[0],path,subPlugID);
 														Un4seen.Bass.AddOn.Vst.BassVst.BASS_VST_ChannelRemoveDSP(0, StreamVST);
 													}
+													else
+														Un4seen.Bass.AddOn.Vst.BassVst.BASS_VST_ChannelRemoveDSP(0, StreamVST);
 												}
 											}
 										}
@@ -578,6 +581,7 @@ namespace ElveZo
 			{				
 				lblMarker.Content="No Paths in the List";
 				lblMarker.Visibility=Visibility.Visible;
+				WindowMain.self.bScanned=false;
 				btnScan.IsEnabled=true;
 				btnScan.Opacity=1;
 				return;
