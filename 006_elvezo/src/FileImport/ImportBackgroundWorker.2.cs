@@ -218,8 +218,10 @@ public class ImportBackgroundWorker : BackgroundWorker
                     Utils.LogWrite(LogEventType.Information,"Importing Cancelled>>>>>>");
                 }
             }
-            catch 
+            catch (Exception ex)
             {
+                Utils.LogWrite(LogEventType.Error, "Importing Failed: " + ex.Message);
+                Utils.ShowInfoMessage(LogEventType.Error, "Importing Failed:", ex.Message, 0, false, true);
             }
         }
 
@@ -982,9 +984,8 @@ public class ImportBackgroundWorker : BackgroundWorker
 
                 var extension = Path.GetExtension(fileName);
                 var strFoldePath = Path.GetDirectoryName(fileName);
-                // Category and directory take the last "/" segment, so on Windows, where the
-                // separator is "\", they hold the whole folder path.
-                var tags_folder = strFoldePath.Split('/');
+                // Category and directory take the last segment of the folder path.
+                var tags_folder = strFoldePath.Split(Path.DirectorySeparatorChar);
 
                 var dateTime = File.GetLastWriteTime(fileName);
                 string strHost =
@@ -1246,7 +1247,7 @@ public class ImportBackgroundWorker : BackgroundWorker
 
                 var extension = Path.GetExtension(fileName);
                 var strFoldePath = Path.GetDirectoryName(fileName);
-                var tags_folder = strFoldePath.Split('/');
+                var tags_folder = strFoldePath.Split(Path.DirectorySeparatorChar);
 
                 var dateTime = File.GetLastWriteTime(fileName);
                 string strHost =
@@ -1299,7 +1300,7 @@ public class ImportBackgroundWorker : BackgroundWorker
                         // The first stored import item whose path appears in this folder picks the
                         // hostname. When nothing matches, the "/Volumes/" prefix is stripped and
                         // the first path segment is used as the host.
-                        string? strSmbPre = SMBFolder2Hostnames.Keys.Where(x => strFoldePath.Contains(x)).FirstOrDefault();
+                        string? strSmbPre = SMBFolder2Hostnames.Keys.Where(x => strFoldePath.Contains(x) && SMBFolder2Hostnames[x] != null).FirstOrDefault();
                         if (strSmbPre != null)
                         {
                             strMountFolder = "\\\\"+strFoldePath.Replace("/Volumes",  SMBFolder2Hostnames[strSmbPre]).Replace("/", "\\");
@@ -1718,9 +1719,9 @@ public class ImportBackgroundWorker : BackgroundWorker
                         for (int v = 0; v < tags.Count; v++)
                         {
 
-                            // This multi-region AIFF loop matches "WAV.AXML" tags, while the
-                            // single-region branch above matches "AIF.AXML".
-                            if (tags[v].Chunk.CompareTo("WAV.AXML") == 0)
+                            // Like the single-region branch above, this multi-region AIFF loop
+                            // matches "AIF.AXML" tags.
+                            if (tags[v].Chunk.CompareTo("AIF.AXML") == 0)
                             {
                                 if (tags[v].Name.CompareTo("Description") == 0)
                                 {

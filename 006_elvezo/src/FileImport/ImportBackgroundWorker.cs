@@ -1325,9 +1325,8 @@ namespace elvezo.FileImport
             }
 
             string strFoldePath = Path.GetDirectoryName(fileName);
-            // category and directory take the last '/'-separated part of the folder. A Windows
-            // path contains no '/', so there the whole folder path is used.
-            var token = strFoldePath.Split('/');
+            // category and directory take the last part of the folder path.
+            var token = strFoldePath.Split(Path.DirectorySeparatorChar);
             DateTime datetime = File.GetLastWriteTime(fileName);
 
             string networkPath = Helper.Utils.GetNetworkPath(fileName);
@@ -1592,7 +1591,7 @@ namespace elvezo.FileImport
 
             string fileExt = Path.GetExtension(fileName);
             string strFoldePath = Path.GetDirectoryName(fileName);
-            var token = strFoldePath.Split('/');
+            var token = strFoldePath.Split(Path.DirectorySeparatorChar);
             DateTime datetime = File.GetLastWriteTime(fileName);
 
             string networkPath = Helper.Utils.GetNetworkPath(fileName);
