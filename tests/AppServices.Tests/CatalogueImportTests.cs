@@ -89,4 +89,15 @@ public class CatalogueImportTests : IDisposable
         Assert.Equal(("WAVE", 1L, 44100L, 16L), (rain.type, rain.channels, rain.sample_rate, rain.bit_depth));
         Assert.Equal(0.5, rain.length.Value, 3);
     }
+
+    [Fact]
+    public void A_damaged_file_scanned_with_drive_ids_gives_no_record()
+    {
+        string library = Path.Combine(_cat.Folder, "Library");
+        Directory.CreateDirectory(library);
+        string damaged = Path.Combine(library, "Wind.caf");
+        File.WriteAllText(damaged, "not audio");
+
+        Assert.Null(ImportBackgroundWorker.ScanAudioFile(damaged, new StringCollection(), true, new() { library }));
+    }
 }

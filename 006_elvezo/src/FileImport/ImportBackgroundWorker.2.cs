@@ -494,10 +494,10 @@ public class ImportBackgroundWorker : BackgroundWorker
                 int iDevice = 0;
                 // BASS is started on device 0, which is the no-sound device, at 44100 Hz. This is
                 // enough for decode-only streams that are opened only to read length and format.
-                if (Bass.BASS_Init(iDevice ,44100,BASSInit.BASS_DEVICE_DEFAULT,IntPtr.Zero))
+                if (!Bass.BASS_Init(iDevice ,44100,BASSInit.BASS_DEVICE_DEFAULT,IntPtr.Zero))
                 {
                     BASSError be = Bass.BASS_ErrorGetCode();    
-                    if(be != BASSError.BASS_OK) 
+                    if(be != BASSError.BASS_ERROR_ALREADY) 
                         return;
                 }
 
@@ -685,8 +685,9 @@ public class ImportBackgroundWorker : BackgroundWorker
                         if (folders.Count > 0)
                         {
                             Utils.DeepLogWrite("Importing: Updating Import...");
-                            _importOption.ImportItem.Model.FolderPath += "$$$" + String.Join("$$$",
-                                folders.Select(x => EncodePath(x)).Distinct());
+                            _importOption.ImportItem.Model.FolderPath = String.Join("$$$",
+                                (_importOption.ImportItem.Model.FolderPath ?? "").Split("$$$", StringSplitOptions.RemoveEmptyEntries)
+                                .Concat(folders.Select(x => EncodePath(x))).Distinct());
                             dbProvider.OnUpdateImport(_importOption.ImportItem.Model).Wait();
                             Utils.DeepLogWrite("Importing: Updated an Import!");
                         }

@@ -764,7 +764,7 @@ namespace elvezo.FileImport
             try
             {
                 //Initialize the Bass sound system
-                if (Bass.BASS_Init(0, 44100, BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero) && Bass.BASS_ErrorGetCode() != BASSError.BASS_OK)
+                if (!Bass.BASS_Init(0, 44100, BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero) && Bass.BASS_ErrorGetCode() != BASSError.BASS_ERROR_ALREADY)
                 {
                     return;
                 }
@@ -993,9 +993,10 @@ namespace elvezo.FileImport
                         {
                             Helper.Utils.DeepLogWrite($"Importing: Updating Import...");
                             var folderPath = _importOption.ImportItem.Model.FolderPath;
-                            // Distinct applies only to the folders added now, so a folder already
-                            // in FolderPath is appended again.
-                            folderPath += "$$$" + String.Join("$$$", importFolders.Select(x => EncodePath(x))
+                            // Distinct applies to the stored and the new folders together, so a
+                            // folder already in FolderPath is not appended again.
+                            folderPath = String.Join("$$$", (folderPath ?? "").Split("$$$", StringSplitOptions.RemoveEmptyEntries)
+                                                        .Concat(importFolders.Select(x => EncodePath(x)))
                                                         .Distinct().ToArray());
                             _importOption.ImportItem.Model.FolderPath = folderPath;
                             provider.OnUpdateImport(_importOption.ImportItem.Model).Wait();
@@ -1236,7 +1237,7 @@ namespace elvezo.FileImport
 
                 // Example: "D:\SFX\Rain" becomes "<-" + serial + ">::\SFX\Rain", the same form
                 // that EncodePath produces for import folders.
-                if (isUseDriveId)
+                if (isUseDriveId && svm != null)
                 {
                     var drive = Path.GetPathRoot(svm.folder);
                     var str_id = Helper.Utils.GetVolumeSerialNumber(drive);
@@ -1648,7 +1649,7 @@ namespace elvezo.FileImport
                     // The first import item whose path occurs in the folder supplies the host that
                     // FindNasServerForPath found for it at the start of the run.
                     var matchedKey = SMBFolder2Hostnames.Keys.FirstOrDefault(x => strFoldePath.Contains(x));
-                    if (matchedKey != null)
+                    if (matchedKey != null && SMBFolder2Hostnames[matchedKey] != null)
                     {
                         display_path = @"\\" + strFoldePath.Replace("/Volumes", SMBFolder2Hostnames[matchedKey]).Replace("/", @"\");
                     }

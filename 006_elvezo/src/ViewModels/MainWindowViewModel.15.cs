@@ -296,8 +296,8 @@ namespace elvezo.ViewModels
 				elvezo.Helper.Utils.DeepLogWrite("WriteFileFromRegionBass: Failed to create stream for conversion, using original values");
 			}
 			var inf = new BASS_CHANNELINFO();
-			if (Bass.BASS_Init(0, GetTransferSampleRate(sampleRate), BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero)
-				&& Bass.BASS_ErrorGetCode() != BASSError.BASS_OK)
+			if (!Bass.BASS_Init(0, GetTransferSampleRate(sampleRate), BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero)
+				&& Bass.BASS_ErrorGetCode() != BASSError.BASS_ERROR_ALREADY)
 			{
 				Utils.ShowMessage(LogEventType.Error, "WriteFileFromRegionBass",
 					string.Format("Couldn't init BASS (error = {0})", Bass.BASS_ErrorGetCode()));
@@ -446,8 +446,8 @@ namespace elvezo.ViewModels
 			double fromSample = 0;
 			double endSample = 0;
 			var inf = new BASS_CHANNELINFO();
-			if (Bass.BASS_Init(0, GetTransferSampleRate(sampleRate), BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero)
-				&& Bass.BASS_ErrorGetCode() != BASSError.BASS_OK)
+			if (!Bass.BASS_Init(0, GetTransferSampleRate(sampleRate), BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero)
+				&& Bass.BASS_ErrorGetCode() != BASSError.BASS_ERROR_ALREADY)
 			{
 				Utils.ShowMessage(LogEventType.Error, "WriteRegionFileWave",
 					string.Format("Couldn't init BASS (error = {0})", Bass.BASS_ErrorGetCode()));
@@ -611,8 +611,8 @@ namespace elvezo.ViewModels
 			long fromSample = (long)_from;
 			long endSample = (long)_to;
 			var inf = new BASS_CHANNELINFO();
-			if (Bass.BASS_Init(0, GetTransferSampleRate(sampleRate), BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero)
-				&& Bass.BASS_ErrorGetCode() != BASSError.BASS_OK)
+			if (!Bass.BASS_Init(0, GetTransferSampleRate(sampleRate), BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero)
+				&& Bass.BASS_ErrorGetCode() != BASSError.BASS_ERROR_ALREADY)
 			{
 				Utils.ShowMessage(LogEventType.Error, "WriteFileWithoutRegionBass",
 					string.Format("Couldn't init BASS (error = {0})", Bass.BASS_ErrorGetCode()));

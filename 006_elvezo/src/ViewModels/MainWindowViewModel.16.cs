@@ -326,9 +326,7 @@ public partial class MainWindowViewModel : ReactiveObject
 	private bool WriteFileFromIntervalsWave(string sourceFile, string destFile, List<double> intervals, int sampleRate)
 	{
 		Un4seen.Bass.BASS_CHANNELINFO channelInfo = new Un4seen.Bass.BASS_CHANNELINFO();
-		// Only a true return from BASS_Init together with a non-OK error code stops here. A false
-		// return goes on.
-		if (Un4seen.Bass.Bass.BASS_Init(0, GetTransferSampleRate(sampleRate), BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero) && Un4seen.Bass.Bass.BASS_ErrorGetCode() != BASSError.BASS_OK)
+		if (!Un4seen.Bass.Bass.BASS_Init(0, GetTransferSampleRate(sampleRate), BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero) && Un4seen.Bass.Bass.BASS_ErrorGetCode() != BASSError.BASS_ERROR_ALREADY)
 		{
 			Utils.ShowMessage(LogEventType.Error, "WriteFileFromIntervalsWave", $"Couldn't init BASS (error = {Un4seen.Bass.Bass.BASS_ErrorGetCode()})");
 			return false;
@@ -639,7 +637,7 @@ public partial class MainWindowViewModel : ReactiveObject
 		int stream = 0;
 		long length = 0L;
 		Un4seen.Bass.BASS_CHANNELINFO channelInfo = new Un4seen.Bass.BASS_CHANNELINFO();
-		if (Un4seen.Bass.Bass.BASS_Init(0, GetTransferSampleRate(sampleRate), BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero) && Un4seen.Bass.Bass.BASS_ErrorGetCode() != BASSError.BASS_OK)
+		if (!Un4seen.Bass.Bass.BASS_Init(0, GetTransferSampleRate(sampleRate), BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero) && Un4seen.Bass.Bass.BASS_ErrorGetCode() != BASSError.BASS_ERROR_ALREADY)
 		{
 			Utils.ShowMessage(LogEventType.Error, "WriteFileFromIntervalsBass", $"Couldn't init BASS (error = {Un4seen.Bass.Bass.BASS_ErrorGetCode()})");
 			return false;
@@ -806,7 +804,7 @@ public partial class MainWindowViewModel : ReactiveObject
 	private bool WriteFileWithoutRegionWave(string sourceFile, string destFile, double _from, double _to, int sampleRate)
 	{
 		Un4seen.Bass.BASS_CHANNELINFO channelInfo = new Un4seen.Bass.BASS_CHANNELINFO();
-		if (Un4seen.Bass.Bass.BASS_Init(0, GetTransferSampleRate(sampleRate), BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero) && Un4seen.Bass.Bass.BASS_ErrorGetCode() != BASSError.BASS_OK)
+		if (!Un4seen.Bass.Bass.BASS_Init(0, GetTransferSampleRate(sampleRate), BASSInit.BASS_DEVICE_DEFAULT, IntPtr.Zero) && Un4seen.Bass.Bass.BASS_ErrorGetCode() != BASSError.BASS_ERROR_ALREADY)
 		{
 			Utils.ShowMessage(LogEventType.Error, "WriteFileWithoutRegionWave", $"Couldn't init BASS (error = {Un4seen.Bass.Bass.BASS_ErrorGetCode()})");
 			return false;
