@@ -90,10 +90,9 @@ public class FindFiles : IDisposable
                     bool bExclude = false;
                     foreach(string sExclude in _bradavanExcludeDirs)
                     {
-                        // A folder is skipped when an excluded path starts with it, so its parent
-                        // folders are skipped too; with Windows\System32 excluded, Windows is
-                        // skipped as well.
-                        if (sExclude.StartsWith(arrDirs[j]))
+                        // A folder is skipped when it is an excluded path; its subfolders are then
+                        // never reached.
+                        if (string.Equals(arrDirs[j], sExclude, StringComparison.OrdinalIgnoreCase))
                         {
                             bExclude = true;
                             break;

@@ -105,10 +105,9 @@ namespace elvezo.Services
                         string sDirPath = subdirs[i];
                         foreach (string excludeDir in _bradavanExcludeDirs)
                         {
-                            // Prefix test: a folder is skipped when it is, or is an ancestor of,
-                            // an excluded path, e.g. the Windows folder because the System folder
-                            // path starts with it.
-                            if (excludeDir.StartsWith(sDirPath))
+                            // A folder is skipped when it is an excluded path; its subfolders are
+                            // then never reached.
+                            if (string.Equals(sDirPath, excludeDir, StringComparison.OrdinalIgnoreCase))
                             {
                                 bExcludedFolder = true;
                                 break;
