@@ -134,7 +134,7 @@ namespace FluentAvalonia.UI.Controls
 			if (_upButton != null)
 			{
 				bool isIncreaseEnabled = IsEnabled &&
-										 (Value < Maximum || (Value == Maximum && !IsWrapEnabled));
+										 (Value < Maximum || (Value == Maximum && IsWrapEnabled));
 
 				if (_upButton.IsEffectivelyEnabled != isIncreaseEnabled)
 				{
@@ -144,7 +144,7 @@ namespace FluentAvalonia.UI.Controls
 
 			if (_downButton != null)
 			{
-				bool isDecreaseEnabled = IsEnabled && (Value > Minimum || (Value == Minimum && !IsWrapEnabled));
+				bool isDecreaseEnabled = IsEnabled && (Value > Minimum || (Value == Minimum && IsWrapEnabled));
 
 				if (_downButton.IsEffectivelyEnabled != isDecreaseEnabled)
 				{
