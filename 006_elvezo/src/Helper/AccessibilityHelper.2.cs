@@ -86,7 +86,7 @@ public static class AccessibilityHelper
         var announcementBlock = new TextBlock
         {
             Text = message,
-            IsVisible = false
+            Opacity = 0
         };
 
         // Set accessibility properties

@@ -78,7 +78,7 @@ public static class AccessibilityHelper
         var announcementBlock = new TextBlock 
         { 
             Text = message,
-            IsVisible = false
+            Opacity = 0
         };
             
         // Set as live region
