@@ -117,8 +117,8 @@ public static class BlackListManager
     /// <returns>The blacklist for the root folder</returns>
     private static BlackList LoadBlackList(string rootFolder)
     {
-        // The lock covers only cache lookup and load; callers change and save the returned object
-        // outside it.
+        // The lock covers cache lookup and load; callers that change and save the returned object
+        // take the same lock around that work.
         lock (_lockObject)
         {
             // Return cached version if available
@@ -146,9 +146,15 @@ public static class BlackListManager
                     blackList = new BlackList(rootFolder);
                 }
             }
+            catch (IOException ex)
+            {
+                // A locked or busy file is not cached, so a later call retries the load.
+                Utils.LogWrite(LogEventType.Error, $"Failed to load blacklist from {filePath}: {ex.Message}");
+                throw;
+            }
             catch (Exception ex)
             {
-                // A missing or unreadable file yields an empty list that is cached too, so later
+                // A corrupt file yields an empty list that is cached too, so later
                 // saves overwrite the bad file.
                 Utils.LogWrite(LogEventType.Error, $"Failed to load blacklist from {filePath}: {ex.Message}");
                 blackList = new BlackList(rootFolder);
@@ -231,9 +237,12 @@ public static class BlackListManager
             var rootFolder = GetRootFolderFromImportFolders(filePath, importFolders);
             var lastModified = File.GetLastWriteTime(filePath);
 
-            var blackList = LoadBlackList(rootFolder);
-            blackList.AddFile(filePath, lastModified, reason);
-            SaveBlackList(blackList);
+            lock (_lockObject)
+            {
+                var blackList = LoadBlackList(rootFolder);
+                blackList.AddFile(filePath, lastModified, reason);
+                SaveBlackList(blackList);
+            }
 
             Utils.LogWrite(LogEventType.Information, $"Added to blacklist: {filePath} - {reason}");
         }
@@ -268,13 +277,16 @@ public static class BlackListManager
         try
         {
             var rootFolder = GetRootFolderFromImportFolders(filePath, importFolders);
-            var blackList = LoadBlackList(rootFolder);
-            
-            if (blackList.RemoveFile(filePath))
+            lock (_lockObject)
             {
-                SaveBlackList(blackList);
-                Utils.LogWrite(LogEventType.Information, $"Removed from blacklist: {filePath}");
-                return true;
+                var blackList = LoadBlackList(rootFolder);
+
+                if (blackList.RemoveFile(filePath))
+                {
+                    SaveBlackList(blackList);
+                    Utils.LogWrite(LogEventType.Information, $"Removed from blacklist: {filePath}");
+                    return true;
+                }
             }
         }
         catch (Exception ex)
@@ -356,9 +368,12 @@ public static class BlackListManager
     {
         try
         {
-            var blackList = LoadBlackList(rootFolder);
-            blackList.CleanupObsoleteEntries();
-            SaveBlackList(blackList);
+            lock (_lockObject)
+            {
+                var blackList = LoadBlackList(rootFolder);
+                blackList.CleanupObsoleteEntries();
+                SaveBlackList(blackList);
+            }
         }
         catch (Exception ex)
         {
@@ -427,19 +442,22 @@ public static class BlackListManager
     {
         try
         {
-            var blackList = LoadBlackList(rootFolder);
-            var count = blackList.Items.Count;
-            
-            blackList.Items.Clear();
-            // Kept as local time, like the file write times.
-            blackList.LastUpdated = DateTime.Now;
-            
-            SaveBlackList(blackList);
-            
-            Utils.LogWrite(LogEventType.Information, 
-                $"Cleared blacklist for {rootFolder}: {count} files removed");
-            
-            return count;
+            lock (_lockObject)
+            {
+                var blackList = LoadBlackList(rootFolder);
+                var count = blackList.Items.Count;
+
+                blackList.Items.Clear();
+                // Kept as local time, like the file write times.
+                blackList.LastUpdated = DateTime.Now;
+
+                SaveBlackList(blackList);
+
+                Utils.LogWrite(LogEventType.Information, 
+                    $"Cleared blacklist for {rootFolder}: {count} files removed");
+
+                return count;
+            }
         }
         catch (Exception ex)
         {
@@ -475,22 +493,25 @@ public static class BlackListManager
         {
             try
             {
-                var blackList = LoadBlackList(group.Key);
-                var originalCount = blackList.Items.Count;
-                
-                // Remove all files for this root folder in one batch
-                foreach (var filePath in group)
+                lock (_lockObject)
                 {
-                    if (blackList.RemoveFile(filePath))
+                    var blackList = LoadBlackList(group.Key);
+                    var originalCount = blackList.Items.Count;
+
+                    // Remove all files for this root folder in one batch
+                    foreach (var filePath in group)
                     {
-                        totalRemoved++;
+                        if (blackList.RemoveFile(filePath))
+                        {
+                            totalRemoved++;
+                        }
                     }
-                }
-                
-                // Save once per root folder (if any changes were made)
-                if (blackList.Items.Count != originalCount)
-                {
-                    SaveBlackList(blackList);
+
+                    // Save once per root folder (if any changes were made)
+                    if (blackList.Items.Count != originalCount)
+                    {
+                        SaveBlackList(blackList);
+                    }
                 }
             }
             catch (Exception ex)

@@ -18,8 +18,8 @@ namespace elvezo.Helper
         private const string BLACKLIST_FILENAME = "_blacklist.xml";
         private static readonly Dictionary<string, BlackList> _loadedBlackLists = new();
         /// <summary>
-        /// Guards the cache dictionary. Changes to a BlackList returned by LoadBlackList happen
-        /// outside this lock.
+        /// Guards the cache dictionary. Callers that change and save a BlackList returned by
+        /// LoadBlackList take this lock around that work.
         /// </summary>
         private static readonly object _lockObject = new();
 
@@ -232,9 +232,12 @@ namespace elvezo.Helper
                 // then-current write time again when checking.
                 var lastModified = File.GetLastWriteTime(filePath);
 
-                var blackList = LoadBlackList(rootFolder);
-                blackList.AddFile(filePath, lastModified, reason);
-                SaveBlackList(blackList);
+                lock (_lockObject)
+                {
+                    var blackList = LoadBlackList(rootFolder);
+                    blackList.AddFile(filePath, lastModified, reason);
+                    SaveBlackList(blackList);
+                }
 
                 Utils.LogWrite(LogEventType.Information,
                     $"Added to blacklist: {filePath} - {reason}");
@@ -272,14 +275,17 @@ namespace elvezo.Helper
             try
             {
                 var rootFolder = GetRootFolderFromImportFolders(filePath, importFolders);
-                var blackList = LoadBlackList(rootFolder);
-
-                if (blackList.RemoveFile(filePath))
+                lock (_lockObject)
                 {
-                    SaveBlackList(blackList);
-                    Utils.LogWrite(LogEventType.Information,
-                        $"Removed from blacklist: {filePath}");
-                    return true;
+                    var blackList = LoadBlackList(rootFolder);
+
+                    if (blackList.RemoveFile(filePath))
+                    {
+                        SaveBlackList(blackList);
+                        Utils.LogWrite(LogEventType.Information,
+                            $"Removed from blacklist: {filePath}");
+                        return true;
+                    }
                 }
             }
             catch (Exception ex)
@@ -364,9 +370,12 @@ namespace elvezo.Helper
             try
             {
                 // Loads from disk if needed, so a root not yet cached can also be cleaned.
-                var blackList = LoadBlackList(rootFolder);
-                blackList.CleanupObsoleteEntries();
-                SaveBlackList(blackList);
+                lock (_lockObject)
+                {
+                    var blackList = LoadBlackList(rootFolder);
+                    blackList.CleanupObsoleteEntries();
+                    SaveBlackList(blackList);
+                }
             }
             catch (Exception ex)
             {
@@ -436,16 +445,19 @@ namespace elvezo.Helper
         {
             try
             {
-                var blackList = LoadBlackList(rootFolder);
-                var beforeCount = blackList.Items.Count;
-                // A cleared list is saved as an empty file, not deleted.
-                blackList.Items.Clear();
-                blackList.LastUpdated = DateTime.Now;
-                SaveBlackList(blackList);
+                lock (_lockObject)
+                {
+                    var blackList = LoadBlackList(rootFolder);
+                    var beforeCount = blackList.Items.Count;
+                    // A cleared list is saved as an empty file, not deleted.
+                    blackList.Items.Clear();
+                    blackList.LastUpdated = DateTime.Now;
+                    SaveBlackList(blackList);
 
-                Utils.LogWrite(LogEventType.Information,
-                    $"Cleared blacklist for {rootFolder}: {beforeCount} files removed");
-                return beforeCount;
+                    Utils.LogWrite(LogEventType.Information,
+                        $"Cleared blacklist for {rootFolder}: {beforeCount} files removed");
+                    return beforeCount;
+                }
             }
             catch (Exception ex)
             {
@@ -484,21 +496,24 @@ namespace elvezo.Helper
             {
                 try
                 {
-                    var blackList = LoadBlackList(group.Key);
-                    var beforeCount = blackList.Items.Count;
-
-                    foreach (var filePath in group)
+                    lock (_lockObject)
                     {
-                        if (blackList.RemoveFile(filePath))
+                        var blackList = LoadBlackList(group.Key);
+                        var beforeCount = blackList.Items.Count;
+
+                        foreach (var filePath in group)
                         {
-                            removedCount++;
+                            if (blackList.RemoveFile(filePath))
+                            {
+                                removedCount++;
+                            }
                         }
-                    }
 
-                    // The file is rewritten only when at least one entry was removed.
-                    if (blackList.Items.Count != beforeCount)
-                    {
-                        SaveBlackList(blackList);
+                        // The file is rewritten only when at least one entry was removed.
+                        if (blackList.Items.Count != beforeCount)
+                        {
+                            SaveBlackList(blackList);
+                        }
                     }
                 }
                 catch (Exception ex)
