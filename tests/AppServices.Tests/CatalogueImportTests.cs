@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Serialization;
 using elvezo.Database;
 using elvezo.FileImport;
 using elvezo.Models;
@@ -99,5 +100,30 @@ public class CatalogueImportTests : IDisposable
         File.WriteAllText(damaged, "not audio");
 
         Assert.Null(ImportBackgroundWorker.ScanAudioFile(damaged, new StringCollection(), true, new() { library }));
+    }
+
+    [Fact]
+    public void A_blacklist_file_busy_at_its_first_read_keeps_the_files_it_lists()
+    {
+        string library = Path.Combine(_cat.Folder, "Library");
+        Directory.CreateDirectory(library);
+        string broken = Path.Combine(library, "Broken.wav");
+        string other = Path.Combine(library, "Other.wav");
+        File.WriteAllText(broken, "not audio");
+        File.WriteAllText(other, "not audio");
+        // The blacklist an earlier session left in the import folder lists the broken file.
+        var stored = new BlackList(library);
+        stored.AddFile(broken, File.GetLastWriteTime(broken), "Failed to parse file tags");
+        string listFile = Path.Combine(library, "_blacklist.xml");
+        using (var w = File.Create(listFile))
+            new XmlSerializer(typeof(BlackList)).Serialize(w, stored);
+
+        // Another program holds the list file while the first file of this session is scanned.
+        using (new FileStream(listFile, FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Null(ImportBackgroundWorker.ScanAudioFile(other, new StringCollection(), false, new() { library }));
+
+        var errors = new StringCollection();
+        Assert.Null(ImportBackgroundWorker.ScanAudioFile(broken, errors, false, new() { library }));
+        Assert.Contains("File is blacklisted: " + broken, errors.Cast<string>());
     }
 }

@@ -69,10 +69,14 @@ public static class BlackListManager
                 var normalizedImportFolder = Path.GetFullPath(importFolder);
                 var normalizedFilePath = Path.GetFullPath(filePath);
 
-                // A plain case-insensitive prefix test, so "C:\Sounds" also matches
-                // "C:\Sounds2\a.wav"; the longest matching folder wins, e.g. with "C:\Sounds" and
+                // A case-insensitive prefix test that ends at a separator, so "C:\Sounds" does not
+                // match "C:\Sounds2\a.wav"; the longest matching folder wins, e.g. with "C:\Sounds" and
                 // "C:\Sounds\Foley", "C:\Sounds\Foley\x.wav" maps to the latter.
-                if (normalizedFilePath.StartsWith(normalizedImportFolder, StringComparison.OrdinalIgnoreCase))
+                if (normalizedFilePath.StartsWith(normalizedImportFolder, StringComparison.OrdinalIgnoreCase) &&
+                    (normalizedFilePath.Length == normalizedImportFolder.Length ||
+                     Path.EndsInDirectorySeparator(normalizedImportFolder) ||
+                     normalizedFilePath[normalizedImportFolder.Length] == Path.DirectorySeparatorChar ||
+                     normalizedFilePath[normalizedImportFolder.Length] == Path.AltDirectorySeparatorChar))
                 {
                     if (normalizedImportFolder.Length > longestMatchLength)
                     {

@@ -68,7 +68,12 @@ namespace elvezo.Helper
                     var normalizedImportFolder = Path.GetFullPath(importFolder);
                     // Both paths are made absolute and compared as a case-insensitive prefix. The
                     // longest match wins, so for "/a/b/c.wav" the folder "/a/b" beats "/a".
-                    if (Path.GetFullPath(filePath).StartsWith(normalizedImportFolder, StringComparison.OrdinalIgnoreCase))
+                    var fullFilePath = Path.GetFullPath(filePath);
+                    if (fullFilePath.StartsWith(normalizedImportFolder, StringComparison.OrdinalIgnoreCase) &&
+                        (fullFilePath.Length == normalizedImportFolder.Length ||
+                         Path.EndsInDirectorySeparator(normalizedImportFolder) ||
+                         fullFilePath[normalizedImportFolder.Length] == Path.DirectorySeparatorChar ||
+                         fullFilePath[normalizedImportFolder.Length] == Path.AltDirectorySeparatorChar))
                     {
                         // Found a matching import folder - use the longest match (most specific)
                         if (normalizedImportFolder.Length > bestMatchLength)
@@ -150,10 +155,17 @@ namespace elvezo.Helper
                         blackList = new BlackList(rootFolder);
                     }
                 }
+                catch (IOException ex)
+                {
+                    // A read error is passed on uncached, so the file is not overwritten and
+                    // the next access reads it again.
+                    Utils.LogWrite(LogEventType.Error, $"Failed to load blacklist from {blackListPath}: {ex.Message}");
+                    throw;
+                }
                 catch (Exception ex)
                 {
-                    // An unreadable file yields an empty list that is cached. The next save of
-                    // this root writes that empty list over the file.
+                    // A file that cannot be parsed yields an empty list that is cached. The next
+                    // save of this root writes that empty list over the file.
                     Utils.LogWrite(LogEventType.Error, $"Failed to load blacklist from {blackListPath}: {ex.Message}");
                     blackList = new BlackList(rootFolder);
                 }
