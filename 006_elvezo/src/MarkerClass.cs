@@ -720,7 +720,7 @@ namespace elvezo
             try
             {
 
-                using (FileStream fs = new FileStream(filename, FileMode.Open))
+                using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read))
                 {
 
                     using (BinaryReader br = new BinaryReader(fs))
@@ -806,6 +806,7 @@ namespace elvezo
                         break;
 
                     default:
+                        SubChunkSize = br.ReadInt32();
                         br.ReadBytes(SubChunkSize);
                         break;
                 }
