@@ -139,7 +139,7 @@ public class NativeMenuConverter : Avalonia.Data.Converters.IValueConverter
             if (icon == null || icon.Length == 0)
                 return null;
             var fullPath = "avares://elvezo" + icon;
-            var stream = AssetLoader.Open(new Uri(fullPath));
+            using var stream = AssetLoader.Open(new Uri(fullPath));
             using var svg = new SKSvg();
             stream.Position = 0;
             var fromSvg = svg.Load(stream);
