@@ -177,7 +177,7 @@ public class NativeMenuConverter : IValueConverter
         {
             if (icon == null || icon.Length == 0)
                 return null;
-            var assets = Avalonia.Platform.AssetLoader.Open(new Uri("avares://elvezo" + icon));
+            using var assets = Avalonia.Platform.AssetLoader.Open(new Uri("avares://elvezo" + icon));
             // Not disposed: Skia gives every blank SVG one shared empty picture, whose wrapper the window's
             // SVG images hold too; disposing it here left them drawing a freed picture (SIGSEGV).
             var svg = new SKSvg();
