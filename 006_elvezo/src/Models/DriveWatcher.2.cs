@@ -32,8 +32,8 @@ public class DriveWatcher : IDisposable
             return;
             
         _cancellationTokenSource = new CancellationTokenSource();
-        // The token is read when the lambda runs; a later Start replaces the field.
-        _watchTask = Task.Run(() => WatchDrives(_cancellationTokenSource.Token));
+        var token = _cancellationTokenSource.Token;
+        _watchTask = Task.Run(() => WatchDrives(token));
     }
     
     public void Stop()

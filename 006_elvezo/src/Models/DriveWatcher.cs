@@ -55,7 +55,8 @@ namespace elvezo.Models
                 return;
 
             _cancellationTokenSource = new CancellationTokenSource();
-            _watchTask = Task.Run(() => WatchDrives(_cancellationTokenSource.Token));
+            var token = _cancellationTokenSource.Token;
+            _watchTask = Task.Run(() => WatchDrives(token));
         }
 
         public void Stop()
