@@ -682,7 +682,7 @@ namespace elvezo.Models
                 else
                 {
                     // On Mac, the volume name is in the path
-                    DisplayName = System.IO.Path.GetFileName(path);
+                    DisplayName = System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(path));
                     if (string.IsNullOrEmpty(DisplayName))
                     {
                         DisplayName = path;
