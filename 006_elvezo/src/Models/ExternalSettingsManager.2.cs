@@ -24,9 +24,10 @@ namespace elvezo.Models
         /// each with its own DriveWatcher.
         /// </summary>
         private static ExternalSettingsManager _Instance;
-        private ExternalSettingsLocation _ActiveLocation;
-        private bool _IsUsingExternalSettings = false;
+        private volatile ExternalSettingsLocation _ActiveLocation;
+        private volatile bool _IsUsingExternalSettings = false;
         private DriveWatcher _DriveWatcher;
+        private readonly object _Lock = new object();
 
         // Constants for folder and file names
         private const string SETTINGS_ROOT_FOLDER = "elvezo.settings";
@@ -140,19 +141,22 @@ namespace elvezo.Models
         {
             // Always rebuilt from scratch; on platforms other than Windows and macOS the list
             // stays empty.
-            _DetectedLocations.Clear();
-
-            if (OSVersionHelper.IsWindows())
+            lock (_Lock)
             {
-                ScanWindowsDrives();
-            }
-            else if (OSVersionHelper.IsMacOS())
-            {
-                ScanMacVolumes();
-            }
+                _DetectedLocations.Clear();
 
-            // Sort locations by LastModified DateTime (most recently saved first)
-            _DetectedLocations = _DetectedLocations.OrderByDescending(loc => loc.LastModified).ToList();
+                if (OSVersionHelper.IsWindows())
+                {
+                    ScanWindowsDrives();
+                }
+                else if (OSVersionHelper.IsMacOS())
+                {
+                    ScanMacVolumes();
+                }
+
+                // Sort locations by LastModified DateTime (most recently saved first)
+                _DetectedLocations = _DetectedLocations.OrderByDescending(loc => loc.LastModified).ToList();
+            }
         }
 
         /// <summary>
@@ -384,7 +388,8 @@ namespace elvezo.Models
         public string GetSettingsPath(string localPath)
         {
             // If not using external settings, return the local path unchanged
-            if (!_IsUsingExternalSettings || _ActiveLocation == null)
+            var activeLocation = _ActiveLocation;
+            if (!_IsUsingExternalSettings || activeLocation == null)
             {
                 return localPath;
             }
@@ -402,13 +407,13 @@ namespace elvezo.Models
             string relativePath = localPath.Substring(localBasePath.Length).TrimStart(Path.DirectorySeparatorChar);
 
             // Combine external settings path with the relative path
-            string externalPath = Path.Combine(_ActiveLocation.Path, relativePath);
+            string externalPath = Path.Combine(activeLocation.Path, relativePath);
             
             // If the external settings path doesn't end with the AppData subfolder,
             // use its AppData subfolder when that exists
-            if (!_ActiveLocation.Path.EndsWith(APPDATA_SUBFOLDER, StringComparison.OrdinalIgnoreCase))
+            if (!activeLocation.Path.EndsWith(APPDATA_SUBFOLDER, StringComparison.OrdinalIgnoreCase))
             {
-                string appDataPath = Path.Combine(_ActiveLocation.Path, APPDATA_SUBFOLDER);
+                string appDataPath = Path.Combine(activeLocation.Path, APPDATA_SUBFOLDER);
                 if (Directory.Exists(appDataPath))
                 {
                     externalPath = Path.Combine(appDataPath, relativePath);

@@ -59,10 +59,11 @@ namespace elvezo.Models
         }
 
         // Private fields
-        private ExternalSettingsLocation _ActiveLocation;
-        private bool _IsUsingExternalSettings = false;
+        private volatile ExternalSettingsLocation _ActiveLocation;
+        private volatile bool _IsUsingExternalSettings = false;
         private List<ExternalSettingsLocation> _DetectedLocations = new List<ExternalSettingsLocation>();
         private DriveWatcher _DriveWatcher;
+        private readonly object _Lock = new object();
 
         // Private constructor for singleton pattern
         private ExternalSettingsManager()
@@ -125,20 +126,23 @@ namespace elvezo.Models
             // logged and leaves only the locations found before it. Neither branch runs on other
             // platforms, so the list stays empty there. Afterwards the newest LastModified comes
             // first.
-            _DetectedLocations.Clear();
-
-            // Scan platform-specific drives
-            if (OSVersionHelper.IsWindows())
+            lock (_Lock)
             {
-                ScanWindowsDrives();
-            }
-            else if (OSVersionHelper.IsMacOS())
-            {
-                ScanMacVolumes();
-            }
+                _DetectedLocations.Clear();
 
-            // Sort by most recent first
-            _DetectedLocations = _DetectedLocations.OrderByDescending(loc => loc.LastModified).ToList();
+                // Scan platform-specific drives
+                if (OSVersionHelper.IsWindows())
+                {
+                    ScanWindowsDrives();
+                }
+                else if (OSVersionHelper.IsMacOS())
+                {
+                    ScanMacVolumes();
+                }
+
+                // Sort by most recent first
+                _DetectedLocations = _DetectedLocations.OrderByDescending(loc => loc.LastModified).ToList();
+            }
         }
 
         /// <summary>
@@ -371,7 +375,8 @@ namespace elvezo.Models
         public string GetSettingsPath(string localPath)
         {
             // If not using external settings, return original path
-            if (!_IsUsingExternalSettings || _ActiveLocation == null)
+            var activeLocation = _ActiveLocation;
+            if (!_IsUsingExternalSettings || activeLocation == null)
             {
                 return localPath;
             }
@@ -390,14 +395,14 @@ namespace elvezo.Models
             string relativePath = localPath.Substring(baseFolderPath.Length).TrimStart(Path.DirectorySeparatorChar);
             
             // Now build the new path on the external drive
-            string externalPath = Path.Combine(_ActiveLocation.Path, relativePath);
+            string externalPath = Path.Combine(activeLocation.Path, relativePath);
             
             // If the external path is at the settings root level, add the AppData subfolder 
             // unless we're already pointing to a specific folder
-            if (!_ActiveLocation.Path.EndsWith(APPDATA_SUBFOLDER, StringComparison.OrdinalIgnoreCase))
+            if (!activeLocation.Path.EndsWith(APPDATA_SUBFOLDER, StringComparison.OrdinalIgnoreCase))
             {
                 // Check if the path doesn't already include a specific subfolder
-                string appDataPath = Path.Combine(_ActiveLocation.Path, APPDATA_SUBFOLDER);
+                string appDataPath = Path.Combine(activeLocation.Path, APPDATA_SUBFOLDER);
                 if (Directory.Exists(appDataPath))
                 {
                     // With base "/opt/app", local "/opt/app/prefs/a.json" and active
@@ -707,7 +712,7 @@ namespace elvezo.Models
                 else
                 {
                     // For macOS, extract volume name from path
-                    DisplayName = System.IO.Path.GetFileName(path);
+                    DisplayName = System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(path));
                     // GetFileName returns empty for a path ending in a separator; the full path is
                     // shown then.
                     if (string.IsNullOrEmpty(DisplayName))
