@@ -647,7 +647,7 @@ namespace elvezo.Models.NodeTree
 
         /// <summary>
         /// Removal is tried up to four times: one attempt plus three retries with 500 ms between
-        /// them. After that the UI is cleared even if every attempt returned false.
+        /// them. If every attempt returned false, the model is kept and failure is reported.
         /// </summary>
         private async Task HandleRemoveOperationAsync(IDBProvider dbProvider, bool isBBC,
             Action<bool, string, bool> completeAction, CancellationToken cancellationToken)
@@ -676,6 +676,13 @@ namespace elvezo.Models.NodeTree
                 }
             }
             while (!removeResult && retryCount < 3);
+
+            if (!removeResult)
+            {
+                await Dispatcher.UIThread.InvokeAsync(() => ProcessingTitle = Description);
+                completeAction?.Invoke(false, "remove failed", false);
+                return;
+            }
 
             // Exceptions from the vacuum are not caught here. The finally only hides the wait
             // dialog, and the error reaches AddRemoveFromDB's catch.
@@ -757,7 +764,7 @@ namespace elvezo.Models.NodeTree
                     {
                         // The dialog must be shown on the UI thread; after it closes, the add is
                         // started again from scratch.
-                        await Dispatcher.UIThread.InvokeAsync(async () =>
+                        _ = Dispatcher.UIThread.InvokeAsync(async () =>
                         {
                             await HandleEULADialogAsync(isBBC, completeAction, isCheckEULA);
                         });
@@ -800,8 +807,8 @@ namespace elvezo.Models.NodeTree
 
         /// <summary>
         /// Waits on the shared EULA view's CloseAction. An accept calls AddRemoveFromDB again,
-        /// which takes the lock anew. That only works because this call runs while the original
-        /// call's lock is still held and fails its 100 ms wait unless the first call has finished.
+        /// which takes the lock anew. The original call does not await this dialog, so its lock is
+        /// released before the user answers.
         /// </summary>
         private async Task HandleEULADialogAsync(bool isBBC, Action<bool, string, bool> completeAction, bool isCheckEULA)
         {
@@ -910,8 +917,8 @@ namespace elvezo.Models.NodeTree
         }
 
         /// <summary>
-        /// Free packs are always downloaded again. With no LoginId nothing happens and
-        /// completeAction is never invoked.
+        /// Free packs are always downloaded again. With no LoginId nothing is downloaded and
+        /// completeAction reports failure.
         /// </summary>
         private async Task HandleFreeCloudPackOperationAsync(IDBProvider dbProvider,
             Action<bool, string, bool> completeAction, CancellationToken cancellationToken)
@@ -972,6 +979,10 @@ namespace elvezo.Models.NodeTree
                     });
                     completeAction?.Invoke(false, "download error", false);
                 }
+            }
+            else
+            {
+                completeAction?.Invoke(false, "no login", false);
             }
         }
 

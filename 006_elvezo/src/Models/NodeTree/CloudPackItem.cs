@@ -876,7 +876,7 @@ namespace elvezo.Models.NodeTree
             }
         }
         /// <summary>
-        /// No download is tried without a login id.
+        /// No download is tried without a login id; completeAction then reports failure.
         /// </summary>
         private async Task HandleFreeCloudPackOperationAsync(IDBProvider dbProvider, Action<bool, string, bool> completeAction, CancellationToken cancellationToken)
         {
@@ -941,6 +941,10 @@ namespace elvezo.Models.NodeTree
                     });
                     completeAction?.Invoke(false, "download error", false);
                 }
+            }
+            else
+            {
+                completeAction?.Invoke(false, "no login", false);
             }
         }
         /// <summary>
