@@ -265,7 +265,7 @@ namespace elvezo.Models.NodeTree
                 await Dispatcher.UIThread.InvokeAsync(() => IsProcessing = false);
                 // Released only after IsProcessing is reset, so a new operation cannot start while
                 // the UI still shows the old one as busy.
-                _operationSemaphore.Release();
+                try { _operationSemaphore.Release(); } catch (ObjectDisposedException) { }
             }
         }
 
@@ -641,7 +641,7 @@ namespace elvezo.Models.NodeTree
                 });
 
                 // Released last, after the UI reset; every path that acquired the lock ends here.
-                _operationSemaphore.Release();
+                try { _operationSemaphore.Release(); } catch (ObjectDisposedException) { }
             }
         }
 

@@ -274,7 +274,7 @@ namespace elvezo.Models.NodeTree
                 // ConfigureAwait(false) may resume on a pool thread, so the reset is posted to the
                 // UI thread before the semaphore is released.
                 await Dispatcher.UIThread.InvokeAsync(() => IsProcessing = false);
-                _operationSemaphore.Release();
+                try { _operationSemaphore.Release(); } catch (ObjectDisposedException) { }
             }
         }
         /// <summary>
@@ -625,7 +625,7 @@ namespace elvezo.Models.NodeTree
                     MainWindowViewModel.Instance.CheckIsEmptyDB();
                 });
 
-                _operationSemaphore.Release();
+                try { _operationSemaphore.Release(); } catch (ObjectDisposedException) { }
             }
         }
         /// <summary>
@@ -659,6 +659,16 @@ namespace elvezo.Models.NodeTree
                     retryCount++;
                 }
             } while (!removeResult && retryCount < 3);
+            if (!removeResult)
+            {
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    IsProcessing = false;
+                    ProcessingTitle = Description;
+                });
+                completeAction?.Invoke(false, "remove failed", false);
+                return;
+            }
             if (isBBC)
             {
                 await Dispatcher.UIThread.InvokeAsync(() =>
@@ -733,7 +743,7 @@ namespace elvezo.Models.NodeTree
                         return;
                     }
 
-                    await Dispatcher.UIThread.InvokeAsync(async () =>
+                    _ = Dispatcher.UIThread.InvokeAsync(async () =>
                     {
                         await HandleEULADialogAsync(isBBC, completeAction, isCheckEULA);
                     });
