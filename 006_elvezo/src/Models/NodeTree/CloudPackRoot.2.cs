@@ -499,11 +499,18 @@ namespace elvezo.Models.NodeTree
                 MainWindowViewModel.Instance.ShowWaitDialog("Detecting and Cleaning Up Orphans:", "Please Wait...", false);
                 Scheduler.Schedule(RxApp.TaskpoolScheduler, async () =>
                 {
-                    var dbProvider = ((App)Avalonia.Application.Current)!.GetDBProvider();
-                    await dbProvider.CleanUpOrphansAsync();
-                    
-                    // Small delay to ensure UI updates complete before hiding dialog
-                    await Task.Delay(1500);
+                    try
+                    {
+                        var dbProvider = ((App)Avalonia.Application.Current)!.GetDBProvider();
+                        await dbProvider.CleanUpOrphansAsync();
+                        
+                        // Small delay to ensure UI updates complete before hiding dialog
+                        await Task.Delay(1500);
+                    }
+                    catch (Exception ex)
+                    {
+                        Utils.LogWrite(LogEventType.Error, $"Error cleaning up orphans: {ex.Message}");
+                    }
                     
                     // Schedule UI updates on main thread
                     Scheduler.Schedule(RxApp.MainThreadScheduler, () =>

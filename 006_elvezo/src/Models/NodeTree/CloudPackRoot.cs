@@ -497,10 +497,17 @@ namespace elvezo.Models.NodeTree
                 // Clean up orphans on a background thread
                 Scheduler.Schedule(RxApp.TaskpoolScheduler, async () =>
                 {
-                    await ((App)Avalonia.Application.Current!).GetDBProvider().CleanUpOrphansAsync();
-                    // Keeps the wait dialog up an extra 1.5 s after cleanup before the search is
-                    // rerun.
-                    await Task.Delay(1500);
+                    try
+                    {
+                        await ((App)Avalonia.Application.Current!).GetDBProvider().CleanUpOrphansAsync();
+                        // Keeps the wait dialog up an extra 1.5 s after cleanup before the search is
+                        // rerun.
+                        await Task.Delay(1500);
+                    }
+                    catch (Exception ex)
+                    {
+                        Utils.LogWrite(LogEventType.Error, $"Error cleaning up orphans: {ex.Message}");
+                    }
 
                     // Update UI on main thread
                     Scheduler.Schedule(RxApp.MainThreadScheduler, () => {
