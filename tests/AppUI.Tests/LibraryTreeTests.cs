@@ -315,6 +315,28 @@ namespace AppUI.Tests
             Assert.DoesNotContain(System.Reactive.Linq.Observable.ToEnumerable(elvezo.Services.CollectionService.Instance.GetCollectionData()), c => c.Title == name);
         }
 
+        [AvaloniaFact]
+        public void A_folder_moved_into_another_collection_leaves_the_file_of_the_one_it_came_from()
+        {
+            var collections = NodeTreeViewModel.Instance.Collections;
+            var from = NewCollection(collections);
+            var to = NewCollection(collections);
+            try
+            {
+                collections.OnMove(from.Children.Single().Id, to.Children.Single());
+                Assert.Empty(Stored(from.Title).Folders);
+                Assert.Equal("Folder 01", Stored(to.Title).Folders.Single().Folders.Single().Title);
+            }
+            finally
+            {
+                foreach (var root in new[] { from, to })
+                {
+                    elvezo.Services.CollectionService.Instance.Remove(root.GetCollectionPath());
+                    collections.Children.Remove(root);
+                }
+            }
+        }
+
         private static string[] ImportFiles(TreeCatalogue cat, long importId) =>
             cat.Db.OnGetAllSoundInImport(importId).Result.Select(s => s.filename).OrderBy(n => n).ToArray();
 
@@ -511,6 +533,7 @@ namespace AppUI.Tests
                 var sub = (CollectionFolderItem)folder.Children.Single();
                 collections.OnReArrange(folder.Id, sub, true);
                 collections.OnMove(sub.Id, folder);
+                collections.OnMove(folder.Id, sub);
                 Assert.Same(folder, root.Children.Single());
                 Assert.Same(sub, folder.Children.Single());
                 Assert.Equal("Sub Folder 01", Stored(root.Title).Folders.Single().Folders.Single().Title);

@@ -436,6 +436,8 @@ public class CollectionModel : ParentItemBase, ICollectionModel
             return;
         }
 
+        var srcRootParent = FindParent(source);
+
         // 1. remove from old parent.
         if (source.Owner == target)
         {
@@ -489,7 +491,6 @@ public class CollectionModel : ParentItemBase, ICollectionModel
 
         // save files under collection...
         var minRootParent = FindParent(target);
-        var srcRootParent = FindParent(source);
 
         if (minRootParent != null)
         {
@@ -501,7 +502,7 @@ public class CollectionModel : ParentItemBase, ICollectionModel
 
     /// <summary>
     /// Makes source the last child of target, unlike OnReArrange, which places it beside target. It
-    /// does not check whether target lies inside source's subtree.
+    /// refuses a target that lies inside source's subtree.
     /// </summary>
     public void OnMove(string sourceId, IChildItemBase target)
     {
@@ -513,6 +514,14 @@ public class CollectionModel : ParentItemBase, ICollectionModel
                 Utils.ShowInfoMessage(LogEventType.Error, "Can't be Moved to Same Node");
                 return;
             }
+
+            if (FindChildById(target.Id, source) != null)
+            {
+                Utils.ShowInfoMessage(LogEventType.Error, "Can't be Moved to Sub Node");
+                return;
+            }
+
+            var srcRootParent = FindParent(source);
 
             // Source is added to target before it is removed from its old owner, so for a moment
             // it sits in two lists.
@@ -529,7 +538,6 @@ public class CollectionModel : ParentItemBase, ICollectionModel
 
             // save files under collection...
             var minRootParent = FindParent(target);
-            var srcRootParent = FindParent(source);
 
             if (minRootParent != null)
             {
@@ -612,8 +620,8 @@ public class CollectionModel : ParentItemBase, ICollectionModel
         // Prompt only if BOTH conditions are true
         if (noCollections && legacyLibraryExists)
         {
-            // This is not awaited. The ContinueWith callback is not given a scheduler, so
-            // ImportLegacyCollection or ContinueAddCollection may run off the UI thread.
+            // This is not awaited. The ContinueWith callback posts ImportLegacyCollection or
+            // ContinueAddCollection back to the main thread.
             Utils.ShowQuestion(
                     "Legacy Collection Found:",
                     "Would you like to convert the old 5.x collection to the new format?\r\n" +
@@ -621,12 +629,15 @@ public class CollectionModel : ParentItemBase, ICollectionModel
                     "FYI:  You can always choose to Import the 'libraryDefault.lib' file later from the 'Collections' menu."
                 ).ContinueWith(result =>
                 {
-                    if (result.Result == ContentDialogResult.Primary)
+                    Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                     {
-                        ImportLegacyCollection(oldLibraryPath);
-                    }
-                    else
-                        ContinueAddCollection();
+                        if (result.Result == ContentDialogResult.Primary)
+                        {
+                            ImportLegacyCollection(oldLibraryPath);
+                        }
+                        else
+                            ContinueAddCollection();
+                    });
                 });
 
             return;

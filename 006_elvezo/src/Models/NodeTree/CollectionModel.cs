@@ -483,6 +483,11 @@ public class CollectionModel : ParentItemBase, ICollectionModel
                 Utils.ShowInfoMessage(LogEventType.Warn, "Same Folder:", "Just dragged back to itself.  No changes were made.");
                 return;
             }
+            if (FindChildById(target.Id, source) != null)
+            {
+                Utils.ShowInfoMessage(LogEventType.Warn, "Same SubFolder:", "Items were dropped into the same subfolder");
+                return;
+            }
             // The source is added to the target before it leaves its old owner, so it is never in
             // neither list.
             target.Children.Add(source);
