@@ -227,8 +227,6 @@ public class CollectionModel : ParentItemBase, ICollectionModel
             // Runs right after ImportFolder returns, before the background walk has finished. The
             // new root is added to the tree later, on the main thread.
             Expand();
-
-            Utils.ShowInfoMessage(LogEventType.Warning, "Folder Structure Imported:", "Finished importing the folder with subfolders structure.", flashTask: true);
         }
     }
 
@@ -259,6 +257,7 @@ public class CollectionModel : ParentItemBase, ICollectionModel
             // Pauses the pool thread for one second before the scan starts, so the wait dialog
             // shown above has time to appear before the folder walk begins.
             Thread.Sleep(1000);
+            var imported = false;
 
             try
             {
@@ -266,6 +265,7 @@ public class CollectionModel : ParentItemBase, ICollectionModel
                 // added with no children.
                 var rootItem = GetFolders(folder, collectionRoot, isWithAudio);
                 if (rootItem != null) collectionRoot.Children.Add(rootItem);
+                imported = rootItem != null;
 
             }
             catch { }
@@ -282,6 +282,8 @@ public class CollectionModel : ParentItemBase, ICollectionModel
                     collectionRoot.Save();
 
                     MainWindowViewModel.Instance!.HideWaitDialog();
+                    if (imported)
+                        Utils.ShowInfoMessage(LogEventType.Warning, "Folder Structure Imported:", "Finished importing the folder with subfolders structure.", flashTask: true);
                 });
             }
 

@@ -214,8 +214,6 @@ public class CollectionModel : ParentItemBase, ICollectionModel
             // ImportFolder returns as soon as the scan is scheduled, so this runs before the new
             // collection is added.
             Expand();
-
-            Utils.ShowInfoMessage(LogEventType.Info, "Folder Structure Imported:", $"Finished importing the folder with subfolders structure.");
         }
     }
 
@@ -244,11 +242,13 @@ public class CollectionModel : ParentItemBase, ICollectionModel
         Scheduler.Schedule(RxApp.TaskpoolScheduler, () =>
         {
             Thread.Sleep(1000);
+            var imported = false;
             try
             {
                 var root = GetFolders(folder, collectionRoot, isWithAudio);
                 if (root != null)
                     collectionRoot.Children.Add(root);
+                imported = root != null;
             }
             catch { }
             finally
@@ -259,6 +259,8 @@ public class CollectionModel : ParentItemBase, ICollectionModel
                     collectionRoot.Expand();
                     collectionRoot.Save();
                     MainWindowViewModel.Instance.HideWaitDialog();
+                    if (imported)
+                        Utils.ShowInfoMessage(LogEventType.Info, "Folder Structure Imported:", $"Finished importing the folder with subfolders structure.");
                 });
             }
         });
@@ -414,6 +416,7 @@ public class CollectionModel : ParentItemBase, ICollectionModel
             return;
         }
 
+        var findRootSource = FindParent(source);
         // Dropping an item onto its own parent moves it out beside that parent, into the
         // grandparent's list.
         if (source.Owner == target)
@@ -460,10 +463,9 @@ public class CollectionModel : ParentItemBase, ICollectionModel
         }
 
 
-        // Both lookups run after the move and walk the updated Owner chains. A root found by both
-        // is saved only once.
+        // The source root is found before the move and the target root after it. A root found by
+        // both is saved only once.
         var findRootTarget = FindParent(target);
-        var findRootSource = FindParent(source);
         if (findRootTarget != null)
         {
             ((CollectionRoot)findRootTarget).Save();
@@ -488,6 +490,7 @@ public class CollectionModel : ParentItemBase, ICollectionModel
                 Utils.ShowInfoMessage(LogEventType.Warn, "Same SubFolder:", "Items were dropped into the same subfolder");
                 return;
             }
+            var findRootSource = FindParent(source);
             // The source is added to the target before it leaves its old owner, so it is never in
             // neither list.
             target.Children.Add(source);
@@ -500,7 +503,6 @@ public class CollectionModel : ParentItemBase, ICollectionModel
             source.Owner = target;
 
             var findRootTarget = FindParent(target);
-            var findRootSource = FindParent(source);
             if (findRootTarget != null)
             {
                 ((CollectionRoot)findRootTarget).Save();
@@ -592,7 +594,7 @@ public class CollectionModel : ParentItemBase, ICollectionModel
                     else
                     {
                         //continue
-                        ContinueAddCollection();
+                        Scheduler.Schedule(RxApp.MainThreadScheduler, () => ContinueAddCollection());
                     }
                 });
         }
