@@ -599,8 +599,8 @@ namespace elvezo.Models.NodeTree
         }
 
         /// <summary>
-        /// The name search runs off the UI thread, but the item is created on the main thread.
-        /// Reading Children from the background can race with edits happening at the same time.
+        /// The name search and the item creation both run on the main thread, so Children is
+        /// never read from the background.
         /// </summary>
         private void OnAddFolder()
         {
@@ -609,20 +609,20 @@ namespace elvezo.Models.NodeTree
 
             RxApp.TaskpoolScheduler.Schedule(() =>
             {
-                int ix = 1;
-                // Picks the first free "Folder NN" name. For example, if "Folder 01" and "Folder
-                // 02" exist, the new folder is named "Folder 03". D2 pads the number to two digits
-                // until it passes 99.
-                string newTitle = string.Format("Folder {0}", ix.ToString("D2"));
-
-                while(IsExistsTitle(newTitle))
-                {
-                    ix++;
-                    newTitle = string.Format("Folder {0}", ix.ToString("D2"));
-                }
-
                 RxApp.MainThreadScheduler.Schedule(() =>
                 {
+                    int ix = 1;
+                    // Picks the first free "Folder NN" name. For example, if "Folder 01" and "Folder
+                    // 02" exist, the new folder is named "Folder 03". D2 pads the number to two digits
+                    // until it passes 99.
+                    string newTitle = string.Format("Folder {0}", ix.ToString("D2"));
+
+                    while(IsExistsTitle(newTitle))
+                    {
+                        ix++;
+                        newTitle = string.Format("Folder {0}", ix.ToString("D2"));
+                    }
+
                     NewFolderName = newTitle;
                     var c = new CollectionFolderItem
                     {
@@ -742,6 +742,7 @@ namespace elvezo.Models.NodeTree
             }
 
             this.Model.IsExpanded = this.IsExpanded;
+            this.Model.Title = this.Title;
             this.Model.Folders.Clear();
 
             foreach (CollectionFolderItem collection in Children)

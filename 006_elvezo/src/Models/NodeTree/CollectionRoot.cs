@@ -584,8 +584,8 @@ public class CollectionRoot : ParentItemBase, ICollectionItem, IEditableObject
         }
     }
     /// <summary>
-    /// Pauses playback, finds the first free "Folder NN" title on the task pool, then adds the
-    /// folder on the main thread.
+    /// Pauses playback, then finds the first free "Folder NN" title and adds the folder on the
+    /// main thread.
     /// </summary>
     private void OnAddFolder()
     {
@@ -595,16 +595,16 @@ public class CollectionRoot : ParentItemBase, ICollectionItem, IEditableObject
 
         Scheduler.Schedule(RxApp.TaskpoolScheduler, () =>
         {
-            int i = 1;
-            // D2 pads to two digits: 1 gives "Folder 01", 100 gives "Folder 100".
-            string newTitle = string.Format("Folder {0}", (i).ToString("D2"));
-            while (IsExistsTitle(newTitle))
-            {
-                i++;
-                newTitle = string.Format("Folder {0}", (i).ToString("D2"));
-            }
             Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
             {
+                int i = 1;
+                // D2 pads to two digits: 1 gives "Folder 01", 100 gives "Folder 100".
+                string newTitle = string.Format("Folder {0}", (i).ToString("D2"));
+                while (IsExistsTitle(newTitle))
+                {
+                    i++;
+                    newTitle = string.Format("Folder {0}", (i).ToString("D2"));
+                }
                 // Records the generated name so the new folder can be found after it is added.
                 NewFolderName = newTitle;
                 Children.Add(new CollectionFolderItem()
@@ -716,6 +716,7 @@ public class CollectionRoot : ParentItemBase, ICollectionItem, IEditableObject
         }
         // Refreshed here so a save records the current expanded state.
         this.Model.IsExpanded = IsExpanded;
+        this.Model.Title = this.Title;
         this.Model.Folders.Clear();
         foreach (CollectionFolderItem folderItem in Children)
         {
