@@ -337,6 +337,25 @@ namespace AppUI.Tests
             }
         }
 
+        [AvaloniaFact]
+        public void A_collection_renamed_to_a_name_with_a_slash_is_kept_under_that_name_made_a_file_name()
+        {
+            var collections = NodeTreeViewModel.Instance.Collections;
+            var root = NewCollection(collections);
+            try
+            {
+                root.BeginEdit();
+                root.Title = "Rain/Snow";
+                root.EndEdit();
+                Assert.Equal("Folder 01", Stored("Rain_Snow").Folders.Single().Title);
+            }
+            finally
+            {
+                elvezo.Services.CollectionService.Instance.Remove(root.GetCollectionPath());
+                collections.Children.Remove(root);
+            }
+        }
+
         private static string[] ImportFiles(TreeCatalogue cat, long importId) =>
             cat.Db.OnGetAllSoundInImport(importId).Result.Select(s => s.filename).OrderBy(n => n).ToArray();
 

@@ -95,8 +95,8 @@ namespace elvezo.Models.NodeTree
 
         /// <summary>
         /// Walks each folder depth-first with an explicit stack and sets IsShowHide back to true on
-        /// every file. Saving turns that into IsExported = false, so a later export copies those
-        /// files again.
+        /// every folder and file. Saving turns that into IsExported = false, so a later export copies
+        /// those files again.
         /// </summary>
         public void OnMarkAsUnTransfered()
         {
@@ -113,6 +113,10 @@ namespace elvezo.Models.NodeTree
                     if (fileItem != null)
                     {
                         fileItem.IsShowHide = true;
+                    }
+                    else if (item is CollectionFolderItem folder)
+                    {
+                        folder.IsShowHide = true;
                     }
 
                     foreach (var c in item.Children)
@@ -145,9 +149,13 @@ namespace elvezo.Models.NodeTree
             MainWindowViewModel.Instance.ShowProgressDialog("Creating DB '" + Title + "' From Collection", "Please Wait", "Processing...", true);
             DBUtils.CreateDatabase(dbPath, false, () =>
             {
-                // This runs as the creation callback. If no file was produced, it returns early
-                // and leaves the progress dialog showing.
-                if (!File.Exists(dbPath)) return;
+                // This runs as the creation callback. If no file was produced, it hides the
+                // progress dialog and returns early.
+                if (!File.Exists(dbPath))
+                {
+                    RxApp.MainThreadScheduler.Schedule(() => MainWindowViewModel.Instance.HideProgressDialog());
+                    return;
+                }
 
                 // Gathering the files and copying the data run on the task pool so the UI stays
                 // responsive. The dialog and the database swap must then go back to the main
@@ -157,10 +165,12 @@ namespace elvezo.Models.NodeTree
 
                     var sounds = GetFoldersAndFiles();
                     var dbProvider = ((App)Avalonia.Application.Current).GetDBProvider();
-                    // If no provider is available it returns quietly, and the progress dialog is
-                    // never hidden.
+                    // If no provider is available it hides the progress dialog and returns.
                     if (dbProvider == null)
+                    {
+                        RxApp.MainThreadScheduler.Schedule(() => MainWindowViewModel.Instance.HideProgressDialog());
                         return;
+                    }
 
                     dbProvider.CopyCollectionDataToNewDB(dbPath, sounds);
 
@@ -665,24 +675,23 @@ namespace elvezo.Models.NodeTree
             catch { }
 
 
-            // For a new root, characters that are not allowed in file names are replaced with '_',
-            // because Title becomes the .col file name. For example, "A/B" becomes "A_B". The root
-            // also gets one default folder.
-            if (this.IsNewCreated)
+            // Characters that are not allowed in file names are replaced with '_', because Title
+            // becomes the .col file name. For example, "A/B" becomes "A_B". A new root also gets
+            // one default folder.
+            char[] invalidChars = Path.GetInvalidFileNameChars();
+            if (invalidChars.Length > 0)
             {
-                char[] invalidChars = Path.GetInvalidFileNameChars();
-                if (invalidChars.Length > 0)
+                string newTitle = Title;
+                foreach (char invalidChar in invalidChars)
                 {
-                    string newTitle = Title;
-                    foreach (char invalidChar in invalidChars)
-                    {
-                        newTitle = newTitle.Replace(invalidChar, '_');
-                    }
-
-                    Title = newTitle;
+                    newTitle = newTitle.Replace(invalidChar, '_');
                 }
 
+                Title = newTitle;
+            }
 
+            if (this.IsNewCreated)
+            {
                 this.Children.Add(new CollectionFolderItem
                 {
                     Id = Guid.NewGuid().ToString(),

@@ -110,6 +110,10 @@ public class CollectionRoot : ParentItemBase, ICollectionItem, IEditableObject
                 {
                     fileItem.IsShowHide = true;
                 }
+                else if (child is CollectionFolderItem folder)
+                {
+                    folder.IsShowHide = true;
+                }
                 foreach (IChildItemBase childChild in child.Children)
                 {
                     items.Push(childChild);
@@ -144,7 +148,7 @@ public class CollectionRoot : ParentItemBase, ICollectionItem, IEditableObject
             return;
         }
         // The progress dialog opens before creation starts and is hidden only on the main thread
-        // after the data copy finishes.
+        // when creation finishes or fails.
         MainWindowViewModel.Instance.ShowProgressDialog($"Creating DB '{Title}' From Collection", "Please Wait", "Processing...", true, null);
 
         // Create the Database
@@ -161,9 +165,18 @@ public class CollectionRoot : ParentItemBase, ICollectionItem, IEditableObject
                     IDBProvider DBProvider = ((App)App.Current).GetDBProvider();
                     if (DBProvider == null)
                     {
+                        Scheduler.Schedule(RxApp.MainThreadScheduler, () => (MainWindowViewModel.Instance as MainWindowViewModel)?.HideProgressDialog());
                         return;
                     }
-                    DBProvider.CopyCollectionDataToNewDB(dbPath1, foldersAndFiles);
+                    try
+                    {
+                        DBProvider.CopyCollectionDataToNewDB(dbPath1, foldersAndFiles);
+                    }
+                    catch
+                    {
+                        Scheduler.Schedule(RxApp.MainThreadScheduler, () => (MainWindowViewModel.Instance as MainWindowViewModel)?.HideProgressDialog());
+                        return;
+                    }
 
                     Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                     {
@@ -179,6 +192,10 @@ public class CollectionRoot : ParentItemBase, ICollectionItem, IEditableObject
                         mw.IsNewCreateDB = false;
                     });
                 });
+            }
+            else
+            {
+                Scheduler.Schedule(RxApp.MainThreadScheduler, () => (MainWindowViewModel.Instance as MainWindowViewModel)?.HideProgressDialog());
             }
         });
     }
@@ -653,19 +670,19 @@ public class CollectionRoot : ParentItemBase, ICollectionItem, IEditableObject
         }
 
         // Make sure to clean up and use proper collection .col file names...
+        var invalidChars = Path.GetInvalidFileNameChars();
+        if (invalidChars.Any())
+        {
+
+            string newTitle = Title;
+            foreach (char c in invalidChars)
+            {
+                newTitle = newTitle.Replace(c, '_');
+            }
+            Title = newTitle;
+        }
         if (IsNewCreated)
         {
-            var invalidChars = Path.GetInvalidFileNameChars();
-            if (invalidChars.Any())
-            {
-
-                string newTitle = Title;
-                foreach (char c in invalidChars)
-                {
-                    newTitle = newTitle.Replace(c, '_');
-                }
-                Title = newTitle;
-            }
             // A new collection starts with one empty "Folder 01".
             Children.Add(
                 new  elvezo.Models.NodeTree.CollectionFolderItem()
