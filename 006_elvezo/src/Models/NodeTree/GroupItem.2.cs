@@ -336,7 +336,8 @@ public class GroupItem : ChildItemBase, IEditableObject
         var dbProvider = ((App)Application.Current!).GetDBProvider();
         if (dbProvider != null)
         {
-            // Database errors are swallowed, so a failed rename stays only in the tree.
+            // On a database error the old title is restored in the tree and the model, and the user is told.
+            var oldTitle = _UndoTitle;
             try
             {
                 if (Model != null)
@@ -345,8 +346,14 @@ public class GroupItem : ChildItemBase, IEditableObject
                     await dbProvider.OnUpdateGroup(Model);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                if (Model != null)
+                {
+                    Model.GroupName = oldTitle;
+                }
+                Title = oldTitle;
+                Utils.ShowInfoMessage(LogEventType.Notice, "Rename Failed:", ex.Message);
             }
         }
     }
