@@ -431,8 +431,8 @@ namespace elvezo.Models.NodeTree
         /// </summary>
         private async void UpdateGroup()
         {
-            // Writes the edited title as the group name. Exceptions are swallowed, so the tree
-            // keeps the new title even if the save fails.
+            // Writes the edited title as the group name. If the save fails, the previous title is
+            // restored and the user is informed.
             var provider = ((App)Application.Current)?.GetDBProvider();
             if (provider != null)
             {
@@ -444,8 +444,11 @@ namespace elvezo.Models.NodeTree
                         await provider.OnUpdateGroup(Model);
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Model.GroupName = _UndoTitle;
+                    Title = _UndoTitle;
+                    Utils.ShowInfoMessage(LogEventType.Warning, "Rename Failed", ex.Message);
                 }
             }
         }
