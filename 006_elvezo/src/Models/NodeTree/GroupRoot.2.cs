@@ -134,6 +134,16 @@ public class GroupRoot : ParentItemBase, IGroupRootItem
         
         Expand();
         
+        // D2 pads the number, giving Group_00, Group_01 and so on. The counter only goes
+        // up, so names are not reused after deletes.
+        string newTitle = $"Group_{_newNameIndex.ToString("D2")}";
+        while (IsExistsTitle(newTitle))
+        {
+            _newNameIndex++;
+            newTitle = $"Group_{_newNameIndex.ToString("D2")}";
+        }
+        _newNameIndex++;
+
         // Creating the row runs off the UI thread; the node is added back on the main thread once
         // the insert is done.
         Scheduler.Schedule(RxApp.TaskpoolScheduler, async () =>
@@ -141,21 +151,13 @@ public class GroupRoot : ParentItemBase, IGroupRootItem
             var dbProvider = ((App)Application.Current!).GetDBProvider();
             if (dbProvider != null)
             {
-                // D2 pads the number, giving Group_00, Group_01 and so on. The counter only goes
-                // up, so names are not reused after deletes.
-                string newTitle = $"Group_{_newNameIndex.ToString("D2")}";
-                while (IsExistsTitle(newTitle))
-                {
-                    _newNameIndex++;
-                    newTitle = $"Group_{_newNameIndex.ToString("D2")}";
-                }
 
                 var random = new Random((int)DateTime.Now.Ticks);
                 var colorValue = random.Next();
                 // Keeps random RGB bits and forces alpha to 0xFF so the colour is always opaque.
-                // For example, 0x12345678 becomes 0x123456FF.
-                colorValue = (int)((long)colorValue & 0xFFFFFF00);       // AARRGGBB
-                colorValue = (int)((long)colorValue | 0xFF);
+                // For example, 0x12345678 becomes 0xFF345678.
+                colorValue = (int)((long)colorValue & 0x00FFFFFF);       // AARRGGBB
+                colorValue = (int)((long)colorValue | 0xFF000000);
 
                 Database.Domain.Entities.Group group = new Database.Domain.Entities.Group()
                 {
