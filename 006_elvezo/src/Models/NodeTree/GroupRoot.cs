@@ -193,6 +193,16 @@ public class GroupRoot : ParentItemBase, IGroupRootItem
         //Need to Expand() function always, otherwise it'll be like to context menu bar disappear after pressing 'Add Group' button.
 
         Expand();
+        // Names are Group_ plus the index with at least two digits, so 3 gives Group_03 and
+        // 123 gives Group_123. The index only grows, so a taken name is skipped by counting up
+        // from the last index used.
+        string newTitle = string.Format("Group_{0}",_newNameIndex.ToString("D2"));
+        while(IsExistsTitle(newTitle))
+        {
+            _newNameIndex++;
+            newTitle = string.Format("Group_{0}",_newNameIndex.ToString("D2"));
+        }
+        _newNameIndex++;
         // The insert runs on the task pool, and the tree item is built back on the main thread
         // because it changes tree state shown in the UI.
         Scheduler.Schedule(RxApp.TaskpoolScheduler, async () =>
@@ -200,16 +210,6 @@ public class GroupRoot : ParentItemBase, IGroupRootItem
             IDBProvider? provider = ((App)Application.Current)?.GetDBProvider();
             if (provider! == null)
                 return;
-
-            // Names are Group_ plus the index with at least two digits, so 3 gives Group_03 and
-            // 123 gives Group_123. The index only grows, so a taken name is skipped by counting up
-            // from the last index used.
-            string newTitle = string.Format("Group_{0}",_newNameIndex.ToString("D2"));
-            while(IsExistsTitle(newTitle))
-            {
-                _newNameIndex++;
-                newTitle = string.Format("Group_{0}",_newNameIndex.ToString("D2"));
-            }
 
             // Seeded from the low 32 bits of the current tick count.
             Random randomNumber = new Random((int)DateTime.Now.Ticks);
