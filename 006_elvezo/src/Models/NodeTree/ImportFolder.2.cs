@@ -311,7 +311,8 @@ namespace elvezo.Models.NodeTree
                 foreach (Sound item in soundItems)
                 {
                     string path = GetFullPath(item);
-                    if (path.ToLower().StartsWith(rootFolder.ToLower()))
+                    string root = rootFolder.ToLower().TrimEnd('\\', '/');
+                    if (path.ToLower().StartsWith(root) && (path.Length == root.Length || path[root.Length] == '\\' || path[root.Length] == '/'))
                     {
                         results.Add(path, item);
                     }
