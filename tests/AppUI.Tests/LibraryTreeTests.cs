@@ -402,6 +402,31 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void A_missing_root_folder_removed_from_the_tree_leaves_the_records_of_a_root_whose_name_starts_the_same()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            using var cat = new TreeCatalogue();
+            long id = cat.Import("Sfx", Path.Combine("Doors", "Door slam.wav"), Path.Combine("Doors Extra", "Door knock.wav"));
+            // One import of two roots, the first gone from disk.
+            var model = Assert.Single(cat.Db.OnGetImportAllAsync().Result);
+            model.FolderPath = Path.Combine(cat.Folder, "Sfx", "Doors") + "$$$" + Path.Combine(cat.Folder, "Sfx", "Doors Extra");
+            cat.Db.OnUpdateImport(model).Wait();
+            Directory.Delete(Path.Combine(cat.Folder, "Sfx", "Doors"), true);
+            tree.ReadImports();
+            Until(() => tree.Imports.Children.Count == 1);
+            var import = (ImportItem)tree.Imports.Children.Single();
+            import.ExplodeFolderCommand.Execute(null);
+            Until(() => import.Children.Count == 2);
+
+            using (Answer(yes: true))
+            {
+                ((ImportFolder)import.Children.Single(c => c.Title == "Doors")).RemoveRootFolderCommand.Execute(null);
+                Until(() => import.Children.Count == 1);
+            }
+            Assert.Equal(new[] { "Door knock.wav" }, ImportFiles(cat, id));
+        }
+
+        [AvaloniaFact]
         public void UCS_categories_are_listed_and_one_is_applied_to_the_selected_files()
         {
             var tree = NodeTreeViewModel.Instance;

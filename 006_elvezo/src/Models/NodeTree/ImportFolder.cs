@@ -314,7 +314,10 @@ public class ImportFolder : ParentItemBase, IChildItemBase
                 var path = GetFullPath(item);
                 // The prefix match ignores case. A duplicate full path makes Add throw, which
                 // aborts the calling remove or relocate.
-                if (path.ToLower().StartsWith(rootFolder.ToLower()))//need short string to full string matching
+                var lowerPath = path.ToLower();
+                var lowerRoot = rootFolder.ToLower().TrimEnd('\\', '/');
+                if (lowerPath.StartsWith(lowerRoot) && lowerPath.Length > lowerRoot.Length &&
+                    (lowerPath[lowerRoot.Length] == '\\' || lowerPath[lowerRoot.Length] == '/'))//need short string to full string matching
                 {
                     results.Add(path, item);
                 }
