@@ -38,6 +38,7 @@ namespace elvezo.Models.NodeTree
     private string _FolderPath = "";
     private string _ToolTipExplodeFolder = "Explode Folders";
     private string _UndoTitle = "";
+    private CancellationToken _RescanCancelToken;
 
     public Import Model { get; set; }
     public string FolderPath
@@ -328,10 +329,9 @@ namespace elvezo.Models.NodeTree
       // Format the DateScanned
       string dateScannedText = "Unknown";
       DateTime dateScanned = DateTime.Now;
-      // Only the "yyyy/MM/dd" form is accepted here, so dates saved by a rescan in the dash format
-      // show as "Unknown".
+      // The slash forms and the dash format written by a rescan are accepted here.
       if (!string.IsNullOrEmpty(Model.DateScanned) &&
-          DateTime.TryParseExact(Model.DateScanned, "yyyy/MM/dd HH:mm:ss", null, System.Globalization.DateTimeStyles.None, out dateScanned))
+          DateTime.TryParseExact(Model.DateScanned, new[] { "yyyy/MM/dd HH:mm:ss", "yyyy/M/d HH:mm:ss", "yyyy-MM-dd HH:mm:ss" }, null, System.Globalization.DateTimeStyles.None, out dateScanned))
       {
         dateScannedText = dateScanned.ToShortDateString();
       }
@@ -814,10 +814,9 @@ namespace elvezo.Models.NodeTree
             questionResult = await Utils.ShowQuestion($"The '{Title}' Import was Analyzed. Here's the report...", $"{summaryText}\r\n\r\nCommit these changes to the Database?", false);
             if (questionResult == ContentDialogResult.Primary)
             {
-              // Stamped before analysis. If analysis fails or is cancelled, files changed earlier
-              // will not count as changed next time.
-              Model.DateScanned = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-              await dbProvider.OnUpdateImport(Model);
+              // Taken before analysis and saved only after it succeeds, so files changed earlier
+              // still count as changed after a failed or cancelled run.
+              var scanStamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
               // Add blacklist debugging before scan
               try
@@ -839,6 +838,7 @@ namespace elvezo.Models.NodeTree
               Utils.LogWrite(LogEventType.Information, $"Starting file analysis with: New: {newFiles.Count}, Changed: {changedFiles.Count}, Missing: {missingFiles.Count}, Blacklisted skipped: {blacklistedFilesSkipped}");
 
               var cancellationTokenSource = new System.Threading.CancellationTokenSource();
+              _RescanCancelToken = cancellationTokenSource.Token;
 
               var infoTitle = $"Processing '{Title}' Import:";
               var infoMessage = $"Please wait...{Environment.NewLine}Processing {newFiles.Count + changedFiles.Count + missingFiles.Count} files...";
@@ -911,6 +911,7 @@ namespace elvezo.Models.NodeTree
                   await Task.Delay(5);
                 };
 
+                if (cancellationTokenSource.IsCancellationRequested) { return; }
                 // Update UI to show we're finalizing
                 Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                 {
@@ -919,6 +920,12 @@ namespace elvezo.Models.NodeTree
                 Utils.LogWrite(LogEventType.Information, "Starting AnalysisMissingAndNewFiles...");
                 var isSuccess = await AnalysisMissingAndNewFiles(missingFiles, changedFiles, newFiles, existingFolders);
                 Utils.LogWrite(LogEventType.Information, $"AnalysisMissingAndNewFiles completed with result: {isSuccess}");
+                if (cancellationTokenSource.IsCancellationRequested) { return; }
+                if (isSuccess)
+                {
+                  Model.DateScanned = scanStamp;
+                  await dbProvider.OnUpdateImport(Model);
+                }
 
                 if (missingFiles.Count > 0 || changedFiles.Count > 0)
                 {
@@ -984,6 +991,8 @@ namespace elvezo.Models.NodeTree
                     // Set the import name from the existing import
                     ImportWindowViewModel.Instance.ImportName = Model.ImportName;
 
+                    var prevUseDriveLetters = elvezoOptions.Instance.ImportOption.IsUseDriveLetters;
+                    var prevUseHardDriveIds = elvezoOptions.Instance.ImportOption.IsUseHardDriveIds;
                     // Set drive letter usage from import settings, not user preferences
                     elvezoOptions.Instance.ImportOption.IsUseDriveLetters = !this.IsUseDriveID;
                     elvezoOptions.Instance.ImportOption.IsUseHardDriveIds = this.IsUseDriveID;
@@ -1022,6 +1031,8 @@ namespace elvezo.Models.NodeTree
                       {
                         ImportWindowViewModel.Instance.SubClear();
                         ImportWindowViewModel.Instance.Clear();
+                        elvezoOptions.Instance.ImportOption.IsUseDriveLetters = prevUseDriveLetters;
+                        elvezoOptions.Instance.ImportOption.IsUseHardDriveIds = prevUseHardDriveIds;
 
                         // Closing and reopening the exploded view rebuilds the folder tree with
                         // the newly imported content.
@@ -1037,6 +1048,8 @@ namespace elvezo.Models.NodeTree
                     {
                       ImportWindowViewModel.Instance.SubClear();
                       ImportWindowViewModel.Instance.Clear();
+                      elvezoOptions.Instance.ImportOption.IsUseDriveLetters = prevUseDriveLetters;
+                      elvezoOptions.Instance.ImportOption.IsUseHardDriveIds = prevUseHardDriveIds;
                     }
                   }
                   else
@@ -1146,7 +1159,7 @@ namespace elvezo.Models.NodeTree
 
         // Add performance monitoring variables
         var processingStartTime = DateTime.Now;
-        var cancellationTokenSource = new System.Threading.CancellationTokenSource();
+        var cancellationTokenSource = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(_RescanCancelToken);
         var uiLock = new object();
 
         Action<string> updateProgress = (currentFile) =>
@@ -1445,6 +1458,7 @@ namespace elvezo.Models.NodeTree
           }
         });
 
+        if (cancellationTokenSource.IsCancellationRequested) { return false; }
         int totalUpdates = updatingSound.Count;
 
         // Calculate batch size based on total records - increased for better performance
@@ -1685,9 +1699,22 @@ namespace elvezo.Models.NodeTree
         var dbProvider = ((App)Avalonia.Application.Current).GetDBProvider();
         var allDBSounds = await dbProvider.OnGetImportAllSoundAsync(Model.idImport.Value);
         var count = allDBSounds.Count;
-        // Remove is async void and is not awaited, so the tree node is removed and a vacuum may
-        // start before the database delete has finished.
-        Remove();
+        // The database delete is awaited, so the tree node is removed and a vacuum may start
+        // only after it has finished.
+        try
+        {
+          await RemoveAsync();
+        }
+        catch (Exception ex)
+        {
+          Utils.LogWrite(LogEventType.Error, $"Error removing import '{Title}': {ex.Message}");
+          Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+          {
+            MainWindowViewModel.Instance.HideWaitDialog();
+            Utils.ShowMessage(LogEventType.Error, $"Remove '{Title}':", ex.Message);
+          });
+          return;
+        }
         Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
         {
           MainWindowViewModel.Instance.HideWaitDialog();
@@ -1711,6 +1738,11 @@ namespace elvezo.Models.NodeTree
     }
 
     public async void Remove()
+    {
+      await RemoveAsync();
+    }
+
+    private async Task RemoveAsync()
     {
       var dbProvider = ((App)Avalonia.Application.Current).GetDBProvider();
       if (dbProvider != null)
@@ -1789,7 +1821,7 @@ namespace elvezo.Models.NodeTree
             {
               // Both the check and the add use the resolved path as Id, so a root listed twice
               // under different raw spellings appears once.
-              var findFolders = Children.Where(x => x.Id == folder);
+              var findFolders = importFolders.Where(x => x.Id == folder);
               if (findFolders.Count() > 0) { continue; }
               var importFolder_ = GetFolders(folder, folder_, IsUseDriveID);
               if (importFolder_ != null)
