@@ -405,7 +405,7 @@ namespace elvezo.Models.NodeTree
     }
 
     /// <summary>
-    /// Always returns false. The result reports nothing; callers get the checks and messages as
+    /// Returns true when every root folder exists. Callers also get the checks and messages as
     /// side effects.
     /// </summary>
     public bool ExistsRootFolder(bool isMsg = true)
@@ -541,7 +541,7 @@ namespace elvezo.Models.NodeTree
           }
         }
       }
-      return false;
+      return noExistingFolders.Count == 0;
     }
     private void CreateAutoRemapping(List<string> folders)
     {
@@ -921,11 +921,16 @@ namespace elvezo.Models.NodeTree
                 var isSuccess = await AnalysisMissingAndNewFiles(missingFiles, changedFiles, newFiles, existingFolders);
                 Utils.LogWrite(LogEventType.Information, $"AnalysisMissingAndNewFiles completed with result: {isSuccess}");
                 if (cancellationTokenSource.IsCancellationRequested) { return; }
-                if (isSuccess)
+                if (!isSuccess)
                 {
-                  Model.DateScanned = scanStamp;
-                  await dbProvider.OnUpdateImport(Model);
+                  Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+                  {
+                    MainWindowViewModel.Instance.HideWaitDialog();
+                  });
+                  return;
                 }
+                Model.DateScanned = scanStamp;
+                await dbProvider.OnUpdateImport(Model);
 
                 if (missingFiles.Count > 0 || changedFiles.Count > 0)
                 {
@@ -977,7 +982,7 @@ namespace elvezo.Models.NodeTree
                     });
                   });
 
-                  if (newFiles.Count > 0)
+                  if (newFiles.Count > 0 || changedFiles.Count > 0)
                   {
                     ImportWindowViewModel.Instance.SubClear();
                     ImportWindowViewModel.Instance.Clear();
@@ -1289,7 +1294,16 @@ namespace elvezo.Models.NodeTree
           // which skips relinking and all database writes.
           Parallel.ForEach(newFiles, parallelOptions, (path) =>
           {
-            var sound = ImportBackgroundWorker.ScanAudioFile(path, errorCollection, IsUseDriveID, importFolders);
+            var fileErrors = new System.Collections.Specialized.StringCollection();
+            var sound = ImportBackgroundWorker.ScanAudioFile(path, fileErrors, IsUseDriveID, importFolders);
+            if (fileErrors.Count > 0)
+            {
+              lock (errorCollection)
+              {
+                foreach (string error in fileErrors)
+                  errorCollection.Add(error);
+              }
+            }
             if (sound is not null)
             {
               newFileSounds.Add(sound);
@@ -1398,7 +1412,16 @@ namespace elvezo.Models.NodeTree
         // Parallel processing for changedFiles
         Parallel.ForEach(changedPaths, new ParallelOptions() { MaxDegreeOfParallelism = Environment.ProcessorCount }, (path) =>
         {
-          var sound = ImportBackgroundWorker.ScanAudioFile(path, errorCollection2, IsUseDriveID, importFolders);
+          var fileErrors = new System.Collections.Specialized.StringCollection();
+          var sound = ImportBackgroundWorker.ScanAudioFile(path, fileErrors, IsUseDriveID, importFolders);
+          if (fileErrors.Count > 0)
+          {
+            lock (errorCollection2)
+            {
+              foreach (string error in fileErrors)
+                errorCollection2.Add(error);
+            }
+          }
           if (sound is not null)
           {
             lock (lockChangedFiles)
@@ -1614,7 +1637,7 @@ namespace elvezo.Models.NodeTree
         var allDBSounds = await dbProvider.OnGetSoundFromIdsAsync(soundIds);
         sounds = allDBSounds;
         var dbIds = sounds.Select(x => x.id.Value).ToList();
-        missingIds = allSounds.Where(x => !dbIds.Contains(x.idSound.Value)).ToHashSet();
+        missingIds = allSounds.Where(x => x.idSound != null && !dbIds.Contains(x.idSound.Value)).ToHashSet();
 
         var index = 0;
         foreach (var sound in sounds)

@@ -613,7 +613,7 @@ public class ImportItem : ParentItemBase, IChildItemBase, IEditableObject
                 return false;
             }
         }
-        return false;
+        return noExistingFolders.Count == 0;
     }
     /// <summary>
     /// Adds one checked remapping rule with an empty target for each folder that has no rule with
@@ -901,14 +901,11 @@ public class ImportItem : ParentItemBase, IChildItemBase, IEditableObject
                         if (questionResult != ContentDialogResult.Primary)
                             return;
 
-                        // DateScanned is written before any change is applied. A file changed
-                        // before this moment will not be reported as changed on a later rescan,
-                        // even if the steps below are cancelled or fail.
+                        // DateScanned is taken before any change is applied and saved only after
+                        // the analysis succeeds, so files changed earlier still count as changed
+                        // after a failed or cancelled run.
                         DateTime myday = DateTime.Now;
                         var dateTimeSqlite = myday.ToString("yyyy-MM-dd HH:mm:ss");
-                        Utils.DeepLogWrite($"[Rescan] Updating DateScanned from '{Model.DateScanned}' to '{dateTimeSqlite}'");
-                        Model.DateScanned = dateTimeSqlite;
-                        await dbProvider.OnUpdateImport(Model);
 
                         // Blacklist counts are only logged; a failure here does not stop the
                         // rescan.
@@ -1015,14 +1012,27 @@ public class ImportItem : ParentItemBase, IChildItemBase, IEditableObject
                             {
                                 MainWindowViewModel.Instance.ProgressDialogSubTitle = "Finalizing analysis...";
                             });
+                            if (cancellationTokenSource.IsCancellationRequested)
+                                return;
                             Utils.DeepLogWrite($"Starting AnalysisMissingAndNewFiles...");
                             // This call changes the three collections in place. Relinked records
                             // leave missingFiles and their new paths leave newFiles. Changed files
                             // that rescan successfully leave changedFiles. Everything below sees
                             // only what is left: truly missing records, changed files whose rescan
                             // failed, and genuinely new files.
-                            var bFinished = await AnalysisMissingAndNewFiles(missingFiles, changedFiles, newFiles, existingFolders);
+                            var bFinished = await AnalysisMissingAndNewFiles(missingFiles, changedFiles, newFiles, existingFolders, cancellationTokenSource.Token);
                             Utils.DeepLogWrite($"AnalysisMissingAndNewFiles completed with result: {bFinished}");
+                            if (!bFinished || cancellationTokenSource.IsCancellationRequested)
+                            {
+                                Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+                                {
+                                    MainWindowViewModel.Instance.HideWaitDialog();
+                                });
+                                return;
+                            }
+                            Utils.DeepLogWrite($"[Rescan] Updating DateScanned from '{Model.DateScanned}' to '{dateTimeSqlite}'");
+                            Model.DateScanned = dateTimeSqlite;
+                            await dbProvider.OnUpdateImport(Model);
 
                             // The removal and its wait dialog run only when missing records or
                             // unconvertible changed files remain.
@@ -1068,7 +1078,7 @@ public class ImportItem : ParentItemBase, IChildItemBase, IEditableObject
                                     MainWindowViewModel.Instance.HideWaitDialog()));
 
                                 // User has the ability in the import window to reimport everything if they need translation changes
-                                if (newFiles.Count > 0)
+                                if (newFiles.Count > 0 || changedFiles.Count > 0)
                                 {
                                     ImportWindowViewModel.Instance.SubClear();
                                     ImportWindowViewModel.Instance.Clear();
@@ -1076,6 +1086,8 @@ public class ImportItem : ParentItemBase, IChildItemBase, IEditableObject
                                     ImportWindowViewModel.Instance.IsExistingImport = true;
                                     ImportWindowViewModel.Instance.IsNewImport = false;
                                     ImportWindowViewModel.Instance.ImportName = this.Model.ImportName;
+                                    var prevUseDriveLetters = elvezoOptions.Instance.ImportOption.IsUseDriveLetters;
+                                    var prevUseHardDriveIds = elvezoOptions.Instance.ImportOption.IsUseHardDriveIds;
                                     elvezoOptions.Instance.ImportOption.IsUseDriveLetters = !IsUseDriveID;
                                     elvezoOptions.Instance.ImportOption.IsUseHardDriveIds = IsUseDriveID;
                                     ImportWindowViewModel.Instance.IsRescan = true;
@@ -1114,6 +1126,8 @@ public class ImportItem : ParentItemBase, IChildItemBase, IEditableObject
                                         {
                                             ImportWindowViewModel.Instance.SubClear();
                                             ImportWindowViewModel.Instance.Clear();
+                                            elvezoOptions.Instance.ImportOption.IsUseDriveLetters = prevUseDriveLetters;
+                                            elvezoOptions.Instance.ImportOption.IsUseHardDriveIds = prevUseHardDriveIds;
                                             // Re-explode folders if needed
                                             if (this._IsExplode)
                                             {
@@ -1126,6 +1140,8 @@ public class ImportItem : ParentItemBase, IChildItemBase, IEditableObject
                                     {
                                         ImportWindowViewModel.Instance.SubClear();
                                         ImportWindowViewModel.Instance.Clear();
+                                        elvezoOptions.Instance.ImportOption.IsUseDriveLetters = prevUseDriveLetters;
+                                        elvezoOptions.Instance.ImportOption.IsUseHardDriveIds = prevUseHardDriveIds;
                                     }
                                 }
                                 else
@@ -1192,7 +1208,7 @@ public class ImportItem : ParentItemBase, IChildItemBase, IEditableObject
         return sb.ToString().Trim();
     }
 
-    private async Task<bool> AnalysisMissingAndNewFiles(Dictionary<string, Sound> missingFiles, Dictionary<string, Sound> changedFiles, HashSet<string> newFiles, List<string> importFolders)
+    private async Task<bool> AnalysisMissingAndNewFiles(Dictionary<string, Sound> missingFiles, Dictionary<string, Sound> changedFiles, HashSet<string> newFiles, List<string> importFolders, CancellationToken rescanCancelToken = default)
     {
         Utils.DeepLogWrite($"[Rescan] Starting analysis with {newFiles.Count} new files, {changedFiles.Count} changed files, {missingFiles.Count} missing files");
         try
@@ -1223,8 +1239,9 @@ public class ImportItem : ParentItemBase, IChildItemBase, IEditableObject
             var processingStartTime = DateTime.Now;
             var uiLock = new object();
 
-            // Create cancellation token to allow user cancellation
-            var cancellationTokenSource = new CancellationTokenSource();
+            // Create cancellation token to allow user cancellation; the rescan dialog's cancel
+            // also cancels it.
+            var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(rescanCancelToken);
             var cancellationToken = cancellationTokenSource.Token;
 
             // Create a helper method to handle progress updates with less overhead
@@ -1363,7 +1380,16 @@ public class ImportItem : ParentItemBase, IChildItemBase, IEditableObject
                 parallelOptions.CancellationToken = cancellationToken;
                 System.Threading.Tasks.Parallel.ForEach(newFiles, parallelOptions, path => 
                 {
-                    var scanFile = ImportBackgroundWorker.ScanAudioFile(path, errorCollection, IsUseDriveID, importFolders);
+                    var fileErrors = new System.Collections.Specialized.StringCollection();
+                    var scanFile = ImportBackgroundWorker.ScanAudioFile(path, fileErrors, IsUseDriveID, importFolders);
+                    if (fileErrors.Count > 0)
+                    {
+                        lock (errorCollection)
+                        {
+                            foreach (string error in fileErrors)
+                                errorCollection.Add(error);
+                        }
+                    }
                     if (scanFile != null)
                     {
                         newFileSounds.Add(scanFile);
@@ -1518,6 +1544,8 @@ public class ImportItem : ParentItemBase, IChildItemBase, IEditableObject
                 }
             });
 
+            if (cancellationToken.IsCancellationRequested)
+                return false;
             // Instead of processing one at a time, process in batches
             // This significantly reduces the number of database operations
             var totalUpdates = updatingSound.Count;
@@ -1673,7 +1701,7 @@ public class ImportItem : ParentItemBase, IChildItemBase, IEditableObject
                                .Select(x => x.idSound.Value).ToArray();
             var allDBSounds = await dbProvider.OnGetSoundFromIdsAsync(idsFinally.ToArray());
             var fullSplitIds = allDBSounds.Select(x => x.id.Value).ToList();
-            missingIds = allSounds.Where(x => !fullSplitIds.Contains(x.idSound.Value)).ToHashSet();
+            missingIds = allSounds.Where(x => x.idSound != null && !fullSplitIds.Contains(x.idSound.Value)).ToHashSet();
             int i = 0;
             foreach (var sound in allDBSounds)
             {
@@ -1759,7 +1787,7 @@ public class ImportItem : ParentItemBase, IChildItemBase, IEditableObject
         {
             var allSounds = await ((App)Avalonia.Application.Current).GetDBProvider().OnGetImportAllSoundAsync((long)Model.idImport);
             var total = allSounds.Count();
-            Remove();
+            await RemoveAsync();
             Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
             {
                 MainWindowViewModel.Instance.HideWaitDialog();
@@ -1786,6 +1814,11 @@ public class ImportItem : ParentItemBase, IChildItemBase, IEditableObject
     /// thread. A null provider or a missing id stops it early; errors are only logged.
     /// </summary>
     public async void Remove()
+    {
+        await RemoveAsync();
+    }
+
+    private async Task RemoveAsync()
     {
         try
         {
@@ -1887,7 +1920,7 @@ public class ImportItem : ParentItemBase, IChildItemBase, IEditableObject
                         if (System.IO.Directory.Exists(folder))
                         {
                             //double check it wasn't already added
-                            if (Children.Where(x => x.Id == folder).Count() <= 0)
+                            if (importFolders.Where(x => x.Id == folder).Count() <= 0)
                             {
                                 var tmpFolder = GetFolders(folder, _folder, IsUseDriveID);
                                 // A root whose listing throws is dropped from the tree.
