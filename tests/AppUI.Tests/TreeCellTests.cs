@@ -152,6 +152,32 @@ namespace AppUI.Tests
                 window.Close();
             }
         }
+        [AvaloniaFact]
+        public void Imports_header_add_button_clicked_twice_makes_two_empty_imports_with_their_own_names()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            using var edition = Edition(VersionControl.Ultra);
+            using var cat = new TreeCatalogue();
+            tree.ReadImports();
+            Until(() => tree.Imports.Children.Count == 0);
+            var (window, main) = MainLayoutTests.ShowMainView();
+            try
+            {
+                var header = Cell(main, tree.Imports);
+                Hover(window, header);
+                var add = ButtonOf(header, tree.Imports.CreateEmptyImportCommand);
+                Click(window, add);
+                Click(window, add);
+                Until(() => tree.Imports.Children.Count == 2 && (long)cat.Scalar("SELECT count(*) FROM imports") == 2);
+                Assert.Equal(2L, cat.Scalar("SELECT count(DISTINCT ImportName) FROM imports"));
+                Assert.Equal(2, tree.Imports.Children.Select(i => i.Title).Distinct().Count());
+            }
+            finally
+            {
+                window.Close();
+            }
+        }
+
         /// <summary>
         /// The groups header's add button (shown while the pointer is over it) makes a group; its name cell opens for
         /// editing, Enter keeps the name.

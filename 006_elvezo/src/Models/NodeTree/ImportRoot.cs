@@ -21,6 +21,8 @@ using System.Linq;
 using elvezo.Views.Documents;
 using elvezo.Views.Options;
 using Avalonia.Platform.Storage;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace elvezo.Models.NodeTree;
 
@@ -52,6 +54,7 @@ public class ImportRoot : ParentItemBase, IImportRootItem
     public ICommand SelectFolderToImportCommand { get; }
     public ICommand GoToUCSChunkOptionsCommand { get; }
     public string NewImportName = "";
+    private readonly SemaphoreSlim _createImportGate = new SemaphoreSlim(1, 1);
 
 
     public ImportRoot()
@@ -143,20 +146,37 @@ public class ImportRoot : ParentItemBase, IImportRootItem
             var dbProvider = (Application.Current as App).GetDBProvider();
             if (dbProvider != null)
             {
-                var newTitle = GetUniqueName("Import");
-                var model = new Import
+                await _createImportGate.WaitAsync();
+                try
                 {
-                    ImportName = newTitle,
-                    FolderPath = "",
-                    DateAdded = DateTime.Now.ToShortDateString(),
-                    isDimmed = 0,
-                };
-                await dbProvider.AddImport(model);
-                Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+                    var newTitle = GetUniqueName("Import");
+                    var model = new Import
+                    {
+                        ImportName = newTitle,
+                        FolderPath = "",
+                        DateAdded = DateTime.Now.ToShortDateString(),
+                        isDimmed = 0,
+                    };
+                    await dbProvider.AddImport(model);
+                    var added = new TaskCompletionSource<bool>();
+                    Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+                    {
+                        try
+                        {
+                            NewImportName = newTitle;
+                            NodeTreeViewModel.Instance.AddImport(model.idImport.ToString());
+                        }
+                        finally
+                        {
+                            added.TrySetResult(true);
+                        }
+                    });
+                    await added.Task;
+                }
+                finally
                 {
-                    NewImportName = newTitle;
-                    NodeTreeViewModel.Instance.AddImport(model.idImport.ToString());
-                });
+                    _createImportGate.Release();
+                }
             }
 
         });
@@ -168,9 +188,10 @@ public class ImportRoot : ParentItemBase, IImportRootItem
     /// </summary>
     public void RemoveAll(Action? completeAction = null)
     {
+        var snapshot = Children.ToList();
         Scheduler.Schedule(RxApp.TaskpoolScheduler, () =>
         {
-            foreach (ImportItem child in Children)
+            foreach (ImportItem child in snapshot)
             {
                 if (child != null)
                 {
