@@ -217,9 +217,9 @@ public class PSEItem : StoreItem
             if (results != null)
             {
                 // The token is read from every non-null response; a response without
-                // continuationToken would throw here.
+                // continuationToken leaves it empty.
                 JToken outputJson = JToken.Parse(results);
-                _continuationToken = outputJson["continuationToken"].ToString();
+                _continuationToken = outputJson["continuationToken"]?.ToString() ?? "";
             }
             
             return results;
@@ -248,7 +248,7 @@ public class PSEItem : StoreItem
             if (results != null)
             {
                 JToken outputJson = JToken.Parse(results);
-                _continuationToken = outputJson["continuationToken"].ToString();
+                _continuationToken = outputJson["continuationToken"]?.ToString() ?? "";
             }
             
             return results;
@@ -279,7 +279,7 @@ public class PSEItem : StoreItem
             if (results != null)
             {
                 JToken outputJson = JToken.Parse(results);
-                _continuationToken = outputJson["continuationToken"].ToString();
+                _continuationToken = outputJson["continuationToken"]?.ToString() ?? "";
             }
             
             return results;

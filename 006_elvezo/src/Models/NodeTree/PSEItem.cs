@@ -201,9 +201,9 @@ public class PSEItem : StoreItem
         if (json != null)
         {
             var tokens = JToken.Parse(json);
-            // The response must carry a continuationToken field. OnNextSearch sends it back for
-            // the next page.
-            _continuationToken = tokens["continuationToken"].ToString();
+            // A response without a continuationToken field leaves it empty. OnNextSearch sends it
+            // back for the next page.
+            _continuationToken = tokens["continuationToken"]?.ToString() ?? "";
         }
 
         return json;
@@ -228,7 +228,7 @@ public class PSEItem : StoreItem
         if (json != null)
         {
             var tokens = JToken.Parse(json);
-            _continuationToken = tokens["continuationToken"].ToString();
+            _continuationToken = tokens["continuationToken"]?.ToString() ?? "";
         }
 
         return json;
@@ -254,7 +254,7 @@ public class PSEItem : StoreItem
         if (json != null)
         {
             var tokens = JToken.Parse(json);
-            _continuationToken = tokens["continuationToken"].ToString();
+            _continuationToken = tokens["continuationToken"]?.ToString() ?? "";
         }
 
         return json;
