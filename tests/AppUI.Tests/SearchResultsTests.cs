@@ -246,6 +246,21 @@ namespace AppUI.Tests
             }
         }
 
+        [AvaloniaFact]
+        public async Task SES_store_signed_out_from_its_row_keeps_no_saved_key_to_sign_in_with_again()
+        {
+            await using var signedIn = await SignedInStores.Start(null,
+                @"{""libraries"": [{""library"": {""id"": ""S1"", ""name"": ""Weather"", ""publisherName"": ""SES"", ""totalSounds"": 0, ""childLibraries"": []}}], ""sounds"": []}");
+            var (ses, window, main) = (NodeTreeViewModel.Instance.SESLibrary, signedIn.Window, signedIn.Main);
+
+            // The row's icon signs the store in from its saved key; pressed again, it signs out.
+            TreeCellTests.Click(window, TreeCellTests.ButtonOf(TreeCellTests.Cell(main, ses), ses.EnableDisableCommand));
+            await Until(() => ses.IsIdentify && ses.Children.Count == 1);
+            TreeCellTests.Click(window, TreeCellTests.ButtonOf(TreeCellTests.Cell(main, ses), ses.EnableDisableCommand));
+            await Until(() => !ses.IsIdentify);
+            Assert.Equal("", elvezo.Models.elvezoOptions.Instance.StoreOption.SES_USER_API);
+        }
+
         /// <summary>
         /// The stores' stand-in serving the given PSE (if any) and SES catalogues, a licensed user whose licence opens both
         /// stores (the app's own checks read it) and those stores' keys saved in the options, as signing in saves them; the main

@@ -272,8 +272,7 @@ public class PSEItem : StoreItem
     /// <summary>
     /// Bound to EnableDisableCommand. A saved key that decrypts reconnects without prompting and
     /// shows the connected message. With no usable key, the user is asked to sign in on the store
-    /// site. When already identified, it logs out locally but keeps the saved key, unlike
-    /// OnReLogin.
+    /// site. When already identified, it logs out and clears the saved key, as OnReLogin does.
     /// </summary>
     public async void OnAuthenticateUrl()
     {
@@ -339,6 +338,8 @@ public class PSEItem : StoreItem
             IsProcessing = false;
             ProcessingTitle = Description;
             IsIdentify = false;
+            elvezoOptions.Instance.StoreOption.PSE_USER_API = "";
+            elvezoOptions.Instance.SaveStoreOption();
             IsShowHide = false;
             ToolTip = "";
             ButtonToolTips = "Login of PSE Account";

@@ -452,11 +452,13 @@ public class SESItem : StoreItem
         }
         else
         {
-            // The sign-out here clears Children but keeps the saved token, so the next click
-            // restores the session from it.
+            // The sign-out here clears Children and the saved token, so neither the next click nor
+            // the next start restores the session.
             IsProcessing = false;
             ProcessingTitle = Description;
             IsIdentify = false;
+            elvezoOptions.Instance.StoreOption.SES_USER_API = "";
+            elvezoOptions.Instance.SaveStoreOption();
             IsShowHide = false;
             ToolTip = "";
             ButtonToolTips = "Login of SES Account";

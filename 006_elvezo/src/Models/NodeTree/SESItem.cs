@@ -231,7 +231,7 @@ namespace elvezo.Models.NodeTree
                 return null;
             }
             _continuationToken = "";
-            if (ApiKey.Length > 0 && ClientId.Length > 0)
+            if (ClientId.Length > 0)
             {
                 return await elvezo.CPM.CPManager.GetSearchForSES(cts, searchWord, ClientId);
             }
@@ -258,7 +258,7 @@ namespace elvezo.Models.NodeTree
                 return null;
             }
             _continuationToken = "";
-            if (ApiKey.Length > 0 && ClientId.Length > 0)
+            if (ClientId.Length > 0)
             {
                 return await elvezo.CPM.CPManager.GetSoundsForSES(cts, "", libId, ClientId);
             }
@@ -318,6 +318,8 @@ namespace elvezo.Models.NodeTree
                 IsProcessing = false;
                 ProcessingTitle = Description;
                 IsIdentify = false;
+                elvezoOptions.Instance.StoreOption.SES_USER_API = "";
+                elvezoOptions.Instance.SaveStoreOption();
                 IsShowHide = false;
                 ToolTip = "";
                 ButtonToolTips = "Login of SES Account";
