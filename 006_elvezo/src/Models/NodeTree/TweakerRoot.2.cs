@@ -142,8 +142,9 @@ public class TweakerRoot : ParentItemBase
 
     public void RefreshMidiDevices()
     {
-        // Entries are rebuilt as new objects, so a kept selection is the old object, compared by
-        // DeviceIndex and not by reference.
+        // Entries are rebuilt as new objects, so a kept selection is looked up again in the new
+        // list below.
+        var previous = _selectedMidiDevice;
         MidiDevices!.Clear();
 
         // Add special "All MIDI Inputs" option
@@ -182,8 +183,17 @@ public class TweakerRoot : ParentItemBase
             }
         }
 
-        // Only set if not already set (preserve user selection)
-        if (_selectedMidiDevice == null && MidiDevices.Count > 0)
+        // Preserve user selection: special entries match by index, devices by name, since native
+        // indexes may shift.
+        var match = previous == null ? null : MidiDevices.FirstOrDefault(d => previous.DeviceIndex < 0
+            ? d.DeviceIndex == previous.DeviceIndex
+            : d.DeviceIndex >= 0 && d.DeviceName == previous.DeviceName);
+        if (match != null)
+        {
+            _selectedMidiDevice = match;
+            this.RaisePropertyChanged(nameof(SelectedMidiDevice));
+        }
+        else if (MidiDevices.Count > 0)
         {
             // Writes the field directly so OnMidiDeviceChanged is not run again while a refresh is
             // in progress.
@@ -487,9 +497,9 @@ public class TweakerRoot : ParentItemBase
         {
             // Each new message cancels the pending reset, so the indicator stays lit for 100 ms
             // after the last message.
-            _midiActivityCts?.Cancel();
-            _midiActivityCts = new CancellationTokenSource();
-            var token = _midiActivityCts.Token;
+            var cts = new CancellationTokenSource();
+            Interlocked.Exchange(ref _midiActivityCts, cts)?.Cancel();
+            var token = cts.Token;
 
             Dispatcher.UIThread.InvokeAsync(() =>
             {
