@@ -243,6 +243,7 @@ namespace elvezo.Models.NodeTree {
             var list = TweakerPresetService.GetPresetList();
             _presets.Clear();
             foreach (var item in list) _presets.Add(item);
+            this.RaisePropertyChanged(nameof(FilteredPresets));
 
             // Restore selection
             if (!string.IsNullOrEmpty(currentSelection)) {
@@ -479,6 +480,7 @@ namespace elvezo.Models.NodeTree {
         }
 
         public void RefreshMidiDevices() {
+            var previous = _selectedMidiDevice;
             MidiDevices.Clear();
             // The two pseudo-devices always come first. StartMidiListening treats -1 as "listen on
             // every device" and -2 as "listen on none".
@@ -495,13 +497,16 @@ namespace elvezo.Models.NodeTree {
                     MidiDevices.Add(new MidiInputDevice { DeviceIndex = i, DeviceName = deviceName });
                 }
             }
-            // Only a missing selection falls back to "All". The field is set directly so
-            // OnMidiDeviceChanged does not restart listening; callers start listening themselves
-            // afterwards.
+            // The selection is matched against the new list; only a missing selection falls back
+            // to "All". The field is set directly so OnMidiDeviceChanged does not restart
+            // listening; callers start listening themselves afterwards.
+            _selectedMidiDevice = previous == null ? null
+                : System.Linq.Enumerable.FirstOrDefault(MidiDevices, d => d.DeviceName == previous.DeviceName && d.DeviceIndex == previous.DeviceIndex)
+                  ?? System.Linq.Enumerable.FirstOrDefault(MidiDevices, d => d.DeviceName == previous.DeviceName);
             if (_selectedMidiDevice == null && MidiDevices.Count > 0) {
                 _selectedMidiDevice = allDevice;
-                this.RaisePropertyChanged(nameof(SelectedMidiDevice));
             }
+            this.RaisePropertyChanged(nameof(SelectedMidiDevice));
         }
 
         /// <summary>
@@ -714,9 +719,9 @@ namespace elvezo.Models.NodeTree {
         /// </summary>
         private void TriggerMidiActivity() {
             try {
-                _midiActivityCts?.Cancel();
-                _midiActivityCts = new System.Threading.CancellationTokenSource();
-                var token = _midiActivityCts.Token;
+                var cts = new System.Threading.CancellationTokenSource();
+                System.Threading.Interlocked.Exchange(ref _midiActivityCts, cts)?.Cancel();
+                var token = cts.Token;
                 Dispatcher.UIThread.InvokeAsync(() => { IsMidiActive = true; });
                 System.Threading.Tasks.Task.Delay(100, token).ContinueWith(t => {
                     // A cancelled delay means a newer message has restarted the timer, so this one
