@@ -808,6 +808,7 @@ namespace elvezo.Models.NodeTree
         {
             // Cancel any other slots in MIDI learn mode
             CancelAllMidiLearn();
+            CancelAllRootNoteLearn();
             
             IsMidiLearning = true;
             _learnedLowKey = -1;
@@ -952,6 +953,8 @@ namespace elvezo.Models.NodeTree
             // UI thread because it raises change notifications for the view.
             Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
             {
+                if (_blinkTimer == null)
+                    return;
                 IsLearnButtonBlinking = !IsLearnButtonBlinking;
             });
         }
@@ -1131,6 +1134,8 @@ namespace elvezo.Models.NodeTree
             // since the timer runs on the thread pool.
             Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
             {
+                if (_rootBlinkTimer == null)
+                    return;
                 IsRootLearnButtonBlinking = !IsRootLearnButtonBlinking;
             });
         }

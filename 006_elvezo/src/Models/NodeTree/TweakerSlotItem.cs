@@ -1368,6 +1368,7 @@ namespace elvezo.Models.NodeTree
         {
             // Cancel any other slot's MIDI learn mode
             CancelAllMidiLearn();
+            CancelAllRootNoteLearn();
             
             // Learn was just cancelled on every slot, this one included. A restart therefore
             // disposes the previous blink timer before StartBlinking creates a new one.
@@ -1475,6 +1476,8 @@ namespace elvezo.Models.NodeTree
             // it.
             Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
             {
+                if (_blinkTimer == null)
+                    return;
                 IsLearnButtonBlinking = !IsLearnButtonBlinking;
             });
         }
@@ -1502,8 +1505,7 @@ namespace elvezo.Models.NodeTree
         {
             // Cancel pitch learn and any other root learn modes
             CancelAllMidiLearn();
-            // Root learn cancels both kinds of learn on all slots; StartMidiLearn cancels only
-            // key-range learns.
+            // Root learn cancels both kinds of learn on all slots, as StartMidiLearn does.
             CancelAllRootNoteLearn();
             
             IsRootNoteLearning = true;
@@ -1627,6 +1629,8 @@ namespace elvezo.Models.NodeTree
         {
             Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
             {
+                if (_rootBlinkTimer == null)
+                    return;
                 IsRootLearnButtonBlinking = !IsRootLearnButtonBlinking;
             });
         }
