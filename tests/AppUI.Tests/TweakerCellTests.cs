@@ -135,5 +135,23 @@ namespace AppUI.Tests
             Click(window, Shown<Slider>(cell, s => s.Name == "PanSlider"), modifiers: reset);
             Until(() => first.Pan == TweakerSlotItem.DefaultPan);
         }
+
+        [AvaloniaFact]
+        public void Range_learn_from_the_slot_cell_takes_two_played_notes_above_the_slot_s_range()
+        {
+            using var shown = ShowTweaker(out var window, out var main, out var root);
+            var slot = root.Children.OfType<TweakerSlotItem>().First();
+            slot.HighKey = 40;
+            var cell = Cell(main, slot);
+
+            // The range button starts learning; the next two notes the MIDI input reports (its callback) become the range.
+            Click(window, Shown<ToggleButton>(cell, b => b.Command == slot.ToggleMidiLearnCommand));
+            Until(() => slot.IsMidiLearning);
+            var midiIn = typeof(TweakerRoot).GetMethod("OnMidiMessage", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            foreach (byte note in new byte[] { 60, 80 })
+                midiIn.Invoke(root, new object[] { 0, new byte[] { 0x90, note, 100 }, 3 });
+            Until(() => !slot.IsMidiLearning);
+            Assert.Equal((60, 80), (slot.LowKey, slot.HighKey));
+        }
     }
 }

@@ -1395,8 +1395,9 @@ namespace elvezo.Models.NodeTree
             if (_learnedLowKey >= 0 && _learnedHighKey >= 0)
             {
                 // Min and Max let the two learned notes arrive in either order.
-                LowKey = Math.Min(_learnedLowKey, _learnedHighKey);
+                LowKey = 0;
                 HighKey = Math.Max(_learnedLowKey, _learnedHighKey);
+                LowKey = Math.Min(_learnedLowKey, _learnedHighKey);
                 Helper.Utils.DeepLogWrite($"TweakerSlotItem: Slot {SlotIndex + 1} learned key range: {LowKeyName} - {HighKeyName}");
             }
         }
@@ -1871,6 +1872,7 @@ namespace elvezo.Models.NodeTree
             // Set first so a running watcher or independent download sees it on its next poll. It
             // then exits without loading the file into the cleared slot.
             _cancelDownload = true;
+            _downloadGeneration++;
             IsDownloading = false;
             // An actual path change also resets the waveform region through the FilePath setter.
             FilePath = string.Empty;
@@ -1997,7 +1999,7 @@ namespace elvezo.Models.NodeTree
             // The query string is cut off, the last path segment taken and unescaped. A last
             // segment "My%20Loop.wav" followed by a query becomes "My Loop.wav", and the cache
             // path is that name under appDataCloud.
-            string fileName = System.Uri.UnescapeDataString(System.IO.Path.GetFileName(url.Contains("?") ? url.Substring(0, url.IndexOf("?")) : url));
+            string fileName = System.IO.Path.GetFileName(System.Uri.UnescapeDataString(System.IO.Path.GetFileName(url.Contains("?") ? url.Substring(0, url.IndexOf("?")) : url)));
             string localPath = System.IO.Path.Combine(mainVm.appDataCloud, fileName);
             _pendingLocalPath = localPath;
             
@@ -2039,11 +2041,12 @@ namespace elvezo.Models.NodeTree
         /// </summary>
         private void WatchForDownloadCompletion(string localPath)
         {
+            int generation = _downloadGeneration;
             // 120,000 ms at 200 ms per pass is at most 600 polls.
             int maxWaitTime = 120000; // 2 minute timeout
             int waitTime = 0;
             
-            while (!Utils.DetermineLocalCloud(localPath) && waitTime < maxWaitTime && !_cancelDownload)
+            while (!Utils.DetermineLocalCloud(localPath) && waitTime < maxWaitTime && !_cancelDownload && generation == _downloadGeneration)
             {
                 // Update progress from main player
                 var mainVm = MainWindowViewModel.Instance;
@@ -2064,10 +2067,11 @@ namespace elvezo.Models.NodeTree
             }
             
             // On cancel nothing is scheduled; ClearSlot has already reset the download state.
-            if (_cancelDownload) return;
+            if (_cancelDownload || generation != _downloadGeneration) return;
             
             RxApp.MainThreadScheduler.Schedule(() =>
             {
+                if (generation != _downloadGeneration) return;
                 IsDownloading = false;
                 DownloadProgress = 100;
                 
@@ -2087,6 +2091,8 @@ namespace elvezo.Models.NodeTree
         
         private volatile bool _isDownloadComplete = false;
         private volatile bool _cancelDownload = false;
+        private volatile int _downloadGeneration;
+        private volatile bool _downloadWriteFailed;
         private System.IO.FileStream? _cloudDownloadStream;
         private byte[]? _cloudDownloadBuffer;
         private Un4seen.Bass.DOWNLOADPROC? _cloudDownloadProc;
@@ -2099,14 +2105,16 @@ namespace elvezo.Models.NodeTree
         private void StartIndependentDownload(string url, string localPath)
         {
             _isDownloadComplete = false;
+            _downloadWriteFailed = false;
+            int generation = _downloadGeneration;
             
             // Create download callback closure
             _cloudDownloadProc = (nint buffer, int length, nint user) =>
             {
                 // BASS signals the end of the download with a null buffer. The file is flushed and
-                // closed and the ".fin" marker written before _isDownloadComplete is set. So when
-                // the poll loop exits on that flag, the cache file and its marker are already on
-                // disk. For "Loop.wav" the marker is "Loop.fin".
+                // closed and, if every chunk was written, the ".fin" marker written before
+                // _isDownloadComplete is set. So when the poll loop exits on that flag, the cache
+                // file and any marker are already on disk. For "Loop.wav" the marker is "Loop.fin".
                 if (buffer == nint.Zero)
                 {
                     // Download finished
@@ -2117,7 +2125,7 @@ namespace elvezo.Models.NodeTree
                         _cloudDownloadStream = null;
                         
                         string finPath = System.IO.Path.ChangeExtension(localPath, ".fin");
-                        if (!System.IO.File.Exists(finPath))
+                        if (!_downloadWriteFailed && !System.IO.File.Exists(finPath))
                             System.IO.File.WriteAllText(finPath, "");
                     }
                     catch (Exception ex)
@@ -2148,6 +2156,7 @@ namespace elvezo.Models.NodeTree
                     }
                     catch (Exception ex)
                     {
+                        _downloadWriteFailed = true;
                         Utils.DeepLogWrite($"TweakerSlotItem: Download write error: {ex.Message}");
                     }
                 }
@@ -2174,7 +2183,7 @@ namespace elvezo.Models.NodeTree
             
             // Polls every 100 ms for at most 6,000 passes, about 10 minutes. If the total size is
             // unknown (0 or less), no progress is shown.
-            for (int i = 0; !_isDownloadComplete && !_cancelDownload && i < 6000; i++)
+            for (int i = 0; !_isDownloadComplete && !_cancelDownload && generation == _downloadGeneration && i < 6000; i++)
             {
                 long pos = Bass.BASS_StreamGetFilePosition(stream, BASSStreamFilePosition.BASS_FILEPOS_DOWNLOAD);
                 if (totalSize > 0 && pos >= 0)
@@ -2192,12 +2201,15 @@ namespace elvezo.Models.NodeTree
             
             // The stream is freed on every way out of the loop: complete, cancelled or timed out.
             Bass.BASS_StreamFree(stream);
+            _cloudDownloadStream?.Close();
+            _cloudDownloadStream = null;
             
             // Check results
-            if (_cancelDownload) return; // Cancelled
+            if (_cancelDownload || generation != _downloadGeneration) return; // Cancelled
             
             RxApp.MainThreadScheduler.Schedule(() =>
             {
+                if (generation != _downloadGeneration) return;
                 IsDownloading = false;
                 DownloadProgress = 100;
                 
@@ -2293,6 +2305,12 @@ namespace elvezo.Models.NodeTree
                 if (System.IO.File.Exists(data.FilePath))
                 {
                     LoadFileIntoSlot(data.FilePath);
+                    // The FilePath setter resets the waveform fields, so the preset values are applied again.
+                    _waveformTrigPosition = data.TriggerPosition;
+                    _waveformHasTrigMarker = data.HasTriggerMarker;
+                    _waveformRegionStart = data.RegionStart;
+                    _waveformRegionEnd = data.RegionEnd;
+                    _waveformHasRegion = data.HasRegion;
                     
                     // Re-calculate trigger and region bytes from normalized values
                     if (_totalLengthBytes > 0)
