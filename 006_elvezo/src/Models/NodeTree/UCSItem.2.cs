@@ -341,10 +341,12 @@ namespace elvezo.Models.NodeTree
             foreach (var item in _backupChildren)
             {
                 UCSRoot newParentItem = null;
+                bool isCategoryMatch = false;
                 // Case-insensitive substring match. A matching category is cloned with all its
-                // children, and its matching subcategories are then added to that clone again.
+                // children, so its matching subcategories are not added to that clone again.
                 if (item.Title.ToLower().Contains(search.ToLower()))
                 {
+                    isCategoryMatch = true;
                     var clone = ((UCSRoot)item).Clone();
                     Children.Add(clone);
                     newParentItem = clone;
@@ -352,7 +354,7 @@ namespace elvezo.Models.NodeTree
                 
                 foreach (var child in item.Children)
                 {
-                    if (child.Title.ToLower().Contains(search.ToLower()))
+                    if (!isCategoryMatch && child.Title.ToLower().Contains(search.ToLower()))
                     {
                         // The parent is cloned with its children cleared, so only the matching
                         // subcategories appear under it.
