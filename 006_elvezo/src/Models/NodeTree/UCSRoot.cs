@@ -230,10 +230,10 @@ public class UCSModel : ParentItemBase, IUCSModel
                 Children.Add(rootItem);
             }
 
-            // Subcategories are checked even when the category title already matched.
+            // Subcategories are checked only when the category title did not match.
             foreach (UCSItem fChindCate in root.Children)
             {
-                if (fChindCate.Title.ToLower().Contains(search.ToLower()))
+                if (!root.Title.ToLower().Contains(search.ToLower()) && fChindCate.Title.ToLower().Contains(search.ToLower()))
                 {
                     // The category did not match, so on the first matching subcategory a clone
                     // stripped of children is made to hold only the matches.
