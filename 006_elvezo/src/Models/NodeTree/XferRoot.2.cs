@@ -119,7 +119,7 @@ namespace elvezo.Models.NodeTree
 
         public void PlaySourceFile(XferItem xferItem)
         {
-            // Any failure during playback setup is swallowed silently.
+            // Any failure during playback setup is traced and passed on to the caller.
             try
             {
                 SoundViewModel newSelectedSoundRow = CommonTreeDataGridViewModel.Instance.ConvertSoundDataToSelectedRow(xferItem.Sound);
@@ -133,7 +133,11 @@ namespace elvezo.Models.NodeTree
                 ResultsViewModel.Instance.FillDetailsPanel(xferItem.Sound, true);
 
             }
-            catch { }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Trace.TraceError("PlaySourceFile failed: " + ex);
+                throw;
+            }
         }
 
     }
