@@ -18,6 +18,8 @@ using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Tools;
 using elvezo.Views.Tools;
 using FluentAvalonia.UI.Controls;
+using elvezo.Models.NodeTree;
+using elvezo.Services;
 using static AppUI.Tests.TreeCellTests;
 
 namespace AppUI.Tests
@@ -108,6 +110,63 @@ namespace AppUI.Tests
                 bar.SearchBlocks.Clear();
                 elvezo.Models.elvezoOptions.Instance.SearchPanelOption.SearchBlocks.Clear();
                 bar.SearchWord = "";
+                Directory.Delete(dir, true);
+            }
+        }
+
+        /// <summary>A new collection from the peek tree's add command, named and committed: it gets a first folder and is written.</summary>
+        private static CollectionRoot NewCollection(elvezo.Models.PeekTree.CollectionModel collections, string title)
+        {
+            int before = collections.Children.Count;
+            collections.AddCollectionCommand.Execute(null);
+            LibraryTreeTests.Until(() => collections.Children.Count == before + 1);
+            var root = (CollectionRoot)collections.Children.Last();
+            root.Title = title;
+            root.BeginEdit();
+            root.EndEdit();
+            return root;
+        }
+
+        [AvaloniaFact]
+        public void A_folder_moved_into_another_peek_collection_leaves_the_file_of_the_collection_it_left()
+        {
+            var peek = new PeekTreeViewModel();
+            string from = "Peek from " + Guid.NewGuid().ToString("N")[..6], to = "Peek to " + Guid.NewGuid().ToString("N")[..6];
+            var source = NewCollection(peek.Collections, from);
+            var target = NewCollection(peek.Collections, to);
+            try
+            {
+                source.AddFolderCommand.Execute(null);
+                LibraryTreeTests.Until(() => source.Children.Count == 2);
+                peek.Collections.OnMove(source.Children[0].Id, target.Children[0]);
+                Assert.Equal(new[] { "Folder 02" }, LibraryTreeTests.Stored(from).Folders.Select(f => f.Title));
+                Assert.Equal("Folder 01", LibraryTreeTests.Stored(to).Folders[0].Folders.Single().Title);
+            }
+            finally
+            {
+                File.Delete(source.GetCollectionPath());
+                File.Delete(target.GetCollectionPath());
+            }
+        }
+
+        [AvaloniaFact]
+        public void A_collection_file_imported_into_the_peek_tree_is_written_with_its_folders()
+        {
+            var peek = new PeekTreeViewModel();
+            string title = "Peek import " + Guid.NewGuid().ToString("N")[..6];
+            string dir = Directory.CreateTempSubdirectory("appui-peekcol-").FullName, file = Path.Combine(dir, "picked.col");
+            CollectionService.Instance.Save(new RootCollection { Title = title, Folders = new() { new FolderCollection { Title = "Hits" } } }, file);
+            using var main = new ManageDatabaseTests.PickingMainWindow();
+            main.Picked.Enqueue(file);
+            try
+            {
+                peek.Collections.ImportCollectionFileCommand.Execute(null);
+                LibraryTreeTests.Until(() => peek.Collections.Children.Count == 1);
+                Assert.Equal("Hits", LibraryTreeTests.Stored(title).Folders.Single().Title);
+            }
+            finally
+            {
+                File.Delete(Path.Combine(Utils.GetCollectionsFolder(), title + ".col"));
                 Directory.Delete(dir, true);
             }
         }

@@ -139,8 +139,8 @@ public class CollectionModel : ParentItemBase, ICollectionModel
                 IChildItemBase oldItem = Children.Where(x => x.Title == root.Title).FirstOrDefault();
                 if (oldItem == null)
                 {
-                    // Only an empty shell with the imported title is added here; nothing is saved
-                    // on this path.
+                    // A new collection with the imported title and folders is built here and saved
+                    // before it is added.
                     CollectionRoot newItem = new CollectionRoot()
                     {
                         Id = Guid.NewGuid().ToString(),
@@ -150,6 +150,17 @@ public class CollectionModel : ParentItemBase, ICollectionModel
                         Owner = this,
                         RemoveCollectionTitle = $"Remove Collection Named '{root.Title}'"
                     };
+                    if (root.Folders != null)
+                    {
+                        foreach (FolderCollection subFolder in root.Folders)
+                        {
+                            CollectionFolderItem folderItem = CollectionService.Instance.GetCollectionFolders(subFolder);
+                            folderItem.Owner = newItem;
+                            folderItem.IsEnabledText = folderItem.Children.Count > 0;
+                            newItem.Children.Add(folderItem);
+                        }
+                    }
+                    newItem.Save();
                     
                     // New imports go to the top of the list; Insert(0) on an empty list would also
                     // work, so the branch only keeps the intent explicit.
@@ -489,6 +500,7 @@ public class CollectionModel : ParentItemBase, ICollectionModel
         }
         
         
+        IChildItemBase oldRoot = FindParent(source);
         // Dropping onto the node's own parent moves the node out one level, next to that parent,
         // either before or after it.
         if (source.Owner == target)
@@ -544,11 +556,10 @@ public class CollectionModel : ParentItemBase, ICollectionModel
             target.Owner.IsEnabledText = target.Owner.Children.Count > 0;
         }
         
-        // Names are swapped: sourceRoot is the root of target, and targetRoot is the root of
-        // source. After the move both resolve from the new position, so in practice only the
-        // destination root is saved.
+        // Names are swapped: sourceRoot is the root of target, and targetRoot is the root source
+        // had before the move, so both the destination and the origin roots are saved.
         IChildItemBase sourceRoot = FindParent(target);
-        IChildItemBase targetRoot = FindParent(source);
+        IChildItemBase targetRoot = oldRoot;
         if (sourceRoot != null)
         {
             ((CollectionRoot)sourceRoot).Save();
@@ -574,6 +585,12 @@ public class CollectionModel : ParentItemBase, ICollectionModel
                 Utils.ShowInfoMessage(LogEventType.Warning, "Can't be Moved to Same Node");
                 return;
             }
+            if (FindChildById(target.Id, source) != null)
+            {
+                Utils.ShowInfoMessage(LogEventType.Warning, "Can't be Moved to Sub Node");
+                return;
+            }
+            IChildItemBase oldRoot = FindParent(source);
             // Adding to the new parent before removing from the old one briefly leaves the node in
             // both lists.
             target.Children.Add(source);
@@ -587,10 +604,10 @@ public class CollectionModel : ParentItemBase, ICollectionModel
 
             source.Owner = target;
 
-            // After Owner is reassigned, both lookups reach the new root, so the root the item
-            // left is not saved here.
+            // The root the item left was found before Owner was reassigned, so both the new and
+            // the old roots are saved here.
             IChildItemBase sourceRoot = FindParent(target);
-            IChildItemBase targetRoot = FindParent(source);
+            IChildItemBase targetRoot = oldRoot;
             if (sourceRoot != null)
             {
                 ((CollectionRoot)sourceRoot).Save();
