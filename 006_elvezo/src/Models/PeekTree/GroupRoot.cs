@@ -143,10 +143,10 @@ public class GroupRoot : ParentItemBase, IGroupRootItem
                 //random color
                 Random rnd = new Random((int)DateTime.Now.Ticks);
                 int uintColor = rnd.Next();
-                // Keeps the random upper three bytes and forces the low byte to 0xFF before
+                // Keeps the random lower three bytes and forces the alpha byte to 0xFF before
                 // storing as int.
-                uintColor = (int)(uintColor & 0xFFFFFF00);
-                uintColor = (int)(uintColor | 0x000000FF);
+                uintColor = (int)(uintColor & 0x00FFFFFF);
+                uintColor = (int)(uintColor | 0xFF000000);
 
                 var model = new Database.Domain.Entities.Group
                 {

@@ -2135,10 +2135,10 @@ namespace elvezo.ViewModels.Tools
                         // Assign a random color to the new group
                         var random = new Random((int)DateTime.Now.Ticks);
                         int color = random.Next();
-                        // A random colour whose low byte is forced to 0xFF. Example: 0x12345678
-                        // becomes 0x123456FF.
-                        color = (color & unchecked((int)0xFFFFFF00)); // Clear the low byte
-                        color = (color | 0xFF);                      // Set the low byte to 255
+                        // A random colour whose alpha byte is forced to 0xFF. Example: 0x12345678
+                        // becomes 0xFF345678.
+                        color = (color & 0x00FFFFFF);                 // Clear the alpha byte
+                        color = (color | unchecked((int)0xFF000000)); // Set the alpha byte to 255
 
                         //Create a new group first
                         var newGroup = new elvezo.Database.Domain.Entities.Group
