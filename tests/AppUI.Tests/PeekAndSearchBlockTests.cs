@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -12,19 +13,22 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using elvezo.Database.Domain.Entities;
+using elvezo.FileImport;
 using elvezo.Helper;
+using elvezo.Model.Enum;
+using elvezo.Models.NodeTree;
+using elvezo.Services;
 using elvezo.ViewModels;
 using elvezo.ViewModels.Documents;
 using elvezo.ViewModels.Tools;
 using elvezo.Views.Tools;
 using FluentAvalonia.UI.Controls;
-using elvezo.Models.NodeTree;
-using elvezo.Services;
 using static AppUI.Tests.TreeCellTests;
 
 namespace AppUI.Tests
 {
-    /// <summary>The peek panel's CloudPacks node and the search bar's filter blocks, run from their own controls.</summary>
+    /// <summary>The peek panel's nodes and the search bar's filter blocks, run from their own controls and commands.</summary>
     public class PeekAndSearchBlockTests
     {
         [AvaloniaFact]
@@ -112,6 +116,38 @@ namespace AppUI.Tests
                 bar.SearchWord = "";
                 Directory.Delete(dir, true);
             }
+        }
+
+        [AvaloniaFact]
+        public void Removing_a_root_folder_of_a_peek_import_keeps_the_sounds_of_a_root_whose_name_begins_alike()
+        {
+            using var edition = Edition(VersionControl.Ultra);
+            using var cat = new LibraryTreeTests.TreeCatalogue();
+            string sfx = Path.Combine(cat.Folder, "Sfx"), sfx2 = Path.Combine(cat.Folder, "Sfx2");
+            long first = cat.Db.GetSoundMaxId().Result + 1;
+            cat.Db.BeginTransaction();
+            foreach (var file in new[] { Path.Combine(sfx, "Door slam.wav"), Path.Combine(sfx2, "Rain light.wav") })
+            {
+                LibraryTreeTests.WriteWav(file);
+                Assert.Equal(1, cat.Db.AddSound(ImportBackgroundWorker.ScanAudioFile(file, new StringCollection(), false, new() { sfx, sfx2 })).Result);
+            }
+            cat.Db.CommitTransaction();
+            long id = cat.Db.AddImport(new Import { ImportName = "Both", FolderPath = sfx + "," + sfx2, DateAdded = "2026/01/01 00:00:00", DateScanned = "2026-01-01 00:00:00" }).Result;
+            cat.Db.AddImportSoundId(id.ToString(), first.ToString()).Wait();
+
+            // The import exploded in the peek tree shows its two roots; the one named Sfx is removed (asked first).
+            var peek = new PeekTreeViewModel();
+            LibraryTreeTests.Until(() => peek.Imports.Children.Count == 1);
+            var both = (elvezo.Models.PeekTree.ImportItem)peek.Imports.Children.Single();
+            both.ExplodeFolderCommand.Execute(null);
+            LibraryTreeTests.Until(() => both.Children.Count == 2);
+            var root = both.Children.OfType<elvezo.Models.PeekTree.ImportFolder>().Single(f => f.Id == sfx);
+            using (LibraryTreeTests.Answer(yes: true))
+            {
+                root.RemoveCommand.Execute(null);
+                LibraryTreeTests.Until(() => both.FolderPath == sfx2);
+            }
+            Assert.Equal(new[] { "Rain light.wav" }, cat.Db.OnGetAllRecords().Result.Select(s => s.filename));
         }
 
         /// <summary>A new collection from the peek tree's add command, named and committed: it gets a first folder and is written.</summary>

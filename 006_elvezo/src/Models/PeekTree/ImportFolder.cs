@@ -105,9 +105,11 @@ namespace elvezo.Models.PeekTree
                 foreach (var sound in allSound)
                 {
                     string path = GetFullPath(sound);
-                    // Matching is a case-insensitive prefix test, so a root like C:\Sfx also
-                    // matches sounds under C:\Sfx2.
-                    if (path.ToLower().StartsWith(rootFolder.ToLower()))
+                    // Matching is a case-insensitive prefix test that must end at a path
+                    // separator, so a root like C:\Sfx does not match sounds under C:\Sfx2.
+                    string root = rootFolder.TrimEnd('\\', '/').ToLower();
+                    string lowerPath = path.ToLower();
+                    if (lowerPath.StartsWith(root) && (lowerPath.Length == root.Length || lowerPath[root.Length] == '\\' || lowerPath[root.Length] == '/'))
                         results.Add(path, sound);
                 }
             }
