@@ -33,6 +33,9 @@ namespace elvezo.Models.PeekTree
         public ICommand SelectFolderToImportCommand { get; }
         public ICommand GoToUCSChunkOptionsCommand { get; }
         public string NewImportName = "";
+        // Names given to empty imports whose node is not in Children yet, so a second quick
+        // creation picks another name.
+        private readonly List<string> _pendingNames = new List<string>();
 
         /// <summary>
         /// The Id and Title are fixed type keys rather than display text.
@@ -65,9 +68,10 @@ namespace elvezo.Models.PeekTree
             string defaultName = name;
             string now = DateTime.Now.ToShortDateString();
             int index = 1;
+            _pendingNames.RemoveAll(x => Children.Any(c => c.Title == x));
             // The first check looks at this node's Children, while the loop checks
             // PeekTreeViewModel.Instance.Imports.Children.
-            bool isExists = Children.Where(x => x.Title == defaultName).FirstOrDefault() != null;
+            bool isExists = Children.Where(x => x.Title == defaultName).FirstOrDefault() != null || _pendingNames.Contains(defaultName);
             while (isExists)
             {
                 index++;
@@ -75,7 +79,7 @@ namespace elvezo.Models.PeekTree
                 // to two digits.
                 if (isAddDate) defaultName = $"{name} {index:00} ({now})";
                 else defaultName = $"{name} {index:00}";
-                isExists = PeekTreeViewModel.Instance.Imports.Children.Where(x => x.Title == defaultName).FirstOrDefault() != null;
+                isExists = PeekTreeViewModel.Instance.Imports.Children.Where(x => x.Title == defaultName).FirstOrDefault() != null || _pendingNames.Contains(defaultName);
             }
             return defaultName;
         }
@@ -102,15 +106,15 @@ namespace elvezo.Models.PeekTree
             if (MainWindowViewModel.Instance.IsDBProcessing()) return;
             // Expanded first so the new import shows up as soon as it is added.
             Expand();
+            // The name is computed on the UI thread, before the database insert starts.
+            string newTitle = GetUniqueName("Import");
+            _pendingNames.Add(newTitle);
             // The database insert runs on the task pool to keep the UI responsive.
             System.Reactive.Concurrency.Scheduler.Schedule(RxApp.TaskpoolScheduler, async () =>
             {
                 var dbProvider = ((App)Application.Current).GetDBProvider();
                 if (dbProvider != null)
                 {
-                    // The name is computed off the UI thread while Children may still change, so
-                    // two quick creations can pick the same name.
-                    string newTitle = GetUniqueName("Import");
                     var model = new Database.Domain.Entities.Import()
                     {
                         ImportName = newTitle,
@@ -140,9 +144,10 @@ namespace elvezo.Models.PeekTree
         public void RemoveAll(Action completeAction = null)
         {
             // 비동기 처리...
+            var items = Children.ToList();
             System.Reactive.Concurrency.Scheduler.Schedule(RxApp.TaskpoolScheduler, () =>
             {
-                foreach (ImportItem item in Children)
+                foreach (ImportItem item in items)
                 {
                     if (item == null) continue;
                     item?.Remove();
@@ -164,9 +169,9 @@ namespace elvezo.Models.PeekTree
         {
             if (MainWindowViewModel.Instance.IsDBProcessing()) return;
             var dbProvider = ((App)Application.Current).GetDBProvider();
-            // Children must not change during this loop, since an await inside it would let
+            // The loop walks a copy of Children, since an await inside it would let
             // another change happen and break the enumeration.
-            foreach (var item in Children)
+            foreach (var item in Children.ToList())
             {
                 item.IsShowHide = false;
                 if (dbProvider != null)
@@ -185,7 +190,7 @@ namespace elvezo.Models.PeekTree
         {
             if (MainWindowViewModel.Instance.IsDBProcessing()) return;
             var dbProvider = ((App)Application.Current).GetDBProvider();
-            foreach (var item in Children)
+            foreach (var item in Children.ToList())
             {
                 item.IsShowHide = true;
                 if (dbProvider != null)
