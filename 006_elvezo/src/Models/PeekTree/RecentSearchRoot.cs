@@ -114,9 +114,9 @@ namespace elvezo.Models.PeekTree
                     IsStayingOnSelect = false
                 });
 
-                // New models are appended to the store but inserted first in the tree, so the two
-                // orders differ for new entries.
-                elvezoOptions.Instance.SearchStoreOption.RecentSearchStores.Add(model);
+                // New models are inserted first in both the store and the tree, so the two
+                // orders match for new entries.
+                elvezoOptions.Instance.SearchStoreOption.RecentSearchStores.Insert(0, model);
             }
 
             // 최대 허용 개수 넘을시...
