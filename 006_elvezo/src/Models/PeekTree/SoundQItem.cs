@@ -77,6 +77,8 @@ public class SoundQItem : CloudPackItem
         ApiKey = apiKey;
         string str = CPManager.GetIdentify(ClientId, ApiKey);
 
+        try
+        {
         if (str.Length > 0)
         {
             JObject jObj = JObject.Parse(str);
@@ -111,6 +113,10 @@ public class SoundQItem : CloudPackItem
                     return;
                 }
             }
+        }
+        }
+        catch (Exception)
+        {
         }
         IsProcessing = false;
         ProcessingTitle = Description;
