@@ -181,8 +181,7 @@ public class UCSModel : ParentItemBase, IUCSModel
 
     /// <summary>
     /// Matching ignores case through ToLower. A root whose own title matches is cloned together
-    /// with all its children. Its matching children are then added a second time below, because
-    /// newRoot is already set.
+    /// with all its children, so its children are not searched again.
     /// </summary>
     private void Search(string search)
     {
@@ -209,6 +208,7 @@ public class UCSModel : ParentItemBase, IUCSModel
                 newRoot = (UCSRoot)((UCSRoot)root).Clone();
                 Children.Add(newRoot);
             }
+            if (newRoot == null)
             foreach (var child in root.Children)
                 if (child.Title.ToLower().Contains(search.ToLower()))
                 {

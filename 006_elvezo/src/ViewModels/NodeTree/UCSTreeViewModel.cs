@@ -371,7 +371,8 @@ public class UCSTreeViewModel : Tool
 
             foreach (IChildItemBase child in item.Children)
             {
-                if (child.Title.ToLower().Contains(search.ToLower()))
+                // A root that matched itself was cloned with all its children above.
+                if (!item.Title.ToLower().Contains(search.ToLower()) && child.Title.ToLower().Contains(search.ToLower()))
                 {
                     // When only children match, the root is cloned with its children removed, and
                     // only the matching children are added back.
