@@ -1,3 +1,4 @@
+using elvezo.Helper;
 using elvezo.Model;
 using elvezo.Model.Enum;
 using elvezo.Model.Interface;
@@ -94,8 +95,8 @@ public class XferRoot : ParentItemBase, IXferRootItem
     }
 
     /// <summary>
-    /// Any exception is swallowed, so a failure here leaves the selection changed but gives no
-    /// message.
+    /// Any exception is logged and not rethrown, so a failure here leaves the selection changed but
+    /// shows no message to the user.
     /// </summary>
     public void PlaySourceFile(XferItem xferItem)
     {
@@ -109,6 +110,9 @@ public class XferRoot : ParentItemBase, IXferRootItem
             MainWindowViewModel.Instance.dgdGlobalRowChanged(selectedRow);
             ResultsViewModel.Instance.FillDetailsPanel(xferItem.Sound, true);
         }
-        catch { }
+        catch (System.Exception ex)
+        {
+            Utils.LogWrite(LogEventType.Error, "Play Source File: " + ex.Message);
+        }
     }
 }
