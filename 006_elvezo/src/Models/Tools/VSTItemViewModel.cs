@@ -191,7 +191,7 @@ public class VSTItemViewModel : ReactiveObject
                 if (currentSelection != null)
                 {
                     var restored = VSTWhitelist.FirstOrDefault(x => x.Name == currentSelection.Name);
-                    if (restored != null)
+                    if (restored != null && restored != SelectedVST)
                     {
                         Utils.DeepLogWrite($"Preserving SelectedVST after filter clear: {restored.Name}");
                         SelectedVST = restored;
@@ -440,8 +440,8 @@ public class VSTItemViewModel : ReactiveObject
                 {
                     ProcessViewModel.Instance.StartDragAction(itemId);
                 }
-                DoDND(e);
                 _IsDragging = true;
+                DoDND(e);
                 // The pointer state is reset so later move events during the drag do not start a
                 // second one.
                 _MouseStatusOnItem = POINTER_STATUS.None;
@@ -837,7 +837,7 @@ public class VSTItemViewModel : ReactiveObject
                     vstName = vstName.Substring(0, vstName.Length - 7);
                 
                 // Find matching VST in available VSTs
-                var selectedVST = FilterVSTWhitelist.FirstOrDefault(x => x.Name == vstName);
+                var selectedVST = VSTWhitelist.FirstOrDefault(x => x.Name == vstName && !x.IsMissing);
                 
                 if (selectedVST != null)
                 {
@@ -887,6 +887,13 @@ public class VSTItemViewModel : ReactiveObject
                                     // Raised only now because _SelectedVST was assigned without
                                     // notifying the bindings.
                                     this.RaisePropertyChanged(nameof(SelectedVST));
+                                    ClearMissingPlugin();
+                                    this.RaisePropertyChanged(nameof(IsPluginMissing));
+                                    this.RaisePropertyChanged(nameof(ShowMissingPluginAlert));
+                                    this.RaisePropertyChanged(nameof(ShowBypassButton));
+                                    this.RaisePropertyChanged(nameof(ShowEyeIcon));
+                                    this.RaisePropertyChanged(nameof(MissingPluginName));
+                                    UpdateFontStyle();
 
                                     // Remove the flag
                                     if (ProcessViewModel.Instance.VSTPluginList[itemId] != null)
@@ -956,11 +963,14 @@ public class VSTItemViewModel : ReactiveObject
                         // A plugin that cannot be found is added to both lists as a missing entry
                         // so the dropdown can still show its saved name instead of appearing
                         // empty.
-                        var missingPluginViewModel = new VSTWhiteListItemViewModel(vstName, isMissing: true);
+                        var missingPluginViewModel = VSTWhitelist.FirstOrDefault(x => x.IsMissing && x.Name == vstName)
+                            ?? new VSTWhiteListItemViewModel(vstName, isMissing: true);
                         
                         // Add to both whitelists using proper ObservableCollection methods
-                        VSTWhitelist.Add(missingPluginViewModel);
-                        FilterVSTWhitelist.Add(missingPluginViewModel);
+                        if (!VSTWhitelist.Contains(missingPluginViewModel))
+                            VSTWhitelist.Add(missingPluginViewModel);
+                        if (!FilterVSTWhitelist.Contains(missingPluginViewModel))
+                            FilterVSTWhitelist.Add(missingPluginViewModel);
                         
                         // Set as selected for this slot
                         _SelectedVST = missingPluginViewModel;
@@ -975,6 +985,11 @@ public class VSTItemViewModel : ReactiveObject
                             this.RaisePropertyChanged(nameof(SelectedVST));
                             this.RaisePropertyChanged(nameof(cmbVSTPluginsFontStyle));
                             this.RaisePropertyChanged(nameof(cmbVSTPluginsOpacity));
+                            this.RaisePropertyChanged(nameof(IsPluginMissing));
+                            this.RaisePropertyChanged(nameof(ShowMissingPluginAlert));
+                            this.RaisePropertyChanged(nameof(ShowBypassButton));
+                            this.RaisePropertyChanged(nameof(ShowEyeIcon));
+                            this.RaisePropertyChanged(nameof(MissingPluginName));
                         });
                         
                         Utils.LogWrite(LogEventType.Warning, $"Added missing plugin '{vstName}' to dropdown for slot {itemId} with !! format");
