@@ -834,7 +834,7 @@ namespace elvezo.Models
                 }
             }
 
-            if (type.Name == "ResultListHeaderOption")
+            if (type == typeof(ResultsListSnapshot0Option))
             {
                 var rlst = Assembly.GetExecutingAssembly().CreateInstance(type.FullName) as ResultsListSnapshot0Option;
                 rlst.HeaderOptions = GeneralDataService.HeaderOptionDefaultList.ToList();

@@ -748,7 +748,7 @@ namespace elvezo.Models
             }
             else if (name.Equals("Audio")) isAudioSettingMissed = true;
 
-            if (type.Name == "ResultListHeaderOption")
+            if (type == typeof(ResultsListSnapshot0Option))
             {
                 var resultListHeaderOption = Assembly.GetExecutingAssembly().CreateInstance(type.FullName) as ResultsListSnapshot0Option;
                 resultListHeaderOption.HeaderOptions = new List<HeaderOption>(GeneralDataService.HeaderOptionDefaultList);
