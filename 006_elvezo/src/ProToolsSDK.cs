@@ -418,6 +418,8 @@ public class ProToolsSDK
                 }
             }
             
+            newOptionsDict["link_track_and_edit_selection"] = true;
+
             // Wrap in edit_mode_options if original was wrapped
             string newOptionsJson;
             if (root.TryGetProperty("edit_mode_options", out _))
