@@ -39,11 +39,12 @@ public class RenameRulesManager
             List<string> bradavanSourceFieldNames = new List<string>();
 
             // Scans right to left: it finds the last "[", reads up to the next "]", then cuts the
-            // text at that "[". With a "]" but no "[" before it, LastIndexOf returns -1,
-            // Substring(-1) throws, and the catch returns the text with nothing replaced.
+            // text at that "[". A "]" with no "[" before it ends the scan.
             while (strFreeText.Contains("]"))
             {
                 int nPos1 = strFreeText.LastIndexOf("[");
+                if (nPos1 < 0)
+                    break;
                 string strDecode = strFreeText.Substring(nPos1 + 1);
                 int nPos2 = strDecode.IndexOf("]");
                 // An empty "[]" gives nPos2 == 0 and is skipped.

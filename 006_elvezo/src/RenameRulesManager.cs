@@ -53,6 +53,10 @@ namespace elvezo
                     // placeholders are found right to left. "[]" gives a close index of 0 and is
                     // skipped.
                     int nOpenIdx = strRemaining.LastIndexOf("[");
+                    if (nOpenIdx < 0)
+                    {
+                        break;
+                    }
                     string strField = strRemaining.Substring(nOpenIdx + 1);
                     int nCloseIdx = strField.IndexOf("]");
                     if (nCloseIdx > 0)
