@@ -291,9 +291,11 @@ namespace elvezo.Services
                 int iEndIndex = folder.IndexOf(">");
                 if (iEndIndex > 0)
                 {
-                    // Keeps the two characters after ">", e.g. "<-123>::\x" gives "<-123>::". A
-                    // string shorter than that throws.
-                    return folder.Substring(0, iEndIndex + 3);
+                    // Keeps up to two ':' characters after ">", e.g. "<-123>::\x" gives "<-123>::"
+                    // and "<Name>\x" gives "<Name>".
+                    int iLen = iEndIndex + 1;
+                    while (iLen < folder.Length && iLen < iEndIndex + 3 && folder[iLen] == ':') { iLen++; }
+                    return folder.Substring(0, iLen);
                 }
             }
 
