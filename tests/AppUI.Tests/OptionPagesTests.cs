@@ -290,6 +290,43 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public async Task Try_to_fix_suggests_a_named_drive_tag_as_the_rule_source()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appui-remap-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            App.SwitchDB(Path.Combine(dir, "catalogue.db"));
+            // A sound stored under a drive named "Sounds" that is not mounted.
+            var db = App.GetDBProvider();
+            db.BeginTransaction();
+            await db.AddSound(new elvezo.Database.Domain.Entities.Sound
+            {
+                folder = @"<Sounds>\fx", filename = "hit.wav", path = @"<Sounds>\fx\hit.wav", description = "Hit",
+                sample_rate = 44100, bit_depth = 16, channels = 1, length = 1.0
+            });
+            db.CommitTransaction();
+            var rules = elvezoOptions.Instance.ReMappingOption.ReMappingItems;
+            var window = Show(new ReMappingOptionView());
+            try
+            {
+                using (LibraryTreeTests.Answer(yes: true))
+                {
+                    var fix = ((Control)window.Content).GetVisualDescendants().OfType<Button>().Single(b => (string)b.Content == "Try to Fix");
+                    fix.Command.Execute(null);
+                    LibraryTreeTests.Until(() => rules.Any(r => r.FromText.StartsWith("<Sounds")));
+                }
+                Assert.Equal("<Sounds>", rules.Single(r => r.FromText.StartsWith("<Sounds")).FromText);
+            }
+            finally
+            {
+                rules.RemoveAll(r => r.FromText.StartsWith("<Sounds"));
+                ReMappingOptionViewModel.Instance.RefreshReMappingItem();
+                window.Close();
+                App.SwitchDB(elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [AvaloniaFact]
         public void Audio_page_lists_the_output_devices_and_saves_the_chosen_one()
         {
             var options = elvezoOptions.Instance;

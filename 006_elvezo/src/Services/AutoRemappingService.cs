@@ -295,7 +295,12 @@ namespace elvezo.Services
                 var endIndex = folder.IndexOf(">");
                 if (endIndex > 0)
                 {
-                    return folder.Substring(0, endIndex + 3);
+                    var end = endIndex + 1;
+                    while (end < folder.Length && end < endIndex + 3 && folder[end] == ':')
+                    {
+                        end++;
+                    }
+                    return folder.Substring(0, end);
                 }
             }
             return "";
