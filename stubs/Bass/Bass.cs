@@ -82,8 +82,14 @@ namespace Un4seen.Bass
     public enum BASSData
     {
         BASS_DATA_FLOAT = 0x40000000,
+        BASS_DATA_FFT256 = unchecked((int)0x80000000),
+        BASS_DATA_FFT512 = unchecked((int)0x80000001),
+        BASS_DATA_FFT1024 = unchecked((int)0x80000002),
+        BASS_DATA_FFT2048 = unchecked((int)0x80000003),
         BASS_DATA_FFT4096 = unchecked((int)0x80000004),
         BASS_DATA_FFT8192 = unchecked((int)0x80000005),
+        BASS_DATA_FFT16384 = unchecked((int)0x80000006),
+        BASS_DATA_FFT32768 = unchecked((int)0x80000007),
     }
 
     public enum BASSChannelType

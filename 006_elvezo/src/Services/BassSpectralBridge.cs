@@ -82,17 +82,29 @@ namespace elvezo.Services
         /// </summary>
         public float[][] ExtractFFTFrames(int decodeChannel, int fftSize = 4096)
         {
-            // Only 4096 and 8192 have a matching flag; any other size requests the 4096 FFT.
+            // Powers of two from 256 to 32768 have a matching flag; any other size requests the
+            // 4096 FFT.
             int flags = fftSize switch
             {
+                256 => unchecked((int)BASSData.BASS_DATA_FFT256),
+                512 => unchecked((int)BASSData.BASS_DATA_FFT512),
+                1024 => unchecked((int)BASSData.BASS_DATA_FFT1024),
+                2048 => unchecked((int)BASSData.BASS_DATA_FFT2048),
                 4096 => unchecked((int)BASSData.BASS_DATA_FFT4096),
                 8192 => unchecked((int)BASSData.BASS_DATA_FFT8192),
+                16384 => unchecked((int)BASSData.BASS_DATA_FFT16384),
+                32768 => unchecked((int)BASSData.BASS_DATA_FFT32768),
                 _ => unchecked((int)BASSData.BASS_DATA_FFT4096)
+            };
+            int fftPoints = fftSize switch
+            {
+                256 or 512 or 1024 or 2048 or 4096 or 8192 or 16384 or 32768 => fftSize,
+                _ => 4096
             };
 
             // An N-point FFT yields N/2 magnitudes, e.g. 4096 gives 2048 bins, each 48000/4096 ≈
             // 11.7 Hz wide at 48 kHz.
-            int N = fftSize / 2; // magnitude bins count
+            int N = fftPoints / 2; // magnitude bins count
             var frames = new List<float[]>();
 
             float[] buffer = new float[N];
@@ -268,9 +280,8 @@ namespace elvezo.Services
                     int decodeHandle = CreateDecodeChannel(filePaths[f]);
                     if (decodeHandle == 0) continue;
 
-                    // Rate and duration are read only from index 0; if that path is empty or fails
-                    // to open, both stay 0.
-                    if (f == 0)
+                    // Rate and duration are read from the first file that opens.
+                    if (result.SampleRate == 0)
                     {
                         result.SampleRate = GetSampleRate(decodeHandle);
                         long len = bass.BASS_ChannelGetLength(decodeHandle, 0);
