@@ -56,4 +56,14 @@ public class CollectionTests
         CollectionService.Instance.Remove(root.GetCollectionPath());
         Assert.DoesNotContain(CollectionService.Instance.GetCollectionData().ToEnumerable(), c => c.Title == "Weather");
     }
+
+    [Fact]
+    public void Old_collection_file_keeps_a_sound_on_a_drive_that_is_not_mounted()
+    {
+        // An old-format collection file, converted (and then deleted) when the collections are read.
+        File.WriteAllText(Path.Combine(Utils.GetCollectionsFolder(), "Archive.col"),
+            "<Libs><Archive><Impacts><sfile>/Volumes/Offline/impacts/crash.wav</sfile></Impacts></Archive></Libs>");
+        var sound = Assert.Single(Assert.Single(Stored("Archive").Folders).Sounds);
+        Assert.Equal(("crash.wav", "/Volumes/Offline/impacts/crash.wav"), (sound.Title, sound.FullPath));
+    }
 }

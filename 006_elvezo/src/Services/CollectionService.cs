@@ -103,6 +103,21 @@ namespace elvezo.Services
 
         #region // Methods
 
+        private static readonly Dictionary<Type, System.Xml.Serialization.XmlSerializer> _serializers = new Dictionary<Type, System.Xml.Serialization.XmlSerializer>();
+
+        private static System.Xml.Serialization.XmlSerializer GetSerializer(Type type)
+        {
+            lock (_serializers)
+            {
+                if (!_serializers.TryGetValue(type, out var ser))
+                {
+                    ser = new System.Xml.Serialization.XmlSerializer(type, type.GetNestedTypes());
+                    _serializers[type] = ser;
+                }
+                return ser;
+            }
+        }
+
         /// <summary>
         /// Cold observable: the whole scan runs on each subscribe and runs synchronously inside
         /// Subscribe. Emits one root per readable file, then roots converted from old-format files,
@@ -250,12 +265,12 @@ namespace elvezo.Services
                     Utils.LogWrite(LogEventType.Information, $"Collection.{libName} Loading...");
                     // Nested types are passed as extra known types so derived entries inside can
                     // be deserialised.
-                    System.Xml.Serialization.XmlSerializer ser = new System.Xml.Serialization.XmlSerializer(type, type.GetNestedTypes());
+                    System.Xml.Serialization.XmlSerializer ser = GetSerializer(type);
                     var packageSettings = new System.Xml.XmlReaderSettings();
                     // Character checking is off so invalid XML characters in older files do not
                     // abort the read.
                     packageSettings.CheckCharacters = false;
-                    using (FileStream fs = new FileStream(path, System.IO.FileMode.Open))
+                    using (FileStream fs = new FileStream(path, System.IO.FileMode.Open, FileAccess.Read))
                     using (System.Xml.XmlReader r = System.Xml.XmlReader.Create(fs, packageSettings))
                     {
                         object root = ser.Deserialize(r);
@@ -281,19 +296,17 @@ namespace elvezo.Services
             string libName = Path.GetFileNameWithoutExtension(path);
             try
             {
-                // The old file is deleted before writing; if serialisation then fails, the
-                // previous content is gone and a partial file may remain.
-                if (File.Exists(path))
-                {
-                    File.Delete(path);
-                }
-
-                System.Xml.Serialization.XmlSerializer ser = new System.Xml.Serialization.XmlSerializer(type, type.GetNestedTypes());
-                using (System.Xml.XmlTextWriter tw = new System.Xml.XmlTextWriter(path, System.Text.Encoding.UTF8))
+                // The content is written to a temporary file first; the old file is replaced
+                // only after serialisation succeeds.
+                string tmpPath = path + ".tmp";
+                System.Xml.Serialization.XmlSerializer ser = GetSerializer(type);
+                using (System.Xml.XmlTextWriter tw = new System.Xml.XmlTextWriter(tmpPath, System.Text.Encoding.UTF8))
                 {
                     tw.Formatting = System.Xml.Formatting.Indented;
                     ser.Serialize(tw, obj);
                 }
+
+                File.Move(tmpPath, path, true);
             }
             catch (Exception xe)
             {
@@ -538,6 +551,19 @@ namespace elvezo.Services
                                 Bass.BASS_StreamFree(stream);
                             }
                         }
+                    }
+                    else
+                    {
+                        (rootItem as FolderCollection)?.Sounds.Add(new FileCollection
+                        {
+                            Title = treeItem.Title,
+                            IsExported = treeItem.Exported,
+                            FullPath = treeItem.Path,
+                            Desc = Path.GetFileNameWithoutExtension(treeItem.Path),
+                            Cat = "",
+                            SubCat = "",
+                            Comments = "",
+                        });
                     }
                 }
             }
