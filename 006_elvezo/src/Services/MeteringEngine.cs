@@ -260,8 +260,8 @@ namespace elvezo.Services
             // Windows are hopSize × 2 long and start every hopSize, so they overlap by 50%. For
             // 10240 samples at hop 1024, that gives 9 windows, the last ending exactly at sample
             // 10240. Integer division truncates toward zero, so input shorter than two hops gives
-            // 0 windows. An empty array gives −1, and the allocation throws.
-            int numWindows = (samples.Length - hopSize) / hopSize;
+            // 0 windows. An empty array also gives 0 windows.
+            int numWindows = Math.Max(0, (samples.Length - hopSize) / hopSize);
             float[] result = new float[numWindows];
             for (int w = 0; w < numWindows; w++)
             {
@@ -293,7 +293,7 @@ namespace elvezo.Services
         {
             // These windows do not overlap. Any tail shorter than one hop after the last full
             // window is not measured.
-            int numWindows = (samples.Length - hopSize) / hopSize;
+            int numWindows = samples.Length / hopSize;
             float[] result = new float[numWindows];
             for (int w = 0; w < numWindows; w++)
             {
@@ -353,14 +353,11 @@ namespace elvezo.Services
 
             for (int i = 1; i < fftMagnitudes.Length; i++)
             {
-                // Bins at or below 1e-10 are left out so Log never sees 0. A spectrum with a
-                // single non-zero bin therefore returns 1, the same as flat noise.
-                if (fftMagnitudes[i] > 1e-10f)
-                {
-                    geoMeanLog += Math.Log(fftMagnitudes[i]);
-                    arithMean += fftMagnitudes[i];
-                    count++;
-                }
+                // Bins at or below 1e-10 are floored at 1e-10 so Log never sees 0. A spectrum with
+                // a single non-zero bin therefore returns close to 0, as a tonal signal should.
+                geoMeanLog += Math.Log(Math.Max(fftMagnitudes[i], 1e-10f));
+                arithMean += fftMagnitudes[i];
+                count++;
             }
 
             if (count == 0 || arithMean == 0) return 0f;
