@@ -79,6 +79,7 @@ namespace elvezo.Services
 
         [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation",
             EntryPoint = "CFStringGetCString")]
+        [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool CFStringGetCString(
             CFStringRef theString, IntPtr buffer, long bufferSize, uint encoding);
 
@@ -220,8 +221,8 @@ namespace elvezo.Services
             var handler = new MIDIReadProc((pktlist, refCon, srcConnRefCon) =>
             {
                 // Packets are walked by byte offset: count at 0, first packet at 4, its length at
-                // p+8, its data at p+10, next packet at p+10+len. Two 3-byte packets: data at
-                // 14..16, second packet at 17.
+                // p+8, its data at p+10, next packet at p+10+len (rounded up to 4 on ARM64). Two
+                // 3-byte packets: data at 14..16, second packet at 17 (20 on ARM64).
                 int numPackets = Marshal.ReadInt32(pktlist, 0);
                 IntPtr p = IntPtr.Add(pktlist, 4); // first packet
 
@@ -240,6 +241,8 @@ namespace elvezo.Services
 
                     // Next packet: move by 10 + len bytes
                     p = IntPtr.Add(p, 10 + len);
+                    if (RuntimeInformation.ProcessArchitecture == Architecture.Arm64)
+                        p = new IntPtr((p.ToInt64() + 3) & ~3L);
                 }
             });
 
@@ -262,6 +265,7 @@ namespace elvezo.Services
 
             // Entries are recorded only after both create and connect succeed, so Start, Stop and
             // Free see only connected devices.
+            if (_activePorts.ContainsKey(device)) Free(device);
             _activePorts[device] = port;
             _activeEndpoints[device] = source;
             // Store the callback in a dictionary so it's not GC'd

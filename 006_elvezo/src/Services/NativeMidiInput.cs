@@ -242,6 +242,7 @@ namespace elvezo.Services
 
             // State is recorded only after both the port and the connection succeed, keyed by
             // device index.
+            if (_activePorts.ContainsKey(capturedDevice)) Free(capturedDevice);
             _activePorts[capturedDevice] = port;
             _activeEndpoints[capturedDevice] = endpoint;
             _callbacks[capturedDevice] = readProc;
