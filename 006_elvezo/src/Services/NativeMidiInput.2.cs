@@ -274,12 +274,13 @@ namespace elvezo.Services
             return true;
         }
 
-        // --- Start is a no-op (CoreMIDI is active once connected) ---
+        // --- Start reconnects the source, so input resumes after Stop ---
         public static bool Start(int device)
         {
-            // Messages already flow once Init connects; this only reports whether Init succeeded
-            // for the index.
-            return _activePorts.ContainsKey(device);
+            if (!_activePorts.ContainsKey(device)) return false;
+
+            MIDIPortDisconnectSource(_activePorts[device], _activeEndpoints[device]);
+            return MIDIPortConnectSource(_activePorts[device], _activeEndpoints[device], IntPtr.Zero) == 0;
         }
 
         // --- Disconnect source ---
@@ -287,8 +288,8 @@ namespace elvezo.Services
         {
             if (!_activePorts.ContainsKey(device)) return false;
 
-            // Disconnecting keeps the port and its delegate, so the same device can still be
-            // passed to Free later.
+            // Disconnecting keeps the port and its delegate, so Start can reconnect it and the
+            // same device can still be passed to Free later.
             MIDIPortDisconnectSource(_activePorts[device], _activeEndpoints[device]);
             return true;
         }

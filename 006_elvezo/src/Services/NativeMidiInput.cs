@@ -102,6 +102,7 @@ namespace elvezo.Services
         private static extern int MIDIObjectGetStringProperty(MIDIEndpointRef obj, CFStringRef propertyID, out CFStringRef str);
 
         [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation")]
+        [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool CFStringGetCString(CFStringRef theString,
             IntPtr buffer, long bufferSize, uint encoding);
 
@@ -216,7 +217,9 @@ namespace elvezo.Services
                             Marshal.Copy(pktPtr + sizeof(ulong) + 2, data, 0, length);
 
                         capturedCallback(capturedDevice, data, length);
-                        pktPtr += sizeof(ulong) + 2 + length + 1;
+                        pktPtr += sizeof(ulong) + 2 + length;
+                        if (RuntimeInformation.ProcessArchitecture == Architecture.Arm64)
+                            pktPtr = new IntPtr((pktPtr.ToInt64() + 3) & ~3L);
                     }
                 }
                 catch (Exception ex)
@@ -250,13 +253,19 @@ namespace elvezo.Services
         }
 
         /// <summary>
-        /// Does no native work: input already flows once Init connects. Start only reports whether
-        /// Init recorded this device.
+        /// Input already flows once Init connects. Start reconnects the source of a device that
+        /// Init recorded, so input resumes after Stop.
         /// </summary>
-        public static bool Start(int device) => _activePorts.ContainsKey(device);
+        public static bool Start(int device)
+        {
+            if (!_activePorts.ContainsKey(device))
+                return false;
+            MIDIPortDisconnectSource(_activePorts[device], _activeEndpoints[device]);
+            return MIDIPortConnectSource(_activePorts[device], _activeEndpoints[device], IntPtr.Zero) == 0;
+        }
 
         /// <summary>
-        /// Disconnects the source but keeps the port and table entries, so Start still returns true
+        /// Disconnects the source but keeps the port and table entries, so Start can reconnect it
         /// afterwards.
         /// </summary>
         public static bool Stop(int device)
