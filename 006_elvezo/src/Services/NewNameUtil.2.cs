@@ -215,11 +215,12 @@ namespace elvezo.Services
                 elvezo.Helper.Utils.DeepLogWrite("CreateName Error: " + ex.Message);
             }
 
+            // Refreshes sPre and sPost, which are counted in the length budget and added
+            // around the name below.
+            GetPrePost();
+
             if (elvezo.ViewModels.Tools.RenameViewModel.Instance.IsEnabled)
             {
-                // Refreshes sPre and sPost, which are counted in the length budget and added
-                // around the name below.
-                GetPrePost();
                 nameToUse = Utils.ReplaceWithThis(nameToUse, elvezo.ViewModels.Tools.RenameViewModel.Instance.ReplaceText, elvezo.ViewModels.Tools.RenameViewModel.Instance.WithText);
                 nameToUse = RenameRemove(nameToUse);
                 nameToUse = ViewModels.Tools.RenameViewModel.Instance.ApplyBatchRule(nameToUse);
@@ -274,7 +275,7 @@ namespace elvezo.Services
             if (filename_length > 254)
             {
                 int overbyte = filename_length - 250;
-                nameToUse = nameToUse.Remove(nameToUse.Length - overbyte);
+                nameToUse = nameToUse.Remove(Math.Max(0, nameToUse.Length - overbyte));
             }
 
             // Prefix, suffix and range are added after both cuts, so truncation never shortens

@@ -265,7 +265,7 @@ namespace elvezo.Services
             if (newNameLen > 254)
             {
                 int num = newNameLen - 250;
-                name = name.Remove(name.Length - num);
+                name = name.Remove(Math.Max(0, name.Length - num));
             }
 
             name = string.Format("{0}{1}{2}{3}", sPre, name, sPost, times);
