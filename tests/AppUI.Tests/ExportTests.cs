@@ -143,5 +143,30 @@ namespace AppUI.Tests
             Assert.True(File.Exists(first));
             Assert.Equal(new FileInfo(first).Length, new FileInfo(second).Length);
         }
+
+        [AvaloniaFact]
+        public void A_prefix_of_an_earlier_renamed_transfer_is_not_added_once_renaming_is_off()
+        {
+            string source = WriteSource();
+            _options.InfoStripOption.TransferPath = Path.Combine(_dir, "out");
+            _options.TransfersOption.IdxFileFormat = 0; // WAV
+            var rename = RenameViewModel.Instance;
+            rename.IdxBase = 1;                         // the target is named after the description
+            _options.MainOption.IsPitchSliderMode = false;
+            PitchSliderViewModel.Instance.UpdateSliderVisualOnly(44100);
+            var saved = (rename.IsEnabled, rename.PreText, rename.IdxPre);
+            try
+            {
+                // Renaming on with the prefix "FX" and the "_" separator, then off again.
+                (rename.PreText, rename.IdxPre, rename.IsEnabled) = ("FX", 2, true);
+                Assert.Equal(Path.Combine(_dir, "out", "FX_Door slam.wav"), Export(source));
+                rename.IsEnabled = false;
+                Assert.Equal(Path.Combine(_dir, "out", "Door slam.wav"), Export(source));
+            }
+            finally
+            {
+                (rename.IsEnabled, rename.PreText, rename.IdxPre) = saved;
+            }
+        }
     }
 }

@@ -258,11 +258,11 @@ namespace elvezo.Services
 
             if (extractedChan > 0)
             {
-                filename_length = filename_length + extractedChan + 1;
+                filename_length = filename_length + 2 + extractedChan.ToString().Length;
             }
             else if (isSoloed != 0)
             {
-                filename_length = filename_length + isSoloed + 1;
+                filename_length = filename_length + 2 + isSoloed.ToString().Length;
             }
             else if (isSummedorM)
             {

@@ -221,9 +221,9 @@ namespace elvezo.Services
                 Utils.DeepLogWrite("CreateName Error: " + ex.Message, "/Users/devuser/Desktop/GitHub/elvezo/elvezo/Services/NewNameUtil.cs", "CreateName", 190);
             }
 
+            GetPrePost();
             if (Tools.RenameViewModel.Instance.IsEnabled)
             {
-                GetPrePost();
                 name = Utils.ReplaceWithThis(name, Tools.RenameViewModel.Instance.ReplaceText,
                     Tools.RenameViewModel.Instance.WithText);
                 /* Note:  The steps below based on regex must be done in the above run order */
@@ -253,9 +253,9 @@ namespace elvezo.Services
             if (isReversed) { newNameLen += 4; }/* _Rvrs */
             if (pitch != "0") { newNameLen += 10; }/* .100 */
             if (channel > 0)
-            { newNameLen += 1 + channel; } /* .A2 */
+            { newNameLen += 2 + channel.ToString().Length; } /* .A2 */
             else
-            { if (isSoloed != 0) { newNameLen += 1 + isSoloed; } /* .A1 */
+            { if (isSoloed != 0) { newNameLen += 2 + isSoloed.ToString().Length; } /* .A1 */
               else { if (isS2M) { newNameLen += 2; } /* .M */
                      else {  if (isStereo) { newNameLen += 3; } } /* .ST */
                    }
