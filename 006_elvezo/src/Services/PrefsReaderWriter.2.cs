@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Xml;
 using elvezo.Helper;
 
@@ -85,7 +86,7 @@ namespace elvezo.Services
 
             if (xmlNode != null)
             {
-                foreach (XmlNode childrenNode in xmlNode)
+                foreach (XmlNode childrenNode in xmlNode.ChildNodes.Cast<XmlNode>().ToList())
                 {
                     if (childrenNode.Attributes != null
                     && childrenNode.Attributes["key"] != null

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Xml;
 using elvezo.Helper;
 
@@ -133,7 +134,7 @@ namespace elvezo.Services
             if (xmlSearchNode != null)
             {
                 // Iterate thru and find node to delete
-                foreach (XmlNode itemNode in xmlSearchNode)
+                foreach (XmlNode itemNode in xmlSearchNode.ChildNodes.Cast<XmlNode>().ToList())
                 {
                     // Get the node's attribute named "key".
                     if (itemNode.Attributes != null && itemNode.Attributes["key"] != null)
