@@ -136,7 +136,11 @@ namespace elvezo.Services
                 int size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(float)) * req;
                 IntPtr ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
 
-                bassmix.BASS_Mixer_ChannelGetLevelEx(sp.MixerVST, ptr, timeSec, 0);
+                if (!bassmix.BASS_Mixer_ChannelGetLevelEx(sp.MixerVST, ptr, timeSec, 0))
+                {
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);
+                    return;
+                }
 
                 System.Runtime.InteropServices.Marshal.Copy(ptr, levels, 0, req);
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);

@@ -1825,10 +1825,10 @@ namespace elvezo.Services
                             IntPtr ptr = Marshal.AllocHGlobal((floatSize * 16));
                             // Reads the last 0.12 s of MixerVST's per-channel levels inside Mixer,
                             // one float per input.
-                            bassmix.BASS_Mixer_ChannelGetLevelEx(this.MixerVST, ptr, 0.12f, 4);
+                            bool gotLevel = bassmix.BASS_Mixer_ChannelGetLevelEx(this.MixerVST, ptr, 0.12f, 4);
                             Marshal.Copy(ptr, level, 0, 16);
                             Marshal.FreeHGlobal(ptr);
-                            if (level != null) {
+                            if (gotLevel) {
                                 if (WaveformEngine.Instance.channels > 2) {
                                     // Use waveform engine data for more accurate multi-channel meters
                                     int visibleChannels = Math.Min(WaveformEngine.Instance.channels, level.Length);
@@ -1866,20 +1866,20 @@ namespace elvezo.Services
                             IntPtr ptr = Marshal.AllocHGlobal((floatSize * 16));
                             // In split mode each file is a mono source, so level[0] of stream 0
                             // and of stream 1 feed the left and right meters.
-                            bassmix.BASS_Mixer_ChannelGetLevelEx(this.Streams[0], ptr, 0.12f, 4);
+                            bool gotLevel = bassmix.BASS_Mixer_ChannelGetLevelEx(this.Streams[0], ptr, 0.12f, 4);
                             Marshal.Copy(ptr, level, 0, 16);
                             Marshal.FreeHGlobal(ptr);
-                            if (level != null) {
+                            if (gotLevel) {
                                 InfoStripViewModel.Instance.LeftMeter = level[0];
                             }
                         }
                         if (this.Streams.Length > 1) {
                             float[] level = new float[16];
                             IntPtr ptr = Marshal.AllocHGlobal((floatSize * 16));
-                            bassmix.BASS_Mixer_ChannelGetLevelEx(this.Streams[1], ptr, 0.12f, 4);
+                            bool gotLevel = bassmix.BASS_Mixer_ChannelGetLevelEx(this.Streams[1], ptr, 0.12f, 4);
                             Marshal.Copy(ptr, level, 0, 16);
                             Marshal.FreeHGlobal(ptr);
-                            if (level != null) {
+                            if (gotLevel) {
                                 InfoStripViewModel.Instance.RightMeter = level[0];
                             }
                         }
@@ -1890,10 +1890,10 @@ namespace elvezo.Services
                         if (!_IsSplitFiles) {
                             float[] level = new float[16];
                             IntPtr ptr = Marshal.AllocHGlobal((floatSize * 16));
-                            bassmix.BASS_Mixer_ChannelGetLevelEx(this.MixerVST, ptr, 0.12f, 4);
+                            bool gotLevel = bassmix.BASS_Mixer_ChannelGetLevelEx(this.MixerVST, ptr, 0.12f, 4);
                             Marshal.Copy(ptr, level, 0, 16);
                             Marshal.FreeHGlobal(ptr);
-                            if (level != null) {
+                            if (gotLevel) {
                                 QAPViewModel.Instance.Meter01 = level[0];
                                 // Meters beyond the source's channel count are not written and
                                 // keep their previous value.
