@@ -36,6 +36,9 @@ namespace elvezo.Services
         private double _playheadWaveformWidth;
         private volatile bool _playheadUpdatePending;
 
+        // Channels whose release envelope has started (attack ramps stop raising their volume)
+        private readonly ConcurrentDictionary<int, byte> _releasingChannels = new ConcurrentDictionary<int, byte>();
+
         // 8 Sample Slots (each one is an independent sampler)
         private SamplerSlot[] _slots;
         private int _currentSlotIndex;  // Which slot the UI is currently editing
@@ -993,6 +996,7 @@ namespace elvezo.Services
                             var capturedSlot = slot;
                             var capturedChannel = channel;
                             var capturedMidiNote = midiNote;
+                            _releasingChannels[capturedChannel] = 0;
                             Task.Run(async () =>
                             {
                                 // The channel stays in the mixer until the release ramp finishes
@@ -1001,6 +1005,7 @@ namespace elvezo.Services
                                 await ApplyReleaseEnvelope(capturedChannel, capturedSlot.ReleaseMs, capturedSlot.ReleaseCurve);
                                 BassMix.BASS_Mixer_ChannelRemove(capturedChannel);
                                 Bass.BASS_StreamFree(capturedChannel);
+                                _releasingChannels.TryRemove(capturedChannel, out _);
                                 Utils.DeepLogWrite(className + $": Note OFF complete - MIDI:{capturedMidiNote} Slot:{capturedSlot.SlotIndex} Channel:{capturedChannel}");
                             });
                         }
@@ -1325,6 +1330,10 @@ namespace elvezo.Services
                 {
                     // Check if channel is still active
                     if (Bass.BASS_ChannelIsActive(stream) == BASSActive.BASS_ACTIVE_STOPPED)
+                        break;
+
+                    // Stop raising volume once the release envelope has taken over
+                    if (_releasingChannels.ContainsKey(stream))
                         break;
 
                     // Calculate progress (0.0 to 1.0)
@@ -1692,7 +1701,7 @@ namespace elvezo.Services
                 long currentBytes = Bass.BASS_ChannelGetPosition(anyActiveChannel, BASSMode.BASS_POS_BYTE);
 
                 // Calculate new X position in pixels using RAW byte position
-                double pixelPos = _playheadStartPixel + (currentBytes / (double)_playheadStreamLength) * _playheadWaveformWidth;
+                double pixelPos = _playheadStartPixel + ((currentBytes - _playheadStartPos) / (double)_playheadStreamLength) * _playheadWaveformWidth;
 
                 // Final validation of pixel position
                 if (double.IsNaN(pixelPos) || double.IsInfinity(pixelPos))

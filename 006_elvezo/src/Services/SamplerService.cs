@@ -45,6 +45,7 @@ public class SamplerService
     private const int MAX_CONCURRENT_REVERSE_STREAMS = 4;
     private DateTime _lastPlayheadStart = DateTime.MinValue;
     private HashSet<int> _reverseStreamChannels = new HashSet<int>();
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<int, byte> _releasingChannels = new System.Collections.Concurrent.ConcurrentDictionary<int, byte>();
     private NativeMidiInput.MidiInCallback? _passiveMidiCallback;
     private bool _passiveListenerActive = false;
     private List<int> _passiveMidiDevices = new List<int>();
@@ -1805,9 +1806,11 @@ public class SamplerService
                         Utils.DeepLogWrite($"{className}: Note OFF - MIDI:{midiNote} Slot:{slot.SlotIndex} Channel:{channel} - Starting release envelope");
                         // The channel is freed only after the release fade ends. Until then it
                         // keeps sounding outside the active-note list.
+                        _releasingChannels[channel] = 0;
                         _ = Task.Run(async () =>
                         {
                             await ApplyReleaseEnvelope(channel, slot.ReleaseMs, slot.ReleaseCurve);
+                            _releasingChannels.TryRemove(channel, out _);
                             // The release phase is cleared only after the fade, so the playhead
                             // timer keeps running for the whole release tail.
                             slot.ClearReleasePhase();
@@ -2141,7 +2144,7 @@ public class SamplerService
 
     /// <summary>
     /// Ramps volume from 0 to targetVolume in 10 ms steps, shaped by attackCurve. It stops early
-    /// once the channel reports stopped.
+    /// once the channel reports stopped or its release envelope has started.
     /// </summary>
     private async Task ApplyAttackEnvelope(int stream, float targetVolume, double attackMs, double attackCurve)
     {
@@ -2158,6 +2161,9 @@ public class SamplerService
             for (int i = 0; i <= steps; i++)
             {
                 if (Bass.BASS_ChannelIsActive(stream) == BASSActive.BASS_ACTIVE_STOPPED)
+                    break;
+                // The release envelope has taken over this channel's volume.
+                if (_releasingChannels.ContainsKey(stream))
                     break;
 
                 double t = (double)i / steps;
