@@ -1817,6 +1817,7 @@ public class SamplerService
                             CleanupReverseStreamTracking(channel);
                             BassMix.BASS_Mixer_ChannelRemove(channel);
                             Bass.BASS_StreamFree(channel);
+                            CleanupSyncCallbacks(channel);
                             Utils.DeepLogWrite($"{className}: Note OFF complete - MIDI:{midiNote} Slot:{slot.SlotIndex} Channel:{channel}");
                         });
                     }
@@ -1826,6 +1827,7 @@ public class SamplerService
                         CleanupReverseStreamTracking(channel);
                         BassMix.BASS_Mixer_ChannelRemove(channel);
                         Bass.BASS_StreamFree(channel);
+                        CleanupSyncCallbacks(channel);
                         Utils.DeepLogWrite($"{className}: Note OFF (immediate) - MIDI:{midiNote} Slot:{slot.SlotIndex} Channel:{channel}");
                     }
                 }
@@ -1882,8 +1884,10 @@ public class SamplerService
                 }
                 foreach (var kvp in slot.GetActiveNotes())
                 {
+                    CleanupReverseStreamTracking(kvp.Value);
                     BassMix.BASS_Mixer_ChannelRemove(kvp.Value);
                     Bass.BASS_StreamFree(kvp.Value);
+                    CleanupSyncCallbacks(kvp.Value);
                 }
                 slot.ClearActiveNotes();
                 slot.ActiveFilterFxHandles.Clear();
@@ -3212,6 +3216,7 @@ public class SamplerService
                 CleanupReverseStreamTracking(channel);
                 BassMix.BASS_Mixer_ChannelRemove(channel);
                 Bass.BASS_StreamFree(channel);
+                CleanupSyncCallbacks(channel);
                 Utils.DeepLogWrite($"{className}: Deferred cleanup completed for channel {channel}");
             }
             catch (Exception ex)
