@@ -24,7 +24,7 @@ namespace elvezo.Services
         }
         static string Run(string filename, string arguments)
         {
-            var process = new Process()
+            using var process = new Process()
             {
                 StartInfo = new ProcessStartInfo
                 {
