@@ -22,7 +22,7 @@ namespace elvezo.Services
         }
 
         private static string Run(string filename, string arguments) {
-            var process = new Process() {
+            using var process = new Process() {
                 StartInfo = new ProcessStartInfo {
                     FileName = filename,
                     Arguments = arguments,
