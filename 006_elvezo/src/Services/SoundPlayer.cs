@@ -246,10 +246,10 @@ namespace elvezo.Services
         {
             set
             {
-                Bass.BASS_ChannelSetAttribute(StreamsTempo[0], BASSAttribute.BASS_ATTRIB_TEMPO_FREQ, value);
+                Bass.BASS_ChannelSetAttribute(Streams[0], BASSAttribute.BASS_ATTRIB_TEMPO_FREQ, value);
                 if (_IsSplitFiles) {
                     for (int i = 1; i < 16; i++) {
-                        Bass.BASS_ChannelSetAttribute(StreamsTempo[i], BASSAttribute.BASS_ATTRIB_TEMPO_FREQ, value);
+                        Bass.BASS_ChannelSetAttribute(Streams[i], BASSAttribute.BASS_ATTRIB_TEMPO_FREQ, value);
                     }
                 }
             }
@@ -270,6 +270,9 @@ namespace elvezo.Services
             this.Pitch = sampleRate;
             _FolderPath = "";
             _DeActivePos = -1L;
+            if (_Instance == null) {
+                _Instance = this;
+            }
             // Registered last, after the mixers exist; it also builds the device list once
             // immediately.
             StartListeningForAudioDeviceChanges();
@@ -761,7 +764,7 @@ namespace elvezo.Services
                                     }
                                 }
                                 if (audioDevice == null) {
-                                    audioDevice = _AudioOption.AudioDeviceList[1];
+                                    audioDevice = _AudioOption.AudioDeviceList[_AudioOption.AudioDeviceList.Count > 1 ? 1 : 0];
                                     _AudioOption.OutputDevice = audioDevice.DeviceName;
 
                                 }
@@ -916,9 +919,13 @@ namespace elvezo.Services
                         // Without PRESCAN the file isn't scanned in full when opened, so NAS files
                         // open without a complete read first; length and seek positions can be
                         // less exact for some formats.
-                        this.StreamsRev[0] = bass.BASS_StreamCreateFile(false, GetIntPtrForPath(path), 0L, 0L, bass.BASS_STREAM_DECODE);
+                        IntPtr pathPtr = GetIntPtrForPath(path);
+                        this.StreamsRev[0] = bass.BASS_StreamCreateFile(false, pathPtr, 0L, 0L, bass.BASS_STREAM_DECODE);
+                        Marshal.FreeHGlobal(pathPtr);
                     } else {
-                        this.StreamsRev[0] = bass.BASS_StreamCreateFile(false, GetIntPtrForPath(path), 0L, 0L, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                        IntPtr pathPtr = GetIntPtrForPath(path);
+                        this.StreamsRev[0] = bass.BASS_StreamCreateFile(false, pathPtr, 0L, 0L, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                        Marshal.FreeHGlobal(pathPtr);
                     }
                 } else {
                     int SplitCount = 0;
@@ -926,7 +933,9 @@ namespace elvezo.Services
                         if (i < this.SplitPaths.Length && this.SplitPaths[i] != "") {
                             // Empty entries are skipped and the remaining files are packed. With
                             // SplitPaths {a, "", b}, file b lands in slot 1.
-                            this.StreamsRev[SplitCount] = bass.BASS_StreamCreateFile(false, GetIntPtrForPath(this.SplitPaths[i]), 0L, 0L, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                            IntPtr pathPtr = GetIntPtrForPath(this.SplitPaths[i]);
+                            this.StreamsRev[SplitCount] = bass.BASS_StreamCreateFile(false, pathPtr, 0L, 0L, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                            Marshal.FreeHGlobal(pathPtr);
                             SplitCount++;
                         }
                     }
@@ -1048,9 +1057,12 @@ namespace elvezo.Services
                         Utils.DeepLogWrite("SetupPlayStream: Re-call InitBASS selDeviceName=" + selDeviceName);
                         this.InitBASS();
                         ProcessViewModel.Instance.VSTSetup(this.Mixer, this.MixerVST);
+                        audioDevice = _AudioOption.AudioDeviceList.FirstOrDefault(x => x.DeviceName == _AudioOption.OutputDevice);
                     }
                     try {
-                        Bass.BASS_SetDevice(audioDevice.DeviceID);
+                        if (audioDevice != null) {
+                            Bass.BASS_SetDevice(audioDevice.DeviceID);
+                        }
                     } catch (Exception ex) {
                         Utils.LogWrite(LogEventType.Error, "Error setting audio device: " + ex.ToString());
                         return;
@@ -1554,6 +1566,10 @@ namespace elvezo.Services
                     // Notification drives UpdatePeakMeterDisplay every 0.01 s. The levels shown
                     // come from BASS_Mixer_ChannelGetLevelEx on MixerVST or the split streams, not
                     // from this meter's own values.
+                    if (this.peakLevelMeter != null) {
+                        this.peakLevelMeter.Notification -= new EventHandler(this.UpdatePeakMeterDisplay);
+                        this.peakLevelMeter.Dispose();
+                    }
                     this.peakLevelMeter = new DSP_PeakLevelMeter(this.Streams[0], 1000);
                     this.peakLevelMeter.CalcRMS = true;
                     this.peakLevelMeter.UpdateTime = 0.01f;
