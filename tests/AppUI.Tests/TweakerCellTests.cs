@@ -103,6 +103,38 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Saving_a_name_that_is_stored_as_an_existing_preset_asks_before_replacing_it()
+        {
+            string wav = Path.Combine(TestApp.Home, "tweaker", "Storm.wav");
+            WriteWav(wav);
+            using var shown = ShowTweaker(out var window, out var main, out var root);
+            root.Children.OfType<TweakerSlotItem>().First().LoadFileIntoSlot(wav);
+            var cell = Cell(main, root);
+            string file = Path.Combine(TweakerPresetService.GetTweakerPresetsFolder(), "Storm pad.json");
+            void Save(string name)
+            {
+                Click(window, Shown<Button>(cell, b => b.Command == root.SavePresetCommand));
+                var form = (Control)Shown<Popup>(cell, p => p.IsOpen).Child;
+                Shown<TextBox>(form, _ => true).Text = name;
+                Click(window, Shown<Button>(form, b => b.Command == root.ConfirmSavePresetCommand));
+            }
+            try
+            {
+                Save("Storm pad");
+                Until(() => File.Exists(file) && !root.IsSaveFlyoutOpen);
+
+                // "Storm pad?" is stored as "Storm pad" (the "?" is dropped): the popup asks before it replaces that preset.
+                Save("Storm pad?");
+                Shown<Button>((Control)Shown<Popup>(cell, p => p.IsOpen).Child, b => b.Command == root.ConfirmReplacePresetCommand);
+            }
+            finally
+            {
+                root.IsSaveFlyoutOpen = false;
+                File.Delete(file);
+            }
+        }
+
+        [AvaloniaFact]
         public void Slot_cell_solos_mutes_and_resets_volume_and_pan_from_its_controls()
         {
             using var shown = ShowTweaker(out var window, out var main, out var root);

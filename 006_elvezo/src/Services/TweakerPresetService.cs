@@ -101,9 +101,8 @@ public static class TweakerPresetService
             return false;
             
         string folderPath = GetTweakerPresetsFolder();
-        // The name is used as given, without the trimming and StripIllegals that SavePreset
-        // applies.
-        string filePath = Path.Combine(folderPath, name + PRESET_EXTENSION);
+        // The name is trimmed and passed through StripIllegals, as SavePreset does.
+        string filePath = Path.Combine(folderPath, Utils.StripIllegals(name.Trim()) + PRESET_EXTENSION);
         return File.Exists(filePath);
     }
 
