@@ -212,6 +212,8 @@ namespace elvezo.Services
                         string catID = "category_" + identifier;
                         string subStr = "subcategory_" + identifier;
                         string synonymsName = "synonyms_" + identifier;
+                        // The primary columns are labelled with identifier, or "en" when none is given.
+                        string primaryLang = string.IsNullOrEmpty(identifier) ? "en" : identifier;
 
                         List<string> langItems = new List<string>();
 
@@ -252,9 +254,9 @@ namespace elvezo.Services
 
                                         int langIndex = 0;
 
-                                        model.LangData.Add(new UCSLangModel() //english
+                                        model.LangData.Add(new UCSLangModel() //primary lang
                                         {
-                                            Lang = "en",
+                                            Lang = primaryLang,
                                             Category = model.Category,
                                             SubCategory = model.SubCategory,
                                             Synonyms = model.Synonyms,
@@ -265,7 +267,8 @@ namespace elvezo.Services
                                         {
                                             // Lang is taken by position from langItems. The first
                                             // triple (6, 7, 8) gets the first underscore-header
-                                            // code, the second triple (9, 10, 11) the second, and
+                                            // code other than the primary one, the second triple
+                                            // (9, 10, 11) the second, and
                                             // so on. An incomplete trailing triple throws and
                                             // drops the row.
                                             model.LangData.Add(new UCSLangModel()
@@ -282,8 +285,9 @@ namespace elvezo.Services
                                         obs.OnNext(model);
                                     }
                                 }
-                                catch (Exception)
+                                catch (Exception ex)
                                 {
+                                    Helper.Utils.LogWrite(Helper.LogEventType.Error, ex.Message);
                                     continue;
                                 }
                             }
@@ -330,9 +334,9 @@ namespace elvezo.Services
                                         // OnError.
                                         string langCode = header.Split("_", StringSplitOptions.RemoveEmptyEntries)[1];
 
-                                        // Each code is kept once, in the order it first appears in
-                                        // the header.
-                                        if (!langItems.Contains(langCode))
+                                        // Each code other than the primary one is kept once, in
+                                        // the order it first appears in the header.
+                                        if (!langItems.Contains(langCode) && langCode != primaryLang)
                                         {
                                             langItems.Add(langCode);
                                         }
