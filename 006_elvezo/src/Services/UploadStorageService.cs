@@ -88,7 +88,7 @@ public class UploadStorageService : IDisposable
             BucketName = _bucketName,
             Key = s3Key,
             InputStream = memoryStream,
-            CannedACL = S3CannedACL.PublicRead,
+            CannedACL = S3CannedACL.Private,
             UseChunkEncoding = false
         };
 
