@@ -26,8 +26,12 @@ namespace elvezo.Services
         public static extern bool BASS_Mixer_ChannelGetLevelEx(int handle, IntPtr levels, float length, int flags);
         [System.Runtime.InteropServices.DllImport("libbassmix.dylib", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         public static extern IntPtr BASS_Mixer_ChannelGetLevel(int handle, float length, int flags);
-        [System.Runtime.InteropServices.DllImport("libbassmix.dylib", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
-        public static extern int BASS_Mixer_ChannelGetData(int handle, ref float[] buffer, int length);
+        public static int BASS_Mixer_ChannelGetData(int handle, ref float[] buffer, int length)
+        {
+            return BASS_Mixer_ChannelGetDataNative(handle, buffer, length);
+        }
+        [System.Runtime.InteropServices.DllImport("libbassmix.dylib", EntryPoint = "BASS_Mixer_ChannelGetData", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
+        private static extern int BASS_Mixer_ChannelGetDataNative(int handle, [System.Runtime.InteropServices.In, System.Runtime.InteropServices.Out] float[] buffer, int length);
         [System.Runtime.InteropServices.DllImport("libbassmix.dylib", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         public static extern bool BASS_Mixer_ChannelSetMatrix(int handle, IntPtr matrix);
         [System.Runtime.InteropServices.DllImport("libbassmix.dylib", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
