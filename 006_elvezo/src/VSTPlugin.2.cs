@@ -612,7 +612,7 @@ namespace elvezo
             // Bypass state is reset even when the plug-in was already loaded.
             this.ByPass = false;
             this.isLoadFxp = false; // Initialize the load-time flag
-            return Stream == 0 ? true : false;
+            return Stream != 0;
         }
 
         /// <summary>
@@ -735,6 +735,9 @@ namespace elvezo
             
             _isEditorOpen = true;
             IsShowingEditor = true;
+            // A caller that marked the action programmatic itself may show the editor during
+            // restoration; it is read before the flag is set below.
+            bool isCallerProgrammatic = IsProgrammaticEditorAction;
             // This stays set during the native call, so any close callback it triggers is treated
             // as an app action, not a user close.
             IsProgrammaticEditorAction = true; // Mark as programmatic action
@@ -755,7 +758,7 @@ namespace elvezo
                     }
                 }
                 
-                if (!isPresetRestoration || IsProgrammaticEditorAction)
+                if (!isPresetRestoration || isCallerProgrammatic)
                 {
                     BASS_VST3_ShowEditor(Stream, true, StartX, StartY, callback, Title);
                 }
