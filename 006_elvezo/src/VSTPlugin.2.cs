@@ -289,6 +289,7 @@ namespace elvezo
             
             var k = $"{realSlot}_{name}.preset";
             var filePath = System.IO.Path.Combine(presetPath, k);
+            var backupPath = filePath + ".bak";
             
             elvezo.Helper.Utils.DeepLogWrite($"VSTPlugin.SavePreset: Slot {slot} (display {realSlot}), Saving to {filePath}", "/Users/dev/Desktop/GitHub/elvezo/elvezo/VSTPlugin.cs", "SavePreset", 456);
             
@@ -300,9 +301,9 @@ namespace elvezo
                     System.IO.Directory.CreateDirectory(presetPath);
                 }
                 
-                // Always delete existing file first (original behavior)
+                // Any existing file is moved aside first, and put back if the store fails
                 if (File.Exists(filePath))
-                    File.Delete(filePath);
+                    File.Move(filePath, backupPath, true);
                     
                 // This is remembered before storing so that CopyPreset can copy from it later. It
                 // is set even if the store below fails.
@@ -315,22 +316,32 @@ namespace elvezo
                 {
                     var bassError = Bass.BASS_ErrorGetCode();
                     elvezo.Helper.Utils.LogWrite(Helper.LogEventType.Warning, $"Failed to save VST preset for slot {slot}: BASS error {(int)bassError}", "/Users/dev/Desktop/GitHub/elvezo/elvezo/VSTPlugin.cs", "SavePreset", 483);
+                    if (File.Exists(backupPath))
+                        File.Move(backupPath, filePath, true);
                 }
                 else
                 {
                     elvezo.Helper.Utils.DeepLogWrite($"Successfully saved VST preset for slot {slot} to {filePath}", "/Users/dev/Desktop/GitHub/elvezo/elvezo/VSTPlugin.cs", "SavePreset", 488);
+                    if (File.Exists(backupPath))
+                        File.Delete(backupPath);
                 }
             }
             catch (Exception ex)
             {
                 // Log any exception from SavePreset
                 elvezo.Helper.Utils.LogWrite(Helper.LogEventType.Error, $"Error saving VST preset for slot {slot}: {ex.Message}", "/Users/dev/Desktop/GitHub/elvezo/elvezo/VSTPlugin.cs", "SavePreset", 493);
+                try
+                {
+                    if (File.Exists(backupPath))
+                        File.Move(backupPath, filePath, true);
+                }
+                catch { }
             }
         }
 
         /// <summary>
         /// Copies the last file written by SavePreset into presetPath under this slot's name.
-        /// Errors are swallowed, so a failed copy leaves no trace.
+        /// Errors are logged, and the slot's files stay when the source cannot be read.
         /// </summary>
         public void CopyPreset(string presetPath, int slot)
         {
@@ -344,28 +355,35 @@ namespace elvezo
 
             try
             {
+                // The source is copied aside first, so the target slot keeps its files if the
+                // source cannot be read.
+                var tempCopy = System.IO.Path.GetTempFileName();
+                System.IO.File.Copy(_presetPath, tempCopy, true);
+
                 foreach (var presetFile in presetFiles)
                 {
                     var n = System.IO.Path.GetFileName(presetFile);
                     // Removes every file for this slot number, whatever plug-in name it has. This
-                    // includes any file already at the target name, which is why File.Copy below
-                    // does not fail on an existing file.
+                    // includes any file already at the target name.
                     if (n.StartsWith(realSlot.ToString() + "_"))
                         System.IO.File.Delete(presetFile);
                 }
 
-                System.IO.File.Copy(_presetPath, filePath);
+                System.IO.File.Move(tempCopy, filePath, true);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                elvezo.Helper.Utils.LogWrite(Helper.LogEventType.Error, $"Error copying VST preset for slot {slot}: {ex.Message}");
+            }
         }
 
         /// <summary>
-        /// A plug-in counts as alive when it has a handle, is not marked closed, and returns a
-        /// non-negative parameter count.
+        /// A plug-in counts as alive when it has a handle and returns a non-negative parameter
+        /// count; a hidden editor does not matter.
         /// </summary>
         public bool IsStreamValid()
         {
-            if (Stream == 0 || IsClosed)
+            if (Stream == 0)
                 return false;
                 
             // Test if the VST plugin is responsive by trying a simple operation

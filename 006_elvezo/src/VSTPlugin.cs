@@ -275,6 +275,7 @@ namespace elvezo
             
             var filename = displaySlot.ToString() + "_" + name + ".preset";
             var fullPath = System.IO.Path.Combine(presetPath, filename);
+            var backupPath = fullPath + ".bak";
             
             Utils.DeepLogWrite($"VSTPlugin.SavePreset: Slot {slot} (display {displaySlot}), Saving to {fullPath}");
             
@@ -285,10 +286,11 @@ namespace elvezo
                     System.IO.Directory.CreateDirectory(presetPath);
                 }
                 
-                // Any existing file is removed before the native store writes a new one.
+                // Any existing file is moved aside before the native store writes a new one, and
+                // put back if the store fails.
                 if (System.IO.File.Exists(fullPath))
                 {
-                    System.IO.File.Delete(fullPath);
+                    System.IO.File.Move(fullPath, backupPath, true);
                 }
 
                 // Remembered before the store runs, even if it then fails. CopyPreset copies from
@@ -300,15 +302,31 @@ namespace elvezo
                 {
                      var err = Un4seen.Bass.Bass.BASS_ErrorGetCode();
                      Utils.LogWrite(LogEventType.Warning, $"Failed to save VST preset for slot {slot}: BASS error {(int)err}");
+                     if (System.IO.File.Exists(backupPath))
+                     {
+                         System.IO.File.Move(backupPath, fullPath, true);
+                     }
                 }
                 else
                 {
                     Utils.DeepLogWrite($"Successfully saved VST preset for slot {slot} to {fullPath}");
+                    if (System.IO.File.Exists(backupPath))
+                    {
+                        System.IO.File.Delete(backupPath);
+                    }
                 }
             }
             catch (Exception ex)
             {
                 Utils.LogWrite(LogEventType.Error, $"Error saving VST preset for slot {slot}: {ex.Message}");
+                try
+                {
+                    if (System.IO.File.Exists(backupPath))
+                    {
+                        System.IO.File.Move(backupPath, fullPath, true);
+                    }
+                }
+                catch { }
             }
         }
 
@@ -322,6 +340,11 @@ namespace elvezo
 
             try
             {
+                // The source is copied aside first, so the target slot keeps its files if the
+                // source cannot be read.
+                var tempCopy = System.IO.Path.GetTempFileName();
+                System.IO.File.Copy(this._presetPath, tempCopy, true);
+
                 foreach (var file in otherFiles)
                 {
                     // Removes every file for the target slot, whatever its plug-in name. For
@@ -333,19 +356,19 @@ namespace elvezo
                 }
 
                 // Needs an earlier SavePreset on this instance. Any failure in this block is
-                // ignored.
-                System.IO.File.Copy(this._presetPath, newPath);
+                // logged.
+                System.IO.File.Move(tempCopy, newPath, true);
             }
-            catch
+            catch (Exception ex)
             {
+                Utils.LogWrite(LogEventType.Error, $"Error copying VST preset for slot {slot}: {ex.Message}");
             }
         }
 
         public bool IsStreamValid()
         {
-            // A hidden editor or a missing handle counts as invalid without calling into the
-            // native library.
-            if (Stream == 0 || IsClosed)
+            // A missing handle counts as invalid without calling into the native library.
+            if (Stream == 0)
             {
                 return false;
             }
@@ -694,6 +717,9 @@ namespace elvezo
             _isEditorOpen = true;
             IsShowingEditor = true;
             
+            // A caller that marked the action programmatic itself may show the editor during
+            // restoration; it is read before the flag is set below.
+            bool isCallerProgrammatic = IsProgrammaticEditorAction;
             IsProgrammaticEditorAction = true;
             try
             {
@@ -709,7 +735,7 @@ namespace elvezo
                     }
                 }
                 
-                if (!isRestoringPreset || IsProgrammaticEditorAction)
+                if (!isRestoringPreset || isCallerProgrammatic)
                 {
                     BASS_VST3_ShowEditor(Stream, true, StartX, StartY, callback, Title);
                 }
@@ -744,8 +770,8 @@ namespace elvezo
                 BASS_VST3_ShowHideEditor(Stream, false);
                 _isEditorOpen = false;
                 IsShowingEditor = false;
-                // Setting IsClosed makes IsStreamValid return false until ShowEditor or Open
-                // clears it. Preset recall therefore skips a plug-in whose editor was hidden.
+                // IsClosed records that the editor window is hidden until ShowEditor or Open
+                // clears it.
                 IsClosed = true;
                 return true;
             }
