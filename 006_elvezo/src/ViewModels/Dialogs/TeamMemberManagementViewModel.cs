@@ -95,6 +95,8 @@ namespace elvezo.ViewModels.Dialogs
                 AvailableUsers.Add(user);
                 FilteredAvailableUsers.Add(user);
             }
+
+            FilterUsers();
         }
 
         private void FilterUsers()
