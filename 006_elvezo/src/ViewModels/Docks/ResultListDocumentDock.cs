@@ -229,7 +229,13 @@ namespace elvezo.ViewModels.Docks
                 // index 2, right after those two.
                 int? tabCount = VisibleDockables?.Where(x=> x.Title.Contains("Results")).Count() + 1;
 
-                var newItem = new ResultsViewModel { Id = $"Results {tabCount}", Title = $"Results {tabCount}",PrevTitle = $"Results {tabCount}" };
+                int tabNumber = tabCount ?? 1;
+                while (VisibleDockables?.Any(x => x.Id == $"Results {tabNumber}" || x.Title == $"Results {tabNumber}") == true)
+                {
+                    tabNumber++;
+                }
+
+                var newItem = new ResultsViewModel { Id = $"Results {tabNumber}", Title = $"Results {tabNumber}",PrevTitle = $"Results {tabNumber}" };
                 newItem.CanFloat = false;
 
                 // Add the new dockable
