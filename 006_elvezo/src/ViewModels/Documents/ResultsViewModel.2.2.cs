@@ -657,9 +657,9 @@ namespace elvezo.ViewModels.Documents
                                 }
                                 d.Set(DataFormats.Text, "ResultsList---" + String.Join("---", bradavanSongId.ToArray()));
                             }
-                            catch
+                            catch (Exception EE)
                             {
-
+                                Utils.LogWrite(LogEventType.ERROR, $"DoDnD Action Factory: {EE.Message}");
                             }
                         };
 
