@@ -743,7 +743,7 @@ namespace elvezo.ViewModels.Documents
             {
                 SoundViewModel tmpVal = SelectedSound;
                 await Task.Delay(100);
-                if (DataGrid != null && _PrevSelectedIdx > 0)
+                if (DataGrid != null && _PrevSelectedIdx > -1)
                     DataGrid.SelectedIndex = _PrevSelectedIdx;
 
                 if (_prevLastVisibleSlot > 0)
