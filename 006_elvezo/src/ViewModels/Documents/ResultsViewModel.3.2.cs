@@ -275,10 +275,11 @@ namespace elvezo.ViewModels.Documents
             foreach (var sound in sounds)
             {
                 // The record cap counts rows already in _BackSoundTable, so a cap of 0 or less
-                // means no limit, and a forced search ignores the cap. Grouped sounds after the
-                // first hit continue before this check fills a row, so they never use up the
-                // limit.
-                if (!_isForceSearch && limitRecords > 0 && _BackSoundTable.Count >= limitRecords) break;
+                // means no limit, and a forced search ignores the cap. Members of a group whose row
+                // is already shown are still attached once the cap is reached, and they never use
+                // up the limit.
+                if (!_isForceSearch && limitRecords > 0 && _BackSoundTable.Count >= limitRecords
+                    && !(splitSound2FileItemDict.TryGetValue(sound, out var grpKey) && splitFileToRecord.ContainsKey(grpKey))) continue;
 
                 SoundViewModel sound2VM = null;
 

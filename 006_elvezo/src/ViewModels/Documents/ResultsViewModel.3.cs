@@ -176,11 +176,12 @@ public partial class ResultsViewModel : Document
         foreach (var sound in sounds)
         {
             // The limit counts rows in _BackSoundTable, not sounds. Extra members of a group hit
-            // the continue below and add no row. Once the limit is reached the method returns, so
-            // later members of a group that already has a row are never added to its SplitSounds.
-            if (!_isForceSearch && limitRecords > 0 && _BackSoundTable.Count >= limitRecords)
+            // the continue below and add no row. Once the limit is reached only members of a group
+            // that already has a row are still added to its SplitSounds.
+            if (!_isForceSearch && limitRecords > 0 && _BackSoundTable.Count >= limitRecords
+                && !(fileToGroupMap.TryGetValue(sound, out var shownKey) && virtualRecordMap.ContainsKey(shownKey)))
             {
-                return;
+                continue;
             }
 
             SoundViewModel? vm = null;
