@@ -303,10 +303,11 @@ public partial class ResultsViewModel : Dock.Model.Mvvm.Controls.Document
                 }
                 catch (Exception ex)
                 {
-                    // The error is logged and swallowed. searchCount stays 0, so no history entry
-                    // is added and no SES-only search starts.
+                    // The error is logged and shown to the user. searchCount stays 0, so no history
+                    // entry is added.
                     Utils.DeepLogWrite($"[SEARCH:{searchId}] EXCEPTION in FTS search: {ex.Message}");
                     Console.WriteLine(ex.Message);
+                    Utils.ShowInfoMessage(LogEventType.Warning, "Search failed:", ex.Message);
                 }
             }
 
@@ -463,7 +464,7 @@ public partial class ResultsViewModel : Dock.Model.Mvvm.Controls.Document
         {
             // With a limit of 500 and a total of 1200, the label reads "Displaying 500 of 1200
             // Records".
-            if (totalCount > limitRecords)
+            if (totalCount > limitRecords && !_isForceSearch)
             {
                 Utils.SetWaveformLabel("Displaying " + limitRecords.ToString() + " of " + totalCount.ToString() + " Records");
             }
