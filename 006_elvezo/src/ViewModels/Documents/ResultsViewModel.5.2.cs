@@ -187,9 +187,10 @@ public partial class ResultsViewModel : Document
                 }
                 catch (Exception ex)
                 {
-                    // A failed full-text query is only written to the console. The counts stay at
-                    // 0, and the table is still rebuilt from _BackSoundTable below.
+                    // A failed full-text query is written to the console and shown to the user. The
+                    // counts stay at 0, and the table is still rebuilt from _BackSoundTable below.
                     Console.WriteLine(ex.Message);
+                    Utils.ShowInfoMessage(LogEventType.Warning, "Search failed:", ex.Message);
                 }
             }
 
@@ -307,7 +308,7 @@ public partial class ResultsViewModel : Document
                     return 0;
                 SearchBarViewModel.Instance.OnGotFocusSearchBox?.Invoke();
             }
-            else if (totalCount > limitRecords)
+            else if (!_isForceSearch && totalCount > limitRecords)
             {
                 Utils.SetWaveformLabel($"Displaying {limitRecords} of {totalCount} Records");
             }
