@@ -49,7 +49,7 @@ namespace elvezo.ViewModels.Documents
             List<SoundViewModel> sounds = new List<SoundViewModel>();
             foreach (SoundViewModel sound in SelectedSounds)
             {
-                if (sound.GroupItems.Contains(group) != true)
+                if (sound.GroupItems.Contains(group) != true && sound.GroupItems.Contains(group2) != true)
                 {
                     sounds.Add(sound);
                 }
@@ -425,8 +425,6 @@ namespace elvezo.ViewModels.Documents
 
                     this.FocusDataGrid();
                 }
-
-                completedAction?.Invoke();
             });
         }
 
