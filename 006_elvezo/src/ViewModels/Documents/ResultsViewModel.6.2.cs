@@ -224,8 +224,8 @@ namespace elvezo.ViewModels.Documents
         /// </summary>
         public void DoSearch(string searchWord)
         {
-// The WaitAsync task is not awaited.
-_updateLock.WaitAsync();
+// The lock is taken before the table is cleared.
+_updateLock.Wait();
             try
             {
                 _IsSelectedSoundsInCollectionView = false;
@@ -310,6 +310,7 @@ Utils.SetWaveformLabelNoLock("Processing ...");
             // give the line "3,7".
             if(swResult != null)
             {
+                using (swResult)
                 foreach (var vm in oldSoundVMs)
                 {
                     swResult.WriteLine(vm.Query);
@@ -374,6 +375,7 @@ Utils.SetWaveformLabelNoLock("Processing ...");
             _next_storage_index = 0;
             if (swResult != null)
             {
+                using (swResult)
                 foreach (var vm in oldSoundVMs)
                 {
                     swResult.WriteLine(vm.Query);
@@ -739,12 +741,7 @@ Debug.WriteLine("end SES child search");
 
                 RxApp.MainThreadScheduler.Schedule(() =>
                 { 
-                    // The rows are added here and added again by AddRange below, so each result
-                    // appears twice in the table.
-                    foreach (SESSoundViewModel svm in resultSVMs)
-                    {
-                        SoundTable.Add(svm);
-                    }
+                    // The rows are added once, by AddRange below.
                 
                     if(SoundTable.Count > 0)
                     {
@@ -832,7 +829,7 @@ Utils.SetWaveformLabelNoLock("Processing ...");
                         {
                             for (int i = oldSoundVMs.Length - 1; i >= 0; i--)
                             {
-                                this.SoundTable.RemoveAt(i);
+                                this.SoundTable.Remove(oldSoundVMs[i]);
                             }
                         },
                         (localSounds) =>
