@@ -32,10 +32,10 @@ public partial class ResultsViewModel : Document
                 // through to the descending order below.
                 if ((sortedDirection.GetValueOrDefault() == listSortDirection) & sortedDirection.HasValue)
                 {
-                    // Values compare as strings, so the number 10 sorts before 9.
-                    return value4.ToString().CompareTo(value5.ToString());
+                    // Values of one comparable type compare by their own order; others compare as strings.
+                    return CompareValues(value4, value5);
                 }
-                return value5.ToString().CompareTo(value4.ToString());
+                return CompareValues(value5, value4);
             }
             // A null value on either side counts as equal, so those sounds keep no fixed place
             // against others.
@@ -55,11 +55,20 @@ public partial class ResultsViewModel : Document
                 ListSortDirection listSortDirection = ListSortDirection.Ascending;
                 if ((sortedDirection.GetValueOrDefault() == listSortDirection) & sortedDirection.HasValue)
                 {
-                    return value4.ToString().CompareTo(value5.ToString());
+                    return CompareValues(value4, value5);
                 }
-                return value5.ToString().CompareTo(value4.ToString());
+                return CompareValues(value5, value4);
             }
             return 0;
+        }
+
+        private static int CompareValues(object a, object b)
+        {
+            if (a.GetType() == b.GetType() && a is IComparable comparable)
+            {
+                return comparable.CompareTo(b);
+            }
+            return a.ToString().CompareTo(b.ToString());
         }
 
         internal void SearchSesLibrary()
