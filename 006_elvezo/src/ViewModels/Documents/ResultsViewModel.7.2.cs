@@ -359,7 +359,7 @@ namespace elvezo.ViewModels.Documents
                     }
                     SearchBarViewModel.Instance.OnGotFocusSearchBox?.Invoke();
                 }
-                else if (totalCount > ret)
+                else if (!_isForceSearch && totalCount > ret)
                 {
                     Utils.SetWaveformLabel($"Displaying {ret} of {totalCount} Records");
                 }
