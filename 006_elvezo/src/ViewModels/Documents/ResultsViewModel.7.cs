@@ -366,7 +366,7 @@ namespace elvezo.ViewModels.Documents
                 else
                 {
                     // For example, 500 shown of 1200 found gives "Displaying 500 of 1200 Records".
-                    if (totalCount > nSearchCount)
+                    if (!_isForceSearch && totalCount > nSearchCount)
                     {
                         Utils.SetWaveformLabel(
                             $"Displaying {nSearchCount} of {totalCount} Records");
