@@ -49,7 +49,7 @@ public partial class ResultsViewModel : Document
 							var result = await dbprovider.OnGetFieldValues(fieldName);
 							if (result != null)
 							{
-								MainWindowViewModel.Instance.AutoCompleteFieldValuesPair.Add(fieldName, result);
+								MainWindowViewModel.Instance.AutoCompleteFieldValuesPair[fieldName] = result;
 							}
 						}
 					}
