@@ -144,43 +144,23 @@ public class SharedCatalogueTests
         }
     }
 
-    [Fact]
-    public async Task SharedProviderLikeSearchKeepsAnUppercaseWordHoldingAnd()
+    [Theory]
+    // An uppercase word that holds AND stays one word; a negated term after OR is left out.
+    [InlineData("sand.wav", "SANDPAPER on wood", "bags.wav", "Paper bags", "SANDPAPER")]
+    [InlineData("shower.wav", "Light rain shower", "rain.wav", "Heavy rain on roof", "rain OR -roof")]
+    public async Task SharedProviderLikeSearchFindsOnlyTheMatchingSound(string match, string matchText, string other, string otherText, string query)
     {
         var folder = Directory.CreateTempSubdirectory("elvezo-shared-").FullName;
         var db = LSDBProvider.Instance;
         try
         {
             db.Open(Path.Combine(folder, "shared.db"));
-            await db.AddSound(Catalogue.NewSound("/lib", "sand.wav", "SANDPAPER on wood"));
-            await db.AddSound(Catalogue.NewSound("/lib", "bags.wav", "Paper bags"));
+            await db.AddSound(Catalogue.NewSound("/lib", match, matchText));
+            await db.AddSound(Catalogue.NewSound("/lib", other, otherText));
 
-            var (found, count) = db.OnGetFTSSoundAsyncEx2(new[] { KeyValuePair.Create("description", "SANDPAPER") }, Array.Empty<KeyValuePair<string, SearchModel>>(), 100, false);
+            var (found, count) = db.OnGetFTSSoundAsyncEx2(new[] { KeyValuePair.Create("description", query) }, Array.Empty<KeyValuePair<string, SearchModel>>(), 100, false);
 
-            Assert.Equal("sand.wav", Assert.Single(found).filename);
-            Assert.Equal(1, count);
-        }
-        finally
-        {
-            db.Close();
-            Directory.Delete(folder, true);
-        }
-    }
-
-    [Fact]
-    public async Task SharedProviderLikeSearchExcludesANegatedTermAfterOr()
-    {
-        var folder = Directory.CreateTempSubdirectory("elvezo-shared-").FullName;
-        var db = LSDBProvider.Instance;
-        try
-        {
-            db.Open(Path.Combine(folder, "shared.db"));
-            await db.AddSound(Catalogue.NewSound("/lib", "rain.wav", "Heavy rain on roof"));
-            await db.AddSound(Catalogue.NewSound("/lib", "shower.wav", "Light rain shower"));
-
-            var (found, count) = db.OnGetFTSSoundAsyncEx2(new[] { KeyValuePair.Create("description", "rain OR -roof") }, Array.Empty<KeyValuePair<string, SearchModel>>(), 100, false);
-
-            Assert.Equal("shower.wav", Assert.Single(found).filename);
+            Assert.Equal(match, Assert.Single(found).filename);
             Assert.Equal(1, count);
         }
         finally
