@@ -22,6 +22,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using Application = Avalonia.Application;
 using AutoCompleteBox = elvezo.Theme.UI.Controls.AutoCompleteBox;
@@ -356,6 +357,7 @@ namespace elvezo.ViewModels.Documents
             // Rows arrive in batches of up to 40, or whatever has come in within 5 ms, to limit
             // how often the UI is updated.
             var buffered = logObv.Buffer(TimeSpan.FromMilliseconds(5), 40);
+            Exception? searchError = null;
 
             buffered.Subscribe(dataRows =>
             {
@@ -414,7 +416,7 @@ namespace elvezo.ViewModels.Documents
                         {
                             Utils.OnProgressChanged(0, ProgressType.DoSearch, false);
                         }
-                        else if (progressValue > 0.3 && progressValue < 0.5 || progressValue >= 100)
+                        else if (progressValue > 0.3 || progressValue >= 100)
                         {
                             if (!isShowTotalCount)
                             {
@@ -428,7 +430,7 @@ namespace elvezo.ViewModels.Documents
 
             }, err =>
             {
-
+                searchError = err;
             }, () =>
             {
             });
@@ -438,6 +440,12 @@ namespace elvezo.ViewModels.Documents
             // Because Connect runs synchronously, the subscriber has received every row when the
             // await completes.
             await Task.Run(logObv.Connect);
+
+            if (searchError != null)
+            {
+                WaveformEngine.Instance.WaveformData = null;
+                ExceptionDispatchInfo.Capture(searchError).Throw();
+            }
 
             // Clear Waveform Data
             WaveformEngine.Instance.WaveformData = null;
