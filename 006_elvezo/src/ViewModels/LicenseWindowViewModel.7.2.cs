@@ -456,7 +456,7 @@ namespace elvezo.ViewModels
                     }
                     if (ServerLogList.Count == 0)
                     {
-                        ServerLogList.Add(new Models.Tools.ExtraLogModel() { Log = "===  Live Events Active  ===" });
+                        ServerLogList.Add(new Models.Tools.ExtraLogModel() { Log = "===  Live Events Activated  ===" });
                     }
                     else if (ServerLogList.Where(x => x.Log == "===  Live Events Activated  ===").Count() == 0)
                     {                       

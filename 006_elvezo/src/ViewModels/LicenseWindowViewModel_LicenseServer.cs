@@ -492,7 +492,7 @@ namespace elvezo.ViewModels
             set
             {
                 this.RaiseAndSetIfChanged(ref _SelectedInfoLogTabIndex, value);
-                // Tab 1 creates the log list on first use. An empty list gets the "Active" banner
+                // Tab 1 creates the log list on first use. An empty list gets the "Activated" banner
                 // and stops.
                 if (value == 1)
                 {
@@ -501,11 +501,11 @@ namespace elvezo.ViewModels
 
                     if (ServerLogList.Count == 0)
                     {
-                        ServerLogList.Add(new ExtraLogModel() { Log = "===  Live Events Active  ===" });
+                        ServerLogList.Add(new ExtraLogModel() { Log = "===  Live Events Activated  ===" });
                         return;
                     }
-                    // The duplicate check matches only the "Activated" text, so the "Active"
-                    // banner added to an empty list does not count.
+                    // The duplicate check matches the "Activated" text, so the banner added to an
+                    // empty list counts as present.
                     if (ServerLogList.Where(x => x.Log == "===  Live Events Activated  ===").Count() == 0)
                         ServerLogList.Insert(0, new ExtraLogModel() { Log = "===  Live Events Activated  ===" });
                 }
