@@ -151,7 +151,7 @@ namespace elvezo.ViewModels
                 {
                     // Extracted channels only apply to a single selection. For several sounds
                     // nActiveChannels stays null.
-                    int extractedChannels = WaveformViewModel.Instance.extractedChans.Count;
+                    int extractedChannels = isSingle ? WaveformViewModel.Instance.extractedChans.Count : 0;
                     int[] nActiveChannels = null;
                     if (isSingle)
                     {
@@ -632,10 +632,10 @@ namespace elvezo.ViewModels
                             // Remove failed models (those with 0 file size or not in cloudPacks)
                             var removedCount = selectedTagModels.RemoveAll(m =>
                             {
-                                // Only tags with is_cloudpack 0 are checked here. A missing or
-                                // 0-byte cache file marks the tag failed and drops it from the
-                                // transfer.
-                                if (m.is_cloudpack == 0 &&
+                                // Downloaded tags and tags without a usable local path are
+                                // checked here. A missing or 0-byte cache file marks the tag
+                                // failed and drops it from the transfer.
+                                if (cloudFiles.Contains(m) ||
                                     (m.sFullPath.StartsWith("http") || Encryption.IsEncrypt(m.sFullPath) || !File.Exists(m.sFullPath)))
                                 {
                                     var localPath = Path.Combine(appDataCloud, m.sFilename);
@@ -808,11 +808,15 @@ namespace elvezo.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    // Only the "already exists" failure gets a mark. Any other exception ends the
-                    // copy with no message.
+                    // The "already exists" failure gets a mark. Any other exception ends the
+                    // copy with a warning.
                     if (ex.ToString().Contains("already exist"))
                     {
                         Utils.SetMark("Copied Already", true);
+                    }
+                    else
+                    {
+                        Utils.ShowMessage(LogEventType.Warning, "Copy Failed:", ex.Message);
                     }
                 }
 

@@ -149,7 +149,7 @@ namespace elvezo.ViewModels
                 // Copy one File from WaveForm Window
                 if (TabState == TabStateEnum.SoundStudioPSE && !bFromTagList)
                 {
-                    var iExtCnt = ViewModels.Tools.WaveformViewModel.Instance.extractedChans.Count;
+                    var iExtCnt = isSingleSelected ? ViewModels.Tools.WaveformViewModel.Instance.extractedChans.Count : 0;
 
                     if (isSingleSelected)
                     {
@@ -819,11 +819,15 @@ namespace elvezo.ViewModels
                 }
                 catch (System.Exception ex)
                 {
-                    // Only an "already exist" error gives feedback. Any other exception ends the
-                    // copy with no message.
+                    // An "already exist" error gets a mark. Any other exception ends the copy
+                    // with a warning.
                     if (ex.ToString().Contains("already exist"))
                     {
                         Utils.SetMark("Copied Already", true, false);
+                    }
+                    else
+                    {
+                        Utils.ShowMessage(LogEventType.Warning, "Copy Failed:", ex.Message);
                     }
                 }
                 return;
