@@ -141,7 +141,7 @@ public partial class MainWindowViewModel : ReactiveObject
                         {
                             // The writer does its copy as part of construction or disposal; the
                             // using declaration disposes it at the end of this block.
-                            using var writer = new OtherChunkWriter(writerData.SourcePath, writerData.OutputPath);
+                            using var writer = new OtherChunkWriter(writerData.SourcePath, outPath);
                         }
                     }
                 }
@@ -530,7 +530,7 @@ public partial class MainWindowViewModel : ReactiveObject
                     // Same pattern as above: the LIST copy happens within the writer's lifetime,
                     // which ends with this block.
                     using var writer =
-                        new LISTChunkWriter(writerData.SourcePath, writerData.OutputPath);
+                        new LISTChunkWriter(writerData.SourcePath, outPath);
                 }
             }
             else if (Utils.isFlacFile(outPath))
@@ -546,7 +546,7 @@ public partial class MainWindowViewModel : ReactiveObject
                     {
                         if (isLocalCloud)
                         {
-                            var f = new FlacFile(this.cloudTempFullPath);
+                            using var f = new FlacFile(this.cloudTempFullPath);
 
                             blocks = f.Metadata;
 
@@ -561,7 +561,7 @@ public partial class MainWindowViewModel : ReactiveObject
                     }
                     else
                     {
-                        var f = new FlacFile(sourcePath);
+                        using var f = new FlacFile(sourcePath);
 
                         blocks = f.Metadata;
 
@@ -749,6 +749,10 @@ public partial class MainWindowViewModel : ReactiveObject
 
                 Bass.BASS_StreamFree(streamHandle);
             }
+            else
+            {
+                return filePath;
+            }
         }
         catch (Exception ex)
         {
@@ -760,8 +764,8 @@ public partial class MainWindowViewModel : ReactiveObject
         // Clean up original file
         try
         {
-            // The original is deleted even when the reverse stream could not be created, while
-            // destPath is still returned.
+            // The original is deleted only after the reverse stream was created, and destPath is
+            // returned.
             if (System.IO.File.Exists(filePath))
             {
                 System.IO.File.Delete(filePath);
@@ -935,7 +939,7 @@ public partial class MainWindowViewModel : ReactiveObject
     private void RunPostDownloadCommand()
     {
         // Single-letter commands run only when the cloud file has arrived locally; any other value
-        // clears postDLCmd there, which also drops a pending Shift command.
+        // except a pending Shift command clears postDLCmd there.
         if (Utils.DetermineLocalCloud(this.cloudTempFullPath))
         {
             var strPath = Path.GetFileName(this.cloudTempFullPath);
@@ -971,7 +975,8 @@ public partial class MainWindowViewModel : ReactiveObject
                     XferToPool();
                     break;
                 default:
-                    postDLCmd = "";
+                    if (postDLCmd == null || !postDLCmd.StartsWith("Shift + "))
+                        postDLCmd = "";
                     break;
             }
         }
