@@ -264,8 +264,11 @@ namespace elvezo.ViewModels
                               "_01", "_02", "_03", "_04", "_05", "_06", "_07", "_08", "_09", "_10",
                               ".A1", ".A2", ".A3", ".A4", ".A5", ".A6", ".A7", ".A8", ".A9", ".A10" };
 
-                foreach (var r in replacements)
-                    outputPath = outputPath.Replace(r, token);
+                string outName = Path.GetFileName(outputPath);
+                string outDir = outputPath.Substring(0, outputPath.Length - outName.Length);
+                foreach (var r in replacements.OrderByDescending(x => x.Length))
+                    outName = outName.Replace(r, token);
+                outputPath = outDir + outName;
 
                 if (outputPath == _outputPath)
                 {
