@@ -98,13 +98,13 @@ public partial class MainWindowViewModel : ReactiveObject
         if (cloudFiles.Count > 0)
         {
             Utils.MainInfoBar.Children.Add(infoBar);
+            var reenter = false;
 
             try
             {
                 var (success, failedTagModels) = await DownloadCloudFilesForTransfer(cloudFiles, infoBar, ct);
 
-                // The info bar is a UI control, so hiding it and re-entering must run on the UI
-                // thread.
+                // The info bar is a UI control, so hiding it must run on the UI thread.
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     infoBar.Hide();
@@ -114,10 +114,10 @@ public partial class MainWindowViewModel : ReactiveObject
                         // selection.
                         Utils.DeepLogWrite($"Skipped {failedTagModels.Count} failed cloud file(s), proceeding with node tree copy");
                     }
-                    // Re-entry is not awaited, so this call returns before the re-entered one
-                    // finishes.
-                    CopyFileForNodeTree(completedAction);
                 });
+                // Failed placeholders would be found again on re-entry, so re-entry follows
+                // only a complete download; otherwise the copy proceeds directly.
+                reenter = failedTagModels.Count == 0;
             }
             catch (OperationCanceledException)
             {
@@ -145,6 +145,14 @@ public partial class MainWindowViewModel : ReactiveObject
                 _cloudTransferCancellationSource?.Dispose();
                 _cloudTransferCancellationSource = null;
             }
+
+            if (reenter)
+            {
+                await CopyFileForNodeTree(completedAction);
+                return;
+            }
         }
+
+        completedAction?.Invoke();
     }
 }
