@@ -776,6 +776,7 @@ namespace elvezo.ViewModels
                                 else
                                 {
                                     isFromHttp = true;
+                                    continue;
                                 }
                             }
                             else

@@ -309,8 +309,8 @@ namespace elvezo.ViewModels
 						speed = soundPlayer.Speed,
 						mrkYellowVisible = WaveformViewModel.Instance.mrkInYellowVisible,
 						mrkSyncVisible = WaveformViewModel.Instance.mrkSyncVisible,
-						startSec = InfoStripViewModel.Instance.StartSec == "" ? 0 : Convert.ToDouble(InfoStripViewModel.Instance.StartSec),
-						endSec = InfoStripViewModel.Instance.EndSec == "" ? 0 : Convert.ToDouble(InfoStripViewModel.Instance.EndSec),
+						startSec = InfoStripViewModel.Instance.StartSec == "" ? 0 : Utils.ConvertStringToRangeTime(InfoStripViewModel.Instance.StartSec),
+						endSec = InfoStripViewModel.Instance.EndSec == "" ? 0 : Utils.ConvertStringToRangeTime(InfoStripViewModel.Instance.EndSec),
 						startPos = WaveformViewModel.Instance.mrkInYellowMargin.Left,
 						endPos = WaveformViewModel.Instance.mrkOutYellowMargin.Left + WaveformViewModel.Instance.mrkOutYellowMarginOffset,
 						zoomStartBytes = WaveformViewModel.Instance.mrkInYellowVisible ? WaveformViewModel.Instance._rangeStart : WaveformViewModel.Instance._zoomStartBytes,
@@ -432,6 +432,7 @@ namespace elvezo.ViewModels
 							else
 							{
 								isDownload = true;
+								continue;
 							}
 						}
 						else
@@ -464,6 +465,14 @@ namespace elvezo.ViewModels
 				catch (Exception ex)
 				{
 					if (ex.ToString().Contains("already exist")) Utils.SetMark("Copied Already");
+					else
+					{
+						Utils.SetMark("Copy Failed");
+						Utils.LogWrite(
+							LogEventType.Warning,
+							$"An unexpected error occurred while copying:{ex}",
+							"MainWIndowViewModel_Transfer.cs", "CopyFileForNodeTree");
+					}
 				}
 
 				return;

@@ -787,6 +787,7 @@ namespace elvezo.ViewModels
                                 else
                                 {
                                     bCloudError = true;
+                                    continue;
                                 }
                             }
                             else
