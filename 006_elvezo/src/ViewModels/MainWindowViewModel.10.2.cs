@@ -325,7 +325,7 @@ namespace elvezo.ViewModels
                         // One token covers both the request and the body copy, so the whole
                         // download, headers plus file content, must finish within the same five
                         // seconds.
-                        var response = await _httpClient.SendAsync(request, cts.Token);
+                        using var response = await _httpClient.SendAsync(request, cts.Token);
                         response.EnsureSuccessStatusCode();
                         using (var fileStream = new FileStream(strCachePath, FileMode.Create, FileAccess.Write, FileShare.None))
                         {
