@@ -44,7 +44,6 @@ public partial class MainWindowViewModel : ReactiveObject
             zoomStartSec = bass.BASS_ChannelBytes2Seconds(soundPlayer.Streams[0], WaveformViewModel.Instance._zoomStartBytes);
             zoomEndSec = bass.BASS_ChannelBytes2Seconds(soundPlayer.Streams[0], WaveformViewModel.Instance._zoomEndBytes);
             XPos = (WaveformViewModel.Instance.GetGrdWaveformWidth() - 1) / (zoomEndSec - zoomStartSec) * (PosInSec - zoomStartSec);
-            pos -= WaveformViewModel.Instance._zoomStartBytes;
         }
         if (XPos < 0 && WaveformViewModel.Instance._zoomed)
         {
@@ -91,6 +90,7 @@ public partial class MainWindowViewModel : ReactiveObject
 
         var o2 = WaveformViewModel.Instance;
         var o = InfoStripViewModel.Instance;
+        bool posMadeRelative = false;
 
         // Any exception returns early, but the finally block still runs. The restore of pos and
         // the end-of-range handling therefore happen on every pass that gets this far.
@@ -132,6 +132,7 @@ public partial class MainWindowViewModel : ReactiveObject
                     // zStartBytesBefore back before any end checks compare it with absolute byte
                     // positions.
                     pos -= zStartBytes;
+                    posMadeRelative = true;
                 }
 
                 // A negative X in zoom means the position is left of the window. The margin is
@@ -224,7 +225,8 @@ public partial class MainWindowViewModel : ReactiveObject
             if (zoomedBefore)
             {
                 //  Zoomed restoration
-                pos += zStartBytesBefore;
+                if (posMadeRelative)
+                    pos += zStartBytesBefore;
 
                 if (!isDirectionFinally)
                 {
@@ -499,15 +501,15 @@ public partial class MainWindowViewModel : ReactiveObject
                 {
                     // The segment after sku + "/" up to the next "/" becomes the library folder.
                     // For example, ".../AB12/Foley Kit/door.wav" with SKU "AB12" gives "Foley
-                    // Kit". A path without sku + "/" and a further "/" throws here.
-                    string[]? bits = ritem.sFullPath.Split(sku + @"/");
-                    var lib = Helper.Utils.StripIllegals(bits[1].Substring(0, bits[1].IndexOf(@"/")));
+                    // Kit". Without a further "/" the whole rest is the library folder.
+                    string[]? bits = szpath.Split(sku + @"/");
+                    var lib = Helper.Utils.StripIllegals(bits[1].IndexOf(@"/") < 0 ? bits[1] : bits[1].Substring(0, bits[1].IndexOf(@"/")));
                     szCachePath = System.IO.Path.Combine(szDoc, item.Company, lib, "_wfCache");
                 }
                 else
                 {
-                    string[]? bits = ritem.sFullPath.Split(sku + @"/");
-                    var lib = Helper.Utils.StripIllegals(bits[1].Substring(0, bits[1].IndexOf(@"/")));
+                    string[]? bits = szpath.Split(sku + @"/");
+                    var lib = Helper.Utils.StripIllegals(bits[1].IndexOf(@"/") < 0 ? bits[1] : bits[1].Substring(0, bits[1].IndexOf(@"/")));
                     szCachePath = System.IO.Path.Combine(item.DownloadPath, lib, "_wfCache");
                 }
             }
