@@ -292,7 +292,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 //PLAYBACK FLOW
                 if (InfoStripViewModel.Instance.IsAutoPlay)
                 {
-                    BASSActive activeState = Bass.BASS_ChannelIsActive(0);
+                    BASSActive activeState = BassMix.BASS_Mixer_ChannelIsActive(soundPlayer.Streams[0]);
                     if (activeState == BASSActive.BASS_ACTIVE_PLAYING)
                     {
                         soundPlayer.Play(ritem.sFullPath);
