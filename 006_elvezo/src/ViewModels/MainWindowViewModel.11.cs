@@ -566,12 +566,12 @@ namespace elvezo.ViewModels
                     else
                     {
                         string[] timecode = selectedItem.timecode.Split(":");
-                        if (timecode.Count() == 3)
+                        if (timecode.Count() == 3 && long.TryParse(timecode[0], out long tcHours) && long.TryParse(timecode[1], out long tcMinutes) && long.TryParse(timecode[2], out long tcSeconds))
                         {
                             // "01:02:03" gives 3600 + 120 + 3 = 3723 seconds.
-                            dTimeCode = (long.Parse(timecode[0]) * 3600) +
-                                        (long.Parse(timecode[1]) * 60) +
-                                        (long.Parse(timecode[2]));
+                            dTimeCode = (tcHours * 3600) +
+                                        (tcMinutes * 60) +
+                                        (tcSeconds);
                         }
                     }
                 }
@@ -780,7 +780,7 @@ namespace elvezo.ViewModels
             // fallback draws only for a single selection. Otherwise the label shows a file count.
             if (rItem != null)
             {
-                WaveformTimelineViewModel.Instance.ClearWaveForm();
+                WaveformTimelineViewModel.Instance?.ClearWaveForm?.Invoke();
                 ClearAllMarkers();
                 bRendered = false;
                 WaveformViewModel.Instance.zoomList.Clear();
@@ -795,7 +795,7 @@ namespace elvezo.ViewModels
             }
             else
             {
-                WaveformTimelineViewModel.Instance.ClearWaveForm();
+                WaveformTimelineViewModel.Instance?.ClearWaveForm?.Invoke();
                 ClearAllMarkers();
                 switch (TabState)
                 {
