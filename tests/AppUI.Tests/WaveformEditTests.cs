@@ -277,6 +277,30 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Sum_to_mono_with_no_sound_selected_leaves_the_sound_as_it_is()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var mw = MainWindowViewModel.Instance;
+            var tab = mw.TabState;
+            try
+            {
+                Load(dir, "nosel.wav", Ramp(Rate));
+                mw.SelectedSounds = new();
+                mw.TabState = TabStateEnum.ResultsList;
+                mw.Sum2MonoCommand.Execute(null);
+                Dispatcher.UIThread.RunJobs();
+                Assert.False(mw.IsSummed2Mono);
+            }
+            finally
+            {
+                mw.TabState = tab;
+                Settle();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [AvaloniaFact]
         public void Waveform_menu_toggles_auto_gain_and_caching_options()
         {
             string dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));

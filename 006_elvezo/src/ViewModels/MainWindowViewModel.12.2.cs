@@ -103,7 +103,8 @@ public partial class MainWindowViewModel : ReactiveObject
     if (vst > 0)
     {
       if (strFileExtension.ToLower() == ".wav" || strFileExtension.ToLower() == ".bwf" || strFileExtension.ToLower() == ".flac" ||
-          strFileExtension.ToLower() == ".mp3" || strFileExtension.ToLower() == ".ogg" || strFileExtension.ToLower() == ".aif")
+          strFileExtension.ToLower() == ".mp3" || strFileExtension.ToLower() == ".ogg" || strFileExtension.ToLower() == ".aif" ||
+          strFileExtension.ToLower() == ".aiff")
       {
         // A zoom or a visible in-marker means only the selected region is transferred. The region
         // is cut into its own file first, and the tail is then written to a second file ending in
@@ -130,6 +131,12 @@ public partial class MainWindowViewModel : ReactiveObject
         else
         {
           copyPath = CreateRegionFile(tagModel.sFullPath, NewNameUtil.CreateUniqueFilename(copyPath, channels, bIsAnyChannelMuted(), out IsFileCopied), WaveformViewModel.Instance._zoomStartSec, WaveformViewModel.Instance._zoomEndSec, tagModel.sample_rate);
+          if (copyPath.Length == 0)
+          {
+            elvezo.Helper.Utils.LogWrite(LogEventType.Information, "CopyRegionWithProcessing: Couldn't create region file-" + tagModel.sFullPath);
+            pTransferInfo.filesToTransfer.Enqueue(tagModel);
+            return;
+          }
         }
 
         // create zero tailed file
@@ -325,10 +332,6 @@ public partial class MainWindowViewModel : ReactiveObject
         long? channels = 0;
 
         SoundViewModel aSoundInfo = new SoundViewModel();
-        WaveformViewModel.Instance.revisionList.RemoveAt(in_len - 1);
-        WaveformViewModel.Instance.frameLengthList.RemoveAt(in_len - 1);
-        WaveformViewModel.Instance.markerHistoryList.RemoveAt(in_len - 1);
-        if (WaveformViewModel.Instance.syncPointList.Count > 0) { WaveformViewModel.Instance.syncPointList.Remove(WaveformViewModel.Instance.syncPointList.Last()); }
 
         if (in_len == 1)
         {
@@ -342,10 +345,15 @@ public partial class MainWindowViewModel : ReactiveObject
         {
           WaveformViewModel.Instance.delRgnList = WaveformViewModel.Instance.revisionList[in_len - 2];
           sFileWithoutRegionName = CreateFileWithoutOrFromRegion(sFullPathTemp, WaveformViewModel.Instance.delRgnList, (int)s.sample_rate);
-          // An empty result means the rebuild failed, and the undo stops after the lists have
-          // already been shortened.
+          // An empty result means the rebuild failed, and the undo stops before the lists are
+          // shortened.
           if (sFileWithoutRegionName.Length == 0) { return; }
         }
+
+        WaveformViewModel.Instance.revisionList.RemoveAt(in_len - 1);
+        WaveformViewModel.Instance.frameLengthList.RemoveAt(in_len - 1);
+        WaveformViewModel.Instance.markerHistoryList.RemoveAt(in_len - 1);
+        if (WaveformViewModel.Instance.syncPointList.Count > 0) { WaveformViewModel.Instance.syncPointList.Remove(WaveformViewModel.Instance.syncPointList.Last()); }
 
         pos = WaveformViewModel.Instance._rangeStart;
         bAutoPlayBefore = InfoStripViewModel.Instance.IsAutoPlay ? true : false;
@@ -487,7 +495,6 @@ public partial class MainWindowViewModel : ReactiveObject
 
     strTempExtractedFile = "";
     bool bIsPaused = soundPlayer._IsPaused;
-    soundPlayer.Pause();
 
     if (TabState != TabStateEnum.Results && TabState != TabStateEnum.Node && IsAllowed == false)
     {
@@ -503,6 +510,7 @@ public partial class MainWindowViewModel : ReactiveObject
     }
 
     SoundViewModel s = GetFileInfo();
+    if (s == null) { return; }
     iPreExtractChanCount = (int)s.channels;
 
     // if mono return
@@ -511,6 +519,8 @@ public partial class MainWindowViewModel : ReactiveObject
       Utils.ShowInfoMessage(LogEventType.Information, "File is Already Mono");
       return;
     }
+
+    soundPlayer.Pause();
 
     if (s.sExtension.ToLower() == ".flac") { bContinueSum2Mono = true; }
 
@@ -755,8 +765,9 @@ public partial class MainWindowViewModel : ReactiveObject
         startBytes = (startBytes / 48) * 48;
         endBytes = (endBytes / 48) * 48;
       }
-      startBytes = startBytes / channelInfo.chans * channelInfo.chans;
-      endBytes = endBytes / channelInfo.chans * channelInfo.chans;
+      int frameBytes = channelInfo.chans * (channelInfo.Is8bit ? 1 : (channelInfo.Is32bit ? 4 : 2));
+      startBytes = startBytes / frameBytes * frameBytes;
+      endBytes = endBytes / frameBytes * frameBytes;
 
       // Now calculate the length value
       long rangeLen = endBytes - startBytes;
