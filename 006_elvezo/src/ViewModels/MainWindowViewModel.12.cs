@@ -312,7 +312,7 @@ namespace elvezo.ViewModels
                 {
                     string cachFilenameOnly = "";
                     // sFilenameOnly needs at least three characters, and for the last fallback a
-                    // ".". Otherwise Substring throws and the catch below only logs the error. For
+                    // ".". Otherwise Substring throws and the catch below logs the error and returns "". For
                     // example "Boom_3" and "Boom_07" both give "Boom_Split.wf", while "Boom.x"
                     // gives "Boom_Split.wf" through the dot.
                     string strPos10 = ritem.sFilenameOnly.Substring(ritem.sFilenameOnly.Length - 3);
@@ -352,6 +352,7 @@ namespace elvezo.ViewModels
                     Utils.SetMark("CreateCachePath: Error", true);
     
                 Utils.LogWrite(LogEventType.Error, "CreateCachPath: " + ex.Message);
+                cachePath = "";
             }
             // Any path containing "encrypted" is returned as "", the same result callers get when
             // nothing single is selected.
@@ -663,7 +664,7 @@ namespace elvezo.ViewModels
                         // The same token bounds both the response and the body copy, so the whole
                         // download has 5 seconds. A timeout ends in the OperationCanceledException
                         // catch. A non-success status throws and ends in the general catch.
-                        HttpResponseMessage response = await _httpClient.SendAsync(request, cts.Token);
+                        using HttpResponseMessage response = await _httpClient.SendAsync(request, cts.Token);
                         response.EnsureSuccessStatusCode();
 
                         // FileMode.Create truncates any earlier cache file at this path.
