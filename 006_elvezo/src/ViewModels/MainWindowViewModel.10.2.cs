@@ -354,7 +354,7 @@ namespace elvezo.ViewModels
                             var strPath = "";
                             if (ritem.sFolder.StartsWith("http"))
                             {
-                                strPath = $"{ritem.sFolder}/{ritem.sFilenameOnly}{ritem.sExtension}";
+                                strPath = $"{ritem.sFolder}{(ritem.sFolder.EndsWith("/") ? "" : "/")}{ritem.sFilenameOnly}{ritem.sExtension}";
                             }
                             else
                             {
@@ -789,7 +789,7 @@ namespace elvezo.ViewModels
                             var strPath = "";
                             if (ritem.sFolder.StartsWith("http"))
                             {
-                                strPath = $"{ritem.sFolder}/{ritem.sFilenameOnly}{ritem.sExtension}";
+                                strPath = $"{ritem.sFolder}{(ritem.sFolder.EndsWith("/") ? "" : "/")}{ritem.sFilenameOnly}{ritem.sExtension}";
                             }
                             else
                             {

@@ -66,7 +66,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 string fileToRead = "";
                 if (ritemCurrent.sFolder.StartsWith("http"))
                 {
-                    fileToRead = ritemCurrent.sFolder + "/" + ritemCurrent.sFilenameOnly + ritemCurrent.sExtension;
+                    fileToRead = ritemCurrent.sFolder + (ritemCurrent.sFolder.EndsWith("/") ? "" : "/") + ritemCurrent.sFilenameOnly + ritemCurrent.sExtension;
                 }
                 else
                 {
@@ -154,7 +154,7 @@ public partial class MainWindowViewModel : ReactiveObject
             string fileToRead = "";
             if (ritem.sFolder.StartsWith("http"))
             {
-                fileToRead = ritem.sFolder + "/" + ritem.sFilenameOnly + ritem.sExtension;
+                fileToRead = ritem.sFolder + (ritem.sFolder.EndsWith("/") ? "" : "/") + ritem.sFilenameOnly + ritem.sExtension;
             }
             else
             {
@@ -292,7 +292,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 //PLAYBACK FLOW
                 if (InfoStripViewModel.Instance.IsAutoPlay)
                 {
-                    BASSActive activeState = BassMix.BASS_Mixer_ChannelIsActive(soundPlayer.Streams[0]);
+                    BASSActive activeState = Bass.BASS_ChannelIsActive(soundPlayer.Streams[0]);
                     if (activeState == BASSActive.BASS_ACTIVE_PLAYING)
                     {
                         soundPlayer.Play(ritem.sFullPath);

@@ -691,7 +691,7 @@ namespace elvezo.ViewModels
                             string strPath = "";
                             if (ritem.sFolder.StartsWith("http"))
                             {
-                                strPath = ritem.sFolder + "/" + ritem.sFilenameOnly + ritem.sExtension;
+                                strPath = ritem.sFolder + (ritem.sFolder.EndsWith("/") ? "" : "/") + ritem.sFilenameOnly + ritem.sExtension;
                             }
                             else
                             {

@@ -110,10 +110,11 @@ public partial class MainWindowViewModel: ReactiveObject
 			if (ThumbDir.ToLower().StartsWith("http"))
 			{
 				string urlFilename = Utils.GetFilenameFromUrl(ThumbDir);
-				// The extension match is case-sensitive, while the http test above ignores case.
-				if (urlFilename.EndsWith(".flac") || urlFilename.EndsWith(".wav") || urlFilename.EndsWith(".aiff") ||
-				    urlFilename.EndsWith(".mp3") || urlFilename.EndsWith(".mp4") || urlFilename.EndsWith(".m4a") ||
-				    urlFilename.EndsWith(".ogg") || urlFilename.EndsWith(".wma"))
+				// The extension match ignores case, like the http test above.
+				string urlExt = urlFilename.ToLowerInvariant();
+				if (urlExt.EndsWith(".flac") || urlExt.EndsWith(".wav") || urlExt.EndsWith(".aiff") ||
+				    urlExt.EndsWith(".mp3") || urlExt.EndsWith(".mp4") || urlExt.EndsWith(".m4a") ||
+				    urlExt.EndsWith(".ogg") || urlExt.EndsWith(".wma"))
 				{
 					ThumbDir = ThumbDir.Replace(urlFilename, "").TrimEnd('/');
 				}
@@ -271,7 +272,7 @@ public partial class MainWindowViewModel: ReactiveObject
 					{
 						// The single 5-second token covers both the request and the body copy, not
 						// each step separately.
-						var response = httpClient.SendAsync(request, cts.Token).GetAwaiter().GetResult();
+						using var response = httpClient.SendAsync(request, cts.Token).GetAwaiter().GetResult();
 						response.EnsureSuccessStatusCode();
 
 						// FileMode.Create truncates any existing file at sCachePath before
@@ -297,7 +298,7 @@ public partial class MainWindowViewModel: ReactiveObject
 							}
 							string WFPath;
 							if (ritem.sFolder.StartsWith("http")) {
-								WFPath = ritem.sFolder + "/" + ritem.sFilenameOnly + ritem.sExtension;
+								WFPath = ritem.sFolder + (ritem.sFolder.EndsWith("/") ? "" : "/") + ritem.sFilenameOnly + ritem.sExtension;
 							} else WFPath = ritem.sFolder + "\\" + ritem.sFilenameOnly + ritem.sExtension;
 							WFE.OpenFile(WFPath, bCacheDrawing, false, _WaveformOption.IsAutoGainWavefrom, false);
 						});
@@ -344,7 +345,7 @@ public partial class MainWindowViewModel: ReactiveObject
 					// Create cancellation token with 5-second timeout
 					using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5)))
 					{
-						var response = await httpClient.SendAsync(request, cts.Token);
+						using var response = await httpClient.SendAsync(request, cts.Token);
 						response.EnsureSuccessStatusCode();
 
 						await using (var fileStream = new FileStream(sCachePath, FileMode.Create, FileAccess.Write, FileShare.None))
@@ -353,8 +354,8 @@ public partial class MainWindowViewModel: ReactiveObject
 							await response.Content.CopyToAsync(fileStream, cts.Token);
 						}
 
-						// Capture the current selection
-						var ritemCurrent = SelectedSound;
+						// Capture the requested sound
+						var ritemCurrent = ritem;
 						var WFE = WaveformEngine.Instance;
 						bool bCacheDrawing = WFE.checkCacheDrawing(sCachePath, true);
 						WFE.SetColor("Cloud");
@@ -369,7 +370,7 @@ public partial class MainWindowViewModel: ReactiveObject
 							string WFPath;
 							if (ritemCurrent.sFolder.StartsWith("http"))
 							{
-								WFPath = ritemCurrent.sFolder + "/" + ritemCurrent.sFilenameOnly + ritemCurrent.sExtension;
+								WFPath = ritemCurrent.sFolder + (ritemCurrent.sFolder.EndsWith("/") ? "" : "/") + ritemCurrent.sFilenameOnly + ritemCurrent.sExtension;
 							}
 							else
 							{
@@ -424,7 +425,7 @@ public partial class MainWindowViewModel: ReactiveObject
 				}
 				string WFPath;
 				if (ritem.sFolder.StartsWith("http")) {
-					WFPath = ritem.sFolder + "/" + ritem.sFilenameOnly + ritem.sExtension;
+					WFPath = ritem.sFolder + (ritem.sFolder.EndsWith("/") ? "" : "/") + ritem.sFilenameOnly + ritem.sExtension;
 				} else WFPath = ritem.sFolder + "\\" + ritem.sFilenameOnly + ritem.sExtension;
 				WFE.OpenFile(WFPath, bCacheDrawing, false, _WaveformOption.IsAutoGainWavefrom, false);
 			});
@@ -601,9 +602,9 @@ public partial class MainWindowViewModel: ReactiveObject
 					if (!WaveformViewModel.Instance._zoomed && TabState == TabStateEnum.Search)
 					{
 						WaveformViewModel.Instance.mrkPlayHeadVisible = false;
-						// IsShuffle alone picks random play here, without checking
-						// IsShuffleEnabled.
-						if (InfoStripViewModel.Instance.IsShuffle)
+						// Random play is picked only when IsShuffle and
+						// IsShuffleEnabled are both set.
+						if (InfoStripViewModel.Instance.IsShuffle && InfoStripViewModel.Instance.IsShuffleEnabled)
 							OnRandomPlay();
 						else
 						{
@@ -634,6 +635,10 @@ public partial class MainWindowViewModel: ReactiveObject
                 // Runs after every branch, including the pause.
                 WaveformViewModel.Instance.m_runningDrawPlayHead = false;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, "PlayNextRecord Error: " + ex);
+                WaveformViewModel.Instance.m_runningDrawPlayHead = false;
+            }
 		}
 }
