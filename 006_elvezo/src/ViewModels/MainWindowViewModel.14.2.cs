@@ -655,6 +655,7 @@ namespace elvezo.ViewModels
                     if (WaveformViewModel.Instance.frameLengthList.Count > 0)
                         dataLength = WaveformViewModel.Instance.frameLengthList.Last();
 
+                    List<double> previousDelRgnList = WaveformViewModel.Instance.delRgnList.ToList();
                     WaveformViewModel.Instance.delRgnList.Clear();
 
                     foreach (var pos in intervals)
@@ -684,13 +685,23 @@ namespace elvezo.ViewModels
 
                         sFileWithoutRegionName = CreateFileWithoutOrFromRegion(filePath,
                             WaveformViewModel.Instance.delRgnList, (int)fileInfo.sample_rate);
-                        // An empty name means the new file was not created. The revision just
-                        // added is removed so undo stays in step.
+                        // An empty name means the new file was not created. The entries just
+                        // added are removed so undo stays in step.
                         if (sFileWithoutRegionName.Length == 0)
                         {
                             WaveformViewModel.Instance.delRgnList.Clear();
+                            foreach (var prevPos in previousDelRgnList)
+                            {
+                                WaveformViewModel.Instance.delRgnList.Add(prevPos);
+                            }
                             List<double> lastInsertedInterval = WaveformViewModel.Instance.revisionList[WaveformViewModel.Instance.revisionList.Count - 1];
                             WaveformViewModel.Instance.revisionList.Remove(lastInsertedInterval);
+                            WaveformViewModel.Instance.markerHistoryList.RemoveAt(WaveformViewModel.Instance.markerHistoryList.Count - 1);
+                            if (fileInfo.sync_point != 0)
+                            {
+                                WaveformViewModel.Instance.syncPointList.RemoveAt(WaveformViewModel.Instance.syncPointList.Count - 1);
+                            }
+                            WaveformViewModel.Instance.frameLengthList.RemoveAt(WaveformViewModel.Instance.frameLengthList.Count - 1);
                             return;
                         }
                         this.pos = WaveformViewModel.Instance._rangeStart;
@@ -884,16 +895,28 @@ namespace elvezo.ViewModels
                 }
 
                 // reverse
-                int stream = Un4seen.Bass.Bass.BASS_StreamCreateFile(targetWavFile, 0, 0, BASSFlag.BASS_STREAM_DECODE);
+                int decodeStream = Un4seen.Bass.Bass.BASS_StreamCreateFile(targetWavFile, 0, 0, BASSFlag.BASS_STREAM_DECODE);
                 // BASS_FX_FREESOURCE makes the reverse stream own the decode stream, so freeing it
-                // frees both. A zero handle from either step skips the encode quietly.
-                stream = BassFx.BASS_FX_ReverseCreate(stream, 1f, BASSFlag.BASS_FX_FREESOURCE | BASSFlag.BASS_STREAM_DECODE);
+                // frees both. A zero handle from either step ends the reverse with an error.
+                int stream = BassFx.BASS_FX_ReverseCreate(decodeStream, 1f, BASSFlag.BASS_FX_FREESOURCE | BASSFlag.BASS_STREAM_DECODE);
+                if (stream == 0 && decodeStream != 0) Un4seen.Bass.Bass.BASS_StreamFree(decodeStream);
+                if (stream == 0)
+                {
+                    Utils.SetMark("File Reversing Error:");
+                    return;
+                }
                 if (stream != 0)
                 {
                     // AUTOFREE frees the encoder with the channel. Data reaches the file only
                     // while the loop below pulls it through the stream.
-                    BassEnc.BASS_Encode_Start(stream, _strTempReversedFile, BASSEncode.BASS_ENCODE_PCM |
+                    int encoder = BassEnc.BASS_Encode_Start(stream, _strTempReversedFile, BASSEncode.BASS_ENCODE_PCM |
                                                                        BASSEncode.BASS_ENCODE_AUTOFREE, null, IntPtr.Zero);
+                    if (encoder == 0)
+                    {
+                        Un4seen.Bass.Bass.BASS_StreamFree(stream);
+                        Utils.SetMark("File Reversing Error:");
+                        return;
+                    }
                     // Pulls decoded data until BASS returns -1 at the end, which drives the
                     // encoder to write the whole file.
                     do
