@@ -148,6 +148,8 @@ public partial class MainWindowViewModel : ReactiveObject
             {
               elvezo.Helper.Utils.LogWrite(LogEventType.Information, "CopyFileWithProcessing: Couldn't write file-" + tagModel.sFullPath + ":" + copyPath);
               Utils.SetMark("ZeroTailWriter Error #1a", true);
+              pTransferInfo.filesToTransfer.Enqueue(tagModel);
+              return;
             }
           }
           else
@@ -162,8 +164,7 @@ public partial class MainWindowViewModel : ReactiveObject
             }
             else
             {
-              // On a failed tail write the region file (or the plain copy path) is still what gets
-              // queued.
+              // On a failed tail write the region file is still what gets queued.
               copyPath = newFilePath;
               bIsRegionTailProcess = true;
             }
@@ -213,7 +214,7 @@ public partial class MainWindowViewModel : ReactiveObject
         Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
         {
           IsFreeEditionMessage("Transferring of 'Summed Channels'");
-          RestoreExtractedFile();
+          RestoreMergedFile();
           return;
         });
         return outputPath;
@@ -345,9 +346,9 @@ public partial class MainWindowViewModel : ReactiveObject
         {
           WaveformViewModel.Instance.delRgnList = WaveformViewModel.Instance.revisionList[in_len - 2];
           sFileWithoutRegionName = CreateFileWithoutOrFromRegion(sFullPathTemp, WaveformViewModel.Instance.delRgnList, (int)s.sample_rate);
-          // An empty result means the rebuild failed, and the undo stops before the lists are
-          // shortened.
-          if (sFileWithoutRegionName.Length == 0) { return; }
+          // An empty result means the rebuild failed, and the undo stops with the region list
+          // and the history lists as they were.
+          if (sFileWithoutRegionName.Length == 0) { WaveformViewModel.Instance.delRgnList = WaveformViewModel.Instance.revisionList[in_len - 1]; return; }
         }
 
         WaveformViewModel.Instance.revisionList.RemoveAt(in_len - 1);
@@ -434,7 +435,7 @@ public partial class MainWindowViewModel : ReactiveObject
       try
       {
         WaveformViewModel.Instance.isItMashAndReplace = true;
-        WaveformViewModel.Instance.MashAndReplaceSourceFile = sList[0].sFolder + "\\" + filename;
+        WaveformViewModel.Instance.MashAndReplaceSourceFile = Path.Combine(sList[0].sFolder, filename);
         TransferInfo pTransferInfo = new TransferInfo();
         pTransferInfo.filesToTransfer = new Queue<TagModel>();
       }

@@ -526,16 +526,6 @@ namespace elvezo.ViewModels
                 {
                     SoundViewModel newSound = new SoundViewModel();
 
-                    // revisionList, frameLengthList and markerHistoryList are popped together, one
-                    // entry per delete, so they must stay the same length. syncPointList is popped
-                    // only when it has entries.
-                    WaveformViewModel.Instance.revisionList.RemoveAt(revCntrl - 1);        // PRIOR to File lookup - Remove latest revision index - 1.
-
-                    WaveformViewModel.Instance.frameLengthList.RemoveAt(revCntrl - 1);     // PRIOR to File lookup - Remove latest frameLength index -1.
-                    WaveformViewModel.Instance.markerHistoryList.RemoveAt(revCntrl - 1);   // PRIOR to File lookup - Remove latest markerHistory index -1.
-                    if (WaveformViewModel.Instance.syncPointList.Count > 0)                // PRIOR to File lookup - Do NOT remove the first entry of the style <0>. Only trigger when greater than one entry.
-                        WaveformViewModel.Instance.syncPointList.Remove(WaveformViewModel.Instance.syncPointList.Last());        // PRIOR to File lookup - Remove latest syncPoint index - 1.
-
                     // This branch is only reached for a merged file, because a single non-merged
                     // revision went to RestorePlayback above. The extracted temp file then becomes
                     // the playback source.
@@ -549,17 +539,30 @@ namespace elvezo.ViewModels
                     }
                     else
                     {
-                        // The removal above left the new last entry at revCntrl - 2, so this is
-                        // the region list of the previous step. With 3 revisions, index 2 is
-                        // dropped and index 1 is rebuilt.
+                        // revCntrl - 2 is the region list of the previous step. With 3 revisions,
+                        // index 1 is rebuilt and index 2 is dropped below.
                         WaveformViewModel.Instance.delRgnList = WaveformViewModel.Instance.revisionList[revCntrl - 2];
 
                         // Add selected frame rate to play back functionality. Applied to both 'CreateFileFromRegion' and 'CreateFileWithoutRegion'.
                         sFileWithoutRegionName = CreateFileWithoutOrFromRegion(tempSourcePath, WaveformViewModel.Instance.delRgnList, (int)sound.sample_rate);
-                        // An empty name returns here with the history already shortened by one.
+                        // An empty name returns here with the region list and the history as
+                        // they were.
                         if (sFileWithoutRegionName.Length == 0)
+                        {
+                            WaveformViewModel.Instance.delRgnList = WaveformViewModel.Instance.revisionList[revCntrl - 1];
                             return;
+                        }
                     }
+
+                    // revisionList, frameLengthList and markerHistoryList are popped together, one
+                    // entry per delete, so they must stay the same length. syncPointList is popped
+                    // only when it has entries.
+                    WaveformViewModel.Instance.revisionList.RemoveAt(revCntrl - 1);        // Remove latest revision index - 1.
+
+                    WaveformViewModel.Instance.frameLengthList.RemoveAt(revCntrl - 1);     // Remove latest frameLength index -1.
+                    WaveformViewModel.Instance.markerHistoryList.RemoveAt(revCntrl - 1);   // Remove latest markerHistory index -1.
+                    if (WaveformViewModel.Instance.syncPointList.Count > 0)                // Do NOT remove the first entry of the style <0>. Only trigger when greater than one entry.
+                        WaveformViewModel.Instance.syncPointList.Remove(WaveformViewModel.Instance.syncPointList.Last());        // Remove latest syncPoint index - 1.
 
                     pos = WaveformViewModel.Instance._rangeStart;
                     bAutoPlayBefore = InfoStripViewModel.Instance.IsAutoPlay;
@@ -664,7 +667,7 @@ namespace elvezo.ViewModels
                 string tempRegionTailFile = "";
 
                 // Only these extensions get a tail. Any other file is queued untouched.
-                if (tailNumber > 0 && (tempExt.ToLower() == ".wav" || tempExt.ToLower() == ".bwf" || tempExt.ToLower() == ".flac" || tempExt.ToLower() == ".mp3" || tempExt.ToLower() == ".ogg" || tempExt.ToLower() == ".aif"))
+                if (tailNumber > 0 && (tempExt.ToLower() == ".wav" || tempExt.ToLower() == ".bwf" || tempExt.ToLower() == ".flac" || tempExt.ToLower() == ".mp3" || tempExt.ToLower() == ".ogg" || tempExt.ToLower() == ".aif" || tempExt.ToLower() == ".aiff"))
                 {
                     // A zoom or a visible in-marker means only the marked region is copied, and
                     // then the tail is added to that region.
@@ -687,7 +690,15 @@ namespace elvezo.ViewModels
                     if (!bIsRegionTailProcess)
                         targetPath = NewNameUtil.CreateUniqueFilename(targetPath, iChannels, bIsAnyChannelMuted(), out fileWasRenamed);
                     else
+                    {
                         targetPath = CreateRegionFile(tagModel.sFullPath, NewNameUtil.CreateUniqueFilename(targetPath, iChannels, bIsAnyChannelMuted(), out fileWasRenamed), WaveformViewModel.Instance._zoomStartSec, WaveformViewModel.Instance._zoomEndSec, tagModel.sample_rate);
+                        if (targetPath.Length == 0)
+                        {
+                            Utils.LogWrite(LogEventType.Warning, "CopyRegionWithProcessing: Couldn't create region file-" + tagModel.sFullPath);
+                            pTransferInfo.filesToTransfer.Enqueue(tagModel);
+                            return;
+                        }
+                    }
 
                     using (var tailWriter = new ZeroTailWriter())
                     {
@@ -698,6 +709,8 @@ namespace elvezo.ViewModels
                             {
                                 Utils.LogWrite(LogEventType.Warning, "CopyFileWithProcessing: Couldn't write file-" + tagModel.sFullPath + ":" + targetPath);
                                 Utils.SetMark("ZeroTailWriter Error #1a");
+                                pTransferInfo.filesToTransfer.Enqueue(tagModel);
+                                return;
                             }
                         }
                         // Region Tail FULL Process - AppendRename into a Proc WAV file.
@@ -770,7 +783,7 @@ namespace elvezo.ViewModels
                     {
                         // Bring up freemium notice.
                         IsFreeEditionMessage("Transferring of 'Summed Channels'");
-                        RestoreExtractedFile();
+                        RestoreMergedFile();
                     });
                     return outputFilename;
                 }
@@ -896,7 +909,7 @@ namespace elvezo.ViewModels
                     try
                     {
                         WaveformViewModel.Instance.isItMashAndReplace = true;
-                        WaveformViewModel.Instance.MashAndReplaceSourceFile = tempList[0].sFolder + "\\" + fileToPlayAndSave;
+                        WaveformViewModel.Instance.MashAndReplaceSourceFile = Path.Combine(tempList[0].sFolder, fileToPlayAndSave);
 
                         TransferInfo transferInfo = new TransferInfo();
                         transferInfo.filesToTransfer = new Queue<TagModel>();

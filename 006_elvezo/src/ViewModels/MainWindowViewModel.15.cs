@@ -84,7 +84,6 @@ namespace elvezo.ViewModels
 			}
 			strTempExtractedFile = "";
 			bool bPaused = soundPlayer._IsPaused;
-			soundPlayer.Pause();
 			// check results list or NodeTree tab selected
 			if (TabState != TabStateEnum.NodeTree &&
 				TabState != TabStateEnum.ResultsList &&
@@ -102,6 +101,7 @@ namespace elvezo.ViewModels
 			}
 			// get Model from grid
 			SoundViewModel item = SelectedSound;
+			if (item == null) return;
 			iPreExtractChanCount = (int)item.channels;
 			// check channels == 1
 			if (item.channels == 1 && !(soundPlayer._IsSplitFiles))
@@ -109,6 +109,7 @@ namespace elvezo.ViewModels
 				Utils.ShowInfoMessage(LogEventType.Information, "File is Already Mono");
 				return; // already sum2mono, nothing to do
 			}
+			soundPlayer.Pause();
 			// initial checks previously completed..
 			bool bIsFlac = item.sExtension.ToLower() == ".flac";
 			// create temp directory if not exists
@@ -339,8 +340,8 @@ namespace elvezo.ViewModels
 						}
 					}
 				}
-				// Byte offsets are rounded down to a multiple of 8, 32 or 48, then to a multiple
-				// of the channel count. For example, 1000 bytes of 16-bit stereo becomes 960.
+				// Byte offsets are rounded down to a multiple of 8, 32 or 48, then to whole
+				// sample frames. For example, 1000 bytes of 16-bit stereo becomes 960.
 				if (inf.Is8bit)
 				{
 					fromSample = fromSample / 8 * 8;
@@ -357,8 +358,9 @@ namespace elvezo.ViewModels
 					fromSample = fromSample / 48 * 48;
 					endSample = endSample / 48 * 48;
 				}
-				fromSample = fromSample / inf.chans * inf.chans;
-				endSample = endSample / inf.chans * inf.chans;
+				int frameBytes = inf.chans * (inf.Is8bit ? 1 : (inf.Is32bit ? 4 : 2));
+				fromSample = fromSample / frameBytes * frameBytes;
+				endSample = endSample / frameBytes * frameBytes;
 				long sourceFileLen = endSample - fromSample;
 				WAVHDR header = Utils.WaveHeaderFill(inf, sourceFileLen > 0 ? sourceFileLen : 0);
 				// Chunk padding is the block align rounded up to even. For example, mono 24-bit
