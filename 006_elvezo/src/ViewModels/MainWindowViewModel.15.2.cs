@@ -96,11 +96,14 @@ public partial class MainWindowViewModel : ReactiveObject
             // The stream is opened from filePath, but the existence check above was on the current
             // cuesheet's path, so the two can differ.
             var chan = Bass.BASS_StreamCreateFile(filePath, 0L, 0L, BASSFlag.BASS_STREAM_DECODE);
+            var srcChan = chan;
             // BASS_FX_FREESOURCE hands the decode stream to the reverse stream, so freeing the
             // reverse channel also frees the source; only the reversed handle needs freeing below.
             chan = BassFx.BASS_FX_ReverseCreate(chan, 1f, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_FX_FREESOURCE);
-            // When either create call returns 0 nothing is written, yet the code below still marks
-            // the region as reversed and tries to play strFullpath.
+            if (chan == 0 && srcChan != 0)
+                Bass.BASS_StreamFree(srcChan);
+            // When either create call returns 0 nothing is written, and the method stops below
+            // without marking the region as reversed.
             if (chan != 0)
             {
                 // With a decode channel nothing plays; the encoder writes PCM to strFullpath only
@@ -116,6 +119,11 @@ public partial class MainWindowViewModel : ReactiveObject
                     len = Bass.BASS_ChannelGetData(chan, buffer, 20000);
                 } while (len != -1);
                 Bass.BASS_StreamFree(chan);
+            }
+            else
+            {
+                SetMark("File Reversing Error:", true);
+                return;
             }
         }
         catch (Exception ex)
@@ -197,10 +205,9 @@ public partial class MainWindowViewModel : ReactiveObject
 
         while (!bIsDrawn)
         {
-            // The loop exits as soon as waitTime is below totalWaitSeconds, which holds at the
-            // first check, so it never really waits 20 seconds: it reports "not completed" at once
-            // unless bIsDrawn is already set.
-            if (totalWaitSeconds > waitTime || e.Cancelled)
+            // The loop reports "not completed" once waitTime exceeds totalWaitSeconds or the work
+            // was cancelled.
+            if (totalWaitSeconds < waitTime || e.Cancelled)
             {
                 SetMark("Channel Extraction Not Completed.", true);
                 break;
@@ -247,10 +254,6 @@ public partial class MainWindowViewModel : ReactiveObject
         var totalWaitSeconds = 12.0;
         cloudCount = 0;
 
-        // With an empty result list the worker returns before GetFilesInfo runs; the counters
-        // above are the only ones not reset, and completion reports a zero summary.
-        if (recordCount == 0) return;
-
         //Processing space and serial number
         var currentRecord = 0;
         iCurrentRecord = 0;
@@ -272,6 +275,10 @@ public partial class MainWindowViewModel : ReactiveObject
 
         //other records
         otherRecords = 0;
+
+        // With an empty result list the worker returns before GetFilesInfo runs, after all
+        // counters are reset, and completion reports a zero summary.
+        if (recordCount == 0) return;
 
         var soundList = GetFilesInfo(true);
 
@@ -303,10 +310,9 @@ public partial class MainWindowViewModel : ReactiveObject
                     if (infobar != null)
                     {
                         infobar.ProgressValue = currentRecord * 100d / recordCount;
-                        // This branch shows currentRecord + 1 while the local branch shows
-                        // currentRecord, so the two texts differ by one for the same record.
+                        // This branch shows currentRecord after incrementing it.
                         infobar.ProgressText = $"creating cache " +
-                            $"{currentRecord + 1} of {recordCount}";
+                            $"{currentRecord} of {recordCount}";
 
                         if (infobar.ProgressValue >= 100d)
                         {
