@@ -557,7 +557,7 @@ public partial class MainWindowViewModel : ReactiveObject
                                 continue;
 
 							tempMarker.SampleOffset = SampleOffset - delStart;
-							tempMarker.SamplePosition = SampleOffset - delStart;
+							tempMarker.SamplePosition = SamplePosition - delStart;
                             tempMarker.SampleCount = SampleCount - (SampleOffset + SampleCount - delEnd);
                         }
 
@@ -855,7 +855,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 // Converts each timeline pixel to a byte position of the decoded stream, then to
                 // seconds through BASS. The values are processed in pairs later, so the list must
                 // have an even count.
-                int amountTarget = (int)(time / WaveformTimeline.Instance.Width * fileLen);
+                long amountTarget = (long)(time / WaveformTimeline.Instance.Width * fileLen);
                 double time_sec = Bass.BASS_ChannelBytes2Seconds(sourceStream, amountTarget);
                 time_list.Add(time_sec);
             }
@@ -1077,7 +1077,7 @@ public partial class MainWindowViewModel : ReactiveObject
                                             {
                                                 //	Selecting tracks
                                                 int indexPos = 0;
-                                                for (int bytePos = 0; bytePos < buffer.Count();)
+                                                for (int bytePos = 0; bytePos < count;)
                                                 {
                                                     for (int j = 0; j < selectedTracksList.Count; j++)
                                                     {
@@ -1094,8 +1094,8 @@ public partial class MainWindowViewModel : ReactiveObject
                                                     bytePos += oneSamplePointBytes;
                                                 }
 
-                                                writer.Write(exractBuffer, 0, (int)nRawDataLen / sourceReader.Channels * selectedTracksList.Count);
-                                                writeBytes += Convert.ToUInt32((int)nRawDataLen / sourceReader.Channels * selectedTracksList.Count);
+                                                writer.Write(exractBuffer, 0, indexPos);
+                                                writeBytes += Convert.ToUInt32(indexPos);
                                                 nRawDataLen -= count;
                                             }
                                         }

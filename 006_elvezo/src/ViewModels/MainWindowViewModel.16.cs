@@ -86,7 +86,7 @@ public partial class MainWindowViewModel : ReactiveObject
 								continue;
 							}
 							marker.SampleOffset = sampleOffset - startSample;
-							marker.SamplePosition = sampleOffset - startSample;
+							marker.SamplePosition = samplePosition - startSample;
 							marker.SampleCount = sampleCount - (sampleOffset + sampleCount - endSample);
 						}
 						result.Add(marker);
@@ -354,7 +354,7 @@ public partial class MainWindowViewModel : ReactiveObject
 			length = Un4seen.Bass.Bass.BASS_ChannelGetLength(stream);
 			foreach (double interval in intervals)
 			{
-				int pos = (int)(interval / WaveformTimeline.Instance.Width * (double)length);
+				long pos = (long)(interval / WaveformTimeline.Instance.Width * (double)length);
 				double second = Un4seen.Bass.Bass.BASS_ChannelBytes2Seconds(stream, pos);
 				seconds.Add(second);
 			}
@@ -567,7 +567,7 @@ public partial class MainWindowViewModel : ReactiveObject
 									break;
 								}
 								int written = 0;
-								for (int m = 0; m < buffer.Count(); m += bytesPerSample)
+								for (int m = 0; m < count; m += bytesPerSample)
 								{
 									for (int n = 0; n < channels.Count; n++)
 									{
@@ -582,8 +582,8 @@ public partial class MainWindowViewModel : ReactiveObject
 										}
 									}
 								}
-								binaryWriter.Write(extracted, 0, (int)remaining / waveStreamReader.Channels * channels.Count);
-								dataLength += Convert.ToUInt32((int)remaining / waveStreamReader.Channels * channels.Count);
+								binaryWriter.Write(extracted, 0, written);
+								dataLength += Convert.ToUInt32(written);
 								remaining -= count;
 							}
 						}
