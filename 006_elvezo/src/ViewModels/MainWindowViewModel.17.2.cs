@@ -155,7 +155,10 @@ namespace elvezo.ViewModels
             }
 
             SoundViewModel fileInfo = GetFileInfo();
-            bExtractedHttp = false;
+            if (WaveformViewModel.Instance.bRemember == false)
+            {
+                bExtractedHttp = false;
+            }
             // Recorded for the next re-extraction bound check above. The null-forgiving cast
             // throws if channels is null, and that throw is outside the try block.
             iPreExtractChanCount = (int)fileInfo.channels!;

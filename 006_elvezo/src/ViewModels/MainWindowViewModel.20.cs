@@ -192,7 +192,8 @@ namespace elvezo.ViewModels
             var selectedSound2 = SelectedSound;
             var sound2 = selectedSound2;
 
-            bExtractedHttp = false;
+            if (!WaveformViewModel.Instance.bRemember)
+                bExtractedHttp = false;
             // This is kept for the next call, where it bounds which channel may be un-extracted.
             iPreExtractChanCount = (int)sound2.channels.Value;
 
