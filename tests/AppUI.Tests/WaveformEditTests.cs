@@ -211,6 +211,32 @@ namespace AppUI.Tests
             }
         }
 
+        [AvaloniaFact]
+        public void Reverse_of_a_file_that_does_not_decode_reverses_nothing()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var mw = MainWindowViewModel.Instance;
+            var version = mw.Version;
+            try
+            {
+                var sound = Load(dir, "bad.wav", Ramp(Rate));
+                File.WriteAllText(sound.sFullPath, "not a sound");
+                mw.Version = VersionControl.Advanced;
+                mw.ReverseCommand.Execute(null);
+                Dispatcher.UIThread.RunJobs();
+
+                // No reversed file is named, so nothing missing is loaded in its place.
+                Assert.Equal("", mw.strTempReversedFile);
+            }
+            finally
+            {
+                mw.Version = version;
+                Settle();
+                Directory.Delete(dir, true);
+            }
+        }
+
         // Lets a drawing the edit started finish, then leaves nothing selected or loaded, so nothing late reaches the next test.
         private static void Settle()
         {

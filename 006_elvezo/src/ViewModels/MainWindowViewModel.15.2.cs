@@ -88,13 +88,11 @@ public partial class MainWindowViewModel : ReactiveObject
         {
             if (!Directory.Exists(appDataTemp))
                 Directory.CreateDirectory(appDataTemp);
-            if (!File.Exists(cuesheet.sFullPath))
+            if (!File.Exists(filePath))
             {
                 SetMark("Reverse Error:  File Missing", true);
                 return;
             }
-            // The stream is opened from filePath, but the existence check above was on the current
-            // cuesheet's path, so the two can differ.
             var chan = Bass.BASS_StreamCreateFile(filePath, 0L, 0L, BASSFlag.BASS_STREAM_DECODE);
             var srcChan = chan;
             // BASS_FX_FREESOURCE hands the decode stream to the reverse stream, so freeing the
@@ -281,6 +279,7 @@ public partial class MainWindowViewModel : ReactiveObject
         if (recordCount == 0) return;
 
         var soundList = GetFilesInfo(true);
+        recordCount = soundList.Count;
 
         foreach (var cuesheet in soundList)
         {
@@ -303,16 +302,15 @@ public partial class MainWindowViewModel : ReactiveObject
             {
                 cloudCount++;
                 currentRecord++;
-                // The lambda captures currentRecord by reference, so the main thread may show a
-                // later value than this iteration had.
+                var progress = currentRecord;
                 RxApp.MainThreadScheduler.Schedule(() =>
                 {
                     if (infobar != null)
                     {
-                        infobar.ProgressValue = currentRecord * 100d / recordCount;
+                        infobar.ProgressValue = progress * 100d / recordCount;
                         // This branch shows currentRecord after incrementing it.
                         infobar.ProgressText = $"creating cache " +
-                            $"{currentRecord} of {recordCount}";
+                            $"{progress} of {recordCount}";
 
                         if (infobar.ProgressValue >= 100d)
                         {

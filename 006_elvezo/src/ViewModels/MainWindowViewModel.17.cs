@@ -159,12 +159,18 @@ public partial class MainWindowViewModel : ReactiveObject
 				}
 				sFileWithoutRegionName = CreateFileWithoutOrFromRegion(sourcePath, WaveformViewModel.Instance.delRgnList, (int)soundViewModel.sample_rate.Value);
 				// An empty name means no file was written. The region list is cleared and the
-				// revision just added is dropped.
+				// history entries just added are dropped.
 				if (sFileWithoutRegionName.Length == 0)
 				{
 					WaveformViewModel.Instance.delRgnList.Clear();
 					List<double> lastRevision = WaveformViewModel.Instance.revisionList[WaveformViewModel.Instance.revisionList.Count - 1];
 					WaveformViewModel.Instance.revisionList.Remove(lastRevision);
+					WaveformViewModel.Instance.markerHistoryList.RemoveAt(WaveformViewModel.Instance.markerHistoryList.Count - 1);
+					if (!soundViewModel.sync_point.HasValue || soundViewModel.sync_point != 0L)
+					{
+						WaveformViewModel.Instance.syncPointList.RemoveAt(WaveformViewModel.Instance.syncPointList.Count - 1);
+					}
+					WaveformViewModel.Instance.frameLengthList.RemoveAt(WaveformViewModel.Instance.frameLengthList.Count - 1);
 					return;
 				}
 				// The range start is kept before the stream is freed and restored after the
@@ -335,9 +341,14 @@ public partial class MainWindowViewModel : ReactiveObject
 				return;
 			}
 			int stream = Bass.BASS_StreamCreateFile(sourcePath, 0L, 0L, BASSFlag.BASS_STREAM_DECODE);
+			int srcStream = stream;
 			// FREESOURCE ties the source decode stream to the reverse stream, so freeing the
 			// reverse stream releases both.
 			stream = BassFx.BASS_FX_ReverseCreate(stream, 1f, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_FX_FREESOURCE);
+			if (stream == 0 && srcStream != 0)
+			{
+				Bass.BASS_StreamFree(srcStream);
+			}
 			if (stream != 0)
 			{
 				BassEnc.BASS_Encode_Start(stream, reversedPath, BASSEncode.BASS_ENCODE_PCM | BASSEncode.BASS_ENCODE_AUTOFREE, null, IntPtr.Zero);
@@ -347,6 +358,11 @@ public partial class MainWindowViewModel : ReactiveObject
 				{
 				}
 				Bass.BASS_StreamFree(stream);
+			}
+			else
+			{
+				Utils.SetMark("File Reversing Error:");
+				return;
 			}
 		}
 		catch (Exception ex)
@@ -421,13 +437,18 @@ public partial class MainWindowViewModel : ReactiveObject
 			{
 				Directory.CreateDirectory(appDataTemp);
 			}
-			if (!File.Exists(soundViewModel.sFullPath))
+			if (!File.Exists(filePath))
 			{
 				Utils.SetMark("Reverse Error:  File Missing");
 				return;
 			}
 			int stream = Bass.BASS_StreamCreateFile(filePath, 0L, 0L, BASSFlag.BASS_STREAM_DECODE);
+			int srcStream = stream;
 			stream = BassFx.BASS_FX_ReverseCreate(stream, 1f, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_FX_FREESOURCE);
+			if (stream == 0 && srcStream != 0)
+			{
+				Bass.BASS_StreamFree(srcStream);
+			}
 			if (stream != 0)
 			{
 				BassEnc.BASS_Encode_Start(stream, reversedPath, BASSEncode.BASS_ENCODE_PCM | BASSEncode.BASS_ENCODE_AUTOFREE, null, IntPtr.Zero);
@@ -435,6 +456,11 @@ public partial class MainWindowViewModel : ReactiveObject
 				{
 				}
 				Bass.BASS_StreamFree(stream);
+			}
+			else
+			{
+				Utils.SetMark("File Reversing Error:");
+				return;
 			}
 		}
 		catch (Exception ex)
@@ -538,10 +564,6 @@ public partial class MainWindowViewModel : ReactiveObject
 		recordCount = ResultsViewModel.Instance.SoundTable.Count;
 		double timeout = 12.0;
 		cloudCount = 0;
-		if (recordCount == 0)
-		{
-			return;
-		}
 		int currentRecord = 0;
 		iCurrentRecord = 0;
 		int unbuiltRecords = 0;
@@ -550,6 +572,10 @@ public partial class MainWindowViewModel : ReactiveObject
 		missingRecords = 0;
 		cancelledRecords = 0;
 		otherRecords = 0;
+		if (recordCount == 0)
+		{
+			return;
+		}
 		List<SoundViewModel> sounds;
 		if (TabState == Enum.TabStateEnum.Result)
 		{
@@ -573,6 +599,7 @@ public partial class MainWindowViewModel : ReactiveObject
 		{
 			sounds = new List<SoundViewModel>(SelectedSounds);
 		}
+		recordCount = sounds.Count;
 		foreach (SoundViewModel sound in sounds)
 		{
 			double elapsed = 0.0;
@@ -590,12 +617,13 @@ public partial class MainWindowViewModel : ReactiveObject
 				cloudCount++;
 				int next = currentRecord;
 				currentRecord = next + 1;
+				int progress = currentRecord;
 				RxApp.MainThreadScheduler.Schedule(() =>
 				{
 					if (infobar != null)
 					{
-						infobar.ProgressValue = (double)currentRecord * 100.0 / (double)recordCount;
-						infobar.ProgressText = "creating cache " + (currentRecord + 1) + " of " + recordCount;
+						infobar.ProgressValue = (double)progress * 100.0 / (double)recordCount;
+						infobar.ProgressText = "creating cache " + progress + " of " + recordCount;
 						if (infobar.ProgressValue >= 100.0)
 						{
 							infobar.Hide();
