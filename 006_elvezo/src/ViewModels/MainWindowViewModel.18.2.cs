@@ -150,7 +150,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 downBytes = MyWaveForm.Instance.SecToBytes(MyWaveForm.Instance.FrameToSec(endFP, false), streamLength, dFileDurationSeconds);
 
                 long origUpBytes = MyWaveForm.Instance.SecToBytes(MyWaveForm.Instance.FrameToSec(origStart, true), streamLength, dFileDurationSeconds);
-                long origDownBytes = MyWaveForm.Instance.SecToBytes(MyWaveForm.Instance.FrameToSec(origEnd, true), streamLength, dFileDurationSeconds);
+                long origDownBytes = MyWaveForm.Instance.SecToBytes(MyWaveForm.Instance.FrameToSec(origEnd, false), streamLength, dFileDurationSeconds);
 
                 WaveformViewModel.Instance._zoomStart = startFP;
                 WaveformViewModel.Instance._zoomEnd = endFP;
