@@ -306,14 +306,18 @@ public partial class MainWindowViewModel : ReactiveObject
                         if(metaDataOption.IsAddCatIDToFilename && catId.Length > 0)
                         {
                             string oldFile = sound.GetFullPath();
+                            string oldFilename = sound.filename;
+                            string oldPath = sound.path;
                             sound.filename = catId + "_" + GetFileNameWithUCS(sound.filename);
                             sound.path = Path.Combine(Path.GetDirectoryName(sound.path), sound.filename);
                             if (File.Exists(oldFile))
                             {
+                                bool isMoved = false;
                                 try
                                 {
                                     string oldWfCachePath = Path.Combine(Path.GetDirectoryName(sound.GetFullPath()), "_wfCache");
                                     File.Move(oldFile, sound.GetFullPath());
+                                    isMoved = true;
                                     //rename .wf wave cache
                                     string oldFilenameOnly = Path.GetFileNameWithoutExtension(oldFile);
                                     string newFilenameOnly = Path.GetFileNameWithoutExtension(sound.filename);
@@ -324,12 +328,18 @@ public partial class MainWindowViewModel : ReactiveObject
                                     if (File.Exists(oldWfCacheFile))
                                         File.Move(oldWfCacheFile, newWfCacheFile);
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
-
+                                    Utils.LogWrite(LogEventType.Error, ex.Message);
+                                    if (!isMoved)
+                                    {
+                                        sound.filename = oldFilename;
+                                        sound.path = oldPath;
+                                    }
                                 }                                                              
                             }
-                            oldNewFiles.Add(oldFile, sound.GetFullPath());
+                            if (oldFile != sound.GetFullPath())
+                                oldNewFiles.Add(oldFile, sound.GetFullPath());
                         }
 
                         try
@@ -344,7 +354,11 @@ public partial class MainWindowViewModel : ReactiveObject
                                 });
                             }
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            changedCount -= 1;
+                            Utils.LogWrite(LogEventType.Error, ex.Message);
+                        }
 
                         //metadata
                         if(metaDataOption.IsBurnIntoMetadataAlso)
@@ -401,6 +415,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 BeepPlayer.Play(elvezoOptions.Instance.PersonalizeOption.ErrorAlert);
                 Utils.SetMark($"Not Allowed with Temp Files:", true, false);
             });
+            return;
         }
         string strField = field;
         string strValue = value;
