@@ -285,7 +285,7 @@ public partial class MainWindowViewModel : ReactiveObject
         int originalStream = Bass.BASS_StreamCreateFile(wasapiRecordPath + "_", 0L, 0L, BASSFlag.BASS_SAMPLE_FLOAT | BASSFlag.BASS_STREAM_DECODE);
         
         // Create output mixer
-        int outputMixer = BassMix.BASS_Mixer_StreamCreate(sampleRate, RecordChannelCount, BASSFlag.BASS_MIXER_END | BASSFlag.BASS_STREAM_DECODE);
+        int outputMixer = BassMix.BASS_Mixer_StreamCreate(sampleRate, RecordChannelCount, BASSFlag.BASS_MIXER_END | BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_SAMPLE_FLOAT);
         
         // Add original stream to mixer
         BassMix.BASS_Mixer_StreamAddChannel(outputMixer, originalStream, 0);

@@ -81,7 +81,7 @@ public partial class MainWindowViewModel : ReactiveObject
 
         // BASS_MIXER_END ends the mixer when its source ends, so the read loop below stops at end
         // of data. The mixer also resamples to the transfer rate and RecordChannelCount.
-        int outputStream = BassMix.BASS_Mixer_StreamCreate(transferSampleRate, RecordChannelCount, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_MIXER_END);
+        int outputStream = BassMix.BASS_Mixer_StreamCreate(transferSampleRate, RecordChannelCount, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_MIXER_END | BASSFlag.BASS_SAMPLE_FLOAT);
         BassMix.BASS_Mixer_StreamAddChannel(outputStream, sourceStream, BASSFlag.BASS_DEFAULT);
 
         BassEnc.BASS_Encode_Start(outputStream, wasapiRecordPath, flags, null, IntPtr.Zero);
