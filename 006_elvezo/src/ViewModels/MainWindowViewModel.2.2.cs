@@ -113,9 +113,10 @@ namespace elvezo.ViewModels
                                 // The display name is the file name cut to at most 12 characters,
                                 // e.g. "LibraryArchive2020" becomes "LibraryArchi".
                                 dbModel = new HotSwapDBViewModel() { Name = dbName.Substring(0, dbName.Length > 12 ? 12 : dbName.Length), FullPath = dbNewPath, ConnectionString = dbNewPath };
-                                // HotSwapDBList builds a new list on each read, so this Add is not
-                                // kept in the list used by later reads.
-                                HotSwapDBList.Add(dbModel);
+                                // HotSwapDBList builds a new list on each read, so the entry is
+                                // added to AllDBNameList and stored in the options.
+                                AllDBNameList.Add(dbModel);
+                                elvezoOptions.Instance.MainOption.AllDBNameList = AllDBNameList;
                             }
                             // Setting the property again re-enters this setter with the upgraded
                             // path, which then takes the normal open branch.
@@ -181,10 +182,10 @@ namespace elvezo.ViewModels
                 {
                     string _ipPort = ManageDBOptionViewModel.Instance.GetIPPortFromConnectionString(value.ConnectionString);
                     _PingTimerForDBServer = new System.Timers.Timer();
-                    // AutoReset is off, so the timer fires once, 60000 ms (one minute) after
-                    // Start; a fresh check is armed only when CheckLiveDBServer runs again, as it
+                    // AutoReset is on, so the timer fires every 60000 ms (one minute) after
+                    // Start until stopped; CheckLiveDBServer replaces it when run again, as it
                     // does at the end of the local-DB switch.
-                    _PingTimerForDBServer.AutoReset = false;
+                    _PingTimerForDBServer.AutoReset = true;
                     _PingTimerForDBServer.Interval = 60000;
                     _PingTimerForDBServer.Elapsed += delegate (object? sender, System.Timers.ElapsedEventArgs e)
                     {
