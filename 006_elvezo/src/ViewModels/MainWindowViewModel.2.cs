@@ -96,7 +96,7 @@ namespace elvezo.ViewModels
                                     FullPath = dbNewPath,
                                     ConnectionString = dbNewPath,
                                 };
-                                HotSwapDBList.Add(new_item);
+                                AllDBNameList.Add(new_item);
                             }
 
                             // Re-enter the setter with the upgraded file, which now takes the
@@ -270,8 +270,9 @@ namespace elvezo.ViewModels
                                     result =>
                                     {
                                         IsLiveDSServer = result;
-                                        if (value.IsRemoteDB)
-                                            _PingTimerForDSServer.Start();
+                                        var pingTimer = _PingTimerForDSServer;
+                                        if (value.IsRemoteDB && pingTimer != null && ReferenceEquals(pingTimer, ss))
+                                            pingTimer.Start();
                                     }, false);
 
                             }
