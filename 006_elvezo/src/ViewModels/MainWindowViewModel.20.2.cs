@@ -212,11 +212,11 @@ public partial class MainWindowViewModel : ReactiveObject
             }
 
             // here we detecting the variables and acting on the D-Mix / Fold Button!
-            if (microphone is null)
+            if (microphone is null && !isTrkFound)
                 return;
             // A "f/r" microphone or a TRK= line marks a field recorder; the first match shows the
             // button and stops the loop.
-            if (microphone.ToLower().Contains("f/r") | isTrkFound)
+            if (isTrkFound || microphone.ToLower().Contains("f/r"))
             {
                 IsDetectFR = true;
                 // show the D-Mix / Fold toolbar button!
@@ -410,10 +410,10 @@ public partial class MainWindowViewModel : ReactiveObject
                         // thread.
                         NodeTreeViewModel.Instance.PSELibrary.ClearStatus();
                     });
-                    _PSELoginTimeout.Stop();
-                    _PSELoginTimeout.Dispose();
-                    _PSELoginTimeout = null;
                 }
+                _PSELoginTimeout.Stop();
+                _PSELoginTimeout.Dispose();
+                _PSELoginTimeout = null;
             });
             _PSELoginTimeout.Start();
         }
@@ -511,7 +511,12 @@ public partial class MainWindowViewModel : ReactiveObject
                 // 
                 // all offline issue
                 // 
-                var fullPaths = ResultsViewModel.Instance.SelectedSounds.Select(x => x.GetFullPath()).ToList();
+                var fullPaths = ResultsViewModel.Instance.SelectedSounds.Select(x =>
+                {
+                    var p = x.GetFullPath();
+                    var ext = Utils.GetExtensionFromType(x.type);
+                    return p.ToLower().EndsWith(ext) ? p : p + ext;
+                }).ToList();
                 if (!Instance.DoAllFilesExist(fullPaths))
                 {
                     // raise error
@@ -954,6 +959,7 @@ public partial class MainWindowViewModel : ReactiveObject
 
             // Dropping the stream lets the next data block reopen the cache file through the _fs
             // == null branch above.
+            try { _fs?.Dispose(); } catch (Exception) { }
             _fs = null ;
             isDownloading = false;
             Utils.DeepLogWrite("StreamDownloadProc Exception" + ee.ToString());
