@@ -173,7 +173,7 @@ namespace elvezo.ViewModels
                 startPOS = MyWaveForm.Instance.SecToBytes(MyWaveForm.Instance.FrameToSec(nZoomStart, true), streamLength, sound_length_seconds);
                 endPOS = MyWaveForm.Instance.SecToBytes(MyWaveForm.Instance.FrameToSec(nZoomEnd, false), streamLength, sound_length_seconds);
                 long leftPOS = MyWaveForm.Instance.SecToBytes(MyWaveForm.Instance.FrameToSec(nLeftCoord, true), streamLength, sound_length_seconds);
-                long rightPOS = MyWaveForm.Instance.SecToBytes(MyWaveForm.Instance.FrameToSec(nRightCoord, true), streamLength, sound_length_seconds);
+                long rightPOS = MyWaveForm.Instance.SecToBytes(MyWaveForm.Instance.FrameToSec(nRightCoord, false), streamLength, sound_length_seconds);
 
                 WaveformViewModel.Instance._zoomStart = nZoomStart;
                 WaveformViewModel.Instance._zoomEnd = nZoomEnd;
