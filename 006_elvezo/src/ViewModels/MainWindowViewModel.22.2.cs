@@ -108,8 +108,16 @@ namespace elvezo.ViewModels
                         // Each batch commits on its own, so if a later batch throws, the split
                         // marks written by earlier batches stay in the database.
                         dataProvider.BeginTransaction();
-                        foreach (var id in splitIds)
-                            await dataProvider.DBFactory.DbContext.Database.ExecuteSqlRawAsync("UPDATE sound SET is_split = -3 WHERE id = {0}", id);
+                        try
+                        {
+                            foreach (var id in splitIds)
+                                await dataProvider.DBFactory.DbContext.Database.ExecuteSqlRawAsync("UPDATE sound SET is_split = -3 WHERE id = {0}", id);
+                        }
+                        catch
+                        {
+                            dataProvider.DBFactory.DbContext.Database.CurrentTransaction?.Rollback();
+                            throw;
+                        }
                         dataProvider.CommitTransaction();
                     }
 
@@ -119,9 +127,8 @@ namespace elvezo.ViewModels
                     offset += batchSize;
                 }
 
-                // UI state is restored only when every batch succeeded; if anything throws, the
-                // catch below only logs, and the progress dialog and IsProcessingOldDB are left
-                // unchanged.
+                // UI state is restored here when every batch succeeded; if anything throws, the
+                // catch below logs the error and restores the same UI state.
                 Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                 {
                     HideProgressDialog();
@@ -133,6 +140,13 @@ namespace elvezo.ViewModels
             catch (Exception ex)
             {
                 Utils.LogWrite(LogEventType.Error, ex.Message);
+                Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+                {
+                    HideProgressDialog();
+                    IsProcessingOldDB = false;
+                    NodeTreeViewModel.Instance.ReloadNodeTree(IsNewCreateDB);
+                    ResultsViewModel.Instance.DoSearchWhenOpenDB();
+                });
             }
         }
 
@@ -193,13 +207,18 @@ namespace elvezo.ViewModels
 
                         await dataProvider.OnUpdateSound(svm.Model);
                     }
-                    catch 
+                    catch (Exception ex)
                     { 
-                
+                        Utils.LogWrite(LogEventType.Error, ex.Message);
+                        Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+                        {
+                            HideProgressDialog();
+                            Utils.ShowInfoMessage(LogEventType.Error, "Split Files NOT Relinked:", ex.Message);
+                        });
+                        return;
                     }
 
-                    // This success message is shown even when the updates above threw, because the
-                    // empty catch swallows the error.
+                    // This success message is shown only when the updates above did not throw.
                     Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                     {
                         HideProgressDialog();
