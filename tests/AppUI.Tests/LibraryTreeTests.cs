@@ -463,6 +463,20 @@ namespace AppUI.Tests
                 tree.CommonTreeViewModel.SelectedItem = wood;
                 Until(() => results.SoundTable.Count == 2);
                 Assert.All(results.SoundTable, r => Assert.StartsWith("Door", r.filename));
+
+                // With the CatID added to file names, a file whose new name is taken on disk keeps its name in the record too.
+                elvezoOptions.Instance.MetadataUCSOption.IsAddCatIDToFilename = true;
+                WriteWav(Path.Combine(cat.Folder, "Doors", "DOORWood_Door slam.wav"));
+                rows = SelectAll(cat, "Doors");
+                mark = null;
+                elvezo.Helper.Utils.OnStatusText = (what, text) => mark = what == "Mark" ? text : mark;
+                using (Answer(yes: true))
+                {
+                    MainWindowViewModel.Instance.ApplyUCSToFiles(wood, rows.Count);
+                    try { Until(() => mark == "2 records added to 'DOORS/WOOD'"); }
+                    finally { elvezo.Helper.Utils.OnStatusText = status; elvezoOptions.Instance.MetadataUCSOption.IsAddCatIDToFilename = false; }
+                }
+                Assert.Equal(new[] { "DOORWood_Door creak.wav", "Door slam.wav" }, cat.Db.OnGetAllRecords().Result.Where(s => s.category == "DOORS").Select(s => s.filename).OrderBy(n => n, StringComparer.Ordinal));
             }
             finally
             {

@@ -649,7 +649,7 @@ public partial class MainWindowViewModel : ReactiveObject
             TagModel tagModel = new TagModel(TagModel)
             {
                 id = sound.id.Value,
-                sFullPath = Utils.IsMacOS() ? fullFile : Path.Combine(sound.folder, sound.filename),
+                sFullPath = fullFile,
                 sFilename = sound.filename,
                 tagId = currTagId,
                 folder = folder,

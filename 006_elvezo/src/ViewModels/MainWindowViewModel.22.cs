@@ -306,6 +306,9 @@ public partial class MainWindowViewModel : ReactiveObject
                         if (metaDataOption.IsAddCatIDToFilename && catId.Length > 0)
                         {
                             string oldFullPath = sound.GetFullPath();
+                            string oldFilename = sound.filename;
+                            string oldPath = sound.path;
+                            bool isMoved = false;
                             // CatID plus underscore is put in front of the name after any known
                             // CatID prefix is stripped. For example, CatID "AAA" on
                             // "BBB_rain.wav", where "BBB" is in CatIDSet, gives "AAA_rain.wav".
@@ -318,10 +321,11 @@ public partial class MainWindowViewModel : ReactiveObject
                                     string wfPath = Path.Combine(
                                         Path.GetDirectoryName(sound.GetFullPath()),
                                         "_wfCache");
-                                    // The audio file is renamed before its waveform cache. Any
-                                    // failure here is swallowed, and the model keeps the new name
-                                    // either way.
+                                    // The audio file is renamed before its waveform cache. If the
+                                    // audio file cannot be renamed, the model goes back to the old
+                                    // name; a cache failure is swallowed.
                                     File.Move(oldFullPath, sound.GetFullPath());
+                                    isMoved = true;
 
                                     string oldBase = Path.GetFileNameWithoutExtension(oldFullPath);
                                     string newBase = Path.GetFileNameWithoutExtension(sound.filename);
@@ -334,12 +338,21 @@ public partial class MainWindowViewModel : ReactiveObject
 
                                     if (File.Exists(oldWfPath))
                                         File.Move(oldWfPath, newWfPath);
-                                }catch{}
+                                }
+                                catch
+                                {
+                                    if (!isMoved)
+                                    {
+                                        sound.filename = oldFilename;
+                                        sound.path = oldPath;
+                                    }
+                                }
                             }
 
                             // The pair is recorded even when the old file was not on disk, so the
                             // collections are renamed to match the model.
-                            oldNewFiles.Add(oldFullPath, sound.GetFullPath());
+                            if (oldFullPath != sound.GetFullPath())
+                                oldNewFiles.Add(oldFullPath, sound.GetFullPath());
                         }
 
                         try
@@ -355,7 +368,12 @@ public partial class MainWindowViewModel : ReactiveObject
                                     ResultsViewModel.Instance.FillDetailsPanel(sound);
                                 });
                             }
-                        }catch{}
+                        }
+                        catch (Exception ex)
+                        {
+                            changedCount--;
+                            Helper.Utils.LogWrite(LogEventType.Error, ex.Message);
+                        }
                         
                         if (metaDataOption.IsBurnIntoMetadataAlso)
                         {
@@ -421,6 +439,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 BeepPlayer.Play(elvezoOptions.Instance.PersonalizeOption.ErrorAlert);
                 Utils.SetMark("Not Allowed with Temp Files:", true, false);
             });
+            return;
         }
 
         var field_name = field;
@@ -669,7 +688,7 @@ public partial class MainWindowViewModel : ReactiveObject
 
             TagModel newTagModel = new TagModel(TagModel);
             newTagModel.id = sound.id.Value;
-            newTagModel.sFullPath = Helper.Utils.IsMacOS() ? fullPath : Path.Combine(sound.folder, sound.filename);
+            newTagModel.sFullPath = fullPath;
             newTagModel.sFilename = sound.filename;
             newTagModel.tagId = tagId;
             newTagModel.folder = folder;

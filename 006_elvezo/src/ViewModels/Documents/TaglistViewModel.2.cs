@@ -1239,7 +1239,7 @@ namespace elvezo.ViewModels.Documents
                 TagModel newtagModel = new TagModel(MainWindowViewModel.Instance.TagModel)
                 {
                     id = 0,
-                    sFullPath = Helper.Utils.IsMacOS() ? _path : Path.Combine(item.folder, item.filename),
+                    sFullPath = _path,
                     sFilename = item.filename, // encrypt in side
                     tagId = nth + 1,
                     folder = _folder,
