@@ -33,9 +33,9 @@ namespace elvezo.ViewModels
                     // percent-escapes such as spaces. Only the first picked file is used; an empty
                     // list throws here.
                     var ff = Utils.UnescapeDataString(fileList[0].Path.AbsolutePath);
-                    // A non-Basic host type means the URI has a usable local form, so LocalPath
-                    // replaces the unescaped path there.
-                    if (fileList[0].Path.HostNameType != UriHostNameType.Basic) // for Windows or Linux
+                    // A file URI, or one whose host AbsolutePath leaves out, has a usable local
+                    // form, so LocalPath replaces the unescaped path there.
+                    if (fileList[0].Path.IsFile || fileList[0].Path.HostNameType != UriHostNameType.Basic) // for Windows or Linux
                     {
                         ff = fileList[0].Path.LocalPath;
                     }
