@@ -176,7 +176,7 @@ namespace elvezo.ViewModels
                 string? Microphone = svm.microphone;
                 string? Description = svm.description;
                 string? Track_Title = svm.track_title;
-                using (StringReader? reader = new StringReader(Description))
+                using (StringReader? reader = new StringReader(Description ?? string.Empty))
                 {
                     string? line = string.Empty;
                     do
@@ -213,13 +213,13 @@ namespace elvezo.ViewModels
                     } while (line != null);
                 }//End
 
-                // Same as the track title: a null microphone ends the method for the rest of the
+                // A null microphone without a TRK line ends the method for the rest of the
                 // selection.
-                if (Microphone == null)
+                if (Microphone == null && !IsTRKs)
                     return;
 
                 // Matched case-insensitively. Either condition sets both IsDetectFR and the fold.
-                if (Microphone.ToLower().Contains(@"f/r") | IsTRKs)
+                if (IsTRKs || Microphone.ToLower().Contains(@"f/r"))
                 {
                     IsDetectFR = true;
                     InfoStripViewModel.Instance.IsDMixFold = true;
@@ -395,8 +395,13 @@ namespace elvezo.ViewModels
             _PSEClipboardPoll.Start();
 
             // Fallback: stop polling after 3 min
+            var poll = _PSEClipboardPoll;
             System.Threading.Tasks.Task.Delay(TimeSpan.FromMinutes(3))
-            .ContinueWith(_ => StopPSEClipboardPolling());
+            .ContinueWith(_ => Dispatcher.UIThread.Post(() =>
+            {
+                if (_PSEClipboardPoll == poll)
+                    StopPSEClipboardPolling();
+            }));
         }
 
         /// <summary>
@@ -537,10 +542,10 @@ namespace elvezo.ViewModels
                             {
                                 NodeTreeViewModel.Instance.PSELibrary.ClearStatus();
                             });
-                            _PSELoginTimeout.Stop();
-                            _PSELoginTimeout.Dispose();
-                            _PSELoginTimeout = null;
                         }
+                        ((System.Timers.Timer)ss).Stop();
+                        ((System.Timers.Timer)ss).Dispose();
+                        _PSELoginTimeout = null;
                     };
                     _PSELoginTimeout.Start();
                 }
@@ -639,7 +644,12 @@ namespace elvezo.ViewModels
                         return false;
                     }
 
-                    var files = ResultsViewModel.Instance.SelectedSounds.Select(x => x.GetFullPath()).ToList();
+                    var files = ResultsViewModel.Instance.SelectedSounds.Select(x =>
+                    {
+                        var path = x.GetFullPath();
+                        var extension = Utils.GetExtensionFromType(x.type);
+                        return path.ToLower().EndsWith(extension) ? path : path + extension;
+                    }).ToList();
                     if (!Instance.DoAllFilesExist(files))
                     {
                         if (!isTabEvent)
