@@ -75,6 +75,7 @@ def connect_to_resolve():
 def main():
     original_page = None
     resolve = None
+    use_fairlight_api = False
 
     try:
         # Initialize DaVinci Resolve
@@ -124,12 +125,12 @@ def main():
             hours, minutes, seconds, frames = map(int, tc_parts)
             # Get actual project framerate
             project_settings = project.GetSetting()
-            fps = float(project_settings.get('timelineFrameRate', 24.0))
+            fps = float(str(project_settings.get('timelineFrameRate', 24.0)).split()[0])
             current_frame = (hours * 3600 + minutes * 60 + seconds) * fps + frames
         else:
             print('WARNING: Could not parse timecode, using frame 0')
             project_settings = project.GetSetting()
-            fps = float(project_settings.get('timelineFrameRate', 24.0))
+            fps = float(str(project_settings.get('timelineFrameRate', 24.0)).split()[0])
             current_frame = 0
         
         print('Current frame: ' + str(current_frame) + ', FPS: ' + str(fps))
@@ -388,12 +389,14 @@ def main():
             
             # Try importing files one by one for better error reporting
             imported_clips = []
-            for file_path in valid_files:
+            imported_file_data = []
+            for file_path, file_entry in zip(valid_files, valid_file_data):
                 try:
                     print('Attempting single import: ' + file_path)
                     single_import = media_storage.AddItemListToMediaPool([file_path])
                     if single_import:
                         imported_clips.extend(single_import)
+                        imported_file_data.append(file_entry)
                         print('SUCCESS: Individual import worked for ' + file_path)
                     else:
                         print('FAILED: Individual import also failed for ' + file_path)
@@ -404,6 +407,7 @@ def main():
                             alt_import = media_pool.ImportMedia([file_path])
                             if alt_import:
                                 imported_clips.extend(alt_import)
+                                imported_file_data.append(file_entry)
                                 print('SUCCESS: ImportMedia worked for ' + file_path)
                             else:
                                 print('FAILED: ImportMedia also failed for ' + file_path)
@@ -413,6 +417,7 @@ def main():
                 except Exception as e:
                     print('EXCEPTION during individual import of ' + file_path + ': ' + str(e))
             
+            valid_file_data = imported_file_data
             if not imported_clips:
                 print('ERROR: All import methods failed')
                 return False
@@ -439,7 +444,7 @@ def main():
             # OPTION 2: Set custom media pool clip properties (MediaPoolItem.SetClipProperty)
             try:
                 if use_description_for_region_name:
-                    custom_clip_name = descriptions[file_index] if file_index < len(descriptions) else 'No Description'
+                    custom_clip_name = data['description']
                 else:
                     # Use filename without extension
                     custom_clip_name = os.path.splitext(os.path.basename(data['file_path']))[0]
@@ -491,10 +496,10 @@ def main():
                 
                 # Calculate actual placement frame considering handles for User Definable mode
                 actual_placement_frame = placement_frame
-                if use_handles and handles_mode != 0 and (data['start_seconds'] > 0 or data['length_seconds'] < data['file_length_seconds']):
+                if use_handles and handles_mode != 0 and (data['start_seconds'] > 0 or data['end_seconds'] < data['file_length_seconds']):
                     # For User Definable handles, we need to place the clip earlier by the handle amount
                     # so that the region content starts at the intended playhead position
-                    handle_offset_frames = data['start_seconds'] * 30.0 #(fps if fps > 0 else 30.0)
+                    handle_offset_frames = data['start_seconds'] * (fps if fps > 0 else 30.0)
                     actual_placement_frame = placement_frame - handle_offset_frames
                     print('User Definable handles: Placing clip ' + str(handle_offset_frames) + ' frames earlier to account for handle padding')
                 
@@ -510,8 +515,8 @@ def main():
                 # Add handle information if using handles
                 if use_handles and (data['start_seconds'] > 0 or data['end_seconds'] < data['file_length_seconds']):
                     # Convert seconds to frames for DaVinci Resolve API - keep as floats for maximum precision
-                    start_frame = data['start_seconds'] * 30.0 #(fps if fps > 0 else 30.0)
-                    end_frame = data['end_seconds'] * 30.0 #(fps if fps > 0 else 30.0)
+                    start_frame = data['start_seconds'] * (fps if fps > 0 else 30.0)
+                    end_frame = data['end_seconds'] * (fps if fps > 0 else 30.0)
                     
                     clip_info['startFrame'] = start_frame
                     clip_info['endFrame'] = end_frame
@@ -583,7 +588,7 @@ def main():
                         try:
                             timeline_item = result[0]  # Get the first (and typically only) timeline item
                             if use_description_for_region_name:
-                                custom_timeline_name = descriptions[file_index] if file_index < len(descriptions) else 'No Description'
+                                custom_timeline_name = data['description']
                             else:
                                 # Use filename without extension
                                 custom_timeline_name = os.path.splitext(os.path.basename(data['file_path']))[0]
@@ -612,7 +617,7 @@ def main():
                             if use_handles and handles_mode != 0:
                                 # For User Definable handles, offset by the region length (start + length)
                                 # to match SpotNuendo/SpotReaper behavior for next clip placement
-                                offset_frames = (data['start_seconds'] + data['length_seconds']) * fps
+                                offset_frames = (data['start_seconds'] + (data['end_seconds'] - data['start_seconds'])) * fps
                                 placement_frame += offset_frames
                                 print('User Definable handles: Next clip offset by ' + str(offset_frames) + ' frames (region length)')
                             else:
