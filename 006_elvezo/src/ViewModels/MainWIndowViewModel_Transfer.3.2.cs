@@ -729,6 +729,7 @@ public partial class MainWindowViewModel : ReactiveObject
             var streamHandle =
                 Bass.BASS_StreamCreateFile(filePath, 0L, 0L,
                     BASSFlag.BASS_STREAM_DECODE);
+            var srcHandle = streamHandle;
 
             // BASS_FX_FREESOURCE lets the reverse stream free the decode stream it wraps when it
             // is freed.
@@ -751,6 +752,7 @@ public partial class MainWindowViewModel : ReactiveObject
             }
             else
             {
+                if (srcHandle != 0) Bass.BASS_StreamFree(srcHandle);
                 return filePath;
             }
         }

@@ -735,6 +735,7 @@ private static readonly IntPtr HWND_TOP = new IntPtr(0);
                 }
 
                 int inStream = Bass.BASS_StreamCreateFile(filePath, 0, 0, BASSFlag.BASS_STREAM_DECODE);
+                int srcStream = inStream;
                 // BASS_FX_FREESOURCE makes freeing the reverse stream free the decode stream too,
                 // so only one handle is freed below.
                 inStream = BassFx.BASS_FX_ReverseCreate(inStream, 1f, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_FX_FREESOURCE);
@@ -749,6 +750,11 @@ private static readonly IntPtr HWND_TOP = new IntPtr(0);
                     do { } while (Bass.BASS_ChannelGetData(inStream, buffer, buffSize) != -1);
                     Bass.BASS_StreamFree(inStream);
 
+                }
+                else
+                {
+                    if (srcStream != 0) Bass.BASS_StreamFree(srcStream);
+                    return filePath; // Return original if reverse fails
                 }
             }
             catch (Exception ex)
