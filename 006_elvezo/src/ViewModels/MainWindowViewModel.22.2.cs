@@ -105,20 +105,18 @@ namespace elvezo.ViewModels
                     // Flush this batch as its own transaction
                     if (splitIds.Count > 0)
                     {
-                        // Each batch commits on its own, so if a later batch throws, the split
-                        // marks written by earlier batches stay in the database.
+                        // Each batch commits on its own, even when an update throws, so the split
+                        // marks written before the error stay in the database.
                         dataProvider.BeginTransaction();
                         try
                         {
                             foreach (var id in splitIds)
                                 await dataProvider.DBFactory.DbContext.Database.ExecuteSqlRawAsync("UPDATE sound SET is_split = -3 WHERE id = {0}", id);
                         }
-                        catch
+                        finally
                         {
-                            dataProvider.DBFactory.DbContext.Database.CurrentTransaction?.Rollback();
-                            throw;
+                            dataProvider.CommitTransaction();
                         }
-                        dataProvider.CommitTransaction();
                     }
 
                     // Offset moves by the full batch size even when fewer rows came back; the next

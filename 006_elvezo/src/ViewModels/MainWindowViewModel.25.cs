@@ -186,7 +186,7 @@ private static readonly IntPtr HWND_TOP = new IntPtr(0);
                         {
                             if (Utils.isWaveFile(writerData.SourcePath))
                             {
-                                using (OtherChunkWriter cueOtherChunk = new OtherChunkWriter(writerData.SourcePath, writerData.OutputPath))
+                                using (OtherChunkWriter cueOtherChunk = new OtherChunkWriter(writerData.SourcePath, path))
                                 {
                                     // open and close to copy in
                                 };
@@ -527,7 +527,7 @@ private static readonly IntPtr HWND_TOP = new IntPtr(0);
                     }
                     if (elvezoOptions.Instance!.MetadataUCSOption.IsLISTTransfer)
                     {
-                        using (LISTChunkWriter listChunkWriter = new LISTChunkWriter(writerData.SourcePath, writerData.OutputPath))
+                        using (LISTChunkWriter listChunkWriter = new LISTChunkWriter(writerData.SourcePath, path))
                         {
                             //open and close writes it
                         }

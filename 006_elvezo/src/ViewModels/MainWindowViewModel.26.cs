@@ -111,8 +111,9 @@ public partial class MainWindowViewModel : ReactiveObject
                         ManageDBOptionViewModel.Instance.UpdateDBNameList();
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Utils.LogWrite(LogEventType.Error, ex.Message);
             }
         }
         else
@@ -215,9 +216,8 @@ public partial class MainWindowViewModel : ReactiveObject
     }
     private void RunPostDownloadCommand()
     {
-        // This switch runs only for files that are local, and every branch clears postDLCmd,
-        // including unknown commands. Therefore the Shift commands below run only when the file is
-        // not local.
+        // This switch runs only for files that are local; every branch clears postDLCmd, and an
+        // unknown command clears it too unless it is a pending Shift command, which runs below.
         if (Utils.DetermineLocalCloud(cloudTempFullPath))
         {
             string newName = Path.GetFileName(cloudTempFullPath);
@@ -252,7 +252,8 @@ public partial class MainWindowViewModel : ReactiveObject
                     XferToPool(false);
                     break;
                 default:
-                    postDLCmd = "";
+                    if (postDLCmd == null || !postDLCmd.StartsWith("Shift + "))
+                        postDLCmd = "";
                     break;
             }
         }
@@ -335,11 +336,17 @@ public partial class MainWindowViewModel : ReactiveObject
                 // Execute all updates in one batch
                 if (updateCommands.Length > 0)
                 {
-                    // One transaction per page, so a page's updates are applied together or not at
-                    // all.
+                    // One transaction per page. It is closed even when an update throws, so the
+                    // shared context is not left with an open transaction.
                     provider.BeginTransaction();
-                    await provider.DBFactory.DbContext.Database.ExecuteSqlRawAsync(updateCommands.ToString());
-                    provider.CommitTransaction();
+                    try
+                    {
+                        await provider.DBFactory.DbContext.Database.ExecuteSqlRawAsync(updateCommands.ToString());
+                    }
+                    finally
+                    {
+                        provider.CommitTransaction();
+                    }
                 }
                 skip++;
             }
@@ -355,6 +362,7 @@ public partial class MainWindowViewModel : ReactiveObject
         catch (Exception ex)
         {
             Utils.LogWrite(LogEventType.Error, ex.Message);
+            RxApp.MainThreadScheduler.Schedule(OnOlderDBSplitDetectionDone);
         }
     }
 }
