@@ -171,6 +171,13 @@ public partial class MainWindowViewModel : ReactiveUI.ReactiveObject
                         }
                         catch
                         {
+                            RxApp.MainThreadScheduler.Schedule(() =>
+                            {
+                                HideProgressDialog();
+                                Utils.ShowInfoMessage(LogEventType.Warning, "Split Files NOT Relinked:",
+                                    "Relinking the split files failed.", 0, false, true);
+                            });
+                            return;
                         }
 
                         RxApp.MainThreadScheduler.Schedule(() =>
@@ -205,6 +212,7 @@ public partial class MainWindowViewModel : ReactiveUI.ReactiveObject
 
         RxApp.TaskpoolScheduler.Schedule(async () =>
         {
+            bool added = false;
             try
             {
                 var ids = new List<long?>();
@@ -219,7 +227,7 @@ public partial class MainWindowViewModel : ReactiveUI.ReactiveObject
                     }
                 }
 
-                await groupItem.AddSounds(ids.ToArray());
+                added = await groupItem.AddSounds(ids.ToArray());
             }
             catch
             {
@@ -230,6 +238,7 @@ public partial class MainWindowViewModel : ReactiveUI.ReactiveObject
                 // throws.
                 RxApp.MainThreadScheduler.Schedule(() =>
                 {
+                    if (added)
                     foreach (SoundViewModel sound in selectedSounds)
                     {
                         // The Contains check keeps a group from being listed twice on the same
@@ -255,9 +264,11 @@ public partial class MainWindowViewModel : ReactiveUI.ReactiveObject
 
         RxApp.TaskpoolScheduler.Schedule(async () =>
         {
+            bool combined = false;
             try
             {
                 await dbProvider.CombineImport(importId, targetImportId);
+                combined = true;
             }
             catch
             {
@@ -269,7 +280,8 @@ public partial class MainWindowViewModel : ReactiveUI.ReactiveObject
                     HideWaitDialog();
                     // The merged source import is removed from the tree. The target is re-added by
                     // id and the search rerun so its contents show the combined sounds.
-                    NodeTreeViewModel.Instance.RemoveImport((ImportItem)fromImportItem);
+                    if (combined)
+                        NodeTreeViewModel.Instance.RemoveImport((ImportItem)fromImportItem);
                     NodeTreeViewModel.Instance.AddImport(targetImportId.ToString());
                     ResultsViewModel.Instance.DoSearch(false);
                 });
@@ -314,7 +326,7 @@ public partial class MainWindowViewModel : ReactiveUI.ReactiveObject
 
             // The whitelist is one comma-joined string, so this is a substring test. Versions
             // already listed are skipped.
-            if (!options.MainOption.strRSSversionWhiteList.Contains(version))
+            if (version == "" || !options.MainOption.strRSSversionWhiteList.Contains(version))
             {
                 RxApp.MainThreadScheduler.Schedule(() =>
                 {
