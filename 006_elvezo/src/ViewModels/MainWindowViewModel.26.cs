@@ -77,7 +77,7 @@ public partial class MainWindowViewModel : ReactiveObject
                         if (found.IsRemoteDB)
                         {
                             string remoteIP = ManageDBOptionViewModel.Instance.RemoteIP;
-                            string remotePort = elvezoOptions.Instance.ManageDatabaseOption.RemotePort;
+                            string remotePort = Utils.GetUniquePort(Path.GetFileName(renamedEvent.FullPath)).ToString();
 
                             // A shared database entry matched by name, with a host and a positive
                             // port, overrides the default IP and port.
@@ -129,6 +129,9 @@ public partial class MainWindowViewModel : ReactiveObject
                         // For example, "Library.db.tmp" becomes "Library.db", so no entry is
                         // added.
                         if (Path.GetFileNameWithoutExtension(e.FullPath).ToLower().Contains(".db")) break;
+                        if (Path.GetFileNameWithoutExtension(e.FullPath).StartsWith(".")) break;
+                        if ((Path.GetDirectoryName(e.FullPath).Contains("Shared") || Path.GetDirectoryName(e.FullPath).Contains("Remote"))
+                            && (e.FullPath.Contains("-previous") || e.FullPath.Contains("-failed"))) break;
                         try
                         {
                             var isExist = AllDBNameList.Where(x => x.FullPath == fsEvent.FullPath);
@@ -154,8 +157,8 @@ public partial class MainWindowViewModel : ReactiveObject
                                 if (fp.Contains("Remote"))
                                 {
                                     string remoteIP = ManageDBOptionViewModel.Instance.RemoteIP;
-                                    // New remote entries get a port derived from the file name,
-                                    // while renamed ones use the configured RemotePort.
+                                    // New and renamed remote entries get a port derived from
+                                    // the file name, as InitDBList gives.
                                     string remotePort = Utils.GetUniquePort(Path.GetFileName(vm.FullPath)).ToString();
 
                                     if (UserSessionManager.Instance.TeamsAddonEnabled)
@@ -183,7 +186,10 @@ public partial class MainWindowViewModel : ReactiveObject
                             if (ManageDBOptionViewModel.Instance != null)
                                 ManageDBOptionViewModel.Instance.UpdateDBNameList();
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            Utils.LogWrite(LogEventType.Error, ex.Message);
+                        }
                         break;
                     case WatcherChangeTypes.Deleted:
                         try

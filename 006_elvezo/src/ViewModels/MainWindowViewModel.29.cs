@@ -735,11 +735,10 @@ namespace elvezo.ViewModels
                                 if (dbmodel.IsRemoteDB)
                                 {
                                     string connectionstring = "file:" + renamedEvent.FullPath;
-                                    // A renamed remote database gets the configured RemotePort,
-                                    // while InitDBList and the Created handler derive the port
-                                    // from the file name with GetUniquePort, so the two paths can
-                                    // give different ports for the same file.
-                                    connectionstring += "?node=secondary&connect=tcp://" + ManageDBOptionViewModel.Instance.RemoteIP + ":" + elvezoOptions.Instance.ManageDatabaseOption.RemotePort;
+                                    // A renamed remote database derives its port from the file
+                                    // name with GetUniquePort, as InitDBList and the Created
+                                    // handler do.
+                                    connectionstring += "?node=secondary&connect=tcp://" + ManageDBOptionViewModel.Instance.RemoteIP + ":" + Utils.GetUniquePort(Path.GetFileName(renamedEvent.FullPath)).ToString();
                                     dbmodel.ConnectionString = connectionstring;
                                 }
                                 // Only a path containing both "Shared" and "(S)" turns IsShareDB
@@ -779,6 +778,11 @@ namespace elvezo.ViewModels
                                 // The extension is already stripped, so this skips names with a
                                 // second ".db" inside, such as "a.db.db" read as "a.db".
                                 if (fileName.ToLower().Contains(".db"))
+                                    return;
+                                if (fileName.StartsWith("."))
+                                    return;
+                                string createdDir = System.IO.Path.GetDirectoryName(e.FullPath);
+                                if ((createdDir.Contains("Shared") || createdDir.Contains("Remote")) && (e.FullPath.Contains("-previous") || e.FullPath.Contains("-failed")))
                                     return;
                                 try
                                 {
@@ -823,9 +827,9 @@ namespace elvezo.ViewModels
                                         ManageDBOptionViewModel.Instance.UpdateDBNameList();
                                     }
                                 }
-                                catch
+                                catch (Exception ex)
                                 {
-
+                                    System.Console.WriteLine(ex.Message);
                                 }
 
                             }
