@@ -910,7 +910,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 if (objs.Count > 0)
                 {
                     // Test Duplicate File which has same hash.
-                    var dupFilteredObjs = objs.Where(x => x.hash == list[i].hash).ToList();
+                    var dupFilteredObjs = objs.Where(x => x.hash == list[i].hash && x.id > list[i].id).ToList();
                     if (dupFilteredObjs.Count > 0)
                     {
                         duplicateIds.AddRange(dupFilteredObjs.Select(x => x.id));
