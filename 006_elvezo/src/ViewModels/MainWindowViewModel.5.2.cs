@@ -490,13 +490,13 @@ namespace elvezo.ViewModels
             catch (Exception ex)
             {
                 Utils.LogWrite($"Error during shutdown: {ex.Message}");
+                _IsShuttingDown = false; // Reset flag on error
 
                 // Update overlay message on main thread - keep visible during error
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    // On a failed step the overlay is hidden, but _IsShuttingDown stays true here.
-                    // The next close request is therefore let through without cleanup, apart from
-                    // stopping the player.
+                    // On a failed step the overlay is hidden and _IsShuttingDown is cleared, so
+                    // the next close request starts the whole sequence again.
                     HideProgressDialog();
                 });
             }
