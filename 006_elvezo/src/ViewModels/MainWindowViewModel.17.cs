@@ -136,6 +136,7 @@ public partial class MainWindowViewModel : ReactiveObject
 					totalFrames = WaveformViewModel.Instance.frameLengthList.Last();
 				}
 				// The deleted-region list is replaced by the merged intervals, not appended to.
+				List<double> prevDelRgnList = new List<double>(WaveformViewModel.Instance.delRgnList);
 				WaveformViewModel.Instance.delRgnList.Clear();
 				foreach (double interval in globalIntervals)
 				{
@@ -158,11 +159,12 @@ public partial class MainWindowViewModel : ReactiveObject
 					extractedChansOld.Add(extractedChan);
 				}
 				sFileWithoutRegionName = CreateFileWithoutOrFromRegion(sourcePath, WaveformViewModel.Instance.delRgnList, (int)soundViewModel.sample_rate.Value);
-				// An empty name means no file was written. The region list is cleared and the
-				// history entries just added are dropped.
+				// An empty name means no file was written. The region list gets the earlier cuts back
+				// and the history entries just added are dropped.
 				if (sFileWithoutRegionName.Length == 0)
 				{
 					WaveformViewModel.Instance.delRgnList.Clear();
+					WaveformViewModel.Instance.delRgnList.AddRange(prevDelRgnList);
 					List<double> lastRevision = WaveformViewModel.Instance.revisionList[WaveformViewModel.Instance.revisionList.Count - 1];
 					WaveformViewModel.Instance.revisionList.Remove(lastRevision);
 					WaveformViewModel.Instance.markerHistoryList.RemoveAt(WaveformViewModel.Instance.markerHistoryList.Count - 1);

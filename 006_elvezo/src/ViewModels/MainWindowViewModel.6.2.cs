@@ -132,6 +132,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 // deletions are passed in and merged into the returned global list. Clearing first
                 // would lose earlier cuts.
                 List<double> bradavanDelInterval = GetGlobalIntervals(iDelStart, iDelEnd, WaveformViewModel.Instance.delRgnList, IsMinus);
+                List<double> prevDelRgnList = new List<double>(WaveformViewModel.Instance.delRgnList);
                 WaveformViewModel.Instance.delRgnList.Clear();
                 long nFrames = MyWaveForm.Instance.TotalSampleCount / MyWaveForm.Instance.ChannelNumber;
                 // After an earlier edit, the frame count comes from the last recorded length
@@ -167,14 +168,19 @@ public partial class MainWindowViewModel : ReactiveObject
                 if (File.Exists(sFileWithoutRegionName)) File.Delete(sFileWithoutRegionName);
                 sFileWithoutRegionName = CreateFileWithoutOrFromRegion(sFile,
                      WaveformViewModel.Instance.delRgnList, (int)soundIndex.sample_rate);
-                // An empty path means the trimmed file could not be written. The region list is
-                // cleared and the revision just added is dropped so undo does not offer an edit
-                // that never happened.
+                // An empty path means the trimmed file could not be written. The region list gets
+                // its earlier cuts back and the history entries just added are dropped so undo
+                // does not offer an edit that never happened.
                 if (sFileWithoutRegionName.Length == 0)
                 {
                     WaveformViewModel.Instance.delRgnList.Clear();
+                    WaveformViewModel.Instance.delRgnList.AddRange(prevDelRgnList);
                     List<double> bradavanRevisionList = WaveformViewModel.Instance.revisionList[WaveformViewModel.Instance.revisionList.Count - 1];
                     WaveformViewModel.Instance.revisionList.Remove(bradavanRevisionList);
+                    WaveformViewModel.Instance.markerHistoryList.RemoveAt(WaveformViewModel.Instance.markerHistoryList.Count - 1);
+                    if (soundIndex.sync_point != 0)
+                        WaveformViewModel.Instance.syncPointList.RemoveAt(WaveformViewModel.Instance.syncPointList.Count - 1);
+                    WaveformViewModel.Instance.frameLengthList.RemoveAt(WaveformViewModel.Instance.frameLengthList.Count - 1);
                     return;
                 }
 

@@ -186,6 +186,7 @@ namespace elvezo.ViewModels
                     // result replaces delRgnList and is also stored as one entry of revisionList.
                     List<double> regions = GetGlobalIntervals(
                         regionStart, regionEnd, WaveformViewModel.Instance.delRgnList, includeMerged);
+                    List<double> prevDelRgnList = new List<double>(WaveformViewModel.Instance.delRgnList);
 
 
                     // Frame count before this cut. Example: 960,000 samples over 2 channels gives
@@ -243,14 +244,19 @@ namespace elvezo.ViewModels
                     this.sFileWithoutRegionName = CreateFileWithoutOrFromRegion
                     (fullPath, WaveformViewModel.Instance.delRgnList,
                         (int)soundVM.sample_rate);
-                    // An empty path means the file could not be written. The revision added above
-                    // is removed and delRgnList is emptied.
+                    // An empty path means the file could not be written. The history entries added
+                    // above are removed and delRgnList gets its earlier cuts back.
                     if (this.sFileWithoutRegionName.Length == 0)
                     {
                         WaveformViewModel.Instance.delRgnList.Clear();
+                        WaveformViewModel.Instance.delRgnList.AddRange(prevDelRgnList);
                         List<double> removedRevision = WaveformViewModel.Instance.revisionList[
                             WaveformViewModel.Instance.revisionList.Count - 1];
                         WaveformViewModel.Instance.revisionList.Remove(removedRevision);
+                        WaveformViewModel.Instance.markerHistoryList.RemoveAt(WaveformViewModel.Instance.markerHistoryList.Count - 1);
+                        if (soundVM.sync_point != 0)
+                            WaveformViewModel.Instance.syncPointList.RemoveAt(WaveformViewModel.Instance.syncPointList.Count - 1);
+                        WaveformViewModel.Instance.frameLengthList.RemoveAt(WaveformViewModel.Instance.frameLengthList.Count - 1);
                         return;
                     }
 
