@@ -87,7 +87,8 @@ namespace elvezo.ViewModels
                 {
                     TabState = elvezo.Model.Enum.TabStateEnum.TAB_NODETREE;
                 }
-                else
+                else if (!(args.Dockable is elvezo.ViewModels.Tools.WaveformViewModel ||
+                           args.Dockable is elvezo.ViewModels.Tools.QAPViewModel))
                 {
                     TabState = elvezo.Model.Enum.TabStateEnum.TAB_RESULTS;
                 }
@@ -525,15 +526,14 @@ namespace elvezo.ViewModels
                 if (svm != null)
                 {
                     // Check for null values before using them
-                    if (!svm.bit_depth.HasValue || !svm.sample_rate.HasValue || !svm.length.HasValue || !svm.channels.HasValue)
+                    if (!svm.sample_rate.HasValue || !svm.length.HasValue || !svm.channels.HasValue)
                     {
                         elvezo.Helper.Utils.LogWrite(elvezo.Helper.LogEventType.Warning, $"GetSelectedFileLengthInBytes: Missing required audio properties in TAB_RESULTS");
                         return filelength;
                     }
                     
-                    // Only reached when all four nullable properties have values. bit_depth is
-                    // required even though the formula ignores it and always assumes two bytes per
-                    // sample.
+                    // Only reached when the three nullable properties used have values. The
+                    // formula ignores bit_depth and always assumes two bytes per sample.
                     filelength = (long)((int)svm.sample_rate.Value * (double)svm.length.Value * (int)svm.channels.Value) * 2;
                 }
             }
@@ -570,7 +570,7 @@ namespace elvezo.ViewModels
                     return filelength;
                 }
                 
-                // Unlike the results branch, this branch does not require bit_depth, so node-tree
+                // Like the results branch, this branch does not require bit_depth, so node-tree
                 // items without a bit depth still get a size.
                 filelength = (long)((int)svm.sample_rate.Value * (double)svm.length.Value * (int)svm.channels.Value) * 2;
             }

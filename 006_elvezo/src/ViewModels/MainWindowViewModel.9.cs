@@ -111,7 +111,7 @@ public partial class MainWindowViewModel : ReactiveObject
             }
 
             // This runs after the block above. Options, results and any other dockable map to
-            // TAB_RESULTS.
+            // TAB_RESULTS; the waveform and QAP tools keep the current state.
             if (args.Dockable is TaglistViewModel)
             {
                 TabState = TabStateEnum.TAB_TAGS;
@@ -121,7 +121,7 @@ public partial class MainWindowViewModel : ReactiveObject
             {
                 TabState = TabStateEnum.TAB_NODETREE;
             }
-            else
+            else if (!(args.Dockable is WaveformViewModel) && !(args.Dockable is QAPViewModel))
             {
                 TabState = TabStateEnum.TAB_RESULTS;
             }
@@ -483,19 +483,18 @@ public partial class MainWindowViewModel : ReactiveObject
 
         if (this.TabState == TabStateEnum.TAB_RESULTS)
         {
-            // If bit_depth, sample_rate, length or channels is missing, this logs a warning and
-            // gives 0 instead of reading .Value.
+            // If sample_rate, length or channels is missing, this logs a warning and gives 0
+            // instead of reading .Value.
             SoundViewModel sound = ResultsViewModel.Instance.SelectedSound;
             if (sound != null)
             {
                 // Log missing required audio properties
-                if (!sound.bit_depth.HasValue || !sound.sample_rate.HasValue || !sound.length.HasValue || !sound.channels.HasValue)
+                if (!sound.sample_rate.HasValue || !sound.length.HasValue || !sound.channels.HasValue)
                 {
                     elvezo.Helper.Utils.LogWrite(LogEventType.Warning, "GetSelectedFileLengthInBytes: Missing required audio properties in TAB_RESULTS");
                     return filelength;
                 }
 
-                int bits = (int)sound.bit_depth.Value;
                 int samplerate = (int)sound.sample_rate.Value;
                 double length = sound.length.Value;
                 int channels = (int)sound.channels.Value;
