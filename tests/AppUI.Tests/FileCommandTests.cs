@@ -285,5 +285,25 @@ namespace AppUI.Tests
                 window.Close();
             }
         }
+
+        [AvaloniaFact]
+        public void Open_in_wave_editor_names_the_missing_editor_when_no_second_editor_is_set()
+        {
+            var apps = elvezoOptions.Instance.TargetAppsOption;
+            var (primary, secondary) = (apps.PrimaryWaveEditorPath, apps.SecondaryWaveEditorPath);
+            using var edition = TreeCellTests.Edition(VersionControl.Ultra);
+            try
+            {
+                apps.PrimaryWaveEditorPath = Path.Combine(_dir, "Editor");
+                apps.SecondaryWaveEditorPath = "";
+                elvezo.MenuBinding.MainMenuService.Instance.Action_Open_In_Wave_Editor.Command.Execute(null);
+                Assert.True(Said("'Editor' is Missing."));
+                Assert.False(Said("is not set"));
+            }
+            finally
+            {
+                (apps.PrimaryWaveEditorPath, apps.SecondaryWaveEditorPath) = (primary, secondary);
+            }
+        }
     }
 }

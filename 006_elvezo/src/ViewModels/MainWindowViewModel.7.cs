@@ -100,7 +100,7 @@ namespace elvezo.ViewModels
         /// editorNumber "1" selects the primary editor. Any other value selects the secondary
         /// editor.
         /// </summary>
-        void OpenInWaveEditorAsync(string editorNumber)
+        async void OpenInWaveEditorAsync(string editorNumber)
         {
             try
             {
@@ -133,8 +133,12 @@ namespace elvezo.ViewModels
                 if (checkResult != 1 && editorNumber == "1")
                 {
                     Utils.DeepLogWrite("Primary editor not found, trying secondary editor");
-                    waveEditorPath = targetAppsOption.SecondaryWaveEditorPath;
-                    checkResult = CheckWaveEditor(waveEditorPath, out appName);
+                    if (CheckWaveEditor(targetAppsOption.SecondaryWaveEditorPath, out string secondaryAppName) == 1)
+                    {
+                        waveEditorPath = targetAppsOption.SecondaryWaveEditorPath;
+                        checkResult = 1;
+                        appName = secondaryAppName;
+                    }
                 }
 
                 if (checkResult == -1)
@@ -166,12 +170,13 @@ namespace elvezo.ViewModels
                     Utils.DeepLogWrite($"Processing file: {filePath}");
                     
                     // Launch the application with proper async handling
-                    LaunchMacEditorAsync(waveEditorPath, filePath);
+                    await LaunchMacEditorAsync(waveEditorPath, filePath);
                 }
             }
             catch (Exception ex)
             {
                 Utils.DeepLogWrite($"Error opening wave editor: {ex.Message}");
+                Utils.ShowInfoMessage(LogEventType.Alert, "Could not open the Wave Editor.", ex.Message, 3000);
             }
         }
 
@@ -196,7 +201,10 @@ namespace elvezo.ViewModels
             };
 
             process.Start();
+            var errorOutput = await process.StandardError.ReadToEndAsync();
             await process.WaitForExitAsync();
+            if (process.ExitCode != 0)
+                throw new InvalidOperationException($"open exited with code {process.ExitCode}: {errorOutput}");
         }
 
 
@@ -265,8 +273,8 @@ namespace elvezo.ViewModels
         /// <summary>
         /// Runs on a thread-pool thread, so every UI-bound property such as ProgressDialogSubTitle
         /// is set through Dispatcher.UIThread.InvokeAsync. Exceptions are caught inside this method
-        /// and never reach the caller's catch, so _IsShuttingDown stays true after a failure here
-        /// and the next close attempt is allowed straight through.
+        /// and never reach the caller's catch, so _IsShuttingDown is cleared here after a failure
+        /// and the next close attempt runs the whole sequence again.
         /// </summary>
         async Task PerformShutdownAsync()
         {
@@ -577,6 +585,7 @@ namespace elvezo.ViewModels
                 
             {
                 Utils.LogWrite($"Error during shutdown: {ex.Message}");
+                _IsShuttingDown = false;
 
                 // Hide dialog on error
                 await Dispatcher.UIThread.InvokeAsync(() =>
