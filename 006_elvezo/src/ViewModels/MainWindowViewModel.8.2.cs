@@ -107,6 +107,7 @@ namespace elvezo.ViewModels
             double playHeadX = 0;
             double zoomStart = 0, zoomEnd = 0, playHeadTime = 0;
             int activeStream = soundPlayer.Streams[0];
+            long zoomOffset = 0;
 
             if ((len == 0) || (activeStream == 0))
             {
@@ -141,6 +142,7 @@ namespace elvezo.ViewModels
 
                         playHeadX = (grdWidth / (zoomEnd - zoomStart) * (playHeadTime - zoomStart));
                         pos -= localZoomStart;
+                        zoomOffset = localZoomStart;
                     }
 
                     if ((playHeadX < 0) && localZoomed)
@@ -189,9 +191,9 @@ namespace elvezo.ViewModels
 
                 if (localZoomed)
                 {
-                    // The draw step made pos relative to the zoom start, so it is shifted back to
+                    // When the draw step made pos relative to the zoom start, it is shifted back to
                     // an absolute byte offset before being compared with the zoom bounds.
-                    pos += localZoomStart;
+                    pos += zoomOffset;
                     if (!reverse)
                     {
                         if (pos >= localZoomEnd)
@@ -435,17 +437,16 @@ namespace elvezo.ViewModels
                 {
                     if (item.DownloadPath.Length == 0)
                     {
-                        // The pack subfolder is the first path segment after "SKU/" in the full
-                        // path. This step needs sFullPath to contain that segment followed by
-                        // another "/".
-                        var targetParts = ritem.sFullPath.Split(strSKU + "/");
-                        string str = Utils.StripIllegals(targetParts[1].Substring(0, targetParts[1].IndexOf("/")));
+                        // The pack subfolder is the first path segment after "SKU/" in the path
+                        // the SKU was taken from; without a further "/" the rest is used.
+                        var targetParts = path.Split(strSKU + "/");
+                        string str = Utils.StripIllegals(targetParts.Length < 2 ? "" : (targetParts[1].IndexOf("/") < 0 ? targetParts[1] : targetParts[1].Substring(0, targetParts[1].IndexOf("/"))));
                         drive = Path.Combine(wfCachePath, item.Company, str, "_wfCache");
                     }
                     else
                     {
-                        var targetParts = ritem.sFullPath.Split(strSKU + "/");
-                        string str = Utils.StripIllegals(targetParts[1].Substring(0, targetParts[1].IndexOf("/")));
+                        var targetParts = path.Split(strSKU + "/");
+                        string str = Utils.StripIllegals(targetParts.Length < 2 ? "" : (targetParts[1].IndexOf("/") < 0 ? targetParts[1] : targetParts[1].Substring(0, targetParts[1].IndexOf("/"))));
                         drive = Path.Combine(item.DownloadPath, str, "_wfCache");
                     }
                 }
