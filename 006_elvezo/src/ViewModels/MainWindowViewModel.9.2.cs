@@ -918,7 +918,7 @@ namespace elvezo.ViewModels
                 WaveformViewModel.Instance.zoomLevel = 0;
 
 
-                WaveformDraw(rItem);
+                WaveformDraw(ritem);
 
                 DoDimmed(ResultsViewModel.Instance.SelectedSound);
             }
