@@ -32,6 +32,7 @@ namespace elvezo.ViewModels
             short iTrackOffset = 0;
             long iSyncOffset = 0;
             bool bSuccess = false;
+            bool bAnyFileFailed = false;
 
             Utils.DeepLogWrite($"SpotProTools: IsSpotting={IsSpotting}, IsXfering={IsXfering}, isForceRef={isForceRef}, IsUseLegacySpotting={elvezoOptions.Instance.TargetAppsOption.IsUseLegacySpotting}");  // DEBUG
 
@@ -162,6 +163,8 @@ namespace elvezo.ViewModels
 
                     if (dstream == 0)
                     {
+                        Utils.LogWrite(LogEventType.INFO, "Couldn't spot file...\r\n" + Path.GetFileName(fileName));
+                        bAnyFileFailed = true;
                         continue;
                     }
                     // Decode streams here are read as 16-bit, so this converts bytes to frames.
@@ -353,7 +356,8 @@ namespace elvezo.ViewModels
                 catch (Exception ex)
                 {
                     Utils.DeepLogWrite("SpotProTools: ERROR" + ex.ToString());  // DEBUG
-
+                    Utils.LogWrite(LogEventType.INFO, "Couldn't spot file...\r\n" + Path.GetFileName(fileName));
+                    bAnyFileFailed = true;
                     continue;
                 }
                 finally
@@ -409,6 +413,10 @@ namespace elvezo.ViewModels
                 {
                     Focus();
                     Utils.LogWrite(LogEventType.INFO, "Couldn't spot file...\r\n" + Path.GetFileName(fileName));
+                    if (_iLinkTrackAndEditSelOriginal == 0)
+                    {
+                        ProToolsSDK.RestoreLinkTrackAndEditSelection();
+                    }
                     return false;
                 }
                 else
@@ -455,10 +463,10 @@ namespace elvezo.ViewModels
 
             Utils.DeepLogWrite("SpotProTools: END <<<<<<");  // DEBUG
 
-            // The flags reset only after the whole queue succeeds.
+            // The flags reset once the whole queue has been processed.
             IsSpotting = false;
             IsXfering = false;
-            return true;
+            return !bAnyFileFailed;
         }
 
         /// <summary>
@@ -468,6 +476,7 @@ namespace elvezo.ViewModels
         public bool SpotLogic()
         {
             Utils.DeepLogWrite($"SpotToTargetApp(): SpotLogic() Start >>>>>>>>>");
+            bool bAnyFileFailed = false;
 
             short iTrackOffset = 0;
             long iSyncOffset = 0;
@@ -521,6 +530,8 @@ namespace elvezo.ViewModels
                     dstream = Bass.BASS_StreamCreateFile(fileName, 0, 0, BASSFlag.BASS_STREAM_DECODE);
                     if (dstream == 0)
                     {
+                        Utils.LogWrite(LogEventType.INFO, "Couldn't spot file for Logic Spotting...\r\n" + Path.GetFileName(fileName));
+                        bAnyFileFailed = true;
                         continue;
                     }
 
@@ -644,8 +655,10 @@ namespace elvezo.ViewModels
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    Utils.LogWrite(LogEventType.INFO, "Couldn't spot file for Logic Spotting...\r\n" + Path.GetFileName(fileName) + "\r\n" + ex.Message);
+                    bAnyFileFailed = true;
                     continue;
                 }
                 finally
@@ -679,7 +692,7 @@ namespace elvezo.ViewModels
                 _iCountToSpot--;
             }
             Utils.DeepLogWrite($"Spotting to Logic Pro: END. <<<<<<<<<<");  // DEBUG
-            return true;
+            return !bAnyFileFailed;
         }
 
         /// <summary>
@@ -699,8 +712,8 @@ namespace elvezo.ViewModels
                 NuendoLockInput.WaitOne();
                 using (var pipeOut = new NamedPipeClientStream(".", "ElveZoNuendoPipe_IN", PipeDirection.Out))
                 {
-                    // Connect without a timeout blocks until the pipe server accepts.
-                    pipeOut.Connect();
+                    // Connect waits up to 2000 ms for the pipe server to accept.
+                    pipeOut.Connect(2000);
 
                     byte[] buffer = System.Text.Encoding.Unicode.GetBytes(fullCommand);
                     pipeOut.Write(buffer, 0, buffer.Length);
@@ -753,7 +766,9 @@ namespace elvezo.ViewModels
                 }
                 else
                 {
-                    readStream.EndRead(iResult);
+                    // Closing the pipe cancels the pending read so EndRead can complete.
+                    readStream.Close();
+                    try { readStream.EndRead(iResult); } catch (Exception) { }
                     // answer took too long
                     return -1;
                 }
@@ -786,18 +801,18 @@ namespace elvezo.ViewModels
             int _iCountToSpot = filesToSpot.Count;
             int _iTotalFilesToSpot = filesToSpot.Count;
             string commandLine = "xfertopool file";
-            while (filesToSpot.Count > 0)
+            foreach (string fileName in filesToSpot)
             {
-                string fileName = filesToSpot.Dequeue();
                 commandLine += "\t" + fileName;
                 _iCountToSpot--;
             }
-            // The limit is 4,194,304 UTF-16 characters. filesToSpot has already been emptied when
-            // this returns false.
+            // The limit is 4,194,304 UTF-16 characters. filesToSpot is left intact when this
+            // returns false.
             if (commandLine.Length > 4194304)  // SKI out of Range!
             {
                 return false;
             }
+            filesToSpot.Clear();
 
             bool bXfered = Permission.Permission.CallSKI(8738, commandLine) == 1;
 

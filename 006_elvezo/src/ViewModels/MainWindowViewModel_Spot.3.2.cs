@@ -29,6 +29,7 @@ namespace elvezo.ViewModels
             short nTimeSpotParam = 0;
             long iTimeSpotParam = 0;
             bool blnReturn = false;
+            bool bAnyFileFailed = false;
             if (!IsSpotting && !IsXfering)
             {
                 return false;
@@ -89,7 +90,11 @@ namespace elvezo.ViewModels
                     // and convert positions. It is never played. A zero handle skips the file.
                     stream = Bass.BASS_StreamCreateFile(TimeSpotParam, 0L, 0L, BASSFlag.BASS_STREAM_DECODE);
                     if (stream == 0)
+                    {
+                        Utils.LogWrite(LogEventType.Warning, "Couldn't spot file for Logic Spotting...\r\n" + System.IO.Path.GetFileName(TimeSpotParam));
+                        bAnyFileFailed = true;
                         continue;
+                    }
                     bool AdjustAudio = refTagModel.IsRegion();
                     // During region tail processing the region is spotted without the handle or
                     // pitch adjustments below.
@@ -245,10 +250,12 @@ namespace elvezo.ViewModels
                         }
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
                     // Any exception skips the file. The finally block still frees the stream, even
                     // on this continue.
+                    Utils.LogWrite(LogEventType.Warning, "Couldn't spot file for Logic Spotting...\r\n" + System.IO.Path.GetFileName(TimeSpotParam) + "\r\n" + ex.Message);
+                    bAnyFileFailed = true;
                     continue;
                 }
                 finally
@@ -290,7 +297,7 @@ namespace elvezo.ViewModels
 
             Utils.DeepLogWrite("Spotting to Logic Pro: END. <<<<<<<<<<");
 
-            return true;
+            return !bAnyFileFailed;
 
         } // success
 
@@ -315,7 +322,7 @@ namespace elvezo.ViewModels
                     "ElveZoNuendoPipe_IN",
                     PipeDirection.Out))
                 {
-                    writeStream.Connect();
+                    writeStream.Connect(2000);
                     // The text is sent as UTF-16, and the reply is decoded the same way.
                     Encoding encoder = Encoding.Unicode;
                     byte[] buffer = encoder.GetBytes(fileList);
@@ -362,7 +369,7 @@ namespace elvezo.ViewModels
 
         /// <summary>
         /// Starts an asynchronous read and waits up to 2 seconds. It returns the byte count, or -1
-        /// when the wait times out, and the -1 comes only after EndRead has returned.
+        /// when the wait times out; the pipe is then closed so the pending read ends.
         /// </summary>
         static int PerformRead(NamedPipeClientStream readStream, byte[] buffer, int nBytes)
         {
@@ -378,7 +385,8 @@ namespace elvezo.ViewModels
                 }
                 else
                 {
-                    readStream.EndRead(result);
+                    readStream.Close();
+                    try { readStream.EndRead(result); } catch (Exception) { }
                     return -1;
                 }
             }
