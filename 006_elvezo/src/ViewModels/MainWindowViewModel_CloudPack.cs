@@ -120,7 +120,8 @@ namespace elvezo.ViewModels
                     // -1 means the position is not available, which also ends the loop.
                     if (progress >= 100 || buffered_bytes == -1)
                     {
-                        isDownloading = false;
+                        if (cloudProgressThread == Thread.CurrentThread)
+                            isDownloading = false;
                         break;
                     }//End If
 
