@@ -533,9 +533,8 @@ public partial class MainWindowViewModel : ReactiveObject
 			// The feed-level notice uses 0 as its date field. The timer treats 0 as "latest
 			// version" and shows it right away.
 			if (notification_feed.Title.Text.ToLower( ).Contains("update:")) {
-				// Substring(7) removes the first seven characters, which matches an "update:"
-				// prefix.
-				title = notification_feed.Title.Text.Substring(7);
+				// The title is taken from after the "update:" tag, wherever the tag stands.
+				title = notification_feed.Title.Text.Substring(notification_feed.Title.Text.ToLower( ).IndexOf("update:") + 7);
 				msg = notification_feed.Description.Text;
 
 				if (notification_feed.Links.Count > 0) {
@@ -543,9 +542,8 @@ public partial class MainWindowViewModel : ReactiveObject
 				}
 
 				if (FindVersions(title, out version)) {
-					// Queue entries are fields joined by "::::". Every field must be non-empty,
-					// because RemoveEmptyEntries drops empty fields and shifts later ones into the
-					// wrong positions.
+					// Queue entries are fields joined by "::::". Empty fields keep their positions
+					// when the entry is split again.
 					notify_queue.Add(
 						title + "::::" +
 						msg + "::::" +
@@ -566,7 +564,7 @@ public partial class MainWindowViewModel : ReactiveObject
 				if (item.Content != null && item.Content.Type == "text") {
 					// for global news
 					if (item.Title.Text.ToLower( ).Contains("update:")) {
-						title = item.Title.Text.Substring(7);
+						title = item.Title.Text.Substring(item.Title.Text.ToLower( ).IndexOf("update:") + 7);
 
 						msg = ((TextSyndicationContent)item.Content).Text;
 
@@ -583,7 +581,7 @@ public partial class MainWindowViewModel : ReactiveObject
 					}
 				} else {
 					if (item.Summary != null && item.Title.Text.ToLower( ).Contains("update:")) {
-						title = item.Title.Text.Substring(7);
+						title = item.Title.Text.Substring(item.Title.Text.ToLower( ).IndexOf("update:") + 7);
 						msg = item.Summary.Text;
 
 						if (FindVersions(title, out version)) {
@@ -614,7 +612,7 @@ public partial class MainWindowViewModel : ReactiveObject
 						return;
 					}
 
-					string[] arrPara = notify_queue[i].Split("::::", StringSplitOptions.RemoveEmptyEntries);
+					string[] arrPara = notify_queue[i].Split("::::", StringSplitOptions.None);
 
 					// latest version notice
 					if (Convert.ToDouble(arrPara[3]) == 0) {
