@@ -443,12 +443,14 @@ def main():
             
             # Try importing files one by one for better error reporting
             imported_clips = []
-            for file_path in valid_files:
+            imported_data = []
+            for file_path, data in zip(valid_files, valid_file_data):
                 try:
                     print('Attempting single import: ' + file_path)
                     single_import = media_storage.AddItemListToMediaPool([file_path])
                     if single_import:
                         imported_clips.extend(single_import)
+                        imported_data.append(data)
                         print('SUCCESS: Individual import worked for ' + file_path)
                     else:
                         print('FAILED: Individual import also failed for ' + file_path)
@@ -459,6 +461,7 @@ def main():
                             alt_import = media_pool.ImportMedia([file_path])
                             if alt_import:
                                 imported_clips.extend(alt_import)
+                                imported_data.append(data)
                                 print('SUCCESS: ImportMedia worked for ' + file_path)
                             else:
                                 print('FAILED: ImportMedia also failed for ' + file_path)
@@ -468,6 +471,7 @@ def main():
                 except Exception as e:
                     print('EXCEPTION during individual import of ' + file_path + ': ' + str(e))
             
+            valid_file_data = imported_data
             if not imported_clips:
                 print('ERROR: All import methods failed')
                 return False
@@ -494,7 +498,7 @@ def main():
             # OPTION 2: Set custom media pool clip properties (MediaPoolItem.SetClipProperty)
             try:
                 if use_description_for_region_name:
-                    custom_clip_name = descriptions[file_index] if file_index < len(descriptions) else 'No Description'
+                    custom_clip_name = data['description']
                 else:
                     # Use filename without extension
                     custom_clip_name = os.path.splitext(os.path.basename(data['file_path']))[0]
@@ -549,7 +553,7 @@ def main():
                 if use_handles and handles_mode != 0 and (data['start_seconds'] > 0 or data['length_seconds'] < data['file_length_seconds']):
                     # For User Definable handles, we need to place the clip earlier by the handle amount
                     # so that the region content starts at the intended playhead position
-                    handle_offset_frames = data['start_seconds'] * 30.0 #(fps if fps > 0 else 30.0)
+                    handle_offset_frames = data['start_seconds'] * (fps if fps > 0 else 30.0)
                     actual_placement_frame = placement_frame - handle_offset_frames
                     print('User Definable handles: Placing clip ' + str(handle_offset_frames) + ' frames earlier to account for handle padding')
                 
@@ -564,8 +568,8 @@ def main():
                 # Add handle information if using handles
                 if use_handles and (data['start_seconds'] > 0 or data['end_seconds'] < data['file_length_seconds']):
                     # Convert seconds to frames for DaVinci Resolve API - keep as floats for maximum precision
-                    start_frame = data['start_seconds'] * 30.0 #(fps if fps > 0 else 30.0)
-                    end_frame = data['end_seconds'] * 30.0 #(fps if fps > 0 else 30.0)
+                    start_frame = data['start_seconds'] * (fps if fps > 0 else 30.0)
+                    end_frame = data['end_seconds'] * (fps if fps > 0 else 30.0)
                     
                     clip_info['startFrame'] = start_frame
                     clip_info['endFrame'] = end_frame
@@ -588,7 +592,7 @@ def main():
                     try:
                         timeline_item = result[0]  # Get the first (and typically only) timeline item
                         if use_description_for_region_name:
-                            custom_timeline_name = descriptions[file_index] if file_index < len(descriptions) else 'No Description'
+                            custom_timeline_name = data['description']
                         else:
                             # Use filename without extension
                             custom_timeline_name = os.path.splitext(os.path.basename(data['file_path']))[0]
