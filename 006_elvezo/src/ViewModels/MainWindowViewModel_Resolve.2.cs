@@ -182,17 +182,19 @@ def main():
 
             // In this $@ string, {{ and }} emit single braces for Python f-strings, while single
             // braces are C# holes. The name option is read when the script is built and baked in
-            // as a Python True/False literal. Descriptions are looked up by the clip's position
-            // among the files that exist. A position past the end of the list yields 'No
+            // as a Python True/False literal. Descriptions stay paired with their files when
+            // missing files are dropped. A position past the end of the list yields 'No
             // Description'.
             script += $@"
         ]
         use_description_for_region_name = {(elvezoOptions.Instance.TargetAppsOption.IsUseDescriptionForRegionName ? "True" : "False")}
         # Filter existing files
         valid_files = []
-        for file_path in file_paths:
+        valid_descriptions = []
+        for path_index, file_path in enumerate(file_paths):
             if os.path.exists(file_path):
                 valid_files.append(file_path)
+                valid_descriptions.append(descriptions[path_index] if path_index < len(descriptions) else 'No Description')
             else:
                 print(f'WARNING: File not found: {{file_path}}')
         
@@ -218,7 +220,7 @@ def main():
                 # OPTION 2: Set custom media pool clip properties (MediaPoolItem.SetClipProperty)
                 try:
                     if use_description_for_region_name:
-                        custom_clip_name = descriptions[file_index] if file_index < len(descriptions) else 'No Description'
+                        custom_clip_name = valid_descriptions[file_index] if file_index < len(valid_descriptions) else 'No Description'
                     else:
                         # Use filename without extension
                         custom_clip_name = os.path.splitext(os.path.basename(data))[0]
@@ -281,6 +283,7 @@ def connect_to_resolve():
 def main():
     original_page = None
     resolve = None
+    use_fairlight_api = False
 
     try:
         # Initialize DaVinci Resolve
@@ -373,8 +376,9 @@ def main():
             // with "No valid files to spot".
             script = script.TrimEnd(',');
 
-            // In-line mode advances each clip by one second of frames (fps), not by the clip's
-            // length. At 24 fps, three clips from frame 86412 land at 86412, 86436 and 86460.
+            // In-line mode advances each clip by its length in frames, or by one second of frames
+            // (fps) if no length is reported. Two 48-frame clips from frame 86412 land at 86412
+            // and 86460.
             // Separate-track mode keeps the same frame and sends file n (0-based) to trackIndex n.
             // It adds audio tracks until n is below the track count. On the Fairlight page, a
             // single file or in-line mode goes through InsertAudioToCurrentTrackAtPlayhead with a
@@ -525,11 +529,11 @@ def main():
                     print('SUCCESS: Placed clip ' + str(file_index + 1) + ' at frame ' + str(placement_frame))
                     successfully_placed += 1
                     
-                    # Calculate next placement position with simple fixed duration
+                    # Calculate next placement position from the clip length
                     try:
-                        # Use default 1 second duration for offset calculation
-                        clip_duration_frames = fps  # Default 1 second
-                        print('Using default clip duration: ' + str(clip_duration_frames) + ' frames (1 second)')
+                        # Use the clip's frame count, or 1 second if it is not reported
+                        clip_duration_frames = int(float(clip.GetClipProperty('Frames') or fps))
+                        print('Using clip duration: ' + str(clip_duration_frames) + ' frames')
                         
                         # Calculate next placement position
                         if use_track_offset:
