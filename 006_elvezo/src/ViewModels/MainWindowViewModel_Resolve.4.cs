@@ -211,11 +211,12 @@ else:
             {
                 var processes = Process.GetProcesses();
                 // Any process whose name contains "resolve" or "DaVinci", in any letter case,
-                // counts as running. This is a name match only and does not prove that scripting
-                // is reachable.
+                // counts as running, except system services named "systemd-...". This is a name
+                // match only and does not prove that scripting is reachable.
                 var resolveProcess = processes.FirstOrDefault(p => 
-                    p.ProcessName.Contains("resolve", StringComparison.OrdinalIgnoreCase) ||
-                    p.ProcessName.Contains("DaVinci", StringComparison.OrdinalIgnoreCase));
+                    !p.ProcessName.StartsWith("systemd-", StringComparison.OrdinalIgnoreCase) &&
+                    (p.ProcessName.Contains("resolve", StringComparison.OrdinalIgnoreCase) ||
+                    p.ProcessName.Contains("DaVinci", StringComparison.OrdinalIgnoreCase)));
                 
                 return resolveProcess != null;
             }
@@ -646,6 +647,8 @@ except Exception as e:
                         // Channel calculations happen AFTER PitchRatio/FileRatio (exact Pro Tools/Avid order)
                         if (tagModel.isDMixStereo && tagModel.channels != 0)
                         {
+                            startPitchedAndFiled = startPitchedAndFiled / tagModel.channels * 2;
+                            endPitchedAndFiled = endPitchedAndFiled / tagModel.channels * 2;
                             itemLength = itemLength / tagModel.channels * 2;
                         }
                         else if ((tagModel.isDMixMono || iSoloed != 0) && tagModel.channels != 0)
@@ -882,9 +885,11 @@ def main():
         use_description_for_region_name = {(elvezo.Models.elvezoOptions.Instance.TargetAppsOption.IsUseDescriptionForRegionName ? "True" : "False")}
         # Filter existing files
         valid_files = []
-        for file_path in file_paths:
+        valid_descriptions = []
+        for path_index, file_path in enumerate(file_paths):
             if os.path.exists(file_path):
                 valid_files.append(file_path)
+                valid_descriptions.append(descriptions[path_index] if path_index < len(descriptions) else 'No Description')
             else:
                 print(f'WARNING: File not found: {{file_path}}')
         
@@ -910,7 +915,7 @@ def main():
                 # OPTION 2: Set custom media pool clip properties (MediaPoolItem.SetClipProperty)
                 try:
                     if use_description_for_region_name:
-                        custom_clip_name = descriptions[file_index] if file_index < len(descriptions) else 'No Description'
+                        custom_clip_name = valid_descriptions[file_index] if file_index < len(valid_descriptions) else 'No Description'
                     else:
                         # Use filename without extension
                         custom_clip_name = os.path.splitext(os.path.basename(data))[0]
