@@ -936,12 +936,12 @@ public partial class MainWindowViewModel : ReactiveObject
                 _data = new byte[length];
             }
 
-            // Running total of bytes received; at end of stream it is compared against the
-            // stream's end position.
-            this.iCloudFileLength = this.iCloudFileLength + length;
-
             Marshal.Copy(buffer, _data, 0, length);
             _fs.Write(_data, 0, length);
+
+            // Running total of bytes written; at end of stream it is compared against the
+            // stream's end position.
+            this.iCloudFileLength = this.iCloudFileLength + length;
         }
         catch (Exception ee)
         {

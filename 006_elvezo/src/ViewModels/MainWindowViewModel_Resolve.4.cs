@@ -586,14 +586,11 @@ except Exception as e:
                         // Full file length regardless of region
                         needsSampleRateChange = true;
                         // Whole-file handle mode applies PitchRatio first and FileRatio second.
-                        // The end is derived from the scaled start plus the scaled length, before
-                        // any channel scaling touches start and itemLength.
+                        // The end is derived from the scaled start plus the scaled length, after
+                        // the channel scaling below has touched start and itemLength.
                         double fileRatio = FileRatio(tagModel);
                         start = PitchRatio(start, tagModel) * fileRatio;
                         itemLength = PitchRatio(itemLength, tagModel) * fileRatio;
-                        // The end is fixed here, so the channel adjustments below change only
-                        // start and itemLength, not originalLength.
-                        originalLength = start + itemLength;
 
                         // Apply channel adjustments like Pro Tools/Avid
                         if (tagModel.isDMixStereo && tagModel.channels != 0)
@@ -622,6 +619,7 @@ except Exception as e:
                                 itemLength *= soundPlayer.SplitCount;
                             }
                         }
+                        originalLength = start + itemLength;
                     }
                     else
                     {

@@ -181,11 +181,11 @@ public partial class MainWindowViewModel
 				if (_data == null || _data.Length < length)
 					_data = new byte[length];
 
-				// The byte count is added before the copy and write, so a chunk whose write fails
-				// is still counted.
-				iCloudFileLength += length;
+				// The byte count is added only after the copy and write, so a chunk whose write
+				// fails is not counted.
 				Marshal.Copy(buffer, _data, 0, length);
 				_fs.Write(_data, 0, length);
+				iCloudFileLength += length;
 			}
 			catch (Exception e)
 			{
@@ -200,6 +200,7 @@ public partial class MainWindowViewModel
 					Helper.Utils.LogWrite(Helper.LogEventType.Error, "StreamDownloadProc:" + e.Message);
 				}
 				// Clearing the stream sends the next callback back through the open branch above.
+				try { _fs?.Dispose(); } catch (Exception) { }
 				_fs = null;
 				isDownloading = false;
 				Helper.Utils.DeepLogWrite("StreamDownloadProc Exception" + e.ToString());
@@ -422,10 +423,11 @@ else:
 			{
 				var processes = Process.GetProcesses();
 				// This is a case-insensitive substring match, so any process whose name contains
-				// "resolve" or "DaVinci" counts.
+				// "resolve" or "DaVinci" counts, except system services named "systemd-...".
 				var resolveProc = System.Linq.Enumerable.FirstOrDefault(processes, p => 
-					p.ProcessName.Contains("resolve", StringComparison.OrdinalIgnoreCase) ||
-					p.ProcessName.Contains("DaVinci", StringComparison.OrdinalIgnoreCase));
+					!p.ProcessName.StartsWith("systemd-", StringComparison.OrdinalIgnoreCase) &&
+					(p.ProcessName.Contains("resolve", StringComparison.OrdinalIgnoreCase) ||
+					p.ProcessName.Contains("DaVinci", StringComparison.OrdinalIgnoreCase)));
 				return resolveProc != null;
 			}
 			catch (Exception e)
@@ -796,9 +798,6 @@ except Exception as e:
 
 						rStart1 *= trimRatio1;
 						rLength1 *= trimRatio1;
-						// The end is fixed here, before the channel and split compensation below,
-						// so only rStart1 carries that compensation.
-						rEnd1Adjusted = rStart1 + rLength1;
 
 						// Apply proper channel mixing compensation for timing calculations
 						if (tagModel.isDMixStereo && tagModel.channels != 0)
@@ -826,6 +825,9 @@ except Exception as e:
 							rLength1 *= soundPlayer.SplitCount;
 						}
 						// Note: For normal multi-channel files, no timing adjustment needed
+						// The end is fixed after the channel and split compensation above, so both
+						// ends carry it.
+						rEnd1Adjusted = rStart1 + rLength1;
 					}
 					else
 					{
@@ -850,20 +852,22 @@ except Exception as e:
 						if (tagModel.isDMixStereo && tagModel.channels != 0)
 						{
 							// Stereo player with downmixed source - adjust timing calculation
-							rLength1 = rLength1 / tagModel.channels * 2;
+							rStart1_corrected = rStart1_corrected / tagModel.channels * 2;
+							rEnd1_corrected = rEnd1_corrected / tagModel.channels * 2;
+							rLength1_corrected = rLength1_corrected / tagModel.channels * 2;
 						}
 						else if ((tagModel.isDMixMono || iSoloed != 0) && tagModel.channels != 0)
 						{
 							// Mono player OR channel soloed - adjust timing calculation
 							rStart1_corrected /= tagModel.channels;
 							rEnd1_corrected /= tagModel.channels;
-							rLength1 /= tagModel.channels;
+							rLength1_corrected /= tagModel.channels;
 						}
 						else if (soundPlayer._IsSplitFiles && iSoloed == 0)
 						{
 							// Split files without channel soloing - apply split compensation for timing only
 							rStart1_corrected *= soundPlayer.SplitCount;
-							rLength1 *= soundPlayer.SplitCount;
+							rLength1_corrected *= soundPlayer.SplitCount;
 						}
 						// Note: For normal multi-channel files, no timing adjustment needed
 						
