@@ -259,7 +259,7 @@ namespace elvezo.ViewModels
                 bPreventBringBH2FG = true;
             }
 
-            if (!bPreventBringBH2FG)
+            if (!bPreventBringBH2FG || targetApp == null)
             {
                 return;
             }
@@ -367,7 +367,7 @@ namespace elvezo.ViewModels
             {
                 Utils.SetMark("XFER Ref Complete");
             }
-            else if (filecountinXfer == 1)
+            else if (filecountinXfer == 1 && filecount == 1)
             {
                 Utils.SetMark("File Xfer'd");
             }
@@ -375,7 +375,7 @@ namespace elvezo.ViewModels
             {
                 Utils.SetMark(filecount.ToString() + " Files Xfer'd");
             }
-            return true;
+            return filecount > 0 || filecountinXfer == 0;
         }
 
         public bool SpotProTools()
@@ -385,6 +385,7 @@ namespace elvezo.ViewModels
             short pos = 0;
             long ptTCoffset = 0L;
             bool success = false;
+            bool anyFileFailed = false;
             // Runs only during a spot or a transfer. A transfer uses the sentinel position -999.
             if (this.IsSpotting == false & this.IsXfering == false)
             {
@@ -458,6 +459,8 @@ namespace elvezo.ViewModels
 
                     if (stream == 0)
                     {
+                        Utils.LogWrite(LogEventType.Warning, "Couldn't spot file...\r\n" + Path.GetFileName(text));
+                        anyFileFailed = true;
                         continue;
                     }
 
@@ -648,6 +651,8 @@ namespace elvezo.ViewModels
                 catch (Exception ex)
                 {
                     Utils.DeepLogWrite("SpotProTools: ERROR" + ex.ToString());
+                    Utils.LogWrite(LogEventType.Warning, "Couldn't spot file...\r\n" + Path.GetFileName(text));
+                    anyFileFailed = true;
                     continue;
                 }
                 finally
@@ -715,7 +720,7 @@ namespace elvezo.ViewModels
 
             this.IsSpotting = false;
             this.IsXfering = false;
-            return true;
+            return !anyFileFailed;
         }
     }
 }
