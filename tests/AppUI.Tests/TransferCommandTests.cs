@@ -294,6 +294,21 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Spot_to_track_when_the_reaper_plugin_does_not_answer_says_so_and_ends_the_spot()
+        {
+            var main = MainWindowViewModel.Instance;
+            _options.TargetAppsOption.IdxPrimaryDAW = Array.FindIndex(elvezo.Model.GeneralDataService.TargetApps, a => a.sTargetAppProc == "Reaper");
+            main.TabState = TabStateEnum.TAB_RESULTS;
+            ResultsViewModel.Instance.SelectedSounds = new() { Sound("clank.wav") };
+
+            Transfer(() => main.SpotToTrackCommand.Execute(false));
+
+            LibraryTreeTests.Until(() => Said("RPI Plugin NOT Running:"), 60);
+            // No spot is under way, so a later bring-to-front follows the user's setting and Shift again.
+            Assert.False(main.IsSpotting);
+        }
+
+        [AvaloniaFact]
         public void Choosing_pro_tools_in_the_command_bar_then_showing_a_message_keeps_the_window_laying_out()
         {
             var handlers = (Utils.OnShowMessage, Utils.OnInputDialog, Utils.OnStatusText, Utils.MainInfoBar);

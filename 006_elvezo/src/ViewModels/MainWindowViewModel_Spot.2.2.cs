@@ -47,6 +47,7 @@ namespace elvezo.ViewModels
 
                 if (!IsReaperPluginAvaiable())
                 {
+                    this.IsSpotting = false;
                     this.Focus();
                     Utils.ShowMessage(LogEventType.Error, "RPI Plugin NOT Running:", "We can't find the REAPER RPI plugin.\r\nYRun the Full Installer and choose the RPI option if you haven't installed it yet.");
                     return;
@@ -97,11 +98,11 @@ namespace elvezo.ViewModels
             {
                 Utils.DeepLogWrite("SpotToTargetApp(PT): 01");
 
-                // Any format index other than 0 is rejected for Pro Tools spotting. The early
-                // return leaves IsSpotting true.
+                // Any format index other than 0 is rejected for Pro Tools spotting.
                 if (elvezo.ViewModels.Options.TransferOptionViewModel.Instance.IdxFileFormat != 0)
                 {
                     Utils.DeepLogWrite("SpotToTargetApp(PT): 01B");
+                    this.IsSpotting = false;
 
                     Utils.ShowMessage(LogEventType.Warning, "Pro Tools Spot to Track Error:","Pro Tools can NOT accept FLAC files when Spotting.  Please change your transfer file format to BWAV.");
                     return;
@@ -141,8 +142,9 @@ namespace elvezo.ViewModels
             }
             else if (targetApp.sTargetAppProc.ToLower().Contains("mediacomposer"))
             {
-                // This return skips the final BringToForeground and leaves IsSpotting true.
+                // This return skips the final BringToForeground.
                 Utils.SetMark("Not Available yet for M.C.");
+                this.IsSpotting = false;
                 return;
             }
             else if (targetApp.sTargetAppProc.ToLower().Contains("resolve"))
@@ -266,7 +268,6 @@ namespace elvezo.ViewModels
 
             int targetApplication = -1;
 
-            // targetApp is dereferenced here even though the block above allowed it to be null.
             if (targetApp.sTargetAppProc.ToLower().Contains("reaper"))
             {
                 targetApplication = 0;

@@ -383,8 +383,8 @@ public partial class MainWindowViewModel : ReactiveObject
    /// <summary>
    /// Only filesToSpot is drained; the other six queues keep their entries. A transfer counts as
    /// done when ImportAudio returns null or an empty string. For example, 3 queued files with one
-   /// error show "2 Files Xfer'd", while a single queued file always shows "File Xfer'd". The
-   /// method returns true in every case.
+   /// error show "2 Files Xfer'd", while a single queued file shows "File Xfer'd" only when it
+   /// was transferred. The method returns false when queued files were given and none went.
    /// </summary>
    public bool XferToProTools() {
         int iTotalCount = filesToSpot.Count;
@@ -401,14 +401,14 @@ public partial class MainWindowViewModel : ReactiveObject
             Utils.SetMark("XFER Ref Complete", true);
         }
         else {
-            if (iTotalCount == 1) {
+            if (iTotalCount == 1 && iTotalCountXfered == 1) {
                 Utils.SetMark("File Xfer'd", true);
             }
             else {
                 Utils.SetMark(iTotalCountXfered.ToString() + " Files Xfer'd", true);
             }
         }
-        return true;
+        return iTotalCountXfered > 0 || iTotalCount == 0;
     }
 
     /// <summary>
@@ -432,6 +432,7 @@ public partial class MainWindowViewModel : ReactiveObject
             // The REAPER plugin must be reachable; otherwise this window takes focus for the
             // warning and nothing is sent.
             if (!isReaperPluginRunning) {
+                IsSpotting = false;
                 Focus();
                 Utils.ShowMessage(LogEventType.Warning, "RPI Plugin NOT Running:", 
                     "We can't find the REAPER RPI plugin.\r\nYRun the Full Installer and choose the RPI option if you haven't installed it yet.");
@@ -474,6 +475,7 @@ public partial class MainWindowViewModel : ReactiveObject
             // pro tools can only handle bwav so check
             if (TransferOptionViewModel.Instance.IdxFileFormat != 0) {
                 Helper.Utils.DeepLogWrite("SpotToTargetApp(PT): 01B");
+                IsSpotting = false;
                 Utils.ShowMessage(LogEventType.Error, 
                                 "Pro Tools Spot to Track Error:",
                                 "Pro Tools can NOT accept FLAC files when Spotting.  Please change your transfer file format to BWAV.");
@@ -484,8 +486,10 @@ public partial class MainWindowViewModel : ReactiveObject
             int ptBundleId = Permission.Permission.IsProgramRunning(3); // pro tools
             Permission.Permission.CheckAutomation(3, ptBundleId);
             Helper.Utils.DeepLogWrite("SpotToTargetApp(PT): 03");
-            if (!TargetAppsOptionViewModel.Instance.CheckProToolsVersion())
+            if (!TargetAppsOptionViewModel.Instance.CheckProToolsVersion()) {
+                IsSpotting = false;
                 return;
+            }
 
             // Pro Tools is brought forward before the import and again after it, below.
             BringToForeground();
@@ -511,6 +515,7 @@ public partial class MainWindowViewModel : ReactiveObject
             // Media Composer only gets a status mark; nothing is sent, and the foreground switch
             // below is not reached.
             Utils.SetMark("Not Available yet for M.C.", true);
+            IsSpotting = false;
             return;
         }
         // *******> Send to DaVinci Resolve <*********
@@ -607,6 +612,8 @@ public partial class MainWindowViewModel : ReactiveObject
         if (IsSpotting) {
             focusEnabled = true;
         }
+
+        if (app == null) return;
                 
         // lets switch the primary app's foreground 
         if (!focusEnabled) return;  
