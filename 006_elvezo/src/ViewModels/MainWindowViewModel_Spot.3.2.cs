@@ -634,10 +634,9 @@ namespace elvezo.ViewModels
                     {
                         if (targetAppsOption.IdxSpotWithHandles != 0)
                         {
-                            // In line, each file is placed after the previous one. With handles
-                            // on, the position advances by the start value and not by the
-                            // duration.
-                            regionStart += tmpStart;
+                            // In line, each file is placed after the previous one, so the
+                            // position advances by the duration.
+                            regionStart += tmpDur;
                         }
                         else
                         {
@@ -1033,6 +1032,7 @@ namespace elvezo.ViewModels
                     // Connecting gives up after 3 seconds. The resulting exception makes the
                     // method return "error".
                     stream.Connect(3000);
+                    stream.ReadMode = PipeTransmissionMode.Message;
 
                     byte[] outBytes;
                     int sendLen = 0;
@@ -1057,9 +1057,9 @@ namespace elvezo.ViewModels
                         if (stream.CanRead)
                         {
                             outLen = stream.Read(rMsg, 0, rLen);
-                            // The whole buffer is decoded and trailing nulls are trimmed. Only the
+                            // The bytes read are decoded and trailing nulls are trimmed. Only the
                             // last chunk read is kept as the output.
-                            string value = Encoding.UTF8.GetString(rMsg).TrimEnd('\0');
+                            string value = Encoding.UTF8.GetString(rMsg, 0, outLen).TrimEnd('\0');
 
                             Console.WriteLine("Receives {0} bytes; Message: \"{1}\"", outLen, value);
                             output = value;
@@ -1103,6 +1103,7 @@ namespace elvezo.ViewModels
                 if (ElveZoNuendoMutex != null)
                 {
                     bRet = true;
+                    ElveZoNuendoMutex.Dispose();
                 }
                 ElveZoNuendoMutex = null;
             }

@@ -216,11 +216,11 @@ namespace elvezo.ViewModels
                     if (isSpotWithHandles || isForceRef)
                     {
                         // In-line placement advances the next file's timeline start. In handle
-                        // mode it advances by the start field, in region mode by the region
-                        // length, and otherwise by the whole track length.
+                        // and region mode it advances by the clip length, and otherwise by the
+                        // whole track length.
                         if (targetAppsOption.IdxSpotWithHandles != 0)
                         {
-                            dAudioStart_seconds = dAudioStart_seconds + dZoomStart_seconds;
+                            dAudioStart_seconds = dAudioStart_seconds + dZoomLen_seconds;
                         }
                         else
                         {
@@ -677,6 +677,7 @@ namespace elvezo.ViewModels
                     // Waits up to 3000 ms for the pipe server, then throws, and the catch turns
                     // that into "error".
                     pipeClient.Connect(3000);
+                    pipeClient.ReadMode = PipeTransmissionMode.Message;
 
                     Byte[] bytes;
                     int send = 0;
@@ -705,7 +706,7 @@ namespace elvezo.ViewModels
                         {
                             read = pipeClient.Read(buffer, 0, offset);
 
-                            string message = UTF8Encoding.UTF8.GetString(buffer).TrimEnd('\0');
+                            string message = UTF8Encoding.UTF8.GetString(buffer, 0, read).TrimEnd('\0');
                             System.Console.WriteLine("Receives {0} bytes; Message: \"{1}\"", read, message);
                             receivedMessage = message;
                         }
@@ -751,6 +752,7 @@ namespace elvezo.ViewModels
                 if (ElveZoNuendoMutex != null)
                 {
                     isAvaiable = true;
+                    ElveZoNuendoMutex.Dispose();
                 }
 
                 ElveZoNuendoMutex = null;
