@@ -62,6 +62,7 @@ public partial class MainWindowViewModel : ReactiveObject
 
     private bool SpotPPro()
     {
+        Int32 hStream = 0;
         try
         {
             TargetAppsOption tgtAppsOption = elvezoOptions.Instance.TargetAppsOption;
@@ -128,6 +129,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 // Backslashes become forward slashes and quotes are escaped, so the path can be
                 // embedded in a quoted script string on the panel side.
                 filepath = filepath.Replace('\\', '/');
+                String bass_file_path = filepath;
                 filepath = filepath.Replace("'", "\\'");
                 filepath = filepath.Replace("\"", "\\\"");
                 String bm_file_path = filepath;
@@ -137,7 +139,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 // When the panel version check fails, the path, description and comments are sent
                 // Base64-encoded behind a "base644" prefix, so line breaks, quotes or non-ASCII
                 // text survive in HTTP headers. bm_file_path only affects the import header. The
-                // raw filepath is still the one opened with Bass below.
+                // unescaped path is the one opened with Bass below.
                 if (!ComparePProExtensionVersion(sVer))
                 {
                     string szBase64Path = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(filepath));
@@ -167,8 +169,8 @@ public partial class MainWindowViewModel : ReactiveObject
                 var file_sample_rate = (int)sampleRateToSpot.Dequeue();
 
                 // A decode-only stream is opened just to measure lengths. It is freed at the end
-                // of each iteration. A break taken before that point skips the free.
-                Int32 hStream = Bass.BASS_StreamCreateFile(filepath,
+                // of each iteration, or when the method leaves early.
+                hStream = Bass.BASS_StreamCreateFile(bass_file_path,
                                                             0,
                                                             0,
                                                             BASSFlag.BASS_STREAM_DECODE);
@@ -419,7 +421,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 }
                 else
                 {
-                    headers = new WebHeaderCollection { { "spotfiles", dCurPos.ToString() } };
+                    headers = new WebHeaderCollection { { "spotfiles", dCurPos.ToString(System.Globalization.CultureInfo.InvariantCulture) } };
                     // The timeline cursor advances by the region length for forced references, and
                     // by the full file length otherwise. This keeps consecutive spots from
                     // overlapping.
@@ -447,6 +449,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 if (hStream != 0)
                 {
                     Bass.BASS_StreamFree(hStream);
+                    hStream = 0;
                 }
             }
 
@@ -455,6 +458,13 @@ public partial class MainWindowViewModel : ReactiveObject
         catch
         {
             return false;
+        }
+        finally
+        {
+            if (hStream != 0)
+            {
+                Bass.BASS_StreamFree(hStream);
+            }
         }
     }
 
@@ -885,13 +895,17 @@ public partial class MainWindowViewModel : ReactiveObject
         // Calling this when no timer exists does nothing, including no path reset or message.
         if (_sessionTimer == null) return;
         lock ( _lockObject ) {
+            if (_sessionTimer == null) return;
             _sessionTimer.Stop();
             _sessionTimer.Dispose();
             _sessionTimer = null;
             Permission.Permission.ReaperAnswerAction = null;
             // Reset project information when timers are stopped
-            TargetAppsOptionViewModel.Instance!.CurrentProjectName = "(none)";
-            TargetAppsOptionViewModel.Instance!.CurrentProjectPath = null;
+            Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+            {
+                TargetAppsOptionViewModel.Instance!.CurrentProjectName = "(none)";
+                TargetAppsOptionViewModel.Instance!.CurrentProjectPath = null;
+            });
             // When closing, the UI update is skipped, since the window is going away.
             if (isClosing == false)
             {
