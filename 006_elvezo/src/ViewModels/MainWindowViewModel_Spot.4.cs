@@ -122,6 +122,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 // Slashes are normalised before the quotes are escaped; the other order would turn
                 // the backslashes added for the quotes into forward slashes.
                 strFile = strFile.Replace('\\', '/');
+                string strBassFile = strFile;
 
                 strFile = strFile.Replace("'", "\\'");
                 strFile = strFile.Replace("\"", "\\\"");
@@ -179,8 +180,10 @@ public partial class MainWindowViewModel : ReactiveObject
                 int iChannels = channelsToSpot.Dequeue();
                 int sampleRate = (int)sampleRateToSpot.Dequeue();
                 // A decode-only stream is opened just to turn byte positions into seconds using
-                // the file's own format. It is freed at the end of each completed iteration.
-                int a = Bass.BASS_StreamCreateFile(strFile, 0, 0, BASSFlag.BASS_STREAM_DECODE);
+                // the file's own format. It is freed when each iteration ends, however it ends.
+                int a = Bass.BASS_StreamCreateFile(strBassFile, 0, 0, BASSFlag.BASS_STREAM_DECODE);
+                try
+                {
                 double fileLengthPropSeconds = Bass.BASS_ChannelBytes2Seconds(a, Bass.BASS_ChannelGetLength(a));
                 double syncPointPropSeconds = Bass.BASS_ChannelBytes2Seconds(a, (long)((int)syncPoint * iChannels * 2));
                 double ZoomStartPropSeconds = Bass.BASS_ChannelBytes2Seconds(a, ftsfr.zoomStartBytes);
@@ -300,6 +303,7 @@ public partial class MainWindowViewModel : ReactiveObject
                     else if (soundPlayer._IsSplitFiles && iSoloed == 0)
                     {
                         RegionStartPropSeconds = RegionStartPropSeconds * soundPlayer.SplitCount;
+                        RegionEndPropSeconds = RegionEndPropSeconds * soundPlayer.SplitCount;
                         ZoomLengthPropSeconds = ZoomLengthPropSeconds * soundPlayer.SplitCount;
                     }
 
@@ -381,7 +385,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 {
                     webHeaderCollection = new WebHeaderCollection
                                     {
-                                      { "spotfiles", iSpotFiles.ToString() },
+                                      { "spotfiles", iSpotFiles.ToString(System.Globalization.CultureInfo.InvariantCulture) },
                                     };
                     // A forced reference region advances the position by its region length;
                     // anything else advances it by the full file length.
@@ -399,10 +403,14 @@ public partial class MainWindowViewModel : ReactiveObject
                 }
                 iCount--;
                 isSpotted = true;
+                }
+                finally
+                {
                 // Handle 0 means the stream could not be opened, and there is nothing to free.
                 if (a != 0)
                 {
                     Bass.BASS_StreamFree(a);
+                }
                 }
             }
 
@@ -754,14 +762,18 @@ public partial class MainWindowViewModel : ReactiveObject
 
         lock (_lockObject)
         {
+            if (_sessionTimer == null) return;
             _sessionTimer.Stop();
             _sessionTimer.Dispose();
             _sessionTimer = null;
 
             Permission.Permission.ReaperAnswerAction = null;
             
-            TargetAppsOptionViewModel.Instance.CurrentProjectName = "(none)";
-            TargetAppsOptionViewModel.Instance.CurrentProjectPath = null;
+            Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+            {
+                TargetAppsOptionViewModel.Instance.CurrentProjectName = "(none)";
+                TargetAppsOptionViewModel.Instance.CurrentProjectPath = null;
+            });
             if (isClosing == false)
             {
                 Dispatcher.UIThread.InvokeAsync(() =>
