@@ -317,7 +317,7 @@ namespace elvezo.ViewModels
                     }
                     );
 
-                    if (elvezoOptions.Instance.TargetAppsOption.IsFollowSessionFolder)
+                    if (elvezoOptions.Instance.TargetAppsOption.IsFollowSessionFolder && !string.IsNullOrEmpty(recordPath))
                     {
                         if (!Directory.Exists(recordPath))
                         {
@@ -383,9 +383,10 @@ namespace elvezo.ViewModels
                 PPro_Thread = new Thread(new ThreadStart(StartPProListen));
                 PPro_Thread.Start();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // do nothing, probably PPro is not running
+                // listener could not be started
+                Utils.LogWrite(LogEventType.Error, $"PPro Server Start Error: {ex.Message}");
             }
         }
 
@@ -419,18 +420,23 @@ namespace elvezo.ViewModels
                         int count = client.Receive(b);
                         // Here i am Receiving Data Which is send by Client
                         string str = Encoding.ASCII.GetString(b, 0, count);
+                        while (count > 0 && !str.Contains("\r\n\r\n"))
+                        {
+                            count = client.Receive(b);
+                            str += Encoding.ASCII.GetString(b, 0, count);
+                        }
                         int pos1 = str.IndexOf("projectname: ");
                         pos1 += 13;
-                        int pos2 = str.IndexOf("\r\n", pos1);
-                        string projectname = str.Substring(pos1, pos2 - pos1);
+                        int pos2 = pos1 < 13 ? -1 : str.IndexOf("\r\n", pos1);
+                        string projectname = pos2 < 0 ? "" : str.Substring(pos1, pos2 - pos1);
 
                         if (projectname != "" && projectname.ToLower().Contains(".prproj"))
                         {
 
                             pos1 = str.IndexOf("projectpath: ");
                             pos1 += 13;
-                            pos2 = str.IndexOf("\r\n", pos1);
-                            projectpath = str.Substring(pos1, pos2 - pos1);
+                            pos2 = pos1 < 13 ? -1 : str.IndexOf("\r\n", pos1);
+                            projectpath = pos2 < 0 ? "" : str.Substring(pos1, pos2 - pos1);
 
                             if (projectpath != "")
                             {
@@ -459,8 +465,9 @@ namespace elvezo.ViewModels
                             }
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Utils.LogWrite(LogEventType.Error, $"PPro Listener Error: {ex.Message}");
                     }
 
                     client.Close();
@@ -670,9 +677,9 @@ namespace elvezo.ViewModels
 
                 _fwatcher.EnableRaisingEvents = true;
             }
-            catch
+            catch (Exception ex)
             {
-
+                Utils.LogWrite(LogEventType.Error, $"PT Watcher Error: {ex.Message}");
             }
         }
 
