@@ -309,6 +309,8 @@ namespace elvezo.ViewModels
                             recordPath = Path.GetDirectoryName(projectpath);
                         }
                     }                    
+                    projectname ??= "";
+                    projectpath ??= "";
 
                     RxApp.MainThreadScheduler.Schedule(() =>
                     {
@@ -597,7 +599,7 @@ namespace elvezo.ViewModels
             if (NuendoProject != "" && NuendoProject != "No active persistent project")
             {
                 string NuendoProjectAudio = NuendoProject;
-                int pos = NuendoProject.LastIndexOf('/');
+                int pos = NuendoProject.LastIndexOfAny(new[] { '/', '\\' });
                 int NuendoProjectLen = NuendoProject.Length;
                 NuendoProjectAudio = NuendoProject.Remove(NuendoProject.Length - (NuendoProjectLen - pos));
                 NuendoProjectAudio += "/Audio";

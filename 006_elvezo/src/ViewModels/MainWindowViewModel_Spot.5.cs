@@ -344,6 +344,8 @@ namespace elvezo.ViewModels
                         // itself, with no audio subfolder appended.
                         recordPath = Path.GetDirectoryName(projectPath);
                     }
+                    projectName ??= "";
+                    projectPath ??= "";
 
                     Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                     {
@@ -423,8 +425,9 @@ namespace elvezo.ViewModels
                 this.PPro_Thread            = new System.Threading.Thread(new System.Threading.ThreadStart(this.StartPProListen));
                 this.PPro_Thread.Start();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Utils.LogWrite(LogEventType.Error, "startPProServer Error: " + ex.Message);
             }
         }
 
@@ -452,11 +455,25 @@ namespace elvezo.ViewModels
                 {
                     string projectpath;
                     string recordPath;
-                    // Only one Receive of up to 256 bytes is read, so anything past that, or sent
-                    // in a later packet, is not parsed.
+                    // Receives of up to 256 bytes are read until the blank line that ends the
+                    // headers arrives, or the peer closes.
                     Byte[] incomingBytes = new Byte[256];
-                    int receivedCount = client.Receive(incomingBytes);
-                    string responseStr      = Encoding.ASCII.GetString(incomingBytes, 0, receivedCount);
+                    int receivedCount = 0;
+                    string responseStr = "";
+                    try
+                    {
+                        do
+                        {
+                            receivedCount = client.Receive(incomingBytes);
+                            responseStr += Encoding.ASCII.GetString(incomingBytes, 0, receivedCount);
+                        } while (receivedCount > 0 && !responseStr.Contains("\r\n\r\n"));
+                    }
+                    catch (Exception ex)
+                    {
+                        Utils.LogWrite(LogEventType.Error, "StartPProListen Receive Error: " + ex.Message);
+                        client.Close();
+                        return;
+                    }
                     int idx                 = responseStr.IndexOf( "projectname: ");
                     int idxEnd              = -1;
                     if (idx >= 0)
@@ -654,8 +671,8 @@ namespace elvezo.ViewModels
         }
 
         /// <summary>
-        /// Splits a '/'-separated project path into name and folder. For "/Vol/Proj/Film.npr" the
-        /// name is "Film.npr" and the transfer target is "/Vol/Proj/Audio". "No active persistent
+        /// Splits a '/' or '\'-separated project path into name and folder. For "/Vol/Proj/Film.npr"
+        /// the name is "Film.npr" and the transfer target is "/Vol/Proj/Audio". "No active persistent
         /// project" is a status reply and is shown as no project.
         /// </summary>
         private void            NuendoSessionSwitching(int runningIdx)
@@ -663,7 +680,7 @@ namespace elvezo.ViewModels
             if (NuendoProject != "" && NuendoProject != "No active persistent project")
             {
                 string NuendoProjectAudio               = NuendoProject;
-                int index                               = NuendoProject.LastIndexOf('/');
+                int index                               = NuendoProject.LastIndexOfAny(new[] { '/', '\\' });
                 int slen                                = NuendoProject.Length;
                 NuendoProjectAudio                      = NuendoProject.Remove(NuendoProject.Length - (slen - index));
                 NuendoProjectAudio                      = NuendoProjectAudio + "/Audio";
@@ -731,8 +748,9 @@ namespace elvezo.ViewModels
                     });
                 _fwatcher.EnableRaisingEvents           = true;
             }
-            catch
+            catch (Exception ex)
             {
+                Utils.LogWrite(LogEventType.Error, "PT Watcher Error: " + ex.Message);
             }
 
         }
