@@ -75,6 +75,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 // Names are lower-cased and matched by substring, so short entries such as "pro"
                 // or "tools" catch many processes. Only those whose main module path contains
                 // ".app" are logged.
+                try {
                 foreach (var proc in allProcesses.OrderBy(p => p.ProcessName)) {
                     if (!string.IsNullOrEmpty(proc.ProcessName)) {
                         string processNameLower = proc.ProcessName.ToLower();
@@ -85,6 +86,11 @@ public partial class MainWindowViewModel : ReactiveObject
                             Helper.Utils.DeepLogWrite(($"- {proc.ProcessName} (PID: {proc.Id})"));
                         }
                     }
+                }
+                }
+                finally {
+                    foreach (var proc in allProcesses)
+                        proc.Dispose();
                 }
             }
             catch (Exception ex) {

@@ -192,7 +192,6 @@ namespace elvezo.ViewModels
                     CopyFileForNodeTree(() => { XferToTargetApp(); });
                     return;
                 }
-                ReadyFilesToSpot();
                 XferToTargetApp();
             }
         }
@@ -515,17 +514,25 @@ namespace elvezo.ViewModels
 
                     Utils.DeepLogWrite("Currently Running Possible Supported DAW Applications:");
                     var processes = Process.GetProcesses();
-                    foreach (var proc in processes.OrderBy(p => p.ProcessName))
+                    try
                     {
-                        if (!string.IsNullOrEmpty(proc.ProcessName))
+                        foreach (var proc in processes.OrderBy(p => p.ProcessName))
                         {
-                            string processNameLower = proc.ProcessName.ToLower();
-                            bool isMatch = keywords.Any(w => processNameLower.Contains(w));
-                            if (isMatch && proc.MainModule?.FileName.Contains(".app") == true)
+                            if (!string.IsNullOrEmpty(proc.ProcessName))
                             {
-                                Utils.DeepLogWrite($"- {proc.ProcessName} (PID: {proc.Id})");
+                                string processNameLower = proc.ProcessName.ToLower();
+                                bool isMatch = keywords.Any(w => processNameLower.Contains(w));
+                                if (isMatch && proc.MainModule?.FileName.Contains(".app") == true)
+                                {
+                                    Utils.DeepLogWrite($"- {proc.ProcessName} (PID: {proc.Id})");
+                                }
                             }
                         }
+                    }
+                    finally
+                    {
+                        foreach (var proc in processes)
+                            proc.Dispose();
                     }
                 }
                 catch (Exception ex)
