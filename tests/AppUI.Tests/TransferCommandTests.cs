@@ -235,6 +235,18 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Taglist_copy_goes_on_past_a_file_that_cannot_be_opened_and_ends()
+        {
+            var main = MainWindowViewModel.Instance;
+            Tag(Sound("crack.wav"), Sound("hail.wav"));
+            // The first file is damaged after it was listed: no stream can be made from it.
+            File.WriteAllBytes(Path.Combine(_dir, "crack.wav"), new byte[64]);
+
+            Transfer(() => main.CopyTagFileCommand.Execute(null));
+            Assert.StartsWith("hail", Assert.Single(Out("*.wav")));
+        }
+
+        [AvaloniaFact]
         public void Spot_to_track_renders_the_sound_and_hands_it_to_pro_tools_whose_failure_is_shown()
         {
             var main = MainWindowViewModel.Instance;

@@ -124,10 +124,11 @@ namespace elvezo.ViewModels
             if (description == null || description == "")
                 description = Path.GetFileNameWithoutExtension(filename);
 
-            // The clip has already been dequeued, so a failed stream drops it and nothing further
-            // is started from this call.
+            // The clip has already been dequeued, so a failed stream drops it and the queue moves
+            // on to the next clip.
             if (!pTransferInfo.CreateStream(tagModel))
             {
+                ProcessFileCopyQueue(pTransferInfo);
                 return;
             }
             string sNewName = "";

@@ -362,10 +362,11 @@ public partial class MainWindowViewModel : ReactiveObject
             sExistingDescription = Path.GetFileNameWithoutExtension(sPath);
         }
 
-        // On failure this returns without starting a writer or dequeuing the next file.
+        // On failure this moves on to the next file without starting a writer.
         bool isStreamCreated = pTransferInfo.CreateStream(tag);
         if (!isStreamCreated)
         {
+            ProcessFileCopyQueue(pTransferInfo);
             return;
         }
 
@@ -480,6 +481,8 @@ public partial class MainWindowViewModel : ReactiveObject
 
         if (pTransferInfo.bSplitStereo)
         {
+            string outFolder = mainoutfilename.Substring(0, mainoutfilename.Length - Path.GetFileName(mainoutfilename).Length);
+            mainoutfilename = Path.GetFileName(mainoutfilename);
             if (soundPlayer.SplitCount == 2)
             {
                 // Replace matches anywhere in the name, not only the channel suffix.
@@ -490,6 +493,9 @@ public partial class MainWindowViewModel : ReactiveObject
             }
             else
             {
+                mainoutfilename = mainoutfilename.Replace(".LFE", ".Multi");
+                mainoutfilename = mainoutfilename.Replace(".Ls", ".Multi");
+                mainoutfilename = mainoutfilename.Replace(".Rs", ".Multi");
                 mainoutfilename = mainoutfilename.Replace(".L", ".Multi");
                 mainoutfilename = mainoutfilename.Replace(".R", ".Multi");
                 mainoutfilename = mainoutfilename.Replace(".l", ".Multi");
@@ -499,6 +505,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 mainoutfilename = mainoutfilename.Replace(".Ls", ".Multi");
                 mainoutfilename = mainoutfilename.Replace(".Rs", ".Multi");
 
+                mainoutfilename = mainoutfilename.Replace("_10", ".Multi");
                 mainoutfilename = mainoutfilename.Replace("_1", ".Multi");
                 mainoutfilename = mainoutfilename.Replace("_2", ".Multi");
                 mainoutfilename = mainoutfilename.Replace("_3", ".Multi");
@@ -521,6 +528,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 mainoutfilename = mainoutfilename.Replace("_09", ".Multi");
                 mainoutfilename = mainoutfilename.Replace("_10", ".Multi");
 
+                mainoutfilename = mainoutfilename.Replace(".A10", ".Multi");
                 mainoutfilename = mainoutfilename.Replace(".A1", ".Multi");
                 mainoutfilename = mainoutfilename.Replace(".A2", ".Multi");
                 mainoutfilename = mainoutfilename.Replace(".A3", ".Multi");
@@ -532,6 +540,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 mainoutfilename = mainoutfilename.Replace(".A9", ".Multi");
                 mainoutfilename = mainoutfilename.Replace(".A10", ".Multi");
             }
+            mainoutfilename = outFolder + mainoutfilename;
         }
 
         // The region-processing marker never appears in the output name.
