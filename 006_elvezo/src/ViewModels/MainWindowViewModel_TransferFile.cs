@@ -244,6 +244,8 @@ public partial class MainWindowViewModel : ReactiveObject
 
             Utils.MainInfoBar.Children.Add(infoBar);
 
+            var reenter = false;
+
             try
             {
                 var (success, failedTagModels) = await DownloadCloudFilesForTransfer(cloudFiles, infoBar, ct);
@@ -272,8 +274,9 @@ public partial class MainWindowViewModel : ReactiveObject
                             Utils.DeepLogWrite($"Skipped {failedTagModels.Count} failed cloud file(s), proceeding with {selectedTagModels.Count} remaining file(s)");
                         }
                         // Re-entry passes a non-null list, so the selection is not rebuilt and
-                        // only the surviving items are copied. This call is not awaited.
-                        CopyFile(selectedTagModels, completedAction, bFromTagList);
+                        // only the surviving items are copied. It runs once this call's download
+                        // state is released.
+                        reenter = true;
                     }
                     else
                     {
@@ -304,6 +307,10 @@ public partial class MainWindowViewModel : ReactiveObject
             {
                 _cloudTransferCancellationSource?.Dispose();
                 _cloudTransferCancellationSource = null;
+            }
+            if (reenter)
+            {
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => CopyFile(selectedTagModels, completedAction, bFromTagList));
             }
             // This call stops here; the copy proceeds only inside the re-entered call.
             return;
@@ -377,6 +384,8 @@ public partial class MainWindowViewModel : ReactiveObject
         var viewModel = this;
         var count = 1;
 
+        var preparedTagModels = new List<TagModel>();
+
         foreach (var item in selectedTagModels.ToList())
         {
             TagModel tagModel = item.CloneExecuteTag(CurrentDatabase);
@@ -422,8 +431,9 @@ public partial class MainWindowViewModel : ReactiveObject
                 tagModel.SoundPath = tagModel.ExecuteTag.SoundDB.SoundName;
             }
 
-            // SoundDB and its PathDisplay must be non-null here. Hidden and temp paths are skipped
+            // Items without a SoundDB are skipped. Hidden and temp paths are skipped
             // without advancing count or selectedRow.
+            if (tagModel.ExecuteTag.SoundDB == null) continue;
             if (BroadcastWaveFile.IsWindowsHiddenFile(tagModel.ExecuteTag.SoundDB!.PathDisplay!)) continue;
             if (BroadcastWaveFile.IsUnderWindowsHiddenDirectory(tagModel.ExecuteTag.SoundDB!.PathDisplay!)) continue;
             if (BroadcastWaveFile.IsUnderMacOSTempDirectory(tagModel.ExecuteTag.SoundDB!.PathDisplay!)) continue;
@@ -463,6 +473,7 @@ public partial class MainWindowViewModel : ReactiveObject
 
             // Save Selected Row in the Taglist for use in the transfer dialog
             tagModel.SelectRowIndex = new IndexPath(viewModel.selectedRow);
+            preparedTagModels.Add(tagModel);
             // Only items that were not skipped advance the rename counter and the saved row index.
             count++;
             viewModel.selectedRow++;
@@ -486,9 +497,16 @@ public partial class MainWindowViewModel : ReactiveObject
         // main-thread scheduler after every item has been handed to TransferFile.
         _ = Task.Run(() =>
         {
-            foreach (var tagModel in selectedTagModels)
+            foreach (var tagModel in preparedTagModels)
             {
-                CopyFileToTransferPath(tagModel, transferInfo);
+                try
+                {
+                    CopyFileToTransferPath(tagModel, transferInfo);
+                }
+                catch (Exception ex)
+                {
+                    Utils.LogWrite(LogEventType.Error, "Error occurred while copying to the transfer path. " + ex.Message);
+                }
                 count++;
             }
 
@@ -547,7 +565,7 @@ public partial class MainWindowViewModel : ReactiveObject
             }
         }
 
-        return null;
+        return true;
     }
 
     /// <summary>
