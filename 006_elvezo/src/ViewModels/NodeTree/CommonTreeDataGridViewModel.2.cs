@@ -574,7 +574,8 @@ public class CommonTreeDataGridViewModel : Dock.Model.Mvvm.Controls.Tool
             }
 
             // The row is unselected through the field, skipping the setter's click logic.
-            SelectedItem.IsSelected = false;
+            if (SelectedItem != null)
+                SelectedItem.IsSelected = false;
             _SelectedItem = null;
         }
         else
@@ -664,9 +665,9 @@ public class CommonTreeDataGridViewModel : Dock.Model.Mvvm.Controls.Tool
                     return;
                 var di = p.Position - _leftDownPos;
 
-                // Both axes must move at least 5 units. A purely horizontal or purely vertical
-                // move never starts a drag.
-                if (Math.Abs(di.X) < 5 || Math.Abs(di.Y) < 5)
+                // Either axis must move at least 5 units. A purely horizontal or purely vertical
+                // move can start a drag.
+                if (Math.Abs(di.X) < 5 && Math.Abs(di.Y) < 5)
                     return;
 
                 // The press point is reset before the drag starts, so the moves that follow during
