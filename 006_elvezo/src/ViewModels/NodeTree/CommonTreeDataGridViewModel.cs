@@ -461,12 +461,13 @@ public class CommonTreeDataGridViewModel : Tool
                             }
                         }
                         // Returning here skips the deselect at the end, so the clicked file stays
-                        // highlighted. An exception in this branch is swallowed and also skips
+                        // highlighted. An exception in this branch is reported and also skips
                         // that deselect.
                         return;
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        Utils.ShowMessage(LogEventType.ERROR, "Collection File Playback Error:", ex.Message);
                     }
                 }
 
@@ -684,7 +685,8 @@ public class CommonTreeDataGridViewModel : Tool
                     "This subfolder no longer exists...\nExplode this Import again to see updated folders.\n\n" + importFolder.RealPath, 0);
             }
 
-            SelectedItem!.IsSelected = false; // Problem with keyboard when holding down to scroll up+down...100 msgs appear ie...
+            if (SelectedItem != null)
+                SelectedItem.IsSelected = false; // Problem with keyboard when holding down to scroll up+down...100 msgs appear ie...
             _SelectedItem = null; // Don't call the full property OST or it will breakkkkk with a nasty BSOD...
         }
         else
@@ -991,6 +993,7 @@ public class CommonTreeDataGridViewModel : Tool
         {
             NavigateCollectionDown();
         }
+        _isKeyboardNavigation = false;
     }
 
     private void NavigateCollectionUp()
