@@ -325,6 +325,8 @@ namespace elvezo.ViewModels.NodeTree
                 SelectedItem = r;
                 Utils.DeepLogWrite("Selected '" + r?.Title + "'");
             }
+            if (SelectedItem == null && e.SelectedItems.Count > 0)
+                RxApp.MainThreadScheduler.Schedule(() => NodeTreeData.RowSelection.Clear());
         }
 
         private void OnDisplayUCSRecords()
@@ -341,8 +343,8 @@ namespace elvezo.ViewModels.NodeTree
         public ObservableCollection<IChildItemBase>? _backupChildren;
 
         /// <summary>
-        /// An empty query restores the full tree from _backupChildren. This assumes a non-empty
-        /// search has already taken the backup; otherwise the foreach meets null. The first
+        /// An empty query restores the full tree from _backupChildren. Before any non-empty search
+        /// has taken the backup, an empty query leaves the tree as it is. The first
         /// non-empty search copies the loaded roots. A root whose title matches is cloned whole.
         /// Otherwise a root is cloned with only its matching children, and it is added at its first
         /// matching child. Matching ignores case, using ToLower on both sides.
@@ -351,6 +353,7 @@ namespace elvezo.ViewModels.NodeTree
         {
             if (search.Length == 0)
             {
+                if (_backupChildren == null) return;
                 Items.Clear();
                 foreach (var ichildItemBase in _backupChildren)
                 {
@@ -377,6 +380,7 @@ namespace elvezo.ViewModels.NodeTree
                     Items.Add(item);
                 }
                     
+                if (item == null)
                 foreach (var childChildItemBase in childItemBase.Children)
                 {
                     if (childChildItemBase.Title.ToLower().Contains(search.ToLower()))
