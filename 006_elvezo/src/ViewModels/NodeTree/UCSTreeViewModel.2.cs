@@ -529,7 +529,7 @@ namespace elvezo.ViewModels.NodeTree
                     }
                 }
             },
-                err => { },
+                err => { Utils.DeepLogWrite("Unable to load UCS file from: " + csvPath + " - " + err); },
                     () =>
             {
                 if (UCSDictionary.Count > 0)

@@ -323,6 +323,8 @@ public class UCSTreeViewModel : Tool
             SelectedItem = child;
             Utils.DeepLogWrite($"Selected '{child?.Title}'");
         }
+        if (SelectedItem == null && e.SelectedItems.Count > 0)
+            Scheduler.Schedule(RxApp.MainThreadScheduler, () => NodeTreeData.RowSelection.Clear());
     }
 
     private void OnDisplayUCSRecords()
@@ -346,6 +348,7 @@ public class UCSTreeViewModel : Tool
         // An empty search restores the full list from the backup.
         if (search.Length==0)
         {
+            if (_backupChildren == null) return;
             Items.Clear();
             foreach (IChildItemBase item in _backupChildren)
             {
@@ -516,6 +519,7 @@ public class UCSTreeViewModel : Tool
             }
         }, err =>
         {
+            Utils.DeepLogWrite($"Unable to load UCS file from: {path} - {err}");
         }, () =>
         {
             // Roots are shown only after the whole file is read, and are added on the UI thread.
