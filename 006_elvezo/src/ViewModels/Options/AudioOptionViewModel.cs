@@ -708,6 +708,7 @@ namespace elvezo.ViewModels.Options
             {
                 OutputNames[out_ch] = String.Format("Output {0}", out_ch + 1);
             }
+            this.RaisePropertyChanged(nameof(OutputShortNames));
         }
         /// <summary>
         /// Configures channel routing based on predefined speaker layouts (SMPTE, SDDS, ITU, Free)
@@ -1215,7 +1216,10 @@ namespace elvezo.ViewModels.Options
                                     // Set the index
                                     if (newIndex >= 0 && newIndex < newDeviceNames.Count)
                                     {
-                                        IdxAudioDevice = newIndex;
+                                        if (newIndex != IdxAudioDevice || newDeviceNames[newIndex] != _currentDeviceSelection)
+                                            IdxAudioDevice = newIndex;
+                                        else
+                                            this.RaisePropertyChanged(nameof(IdxAudioDevice));
                                     }
                                     // If no matching device or this is the initial refresh, set to first item
                                     else if (newDeviceNames.Count > 0 && (_isInitialRefresh || IdxAudioDevice < 0))
