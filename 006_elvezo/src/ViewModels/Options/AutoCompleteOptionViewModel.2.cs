@@ -160,9 +160,8 @@ namespace elvezo.ViewModels.Options
             if (SelectedItem != null)
             {
                 SelectedItem.IsDelete = true;                
-                // Refiltering drops the flagged item but also resets any active filter text match
-                // to empty.
-                OnFilter();
+                // Refiltering drops the flagged item and keeps the current filter text applied.
+                OnFilter(Filter);
                 SelectedItem = null;
             }
         }
@@ -174,7 +173,7 @@ namespace elvezo.ViewModels.Options
             if (vm != null)
             {
                 vm.IsDelete = true;                
-                OnFilter();
+                OnFilter(Filter);
             }
         }
     }
