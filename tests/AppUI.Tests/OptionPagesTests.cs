@@ -327,6 +327,38 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Auto_complete_page_keeps_its_filter_when_terms_are_removed()
+        {
+            var stored = elvezoOptions.Instance.AutoCompleteOption.AutoCompleteList;
+            var before = stored.ToList();
+            stored.Clear();
+            stored.AddRange(new[] { "rain", "rail", "door" }.Select(t => new elvezo.Models.Options.AutoCompleteItem { Text = t }));
+            AutoCompleteOptionViewModel.Instance = null;
+            var window = Show(new AutoCompleteOptionView());
+            try
+            {
+                window.GetVisualDescendants().OfType<TextBox>().Single().Text = "ra";
+                Dispatcher.UIThread.RunJobs();
+                var list = window.GetVisualDescendants().OfType<ListBox>().Single();
+                string[] Shown() => list.Items.Cast<AutoCompleteItemViewModel>().Select(i => i.Text).ToArray();
+                Assert.Equal(new[] { "rail", "rain" }, Shown());
+
+                // A row's own Remove button, then the page's Remove with the other row selected.
+                MainMenuTests.Click(list.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Remove" && (b.DataContext as AutoCompleteItemViewModel)?.Text == "rain"));
+                Assert.Equal(new[] { "rail" }, Shown());
+                list.SelectedItem = list.Items[0];
+                MainMenuTests.Click(window.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "Remove" && b.DataContext is AutoCompleteOptionViewModel));
+                Assert.Empty(Shown());
+            }
+            finally
+            {
+                window.Close();
+                stored.Clear();
+                stored.AddRange(before);
+            }
+        }
+
+        [AvaloniaFact]
         public void Audio_page_lists_the_output_devices_and_saves_the_chosen_one()
         {
             var options = elvezoOptions.Instance;

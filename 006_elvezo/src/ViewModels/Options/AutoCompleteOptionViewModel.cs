@@ -215,7 +215,7 @@ namespace elvezo.ViewModels.Options
             if (SelectedItem != null)
             {
                 SelectedItem.IsDelete = true;
-                OnFilter();
+                OnFilter(Filter);
                 SelectedItem = null;
             }
         }
@@ -229,7 +229,7 @@ namespace elvezo.ViewModels.Options
             if (vm != null)
             {
                 vm.IsDelete = true;
-                OnFilter();
+                OnFilter(Filter);
             }
         }
     }
