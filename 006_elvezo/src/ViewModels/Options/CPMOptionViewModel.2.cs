@@ -319,9 +319,12 @@ namespace elvezo.ViewModels.Options
             { folderPath = folders[0].Path.LocalPath; }
             if (folderPath == null)
             { return; }
+            if (string.IsNullOrEmpty(CloudPackPath))
+            { CloudPackPath = folderPath; return; }
+            string currentPath = CloudPackPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             // A target inside the current path cannot receive a move of its own parent, so only
             // the setting changes.
-            if (folderPath.StartsWith(CloudPackPath))
+            if (folderPath.StartsWith(currentPath + Path.DirectorySeparatorChar) || folderPath.StartsWith(currentPath + Path.AltDirectorySeparatorChar))
             {
                 await Utils.ShowDialog("The CloudPack LocalPath was Changed:", $"But can't move the sub folders and files cuz Target Path is the sub folder of Current Path.");                
                 CloudPackPath = folderPath;
@@ -333,14 +336,22 @@ namespace elvezo.ViewModels.Options
                 if (result == ContentDialogResult.Primary)
                 {
                     // Answering No still changes the path; the files simply stay where they were.
-                    CopyFilesRecursively(CloudPackPath, folderPath);
+                    try
+                    {
+                        CopyFilesRecursively(CloudPackPath, folderPath);
+                    }
+                    catch (Exception ex)
+                    {
+                        await Utils.ShowDialog("The CloudPack LocalPath was Not Changed:", $"Not all files could be moved, so the files are now split between these folders:{Environment.NewLine}{CloudPackPath}{Environment.NewLine}{folderPath}{Environment.NewLine}{ex.Message}");
+                        return;
+                    }
                 }
                 CloudPackPath = folderPath;
             }
         }
         /// <summary>
         /// Moves files, overwriting existing ones, and deletes each source subfolder after moving
-        /// it; the top source folder itself remains. Any error stops the rest silently.
+        /// it; the top source folder itself remains. Any error stops the rest and is passed to the caller.
         /// </summary>
         static void CopyFilesRecursively(string sourcePath, string targetPath)
         {
@@ -365,6 +376,7 @@ namespace elvezo.ViewModels.Options
             }        
             catch (Exception ex)
             {
+                throw;
             }
         }
         private void OnOpenFolderLocation(string folderPath)
