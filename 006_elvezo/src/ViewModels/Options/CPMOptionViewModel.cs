@@ -333,7 +333,8 @@ namespace elvezo.ViewModels.Options
             if (dirPath == null) return;
             // Moving into a subfolder of the source would walk into itself, so only the path
             // changes here and no files are moved.
-            if (dirPath != CloudPackPath && dirPath.StartsWith(CloudPackPath))
+            string currentPath = CloudPackPath.TrimEnd('/', '\\');
+            if (currentPath != "" && dirPath != CloudPackPath && (dirPath.StartsWith(currentPath + "/") || dirPath.StartsWith(currentPath + "\\")))
             {
                 // The Target Path can't be a sub folder of the Current Path
                 await Utils.ShowDialog($"The CloudPack LocalPath was Changed:", $"But can't move the sub folders and files cuz Target Path is the sub folder of Current Path.", true, false);
@@ -343,9 +344,17 @@ namespace elvezo.ViewModels.Options
             if (CloudPackPath != dirPath)
             {
                 var result = await Utils.ShowQuestion($"The CloudPack LocalPath was Changed:", $"This will move the files to the new location.  Choose 'No' to cancel.") ;
-                if (result == ContentDialogResult.Primary)
+                if (result == ContentDialogResult.Primary && CloudPackPath != "")
                 {
-                    CopyFilesRecursively(CloudPackPath, dirPath);                    
+                    try
+                    {
+                        CopyFilesRecursively(CloudPackPath, dirPath);
+                    }
+                    catch (Exception)
+                    {
+                        await Utils.ShowDialog($"The CloudPack LocalPath was Not Changed:", $"Not all files could be moved to the new location.", true, false);
+                        return;
+                    }
                 }
                 // Answering No still switches the path. Only the file move is skipped.
                 CloudPackPath = dirPath;
@@ -355,7 +364,7 @@ namespace elvezo.ViewModels.Options
         /// <summary>
         /// Moves rather than copies, overwriting same-named files at the target. Each subfolder is
         /// moved and then deleted, and the source root is left behind empty. Any exception stops
-        /// the walk silently, leaving the files split between the two folders.
+        /// the walk and is passed to the caller, leaving the files split between the two folders.
         /// </summary>
         private static void CopyFilesRecursively(string sourcePath, string targetPath)
         {
@@ -382,6 +391,7 @@ namespace elvezo.ViewModels.Options
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -397,7 +407,7 @@ namespace elvezo.ViewModels.Options
             {
                 // Only subfolders are deleted, and top-level files remain. Folders that fail to
                 // delete are skipped.
-                var folders = Directory.GetDirectories(CloudPackPath);
+                var folders = Directory.Exists(CloudPackPath) ? Directory.GetDirectories(CloudPackPath) : Array.Empty<string>();
                 foreach (var folder in folders)
                 {
                     try { Directory.Delete(folder, true); }
