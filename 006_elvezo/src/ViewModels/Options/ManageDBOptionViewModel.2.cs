@@ -425,15 +425,15 @@ namespace elvezo.ViewModels.Options
                         await TcpClass.SendMessageToAllClients(TcpClass.REQUEST_TYPE.DropSharedDatabase, cmd);
                     }
 
-                    if (File.Exists(sharedDbFullPath))
+                    if (File.Exists(sharedDbFullPath) && File.Exists(dbPath))
                         File.Delete(sharedDbFullPath);
 
-                    if (wasActivated)
-                        Directory.Move(Path.GetDirectoryName(sharedDbFullPath), parentDir.Parent.FullName);
+                    if (wasActivated && File.Exists(sharedDbFullPath))
+                        File.Move(sharedDbFullPath, dbPath);
 
                     await Task.Delay(1000);
-                    if (File.Exists(dbPath))
-                        File.Move(dbPath, sharedDbFullPath);
+                    if (File.Exists(sharedDbFullPath))
+                        File.Move(sharedDbFullPath, dbPath);
 
                     await Task.Delay(500);
 
@@ -459,11 +459,14 @@ namespace elvezo.ViewModels.Options
                         }
                     }
 
-                    var db = RemoteDBNameList.FirstOrDefault(x => x.Name == baseDbName);
-                    if (db != null)
+                    Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                     {
-                        RemoteDBNameList.Remove(db);
-                    }
+                        var db = RemoteDBNameList.FirstOrDefault(x => x.Name == baseDbName);
+                        if (db != null)
+                        {
+                            RemoteDBNameList.Remove(db);
+                        }
+                    });
                    
                     // The list and hot-swap updates happen only for files under the app's shared
                     // folder. An activated share is first swapped out for the database named in
@@ -560,7 +563,14 @@ namespace elvezo.ViewModels.Options
                             SelectedTabIndex = 1;
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        Utils.LogWrite(LogEventType.Error, ex.Message);
+                        Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+                        {
+                            Utils.ShowInfoMessage(LogEventType.Error, "Database Pull Failed:", "Reason: " + ex.Message);
+                        });
+                    }
                 }
             });
         }
@@ -626,7 +636,14 @@ namespace elvezo.ViewModels.Options
                              }
                         }
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        Utils.LogWrite(LogEventType.Error, ex.Message);
+                        Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+                        {
+                            Utils.ShowInfoMessage(LogEventType.Error, "Database Pull Failed:", "Reason: " + ex.Message);
+                        });
+                    }
                 }
             });
         }
