@@ -222,8 +222,8 @@ public partial class ManageDBOptionViewModel : ReactiveObject
                                                             if (File.Exists(localFilePath))
                                                             {
                                                                 File.Delete(localFilePath);
-                                                                isRemoved = true;
                                                             }
+                                                            isRemoved = true;
                                                         }
                                                         catch (Exception)
                                                         {
@@ -235,8 +235,13 @@ public partial class ManageDBOptionViewModel : ReactiveObject
                                             });
                                         }
                                     }
-                                    catch (Exception)
+                                    catch (Exception ex)
                                     {
+                                        Helper.Utils.LogWrite(LogEventType.Error, $"SharePrimaryDB remote activation error: {ex.Message}");
+                                        RxApp.MainThreadScheduler.Schedule(() =>
+                                        {
+                                            Utils.ShowInfoMessage(LogEventType.Error, "An error occurred while activating the remote DB:", ex.Message);
+                                        });
                                     }
                                 }
                             };
