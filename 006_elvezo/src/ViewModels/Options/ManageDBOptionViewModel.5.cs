@@ -130,14 +130,15 @@ namespace elvezo.ViewModels.Options
                             RxApp.MainThreadScheduler.Schedule(() =>
                             {
                                 MainWindowViewModel.Instance.HideWaitDialog();
+                                MainWindowViewModel.Instance.HideProgressDialog();
                                 Utils.ShowInfoMessage(LogEventType.Error, "Database Drop Timeout:",
                                                 $"Could not complete the drop operation. Please check that the database server is running.");
                             });
 
                             hsqlConn.Close();
-                            // This return leaves the method at once, so the primary close, the
-                            // file cleanup and the progress-dialog hide further down do not run on
-                            // this path.
+                            hsqlConnPrimary?.Close();
+                            // This return leaves the method at once, so the file cleanup further
+                            // down does not run on this path.
                             return;
                         }
 
@@ -547,6 +548,11 @@ namespace elvezo.ViewModels.Options
                             UpdateDBNameList();
                         }
 
+                        RxApp.MainThreadScheduler.Schedule(() =>
+                        {
+                            MainWindowViewModel.Instance.HideProgressDialog();
+                        });
+
                         if (completedAction != null)
                         {
                             completedAction.Invoke(true);
@@ -627,9 +633,27 @@ namespace elvezo.ViewModels.Options
                             });
 
                             // Wait blocks this worker thread. A cancel surfaces here as an
-                            // AggregateException that wraps the OperationCanceledException, so the
-                            // cancel message below is reached only when the connection failed.
-                            dbWaitTask.Wait();
+                            // AggregateException that wraps the OperationCanceledException and is
+                            // handled right here.
+                            try
+                            {
+                                dbWaitTask.Wait();
+                            }
+                            catch (AggregateException ex) when (ex.InnerException is OperationCanceledException)
+                            {
+                                RxApp.MainThreadScheduler.Schedule(() =>
+                                {
+                                    MainWindowViewModel.Instance.HideProgressDialog();
+                                    Utils.ShowMessage(LogEventType.Warning, "Pull Request Cancelled:",
+                                        "No database was saved on this client.");
+
+                                    if (completedAction != null)
+                                    {
+                                        completedAction.Invoke(false);
+                                    }
+                                });
+                                return;
+                            }
                         }
 
                         //since the shared db is alredy fully loaded on the server, lets load the tables, columns, and first 100 rows
