@@ -299,9 +299,13 @@ namespace elvezo.ViewModels.Options
                             // is opened by DBUtils.
                             if (selectedDB.IsPrimaryDBActivated)
                             {
-                                if (!_PrimaryDBConnections.TryGetValue(selectedDB.FullPath, out var conn)) // check if contains wasn't working correctly
+                                SQLiteConnection conn;
+                                lock (_PrimaryDBLock)
                                 {
-                                    return;
+                                    if (!_PrimaryDBConnections.TryGetValue(selectedDB.FullPath, out conn)) // check if contains wasn't working correctly
+                                    {
+                                        return;
+                                    }
                                 }
 
                                 Scheduler.Schedule(RxApp.TaskpoolScheduler, async () =>

@@ -248,6 +248,7 @@ namespace elvezo.ViewModels.Options
                         // sidecar files stored beside it, so no part of the old copy is left at
                         // that path when a fresh one is pulled.
                         string[] extensions = { "", "-loc", "-rem", "-shm", "-wal", "-lock", "-journal", "-previous", "-failed" };
+                        bool isDeleted = true;
                         foreach (string ext in extensions)
                         {
                             try
@@ -255,7 +256,20 @@ namespace elvezo.ViewModels.Options
                                 string fileToDelete = dbPath + ext;
                                 if (File.Exists(fileToDelete)) File.Delete(fileToDelete);
                             }
-                            catch { }
+                            catch (Exception deleteEx)
+                            {
+                                isDeleted = false;
+                                elvezo.Helper.Utils.DeepLogWrite($"Re-pull delete error for {dbPath + ext}: {deleteEx.Message}");
+                            }
+                        }
+
+                        if (!isDeleted)
+                        {
+                            Utils.ShowInfoMessage(
+                                LogEventType.Error,
+                                "Database Not Deleted:",
+                                "The local Remote database could not be fully deleted because a file is still in use. Please try again.");
+                            return;
                         }
 
                         Utils.ShowInfoMessage(
@@ -315,6 +329,8 @@ namespace elvezo.ViewModels.Options
 
         private readonly Dictionary<string, string> _PrimaryConnectionStrings =
             new Dictionary<string, string>();
+
+        private readonly object _PrimaryDBLock = new object();
 
         private void SetAsActive(bool isMsg = true)
         {
@@ -437,43 +453,46 @@ namespace elvezo.ViewModels.Options
         /// </summary>
         public void ClosePrimaryDBConnection(string? dbPath = null)
         {
-            if (dbPath == null)
+            lock (_PrimaryDBLock)
             {
-                /* Close all */
-                foreach (var conn in _PrimaryDBConnections.Values)
+                if (dbPath == null)
                 {
-                    try
+                    /* Close all */
+                    foreach (var conn in _PrimaryDBConnections.Values)
                     {
-                        // Close errors are ignored so the entries are still removed and the maps
-                        // stay in step.
-                        conn.Close();
-                        conn.Dispose();
+                        try
+                        {
+                            // Close errors are ignored so the entries are still removed and the maps
+                            // stay in step.
+                            conn.Close();
+                            conn.Dispose();
+                        }
+                        catch
+                        {
+                            /* ignore */
+                        }
                     }
-                    catch
-                    {
-                        /* ignore */
-                    }
+
+                    _PrimaryDBConnections.Clear();
+                    _PrimaryConnectionStrings.Clear();
                 }
-
-                _PrimaryDBConnections.Clear();
-                _PrimaryConnectionStrings.Clear();
-            }
-            else
-            {
-                if (_PrimaryDBConnections.TryGetValue(dbPath, out var conn))
+                else
                 {
-                    try
+                    if (_PrimaryDBConnections.TryGetValue(dbPath, out var conn))
                     {
-                        conn.Close();
-                        conn.Dispose();
-                    }
-                    catch
-                    {
-                        /* ignore */
-                    }
+                        try
+                        {
+                            conn.Close();
+                            conn.Dispose();
+                        }
+                        catch
+                        {
+                            /* ignore */
+                        }
 
-                    _PrimaryDBConnections.Remove(dbPath);
-                    _PrimaryConnectionStrings.Remove(dbPath);
+                        _PrimaryDBConnections.Remove(dbPath);
+                        _PrimaryConnectionStrings.Remove(dbPath);
+                    }
                 }
             }
         }
@@ -588,11 +607,14 @@ namespace elvezo.ViewModels.Options
             string dbPath =  sharedDB.FullPath;
 
             /* If existing connection and same connection string, skip (unnecessary disconnect/connect) */
-            if (_PrimaryDBConnections.TryGetValue(dbPath, out var existingConn) &&
-                _PrimaryConnectionStrings.TryGetValue(dbPath, out var existingConnStr) &&
-                existingConnStr == connectionString)
+            lock (_PrimaryDBLock)
             {
-                return;
+                if (_PrimaryDBConnections.TryGetValue(dbPath, out var existingConn) &&
+                    _PrimaryConnectionStrings.TryGetValue(dbPath, out var existingConnStr) &&
+                    existingConnStr == connectionString)
+                {
+                    return;
+                }
             }
 
             /* connection will be closed if different */
@@ -605,8 +627,11 @@ namespace elvezo.ViewModels.Options
                     /* Open with connection string as is (adding "node=primary" each time may cause issues) */
                     SQLiteConnection tempConn = new SQLiteConnection(connectionString, true);
                     /* Store new connection */
-                    _PrimaryDBConnections[dbPath] = tempConn;
-                    _PrimaryConnectionStrings[dbPath] = connectionString;
+                    lock (_PrimaryDBLock)
+                    {
+                        _PrimaryDBConnections[dbPath] = tempConn;
+                        _PrimaryConnectionStrings[dbPath] = connectionString;
+                    }
                     Thread.Sleep(1000);
                     UpdateCollectionOnUIThread();
 
@@ -633,7 +658,11 @@ namespace elvezo.ViewModels.Options
                 }
                 catch (Exception ex)
                 {
-                    elvezo.Helper.Utils.LogWrite(LogEventType.Error,  $"Error connecting to primary database");
+                    elvezo.Helper.Utils.LogWrite(LogEventType.Error,  $"Error connecting to primary database: {ex.Message}");
+                    Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+                    {
+                        Utils.ShowInfoMessage(LogEventType.Error, "Cannot Share Database:", ex.Message);
+                    });
                 }
             });
         }
@@ -717,6 +746,7 @@ namespace elvezo.ViewModels.Options
             }
 
             /* (1) selected Index? */
+            var shareDB = SelectedShareDB!;
             string dbPath = SelectedShareDB!.FullPath;
             string dbName = SelectedShareDB.Name;
             bool isForceOpen = SelectedShareDB.IsForceOpen;
@@ -726,11 +756,14 @@ namespace elvezo.ViewModels.Options
             string connectionString = $"file:{dbPath}?node=primary&bind=tcp://0.0.0.0:{LocalPort}";
 
             /* If existing connection and same connection string, skip (unnecessary disconnect/connect) */
-            if (_PrimaryDBConnections.TryGetValue(dbPath, out var existingConn) &&
-                _PrimaryConnectionStrings.TryGetValue(dbPath, out var existingConnStr) &&
-                existingConnStr == connectionString)
+            lock (_PrimaryDBLock)
             {
-                return;
+                if (_PrimaryDBConnections.TryGetValue(dbPath, out var existingConn) &&
+                    _PrimaryConnectionStrings.TryGetValue(dbPath, out var existingConnStr) &&
+                    existingConnStr == connectionString)
+                {
+                    return;
+                }
             }
 
             /* connection will be closed if different */
@@ -745,8 +778,24 @@ namespace elvezo.ViewModels.Options
                     SQLiteConnection tempConn = new SQLiteConnection(
                         connectionString, openFlags: SQLiteOpenFlags.ReadWrite | SQLiteOpenFlags.SharedCache);
                     /* Store new connection (stored per DB) */
-                    _PrimaryDBConnections[dbPath] = tempConn;
-                    _PrimaryConnectionStrings[dbPath] = connectionString;
+                    lock (_PrimaryDBLock)
+                    {
+                        if (_PrimaryDBConnections.TryGetValue(dbPath, out var oldConn) && oldConn != tempConn)
+                        {
+                            try
+                            {
+                                oldConn.Close();
+                                oldConn.Dispose();
+                            }
+                            catch
+                            {
+                                /* ignore */
+                            }
+                        }
+
+                        _PrimaryDBConnections[dbPath] = tempConn;
+                        _PrimaryConnectionStrings[dbPath] = connectionString;
+                    }
 
                     Thread.Sleep(1000);
                     UpdateCollectionOnUIThread();
@@ -758,8 +807,8 @@ namespace elvezo.ViewModels.Options
                             ResetShareDBListStatus(dbPath); // IsPrimaryDBActivated="Yes" of another db-> reset"No"
                             /* Store share db information (which can be shared with other users) */
                             var prevName = dbName;
-                            SelectedShareDB.ConnectionString = connectionString;
-                            SelectedShareDB.IsPrimaryDBActivated = true;
+                            shareDB.ConnectionString = connectionString;
+                            shareDB.IsPrimaryDBActivated = true;
                             
                             /* Register with LiteSync-TCP if connected */
                             var dbUuid = elvezo.Helper.Utils.GetDatabaseUUID(dbPath);
@@ -778,7 +827,11 @@ namespace elvezo.ViewModels.Options
                 }
                 catch (Exception ex)
                 {
-                    elvezo.Helper.Utils.LogWrite(LogEventType.Error, $"Error connecting to primary database");
+                    elvezo.Helper.Utils.LogWrite(LogEventType.Error, $"Error connecting to primary database: {ex.Message}");
+                    Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+                    {
+                        Utils.ShowInfoMessage(LogEventType.Error, "Cannot Share Database:", ex.Message);
+                    });
                 }
             });
         }
