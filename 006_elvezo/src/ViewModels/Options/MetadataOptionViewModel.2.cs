@@ -54,9 +54,9 @@ public class MetadataOptionViewModel : ReactiveObject
             // copy of its own. The getter and the setter always read and write the same stored
             // value.
             this.RaiseAndSetIfChanged(ref elvezoOptions.Instance.MetadataUCSOption.UCSLang, value);
-            // Dictionary.ContainsKey throws ArgumentNullException on a null key, so assigning null
-            // here throws after the field has already been set and before the save.
-            if(GeneralDataService.LangDics.ContainsKey(value))
+            // Dictionary.ContainsKey throws ArgumentNullException on a null key, so a null value
+            // skips the lookup and is still saved.
+            if(value != null && GeneralDataService.LangDics.ContainsKey(value))
             {
                 // LangDics maps a language key to the name handed to every UCSRoot. Keys not in it
                 // leave the tree's language as it was, but the choice is still saved.
