@@ -394,6 +394,7 @@ public class MetadataOptionViewModel : ReactiveObject
         set
         {
             this.RaiseAndSetIfChanged(ref elvezoOptions.Instance.MetadataUCSOption.IsEditDatabaseOnly, value);
+            elvezoOptions.Instance.SaveMetadataUCSOption();
             // Broadcasts to listeners that cannot observe the singleton's PropertyChanged,
             // including this instance's own subscription in the constructor.
             MessageBus.Current.SendMessage(
