@@ -104,10 +104,10 @@ namespace elvezo.ViewModels.Options
         {
             Instance = this;
 
-            // Hooked before SetBitDepthList runs, so building the first list already marks the
+            // Hooked after SetBitDepthList runs, so building the first list does not mark the
             // instance dirty.
-            PropertyChanged += TransferOptionViewModel_PropertyChanged;
             SetBitDepthList();
+            PropertyChanged += TransferOptionViewModel_PropertyChanged;
 
             // Every setter that sends this message triggers these notifications in each live
             // instance, including the sender, so bound combo boxes re-read the stored indexes.
@@ -391,8 +391,8 @@ namespace elvezo.ViewModels.Options
         }
 
         /// <summary>
-        /// Asks for one folder through the main window's storage provider. Cancelling stores a
-        /// prompt text as LocalCachePath in place of a path.
+        /// Asks for one folder through the main window's storage provider. Cancelling keeps the
+        /// current LocalCachePath.
         /// </summary>
         async void OnOpenFolderCommand()
         {
@@ -405,16 +405,15 @@ namespace elvezo.ViewModels.Options
 
             if (folders == null || folders.Count == 0)
             {
-                LocalCachePath = "Select a folder to store.";
                 return;
             }
 
             // The URI's absolute path is percent-escaped, so it is unescaped before it is stored.
             LocalCachePath = Utils.UnescapeDataString(folders[0].Path.AbsolutePath);
 
-            // When the URI carries a host, AbsolutePath leaves that host out, so LocalPath is used
-            // instead to keep it.
-            if (folders[0].Path.HostNameType != UriHostNameType.Basic)
+            // For file URIs, and when the URI carries a host that AbsolutePath leaves out,
+            // LocalPath is used instead.
+            if (folders[0].Path.IsFile || folders[0].Path.HostNameType != UriHostNameType.Basic)
             {
                 LocalCachePath = folders[0].Path.LocalPath;
             }
@@ -692,6 +691,7 @@ namespace elvezo.ViewModels.Options
                     WaveformViewModel.Instance.editBtnPanelMargin = new Thickness(6, 23);
 
                     WaveformViewModel.Instance.bShowExtractChanBtns = true;
+                    WaveformViewModel.Instance.bShowSaveBtns = true;
 
 
                 }
@@ -704,6 +704,7 @@ namespace elvezo.ViewModels.Options
                     WaveformViewModel.Instance.editBtnPanelMargin = new Thickness(6, 2);
 
                     WaveformViewModel.Instance.bShowExtractChanBtns = true;
+                    WaveformViewModel.Instance.bShowSaveBtns = true;
 
 
                 }
