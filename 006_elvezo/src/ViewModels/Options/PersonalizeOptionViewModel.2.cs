@@ -509,6 +509,7 @@ public class PersonalizeOptionViewModel : ReactiveObject
         Saturation = 50;
         Light = 50;
         SelectedAccentColor = "Green";
+        ChangeBackground();
         _isChangeTheme = true;
 
         Color? color = _Options.GetAccentColorByName("Green");
