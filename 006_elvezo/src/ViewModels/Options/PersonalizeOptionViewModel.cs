@@ -433,6 +433,7 @@ namespace elvezo.ViewModels.Options
             Hue = 210;
             Saturation = 50;
             Light = 50;
+            ChangeBackground();
 
             SelectedAccentColor = "Green";
             _isChangeTheme = true; 
