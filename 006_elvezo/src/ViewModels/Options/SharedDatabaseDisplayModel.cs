@@ -30,10 +30,15 @@ namespace elvezo.ViewModels.Options
         public bool HasAccess
         {
             get => _hasAccess;
-            set => this.RaiseAndSetIfChanged(ref _hasAccess, value);
+            set
+            {
+                this.RaiseAndSetIfChanged(ref _hasAccess, value);
+                this.RaisePropertyChanged(nameof(DisplayOpacity));
+                this.RaisePropertyChanged(nameof(AccessTooltip));
+            }
         }
         /// <summary>
-        /// Both values are computed from HasAccess on read and raise no notification of their own.
+        /// Both values are computed from HasAccess on read; the HasAccess setter raises their notifications.
         /// </summary>
         public double DisplayOpacity => HasAccess ? 1.0 : 0.5;
         public string AccessTooltip => HasAccess ? "" : "No access - contact admin";
