@@ -699,21 +699,21 @@ namespace elvezo.ViewModels.Options
 		private void OnRemovePrimary()
 		{
 			// The tooltip is refreshed by the setter as well, so the call below repeats that step.
-			PrimaryWaveEditorPath = "(not set)";
+			PrimaryWaveEditorPath = "";
 			ChangeToolTips();
 		}
 
 		public ICommand RemoveSecondaryCommand { get; }
 		private void OnRemoveSecondary()
 		{
-			SecondaryWaveEditorPath = "(not set)";
+			SecondaryWaveEditorPath = "";
 			ChangeToolTips();
 		}
 
 		public ICommand RemoveDnDCommand { get; }
 		private void OnRemoveDnD()
 		{
-			DnDApplicationPath = "(not set)";
+			DnDApplicationPath = "";
 			ChangeToolTips();
 		}
 
