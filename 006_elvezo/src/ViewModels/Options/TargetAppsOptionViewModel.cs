@@ -798,19 +798,19 @@ public class TargetAppsOptionViewModel : ReactiveObject
 
 	private void OnRemoveDnD()
 	{
-		DnDApplicationPath = "(not set)";
+		DnDApplicationPath = "";
 		ChangeToolTips();
 	}
 
 	private void OnRemoveSecondary()
 	{
-		SecondaryWaveEditorPath = "(not set)";
+		SecondaryWaveEditorPath = "";
 		ChangeToolTips();
 	}
 
 	private void OnRemovePrimary()
 	{
-		PrimaryWaveEditorPath = "(not set)";
+		PrimaryWaveEditorPath = "";
 		ChangeToolTips();
 	}
 
