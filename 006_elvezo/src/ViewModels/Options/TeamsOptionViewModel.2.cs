@@ -2311,6 +2311,7 @@ namespace elvezo.ViewModels.Options
             this.RaisePropertyChanged(nameof(ShowCurrentUserInfo));
             this.RaisePropertyChanged(nameof(ShowAdminTabs));
             this.RaisePropertyChanged(nameof(CanChangePassword));
+            this.RaisePropertyChanged(nameof(PermissionsNotEnabled));
 
             // Always log the successful login
             if (!e.IsAutoLogin)
@@ -2361,6 +2362,10 @@ namespace elvezo.ViewModels.Options
         {
             Users.Clear();
             Teams.Clear();
+            SelectedSharedDatabase = null;
+            SelectedDatabaseTeam = null;
+            SharedDatabases.Clear();
+            DatabaseTeams.Clear();
             LSPassword = string.Empty;
             this.RaisePropertyChanged(nameof(IsAuthenticated));
             this.RaisePropertyChanged(nameof(IsAdmin));
@@ -2376,6 +2381,7 @@ namespace elvezo.ViewModels.Options
             this.RaisePropertyChanged(nameof(ShowCurrentUserInfo));
             this.RaisePropertyChanged(nameof(ShowAdminTabs));
             this.RaisePropertyChanged(nameof(CanChangePassword));
+            this.RaisePropertyChanged(nameof(PermissionsNotEnabled));
             Utils.LogWrite(LogEventType.Info, "User logged out");
         }
 
