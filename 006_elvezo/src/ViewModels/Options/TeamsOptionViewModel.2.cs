@@ -943,13 +943,13 @@ namespace elvezo.ViewModels.Options
         }
 
         /// <summary>
-        /// Rules: null or empty passes, and a one-character value passes. Any longer value needs an
-        /// '@'. For example, "a" passes, "ab" fails and "a@b" passes.
+        /// Rules: null or empty passes. Any other value needs an '@'. For example, "a" and "ab"
+        /// fail and "a@b" passes.
         /// </summary>
         private bool IsValidEmailOrEmpty(string? email)
         {
             if (string.IsNullOrEmpty(email)) return true;
-            if (email.Length > 1 && !email.Contains('@')) return false;
+            if (!email.Contains('@')) return false;
             return true;
         }
 
@@ -1209,7 +1209,7 @@ namespace elvezo.ViewModels.Options
             {
                 // Current members are found by team name, the same matching rule
                 // UpdateUserTeamMembership uses.
-                var teamMembers = Users.Where(u => u.Teams != null && u.Teams.Contains(SelectedTeam!.Name)).ToList();
+                var teamMembers = Users.Where(u => IsTeamInList(u.Teams, SelectedTeam!.Name)).ToList();
 
                 var viewModel = new TeamMemberManagementViewModel();
                 viewModel.Initialize(SelectedTeam!.Name, Users.ToList(), teamMembers);
@@ -1316,7 +1316,7 @@ namespace elvezo.ViewModels.Options
         {
             try
             {
-                var teamMembers = Users.Where(u => u.Teams != null && u.Teams.Contains(SelectedTeam!.Name)).ToList();
+                var teamMembers = Users.Where(u => IsTeamInList(u.Teams, SelectedTeam!.Name)).ToList();
 
                 if (teamMembers.Count == 0)
                 {
@@ -1425,8 +1425,13 @@ namespace elvezo.ViewModels.Options
 
             foreach (var user in Users)
             {
-                user.IsMemberOfSelectedTeam = user.Teams != null && user.Teams.Contains(SelectedTeam.Name);
+                user.IsMemberOfSelectedTeam = IsTeamInList(user.Teams, SelectedTeam.Name);
             }
+        }
+
+        private static bool IsTeamInList(string? teams, string teamName)
+        {
+            return teams != null && teams.Split(new[] { ", " }, StringSplitOptions.RemoveEmptyEntries).Contains(teamName);
         }
 
         /// <summary>

@@ -805,9 +805,8 @@ namespace elvezo.ViewModels.Options
         }
 
         /// <summary>
-        /// Accepts null, empty, any string containing '@', and any single-character string. For
-        /// example, "a" and "@" pass, while "ab" fails. Nothing beyond the presence of '@' is
-        /// checked.
+        /// Accepts null, empty, and any string containing '@'. For example, "@" passes, while "a"
+        /// and "ab" fail. Nothing beyond the presence of '@' is checked.
         /// </summary>
         private bool IsValidEmailOrEmpty(string email)
         {
@@ -815,7 +814,7 @@ namespace elvezo.ViewModels.Options
                 return true; // Empty email is valid
 
             // Basic check - must contain @
-            if (!email.Contains('@') && email.Length > 1)
+            if (!email.Contains('@'))
                 return false;
 
             return true;
@@ -835,11 +834,11 @@ namespace elvezo.ViewModels.Options
                 return;
 
             // Prevent self-demotion
-            if (userId == UserSessionManager.Instance.CurrentUserId && newPermissionLevel < 2)
+            if (userId == UserSessionManager.Instance.CurrentUserId && newPermissionLevel < 3)
             {
-                // Only levels below 2 (Reader, Editor) are refused for the signed-in account, so 2
-                // and 3 pass this check. The list is then reloaded from the server so the edited
-                // control shows the stored level again.
+                // Levels below 3 (Reader, Editor, Curator) are refused for the signed-in account,
+                // so only 3 passes this check. The list is then reloaded from the server so the
+                // edited control shows the stored level again.
                 Utils.ShowMessage(LogEventType.Warning, "Cannot Demote Self", "You cannot change your own permission level. Have another administrator change it if needed.");
                 // Refresh the view to restore the correct value
                 await Task.Delay(100);
@@ -1085,15 +1084,15 @@ namespace elvezo.ViewModels.Options
         }
 
         /// <summary>
-        /// Current members are found with a substring test of the team name against each user's
-        /// comma-joined Teams text. UpdateUserTeamMembership uses the same test.
+        /// Current members are found by matching the team name exactly against the entries of each
+        /// user's comma-joined Teams text. UpdateUserTeamMembership uses the same test.
         /// </summary>
         private async Task ShowTeamMemberManagementDialog()
         {
             try
             {
                 // Get current team members
-                var currentTeamMembers = Users.Where(u => u.Teams != null && u.Teams.Contains(SelectedTeam.Name)).ToList();
+                var currentTeamMembers = Users.Where(u => IsTeamInList(u.Teams, SelectedTeam.Name)).ToList();
 
                 // Create ViewModel for team member management
                 var dialogViewModel = new TeamMemberManagementViewModel();
@@ -1212,7 +1211,7 @@ namespace elvezo.ViewModels.Options
             try
             {
                 // Get current team members
-                var teamMembers = Users.Where(u => u.Teams != null && u.Teams.Contains(SelectedTeam.Name)).ToList();
+                var teamMembers = Users.Where(u => IsTeamInList(u.Teams, SelectedTeam.Name)).ToList();
 
                 if (teamMembers.Count == 0)
                 {
@@ -1311,7 +1310,8 @@ namespace elvezo.ViewModels.Options
 
         /// <summary>
         /// Sets IsMemberOfSelectedTeam on every user, false for all when no team is selected.
-        /// Membership is a substring test of the team name against the joined Teams text.
+        /// Membership is an exact match of the team name against the entries of the joined Teams
+        /// text.
         /// </summary>
         public void UpdateUserTeamMembership()
         {
@@ -1328,8 +1328,13 @@ namespace elvezo.ViewModels.Options
             // Update all users based on their team membership
             foreach (var user in Users)
             {
-                user.IsMemberOfSelectedTeam = user.Teams != null && user.Teams.Contains(SelectedTeam.Name);
+                user.IsMemberOfSelectedTeam = IsTeamInList(user.Teams, SelectedTeam.Name);
             }
+        }
+
+        private static bool IsTeamInList(string teams, string teamName)
+        {
+            return teams != null && teams.Split(new[] { ", " }, StringSplitOptions.RemoveEmptyEntries).Contains(teamName);
         }
 
         /// <summary>
