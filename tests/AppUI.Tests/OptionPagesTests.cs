@@ -213,13 +213,21 @@ namespace AppUI.Tests
             elvezo.Views.MainWindow.Instance = (elvezo.Views.MainWindow)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(elvezo.Views.MainWindow));
             var window = Show(new ThesaurusOptionView());
             var vm = (ThesaurusOptionViewModel)((Control)window.Content).DataContext;
+            var internalOff = ((Control)window.Content).GetVisualDescendants().OfType<ToggleSwitch>().First();
             try
             {
+                // The internal thesaurus switched off on the page, then the file imported: the switch stays off.
+                TreeCellTests.Click(window, internalOff);
+                Assert.True(vm.IsInternalDisable);
                 using (LibraryTreeTests.Answer(yes: true))
                 {
                     vm.ImportThesaurusCommand.Execute(null);
                     LibraryTreeTests.Until(() => vm.UserThesaurus.Count == 2);
                 }
+                Assert.True(vm.IsInternalDisable);
+                Assert.True(Reread().ThesaurusOption.IsInternalDisable);
+                // The search bar's user entries are the imported ones.
+                Assert.Equal(new[] { "rain", "door" }, elvezo.ViewModels.Tools.SearchBarViewModel.Instance.UserThesaurus.Select(t => t.Root));
                 Assert.Equal(new[] { "rain", "door" }, vm.UserThesaurus.Select(t => t.Root));
                 Assert.Equal("shower", vm.UserThesaurus[0].syn2);
                 Assert.Equal(new[] { "rain", "door" }, Reread().ThesaurusOption.UserList.Select(t => t.Root));
@@ -238,8 +246,11 @@ namespace AppUI.Tests
                 window.Close();
                 elvezo.Views.MainWindow.Instance = null;
                 Picker.Use<IStorageProviderFactory>(null);
+                vm.IsInternalDisable = false;
+                before.IsInternalDisable = false;
                 elvezoOptions.Instance.ThesaurusOption = before;
                 elvezoOptions.Instance.Save(before);
+                elvezo.ViewModels.Tools.SearchBarViewModel.Instance.InitUserThesaurus();
                 File.Delete(file);
             }
         }

@@ -225,8 +225,8 @@ public class ThesaurusOptionViewModel : ReactiveObject
             var newThesaurus = new ThesaurusOption
             {
                 UserList = new List<Thesaurus>(),
-                IsInternalDisable = false,
-                InternalDisableList = new List<string>()
+                IsInternalDisable = _thesaurusOption.IsInternalDisable,
+                InternalDisableList = _thesaurusOption.InternalDisableList
             };
 
             // Parse legacy XML structure
@@ -275,6 +275,7 @@ public class ThesaurusOptionViewModel : ReactiveObject
             // Update the current options
             elvezoOptions.Instance.ThesaurusOption = newThesaurus;
             _thesaurusOption = newThesaurus;
+            this.RaisePropertyChanged(nameof(IsInternalDisable));
 
             // Update the UI
             await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
@@ -297,6 +298,7 @@ public class ThesaurusOptionViewModel : ReactiveObject
                     UserThesaurus.Add(viewModel);
                     elvezo.Helper.Utils.DeepLogWrite($"Added to UI: {item.Root}");
                 }
+                SearchBarViewModel.Instance.InitUserThesaurus();
             });
 
             elvezo.Helper.Utils.DeepLogWrite("Import completed and UI updated");

@@ -177,13 +177,13 @@ public class ThesaurusOptionViewModel : ReactiveObject
             var doc = XDocument.Load(filePath);
             Utils.DeepLogWrite($"Loaded XML structure: {doc.Root.Name}");
 
-            // Built from scratch, so an import also clears the built-in disable flag and list,
-            // turning all built-in entries back on.
+            // Built from scratch for the user entries; the built-in disable flag and list are
+            // carried over.
             var newThesaurus = new ThesaurusOption
             {
                 UserList = new List<Thesaurus>(),
-                IsInternalDisable = false,
-                InternalDisableList = new List<string>()
+                IsInternalDisable = _thesaurusOption.IsInternalDisable,
+                InternalDisableList = _thesaurusOption.InternalDisableList
             };
 
             // Descendants finds WL elements at any depth, not only under the root.
@@ -252,6 +252,7 @@ public class ThesaurusOptionViewModel : ReactiveObject
                     UserThesaurus.Add(new ThesaurusViewModel(Thesaurus));
                     Utils.DeepLogWrite($"Added to UI: {Thesaurus.Root}");
                 }
+                SearchBarViewModel.Instance.InitUserThesaurus();
             });
             Utils.DeepLogWrite("Import completed and UI updated");
             Utils.SetMark("Thesaurus Imported Successfully");
