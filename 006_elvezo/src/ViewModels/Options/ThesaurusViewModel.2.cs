@@ -23,8 +23,7 @@ public class ThesaurusViewModel : ReactiveObject
         set
         {
             // The disable list is keyed by ToString(), which joins Root and all synonyms. If any
-            // of them is edited after the entry is disabled, the stored key no longer matches and
-            // a later Contains or Remove will miss it.
+            // of them is edited while the entry is disabled, the stored key is updated to match.
             this.RaiseAndSetIfChanged(ref _thesaurus.IsSelected, value);
             
             // If selected, remove from InternalDisableList
@@ -59,55 +58,71 @@ public class ThesaurusViewModel : ReactiveObject
     public string Root
     {
         get => _thesaurus.Root;
-        set => this.RaiseAndSetIfChanged(ref _thesaurus.Root, value);
+        set => SetWord(ref _thesaurus.Root, value, nameof(Root));
     }
     
     public string syn1
     {
         get => _thesaurus.syn1;
-        set => this.RaiseAndSetIfChanged(ref _thesaurus.syn1, value);
+        set => SetWord(ref _thesaurus.syn1, value, nameof(syn1));
     }
     
     public string syn2
     {
         get => _thesaurus.syn2;
-        set => this.RaiseAndSetIfChanged(ref _thesaurus.syn2, value);
+        set => SetWord(ref _thesaurus.syn2, value, nameof(syn2));
     }
     
     public string syn3
     {
         get => _thesaurus.syn3;
-        set => this.RaiseAndSetIfChanged(ref _thesaurus.syn3, value);
+        set => SetWord(ref _thesaurus.syn3, value, nameof(syn3));
     }
     
     public string syn4
     {
         get => _thesaurus.syn4;
-        set => this.RaiseAndSetIfChanged(ref _thesaurus.syn4, value);
+        set => SetWord(ref _thesaurus.syn4, value, nameof(syn4));
     }
     
     public string syn5
     {
         get => _thesaurus.syn5;
-        set => this.RaiseAndSetIfChanged(ref _thesaurus.syn5, value);
+        set => SetWord(ref _thesaurus.syn5, value, nameof(syn5));
     }
     
     public string syn6
     {
         get => _thesaurus.syn6;
-        set => this.RaiseAndSetIfChanged(ref _thesaurus.syn6, value);
+        set => SetWord(ref _thesaurus.syn6, value, nameof(syn6));
     }
     
     public string syn7
     {
         get => _thesaurus.syn7;
-        set => this.RaiseAndSetIfChanged(ref _thesaurus.syn7, value);
+        set => SetWord(ref _thesaurus.syn7, value, nameof(syn7));
     }
     
     public string syn8
     {
         get => _thesaurus.syn8;
-        set => this.RaiseAndSetIfChanged(ref _thesaurus.syn8, value);
+        set => SetWord(ref _thesaurus.syn8, value, nameof(syn8));
+    }
+    
+    private void SetWord(ref string field, string value, string propertyName)
+    {
+        var oldKey = ToString();
+        this.RaiseAndSetIfChanged(ref field, value, propertyName);
+        var newKey = ToString();
+        var list = elvezo.Models.elvezoOptions.Instance.ThesaurusOption.InternalDisableList;
+        if (!_thesaurus.IsSelected && oldKey != newKey && list.Contains(oldKey))
+        {
+            list.Remove(oldKey);
+            if (!list.Contains(newKey))
+            {
+                list.Add(newKey);
+            }
+        }
     }
     
     /// <summary>
