@@ -47,8 +47,8 @@ namespace elvezo.ViewModels.Options
                 if (value)
                 {
                     // The disable list is keyed by ToString(), the root plus its synonyms. If Root
-                    // or any synonym is edited, the key changes and an entry stored under the old
-                    // text no longer matches.
+                    // or any synonym is edited while deselected, the setters move the stored entry
+                    // to the new text.
                     if (elvezoOptions.Instance.ThesaurusOption.InternalDisableList.Contains(this.ToString()))
                     {
                         elvezoOptions.Instance.ThesaurusOption.InternalDisableList.Remove(this.ToString());
@@ -88,7 +88,7 @@ namespace elvezo.ViewModels.Options
             }
             set
             {
-                this.RaiseAndSetIfChanged(ref _thesaurus.Root, value);
+                SetKeyedField(ref _thesaurus.Root, value);
 
             }
         }
@@ -101,7 +101,7 @@ namespace elvezo.ViewModels.Options
             }
             set
             {
-                this.RaiseAndSetIfChanged(ref _thesaurus.syn1, value);
+                SetKeyedField(ref _thesaurus.syn1, value);
 
             }
         }
@@ -114,7 +114,7 @@ namespace elvezo.ViewModels.Options
             }
             set
             {
-                this.RaiseAndSetIfChanged(ref _thesaurus.syn2, value);
+                SetKeyedField(ref _thesaurus.syn2, value);
   
             }
         }
@@ -126,7 +126,7 @@ namespace elvezo.ViewModels.Options
             }
             set
             {
-                this.RaiseAndSetIfChanged(ref _thesaurus.syn3, value);
+                SetKeyedField(ref _thesaurus.syn3, value);
 
             }
         }
@@ -138,7 +138,7 @@ namespace elvezo.ViewModels.Options
             }
             set
             {
-                this.RaiseAndSetIfChanged(ref _thesaurus.syn4, value);
+                SetKeyedField(ref _thesaurus.syn4, value);
 
             }
         }
@@ -150,7 +150,7 @@ namespace elvezo.ViewModels.Options
             }
             set
             {
-                this.RaiseAndSetIfChanged(ref _thesaurus.syn5, value);
+                SetKeyedField(ref _thesaurus.syn5, value);
 
             }
         }
@@ -162,7 +162,7 @@ namespace elvezo.ViewModels.Options
             }
             set
             {
-                this.RaiseAndSetIfChanged(ref _thesaurus.syn6, value);
+                SetKeyedField(ref _thesaurus.syn6, value);
 
             }
         }
@@ -175,7 +175,7 @@ namespace elvezo.ViewModels.Options
             }
             set
             {
-                this.RaiseAndSetIfChanged(ref _thesaurus.syn7, value);
+                SetKeyedField(ref _thesaurus.syn7, value);
 
             }
         }
@@ -188,7 +188,7 @@ namespace elvezo.ViewModels.Options
             }
             set
             {
-                this.RaiseAndSetIfChanged(ref _thesaurus.syn8, value);
+                SetKeyedField(ref _thesaurus.syn8, value);
 
             }
         }
@@ -200,6 +200,23 @@ namespace elvezo.ViewModels.Options
         public ThesaurusViewModel( elvezo.Model.Thesaurus thesaurus)
         {
             _thesaurus = thesaurus;
+        }
+
+        private void SetKeyedField(ref string field, string value, [CallerMemberName] string propertyName = null)
+        {
+            var list = elvezoOptions.Instance.ThesaurusOption.InternalDisableList;
+            string oldKey = this.ToString();
+            bool rekey = !this.IsSelected && list.Contains(oldKey);
+            this.RaiseAndSetIfChanged(ref field, value, propertyName);
+            string newKey = this.ToString();
+            if (rekey && newKey != oldKey)
+            {
+                list.Remove(oldKey);
+                if (!list.Contains(newKey))
+                {
+                    list.Add(newKey);
+                }
+            }
         }
 
         /// <summary>
