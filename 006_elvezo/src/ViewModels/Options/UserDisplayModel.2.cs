@@ -54,11 +54,16 @@ public class SharedDatabaseDisplayModel : ReactiveObject
     public bool HasAccess 
     { 
         get => _hasAccess;
-        set => this.RaiseAndSetIfChanged(ref _hasAccess, value);
+        set
+        {
+            this.RaiseAndSetIfChanged(ref _hasAccess, value);
+            this.RaisePropertyChanged(nameof(DisplayOpacity));
+            this.RaisePropertyChanged(nameof(AccessTooltip));
+        }
     }
     /// <summary>
-    /// Only HasAccess raises change notifications, so the opacity and tooltip derived from it are
-    /// not re-announced when it flips; they show the value read when the item is bound.
+    /// HasAccess also announces the opacity and tooltip derived from it, so they follow its
+    /// current value when it flips.
     /// </summary>
     public double DisplayOpacity => HasAccess ? 1.0 : 0.5;
     public string AccessTooltip => HasAccess ? "" : "No access - contact admin";
