@@ -56,8 +56,8 @@ namespace elvezo.ViewModels.Options
         public TransferOptionViewModel()
         {
             Instance = this;
-            PropertyChanged += TransferOptionViewModel_PropertyChanged;
             SetBitDepthList();
+            PropertyChanged += TransferOptionViewModel_PropertyChanged;
             // Every setter that broadcasts this message also gets it back, which re-raises the
             // index properties so other views sharing the same options stay in sync.
             ReactiveUI.MessageBus.Current.Listen<Models.Options.TransfersOptionChangedMessage>().Subscribe(_ =>

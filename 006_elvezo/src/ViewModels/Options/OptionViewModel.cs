@@ -604,6 +604,8 @@ namespace elvezo.ViewModels.Options
                 // returned.
                 Dispatcher.UIThread.InvokeAsync(() =>
                 {
+                    // This deferred refresh leaves the dirty flag as it was.
+                    var wasDirty = IsDirty;
                     // When "CPM Path" is chosen and no cloud pack path is set yet, the app's
                     // default CPM folder is stored in CPMOption and shown; in every other case
                     // CPMPath mirrors the current cloud pack path.
@@ -618,6 +620,7 @@ namespace elvezo.ViewModels.Options
                     {
                         CPMPath = _CPMOption.CloudPackPath;
                     }
+                    IsDirty = wasDirty;
                 });
 
 
@@ -691,7 +694,7 @@ namespace elvezo.ViewModels.Options
                     WaveformViewModel.Instance.editBtnPanelMargin = new Thickness(6, 23);
 
                     WaveformViewModel.Instance.bShowExtractChanBtns = true;
-                    WaveformViewModel.Instance.bShowSaveBtns = true;
+                    WaveformViewModel.Instance.bShowSaveBtns |= MainWindowViewModel.Instance.Version > VersionControl.Lite && (MainWindowViewModel.Instance.IsEditedWF || SoundPlayer.Instance._IsSplitFiles);
 
 
                 }
@@ -704,7 +707,7 @@ namespace elvezo.ViewModels.Options
                     WaveformViewModel.Instance.editBtnPanelMargin = new Thickness(6, 2);
 
                     WaveformViewModel.Instance.bShowExtractChanBtns = true;
-                    WaveformViewModel.Instance.bShowSaveBtns = true;
+                    WaveformViewModel.Instance.bShowSaveBtns |= MainWindowViewModel.Instance.Version > VersionControl.Lite && (MainWindowViewModel.Instance.IsEditedWF || SoundPlayer.Instance._IsSplitFiles);
 
 
                 }

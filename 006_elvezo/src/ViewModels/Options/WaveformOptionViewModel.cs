@@ -61,18 +61,20 @@ namespace elvezo.ViewModels.Options
                 AllowMultiple = false,
                 Title = "Select A Folder"
             });
-            // When the picker is cancelled, the placeholder text is stored as the cache path
-            // itself.
+            // When the picker is cancelled and no folder was chosen before, the placeholder text
+            // is stored as the cache path itself.
             if (result is null || result.Count == 0)
             {
-                LocalCachePath = "Select a folder to store.";
+                if (string.IsNullOrEmpty(LocalCachePath))
+                    LocalCachePath = "Select a folder to store.";
                 return;
             }
 
             LocalCachePath = Helper.Utils.UnescapeDataString(result[0].Path.AbsolutePath);
-            // For a path with a real host, such as a network share, LocalPath keeps the host,
-            // while the unescaped AbsolutePath would drop it.
-            if (result[0].Path.HostNameType != UriHostNameType.Basic)
+            // For a file URI, and for a path with a real host, such as a network share, LocalPath
+            // is used; the unescaped AbsolutePath would keep a slash before a drive letter or drop
+            // the host.
+            if (result[0].Path.IsFile || result[0].Path.HostNameType != UriHostNameType.Basic)
                 LocalCachePath = result[0].Path.LocalPath;
         }
 
@@ -217,6 +219,8 @@ namespace elvezo.ViewModels.Options
                 // this setter returns.
                 dispatcher.InvokeAsync(() =>
                 {
+                    // This deferred refresh leaves the dirty flag as it was.
+                    var wasDirty = IsDirty;
                     // An empty cloud pack path is filled from the application's local path and
                     // stored in the CPM options too, so both pages show the same value.
                     if (CacheLocations[value] == "CPM Path" && _CPMOption.CloudPackPath == "")
@@ -227,6 +231,7 @@ namespace elvezo.ViewModels.Options
                     }
                     else
                         CPMPath = _CPMOption.CloudPackPath;
+                    IsDirty = wasDirty;
                 });
 
                 this.RaiseAndSetIfChanged(ref _IdxCacheLocation, value);
@@ -283,6 +288,7 @@ namespace elvezo.ViewModels.Options
                     ViewModels.Tools.WaveformViewModel.Instance.saveBtnPanelMargin = new Avalonia.Thickness(0, 20.5, 6, 0);
                     ViewModels.Tools.WaveformViewModel.Instance.editBtnPanelMargin = new Avalonia.Thickness(6, 20.5);
                     ViewModels.Tools.WaveformViewModel.Instance.bShowExtractChanBtns = true;
+                    ViewModels.Tools.WaveformViewModel.Instance.bShowSaveBtns |= MainWindowViewModel.Instance.Version > Model.Enum.VersionControl.Lite && (MainWindowViewModel.Instance.IsEditedWF || Services.SoundPlayer.Instance._IsSplitFiles);
                 }
                 else if (value == 1)
                 {
@@ -291,6 +297,7 @@ namespace elvezo.ViewModels.Options
                     ViewModels.Tools.WaveformViewModel.Instance.saveBtnPanelMargin = new Avalonia.Thickness(0, 3, 6, 3);
                     ViewModels.Tools.WaveformViewModel.Instance.editBtnPanelMargin = new Avalonia.Thickness(6, 3);
                     ViewModels.Tools.WaveformViewModel.Instance.bShowExtractChanBtns = true;
+                    ViewModels.Tools.WaveformViewModel.Instance.bShowSaveBtns |= MainWindowViewModel.Instance.Version > Model.Enum.VersionControl.Lite && (MainWindowViewModel.Instance.IsEditedWF || Services.SoundPlayer.Instance._IsSplitFiles);
                 }
                 else
                 {
