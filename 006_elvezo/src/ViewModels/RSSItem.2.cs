@@ -30,6 +30,7 @@ namespace elvezo.ViewModels
         private FontStyle _rssItemTitleFontStyle;
         private float _opacity = 0.7f;
         private float _rssItemOpacity = 0.65f;
+        private string _rssItemIcon;
 
 
         /// <summary>
@@ -153,6 +154,10 @@ namespace elvezo.ViewModels
         {
             get
             {
+                if(_rssItemIcon != null)
+                {
+                    return _rssItemIcon;
+                }
                 if(originalTitle.ToLower().Contains("update:"))
                 {
                     return "/Assets/bhIcon.ico";
@@ -182,81 +187,81 @@ namespace elvezo.ViewModels
                     // is kept.
                     title = title.Substring(5);
                     opacity = 1.0f; 
-                    return Path.Combine(iconsPath, "FREE.png");
+                    return _rssItemIcon = Path.Combine(iconsPath, "FREE.png");
                 }
                 else if(title.ToLower().StartsWith("si:"))
                 {
-                    // Each time the getter is read, one more tag is removed. A title such as
-                    // "si:si:x" loses one "si:" per evaluation.
+                    // Only the first read removes a tag. A title such as "si:si:x" loses one
+                    // "si:" and the icon is kept for later reads.
                     title = title.Substring(3);
                     opacity = 1.0f; 
-                    return Path.Combine(iconsPath, "SI.png");
+                    return _rssItemIcon = Path.Combine(iconsPath, "SI.png");
                 }
                 else if(title.ToLower().StartsWith("pole:"))
                 {
                     title = title.Substring(5);
                     opacity = 1.0f; 
-                    return Path.Combine(iconsPath, "POLE.png");
+                    return _rssItemIcon = Path.Combine(iconsPath, "POLE.png");
                 }
                 else if(title.ToLower().StartsWith("swap:"))
                 {
                     title = title.Substring(5);
                     opacity = 1.0f; 
-                    return Path.Combine(iconsPath, "SWAP.png");
+                    return _rssItemIcon = Path.Combine(iconsPath, "SWAP.png");
                 }
                 else if(title.ToLower().StartsWith("pse:"))
                 {
                     title = title.Substring(4);
                     opacity = 1.0f; 
-                    return Path.Combine(iconsPath, "PSE.png");
+                    return _rssItemIcon = Path.Combine(iconsPath, "PSE.png");
                 }
                 else if(title.ToLower().StartsWith("lotg:"))
                 {
                     title = title.Substring(5);
                     opacity = 1.0f; 
-                    return Path.Combine(iconsPath, "LOTG.png");
+                    return _rssItemIcon = Path.Combine(iconsPath, "LOTG.png");
                 }
                 else if(title.ToLower().StartsWith("ats:"))
                 {
                     title = title.Substring(4);
                     opacity = 1.0f; 
-                    return Path.Combine(iconsPath, "ATS.png");
+                    return _rssItemIcon = Path.Combine(iconsPath, "ATS.png");
                 }
                 else if(title.ToLower().StartsWith("zap:"))
                 {
                     title = title.Substring(4);
                     opacity = 1.0f; 
-                    return Path.Combine(iconsPath, "ZAP.png");
+                    return _rssItemIcon = Path.Combine(iconsPath, "ZAP.png");
                 }
                 else if(title.ToLower().StartsWith("abs:"))
                 {
                     title = title.Substring(4);
                     opacity = 1.0f; 
-                    return Path.Combine(iconsPath, "ABS.png");
+                    return _rssItemIcon = Path.Combine(iconsPath, "ABS.png");
                 }
                 else if(title.ToLower().StartsWith("ssks:"))
                 {
                     title = title.Substring(5);
                     opacity = 1.0f; 
-                    return Path.Combine(iconsPath, "SSKS.png");
+                    return _rssItemIcon = Path.Combine(iconsPath, "SSKS.png");
                 }
                 else if(title.ToLower().StartsWith("aha:"))
                 {
                     title = title.Substring(4);
                     opacity = 1.0f; 
-                    return Path.Combine(iconsPath, "AHA.png");
+                    return _rssItemIcon = Path.Combine(iconsPath, "AHA.png");
                 }
                 else if(title.ToLower().StartsWith("dda:"))
                 {
                     title = title.Substring(4);
                     opacity = 1.0f; 
-                    return Path.Combine(iconsPath, "DDA.png");
+                    return _rssItemIcon = Path.Combine(iconsPath, "DDA.png");
                 }
                 else if(title.ToLower().StartsWith("bbc:"))
                 {
                     title = title.Substring(4);
                     opacity = 1.0f; 
-                    return Path.Combine(iconsPath, "BBC.png");
+                    return _rssItemIcon = Path.Combine(iconsPath, "BBC.png");
                 }
                 else{
                     // Titles with no known prefix get the default icon, and opacity stays at its
