@@ -27,6 +27,8 @@ public class RSSItem : ReactiveObject
     private float _rssItemOpacity = 0.65f;
     private IBrush _RssItemBackground;
     private FontStyle _rssItemTitleFontStyle;
+    private string _taggedIcon;
+    private string _taggedTitle;
 
     public RSSItem(int p_nIdx, string p_strID, string p_strOriginalTitle, string p_strTitle, string p_strDesc,
         bool p_bIsRead, string p_strLink)
@@ -133,6 +135,7 @@ public class RSSItem : ReactiveObject
     {
         get
         {
+            if (_taggedIcon != null && title == _taggedTitle) return _taggedIcon;
             if (originalTitle.ToLower().Contains("update:")) return "/Assets/bhIcon.ico";
             if (title.ToLower().StartsWith("spotlight") || title.ToLower().StartsWith("feature"))
                 return "/Assets/RSS/BHSpotlight.svg";
@@ -148,42 +151,42 @@ public class RSSItem : ReactiveObject
             {
                 title = title.Substring(5);
                 opacity = 1.0f;
-                return Path.Combine(appCpmIconsPath, "FREE.png");
+                return TagIcon(Path.Combine(appCpmIconsPath, "FREE.png"));
             }
 
             if (title.ToLower().StartsWith("si:"))
             {
                 title = title.Substring(3);
                 opacity = 1.0f;
-                return Path.Combine(appCpmIconsPath, "SI.png");
+                return TagIcon(Path.Combine(appCpmIconsPath, "SI.png"));
             }
 
             if (title.ToLower().StartsWith("pole:"))
             {
                 title = title.Substring(5);
                 opacity = 1.0f;
-                return Path.Combine(appCpmIconsPath, "POLE.png");
+                return TagIcon(Path.Combine(appCpmIconsPath, "POLE.png"));
             }
 
             if (title.ToLower().StartsWith("swap:"))
             {
                 title = title.Substring(5);
                 opacity = 1.0f;
-                return Path.Combine(appCpmIconsPath, "SWAP.png");
+                return TagIcon(Path.Combine(appCpmIconsPath, "SWAP.png"));
             }
 
             if (title.ToLower().StartsWith("pse:"))
             {
                 title = title.Substring(4);
                 opacity = 1.0f;
-                return Path.Combine(appCpmIconsPath, "PSE.png");
+                return TagIcon(Path.Combine(appCpmIconsPath, "PSE.png"));
             }
 
             if (title.ToLower().StartsWith("lotg:"))
             {
                 title = title.Substring(5);
                 opacity = 1.0f;
-                return Path.Combine(appCpmIconsPath, "LOTG.png");
+                return TagIcon(Path.Combine(appCpmIconsPath, "LOTG.png"));
             }
 
 
@@ -191,54 +194,61 @@ public class RSSItem : ReactiveObject
             {
                 title = title.Substring(4);
                 opacity = 1.0f;
-                return Path.Combine(appCpmIconsPath, "ATS.png");
+                return TagIcon(Path.Combine(appCpmIconsPath, "ATS.png"));
             }
 
             if (title.ToLower().StartsWith("zap:"))
             {
                 title = title.Substring(4);
                 opacity = 1.0f;
-                return Path.Combine(appCpmIconsPath, "ZAP.png");
+                return TagIcon(Path.Combine(appCpmIconsPath, "ZAP.png"));
             }
 
             if (title.ToLower().StartsWith("abs:"))
             {
                 title = title.Substring(4);
                 opacity = 1.0f;
-                return Path.Combine(appCpmIconsPath, "ABS.png");
+                return TagIcon(Path.Combine(appCpmIconsPath, "ABS.png"));
             }
 
             if (title.ToLower().StartsWith("ssks:"))
             {
                 title = title.Substring(5);
                 opacity = 1.0f;
-                return Path.Combine(appCpmIconsPath, "SSKS.png");
+                return TagIcon(Path.Combine(appCpmIconsPath, "SSKS.png"));
             }
 
             if (title.ToLower().StartsWith("aha:"))
             {
                 title = title.Substring(4);
                 opacity = 1.0f;
-                return Path.Combine(appCpmIconsPath, "AHA.png");
+                return TagIcon(Path.Combine(appCpmIconsPath, "AHA.png"));
             }
 
             if (title.ToLower().StartsWith("dda:"))
             {
                 title = title.Substring(4);
                 opacity = 1.0f;
-                return Path.Combine(appCpmIconsPath, "DDA.png");
+                return TagIcon(Path.Combine(appCpmIconsPath, "DDA.png"));
             }
 
             if (title.ToLower().StartsWith("bbc:"))
             {
                 title = title.Substring(4);
                 opacity = 1.0f;
-                return Path.Combine(appCpmIconsPath, "BBC.png");
+                return TagIcon(Path.Combine(appCpmIconsPath, "BBC.png"));
             }
 
             // Used when no tag matches. Title and opacity are left untouched.
             return "/Assets/RSS/BHCompanyIcon.png";
         }
+    }
+
+    private string TagIcon(string icon)
+    {
+        _taggedTitle = title;
+        _taggedIcon = icon;
+        return icon;
     }
 
     public float rssItemOpacity
