@@ -136,9 +136,8 @@ namespace elvezo.ViewModels.Rules
                 // Unlike the other rule kinds, a new view is inserted that shares the dragged
                 // view's DataContext, so this view-model now backs the new view.
                 var newCtrl = new Views.Rules.Rule_ReplaceView() { Name = "Rule_Replace" };
-                // The new id is written to the view being removed from the list, not to the
-                // inserted one.
-                movingCtrl.id = RenameViewModel.Instance.GetControlID();
+                // The new id is written to the inserted view.
+                newCtrl.id = RenameViewModel.Instance.GetControlID();
                 newCtrl.DataContext = movingCtrl.DataContext;
                 RenameViewModel.Instance.ruleControls.RemoveAt(movingId);
                 RenameViewModel.Instance.ruleControls.Insert(targetId, newCtrl);

@@ -160,7 +160,7 @@ namespace elvezo.ViewModels.Rules
                     Name = "Rule_Replace"
                 };
 
-                movingView.id = RenameViewModel.Instance.GetControlID();
+                newMovingView.id = RenameViewModel.Instance.GetControlID();
 
                 newMovingView.DataContext = movingView.DataContext;
                 // This view model now drives the new panel: its id, view and drag callbacks are the new panel's.
