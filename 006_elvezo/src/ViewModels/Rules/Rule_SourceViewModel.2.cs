@@ -68,13 +68,13 @@ namespace elvezo.ViewModels.Rules
                     // Blank columns and ones starting with "user" are never offered as source
                     // fields.
                     if (columnName.Equals(" ") || columnName.StartsWith("user")) { continue; }
-                    // The option's Name is renamed in place to "groups", but columnName was read
-                    // first, so the list still gets "group".
+                    // The option's Name is renamed in place to "groups", and the list gets the
+                    // renamed name.
                     if(everyOption.Name == "group")
                     {
                         everyOption.Name = "groups";
                     }
-                    _SourceFieldList.Add(columnName);
+                    _SourceFieldList.Add(everyOption.Name);
                 }
 
                 // Sorting and filtering work on a copy because _SourceFieldList is replaced only

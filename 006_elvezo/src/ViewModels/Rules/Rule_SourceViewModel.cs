@@ -53,7 +53,7 @@ namespace elvezo.ViewModels.Rules
                         {
                             headerOption.Name = "groups"; //because in db, 'groups' is the name.
                         }
-                        _SourceFieldList.Add(option);
+                        _SourceFieldList.Add(headerOption.Name);
                     }
                 }
 
