@@ -256,14 +256,20 @@ namespace elvezo.ViewModels
         /// </summary>
         public string MasterThesaurusKey = "";
         /// <summary>
-        /// Leaves _searchBlock null, so the ChangeBackground and ChangeIcon calls here read Type
-        /// from a null block.
+        /// Starts from an empty SearchBlock with a new Id, so the ChangeBackground and ChangeIcon
+        /// calls here have a block to read Type from.
         /// </summary>
         public SearchBlockViewModel()
         {
             ShowHideCommand = ReactiveCommand.Create(OnShowHide);
             RemoveCommand = ReactiveCommand.Create(OnRemove);
             EditModeCommand = ReactiveCommand.Create(OnEditMode);
+            _searchBlock = new SearchBlock
+            {
+                Id = Guid.NewGuid().ToString(),
+                Word = "",
+                Condition = ""
+            };
             ChangeBackground();
             ChangeIcon();
         }
@@ -517,7 +523,7 @@ namespace elvezo.ViewModels
             // Unknown types keep the previous icon instead of clearing it.
             if (path == "")
                 return;
-            var svgStream = Avalonia.Platform.AssetLoader.Open(new Uri(path), null);
+            using var svgStream = Avalonia.Platform.AssetLoader.Open(new Uri(path), null);
             var svgSource = SvgSource.LoadFromStream(svgStream);
             var svgImage = new SvgImage
             {
