@@ -444,19 +444,30 @@ public class ADSRViewModel : ReactiveObject
     {
         if (SamplerService.Instance == null) return;
         
-        // DisplayName does not raise change notifications, so the notification for the whole
-        // collection below is what asks views to refresh.
+        // DisplayName does not raise change notifications, so a renamed item is replaced in the
+        // collection, which asks views to refresh. The selection is then moved to the new item.
+        int selectedIndex = _selectedSlotItem != null ? SlotItems.IndexOf(_selectedSlotItem) : -1;
         for (int i = 0; i < SlotItems.Count && i < 8; i++)
         {
             var slot = SamplerService.Instance.GetSlot(i);
+            string name;
             if (slot != null && !string.IsNullOrEmpty(slot.FilePath))
             {
-                SlotItems[i].DisplayName = $"Slot {i + 1}: {slot.FileName}";
+                name = $"Slot {i + 1}: {slot.FileName}";
             }
             else
             {
-                SlotItems[i].DisplayName = $"Slot {i + 1}";
+                name = $"Slot {i + 1}";
             }
+            if (SlotItems[i].DisplayName != name)
+            {
+                SlotItems[i] = new SlotItem { SlotIndex = SlotItems[i].SlotIndex, DisplayName = name };
+            }
+        }
+        if (selectedIndex >= 0 && _selectedSlotItem != SlotItems[selectedIndex])
+        {
+            _selectedSlotItem = SlotItems[selectedIndex];
+            this.RaisePropertyChanged(nameof(SelectedSlotItem));
         }
         this.RaisePropertyChanged(nameof(SlotItems));
     }

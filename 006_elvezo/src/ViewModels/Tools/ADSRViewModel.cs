@@ -536,22 +536,32 @@ namespace elvezo.ViewModels.Tools
             if (SamplerService.Instance == null) return;
 
             // Only the first eight items are named. A slot with no file path keeps the bare
-            // number.
+            // number. SlotItem raises no change notifications of its own, so a renamed item is
+            // replaced in the collection, and the selection is moved to the new item.
+            int selectedIndex = _selectedSlotItem != null ? SlotItems.IndexOf(_selectedSlotItem) : -1;
             for (int i = 0; i < SlotItems.Count && i < 8; i++)
             {
                 var slot = SamplerService.Instance.GetSlot(i);
+                string name;
                 if (slot != null && !string.IsNullOrEmpty(slot.FilePath))
                 {
-                    SlotItems[i].DisplayName = $"Slot {i + 1}: {slot.FileName}";
+                    name = $"Slot {i + 1}: {slot.FileName}";
                 }
                 else
                 {
-                    SlotItems[i].DisplayName = $"Slot {i + 1}";
+                    name = $"Slot {i + 1}";
+                }
+                if (SlotItems[i].DisplayName != name)
+                {
+                    SlotItems[i] = new SlotItem { SlotIndex = SlotItems[i].SlotIndex, DisplayName = name };
                 }
             }
+            if (selectedIndex >= 0 && _selectedSlotItem != SlotItems[selectedIndex])
+            {
+                _selectedSlotItem = SlotItems[selectedIndex];
+                this.RaisePropertyChanged(nameof(SelectedSlotItem));
+            }
 
-            // SlotItem raises no change notifications of its own; this notification on SlotItems
-            // is the only one raised after the renames.
             this.RaisePropertyChanged(nameof(SlotItems));
         }
 
