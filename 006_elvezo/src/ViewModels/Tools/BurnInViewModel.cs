@@ -580,10 +580,9 @@ public class BurnInViewModel : Tool
 
             // Write ID3v2 tag to Wave, AIFF, or MP3 files
             cancellationToken.ThrowIfCancellationRequested();
-            // MP3 files get an ID3 tag even when IsID3 is off; for Wave and AIFF it depends on
-            // IsID3. The same Sound fills every writer, so each chunk carries the same catalogue
-            // data.
-            if ((IsID3 && (isWave || isAiff)) || isMp3)
+            // Wave, AIFF and MP3 files get an ID3 tag only when IsID3 is on. The same Sound fills
+            // every writer, so each chunk carries the same catalogue data.
+            if (IsID3 && (isWave || isAiff || isMp3))
             {
                 currentStep++;
                 await Dispatcher.UIThread.InvokeAsync(() =>
