@@ -677,12 +677,12 @@ namespace elvezo.ViewModels.Tools
                 // Process the current field immediately (restored original behavior)
                 if (CurSoundViewModel != null && _PrevDetailsPanelModel != null)
                 {
+                    var prevModel = _PrevDetailsPanelModel;
                     RxApp.TaskpoolScheduler.Schedule(() =>
                     {
-                        // This lambda captures _PrevDetailsPanelModel and reads it when it runs on
-                        // the pool. If a new edit begins first and replaces the field,
-                        // EditMetadata sees the newer previous value.
-                        EditMetadata(CurSoundViewModel, _PrevDetailsPanelModel, model);
+                        // The previous model is copied to a local before scheduling, so a new edit
+                        // that replaces the field does not change what EditMetadata sees.
+                        EditMetadata(CurSoundViewModel, prevModel, model);
                     });
                 }
                 return;
@@ -815,13 +815,14 @@ namespace elvezo.ViewModels.Tools
             if (model.field == "filename")
             {
                 // The extension comes from the current path, or from the sound's type when the
-                // path has none. It is appended to the bare name that editing leaves in the cell.
+                // path has none. It is appended only when the value has no extension yet.
                 // For example, "kick" on "a/kick.wav" becomes "kick.wav". The caller has already
-                // appended an extension once, so the value reaching here may already end in one.
+                // appended an extension once, so the value reaching here usually ends in one.
                 string ext = Path.GetExtension(filePath);
                 if (ext == "")
                     ext = Helper.Utils.GetExtensionFromType(soundViewModel.type);
-                model.value = model.value + ext;
+                if (Path.GetExtension(model.value.ToString()) == "")
+                    model.value = model.value + ext;
             }
 
 
@@ -977,7 +978,7 @@ namespace elvezo.ViewModels.Tools
                     autoEditor.IsSelectAllAfterCreated = true;
 
                     // Autocomplete values are loaded from the database once per field and cached.
-                    // If the load returns null, the indexer on the next line throws.
+                    // If the load returns null, no items are offered.
                     if (MainWindowViewModel.Instance.AutoCompleteFieldValuesPair.ContainsKey(row.field) == false)
                     {
                         var db = ((App)Avalonia.Application.Current).GetDBProvider();
@@ -989,7 +990,10 @@ namespace elvezo.ViewModels.Tools
                         }
                     }
 
-                    autoEditor.ItemsSource = MainWindowViewModel.Instance.AutoCompleteFieldValuesPair[row.field].ToList();
+                    if (MainWindowViewModel.Instance.AutoCompleteFieldValuesPair.TryGetValue(row.field, out var fieldValues))
+                        autoEditor.ItemsSource = fieldValues.ToList();
+                    else
+                        autoEditor.ItemsSource = null;
                 }
                 else
                 {
@@ -1019,8 +1023,8 @@ namespace elvezo.ViewModels.Tools
                         var rowModel = (DetailPanelModel)row.DataContext;
                         if (rowModel != null)
                         {
-                            // value.ToString() throws when a row's value is null.
-                            cell.ContextFlyout = CreateCellContextMenu(rowModel.field, rowModel.value.ToString());
+                            // A null value is shown as an empty string.
+                            cell.ContextFlyout = CreateCellContextMenu(rowModel.field, rowModel.value?.ToString() ?? "");
                         }
                     }
                 }
@@ -1140,7 +1144,10 @@ namespace elvezo.ViewModels.Tools
                             });
                         }
                     }
-                    catch (Exception ex) { }
+                    catch (Exception ex)
+                    {
+                        Utils.ShowMessage(LogEventType.Error, "Remove Art Image:", ex.Message);
+                    }
                     return;
                 }
 
@@ -1394,7 +1401,10 @@ namespace elvezo.ViewModels.Tools
 
                 return true;
             }
-            catch (Exception ex) { }
+            catch (Exception ex)
+            {
+                Utils.LogWrite(LogEventType.Error, ex.Message);
+            }
             return false;
         }
 
@@ -1602,9 +1612,8 @@ namespace elvezo.ViewModels.Tools
 
         public bool WriteiXMLTailForSelectedItem(SoundViewModel row)
         {
-            // The path is built with a backslash separator, unlike the Path.Combine used
-            // elsewhere.
-            string filePath = row.sFolder + "\\" + row.filename;
+            // The path is built with Path.Combine, as elsewhere.
+            string filePath = Path.Combine(row.sFolder, row.filename);
             long? CurrentRow = row.id;
 
             using (iXMLTailWriter w = new iXMLTailWriter(MainWindowViewModel.Instance.isLocalCloud))
@@ -1739,9 +1748,8 @@ namespace elvezo.ViewModels.Tools
                 else
                 {
                     FileInfo fInfo = new FileInfo(files.First());
-                    // This is a substring test on ".png,.jpg,.jpeg". An empty extension passes it,
-                    // unlike the check in HandleDragEnterForImage.
-                    if (allowExtenstion.Contains(fInfo.Extension.ToLower()))
+                    // The extension must match one of ".png,.jpg,.jpeg" exactly.
+                    if (allowExtenstion.Split(',').Contains(fInfo.Extension.ToLower()))
                     {
                         if (ritems != null)
                         {
@@ -1785,17 +1793,32 @@ namespace elvezo.ViewModels.Tools
                                         
                                     }
 
-                                    // The UI-thread writes scheduled above may not have run yet,
-                                    // so countAdded can still be short here. Also, writeFile was
-                                    // already read by the time this runs, because this whole block
-                                    // is asynchronous.
-                                    writeFile = (countAdded == ritems.Count);
-
+                                    // This runs on the UI thread after the writes scheduled above,
+                                    // so countAdded is complete and only touched on that thread.
                                     RxApp.MainThreadScheduler.Schedule(() =>
                                     {
                                         MainWindowViewModel.Instance.HideProgressDialog();
+                                        writeFile = (countAdded == ritems.Count);
+                                        if (writeFile)
+                                        {
+                                            Utils.SetMark("Image Embedded in File");
+                                        }
+                                        else if (ritems[0] != null)
+                                        {
+                                            ReadImageFromFile(ritems[0], (bitmap) =>
+                                            {
+                                                RxApp.MainThreadScheduler.Schedule(() =>
+                                                {
+                                                    if (bitmap != null)
+                                                    {
+                                                        Instance.ArtImage = bitmap;
+                                                    }
+                                                });
+                                            });
+                                        }
                                     });
                                 });
+                                return;
                             }
                         }
                         else
