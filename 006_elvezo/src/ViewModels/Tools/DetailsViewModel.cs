@@ -93,8 +93,9 @@ namespace elvezo.ViewModels.Tools
             set
             {
                 SetProperty(ref elvezoOptions.Instance.DetailsPanelOption.FontSize, value);
-                foreach (var item in _OriginalItems)
-                    item.FontSize = FontSize;
+                if (_OriginalItems != null)
+                    foreach (var item in _OriginalItems)
+                        item.FontSize = FontSize;
                 // Field column width follows the font size: 14 gives 100, 16 gives 120, 18 gives
                 // 140. Any other size keeps the current width.
                 if (value == 14) FieldCellWidth = new BHDataGridLength(100);
@@ -765,16 +766,17 @@ namespace elvezo.ViewModels.Tools
                     }
                 }
 
-                // Apply this single field immediately
-                if (CurSoundViewModel != null && _PrevDetailsPanelModel != null)
-                    Scheduler.Schedule(RxApp.TaskpoolScheduler, () =>
-                    EditMetadata(CurSoundViewModel, _PrevDetailsPanelModel, model, true));
-
                 // The displayed value gets the extension back. EditMetadata only appends an
                 // extension when it is missing (case-insensitive), so the result never carries
                 // two. Example: "kick" becomes "kick.wav", while "kick.WAV" stays as it is.
                 if (extension != null)
                     model.value = model.value?.ToString() + extension;
+
+                // Apply this single field immediately
+                var prevModel = _PrevDetailsPanelModel;
+                if (CurSoundViewModel != null && prevModel != null)
+                    Scheduler.Schedule(RxApp.TaskpoolScheduler, () =>
+                    EditMetadata(CurSoundViewModel, prevModel, model, true));
                 return;
             }
 
@@ -840,6 +842,7 @@ namespace elvezo.ViewModels.Tools
                 foreach (var soundViewModel in ResultsViewModel.Instance.SelectedSounds)
                 {
                     count++;
+                    var current = count;
                     // Progress is reported on the UI thread. Example: the 3rd of 4 sounds gives 3
                     // / 4 * 100 = 75.
                     Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
@@ -849,7 +852,7 @@ namespace elvezo.ViewModels.Tools
                         MainWindowViewModel.Instance.ProgressDialogSubTitle = "Processing:  " + elvezo.Helper.Utils.TruncateMiddle(Path.GetFileName(sFullPath), 40);
                         // The division is done in double, so progress is fractional rather than
                         // stepping in whole integer quotients.
-                        MainWindowViewModel.Instance.ProgressDialogValue = (double)count / ResultsViewModel.Instance.SelectedSounds.Count * 100;
+                        MainWindowViewModel.Instance.ProgressDialogValue = (double)current / ResultsViewModel.Instance.SelectedSounds.Count * 100;
                     });
 
                     // Apply ALL queued edits to each file
@@ -1007,9 +1010,14 @@ namespace elvezo.ViewModels.Tools
                 }
 
                 // Update autocomplete cache
-                if (MainWindowViewModel.Instance.AutoCompleteFieldValuesPair.ContainsKey(model.field) &&
-                   !MainWindowViewModel.Instance.AutoCompleteFieldValuesPair[model.field].Contains((string)model.value))
-                    MainWindowViewModel.Instance.AutoCompleteFieldValuesPair[model.field].Add((string)model.value);
+                var cacheField = model.field;
+                var cacheValue = (string)model.value;
+                Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+                {
+                    if (MainWindowViewModel.Instance.AutoCompleteFieldValuesPair.ContainsKey(cacheField) &&
+                       !MainWindowViewModel.Instance.AutoCompleteFieldValuesPair[cacheField].Contains(cacheValue))
+                        MainWindowViewModel.Instance.AutoCompleteFieldValuesPair[cacheField].Add(cacheValue);
+                });
 
                 // Tag-write failures are only logged. The database already holds the new value at
                 // this point, so a failure here leaves file and database out of step.
@@ -1088,7 +1096,8 @@ namespace elvezo.ViewModels.Tools
                     }
                     // The editor gets its own list copy, so later additions to the cache do not
                     // change an open editor's items.
-                    auto.ItemsSource = MainWindowViewModel.Instance.AutoCompleteFieldValuesPair[model.field].ToList();
+                    if (MainWindowViewModel.Instance.AutoCompleteFieldValuesPair.TryGetValue(model.field, out var values))
+                        auto.ItemsSource = values.ToList();
                 }
                 else
                 {
@@ -1119,7 +1128,7 @@ namespace elvezo.ViewModels.Tools
                         {
                             // For the length row, CreateCellContextMenu swaps the shown value for
                             // the raw Model.length.
-                            e.Cell.ContextFlyout = CreateCellContextMenu(model.field, model.value.ToString());
+                            e.Cell.ContextFlyout = CreateCellContextMenu(model.field, model.value?.ToString() ?? "");
                         }
                     }
             }
@@ -1133,7 +1142,7 @@ namespace elvezo.ViewModels.Tools
                         {
                             if (model.field == "groups")
                             {
-                                var flyout = CreateCellContextMenu(model.field, model.value.ToString());
+                                var flyout = CreateCellContextMenu(model.field, model.value?.ToString() ?? "");
                                 if (flyout != null)
                                 {
                                     flyout.ShowMode = FlyoutShowMode.Standard;
@@ -1268,9 +1277,9 @@ namespace elvezo.ViewModels.Tools
                             });
 
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-
+                        Utils.ShowMessage(LogEventType.eError, "Remove Art Image:", ex.Message);
                     }
                 }
             }
@@ -1574,9 +1583,9 @@ namespace elvezo.ViewModels.Tools
                 }
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                elvezo.Helper.Utils.LogWrite(LogEventType.eError, ex.Message);
             }
             return false;
         }
@@ -1816,7 +1825,7 @@ namespace elvezo.ViewModels.Tools
         /// </summary>
         public bool WriteiXMLTailForSelectedItem(SoundViewModel row)
         {
-            var file = row.sFolder + "\\" + row.filename;
+            var file = Path.Combine(row.sFolder, row.filename);
             int id = (int)row.id;
             using (var writer = new iXMLTailWriter(MainWindowViewModel.Instance.isLocalCloud))
             {
@@ -1943,6 +1952,7 @@ namespace elvezo.ViewModels.Tools
                 }
             }
             bool bRet = true;
+            bool isScheduled = false;
             int EmbeddedImageCount = 0;
             var supportedImgExtensions = ".png,.jpg,.jpeg";
             var files = e.Data.GetFileNames();
@@ -1953,7 +1963,7 @@ namespace elvezo.ViewModels.Tools
                 else
                 {
                     var f = new FileInfo(files.First());
-                    if (supportedImgExtensions.Contains(f.Extension.ToLower()))
+                    if (supportedImgExtensions.Split(',').Contains(f.Extension.ToLower()))
                     {
                         if (SoundItems != null)
                         {
@@ -1993,6 +2003,7 @@ namespace elvezo.ViewModels.Tools
                             else
                             {
                                 var currentRow = 0;
+                                isScheduled = true;
                                 MainWindowViewModel.Instance.ShowProgressDialog(
                                     "Adding Image...",
                                     "Adding '",
@@ -2022,6 +2033,10 @@ namespace elvezo.ViewModels.Tools
                                     Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                                     {
                                         MainWindowViewModel.Instance.HideProgressDialog();
+                                        if (EmbeddedImageCount == totalCount)
+                                            Utils.SetMark("Image Embedded in File", true);
+                                        else if (SoundItems[0] != null)
+                                            ReadImageFromFile(SoundItems[0], (bitmap) => Scheduler.Schedule(RxApp.MainThreadScheduler, () => { if (bitmap != null) DetailsViewModel.Instance.ArtImage = bitmap; }));
                                     });
                                 });
                             }
@@ -2048,7 +2063,7 @@ namespace elvezo.ViewModels.Tools
                         });
                     e.DragEffects = DragDropEffects.None;
                 }
-                else
+                else if (!isScheduled)
                 {
                     Utils.SetMark("Image Embedded in File", true);
                 }
