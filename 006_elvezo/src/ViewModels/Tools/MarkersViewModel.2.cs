@@ -604,11 +604,20 @@ namespace elvezo.ViewModels.Tools
             double dCurPos = WaveformViewModel.Instance.mrkPlayHeadMargin.Left;
             AddSyncPoint(dCurPos);
 
+            SoundViewModel item = MainWindowViewModel.Instance.GetFileInfo();
+            if (MainWindowViewModel.Instance.TabState != TabStateEnum.ResultsTab ||
+                WaveformViewModel.Instance.IsHideMarkers ||
+                MainWindowViewModel.Instance.isLocalCloud == true ||
+                (item != null && item.sFullPath.StartsWith("http")))
+            {
+                return;
+            }
+
             double dCurTime = dCurPos / (WaveformTimeline.Instance.Width - 1) * MyWaveForm.Instance.ChannelLength;
             dCurTime = Math.Round(dCurTime, 3);
 
             long offset = (long)(dCurTime * MyWaveForm.Instance.TotalSampleCount / (MyWaveForm.Instance.ChannelLength * MyWaveForm.Instance.ChannelNumber));
-            // UpdateSyncPoint runs even when AddSyncPoint refused, e.g. outside the results tab.
+            // UpdateSyncPoint runs only when AddSyncPoint did not refuse the sync row.
             WaveformViewModel.Instance.UpdateSyncPoint(offset, null, true);
         }
 
@@ -1256,6 +1265,13 @@ namespace elvezo.ViewModels.Tools
                 MarkerPanelModel m = MarkerItems[MarkerIdx];
                 if (m != null)
                 {
+                    SoundViewModel item = MainWindowViewModel.Instance.GetFileInfo();
+                    if (item.sFullPath.StartsWith("http") || MainWindowViewModel.Instance.isLocalCloud == true)
+                    {
+                        Utils.SetMark($"Not Allowed for HTTP Files:", true);
+                        return;
+                    }
+
                     WaveformViewModel.Instance.RemoveMarkerControl(m.identifier);
                     RemoveMarkerItem(m.identifier, true);
 
@@ -1361,9 +1377,15 @@ namespace elvezo.ViewModels.Tools
                 string editValue = MarkerItems[rowIdx].position;
                 if (editValue.Equals(editCellValue) == false)
                 {
-                    // Text that cannot be parsed returns -1 from ConvertStringToTime, which gives
-                    // a negative pixel position.
+                    // Text that cannot be parsed returns -1 from ConvertStringToTime, and the
+                    // previous position is then kept.
                     double time = ConvertStringToTime(editValue);
+                    if (time < 0)
+                    {
+                        MarkerItems[rowIdx].position = editCellValue;
+                        editCellValue = "";
+                        return;
+                    }
                     double dRefWidth = WaveformTimeline.Instance.Width - 1.0D;
 
                     // Seconds go back to full-width pixels, the inverse of the unzoomed mapping in
@@ -1497,6 +1519,10 @@ namespace elvezo.ViewModels.Tools
         public void OnClearMarkerList()
         {
             SoundViewModel item = MainWindowViewModel.Instance.GetFileInfo();
+            if (item == null)
+            {
+                return;
+            }
             if (item.sFullPath.StartsWith("http") || MainWindowViewModel.Instance.isLocalCloud == true)
             {
                 Utils.SetMark($"Not Allowed for HTTP Files:", true);
