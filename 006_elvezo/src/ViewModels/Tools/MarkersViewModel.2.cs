@@ -448,7 +448,7 @@ namespace elvezo.ViewModels.Tools
                         }
                         // The edit flag is checked again at the last moment, because the UI
                         // dispatch can run after a cell edit has begun.
-                        if (bCellEditing == false)
+                        if (bCellEditing == false || option == false)
                         {
                             WaveformViewModel.Instance.MovePlayHeadToMarker(sec, duration, option);
                         }
@@ -902,9 +902,9 @@ namespace elvezo.ViewModels.Tools
 
                     if (m.type.Equals("Region") || m.type.Equals("Loop"))
                     {
-                        // MarkerIdx is a row index while id is a marker identifier; the selection
-                        // overlay is hidden only when the two are equal.
-                        if (MarkerIdx == id)
+                        // MarkerIdx is a row index, so the selection overlay is hidden only when
+                        // the removed row is the selected one.
+                        if (MarkerIdx == i)
                         {
                             WaveformViewModel.Instance.selectionHighlightVisible = false;
                             WaveformViewModel.Instance.selectionRangeVisible = false;
@@ -1604,7 +1604,7 @@ namespace elvezo.ViewModels.Tools
                 {
                     if (unit == 0)
                     {
-                        tm = tm + Convert.ToDouble(words[i]);
+                        tm = tm + Convert.ToDouble(words[i], System.Globalization.CultureInfo.InvariantCulture);
                     }
                     if (unit == 1)
                     {

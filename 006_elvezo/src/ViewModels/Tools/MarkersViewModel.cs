@@ -21,6 +21,7 @@ using System.Reactive.Concurrency;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Linq;
+using System.Globalization;
 using Svg.Model;
 using Path = System.IO.Path;
  
@@ -499,7 +500,7 @@ namespace elvezo.ViewModels.Tools
 
 						// Re-checked inside the async block because a cell edit may have started
 						// since the call was queued.
-						if (!bCellEditing)
+						if (!bCellEditing || !option)
 						{
 							WaveformViewModel.Instance.MovePlayHeadToMarker(sec, duration, option);
 						}
@@ -965,6 +966,10 @@ namespace elvezo.ViewModels.Tools
 
 			double curPos = WaveformViewModel.Instance.mrkPlayHeadMargin.Left;
 			AddSyncPoint( curPos );
+			if( MainWindowViewModel.Instance.TabState != Model.Enum.TabStateEnum.SearchResults || WaveformViewModel.Instance.IsHideMarkers || (MainWindowViewModel.Instance.Version == Model.Enum.VersionControl.Cloudpack && (MainWindowViewModel.Instance.SelectedSound?.sFullPath.StartsWith("http") == true || MainWindowViewModel.Instance.isLocalCloud)) )
+			{
+				return;
+			}
 
 			// Pixel to sample: seconds from the play head, then × samples per second per channel.
 			// Example: pixel 500 of 1001, 10 s, 960000 samples, 2 channels gives 5.000 × 48000 =
@@ -1231,7 +1236,7 @@ namespace elvezo.ViewModels.Tools
 				{
 					if (item.type.Equals("Region") || item.type.Equals("Loop"))
 					{
-						if (MarkerIdx == id)
+						if (MarkerIdx == i)
 						{
 							WaveformViewModel.Instance.selectionHighlightVisible = false;
 							WaveformViewModel.Instance.selectionRangeVisible = false;
@@ -1545,6 +1550,16 @@ namespace elvezo.ViewModels.Tools
 			MarkerPanelModel item = MarkerItems[ MarkerIdx ];
 			if( item != null )
 			{
+				SoundViewModel ritem = MainWindowViewModel.Instance.SelectedSound;
+				if( ritem == null )
+				{
+					return;
+				}
+				if( ritem.sFullPath.StartsWith( "http" ) || MainWindowViewModel.Instance.isLocalCloud )
+				{
+					Utils.SetMark("Not Allowed for HTTP Files:" );
+					return;
+				}
 				WaveformViewModel.Instance.RemoveMarkerControl( item.identifier );
 				RemoveMarkerItem( item.identifier, true );
 				WaveformViewModel.Instance.selectionBoxVisible = false;
@@ -1647,6 +1662,12 @@ namespace elvezo.ViewModels.Tools
 				{
 					// Parse failure gives -1 seconds.
 					double sec = ConvertStringToTime(edittedText);
+					if (sec < 0)
+					{
+						MarkerItems[row].position = editCellValue;
+						editCellValue = "";
+						return;
+					}
 					double zoomWidth = WaveformTimeline.Instance.Width - 1;
 					// Seconds map to a full-view pixel position, using the unzoomed formula.
 					double _x = ((sec / MyWaveForm.Instance.ChannelLength) * zoomWidth);
@@ -1861,7 +1882,7 @@ namespace elvezo.ViewModels.Tools
 					{
 						if (unit == 0)
 						{
-							sec = sec + Convert.ToDouble(sArray[i]);
+							sec = sec + Convert.ToDouble(sArray[i], CultureInfo.InvariantCulture);
 						}
 						else if (unit == 1)
 						{
