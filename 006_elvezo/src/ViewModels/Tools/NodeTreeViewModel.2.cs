@@ -3084,6 +3084,8 @@ namespace elvezo.ViewModels.Tools
                         }
                     });
                 }, null, 200, System.Threading.Timeout.Infinite);
+                _waveformStateTimer?.Dispose();
+                _waveformStateTimer = waveformStateTimer;
                 
                 // Start playback using SoundPlayer
                 SoundPlayer.Instance.Play(slot.FilePath);
@@ -3125,6 +3127,12 @@ namespace elvezo.ViewModels.Tools
         /// ClearCurrentWaveformSlot save its state through this field.
         /// </summary>
         private TweakerSlotItem _currentWaveformSlot = null;
+
+        /// <summary>
+        /// Holds the pending waveform restore timer so it stays alive until it fires. The previous
+        /// one is disposed when a new slot click creates another.
+        /// </summary>
+        private System.Threading.Timer _waveformStateTimer;
         
         /// <summary>
         /// Gets a TweakerSlotItem by its slot index
