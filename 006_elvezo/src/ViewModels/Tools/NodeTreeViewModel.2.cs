@@ -960,7 +960,7 @@ namespace elvezo.ViewModels.Tools
                     }
 
                     // Skip missing PERF files silently in NodeTree
-                    if (sound.filename.Contains("PERF-") && !sound.folder.StartsWith("http") && !File.Exists(soundPath))
+                    if (sound.filename.Contains("PERF-") && !IsCloudSound(sound) && !File.Exists(soundPath))
                     {
                         Utils.DeepLogWrite($"Skipping missing PERF file: {soundPath}");
                         continue;
@@ -2517,6 +2517,7 @@ namespace elvezo.ViewModels.Tools
             }
 
             Collections.Children.Clear();
+            _CollectionItems.Clear();
 
             var logObv = CollectionService.Instance.GetCollectionData().Publish();
             var bufferedItems = logObv.Buffer(TimeSpan.FromMilliseconds(500), 20);

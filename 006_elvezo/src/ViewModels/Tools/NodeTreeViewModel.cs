@@ -1196,7 +1196,7 @@ public class NodeTreeViewModel : Tool
                 }
 
                 // skip missing PERF files
-                if (item.filename.Contains("PERF-") && !item.folder.StartsWith("http") && !File.Exists(fullpath))
+                if (item.filename.Contains("PERF-") && !IsCloudSound(item) && !File.Exists(fullpath))
                 {
                     Utils.DeepLogWrite($"Skipping missing PERF file: {fullpath}");
                     continue;
@@ -2777,7 +2777,7 @@ public class NodeTreeViewModel : Tool
         }
 
         IsStores = AvailableStoreNode();
-        if (AvailableSESNode())
+        if (AvailableSESNode() && !Stores.Children.Contains(SESLibrary))
         {
             Stores.Children.Add(SESLibrary);
         }
@@ -2828,6 +2828,7 @@ public class NodeTreeViewModel : Tool
         }
 
         Collections.Children.Clear();
+        _CollectionItems.Clear();
         var logObv = CollectionService.Instance.GetCollectionData().Publish();
         logObv.Buffer(TimeSpan.FromMilliseconds(500), 20)
             .Subscribe(items =>
@@ -3472,7 +3473,8 @@ public class NodeTreeViewModel : Tool
             _currentWaveformSlot = slot;
 
             // Restore waveform state after a short delay
-            var timer = new System.Threading.Timer(async _ =>
+            _restoreTimer?.Dispose();
+            _restoreTimer = new System.Threading.Timer(async _ =>
             {
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
@@ -3527,6 +3529,9 @@ public class NodeTreeViewModel : Tool
 
     // Track which tweaker slot is currently being edited in waveform
     private TweakerSlotItem _currentWaveformSlot = null;
+
+    // Keeps the pending waveform restore timer alive until it fires
+    private System.Threading.Timer _restoreTimer;
 
     /// <summary>
     /// Gets a TweakerSlotItem by slot index.
