@@ -16,6 +16,7 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.Interactivity;
 using System.Text.RegularExpressions;
+using System.Globalization;
 using elvezo.ViewModels.Documents;
 using elvezo.Views.Tools;
 using elvezo.Models.Options;
@@ -243,7 +244,7 @@ namespace elvezo.ViewModels.Tools
                         return;
                     }
 
-                    var val = (float)Convert.ToDouble(txtValue);
+                    var val = (float)Convert.ToDouble(txtValue, CultureInfo.InvariantCulture);
                     if (IsPitchSliderMode == null)
                     {
                         if (isMinus)
@@ -298,6 +299,7 @@ namespace elvezo.ViewModels.Tools
                 }
                 catch
                 {
+                    Utils.SetMark("Numbers only Please!", true, false);
                 }
             }
         }
