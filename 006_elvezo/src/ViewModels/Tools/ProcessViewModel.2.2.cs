@@ -594,7 +594,7 @@ namespace elvezo.ViewModels.Tools
                     // plugins while polling or before recall. Either case stops the work for this
                     // slot.
                     var originalStream = vstPlugin.Stream;
-                    var displaySlot = itemId - 1;
+                    var displaySlot = itemId - 2;
                     
                     // Add async plugin readiness polling before preset application
                     Utils.LogWrite(LogEventType.Event, $"Waiting for plugin in slot {displaySlot} ({vstPlugin.Name}) to be ready for presets");
@@ -644,9 +644,10 @@ namespace elvezo.ViewModels.Tools
                     {
                         Utils.LogWrite(LogEventType.Warning, $"Plugin in slot {displaySlot} never became ready after {maxPollAttempts * pollInterval}ms");
                         vstItem.SetPresetRestorationState(false);
-                        // A plugin that never becomes ready ends the whole remaining sequence
-                        // here. Later slots are not processed and the completion flag is not
-                        // reset.
+                        // A plugin that never becomes ready is skipped here, and the sequence
+                        // goes on with the next slot.
+                        await Task.Delay(200, cancellationToken);
+                        await ApplyPresetsSequentiallyInternal(presetsToApply, presetPath, index + 1, cancellationToken);
                         return;
                     }
                     
