@@ -449,8 +449,8 @@ namespace elvezo.ViewModels.Tools
 
         private async Task ApplyPresetsSequentiallyInternal(List<(int itemId, string vstName, string presetFile, VSTItemViewModel vstItem)> presetsToApply, string presetPath, int index, CancellationToken cancellationToken)
         {
-            // Only a chain that reaches the end clears _isApplyingPresetParameters; a cancelled or
-            // early-returning chain leaves it as it was.
+            // Only a chain that reaches the end clears _isApplyingPresetParameters; a cancelled
+            // chain leaves it as it was.
             if (index >= presetsToApply.Count)
             {
                 _isApplyingPresetParameters = false;
@@ -521,17 +521,16 @@ namespace elvezo.ViewModels.Tools
                     {
                         Utils.LogWrite(LogEventType.Warning, $"Plugin in slot {displaySlot} never became ready after {50 * 200}ms");
                         vstItem.SetPresetRestorationState(false);
-                        // Returning here skips the recursive call at the end, so the presets after
-                        // this index are not applied by this chain. The same happens after the
-                        // stream-change break above, because pluginReady is still false.
-                        return;
+                        // No preset is recalled for this slot, but the chain still goes on to the
+                        // presets after this index. The same happens after the stream-change
+                        // break above, because pluginReady is still false.
                     }
 
                     // Check cancellation before applying preset
                     cancellationToken.ThrowIfCancellationRequested();
 
                     // Final validation before applying preset
-                    if (vstPlugin.Stream == originalStream && vstPlugin.Stream != 0 && !vstPlugin.IsClosed && vstPlugin.Name == vstName)
+                    if (pluginReady && vstPlugin.Stream == originalStream && vstPlugin.Stream != 0 && !vstPlugin.IsClosed && vstPlugin.Name == vstName)
                     {
                         try
                         {
