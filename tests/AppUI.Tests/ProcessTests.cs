@@ -203,6 +203,39 @@ namespace AppUI.Tests
             }
         }
 
+        [AvaloniaFact]
+        public async Task A_rack_preset_renamed_to_its_own_name_with_Enter_keeps_its_folder()
+        {
+            var process = ProcessViewModel.Instance;
+            string saved = "Rack " + Guid.NewGuid().ToString("N")[..6], folder = Path.Combine(elvezo.Helper.Utils.GetVSTRackFolder(), saved);
+            Directory.CreateDirectory(folder);
+            process.VSTItemList.Clear();
+            var (window, view) = ToolViewTests.Open("Process");
+            // A question the rename asks, if any, is answered Replace.
+            bool asked = false;
+            using var answer = LibraryTreeTests.Answer(true, () => asked = true);
+            try
+            {
+                // The preset chosen (its load ended), a double-tap opens its rename box; Enter there with the name unchanged.
+                TreeCellTests.Click(window, PresetRow(view, saved));
+                await SearchResultsTests.Until(() => !ProcessViewModel.IsLoadingPreset);
+                DoubleTap(window, PresetRow(view, saved));
+                Assert.True(process.PresetRacks.Single(p => p.Title == saved).IsEditing);
+                ToolPanelJobTests.Key(PresetRow(view, saved).GetVisualDescendants().OfType<TextBox>().Single(), Key.Enter);
+                await SearchResultsTests.Until(() => asked && !Directory.Exists(folder), 3000);
+                Assert.True(Directory.Exists(folder));
+            }
+            finally
+            {
+                await SearchResultsTests.Until(() => !ProcessViewModel.IsLoadingPreset);
+                window.Close();
+                if (Directory.Exists(folder))
+                    Directory.Delete(folder, true);
+                process.VSTItemList.Clear();
+                process.ReadPresetRacks();
+            }
+        }
+
         private static void DoubleTap(Window window, Control row)
         {
             TreeCellTests.Click(window, row);

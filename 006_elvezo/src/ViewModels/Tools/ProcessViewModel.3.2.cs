@@ -416,7 +416,9 @@ public partial class ProcessViewModel : Tool
         string newDir = Path.Combine(folder, newTitle);
 
         // Check if destination folder already exists
-        if (Directory.Exists(newDir))
+        if (Directory.Exists(newDir) && !string.Equals(oldDir, newDir, StringComparison.Ordinal)
+            && (!string.Equals(oldDir, newDir, StringComparison.OrdinalIgnoreCase)
+                || Directory.GetDirectories(folder).Any(d => Path.GetFileName(d) == newTitle)))
         {
             // Save current state for restoration if user cancels
             var savedShowAllEyeState = this.IsShowAllEye;
@@ -992,6 +994,7 @@ public partial class ProcessViewModel : Tool
             Utils.DeepLogWrite("RunVstScan Command: " + strExeFilePath + " " + cmdArgs);
             
             // Create process
+            process?.Dispose();
             process = new Process();
             process.StartInfo = info;
             // This is needed for the process to raise events. Output is parsed line by line in the

@@ -333,7 +333,9 @@ namespace elvezo.ViewModels.Tools
             
             string oldDir = Path.Combine(folder, oldTitleClean);
             string newDir = Path.Combine(folder, newTitleClean);
-            if (Directory.Exists(newDir))
+            if (Directory.Exists(newDir) && !string.Equals(oldDir, newDir, StringComparison.Ordinal)
+                && (!string.Equals(oldDir, newDir, StringComparison.OrdinalIgnoreCase)
+                    || Directory.GetDirectories(folder).Any(d => Path.GetFileName(d) == newTitleClean)))
             {
                 //Override requested.
                 bool savedShowAllEyeState = this.IsShowAllEye;
@@ -801,6 +803,7 @@ namespace elvezo.ViewModels.Tools
                     Utils.DeepLogWrite($"RunVstScan batch {restartCount + 1}: {relativePath} {skipFilesString}");
 
                     // Initialize process
+                    process?.Dispose();
                     process = new Process();
                     process.StartInfo = startInfo;
                     process.EnableRaisingEvents = true;
