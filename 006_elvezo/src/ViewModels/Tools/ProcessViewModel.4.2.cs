@@ -575,6 +575,7 @@ namespace elvezo.ViewModels.Tools
             foreach (var plugin in VSTPluginsList)
             {
                 // Create commands using WhenAnyValue to check IsEditModeEnabled
+                (plugin.TogglePluginCommand as IDisposable)?.Dispose();
                 plugin.TogglePluginCommand = ReactiveCommand.Create(
                     () => this.TogglePluginBlacklist(plugin),
                     this.WhenAnyValue(x => x.IsEditModeEnabled));
