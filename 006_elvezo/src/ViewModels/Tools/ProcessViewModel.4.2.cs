@@ -428,11 +428,7 @@ namespace elvezo.ViewModels.Tools
                     }
 
                     // Refresh blacklist viewmodels
-                    _blacklistedPlugins = new List<string>(elvezoOptions.Instance.PluginScanOption.VSTBlackList);
-                    // The field is assigned before SetProperty gets the same reference. If
-                    // SetProperty only raises when the value changes, this call may raise no
-                    // notification.
-                    SetProperty(ref _blacklistedPlugins, _blacklistedPlugins);
+                    SetProperty(ref _blacklistedPlugins, new List<string>(elvezoOptions.Instance.PluginScanOption.VSTBlackList));
                     UpdateBlacklistViewModels();
 
                     Utils.LogWrite(LogEventType.Debug, $"Successfully removed plugin '{pluginName}' from blacklist");

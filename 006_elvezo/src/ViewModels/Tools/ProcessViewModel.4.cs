@@ -329,8 +329,7 @@ public partial class ProcessViewModel : Tool
                 }
 
                 // Update the blacklisted plugins list
-                _blacklistedPlugins = new List<string>(elvezoOptions.Instance.PluginScanOption.VSTBlackList);
-                this.SetProperty(ref _blacklistedPlugins, _blacklistedPlugins);
+                this.SetProperty(ref _blacklistedPlugins, new List<string>(elvezoOptions.Instance.PluginScanOption.VSTBlackList));
 
                 UpdateBlacklistViewModels();
 
@@ -450,6 +449,7 @@ public partial class ProcessViewModel : Tool
             // The commands are rebuilt on every mode change. The lambda captures the loop-local
             // plugin, so each command toggles its own item, and CanExecute follows
             // IsEditModeEnabled.
+            (plugin.TogglePluginCommand as IDisposable)?.Dispose();
             plugin.TogglePluginCommand = ReactiveCommand.Create(
                 () => TogglePluginBlacklist(plugin),
                 this.WhenAnyValue(x => x.IsEditModeEnabled));
