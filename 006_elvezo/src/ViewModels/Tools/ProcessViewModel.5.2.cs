@@ -141,8 +141,8 @@ namespace elvezo.ViewModels.Tools
                     try
                     {
                         // This flag stays set for the whole restore so editor changes below are
-                        // treated as restoration, but it is not cleared if an exception is thrown
-                        // before the end.
+                        // treated as restoration, and it is cleared at the end or if an exception
+                        // is thrown before the end.
                         _isPresetRestoration = true;
 
                         // Restore visibility for all standard plugins based on saved state
@@ -223,6 +223,7 @@ namespace elvezo.ViewModels.Tools
                     catch (Exception ex)
                     {
                         Utils.LogWrite(LogEventType.Error, $"Error restoring visibility states: {ex.Message}");
+                        _isPresetRestoration = false;
                     }
                 });
                     
