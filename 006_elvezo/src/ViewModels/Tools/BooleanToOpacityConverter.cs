@@ -12,7 +12,7 @@ namespace elvezo.ViewModels.Tools
     {
         /// <summary>
         /// A string parameter that parses as a number replaces the 0.6 used for false; true is
-        /// always 1.0, and parsing follows the current culture.
+        /// always 1.0, and parsing uses the invariant culture.
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
@@ -22,7 +22,7 @@ namespace elvezo.ViewModels.Tools
                 if (parameter != null)
                 {
                     // Try to parse parameter as custom opacity value (e.g., "0.8")
-                    if (parameter is string paramStr && double.TryParse(paramStr, out double customOpacity))
+                    if (parameter is string paramStr && double.TryParse(paramStr, NumberStyles.Float, CultureInfo.InvariantCulture, out double customOpacity))
                     {
                         return boolValue ? 1.0 : customOpacity;
                     }

@@ -129,7 +129,7 @@ namespace elvezo.ViewModels.Tools
                                             {
                                                 target.IsShowEye = preactivePaint ? true : capturedVisibility;
 
-                                                if (preactivePaint)
+                                                if (target.IsShowEye)
                                                 {
                                                     VSTItemList[pluginIndex].IsShowEye = true;
 
@@ -407,6 +407,7 @@ namespace elvezo.ViewModels.Tools
                 catch (Exception ex)
                 {
                     Utils.LogWrite(LogEventType.Error, $"Error restoring visibility states: {ex.Message}");
+                    _isPresetRestoration = false;
                 }
             }
 
@@ -524,10 +525,10 @@ namespace elvezo.ViewModels.Tools
                 // If parameter is specified, use it as the "off" opacity value
                 if (parameter != null)
                 {
-                    // The parameter must be a string. It is parsed with the current culture,
-                    // because no culture is passed to TryParse. With "0.3", false gives 0.3. A
+                    // The parameter must be a string. It is parsed with the invariant culture,
+                    // so "0.3" reads the same under every culture. With "0.3", false gives 0.3. A
                     // non-string or unparsable parameter falls through to 0.6.
-                    if (parameter is string paramString && double.TryParse(paramString, out double offOpacity))
+                    if (parameter is string paramString && double.TryParse(paramString, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double offOpacity))
                     {
                         return boolValue ? 1.0 : offOpacity;
                     }
