@@ -202,6 +202,7 @@ namespace elvezo.ViewModels.Tools
 
                 // STEP 2: Load plugins by simulating dropdown selections
                 Utils.DeepLogWrite($"Step 2: Loading plugins by simulating user dropdown selections");
+                _isApplyingPresetParameters = true; // Flag that we're applying preset parameters
                 LoadPresetsIntoSlotsDirectly(preset.FullPath);
 
                 // STEP 3: Load XML settings and show UIs with proper timing
@@ -216,8 +217,6 @@ namespace elvezo.ViewModels.Tools
                     // LoadPluginsByDropdownSelection bail out when they next check it.
                     IsLoadingPreset = false;  // Flag that parameters can now be applied automatically
 
-                    _isApplyingPresetParameters = true; // Flag that we're applying preset parameters
-
                     Utils.DeepLogWrite($"XML visibility loaded - IsLoadingPreset: {IsLoadingPreset}, applying parameters: {_isApplyingPresetParameters}");
                     Utils.DeepLogWrite($"UIs will be shown after all plugins load sequentially");
                 });
@@ -228,6 +227,7 @@ namespace elvezo.ViewModels.Tools
                 // On an exception the flag is cleared here because the scheduled callback that
                 // would normally clear it was never queued.
                 IsLoadingPreset = false;
+                _isApplyingPresetParameters = false;
             }
         }
 
@@ -448,6 +448,7 @@ namespace elvezo.ViewModels.Tools
                 else
                 {
                     Utils.DeepLogWrite($"No valid VST2 presets found to load");
+                    _isApplyingPresetParameters = false;
                 }
             }
             else
@@ -463,6 +464,7 @@ namespace elvezo.ViewModels.Tools
                 else
                 {
                     Utils.DeepLogWrite($"No valid VST3 presets found to load");
+                    _isApplyingPresetParameters = false;
                 }
             }
         }

@@ -204,6 +204,7 @@ namespace elvezo.ViewModels.Tools
 				Utils.DeepLogWrite("Step 2: Loading plugins by simulating user dropdown selections");
 				
 				// Directly load plugins and presets from the files
+				_isApplyingPresetParameters = true; // Mark that parameters are about to be applied
 				LoadPresetsIntoSlotsDirectly(preset.FullPath);
 
 				// Step 3: Load preset visibility settings from XML
@@ -219,7 +220,6 @@ namespace elvezo.ViewModels.Tools
 					
 					EndPresetRestoration();
 					IsLoadingPreset = false; // Clear flag immediately after visibility loading
-					_isApplyingPresetParameters = true; // Mark that parameters are about to be applied
 					Utils.DeepLogWrite($"XML visibility loaded - IsLoadingPreset: {IsLoadingPreset}, applying parameters: {_isApplyingPresetParameters}");
 					Utils.DeepLogWrite("UIs will be shown after all plugins load sequentially");
 				});
@@ -230,6 +230,7 @@ namespace elvezo.ViewModels.Tools
 				// Clearing the flag here keeps a failed load from blocking every later request.
 				Utils.LogWrite(LogEventType.Error, "Error loading preset " + preset.Title + ": " + ex.Message);
 				IsLoadingPreset = false; // Clear flag on error
+				_isApplyingPresetParameters = false;
 			}
 		}
 
@@ -417,6 +418,7 @@ namespace elvezo.ViewModels.Tools
 				else
 				{
 					Utils.DeepLogWrite("No valid VST2 presets found to load");
+					_isApplyingPresetParameters = false;
 				}
 				return;
 			}
@@ -433,6 +435,7 @@ namespace elvezo.ViewModels.Tools
 			else
 			{
 				Utils.DeepLogWrite("No valid VST3 presets found to load");
+				_isApplyingPresetParameters = false;
 			}
 		}
 
