@@ -174,7 +174,7 @@ public class SearchBarViewModel : Tool
 
      
 
-        if (IsThesaurus)
+        if (IsThesaurus && Version == VersionControl.SDK)
             SearBlockPanelMinHeight = 28;
         else
             SearBlockPanelMinHeight = 0;
