@@ -927,7 +927,7 @@ namespace elvezo.ViewModels.Tools
 
             // The panel height is set directly, not through IsThesaurus, whose setter would also
             // rebuild pills and write a mark.
-            if (IsThesaurus)
+            if (IsThesaurus && Version == VersionControl.V3)
             {
                 SearBlockPanelMinHeight = 28;
             }
@@ -1580,7 +1580,7 @@ namespace elvezo.ViewModels.Tools
         {
             foreach (var item in SearchBlocks)
             {
-                if (item.Id == this.Id)
+                if (item.Id == block.Id)
                     return true;
             }
             return false;
