@@ -319,6 +319,8 @@ namespace elvezo.ViewModels.Tools {
                 mnuRealtimeFFT.IsChecked = mnuCentroid.IsChecked = mnuBands.IsChecked = mnuOnsets.IsChecked =
                     mnuPeakFreq.IsChecked = mnuCrest.IsChecked = mnuLoudness.IsChecked = mnuFlatness.IsChecked =
                         mnuRolloff.IsChecked = mnuZCR.IsChecked = mnuSpectrogram.IsChecked = false;
+                mnuFFTOpacity.Opacity = .5;
+                mnuFFTOpacity.IsEnabled = false;
                 // Cached analysis is dropped before the canvas is redrawn, so the repaint shows no
                 // stale overlays. The null-conditional calls skip the redraw when no timeline or
                 // canvas exists.
