@@ -415,7 +415,7 @@ namespace elvezo.ViewModels.Tools
                         return;
                     }
 
-                    SoundViewModel soundViewModel = MainWindowViewModel.Instance.sFileWithoutRegionName.Length == 0 ? MainWindowViewModel.Instance.GetFileInfo() : null;
+                    SoundViewModel soundViewModel = MainWindowViewModel.Instance.sFileWithoutRegionName.Length == 0 ? MainWindowViewModel.Instance.GetFileInfo() : new SoundViewModel();
                     if (soundViewModel is null) return;
                     if (MainWindowViewModel.Instance.sFileWithoutRegionName.Length != 0)
                     {
@@ -867,7 +867,7 @@ namespace elvezo.ViewModels.Tools
 
                 // The centre drag handle is 60 px wide, or the selection width if that is
                 // narrower.
-                if ((rightOfYellow - leftOfYellow) < CenterDnDWidth)
+                if ((rightOfYellow - leftOfYellow) < 60)
                 {
                     CenterDnDWidth = (rightOfYellow - leftOfYellow);
                 } 
