@@ -156,9 +156,10 @@ namespace elvezo.ViewModels.Tools
                 {
                     if (!string.IsNullOrEmpty(fileToPlay))
                     {
+                        var pFileToPlay = Marshal.StringToHGlobalAnsi(fileToPlay);
                         try
                         {
-                            var stream = bass.BASS_StreamCreateFile(false, Marshal.StringToHGlobalAnsi(fileToPlay), 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                            var stream = bass.BASS_StreamCreateFile(false, pFileToPlay, 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
                             streamLength = bass.BASS_ChannelGetLength(stream, bass.BASS_POS_BYTE);
                             channelLen = bass.BASS_ChannelBytes2Seconds(stream, bass.BASS_ChannelGetLength(stream));
                             Bass.BASS_StreamFree(stream);
@@ -166,6 +167,10 @@ namespace elvezo.ViewModels.Tools
                         catch
                         {
                             return;
+                        }
+                        finally
+                        {
+                            Marshal.FreeHGlobal(pFileToPlay);
                         }
                     }
                     else if (streamLength <= 0)
@@ -223,7 +228,7 @@ namespace elvezo.ViewModels.Tools
                         // The centre drag handle is at most 60 px wide and shrinks to the region
                         // width when the region is narrower. For example, a 40 px region gets a 40
                         // px handle centred at in + 20.
-                        if (mrkOutYellowMarginLeftRaw - mrkInYellowMarginLeftRaw < CenterDnDWidth)
+                        if (mrkOutYellowMarginLeftRaw - mrkInYellowMarginLeftRaw < 60)
                         {
                             CenterDnDWidth = mrkOutYellowMarginLeftRaw - mrkInYellowMarginLeftRaw;
                         }
@@ -332,7 +337,7 @@ namespace elvezo.ViewModels.Tools
                             mrkInYellowMargin = new Thickness(clkDown, 0, 0, 0);
                             mrkOutYellowMargin = new Thickness(clkUp - mrkOutYellowMarginOffset, 0, 0, 0);
 
-                            if (clkUp - clkDown < CenterDnDWidth)
+                            if (clkUp - clkDown < 60)
                             {
                                 CenterDnDWidth = clkUp - clkDown;
                             }
@@ -384,7 +389,7 @@ namespace elvezo.ViewModels.Tools
                             mrkInYellowVisible = true;
                             mrkOutYellowVisible = true;
 
-                            if (clkUp - clkDown < CenterDnDWidth)
+                            if (clkUp - clkDown < 60)
                             {
                                 CenterDnDWidth = clkUp - clkDown;
                             }
@@ -618,10 +623,7 @@ namespace elvezo.ViewModels.Tools
                     mrkPlayHeadVisible = true;
                 }
 
-                if (Utils.LastSpecialKeyDown == Avalonia.Input.Key.LeftCtrl && Utils.LastSpecialKeyDown == Avalonia.Input.Key.LeftShift ||
-                   (Utils.LastSpecialKeyDown == Avalonia.Input.Key.LeftCtrl && Utils.LastSpecialKeyDown == Avalonia.Input.Key.RightShift) ||
-                   (Utils.LastSpecialKeyDown == Avalonia.Input.Key.RightCtrl && Utils.LastSpecialKeyDown == Avalonia.Input.Key.LeftShift) ||
-                   (Utils.LastSpecialKeyDown == Avalonia.Input.Key.RightCtrl && Utils.LastSpecialKeyDown == Avalonia.Input.Key.RightShift))
+                if (eKeyModifiers.HasFlag(KeyModifiers.Control) && eKeyModifiers.HasFlag(KeyModifiers.Shift))
                 {
                     SoundPlayer.Instance.Pause();
                     SoundPlayer.Instance._PausePos = nStart;
