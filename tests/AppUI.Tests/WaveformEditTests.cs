@@ -179,6 +179,44 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Shift_wheel_zooms_the_trimmed_edit_and_the_row_keeps_its_name()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var mw = MainWindowViewModel.Instance;
+            var wave = WaveformViewModel.Instance;
+            var version = mw.Version;
+            try
+            {
+                var sound = Load(dir, "wheel.wav", Ramp(Rate * 2));
+                Drag(RawInputModifiers.Shift);
+                mw.Version = VersionControl.Advanced;
+                mw.TrimDestructivelyCommand.Execute(null);
+                Dispatcher.UIThread.RunJobs();
+                WaitDrawn();
+                Assert.NotEqual("", mw.sFileWithoutRegionName);
+                Assert.False(wave._zoomed);
+
+                // Shift+wheel over the middle of the waveform zooms into the edit.
+                var grd = elvezo.Views.Tools.WaveformView.Instance.FindControl<Control>("grdWaveform");
+                var origin = grd.TranslatePoint(new Point(0, 0), _waveWindow).Value;
+                _waveWindow.MouseWheel(new Point(origin.X + wave.GetGrdWaveformWidth() / 2, origin.Y + grd.Bounds.Height / 2), new Vector(0, 1), RawInputModifiers.Shift);
+                Dispatcher.UIThread.RunJobs();
+
+                Assert.True(wave._zoomed);
+                Assert.Equal("wheel.wav", sound.filename);
+            }
+            finally
+            {
+                mw.Version = version;
+                Settle();
+                if (File.Exists(mw.sFileWithoutRegionName))
+                    File.Delete(mw.sFileWithoutRegionName);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [AvaloniaFact]
         public void Reverse_writes_the_frames_in_reverse_order()
         {
             string dir = Path.Combine(Path.GetTempPath(), "appui-wave-" + Guid.NewGuid().ToString("N"));

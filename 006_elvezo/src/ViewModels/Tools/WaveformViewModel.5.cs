@@ -460,7 +460,7 @@ namespace elvezo.ViewModels.Tools
             if (MyWaveForm.Instance != null)
             {
                 SoundViewModel? sound = MainWindowViewModel.Instance.sFileWithoutRegionName.Length == 0 ?
-                                        MainWindowViewModel.Instance.SelectedSound : null;
+                                        MainWindowViewModel.Instance.SelectedSound : new SoundViewModel();
 
                 if (sound == null)
                     return;
@@ -652,6 +652,8 @@ namespace elvezo.ViewModels.Tools
                         // which sets the deepest zoom.
                         if(removerightWithZoom - removeleftWithZoom < 20)
                         {
+                            if (!wasPlaying)
+                                Bass.BASS_StreamFree(streamTemp);
                             return;
                         }
 
@@ -766,6 +768,8 @@ namespace elvezo.ViewModels.Tools
 
                         if (removerightWithZoom - removeleftWithZoom < 20)
                         {
+                            if (!wasPlaying)
+                                Bass.BASS_StreamFree(streamTemp);
                             return;
                         }
 
@@ -930,7 +934,7 @@ namespace elvezo.ViewModels.Tools
                 // The centre drag handle is 60 px wide unless the region is narrower, in which
                 // case it takes the region's width. Example: a 40 px region gives 40, and a 200 px
                 // region gives 60.
-                if (posEnd - posStart < CenterDnDWidth)
+                if (posEnd - posStart < 60)
                     CenterDnDWidth = posEnd - posStart;
                 else
                     CenterDnDWidth = 60;
