@@ -160,6 +160,10 @@ namespace elvezo.ViewModels.Tools
                         try
                         {
                             var stream = bass.BASS_StreamCreateFile(false, pFileToPlay, 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                            if (stream == 0)
+                            {
+                                return;
+                            }
                             streamLength = bass.BASS_ChannelGetLength(stream, bass.BASS_POS_BYTE);
                             channelLen = bass.BASS_ChannelBytes2Seconds(stream, bass.BASS_ChannelGetLength(stream));
                             Bass.BASS_StreamFree(stream);

@@ -142,7 +142,11 @@ namespace elvezo.ViewModels.Tools
                     // A decode-only stream is opened just to read the byte and second lengths,
                     // then freed straight away. If it cannot be read, nothing is moved; the marker
                     // flags are already cleared.
-                    int stream = bass.BASS_StreamCreateFile(false, System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(filePath), 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                    IntPtr pathPtr = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(filePath);
+                    int stream = bass.BASS_StreamCreateFile(false, pathPtr, 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pathPtr);
+                    if (stream == 0)
+                        return; // Do nothing if file cannot be loaded
                     streamLength = bass.BASS_ChannelGetLength(stream, bass.BASS_POS_BYTE);
                     channelLen = bass.BASS_ChannelBytes2Seconds(stream, bass.BASS_ChannelGetLength(stream, 0));
                     Un4seen.Bass.Bass.BASS_StreamFree(stream);
@@ -192,9 +196,9 @@ namespace elvezo.ViewModels.Tools
                     double oLeft = mrkOutYellowMargin.Left + mrkOutYellowMarginOffset;
                     double iLeft = mrkInYellowMargin.Left;
                     // The centre drag button shrinks to the range width when the range is narrower
-                    // than its current width; otherwise it resets to 60. Example: in at 100, out
-                    // boundary at 140, width 60 gives width 40.
-                    if (oLeft - iLeft < CenterDnDWidth)
+                    // than 60; otherwise it is 60. Example: in at 100, out boundary at 140 gives
+                    // width 40.
+                    if (oLeft - iLeft < 60)
                         CenterDnDWidth = oLeft - iLeft;
                     else
                         CenterDnDWidth = 60;
@@ -284,7 +288,7 @@ namespace elvezo.ViewModels.Tools
                         mrkOutYellowVisible = true;
                         mrkInYellowMargin = new Thickness(clkDown, 0, 0, 0);
                         mrkOutYellowMargin = new Thickness(clkUp - mrkOutYellowMarginOffset, 0, 0, 0);
-                        if (clkUp - clkDown < CenterDnDWidth)
+                        if (clkUp - clkDown < 60)
                             CenterDnDWidth = clkUp - clkDown;
                         else
                             CenterDnDWidth = 60;
@@ -314,7 +318,7 @@ namespace elvezo.ViewModels.Tools
                         selectionRangeOpacity = .2;
                         mrkInYellowVisible = true;
                         mrkOutYellowVisible = true;
-                        if (clkUp - clkDown < CenterDnDWidth)
+                        if (clkUp - clkDown < 60)
                             CenterDnDWidth = clkUp - clkDown;
                         else
                             CenterDnDWidth = 60;
@@ -493,10 +497,7 @@ namespace elvezo.ViewModels.Tools
                     mrkPlayHeadVisible = true;
                 }
 
-                if (Utils.LastSpecialKeyDown == Key.LeftCtrl && Utils.LastSpecialKeyDown == Key.LeftShift ||
-                    (Utils.LastSpecialKeyDown == Key.LeftCtrl && Utils.LastSpecialKeyDown == Key.RightShift) ||
-                    (Utils.LastSpecialKeyDown == Key.RightCtrl && Utils.LastSpecialKeyDown == Key.LeftShift) ||
-                    (Utils.LastSpecialKeyDown == Key.RightCtrl && Utils.LastSpecialKeyDown == Key.RightShift))
+                if (eKeyModifiers.HasFlag(KeyModifiers.Control) && eKeyModifiers.HasFlag(KeyModifiers.Shift))
                 {
                     SoundPlayer.Instance.Pause();
                     SoundPlayer.Instance._PausePos = posDown;

@@ -469,7 +469,7 @@ namespace elvezo.ViewModels.Tools
                 bRegionPresent = true;
                 mrkInYellowVisible = true;
                 mrkOutYellowVisible = true;
-                if ((nMrkOut - nMrkIn) < CenterDnDWidth)
+                if ((nMrkOut - nMrkIn) < 60)
                     CenterDnDWidth = nMrkOut - nMrkIn;
                 else
                     CenterDnDWidth = 60;
