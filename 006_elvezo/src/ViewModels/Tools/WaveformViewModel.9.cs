@@ -59,11 +59,12 @@ namespace elvezo.ViewModels.Tools
                 // Set before Task.Run, so a second request that comes before the worker starts
                 // still sees the flag and returns.
                 _spectrogramGenerating = true;
+                var analysis = _currentAnalysis;
                 Task.Run(() =>
                 {
                     try
                     {
-                        GenerateSpectrogramBitmap(_currentAnalysis.FftFrames, _currentAnalysis.SampleRate);
+                        GenerateSpectrogramBitmap(analysis.FftFrames, analysis.SampleRate);
                     }
                     finally
                     {
@@ -291,6 +292,7 @@ namespace elvezo.ViewModels.Tools
                 // ClearSpectralAnalysis resets it.
                 _lastAnalyzedPath = filePath;
 
+                var analysis = _currentAnalysis;
                 var sel = ResultsViewModel.Instance?.SelectedSound;
                 // A split sound with more than one part, and is_split set and not -2, is analysed
                 // from its part files. Parts with an empty path are left out.
@@ -300,12 +302,16 @@ namespace elvezo.ViewModels.Tools
                         .Select(s => s.GetFullPath())
                         .Where(p => !string.IsNullOrEmpty(p))
                         .ToArray();
-                    _currentAnalysis = await _spectralBridge.AnalyzeSplitFilesAsync(splitPaths);
+                    analysis = await _spectralBridge.AnalyzeSplitFilesAsync(splitPaths);
                 }
                 else
                 {
-                    _currentAnalysis = await _spectralBridge.AnalyzeFileAsync(filePath);
+                    analysis = await _spectralBridge.AnalyzeFileAsync(filePath);
                 }
+
+                // A newer selection has replaced this path, so its result is dropped.
+                if (filePath != _lastAnalyzedPath) return;
+                _currentAnalysis = analysis;
 
                 if (_currentAnalysis != null)
                 {
@@ -313,7 +319,7 @@ namespace elvezo.ViewModels.Tools
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {
                         var canvas = WaveformTimeline.Instance?.waveformCanvas;
-                        if (canvas == null) return;
+                        if (canvas == null || filePath != _lastAnalyzedPath) return;
 
                         if (canvas.meteringOverlay == null)
                             canvas.meteringOverlay = new elvezo.Controls.MeteringOverlayRenderer();
@@ -347,7 +353,7 @@ namespace elvezo.ViewModels.Tools
                             {
                                 // The bitmap is built on a worker thread so the UI thread does not
                                 // do the dB conversion and rendering.
-                                _ = Task.Run(() => GenerateSpectrogramBitmap(_currentAnalysis.FftFrames, _currentAnalysis.SampleRate));
+                                TriggerSpectrogramGeneration();
                             }
                         }
 
