@@ -338,6 +338,9 @@ public partial class WaveformViewModel : Tool
             {
                 _zoomStart = MyWaveForm.Instance.SecToFrame(startSec);
                 _zoomEnd   = MyWaveForm.Instance.SecToFrame(endSec);
+                long nLen = streamLength / 2;
+                _frameStart = MyWaveForm.Instance.GetSamplePosition(_zoomStart, nLen);
+                _frameEnd = MyWaveForm.Instance.GetSamplePosition(_zoomEnd, nLen, false);
                 _zoomStartBytes = MyWaveForm.Instance.SecToBytes(startSec, streamLength, channelLen);
                 _zoomEndBytes   = MyWaveForm.Instance.SecToBytes(endSec,   streamLength, channelLen);
                 if (!bShowWaveTemp)
