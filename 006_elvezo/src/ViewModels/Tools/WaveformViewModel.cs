@@ -318,7 +318,7 @@ public partial class WaveformViewModel : Tool
             return;
         }
         double editorWidth = WaveformTimeline.Instance?.Width ?? 0;
-        if (editorWidth <= 0)
+        if (double.IsNaN(editorWidth) || editorWidth <= 0)
         {
             RRHighlightVisible = false;
             return;
