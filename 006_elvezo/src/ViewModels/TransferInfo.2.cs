@@ -74,12 +74,12 @@ public class TransferInfo
 
     }
     /// <summary>
-    /// Only runs if slot 0 holds a stream, since every file sets slot 0 first; if slot 0 is empty,
-    /// later slots are left as they are.
+    /// Only runs if slot 0 of any of the stream arrays holds a stream, since every file sets slot 0
+    /// first; if slot 0 is empty everywhere, later slots are left as they are.
     /// </summary>
     private void KillBASS()
     {
-        if (this.Streams[0] != 0)
+        if (this.Streams[0] != 0 || this.StreamsRev[0] != 0 || this.StreamsTempo[0] != 0)
         {
             for (int i = 0; i < Streams.Length; i++)
             {
@@ -166,6 +166,7 @@ public class TransferInfo
         if(bSplitStereo)
         {
             // Assumes at most 16 split paths; more would overrun SplitPaths.
+            Array.Clear(SplitPaths, 0, SplitPaths.Length);
             for(int i = 0; i < tagModel.splitPaths.Count(); i++)
             {
                 SplitPaths[i] = tagModel.splitPaths[i];
@@ -216,10 +217,14 @@ public class TransferInfo
             {
                 // PRESCAN is skipped on cloud NAS paths, which avoids reading the whole file over
                 // the network before decoding.
-                StreamsRev[0] = bass.BASS_StreamCreateFile(false, System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(path), 0, 0, bass.BASS_STREAM_DECODE);
+                IntPtr pNasPath = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(path);
+                StreamsRev[0] = bass.BASS_StreamCreateFile(false, pNasPath, 0, 0, bass.BASS_STREAM_DECODE);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(pNasPath);
             } else
             {
-                StreamsRev[0] = bass.BASS_StreamCreateFile(false, System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(path), 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                IntPtr pLocalPath = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(path);
+                StreamsRev[0] = bass.BASS_StreamCreateFile(false, pLocalPath, 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(pLocalPath);
             }
         }
         else
@@ -231,7 +236,9 @@ public class TransferInfo
             {
                 if (SplitPaths[i] != null && SplitPaths[i] != "" && System.IO.File.Exists(SplitPaths[i]))
                 {
-                    StreamsRev[nIndex] = bass.BASS_StreamCreateFile(false, System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(SplitPaths[i]), 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                    IntPtr pSplitPath = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(SplitPaths[i]);
+                    StreamsRev[nIndex] = bass.BASS_StreamCreateFile(false, pSplitPath, 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pSplitPath);
                     nIndex++;
                 }
             }
