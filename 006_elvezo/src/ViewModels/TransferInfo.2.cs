@@ -121,6 +121,7 @@ public class TransferInfo
     {
         bool bResult = false;
 
+        infoBar.OnCloseEvent -= InfoBar_OnCloseEvent;
         infoBar.OnCloseEvent += InfoBar_OnCloseEvent;
             
 
@@ -371,6 +372,7 @@ public class TransferInfo
         // A missing channel info on the tempo stream means the chain could not be built.
         if (fileinfo == null)
         {
+            KillBASS();
             return false;
         }
         return true;

@@ -59,9 +59,9 @@ public class TransferInfo
 
     private void KillBASS()
     {
-        // A zero in Streams[0] is taken to mean nothing was built, so all three arrays are left
-        // alone.
-        if (Streams[0] != 0)
+        // A zero in slot 0 of all three arrays is taken to mean nothing was built, so they are
+        // left alone.
+        if (Streams[0] != 0 || StreamsRev[0] != 0 || StreamsTempo[0] != 0)
         {
             for (var i = 0; i < Streams.Length; i++)
                 if (Streams[i] != 0)
@@ -99,6 +99,7 @@ public class TransferInfo
     /// </summary>
     public bool CreateStream(TagModel tagModel)
     {
+        infoBar.OnCloseEvent -= InfoBar_OnCloseEvent;
         infoBar.OnCloseEvent += InfoBar_OnCloseEvent;
 
         var origDir = tagModel.folder;
@@ -130,6 +131,7 @@ public class TransferInfo
         var generalOption = elvezoOptions.Instance.GeneralOption;
 
         bSplitStereo = tagModel.isSplitFiles;
+        Array.Clear(SplitPaths, 0, SplitPaths.Length);
         if (bSplitStereo)
             for (var i = 0; i < tagModel.splitPaths.Count(); i++)
                 SplitPaths[i] = tagModel.splitPaths[i];
@@ -193,15 +195,19 @@ public class TransferInfo
                 // Cloud NAS files are opened without PRESCAN.
                 if (generalOption.IsCloudNAS)
                 {                    
+                    var pFile = Marshal.StringToHGlobalAnsi(fname);
                     StreamsRev[0] = bass.BASS_StreamCreateFile(false,
-                        Marshal.StringToHGlobalAnsi(fname), 0L, 0L,
+                        pFile, 0L, 0L,
                         bass.BASS_STREAM_DECODE);
+                    Marshal.FreeHGlobal(pFile);
                 }
                 else
                 {
+                    var pFile = Marshal.StringToHGlobalAnsi(fname);
                     StreamsRev[0] = bass.BASS_StreamCreateFile(false,
-                        Marshal.StringToHGlobalAnsi(fname), 0L, 0L,
+                        pFile, 0L, 0L,
                         bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                    Marshal.FreeHGlobal(pFile);
                 }
             }
             else
@@ -212,9 +218,11 @@ public class TransferInfo
                 for (var i = 0; i < Streams.Length; i++)
                     if (SplitPaths[i] != null && SplitPaths[i] != "" && File.Exists(SplitPaths[i]))
                     {
+                        var pFile = Marshal.StringToHGlobalAnsi(SplitPaths[i]);
                         StreamsRev[nCounter] = bass.BASS_StreamCreateFile(false,
-                            Marshal.StringToHGlobalAnsi(SplitPaths[i]), 0L, 0L,
+                            pFile, 0L, 0L,
                             bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                        Marshal.FreeHGlobal(pFile);
                         nCounter++;
                     }
             }
@@ -348,7 +356,10 @@ public class TransferInfo
         }
 
         if (Bass.BASS_ChannelGetInfo(Streams[0]) == null)
+        {
+            KillBASS();
             return false;
+        }
         return true;
     }
 
