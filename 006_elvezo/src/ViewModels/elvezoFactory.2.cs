@@ -133,10 +133,10 @@ namespace elvezo.ViewModels
         private void ElvezoFactory_WindowClosed(object? sender, WindowClosedEventArgs e)
         {
             // The closed window's factory is asked for its focused dockable, which is treated as
-            // the tab being closed with that window.
+            // the tab being closed with that window only when it no longer lies in the main layout.
             var dr = ((elvezoFactory)e.Window.Factory).FocusedDockable;
 
-            if (dr != null)
+            if (dr != null && FindDockable(_rootDock, x => x == dr) == null)
             {
                 OnDockClosed(dr);
 
