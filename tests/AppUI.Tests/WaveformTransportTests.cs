@@ -425,6 +425,41 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Closing_a_floated_panel_keeps_the_results_tab_focused_in_the_main_window()
+        {
+            Show();
+            var tree = NodeTreeViewModel.Instance;
+            var view = Shown<elvezo.Views.Tools.NodeTreeView>();
+            var version = tree.Version;
+            var factory = (elvezoFactory)_main.Factory;
+            var dock = elvezo.ViewModels.Docks.ResultListDocumentDock.Instance;
+            try
+            {
+                tree.Version = VersionControl.Advanced;
+                view.CreateContextFlyout();
+                var flyout = (FluentAvalonia.UI.Controls.FAMenuFlyout)view.FindControl<Button>("btnHistory").ContextFlyout;
+                flyout.ItemsSource.OfType<FluentAvalonia.UI.Controls.MenuFlyoutItem>().Single(m => m.Text == "Float 'History' Panel")
+                    .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+                Dispatcher.UIThread.RunJobs();
+
+                // Focus then rests on the results tab of the main window, and the floated panel's window is closed.
+                var results = dock.VisibleDockables.OfType<ResultsViewModel>().First();
+                factory.FocusedDockable = results;
+                foreach (var host in factory.HostWindows.OfType<Window>().ToList())
+                    host.Close();
+                Dispatcher.UIThread.RunJobs();
+
+                Assert.Contains(results, dock.VisibleDockables);
+            }
+            finally
+            {
+                tree.Version = version;
+                foreach (var host in elvezoFactory.Instance.HostWindows.OfType<Window>().ToList())
+                    host.Close();
+            }
+        }
+
+        [AvaloniaFact]
         public void Plus_of_the_document_strip_adds_a_results_list()
         {
             Show();

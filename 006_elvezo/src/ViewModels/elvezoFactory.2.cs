@@ -751,8 +751,8 @@ namespace elvezo.ViewModels
 
                     DetailsDock.VisibleDockables = CreateList<IDockable>(rightPanelList.ToArray());
 
-                    // With tab-state recall on and no expanded entry, the active tab is null.
-                    if (elvezoOptions.Instance.GeneralOption.IsRecallTabStates)
+                    // With tab-state recall on and no expanded entry, Details is the active tab.
+                    if (selectedDockable != null && elvezoOptions.Instance.GeneralOption.IsRecallTabStates)
                     {
                         DetailsDock.ActiveDockable = selectedDockable;
                     }
@@ -807,7 +807,7 @@ namespace elvezo.ViewModels
 
                     DetailsDock.VisibleDockables = CreateList<IDockable>(rightPanelList.ToArray());
 
-                    if (elvezoOptions.Instance.GeneralOption.IsRecallTabStates)
+                    if (selectedDockable != null && elvezoOptions.Instance.GeneralOption.IsRecallTabStates)
                     {
                         DetailsDock.ActiveDockable = selectedDockable;
                     }
@@ -857,7 +857,7 @@ namespace elvezo.ViewModels
 
                     DetailsDock.VisibleDockables = CreateList<IDockable>(rightPanelList.ToArray());
 
-                    if (elvezoOptions.Instance.GeneralOption.IsRecallTabStates)
+                    if (selectedDockable != null && elvezoOptions.Instance.GeneralOption.IsRecallTabStates)
                     {
                         DetailsDock.ActiveDockable = selectedDockable;
                     }

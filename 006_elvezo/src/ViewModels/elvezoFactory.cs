@@ -150,10 +150,11 @@ namespace elvezo.ViewModels
         private void ElvezoFactory_WindowClosed(object sender, WindowClosedEventArgs e)
         {
             // Reads the closing window's own factory, whose focused dockable is treated as the one
-            // closed with the window. If nothing is focused, or the window has no factory (the main
-            // view's root window when the view is detached), no cleanup runs.
+            // closed with the window only when it no longer lies in the main layout. If nothing is
+            // focused, or the window has no factory (the main view's root window when the view is
+            // detached), no cleanup runs.
             var dock = (e.Window?.Factory as elvezoFactory)?.FocusedDockable;
-            if(dock != null)
+            if(dock != null && FindDockable(_rootDock, x => x == dock) == null)
             {
                 OnDockClosed(dock);
                 //띄워진 윈도우는 Id가 List에 없어서, 인덱스를 계산할필요가 없음.
@@ -799,7 +800,7 @@ namespace elvezo.ViewModels
 
                     DetailsDock.VisibleDockables = this.CreateList<IDockable>(collectedPanels.ToArray());
 
-                    if (elvezoOptions.Instance.GeneralOption.IsRecallTabStates)
+                    if (lastActive is not null && elvezoOptions.Instance.GeneralOption.IsRecallTabStates)
                     {
                         DetailsDock.ActiveDockable = lastActive;
                     }
@@ -853,7 +854,7 @@ namespace elvezo.ViewModels
 
                     DetailsDock.VisibleDockables = this.CreateList<IDockable>(collectedPanels.ToArray());
 
-                    if (elvezoOptions.Instance.GeneralOption.IsRecallTabStates)
+                    if (lastActive is not null && elvezoOptions.Instance.GeneralOption.IsRecallTabStates)
                     {
                         DetailsDock.ActiveDockable = lastActive;
                     }
@@ -903,7 +904,7 @@ namespace elvezo.ViewModels
 
                     DetailsDock.VisibleDockables = this.CreateList<IDockable>(collectedPanels.ToArray());
 
-                    if (elvezoOptions.Instance.GeneralOption.IsRecallTabStates)
+                    if (lastActive is not null && elvezoOptions.Instance.GeneralOption.IsRecallTabStates)
                     {
                         DetailsDock.ActiveDockable = lastActive;
                     }
