@@ -329,7 +329,7 @@ public partial class OptionsView : UserControl
     ImageIconSource GetSvgIconSource(string assetPath)
     {
         var uri = $"avares://elvezo{assetPath}"; // absolute path in the app
-        var stream = AssetLoader.Open(new Uri(uri));
+        using var stream = AssetLoader.Open(new Uri(uri));
         var svgImage = new SvgImage { Source = SvgSource.LoadFromStream(stream) };
         return new ImageIconSource { Source = svgImage };
     }

@@ -408,8 +408,8 @@ public partial class OptionsView : UserControl
     {
         // The asset path is appended directly after the assembly name, so it must start with "/",
         // for example "/Assets/BHTeams.svg". AssetLoader.Open throws if the asset is not embedded.
-        var svgSource = Avalonia.Svg.Skia.SvgSource.LoadFromStream(
-            AssetLoader.Open(new Uri("avares://elvezo" + assetPath)));
+        using var stream = AssetLoader.Open(new Uri("avares://elvezo" + assetPath));
+        var svgSource = Avalonia.Svg.Skia.SvgSource.LoadFromStream(stream);
 
         var svgImage = new Avalonia.Svg.Skia.SvgImage { Source = svgSource };
 
