@@ -9,6 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using elvezo.Icons.Models;
 using elvezo.Theme.UI.Controls.TrackHistogram;
 using DynamicData;
@@ -63,9 +64,18 @@ public partial class ResultsView : UserControl
         textBlock.Bind(TextBlock.TextProperty, new Binding(path));
         // The "#Name" paths find the sliders by name, so renaming MaxLinesSlider or FontSizeSlider
         // breaks these bindings. OneWay keeps cells from writing back into the sliders.
-        textBlock.Bind(TextBlock.MaxLinesProperty, new Binding("#MaxLinesSlider.Value") { Mode = BindingMode.OneWay });
-        textBlock.Bind(TextBlock.FontSizeProperty, new Binding("#FontSizeSlider.Value") { Mode = BindingMode.OneWay });
+        BindToSlider(textBlock, TextBlock.MaxLinesProperty, "#MaxLinesSlider.Value");
+        BindToSlider(textBlock, TextBlock.FontSizeProperty, "#FontSizeSlider.Value");
         return textBlock;
+    }
+
+    private static void BindToSlider(Control control, AvaloniaProperty property, string path)
+    {
+        control.AttachedToVisualTree += (_, _) =>
+        {
+            if (control.FindAncestorOfType<ResultsView>() is { } view && NameScope.GetNameScope(view) is { } scope)
+                control.Bind(property, new Binding(path) { Mode = BindingMode.OneWay, NameScope = new System.WeakReference<INameScope>(scope) });
+        };
     }
 
     /// <summary>
@@ -84,7 +94,7 @@ public partial class ResultsView : UserControl
             VerticalAlignment = VerticalAlignment.Stretch
         };
         editor.Bind(ThemeAutoCompleteBox.TextProperty, new Binding(path));
-        editor.Bind(TemplatedControl.FontSizeProperty, new Binding("#FontSizeSlider.Value") { Mode = BindingMode.OneWay });
+        BindToSlider(editor, TemplatedControl.FontSizeProperty, "#FontSizeSlider.Value");
         // With the vertical scroll bar disabled, the editor cannot scroll inside its cell.
         ScrollViewer.SetVerticalScrollBarVisibility(editor, ScrollBarVisibility.Disabled);
         return editor;
