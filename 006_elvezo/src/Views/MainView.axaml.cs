@@ -296,11 +296,12 @@ public partial class MainView : UserControl
         };
         Grid.SetColumn(buttonsPanel, 2);
 
-        var titleInfoHost = new Grid { Margin = new Thickness(20, 0, 3, 0) };
+        var titleInfoHost = new Grid { Name = "grdWaveform", Margin = new Thickness(20, 0, 3, 0) };
+        nameScope.Register("grdWaveform", titleInfoHost);
         titleInfoHost.Bind(Visual.IsVisibleProperty, new Binding("IsVisibleStart"));
         var pointerPressedTrigger = new EventTriggerBehavior { EventName = "PointerPressed" };
-        // The trigger listens to the control named grdWaveform, found through this view's scope,
-        // not to titleInfoHost. It fires nothing if no control carries that name.
+        // The trigger listens to the control named grdWaveform, which is titleInfoHost, found
+        // through this view's scope. It fires nothing if no control carries that name.
         pointerPressedTrigger.Bind(EventTriggerBehavior.SourceObjectProperty, new Binding("#grdWaveform")
         {
             NameScope = new WeakReference<INameScope>(nameScope)
