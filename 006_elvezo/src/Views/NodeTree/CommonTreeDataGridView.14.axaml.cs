@@ -46,6 +46,8 @@ namespace elvezo.Views.NodeTree {
 
         private readonly CustomInputHook _gInputHook = new();
 
+        private bool _viewModelHandlersAttached;
+
         public CommonTreeDataGridView() {
             InitializeComponent();
             Header.PropertyChanged += (_, e) => {
@@ -67,12 +69,12 @@ namespace elvezo.Views.NodeTree {
                 }
             };
 
-            IsVisibleProperty.Changed.AddClassHandler<CommonTreeDataGridView>((x, e) => {
-                if (x.IsVisible) {
+            PropertyChanged += (_, e) => {
+                if (e.Property == IsVisibleProperty && IsVisible) {
                     var dp = this.FindAncestorOfType<DockablePages>();
                     dp.UpdateResultOrPlaybackStateTexts(ResultState, PlaybackState);
                 }
-            });
+            };
 
             _gInputHook.KeyboardTypingPressed += (_, action) => {
                 var item = _viewModel.PlaybackNodeList.SelectedItem;
@@ -150,15 +152,19 @@ namespace elvezo.Views.NodeTree {
 
             this.FindAncestorOfType<DockablePages>()!.GridViewGroupStart.Background = Global.LeftGroupBrush;
 
+            if (_viewModelHandlersAttached) {
+                return;
+            }
+            _viewModelHandlersAttached = true;
+
             _viewModel.ItemCollectionChanged += async () => {
                 if (ConfigEntity.IsSpectrumAnalyzerEnabled) {
                     Bass4NetService.Instance.UpdateFxDSPSpectrumFftDataArrayHandle(_viewModel.PlaybackNodeEntities.Select(static i => i.Filename!));
                 }
 
-                TreeDataGrid2.FindDescendantOfType<ScrollViewer>()!.ScrollChanged += delegate {
-                    // The list counts as scrolled to top only at offset exactly (0, 0).
-                    _viewModel.IsScrolledToTop = TreeDataGrid2.FindDescendantOfType<ScrollViewer>()!.Offset == new Vector(0, 0);
-                };
+                var scrollViewer = TreeDataGrid2.FindDescendantOfType<ScrollViewer>()!;
+                scrollViewer.ScrollChanged -= PlaybackScrollViewer_OnScrollChanged;
+                scrollViewer.ScrollChanged += PlaybackScrollViewer_OnScrollChanged;
 
                 // The selected playback row is brought into view unless this is a search-result
                 // detail that is not marked scrollable.
@@ -206,6 +212,11 @@ namespace elvezo.Views.NodeTree {
                 dp!.SelectedScrollBar = TreeDataGrid2.FindDescendantOfType<ScrollBar>()!;
                 dp!.OnElementSelectedScrollBar(TreeDataGrid2.FindDescendantOfType<ScrollBar>()!);
             };
+        }
+
+        private void PlaybackScrollViewer_OnScrollChanged(object? sender, ScrollChangedEventArgs e) {
+            // The list counts as scrolled to top only at offset exactly (0, 0).
+            _viewModel.IsScrolledToTop = TreeDataGrid2.FindDescendantOfType<ScrollViewer>()!.Offset == new Vector(0, 0);
         }
 
         private CompiledBindingExtension? songInfoOnLeftSideData;
