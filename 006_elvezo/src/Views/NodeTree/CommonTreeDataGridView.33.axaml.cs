@@ -79,9 +79,8 @@ namespace elvezo.Views.NodeTree
             iconGrid.Children.Add(progressBar);
             progressBar.IsIndeterminate = true;
             progressBar.Width = 24;
-            // Minimum is 24 with no Maximum set; an indeterminate bar uses neither, so they do not
-            // affect what it draws.
-            progressBar.Minimum = 24;
+            // MinWidth holds the bar to the icon width over the theme's default minimum width.
+            progressBar.MinWidth = 24;
             progressBar.VerticalAlignment = VerticalAlignment.Bottom;
             progressBar.HorizontalAlignment = HorizontalAlignment.Left;
             progressBar.Bind(Visual.IsVisibleProperty, new Binding("IsProcessing"));

@@ -79,12 +79,12 @@ namespace elvezo.Views.NodeTree
             iconGrid.Children.Add(button);
 
             // The progress bar shares the icon cell and sits bottom-aligned beneath the 24-pixel
-            // button. Minimum equals Width, but indeterminate mode ignores the range.
+            // button. MinWidth holds it to the button width.
             var progressBar = new ProgressBar
             {
                 IsIndeterminate = true,
                 Width = 24,
-                Minimum = 24,
+                MinWidth = 24,
                 VerticalAlignment = VerticalAlignment.Bottom,
                 HorizontalAlignment = HorizontalAlignment.Left
             };

@@ -87,7 +87,7 @@ namespace elvezo.Views.NodeTree
             {
                 IsIndeterminate = true,
                 Width = 24,
-                Minimum = 24,
+                MinWidth = 24,
                 VerticalAlignment = VerticalAlignment.Bottom,
                 HorizontalAlignment = HorizontalAlignment.Left
             };

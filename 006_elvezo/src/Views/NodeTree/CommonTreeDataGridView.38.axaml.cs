@@ -90,7 +90,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
             IsIndeterminate = true,
             Margin = new Thickness(0, 2, 0, 0),
             Width = 24,
-            Minimum = 24,
+            MinWidth = 24,
             VerticalAlignment = VerticalAlignment.Bottom,
             HorizontalAlignment = HorizontalAlignment.Left
         };
