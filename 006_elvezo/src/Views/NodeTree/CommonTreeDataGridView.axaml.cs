@@ -72,7 +72,7 @@ namespace elvezo.Views.NodeTree
             }
 
             // The event source is usually an inner part of the slider, such as its thumb or track,
-            // so the search walks up the logical Parent chain to reach the Slider itself.
+            // so the search walks up the visual parent chain to reach the Slider itself.
             var slider = FindParentOfType<Slider>(control);
             if (slider == null) return;
 
@@ -104,7 +104,7 @@ namespace elvezo.Views.NodeTree
                 {
                     return result;
                 }
-                current = current.Parent as Control;
+                current = current.GetVisualParent() as Control;
             }
             return null;
         }
@@ -139,7 +139,10 @@ namespace elvezo.Views.NodeTree
                 // The as-cast yields null when the button's context does not implement
                 // IChildItemBase.
                 var childItem = button.DataContext as IChildItemBase;
-                childItem.IsVisibleMoreOption = true;
+                if (childItem != null)
+                {
+                    childItem.IsVisibleMoreOption = true;
+                }
             }
         }
         private void MoreOptionMenu_Closed(object sender, EventArgs e)
@@ -147,6 +150,10 @@ namespace elvezo.Views.NodeTree
             if (sender is MenuFlyout menuFlyout && menuFlyout.Target is Button button)
             {
                 var childItem = button.DataContext as IChildItemBase;
+                if (childItem != null)
+                {
+                    childItem.IsVisibleMoreOption = false;
+                }
             }
         }
 

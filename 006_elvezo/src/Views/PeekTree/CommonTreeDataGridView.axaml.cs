@@ -54,10 +54,10 @@ namespace elvezo.Views.PeekTree
             {
                 if (mFlyout.Target is Button button)
                 {
-                    // The data context must be an IChildItemBase, because the result of "as" is
-                    // dereferenced without a null check.
+                    // A data context that is not an IChildItemBase is ignored.
                     var file = button.DataContext as IChildItemBase;
-                    file.IsVisibleMoreOption = true;
+                    if (file != null)
+                        file.IsVisibleMoreOption = true;
                 }
             }
         }
@@ -69,6 +69,8 @@ namespace elvezo.Views.PeekTree
                 if (mFlyout.Target is Button button)
                 {
                     var file = button.DataContext as IChildItemBase;
+                    if (file != null)
+                        file.IsVisibleMoreOption = false;
                 }
             }
         }
