@@ -97,8 +97,8 @@ namespace elvezo.Views.NodeTree
             pinButton.Classes.Add("img");
             pinButton.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
             pinButton.Bind(Button.CommandProperty, new Binding("PinNodeCommand"));
-            // Both pin buttons, pinned and unpinned, show this same tooltip text.
-            ToolTip.SetTip(pinButton, "Pin 'Import'");
+            // The pinned button offers to unpin, and the unpinned button offers to pin.
+            ToolTip.SetTip(pinButton, geometry == StorePinnedGeometry ? "Unpin 'Store'" : "Pin 'Store'");
             return pinButton;
         }
 
