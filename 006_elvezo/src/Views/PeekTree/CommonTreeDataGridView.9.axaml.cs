@@ -179,20 +179,21 @@ namespace elvezo.Views.PeekTree
 				bool foundIt = false, foundItNow;
 
                 foundItNow = SearchBox.IsFocused;
-                if (foundItNow) foundIt = true;
-                    SearchBox.Clear();
+                if (foundItNow) { foundIt = true;
+                    SearchBox.Clear(); }
                 foundItNow = SearchBoxDD1.IsFocused;
-                if (foundItNow) foundIt = true;
-                    SearchBoxDD1.Clear();
+                if (foundItNow) { foundIt = true;
+                    SearchBoxDD1.Clear(); }
                 foundItNow = SearchBoxDD2.IsFocused;
-                if (foundItNow) foundIt = true;
-                    SearchBoxDD2.Clear();
+                if (foundItNow) { foundIt = true;
+                    SearchBoxDD2.Clear(); }
                 // When one of the search boxes had focus, focus returns to the main region.
                 // Otherwise focus leaves the host view.
                 if (foundIt)
                     FocusOnMainRegion();
                 else
                     HostView.FocusOut();
+                e.Handled = true;
             }
 
             // After keyboard navigation the vertical scroll bars are shown again, the same as
