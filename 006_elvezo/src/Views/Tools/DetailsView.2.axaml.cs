@@ -25,7 +25,7 @@ namespace elvezo.Views.Tools
 
             var vm = DataContext as DetailsViewModel;
             // The title is copied once here, so later changes to vm.Title do not reach the grid.
-            dataGridDetails.Title = vm.Title;
+            if (vm != null) dataGridDetails.Title = vm.Title;
         }
 
         void BtnFieldsPanel_Click(object? sender, RoutedEventArgs e)

@@ -40,7 +40,7 @@ public partial class DetailsView : GlobalUserControl
     {
         base.OnInitialized();
         var vm = DataContext as DetailsViewModel;
-        dataGridDetails.Title = vm.Title;
+        if (vm != null) dataGridDetails.Title = vm.Title;
 
         // Initialize FFT canvas state from ViewModel and subscribe to toggle changes
         if (vm != null)
