@@ -109,7 +109,16 @@ public partial class InfoStripView : GlobalUserControl
 
                     // Only a folder changes the transfer path; a single dropped file is logged and
                     // otherwise ignored.
-                    if (File.GetAttributes(filePath).HasFlag(FileAttributes.Directory))
+                    FileAttributes attr;
+                    try
+                    {
+                        attr = File.GetAttributes(filePath);
+                    }
+                    catch (Exception)
+                    {
+                        attr = default;
+                    }
+                    if (attr.HasFlag(FileAttributes.Directory))
                     {
                         InfoStripViewModel.Instance.ChangeTransferPath(filePath);
                         ShowMessage(LogEventType.Info, "Transfer Path Changed to...", filePath, null, null);

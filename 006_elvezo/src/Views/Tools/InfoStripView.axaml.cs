@@ -69,7 +69,12 @@ namespace elvezo.Views.Tools {
 
                         Utils.DeepLogWrite(str);
 
-                        var attr = System.IO.File.GetAttributes(str);
+                        FileAttributes attr;
+                        try {
+                            attr = System.IO.File.GetAttributes(str);
+                        } catch (Exception) {
+                            attr = default;
+                        }
 
                         // A dropped plain file leaves the transfer path unchanged.
                         if (attr.HasFlag(FileAttributes.Directory)) {
