@@ -138,6 +138,25 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public async Task A_key_file_dragged_over_the_drop_button_is_offered_as_a_copy_not_a_move()
+        {
+            OptionPagesTests.Picker.Next = Path.Combine(Path.GetTempPath(), "MadeUp.key");
+            var file = (await new OptionPagesTests.Picker().CreateProvider(null).OpenFilePickerAsync(new())).Single();
+            var data = new DataObject();
+            data.Set(DataFormats.Files, new[] { file });
+            Click(Find<Button>("btnGotoActivate"));
+            // What the drag is told it may do once the view has answered (the drag source deletes its file on a move).
+            var offered = DragDropEffects.None;
+            _window.AddHandler(DragDrop.DragOverEvent, (_, e) => offered = e.DragEffects, Avalonia.Interactivity.RoutingStrategies.Bubble, true);
+            var at = Find<Border>("btnDrop").TranslatePoint(new Point(5, 5), _window).Value;
+            _window.DragDrop(at, RawDragEventType.DragEnter, data, DragDropEffects.Copy | DragDropEffects.Move);
+            _window.DragDrop(at, RawDragEventType.DragOver, data, DragDropEffects.Copy | DragDropEffects.Move);
+            _window.DragDrop(at, RawDragEventType.DragLeave, data, DragDropEffects.Copy | DragDropEffects.Move);
+
+            Assert.Equal(DragDropEffects.Copy, offered);
+        }
+
+        [AvaloniaFact]
         public void Enter_in_the_server_address_connects_to_the_lan_server_which_refuses_the_seat_and_the_admin_sees_its_info()
         {
             using var server = new LlsProcess();

@@ -64,7 +64,7 @@ namespace elvezo.Views.Tools
                 {
                     // Effects are narrowed with &= so only what the drag source offers stays
                     // allowed; without Text or Files nothing is allowed.
-                    e.DragEffects &= DragDropEffects.Move;
+                    e.DragEffects &= DragDropEffects.Copy;
                 }
                 else
                 {
