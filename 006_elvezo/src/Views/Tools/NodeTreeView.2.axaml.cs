@@ -191,11 +191,11 @@ public partial class NodeTreeView : UserControl
         {
             if (isShow)
             {
-                _contextMenuList[key].Text = _contextMenuList[key].Text.Replace("Make", "Show");
+                _contextMenuList[key].Text = _contextMenuList[key].Text.Replace("Create", "Show");
             }
             else
             {
-                _contextMenuList[key].Text = _contextMenuList[key].Text.Replace("Show", "Make");
+                _contextMenuList[key].Text = _contextMenuList[key].Text.Replace("Show", "Create");
             }
         }
     }
@@ -223,11 +223,11 @@ public partial class NodeTreeView : UserControl
             Button btn = flyout.Target as Button;
             if (btn != null)
             {
-                // The item comes from the button's DataContext, so the button must be bound to an
-                // IChildItemBase.
+                // The item comes from the button's DataContext; other contexts are ignored.
                 elvezo.Model.Interface.IChildItemBase item = btn.DataContext as elvezo.Model.Interface.IChildItemBase;
                 // Marks the item whose button opened this menu.
-                item.IsVisibleMoreOption = true;
+                if (item != null)
+                    item.IsVisibleMoreOption = true;
             }
         }
     }
@@ -240,6 +240,8 @@ public partial class NodeTreeView : UserControl
             if (btn != null)
             {
                 elvezo.Model.Interface.IChildItemBase item = btn.DataContext as elvezo.Model.Interface.IChildItemBase;
+                if (item != null)
+                    item.IsVisibleMoreOption = false;
             }
         }
     }
