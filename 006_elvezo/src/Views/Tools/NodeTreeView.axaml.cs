@@ -241,7 +241,7 @@ public partial class NodeTreeView : UserControl
             (btnFavorite, "FavoriteSearches", "Favorites"), (btnRecent, "RecentSearches", "Recents"), (btnHistory, "History", "History"),
             (btnPath, "Paths", "Paths"), (btnXfer, "Xfers", "Xfers") })
             ((List<MenuFlyoutItem>)((FAMenuFlyout)button.ContextFlyout).ItemsSource).Add(new MenuFlyoutItem { Text = $"Float '{name}' Panel", Command = vm.FloatPanelCommand, CommandParameter = key });
-        // A key present in vm.NodeTrees gets the "Show" wording, an absent one the "Make" wording.
+        // A key present in vm.NodeTrees gets the "Show" wording, an absent one the "Create" wording.
         foreach (var key in _contextMenuList.Keys)
         {
             UpdateContextMenuItem(key, vm.NodeTrees.ContainsKey(key));
@@ -259,11 +259,11 @@ public partial class NodeTreeView : UserControl
             {
                 // Replace returns the text unchanged when the word is absent, so repeating a call
                 // with the same flag changes nothing.
-                _contextMenuList[key].Text = _contextMenuList[key].Text.Replace("Make", "Show");
+                _contextMenuList[key].Text = _contextMenuList[key].Text.Replace("Create", "Show");
             }
             else
             {
-                _contextMenuList[key].Text = _contextMenuList[key].Text.Replace("Show", "Make");
+                _contextMenuList[key].Text = _contextMenuList[key].Text.Replace("Show", "Create");
             }
         }
     }
@@ -301,7 +301,10 @@ public partial class NodeTreeView : UserControl
         var menu = sender as MenuFlyout;
         if (menu != null && menu.Target is Button btn)
         {
-            _ = btn.DataContext;
+            if (btn.DataContext is IChildItemBase vm)
+            {
+                vm.IsVisibleMoreOption = false;
+            }
         }
     }
 }
