@@ -201,6 +201,7 @@ public partial class ProcessView : GlobalUserControl, IDisposable
         ProcessViewModel.Instance?.RefreshPresetsWithTemporaryFileWatcher();
 
         // Initialize the drag visual
+        (dragVisual?.Parent as Panel)?.Children.Remove(dragVisual);
         InitializeDragVisual();
         // Find the grid control
         try
