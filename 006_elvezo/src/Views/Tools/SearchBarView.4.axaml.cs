@@ -7,7 +7,7 @@ namespace elvezo.Views.Tools;
 /// <summary>
 /// Displays a single search/filter entry with its field, search word, a show/hide toggle and an X close button.
 /// </summary>
-public class SearchBarView : UserControl
+public partial class SearchBarView : UserControl
 {
     /// <summary>
     /// Initialises a new instance of the <see cref="SearchBarView"/> class.
