@@ -70,7 +70,7 @@ namespace elvezo.Views.Tools
                 dList.Add(rectDisposable);
             // Only the first Grid found below this control is walked. Panels are searched, not
             // disposed themselves; only their non-panel children are collected.
-            foreach (var subItem in this.FindDescendantOfType<Grid>().Children)
+            foreach (var subItem in this.FindDescendantOfType<Grid>()?.Children ?? Enumerable.Empty<Control>())
             {
                 if (subItem is Panel pnl)
                 {
