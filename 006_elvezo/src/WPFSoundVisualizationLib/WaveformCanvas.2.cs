@@ -206,9 +206,9 @@ namespace elvezo.WPFSoundVisualizationLib
                             // Render is what keeps the first polygon from being empty.
                             ctx.BeginFigure(new Avalonia.Point(PointList[0].X, PointList[0].Y), false);
 
-                            // The loop stops one short of the last point, so the final sample is
-                            // never joined into the outline.
-                            for (int l = 1; l < pointsCount - 1; l++)
+                            // The loop runs through the last point, so the final sample is
+                            // joined into the outline.
+                            for (int l = 1; l < pointsCount; l++)
                             {
 
                                 float pointY = 0;
@@ -216,7 +216,7 @@ namespace elvezo.WPFSoundVisualizationLib
                                 // values, picking the max below the centre and the min above it,
                                 // so the curve bulges away from the centre line and never flattens
                                 // the peaks.
-                                if ((PointList[l - 1].Y + PointList[l].Y) / 2 > (2 * i + 1) * height)
+                                if ((PointList[l - 1].Y + PointList[l].Y) / 2 > (2 * i + 1) * height + diff)
                                 {
                                     pointY = Math.Max(PointList[l - 1].Y, PointList[l].Y);
                                 }
@@ -273,7 +273,7 @@ namespace elvezo.WPFSoundVisualizationLib
 
 
                         // Gridlines
-                        dc.DrawLine(transenvPenMed, new Point(0, (2 * i + 1) * height), new Point(Bounds.Width, (2 * i + 1) * height));
+                        dc.DrawLine(transenvPenMed, new Point(0, (2 * i + 1) * height + diff), new Point(Bounds.Width, (2 * i + 1) * height + diff));
                     }
                 }
                 else
