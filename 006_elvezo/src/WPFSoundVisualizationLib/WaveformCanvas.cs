@@ -247,13 +247,13 @@ namespace elvezo.WPFSoundVisualizationLib
                         using (StreamGeometryContext ctx = ((StreamGeometry)pathGeometry).Open())
                         {
                             ctx.BeginFigure(new Point(noiseShapedPoints[0].X, noiseShapedPoints[0].Y), isFilled: false);
-                            for (int j = 1; j < pntCountPer256 - 1; j++)
+                            for (int j = 1; j < pntCountPer256; j++)
                             {
                                 float dMargin = 0.0f;
                                 // Y grows downward. A segment whose midpoint is below the centre
                                 // takes the larger Y as its control point, and one above takes the
                                 // smaller, so each curve bows away from the centre line.
-                                if ((noiseShapedPoints[j - 1].Y + noiseShapedPoints[j].Y) / 2 > (2 * i + 1) * height)
+                                if ((noiseShapedPoints[j - 1].Y + noiseShapedPoints[j].Y) / 2 > (2 * i + 1) * height + heightMinusExtractButtons)
                                     dMargin = Math.Max(noiseShapedPoints[j - 1].Y, noiseShapedPoints[j].Y);
                                 else
                                     dMargin = Math.Min(noiseShapedPoints[j - 1].Y, noiseShapedPoints[j].Y);
@@ -280,7 +280,7 @@ namespace elvezo.WPFSoundVisualizationLib
                             drawingContext.DrawGeometry(null, dashLinePenEnvelopPosSel, pathGeometry);
                         else
                             drawingContext.DrawGeometry(null, dashLinePenEnvelopPos, pathGeometry);
-                        drawingContext.DrawLine(detailDashLinePen, new Point(0, (2 * i + 1) * height), new Point(base.Bounds.Width, (2 * i + 1) * height));
+                        drawingContext.DrawLine(detailDashLinePen, new Point(0, (2 * i + 1) * height + heightMinusExtractButtons), new Point(base.Bounds.Width, (2 * i + 1) * height + heightMinusExtractButtons));
                     }
                 }
                 else
