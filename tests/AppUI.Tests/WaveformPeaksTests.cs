@@ -94,6 +94,23 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void The_zoom_copy_of_a_file_that_does_not_decode_ends()
+        {
+            string path = Path.Combine(_dir, "bad.wav");
+            File.WriteAllText(path, "not a sound");
+
+            WaveformEngine.Instance.GenerateTempWaveform(path, null);
+            var clock = Stopwatch.StartNew();
+            while (!WaveformEngine.Instance.bFinishedCompWaveformTemp && clock.Elapsed < TimeSpan.FromSeconds(5))
+            {
+                Dispatcher.UIThread.RunJobs();
+                System.Threading.Thread.Sleep(20);
+            }
+
+            Assert.True(WaveformEngine.Instance.bFinishedCompWaveformTemp);
+        }
+
+        [AvaloniaFact]
         public void A_silent_file_gives_flat_peaks()
         {
             string path = WriteWav("silence.wav", 0);

@@ -1072,7 +1072,7 @@ namespace elvezo.WPFSoundVisualizationLib
                     // Handle cache location
                     if (elvezoOptions.Instance.WaveformOption.CacheLocation == "WaveformCache_Internal")
                     {
-                        cachePathTP = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\ElveZo\\";
+                        cachePathTP = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + $"{Path.DirectorySeparatorChar}ElveZo{Path.DirectorySeparatorChar}";
                         if (!Directory.Exists(cachePathTP))
                         {
                             Directory.CreateDirectory(cachePathTP);
@@ -1614,6 +1614,7 @@ namespace elvezo.WPFSoundVisualizationLib
             short[][] waveformCompressedPoints = new short[0][];
 
             MyWaveForm.Instance.FileName = file;
+            filename = file;
             channelLength = MyWaveForm.Instance.ChannelLength;
 
             waveformCompressedPoints = MyWaveForm.Instance.Wave;
@@ -2314,6 +2315,7 @@ namespace elvezo.WPFSoundVisualizationLib
             short[][] waveformCompressedPoints = new short[0][];
             int mixerChannel = 0;
             int localStream = 0;
+            IntPtr localFilePtr = IntPtr.Zero;
 
             if (this.waveformGenerateWorker.CancellationPending && e != null)
             {
@@ -2345,19 +2347,25 @@ namespace elvezo.WPFSoundVisualizationLib
                 {
                     // The cloud-NAS option opens the file without prescan. Prescan reads the file
                     // ahead for exact length and seek points.
+                    localFilePtr = Marshal.StringToHGlobalAnsi(file);
                     if (elvezoOptions.Instance.GeneralOption.IsCloudNAS)
                     {
-                        localStream = bass.BASS_StreamCreateFile(false, Marshal.StringToHGlobalAnsi(file), 0, 0, bass.BASS_STREAM_DECODE);
+                        localStream = bass.BASS_StreamCreateFile(false, localFilePtr, 0, 0, bass.BASS_STREAM_DECODE);
                     }
                     else
                     {
-                        localStream = bass.BASS_StreamCreateFile(false, Marshal.StringToHGlobalAnsi(file), 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                        localStream = bass.BASS_StreamCreateFile(false, localFilePtr, 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
                     }
 
-                    // The loop retries every 100 ms. It ends only when the stream opens or, when e
-                    // is given, when the worker is cancelled.
+                    // The loop retries every 100 ms. It ends when the stream opens, when the file
+                    // cannot be decoded or, when e is given, when the worker is cancelled.
                     while (localStream == 0)
                     {
+                        BASSError openError = Bass.BASS_ErrorGetCode();
+                        if (openError == BASSError.BASS_ERROR_FILEFORM || openError == BASSError.BASS_ERROR_CODEC)
+                        {
+                            goto finish;
+                        }
                         if (this.waveformGenerateWorker.CancellationPending && e != null)
                         {
                             e.Cancel = true;
@@ -2366,11 +2374,11 @@ namespace elvezo.WPFSoundVisualizationLib
                         await Task.Delay(100);
                         if (elvezoOptions.Instance.GeneralOption.IsCloudNAS)
                         {
-                            localStream = bass.BASS_StreamCreateFile(false, Marshal.StringToHGlobalAnsi(file), 0, 0, bass.BASS_STREAM_DECODE);
+                            localStream = bass.BASS_StreamCreateFile(false, localFilePtr, 0, 0, bass.BASS_STREAM_DECODE);
                         }
                         else
                         {
-                            localStream = bass.BASS_StreamCreateFile(false, Marshal.StringToHGlobalAnsi(file), 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                            localStream = bass.BASS_StreamCreateFile(false, localFilePtr, 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
                         }
                     }
                 }
@@ -2917,6 +2925,11 @@ namespace elvezo.WPFSoundVisualizationLib
             if (localStream != 0)
             {
                 Bass.BASS_StreamFree(localStream);
+            }
+
+            if (localFilePtr != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(localFilePtr);
             }
 
             // This is signalled for every temp run, whether it completed, was cancelled or failed.
@@ -3594,24 +3607,34 @@ namespace elvezo.WPFSoundVisualizationLib
             BASS_CHANNELINFO infoB = new BASS_CHANNELINFO();
             long streamLength = 0;
             double seconds;
+            int mixerChannel = 0;
+            IntPtr filePathPtr = IntPtr.Zero;
             try
             {
                 // Local cloud
                 if (!filePath.StartsWith("http"))
                 {
+                    filePathPtr = Marshal.StringToHGlobalAnsi(filePath);
                     if (elvezoOptions.Instance.GeneralOption.IsCloudNAS)
                     {
-                        bStream = bass.BASS_StreamCreateFile(false, Marshal.StringToHGlobalAnsi(filePath), 0, 0, bass.BASS_STREAM_DECODE);
+                        bStream = bass.BASS_StreamCreateFile(false, filePathPtr, 0, 0, bass.BASS_STREAM_DECODE);
                     }
                     else
                     {
-                        bStream = bass.BASS_StreamCreateFile(false, Marshal.StringToHGlobalAnsi(filePath), 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                        bStream = bass.BASS_StreamCreateFile(false, filePathPtr, 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
                     }
 
                     // The loop retries every 100 ms until the stream opens; if the build is
-                    // cancelled first, it ends marked Cancelled.
+                    // cancelled first, it ends marked Cancelled, and a file that cannot be decoded
+                    // ends it marked Other.
                     while (bStream == 0)
                     {
+                        BASSError openError = Bass.BASS_ErrorGetCode();
+                        if (openError == BASSError.BASS_ERROR_FILEFORM || openError == BASSError.BASS_ERROR_CODEC)
+                        {
+                            this.IsBuiltResult = MainWindowViewModel.BuildResult.Other;
+                            goto finish;
+                        }
                         if (this.waveformBuildWorker.CancellationPending == true)
                         {
                             this.IsBuiltResult = MainWindowViewModel.BuildResult.Cancelled;
@@ -3621,11 +3644,11 @@ namespace elvezo.WPFSoundVisualizationLib
                         await Task.Delay(100);
                         if (elvezoOptions.Instance.GeneralOption.IsCloudNAS)
                         {
-                            bStream = bass.BASS_StreamCreateFile(false, Marshal.StringToHGlobalAnsi(filePath), 0, 0, bass.BASS_STREAM_DECODE);
+                            bStream = bass.BASS_StreamCreateFile(false, filePathPtr, 0, 0, bass.BASS_STREAM_DECODE);
                         }
                         else
                         {
-                            bStream = bass.BASS_StreamCreateFile(false, Marshal.StringToHGlobalAnsi(filePath), 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
+                            bStream = bass.BASS_StreamCreateFile(false, filePathPtr, 0, 0, bass.BASS_STREAM_DECODE | bass.BASS_STREAM_PRESCAN);
                         }
                     }
                 }
@@ -3689,7 +3712,7 @@ namespace elvezo.WPFSoundVisualizationLib
                 }
                 int nInputFrequencyForBassMix = (int)Math.Round(infoB.freq * framesToCalcResolution);
 
-                int mixerChannel = BassMix.BASS_Mixer_StreamCreate(nInputFrequencyForBassMix, channels, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_MIXER_POSEX);
+                mixerChannel = BassMix.BASS_Mixer_StreamCreate(nInputFrequencyForBassMix, channels, BASSFlag.BASS_STREAM_DECODE | BASSFlag.BASS_MIXER_POSEX);
                 BASSFlag mix_flag = BASSFlag.BASS_MIXER_CHAN_NORAMPIN | BASSFlag.BASS_MIXER_CHAN_BUFFER;
                 if (! BassMix.BASS_Mixer_StreamAddChannel(mixerChannel, bStream, mix_flag) )
                 {
@@ -3934,8 +3957,12 @@ namespace elvezo.WPFSoundVisualizationLib
             }
 
             finish:
+            if (mixerChannel != 0)
+                Bass.BASS_StreamFree(mixerChannel);
             if (bStream != 0)
                 Bass.BASS_StreamFree(bStream);
+            if (filePathPtr != IntPtr.Zero)
+                Marshal.FreeHGlobal(filePathPtr);
         }
 
         /// <summary>
