@@ -12,14 +12,17 @@ public class Win32Registry
     {
         try
         {
-            RegistryKey key = ParentKey.OpenSubKey(SubKey, true);
+            RegistryKey key = ParentKey.OpenSubKey(SubKey, false);
             if (key == null)
             {
                 // A missing subkey is treated as an error so that it is logged with the other
                 // failures.
                 throw new Exception("The registry key doesn't exist");
             }
-            Value = key.GetValue(ValueName);
+            using (key)
+            {
+                Value = key.GetValue(ValueName);
+            }
         }
         catch (Exception e)
         {
@@ -41,7 +44,10 @@ public class Win32Registry
             {
                 key = ParentKey.CreateSubKey(SubKey);
             }
-            key.SetValue(ValueName, Value);
+            using (key)
+            {
+                key.SetValue(ValueName, Value);
+            }
         }
         catch (Exception e)
         {
