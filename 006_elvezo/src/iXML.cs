@@ -74,7 +74,8 @@ namespace elvezo
                 // CreateElement gets the path string "BWFXML" itself as the element name.
                 XmlElement xe1 = xmlDoc.CreateElement(sBWFXMLNode);
                 xe1.InnerText = "";
-                item.AppendChild(xe1);
+                if (item[sBWFXMLNode] == null)
+                    item.AppendChild(xe1);
 
                 return false;
             }
@@ -144,7 +145,7 @@ namespace elvezo
         }
 
         /// <summary>
-        /// Existence is checked under BWFXML, but removal searches BEXT, or BWFXML for TRACK_LIST.
+        /// Existence is checked under BWFXML, and removal searches BWFXML as well.
         /// Only the first match is removed.
         /// </summary>
         public void DeleteKey(string strKey)
@@ -152,7 +153,7 @@ namespace elvezo
             if (!KeyExists(strKey))
                 return;
 
-            string toConnect = sBWFNode;
+            string toConnect = sBWFXMLNode;
             if (strKey == "TRACK_LIST")
             {
                 toConnect = sBWFXMLNode;
