@@ -290,7 +290,7 @@ namespace elvezo.Permission
         }
         public static int IsProgramRunning(int iApplication, bool silent)
         {
-            return isProgramRunning(iApplication, false);
+            return isProgramRunning(iApplication, silent);
         }
         public static bool CheckAccessibility(bool prompt)
         {
