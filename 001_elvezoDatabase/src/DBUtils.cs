@@ -884,14 +884,15 @@ public static class DBUtils
             backupFolder = Utils.GetBackupDatabaseFolder();
         }
         // Example: 14:05 on 3 July 2024 gives "ALL_07.03.14.24.zip". CreateFromDirectory throws if
-        // that file already exists, and the throw is swallowed, so a second run in the same hour
-        // leaves the earlier zip in place.
+        // that file already exists, so a second run in the same hour leaves the earlier zip in
+        // place and returns false.
         string zipName = "ALL_"+DateTime.Now.ToString("MM.dd.HH.yy") + ".zip";
         string zipPath = Path.Combine(backupFolder, zipName);
         try {
             System.IO.Compression.ZipFile.CreateFromDirectory(path, zipPath);
         }
         catch {
+            return false;
         }
         return true;
     }
@@ -1219,10 +1220,12 @@ public static class DBUtils
 									}
 								}
                                 //convert filename extension
-								fileName = Path.ChangeExtension(fileName, ".flac");
+								bool isWav = Path.GetExtension(fileName).ToLower() == ".wav";
+								if (isWav)
+									fileName = Path.ChangeExtension(fileName, ".flac");
 								string sql = "";
                                 {
-                                    sql = "UPDATE sound SET path=$path, folder=$folder, filename=$filename, type=\"FLAC\" WHERE id=$id";
+                                    sql = isWav ? "UPDATE sound SET path=$path, folder=$folder, filename=$filename, type=\"FLAC\" WHERE id=$id" : "UPDATE sound SET path=$path, folder=$folder, filename=$filename WHERE id=$id";
                                 }
                                 using (SqliteCommand updateCommand = conn.CreateCommand())
                                 {

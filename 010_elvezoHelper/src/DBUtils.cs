@@ -328,8 +328,11 @@ namespace elvezo.Helper
 
                 using (SqliteConnection conn = new SqliteConnection(strClientDB))
                 {
-                    connTempDb = new SqliteConnection(strServerDB);
-                    connTempDb.Open();
+                    if (strServerDB.Length > 0)
+                    {
+                        connTempDb = new SqliteConnection(strServerDB);
+                        connTempDb.Open();
+                    }
 
                     conn.Open();
 
@@ -440,6 +443,7 @@ namespace elvezo.Helper
             }
             catch (Exception)
             {
+                connTempDb?.Dispose();
             }
             return false;
         }
@@ -479,7 +483,7 @@ namespace elvezo.Helper
                             command.Connection = conn;
                             command.ExecuteNonQuery();
                         }
-                        using (SqliteCommand command = new SqliteCommand("Delete From groups_sound Where id Not In (Select idSound From cloudpacks_sound)"))
+                        using (SqliteCommand command = new SqliteCommand("Delete From groups_sound Where idSound Not In (Select idSound From cloudpacks_sound)"))
                         {
                             command.Connection = conn;
                             command.ExecuteNonQuery();
@@ -656,7 +660,7 @@ namespace elvezo.Helper
             }
             catch
             {
-
+                return false;
             }
             return true;
         }
@@ -723,8 +727,10 @@ namespace elvezo.Helper
                                     folder = Encryption.Encrypt(newPath, password, true);
                                 }
                             }
-                            filename = Path.ChangeExtension(filename, ".flac");
-                            string strUpdate = "UPDATE sound SET path=@path, folder=@folder, filename=@filename, type=\"FLAC\" WHERE id=@id";
+                            bool isWav = Path.GetExtension(filename).ToLower() == ".wav";
+                            if (isWav)
+                                filename = Path.ChangeExtension(filename, ".flac");
+                            string strUpdate = isWav ? "UPDATE sound SET path=@path, folder=@folder, filename=@filename, type=\"FLAC\" WHERE id=@id" : "UPDATE sound SET path=@path, folder=@folder, filename=@filename WHERE id=@id";
                             using (SqliteCommand updateCommand = conn.CreateCommand())
                             {
                                 updateCommand.CommandText = strUpdate;

@@ -54,6 +54,20 @@ public class CloudPackTests
     }
 
     [Fact]
+    public async Task AnAiffInAPackKeepsItsNameWhileAWavBecomesFlac()
+    {
+        using var cat = new Catalogue();
+        var pack = cat.File("ABC-123.db");
+        MakePack(pack, ("/packs/ABC-123/Rain", "drops.wav"), ("/packs/ABC-123/Wind", "gust.aif"));
+
+        Assert.True(await DBUtils.EncryptDatabaseWithServer(pack, Server, "bh-000", "ABC-123", false));
+        Assert.Equal(Utils.GetServerUrl(Server) + "/ABC/ABC-123/Wind/gust.aif",
+            Encryption.Decrypt(Catalogue.Text(pack, "SELECT path FROM sound WHERE filename='gust.aif'"), "bh-000"));
+        Assert.Equal("FLAC", Catalogue.Text(pack, "SELECT type FROM sound WHERE filename='drops.flac'"));
+        Assert.Equal(0, Catalogue.Scalar(pack, "SELECT count(*) FROM sound WHERE filename='gust.aif' AND type='FLAC'"));
+    }
+
+    [Fact]
     public async Task BbcPackPathsPointAtTheBbcServer()
     {
         using var cat = new Catalogue();
