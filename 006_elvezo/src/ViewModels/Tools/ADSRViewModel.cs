@@ -813,6 +813,8 @@ namespace elvezo.ViewModels.Tools
                 this.RaisePropertyChanged(nameof(PitchLfoSpeed));
                 this.RaisePropertyChanged(nameof(IsPitchDrawMode));
                 this.RaisePropertyChanged(nameof(IsPitchLfoMode));
+                this.RaisePropertyChanged(nameof(IsFilterPlayheadVisible));
+                this.RaisePropertyChanged(nameof(IsPitchPlayheadVisible));
 
                 UpdateEnvelopePoints();
 
