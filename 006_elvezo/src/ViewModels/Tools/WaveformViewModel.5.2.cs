@@ -824,7 +824,10 @@ namespace elvezo.ViewModels.Tools
         public void AddToZoomList()
         {
             // Every call pushes one start/end pair. zoomLevel stays 0 for the first pair and then
-            // advances by 2, so it always points at the start of the last pair.
+            // advances by 2, so it always points at the start of the last pair. Pairs above the
+            // current one, left by an unzoom, are dropped first.
+            if (zoomList.Count > zoomLevel + 2)
+                zoomList.RemoveRange(zoomLevel + 2, zoomList.Count - (zoomLevel + 2));
             zoomList.Add(_zoomStart);
             zoomList.Add(_zoomEnd);
 

@@ -427,6 +427,9 @@ namespace elvezo.ViewModels.Tools
                     // branch uses TotalSampleCount * 2 and ChannelLength.
                     _zoomStartBytes = MyWaveForm.Instance.SecToBytes(startSec, streamLength, channelLen);
                     _zoomEndBytes = MyWaveForm.Instance.SecToBytes(endSec, streamLength, channelLen);
+                    long iFrames = streamLength / 2;
+                    _frameStart = MyWaveForm.Instance.GetSamplePosition(_zoomStart, iFrames, true);
+                    _frameEnd = MyWaveForm.Instance.GetSamplePosition(_zoomEnd, iFrames, false);
                     if (!bShowWaveTemp)
                         WaveformEngine.Instance.SetWaveformData(MyWaveForm.Instance.GetSubWaveArray(_zoomStart, _zoomEnd), _frameStart, _frameEnd, startSec, endSec, false);
                     else
