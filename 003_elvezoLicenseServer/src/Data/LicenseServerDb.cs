@@ -25,10 +25,10 @@ namespace elvezo.LicenseServer.Data
 
         public void Initialize()
         {
-            // dbPath is expected to include a directory part; the folder is created when missing
-            // before SQLite opens the file.
+            // The folder of dbPath is created when missing before SQLite opens the file; a bare
+            // file name is opened in the working directory.
             var directory = Path.GetDirectoryName(_dbPath);
-            if (!Directory.Exists(directory))
+            if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                 Directory.CreateDirectory(directory);
 
             // With the default open mode, SQLite creates the file if it does not exist.

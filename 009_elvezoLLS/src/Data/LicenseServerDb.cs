@@ -34,7 +34,7 @@ namespace elvezo.LLS.Data
             var directory = System.IO.Path.GetDirectoryName(_dbPath);
             // GetDirectoryName gives null or empty for a bare file name. In that case the file is
             // opened relative to the working directory.
-            if (!System.IO.Directory.Exists(directory))
+            if (!string.IsNullOrEmpty(directory) && !System.IO.Directory.Exists(directory))
             {
                 System.IO.Directory.CreateDirectory(directory!);
             }
