@@ -298,7 +298,7 @@ public class LicenseServerService : BackgroundService
 		{
 			try
 			{
-				var process = new Process()
+				using var process = new Process()
 				{
 					StartInfo = {
 												FileName = "ioreg",
