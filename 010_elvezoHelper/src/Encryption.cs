@@ -33,10 +33,10 @@ namespace elvezo.Helper
             {
                 // The text is preceded by its length and a checksum, so that a wrong key is told
                 // from the right one instead of giving garbage.
-                byte[] text0 = Encoding.UTF8.GetBytes(clearText);
-                byte[] data = new byte[text0.Length + 8];
-                Buffer.BlockCopy(text0, 0, data, 8, text0.Length);
-                BitConverter.GetBytes(text0.Length).CopyTo(data, 0);
+                byte[] clearBytes = Encoding.UTF8.GetBytes(clearText);
+                byte[] data = new byte[clearBytes.Length + 8];
+                Buffer.BlockCopy(clearBytes, 0, data, 8, clearBytes.Length);
+                BitConverter.GetBytes(clearBytes.Length).CopyTo(data, 0);
                 BitConverter.GetBytes(Check(data, 8)).CopyTo(data, 4);
                 byte[] cipher = encryptor.TransformFinalBlock(data, 0, data.Length);
                 string text = ToSafeBase64(cipher);
