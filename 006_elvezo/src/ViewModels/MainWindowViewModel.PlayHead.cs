@@ -88,8 +88,8 @@ public partial class MainWindowViewModel : ReactiveObject
         if (len == 0 || stream == 0)
             return;
 
-        var o2 = WaveformViewModel.Instance;
-        var o = InfoStripViewModel.Instance;
+        var wfVM = WaveformViewModel.Instance;
+        var infoStripVM = InfoStripViewModel.Instance;
         bool posMadeRelative = false;
 
         // Any exception returns early, but the finally block still runs. The restore of pos and
@@ -106,10 +106,10 @@ public partial class MainWindowViewModel : ReactiveObject
                 // length gives 0 instead of dividing.
                 double playFraction = (totalLength > 0) ? (double)pos / totalLength : 0;
 
-                bool zoomed = o2._zoomed;
-                long zStartBytes = o2._zoomStartBytes;
-                long zEndBytes = o2._zoomEndBytes;
-                double viewWidth = o2.GetGrdWaveformWidth() - 1;
+                bool zoomed = wfVM._zoomed;
+                long zStartBytes = wfVM._zoomStartBytes;
+                long zEndBytes = wfVM._zoomEndBytes;
+                double viewWidth = wfVM.GetGrdWaveformWidth() - 1;
 
                 SoundViewModel sound;
 
@@ -139,7 +139,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 // left unchanged and only visibility is cleared.
                 if (XPos < 0 & zoomed)
                 {
-                    o2.mrkPlayHeadVisible = false;
+                    wfVM.mrkPlayHeadVisible = false;
                 }
                 else
                 {
@@ -147,10 +147,10 @@ public partial class MainWindowViewModel : ReactiveObject
                     // so the playhead pegs visually at the boundary during auto-advance).
                     // The real XPos is still used below for end-of-item loop/advance logic.
                     var displayXPos = XPos;
-                    if (o2.mrkInYellowVisible == true)
+                    if (wfVM.mrkInYellowVisible == true)
                     {
-                        var out_X = o2.mrkOutYellowMargin.Left + 16;
-                        var in_X = o2.mrkInYellowMargin.Left;
+                        var out_X = wfVM.mrkOutYellowMargin.Left + 16;
+                        var in_X = wfVM.mrkInYellowMargin.Left;
                         if (XPos > out_X) displayXPos = out_X;
                         else if (XPos < in_X) displayXPos = in_X;
                     }
@@ -159,15 +159,15 @@ public partial class MainWindowViewModel : ReactiveObject
                     if (Math.Abs(displayXPos - _lastPlayHeadX) >= 0.5)
                     {
                         _lastPlayHeadX = displayXPos;
-                        o2.mrkPlayHeadMargin = new Thickness(displayXPos, 37, 0, 0);
+                        wfVM.mrkPlayHeadMargin = new Thickness(displayXPos, 37, 0, 0);
                     }
 
                     // Auto-resumed playback: make playhead visible (e.g. CUE-at-start mode)
                     // but don't interfere with a playhead that's patrolling a skip range at low XPos.
                     // Skipped in trigger and sampler modes where the playhead is suppressed by design.
-                    if (o.IsTriggerMode == false && !o.IsSamplerMode)
-                        if ((!elvezoOptions.Instance.WaveformOption.IsSkipSilenceEnabled || !(displayXPos < 5) || o2.mrkPlayHeadVisible))
-                            o2.mrkPlayHeadVisible = true;
+                    if (infoStripVM.IsTriggerMode == false && !infoStripVM.IsSamplerMode)
+                        if ((!elvezoOptions.Instance.WaveformOption.IsSkipSilenceEnabled || !(displayXPos < 5) || wfVM.mrkPlayHeadVisible))
+                            wfVM.mrkPlayHeadVisible = true;
                 }
 
                 // Broadcast playhead fraction to any visible MiniWaveformControl,
@@ -207,17 +207,17 @@ public partial class MainWindowViewModel : ReactiveObject
         {
             // Snapshot all zoom state BEFORE restoring pos so the loop conditions below
             // use consistent, unmutated zoom values.
-            bool zoomedBefore = o2._zoomed;
-            long zStartBytesBefore = o2._zoomStartBytes;
-            long zEndBytesBefore = o2._zoomEndBytes;
-            double mrkEndFinally = o2.mrkEndTime;
-            bool isDirectionFinally = o.IsDirection;
+            bool zoomedBefore = wfVM._zoomed;
+            long zStartBytesBefore = wfVM._zoomStartBytes;
+            long zEndBytesBefore = wfVM._zoomEndBytes;
+            double mrkEndFinally = wfVM.mrkEndTime;
+            bool isDirectionFinally = infoStripVM.IsDirection;
 
-            if (TabState == TabStateEnum.TagList && o2.bRegionPresent && pos > 0)
+            if (TabState == TabStateEnum.TagList && wfVM.bRegionPresent && pos > 0)
             {
                 Helper.Utils.DeepLogWrite(
                     $"DrawPlayHead finally: TabState=TAGLIST pos={pos} posInSec={Un4seen.Bass.Bass.BASS_ChannelBytes2Seconds(stream, pos):F3} " +
-                    $"mrkEndTimeSec={o2.mrkEndTimeSec:F3} isZoomed={zoomedBefore} bRegionPresent={o2.bRegionPresent} zoomStartBytes={zStartBytesBefore}");
+                    $"mrkEndTimeSec={wfVM.mrkEndTimeSec:F3} isZoomed={zoomedBefore} bRegionPresent={wfVM.bRegionPresent} zoomStartBytes={zStartBytesBefore}");
             }
 
             // zoomedBefore chooses between zoom-window rules and the unzoomed chain below. A
@@ -234,14 +234,14 @@ public partial class MainWindowViewModel : ReactiveObject
                     // stream is still playing; otherwise it pauses.
                     if (pos >= zEndBytesBefore)
                     {
-                        if (o.IsLoopPlayback && Un4seen.Bass.Bass.BASS_ChannelIsActive(stream) == Un4seen.Bass.BASSActive.BASS_ACTIVE_PLAYING)
+                        if (infoStripVM.IsLoopPlayback && Un4seen.Bass.Bass.BASS_ChannelIsActive(stream) == Un4seen.Bass.BASSActive.BASS_ACTIVE_PLAYING)
                             soundPlayer.SetPosition(zStartBytesBefore);
                         else
                             soundPlayer.Pause();
                     }
                     // Independently of the zoom end, playback also pauses past mrkEndTime while
                     // the yellow in-marker is shown.
-                    if (pos >= mrkEndFinally && o2.mrkInYellowVisible == true)
+                    if (pos >= mrkEndFinally && wfVM.mrkInYellowVisible == true)
                     {
                         soundPlayer.Pause();
                     }
@@ -252,26 +252,26 @@ public partial class MainWindowViewModel : ReactiveObject
                     // to the zoom end.
                     if (pos <= zStartBytesBefore)
                     {
-                        if (o.IsLoopPlayback)
+                        if (infoStripVM.IsLoopPlayback)
                             soundPlayer.SetPosition(zEndBytesBefore);
                         else
                             soundPlayer.Pause();
                     }
-                    if (pos >= mrkEndFinally && o2.mrkInYellowVisible == true)
+                    if (pos >= mrkEndFinally && wfVM.mrkInYellowVisible == true)
                     {
                         soundPlayer.Pause();
                     }
                 }
             }
-            else if (TabState == TabStateEnum.TagList && o2.bRegionPresent && o2.mrkEndTimeSec > 0 && !isDirectionFinally
-                     && Un4seen.Bass.Bass.BASS_ChannelBytes2Seconds(stream, pos) >= o2.mrkEndTimeSec)
+            else if (TabState == TabStateEnum.TagList && wfVM.bRegionPresent && wfVM.mrkEndTimeSec > 0 && !isDirectionFinally
+                     && Un4seen.Bass.Bass.BASS_ChannelBytes2Seconds(stream, pos) >= wfVM.mrkEndTimeSec)
             {
                 // TAGLIST custom-range loop: check against the full mrkEndTimeSec rather than zoomEndBytes.
                 // Jump back to the full custom-region start using seconds so the position
                 // is accurate even inside a zoom window.
-                var _tlLoopStartBytes = Un4seen.Bass.Bass.BASS_ChannelSeconds2Bytes(stream, o2.mrkStartTimeSec);
+                var _tlLoopStartBytes = Un4seen.Bass.Bass.BASS_ChannelSeconds2Bytes(stream, wfVM.mrkStartTimeSec);
                 Helper.Utils.DeepLogWrite(
-                    $"DrawPlayHead Taglist loop: posInSec={Un4seen.Bass.Bass.BASS_ChannelBytes2Seconds(stream, pos):F3} mrkEndTimeSec={o2.mrkEndTimeSec:F3} loopStartBytes={_tlLoopStartBytes} mrkStartTimeSec={o2.mrkStartTimeSec:F3}");
+                    $"DrawPlayHead Taglist loop: posInSec={Un4seen.Bass.Bass.BASS_ChannelBytes2Seconds(stream, pos):F3} mrkEndTimeSec={wfVM.mrkEndTimeSec:F3} loopStartBytes={_tlLoopStartBytes} mrkStartTimeSec={wfVM.mrkStartTimeSec:F3}");
                 // The loop start is stored in _PausePos as well as set as the live position.
                 soundPlayer._PausePos = _tlLoopStartBytes;
                 soundPlayer.SetPosition(_tlLoopStartBytes);
@@ -285,7 +285,7 @@ public partial class MainWindowViewModel : ReactiveObject
                 // Reached only when mrkEndTime is set (not -1) and IsDirection is off. Because
                 // this is an else-if, the RESULTS/CUE rules below are skipped in this pass.
                 soundPlayer.Pause();
-                o2.m_runningDrawPlayHead = true;
+                wfVM.m_runningDrawPlayHead = true;
                 PlayNextRecord(); 
             }
             else if (TabState == TabStateEnum.Results || TabState == TabStateEnum.CUE)
@@ -306,7 +306,7 @@ public partial class MainWindowViewModel : ReactiveObject
 
                 dblSmartCalc *= MyWaveForm.Instance.ChannelNumber;
 
-                var isSmartLoop = o.IsSmartLoop;
+                var isSmartLoop = infoStripVM.IsSmartLoop;
 
                 // Smart loop applies only when the zoom end is -1 and no manual seek is in
                 // progress.
@@ -336,11 +336,11 @@ public partial class MainWindowViewModel : ReactiveObject
                     {
                         soundPlayer.SetPosition(0);
                         soundPlayer.Pause();
-                        o2.mrkPlayHeadVisible = false;
+                        wfVM.mrkPlayHeadVisible = false;
                         // Resetting the last drawn X matches the parked margin, so the 0.5 px
                         // change check measures the next move from 0.
                         _lastPlayHeadX = 0;
-                        o2.mrkPlayHeadMargin = new Thickness(0, 37, 0, 0);
+                        wfVM.mrkPlayHeadMargin = new Thickness(0, 37, 0, 0);
                     }
                 }
                 else if (!soundPlayer._ManualSeekActive && pos <= dblSmartCalc)
@@ -359,17 +359,17 @@ public partial class MainWindowViewModel : ReactiveObject
                 }
 
                 // Each mode counts only when both its toggle and its enabled flag are set.
-                bool isContinue = (o.IsContinue && o.IsContinueEnabled) || (o.IsShuffle && o.IsShuffleEnabled);
+                bool isContinue = (infoStripVM.IsContinue && infoStripVM.IsContinueEnabled) || (infoStripVM.IsShuffle && infoStripVM.IsShuffleEnabled);
                 // Past a set zoom end, the priority is next record, then loop to zoom start, then
                 // pause.
                 if (pos > zEndBytesBefore && zEndBytesBefore != -1)
                 {
                     if (isContinue)
                     {
-                        o2.m_runningDrawPlayHead = true;
+                        wfVM.m_runningDrawPlayHead = true;
                         PlayNextRecord();
                     }
-                    else if (o.IsLoopPlayback)
+                    else if (infoStripVM.IsLoopPlayback)
                     {
                         soundPlayer.SetPosition(zStartBytesBefore);
                     }
@@ -378,13 +378,13 @@ public partial class MainWindowViewModel : ReactiveObject
                         soundPlayer.Pause();
                     }
                 }
-                else if (pos >= (len - dblSmartCalc) && len != -1 && !o2.mrkInVisible)
+                else if (pos >= (len - dblSmartCalc) && len != -1 && !wfVM.mrkInVisible)
                 {
                     // Near the file end with the in-marker hidden, only continue/shuffle acts
                     // here. Otherwise the stop block above has already handled the end.
                     if (isContinue)
                     {
-                        o2.m_runningDrawPlayHead = true;
+                        wfVM.m_runningDrawPlayHead = true;
                         PlayNextRecord();
                     }
                 }
@@ -394,10 +394,10 @@ public partial class MainWindowViewModel : ReactiveObject
                     // zoom-end case, but a loop jumps to the zoom end.
                     if (isContinue)
                     {
-                        o2.m_runningDrawPlayHead = true;
+                        wfVM.m_runningDrawPlayHead = true;
                         PlayNextRecord();
                     }
-                    else if (o.IsLoopPlayback)
+                    else if (infoStripVM.IsLoopPlayback)
                     {
                         soundPlayer.SetPosition(zEndBytesBefore);
                     }
