@@ -391,7 +391,7 @@ namespace elvezo.Database
                 for (int i = 0; i < N; i++)
                 {
                     int counter = 0;
-                    bool flag3 = true;
+                    bool isSingleCover = true;
                     Implicant temp = null;
                     foreach (var Ai in primeImplicant._implicants)
                     {
@@ -404,11 +404,11 @@ namespace elvezo.Database
                             }
                             if (counter > 1)
                             {
-                                flag3 = false; break;
+                                isSingleCover = false; break;
                             }
                         }
                     }
-                    if (flag3 && counter == 1 && !essentialImplicant._implicants.Contains(temp))
+                    if (isSingleCover && counter == 1 && !essentialImplicant._implicants.Contains(temp))
                     {
                         essentialImplicant._implicants.Add(temp);
                     }
@@ -458,7 +458,7 @@ namespace elvezo.Database
                         primeImplicant._implicants.Remove(Anti_essentialImplicant[i]);
                     }
                     int distance = -1;
-                    bool flag4 = false;
+                    bool foundBest = false;
                     Implicant now = null;
                     if (primeImplicant._implicants.Count <= 0)
                     {
@@ -481,10 +481,10 @@ namespace elvezo.Database
                         {
                             distance = temp_counter;
                             now = Ai;
-                            flag4 = true;
+                            foundBest = true;
                         }
                     }
-                    if (flag4)
+                    if (foundBest)
                     {
                         essentialImplicant._implicants.Add(now);
                     }
