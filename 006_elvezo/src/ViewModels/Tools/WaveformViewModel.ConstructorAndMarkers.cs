@@ -509,32 +509,32 @@ public partial class WaveformViewModel : Tool
         IsVisibleDragButton = false;
         string startSec = InfoStripViewModel.Instance.StartSec;
         string endSec = InfoStripViewModel.Instance.EndSec;
-        double num = 0.0;
-        double num2 = 0.0;
+        double startSeconds = 0.0;
+        double endSeconds = 0.0;
         try
         {
             // double.Parse uses the current culture. If either time doesn't parse, the method
             // returns with the label unchanged but the drag button already hidden.
-            num = double.Parse(startSec);
-            num2 = double.Parse(endSec);
+            startSeconds = double.Parse(startSec);
+            endSeconds = double.Parse(endSec);
         }
         catch
         {
             return;
         }
         // Length in seconds to two decimals, for example start 1.25 and end 3.5 give "2.25".
-        RegionLengthLabel = Math.Round(num2 - num, 2).ToString();
+        RegionLengthLabel = Math.Round(endSeconds - startSeconds, 2).ToString();
         // The label goes 22 pixels above the bottom of the waveform grid. In Top mode it goes just
         // under the timeline instead, at 25 + 22 = 47.
-        double num3 = GetGrdWaveformHeight() - 22.0;
+        double labelTop = GetGrdWaveformHeight() - 22.0;
         if (_WaveformOption.ExtractButtons.Equals("Top"))
         {
-            num3 = (double)(timelineBarHeight + 22);
+            labelTop = timelineBarHeight + 22;
         }
         // The label sits at the midpoint of the two markers, shifted by half the marker offset and
         // then 15 pixels left. For example, start 100, end 200 and offset 17 give (100 + 200 + 17)
         // / 2 - 15 = 143.5.
-        RegionLengthMargin = new Thickness((rangeEndPos + rangeStartPos + mrkOutYellowMarginOffset) / 2.0 - 15.0, num3, 0.0, 0.0);
+        RegionLengthMargin = new Thickness((rangeEndPos + rangeStartPos + mrkOutYellowMarginOffset) / 2.0 - 15.0, labelTop, 0.0, 0.0);
         RegionLengthLabelVisible = true;
     }
 
@@ -545,22 +545,22 @@ public partial class WaveformViewModel : Tool
         {
             return;
         }
-        bool num;
+        bool isInOrOutMarkerDown;
         if (!mrkInMouseDown)
         {
-            num = mrkOutMouseDown;
+            isInOrOutMarkerDown = mrkOutMouseDown;
         }
         else
         {
-            num = true;
+            isInOrOutMarkerDown = true;
         }
 
-        bool flag = mrkInYellowMouseDown || mrkOutYellowMouseDown || mrkInOutBetweenDown;
-        bool flag2 = mrkLoopInMouseDown || mrkLoopOutMouseDown;
+        bool isRangeMarkerDown = mrkInYellowMouseDown || mrkOutYellowMouseDown || mrkInOutBetweenDown;
+        bool isLoopMarkerDown = mrkLoopInMouseDown || mrkLoopOutMouseDown;
         // With the Hand cursor over a visible selection, and no marker or range drag in progress,
         // the press starts a drag-out of the selection instead. mouseDown is cleared so later move
         // and release events don't treat it as a new selection.
-        if (grdWaveformCursorType == "Hand" && !flag && mrkInYellowVisible && !flag2 && !mrkSyncMouseDown)
+        if (grdWaveformCursorType == "Hand" && !isRangeMarkerDown && mrkInYellowVisible && !isLoopMarkerDown && !mrkSyncMouseDown)
         {
             SoundPlayer.Instance.Pause();
             InfoStripViewModel.Instance.IsForceReference = false;
@@ -583,9 +583,7 @@ public partial class WaveformViewModel : Tool
                     mouseDown = true;
                     mrkInOutBetweenDown = true;
                     mrkInOutBetweenDownPos = mouseDownPos;
-                    double left = mrkInYellowMargin.Left;
-                    double left2 = mrkOutYellowMargin.Left;
-                    SetRegionLengthLabel(left, left2);
+                    SetRegionLengthLabel(mrkInYellowMargin.Left, mrkOutYellowMargin.Left);
             }
             else if (mrkInYellowMouseDown || mrkOutYellowMouseDown || mrkInOutBetweenDown)
             {
@@ -610,16 +608,16 @@ public partial class WaveformViewModel : Tool
                 mrkInYellowVisible = false;
                 mrkOutYellowVisible = false;
                 selectionRangeOpacity = 1.0;
-                double num2 = 0.0;
+                double topOffset = 0.0;
                 // With the extract buttons at the top, the selection starts below the timeline and
                 // the button panel. With the default panel height this is 25 + 26 = 51.
                 if (_WaveformOption.ExtractButtons.Equals("Top"))
                 {
-                    num2 = (double)Instance.extractChanBtnPanelHeight;
+                    topOffset = Instance.extractChanBtnPanelHeight;
                 }
-                selectionBoxMargin = new Thickness(mouseDownPos.X, 25.0 + num2, selectionBoxMargin.Right, selectionBoxMargin.Bottom);
-                selectionHighlightMargin = new Thickness(mouseDownPos.X, 25.0 + num2, selectionHighlightMargin.Right, selectionHighlightMargin.Bottom);
-                selectionRangeMargin = new Thickness(mouseDownPos.X, 25.0 + num2, selectionRangeMargin.Right, selectionRangeMargin.Bottom);
+                selectionBoxMargin = new Thickness(mouseDownPos.X, 25.0 + topOffset, selectionBoxMargin.Right, selectionBoxMargin.Bottom);
+                selectionHighlightMargin = new Thickness(mouseDownPos.X, 25.0 + topOffset, selectionHighlightMargin.Right, selectionHighlightMargin.Bottom);
+                selectionRangeMargin = new Thickness(mouseDownPos.X, 25.0 + topOffset, selectionRangeMargin.Right, selectionRangeMargin.Bottom);
                 selectionBoxWidth = 0.0;
                 selectionBoxHeight = 0.0;
                 selectionHighlightWidth = 0.0;
@@ -662,7 +660,7 @@ public partial class WaveformViewModel : Tool
         // Convert.ToInt32 rounds half to even, so 10.5 becomes 10 and 11.5 becomes 12.
         clkDown = Convert.ToInt32(GetMousePosition(e).X);
         clkDownTemp = clkDown;
-        int num = Convert.ToInt32(GetGrdWaveformWidth() - 1.0);
+        int lastPixel = Convert.ToInt32(GetGrdWaveformWidth() - 1.0);
         DoMouseLeftButtonDown(e);
     }
 
@@ -747,50 +745,50 @@ public partial class WaveformViewModel : Tool
         // to the current marker. The last marker's text is never changed here.
         for (int i = 1; i < MarkersViewModel.Instance.MarkerItems.Count; i++)
         {
-            MarkerPanelModel markerPanelModel = MarkersViewModel.Instance.MarkerItems[i];
-            MarkerPanelModel markerPanelModel2 = MarkersViewModel.Instance.MarkerItems[i - 1];
-            string name = markerPanelModel2.name;
-            double num = GetMarkerInfo(markerPanelModel.identifier)[0];
-            double num2 = GetMarkerInfo(markerPanelModel2.identifier)[0];
-            double num3 = num - num2;
+            MarkerPanelModel marker = MarkersViewModel.Instance.MarkerItems[i];
+            MarkerPanelModel previousMarker = MarkersViewModel.Instance.MarkerItems[i - 1];
+            string name = previousMarker.name;
+            double markerPos = GetMarkerInfo(marker.identifier)[0];
+            double previousPos = GetMarkerInfo(previousMarker.identifier)[0];
+            double gap = markerPos - previousPos;
             // Widths are measured at font size 9, the same as the candidates below.
-            double num4 = Utils.MeasureString(name, 9);
-            string empty = string.Empty;
-            if (num3 >= num4)
+            double nameWidth = Utils.MeasureString(name, 9);
+            string shownText = string.Empty;
+            if (gap >= nameWidth)
             {
-                Instance.SetMarkerTextAt(markerPanelModel2.identifier, name);
+                Instance.SetMarkerTextAt(previousMarker.identifier, name);
                 continue;
             }
             // Names of three characters or fewer that don't fit become "..." without any trimming.
             if (name.Length <= 3)
             {
-                empty = "...";
+                shownText = "...";
             }
             else
             {
-                int num5 = 0;
-                bool flag = false;
+                int trimmed = 0;
+                bool fits = false;
                 // The loop drops the last three characters, appends "...", then removes one more
                 // character per pass. At least one character of the name is always kept.
                 // "Explosion" tries "Explos...", "Explo...", and so on down to "E...".
-                while (name.Length > 3 + num5)
+                while (name.Length > 3 + trimmed)
                 {
-                    empty = name.Substring(0, name.Length - 3 - num5) + "...";
-                    double num6 = Utils.MeasureString(empty, 9);
-                    if (num3 >= num6)
+                    shownText = name.Substring(0, name.Length - 3 - trimmed) + "...";
+                    double candidateWidth = Utils.MeasureString(shownText, 9);
+                    if (gap >= candidateWidth)
                     {
-                        flag = true;
+                        fits = true;
                         break;
                     }
-                    num5++;
+                    trimmed++;
                 }
                 // If not even a one-character prefix fits, only "..." is shown.
-                if (!flag)
+                if (!fits)
                 {
-                    empty = "...";
+                    shownText = "...";
                 }
             }
-            Instance.SetMarkerTextAt(markerPanelModel2.identifier, empty);
+            Instance.SetMarkerTextAt(previousMarker.identifier, shownText);
         }
     }
 }
