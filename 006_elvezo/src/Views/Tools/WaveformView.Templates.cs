@@ -14,7 +14,7 @@ using elvezo.Model.Menu;
 namespace elvezo.Views.Tools;
 
 /// <summary>
-/// The templates and panels the code-built waveform view (InitializeComponent in WaveformView.3)
+/// The templates and panels the code-built waveform view (InitializeComponent in WaveformView.InitializeComponent)
 /// asks for, made from the marker, button and menu builders of the other pieces of this view.
 /// </summary>
 public partial class WaveformView
