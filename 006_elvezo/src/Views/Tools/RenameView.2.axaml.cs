@@ -363,9 +363,9 @@ public partial class RenameView : GlobalUserControl
             if (cv != null)
             {
                 Avalonia.Controls.Shapes.Rectangle? rl = ((Rules.Rule_SourceView)cv).Find<Avalonia.Controls.Shapes.Rectangle>("rctLower");
-                rl.IsVisible = (bool)falseControll;
+                rl.IsVisible = falseControll;
                 Avalonia.Controls.Shapes.Rectangle? ru = ((Rules.Rule_SourceView)cv).Find<Avalonia.Controls.Shapes.Rectangle>("rctUpper");
-                ru.IsVisible = (bool)trueControll;
+                ru.IsVisible = trueControll;
             }
             else
             {
@@ -374,9 +374,9 @@ public partial class RenameView : GlobalUserControl
                 if (cv != null)
                 {
                     Avalonia.Controls.Shapes.Rectangle? rl = ((Rules.Rule_StripView)cv).Find<Avalonia.Controls.Shapes.Rectangle>("rctLower");
-                    rl.IsVisible = (bool)falseControll;
+                    rl.IsVisible = falseControll;
                     Avalonia.Controls.Shapes.Rectangle? ru = ((Rules.Rule_StripView)cv).Find<Avalonia.Controls.Shapes.Rectangle>("rctUpper");
-                    ru.IsVisible = (bool)trueControll;
+                    ru.IsVisible = trueControll;
                 }
                 else
                 {
@@ -385,9 +385,9 @@ public partial class RenameView : GlobalUserControl
                     if (cv != null)
                     {
                         Avalonia.Controls.Shapes.Rectangle? rl = ((Rules.Rule_CaseView)cv).Find<Avalonia.Controls.Shapes.Rectangle>("rctLower");
-                        rl.IsVisible = (bool)falseControll;
+                        rl.IsVisible = falseControll;
                         Avalonia.Controls.Shapes.Rectangle? ru = ((Rules.Rule_CaseView)cv).Find<Avalonia.Controls.Shapes.Rectangle>("rctUpper");
-                        ru.IsVisible = (bool)trueControll;
+                        ru.IsVisible = trueControll;
                     }
                     else
                     {
@@ -396,9 +396,9 @@ public partial class RenameView : GlobalUserControl
                         if (cv != null)
                         {
                             Avalonia.Controls.Shapes.Rectangle? rl = ((Rules.Rule_ReplaceView)cv).Find<Avalonia.Controls.Shapes.Rectangle>("rctLower");
-                            rl.IsVisible = (bool)falseControll;
+                            rl.IsVisible = falseControll;
                             Avalonia.Controls.Shapes.Rectangle? ru = ((Rules.Rule_ReplaceView)cv).Find<Avalonia.Controls.Shapes.Rectangle>("rctUpper");
-                            ru.IsVisible = (bool)trueControll;
+                            ru.IsVisible = trueControll;
                         }
                         else
                         {
@@ -407,9 +407,9 @@ public partial class RenameView : GlobalUserControl
                             if (cv != null)
                             {
                                 Avalonia.Controls.Shapes.Rectangle? rl = ((Rules.Rule_FreeTextView)cv).Find<Avalonia.Controls.Shapes.Rectangle>("rctLower");
-                                rl.IsVisible = (bool)falseControll;
+                                rl.IsVisible = falseControll;
                                 Avalonia.Controls.Shapes.Rectangle? ru = ((Rules.Rule_FreeTextView)cv).Find<Avalonia.Controls.Shapes.Rectangle>("rctUpper");
-                                ru.IsVisible = (bool)trueControll;
+                                ru.IsVisible = trueControll;
                             }
                             else
                             {
@@ -418,9 +418,9 @@ public partial class RenameView : GlobalUserControl
                                 if (cv != null)
                                 {
                                     Avalonia.Controls.Shapes.Rectangle? rl = ((Rules.Rule_NumberView)cv).Find<Avalonia.Controls.Shapes.Rectangle>("rctLower");
-                                    rl.IsVisible = (bool)falseControll;
+                                    rl.IsVisible = falseControll;
                                     Avalonia.Controls.Shapes.Rectangle? ru = ((Rules.Rule_NumberView)cv).Find<Avalonia.Controls.Shapes.Rectangle>("rctUpper");
-                                    ru.IsVisible = (bool)trueControll;
+                                    ru.IsVisible = trueControll;
                                 }
                             }
                         }
