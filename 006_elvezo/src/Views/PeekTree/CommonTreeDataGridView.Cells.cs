@@ -16,7 +16,7 @@ namespace elvezo.Views.PeekTree;
 
 /// <summary>
 /// The converters, menu templates and keyed cell templates the code-built peek tree
-/// (InitializeComponent in CommonTreeDataGridView.3) registers: every node shows its title; the
+/// (InitializeComponent in CommonTreeDataGridView.InitializeComponent) registers: every node shows its title; the
 /// renamable nodes edit it in a text box.
 /// </summary>
 public partial class CommonTreeDataGridView
