@@ -67,25 +67,25 @@ public partial class CommonTreeDataGridView: GlobalUserControl
                 {
                     Utils.DeepLogWrite("CommonTree - OnDrop 03");
                     // A null file list is treated as empty, so the filters below never see null.
-                    IEnumerable<IStorageItem> files0 = e.Data.GetFiles() ?? Array.Empty<IStorageItem>();
+                    IEnumerable<IStorageItem> sFiles = e.Data.GetFiles() ?? Array.Empty<IStorageItem>();
                     // Files and folders are split because only an import target takes folders;
                     // every other target counts files alone.
-                    List<string> files = files0.Where(x => x is IStorageFile).ToList()
+                    List<string> files = sFiles.Where(x => x is IStorageFile).ToList()
                         .Select(x => 
                                 Utils.UnescapeDataString(((IStorageFile)x).Path
                                     .AbsolutePath)).ToList();
-                    List<string> cfi = files0.Where(x => x is IStorageFolder).ToList()
+                    List<string> folders = sFiles.Where(x => x is IStorageFolder).ToList()
                         .Select(x => 
                             Utils.UnescapeDataString(((IStorageFolder)x).Path
                                 .AbsolutePath)).ToList();
 
                     // A drop with neither files nor folders does nothing and leaves the event
                     // unhandled.
-                    if (cfi.Count == 0 && files.Count == 0)
+                    if (folders.Count == 0 && files.Count == 0)
                         return;
 
                     // Add folder content to import
-                    List<string> allFiles = [..cfi, ..files];
+                    List<string> allFiles = [..folders, ..files];
 
                     // List of all files and folders
                     List<string> filesList = allFiles;
@@ -256,7 +256,7 @@ public partial class CommonTreeDataGridView: GlobalUserControl
                         // The count of dropped rows is the number of parts minus one for the
                         // prefix. For example, "ResultsList---a---b" splits into 3 parts and adds
                         // 2.
-                        var oo = text.Split("---");
+                        var parts = text.Split("---");
 
                         var grp = effective as GroupItem;
                         if (grp != null)
@@ -268,7 +268,7 @@ public partial class CommonTreeDataGridView: GlobalUserControl
                             cfi.IsVisibleBottomBorder = false;
                             cfi.IsVisibleTopBorder = false;
                             cfi.IsVisibleMainBorder = false;
-                            cfi.AddFiles(oo.Length - 1);
+                            cfi.AddFiles(parts.Length - 1);
                         }
                         else if (effective is CollectionFileItem cf)
                         {
@@ -277,10 +277,10 @@ public partial class CommonTreeDataGridView: GlobalUserControl
                             if (cf.Owner is CollectionFolderItem parentCFI)
                             {
                                 if(control is Border {Name: "borderBottom"})
-                                    parentCFI.AddFiles(cf, oo.Length - 1, false);
+                                    parentCFI.AddFiles(cf, parts.Length - 1, false);
                             
                                 if(control is Border {Name: "borderTop"})
-                                    parentCFI.AddFiles(cf, oo.Length - 1, true);
+                                    parentCFI.AddFiles(cf, parts.Length - 1, true);
                             }
                         }
                         else if (effective is TweakerSlotItem tweakerSlot)
@@ -346,16 +346,16 @@ public partial class CommonTreeDataGridView: GlobalUserControl
                             else
                                 NodeTreeViewModel.Instance.Collections.OnMove(name, cfi);
                         }
-                        else if (effective is CollectionFileItem cfi1)
+                        else if (effective is CollectionFileItem cf)
                         {
-                            cfi1.IsVisibleBottomBorder = false;
-                            cfi1.IsVisibleTopBorder = false;
+                            cf.IsVisibleBottomBorder = false;
+                            cf.IsVisibleTopBorder = false;
 
                             var name = text.Replace("CFile-", "");
                             if (control is Border {Name: "borderBottom"})
-                                NodeTreeViewModel.Instance.Collections.OnReArrange(name, cfi1, false);
+                                NodeTreeViewModel.Instance.Collections.OnReArrange(name, cf, false);
                             else if (control is Border {Name: "borderTop"})
-                                NodeTreeViewModel.Instance.Collections.OnReArrange(name, cfi1, true);
+                                NodeTreeViewModel.Instance.Collections.OnReArrange(name, cf, true);
                         }
                     }
                 }
