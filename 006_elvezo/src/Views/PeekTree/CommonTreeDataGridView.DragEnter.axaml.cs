@@ -51,74 +51,74 @@ public partial class CommonTreeDataGridView : UserControl {
 
          // The text prefix names the drag source; payloads matching no prefix show no marker.
          if (data.StartsWith("ResultsList---")) {
-            if (sourceControl.DataContext is CollectionFolderItem cf01) {
+            if (sourceControl.DataContext is CollectionFolderItem folderItem) {
                if (sourceControl is Border bb && bb.Name == "borderBottom") {
                   Utils.DeepLogWrite($"CFolder - BorderBottom - True - 01");
-                  cf01.IsVisibleBottomBorder = true;
+                  folderItem.IsVisibleBottomBorder = true;
                } else if (sourceControl is Border bt && bt.Name == "borderTop") {
-                  if (cf01.Owner.Children.IndexOf(cf01) == 0) {
+                  if (folderItem.Owner.Children.IndexOf(folderItem) == 0) {
                      Utils.DeepLogWrite($"CFile - BorderTop - True - 02");
-                     cf01.IsVisibleTopBorder = true;
+                     folderItem.IsVisibleTopBorder = true;
                   }
                } else {
                   // Entering the folder body rather than a border highlights the whole folder as
                   // the drop target.
-                  cf01.IsVisibleMainBorder = true;
+                  folderItem.IsVisibleMainBorder = true;
                }
             }
 
-            if (sourceControl.DataContext is CollectionFileItem cfl01) {
+            if (sourceControl.DataContext is CollectionFileItem fileItem) {
                if (sourceControl is Border bb && bb.Name == "borderBottom") {
                   Utils.DeepLogWrite($"CFile - BorderBottom - True - 03");
-                  cfl01.IsVisibleBottomBorder = true;
-               } else if (sourceControl is Border bt && bt.Name == "borderTop" && cfl01.Owner.Children.IndexOf(cfl01) == 0) {
+                  fileItem.IsVisibleBottomBorder = true;
+               } else if (sourceControl is Border bt && bt.Name == "borderTop" && fileItem.Owner.Children.IndexOf(fileItem) == 0) {
                   Utils.DeepLogWrite($"CFile - BorderTop - True - 04");
-                  cfl01.IsVisibleTopBorder = true;
+                  fileItem.IsVisibleTopBorder = true;
                }
             }
          } else if (data.StartsWith("CFolder-")) {
-            if (sourceControl.DataContext is CollectionFolderItem cf06) {
+            if (sourceControl.DataContext is CollectionFolderItem folderItem) {
                if (sourceControl is Border bb && bb.Name == "borderBottom") {
                   Utils.DeepLogWrite($"CFolder - BorderBottom - True - 05");
-                  cf06.IsVisibleBottomBorder = true;
+                  folderItem.IsVisibleBottomBorder = true;
                } else if (sourceControl is Border bt && bt.Name == "borderTop") {
-                  if (cf06.Owner.Children.IndexOf(cf06) == 0) {
+                  if (folderItem.Owner.Children.IndexOf(folderItem) == 0) {
                      Utils.DeepLogWrite($"CFolder - BorderTop - True - 06");
-                     cf06.IsVisibleTopBorder = true;
+                     folderItem.IsVisibleTopBorder = true;
                   }
                } else {
-                  cf06.IsVisibleMainBorder = true;
+                  folderItem.IsVisibleMainBorder = true;
                }
             }
 
             // A folder dragged over a file gets no line, so a folder can never be placed among
             // files.
-            if (sourceControl.DataContext is CollectionFileItem cfl06) {
-               cfl06.IsVisibleBottomBorder = false;
-               cfl06.IsVisibleTopBorder = false;
+            if (sourceControl.DataContext is CollectionFileItem fileItem) {
+               fileItem.IsVisibleBottomBorder = false;
+               fileItem.IsVisibleTopBorder = false;
             }
          } else if (data.StartsWith("CFile-")) {
-            if (sourceControl.DataContext is CollectionFolderItem cf08) {
+            if (sourceControl.DataContext is CollectionFolderItem folderItem) {
                if (sourceControl is Border bb && bb.Name == "borderBottom") {
                   Utils.DeepLogWrite($"CFolder - BorderBottom - True -07");
-                  cf08.IsVisibleBottomBorder = true;
+                  folderItem.IsVisibleBottomBorder = true;
                } else if (sourceControl is Border bt && bt.Name == "borderTop") {
-                  if (cf08.Owner.Children.IndexOf(cf08) == 0) {
+                  if (folderItem.Owner.Children.IndexOf(folderItem) == 0) {
                      Utils.DeepLogWrite($"CFolder - BorderTop - True - 08");
-                     cf08.IsVisibleTopBorder = true;
+                     folderItem.IsVisibleTopBorder = true;
                   }
                } else {
-                  cf08.IsVisibleMainBorder = true;
+                  folderItem.IsVisibleMainBorder = true;
                }
             }
 
-            if (sourceControl.DataContext is CollectionFileItem cfl08) {
+            if (sourceControl.DataContext is CollectionFileItem fileItem) {
                if (sourceControl is Border bb && bb.Name == "borderBottom") {
                   Utils.DeepLogWrite($"CFile - BorderBottom - True - 09");
-                  cfl08.IsVisibleBottomBorder = true;
-               } else if (sourceControl is Border bt && bt.Name == "borderTop" && cfl08.Owner.Children.IndexOf(cfl08) == 0) {
+                  fileItem.IsVisibleBottomBorder = true;
+               } else if (sourceControl is Border bt && bt.Name == "borderTop" && fileItem.Owner.Children.IndexOf(fileItem) == 0) {
                   Utils.DeepLogWrite($"CFile - BorderTop - True - 10");
-                  cfl08.IsVisibleTopBorder = true;
+                  fileItem.IsVisibleTopBorder = true;
                }
             }
          }
