@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace elvezo.Views.Markers;
-
-public partial class LoopMarkerView : UserControl
-{
-}
