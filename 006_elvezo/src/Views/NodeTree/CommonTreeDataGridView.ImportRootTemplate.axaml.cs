@@ -17,7 +17,7 @@ namespace elvezo.Views.NodeTree
         /// </summary>
         private DataTemplate CreateImportRootTemplate()
         {
-            // Content is given as a factory delegate, so BuildImportRootContent runs each time the
+            // Content is given as a factory delegate, so BuildImportNodeHeader runs each time the
             // template builds a control rather than once.
             return new DataTemplate
             {

@@ -35,7 +35,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
     {
         // FuncDataTemplate<ModuleRoot> matches only items of type ModuleRoot, so other node types
         // fall through to other templates. Both lambda arguments are ignored, so each match builds
-        // fresh content from CreateModuleRootContent rather than reusing a shared control.
+        // fresh content from BuildModuleRow rather than reusing a shared control.
         return new FuncDataTemplate<ModuleRoot>((_, _) => BuildModuleRow());
     }
 }

@@ -81,7 +81,7 @@ namespace elvezo.Views.NodeTree
 
         private IDataTemplate BuildGroupRootTemplate(IServiceProvider serviceProvider)
         {
-            // Group-root items get a separate row built by Build_17 instead of this subcategory
+            // Group-root items get a separate row built by BuildGroupHeader instead of this subcategory
             // cell.
             return new FuncDataTemplate<GroupRoot>((item, nameScope) => BuildGroupHeader(item, nameScope));
         }
