@@ -160,9 +160,7 @@ namespace elvezo.Database.Services
             {
                 await _unitOfWork.BeginTransaction();
                 var workRepos = _unitOfWork.Repository<GroupSound>();
-                // The lookup key is cp.idGroup rather than the link's own id, so the row found is
-                // whichever one has that key value.
-                var import = await workRepos.FindAsync(cp.idGroup);
+                var import = await workRepos.FindAsync(cp.id);
 
                 if (import == null)
                     throw new KeyNotFoundException();
