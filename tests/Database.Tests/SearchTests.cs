@@ -60,6 +60,9 @@ public class SearchTests : IDisposable
 
         Assert.Equal(new[] { "rain_heavy.wav", "rain_light.wav" }, files);
         Assert.Equal(2, count);
+
+        Assert.Equal(new[] { "rain_heavy.wav" }, (await Like("rain -thunder -forest")).files);
+        Assert.Equal(new[] { "storm.wav" }, (await Like("door OR thunder rain OR dog")).files);
     }
 
     [Fact]

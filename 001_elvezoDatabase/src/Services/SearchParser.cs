@@ -302,7 +302,7 @@ namespace elvezo.Database.Services
                 }
                 if (!string.IsNullOrWhiteSpace(clause.Exclude))
                 {
-                    var andExcludes = clause.Exclude.Split(" AND ", StringSplitOptions.RemoveEmptyEntries);
+                    var andExcludes = clause.Exclude.Split(" OR ", StringSplitOptions.RemoveEmptyEntries);
                     for(int i=0;i<andExcludes.Length;i++)
                     {
                         var word = andExcludes[i];
@@ -792,7 +792,7 @@ namespace elvezo.Database.Services
         {
             expr = expr.Trim();
 
-            if (expr.StartsWith("(") && expr.EndsWith(")"))
+            if (expr.StartsWith("(") && expr.EndsWith(")") && SplitByTopLevelOperator(expr, "AND").Length == 1 && SplitByTopLevelOperator(expr, "OR").Length == 1)
             {
                 return ParseExpressionForDeepSearch(expr.Substring(1, expr.Length - 2), searchColumns, op);
             }
