@@ -115,5 +115,7 @@ public class UserSessionManagerTests : IDisposable
         _session.SetLoginSuccess(5, "ann", "a@example.com", (int)PermissionLevel.Staff, "tok", null);
         _session.StoreCredentials("ann", "pa|ss");
         Assert.Equal(("ann", "pa|ss", "tok"), _session.LoadStoredCredentials());
+        var credPath = Path.Combine(_configHome, "elvezo", ".bhcreds");
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(credPath));
     }
 }

@@ -397,11 +397,13 @@ namespace elvezo.Model.Services
                 }
                 else
                 {
-                    // macOS/Linux - stored as plain bytes
+                    // macOS/Linux - stored as plain bytes in a file that only the user can read
                     encryptedBytes = bytes;
                 }
 
                 File.WriteAllBytes(credPath, encryptedBytes);
+                if (!OperatingSystem.IsWindows())
+                    File.SetUnixFileMode(credPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
                 Utils.DeepLogWrite($"Credentials stored for user: {username}", "UserSessionManager", "StoreCredentials");
             }
             catch (Exception ex)
