@@ -572,7 +572,7 @@ public partial class MainWindowViewModel : ReactiveObject
         // Deletions are ignored while the database is processing.
         if (Instance.IsDBProcessing()) return;
 
-        ResultsViewModel.Instance.DeleteFile(false);
+        ResultsViewModel.Instance.DeleteFile(true);
     }
     private void OnActionDeleteFile()
     {
