@@ -73,10 +73,9 @@ namespace elvezo.ViewModels.Tools
             {
                 SoundPlayer.Instance.Pause();
 
-                // A region entry (non-empty sFileWithoutRegionName) leaves sound null, so the
-                // branch below always returns for it. Only the plain-file path goes on with file
-                // info.
-                var sound = MainWindowViewModel.Instance.sFileWithoutRegionName.Length == 0 ? MainWindowViewModel.Instance.GetFileInfo() : null;
+                // For a region entry (non-empty sFileWithoutRegionName) the selected sound is
+                // pointed at the file saved without its region below.
+                var sound = MainWindowViewModel.Instance.GetFileInfo();
 
                 if (MainWindowViewModel.Instance.sFileWithoutRegionName.Length > 0)
                 {
