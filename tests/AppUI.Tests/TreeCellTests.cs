@@ -260,6 +260,29 @@ namespace AppUI.Tests
             }
         }
 
+        [AvaloniaFact]
+        public void Groups_header_add_and_options_buttons_show_their_icons()
+        {
+            var groups = NodeTreeViewModel.Instance.Groups;
+            var (window, main) = MainLayoutTests.ShowMainView();
+            try
+            {
+                var header = Cell(main, groups);
+                Hover(window, header);
+                var add = ButtonOf(header, groups.AddCommand);
+                var options = header.GetVisualDescendants().OfType<Button>().Single(b => b.Flyout != null);
+                foreach (var button in new[] { add, options })
+                {
+                    Assert.NotNull(button.GetVisualDescendants().OfType<Image>().Single().Source);
+                    Assert.Empty(button.GetVisualDescendants().OfType<TextBlock>());
+                }
+            }
+            finally
+            {
+                window.Close();
+            }
+        }
+
         /// <summary>
         /// An X display of the test's own (Xvfb) on which a key is held down as a keyboard holds it (XTEST), with the app's
         /// global key hook started on it as the program starts it. Disposing releases the key, stops the hook and the display.

@@ -226,7 +226,7 @@ namespace elvezo.Views.NodeTree
         {
             var button = new Button
             {
-                Content = LoadGroupSvg(svgPath),
+                Content = new Image { Source = LoadGroupSvg(svgPath) },
                 Focusable = false,
                 Height = size,
                 Width = size,
