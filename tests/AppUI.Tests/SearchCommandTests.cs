@@ -115,6 +115,31 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public async Task Thesaurus_entry_widens_its_own_word_of_the_search_not_a_longer_word_holding_it()
+        {
+            var bar = SearchBarViewModel.Instance;
+            bool thesaurus = bar.IsThesaurus;
+            var entry = new elvezo.ViewModels.Options.ThesaurusViewModel(new elvezo.Model.Thesaurus { Root = "zqxcar", syn1 = "zqxauto", IsSelected = true });
+            string dir = await SearchResultsTests.AddSounds(("zthb.wav", "Bzqxcar zqxauto", "ZTHES"), ("zthc.wav", "zqxauto alone", "ZTHES"));
+            try
+            {
+                // "zqxcar" takes its synonym as a pill; "bzqxcar", which holds it, stays a word of its own.
+                bar.InternalThesaurus.Add(entry);
+                bar.IsThesaurus = true;
+                bar.SearchWord = "bzqxcar zqxcar";
+                Assert.Single(bar.SearchBlocks, b => b.Type == PeekItemType.Thesaurus);
+                Assert.Equal(new[] { "zthb.wav" }, await Search(dir, "zthb.wav"));
+            }
+            finally
+            {
+                bar.InternalThesaurus.Remove(entry);
+                bar.IsThesaurus = thesaurus;
+                bar.SearchWord = "";
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [AvaloniaFact]
         public void Thesaurus_command_shows_and_takes_away_the_pills_of_a_thesaurus_entry()
         {
             var main = MainWindowViewModel.Instance;

@@ -319,14 +319,14 @@ public partial class ResultsViewModel : Document
                         // 搜索词中是否包含
                         bool isBreak = false;
                         // Only the first word of the thesaurus entry found in the search string is
-                        // replaced. The match is a substring test, not a whole-word test. For
-                        // example, with the entry "car auto" and the search "car crash", every
-                        // "car" becomes "car||auto".
+                        // replaced. The match is a whole-word test. For example, with the entry
+                        // "car auto" and the search "car crash scar", the word "car" becomes
+                        // "car||auto" and "scar" stays.
                         string[] words = item.Field.Split(' ');
                         string? findItem = "";
                         for (int i = 0; i < words.Length; i++)
                         {
-                            if (searchStr.Contains(words[i]))
+                            if (System.Text.RegularExpressions.Regex.IsMatch(searchStr, $@"\b{System.Text.RegularExpressions.Regex.Escape(words[i])}\b"))
                             {
                                 findItem = words[i];
                                 isBreak = true;
@@ -337,7 +337,7 @@ public partial class ResultsViewModel : Document
                         {
 
                             string newSearchWord = Utils.CheckSearchWord(item.Field.Replace(" ", "||"));
-                            searchStr = searchStr.Replace(findItem, newSearchWord);
+                            searchStr = System.Text.RegularExpressions.Regex.Replace(searchStr, $@"\b{System.Text.RegularExpressions.Regex.Escape(findItem)}\b", _ => newSearchWord);
                         }
                     }
                 }

@@ -66,15 +66,14 @@ namespace elvezo.ViewModels.Documents
                         {
                             bool isValue = false;
                             // The block's Field is a space-separated list of synonyms. The first
-                            // one found anywhere in the query is replaced by all of them joined
-                            // with "||", so "boom blast" turns a query "boom" into "boom||blast".
-                            // Contains is a plain substring test, so a synonym can also match
-                            // inside a longer word.
+                            // one found as a whole word in the query is replaced by all of them
+                            // joined with "||", so "boom blast" turns a query "boom" into
+                            // "boom||blast". A synonym inside a longer word does not match.
                             string[] fields = thesaurusBlock.Field.Split(' ');
                             string _v = "";
                             foreach (string f in fields)
                             {
-                                if (sw.Contains(f))
+                                if (System.Text.RegularExpressions.Regex.IsMatch(sw, $@"\b{System.Text.RegularExpressions.Regex.Escape(f)}\b"))
                                 {
                                     _v = f;
                                     isValue = true;
@@ -85,7 +84,7 @@ namespace elvezo.ViewModels.Documents
                             if (isValue && _v.Length > 0)
                             {
                                 string replace = Utils.CheckSearchWord(thesaurusBlock.Field.Replace(" ", "||"));
-                                sw = sw.Replace(_v, replace);
+                                sw = System.Text.RegularExpressions.Regex.Replace(sw, $@"\b{System.Text.RegularExpressions.Regex.Escape(_v)}\b", _ => replace);
                             }
                         }
                     }

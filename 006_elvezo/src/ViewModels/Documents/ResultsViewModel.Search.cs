@@ -85,15 +85,16 @@ namespace elvezo.ViewModels.Documents
                         if (u != null && u.IsSelected)
                         {
                             bool bexist = false;
-                            // The first word of the block's field that occurs in v is swapped for
-                            // the whole field joined by "||". For example, with field "car auto"
-                            // and v "car door", v becomes the cleaned form of "car||auto door".
+                            // The first word of the block's field that occurs in v as a whole word
+                            // is swapped for the whole field joined by "||". For example, with
+                            // field "car auto" and v "car door", v becomes the cleaned form of
+                            // "car||auto door".
                             string[] fi = item.Field.Split(' ');
                             string search_key = "";
                             foreach (string f in fi)
                             {
-                                // This is a substring test, so "car" also matches inside "scar".
-                                if (v.Contains(f))
+                                // A whole-word test, so "car" does not match inside "scar".
+                                if (System.Text.RegularExpressions.Regex.IsMatch(v, $@"\b{System.Text.RegularExpressions.Regex.Escape(f)}\b"))
                                 {
                                     search_key = f;
                                     bexist = true;
@@ -107,7 +108,7 @@ namespace elvezo.ViewModels.Documents
                                 {
                                     string added_key = elvezo.Helper.Utils.CheckSearchWord(item.Field.Replace(" ", "||"));
 
-                                    v = v.Replace(search_key, added_key);
+                                    v = System.Text.RegularExpressions.Regex.Replace(v, $@"\b{System.Text.RegularExpressions.Regex.Escape(search_key)}\b", _ => added_key);
                                 }
                             }
                         }
