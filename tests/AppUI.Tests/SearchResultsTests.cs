@@ -261,6 +261,18 @@ namespace AppUI.Tests
             Assert.Equal("", elvezo.Models.elvezoOptions.Instance.StoreOption.SES_USER_API);
         }
 
+        [AvaloniaFact]
+        public async Task SES_store_whose_library_list_is_no_list_leaves_its_getting_libraries_title()
+        {
+            await using var signedIn = await SignedInStores.Start(null, @"{""libraries"": {""error"": ""busy""}, ""sounds"": []}");
+            var (ses, window, main) = (NodeTreeViewModel.Instance.SESLibrary, signedIn.Window, signedIn.Main);
+
+            TreeCellTests.Click(window, TreeCellTests.ButtonOf(TreeCellTests.Cell(main, ses), ses.EnableDisableCommand));
+            await Until(() => ses.IsIdentify && ses.ProcessingTitle != "Getting Libraries...");
+            Assert.Equal("World Class SFX from Award-Winning Artists", ses.ProcessingTitle);
+            Assert.Empty(ses.Children);
+        }
+
         /// <summary>
         /// The stores' stand-in serving the given PSE (if any) and SES catalogues, a licensed user whose licence opens both
         /// stores (the app's own checks read it) and those stores' keys saved in the options, as signing in saves them; the main

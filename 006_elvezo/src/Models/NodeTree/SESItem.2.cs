@@ -525,20 +525,27 @@ public class SESItem : StoreItem
         
         Scheduler.Schedule(RxApp.TaskpoolScheduler, async () =>
         {
-            var (isSuccess, strResult) = await CPManager.GetLibrariesForSES(ClientId);
-            // A failed library request is treated as an expired or invalid token, and the user is
-            // asked to log in again.
-            if (!isSuccess)
-            {
-                ShowReloginNotification();
-                return;
-            }
-
             List<SESChildItem> childItems = new List<SESChildItem>();
-            
-            // If the response is not a JSON array, this throws inside the scheduled task, and no
-            // children are added.
-            var json = JArray.Parse(strResult);
+            JArray json = new JArray();
+            try
+            {
+                var (isSuccess, strResult) = await CPManager.GetLibrariesForSES(ClientId);
+                // A failed library request is treated as an expired or invalid token, and the user
+                // is asked to log in again.
+                if (!isSuccess)
+                {
+                    ShowReloginNotification();
+                    return;
+                }
+
+                json = JArray.Parse(strResult);
+            }
+            catch (Exception e)
+            {
+                // A request that throws or a response that is not a JSON array adds no children,
+                // and the title is still reset below.
+                Utils.DeepLogWrite(e.Message);
+            }
             foreach (var item in json)
             {
                 try

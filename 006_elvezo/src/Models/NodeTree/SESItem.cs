@@ -383,23 +383,32 @@ namespace elvezo.Models.NodeTree
             }
             RxApp.TaskpoolScheduler.Schedule(async () =>
             {
-                (var isSuccess, var libraryJson) = await elvezo.CPM.CPManager.GetLibrariesForSES(ClientId);
-                if (!isSuccess) // 연동된 게정이 없다는 뜻
-                {
-                    // Check for internet access
-                    if (await elvezoUtils.CheckInternetAsync(true))
-                    {
-                        ShowReloginNotification();
-                    }
-                    else
-                    {
-                        elvezoUtils.DeepLogWrite("SESItem: Skipping relogin notification - no internet connection");
-                    }
-                    return;
-                }
-
                 List<SESChildItem> childItems = new List<SESChildItem>();
-                foreach (var lib in JArray.Parse(libraryJson))
+                JArray libraries = new JArray();
+                try
+                {
+                    (var isSuccess, var libraryJson) = await elvezo.CPM.CPManager.GetLibrariesForSES(ClientId);
+                    if (!isSuccess) // 연동된 게정이 없다는 뜻
+                    {
+                        // Check for internet access
+                        if (await elvezoUtils.CheckInternetAsync(true))
+                        {
+                            ShowReloginNotification();
+                        }
+                        else
+                        {
+                            elvezoUtils.DeepLogWrite("SESItem: Skipping relogin notification - no internet connection");
+                        }
+                        return;
+                    }
+
+                    libraries = JArray.Parse(libraryJson);
+                }
+                catch (Exception ex)
+                {
+                    elvezoUtils.DeepLogWrite(ex.Message);
+                }
+                foreach (var lib in libraries)
                 {
                     try
                     {
