@@ -22,6 +22,27 @@ public class OptionsTests
         }
     }
 
+    [Fact]
+    public void A_key_is_added_to_appSettings_that_holds_only_a_comment()
+    {
+        string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".config");
+        File.WriteAllText(file, "<configuration><appSettings><!-- keys --></appSettings></configuration>");
+        try
+        {
+            var prefs = new elvezo.Services.PrefsReaderWriter();
+            prefs.loadFromConfig(file);
+            prefs.AddKey("Volume", "0.8");
+
+            var reread = new elvezo.Services.PrefsReaderWriter();
+            reread.loadFromConfig(file);
+            Assert.Equal("0.8", reread.GetValue("Volume"));
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
     private static void ReadWriteAndRead()
     {
         var options = new elvezoOptions();

@@ -59,9 +59,8 @@ namespace ElveZo
         /// </summary>
         public void AddKey(string strKey, string strValue)
         {
-            // The appSettings node and its first child must exist, and that child must be an
-            // element with 'key' and 'value' attributes. Any other attributes it has are copied to
-            // the new entry too.
+            // The appSettings node must exist. The new entry is an add element with just 'key' and
+            // 'value', so an empty appSettings or one that starts with a comment takes it as well.
             XmlNode oRoot = this.xmlDoc.SelectSingleNode(this.sRootNode);
             // AddKey and UpdateKey call each other only on opposite results of KeyExists, so the
             // pair cannot loop.
@@ -70,14 +69,14 @@ namespace ElveZo
                 UpdateKey(strKey, strValue);
                 return;
             }
-            // Create a new XmlNode by copying the first setting node
-            XmlNode oElement = oRoot.FirstChild.Clone();
+            // Create a new setting node
+            XmlElement oElement = this.xmlDoc.CreateElement("add");
 
             // Set the 'key' attribute's value
-            oElement.Attributes["key"].Value = strKey;
+            oElement.SetAttribute("key", strKey);
 
             // Set the 'value' attribute's value
-            oElement.Attributes["value"].Value = strValue;
+            oElement.SetAttribute("value", strValue);
             // Add the node under the 'appSettings' node
             oRoot.AppendChild(oElement);
             // A failed save is only logged, and the appended node stays in the in-memory document.

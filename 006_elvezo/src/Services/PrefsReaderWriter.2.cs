@@ -59,11 +59,11 @@ namespace elvezo.Services
 
             if (xmlNode != null)
             {
-                // The new entry is cloned from the first child, so it keeps that element's name
-                // and attributes, and at least one entry with key and value attributes must exist.
-                XmlNode newKey = xmlNode.FirstChild.Clone();
-                newKey.Attributes["key"].Value = strKey;
-                newKey.Attributes["value"].Value = strValue;
+                // A new add element with just key and value, so an empty appSettings or one that
+                // starts with a comment takes the key as well.
+                XmlElement newKey = xmlDoc.CreateElement("add");
+                newKey.SetAttribute("key", strKey);
+                newKey.SetAttribute("value", strValue);
                 xmlNode.AppendChild(newKey);
             }
 

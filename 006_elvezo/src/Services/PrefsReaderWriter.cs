@@ -97,12 +97,11 @@ namespace elvezo.Services
             {
                 if (rootNode != null)
                 {
-                    // Requires appSettings to already hold at least one child with both key and
-                    // value attributes. The new node copies the first child and overwrites only
-                    // those two attributes, so any other attributes are copied as well.
-                    XmlNode newNode = rootNode.FirstChild.Clone();
-                    newNode.Attributes["key"].Value = strKey;
-                    newNode.Attributes["value"].Value = strValue;
+                    // A new add element with just key and value, so an empty appSettings or one
+                    // that starts with a comment takes the key as well.
+                    XmlElement newNode = xmlDoc.CreateElement("add");
+                    newNode.SetAttribute("key", strKey);
+                    newNode.SetAttribute("value", strValue);
                     // Add the node to the document.
                     rootNode.AppendChild(newNode);
                 }
