@@ -560,9 +560,10 @@ namespace ElveZo
 			}
 			public bool ImportingStarted()
 			{
-				if (WindowMain.self == null)
+				if (WindowMain.self == null || !WindowMain.self.CheckAccess())
 				{
-					// Returns false before the main window exists.
+					// Returns false before the main window exists, and off its thread (as when the
+					// finalizer runs Stop), where its grid cannot be read.
 					return false;
 				}
 				return WindowMain.self.grdImport.Visibility == Visibility.Visible;
