@@ -64,19 +64,20 @@ namespace elvezo
             };
         }
         /// <summary>
-        /// async void: the window is assigned only after the session is built, and an exception
-        /// here is not returned to any caller.
+        /// async void: the window is assigned before the await, so the lifetime starts with it, and
+        /// its content is filled in once the session is built. An exception here is not returned
+        /// to any caller.
         /// </summary>
         public override async void OnFrameworkInitializationCompleted()
         {
             if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             {
                     var window =  new AppWindow();
+                    desktop.MainWindow = window;
                     var session = await GuiDependencySetup.BuildSessionAsync();
 
                     window.DataContext = session.MainVm;
                     window.InitializeContent(session.AppVm);
-                    desktop.MainWindow = window;
             }
 
             base.OnFrameworkInitializationCompleted();
