@@ -417,5 +417,41 @@ namespace AppAudio.Tests
             Assert.Equal("Wind gust", parser.tags.Single(t => t.Chunk == "AIF.NAME").Value.TrimEnd('\0'));
             Assert.Equal("Weather", parser.tags.Single(t => t.Chunk == "AIF.IXML.BWF" && t.Name == "Project").Value);
         }
+
+        [Fact]
+        public void TagRewritesOfAWaveKeepItsAxmlChunk()
+        {
+            var old = new ID3v2();
+            new ID3v2QuickWrapper(old) { Title = "Door" };
+            // iXML and the old tag lie before data, so each writer rewrites the whole file.
+            string path = MakeWave("axml.wav", Samples(), new Chunk(0, "axml", Encoding.UTF8.GetBytes(
+                "<BWav_Indexes><BWav_Index>01</BWav_Index><BWav_Description>Door slam</BWav_Description></BWav_Indexes>")),
+                new Chunk(0, "iXML", Encoding.UTF8.GetBytes("<BWFXML><PROJECT>Doors</PROJECT></BWFXML>")),
+                new Chunk(0, "id3 ", old.GetVersion3Buffer()));
+            void AxmlIsKept()
+            {
+                byte[] bytes = File.ReadAllBytes(path);
+                Assert.Equal(bytes.Length - 8, BitConverter.ToInt32(bytes, 4));
+                using var reader = new WaveStreamReader(path);
+                Assert.Contains("<BWav_Description>Door slam</BWav_Description>",
+                    Encoding.UTF8.GetString(reader.chunkList.Single(c => c.signature == "axml").data));
+            }
+
+            using (var ixmlWriter = new iXMLTailWriter(true))
+            {
+                Assert.True(ixmlWriter.Open(path));
+                Assert.True(ixmlWriter.SetiXMLParameter((iXMLParameterType)iXMLTailWriter.GetiXMLParameterType("project_name"), "Weather"));
+                Assert.True(ixmlWriter.Write());
+            }
+            AxmlIsKept();
+            var tag = new ID3v2();
+            new ID3v2QuickWrapper(tag) { Title = "Door slam" };
+            using (var id3Writer = new ID3RiffWriter())
+            {
+                Assert.True(id3Writer.Open(path));
+                Assert.True(id3Writer.Write(tag));
+            }
+            AxmlIsKept();
+        }
     }
 }

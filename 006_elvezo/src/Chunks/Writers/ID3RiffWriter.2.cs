@@ -743,6 +743,11 @@ public class ID3RiffWriter : IDisposable
 							bext.Save(bw);
 							appChunkSize += (bext.len + 8);
 						}
+						if (axml != null)
+						{
+							axml.Save(bw);
+							appChunkSize += (axml.len + 8);
+						}
 						#endregion
 
 						uint datalenTotal = 0;
@@ -759,6 +764,7 @@ public class ID3RiffWriter : IDisposable
 							else if (ch.signature.ToLower().CompareTo("axml") == 0 ||
 								ch.signature.ToLower().CompareTo("fmt ") == 0)
 							{
+								// Both were written by the header block above.
 								continue;
 							}
 							else if (ch.signature.ToLower().CompareTo("data") == 0)

@@ -725,10 +725,11 @@ namespace elvezo.Chunks.Writers
                                 axml_old.aligment = align;
                                 axml_old.Align(0);
                             }
-                            // BEXT is written straight after the header, whatever its position in
-                            // the source file.
+                            // BEXT and AXML are written straight after the header, whatever their
+                            // position in the source file.
                             Utils.WaveHeaderdWrite(writer, wav);
                             if (isBextWriteable) { bext_old.Save(writer); othlen += bext_old.len + 8; }
+                            if (axml_old != null) { axml_old.Save(writer); othlen += axml_old.len + 8; }
                             uint datalen = 0;
                             foreach (Chunk ck in waveFile.chunkList)
                             {
@@ -740,7 +741,7 @@ namespace elvezo.Chunks.Writers
                                 }
                                 else if (ck.signature.ToLower().CompareTo("axml") == 0)
                                 {
-                                    // The rewrite always drops AXML. fmt is skipped because the
+                                    // AXML was already written above. fmt is skipped because the
                                     // header write already holds the format.
                                     continue;
                                 }

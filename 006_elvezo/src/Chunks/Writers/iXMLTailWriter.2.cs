@@ -1366,7 +1366,7 @@ namespace elvezo.Chunks.Writers
                         {
                             BextChunk xbext = null;
                             AxmlChunk xAxml = null;
-                            // The first pass only collects BEXT and AXML so the BEXT can be
+                            // The first pass only collects BEXT and AXML so both can be
                             // written right after the header. The loop stops as soon as both are
                             // found.
                             foreach (Chunk chunk in reader.chunkList)
@@ -1415,6 +1415,12 @@ namespace elvezo.Chunks.Writers
                                 xbext.Save(tagwriter);
                                 oldBextLength += xbext.len + 8;
                             }
+                            // The AXML follows it, and its length is counted the same way.
+                            if (xAxml != null)
+                            {
+                                xAxml.Save(tagwriter);
+                                oldBextLength += xAxml.len + 8;
+                            }
                             uint dataSize = 0;
                             foreach (Chunk chunk in reader.chunkList)
                             {
@@ -1427,8 +1433,8 @@ namespace elvezo.Chunks.Writers
                                     continue;
                                 }
 
-                                // Source AXML chunks are dropped from the rewritten file, and fmt
-                                // is already part of the written header.
+                                // Source AXML chunks were written above, and fmt is already part
+                                // of the written header.
                                 if (chunk.signature.ToLower().CompareTo("axml") == 0 || chunk.signature.ToLower().CompareTo("fmt ") == 0)
                                 {
                                     continue;

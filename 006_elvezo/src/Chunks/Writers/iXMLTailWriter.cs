@@ -1505,14 +1505,20 @@ namespace elvezo.Chunks.Writers
                                 bextChunk.Save(writer);
                                 lenChunkOther += bextChunk.len + 8;
                             }
+                            // The axml follows it; the copy loop below skips the source one.
+                            if (axml != null)
+                            {
+                                axml.Save(writer);
+                                lenChunkOther += axml.len + 8;
+                            }
 
                             uint len = 0;
                             foreach (var chunk in wav_reader.chunkList)
                             {
 
-                                // The old iXML and any axml chunk are not copied, and neither is
-                                // fmt, which the header already covers. ID3 is copied only when
-                                // writable. The new iXML is always written last.
+                                // The old iXML and any axml chunk (written above) are not copied,
+                                // and neither is fmt, which the header already covers. ID3 is
+                                // copied only when writable. The new iXML is always written last.
                                 if (chunk.signature.ToLower().CompareTo("bext") == 0)
                                 {
                                     continue;
