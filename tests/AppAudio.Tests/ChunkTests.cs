@@ -88,17 +88,21 @@ namespace AppAudio.Tests
                 .ToDictionary(g => g.Key, g => string.Join(",", g.Select(t => t.Value)));
         }
 
-        /// <summary>An AIFF file: COMM, a 9-byte NAME with its pad byte, and 800 frames of 16-bit mono SSND.</summary>
-        private string MakeAiff(string name)
+        /// <summary>An AIFF file: COMM, a 9-byte NAME with its pad byte, the given chunks and 800 frames of 16-bit mono SSND.</summary>
+        private string MakeAiff(string name, params (string id, byte[] body)[] chunks)
         {
             string path = Path.Combine(dir, name);
             using var w = new BinaryWriter(File.Create(path));
             void Big(int v) => w.Write(new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v });
-            w.Write(Encoding.ASCII.GetBytes("FORM")); Big(4 + 26 + 18 + 16 + 1600);
+            w.Write(Encoding.ASCII.GetBytes("FORM")); Big(4 + 26 + 18 + chunks.Sum(c => 8 + c.body.Length + (c.body.Length & 1)) + 16 + 1600);
             w.Write(Encoding.ASCII.GetBytes("AIFFCOMM")); Big(18);
             w.Write(new byte[] { 0, 1 }); Big(800); w.Write(new byte[] { 0, 16 });
             w.Write(new byte[] { 0x40, 0x0B, 0xFA, 0, 0, 0, 0, 0, 0, 0 });
             w.Write(Encoding.ASCII.GetBytes("NAME")); Big(9); w.Write(Encoding.ASCII.GetBytes("Wind gust")); w.Write((byte)0);
+            foreach (var (id, body) in chunks)
+            {
+                w.Write(Encoding.ASCII.GetBytes(id)); Big(body.Length); w.Write(body); w.Write(new byte[body.Length & 1]);
+            }
             w.Write(Encoding.ASCII.GetBytes("SSND")); Big(8 + 1600); w.Write(new byte[8 + 1600]);
             return path;
         }
@@ -452,6 +456,35 @@ namespace AppAudio.Tests
                 Assert.True(id3Writer.Write(tag));
             }
             AxmlIsKept();
+        }
+
+        [Fact]
+        public void AiffRewritesKeepAChunkOverFourMegabytes()
+        {
+            var old = new ID3v2();
+            new ID3v2QuickWrapper(old) { Title = "Wind" };
+            byte[] big = Enumerable.Range(0, 5 << 20).Select(i => (byte)i).ToArray();
+            // iXML and ID3 are not last, so each writer rewrites the file.
+            string path = MakeAiff("big.aif", ("iXML", Encoding.UTF8.GetBytes("<BWFXML><PROJECT>Wind</PROJECT></BWFXML>")),
+                ("ID3 ", old.GetVersion3Buffer()), ("APPL", big));
+            using (var writer = new iXMLTailWriter(true))
+            {
+                Assert.True(writer.Open(path));
+                Assert.True(writer.SetiXMLParameter((iXMLParameterType)iXMLTailWriter.GetiXMLParameterType("project_name"), "Weather"));
+                Assert.True(writer.Write());
+            }
+            Assert.Contains("APPL", AiffChunkIds(path));
+            var tag = new ID3v2();
+            new ID3v2QuickWrapper(tag) { Title = "Wind gust" };
+            using (var id3Writer = new ID3RiffWriter())
+            {
+                Assert.True(id3Writer.Open(path));
+                Assert.True(id3Writer.Write(tag));
+            }
+
+            Assert.Equal(new[] { "COMM", "NAME", "APPL", "SSND", "iXML", "ID3 " }, AiffChunkIds(path));
+            byte[] bytes = File.ReadAllBytes(path);
+            Assert.True(bytes.AsSpan(bytes.AsSpan().IndexOf("APPL"u8) + 8, big.Length).SequenceEqual(big));
         }
     }
 }

@@ -979,7 +979,12 @@ public class ID3RiffWriter : IDisposable
 						#endregion
 
 						#region 3. Writing headers
-						if (sig.ToUpper().CompareTo("SSND") == 0)
+						// SSND, and any other chunk over 4 MiB that is kept (see below), is copied
+						// in READ_SIZE pieces.
+						if (sig.ToUpper().CompareTo("SSND") == 0 || (ck_len > 4 * 1024 * 1024 &&
+							sig.ToUpper().CompareTo("ID3 ") != 0 && sig.ToUpper().CompareTo("AXML") != 0 &&
+							(sig.ToUpper().CompareTo("BEXT") != 0 || isBextWriteable) &&
+							(sig.ToUpper().CompareTo("IXML") != 0 || isIxmlWriteable)))
 						{
 							bw.Write(fid);
 							bw.Write(chunk_len);
@@ -1010,8 +1015,8 @@ public class ID3RiffWriter : IDisposable
 						}
 						else
 						{
-							// Chunks larger than 4 MiB other than SSND are skipped without being
-							// copied, so they are missing from the rebuilt file.
+							// Chunks larger than 4 MiB that are dropped (see below) are skipped
+							// without being read.
 							if (ck_len > 4 * 1024 * 1024)
 							{
 								// Skipping past the chunk leaves the stream at the next chunk's

@@ -902,10 +902,14 @@ namespace elvezo.Chunks.Writers
                                     pos += 4;
                                     if (pos < length && (pos + chunklen) <= length)
                                     {
-                                        // Sound data is streamed in READ_SIZE pieces rather than
-                                        // loaded whole, and copying stops once chunklen bytes are
-                                        // out.
-                                        if (sig.ToUpper().CompareTo("SSND") == 0)
+                                        // Sound data, and any other chunk over 4 MiB that the last
+                                        // branch would keep, is streamed in READ_SIZE pieces rather
+                                        // than loaded whole, and copying stops once chunklen bytes
+                                        // are out.
+                                        if (sig.ToUpper().CompareTo("SSND") == 0 || (chunklen > 4194304 &&
+                                            sig.ToUpper().CompareTo("ID3 ") != 0 && sig.ToUpper().CompareTo("AXML") != 0 &&
+                                            (sig.ToUpper().CompareTo("BEXT") != 0 || isBextWriteable) &&
+                                            (sig.ToUpper().CompareTo("IXML") != 0 || isIxmlWriteable)))
                                         {
                                             writer.Write(readbuf);
                                             writer.Write(rawlen);
@@ -931,8 +935,8 @@ namespace elvezo.Chunks.Writers
                                         }
                                         else if (chunklen > 4194304)
                                         {
-                                            // Chunks over 4194304 bytes (4 MiB), other than SSND,
-                                            // are passed over and not copied to the new file.
+                                            // Chunks over 4194304 bytes (4 MiB) that are dropped (see
+                                            // below) are passed over and not copied to the new file.
                                             reader.BaseStream.Seek(chunklen, SeekOrigin.Current);
                                         }
                                         else

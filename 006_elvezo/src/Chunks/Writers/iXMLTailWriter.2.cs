@@ -1639,12 +1639,16 @@ namespace elvezo.Chunks.Writers
                                 align_bytes[i] = 0x00;
                             }
 
-                            // SSND is streamed in blocks instead of being read whole, so large
-                            // sound data is never held in memory.
-                            if (sign.ToUpper().CompareTo("SSND") == 0)
+                            // SSND, and any other chunk over 4 MB that the last branch would
+                            // keep, is streamed in blocks instead of being read whole, so large
+                            // data is never held in memory.
+                            if (sign.ToUpper().CompareTo("SSND") == 0 || (size > 1024 * 1024 * 4 &&
+                                sign.ToUpper().CompareTo("IXML") != 0 && sign.ToUpper().CompareTo("AXML") != 0 &&
+                                (sign.ToUpper().CompareTo("BEXT") != 0 || isBextWriteable) &&
+                                (sign.ToUpper().CompareTo("ID3 ") != 0 || isId3Writeable)))
                             {
-                                // For odd-length SSND the stored size is raised by the pad byte,
-                                // so the header matches the padded payload.
+                                // For an odd length the stored size is raised by the pad byte, so
+                                // the header matches the padded payload.
                                 if (res == 1)
                                 {
                                     size32 = Endian.SwapUInt32(size + (uint)res);
@@ -1694,6 +1698,7 @@ namespace elvezo.Chunks.Writers
                             }
                             else if (size > 1024 * 1024 * 4)//4 Mb
                             {
+                                // A chunk this large that is dropped (see below) is passed over.
                                 reader.BaseStream.Seek(size + res, SeekOrigin.Current);
                             }
                             else

@@ -1742,7 +1742,12 @@ namespace elvezo.Chunks.Writers
                                         for (int i = 0; i < align; ++i)
                                             paddingArray[i] = 0;
 
-                                        if (str.ToUpper().CompareTo("SSND") == 0)
+                                        // SSND, and any other chunk over 4 MiB that is kept (see
+                                        // below), is copied in READ_SIZE pieces.
+                                        if (str.ToUpper().CompareTo("SSND") == 0 || (len_chunk > (4 * 1024 * 1024) &&
+                                            str.ToUpper().CompareTo("IXML") != 0 && str.ToUpper().CompareTo("AXML") != 0 &&
+                                            (str.ToUpper().CompareTo("BEXT") != 0 || isBextWriteable) &&
+                                            (str.ToUpper().CompareTo("ID3 ") != 0 || isId3Writeable)))
                                         {
                                             if (align == 1)
                                             {
@@ -1791,7 +1796,7 @@ namespace elvezo.Chunks.Writers
                                         }
                                         else
                                         {
-                                            // Chunks other than SSND that are larger than 4 MiB
+                                            // Chunks larger than 4 MiB that are dropped (see below)
                                             // are skipped and not written to the new file.
                                             if (len_chunk > (4 * 1024 * 1024))
                                             {
