@@ -486,5 +486,15 @@ namespace AppAudio.Tests
             byte[] bytes = File.ReadAllBytes(path);
             Assert.True(bytes.AsSpan(bytes.AsSpan().IndexOf("APPL"u8) + 8, big.Length).SequenceEqual(big));
         }
+
+        [Fact]
+        public void BextDescriptionWithSeveralKeysOnOneLineGivesEachKeyItsValue()
+        {
+            // The import's reading of a BEXT description (ImportBackgroundWorker.AddFileBextParameters).
+            var tags = new List<Tag> { new Tag("WAV.BEXT", "Description", "sSCENE=12 sTAKE=3 sNOTE=Door slam") };
+            var sound = (Sound)typeof(ImportBackgroundWorker).GetMethod("AddFileBextParameters",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { new Sound(), tags, "WAV" });
+            Assert.Equal(("12", "3", "Door slam"), (sound.scene, sound.take, sound.notes));
+        }
     }
 }

@@ -874,10 +874,9 @@ namespace ElveZo
 		
 	}
 	/// <summary>
-	/// Reads a value from space-split "key=value" words, letting a value run on over later words.
-	/// For example ["Scene=12", "A", "Take=3"] with "scene" gives "12 A Take=3". Scanning stops at
-	/// the first keyed word whose key differs while nothing has been found yet, so the token must
-	/// be the first keyed word to be found.
+	/// Reads a value from space-split "key=value" words, letting a value run on over later words
+	/// without '=' up to the next key. For example ["Scene=12", "A", "Take=3"] with "scene" gives
+	/// "12 A", and with "take" gives "3".
 	/// </summary>
 	string ExtractSpacedToken(string[] tokens,string token)
 	{
@@ -888,6 +887,7 @@ namespace ElveZo
         {
              
             string[] s = tokens[i].Split(split3);
+            if (s.Length == 1) { if (found) { sReturn = sReturn + ' ' + tokens[i]; } continue; }
             // Keys shorter than 4 characters are skipped, so a word such as "id=5" never matches.
             if (s[0].Length < 4) { continue; }
 
@@ -904,7 +904,7 @@ namespace ElveZo
                     if (v.ToLower().CompareTo(token) != 0 && s[0].ToLower().CompareTo(token) != 0)
 					{
 						//we haven't got very far yet
-						break;
+						continue;
 					}
                     //we have found a token but we might need more the rest of the seconf token.
                     found = true;
@@ -912,9 +912,8 @@ namespace ElveZo
 				}
                 else if (found == true)
                 {
-                    // Once found, later words that contain '=' are appended too. Words without '='
-                    // are not appended.
-                    sReturn = sReturn + ' ' + tokens[i];
+                    // The next key=value word ends the value.
+                    break;
 				}
             }
         } 
@@ -973,10 +972,10 @@ namespace ElveZo
         char[] space = new char[]{  '\n'};
 		char[] split1 = new char[]{' '};
 		char[] split2 = new char[] { '=' };
-        // Line-split parsing is tried first. The space-split branch is only reached when this
-        // yields no entries.
+        // Line-split parsing is tried first. A description of one line goes to the space-split
+        // branch.
         string[] t = dummy.Split(space);
-        if (t.Length == 0)
+        if (t.Length == 1)
 		{
 			
             t = dummy.Split(split1);

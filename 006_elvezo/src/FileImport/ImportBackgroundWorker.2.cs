@@ -2843,9 +2843,8 @@ public class ImportBackgroundWorker : BackgroundWorker
             char[] equalDelimiter = { '=' };
             
             var descItems1 = description.Split(newLineDelimiter);
-            // Split always returns at least one element, so the space-separated path is only taken
-            // if this check is ever changed.
-            if (descItems1.Length == 0)
+            // A description of one line is read as space-separated key=value words.
+            if (descItems1.Length == 1)
             {
                 descItems1 = description.Split(spaceDelimiter);
                 if (descItems1.Length == 0) return svm;
@@ -2946,9 +2945,9 @@ public class ImportBackgroundWorker : BackgroundWorker
             {
 
                 string[] energy_tmp_items = tokens[l].Split(equalDelimiter);
-                // The key is compared with its first character dropped, or whole. The first pair
-                // with a value must be the wanted key, otherwise the search stops. Later pairs
-                // with values are appended after it.
+                // The key is compared with its first character dropped, or whole. Its value runs
+                // on over later words without '=' and ends at the next pair.
+                if (energy_tmp_items.Length == 1) { if (bFind) rets = rets + " " + tokens[l]; continue; }
                 if (energy_tmp_items[0].Length >= 4)
                 {
                     string strKey = energy_tmp_items[0].Substring(1);
@@ -2963,12 +2962,12 @@ public class ImportBackgroundWorker : BackgroundWorker
                             }
                             else
                             {
-                                break;
+                                continue;
                             }
                         }
                         else if( bFind)
                         {
-                            rets = rets + " " +tokens[l];
+                            break;
                         }
                     }
 

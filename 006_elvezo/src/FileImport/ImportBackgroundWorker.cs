@@ -3095,7 +3095,8 @@ namespace elvezo.FileImport
             char[] trimSpace = { ' ' };
             char[] trimEqual = { '=' };
             string[] lines = description.Split(trimChar);
-            if (lines.Length == 0)
+            // A description of one line is read as space-separated key=value words.
+            if (lines.Length == 1)
             {
                 lines = description.Split(trimSpace);
 
@@ -3168,11 +3169,10 @@ namespace elvezo.FileImport
 
 
         /// <summary>
-        /// Looks for token among space-separated words. Only words with '=' and a name of at least
-        /// four characters are examined. If the first such word does not match, the search stops
-        /// and returns "". After a match, every later such word is appended whole. Example: for
-        /// "scene", ["sSCENE=1", "sTAKE=2"] gives "1 sTAKE=2", while for "take" the same input
-        /// gives "".
+        /// Looks for token among space-separated words. Words with '=' and a name of at least four
+        /// characters are keys. The value of the matching key runs on over the later words without
+        /// '=' up to the next key. Example: for "take", ["sSCENE=1", "sTAKE=2", "A", "sNOTE=x"]
+        /// gives "2 A".
         /// </summary>
         private static string ExtractSpacedToken(string[] tokens, string token)
         {
@@ -3182,6 +3182,7 @@ namespace elvezo.FileImport
             for (int i = 0; i < tokens.Length; i++)
             {
                 string[] attribs = tokens[i].Split(trimEqual);
+                if (attribs.Length == 1) { if (isFound) retVal += " " + tokens[i]; continue; }
                 if (attribs[0].Length >= 4)
                 {
                     string strAttrib = attribs[0].Substring(1);
@@ -3195,11 +3196,11 @@ namespace elvezo.FileImport
                                 retVal = attribs[1];
                             }
                             else
-                                break;
+                                continue;
                         }
                         else if (isFound)
                         {
-                            retVal += " " + tokens[i];
+                            break;
                         }
                     }
                 }
