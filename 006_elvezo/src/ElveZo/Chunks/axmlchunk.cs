@@ -85,16 +85,16 @@ namespace ElveZo.Chunks
 			get
 			{
 				if (len == 0) return "";
-				StringBuilder sb = new StringBuilder();
-				for (int n = 0; n < len; ++n)
+				int n = 0;
+				for (; n < len; ++n)
 				{
 					// Reading stops at the first zero byte, so the two zero bytes stored for empty
 					// input read back as "".
 					if (data[n] == 0) break;
-					sb.Append(Convert.ToChar(data[n]).ToString());
 				}
+				// The bytes are UTF-8, as the setter and SaveXML2Bytes store them.
 				// A utf-16 declaration is reported as utf-8 before the text reaches callers and the parsers below.
-				return sb.ToString().Replace("utf-16", "utf-8");
+				return Encoding.UTF8.GetString(data, 0, n).Replace("utf-16", "utf-8");
 			}
 			set
 			{
@@ -104,13 +104,8 @@ namespace ElveZo.Chunks
 				{
 					string xml = value;
 					xml = xml.Replace(" standalone=\"yes\"", "");
-					StringBuilder sb = new StringBuilder(xml);
-					len = sb.Length;
-					data = new byte[len];
-					for (int n = 0; n < len; ++n)
-					{
-						data[n] = Convert.ToByte(sb[n]);
-					}
+					data = Encoding.UTF8.GetBytes(xml);
+					len = data.Length;
 				}
 				else
 				{
@@ -246,9 +241,8 @@ namespace ElveZo.Chunks
 
 		public bool SaveXML2Bytes(XmlDocument xmlDoc)
 		{
-			// Encoding.Default is the system ANSI code page, while the constructors and setter
-			// store one byte per char.
-			this.data = System.Text.Encoding.Default.GetBytes(xmlDoc.OuterXml);
+			// UTF-8, as the Xml getter reads it back.
+			this.data = System.Text.Encoding.UTF8.GetBytes(xmlDoc.OuterXml);
 			this.len = this.data.Length;
 			return true;
 		}
