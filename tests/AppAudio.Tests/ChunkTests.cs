@@ -485,6 +485,30 @@ namespace AppAudio.Tests
             Assert.Equal(new[] { "COMM", "NAME", "APPL", "SSND", "iXML", "ID3 " }, AiffChunkIds(path));
             byte[] bytes = File.ReadAllBytes(path);
             Assert.True(bytes.AsSpan(bytes.AsSpan().IndexOf("APPL"u8) + 8, big.Length).SequenceEqual(big));
+
+            void ApplIsWhole()
+            {
+                Assert.Contains("APPL", AiffChunkIds(path));
+                byte[] b = File.ReadAllBytes(path);
+                Assert.True(b.AsSpan(b.AsSpan().IndexOf("APPL"u8) + 8, big.Length).SequenceEqual(big));
+            }
+            void WriteCues(params int[] positions)
+            {
+                using var cueWriter = new CueTransferWriter();
+                Assert.True(cueWriter.Open(path));
+                Assert.True(cueWriter.Write(Cues(positions)));
+            }
+            // The first cue write appends; the bext write then puts its iXML after the cue, so the
+            // second cue write rewrites the file.
+            WriteCues(400);
+            using (var bextWriter = new BextTransferWriter(false))
+            {
+                Assert.True(bextWriter.Open(path));
+                Assert.True(bextWriter.Write(false));
+            }
+            ApplIsWhole();
+            WriteCues(400, 9000);
+            ApplIsWhole();
         }
 
         [Fact]

@@ -165,14 +165,16 @@ namespace AppUI.Tests
         [AvaloniaFact]
         public void A_silent_tail_added_to_an_aiff_counts_in_its_frame_count()
         {
-            // An 8 kHz 16-bit mono AIFF of 800 frames; the tail is 0.5 s, 4000 frames.
+            // An 8 kHz 16-bit mono AIFF of 800 frames with a 5 MB APPL chunk; the tail is 0.5 s, 4000 frames.
             string source = Path.Combine(_dir, "gust.aif"), output = Path.Combine(_dir, "gust_tail.aif");
+            byte[] big = Enumerable.Range(0, 5 << 20).Select(i => (byte)i).ToArray();
             using (var w = new BinaryWriter(File.Create(source)))
             {
                 void Big(int v) => w.Write(new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v });
-                w.Write("FORM"u8.ToArray()); Big(4 + 26 + 16 + 1600);
+                w.Write("FORM"u8.ToArray()); Big(4 + 26 + 8 + big.Length + 16 + 1600);
                 w.Write("AIFFCOMM"u8.ToArray()); Big(18); w.Write(new byte[] { 0, 1 }); Big(800);
                 w.Write(new byte[] { 0, 16, 0x40, 0x0B, 0xFA, 0, 0, 0, 0, 0, 0, 0 });
+                w.Write("APPL"u8.ToArray()); Big(big.Length); w.Write(big);
                 w.Write("SSND"u8.ToArray()); Big(8 + 1600); w.Write(new byte[8 + 1600]);
             }
             using (var tail = new elvezo.Chunks.Writers.ZeroTailWriter())
@@ -180,6 +182,9 @@ namespace AppUI.Tests
 
             byte[] comm = ChunkParser.GetChunkListFromAIFFile(output).Single(c => c.signature == "COMM").data;
             Assert.Equal(800 + 4000, (comm[2] << 24) | (comm[3] << 16) | (comm[4] << 8) | comm[5]);
+            byte[] bytes = File.ReadAllBytes(output);
+            int at = bytes.AsSpan().IndexOf("APPL"u8);
+            Assert.True(at > 0 && bytes.AsSpan(at + 8, big.Length).SequenceEqual(big));
         }
     }
 }

@@ -640,8 +640,10 @@ namespace elvezo.Chunks.Writers
                                 // the file length.
                                 if (posStart < fileLength && posStart + chunkLength <= fileLength)
                                 {
-                                    //  skip big chunks
-                                    if (id.ToUpper().CompareTo("SSND") == 0)
+                                    //  SSND, and any other chunk over 4 MB that is kept below, is copied in blocks
+                                    if (id.ToUpper().CompareTo("SSND") == 0 || (chunkLength > 4194304 &&
+                                        id.ToUpper().CompareTo("IXML") != 0 && id.ToUpper().CompareTo("AXML") != 0 &&
+                                        id.ToUpper().CompareTo("BEXT") != 0 && (id.ToUpper().CompareTo("ID3 ") != 0 || isId3Writeable)))
                                     {
                                         bw.Write(chunkIDB);
                                         bw.Write(tuintIN);
@@ -664,11 +666,11 @@ namespace elvezo.Chunks.Writers
                                             total += (uint)got;
                                             // Stops as soon as the chunk length is reached.
                                             // Without this the loop would go on copying the chunks
-                                            // that follow SSND, and the parser would then read
-                                            // from the wrong position.
+                                            // that follow, and the parser would then read from the
+                                            // wrong position.
                                             if (total >= chunkLength) { break; }
                                             // Shrinks the last request to the bytes still owed, so
-                                            // the copy stays inside the SSND chunk. Example with
+                                            // the copy stays inside the chunk. Example with
                                             // chunkLength 400000 and READ_SIZE 196608: after two
                                             // blocks total is 393216, so the third request is
                                             // 6784.
@@ -678,9 +680,9 @@ namespace elvezo.Chunks.Writers
                                     }
                                     else
                                     {
-                                        // Non-sound chunks larger than 4 MB are skipped rather
-                                        // than read into memory. Those chunks are therefore left
-                                        // out of the rewritten file.
+                                        // Other chunks larger than 4 MB are ones not copied as
+                                        // they are (see below); they are skipped rather than read
+                                        // into memory.
                                         if (chunkLength > 4194304)    //  4M
                                         {
                                             br.BaseStream.Seek(chunkLength + (chunkLength % 2), SeekOrigin.Current);

@@ -751,11 +751,15 @@ namespace elvezo.Chunks.Writers
                                         startPos += 4;
                                         if (startPos < fileSize && (startPos + (long)tChunkSize) <= fileSize)
                                         {
-                                            if (sFormId.ToUpper().CompareTo("SSND") == 0)
+                                            // SSND, and any other chunk over 4 MiB that the last
+                                            // branch below would keep, is copied in READ_SIZE pieces.
+                                            if (sFormId.ToUpper().CompareTo("SSND") == 0 || (tChunkSize > 4194304 &&
+                                                sFormId.ToUpper().CompareTo("IXML") != 0 && sFormId.ToUpper().CompareTo("BEXT") != 0 &&
+                                                sFormId.ToUpper().CompareTo("AXML") != 0 && (sFormId.ToUpper().CompareTo("ID3 ") != 0 || isId3Writeable)))
                                             {
                                                 sw.Write(buf);
                                                 // chunkSize is still in file byte order as read, so
-                                                // writing it back unchanged keeps the original SSND
+                                                // writing it back unchanged keeps the original
                                                 // size.
                                                 sw.Write(chunkSize);
 
@@ -764,7 +768,7 @@ namespace elvezo.Chunks.Writers
                                                 uint uNumInBytes = 0;
                                                 byte[] data = new byte[READ_SIZE];
                                                 // Each read is limited to READ_SIZE or to the bytes
-                                                // left in SSND, whichever is smaller. For example,
+                                                // left in the chunk, whichever is smaller. For example,
                                                 // 200,000 bytes are read as 196,608 and then 3,392.
                                                 iBuffLen = (int)(((long)tChunkSize - iBuffLen) > 0 ? (uint)iBuffLen : tChunkSize);
 
@@ -786,8 +790,8 @@ namespace elvezo.Chunks.Writers
                                             }
                                             else
                                             {
-                                                // Non-audio chunks over 4,194,304 bytes (4 MiB) are
-                                                // skipped with a seek and never reach the output.
+                                                // Other chunks over 4,194,304 bytes (4 MiB) are ones not
+                                                // copied as they are (see below), skipped with a seek.
                                                 if (tChunkSize > 4194304)
                                                 {
                                                     sr.BaseStream.Seek(tChunkSize + (tChunkSize % 2), SeekOrigin.Current);

@@ -784,7 +784,9 @@ namespace elvezo.Chunks.Writers
                                     {
                                         if ((position + len) <= size)
                                         {
-                                            if (signature.ToUpper().CompareTo("SSND") == 0) // Sound chunk
+                                            // Sound chunk, and any other kept chunk over 4 MiB
+                                            if (signature.ToUpper().CompareTo("SSND") == 0 || (len > (4 * 1024 * 1024) &&
+                                                signature.ToUpper().CompareTo("CUE ") != 0 && signature.ToUpper().CompareTo("LIST") != 0))
                                             {
                                                 writer.Write(b);
                                                 writer.Write(temp);
@@ -793,7 +795,7 @@ namespace elvezo.Chunks.Writers
                                                 int read = READ_SIZE;
                                                 UInt32 dataLen = 0;
                                                 Byte[] data = new Byte[READ_SIZE];
-                                                // The SSND body is copied in blocks of at most
+                                                // The body is copied in blocks of at most
                                                 // READ_SIZE. The last read is limited to the bytes
                                                 // left, so copying stops at the stated length.
                                                 read = (int)((len - read > 0) ? (uint)read : len);
@@ -809,8 +811,8 @@ namespace elvezo.Chunks.Writers
                                             }
                                             else
                                             {
-                                                // Non-sound chunks larger than 4 MiB are skipped and
-                                                // left out of the output.
+                                                // Old CUE and LIST chunks larger than 4 MiB are
+                                                // skipped and left out of the output.
                                                 if (len > (4 * 1024 * 1024))
                                                 {
                                                     reader.BaseStream.Seek(len + (len % 2), SeekOrigin.Current);

@@ -899,10 +899,12 @@ namespace elvezo.Chunks.Writers
 										// Chunk data
 										if (pos + (long)chunkSize <= length)
 										{
-											// SSND is copied in READ_SIZE blocks, never past its
+											// SSND, and any other chunk over 4194304 bytes that is
+											// kept, is copied in READ_SIZE blocks, never past its
 											// declared size. Example: 500000 bytes are read as
 											// 196608 + 196608 + 106784.
-											if (tag.ToUpper().CompareTo("SSND") == 0)
+											if (tag.ToUpper().CompareTo("SSND") == 0 || (chunkSize > 4194304 &&
+												tag.ToUpper().CompareTo("CUE ") != 0 && tag.ToUpper().CompareTo("LIST") != 0))
 											{
 												bw.Write(signature);
 												bw.Write(x);
@@ -930,8 +932,8 @@ namespace elvezo.Chunks.Writers
 											}
 											else
 											{
-												// Non-SSND chunks larger than 4194304 bytes are
-												// skipped and not copied.
+												// Old cue and LIST chunks larger than 4194304 bytes
+												// are skipped and not copied.
 												if (chunkSize > 4194304)
 												{
 													// skip an oversized chunk

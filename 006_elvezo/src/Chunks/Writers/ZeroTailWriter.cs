@@ -268,11 +268,27 @@ namespace elvezo.Chunks.Writers
                         }
                         else
                         {
-                            // Chunks over 4 MB are skipped and not copied, which bounds the
-                            // ReadBytes buffer for the remaining chunk types.
-                            if (nsize > 4 * 1024 * 1024)
+                            // Chunks over 4 MB are not read whole, which bounds the ReadBytes
+                            // buffer for the remaining chunk types: an iXML this large is skipped,
+                            // and any other is copied in READ_SIZE pieces.
+                            if (nsize > 4 * 1024 * 1024 && signature.ToUpper().CompareTo("IXML") == 0)
                             {
                                 sourceReader.BaseStream.Seek(nsize, SeekOrigin.Current);
+                            }
+                            else if (nsize > 4 * 1024 * 1024)
+                            {
+                                outputWriter.Write(byteBuf);
+                                outputWriter.Write(psize);
+                                byte[] data = new byte[READ_SIZE];
+                                int iread;
+                                for (uint left = nsize; left > 0 && (iread = sourceReader.Read(data, 0, (int)Math.Min(left, (uint)READ_SIZE))) > 0; left -= (uint)iread)
+                                {
+                                    outputWriter.Write(data, 0, iread);
+                                }
+                                if (nsize % 2 != 0)
+                                {
+                                    outputWriter.Write((byte)0);
+                                }
                             }
                             else if (signature.ToUpper().CompareTo("IXML") == 0)
                             {
