@@ -510,15 +510,5 @@ namespace AppAudio.Tests
             WriteCues(400, 9000);
             ApplIsWhole();
         }
-
-        [Fact]
-        public void BextDescriptionWithSeveralKeysOnOneLineGivesEachKeyItsValue()
-        {
-            // The import's reading of a BEXT description (ImportBackgroundWorker.AddFileBextParameters).
-            var tags = new List<Tag> { new Tag("WAV.BEXT", "Description", "sSCENE=12 sTAKE=3 sNOTE=Door slam") };
-            var sound = (Sound)typeof(ImportBackgroundWorker).GetMethod("AddFileBextParameters",
-                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { new Sound(), tags, "WAV" });
-            Assert.Equal(("12", "3", "Door slam"), (sound.scene, sound.take, sound.notes));
-        }
     }
 }

@@ -120,12 +120,20 @@ namespace AppUI.Tests
 
                 // One new file: the worker runs as a rescan of only that file.
                 WriteWav(Path.Combine(library, "Doors", "Door knock.wav"), 1, 44100, 16, 0.1);
+                using (var bext = new BextTransferWriter(false))
+                {
+                    // Several key=value words on the one line of the description.
+                    Assert.True(bext.Open(Path.Combine(library, "Doors", "Door knock.wav")));
+                    Assert.True(bext.Write(new BextChunk { Description = "sSCENE=12 sTAKE=3 sNOTE=knock twice" }, false));
+                }
                 import.RescanCommand.Execute(null);
                 LibraryTreeTests.Until(() => Shown("Import Rescan Completed:") && !MainWindowViewModel.Instance.IsImporting, 60);
             }
             Assert.True(Shown("Imported 1 from 1 files"));
             Assert.Equal(new[] { "Door knock.wav", "Door slam.wav", "Rain light.wav" },
                 App.GetDBProvider().OnGetAllRecords().Result.Select(s => s.filename).OrderBy(n => n));
+            var knock = App.GetDBProvider().OnGetAllRecords().Result.Single(s => s.filename == "Door knock.wav");
+            Assert.Equal(("12", "3", "knock twice"), (knock.scene, knock.take, knock.notes));
         }
     }
 }
