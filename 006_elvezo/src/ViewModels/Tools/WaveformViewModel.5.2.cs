@@ -73,9 +73,9 @@ namespace elvezo.ViewModels.Tools
             {
                 SoundPlayer.Instance.Pause();
 
-                // For a region entry (non-empty sFileWithoutRegionName) the selected sound is
-                // pointed at the file saved without its region below.
-                var sound = MainWindowViewModel.Instance.GetFileInfo();
+                // For a region entry (non-empty sFileWithoutRegionName) a new sound, pointed at the
+                // file saved without its region below, stands in for the selected one.
+                var sound = MainWindowViewModel.Instance.sFileWithoutRegionName.Length == 0 ? MainWindowViewModel.Instance.GetFileInfo() : new SoundViewModel();
 
                 if (MainWindowViewModel.Instance.sFileWithoutRegionName.Length > 0)
                 {
