@@ -231,9 +231,9 @@ public partial class MainWindowViewModel : ReactiveObject
     }
 
     /// <summary>
-    /// Runs on the mixer's audio thread for every block the mixer renders; it overwrites the
-    /// mixer's buffer in place with the same number of bytes pulled from the decode-only record
-    /// stream, so the encoder attached to that stream receives the mixer's output.
+    /// Runs on the mixer's audio thread for every block the mixer renders; the record stream is a
+    /// dummy stream with no data of its own, so reading the same length from it passes the mixer's
+    /// block, unchanged, to the encoder attached to that stream.
     /// </summary>
     private void DspProc(int handle, int channel, nint buffer, int length, nint user)
     {
