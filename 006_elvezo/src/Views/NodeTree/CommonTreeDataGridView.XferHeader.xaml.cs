@@ -217,7 +217,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
     {
         var button = new Button
         {
-            Content = LoadXferSvg(serviceProvider, "/Assets/BHMoreSimple.svg"),
+            Content = new Image { Source = LoadXferSvg(serviceProvider, "/Assets/BHMoreSimple.svg") as IImage },
             Focusable = false,
             Height = 20,
             Width = 20,
