@@ -81,7 +81,7 @@ public partial class App : Application
             rightPanel.Children.Add(buttonCreate);
             buttonCreate.Name = "PART_ButtonCreate";
             nameScope.Register("PART_ButtonCreate", buttonCreate);
-            buttonCreate.Content = new SvgImageExtension("/Assets/BHMoreSimple.svg").ProvideValue(sp);
+            buttonCreate.Content = new Image { Source = new SvgImageExtension("/Assets/BHMoreSimple.svg").ProvideValue(sp) as Avalonia.Media.IImage };
             buttonCreate.DataTemplates.Add(new FuncDataTemplate<MenuItemSeparatorModel>((_, _) => (Control)Build_39(sp)));
             buttonCreate.DataTemplates.Add(new FuncDataTemplate<MenuSubItemModel>((_, _) => (Control)Build_40(sp)));
             buttonCreate.DataTemplates.Add(new FuncDataTemplate<CheckMenuItemModel>((_, _) => (Control)Build_41(sp)));

@@ -261,7 +261,7 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
-        public void Groups_and_xfers_header_add_and_options_buttons_show_their_icons()
+        public void Root_headers_add_and_options_buttons_show_their_icons()
         {
             var groups = NodeTreeViewModel.Instance.Groups;
             var (window, main) = MainLayoutTests.ShowMainView();
@@ -271,10 +271,14 @@ namespace AppUI.Tests
                 Hover(window, header);
                 var add = ButtonOf(header, groups.AddCommand);
                 var options = header.GetVisualDescendants().OfType<Button>().Single(b => b.Flyout != null);
-                var xfers = Cell(main, NodeTreeViewModel.Instance.Xfers);
-                Hover(window, xfers);
-                var xferOptions = xfers.GetVisualDescendants().OfType<Button>().Single(b => b.Flyout != null);
-                foreach (var button in new[] { add, options, xferOptions })
+                var tree = NodeTreeViewModel.Instance;
+                var others = new object[] { tree.Xfers, tree.CloudPacks, tree.RecentSearches, tree.History }.Select(root =>
+                {
+                    var cell = Cell(main, root);
+                    Hover(window, cell);
+                    return cell.GetVisualDescendants().OfType<Button>().Single(b => b.Flyout != null);
+                }).ToList();
+                foreach (var button in others.Prepend(options).Prepend(add))
                 {
                     Assert.NotNull(button.GetVisualDescendants().OfType<Image>().Single().Source);
                     Assert.Empty(button.GetVisualDescendants().OfType<TextBlock>());

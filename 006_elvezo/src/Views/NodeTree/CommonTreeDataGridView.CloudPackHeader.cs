@@ -323,7 +323,7 @@ namespace elvezo.Views.NodeTree
         {
             var optionsButton = new Button
             {
-                Content = new SvgImageExtension("/Assets/BHMoreSimple.svg").ProvideValue(serviceProvider),
+                Content = new Image { Source = new SvgImageExtension("/Assets/BHMoreSimple.svg").ProvideValue(serviceProvider) as IImage },
                 Focusable = false,
                 Height = 20,
                 Width = 20,

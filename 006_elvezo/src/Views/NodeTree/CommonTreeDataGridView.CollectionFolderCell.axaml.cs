@@ -151,7 +151,7 @@ namespace elvezo.Views.NodeTree
         {
             var button = new Button
             {
-                Content = new SvgImageExtension(svgPath).ProvideValue(serviceProvider),
+                Content = new Image { Source = new SvgImageExtension(svgPath).ProvideValue(serviceProvider) as IImage },
                 Margin = margin,
                 Focusable = false,
                 Height = 14,

@@ -232,7 +232,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl {
     {
         var button = new Button
         {
-            Content = new SvgImageExtension("/Assets/BHMoreSimple.svg").ProvideValue(serviceProvider),
+            Content = new Image { Source = new SvgImageExtension("/Assets/BHMoreSimple.svg").ProvideValue(serviceProvider) as IImage },
             Focusable = false,
             Height = 20,
             Width = 20,

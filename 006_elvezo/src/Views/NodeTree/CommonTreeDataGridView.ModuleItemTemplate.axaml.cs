@@ -47,7 +47,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             BorderBrush = new ImmutableSolidColorBrush(0x00FFFFFFu),
             Padding = new Thickness(0),
-            Content = new SvgImageExtension("/Assets/BHDeleteXBlue.svg").ProvideValue(serviceProvider),
+            Content = new Image { Source = new SvgImageExtension("/Assets/BHDeleteXBlue.svg").ProvideValue(serviceProvider) as IImage },
             Background = new ImmutableSolidColorBrush(0x00FFFFFFu)
         };
         Grid.SetColumn(deleteButton, 1);
@@ -68,7 +68,7 @@ public partial class CommonTreeDataGridView : GlobalUserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             BorderBrush = new ImmutableSolidColorBrush(0x00FFFFFFu),
             Padding = new Thickness(0),
-            Content = new SvgImageExtension("/Assets/BHRefresh.svg").ProvideValue(serviceProvider),
+            Content = new Image { Source = new SvgImageExtension("/Assets/BHRefresh.svg").ProvideValue(serviceProvider) as IImage },
             Background = new ImmutableSolidColorBrush(0x00FFFFFFu)
         };
         Grid.SetColumn(refreshButton, 2);
