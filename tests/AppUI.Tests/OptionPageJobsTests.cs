@@ -246,6 +246,39 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Cloud_packs_page_clearing_the_local_path_deletes_its_waveform_caches_and_keeps_the_users_folders()
+        {
+            if (elvezo.ViewModels.Tools.InfoStripViewModel.Instance == null)
+                MainLayoutTests.ShowMainView();
+            var page = Show(new CPMOptionView());
+            var cpm = CPMOptionViewModel.Instance;
+            string before = cpm.CloudPackPath;
+            // A general folder set as the local path: a pack's waveform cache beside the user's own folder.
+            string cache = Path.Combine(_outside, "Acme", "AB-1001A", "_wfCache");
+            string own = Path.Combine(_outside, "Sessions", "take1.wav");
+            Directory.CreateDirectory(cache);
+            File.WriteAllText(Path.Combine(cache, "door.wf"), "wf");
+            Directory.CreateDirectory(Path.GetDirectoryName(own));
+            File.WriteAllText(own, "take");
+            cpm.CloudPackPath = _outside;
+            try
+            {
+                using (LibraryTreeTests.Answer(yes: true))
+                {
+                    // The page's clear button (the page keeps it hidden) runs its command.
+                    page.FindControl<Button>("btnClearFolder").Command.Execute(null);
+                    LibraryTreeTests.Until(() => cpm.CloudPackPath == "");
+                }
+                Assert.False(Directory.Exists(cache));
+                Assert.True(File.Exists(own));
+            }
+            finally
+            {
+                cpm.CloudPackPath = before;
+            }
+        }
+
+        [AvaloniaFact]
         public void General_page_prefs_wipe_leaves_the_flag_that_wipes_the_settings_at_the_next_start()
         {
             if (elvezo.ViewModels.Tools.InfoStripViewModel.Instance == null)

@@ -388,8 +388,8 @@ namespace elvezo.ViewModels.Options
             ContentDialogResult result = await Utils.ShowQuestion("Clear the 'Local Path'", $"Do you want to 'Clear' the set 'Local Path'? FYI: Removing this path will also delete the _wfCache folders for non-Localized.");
             if (result == ContentDialogResult.Primary)
             {
-                // Only subfolders are deleted; files directly in the path remain.
-                string[] directories = Directory.Exists(CloudPackPath) ? Directory.GetDirectories(CloudPackPath) : Array.Empty<string>();
+                // Only the _wfCache folders at any depth are deleted; other files and folders remain.
+                string[] directories = Directory.Exists(CloudPackPath) ? Directory.GetDirectories(CloudPackPath, "_wfCache", SearchOption.AllDirectories) : Array.Empty<string>();
 
                 foreach (string directory in directories)
                 {

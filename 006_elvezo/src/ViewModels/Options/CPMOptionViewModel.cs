@@ -405,9 +405,9 @@ namespace elvezo.ViewModels.Options
             var result = await Utils.ShowQuestion("Clear the 'Local Path'", "Do you want to 'Clear' the set 'Local Path'? FYI: Removing this path will also delete the _wfCache folders for non-Localized.");
             if (result == ContentDialogResult.Primary)
             {
-                // Only subfolders are deleted, and top-level files remain. Folders that fail to
-                // delete are skipped.
-                var folders = Directory.Exists(CloudPackPath) ? Directory.GetDirectories(CloudPackPath) : Array.Empty<string>();
+                // Only the _wfCache folders at any depth are deleted; other files and folders
+                // remain. Folders that fail to delete are skipped.
+                var folders = Directory.Exists(CloudPackPath) ? Directory.GetDirectories(CloudPackPath, "_wfCache", SearchOption.AllDirectories) : Array.Empty<string>();
                 foreach (var folder in folders)
                 {
                     try { Directory.Delete(folder, true); }
