@@ -794,14 +794,16 @@ public partial class MainWindowViewModel : ReactiveObject
 
         long iPointer = user.ToInt32();
         // The first block of a download opens the cache file; later blocks append to the same
-        // stream.
+        // stream. A block of the same download after a failed write reopens the file where its
+        // written bytes end.
         if (_fs == null)
         {
-            Interlocked.Exchange(ref iCloudFile, iPointer);
+            long iOffset = Interlocked.Exchange(ref iCloudFile, iPointer) == iPointer ? iCloudFileLength : 0;
 
             try
             {
                 _fs = File.OpenWrite(cloudTempFullPath);
+                _fs.Seek(iOffset, SeekOrigin.Begin);
             }
             catch (Exception e)
             {

@@ -31,13 +31,15 @@ public partial class MainWindowViewModel
 
 			long fileId = user.ToInt32();
 			// The cache file is opened lazily on the first chunk, and the active cloud file id is
-			// published at the same time.
+			// published at the same time. A chunk of the same download after a failed write
+			// reopens the file where its written bytes end.
 			if (_fs == null)
 			{
-				Interlocked.Exchange(ref iCloudFile, fileId);
+				long offset = Interlocked.Exchange(ref iCloudFile, fileId) == fileId ? iCloudFileLength : 0;
 				try
 				{
 					_fs = File.OpenWrite(cloudTempFullPath);
+					_fs.Seek(offset, SeekOrigin.Begin);
 				}
 				catch (Exception e)
 				{
