@@ -345,9 +345,20 @@ namespace elvezo.ViewModels
 
 
                                         // This check runs on the background thread, before the
-                                        // work is posted to the UI thread.
+                                        // work is posted to the UI thread. A missing file ends the
+                                        // download phase as a failure, as the branches below do.
                                         if (!checkDoAllSelectedExist(selectedTagModels))
                                         {
+                                            Dispatcher.UIThread.Post(() =>
+                                            {
+                                                infoBar.ProgressValue = 0;
+                                                infoBar.ProgressText = Loc.Get("TXT_CLOUD_DOWNLOAD_FAILED");
+                                                infoBar.ProgressType = ProgressType.Error;
+                                                infoBar.IsVisibleCloseButton = true;
+                                                IsVisibleCancelButton = false;
+                                                _completedAction?.Invoke();
+                                                SyncTagListAfterDownload();
+                                            });
                                             return;
                                         }
 
