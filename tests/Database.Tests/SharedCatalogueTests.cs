@@ -144,6 +144,32 @@ public class SharedCatalogueTests
         }
     }
 
+    [Fact]
+    public async Task SharedProviderLikeSearchNarrowsTheTextByAFilterThatHoldsOr()
+    {
+        var folder = Directory.CreateTempSubdirectory("elvezo-shared-").FullName;
+        var db = LSDBProvider.Instance;
+        try
+        {
+            db.Open(Path.Combine(folder, "shared.db"));
+            await db.AddSound(Catalogue.NewSound("/lib", "rain.wav", "Heavy rain on roof"));
+            await db.AddSound(Catalogue.NewSound("/lib", "shower.wav", "Light rain shower"));
+            await db.AddSound(Catalogue.NewSound("/lib", "wind.wav", "Cold wind"));
+
+            // The search text "rain" with a description filter "roof || wind" that must contain.
+            var filter = KeyValuePair.Create("description", new SearchModel("roof || wind", "contains"));
+            var (found, count) = db.OnGetFTSSoundAsyncEx2(new[] { KeyValuePair.Create("description", "rain") }, new[] { filter }, 100, false);
+
+            Assert.Equal("rain.wav", Assert.Single(found).filename);
+            Assert.Equal(1, count);
+        }
+        finally
+        {
+            db.Close();
+            Directory.Delete(folder, true);
+        }
+    }
+
     [Theory]
     // An uppercase word that holds AND stays one word; a negated term after OR is left out.
     [InlineData("sand.wav", "SANDPAPER on wood", "bags.wav", "Paper bags", "SANDPAPER")]

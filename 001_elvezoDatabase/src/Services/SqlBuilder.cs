@@ -573,11 +573,11 @@ namespace elvezo.Database.Services
                     sClause = CreateORList(sFieldValues, srcFieldName);
                 }
 
-                // An OR value is always ORed into the existing conditions, whatever sFieldBool
-                // says.
+                // An OR value is joined to the existing conditions by sFieldBool like any other
+                // value: OR appends, AND wraps everything so far, giving (prev) AND new.
                 if (sqlString.Length > 0)
                 {
-                    sqlString = sqlString + " OR " + sClause;
+                    sqlString = sFieldBool == "OR" ? sqlString + " OR " + sClause : "(" + sqlString + ") " + sFieldBool + " " + sClause;
 
                 }
                 else
