@@ -221,6 +221,45 @@ namespace AppUI.Tests
             Assert.Equal(40 - lost, App.GetDBProvider().OnGetAllRecords().Result.Count);
         }
 
+        /// <summary>A sound record written into the catalogue file that no import, group or pack links to (a junk record).</summary>
+        private static void AddJunk(string path, string file)
+        {
+            using var conn = new SqliteConnection($"Data Source={path};Pooling=False");
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "Insert Into sound(path, filename, description, length, bit_depth, channels, date_added, sample_rate, folder) " +
+                              $"Values('/lib/{file}', '{file}', 'Loose', 1, 16, 1, '2026-01-01', 48000, '/lib')";
+            cmd.ExecuteNonQuery();
+        }
+
+        /// <summary>
+        /// Two catalogues with a junk record each, the second one open; the page shows the first selected, its button of
+        /// this name is clicked (a question answered yes) till the app says the words given.
+        /// </summary>
+        private (string selected, string open) JunkInTheSelectedAndTheOpen(string button, string said)
+        {
+            var selected = _dbs.Make("Selected");
+            var open = _dbs.Make("Open");
+            _dbs.Activate(open);
+            AddJunk(selected.FullPath, "Loose.wav");
+            AddJunk(open.FullPath, "Stray.wav");
+            var page = ShowLocal(selected.FullPath);
+            using (LibraryTreeTests.Answer(yes: true))
+            {
+                Click(page.FindControl<Button>(button));
+                LibraryTreeTests.Until(() => _dbs.Shown(said) && !MainWindowViewModel.Instance.IsVisibleProgressDialog, 120);
+            }
+            return (selected.FullPath, open.FullPath);
+        }
+
+        [AvaloniaFact]
+        public void Remove_junk_records_on_the_page_removes_those_of_the_selected_catalogue_not_of_the_open_one()
+        {
+            var (selected, open) = JunkInTheSelectedAndTheOpen("btnJunk", "junk record(s) removed");
+            Assert.Equal(0L, ManageDatabaseTests.Scalar(selected, "Select count(*) From sound"));
+            Assert.Equal(1L, ManageDatabaseTests.Scalar(open, "Select count(*) From sound"));
+        }
+
         [AvaloniaFact]
         public void Target_apps_page_removes_the_wave_editor_with_its_button()
         {

@@ -400,12 +400,18 @@ namespace elvezo.ViewModels.Options
                         break;
                     case ManageDbCommand.RemoveJunkRecords:
                         {
-                            var dbProvider = ((App)Application.Current).GetDBProvider();
+                            // The selected database: the open one through the app's provider, any
+                            // other through a provider opened on its file, closed once done with.
+                            IDBProvider dbProvider = isSelectedDBActivated ? ((App)Application.Current).GetDBProvider() : new LSDBProvider();
+                            if (!isSelectedDBActivated)
+                                dbProvider.Open(selectedDB.FullPath);
                             long junkCount = await dbProvider.GetJunkIDs();
                             // With no junk the user is never asked. Otherwise the count is shown
                             // in the confirmation text.
                             if (junkCount == 0)
                             {
+                                if (!isSelectedDBActivated)
+                                    dbProvider.Close();
                                 Utils.ShowInfoMessage(LogEventType.None, "Remove Junk Records:", "No junk records found in the selected database.", 3000);
                                 return;
                             }
@@ -418,6 +424,8 @@ namespace elvezo.ViewModels.Options
                                     // The message reports the count returned by the removal
                                     // itself, not the count shown in the question.
                                     var removed = await dbProvider.RemoveJunkRecords();
+                                    if (!isSelectedDBActivated)
+                                        dbProvider.Close();
                                     Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                                     {
                                         MainWindowViewModel.Instance.HideProgressDialog();
@@ -425,6 +433,8 @@ namespace elvezo.ViewModels.Options
                                     });
                                 });
                             }
+                            else if (!isSelectedDBActivated)
+                                dbProvider.Close();
                         }
                         break;
                     case ManageDbCommand.RebuildIndexes:
