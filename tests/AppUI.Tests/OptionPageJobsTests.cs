@@ -261,6 +261,24 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Vacuum_on_the_page_removes_the_junk_records_of_the_selected_catalogue_not_of_the_open_one()
+        {
+            var (selected, open) = JunkInTheSelectedAndTheOpen("btnVacuum", "VACUUM Completed");
+            Assert.True(_dbs.Shown("Removed 1 junk record(s)"));
+            Assert.Equal(0L, ManageDatabaseTests.Scalar(selected, "Select count(*) From sound"));
+            Assert.Equal(1L, ManageDatabaseTests.Scalar(open, "Select count(*) From sound"));
+        }
+
+        [AvaloniaFact]
+        public void Repair_on_the_page_removes_the_junk_records_of_the_repaired_catalogue_not_of_the_open_one()
+        {
+            var (selected, open) = JunkInTheSelectedAndTheOpen("btnRepair", "was just repaired");
+            Assert.True(_dbs.Shown("Removed 1 junk record(s)"));
+            Assert.Equal(0L, ManageDatabaseTests.Scalar(selected, "Select count(*) From sound"));
+            Assert.Equal(1L, ManageDatabaseTests.Scalar(open, "Select count(*) From sound"));
+        }
+
+        [AvaloniaFact]
         public void Target_apps_page_removes_the_wave_editor_with_its_button()
         {
             if (elvezo.ViewModels.Tools.InfoStripViewModel.Instance == null)

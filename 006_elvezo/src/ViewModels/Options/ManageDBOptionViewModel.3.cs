@@ -378,7 +378,11 @@ namespace elvezo.ViewModels.Options
 
                                 await tcs.Task; // 🔒 Wait for DB work to complete
 
-                                var dbProvider = ((App)Application.Current).GetDBProvider();
+                                // The junk goes from the vacuumed database: the open one through the
+                                // app's provider, any other through a provider opened on its file.
+                                IDBProvider dbProvider = isSelectedDBActivated ? ((App)Application.Current).GetDBProvider() : new LSDBProvider();
+                                if (!isSelectedDBActivated)
+                                    dbProvider.Open(selectedDB.FullPath);
                                 // The returned value is used as a record count. It is read before
                                 // removal and reported as the number removed.
                                 long junkIds = await dbProvider.GetJunkIDs();
@@ -386,6 +390,8 @@ namespace elvezo.ViewModels.Options
                                 {
                                     await dbProvider.RemoveJunkRecords();
                                 }
+                                if (!isSelectedDBActivated)
+                                    dbProvider.Close();
 
                                 Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                                 {
@@ -486,13 +492,20 @@ namespace elvezo.ViewModels.Options
                                     if (isSelectedDBActivated)
                                         ((App)Application.Current).SwitchDB(elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString);
                                     
-                                    // Now clean up junk records
-                                    var dbProvider = ((App)Application.Current).GetDBProvider();
-                                    long junkIds = await dbProvider.GetJunkIDs();
+                                    // Now clean up junk records of the repaired database: the open one
+                                    // through the app's provider, any other through a provider opened
+                                    // on its file once repaired (a failed repair left it as it was).
+                                    bool isOtherRepaired = !isSelectedDBActivated && !repaired.StartsWith("Error");
+                                    IDBProvider dbProvider = isSelectedDBActivated ? ((App)Application.Current).GetDBProvider() : new LSDBProvider();
+                                    if (isOtherRepaired)
+                                        dbProvider.Open(selectedDB.FullPath);
+                                    long junkIds = isSelectedDBActivated || isOtherRepaired ? await dbProvider.GetJunkIDs() : 0;
                                     if (junkIds > 0)
                                     {
                                         await dbProvider.RemoveJunkRecords();
                                     }
+                                    if (isOtherRepaired)
+                                        dbProvider.Close();
 
                                     Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                                     {
