@@ -246,11 +246,16 @@ namespace elvezo.ViewModels.Options
                     });
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // Any exception thrown above ends the attempt as a failure for the caller.
+                // Any exception thrown above ends the attempt as a failure for the caller, with
+                // the dialog hidden and the error shown, as the other failures do.
                 RxApp.MainThreadScheduler.Schedule(() =>
                 {
+                    MainWindowViewModel.Instance.HideProgressDialog();
+
+                    Utils.ShowMessage(LogEventType.Error, "Connect to Database Server:", ex.Message);
+
                     if (completedAction != null)
                         completedAction(false);
                 });
