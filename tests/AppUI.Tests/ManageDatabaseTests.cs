@@ -212,6 +212,25 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Add_of_a_catalogue_that_cannot_be_copied_says_so_and_the_open_one_stays()
+        {
+            Make("Other");
+            string picked = Path.Combine(_outside, _prefix + "Locked.db");
+            Assert.True(DBUtils.CreateDatabase(picked));
+            Window.Picked.Enqueue(picked);
+
+            // Another program holds the file unshared: the copy into the databases folder fails.
+            using (new FileStream(picked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            using (LibraryTreeTests.Answer(yes: true))
+            {
+                Page.AddDatabaseCommand.Execute(null);
+                LibraryTreeTests.Until(() => Shown("Couldn't Open Database"), 60);
+            }
+            Assert.False(Main.IsProcessingOldDB);
+            Assert.Equal(_start, Active());
+        }
+
+        [AvaloniaFact]
         public void Activate_on_the_page_and_the_hot_swap_box_switch_the_catalogue_the_app_uses()
         {
             var sfx = Make("Sfx");

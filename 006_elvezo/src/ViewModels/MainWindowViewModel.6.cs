@@ -407,8 +407,8 @@ public partial class MainWindowViewModel : ReactiveObject
 		// unchanged with isUpgraded false.
 		if (!olderDbPath.ToLower().StartsWith(defaultDBPath.ToLower()))
 		{
-			// Any exception in here ends the method silently, and completedAction is then never
-			// called.
+			// Any exception in here is reported and clears IsProcessingOldDB; completedAction is
+			// then never called.
 			try
 			{
 				// copy db to default db path
@@ -471,8 +471,11 @@ public partial class MainWindowViewModel : ReactiveObject
 					worker.RunWorkerAsync();
 				}
 			}
-            catch
-            {}
+            catch (Exception ex)
+            {
+				Utils.ShowInfoMessage(LogEventType.Error, "Couldn't Open Database:", "'" + Path.GetFileName(olderDbPath) + "': " + ex.Message);
+				IsProcessingOldDB = false;
+            }
 		}
 		else
 		{
@@ -491,8 +494,8 @@ public partial class MainWindowViewModel : ReactiveObject
     
     public void ProcessHotSwapDBBox(string dbPath)
     {
-	    // Stays true until the callback runs. If the callback is never called, it is not reset
-	    // here.
+	    // Stays true until the callback runs, or until ProcessOlderDB reports a failure and
+	    // clears it.
 	    IsProcessingOldDB = true;
 	    
 		ProcessOlderDB(dbPath, true, (dbNewPath, isUpgraded) =>
