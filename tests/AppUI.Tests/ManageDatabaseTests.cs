@@ -188,6 +188,17 @@ namespace AppUI.Tests
             return cmd.ExecuteScalar();
         }
 
+        /// <summary>A catalogue in the older program's layout (its start and hide_me columns, no bit_depth) with one record.</summary>
+        private static void MakeOlder(string path)
+        {
+            using var conn = new SqliteConnection($"Data Source={path};Pooling=False");
+            conn.Open();
+            using var cmd = conn.CreateCommand();
+            cmd.CommandText = "Create Table sound (id INTEGER PRIMARY KEY, path TEXT NOT NULL, filename TEXT NOT NULL, description TEXT NOT NULL, start TEXT NOT NULL, length TEXT NOT NULL, hide_me INTEGER NOT NULL, folder TEXT NOT NULL);" +
+                "Insert Into sound Values (1, '/lib/Door slam.wav', 'Door slam.wav', 'Door slam', '0', '2', 0, '/lib')";
+            cmd.ExecuteNonQuery();
+        }
+
         internal bool Shown(string text, int times = 1)
         {
             lock (_messages) return _messages.Count(m => m.Contains(text)) >= times;
@@ -227,6 +238,36 @@ namespace AppUI.Tests
                 LibraryTreeTests.Until(() => Shown("Couldn't Open Database"), 60);
             }
             Assert.False(Main.IsProcessingOldDB);
+            Assert.Equal(_start, Active());
+        }
+
+        [AvaloniaFact]
+        public void An_older_catalogue_that_fails_to_convert_is_reported_and_neither_opened_nor_deleted()
+        {
+            Make("Other");
+            // Added from outside the databases folder: it is converted into a new file there without a question.
+            string picked = Path.Combine(_outside, _prefix + "Older.db");
+            MakeOlder(picked);
+            Window.Picked.Enqueue(picked);
+            Page.AddDatabaseCommand.Execute(null);
+            LibraryTreeTests.Until(() => Shown("Couldn't Convert Database"), 60);
+            Assert.False(Shown("The Database was Upgraded"));
+            Assert.False(Main.IsProcessingOldDB);
+            Assert.Equal(_start, Active());
+
+            // One in the databases folder, activated on the page: the user is asked, and the original is replaced only on success.
+            string inside = Path.Combine(Utils.GetAppDatabasePath(), _prefix + "Kept.db");
+            MakeOlder(inside);
+            LibraryTreeTests.Until(() => Page.LocalDBNameList.Any(d => d.FullPath == inside));
+            Page.SelectedTabIndex = 0;
+            Page.SelectedLocalDB = Page.LocalDBNameList.Single(d => d.FullPath == inside);
+            using (LibraryTreeTests.Answer(yes: true))
+            {
+                Page.SetAsActiveCommand.Execute(null);
+                LibraryTreeTests.Until(() => Shown("Couldn't Convert Database", 2), 60);
+            }
+            LibraryTreeTests.Until(() => Main.SelectedHotSwapDB?.FullPath == _start);
+            Assert.True(File.Exists(inside));
             Assert.Equal(_start, Active());
         }
 

@@ -380,14 +380,18 @@ public partial class MainWindowViewModel : ReactiveObject
 				ShowProgressDialog("Converting Database...", "Converting '" + Path.GetFileNameWithoutExtension(olderDbPath) + "' to the newer 6.x format", "Please Wait...", true);
 
 				var worker = new BackgroundWorker();
-				worker.DoWork += delegate
+				worker.DoWork += delegate (object sender, DoWorkEventArgs e)
 				{
-					DBUtils.ConvertOldDB(olderDbPath, newFilePath);
+					e.Result = DBUtils.ConvertOldDB(olderDbPath, newFilePath);
 				};
-				worker.RunWorkerCompleted += delegate
+				worker.RunWorkerCompleted += delegate (object sender, RunWorkerCompletedEventArgs e)
 				{
 					HideProgressDialog();
-					completedAction.Invoke(newFilePath, true);
+					// A failed conversion is reported and keeps the original, as not upgraded.
+					bool isUpgraded = e.Error == null && (bool)e.Result;
+					if (!isUpgraded)
+						Utils.ShowInfoMessage(LogEventType.Error, "Couldn't Convert Database:", "'" + Path.GetFileName(olderDbPath) + "' could not be converted to the newer 6.x format");
+					completedAction.Invoke(isUpgraded ? newFilePath : olderDbPath, isUpgraded);
 				};
 				worker.RunWorkerAsync();
 			}
@@ -459,13 +463,21 @@ public partial class MainWindowViewModel : ReactiveObject
 					ShowProgressDialog("Converting Database...", "Converting '" + Path.GetFileNameWithoutExtension(olderDbPath) + "' to the newer 6.x format", "Please Wait...", true);
 
 					var worker = new BackgroundWorker();
-					worker.DoWork += delegate
+					worker.DoWork += delegate (object sender, DoWorkEventArgs e)
 					{
-						DBUtils.ConvertOldDB(olderDbPath, newFilePath);
+						e.Result = DBUtils.ConvertOldDB(olderDbPath, newFilePath);
 					};
-					worker.RunWorkerCompleted += delegate
+					worker.RunWorkerCompleted += delegate (object sender, RunWorkerCompletedEventArgs e)
 					{
 						Instance.HideProgressDialog();
+						// A failed conversion is reported and opens nothing; the flag the
+						// callback would clear is cleared here.
+						if (e.Error != null || !(bool)e.Result)
+						{
+							Utils.ShowInfoMessage(LogEventType.Error, "Couldn't Convert Database:", "'" + Path.GetFileName(olderDbPath) + "' could not be converted to the newer 6.x format");
+							IsProcessingOldDB = false;
+							return;
+						}
 						completedAction.Invoke(newFilePath, true);
 					};
 					worker.RunWorkerAsync();
