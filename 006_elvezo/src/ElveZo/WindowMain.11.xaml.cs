@@ -165,12 +165,12 @@ namespace ElveZo
             System.Windows.Forms.DialogResult res = openFileDialog1.ShowDialog();
 
             if (res == System.Windows.Forms.DialogResult.OK) {
-                DatabaseController_New newDbc = new DatabaseController_New();
+                DatabaseController newDbc = new DatabaseController();
                 try
                 {
                         // A failed open is reported and the chosen file is not recorded as the
                         // current database.
-                        if (!newDbc.Open())
+                        if (!newDbc.Open(openFileDialog1.FileName, String.Format("Data Source={0}; Version=3; New=False; FailIfMissing=True", openFileDialog1.FileName)))
                         {
                             ShowMessage(LogEventType.Error, "Couldn't connect to database", openFileDialog1.FileName, "Wrong format or file locked");
                             OpenResults failed = (OpenResults)e.Argument;

@@ -585,11 +585,11 @@ namespace ElveZo
 
             if (res == System.Windows.Forms.DialogResult.OK)
             {
-                DatabaseController_New dbc = new DatabaseController_New();
+                DatabaseController dbc = new DatabaseController();
 
                 try
                 {
-                    if (!dbc.Open())
+                    if (!dbc.Open(dlg.FileName, String.Format("Data Source={0}; Version=3; New=False; FailIfMissing=True", dlg.FileName)))
                     {
                         ShowMessage(LogEventType.Error, "Couldn't connect to database", dlg.FileName, "Wrong format or file locked");
                         return false;
@@ -654,12 +654,12 @@ namespace ElveZo
         private bool BuildDatabase(string newDbname)
         {
             string command;
-            DatabaseController_New dbc = new DatabaseController_New();
+            DatabaseController dbc = new DatabaseController();
             try
             {
                 if (File.Exists(newDbname))
                 {
-                    if (!dbc.Open())
+                    if (!dbc.Open(newDbname, String.Format("Data Source={0}; Version=3; New=False; FailIfMissing=True", newDbname)))
                     {
                         ShowMessage(LogEventType.Error, "Couldn't connect to database", newDbname, "Wrong format or file locked");
                         return false;
