@@ -390,7 +390,7 @@ namespace elvezo
                     {
                         // Adds each smpl loop not already consumed by a region cue, keyed by the
                         // loop's own identifier and labelled from "labl:<id>". A loop id that
-                        // already names a marker makes Add throw and ends this pass.
+                        // already names a marker keeps that marker and is skipped.
                         LoopPoint _loop = LoopList[i];
 
                         string lblkey = "labl:" + _loop.dwIdentifier.ToString();
@@ -402,7 +402,7 @@ namespace elvezo
 
                         string notekey = "note:" + _loop.dwIdentifier.ToString();
 
-                        if (!haslooplist.Contains(_loop.dwIdentifier))
+                        if (!haslooplist.Contains(_loop.dwIdentifier) && !MarkerDict.ContainsKey(_loop.dwIdentifier))
                         {
                             MarkerDict.Add(_loop.dwIdentifier, new MarkerStruct(txt, _loop.start, _loop.start,
                                 _loop.end - _loop.start, 0, 1, 0));

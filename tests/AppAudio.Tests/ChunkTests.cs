@@ -322,6 +322,25 @@ namespace AppAudio.Tests
         }
 
         [Fact]
+        public void ALoopSharingTheIdOfAPlainCueLeavesTheCueAndTheLoopsAfterIt()
+        {
+            // A cue (id 1) at 400 as a plain marker; smpl loops with ids 1 and 2, the second from 6000 to 9000.
+            var smpl = new byte[36 + 2 * 24];
+            BitConverter.GetBytes(2).CopyTo(smpl, 28);
+            BitConverter.GetBytes(1).CopyTo(smpl, 36);
+            BitConverter.GetBytes(1000).CopyTo(smpl, 44);
+            BitConverter.GetBytes(4000).CopyTo(smpl, 48);
+            BitConverter.GetBytes(2).CopyTo(smpl, 60);
+            BitConverter.GetBytes(6000).CopyTo(smpl, 68);
+            BitConverter.GetBytes(9000).CopyTo(smpl, 72);
+            string path = MakeWave("shared.wav", Samples(), Cues(400), new Chunk(0, "smpl", smpl));
+
+            var marks = elvezo.MarkerClass.LoadMarkerInfo(path);
+            Assert.Equal(new[] { (400L, 0L, 0), (6000L, 3000L, 1) },
+                marks.Select(m => (m.SamplePosition, m.SampleCount, m.LoopType)).OrderBy(m => m.Item1));
+        }
+
+        [Fact]
         public void CueRewrittenInAWaveWithAnInfoListKeepsTheList()
         {
             var list = new LISTChunk { Artist = "Jane", Track_Title = "Door" };
