@@ -186,5 +186,25 @@ namespace AppUI.Tests
             int at = bytes.AsSpan().IndexOf("APPL"u8);
             Assert.True(at > 0 && bytes.AsSpan(at + 8, big.Length).SequenceEqual(big));
         }
+
+        [AvaloniaFact]
+        public void A_silent_tail_added_to_a_decoded_24_bit_source_has_the_decoded_sample_size()
+        {
+            // 0.25 s of 24-bit mono at 8 kHz under a name that is neither WAV nor AIFF, so the writer decodes it
+            // (the decoder reads it by its content) to 16-bit samples and adds 0.5 s of 16-bit silence.
+            string source = Path.Combine(_dir, "hit.flac"), output = Path.Combine(_dir, "hit_tail.wav");
+            using (var w = new BinaryWriter(File.Create(source)))
+            {
+                w.Write("RIFF"u8.ToArray()); w.Write(36 + 6000); w.Write("WAVEfmt "u8.ToArray());
+                w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(24000); w.Write((short)3); w.Write((short)24);
+                w.Write("data"u8.ToArray()); w.Write(6000); w.Write(new byte[6000]);
+            }
+            using (var tail = new elvezo.Chunks.Writers.ZeroTailWriter())
+                Assert.True(tail.Write(source, output, 0.5));
+
+            using var reader = new WaveStreamReader(output);
+            Assert.Equal(16, reader.BitsPerSample);
+            Assert.Equal(2000 * 2 + 4000 * 2, reader.Length);
+        }
     }
 }

@@ -729,8 +729,8 @@ namespace elvezo.Chunks.Writers
                     }
 
                     // write zero data
-                    int bitsPerSample = (int)((info.origres == 0) ? 16 : info.origres);
-                    // Silence is sized from origres, not from the decoded sample format.
+                    int bitsPerSample = wavHeader.wBitsPerSample;
+                    // Silence is sized from the decoded sample format the header gives, not from origres.
                     uint zeroLength = (uint)((info.chans * info.freq * bitsPerSample / 8) * zeroTime + 0.5);
                     
                     // Debug logging
