@@ -66,4 +66,17 @@ public class CollectionTests
         var sound = Assert.Single(Assert.Single(Stored("Archive").Folders).Sounds);
         Assert.Equal(("crash.wav", "/Volumes/Offline/impacts/crash.wav"), (sound.Title, sound.FullPath));
     }
+
+    [Fact]
+    public void Old_collection_file_keeps_the_sounds_directly_under_a_library_in_a_folder_of_its_title()
+    {
+        // An old-format library with a folder and a sound of its own beside it.
+        File.WriteAllText(Path.Combine(Utils.GetCollectionsFolder(), "Foley.col"),
+            "<Libs><Foley><Steps><sfile>/Volumes/Offline/steps/gravel.wav</sfile></Steps>" +
+            "<sfile>/Volumes/Offline/cloth.wav</sfile></Foley></Libs>");
+        var folders = Stored("Foley").Folders;
+        Assert.Equal(new[] { "Steps", "Foley" }, folders.Select(f => f.Title));
+        var sound = Assert.Single(folders[1].Sounds);
+        Assert.Equal(("cloth.wav", "/Volumes/Offline/cloth.wav"), (sound.Title, sound.FullPath));
+    }
 }

@@ -465,11 +465,18 @@ namespace elvezo.Services
         }
 
         /// <summary>
-        /// Sounds only land inside folders; sound entries directly under a root are dropped, as
-        /// RootCollection has no Sounds list.
+        /// Sounds only land inside folders; as RootCollection has no Sounds list, sound entries
+        /// directly under a root go into a folder of the root's title, after its other folders.
         /// </summary>
         private void BuildCollections(LibraryTreeItem parent, Collection rootItem)
         {
+            FolderCollection soundFolder = rootItem as FolderCollection ?? new FolderCollection
+            {
+                Title = rootItem.Title,
+                IsExpanded = rootItem.IsExpanded,
+                Folders = new List<FolderCollection>(),
+                Sounds = new List<FileCollection>()
+            };
             foreach (LibraryTreeItem treeItem in parent.Items)
             {
                 if (!treeItem.isSoundFile)
@@ -539,7 +546,7 @@ namespace elvezo.Services
                                 Comments = "",
                             };
 
-                            (rootItem as FolderCollection)?.Sounds.Add(soundItem);
+                            soundFolder.Sounds.Add(soundItem);
                         }
                         catch (Exception)
                         {
@@ -554,7 +561,7 @@ namespace elvezo.Services
                     }
                     else
                     {
-                        (rootItem as FolderCollection)?.Sounds.Add(new FileCollection
+                        soundFolder.Sounds.Add(new FileCollection
                         {
                             Title = treeItem.Title,
                             IsExported = treeItem.Exported,
@@ -567,6 +574,8 @@ namespace elvezo.Services
                     }
                 }
             }
+            if (rootItem is RootCollection root && soundFolder.Sounds.Count > 0)
+                root.Folders.Add(soundFolder);
         }
 
         /// <summary>
