@@ -74,9 +74,9 @@ public partial class MainWindowViewModel : ReactiveObject
             return;
         }
 
-        // An item is looked up only when no region file name is set; otherwise item stays null and
-        // playback returns here.
-        SoundViewModel? item = sFileWithoutRegionName.Length == 0 ? GetFileInfo() : null;
+        // An item is looked up only when no region file name is set; otherwise a new sound, pointed
+        // below at the file saved without its region, stands in for it.
+        SoundViewModel? item = sFileWithoutRegionName.Length == 0 ? GetFileInfo() : new SoundViewModel();
         if (item == null)
             return;
 
