@@ -111,6 +111,38 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void A_file_opened_while_the_one_before_still_waits_to_open_is_drawn_and_stays_drawn()
+        {
+            // The first file is not there yet (a link to a file still to come): its drawing waits for it to open.
+            string first = Path.Combine(_dir, "first.wav"), late = Path.Combine(_dir, "late.wav");
+            File.CreateSymbolicLink(first, late);
+            string second = WriteWav("second.wav", 6000);
+            var engine = WaveformEngine.Instance;
+            MainWindowViewModel.Instance.sCachePath = Path.Combine(_dir, "second.wf");
+            MyWaveForm.Instance = null;
+            static bool Until(Func<bool> done, int ms)
+            {
+                var clock = Stopwatch.StartNew();
+                while (!done() && clock.ElapsedMilliseconds < ms)
+                {
+                    Dispatcher.UIThread.RunJobs();
+                    System.Threading.Thread.Sleep(20);
+                }
+                return done();
+            }
+            Assert.True(engine.OpenFile(first, false, false, false, false));
+            Until(() => false, 300);
+
+            // The second file opened meanwhile is drawn; the first one arriving afterwards is not drawn over it.
+            Assert.True(engine.OpenFile(second, false, false, false, false));
+            Assert.True(Until(() => engine.FileName == second && MainWindowViewModel.Instance.bIsDrawn, 30000), "second file not drawn");
+            File.Move(WriteWav("late.tmp", 12000), late);
+            Until(() => engine.FileName == first || MyWaveForm.Instance.FileName == first, 2000);
+            Assert.Equal(second, engine.FileName);
+            Assert.Equal(second, MyWaveForm.Instance.FileName);
+        }
+
+        [AvaloniaFact]
         public void A_silent_file_gives_flat_peaks()
         {
             string path = WriteWav("silence.wav", 0);

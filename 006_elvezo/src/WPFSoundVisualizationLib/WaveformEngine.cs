@@ -238,7 +238,7 @@ namespace elvezo.WPFSoundVisualizationLib
 
         /// <summary>
         /// A changed value regenerates at once from MyWaveForm's file on the caller's thread.
-        /// GenerateWaveForm is async void, so this returns at its first await.
+        /// GenerateWaveForm is not waited for here, so this returns at its first await.
         /// </summary>
         public double Resolution
         {
@@ -1457,9 +1457,9 @@ namespace elvezo.WPFSoundVisualizationLib
                         this.GenerateWaveFormForCaching(path, e);
                     }
                     else
-                        this.GenerateWaveForm(path, e);
-                    // GenerateWaveForm is async void and may return at an await before decoding
-                    // ends, so Init_QAP sees whatever channels holds at that moment.
+                        this.GenerateWaveForm(path, e).Wait();
+                    // The worker waits for the decode to end, so Init_QAP gets this file's
+                    // channels and a run cancelled by a newer file ends before that file's run.
                     SoundPlayer.Instance.Init_QAP(channels);                  // resampled 
                 }
             }
@@ -2305,7 +2305,7 @@ namespace elvezo.WPFSoundVisualizationLib
             }
         }
 
-        public async void GenerateWaveForm(string file, DoWorkEventArgs? e, bool isTemp = false)
+        public async Task GenerateWaveForm(string file, DoWorkEventArgs? e, bool isTemp = false)
         {
             IntPtr nullPointer = IntPtr.Zero;
 
