@@ -370,5 +370,66 @@ namespace AppUI.Tests
                 process.ReadPresetRacks();
             }
         }
+
+        [AvaloniaFact]
+        public async Task A_rack_preset_picked_while_the_one_before_still_loads_its_plug_ins_leaves_that_one_loaded_whole()
+        {
+            var process = ProcessViewModel.Instance;
+            string racks = elvezo.Helper.Utils.GetVSTRackFolder(), id = Guid.NewGuid().ToString("N")[..6];
+            string both = "Both " + id, other = "Other " + id;
+            var names = new[] { "Fake", "Other" };
+            var bundles = names.Select(n => Path.Combine(TestApp.Home, ".vst3", n + ".vst3")).ToList();
+            bundles.ForEach(b => Directory.CreateDirectory(b));
+            process.VSTItemList.Clear();
+            var (window, view) = ToolViewTests.Open("Process");
+            ScanVstDialog dialog = null;
+            using var opened = Control.LoadedEvent.AddClassHandler<ScanVstDialog>((d, _) => dialog = d);
+            // A rack saved under a title (its row selected once saved).
+            async Task Save(string title)
+            {
+                ToolPanelJobTests.Click(view, "Save Preset");
+                var box = view.FindControl<TextBox>("PresetFilterTextBox");
+                box.Text = title;
+                ToolPanelJobTests.Key(box, Key.Enter);
+                await SearchResultsTests.Until(() => process.SelectedPresetRack?.Title == title);
+            }
+            try
+            {
+                // Two presets: Fake and Other in two slots, and Other alone in one slot.
+                ToolPanelJobTests.Click(view, "Scan Plug-ins");
+                await SearchResultsTests.Until(() => names.All(process.VSTPlugins.ContainsKey) && dialog != null && dialog.GetVisualRoot() == null, 30000);
+                ToolPanelJobTests.Click(view, "Add Slot");
+                ToolPanelJobTests.Click(view, "Add Slot");
+                Dispatcher.UIThread.RunJobs();
+                foreach (var (slot, name) in Slots(view).Zip(names))
+                    slot.SelectedItem = slot.Items.OfType<elvezo.Models.Tools.VSTWhiteListItemViewModel>().Single(p => p.Name == name);
+                await Save(both);
+                var last = (MenuFlyout)Slots(view).Last().ContextFlyout;
+                last.ShowAt(Slots(view).Last());
+                TreeCellTests.Pick(last, "Remove Slot");
+                Slots(view).Single().SelectedItem = Slots(view).Single().Items.OfType<elvezo.Models.Tools.VSTWhiteListItemViewModel>().Single(p => p.Name == "Other");
+                await Save(other);
+
+                // The two-slot preset recalled (after the default rack); while its first plug-in still loads, the one-slot
+                // preset is picked: the rack ends with the first preset's plug-ins, not a mix of both.
+                TreeCellTests.Click(window, PresetRow(view, ProcessViewModel.DEFAULT_RACK_TEXT));
+                TreeCellTests.Click(window, PresetRow(view, both));
+                await SearchResultsTests.Until(() => process.VSTItemList.FirstOrDefault()?.SelectedVST?.Name == "Fake");
+                await SearchResultsTests.Until(() => false, 500);
+                TreeCellTests.Click(window, PresetRow(view, other));
+                await SearchResultsTests.Until(() => !ProcessViewModel.IsLoadingPreset, 20000);
+                await SearchResultsTests.Until(() => false, 1500);
+                Assert.Equal(names, process.VSTItemList.Select(s => s.SelectedVST?.Name));
+            }
+            finally
+            {
+                await SearchResultsTests.Until(() => !ProcessViewModel.IsLoadingPreset, 20000);
+                window.Close();
+                foreach (var folder in bundles.Concat(new[] { both, other }.Select(t => Path.Combine(racks, t))).Where(Directory.Exists))
+                    Directory.Delete(folder, true);
+                process.VSTItemList.Clear();
+                process.ReadPresetRacks();
+            }
+        }
     }
 }

@@ -315,6 +315,9 @@ namespace elvezo.ViewModels.Tools
                 // CRITICAL: Force UI refresh by temporarily hiding and re-showing plugin UIs
                 Utils.DeepLogWrite("Forcing UI visibility for converted VST2 plugins");
                 await Task.Delay(500);
+                // The preset load ends here (a newer load that has started keeps its flag), so
+                // the eye toggles below are no longer held back.
+                IsLoadingPreset = _isApplyingPresetParameters;
 
                 // Each visible slot with a named plugin has IsShowEye switched off for 100 ms and
                 // then on again, one slot after another.

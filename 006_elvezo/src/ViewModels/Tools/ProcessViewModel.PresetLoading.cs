@@ -214,8 +214,10 @@ namespace elvezo.ViewModels.Tools
                     LoadVSTStateFromXml(preset.FullPath, false);
                     EndPresetRestoration();
                     // Clearing this flag makes any still-pending parameter tasks from
-                    // LoadPluginsByDropdownSelection bail out when they next check it.
-                    IsLoadingPreset = false;  // Flag that parameters can now be applied automatically
+                    // LoadPluginsByDropdownSelection bail out when they next check it. While the
+                    // sequential chain still loads plug-ins it stays set (the chain's end clears
+                    // it), so a preset picked meanwhile starts no second chain.
+                    IsLoadingPreset = _isApplyingPresetParameters;
 
                     Utils.DeepLogWrite($"XML visibility loaded - IsLoadingPreset: {IsLoadingPreset}, applying parameters: {_isApplyingPresetParameters}");
                     Utils.DeepLogWrite($"UIs will be shown after all plugins load sequentially");

@@ -45,6 +45,9 @@ namespace elvezo.ViewModels.Tools
                  // The 500 ms wait comes before the eye toggling so that plugins that have just
                  // been given presets are not asked to show their UI at once.
                  await Task.Delay(500); // Give plugins time to settle
+                 // The preset load ends here (a newer load that has started keeps its flag), so
+                 // the eye toggles below are no longer held back.
+                 IsLoadingPreset = _isApplyingPresetParameters;
                  
                  foreach (var item in VSTItemList)
                  {
@@ -430,6 +433,9 @@ namespace elvezo.ViewModels.Tools
                 // FORCE UI REFRESH: Ensure converted VST2→VST3 plugins are properly displayed
                 Utils.DeepLogWrite("Forcing UI visibility for converted VST2 plugins");
                 await Task.Delay(500); // Give converted plugins time to settle
+                // The preset load ends here (a newer load that has started keeps its flag), so
+                // the eye toggles below are no longer held back.
+                IsLoadingPreset = _isApplyingPresetParameters;
                 
                 // Trigger UI refresh for all plugins that have UI visibility enabled
                 foreach (var item in VSTItemList)

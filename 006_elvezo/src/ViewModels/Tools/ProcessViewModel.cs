@@ -212,14 +212,14 @@ namespace elvezo.ViewModels.Tools
 				
 				// This runs about 100 ms later on the UI thread, after
 				// LoadPresetsIntoSlotsDirectly has already returned at the first await of the
-				// sequential chain. From here IsLoadingPreset no longer blocks a new request.
-				// _isApplyingPresetParameters stays true until the chain reaches its base case.
+				// sequential chain. _isApplyingPresetParameters stays true until the chain reaches
+				// its base case, and IsLoadingPreset with it, so a new request waits for the chain.
 				RxApp.MainThreadScheduler.Schedule(TimeSpan.FromMilliseconds(100), () =>
 				{
 					LoadVSTStateFromXml(preset.FullPath, false); // false = don't apply parameters
 					
 					EndPresetRestoration();
-					IsLoadingPreset = false; // Clear flag immediately after visibility loading
+					IsLoadingPreset = _isApplyingPresetParameters; // Cleared now unless the chain still loads
 					Utils.DeepLogWrite($"XML visibility loaded - IsLoadingPreset: {IsLoadingPreset}, applying parameters: {_isApplyingPresetParameters}");
 					Utils.DeepLogWrite("UIs will be shown after all plugins load sequentially");
 				});
@@ -546,6 +546,9 @@ namespace elvezo.ViewModels.Tools
 				// Ensure all plugins that should be visible are actually shown
 				Utils.DeepLogWrite($"Forcing UI visibility for plugins that should be visible");
 				await Task.Delay(500); // Longer delay to ensure all plugins are fully loaded
+				// The preset load ends here (a newer load that has started keeps its flag), so
+				// the eye toggles below are no longer held back.
+				IsLoadingPreset = _isApplyingPresetParameters;
 				
 				foreach (var item in VSTItemList)
 				{
