@@ -167,6 +167,31 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public async Task Space_plays_the_row_when_the_output_device_runs_at_another_rate_than_the_mixers_were_built_for()
+        {
+            var row = await Picked("zwtrate");
+            int rate = Player.sampleRate;
+            // The mixers were built for another rate than the output device now runs at (as after its format changed).
+            Player.sampleRate = rate == 44100 ? 48000 : 44100;
+            try
+            {
+                // Space rebuilds the mixers in the device's format and plays the row on them.
+                await Played(row);
+                long at = Pos();
+                await SearchResultsTests.Until(() => false, 400);
+                Assert.True(Pos() > at);
+            }
+            finally
+            {
+                // The engine rebuilt at its first rate for the tests after this one (as the app does for a new device).
+                Player.Stop();
+                Player.ZeroStreams();
+                (Player.Mixer, Player.MixerVST, Player.sampleRate) = (0, 0, rate);
+                Player.InitBASS();
+            }
+        }
+
+        [AvaloniaFact]
         public async Task Number_pad_pitches_the_playing_row_ctrl_a_on_the_grid_selects_every_row_and_shift_t_flips_the_thesaurus()
         {
             var search = SearchBarViewModel.Instance;

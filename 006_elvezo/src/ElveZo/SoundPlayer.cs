@@ -356,10 +356,19 @@ namespace ElveZo
 						// reattached to the new handle.
 						if ((sampleRate != appInfo.mixfreq) || (channels != appInfo.mixchans))
 						{
-							// InitBASS only builds a mixer while Mixer is 0.
+							// InitBASS only builds a mixer while Mixer is 0. The old mixer is freed,
+							// which takes the stream out of it.
+							Bass.BASS_StreamFree(Mixer);
 							Mixer = 0; // Rebuild on the fly
 							InitBASS();
 							VSTSetup();
+							// InitBASS freed the output opened above: a rebuilt mixer gets the stream
+							// and the output, in its format, by playing again.
+							if (Mixer != 0)
+							{
+								Play(path);
+								return;
+							}
 						}
 					} else {
 						// Rewire Startup

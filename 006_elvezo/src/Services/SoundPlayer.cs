@@ -1071,12 +1071,15 @@ namespace elvezo.Services
                     Bass.BASS_GetInfo(bassInfo);
                     // If the open device's rate or output count differs from what the mixers were
                     // built with, both are zeroed so that InitBASS rebuilds them in the new
-                    // format.
+                    // format. InitBASS frees every channel (the chain just built with them), so
+                    // the chain is built again on the new mixers.
                     if ((sampleRate != bassInfo.freq || speakers != bassInfo.speakers)) {
                         this.Mixer = 0;
                         this.MixerVST = 0;
                         this.InitBASS();
                         ProcessViewModel.Instance.VSTSetup(this.Mixer, this.MixerVST);
+                        this.SetupPlayStream(path);
+                        return;
                     }
                 }
             }
