@@ -47,6 +47,31 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public async Task A_finished_plug_in_scan_reports_its_blacklist_as_changed()
+        {
+            var process = ProcessViewModel.Instance;
+            var (window, view) = ToolViewTests.Open("Process");
+            ScanVstDialog dialog = null;
+            using var opened = Control.LoadedEvent.AddClassHandler<ScanVstDialog>((d, _) => dialog = d);
+            var changed = new System.Collections.Generic.List<string>();
+            System.ComponentModel.PropertyChangedEventHandler heard = (_, e) => changed.Add(e.PropertyName);
+            process.PropertyChanged += heard;
+            try
+            {
+                // The scan ends (its dialog closed): the blacklist it read back from the options is announced under its name.
+                ToolPanelJobTests.Click(view, "Scan Plug-ins");
+                await SearchResultsTests.Until(() => dialog != null && dialog.GetVisualRoot() == null, 30000);
+                Assert.Contains(nameof(ProcessViewModel.BlacklistedPlugins), changed);
+                Assert.Same(elvezo.Models.elvezoOptions.Instance.PluginScanOption.VSTBlackList, process.BlacklistedPlugins);
+            }
+            finally
+            {
+                process.PropertyChanged -= heard;
+                window.Close();
+            }
+        }
+
+        [AvaloniaFact]
         public async Task A_plug_in_chosen_in_a_slot_loads_and_its_saved_rack_preset_chosen_again_brings_the_slot_back()
         {
             var process = ProcessViewModel.Instance;

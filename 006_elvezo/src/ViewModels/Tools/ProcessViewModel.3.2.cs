@@ -1100,7 +1100,7 @@ public partial class ProcessViewModel : Tool
                     InitializePluginsList();
 
                     // Update blacklisted plugins list
-                    SetProperty(ref _blacklistedPlugins, elvezoOptions.Instance.PluginScanOption.VSTBlackList);
+                    SetProperty(ref _blacklistedPlugins, elvezoOptions.Instance.PluginScanOption.VSTBlackList, nameof(BlacklistedPlugins));
 
                     // Obviously is finshed
                     Utils.SetMark("VST3 Plugin Scan Completed");

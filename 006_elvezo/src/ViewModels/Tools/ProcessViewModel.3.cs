@@ -948,7 +948,7 @@ namespace elvezo.ViewModels.Tools
                     InitializePluginsList();
 
                     //update blacklist in the options
-                    SetProperty(ref _blacklistedPlugins, elvezoOptions.Instance.PluginScanOption.VSTBlackList);
+                    SetProperty(ref _blacklistedPlugins, elvezoOptions.Instance.PluginScanOption.VSTBlackList, nameof(BlacklistedPlugins));
 
                     Utils.SetMark("VST3 Plugin Scan Completed");
                 });
