@@ -264,7 +264,8 @@ namespace AppUI.Tests
         public void Root_headers_add_and_options_buttons_show_their_icons()
         {
             var groups = NodeTreeViewModel.Instance.Groups;
-            var (window, main) = MainLayoutTests.ShowMainView();
+            // Tall enough that every root row is realized, whatever the imports listed above them.
+            var (window, main) = MainLayoutTests.ShowMainView(1400, 2400);
             try
             {
                 var header = Cell(main, groups);
