@@ -214,6 +214,11 @@ namespace elvezo.Database
                     index++;
                 }
             }
+            // No row is true: the expression is constant false.
+            if (N == 0)
+            {
+                return "0";
+            }
             // Only row 0 is true: every variable is false, and the answer is the product of all
             // complemented variables.
             if ((N == 1) && (A[N - 1] == 0))
