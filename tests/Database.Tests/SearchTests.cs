@@ -86,6 +86,22 @@ public class SearchTests : IDisposable
     }
 
     [Fact]
+    public async Task ASampleRateBlockWithGreaterOrLessThanComparesTheRate()
+    {
+        var sounds = new[] { ("air_44k.wav", 44100L), ("air_48k.wav", 48000L), ("air_96k.wav", 96000L) }.Select(x =>
+        {
+            var s = Catalogue.NewSound("/lib/air", x.Item1, "Room tone");
+            s.sample_rate = x.Item2;
+            return s;
+        }).ToArray();
+        await _cat.AddSounds(sounds);
+
+        Assert.Equal(new[] { "air_48k.wav", "air_96k.wav" }, Fts("", KeyValuePair.Create("sample_rate", new SearchModel("44100", ">"))).files);
+        Assert.Equal(new[] { "air_44k.wav", "air_48k.wav" }, Fts("tone", KeyValuePair.Create("sample_rate", new SearchModel("48000", "<="))).files);
+        Assert.Equal(new[] { "air_48k.wav" }, Fts("", KeyValuePair.Create("sample_rate", new SearchModel("48000", "="))).files);
+    }
+
+    [Fact]
     public void EmptyQueryListsEverythingAndMalformedQueryFindsNothing()
     {
         var (all, allCount) = Fts("");

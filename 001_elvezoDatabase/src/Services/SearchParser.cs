@@ -651,7 +651,7 @@ namespace elvezo.Database.Services
                         // Add special handling for path
                         pathConditions.Add($"{field} LIKE '%{value}%'");
                         break;
-                    case "sample_rate":
+                    case "sample_rate" when op is not (">" or "<" or ">=" or "<="):
                         pathConditions.Add($"{field} LIKE '{value}%'");
                         break;
                     default:
