@@ -1254,8 +1254,8 @@ public static class DBUtils
 
         /// <summary>
         /// async void: callers cannot await this or see its errors, and every exception is
-        /// swallowed. Only encrypted path and folder values are remapped. Rows whose remapped
-        /// values are unchanged are not written.
+        /// swallowed. Only encrypted path and folder values are remapped; one with no place on the
+        /// server (an empty remap) is kept. Rows whose remapped values are unchanged are not written.
         /// </summary>
         public static async void UpdateCPPath(string cpDBPath, string serverName, string userId, string sku)
         {
@@ -1295,13 +1295,17 @@ public static class DBUtils
                                     if (Encryption.IsEncrypt(path))
                                     {
 										if (sku.EndsWith("-000")) {
-											path = Encryption.Decrypt(path, "<free-pack-key>");
+											// A path rewritten here before (or encrypted by the
+											// download) is stored under userId, which the free-pack
+											// key does not open ("").
+											string freePath = Encryption.Decrypt(path, "<free-pack-key>");
+											path = freePath.Length > 0 ? freePath : Encryption.Decrypt(path, userId);
 										}
 										else {
 											path = Encryption.Decrypt(path, userId);
 										}
 										string filePath = Utils.ReMappingPath(serverName, path, sku, sku.Contains("-000"), isEVLEDEX);
-										if (path != filePath)
+										if (filePath.Length > 0 && path != filePath)
                                         {
 											// A changed path is re-encrypted with userId even when
 											// it was decrypted with the fixed free-pack key.
@@ -1315,13 +1319,14 @@ public static class DBUtils
                                     string folder = reader.GetString(3);
                                     if (Encryption.IsEncrypt(folder)) {
 										if (sku.EndsWith("-000")) {
-											folder = Encryption.Decrypt(folder, "<free-pack-key>");
+											string freeFolder = Encryption.Decrypt(folder, "<free-pack-key>");
+											folder = freeFolder.Length > 0 ? freeFolder : Encryption.Decrypt(folder, userId);
 										}
 										else {
 											folder = Encryption.Decrypt(folder, userId);
 										}
                                         string filePath = Utils.ReMappingPath(serverName, folder, sku, sku.Contains("-000"), isEVLEDEX);
-										if (folder != filePath) {
+										if (filePath.Length > 0 && folder != filePath) {
 
 											folder = Encryption.Encrypt(filePath, userId, true);
 											bChanged = true;

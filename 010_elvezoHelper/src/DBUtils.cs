@@ -891,14 +891,17 @@ namespace elvezo.Helper
                             {
                                 if (sku.EndsWith("-000"))
                                 {
-                                    path = Encryption.Decrypt(path, "<FREE_PACK_PASSWORD>");
+                                    // A path rewritten here before (or encrypted by the download) is
+                                    // stored under userId, which the free-pack key does not open ("").
+                                    string freePath = Encryption.Decrypt(path, "<FREE_PACK_PASSWORD>");
+                                    path = freePath.Length > 0 ? freePath : Encryption.Decrypt(path, userId);
                                 }
                                 else
                                 {
                                     path = Encryption.Decrypt(path, userId);
                                 }
                                 string newPath = Utils.ReMappingPath(serverName, path, sku, sku.Contains("-000"), isBBC);
-                                if (path != newPath)
+                                if (newPath.Length > 0 && path != newPath)
                                 {
                                     newPath = newPath.Replace(".wav", ".flac");
                                     path = Encryption.Encrypt(newPath, userId,true);
@@ -910,14 +913,15 @@ namespace elvezo.Helper
                             {
                                 if (sku.EndsWith("-000"))
                                 {
-                                    folder = Encryption.Decrypt(folder, "<FREE_PACK_PASSWORD>");
+                                    string freeFolder = Encryption.Decrypt(folder, "<FREE_PACK_PASSWORD>");
+                                    folder = freeFolder.Length > 0 ? freeFolder : Encryption.Decrypt(folder, userId);
                                 }
                                 else
                                 {
                                     folder = Encryption.Decrypt(folder, userId);
                                 }
                                 string newPath = Utils.ReMappingPath(serverName, folder, sku, sku.Contains("-000"), isBBC);
-                                if (folder != newPath)
+                                if (newPath.Length > 0 && folder != newPath)
                                 {
                                     folder = Encryption.Encrypt(newPath, userId,true);
                                     isDiff = true;

@@ -82,6 +82,26 @@ public class CloudPackTests
     }
 
     [Fact]
+    public async Task AFreePackAddedForAnotherServerPointsAtThatServer()
+    {
+        using var cat = new Catalogue();
+        var pack = cat.File("ABC-000.db");
+        MakePack(pack, ("/packs/ABC-000/Rain", "drops.wav"), ("/packs/Extras", "hiss.wav"));
+        // Downloaded for one server (as the free-pack download does), then added while another is chosen.
+        Assert.True(await DBUtils.EncryptDatabaseWithServer(pack, Server, "bh-000", "ABC-000", true));
+
+        Assert.NotEqual(0, await cat.Db.AddCPDBToCurrentDB(pack, "US East", "Free Rain", "ABC-000", cat.Folder, "Maker", "2024-02-02", "Free rain", "", "7"));
+
+        Assert.Equal(Utils.GetServerUrl("US East") + "/_000/ABC-000/Rain/drops.flac",
+            Encryption.Decrypt(Catalogue.Text(pack, "SELECT path FROM sound WHERE filename='drops.flac'"), "bh-000"));
+        Assert.Equal(Utils.GetServerUrl("US East") + "/_000/ABC-000/Rain",
+            Encryption.Decrypt(Catalogue.Text(pack, "SELECT folder FROM sound WHERE filename='drops.flac'"), "bh-000"));
+        // A path outside the pack's folder has no server place and keeps its own.
+        Assert.Equal("/packs/Extras/hiss.flac", Encryption.Decrypt(Catalogue.Text(pack, "SELECT path FROM sound WHERE filename='hiss.flac'"), "bh-000"));
+        Assert.Equal("/packs/Extras", Encryption.Decrypt(Catalogue.Text(pack, "SELECT folder FROM sound WHERE filename='hiss.flac'"), "bh-000"));
+    }
+
+    [Fact]
     public async Task APackWhoseDownloadIsMissingIsNotRecorded()
     {
         using var cat = new Catalogue();
