@@ -232,6 +232,56 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public async Task A_cell_edit_keeps_the_records_year_month_day_dates_in_the_catalogue_while_the_row_shows_them_in_the_local_form()
+        {
+            string dir = await SearchResultsTests.AddSounds(("zdate.wav", "Zdate old text", "ZDATE"));
+            var db = ((App)Application.Current).GetDBProvider();
+            var sound = (await db.OnGetAllRecords()).Single(s => s.filename == "zdate.wav");
+            sound.date_added = "2021-03-04";
+            sound.original_date = "2019-07-21";
+            await db.OnUpdateSound(sound);
+            var main = MainWindowViewModel.Instance;
+            var version = main.Version;
+            bool databaseOnly = elvezoOptions.Instance.MetadataUCSOption.IsEditDatabaseOnly;
+            var (window, grid) = await Search("zdate", 1);
+            // The record's columns as the catalogue holds them.
+            string Stored(string column)
+            {
+                using var conn = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={elvezoOptions.Instance.MainOption.LastDBItem.ConnectionString};Pooling=False;Mode=ReadOnly");
+                conn.Open();
+                using var cmd = conn.CreateCommand();
+                cmd.CommandText = $"SELECT {column} FROM sound WHERE filename = 'zdate.wav'";
+                return cmd.ExecuteScalar() as string;
+            }
+            try
+            {
+                main.Version = VersionControl.Advanced;
+                elvezoOptions.Instance.MetadataUCSOption.IsEditDatabaseOnly = true;
+                var row = (SoundViewModel)grid.SelectedItem;
+                Assert.Equal(new System.DateTime(2021, 3, 4).ToShortDateString(), row.date_added);
+                Assert.Equal(new System.DateTime(2019, 7, 21).ToShortDateString(), row.original_date);
+
+                // The description edited in its cell and committed with Enter: the record is saved with its dates as stored.
+                Click(window, Cell(grid, 0, "description"), 2);
+                var editor = Cell(grid, 0, "description").GetVisualDescendants().OfType<elvezo.Theme.UI.Controls.AutoCompleteBox>().Single();
+                editor.TextBox.Focus();
+                editor.TextBox.SelectAll();
+                window.KeyTextInput("Zdate new text");
+                window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+                await SearchResultsTests.Until(() => Stored("description") == "Zdate new text");
+                Assert.Equal("Zdate new text", Stored("description"));
+                Assert.Equal("2021-03-04", Stored("date_added"));
+                Assert.Equal("2019-07-21", Stored("original_date"));
+            }
+            finally
+            {
+                main.Version = version;
+                elvezoOptions.Instance.MetadataUCSOption.IsEditDatabaseOnly = databaseOnly;
+                CleanUp(window, dir);
+            }
+        }
+
+        [AvaloniaFact]
         public async Task Keywords_ticked_in_the_details_fields_panel_get_an_editable_details_row()
         {
             string dir = await SearchResultsTests.AddSounds(("zkey.wav", "Zkey", "ZKEY"));

@@ -206,18 +206,18 @@ namespace elvezo.ViewModels
             }
 
             // Dates are stored as yyyy-MM-dd and re-shown in the current culture's short date
-            // form. Because the setter writes through, the entity's value is replaced by the
-            // culture-formatted string as well. Values that don't parse are left untouched.
+            // form. Only the shown value changes: the field is set past the write-through setter,
+            // so the entity keeps the stored form. Values that don't parse are left untouched.
             if (!string.IsNullOrEmpty(this.date_added) &&
                 DateTime.TryParseExact(this.date_added, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out DateTime parseDateAdded))
             {
-                this.date_added = parseDateAdded.ToShortDateString();
+                _date_added = parseDateAdded.ToShortDateString();
             }
 
             if (!string.IsNullOrEmpty(this.original_date) &&
                 DateTime.TryParseExact(this.original_date, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out DateTime parseOriginalDate))
             {
-                this.original_date = parseOriginalDate.ToShortDateString();
+                _original_date = parseOriginalDate.ToShortDateString();
             }
 
             var tree = elvezo.ViewModels.Tools.NodeTreeViewModel.Instance.Groups;
@@ -261,13 +261,13 @@ namespace elvezo.ViewModels
             if (!string.IsNullOrEmpty(this.date_added) &&
                 DateTime.TryParseExact(this.date_added, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out DateTime parseDateAdded))
             {
-                this.date_added = parseDateAdded.ToShortDateString();
+                _date_added = parseDateAdded.ToShortDateString();
             }
 
             if (!string.IsNullOrEmpty(this.original_date) &&
                 DateTime.TryParseExact(this.original_date, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out DateTime parseOriginalDate))
             {
-                this.original_date = parseOriginalDate.ToShortDateString();
+                _original_date = parseOriginalDate.ToShortDateString();
             }
 
             var tree = elvezo.ViewModels.Tools.NodeTreeViewModel.Instance.Groups;
