@@ -270,6 +270,26 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Vacuum_on_the_page_of_a_catalogue_with_a_damaged_page_hides_its_wait_dialog_and_says_it_failed()
+        {
+            var broken = _dbs.Make("Damaged");
+            _dbs.Activate(broken);
+            _dbs.AddSounds(Enumerable.Range(1, 40).Select(i => $"Door slam {i} {new string('x', 200)}.wav").ToArray());
+            _dbs.Activate(_dbs.Make("Other"));
+            // A leaf page of the sound table overwritten with garbage: the junk count over the sounds fails.
+            const string leaves = "From dbstat Where name = 'sound' And pagetype = 'leaf' Order By pageno Limit 1 Offset 1";
+            long page = (long)ManageDatabaseTests.Scalar(broken.FullPath, "Select pageno " + leaves);
+            Overwrite(broken.FullPath, page, (long)ManageDatabaseTests.Scalar(broken.FullPath, "PRAGMA page_size"));
+
+            // Vacuum asks nothing: it runs under its wait dialog till the app says how it went.
+            Click(ShowLocal(broken.FullPath).FindControl<Button>("btnVacuum"));
+            LibraryTreeTests.Until(() => (_dbs.Shown("VACUUM Failed") || _dbs.Shown("VACUUM Completed")) && !MainWindowViewModel.Instance.IsVisibleProgressDialog, 120);
+            Assert.True(_dbs.Shown("VACUUM Failed"));
+            Assert.False(_dbs.Shown("VACUUM Completed"));
+            Assert.False(MainWindowViewModel.Instance.IsVisibleProgressDialog);
+        }
+
+        [AvaloniaFact]
         public void Repair_on_the_page_removes_the_junk_records_of_the_repaired_catalogue_not_of_the_open_one()
         {
             var (selected, open) = JunkInTheSelectedAndTheOpen("btnRepair", "was just repaired");

@@ -365,42 +365,55 @@ namespace elvezo.ViewModels.Options
 
                             Scheduler.Schedule(RxApp.TaskpoolScheduler, async () =>
                             {
-                                // RunVacuum reports completion through a callback. Awaiting this
-                                // source makes sure the junk scan starts only after the vacuum has
-                                // finished.
-                                var tcs = new TaskCompletionSource<bool>();
-
-                                DBUtils.RunVacuum(selectedDB.FullPath, () =>
+                                try
                                 {
-                                    // ✅ Return on background thread!
-                                    tcs.SetResult(true);
-                                });
+                                    // RunVacuum reports completion through a callback. Awaiting this
+                                    // source makes sure the junk scan starts only after the vacuum has
+                                    // finished.
+                                    var tcs = new TaskCompletionSource<bool>();
 
-                                await tcs.Task; // 🔒 Wait for DB work to complete
+                                    DBUtils.RunVacuum(selectedDB.FullPath, () =>
+                                    {
+                                        // ✅ Return on background thread!
+                                        tcs.SetResult(true);
+                                    });
 
-                                // The junk goes from the vacuumed database: the open one through the
-                                // app's provider, any other through a provider opened on its file.
-                                IDBProvider dbProvider = isSelectedDBActivated ? ((App)Application.Current).GetDBProvider() : new LSDBProvider();
-                                if (!isSelectedDBActivated)
-                                    dbProvider.Open(selectedDB.FullPath);
-                                // The returned value is used as a record count. It is read before
-                                // removal and reported as the number removed.
-                                long junkIds = await dbProvider.GetJunkIDs();
-                                if (junkIds > 0)
-                                {
-                                    await dbProvider.RemoveJunkRecords();
+                                    await tcs.Task; // 🔒 Wait for DB work to complete
+
+                                    // The junk goes from the vacuumed database: the open one through the
+                                    // app's provider, any other through a provider opened on its file.
+                                    IDBProvider dbProvider = isSelectedDBActivated ? ((App)Application.Current).GetDBProvider() : new LSDBProvider();
+                                    if (!isSelectedDBActivated)
+                                        dbProvider.Open(selectedDB.FullPath);
+                                    // The returned value is used as a record count. It is read before
+                                    // removal and reported as the number removed.
+                                    long junkIds = await dbProvider.GetJunkIDs();
+                                    if (junkIds > 0)
+                                    {
+                                        await dbProvider.RemoveJunkRecords();
+                                    }
+                                    if (!isSelectedDBActivated)
+                                        dbProvider.Close();
+
+                                    Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+                                    {
+                                        MainWindowViewModel.Instance.HideWaitDialog();
+                                        // e.g. junkIds 3 appends "Removed 3 junk record(s)."; 0
+                                        // appends "No junk records found."
+                                        string junkMsg = junkIds > 0 ? $"\n\nRemoved {junkIds} junk record(s)." : "\n\nNo junk records found.";
+                                        Utils.ShowInfoMessage(LogEventType.Information, "VACUUM Completed:", $"The selected DB was condensed along with it's fat trimmed off.{junkMsg}", 3000);
+                                    });
                                 }
-                                if (!isSelectedDBActivated)
-                                    dbProvider.Close();
-
-                                Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+                                catch (Exception ex)
                                 {
-                                    MainWindowViewModel.Instance.HideWaitDialog();
-                                    // e.g. junkIds 3 appends "Removed 3 junk record(s)."; 0
-                                    // appends "No junk records found."
-                                    string junkMsg = junkIds > 0 ? $"\n\nRemoved {junkIds} junk record(s)." : "\n\nNo junk records found.";
-                                    Utils.ShowInfoMessage(LogEventType.Information, "VACUUM Completed:", $"The selected DB was condensed along with it's fat trimmed off.{junkMsg}", 3000);
-                                });
+                                    // A failed database call ends the job here: the wait dialog is hidden and the
+                                    // failure shown, as a failed repair is.
+                                    Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
+                                    {
+                                        MainWindowViewModel.Instance.HideWaitDialog();
+                                        Utils.ShowInfoMessage(LogEventType.Error, "VACUUM Failed:", $"'{selectedDB.Name}': {ex.Message}", 3000);
+                                    });
+                                }
                             });
                         }
                         break;
