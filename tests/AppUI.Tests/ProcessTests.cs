@@ -140,6 +140,45 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public async Task A_plug_in_chosen_in_a_slot_loads_itself_not_a_plug_in_scanned_before_it_whose_name_it_begins()
+        {
+            var process = ProcessViewModel.Instance;
+            string comp = "Comp" + Guid.NewGuid().ToString("N")[..6], compressor = comp + "ressor";
+            var bundles = new[] { compressor, comp }.Select(n => Path.Combine(TestApp.Home, ".vst3", n + ".vst3")).ToList();
+            process.VSTItemList.Clear();
+            var (window, view) = ToolViewTests.Open("Process");
+            ScanVstDialog dialog = null;
+            using var opened = Control.LoadedEvent.AddClassHandler<ScanVstDialog>((d, _) => dialog = d);
+            try
+            {
+                // The longer-named plug-in installed and scanned first, then the one whose name begins it.
+                foreach (var (bundle, name) in bundles.Zip(new[] { compressor, comp }))
+                {
+                    Directory.CreateDirectory(bundle);
+                    dialog = null;
+                    ToolPanelJobTests.Click(view, "Scan Plug-ins");
+                    await SearchResultsTests.Until(() => process.VSTPlugins.ContainsKey(name) && dialog != null && dialog.GetVisualRoot() == null, 30000);
+                }
+
+                // The shorter one chosen in a slot: that one opens in it.
+                ToolPanelJobTests.Click(view, "Add Slot");
+                Dispatcher.UIThread.RunJobs();
+                var box = Slots(view).Single();
+                box.SelectedItem = box.Items.OfType<elvezo.Models.Tools.VSTWhiteListItemViewModel>().Single(p => p.Name == comp);
+                var slot = process.VSTItemList.Single();
+                Assert.Equal(comp, process.VSTPluginList[slot.ItemId].Name);
+                Assert.NotEqual(0, process.VSTPluginList[slot.ItemId].Stream);
+            }
+            finally
+            {
+                window.Close();
+                foreach (var folder in bundles.Where(Directory.Exists))
+                    Directory.Delete(folder, true);
+                process.VSTItemList.Clear();
+            }
+        }
+
+        [AvaloniaFact]
         public void Save_Preset_focuses_the_preset_box_and_Enter_there_saves_the_rack_under_the_name_typed_in_it()
         {
             var process = ProcessViewModel.Instance;

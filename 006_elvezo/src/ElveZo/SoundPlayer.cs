@@ -739,9 +739,9 @@ namespace ElveZo
 			int pluginIndex = -1;
 			for (int i = 0; i < WindowMain.settings.VSTPlugins.Count; i++)
 			{
-				// The first settings entry that starts with the chosen name wins, so a name that
-				// prefixes another one can match the wrong entry.
-				if (WindowMain.settings.VSTPlugins[i].StartsWith(pluginName))
+				// The first settings entry whose name field is the chosen name wins, so a name that
+				// prefixes another one still matches its own entry.
+				if (WindowMain.settings.VSTPlugins[i].StartsWith(pluginName + "\t"))
 				{
 					pluginIndex = i;
 					break;

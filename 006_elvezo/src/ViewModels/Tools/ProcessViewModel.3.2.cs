@@ -323,11 +323,10 @@ public partial class ProcessViewModel : Tool
             // look up from database
             for (int j = 0; j < elvezoOptions.Instance.PluginScanOption.VSTPlugins.Count; j++)
             {
-                // Matching is by prefix, so the first key in enumeration order that starts with
-                // the name wins. For example, "Comp" would also match "Compressor". The loop is
-                // bounded by both the options count and the key count.
+                // Matching is by the whole name, so "Comp" picks "Comp" and never "Compressor".
+                // The loop is bounded by both the options count and the key count.
                 if (j < ProcessViewModel.Instance.VSTPlugins.Keys.Count
-                    && ProcessViewModel.Instance.VSTPlugins.Keys.ElementAt(j).ToString().StartsWith(stringVST))
+                    && ProcessViewModel.Instance.VSTPlugins.Keys.ElementAt(j).ToString() == stringVST)
                 {
                     vstConnect = ProcessViewModel.Instance.VSTPlugins.Keys.ElementAt(j).ToString();
                     break;

@@ -257,12 +257,12 @@ namespace elvezo.ViewModels.Tools
             string newStringVST = "";
             try
             {
-                // Matching is by prefix in dictionary key order: the first key that starts with
-                // stringVST wins, so "Comp" can pick "Compressor". The loop stops at the smaller
-                // of the scan list count and the key count.
+                // Matching is by the whole name in dictionary key order, so "Comp" picks "Comp"
+                // and never "Compressor". The loop stops at the smaller of the scan list count and
+                // the key count.
                 for (int j = 0; j < elvezoOptions.Instance.PluginScanOption.VSTPlugins.Count; j++)
                 {
-                    if ((j < ProcessViewModel.Instance.VSTPlugins.Keys.Count) && ProcessViewModel.Instance.VSTPlugins.Keys.ElementAt(j).ToString().StartsWith(stringVST))
+                    if ((j < ProcessViewModel.Instance.VSTPlugins.Keys.Count) && ProcessViewModel.Instance.VSTPlugins.Keys.ElementAt(j).ToString() == stringVST)
                     {
                         newStringVST = ProcessViewModel.Instance.VSTPlugins.Keys.ElementAt(j).ToString();
                         break;
