@@ -114,9 +114,8 @@ namespace elvezo.ViewModels
 
 
 
-            // The five queues are dequeued in lockstep, one entry per file, so they must hold the
-            // same count in the same order. syncPointToSpot is the exception: it is dequeued only
-            // in the whole-file branch, so it holds one entry per file that takes that branch.
+            // The six queues are dequeued in lockstep, one entry per file, so they must hold the
+            // same count in the same order.
             while (filesToReferenceForSpot.Count > 0)
             {
                 /////////////////////////////////////////////////////////////
@@ -130,6 +129,7 @@ namespace elvezo.ViewModels
                 int fileChannels = channelsToSpot.Dequeue();
                 // The value is discarded, but dequeuing keeps this queue aligned with the others.
                 sampleRateToSpot.Dequeue();
+                double syncPoint = syncPointToSpot.Dequeue();
                 long regstart = 0;
                 long regstop = 0;
 
@@ -331,8 +331,6 @@ namespace elvezo.ViewModels
                         // stereo gives 240,000.
                         regstop = (regstop / fileChannels) / (_iBits / 8);  // Konvert to Samples
 
-                        double syncPoint = syncPointToSpot.Dequeue();
-
                         Utils.DeepLogWrite($"SpotProTools: 09B");  // DEBUG
 
                         // This runs only for a single file or when files are not spotted in line.
@@ -512,6 +510,7 @@ namespace elvezo.ViewModels
                 string description = descriptionsToSpot.Dequeue();
                 int fileChannels = channelsToSpot.Dequeue();
                 sampleRateToSpot.Dequeue();
+                double syncPoint = syncPointToSpot.Dequeue();
                 long regstart = 0;
                 long regstop = 0;
 
@@ -641,8 +640,6 @@ namespace elvezo.ViewModels
                         regstart = 0;
                         regstop = Bass.BASS_ChannelGetLength(dstream);
                         regstop = (regstop / fileChannels) / (_iBits / 8);  // Konvert to Samples
-
-                        double syncPoint = syncPointToSpot.Dequeue();
 
                         if (IsUltra && TabState == TabStateEnum.Original && (!options.IsSpotMultipleFilesInLine || bOneFileOnly))
                         {

@@ -68,6 +68,7 @@ namespace elvezo.ViewModels
                 string description = descriptionsToSpot.Dequeue();
                 int channels = channelsToSpot.Dequeue();
                 long sampleRate = sampleRateToSpot.Dequeue();
+                double syncPoint = syncPointToSpot.Dequeue();
 
                 long sampleOffset = 0;
                 long sampleEndpoint = 0;
@@ -230,9 +231,6 @@ namespace elvezo.ViewModels
                         sampleEndpoint = Bass.BASS_ChannelGetLength(stream);
                         // reduce sample offset and end point to sample frames
                         sampleEndpoint /= ((channels * (iChannels / 8)));
-
-                        // Only the full-source path consumes a sync point in this method.
-                        double syncPoint = syncPointToSpot.Dequeue();
 
                         if (IsUltra && TabState == TabStateEnum.eCreate && (!targetAppsOption.IsSpotMultipleFilesInLine || bSingleFile))
                         {

@@ -416,8 +416,8 @@ namespace elvezo.ViewModels
 
             Utils.DeepLogWrite("SpotProTools: 01");
 
-            // The loop is driven by the reference queue. The file, description, channel and rate
-            // queues must hold at least as many entries, or Dequeue throws.
+            // The loop is driven by the reference queue. The file, description, channel, rate and
+            // sync point queues must hold at least as many entries, or Dequeue throws.
             while (this.filesToReferenceForSpot.Count > 0)
             {
                 TagModel reference_model = this.filesToReferenceForSpot.Dequeue();
@@ -430,6 +430,7 @@ namespace elvezo.ViewModels
                 string text2 = this.descriptionsToSpot.Dequeue();
                 int num = this.channelsToSpot.Dequeue();
                 long num2 = this.sampleRateToSpot.Dequeue();
+                double syncToSpot = this.syncPointToSpot.Dequeue();
                 long start = 0L;
                 long end = 0L;
                 int stream = 0;
@@ -445,7 +446,7 @@ namespace elvezo.ViewModels
                         Utils.DeepLogWrite("SpotProTools: 3C");
                         // When BASS_Init succeeds but an error code is still set, this file is
                         // skipped. Its entries have already been taken from the file, description,
-                        // channel and rate queues.
+                        // channel, rate and sync point queues.
                         continue;
                     }
                 }
@@ -622,9 +623,6 @@ namespace elvezo.ViewModels
                         // divided by channels times bytes per sample.
                         end = Bass.BASS_ChannelGetLength(stream);
                         end /= (long)num * (long)(bitrate / 8);
-                        // syncPointToSpot is dequeued only in this branch, so it stays aligned
-                        // with the other queues only when files reach this path.
-                        double syncToSpot = this.syncPointToSpot.Dequeue();
 
                         Utils.DeepLogWrite("SpotProTools: 09B");
 
