@@ -291,6 +291,52 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Spot_with_handles_to_premiere_sends_a_region_at_the_start_of_the_take_in_at_zero()
+        {
+            var main = MainWindowViewModel.Instance;
+            var t = _options.TargetAppsOption;
+            t.IdxPrimaryDAW = Array.FindIndex(elvezo.Model.GeneralDataService.TargetApps, a => a.sTargetAppProc == "Adobe Premiere Pro");
+            (t.IsSpotWithHandles, t.IdxSpotWithHandles, t.IsUseLegacySpotting) = (false, (int)SpotHandleType.None, true);
+            var gong = Sound("gong.wav", 3);
+            var tag = Tag(gong).Single().TagModel;
+            // The region 0 s to 1 s of the 3 s take, as the waveform's marks put it on the tag; the take was auditioned.
+            (tag.mrkYellowVisible, tag.zoomStartBytes, tag.zoomEndBytes, tag.startSec, tag.endSec) = (true, 0, 96000, 0.0, 1.0);
+            elvezo.Services.SoundPlayer.Instance.LoadStreams(gong.GetFullPath());
+            // The Premiere panel on its local port: it answers every command and keeps its headers.
+            var commands = new List<System.Collections.Specialized.NameValueCollection>();
+            using var panel = new System.Net.HttpListener();
+            panel.Prefixes.Add("http://127.0.0.1:8007/");
+            panel.Start();
+            _ = Task.Run(async () =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var call = await panel.GetContextAsync();
+                        lock (commands) commands.Add(call.Request.Headers);
+                        call.Response.OutputStream.Write("{}"u8);
+                        call.Response.Close();
+                    }
+                }
+                catch (Exception) { }
+            });
+
+            // The command bar's Spot with Handles switch, then Spot Taglist.
+            main.SpotFileWithHandlesCommand.Execute(null);
+            Transfer(() => main.SpotToTrackFromTagCommand.Execute(null));
+
+            System.Collections.Specialized.NameValueCollection Metadata()
+            {
+                lock (commands) return commands.FirstOrDefault(c => c["setmetadata"] != null);
+            }
+            LibraryTreeTests.Until(() => Metadata() != null, 60);
+            // In at the take's start, out at the region's end.
+            Assert.Equal("00:00:00:00000", Metadata()["audioin"]);
+            Assert.Equal("00:00:01:00000", Metadata()["audioout"]);
+        }
+
+        [AvaloniaFact]
         public void Transfer_to_pool_renders_the_sound_and_tells_when_the_reaper_plugin_does_not_answer()
         {
             var main = MainWindowViewModel.Instance;

@@ -977,9 +977,9 @@ namespace elvezo.ViewModels
         {
             // Scales by the tag's sample rate divided by the current pitch. With sample_rate 48000
             // and Pitch 48000 the value is unchanged, and with Pitch 96000 it is halved. Results
-            // of zero or below become 1.0.
+            // below zero become 1.0; zero stays zero.
             value *= ((double)tagModel.sample_rate / soundPlayer.Pitch);
-            if (value <= 0.0)
+            if (value < 0.0)
             {
                 value = 1.0;
             }

@@ -606,9 +606,9 @@ namespace elvezo.ViewModels
             // Apply sample rate ratio (file_sample_rate / pitched_session_rate).
             value = value * ((double)tagModel.sample_rate / (double)(soundPlayer.Pitch));
 
-            // In legacy mode a non-positive result becomes 1.0. A region starting at 0 s is then
-            // sent as starting at 1 s.
-            if (elvezoOptions.Instance.TargetAppsOption.IsUseLegacySpotting && value <= 0.0)
+            // In legacy mode a negative result becomes 1.0. Zero stays zero, so a region starting
+            // at 0 s is sent as starting at 0 s.
+            if (elvezoOptions.Instance.TargetAppsOption.IsUseLegacySpotting && value < 0.0)
             {
                 value = 1.0;
             }
