@@ -209,6 +209,32 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Relinking_moved_split_files_puts_them_and_their_sound_in_the_folder_they_were_found_in()
+        {
+            var main = MainWindowViewModel.Instance;
+            // A stereo take split into two mono files, listed as one sound beside them; the files were then moved.
+            var parts = Rows("rain.L.wav", "rain.R.wav");
+            var sound = new SoundViewModel(parts[0].Model, true) { filename = "rain.wav", path = Path.Combine(_dir, "rain.wav"), is_split = -2 };
+            parts.ForEach(sound.AddSplitSound);
+            string moved = Path.Combine(_dir, "Moved", "Rain");
+            Directory.CreateDirectory(moved);
+            parts.ForEach(p => File.Move(p.path, Path.Combine(moved, p.filename)));
+            try
+            {
+                // Searched for from the catalogue's folder, and relinked as the question is answered Yes.
+                using var yes = LibraryTreeTests.Answer(true);
+                main.RelinkMissingSplitFiles(sound, _dir);
+                LibraryTreeTests.Until(() => Said("Split Files Relinked:"), 60);
+                Assert.All(parts, p => Assert.Equal(moved, p.folder));
+                Assert.Equal(moved, sound.folder);
+            }
+            finally
+            {
+                parts.ForEach(p => ResultsViewModel.Instance.SoundTable.Remove(p));
+            }
+        }
+
+        [AvaloniaFact]
         public void Remove_offline_records_takes_out_the_records_whose_files_are_gone()
         {
             var main = MainWindowViewModel.Instance;

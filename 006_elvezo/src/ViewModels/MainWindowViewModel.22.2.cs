@@ -181,14 +181,14 @@ namespace elvezo.ViewModels
 
                         if (Utils.IsMacOS())
                         {
-                            svm.path   = newFolder;
+                            svm.path   = Path.Combine(newFolder, Path.GetFileName(svm.path));
                             // On macOS the folder gets a "<Mac Volume>" prefix and backslash
                             // separators, while the path keeps the native form.
-                            svm.folder = "<Mac Volume>" + Path.GetDirectoryName(newFolder).Replace("/", "\\");
+                            svm.folder = "<Mac Volume>" + newFolder.Replace("/", "\\");
                         }
                         else
                         {
-                            svm.folder = Path.GetDirectoryName(newFolder);
+                            svm.folder = newFolder;
                             string newPath  = svm.GetFullPath();
                             // The drive root is wrapped in a "<PC ...>" marker and backslashes
                             // become forward slashes. Example: C:\Sounds\a.wav becomes <PC

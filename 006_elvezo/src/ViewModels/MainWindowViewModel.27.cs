@@ -152,12 +152,12 @@ public partial class MainWindowViewModel : ReactiveUI.ReactiveObject
                             // folder of the last matched split file.
                             if (elvezo.Helper.Utils.IsMacOS())
                             {
-                                svm.path = newFolder;
-                                svm.folder = "<Mac Volume>" + Path.GetDirectoryName(newFolder)!.Replace("/", "\\");
+                                svm.path = Path.Combine(newFolder, Path.GetFileName(svm.path));
+                                svm.folder = "<Mac Volume>" + newFolder.Replace("/", "\\");
                             }
                             else
                             {
-                                svm.folder = Path.GetDirectoryName(newFolder);
+                                svm.folder = newFolder;
                                 string fullPath = svm.GetFullPath();
                                 string root = Path.GetPathRoot(fullPath)!.Replace("\\", "");
                                 svm.path = fullPath.Replace(root, "<PC " + root + ">").Replace("\\", "/");
