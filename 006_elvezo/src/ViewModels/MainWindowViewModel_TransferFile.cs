@@ -26,9 +26,9 @@ namespace elvezo.ViewModels;
 public partial class MainWindowViewModel : ReactiveObject
 {
     /// <summary>
-    /// Shows the move dialog and waits for a cloud placeholder to become a local file. It then
-    /// validates the chosen category folder and queues every WAV not yet in the library, showing
-    /// the count once queued writes finish.
+    /// Shows the move dialog; unless OK is pressed nothing is moved. It then waits for a cloud
+    /// placeholder to become a local file, validates the chosen category folder and queues every
+    /// WAV not yet in the library, showing the count once queued writes finish.
     /// </summary>
     private async Task OpenMoveDialogAsync()
     {
@@ -47,7 +47,7 @@ public partial class MainWindowViewModel : ReactiveObject
             Description = "",
         };
         dialog.TextBoxLostFocus += (sender, e) => TranslationSrc.LoadMoveDialogTranslations(dialog);
-        await dialog.ShowAsync();
+        if (await dialog.ShowAsync() != FluentAvalonia.UI.Controls.ContentDialogResult.Primary) return;
 
         ResultsViewModel.Instance.HandleCloudFilePath(ResultsViewModel.Instance.SelectedSound.FilePath, false, false);
 
