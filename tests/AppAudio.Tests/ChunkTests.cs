@@ -282,6 +282,26 @@ namespace AppAudio.Tests
         }
 
         [Fact]
+        public void BextWrittenForAChangedAiffClearsItsUmidAndOriginatorReference()
+        {
+            var bext = new BextChunk { Description = "Wind gust", OriginatorReference = "REF0042", UMID = "UMID0042" };
+            string path = MakeAiff("changed.aif", ("bext", bext.data));
+            using (var bextWriter = new BextTransferWriter(false))
+            {
+                Assert.True(bextWriter.Open(path));
+                Assert.True(bextWriter.Write(true));
+            }
+
+            // The writer puts its bext first, right after FORM and the form type.
+            byte[] b = File.ReadAllBytes(path);
+            Assert.Equal("bext", Encoding.ASCII.GetString(b, 12, 4));
+            var written = new BextChunk(new Chunk(0, "bext", b.Skip(20).Take((b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19]).ToArray()));
+            Assert.Equal("", written.OriginatorReference);
+            Assert.Equal("", written.UMID.TrimEnd('\0'));
+            Assert.Equal("Wind gust", written.Description);
+        }
+
+        [Fact]
         public void BextWrittenToAnEightBitWaveWithAnOddSampleCountKeepsTheSizesAndAudio()
         {
             byte[] pcm = Samples().Take(8001).ToArray();

@@ -598,6 +598,11 @@ namespace elvezo.Chunks.Writers
                     }
                     bw.Write(typeIDB);
                     //--   first we copy BEXT
+                    if (isChangedOrNameDuplicated)
+                    {
+                        bext.UMID = "";
+                        bext.OriginatorReference = "";
+                    }
                     int len = bext.len;
                     int tt = len % 2;
                     // AIFF chunks must have even lengths. An odd bext length is written as length

@@ -696,6 +696,13 @@ namespace elvezo.Chunks.Writers
                             sw.Write(buf);
 
                             //Записываем bext
+                            // As in the WAV path, a changed or duplicated-name file gets an empty
+                            // UMID and originator reference.
+                            if (isChangedOrNameDuplicated)
+                            {
+                                bext.UMID = "";
+                                bext.OriginatorReference = "";
+                            }
                             int chunklen = bext.len;
                             // The size field written is the padded even length, and one zero byte
                             // follows odd data. For example, 603 bytes are written with size 604
