@@ -162,8 +162,8 @@ namespace ElveZo
                 try
                 {
                     // This is the last cancel point before the database delete. A later cancel
-                    // stops only the file and table removal, and the database rows are already
-                    // gone.
+                    // stops only the file removal: the database rows are already gone, so their
+                    // table rows are still removed.
                     if (worker.CancellationPending)
                     {
                         // Set the e.Cancel flag so that the WorkerCompleted event
@@ -187,13 +187,12 @@ namespace ElveZo
                         // Set the e.Cancel flag so that the WorkerCompleted event
                         // knows that the process was cancelled.
                         e.Cancel = true;
-                        return parms.iFile;
                     }
 
                     try
                     {
                         // do the deletion
-                        if (parms.bDeleteFiles)
+                        if (parms.bDeleteFiles && !e.Cancel)
                         {
                             SelectedRow sr = new SelectedRow();
                             sr.id = Convert.ToInt32(row["id"].ToString());
