@@ -140,7 +140,9 @@ namespace ElveZo
 
         public void OpenWorker_ImportSoundFiles(Object sender, DoWorkEventArgs e)
         {
-            HideMainMenu_BeginStoryboard.Storyboard.Begin();
+            // This runs on the worker thread: the menu, the dialog and the labels are reached
+            // through the window's dispatcher.
+            Dispatcher.Invoke(new Action(() => HideMainMenu_BeginStoryboard.Storyboard.Begin()));
 
             System.Windows.Forms.OpenFileDialog openFileDialog1 = new System.Windows.Forms.OpenFileDialog();
             string myLoc = settings.strDatabase.ToString();
@@ -162,7 +164,7 @@ namespace ElveZo
             openFileDialog1.RestoreDirectory = true;
             openFileDialog1.Title = "Select a Version 3.x Compatible SQLite Database File";
 
-            System.Windows.Forms.DialogResult res = openFileDialog1.ShowDialog();
+            System.Windows.Forms.DialogResult res = Dispatcher.Invoke(() => openFileDialog1.ShowDialog());
 
             if (res == System.Windows.Forms.DialogResult.OK) {
                 DatabaseController newDbc = new DatabaseController();
@@ -210,12 +212,15 @@ namespace ElveZo
                         }
                         // idx is negative only when the list was full and the new item was put at
                         // index 0.
-                        cmbDBHotSwap.SelectedIndex = idx >= 0 ? idx : 0;
-                        cmbDBHotSwap.Items.Refresh();
-                        lblDBHotSwap.Content = Utils.TruncatePath(settings.strDatabase, 40);
-                        lblDBHotSwap.ToolTip = settings.strDatabase;
-                        lblDBLocation.Content = Utils.TruncatePath(settings.strDatabase, 40);
-                        lblDBLocation.ToolTip = settings.strDatabase;
+                        Dispatcher.Invoke(new Action(() =>
+                        {
+                            cmbDBHotSwap.SelectedIndex = idx >= 0 ? idx : 0;
+                            cmbDBHotSwap.Items.Refresh();
+                            lblDBHotSwap.Content = Utils.TruncatePath(settings.strDatabase, 40);
+                            lblDBHotSwap.ToolTip = settings.strDatabase;
+                            lblDBLocation.Content = Utils.TruncatePath(settings.strDatabase, 40);
+                            lblDBLocation.ToolTip = settings.strDatabase;
+                        }));
                 } catch (System.Exception ex) {
                     ShowError("OpenDatabase", ex.Message);
                 } finally {
