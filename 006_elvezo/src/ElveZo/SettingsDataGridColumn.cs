@@ -145,6 +145,8 @@ namespace ElveZo
                 	return;
             	}
 				System.Xml.XmlNode xnRoot = xmlDoc.SelectSingleNode(sRootNode) ?? xmlDoc.DocumentElement;
+				// A load that failed leaves a document without a root, so there is nothing to add to.
+				if (xnRoot == null) return;
 				System.Xml.XmlElement xeNode = xmlDoc.CreateElement(strKey);
 				xeNode.InnerText = strValue;
 				xnRoot.AppendChild(xeNode);
