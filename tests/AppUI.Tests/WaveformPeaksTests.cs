@@ -6,6 +6,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using elvezo;
 using elvezo.Models;
+using elvezo.Services;
 using elvezo.ViewModels;
 using elvezo.WPFSoundVisualizationLib;
 
@@ -37,17 +38,18 @@ namespace AppUI.Tests
             Directory.Delete(_dir, true);
         }
 
-        // 1 s of 16-bit mono PCM at 44.1 kHz: a sine of the given amplitude (0: silence).
-        private string WriteWav(string name, short amplitude)
+        // 16-bit mono PCM at 44.1 kHz, 1 s for each amplitude given: a sine of that amplitude (0: silence).
+        private string WriteWav(string name, params short[] amplitudes)
         {
             const int rate = 44100;
+            int n = rate * amplitudes.Length;
             string path = Path.Combine(_dir, name);
             using var w = new BinaryWriter(File.Create(path));
-            w.Write("RIFF"u8.ToArray()); w.Write(36 + rate * 2); w.Write("WAVE"u8.ToArray());
+            w.Write("RIFF"u8.ToArray()); w.Write(36 + n * 2); w.Write("WAVE"u8.ToArray());
             w.Write("fmt "u8.ToArray()); w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
-            w.Write("data"u8.ToArray()); w.Write(rate * 2);
-            for (int i = 0; i < rate; i++)
-                w.Write((short)Math.Round(amplitude * Math.Sin(2 * Math.PI * 100 * i / rate)));
+            w.Write("data"u8.ToArray()); w.Write(n * 2);
+            for (int i = 0; i < n; i++)
+                w.Write((short)Math.Round(amplitudes[i / rate] * Math.Sin(2 * Math.PI * 100 * i / rate)));
             return path;
         }
 
@@ -140,6 +142,33 @@ namespace AppUI.Tests
             Until(() => engine.FileName == first || MyWaveForm.Instance.FileName == first, 2000);
             Assert.Equal(second, engine.FileName);
             Assert.Equal(second, MyWaveForm.Instance.FileName);
+        }
+
+        [AvaloniaFact]
+        public void A_split_channel_longer_than_the_first_file_is_drawn_from_its_start_for_the_first_files_length()
+        {
+            // A split pair as the player hands it to the waveform: the right file runs a second longer than the left,
+            // silent for the left file's length and loud after it.
+            string left = WriteWav("drum.L.wav", 12000), right = WriteWav("drum.R.wav", 0, 12000);
+            var player = SoundPlayer.Instance;
+            player._IsSplitFiles = true;
+            player.SplitCount = 2;
+            player.pathSplit = "";
+            player.SplitPaths = new[] { left, right };
+            try
+            {
+                short[][] wave = Draw(left, Path.Combine(_dir, "drum.wf"));
+
+                Assert.Equal(2, wave.Length);
+                Assert.InRange(wave[0].Max(), (short)11500, (short)12000);
+                Assert.NotEmpty(wave[1]);
+                Assert.All(wave[1], p => Assert.Equal(0, p));
+            }
+            finally
+            {
+                player._IsSplitFiles = false;
+                player.SplitCount = 0;
+            }
         }
 
         [AvaloniaFact]

@@ -3187,13 +3187,15 @@ namespace elvezo.WPFSoundVisualizationLib
                     }
                     // One buffer covers the whole duration at the mixer rate, so a single GetData
                     // normally returns the full channel. In the 5 s example, 219800 samples / 157
-                    // give 1400 points.
+                    // give 1400 points. A further read goes on after the points already written,
+                    // and reading ends once all of them are written.
                     int nLen = (int)Bass.BASS_ChannelSeconds2Bytes(resampleSplitStreams[i], sec);
                     int nRendered = nLen / 2 / resPerPoint;
                     short[] buffCh = new short[nLen / 2];
                     waveformCompressedPoints[i] = new short[nRendered * 2];
 
-                    while (true)
+                    int nPoints = 0;   // points written by the reads before this one
+                    while (nPoints < nRendered)
                     {
                         int nChannelLength = Bass.BASS_ChannelGetData(resampleSplitStreams[i], buffCh, nLen);
                         if (nChannelLength <= 0)
@@ -3206,17 +3208,17 @@ namespace elvezo.WPFSoundVisualizationLib
                         {
                             if (resPerPoint == 1)
                             {
-                                if (2 * framesRead + 1 < nRendered * 2)
+                                if (2 * (nPoints + framesRead) + 1 < nRendered * 2)
                                 {
                                     if (buffCh[framesRead] > 0)
                                     {
-                                        waveformCompressedPoints[i][2 * framesRead + 0] = buffCh[framesRead];
-                                        waveformCompressedPoints[i][2 * framesRead + 1] = 0;
+                                        waveformCompressedPoints[i][2 * (nPoints + framesRead) + 0] = buffCh[framesRead];
+                                        waveformCompressedPoints[i][2 * (nPoints + framesRead) + 1] = 0;
                                     }
                                     else
                                     {
-                                        waveformCompressedPoints[i][2 * framesRead + 0] = 0;
-                                        waveformCompressedPoints[i][2 * framesRead + 1] = buffCh[framesRead];
+                                        waveformCompressedPoints[i][2 * (nPoints + framesRead) + 0] = 0;
+                                        waveformCompressedPoints[i][2 * (nPoints + framesRead) + 1] = buffCh[framesRead];
                                     }
                                 }
                             }
@@ -3240,18 +3242,19 @@ namespace elvezo.WPFSoundVisualizationLib
                                 else
                                     tvalue = tmin;
 
-                                // Point p lands at 2p; writes beyond nRendered points are dropped.
-                                if (2 * framesRead / resPerPoint + 1 < nRendered * 2)
+                                // Point p of this read lands at 2 * (nPoints + p); writes beyond
+                                // nRendered points are dropped.
+                                if (2 * nPoints + 2 * framesRead / resPerPoint + 1 < nRendered * 2)
                                 {
                                     if (tvalue > 0)
                                     {
-                                        waveformCompressedPoints[i][2 * framesRead / resPerPoint + 0] = tvalue;
-                                        waveformCompressedPoints[i][2 * framesRead / resPerPoint + 1] = 0;
+                                        waveformCompressedPoints[i][2 * nPoints + 2 * framesRead / resPerPoint + 0] = tvalue;
+                                        waveformCompressedPoints[i][2 * nPoints + 2 * framesRead / resPerPoint + 1] = 0;
                                     }
                                     else
                                     {
-                                        waveformCompressedPoints[i][2 * framesRead / resPerPoint + 0] = 0;
-                                        waveformCompressedPoints[i][2 * framesRead / resPerPoint + 1] = tvalue;
+                                        waveformCompressedPoints[i][2 * nPoints + 2 * framesRead / resPerPoint + 0] = 0;
+                                        waveformCompressedPoints[i][2 * nPoints + 2 * framesRead / resPerPoint + 1] = tvalue;
                                     }
                                 }
                             }
@@ -3266,13 +3269,14 @@ namespace elvezo.WPFSoundVisualizationLib
                                     if (buffCh[framesRead + j] > max) max = buffCh[framesRead + j];
                                     if (buffCh[framesRead + j] < min) min = buffCh[framesRead + j];
                                 }
-                                if (2 * framesRead / resPerPoint + 1 < nRendered * 2)
+                                if (2 * nPoints + 2 * framesRead / resPerPoint + 1 < nRendered * 2)
                                 {
-                                    waveformCompressedPoints[i][2 * framesRead / resPerPoint + 0] = max;
-                                    waveformCompressedPoints[i][2 * framesRead / resPerPoint + 1] = min;
+                                    waveformCompressedPoints[i][2 * nPoints + 2 * framesRead / resPerPoint + 0] = max;
+                                    waveformCompressedPoints[i][2 * nPoints + 2 * framesRead / resPerPoint + 1] = min;
                                 }
                             }
                         }
+                        nPoints += (nChannelLength / 2 + resPerPoint - 1) / resPerPoint;
 
                         if (this.waveformGenerateWorker.CancellationPending)
                         {
@@ -4095,12 +4099,14 @@ namespace elvezo.WPFSoundVisualizationLib
                         goto finish;
                     }
                     // nLen covers the first file's whole duration at the mixer rate, so one read
-                    // normally fills the channel.
+                    // normally fills the channel; a further read goes on after the points already
+                    // written, and reading ends once all of them are written.
                     nLen = (int)Bass.BASS_ChannelSeconds2Bytes(resampleSplitStreams[i], sec);
                     nRendered = nLen / 2 / resPerPoint;
                     short[] buffCh = new short[nLen / 2];
                     waveformCompressedPoints[i] = new short[nRendered * 2];
-                    while (true)
+                    int nPoints = 0;   // points written by the reads before this one
+                    while (nPoints < nRendered)
                     {
                         int nChannelLength = Bass.BASS_ChannelGetData(resampleSplitStreams[i], buffCh, nLen);
                         if (nChannelLength <= 0)
@@ -4113,17 +4119,17 @@ namespace elvezo.WPFSoundVisualizationLib
                         {
                             if (resPerPoint == 1)
                             {
-                                if ((2 * framesRead) + 1 < nRendered * 2)
+                                if (2 * (nPoints + framesRead) + 1 < nRendered * 2)
                                 {
                                     if (buffCh[framesRead] > 0)
                                     {
-                                        waveformCompressedPoints[i][2 * framesRead + 0] = buffCh[framesRead];
-                                        waveformCompressedPoints[i][2 * framesRead + 1] = 0;
+                                        waveformCompressedPoints[i][2 * (nPoints + framesRead) + 0] = buffCh[framesRead];
+                                        waveformCompressedPoints[i][2 * (nPoints + framesRead) + 1] = 0;
                                     }
                                     else
                                     {
-                                        waveformCompressedPoints[i][2 * framesRead + 0] = 0;
-                                        waveformCompressedPoints[i][2 * framesRead + 1] = buffCh[framesRead];
+                                        waveformCompressedPoints[i][2 * (nPoints + framesRead) + 0] = 0;
+                                        waveformCompressedPoints[i][2 * (nPoints + framesRead) + 1] = buffCh[framesRead];
                                     }
                                 }
                             }
@@ -4140,13 +4146,14 @@ namespace elvezo.WPFSoundVisualizationLib
                                     if (buffCh[idx] > max) max = buffCh[idx];
                                     if (buffCh[idx] < min) min = buffCh[idx];
                                 }
-                                if ((2 * framesRead / resPerPoint) + 1 < 2 * nRendered)
+                                if ((2 * nPoints + 2 * framesRead / resPerPoint) + 1 < 2 * nRendered)
                                 {
-                                    waveformCompressedPoints[i][2 * framesRead / resPerPoint + 0] = max;
-                                    waveformCompressedPoints[i][2 * framesRead / resPerPoint + 1] = min;
+                                    waveformCompressedPoints[i][2 * nPoints + 2 * framesRead / resPerPoint + 0] = max;
+                                    waveformCompressedPoints[i][2 * nPoints + 2 * framesRead / resPerPoint + 1] = min;
                                 }
                             }
                         }//for
+                        nPoints += (nChannelLength / 2 + resPerPoint - 1) / resPerPoint;
 
                         if (this.waveformBuildWorker.CancellationPending)
                         {
