@@ -172,6 +172,32 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void A_split_sound_of_two_files_builds_its_cache_each_channel_from_its_start()
+        {
+            // The cache build of a split sound, as Build All Waveforms asks it: the part paths only, one per part.
+            string left = WriteWav("kick.L.wav", 12000), right = WriteWav("kick.R.wav", 0, 12000);
+            string cache = Path.Combine(_dir, "kick.wf");
+            var engine = WaveformEngine.Instance;
+            engine.IsBuiltResult = MainWindowViewModel.BuildResult.Unset;
+            engine.BuildWaveformData(new SoundViewModel { sFolder = _dir, sFilename = "kick.L.wav" }, cache,
+                new MainWindowViewModel.SplitWFParams(true, "", new[] { left, right }, 2));
+            var clock = Stopwatch.StartNew();
+            while (engine.IsBuiltResult == MainWindowViewModel.BuildResult.Unset && clock.Elapsed < TimeSpan.FromSeconds(15))
+            {
+                Dispatcher.UIThread.RunJobs();
+                System.Threading.Thread.Sleep(20);
+            }
+
+            Assert.Equal(MainWindowViewModel.BuildResult.Completed, engine.IsBuiltResult);
+            var built = new MyWaveForm();
+            Assert.True(built.WaveFormLoadFromJSONFile(cache));
+            Assert.Equal(2, MyWaveForm.Instance.Wave.Length);
+            Assert.InRange(MyWaveForm.Instance.Wave[0].Max(), (short)11500, (short)12000);
+            Assert.NotEmpty(MyWaveForm.Instance.Wave[1]);
+            Assert.All(MyWaveForm.Instance.Wave[1], p => Assert.Equal(0, p));
+        }
+
+        [AvaloniaFact]
         public void A_silent_file_gives_flat_peaks()
         {
             string path = WriteWav("silence.wav", 0);

@@ -4001,13 +4001,13 @@ namespace elvezo.WPFSoundVisualizationLib
             int[] splitStreams = new int[chans];
             double[] tscales = new double[chans];
             int[] resampleSplitStreams = new int[chans];
-            // SplitPaths is read at 16 fixed slots, so it must hold at least 16 entries. Only the
+            // SplitPaths is read at up to 16 slots; callers pass one entry per part. Only the
             // first chans existing files are opened.
             string[] patharr = new string[16];
             int ncount = 0;
 
             // Splitted sound files path 
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < 16 && i < parms.SplitParams.SplitPaths.Length; i++)
             {
                 patharr[i] = parms.SplitParams.SplitPaths[i];
             }
