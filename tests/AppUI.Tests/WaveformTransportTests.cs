@@ -192,6 +192,37 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public async Task Unchecking_record_after_the_row_was_unselected_stops_the_take()
+        {
+            await Played(await Picked("zwtrec"));
+            var options = elvezo.Models.elvezoOptions.Instance;
+            var (transfer, temp) = (options.InfoStripOption.TransferPath, options.MainOption.IsTempFolder);
+            (options.InfoStripOption.TransferPath, options.MainOption.IsTempFolder) = (_dir, false);
+            try
+            {
+                // Record is checked on the playing row: its take is captured beside the transfer folder.
+                _main.chkRecord_Checked();
+                Assert.NotEqual(0, _main.recordStream);
+                string take = Assert.Single(Directory.GetFiles(Path.Combine(_dir, "Performances")));
+
+                // The row is unselected while recording; unchecking record then stops the capture.
+                ResultsViewModel.Instance.SelectedSounds = new();
+                _main.SelectedSounds = new();
+                Assert.Null(_main.SelectedSound);
+                _main.chkRecord_Unchecked();
+                Assert.Equal(0, _main.recordStream);
+                long size = new FileInfo(take).Length;
+                await SearchResultsTests.Until(() => false, 400);
+                Assert.True(Running());
+                Assert.Equal(size, new FileInfo(take).Length);
+            }
+            finally
+            {
+                (options.InfoStripOption.TransferPath, options.MainOption.IsTempFolder) = (transfer, temp);
+            }
+        }
+
+        [AvaloniaFact]
         public async Task Number_pad_pitches_the_playing_row_ctrl_a_on_the_grid_selects_every_row_and_shift_t_flips_the_thesaurus()
         {
             var search = SearchBarViewModel.Instance;

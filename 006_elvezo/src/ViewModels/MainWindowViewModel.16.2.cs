@@ -245,8 +245,6 @@ public partial class MainWindowViewModel : ReactiveObject
         if (!bSearched || soundPlayer.Mixer == 0 || IsUnPurchasedCP)
             return;
         SoundViewModel? item = GetFileInfo();
-        if(item == null)
-            return;
 
         // Remove DSP
         if (hdsp != 0)
@@ -262,8 +260,8 @@ public partial class MainWindowViewModel : ReactiveObject
         Bass.BASS_StreamFree(recordStream);
         recordStream = 0;
         // An empty path means no take was started, so there is nothing to convert or add to
-        // history.
-        if (wasapiRecordPath == "")
+        // history; without a found item there is no transfer format to convert to.
+        if (wasapiRecordPath == "" || item == null)
             return;
 
         // Process captured WAV - resample and reformat to user settings

@@ -41,8 +41,6 @@ public partial class MainWindowViewModel : ReactiveObject
             return;
 
         SoundViewModel selectedSound = SelectedSound;
-        if (selectedSound == null)
-            return;
 
         // The DSP is detached and its handle zeroed before the record encoder stops; zero means no
         // DSP is attached.
@@ -56,9 +54,9 @@ public partial class MainWindowViewModel : ReactiveObject
         Bass.BASS_StreamFree(recordStream);
         recordStream = 0;
 
-        // With no path there is nothing to finalise, but recording has already been stopped and
-        // freed.
-        if (wasapiRecordPath == "")
+        // With no path, or no selected sound to take the transfer format from, there is nothing
+        // to finalise, but recording has already been stopped and freed.
+        if (wasapiRecordPath == "" || selectedSound == null)
             return;
 
         int nTransferBitDepth = GetTransferBitDepth((int)(selectedSound.bit_depth ?? 24));
