@@ -95,6 +95,7 @@ public class SpeechToTextService : IDisposable
     }
 
     private bool _isListening;
+    private bool _isStarting;
     private Timer _silenceTimer;
     private List<string> _recognizedWords = new();
     private bool _negateNext;
@@ -251,12 +252,14 @@ public class SpeechToTextService : IDisposable
 
     /// <summary>
     /// Callers cannot await this. Listening begins only after any needed model download and load
-    /// have finished.
+    /// have finished; a call made while a start is still under way does nothing.
     /// </summary>
     public async void StartListening()
     {
-        if (_isListening) return;
-        await StartVoskListening();
+        if (_isListening || _isStarting) return;
+        _isStarting = true;
+        try { await StartVoskListening(); }
+        finally { _isStarting = false; }
     }
 
     public void StopListening()
