@@ -427,6 +427,66 @@ namespace AppUI.Tests
         }
 
         [AvaloniaFact]
+        public void Relinking_the_missing_root_of_an_import_of_two_roots_keeps_the_root_still_found()
+        {
+            var tree = NodeTreeViewModel.Instance;
+            using var edition = TreeCellTests.Edition(elvezo.Model.Enum.VersionControl.Standard);
+            using var cat = new TreeCatalogue();
+            cat.Import("Sfx", Path.Combine("Doors", "Door slam.wav"), Path.Combine("Rain", "Rain light.wav"));
+            // One import of two roots; the Doors root was on a drive that is gone (a drive-letter path: a missing root
+            // starting with "/" is taken here for one made on the other system, which offers no relink), its files
+            // are found again elsewhere.
+            string rain = Path.Combine(cat.Folder, "Sfx", "Rain"), moved = Path.Combine(cat.Folder, "Sfx", "Doors");
+            var model = Assert.Single(cat.Db.OnGetImportAllAsync().Result);
+            model.FolderPath = @"D:\Sfx\Doors" + "$$$" + rain;
+            cat.Db.OnUpdateImport(model).Wait();
+            tree.ReadImports();
+            Until(() => tree.Imports.Children.Count == 1);
+
+            // Choosing the import finds the root missing: below Pro the user is offered to relink it.
+            elvezo.Helper.InfoMessage relink = null;
+            var show = elvezo.Helper.Utils.OnShowMessage;
+            elvezo.Helper.Utils.OnShowMessage = m =>
+            {
+                if (m.ActionText == "Relink Folder")
+                    relink = m;
+                return show?.Invoke(m) ?? Task.CompletedTask;
+            };
+            try
+            {
+                tree.CommonTreeViewModel.SelectedItem = tree.Imports.Children.Single();
+                Until(() => relink != null);
+            }
+            finally
+            {
+                elvezo.Helper.Utils.OnShowMessage = show;
+            }
+
+            // Its button, as the info bar runs it, picks the new place in the main window's picker; the rescan asked
+            // afterwards is declined.
+            TransferCommandTests.MainWindowUp();
+            var storage = typeof(Avalonia.Controls.TopLevel).GetField("_storageProvider", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            var had = storage.GetValue(elvezo.Views.MainWindow.Instance);
+            var picker = System.Reflection.DispatchProxy.Create<Avalonia.Platform.Storage.IStorageProvider, ManageDatabaseTests.Picking>();
+            ((ManageDatabaseTests.Picking)(object)picker).Picked.Enqueue(moved);
+            storage.SetValue(elvezo.Views.MainWindow.Instance, picker);
+            bool answered = false;
+            try
+            {
+                using (Answer(yes: false, () => answered = true))
+                {
+                    relink.Action();
+                    Until(() => answered);
+                }
+            }
+            finally
+            {
+                storage.SetValue(elvezo.Views.MainWindow.Instance, had);
+            }
+            Assert.Equal(rain + "$$$" + moved, Assert.Single(cat.Db.OnGetImportAllAsync().Result).FolderPath);
+        }
+
+        [AvaloniaFact]
         public void UCS_categories_are_listed_and_one_is_applied_to_the_selected_files()
         {
             var tree = NodeTreeViewModel.Instance;

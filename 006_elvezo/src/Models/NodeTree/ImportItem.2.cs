@@ -507,9 +507,10 @@ namespace elvezo.Models.NodeTree
 
                                        if (selectedFolder.Length > 0)
                                        {
-                                         // Replaces every root folder with the single chosen one,
-                                         // not only the missing one.
-                                         Model.FolderPath = selectedFolder;
+                                         // The chosen folder takes the place of the missing roots;
+                                         // the roots still found stay in the import.
+                                         Model.FolderPath = string.Join("$$$", Model.FolderPath.Split("$$$", StringSplitOptions.RemoveEmptyEntries)
+                                           .Where(x => !noExistingFolders.Contains(MainWindowViewModel.Instance.substPath(x))).Append(selectedFolder).Distinct());
                                          var dbProvider = ((App)Avalonia.Application.Current).GetDBProvider();
                                          await dbProvider.OnUpdateImport(Model);
 

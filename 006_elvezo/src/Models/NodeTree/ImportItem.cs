@@ -582,9 +582,10 @@ public class ImportItem : ParentItemBase, IChildItemBase, IEditableObject
                                                             path = Utils.UnescapeDataString(folders[0].Path.AbsolutePath);
                                                         if (path.Length > 0)
                                                         {
-                                                            // The picked folder replaces the whole FolderPath,
-                                                            // so every other root of the import is dropped.
-                                                            Model.FolderPath = path;
+                                                            // The picked folder takes the place of the missing
+                                                            // roots; the roots still found stay in the import.
+                                                            Model.FolderPath = string.Join("$$$", Model.FolderPath.Split("$$$", StringSplitOptions.RemoveEmptyEntries)
+                                                                .Where(x => !noExistingFolders.Contains(MainWindowViewModel.Instance.substPath(x))).Append(path).Distinct());
                                                             await ((App)Application.Current).GetDBProvider().OnUpdateImport(Model);
                                                             FolderPath = Model.FolderPath;
                                                             UpdateToolTip();
