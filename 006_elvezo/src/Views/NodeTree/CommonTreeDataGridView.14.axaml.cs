@@ -234,9 +234,9 @@ namespace elvezo.Views.NodeTree {
                 && i == 1000
                 && e.Row is IndexPath indexPath
                 && e.Row.Model is AvPlaybackNodeEntity current) {
-                // The binding targets the edited top-level row by index (indexPath[0]) in
-                // PlaybackNodeEntities.
-                songInfoOnLeftSideData = new CompiledBindingExtension(ReflectionBinding.Parse($"($parent[TreeDataGrid].DataContext as elvezoAvalonia.ViewModels.NodeTree.CommonTreeDataGridViewModel).PlaybackNodeEntities[{indexPath[0]}]"));
+                // The template serves every cell of the column, so each cell binds to the entity of
+                // its own row, not to the edited one.
+                songInfoOnLeftSideData = new CompiledBindingExtension(ReflectionBinding.Parse("$parent[TreeDataGridRow].DataContext"));
 
                 ((EditableTextBoxColumn)e.Column).CellTemplate = new FuncDataTemplate<string?>((str, _) => {
                     var txtbox = new EditableTextBox();
