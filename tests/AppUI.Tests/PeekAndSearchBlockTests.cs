@@ -150,6 +150,37 @@ namespace AppUI.Tests
             Assert.Equal(new[] { "Rain light.wav" }, cat.Db.OnGetAllRecords().Result.Select(s => s.filename));
         }
 
+        [AvaloniaFact]
+        public void A_peek_import_rescan_committed_imports_the_new_file_and_the_changed_file_again()
+        {
+            using var edition = Edition(VersionControl.Ultra);
+            using var cat = new LibraryTreeTests.TreeCatalogue();
+            long id = cat.Import("Doors", "Door slam.wav", "Door creak.wav");
+            string root = Path.Combine(cat.Folder, "Doors");
+            // Scanned a minute ago, its files older; since then one file was written again and one was added.
+            var model = Assert.Single(cat.Db.OnGetImportAllAsync().Result);
+            model.DateScanned = DateTime.Now.AddMinutes(-1).ToString("yyyy-MM-dd HH:mm:ss");
+            cat.Db.OnUpdateImport(model).Wait();
+            foreach (var file in Directory.GetFiles(root))
+                File.SetLastWriteTime(file, DateTime.Now.AddMinutes(-2));
+            LibraryTreeTests.WriteWav(Path.Combine(root, "Door creak.wav"));
+            LibraryTreeTests.WriteWav(Path.Combine(root, "Door knock.wav"));
+            NodeTreeViewModel.Instance.ReadImports();
+            var peek = new PeekTreeViewModel();
+            LibraryTreeTests.Until(() => peek.Imports.Children.Count == 1 && NodeTreeViewModel.Instance.Imports.Children.Count == 1);
+
+            // The peek tree's rescan, its report committed: the changed file's record is made again, the new file's added.
+            var doors = (elvezo.Models.PeekTree.ImportItem)peek.Imports.Children.Single();
+            using (LibraryTreeTests.Answer(yes: true))
+            {
+                doors.RescanCommand.Execute(null);
+                LibraryTreeTests.Until(() => !ImportWindowViewModel.Instance.IsRescan
+                    && (long)cat.Scalar($"SELECT count(*) FROM imports_sound WHERE idImport = {id}") == 3, 60);
+            }
+            Assert.Equal(new[] { "Door creak.wav", "Door knock.wav", "Door slam.wav" },
+                cat.Db.OnGetAllSoundInImport(id).Result.Select(s => s.filename).OrderBy(n => n));
+        }
+
         /// <summary>A new collection from the peek tree's add command, named and committed: it gets a first folder and is written.</summary>
         private static CollectionRoot NewCollection(elvezo.Models.PeekTree.CollectionModel collections, string title)
         {

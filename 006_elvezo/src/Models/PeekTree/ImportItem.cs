@@ -557,8 +557,8 @@ namespace elvezo.Models.PeekTree
 
         /// <summary>
         /// Rescan flow: confirm, classify the database records against the disk on a worker, report
-        /// the counts, then on a second confirmation save the scan time and delete the missing and
-        /// changed records.
+        /// the counts, then on a second confirmation save the scan time, delete the missing and
+        /// changed records and import the new and changed files.
         /// </summary>
         private async void OnRescan()
         {
@@ -761,6 +761,44 @@ namespace elvezo.Models.PeekTree
                         Scheduler.Schedule(RxApp.MainThreadScheduler, () =>
                         {
                             MainWindowViewModel.Instance.HideWaitDialog();
+                            // New files, and the changed ones whose records were removed above, go to
+                            // the import worker as a rescan of this import (its library tree node).
+                            if (newFiles.Count > 0 || changedFiles.Count > 0)
+                            {
+                                var importWindow = ImportWindowViewModel.Instance;
+                                importWindow.SubClear();
+                                importWindow.Clear();
+                                importWindow.ImportItem = NodeTreeViewModel.Instance.Imports.Children.FirstOrDefault(x => x.Id == Id) as elvezo.Models.NodeTree.ImportItem;
+                                importWindow.IsExistingImport = true;
+                                importWindow.IsNewImport = false;
+                                importWindow.ImportName = Model.ImportName;
+                                var isUseDriveId = Model.useDriveId == 1;
+                                var prevUseDriveLetters = elvezoOptions.Instance.ImportOption.IsUseDriveLetters;
+                                var prevUseHardDriveIds = elvezoOptions.Instance.ImportOption.IsUseHardDriveIds;
+                                elvezoOptions.Instance.ImportOption.IsUseDriveLetters = !isUseDriveId;
+                                elvezoOptions.Instance.ImportOption.IsUseHardDriveIds = isUseDriveId;
+                                importWindow.IsRescan = true;
+                                importWindow.NewFiles.Clear();
+                                foreach (var file in newFiles.Concat(changedFiles.Keys))
+                                {
+                                    importWindow.NewFiles.Add(file);
+                                }
+                                var results = new elvezo.FileImport.ImportResults();
+                                results.ImportItems.AddRange(existingFolders.ToArray());
+                                results.importName = Model.ImportName;
+                                results.IsUseDriveLetter = !isUseDriveId;
+                                results.folder = results.ImportItems.Count > 1 ? "Multiple Folders" : results.ImportItems[0];
+                                results.IsRescan = true;
+                                var importWorker = new elvezo.FileImport.ImportBackgroundWorker(results);
+                                importWorker.RunWorkerCompleted += (ss, ee) =>
+                                {
+                                    importWindow.SubClear();
+                                    importWindow.Clear();
+                                    elvezoOptions.Instance.ImportOption.IsUseDriveLetters = prevUseDriveLetters;
+                                    elvezoOptions.Instance.ImportOption.IsUseHardDriveIds = prevUseHardDriveIds;
+                                };
+                                importWorker.RunWorkerAsync(results);
+                            }
                         });
                     });
 
