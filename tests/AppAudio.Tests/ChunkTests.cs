@@ -442,6 +442,22 @@ namespace AppAudio.Tests
         }
 
         [Fact]
+        public void DgdaCopiedOntoAWaveWhoseDataIsLastKeepsItsAudio()
+        {
+            byte[] pcm = Samples();
+            byte[] dgda = { 1, 2, 3, 4, 5, 6, 7, 8 };
+            string source = MakeWave("dgda.wav", pcm, new Chunk(0, "dgda", dgda));
+            string output = MakeWave("dgda_out.wav", pcm);
+
+            using (new DGDAChunkWriter(source, output, 1)) { }
+
+            Assert.Equal(new FileInfo(output).Length - 8, BitConverter.ToInt32(File.ReadAllBytes(output), 4));
+            Assert.Equal(pcm, DataOf(output));
+            using var reader = new WaveStreamReader(output);
+            Assert.Equal(dgda, reader.chunkList.Single(c => c.signature == "dgda").data);
+        }
+
+        [Fact]
         public void IXmlWrittenToAnAiffWithAnOddLengthChunkKeepsTheSound()
         {
             string path = MakeAiff("odd.aif");

@@ -103,7 +103,8 @@ namespace elvezo.Chunks.Writers
             using (var writer = new BinaryWriter(fs))
             {
                 // Trim file if needed
-                long lastChunkEnd = lastChunk.position + 8 + lastChunk.len;
+                // The data chunk is listed without its payload, so its length is the header's.
+                long lastChunkEnd = lastChunk.position + 8 + (lastChunk.signature == "data" ? _wav.dwDataLen : (long)lastChunk.len);
                 long currentLength = fs.Length;
                 // Bytes after the last chunk are removed, so the new chunk directly follows the
                 // parsed chunk layout.

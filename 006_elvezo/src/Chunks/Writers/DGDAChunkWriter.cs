@@ -103,8 +103,9 @@ namespace elvezo.Chunks.Writers
 			using (var fs = new FileStream(outputFile, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
 			using (var writer = new BinaryWriter(fs))
 			{
-				// Bytes after the end of the last listed chunk are cut off.
-				long fileEnd = lastChunk.position + 8 + lastChunk.len;
+				// Bytes after the end of the last listed chunk are cut off. The data chunk is listed
+				// without its payload, so its length is the header's.
+				long fileEnd = lastChunk.position + 8 + (lastChunk.signature == "data" ? _wav.dwDataLen : (long)lastChunk.len);
 				long existingLength = fs.Length;
 
 				if (fileEnd < existingLength)
