@@ -175,12 +175,13 @@ namespace elvezo.Chunks.Writers
                                     dataSize += Convert.ToUInt32(numBytesRead);
                                 }
 
-                                // Handle odd alignment
+                                // Handle odd alignment: the pad byte counts in the RIFF size,
+                                // not in the data chunk's size
                                 if ((dataSize % 2) != 0)
                                 {
                                     byte zero = 0;
                                     writer.Write(zero);
-                                    dataSize++;
+                                    otherHeaderSize++;
                                 }
                                 Utils.DeepLogWrite(className + $": Wrote data chunk, size={dataSize}");
                             }
