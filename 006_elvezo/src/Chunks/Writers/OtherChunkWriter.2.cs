@@ -227,7 +227,8 @@ namespace elvezo.Chunks.Writers
                 if (writer != null)
                     writer.Close();
 
-                if (File.Exists(fileName))
+                // The temp file is kept when the original is already gone (the move failed).
+                if (File.Exists(fileName) && File.Exists(outputFile))
                 {
                     try
                     {
