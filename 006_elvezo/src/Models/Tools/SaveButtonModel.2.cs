@@ -20,7 +20,7 @@ public class SaveButtonModel : ReactiveObject
 	private string _strSaveName = "";
 	private string _strSaveToolTip = "";
 	private bool _IsVisible = true, _IsEnabled = true;
-	public PeekItemType Type { get; set; } = PeekItemType.Unselected;
+	public PeekItemType Type { get; set; } = PeekItemType.FilterName;
 	private CornerRadius _saveBtnRadius = new CornerRadius(0, 0, 0, 0);
 	private Thickness _BorderThickness = new Thickness(0);
 	private double _Opacity = 1.0;
