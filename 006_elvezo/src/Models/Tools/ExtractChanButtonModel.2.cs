@@ -21,7 +21,7 @@ public class ExtractChanButtonModel : ReactiveObject
 	private bool _IsVisible = true, _IsVisbleImage = false, _IsEnabled = true;
 	public bool IsExtracted = false;
 	public double _MonoBtnOpacity = 1.0;
-	public PeekItemType Type { get; set; } = PeekItemType.Unselected;
+	public PeekItemType Type { get; set; } = PeekItemType.FilterName;
 	private CornerRadius _extractChanBtnRadius = new CornerRadius(0, 0, 0, 0);
 	private Thickness _BorderThickness = new Thickness(0);
 	private double _Opacity = 1.0;
